@@ -1,0 +1,570 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using Godot;
+using EvneVik.Core;
+using EvneVik.Data;
+using EvneVik.Effects;
+using EvneVik.Net;
+using EvneVik.UI;
+using EvneVik.World;
+using Environment = System.Environment;
+
+namespace EvneVik.Game;
+
+public partial class WorldScene : Node
+{
+    /// Tabela de evolução por pet, lida de data/pet_evolucao.json.
+    private Dictionary<int, List<ait>> m()
+    {
+        if (idu != null) return idu;
+        idu = new Dictionary<int, List<ait>>();
+        try
+        {
+            var json = Json.ParseString(Godot.FileAccess.GetFileAsString("res://data/pet_evolucao.json"));
+            if (json.VariantType == Variant.Type.Dictionary)
+                foreach (var par in json.AsGodotDictionary())
+                {
+                    var evolucoes = new List<ait>();
+                    foreach (var entrada in par.Value.AsGodotArray())
+                    {
+                        var d = entrada.AsGodotDictionary();
+                        var evol = new ait { A = d["alvo"].AsInt32(), a = d["ovo"].AsInt32() };
+                        foreach (var itemJ in d["itens"].AsGodotArray())
+                        {
+                            var par2 = itemJ.AsGodotArray();
+                            evol.iro.Add((par2[0].AsInt32(), par2[1].AsInt32()));
+                        }
+                        evolucoes.Add(evol);
+                    }
+                    idu[int.Parse(par.Key.AsString())] = evolucoes;
+                }
+        }
+        catch (Exception ex)
+        {
+            Log.Warn("pet_evolucao.json: " + ex.Message);
+        }
+        return idu;
+    }
+
+    /// Nome do monstro a partir do job id.
+    private static string d(int job)
+    {
+        var sprite = ClientData.JobSpriteName(job);
+        if (!string.IsNullOrEmpty(sprite))
+            return CultureInfo.InvariantCulture.TextInfo.ToTitleCase(sprite.Replace('_', ' ').ToLowerInvariant());
+        return Lang.F("Monstro {0}", job);
+    }
+
+    /// Pergunta a evolução do mascote chamado.
+    private void N()
+    {
+        if (!Pet.Active) { C(Lang.T("Chame o mascote primeiro.")); return; }
+        if (!m().TryGetValue(Pet.Job, out var evolucoes) || evolucoes.Count == 0)
+        {
+            C(Lang.T("Este mascote nao tem evolucao.")); return;
+        }
+        var porJob = evolucoes.ToDictionary(evol => evol.A);
+        ItemChoiceWindow.Ask(ieo, Lang.T("Evoluir mascote"),
+            Lang.T("Escolha a evolucao (o mascote precisa estar Leal):"),
+            evolucoes.Select(evol => evol.A).ToList(),
+            alvo => (d(alvo), string.Join(", ", porJob[alvo].iro.Select(item => $"{item.Item1} ({item.Item2})"))),
+            alvo => GameClient.Instance.Map?.Send(new PacketWriter(0x09A1, 32)
+                .U8((byte)porJob[alvo].iro.Count)
+                .Bytes(new byte[21])
+                .U32((uint)alvo)
+                .Bytes(new byte[7]), false));
+    }
+
+    private void n()
+    {
+        iei[0x00CD] = x;
+        iei[0x01E0] = Y;
+        iei[0x0214] = y;
+    }
+
+    /// Resolve o alvo de um comando: número vira id da conta; texto procura o
+    /// personagem na tela pelo nome.
+    private uint E(string alvo)
+    {
+        if (uint.TryParse(alvo, out uint id)) return id;
+        var entity = iej.Values.FirstOrDefault(ent => string.Equals(ent.m(), alvo.Trim(),
+            StringComparison.OrdinalIgnoreCase));
+        if (entity == null) C(Lang.F("{0} nao esta na tela. Use o numero da conta.", alvo));
+        return entity?.Id ?? 0;
+    }
+
+    /// Pacote de tamanho variável com o texto terminado em zero.
+    private static PacketWriter A(ushort opcode, string texto)
+    {
+        byte[] bytes = Enc.FromDisplay(texto);
+        return new PacketWriter(opcode, bytes.Length + 5).U16(bytes.Length + 5).Bytes(bytes).U8(0);
+    }
+
+    private bool A(string comando, string args)
+    {
+        var mapa = GameClient.Instance.Map;
+        switch (comando)
+        {
+            case "/b" or "/nb":
+                if (args.Length == 0) Uso("/b mensagem");
+                else mapa?.Send(A(0x0099, args), false);
+                return true;
+            case "/lb" or "/nlb":
+                if (args.Length == 0) Uso("/lb mensagem");
+                else mapa?.Send(A(0x019C, args), false);
+                return true;
+
+            // O /kickall é irreversível, então pergunta.
+            case "/kick": return PorConta(0x00CC, "/kick nome", args);
+            case "/kickall":
+                ConfirmDialog.Ask(Lang.T("Derrubar todos"), Lang.T("Derrubar todos os jogadores do servidor?"),
+                    Lang.T("Derrubar"), Lang.T("Cancelar"),
+                    confirmado => { if (confirmado) GameClient.Instance.Map?.Send(new PacketWriter(0x00CD, 2), false); });
+                return true;
+
+            case "/item" or "/monster":
+                if (args.Length == 0)
+                {
+                    Uso(comando + " nome");
+                    return true;
+                }
+                if (Enc.FromDisplay(args).Length < 24)
+                    mapa?.Send(new PacketWriter(0x013F, 26).Bytes(a(args, 24)), false);
+                else mapa?.Send(new PacketWriter(0x09CE, 102).Bytes(a(args, 100)), false);
+                return true;
+
+            case "/manner":
+                string[] partes = args.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (partes.Length != 2 || !short.TryParse(partes[1], out short manner) || manner == 0)
+                {
+                    Uso("/manner nome minutos (negativo tira)");
+                    return true;
+                }
+                uint alvo = E(partes[0]);
+                if (alvo != 0)
+                    mapa?.Send(new PacketWriter(0x0149, 9)
+                        .U32(alvo)
+                        .U8(manner >= 0 ? 1 : 0)
+                        .U16(Math.Abs(manner)), false);
+                return true;
+
+            case "/rc": return PorNome(0x0212, "/rc nome", args);
+            case "/check": return PorNome(0x0213, "/check nome", args);
+            case "/accname": return PorConta(0x01DF, "/accname nome", args);
+
+            case "/changemaptype":
+                string[] coords = args.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (coords.Length != 3 || !ushort.TryParse(coords[0], out ushort px) || !ushort.TryParse(coords[1], out ushort py) || !ushort.TryParse(coords[2], out ushort tipo))
+                {
+                    Uso("/changemaptype x y tipo");
+                    return true;
+                }
+                mapa?.Send(new PacketWriter(0x0198, 8).U16(px).U16(py).U16(tipo), false);
+                return true;
+
+            case "/hide":
+                mapa?.Send(new PacketWriter(0x019D, 6).U32(0), false);
+                return true;
+            case "/remove": return PorNome(0x01BA, "/remove nome", args);
+            case "/shift": return PorNome(0x01BB, "/shift nome", args);
+            case "/recall": return PorNome(0x01BC, "/recall nome", args);
+            case "/summon": return PorNome(0x01BD, "/summon nome", args);
+            case "/recallid": return PorConta(0x0842, "/recallid numero da conta", args);
+            case "/removeid": return PorConta(0x0843, "/removeid numero da conta", args);
+            case "/fullstrip": return PorConta(0x07F5, "/fullstrip nome", args);
+            case "/resetcooltime":
+                mapa?.Send(new PacketWriter(0x0A88, 2), false);
+                return true;
+            case "/resetstate":
+                mapa?.Send(new PacketWriter(0x0197, 4).U16(0), false);
+                return true;
+            case "/resetskill":
+                mapa?.Send(new PacketWriter(0x0197, 4).U16(1), false);
+                return true;
+            default: return false;
+        }
+    }
+
+    /// Grava as opções de comando em user://comandos.cfg.
+    private static void O()
+    {
+        var config = new ConfigFile();
+        config.Load("user://comandos.cfg");
+        foreach (var (chave, valor) in o())
+            config.SetValue("comandos", chave, valor);
+        config.SetValue("comandos", "automsg", RespostaAutomatica);
+        config.Save("user://comandos.cfg");
+    }
+
+    /// Lê as opções de comando salvas em user://comandos.cfg.
+    public static void CarregarComandos()
+    {
+        var config = new ConfigFile();
+        if (config.Load("user://comandos.cfg") != Error.Ok) return;
+        RecusarTrocas = (bool)config.GetValue("comandos", "notrade", false);
+        SemFalhaDeSkill = (bool)config.GetValue("comandos", "skillfail", false);
+        SemConversaNoChat = (bool)config.GetValue("comandos", "notalkmsg", false);
+        SemConversaNoBalao = (bool)config.GetValue("comandos", "notalkmsg2", false);
+        ModoBatalha = (bool)config.GetValue("comandos", "battlemode", false);
+        AtaqueSoComCtrl = (bool)config.GetValue("comandos", "ataquesocomctrl", false);
+        SemCursorNoChao = (bool)config.GetValue("comandos", "semcursornochao", false);
+        Entity.EsconderBarras = (bool)config.GetValue("comandos", "esconderbarras", false);
+        SemEsferas = (bool)config.GetValue("comandos", "mable", false);
+        SemEmblema = (bool)config.GetValue("comandos", "emblem", false);
+        SemPlacasDeLoja = (bool)config.GetValue("comandos", "showshop", false);
+        LojaSemClique = (bool)config.GetValue("comandos", "shopping", false);
+        SoOTing = (bool)config.GetValue("comandos", "tingonly", false);
+        SemJanelasGrudando = (bool)config.GetValue("comandos", "window", false);
+        AvisoDeLogin = (bool)config.GetValue("comandos", "loginout", true);
+        SalvarChatSozinho = (bool)config.GetValue("comandos", "autosavechat", false);
+        Rapida1 = (bool)config.GetValue("comandos", "q1", false);
+        Rapida2 = (bool)config.GetValue("comandos", "q2", false);
+        SemIaHomunculo = (bool)config.GetValue("comandos", "hoai", false);
+        SemIaMercenario = (bool)config.GetValue("comandos", "merai", false);
+        SemImaMonstro = (bool)config.GetValue("comandos", "snap", false);
+        ImaNaSkill = (bool)config.GetValue("comandos", "skillsnap", false);
+        SemImaItem = (bool)config.GetValue("comandos", "itemsnap", false);
+        SoMinhaAura = (bool)config.GetValue("comandos", "aura2", false);
+        RespostaAutomatica = (string)config.GetValue("comandos", "automsg", "");
+    }
+
+    /// Conjunto de flags e opções de tela controláveis por comando.
+    private static IEnumerable<(string chave, bool valor)> o()
+    {
+        return new[]
+        {
+            ("notrade", RecusarTrocas),
+            ("skillfail", SemFalhaDeSkill),
+            ("notalkmsg", SemConversaNoChat),
+            ("notalkmsg2", SemConversaNoBalao),
+            ("battlemode", ModoBatalha),
+            ("mable", SemEsferas),
+            ("emblem", SemEmblema),
+            ("showshop", SemPlacasDeLoja),
+            ("shopping", LojaSemClique),
+            ("tingonly", SoOTing),
+            ("window", SemJanelasGrudando),
+            ("loginout", AvisoDeLogin),
+            ("autosavechat", SalvarChatSozinho),
+            ("q1", Rapida1),
+            ("q2", Rapida2),
+            ("hoai", SemIaHomunculo),
+            ("merai", SemIaMercenario),
+            ("snap", SemImaMonstro),
+            ("skillsnap", ImaNaSkill),
+            ("itemsnap", SemImaItem),
+            ("aura2", SoMinhaAura),
+            ("ataquesocomctrl", AtaqueSoComCtrl),
+            ("semcursornochao", SemCursorNoChao),
+            ("esconderbarras", Entity.EsconderBarras),
+        };
+    }
+
+    private bool a(string comando, string args)
+    {
+        switch (comando)
+        {
+            case "/notrade" or "/nt":
+                RecusarTrocas = !RecusarTrocas; O();
+                C(Lang.T(RecusarTrocas ? "Pedidos de troca: recusando todos. [/notrade ON]"
+                    : "Pedidos de troca: aceitando. [/notrade OFF]"));
+                return true;
+            case "/medirfps": Bb(); return true;
+            case "/savechat": A(false); return true;
+            case "/autosavechat":
+                SalvarChatSozinho = !SalvarChatSozinho; O();
+                A("AutoSaveChat", SalvarChatSozinho);
+                return true;
+            case "/q1" or "/quickspell":
+                Rapida1 = !Rapida1; O();
+                C(Lang.T(Rapida1
+                    ? "Skill rapida: clique direito usa a skill do F9. [/q1 ON]"
+                    : "Skill rapida do clique direito desligada. [/q1 OFF]"));
+                return true;
+            case "/q2" or "/quickspell2":
+                Rapida2 = !Rapida2; O();
+                C(Lang.T(Rapida2
+                    ? "Skill rapida: Ctrl + roda do mouse usa F7 (para cima) e F8 (para baixo). [/q2 ON]"
+                    : "Skill rapida da roda desligada. [/q2 OFF]"));
+                return true;
+            case "/q3":
+                Rapida2 = Rapida1 = !Rapida1 || !Rapida2; O();
+                A("Q3", Rapida1);
+                return true;
+            case "/noshift" or "/ns":
+                C(Lang.T("Aqui as skills de suporte ja miram em quem voce clicar, sem precisar de Shift."));
+                return true;
+            case "/sf" or "/skillfail":
+                SemFalhaDeSkill = !SemFalhaDeSkill; O();
+                A("SkillFail", !SemFalhaDeSkill);
+                return true;
+            case "/nm" or "/notalkmsg":
+                SemConversaNoChat = !SemConversaNoChat; O();
+                C(Lang.T(SemConversaNoChat
+                    ? "Conversas dos outros escondidas no chat. [/notalkmsg ON]"
+                    : "Conversas dos outros aparecem no chat. [/notalkmsg OFF]"));
+                return true;
+            case "/nm2" or "/notalkmsg2":
+                SemConversaNoBalao = !SemConversaNoBalao; O();
+                C(Lang.T(SemConversaNoBalao
+                    ? "Baloes de fala dos outros escondidos. [/notalkmsg2 ON]"
+                    : "Baloes de fala dos outros aparecem. [/notalkmsg2 OFF]"));
+                return true;
+            case "/am" or "/automsg":
+                RespostaAutomatica = args.Trim(); O();
+                C(RespostaAutomatica.Length > 0
+                    ? Lang.F("Resposta automatica ligada: \"{0}\" (quem cochichar com voce parado ha 2 minutos recebe isso). [/am OFF: /am sem texto]", RespostaAutomatica)
+                    : Lang.T("Resposta automatica desligada."));
+                return true;
+            case "/bm" or "/battlemode":
+                ModoBatalha = !ModoBatalha; O();
+                C(Lang.T(ModoBatalha
+                    ? "Modo batalha: Q a O = linha 2 da barra, A a L = linha 3, Z a . = linha 1. Enter ou Espaco abre o chat. [/bm ON]"
+                    : "Modo batalha desligado. [/bm OFF]"));
+                return true;
+            case "/bc" or "/battlechat":
+                if (args.Length == 0) C(Lang.T("Uso: /bc mensagem (chat do time no Campo de Batalha)"));
+                else e(args);
+                return true;
+
+            case "/set1":
+                GraphicsSettings.PlayerNamesOnHover = false;
+                SemFalhaDeSkill = true;
+                ClientConfig.Save();
+                O();
+                foreach (var entity in iej.Values) entity.UpdateName();
+                C(Lang.T("Set 1: ataque continuo sem Ctrl, nomes sempre e sem aviso de falha de skill."));
+                return true;
+            case "/set2":
+                Rapida1 = Rapida2 = true;
+                O();
+                C(Lang.T("Set 2: skills rapidas ligadas (/q1 e /q2)."));
+                return true;
+            case "/set3":
+                Rapida1 = Rapida2 = false;
+                SemFalhaDeSkill = false;
+                O();
+                C(Lang.T("Set 3: opcoes dos sets voltaram ao padrao."));
+                return true;
+
+            case "/mineffect":
+                EffectManager.EfeitosMinimos = !EffectManager.EfeitosMinimos;
+                ClientConfig.Save();
+                A("MinEffect", EffectManager.EfeitosMinimos);
+                return true;
+            case "/fog":
+                GraphicsSettings.NeblinaOficial = !GraphicsSettings.NeblinaOficial;
+                ClientConfig.Save();
+                this.iex?.Reaplicar();
+                A("Fog", GraphicsSettings.NeblinaOficial);
+                return true;
+            case "/lightmap":
+                GraphicsSettings.LuzDoChaoNosPersonagens = !GraphicsSettings.LuzDoChaoNosPersonagens;
+                ClientConfig.Save();
+                A("Lightmap", GraphicsSettings.LuzDoChaoNosPersonagens);
+                return true;
+            case "/objlight":
+                GraphicsSettings.LuzesDoMapa = !GraphicsSettings.LuzesDoMapa;
+                ClientConfig.Save();
+                A("ObjLight", GraphicsSettings.LuzesDoMapa);
+                return true;
+            case "/aura2":
+                SoMinhaAura = !SoMinhaAura; O();
+                P();
+                C(Lang.T(SoMinhaAura ? "Aura: so a sua aparece (a dos outros some). [/aura2 ON]"
+                    : "Aura de todos aparece. [/aura2 OFF]"));
+                return true;
+            case "/mable":
+                SemEsferas = !SemEsferas; O();
+                if (SemEsferas)
+                    foreach (var idCarga in iej.Keys) iel?.RemoveTag("esferas:" + idCarga);
+                A("Mable", !SemEsferas);
+                return true;
+            case "/emblem":
+                SemEmblema = !SemEmblema; O();
+                foreach (var entity in iej.Values) entity.UpdateName();
+                A("Emblem", !SemEmblema);
+                return true;
+            case "/showshop":
+                SemPlacasDeLoja = !SemPlacasDeLoja; O();
+                foreach (var sinal in iqm.Values)
+                    if (GodotObject.IsInstanceValid(sinal)) sinal.Visible = !SemPlacasDeLoja;
+                A("ShowShop", !SemPlacasDeLoja);
+                return true;
+            case "/sh" or "/shopping":
+                LojaSemClique = !LojaSemClique; O();
+                C(Lang.T(LojaSemClique
+                    ? "Clique na placa nao abre mais a loja (use o botao direito no vendedor). [/shopping OFF]"
+                    : "Clique na placa abre a loja. [/shopping ON]"));
+                return true;
+            case "/cashshop":
+                if (ike != null && GodotObject.IsInstanceValid(ike)) ike.Visible = !ike.Visible;
+                return true;
+            case "/minimap":
+                this.ieo.AlternarMinimapa();
+                return true;
+            case "/roulette":
+                C(Lang.T("A roleta abre pelo comando /roleta."));
+                return true;
+
+            case "/help" or "/h":
+                this.ieo.HelpWin.Toggle();
+                return true;
+
+            case "/hoai":
+                SemIaHomunculo = !SemIaHomunculo; O();
+                A("HoAI", !SemIaHomunculo);
+                return true;
+            case "/merai":
+                SemIaMercenario = !SemIaMercenario; O();
+                A("MerAI", !SemIaMercenario);
+                return true;
+            case "/traceai":
+                IaNoChat = !IaNoChat;
+                A("TraceAI", IaNoChat);
+                return true;
+            case "/tip":
+                C(LoadingScreen.DicaAleatoria());
+                return true;
+            case "/pvpinfo":
+                GameClient.Instance.Map?.Send(new PacketWriter(0x020F, 10)
+                    .U32((uint)(Session.Current?.CharId ?? 0))
+                    .U32(Session.AccountId), false);
+                return true;
+            case "/hunting":
+                p();
+                return true;
+            case "/tingonly":
+                SoOTing = !SoOTing; O(); SoundManager.SoOTing = SoOTing;
+                C(Lang.T(SoOTing ? "Sons do jogo desligados; so o aviso de entrada na sala de chat toca. [/tingonly ON]"
+                    : "Sons do jogo de volta. [/tingonly OFF]"));
+                return true;
+            case "/wi" or "/window":
+                SemJanelasGrudando = !SemJanelasGrudando; O(); ArrastarJanelas.Grudar = !SemJanelasGrudando;
+                C(Lang.T(SemJanelasGrudando ? "Janelas soltas (nao grudam). [/window OFF]"
+                    : "Janelas grudam na borda e umas nas outras. [/window ON]"));
+                return true;
+            case "/li" or "/loginout":
+                AvisoDeLogin = !AvisoDeLogin; O();
+                C(Lang.T(AvisoDeLogin ? "Avisos de amigos e guilda entrando e saindo: ligados. [/loginout ON]"
+                    : "Avisos de amigos e guilda entrando e saindo: desligados. [/loginout OFF]"));
+                return true;
+            case "/snap":
+                SemImaMonstro = !SemImaMonstro; O(); this.A("Snap", !SemImaMonstro); return true;
+            case "/skillsnap":
+                ImaNaSkill = !ImaNaSkill; O(); this.A("SkillSnap", ImaNaSkill); return true;
+            case "/itemsnap":
+                SemImaItem = !SemImaItem; O(); this.A("ItemSnap", !SemImaItem); return true;
+            case "/monsterhp":
+                GraphicsSettings.MonstroInfo = !GraphicsSettings.MonstroInfo;
+                ClientConfig.Save();
+                foreach (var entity in iej.Values)
+                    if (entity.Kind == EntityKind.Monster) entity.UpdateName();
+                A("MonsterHP", GraphicsSettings.MonstroInfo);
+                return true;
+
+            case "/eqopen":
+                this.ieo.AddChat(Lang.T("O equipamento de todos os jogadores fica sempre visivel."),
+                    new Color(0.75f, 0.85f, 1f), ChatKind.System);
+                return true;
+            case "/emotion":
+                this.ieo.EmojiWin.Toggle();
+                return true;
+            default: return false;
+        }
+    }
+
+    /// Tira as auras desenhadas e esvazia a lista delas.
+    private void P()
+    {
+        foreach (uint id in ikv) this.iel?.RemoveTag("aura:" + id);
+        ikv.Clear();
+    }
+
+    /// Salva as linhas do chat num arquivo em user://chat. Em modo silencioso
+    /// não avisa nada no chat.
+    private void A(bool silencioso)
+    {
+        var linhas = this.ieo.LinhasDoChat();
+        if (linhas.Count == 0) { if (!silencioso) C(Lang.T("O chat esta vazio.")); return; }
+        try
+        {
+            string pasta = ProjectSettings.GlobalizePath("user://chat");
+            Directory.CreateDirectory(pasta);
+            string nome = $"{Enc.ToDisplay(Session.Current?.Name ?? "chat")}_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.txt";
+            foreach (char invalido in Path.GetInvalidFileNameChars()) nome = nome.Replace(invalido, '_');
+            string caminho = Path.Combine(pasta, nome);
+            File.WriteAllLines(caminho, linhas, System.Text.Encoding.UTF8);
+            if (!silencioso) C(Lang.F("Chat salvo em {0}", caminho));
+        }
+        catch (Exception ex) { if (!silencioso) C(Lang.F("Nao deu para salvar o chat: {0}", ex.Message)); }
+    }
+
+    /// Manda uma mensagem no chat do time do Campo de Batalha.
+    private void e(string mensagem)
+    {
+        byte[] bytes = Enc.FromDisplay(Enc.ToDisplay(Session.Current?.Name ?? "") + " : " + mensagem);
+        var pacote = new PacketWriter(0x02DB, bytes.Length + 5).U16(bytes.Length + 5);
+        pacote.Bytes(bytes).U8(0);
+        GameClient.Instance.Map?.Send(pacote, false);
+    }
+
+    /// Lista os monstros das missões ativas de caça com o contador ao vivo.
+    private void p()
+    {
+        int total = 0;
+        foreach (var entry in Quests.List.Values)
+            foreach (var obj in entry.Objectives)
+                if (entry.Active && obj.Total > 0)
+                {
+                    total++;
+                    C(Lang.F("{0}: {1} {2}/{3}", Quests.Title(entry.Id), obj.MobName, obj.Killed, obj.Total));
+                }
+        if (total == 0) C(Lang.T("Nenhuma cacada nas missoes ativas."));
+    }
+
+    /// Responde o cochicho com a resposta automática, no máximo a cada 10s.
+    private void F(string remetente)
+    {
+        if (RespostaAutomatica.Length == 0 || string.IsNullOrEmpty(remetente)) return;
+        if (Teclas.SegundosParado() < 120) return; // só responde cochicho estando AFK há 2 min
+        double agora = EffectManager.Now;
+        if (agora - idv < 10_000) return;
+        idv = agora;
+        b(remetente, "[Resposta automatica] " + RespostaAutomatica);
+    }
+
+    /// O jogador está digitando no chat ou em qualquer outra caixa de texto.
+    private bool Q => this.ieo.IsTyping || this.GetViewport().GuiGetFocusOwner() is LineEdit or TextEdit or SpinBox;
+
+    /// /bm: Q a O viram a linha 2 da barra, A a L a linha 3, Z a . a linha 1, e Enter
+    /// ou Espaço abre o chat.
+    private bool A(Godot.InputEventKey evento)
+    {
+        if (!ModoBatalha || !evento.Pressed || evento.Echo || evento.AltPressed || evento.CtrlPressed || Q) return false;
+        if (evento.Keycode is Godot.Key.Enter or Godot.Key.Kpenter or Godot.Key.Space)
+        {
+            this.ieo.FocarChat();
+            return true;
+        }
+        int linha = -1, coluna = -1;
+        const string teclasLinha2 = "QWERTYUIO", teclasLinha3 = "ASDFGHJKL", teclasLinha1 = "ZXCVBNM";
+        string tecla = evento.Keycode.ToString();
+        if (tecla.Length == 1)
+        {
+            if ((coluna = teclasLinha2.IndexOf(tecla[0])) >= 0) linha = 1;
+            else if ((coluna = teclasLinha3.IndexOf(tecla[0])) >= 0) linha = 2;
+            else if ((coluna = teclasLinha1.IndexOf(tecla[0])) >= 0) linha = 0;
+        }
+        else if (evento.Keycode == Godot.Key.Comma) { linha = 0; coluna = 7; }
+        else if (evento.Keycode == Godot.Key.Period) { linha = 0; coluna = 8; }
+        if (linha < 0 || coluna < 0) return false;
+        this.I(linha * 9 + coluna);
+        return true;
+    }
+}

@@ -1,0 +1,573 @@
+using System;
+using System.Collections.Generic;
+using EvneVik.Core;
+using EvneVik.Data;
+using EvneVik.Effects;
+using EvneVik.Net;
+using EvneVik.UI;
+using Godot;
+
+namespace EvneVik.Game;
+
+public partial class WorldScene
+{
+    private void aR(Packet packet) => A((int)BitConverter.ToUInt16(packet.Data, 2), BitConverter.ToInt64(packet.Data, 4));
+
+    /// <summary>Atualiza a Status do HUD com os atributos recebidos.</summary>
+    private void ar(Packet packet) => ieo.SetStats(packet.Data);
+
+    /// <summary>Resposta ao pedido de subir atributo. Em erro, avisa no chat.</summary>
+    private void aS(Packet packet)
+    {
+        if (!CharStats.ParseRaiseAck(packet.Data))
+            ieo.AddChat("Pontos de atributo insuficientes.", new Color(1f, 0.5f, 0.5f), ChatKind.System);
+    }
+
+    private void @as(Packet packet)
+    {
+        if (!iej.TryGetValue(BitConverter.ToUInt32(packet.Data, 2), out var entity)) return;
+        entity.Revive();
+        if ((object)entity == ien)
+        {
+            ieo.ShowDeath(on: false);
+            // fecha o menu de morte
+            if (ieo.Menu.IsDeath) ieo.Menu.Close();
+        }
+    }
+
+    /// <summary>Estado (corpo/saúde/efeito) de uma entidade visível. Grava nos
+    /// campos da entidade e, se for o player, atualiza a sessão e a tela de estado.</summary>
+    private void aT(Packet packet)
+    {
+        uint id = BitConverter.ToUInt32(packet.Data, 2);
+        if (!iej.TryGetValue(id, out var entity)) return;
+        entity.BodyState = BitConverter.ToInt16(packet.Data, 6);
+        entity.HealthState = BitConverter.ToInt16(packet.Data, 8);
+        entity.EffectState = BitConverter.ToInt32(packet.Data, 10);
+        if ((object)entity == ien && Session.Current != null) Session.Current.Option = entity.EffectState;
+        if ((object)entity == ien) ieo.TelaDeEstado?.Definir((entity.HealthState & 16) != 0, (entity.HealthState & 1) != 0);
+        entity.ApplyStates((object)entity == ien);
+        b(entity);
+        c(entity, 0);
+    }
+
+    /// <summary>Marca no minimapa com cor RGB vinda do servidor.</summary>
+    private void at(Packet packet)
+    {
+        uint rgb = BitConverter.ToUInt32(packet.Data, 19);
+        Color marca = new Color((float)((rgb >> 16) & 255L) / 255f, (float)((rgb >> 8) & 255L) / 255f, (float)(rgb & 255L) / 255f);
+        // 0 = vermelho padrão
+        if (rgb == 0L) marca = new Color(1f, 0.3f, 0.3f);
+        this.ieo.SetMinimapMark((int)packet.Data[18], (int)BitConverter.ToUInt32(packet.Data, 10), (int)BitConverter.ToUInt32(packet.Data, 14), (int)BitConverter.ToUInt32(packet.Data, 6), marca);
+    }
+
+    /// <summary>Som mandado pelo servidor: type 1 = em loop, 2 = para o loop,
+    /// outro = toca uma vez.</summary>
+    private void aU(Packet packet)
+    {
+        var reader = new BinReader(packet.Data, 2);
+        string sound = reader.FixedString(24);
+        int type = packet.Data[26];
+        int loopMs = (int)BitConverter.ToUInt32(packet.Data, 27);
+        uint serverTick = BitConverter.ToUInt32(packet.Data, 31);
+        if (sound.EndsWith(".wav", StringComparison.OrdinalIgnoreCase)) sound = sound[..^4];
+        string soundKey = serverTick + ":" + sound;
+        if (type == 2) { igf.Remove(soundKey); return; }
+        if (ien == null || iek == null) return;
+        A(sound, serverTick);
+        if (type == 1) igf[soundKey] = (sound, serverTick, Math.Max(500, loopMs), Time.GetTicksMsec() + (ulong)Math.Max(500, loopMs));
+    }
+
+    /// <summary>Cutin do NPC.</summary>
+    private void au(Packet packet)
+    {
+        var image = new BinReader(packet.Data, 2).FixedString(64);
+        var position = packet.Data[66];
+        iep.Cutin(image, position);
+    }
+
+    private string h(uint id)
+    {
+        if (!iej.TryGetValue(id, out var entity) || string.IsNullOrEmpty(entity.Name)) return null;
+        var name = Enc.ToDisplay(entity.Name);
+        return name.Split('#')[0];
+    }
+
+    private void A(int hair, int hairColor, int clothesColor, Action<string> onConfirm)
+    {
+        EstilistaWindow.Abrir(this.ieo, hair, hairColor, clothesColor, onConfirm);
+    }
+
+    private void A(int currentColor, Action<string> onConfirm)
+    {
+        CorNickWindow.Abrir(this.ieo, currentColor, onConfirm);
+    }
+
+    private void a(string text, Action<string> onConfirm)
+    {
+        DoacaoWindow.Abrir(this.ieo, text, onConfirm);
+    }
+
+    private void A(string text, Action<int> onConfirm)
+    {
+        RatesWindow.Abrir(this.ieo, text, onConfirm);
+    }
+
+    private void a(string text, Action<int> onConfirm)
+    {
+        GuiaUpWindow.Abrir(this.ieo, text, onConfirm);
+    }
+
+    private void B(string text, Action<int> onConfirm)
+    {
+        PresencaWindow.Abrir(this.ieo, text, onConfirm);
+    }
+
+    /// <summary>Segundos que faltam do timer.
+    /// 0 = nenhum timer ativo.</summary>
+    private double CJ()
+    {
+        if (!(ikg > 0.0)) return 0.0;
+        return ikg - Time.GetTicksMsec() / 1000.0;
+    }
+
+    private void K(int value) { ikf = value; }
+    /// <summary>Estilo de corpo do player (0 fora do mapa).</summary>
+    private int Cj() => ien?.BodyStyle ?? 0;
+
+    private (int job, int sex, int hair, int hairc, int ccolor, int vtop, int vmid, int vbottom, int robe)? CK()
+    {
+        if (this.ien != null)
+            return (this.ien.Job, this.ien.Sex, this.ien.Hair, this.ien.HairColor, this.ien.ClothesColor, this.ien.HeadTop, this.ien.HeadMid, this.ien.HeadBottom, this.ien.Robe);
+        return null;
+    }
+
+    private Vector2? I(uint id)
+    {
+        if (!iej.TryGetValue(id, out var entity) || iem?.Camera == null)
+            return null;
+        if (iem.Camera.IsPositionBehind(entity.GlobalPosition))
+            return null;
+        var scale = 60f / Mathf.Max(10f, iem.Distance);
+        return iem.Camera.UnprojectPosition(entity.GlobalPosition) - new Vector2(0f, 70f * scale);
+    }
+
+    /// <summary>Status de um char visível: atualiza o carrinho e, se for o
+    /// próprio player, a barra de buffs.</summary>
+    private void aV(Packet packet)
+    {
+        if (BitConverter.ToUInt16(packet.Data, 2) == 673
+            && iej.TryGetValue(BitConverter.ToUInt32(packet.Data, 4), out var other))
+            other.SetCart(packet.Data[8] != 0 ? (int)BitConverter.ToUInt32(packet.Data, 17) : 0);
+        // buff do próprio player: atualiza a barra de buffs
+        if (BitConverter.ToUInt32(packet.Data, 4) != Session.AccountId) return;
+        BuffBar.Set(BitConverter.ToUInt16(packet.Data, 2), packet.Data[8] != 0, BitConverter.ToUInt32(packet.Data, 9), BitConverter.ToUInt32(packet.Data, 13), BitConverter.ToInt32(packet.Data, 17));
+    }
+
+    /// <summary>Status sem tempo: tira o carrinho quando desliga e atualiza a
+    /// barra de buffs do próprio player.</summary>
+    private void av(Packet packet)
+    {
+        if (BitConverter.ToUInt16(packet.Data, 2) == 673
+            && packet.Data[8] == 0 && iej.TryGetValue(BitConverter.ToUInt32(packet.Data, 4), out var other))
+            other.SetCart(0);
+        if (BitConverter.ToUInt32(packet.Data, 4) != Session.AccountId) return;
+        BuffBar.Set(BitConverter.ToUInt16(packet.Data, 2), packet.Data[8] != 0);
+    }
+
+    /// <summary>Status ligado em uma entidade visível: atualiza o carrinho e,
+    /// se for o próprio player, a barra de buffs.</summary>
+    private void aW(Packet packet)
+    {
+        if (BitConverter.ToUInt16(packet.Data, 6) == 673 && iej.TryGetValue(BitConverter.ToUInt32(packet.Data, 2), out var other))
+            other.SetCart((int)BitConverter.ToUInt32(packet.Data, 16));
+        if (BitConverter.ToUInt32(packet.Data, 2) != Session.AccountId) return;
+        BuffBar.Set(BitConverter.ToUInt16(packet.Data, 6), true,
+            BitConverter.ToUInt32(packet.Data, 8), BitConverter.ToUInt32(packet.Data, 12), BitConverter.ToInt32(packet.Data, 16));
+    }
+
+    /// <summary>Aparência do player (lookJob, sexo, cabelo, cores, visuais de
+    /// cabeça, arma, escudo, capa); null fora do mapa.</summary>
+    private (int job, int sex, int hair, int hairc, int ccolor, int vtop, int vmid, int vbottom, int weapon, int shield, int robe)? Ck()
+    {
+        if (this.ien != null)
+            return (this.ien.LookJob, this.ien.Sex, this.ien.Hair, this.ien.HairColor, this.ien.ClothesColor, this.ien.HeadTop, this.ien.HeadMid, this.ien.HeadBottom, this.ien.Weapon, this.ien.Shield, this.ien.Robe);
+        return null;
+    }
+
+    /// <summary>Job do player. Char que ainda não entrou no mapa = 0.</summary>
+    private int CL() => ien?.Job ?? 0;
+
+    /// <summary>Acessório visível do player: "Falcao", o nome da montaria ou
+    /// "Carrinho". Null se nenhum.</summary>
+    private string Cl()
+    {
+        if ((object)ien != null)
+        {
+            // falcão tem prioridade
+            if ((ien.EffectState & 16) != 0) return "Falcao";
+            string mount = Montarias.NomeDaOpcao(ien.Job, ien.EffectState);
+            if (mount != null) return mount;
+            if (ien.CartType > 0) return "Carrinho";
+        }
+        return null;
+    }
+
+    /// <summary>Confirmação de mostrar o equipamento aos outros.</summary>
+    private void aw(Packet packet)
+    {
+        if (Log.Diag) Log.Info($"[equip] mostrar equipamento ao entrar: {packet.Data[2]}");
+        ieo.Character.MostrarEquipConfirmado(packet.Data[2] != 0);
+    }
+
+    /// <summary>Opção confirmada pelo servidor (type 0=mostrar equip, 2=auto-feeding
+    /// de pet, 3=auto-feeding de homun).</summary>
+    private void aX(Packet packet)
+    {
+        uint type = BitConverter.ToUInt32(packet.Data, 2);
+        bool on = BitConverter.ToUInt32(packet.Data, 6) != 0;
+        switch (type)
+        {
+            case 2:
+                Pet.AutoFeedConfirmado(on);
+                break;
+            case 3:
+                Homun.AutoFeedConfirmado(on);
+                break;
+            case 0:
+                ieo.Character.MostrarEquipConfirmado(on);
+                ieo.AddChat(Lang.T(on
+                    ? "Os outros jogadores agora podem ver o seu equipamento."
+                    : "Os outros jogadores nao podem mais ver o seu equipamento."),
+                    new Color(0.75f, 0.85f, 1f), ChatKind.System);
+                break;
+        }
+    }
+
+    /// <summary>Guarda os quatro valores do id atual.</summary>
+    private void ax(Packet packet)
+    {
+        this.ify = BitConverter.ToUInt32(packet.Data, 2);
+        this.ifx[this.ify] = (BitConverter.ToUInt32(packet.Data, 6), BitConverter.ToUInt32(packet.Data, 10), BitConverter.ToUInt32(packet.Data, 14), BitConverter.ToUInt32(packet.Data, 18));
+    }
+
+    /// <summary>Atualiza um dos quatro valores do id atual (tipos 5 a 8).</summary>
+    private void aY(Packet packet)
+    {
+        if (ify == 0 || !ifx.TryGetValue(ify, out var values)) return;
+        long value = BitConverter.ToUInt32(packet.Data, 4);
+        switch (BitConverter.ToUInt16(packet.Data, 2))
+        {
+            case 5: values.Item1 = value; break;
+            case 6: values.Item2 = value; break;
+            case 7: values.Item3 = value; break;
+            case 8: values.Item4 = value; break;
+        }
+        ifx[ify] = values;
+    }
+
+    private void ay(Packet packet)
+    {
+        ifx[BitConverter.ToUInt32(packet.Data, 2)] = (BitConverter.ToUInt32(packet.Data, 6), BitConverter.ToUInt32(packet.Data, 10), 0L, 0L);
+    }
+
+    /// <summary>Atualiza o primeiro ou o segundo valor de outro id (tipos 5 e 6).</summary>
+    private void aZ(Packet packet)
+    {
+        uint id = BitConverter.ToUInt32(packet.Data, 2);
+        ifx.TryGetValue(id, out var values);
+        long value = BitConverter.ToUInt32(packet.Data, 8);
+        switch (BitConverter.ToUInt16(packet.Data, 6))
+        {
+            case 5: values.Item1 = value; break;
+            case 6: values.Item2 = value; break;
+        }
+        ifx[id] = values;
+    }
+
+    private void CM()
+    {
+        int pending = igj;
+        igj = -1;
+        if (pending >= 0 && GodotObject.IsInstanceValid(this)) E(pending);
+    }
+
+    private bool A((Entity, double) entry)
+    {
+        return (object)entry.Item1 == ien && EffectManager.Now - entry.Item2 < 2000.0;
+    }
+
+    private void Cm()
+    {
+        var points = new[] { new Vector2(0f, 0f), new Vector2(18f, 0f), new Vector2(9f, 13f) };
+        igr.DrawColoredPolygon(points, new Color(1f, 0.8f, 0.2f));
+        igr.DrawPolyline(new[] { points[0], points[1], points[2], points[0] }, new Color(0.25f, 0.12f, 0f), 1.5f, true);
+    }
+
+    private void A(Entity entity, string text)
+    {
+        if ((object)entity == ien || entity.Id == Pet.Gid || entity.Id == Homun.Gid) k(text);
+    }
+
+    private void CN()
+    {
+        Log.Info($"[loja] aberta={ieo.Shop.Visible}: fechando sem comprar");
+        ieo.Shop.Close();
+    }
+
+    private void Cn()
+    {
+        Log.Info($"[loja] abriu de novo={ieo.Shop.Visible}");
+    }
+
+    /// <summary>Resposta ao pedido de ir ao castelo (0 = ok).</summary>
+    private void az(Packet packet)
+    {
+        int result = BitConverter.ToInt16(packet.Data, 2);
+        if (result != 0)
+            ieo.AddChat(Lang.T(result == 1 ? "Voce nao tem zeny para ir ao castelo." : "Nao e possivel ir ao castelo agora."), ihw, ChatKind.Guild);
+    }
+
+    /// <summary>Aviso da guilda; mostra no chat quando chega o primeiro.</summary>
+    private void BA(Packet packet)
+    {
+        bool wasEmpty = Guild.NoticeTitle.Length == 0 && Guild.NoticeText.Length == 0;
+        Guild.ParseNotice(packet.Data);
+        if (wasEmpty && (Guild.NoticeTitle.Length > 0 || Guild.NoticeText.Length > 0))
+            ieo.AddGameChat($"[{Guild.Name}] {Guild.NoticeTitle} {Guild.NoticeText}".Trim(), ihw, ChatKind.Guild, Translator.Source.PlayerChat);
+    }
+
+    /// <summary>Estado de um membro da guilda (entrou/saiu do jogo).</summary>
+    private void Ba(Packet packet)
+    {
+        var member = Guild.ParseStatus(packet.Data);
+        if (member != null && !member.IsMe)
+            ieo.AddChat(Lang.F(member.Online ? "[Guilda] {0} entrou no jogo." : "[Guilda] {0} saiu do jogo.", member.Name), ihw, ChatKind.Guild);
+    }
+
+    /// <summary>Membro saiu da guilda.</summary>
+    private void BB(Packet packet)
+    {
+        uint charId = BitConverter.ToUInt32(packet.Data, 2);
+        if (Session.Current != null && charId == Session.Current.CharId)
+        {
+            ieo.AddChat("Voce saiu da guilda.", ihw, ChatKind.Guild);
+            Guild.Clear();
+            return;
+        }
+        string name = Guild.RemoveMember(charId);
+        if (name != null)
+            ieo.AddChat(Lang.F("[Guilda] {0} saiu da guilda.", name), ihw, ChatKind.Guild);
+        Guild.RequestInfo?.Invoke();
+    }
+
+    /// <summary>Membro expulso da guilda, com o motivo.</summary>
+    private void Bb(Packet packet)
+    {
+        uint charId = BitConverter.ToUInt32(packet.Data, 42);
+        string reason = Enc.ToDisplay(new BinReader(packet.Data, 2).FixedString(40));
+        if (Session.Current != null && charId == Session.Current.CharId)
+        {
+            ieo.AddChat(Lang.F("Voce foi expulso da guilda. Motivo: {0}", reason), imj, ChatKind.Guild);
+            Guild.Clear();
+            return;
+        }
+        string name = Guild.RemoveMember(charId);
+        if (name != null)
+            ieo.AddChat(Lang.F("[Guilda] {0} foi expulso. Motivo: {1}", name, reason), ihw, ChatKind.Guild);
+        Guild.RequestInfo?.Invoke();
+    }
+
+    /// <summary>Resultado do convite pra guilda.</summary>
+    private void BC(Packet packet)
+    {
+        string message = packet.Data[2] switch
+        {
+            0 => "O jogador ja esta em uma guilda ou nao pode entrar agora.",
+            1 => "O convite foi recusado.",
+            2 => "O jogador entrou na guilda!",
+            _ => "A guilda esta cheia.",
+        };
+        ieo.AddChat(message, packet.Data[2] == 2 ? ihw : imj, ChatKind.Guild);
+        if (packet.Data[2] == 2) Guild.RequestInfo?.Invoke();
+    }
+
+    /// <summary>Resultado da criação de guilda.</summary>
+    private void Bc(Packet packet)
+    {
+        string message = packet.Data[2] switch
+        {
+            0 => "Guilda criada!",
+            1 => "Voce ja esta em uma guilda.",
+            2 => "Ja existe uma guilda com esse nome.",
+            _ => "Voce precisa de um Emperium para criar uma guilda.",
+        };
+        ieo.AddChat(message, packet.Data[2] == 0 ? ihw : imj, ChatKind.Guild);
+    }
+
+    /// <summary>Mensagem do chat da guilda.</summary>
+    private void BD(Packet packet)
+    {
+        string text = Enc.ToDisplay(new BinReader(packet.Data, 4).FixedString(packet.Data.Length - 4));
+        ieo.AddGameChat(text, ihv, ChatKind.Guild, Translator.Source.PlayerChat);
+    }
+
+    /// <summary>Envia o emblema da guilda.</summary>
+    private void B(byte[] emblem)
+    {
+        var writer = new PacketWriter(339, 4 + emblem.Length).U16(4 + emblem.Length);
+        writer.Bytes(emblem);
+        GameClient.Instance.Map?.Send(writer, true);
+        ieo.AddChat("Emblema enviado.", ihw, ChatKind.Guild);
+    }
+
+    /// <summary>Envia uma mensagem no chat da guilda.</summary>
+    private void R(string message)
+    {
+        if (!Guild.InGuild)
+        {
+            ieo.AddChat("Voce nao esta em uma guilda.", imj, ChatKind.Guild);
+            return;
+        }
+        byte[] bytes = Enc.FromDisplay(Enc.ToDisplay(Session.Current.Name) + " : " + message);
+        var writer = new PacketWriter(382, 4 + bytes.Length + 1).U16(0);
+        writer.Bytes(bytes).U8(0);
+        GameClient.Instance.Map?.Send(writer, true);
+    }
+
+    /// <summary>Falha ao tirar o equipamento: avisa no chat.</summary>
+    private void Bd(Packet packet)
+    {
+        if (packet.Data.Length > 2 && packet.Data[2] != 0)
+            ieo.AddChat(Lang.T("Nao foi possivel tirar o equipamento agora."), new Color(1f, 0.5f, 0.5f), ChatKind.System);
+    }
+
+    /// <summary>Pede ao servidor pra identificar o item com uma Lupa.</summary>
+    private void B(InvItem item)
+    {
+        if (item == null || item.Identified) return;
+        if (!Inventory.TemLupa()) { ieo.AddChat(Lang.T("Voce precisa de uma Lupa para identificar."), new Color(1f, 0.5f, 0.5f), ChatKind.System); return; }
+        GameClient.Instance.Map?.Send(new PacketWriter(2613, 4).U16(item.Index));
+    }
+
+    /// <summary>Número flutuante sobre o player (5 = HP, 7 = SP).</summary>
+    private void BE(Packet packet)
+    {
+        var type = BitConverter.ToUInt16(packet.Data, 2);
+        var amount = BitConverter.ToInt32(packet.Data, 4);
+        if (amount <= 0 || ien == null || iem?.Camera == null) return;
+        var scale = Mathf.Clamp(60f / Mathf.Max(10f, iem.Distance), 0.6f, 1.6f);
+        if (type == 5)
+        {
+            FloatingText.Number(Entity.NameLayer, iem.Camera, ien, "+" + amount.ToString("N0"), FloatingText.Style.Heal, scale);
+            return;
+        }
+        if (type == 7)
+        {
+            FloatingText.Number(Entity.NameLayer, iem.Camera, ien, "+" + amount.ToString("N0") + " SP", FloatingText.Style.Sp, scale);
+            return;
+        }
+    }
+
+    /// <summary>Anúncio de item obtido por um jogador: vai pro chat e pro aviso.</summary>
+    private void Be(Packet packet)
+    {
+        var data = packet.Data;
+        if (data.Length < 35) return;
+        var kind = data[4];
+        var itemId = BitConverter.ToUInt32(data, 5);
+        var nameLength = Math.Clamp((int)data[9], 0, 24);
+        var name = Enc.ToDisplay(new BinReader(data, 10).FixedString(nameLength));
+        string itemName = ItemDb.DisplayName((int)itemId, named: true);
+        string text;
+        if (kind == 0 && data.Length >= 39)
+        {
+            var sourceItemId = BitConverter.ToUInt32(data, 35);
+            text = Lang.F("{0} tirou {1} de {2}!", name, itemName, ItemDb.DisplayName((int)sourceItemId, named: true));
+        }
+        else if (kind == 1 && data.Length > 35)
+        {
+            string source = Enc.ToDisplay(new BinReader(data, 35).FixedString(Math.Min((int)data[34], data.Length - 35)));
+            text = Lang.F("{0} conseguiu {1} de {2}!", name, itemName, source);
+        }
+        else text = Lang.F("{0} conseguiu {1}!", name, itemName);
+        ieo.AddChat(text, new Color(1f, 0.82f, 0.3f), ChatKind.Broadcast);
+        ieo.Toast(text, new Color(1f, 0.78f, 0.25f), "★");
+    }
+
+    private void BF(Packet packet) => D(BitConverter.ToUInt32(packet.Data, 2));
+
+    private void Bf(Packet packet) => iin = Math.Max(1, (int)BitConverter.ToUInt16(packet.Data, 2));
+
+    /// <summary>Lê uma chave como inteiro único ou como array de inteiros;
+    /// null se a chave não existe.</summary>
+    internal static int[] A(System.Text.Json.JsonElement element, string key)
+    {
+        if (!element.TryGetProperty(key, out var value)) return null;
+        if (value.ValueKind == System.Text.Json.JsonValueKind.Number) return new[] { value.GetInt32() };
+        var list = new System.Collections.Generic.List<int>();
+        foreach (var item in value.EnumerateArray()) list.Add(item.GetInt32());
+        return list.ToArray();
+    }
+
+    /// <summary>Chefe do mapa: 1/2 = vivo (marca no minimapa; 2 avisa no chat),
+    /// 3 = derrotado com a janela de volta, outro = nenhum chefe.</summary>
+    private void BG(Packet packet)
+    {
+        var data = packet.Data;
+        var state = data[2];
+        string bossName = Enc.ToDisplay(new BinReader(data, 19).FixedString(Math.Min(51, data.Length - 19)));
+        if ((uint)(state - 1) <= 1)
+        {
+            var x = (int)BitConverter.ToUInt32(data, 3);
+            var y = (int)BitConverter.ToUInt32(data, 7);
+            // uma marca fixa só pro chefe
+            ieo.SetMinimapMark(990900, x, y, 1, new Color(1f, 0.25f, 0.25f));
+            if (state == 2) ieo.AddChat(Lang.F("{0} esta neste mapa! Veja no minimapa.", (object)bossName), new Color(1f, 0.6f, 0.4f), ChatKind.System);
+        }
+        else if (state == 3)
+        {
+            ieo.SetMinimapMark(990900, 0, 0, 2);
+            var fromHour = BitConverter.ToUInt16(data, 11);
+            var fromMinute = BitConverter.ToUInt16(data, 13);
+            var toHour = BitConverter.ToUInt16(data, 15);
+            var toMinute = BitConverter.ToUInt16(data, 17);
+            ieo.AddChat(Lang.F("{0} foi derrotado. Volta entre {1}h{2:00} e {3}h{4:00}.", (object)bossName, (object)fromHour, (object)fromMinute, (object)toHour, (object)toMinute), new Color(1f, 0.85f, 0.5f), ChatKind.System);
+        }
+        else { ieo.SetMinimapMark(990900, 0, 0, 2); ieo.AddChat(Lang.T("Nao ha nenhum chefe neste mapa."), new Color(0.8f, 0.8f, 0.8f), ChatKind.System); }
+    }
+
+    /// <summary>Posição de um char no minimapa; coordenada negativa apaga a marca.</summary>
+    private void Bg(Packet packet)
+    {
+        var charId = BitConverter.ToUInt32(packet.Data, 2);
+        var x = BitConverter.ToInt16(packet.Data, 6);
+        var y = BitConverter.ToInt16(packet.Data, 8);
+        // id fixo por char, slots 990950-990989
+        var markId = 990950 + (int)(charId % 40u);
+        if (x < 0 || y < 0)
+        {
+            ieo.SetMinimapMark(markId, 0, 0, 2);
+            return;
+        }
+        ieo.SetMinimapMark(markId, x, y, 1, new Color(0.9f, 0.1f, 0.2f));
+    }
+
+    /// <summary>Posição de outro char, guardada com o instante em que chegou.</summary>
+    private void BH(Packet packet)
+    {
+        var charId = BitConverter.ToUInt32(packet.Data, 2);
+        if (charId == Session.AccountId) return;
+        var x = BitConverter.ToInt16(packet.Data, 6);
+        var y = BitConverter.ToInt16(packet.Data, 8);
+        // sem coordenada: remove a posição
+        if (x <= 0 && y <= 0) { this.iix.Remove(charId); return; }
+        this.iix[charId] = (new Vector2(x, y), EffectManager.Now);
+    }
+
+    /// <summary>Remove o efeito mandado pelo servidor pelo tag srv:id:efeito.</summary>
+    private void Bh(Packet packet)
+    {
+        iel?.RemoveTag($"srv:{BitConverter.ToUInt32(packet.Data, 2)}:{BitConverter.ToUInt32(packet.Data, 6)}");
+    }
+}

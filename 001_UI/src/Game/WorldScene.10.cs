@@ -1,0 +1,559 @@
+using System;
+using System.Collections.Generic;
+using Godot;
+using EvneVik.Data;
+using EvneVik.Effects;
+using EvneVik.Formats;
+using EvneVik.Net;
+using EvneVik.Resources;
+using EvneVik.UI;
+using EvneVik.World;
+using Lang = EvneVik.Core.Lang;
+using Log = EvneVik.Core.Log;
+
+namespace EvneVik.Game;
+
+/// <summary>
+/// A tela do jogo: monta o mapa em 3D, mostra os personagens (jogador, outros e monstros),
+/// o NPC do dialogo e a interface do chat. Ela nao fala direto com o servidor: escuta os
+/// eventos do <see cref="GameClient"/> e manda os que a gente quer la (andar, falar, etc).
+/// </summary>
+public partial class WorldScene : Node
+{
+    // Aproxima o jogador do alvo marcado (ataque ou habilidade); ao chegar no alcance, manda a acao.
+    private void AtualizarAproximacao(double delta)
+    {
+        if (imu == 0u)
+        {
+            imx = 0;
+            return;
+        }
+        if (ien == null) return;
+        ina -= delta;
+        if (ina <= 0d || ien.IsDead || !iej.TryGetValue(imu, out var alvo) || alvo.IsDead)
+        {
+            imu = 0u;
+            return;
+        }
+        if ((imz -= delta) > 0d) return;
+        imz = 0.2;
+        int alvoX = Mathf.RoundToInt(alvo.CellX), alvoY = Mathf.RoundToInt(alvo.CellY);
+        int meuX = Mathf.RoundToInt(ien.CellX), meuY = Mathf.RoundToInt(ien.CellY);
+        if (Math.Max(Math.Abs(alvoX - meuX), Math.Abs(alvoY - meuY)) <= imw)
+        {
+            if (imx != 0)
+            {
+                GameClient.Instance.Map?.Send(new PacketWriter(1080, 10).U16(imy).U16(imx).U32(imu), false);
+                imx = 0;
+            }
+            else if (!w())
+            {
+                icj = Time.GetTicksMsec();
+                GameClient.Instance.Map?.Send(new PacketWriter(1079, 7).U32(imu).U8(imv ? 7 : 0), false);
+            }
+            imu = 0u;
+            return;
+        }
+        var destino = new Vector2I(alvoX, alvoY);
+        for (int r = Math.Max(1, imw); r >= 1; r--)
+        {
+            var celula = new Vector2I(alvoX + Math.Clamp(meuX - alvoX, -r, r), alvoY + Math.Clamp(meuY - alvoY, -r, r));
+            if (C(celula.X, celula.Y))
+            {
+                destino = celula;
+                break;
+            }
+        }
+        if (destino != inb)
+        {
+            inb = destino;
+            A(destino.X, destino.Y);
+        }
+    }
+
+    private void AplicarMissao(Entity ent)
+    {
+        if (inc.TryGetValue(ent.Id, out var missao)) ent.DefinirMissao(missao.Item3, missao.Item4);
+    }
+
+    private void RegistrarConquistasEMissoes()
+    {
+        iei[2552] = ajd.isk.ak;
+        iei[2553] = Cn;
+        iei[2302] = ajd.isk.aL;
+        iei[2554] = ajd.isk.al;
+        iei[692] = ajd.isk.aM;
+        iei[695] = ajd.isk.am;
+        iei[1094] = CO;
+        iei[2595] = ajd.isk.aN;
+        iei[2596] = Co;
+        iei[2598] = CP;
+        Achievements.Text(0u);
+        Achievements.ClaimReward = ajd.isk.C;
+        Quests.Text(0u);
+        Quests.SetActive = ajd.isk.A;
+        QuestWindow.Navegar = d;
+    }
+
+    // Anel pulsante embaixo do alvo selecionado; some quando nao ha alvo.
+    private void MostrarAnelDoAlvo(Entity alvo)
+    {
+        if (alvo == null || !GodotObject.IsInstanceValid(alvo) || iek == null)
+        {
+            if (inn != null && GodotObject.IsInstanceValid(inn)) inn.Visible = false;
+            return;
+        }
+        if (inn == null || !GodotObject.IsInstanceValid(inn))
+        {
+            var anel = new MeshInstance3D { Mesh = new TorusMesh { InnerRadius = 0.62f, OuterRadius = 0.78f, Rings = 28, RingSegments = 4 } };
+            anel.Scale = new Vector3(1f, 0.05f, 1f);
+            anel.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
+            anel.MaterialOverride = new StandardMaterial3D
+            {
+                ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
+                Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
+                AlbedoColor = new Color(1f, 0.25f, 0.2f, 0.9f),
+            };
+            inn = anel;
+            iek.Root.AddChild(inn);
+        }
+        inn.Visible = true;
+        inn.Position = alvo.Position + new Vector3(0f, -0.06f, 0f);
+        float escala = 1f + 0.08f * Mathf.Sin(Time.GetTicksMsec() / 110f);
+        inn.Scale = new Vector3(escala, 0.05f, escala);
+    }
+
+    private void IniciarNavegacao(string nome, string mapa, int x, int y)
+    {
+        ind = true;
+        ine = nome;
+        ing = mapa.Replace(".gat", "");
+        ini = x;
+        inj = y;
+        inh = "";
+        ink = 0d;
+        AtualizarNavegacao(1d);
+    }
+
+    private void LimparMarcasDoMinimapa()
+    {
+        for (int i = 0; i < inp; i++) ieo.SetMinimapMark(990100 + i, 0, 0, 2, Colors.White);
+        inp = 0;
+    }
+
+    private void PararNavegacao(string mensagem = null)
+    {
+        if (!ind) return;
+        ind = false;
+        LimparMarcasDoMinimapa();
+        if (inl != null && GodotObject.IsInstanceValid(inl)) inl.Visible = false;
+        if (mensagem != null) C(mensagem);
+    }
+
+    private void AvisarNavegacao(string mensagem)
+    {
+        if (mensagem == inh) return;
+        inh = mensagem;
+        C(mensagem);
+    }
+
+    private void AtualizarNavegacao(double delta)
+    {
+        if (!ind || iek == null || ien == null) return;
+        if ((ink -= delta) > 0d) return;
+        ink = 0.4;
+        string mapaAtual = iek.MapName.Replace(".gat", "");
+        int meuX = Mathf.RoundToInt(ien.CellX);
+        int meuY = Mathf.RoundToInt(ien.CellY);
+        int x, y;
+        if (mapaAtual.Equals(ing, StringComparison.OrdinalIgnoreCase))
+        {
+            if (ini < 0)
+            {
+                PararNavegacao(Lang.F("Voce chegou: {0} fica neste mapa.", ine));
+                return;
+            }
+            x = ini;
+            y = inj;
+            if (Math.Abs(x - meuX) <= 3 && Math.Abs(y - meuY) <= 3)
+            {
+                PararNavegacao(Lang.F("Voce chegou em {0}.", ine));
+                return;
+            }
+            AvisarNavegacao(Lang.F("Siga as setas ate {0}.", ine));
+        }
+        else if (NavegacaoDb.ProximoPortal(mapaAtual, ing, out x, out y, out string proximoMapa, out int distancia, out string npc))
+        {
+            AvisarNavegacao(npc.Length > 0
+                ? Lang.F("Siga as setas e fale com {0} para ir a {1} ({2} mapa(s) ate o destino).", npc, MapNames.Display(proximoMapa), distancia)
+                : Lang.F("Siga as setas ate o portal para {0} ({1} mapa(s) ate o destino).", MapNames.Display(proximoMapa), distancia));
+        }
+        else
+        {
+            PararNavegacao(Lang.F("Nao achei caminho daqui ate {0} (nem por portal, nem por NPC).", MapNames.Display(ing)));
+            return;
+        }
+
+        var gat = iek.Gat;
+        if (!gat.IsWalkable(x, y))
+        {
+            bool achou = false;
+            for (int raio = 1; raio <= 4 && !achou; raio++)
+                for (int dy = -raio; dy <= raio && !achou; dy++)
+                    for (int dx = -raio; dx <= raio && !achou; dx++)
+                        if (gat.IsWalkable(x + dx, y + dy))
+                        {
+                            x += dx;
+                            y += dy;
+                            achou = true;
+                        }
+        }
+        var caminho = PathFinder.Find(gat, meuX, meuY, x, y, 4000, 400000, false);
+        DesenharSetas(caminho);
+        if (caminho.Count == 0 && (meuX != x || meuY != y))
+            AvisarNavegacao(Lang.T("Nao ha caminho andando ate la a partir daqui."));
+    }
+
+    // Setas no chao ao longo do caminho (uma a cada 3 celulas, ate 60), marcas no minimapa e um aro no destino.
+    private void DesenharSetas(List<Vector2I> caminho)
+    {
+        if (inl == null || !GodotObject.IsInstanceValid(inl))
+        {
+            inm = new ImmediateMesh();
+            inl = new MeshInstance3D
+            {
+                Mesh = inm,
+                CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
+                MaterialOverride = new ShaderMaterial { Shader = GD.Load<Shader>("res://shaders/seta_navegacao.gdshader") },
+            };
+            iek.Root.AddChild(inl);
+        }
+        inm.ClearSurfaces();
+        LimparMarcasDoMinimapa();
+        inl.Visible = caminho.Count >= 3;
+        if (caminho.Count < 3) return;
+
+        inm.SurfaceBegin(Mesh.PrimitiveType.Triangles);
+        int setas = 0;
+        Color cor = default;
+        void Vertice(Vector3 pos, float u, float v)
+        {
+            inm.SurfaceSetColor(cor);
+            inm.SurfaceSetUV(new Vector2(u, v));
+            inm.SurfaceAddVertex(pos);
+        }
+        for (int i = 1; i < caminho.Count - 1 && setas < 60; i += 3)
+        {
+            var de = caminho[i];
+            var ate = caminho[i + 1];
+            var centro = iek.RoPosition(de.X, de.Y) + new Vector3(0f, -0.07f, 0f);
+            var dir = iek.RoPosition(ate.X, ate.Y) - iek.RoPosition(de.X, de.Y);
+            dir.Y = 0f;
+            if (dir.LengthSquared() < 0.0001f) continue;
+            dir = dir.Normalized();
+            var lado = new Vector3(-dir.Z, 0f, dir.X);
+            float alfa = Mathf.Lerp(1f, 0.65f, setas / 60f);
+            cor = new Color(setas % 5 / 5f, 0f, 0f, alfa);
+            var tras = centro - dir * 1.15f;
+            var frente = centro + dir * 1.15f;
+            Vertice(tras - lado * 1.15f, 0f, 0f);
+            Vertice(frente - lado * 1.15f, 1f, 0f);
+            Vertice(tras + lado * 1.15f, 0f, 1f);
+            Vertice(tras + lado * 1.15f, 0f, 1f);
+            Vertice(frente - lado * 1.15f, 1f, 0f);
+            Vertice(frente + lado * 1.15f, 1f, 1f);
+            setas++;
+            if (inp < 60) ieo.SetMinimapMark(990100 + inp++, de.X, de.Y, 1, new Color(0.78f, 0.9f, 0.1f));
+        }
+
+        var fim = caminho[caminho.Count - 1];
+        var centroFim = iek.RoPosition(fim.X, fim.Y) + new Vector3(0f, -0.08f, 0f);
+        var corAro = new Color(1f, 0.85f, 0.15f, 0.95f);
+        for (int s = 0; s < 28; s++)
+        {
+            float a0 = 6.2831855f * s / 28f;
+            float a1 = 6.2831855f * (s + 1) / 28f;
+            var d0 = new Vector3(Mathf.Cos(a0), 0f, Mathf.Sin(a0));
+            var d1 = new Vector3(Mathf.Cos(a1), 0f, Mathf.Sin(a1));
+            var in0 = centroFim + d0 * 0.95f;
+            var in1 = centroFim + d1 * 0.95f;
+            var out0 = centroFim + d0 * 1.1f;
+            var out1 = centroFim + d1 * 1.1f;
+            foreach (var v in new[] { in0, out0, in1, in1, out0, out1 })
+            {
+                inm.SurfaceSetColor(corAro);
+                inm.SurfaceSetUV(new Vector2(-1f, -1f));
+                inm.SurfaceAddVertex(v);
+            }
+        }
+        inm.SurfaceEnd();
+    }
+
+    private RuneWindow BuscaRunas()
+    {
+        if (inq != null && GodotObject.IsInstanceValid(inq)) return inq;
+        inq = new RuneWindow();
+        ieo.GetNode<Control>("HudRoot").AddChild(inq);
+        var gc = GameClient.Instance;
+        inq.PedirTag = tagId => gc?.Map?.Send(new PacketWriter(2768, 6).U32((uint)tagId), false);
+        inq.AtivarRuna = (placa, runa) => gc?.Map?.Send(new PacketWriter(2776, 16).U32((uint)placa).U32((uint)runa).ZeroFill(8), false);
+        inq.AtivarTabua = (idx, op) => gc?.Map?.Send(new PacketWriter(2798, 16).U32((uint)idx).U32((uint)op).ZeroFill(8), false);
+        inq.Reforcar = (idx, mats) => gc?.Map?.Send(new PacketWriter(2826, 26).U32((uint)idx).ZeroFill(6).AppendRaw(mats).ZeroFill(2), false);
+        inq.Usar = (invIdx, slot) => gc?.Map?.Send(new PacketWriter(2841, 26).U16(invIdx).U32((uint)slot).ZeroFill(20), false);
+        inq.Desmontar = (it, qtd) => gc?.Map?.Send(new PacketWriter(2789, 24).U32((uint)it.Index).U32((uint)qtd).ZeroFill(16), false);
+        inq.Closed += () => gc?.FecharRunas();
+        if (inr.Item1 != 0) inq.EmUso(inr.Item1, inr.Item2);
+        return inq;
+    }
+
+    // Roteiro de teste da janela de runas: cada passo roda num timer, conforme TestRunasAcao.
+    private void ExecutarTesteRunas(RuneWindow w)
+    {
+        var tests = new List<(double, Action)>();
+        if (TestRunasAcao == "tabua")
+        {
+            tests.Add((1.5, () => w.BeginTags(BuscaRunas, (8401, 3), (8403, 2), (8411, 4), (6061, 1))));
+            tests.Add((2.5, () => w.AtivarTabua?.Invoke(8401, 8403)));
+            tests.Add((3.5, () => w.BeginTags(BuscaRunas, (19000, 3), (19001, 2), (19002, 1), (19003, 1), (19004, 1), (19005, 5), (19006, 3), (19008, 3), (19009, 2), (19010, 2))));
+            tests.Add((4.5, () => w.AtivarTabua?.Invoke(19002, 19010)));
+            tests.Add((5.5, () => w.BeginTags(BuscaRunas, (8405, 1), (8407, 5), (8409, 1), (8411, 5), (8415, 1), (8417, 1), (8431, 2), (8553, 5), (8557, 10), (8559, 1), (8561, 1), (8563, 5), (8595, 5), (8596, 3), (8599, 1), (8602, 1), (8604, 1), (8605, 2), (8607, 2), (8610, 1), (8611, 3), (8612, 5), (8900, 10), (8901, 8), (6054, 1), (6053, 1), (6561, 5), (6562, 8), (6055, 5), (6091, 1), (6565, 5), (8418, 1), (8421, 1), (8422, 1), (8423, 1), (8424, 1), (8425, 1), (8427, 1), (8428, 1), (8429, 1), (8430, 1), (6547, 3), (6563, 1), (6564, 1), (8618, 1), (8619, 5), (8621, 1), (8622, 1), (8623, 1), (8624, 1), (8625, 8), (8628, 5), (8629, 5), (8630, 5), (8632, 3), (8633, 10), (8635, 1), (8603, 1), (8629, 5), (8902, 5))));
+            tests.Add((6.5, () => w.AtivarTabua?.Invoke(8403, 8618)));
+        }
+        else if (TestRunasAcao == "desmontar")
+        {
+            tests.Add((1.5, () => w.DoOpenDesmontar()));
+            tests.Add((2.5, () => w.Desmonta()));
+            tests.Add((4.0, () => w.ExitRunas()));
+        }
+        foreach (var (delay, a) in tests) GetTree().CreateTimer(delay).Timeout += a;
+    }
+
+    private void RegistrarPacotesExtras()
+    {
+        iei[3039] = Cp;
+        iei[3020] = CQ;
+        iei[3021] = Cq;
+        iei[3023] = CR;
+        iei[3025] = Cr;
+        iei[3027] = CS;
+        Action<Packet> lista = Cs;
+        iei[3029] = lista;
+        iei[3031] = lista;
+        iei[3058] = CT;
+        iei[3033] = Ct;
+    }
+
+    private void SeguirPersonagem(Entity alvo)
+    {
+        aa();
+        imu = 0u;
+        ins = alvo.Id;
+        inu = 0d;
+        inv = new Vector2I(-1, -1);
+        ieo.AddChat(Lang.F("Seguindo {0}.", alvo.Name), new Color(0.7f, 0.85f, 1f), ChatKind.System);
+    }
+
+    // Mantem o jogador a ate 2 celulas do personagem seguido.
+    private void AtualizarSeguir(double delta)
+    {
+        if (ins == 0u || ien == null) return;
+        if (ien.IsDead || !iej.TryGetValue(ins, out var alvo) || alvo.IsDead)
+        {
+            string nome = iej.TryGetValue(ins, out var ent) ? ent.Name : null;
+            ins = 0u;
+            if (!ien.IsDead)
+                ieo.AddChat(nome != null ? Lang.F("Parou de seguir {0}.", nome) : Lang.T("Parou de seguir: o personagem saiu de vista."), new Color(0.7f, 0.85f, 1f), ChatKind.System);
+            return;
+        }
+        if ((inu -= delta) > 0d) return;
+        inu = 0.25;
+        int alvoX = Mathf.RoundToInt(alvo.CellX), alvoY = Mathf.RoundToInt(alvo.CellY);
+        int meuX = Mathf.RoundToInt(ien.CellX), meuY = Mathf.RoundToInt(ien.CellY);
+        if (Math.Max(Math.Abs(alvoX - meuX), Math.Abs(alvoY - meuY)) <= 2)
+        {
+            inv = new Vector2I(-1, -1);
+            return;
+        }
+        var destino = new Vector2I(alvoX, alvoY);
+        for (int r = 2; r >= 1; r--)
+        {
+            var celula = new Vector2I(alvoX + Math.Clamp(meuX - alvoX, -r, r), alvoY + Math.Clamp(meuY - alvoY, -r, r));
+            if (C(celula.X, celula.Y))
+            {
+                destino = celula;
+                break;
+            }
+        }
+        if (destino != inv)
+        {
+            inv = destino;
+            A(destino.X, destino.Y);
+        }
+    }
+
+    private void ConfigurarHabilidades()
+    {
+        iei[271] = ajd.isk.an;
+        iei[270] = ajd.isk.aO;
+        iei[2017] = ajd.isk.ao;
+        iei[273] = ajd.isk.aP;
+        iei[1089] = ajd.isk.ap;
+        iei[272] = L;
+        iei[315] = CU;
+        iei[2842] = l;
+        iei[478] = Cu;
+        iei[277] = CV;
+        iei[279] = M;
+        af();
+        iei[2507] = m;
+        iei[1085] = ajd.isk.aQ;
+        iei[2848] = N;
+        iei[2506] = n;
+        iei[288] = Cv;
+        iei[411] = CW;
+        iei[457] = O;
+        iei[401] = Cw;
+        iei[499] = CX;
+        iei[3216] = Cx;
+        iei[2921] = CY;
+        iei[2625] = Cy;
+        SkillBook.UseSkill = UsarHabilidade;
+        SkillBook.UpgradeSkill = ajd.isk.N;
+        ieo.HotkeyActivated += AoAtivarAtalho;
+        ieo.AtacarMaisProximo += BF;
+        ieo.HotkeyChanged += ajd.isk.A;
+        inz = new Label { Visible = false, MouseFilter = Control.MouseFilterEnum.Ignore };
+        inz.AddThemeFontOverride("font", HudStyle.Bold);
+        inz.AddThemeFontSizeOverride("font_size", 12);
+        inz.AddThemeColorOverride("font_color", new Color(1f, 0.9f, 0.5f));
+        inz.AddThemeConstantOverride("outline_size", 4);
+        inz.AddThemeColorOverride("font_outline_color", Colors.Black);
+        Entity.NameLayer.AddChild(inz);
+    }
+
+    private void AoMudarStatus(int tipo, long valor)
+    {
+        if (tipo == 12) SkillBook.SetPoints((int)valor);
+    }
+
+    private void AoAtivarAtalho(int slot)
+    {
+        var atalho = ieo.HotBar.Entries[slot];
+        if (atalho.Empty) return;
+        if (!atalho.IsSkill)
+        {
+            F(atalho.Id);
+            return;
+        }
+        int nivel = atalho.Count;
+        if (SkillBook.Skills.TryGetValue(atalho.Id, out var skill))
+            nivel = Math.Clamp(nivel <= 0 ? SkillBook.NivelDeUso(atalho.Id) : nivel, 1, Math.Max(1, skill.Level));
+        UsarHabilidade(atalho.Id, nivel);
+    }
+
+    // Habilidade so em si mesmo vai direto; as outras entram no modo de mira ate o jogador escolher.
+    private void UsarHabilidade(int skillId, int nivel)
+    {
+        if (ien == null || GameClient.Instance.Map == null) return;
+        if (!SkillBook.Skills.TryGetValue(skillId, out var skill) || skill.Level <= 0)
+        {
+            ieo.AddChat("Voce ainda nao aprendeu essa habilidade.", new Color(1f, 0.5f, 0.5f), ChatKind.System);
+            return;
+        }
+        if (skill.IsPassive) return;
+        if (SkillBook.CooldownRatio(skillId) > 0f) return;
+        nivel = Math.Clamp(nivel, 1, skill.Level);
+        if (skill.Inf.HasFlag(SkillTarget.Self) && !skill.Inf.HasFlag(SkillTarget.Attack) && !skill.Inf.HasFlag(SkillTarget.Support) && !skill.Inf.HasFlag(SkillTarget.Ground))
+        {
+            A(skillId, nivel, ien.Id);
+            return;
+        }
+        inw = skillId;
+        inx = nivel;
+        iny = skill.Inf;
+        string alvo = Lang.T(skill.Inf.HasFlag(SkillTarget.Ground) || skill.Inf.HasFlag(SkillTarget.Trap) ? "o local" : "o alvo");
+        inz.Text = Lang.F("{0} Nv.{1} - escolha {2} (botao direito cancela)", SkillDb.Name(skillId, skill.Aegis), nivel, alvo);
+        inz.Visible = true;
+    }
+
+    private void UsarHabilidadeNoChaoComTexto(int skillId, int nivel, int x, int y, string texto)
+    {
+        if (string.IsNullOrWhiteSpace(texto)) return;
+        if (texto.Length > 20) texto = texto.Substring(0, 20);
+        GameClient.Instance.Map?.Send(new PacketWriter(871, 31).U16(nivel).U16(skillId).U16(x).U16(y).Fixed(texto, 21, true), false);
+    }
+
+    // Teste disparado depois da mochila chegar: lista as opcoes dos itens, usa TestItem se houver,
+    // senao lanca TestSkill no chao, em si mesmo ou no monstro mais perto.
+    private void ExecutarTesteHabilidade()
+    {
+        int skillId = TestSkill;
+        TestSkill = 0;
+        iof = true;
+        EffectManager.Depurar = true;
+        foreach (var item in Inventory.Items.Values)
+        {
+            if (!item.TemOpcoes) continue;
+            var opcoes = new List<string>();
+            foreach (var (id, valor) in item.Opcoes)
+            {
+                string texto = ClientData.OpcaoAleatoria(id, valor);
+                if (texto != null) opcoes.Add(texto);
+            }
+            Log.Info("[testskill] opcoes de " + Cartas.NomeComCartas(ItemDb.DisplayName(item.ItemId, true), item.Cards) + ": " + string.Join(" | ", opcoes));
+            string ilustracao = Cartas.Ilustracao(4001);
+            Log.Info($"[testskill] ilustracao da carta 4001: {ilustracao != null && Vfs.Exists(ilustracao)}");
+        }
+
+        if (TestItem > 0)
+        {
+            var teste = Inventory.FindByItemId(TestItem);
+            Log.Info($"[testskill] item {TestItem}: {(teste != null ? "usando" : "nao esta na mochila")}");
+            if (teste != null) Inventory.Use?.Invoke(teste);
+            return;
+        }
+
+        if (!SkillBook.Skills.TryGetValue(skillId, out var skill) || skill.Level <= 0)
+        {
+            Log.Info($"[testskill] {skillId}: o personagem nao tem essa skill");
+            return;
+        }
+        if (skillId == 125 || skillId == 220)
+        {
+            UsarHabilidadeNoChaoComTexto(skillId, skill.Level, (int)ien.CellX + 2, (int)ien.CellY, "Teste do Servidor Exemplo");
+            Log.Info($"[testskill] {skillId} nv {skill.Level}: no chao com frase em ({(int)ien.CellX + 2},{(int)ien.CellY})");
+            return;
+        }
+        if (skill.Inf.HasFlag(SkillTarget.Ground) || skill.Inf.HasFlag(SkillTarget.Trap))
+        {
+            ioh[skillId] = skill.Level;
+            GameClient.Instance.Map.Send(new PacketWriter(870, 10).U16(skill.Level).U16(skillId).U16((int)ien.CellX + TestSkillDist).U16((int)ien.CellY), false);
+            Log.Info($"[testskill] {skillId} nv {skill.Level}: no chao em ({ien.CellX + TestSkillDist},{ien.CellY})");
+            return;
+        }
+        var alvo = ien;
+        if (skill.Inf.HasFlag(SkillTarget.Attack))
+        {
+            alvo = null;
+            foreach (var ent in iej.Values)
+            {
+                if (ent.Kind != EntityKind.Monster || ent.IsDead) continue;
+                if (alvo == null || Mathf.Abs(ent.CellX - ien.CellX) + Mathf.Abs(ent.CellY - ien.CellY) < Mathf.Abs(alvo.CellX - ien.CellX) + Mathf.Abs(alvo.CellY - ien.CellY))
+                    alvo = ent;
+            }
+            if (alvo == null)
+            {
+                Log.Info($"[testskill] {skillId}: nenhum monstro por perto");
+                return;
+            }
+        }
+        A(skillId, skill.Level, alvo.Id);
+        Log.Info($"[testskill] {skillId} nv {skill.Level}: em {(alvo == ien ? "si mesmo" : "monstro " + alvo.Id)}");
+    }
+
+    private void CancelarMira()
+    {
+        inw = 0;
+        inz.Visible = false;
+    }
+}

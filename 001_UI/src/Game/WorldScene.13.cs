@@ -1,0 +1,342 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Godot;
+using EvneVik.Core;
+using EvneVik.Data;
+using EvneVik.Effects;
+using EvneVik.Net;
+using EvneVik.Rendering;
+using EvneVik.UI;
+namespace EvneVik.Game;
+/// <summary>Map view: parses the server's map/world packets and drives an Entity per visible unit.</summary>
+public partial class WorldScene : Node
+{
+    private void CpStatus(Packet p) => ApplyStatus((int)BitConverter.ToUInt16(p.Data, 2), (string?)null, null);
+    private void CpStatusTxt(Packet p) => ApplyStatus((int)BitConverter.ToUInt16(p.Data, 2), BitConverter.ToInt32(p.Data, 4).ToString(), null);
+    private void CpChar(Packet p) => ApplyStatus((int)BitConverter.ToUInt16(p.Data, 2), (string?)null, ColorOf(BitConverter.ToUInt32(p.Data, 4)));
+    private void CpTxt(Packet p) => ApplyStatus((int)BitConverter.ToUInt16(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 6).FixedString(p.Data.Length - 6)), null);
+    private void CpSts(Packet p) => ApplyStatus((int)BitConverter.ToUInt16(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 10).FixedString(p.Data.Length - 10)), ColorOf(BitConverter.ToUInt32(p.Data, 6)));
+    private void CpAnn(Packet p)
+    {
+        string text = Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(p.Data.Length - 4));
+        if (TwitchAviso.Mensagem(text) || CoresLivres.Mensagem(text)) return;
+        var cor = new Color(1f, 1f, 0.35f);
+        if (text.StartsWith("blue", StringComparison.Ordinal))
+        {
+            text = text[4..];
+            cor = new Color(0.45f, 0.85f, 1f);
+        }
+        else if (text.StartsWith("ssss", StringComparison.Ordinal))
+        {
+            text = text[4..];
+            cor = new Color(1f, 0.75f, 0.3f);
+        }
+        ieo.Anuncio(text, cor); // gritos na barra em cima + no chat da aba Geral
+        ieo.AddGameChat(text, cor, ChatKind.Broadcast, Translator.Source.Server);
+    }
+    private void CpMsg(Packet p)
+    {
+        uint rgb = BitConverter.ToUInt32(p.Data, 4);
+        var color = new Color((rgb >> 16 & 255u) / 255f, (rgb >> 8 & 255u) / 255f, (rgb & 255u) / 255f);
+        if (color.Luminance < 0.25f) color = color.Lerp(Colors.White, 0.5f);
+        string text = Enc.ToDisplay(new BinReader(p.Data, 16).FixedString(p.Data.Length - 16));
+        if (TwitchAviso.Mensagem(text) || CoresLivres.Mensagem(text)) return;
+        ieo.Anuncio(text, color);                      // gritos na barra em cima...
+        ieo.AddGameChat(text, color, ChatKind.Broadcast, Translator.Source.Server); // ...e no chat da aba "Geral"
+    }
+    private void CpEmoticon(Packet p)
+    {
+        if (iej.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) Emote(e, BitConverter.ToInt16(p.Data, 8));
+    }
+    private void CpEmotionCant(Packet p) => ieo.AddChat("Voce nao pode usar esse emote agora.", imj, ChatKind.System);
+    private void CpQuestAdd(Packet p)
+    {
+        var q = Quests.ParseAddV4(p.Data);
+        ieo.AddChat(Lang.F("Nova missao: {0}", Quests.Title(q.Id)), new(1f, 0.85f, 0.45f), ChatKind.System);
+        ieo.Toast(Lang.F("Nova missao: {0}", Quests.Title(q.Id)), new(1f, 0.75f, 0.3f), "!");
+    }
+    private void CpNextSay(Packet p) => iep.Say(BitConverter.ToUInt32(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 9).FixedString(p.Data.Length - 9)));
+    private void CpNextShow(Packet p) => iep.WaitNext(BitConverter.ToUInt32(p.Data, 2));
+    private void CpNextClear(Packet p) => iep.ClearText(BitConverter.ToUInt32(p.Data, 2));
+    private void CpGlobalMsg(Packet p)
+    {
+        uint id = BitConverter.ToUInt32(p.Data, 4);
+        var color = ColorOf(BitConverter.ToUInt32(p.Data, 8));
+        string text = Enc.ToDisplay(new BinReader(p.Data, 12).FixedString(p.Data.Length - 12));
+        if (MercadoWindow.Mensagem(text) || Friends.MensagemClasse(text) || PasseWindow.Mensagem(text)
+            || CashTopWindow.Mensagem(text) || AlbumPeixesWindow.Mensagem(text) || CharSelectScreen.MensagemPontos(text)
+            || CoresLivres.Mensagem(text)) return;
+        if (id == 0 && text.StartsWith("[Trade]"))
+        {
+            ieo.AddChat(Lang.T("[Comercio]") + text[7..], color, ChatKind.Trade);
+            return;
+        }
+        if (id == 0 && text.StartsWith("[Global]"))
+        {
+            ieo.AddChat("[Mundial]" + text[8..], color, ChatKind.World);
+            return;
+        }
+        ieo.AddGameChat(text, color, ChatKind.General, Translator.Source.Npc);
+        if (iej.TryGetValue(id, out var e)) e.Falar(ChatToCodes(text));
+    }
+
+    private void CpJob(Packet p) // units change job class
+    {
+        if (!iej.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) return;
+        e.Job = (int)BitConverter.ToUInt32(p.Data, 7);
+        e.RefreshLook();
+    }
+
+    private void CpUseSkillCast(Packet p)
+    {
+        uint cast = BitConverter.ToUInt32(p.Data, 6);
+        int seq = ++ijm;
+        ien?.StartCast(cast);
+        GetTree().CreateTimer(Math.Max(0.05, cast)).Timeout += () => { if (seq == ijm) ien?.StopCast(); };
+    }
+
+    private void CpUseSkillCancel(Packet p)
+    {
+        ijm++;
+        ien?.StopCast();
+    }
+    private void CpCastingSkill(Packet p)
+    {
+        if (iej.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e))
+            e.StartCast(BitConverter.ToUInt32(p.Data, 10));
+    }
+    private void CpWarpList(Packet p) // "/menu": skill warps show their destinations
+    {
+        ushort skill = BitConverter.ToUInt16(p.Data, 4);
+        var names = new List<string>();
+        for (int i = 6; i + 16 <= p.Data.Length; i += 16)
+        {
+            string mapName = new BinReader(p.Data, i).FixedString(16);
+            if (mapName.Length > 0) names.Add(mapName);
+        }
+        var labels = new List<string>();
+        foreach (var name in names) labels.Add(name.Equals("Random", StringComparison.OrdinalIgnoreCase) ? Lang.T("Lugar aleatorio") : MapNames.Display(name));
+        iep.Choose(SkillDb.Name(skill) ?? Lang.T("Destino"), labels, i => GameClient.Instance.Map?.Send(new WarpMenuPacket(skill, (ushort)i)), () => GameClient.Instance.Map?.Send(new WarpMenuPacket(skill, 255)));
+    }
+    private void CpUseSkillGnd(Packet p)
+    {
+        int skill = BitConverter.ToUInt16(p.Data, 2);
+        int level = BitConverter.ToUInt16(p.Data, 8);
+        SkillTarget targetType = (SkillTarget)(int)BitConverter.ToUInt32(p.Data, 4);
+        if (ien == null) return;
+        // Self-only skills are cast right away at yourself; the others wait for a clicked target or cell.
+        bool needsGround = targetType.HasFlag(SkillTarget.Ground) || targetType.HasFlag(SkillTarget.Trap);
+        if (targetType.HasFlag(SkillTarget.Self) && !targetType.HasFlag(SkillTarget.Attack) && !targetType.HasFlag(SkillTarget.Support) && !targetType.HasFlag(SkillTarget.Ground))
+            UseSkill(skill, level, ien.Id);
+        else
+        {
+            inw = skill;
+            inx = level;
+            iny = targetType;
+            inz.Text = Lang.F("{0} Nv.{1} - escolha {2} (botao direito cancela)", SkillDb.Name(skill), level, Lang.T(needsGround ? "o local" : "o alvo"));
+            inz.Visible = true;
+        }
+    }
+    private void CpMvp(Packet p)
+    {
+        ieo.AddChat(Lang.F("Voce recebeu o premio de MVP: {0}", ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, 2), true)), new Color(1f, 0.85f, 0.35f), ChatKind.System);
+    }
+    private void CpMvpExp(Packet p)
+    {
+        ieo.AddChat(Lang.F("Parabens! Voce foi o MVP e ganhou {0} de experiencia.", BitConverter.ToUInt32(p.Data, 2).ToString("N0")), new Color(1f, 0.85f, 0.35f), ChatKind.System);
+    }
+    private void CpMvpEffect(Packet p) // the monster just killed was the MVP: a golden burst over it
+    {
+        if (!iej.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) return;
+        string? eff = EffectDb.Const("EF_MVP");
+        if (eff != null) iel?.Spawn(eff, new EffectContext { Owner = e });
+        Ann(e, "MVP !!", new Color(1f, 0.9f, 0.3f), 16, -110f, 2f, 14f);
+    }
+    private void CpInstanceCreated(Packet p) // reservation of an instance dungeon (created or queued)
+    {
+        ieo.AddChat(Lang.F("Instancia reservada: {0} (posicao {1} na fila)", InstanciasWindow.NomeEmPortugues(Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(61))), BitConverter.ToUInt16(p.Data, 63)), new Color(0.75f, 0.9f, 1f), ChatKind.System);
+    }
+    private void CpInstanceQueue(Packet p) => ieo.AddChat(Lang.F("Instancia: posicao {0} na fila", BitConverter.ToUInt16(p.Data, 2)), new Color(0.75f, 0.9f, 1f), ChatKind.System);
+    private void CpInstanceReady(Packet p) => ieo.AddChat(Lang.F("Instancia pronta: {0}", Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(61))), new Color(0.75f, 0.9f, 1f), ChatKind.System);
+    private void CpInstanceStateChange(Packet p)
+    {
+        string? msg = BitConverter.ToUInt32(p.Data, 2) switch
+        {
+            0 => null,
+            1 => "A instancia foi fechada: o tempo acabou.",
+            2 => "A instancia foi fechada: ficou vazia tempo demais.",
+            3 => "A instancia foi destruida.",
+            4 => "Nao foi possivel criar a instancia.",
+            _ => "O estado da instancia mudou.",
+        };
+        if (msg != null) ieo.AddChat(Lang.T(msg), new Color(0.75f, 0.9f, 1f), ChatKind.System);
+    }
+    private void CpGuildLeave(Packet p) // someone left the guild
+    {
+        string who = Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(24));
+        string message = Enc.ToDisplay(new BinReader(p.Data, 26).FixedString(40));
+        if (MyName(who))
+        {
+            ieo.AddChat("Voce saiu da guilda.", ihw, ChatKind.Guild);
+            Guild.Clear();
+        }
+        else
+        {
+            ForgetMember(who);
+            ieo.AddChat(Lang.F("[Guilda] {0} saiu da guilda. {1}", who, message).Trim(), ihw, ChatKind.Guild);
+            Guild.RequestInfo?.Invoke();
+        }
+    }
+    private void CpGuildBanned(Packet p) // a member was expelled (or it was you)
+    {
+        string who = Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(24));
+        string reason = Enc.ToDisplay(new BinReader(p.Data, 26).FixedString(40));
+        if (MyName(who))
+        {
+            ieo.AddChat(Lang.F("Voce foi expulso da guilda. Motivo: {0}", reason), imj, ChatKind.Guild);
+            Guild.Clear();
+        }
+        else
+        {
+            ForgetMember(who);
+            ieo.AddChat(Lang.F("[Guilda] {0} foi expulso. Motivo: {1}", who, reason), ihw, ChatKind.Guild);
+            Guild.RequestInfo?.Invoke();
+        }
+    }
+    private void CpGuildBreakResult(Packet p) // the guild was disbanded (ok) or the attempt failed
+    {
+        bool ok = BitConverter.ToInt32(p.Data, 2) == 0;
+        ieo.AddChat(ok ? "A guilda foi desfeita." : "Nao foi possivel desfazer a guilda (ainda ha membros?).", ok ? ihw : imj, ChatKind.Guild);
+        if (ok) Guild.Clear();
+    }
+    private void CpGuildAllyResult(Packet p) => ieo.AddChat(p.Data[2] switch { 0 => "Essa guilda ja e sua aliada.", 1 => "A proposta de alianca foi recusada.", 2 => "Alianca firmada!", 3 => "A outra guilda ja tem aliancas demais.", 4 => "Sua guilda ja tem aliancas demais.", _ => "Nao foi possivel firmar a alianca." }, p.Data[2] == 2 ? ihw : imj, ChatKind.Guild);
+    private void CpGuildHostileResult(Packet p) => ieo.AddChat(p.Data[2] switch { 0 => "Guilda declarada inimiga.", 1 => "A lista de guildas inimigas esta cheia.", 2 => "Essa guilda ja e sua inimiga.", _ => "Nao foi possivel declarar inimizade." }, p.Data[2] == 0 ? ihw : imj, ChatKind.Guild);
+    private void CpGuildRelationBreak(Packet p) => ieo.AddChat(BitConverter.ToInt32(p.Data, 6) == 0 ? "Uma alianca da guilda foi desfeita." : "Uma inimizade da guilda foi desfeita.", ihw, ChatKind.Guild);
+    private void CpGuildRelationAdd(Packet p) => ieo.AddChat(Lang.F(BitConverter.ToInt32(p.Data, 2) == 0 ? "Nova guilda aliada: {0}" : "Nova guilda inimiga: {0}", Enc.ToDisplay(new BinReader(p.Data, 10).FixedString(24))), ihw, ChatKind.Guild);
+    private void CpMercInfo(Packet p) // mercenary stats
+    {
+        bool first = Mercenario.Gid != BitConverter.ToUInt32(p.Data, 2);
+        Mercenario.Gid = BitConverter.ToUInt32(p.Data, 2);
+        Mercenario.Atk = BitConverter.ToInt16(p.Data, 6);
+        Mercenario.Matk = BitConverter.ToUInt16(p.Data, 8);
+        Mercenario.Hit = BitConverter.ToInt16(p.Data, 10);
+        Mercenario.Critico = BitConverter.ToInt16(p.Data, 12);
+        Mercenario.Def = BitConverter.ToInt16(p.Data, 14);
+        Mercenario.Mdef = BitConverter.ToInt16(p.Data, 16);
+        Mercenario.Flee = BitConverter.ToInt16(p.Data, 18);
+        Mercenario.Aspd = BitConverter.ToInt16(p.Data, 20);
+        Mercenario.Nome = Enc.ToDisplay(new BinReader(p.Data, 22).FixedString(24));
+        Mercenario.Nivel = BitConverter.ToInt16(p.Data, 46);
+        Mercenario.Hp = BitConverter.ToInt32(p.Data, 48);
+        Mercenario.MaxHp = BitConverter.ToInt32(p.Data, 52);
+        Mercenario.Sp = BitConverter.ToInt32(p.Data, 56);
+        Mercenario.MaxSp = BitConverter.ToInt32(p.Data, 60);
+        long fimDoContrato = BitConverter.ToUInt32(p.Data, 64);
+        Mercenario.FimDoContrato = Godot.Time.GetTicksMsec() / 1000.0 + Math.Max(0, fimDoContrato - DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        Mercenario.Fe = BitConverter.ToInt16(p.Data, 68);
+        Mercenario.Chamados = BitConverter.ToInt32(p.Data, 70);
+        Mercenario.Abates = BitConverter.ToInt32(p.Data, 74);
+        Mercenario.Avisar();
+        if (iof) Log.Info($"[testskill] mercenario {Mercenario.Nome} nv {Mercenario.Nivel}, HP {Mercenario.Hp}/{Mercenario.MaxHp}, atk {Mercenario.Atk}, contrato {(int)(Mercenario.FimDoContrato - Godot.Time.GetTicksMsec() / 1000.0)} s");
+        if (first) ieo.AddChat(Lang.F("Mercenario contratado: {0} (nivel {1}). Ctrl+R abre a ficha; Alt + botao direito manda atacar ou andar.", Mercenario.Nome, Mercenario.Nivel), ija, ChatKind.System);
+    }
+
+    private void CpCompraItemlist(Packet p) // montar a tela da loja de compra
+    {
+        int itens = p.Data[2];
+        Log.Info($"[compra] montar loja: {itens} itens");
+        var janela = new MinhaCompraWindow();
+        ieo.GetNode<Control>("HudRoot").AddChild(janela);
+        janela.Montar(itens, ieo.Zeny,
+            (decara, valor, _) => GameClient.Instance.Map?.Send(new BuyingStoreRes(decara, checked((uint)valor))),
+            () => GameClient.Instance.Map?.Send(new BuyingStoreClose()));
+        if (TestCompra > 0) GetTree().CreateTimer(1d).Timeout += janela.Testar;
+    }
+    private void CpCompraFail(Packet p) // a loja de compra nao pode abrir
+    {
+        int motivo = BitConverter.ToInt16(p.Data, 2);
+        Log.Info($"[compra] falhou: {motivo}");
+        string aviso = motivo switch
+        {
+            2 => Lang.F("Os itens pedidos passam do seu limite de peso em {0}.", BitConverter.ToInt32(p.Data, 4) / 10),
+            8 => Lang.T("Sem informacao de compra para esse item."),
+            _ => Lang.T("Nao foi possivel abrir a loja de compra. Confira se o item pode ser comprado em loja, se voce tem ao menos um dele e se o lugar permite."),
+        };
+        ieo.AddChat(aviso, imj, ChatKind.System);
+    }
+    private void CpCompraRes(Packet p) // nosso pedido de compra foi montado
+    {
+        ijq = true;
+        int itens = (p.Data.Length - 12) / 11;
+        Log.Info($"[compra] loja aberta: {itens} itens, limite {BitConverter.ToUInt32(p.Data, 8)} z");
+        ieo.AddChat(Lang.F("Sua loja de compra abriu: {0} itens, limite de {1} z. Digite /fecharcompra para fechar.", itens, BitConverter.ToUInt32(p.Data, 8).ToString("N0")), ija, ChatKind.System);
+        for (int pos = 12; pos + 11 <= p.Data.Length; pos += 11)
+            ieo.AddChat(Lang.F("  compro {0} x{1} por {2} z cada", ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, pos + 7), true), BitConverter.ToUInt16(p.Data, pos + 4), BitConverter.ToUInt32(p.Data, pos).ToString("N0")), ija, ChatKind.System);
+    }
+    private void CpCompraNotifica(Packet p) // compramos um item; zeny e limite restantes chegam no proprio aviso
+    {
+        ieo.AddChat(Lang.F("Sua loja comprou {0} x{1} por {2} z (limite restante: {3} z).", ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, 2), true), BitConverter.ToUInt16(p.Data, 6), BitConverter.ToUInt32(p.Data, 8).ToString("N0"), BitConverter.ToUInt32(p.Data, 12).ToString("N0")), new Color(0.6f, 1f, 0.6f), ChatKind.System);
+    }
+    private void CpCompraClose(Packet p) // limite de zeny gasto ou tudo comprado
+    {
+        ijq = false;
+        ieo.AddChat(BitConverter.ToInt16(p.Data, 2) == 3 ? "Sua loja de compra fechou: o limite de zeny foi gasto." : "Sua loja de compra fechou: tudo o que voce queria foi comprado.", ija, ChatKind.System);
+    }
+    private void RunPendingAction()
+    {
+        var action = iju;
+        iju = null;
+        action?.Invoke();
+    }
+    private void CpRouletteOpen(Packet p) // roulette window
+    {
+        if (p.Data[2] != 0) { ieo.AddChat("A roleta nao esta disponivel agora.", imj, ChatKind.System); return; }
+        var roleta = GetRoleta();
+        roleta.Estagio = p.Data[7];
+        roleta.Moedas(BitConverter.ToInt32(p.Data, 13), BitConverter.ToInt32(p.Data, 17), BitConverter.ToInt32(p.Data, 21));
+        Log.Info($"[roleta] aberta: estagio {roleta.Estagio}, ouro {BitConverter.ToInt32(p.Data, 13)}, prata {BitConverter.ToInt32(p.Data, 17)}, bronze {BitConverter.ToInt32(p.Data, 21)}");
+        roleta.Open();
+        GameClient.Instance.Map?.Send(new PacketWriter(0x0A1B, 2), false); // pede a tabela de premios
+        if (TestRoleta) GetTree().CreateTimer(1.5).Timeout += roleta.SpinStart;
+    }
+    private void CpRouletteInfo(Packet p) // tabela de premios da roleta
+    {
+        var roleta = GetRoleta();
+        roleta.Premios.Clear();
+        for (int pos = 8; pos + 12 <= p.Data.Length; pos += 12)
+        {
+            int item = (int)BitConverter.ToUInt32(p.Data, pos + 4);
+            if (item > 0) roleta.Premios[((int)BitConverter.ToUInt16(p.Data, pos), (int)BitConverter.ToUInt16(p.Data, pos + 2))] = (item, (int)BitConverter.ToUInt16(p.Data, pos + 8));
+        }
+        Log.Info($"[roleta] {roleta.Premios.Count} premios na tabela");
+        roleta.QueueRedraw();
+    }
+    private void CpRouletteResult(Packet p) // roulette spin result
+    {
+        var roleta = GetRoleta();
+        int pos = p.Data[2], curStage = BitConverter.ToUInt16(p.Data, 3), curPos = BitConverter.ToUInt16(p.Data, 5);
+        if (pos is 0 or 3) ijt = Godot.Time.GetTicksMsec() + (ulong)(Math.Max(1, 6 - curStage) * 1000 + 200);
+        roleta.Moedas(BitConverter.ToInt32(p.Data, 11), BitConverter.ToInt32(p.Data, 15), BitConverter.ToInt32(p.Data, 19));
+        string premio = roleta.Premios.TryGetValue((curStage, curPos), out var info) ? $"{ItemDb.DisplayName(info.Item1, true)} x{info.Item2}" : Lang.T("um premio");
+        Log.Info($"[roleta] giro: resultado {pos}, estagio {curStage}, casa {curPos} ({premio})");
+        switch (pos)
+        {
+            case 0: // premio na fileira; a 6 e a ultima
+                roleta.Resultado(curStage, curPos, Math.Min(curStage + 1, 6), curStage >= 6
+                    ? Lang.F("Voce chegou ao topo! Pegue o seu {0}.", premio)
+                    : Lang.F("Saiu {0}! Pegue agora ou gire de novo para tentar a proxima fileira.", premio));
+                break;
+            case 3: // casa que volta para a primeira fileira
+                roleta.Resultado(curStage, curPos, 0, Lang.F("Ah, casa que volta! Voce leva {0} e recomeca da primeira fileira.", premio));
+                break;
+            case 2: // sem rodadas
+                roleta.Sorteado(Lang.T(Inventory.FindByItemId(39211) != null ? "Voce nao tem rodadas. De dois cliques na Moeda da Sorte da mochila para ganhar uma." : "Suas Moedas da Sorte acabaram. Compre mais na Loja de Cash."), false);
+                break;
+            default:
+                roleta.Sorteado(Lang.T("Espere um pouquinho antes de girar de novo."), false);
+                break;
+        }
+        if (TestRoleta && pos is 0 or 3) GetTree().CreateTimer(2).Timeout += roleta.SpinReady;
+    }
+}

@@ -1,0 +1,685 @@
+using System;
+using System.Collections.Generic;
+using Godot;
+using EvneVik.Core;
+using EvneVik.Data;
+using EvneVik.Net;
+using EvneVik.UI;
+
+namespace EvneVik.Game;
+
+public partial class WorldScene : Node
+{
+    private void HandleRoletaPremio(Packet p)
+    {
+        Log.Info($"[roleta] pegar premio: {p.Data[2]}");
+
+        string msg = p.Data[2] switch
+        {
+            0 => "Premio recebido! Foi para o seu inventario.",
+            2 => "Voce ja tem itens demais desse tipo.",
+            3 => "Voce esta carregando peso demais para receber o premio.",
+            _ => "Nao ha premio para receber agora.",
+        };
+
+        if (ijr != null && GodotObject.IsInstanceValid(ijr))
+        {
+            if (p.Data[2] == 0)
+            {
+                ijr.Recebido();
+            }
+            else
+            {
+                ijr.Sorteado(Lang.T(msg), true);
+            }
+        }
+
+        ieo.AddChat(msg, p.Data[2] == 0 ? new Color(0.6f, 1f, 0.6f) : imj, ChatKind.System);
+
+        if (TestRoleta)
+        {
+            base.GetTree().CreateTimer(2.0, true, false, false).Timeout += RoletaTesteAndar;
+            base.GetTree().CreateTimer(6.0, true, false, false).Timeout += RoletaTesteChegou;
+        }
+    }
+
+    private void RoletaTesteAndar()
+    {
+        ijr?.Close();
+        Log.Info($"[roleta] teste: andando de ({ien.CellX},{ien.CellY})");
+        GameClient.Instance.Map?.Send(new PacketWriter(863, 5).Pos((int)ien.CellX - 4, (int)ien.CellY, 0), false);
+    }
+
+    private void RoletaTesteChegou()
+    {
+        Log.Info($"[roleta] teste: agora em ({ien.CellX},{ien.CellY})");
+    }
+
+    private void RoletaTesteAntes()
+    {
+        Log.Info($"[roleta] teste: antes, agora em ({ien.CellX},{ien.CellY})");
+        ar();
+    }
+
+    private void HandleVerEquipamento(Packet p)
+    {
+        string nome = Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(24));
+        List<InvItem> itens = new();
+
+        for (int o = 47; o + 68 <= p.Data.Length; o += 68)
+        {
+            InvItem item = new()
+            {
+                Index = BitConverter.ToInt16(p.Data, o),
+                ItemId = (int)BitConverter.ToUInt32(p.Data, o + 2),
+                Type = p.Data[o + 6],
+                Amount = 1,
+                Location = (int)BitConverter.ToUInt32(p.Data, o + 7),
+                WearState = (int)BitConverter.ToUInt32(p.Data, o + 11),
+                Refine = p.Data[o + 65],
+                Grade = p.Data[o + 66],
+            };
+
+            for (int c = 0; c < 4; c++)
+            {
+                item.Cards[c] = (int)BitConverter.ToUInt32(p.Data, o + 15 + c * 4);
+            }
+
+            item.LerOpcoes(p.Data, o + 40);
+            itens.Add(item);
+        }
+
+        Entity? dono = null;
+
+        foreach (Entity ent in iej.Values)
+        {
+            if (ent.Kind == ObjectType.Player && ent.Name == nome)
+            {
+                dono = ent;
+                break;
+            }
+        }
+
+        (int, int, int, int, int, int, int, int, int, int, int) look = dono != null
+            ? (dono.LookJob, dono.Sex, dono.Hair, dono.HairColor, dono.ClothesColor, dono.HeadTop, dono.HeadMid, dono.HeadBottom, dono.Weapon, dono.Shield, dono.Robe)
+            : (BitConverter.ToInt16(p.Data, 28), p.Data[46], BitConverter.ToInt16(p.Data, 30), BitConverter.ToInt16(p.Data, 40), BitConverter.ToInt16(p.Data, 42), BitConverter.ToInt16(p.Data, 34), BitConverter.ToInt16(p.Data, 36), BitConverter.ToInt16(p.Data, 32), 0, 0, BitConverter.ToInt16(p.Data, 38));
+
+        CharacterWindow.VerEquipamento.Abrir(ieo, nome, itens, look);
+    }
+
+    private void HandleNomePorCid(Packet p)
+    {
+        uint cid = BitConverter.ToUInt32(p.Data, 4);
+        string nome = Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(24));
+        ijv[cid] = nome;
+        NomesPorCid.Chegou(cid, nome);
+    }
+
+    private void HandleNomePorCidCurto(Packet p)
+    {
+        uint cid = BitConverter.ToUInt32(p.Data, 2);
+        string nome = Enc.ToDisplay(new BinReader(p.Data, 6).FixedString(24));
+        ijv[cid] = nome;
+        NomesPorCid.Chegou(cid, nome);
+    }
+
+    private void HandleRanking(Packet p)
+    {
+        short tipo = BitConverter.ToInt16(p.Data, 2);
+        string titulo = tipo switch
+        {
+            0 => "Ranking de Ferreiros",
+            1 => "Ranking de Alquimistas",
+            2 => "Ranking de Taekwons",
+            3 => "Ranking de PK",
+            _ => "Ranking",
+        };
+
+        ieo.AddChat(Lang.T(titulo), ijn, ChatKind.System);
+
+        for (int i = 0; i < 10 && 4 + i * 28 + 28 <= p.Data.Length; i++)
+        {
+            string nome = Enc.ToDisplay(new BinReader(p.Data, 4 + i * 28).FixedString(24));
+
+            if (nome.Length != 0)
+            {
+                ieo.AddChat($"  {i + 1}. {nome}  -  {BitConverter.ToUInt32(p.Data, 4 + i * 28 + 24):N0}", new Color(0.9f, 0.92f, 1f), ChatKind.System);
+            }
+        }
+
+        if (p.Data.Length >= 288)
+        {
+            ieo.AddChat(Lang.F("  Seus pontos: {0}", BitConverter.ToUInt32(p.Data, 284).ToString("N0")), new Color(0.9f, 0.92f, 1f), ChatKind.System);
+        }
+    }
+
+    private void HandleRankingPontos(Packet p)
+    {
+        short tipo = BitConverter.ToInt16(p.Data, 2);
+        uint[] ids = new uint[10];
+        uint[] pontos = new uint[10];
+
+        for (int i = 0; i < 10; i++)
+        {
+            ids[i] = BitConverter.ToUInt32(p.Data, 4 + i * 4);
+            pontos[i] = BitConverter.ToUInt32(p.Data, 44 + i * 4);
+        }
+
+        uint meusPontos = BitConverter.ToUInt32(p.Data, 84);
+
+        foreach (uint id in ids)
+        {
+            if (id != 0u && !ijv.ContainsKey(id))
+            {
+                GameClient.Instance.Map?.Send(new PacketWriter(873, 6).U32(id), false);
+            }
+        }
+
+        base.GetTree().CreateTimer(0.8, true, false, false).Timeout += () => MostrarRankingPontos(tipo, ids, pontos, meusPontos);
+    }
+
+    private void ComprarCash(List<(int, int)> itens)
+    {
+        PacketWriter w = new PacketWriter(2120, 10 + itens.Count * 10).U16(10 + itens.Count * 10).U16(itens.Count).U32(0u);
+
+        foreach ((int itemId, int quantidade) in itens)
+        {
+            w.U32((uint)itemId).U32((uint)quantidade).U16(ijy.TryGetValue(itemId, out int aba) ? aba : 0);
+        }
+
+        GameClient.Instance.Map?.Send(w, true);
+    }
+
+    private void AlternarCashShop()
+    {
+        if (CashShopWindow.Aberta)
+        {
+            CashShopWindow.Fechar();
+            return;
+        }
+
+        au();
+    }
+
+    private void AlternarPresenca()
+    {
+        if (PresencaWindow.Aberta)
+        {
+            PresencaWindow.Fechar();
+            return;
+        }
+
+        PresencaWindow.AbrirJa(ieo);
+        av();
+    }
+
+    private void AlternarRoleta()
+    {
+        if (ijr != null && GodotObject.IsInstanceValid(ijr) && ijr.Visible)
+        {
+            ijr.Close();
+            return;
+        }
+
+        ar();
+    }
+
+    private void AbrirAmigosClasse()
+    {
+        N("@amigosclasse");
+    }
+
+    private void RefreshLookDe(uint id)
+    {
+        if (iej.TryGetValue(id, out Entity? ent))
+        {
+            ent.RefreshLook();
+        }
+
+        if (ien != null && ien.Id == id)
+        {
+            ien.RefreshLook();
+        }
+    }
+
+    private void AbrirCores(string arg)
+    {
+        CoresWindow.Abrir(ieo, arg);
+    }
+
+    private void AbrirRoupa(string arg)
+    {
+        RoupaWindow.Abrir(ieo, arg);
+    }
+
+    private void AbrirPasse()
+    {
+        N("@passe");
+    }
+
+    private void AbrirAlbumPeixes()
+    {
+        N("@albumpeixes");
+    }
+
+    private void ClassePm(string arg)
+    {
+        N("@classepm " + arg);
+    }
+
+    private long ZenyAtual()
+    {
+        return ieo.Zeny;
+    }
+
+    private void AvisoResultado(string texto, bool ok)
+    {
+        ieo.AddChat(texto, ok ? new Color(0.6f, 1f, 0.6f) : new Color(1f, 0.5f, 0.5f), ChatKind.System);
+    }
+
+    private void HandlePresenca(Packet p)
+    {
+        ikf = BitConverter.ToInt32(p.Data, 4);
+        PresencaWindow.MudarPontos(ikf);
+        int segundos = BitConverter.ToInt32(p.Data, 8);
+        ikg = p.Data[2] != 0 && segundos < 3600 ? Time.GetTicksMsec() / 1000.0 + (3600 - segundos) : 0.0;
+    }
+
+    private void HandleCashPontos(Packet p)
+    {
+        ijw = BitConverter.ToUInt32(p.Data, 2);
+
+        if (ijx.Count > 0)
+        {
+            aV();
+            return;
+        }
+
+        GameClient.Instance.Map?.Send(new PacketWriter(2249, 2), false);
+        int pedido = ++ikb;
+        base.GetTree().CreateTimer(2.5, true, false, false).Timeout += () => CashPedidoExpirou(pedido);
+    }
+
+    private void HandleCashItens(Packet p)
+    {
+        int aba = BitConverter.ToInt16(p.Data, 6);
+        int quantidade = BitConverter.ToInt16(p.Data, 4);
+        int passo = quantidade > 0 ? (p.Data.Length - 8) / quantidade : 8;
+
+        if (passo < 8)
+        {
+            passo = 8;
+        }
+
+        for (int o = 8; o + passo <= p.Data.Length; o += passo)
+        {
+            int itemId = (int)BitConverter.ToUInt32(p.Data, o);
+            ijy.TryAdd(itemId, aba);
+            ijx.Add(new ShopWindow.BuyEntry { ItemId = itemId, Price = (int)BitConverter.ToUInt32(p.Data, o + 4) });
+            ijz.Add(Math.Clamp(aba, 0, ika.Length - 1));
+        }
+
+        int pedido = ++ikb;
+        base.GetTree().CreateTimer(0.35, true, false, false).Timeout += () => CashItensChegaram(pedido);
+    }
+
+    private void HandleCashCompra(Packet p)
+    {
+        int resultado = BitConverter.ToUInt16(p.Data, 6);
+        ijw = BitConverter.ToUInt32(p.Data, 8);
+        CashShopWindow.MudarSaldo(ijw);
+
+        string msg = resultado switch
+        {
+            0 => "Compra feita: {0}. Saldo de cash: {1}",
+            2 => "Cash insuficiente para {0}. Saldo: {1}",
+            4 => "Peso excedido ao comprar {0}. Saldo: {1}",
+            5 => "Inventario cheio ao comprar {0}. Saldo: {1}",
+            _ => "Nao foi possivel comprar {0}. Saldo: {1}",
+        };
+
+        ieo.AddChat(Lang.F(msg, ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, 2), true), ijw.ToString("N0")), resultado == 0 ? new Color(0.6f, 1f, 0.6f) : imj, ChatKind.System);
+    }
+
+    private void HandleCompradorAbriu(Packet p)
+    {
+        uint id = BitConverter.ToUInt32(p.Data, 2);
+        iki.Add(id);
+        a(id, Lang.T("Compro: ") + Enc.ToDisplay(new BinReader(p.Data, 6).FixedString(80)));
+    }
+
+    private void HandleCompradorFechou(Packet p)
+    {
+        uint id = BitConverter.ToUInt32(p.Data, 2);
+        iki.Remove(id);
+        G(id);
+    }
+
+    private void HandleCompradorLista(Packet p)
+    {
+        uint compradorId = BitConverter.ToUInt32(p.Data, 4);
+        uint lojaId = BitConverter.ToUInt32(p.Data, 8);
+        Dictionary<int, int> precos = new();
+
+        for (int o = 16; o + 11 <= p.Data.Length; o += 11)
+        {
+            precos[(int)BitConverter.ToUInt32(p.Data, o + 7)] = (int)BitConverter.ToUInt32(p.Data, o);
+        }
+
+        List<ShopWindow.SellEntry> venda = new();
+
+        foreach (InvItem item in Inventory.Items.Values)
+        {
+            if (!item.IsEquipped && precos.TryGetValue(item.ItemId, out int preco))
+            {
+                venda.Add(new ShopWindow.SellEntry { Index = item.Index, Price = preco });
+            }
+        }
+
+        if (venda.Count == 0)
+        {
+            ieo.AddChat("Voce nao tem nenhum dos itens que essa loja compra.", ijn, ChatKind.System);
+            return;
+        }
+
+        ieo.Shop.OpenSellCom(venda, itens => VenderParaComprador(compradorId, lojaId, itens));
+    }
+
+    private void HandleCompradorFalhou(Packet p)
+    {
+        string msg = BitConverter.ToUInt16(p.Data, 2) switch
+        {
+            5 => "A loja de compra fechou ou mudou.",
+            6 => "O comprador nao tem zeny suficiente.",
+            7 => "O comprador ja comprou tudo o que queria desse item.",
+            _ => "Nao foi possivel vender para essa loja.",
+        };
+
+        ieo.AddChat(msg, imj, ChatKind.System);
+    }
+
+    private void HandleCompradorVenda(Packet p)
+    {
+        ieo.AddChat("Venda feita para a loja de compra.", new Color(0.6f, 1f, 0.6f), ChatKind.System);
+    }
+
+    private void HandleCompradorVenda2(Packet p)
+    {
+        ieo.AddChat("Venda feita para a loja de compra.", new Color(0.6f, 1f, 0.6f), ChatKind.System);
+    }
+
+    private void ColecaoPedirDetalhe()
+    {
+        ijh?.Pedir.Invoke("DETAIL", "1", ColecaoDetalhe);
+    }
+
+    private void FecharColecao()
+    {
+        ijh?.Close();
+    }
+
+    private void HandleGuildSkills(Packet p)
+    {
+        iks = BitConverter.ToInt16(p.Data, 4);
+        ikr.Clear();
+
+        for (int o = 6; o + 37 <= p.Data.Length; o += 37)
+        {
+            ikr.Add((BitConverter.ToUInt16(p.Data, o), BitConverter.ToUInt16(p.Data, o + 6), new BinReader(p.Data, o + 12).FixedString(24), p.Data[o + 36] != 0));
+        }
+
+        Guild.Skills.Clear();
+        Guild.Skills.AddRange(ikr);
+        Guild.SkillPoints = iks;
+        Guild.SkillsMudaram();
+    }
+
+    private void HandleGuildRelacoes(Packet p)
+    {
+        ikt.Clear();
+
+        for (int o = 4; o + 32 <= p.Data.Length; o += 32)
+        {
+            ikt.Add((BitConverter.ToInt32(p.Data, o) != 0, Enc.ToDisplay(new BinReader(p.Data, o + 8).FixedString(24))));
+        }
+    }
+
+    private void HandleGuildTabela(Packet p)
+    {
+        for (int o = 4; o + 16 <= p.Data.Length; o += 16)
+        {
+            iku[BitConverter.ToInt32(p.Data, o)] = (BitConverter.ToInt32(p.Data, o + 4), BitConverter.ToInt32(p.Data, o + 12));
+        }
+    }
+
+    private void SubirGuildSkill(int indice)
+    {
+        (int skillId, _, _, bool podeSubir) = ikr[indice];
+
+        if (!Guild.IsMaster || !podeSubir || iks <= 0)
+        {
+            return;
+        }
+
+        GameClient.Instance.Map?.Send(new PacketWriter(274, 4).U16(skillId), false);
+        ikr.Clear();
+    }
+
+    private bool OutroForaDaVista(uint id)
+    {
+        return id != Session.AccountId && !iej.ContainsKey(id);
+    }
+
+    private bool OutroForaDaVista2(uint id)
+    {
+        return id != Session.AccountId && !iej.ContainsKey(id);
+    }
+
+    private bool ForaDaVista(uint id)
+    {
+        return !iej.ContainsKey(id);
+    }
+
+    private bool NaoMarcado(uint id)
+    {
+        return !ikv.Contains(id);
+    }
+
+    internal static string ResumoFps(List<double> quadros, double montarMs)
+    {
+        if (quadros.Count < 10)
+        {
+            return "sem quadros suficientes";
+        }
+
+        double soma = 0.0;
+
+        foreach (double q in quadros)
+        {
+            soma += q;
+        }
+
+        double media = soma / quadros.Count;
+        quadros.Sort();
+        return $"{1000.0 / media:0} FPS (quadro {media:0.0} ms, pior 5% {quadros[(int)(quadros.Count * 0.95)]:0} ms; montar o desenho {montarMs / quadros.Count:0.0} ms)";
+    }
+
+    private static int ArgInt(int indice, string[] args)
+    {
+        if (indice >= args.Length || !int.TryParse(args[indice], out int valor))
+        {
+            return 0;
+        }
+
+        return valor;
+    }
+
+    private void HandlePartyMembro(Packet p)
+    {
+        bool novo = !Party.Members.ContainsKey(BitConverter.ToUInt32(p.Data, 2));
+        PartyMember membro = Party.ParseMember(p.Data);
+
+        if (novo && !membro.IsMe && Party.Members.Count > 1)
+        {
+            ieo.AddChat(Lang.F("{0} entrou no grupo.", membro.Name), imh, ChatKind.Party);
+            ieo.Toast(Lang.F("{0} entrou no grupo", membro.Name), new Color(0.4f, 0.75f, 1f), "+");
+        }
+    }
+
+    private void HandlePartyLider(Packet p)
+    {
+        Party.ParseLeader(p.Data);
+
+        if (Party.Members.TryGetValue(BitConverter.ToUInt32(p.Data, 6), out var lider))
+        {
+            ieo.AddChat(Lang.F("{0} agora e o lider do grupo.", lider.Name), imh, ChatKind.Party);
+        }
+    }
+
+    private void HandlePartySaiu(Packet p)
+    {
+        uint id = BitConverter.ToUInt32(p.Data, 2);
+        int tipo = p.Data[30];
+        string nome = Party.ParseDelete(p.Data);
+        string msg = id == Session.AccountId
+            ? (tipo == 1 ? Lang.T("Voce foi expulso do grupo.") : Lang.T("Voce saiu do grupo."))
+            : (tipo == 1 ? Lang.F("{0} foi expulso do grupo.", nome) : Lang.F("{0} saiu do grupo.", nome));
+        ieo.AddChat(msg, imh, ChatKind.Party);
+    }
+
+    private void HandlePartyCriado(Packet p)
+    {
+        string? erro = p.Data[2] switch
+        {
+            0 => null,
+            1 => "Ja existe um grupo com esse nome.",
+            2 => "Voce ja esta em um grupo.",
+            3 => "Nao e possivel criar grupos neste mapa.",
+            _ => "Nao foi possivel criar o grupo.",
+        };
+
+        if (erro == null)
+        {
+            ieo.AddChat("Grupo criado! Convide jogadores pela janela do grupo (Alt+Z).", imh, ChatKind.Party);
+            return;
+        }
+
+        ieo.AddChat(erro, imj, ChatKind.Party);
+    }
+
+    private void HandlePartyConviteResposta(Packet p)
+    {
+        string nome = Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(24));
+        int resposta = BitConverter.ToInt32(p.Data, 26);
+
+        string msg = resposta switch
+        {
+            0 => Lang.F("{0} ja esta em um grupo.", nome),
+            1 => Lang.F("{0} recusou o convite.", nome),
+            2 => Lang.F("{0} aceitou o convite.", nome),
+            3 => Lang.T("O grupo esta cheio."),
+            4 => Lang.T("Outro personagem da mesma conta ja esta no grupo."),
+            5 => Lang.F("{0} bloqueou convites de grupo.", nome),
+            7 => Lang.F("{0} nao esta online (ou nao existe).", nome),
+            8 or 9 => Lang.T("Nao e possivel entrar em grupo neste mapa."),
+            _ => Lang.T("Nao foi possivel convidar."),
+        };
+
+        ieo.AddChat(msg, resposta == 2 ? imh : imj, ChatKind.Party);
+    }
+
+    private void HandlePartyChat(Packet p)
+    {
+        string texto = Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(p.Data.Length - 8));
+        ieo.AddGameChat(texto, img, ChatKind.Party, Translator.Source.PlayerChat);
+    }
+
+    private void ConvidarParaGrupo(string nome)
+    {
+        if (!Party.InParty)
+        {
+            ieo.AddChat("Crie um grupo antes de convidar.", imj, ChatKind.Party);
+            return;
+        }
+
+        PacketWriter w = new PacketWriter(708, 26);
+        w.Bytes(a(nome, 24));
+        GameClient.Instance.Map?.Send(w, false);
+    }
+
+    private void HandleTrocaPedido(Packet p)
+    {
+        string nome = Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(24));
+        int nivel = BitConverter.ToUInt16(p.Data, 30);
+        Trade.PartnerName = nome;
+
+        if (RecusarTrocas)
+        {
+            Trade.Answer?.Invoke(false);
+            ieo.AddChat(Lang.F("Pedido de troca de {0} recusado (/notrade).", nome), new Color(0.8f, 0.8f, 0.8f), ChatKind.System);
+            return;
+        }
+
+        ConfirmDialog.Ask(Lang.T("Pedido de troca"), Lang.F("{0} (Nv. {1}) quer trocar itens com voce.", nome, nivel), Lang.T("Aceitar"), Lang.T("Recusar"), ResponderTroca, 20.0);
+    }
+
+    private void HandleTrocaResposta(Packet p)
+    {
+        int resultado = p.Data[2];
+        int nivel = BitConverter.ToUInt16(p.Data, 7);
+
+        switch (resultado)
+        {
+            case 3:
+                Trade.Begin(Trade.PartnerName, nivel);
+                return;
+            case 0:
+                ieo.AddChat("O jogador esta longe demais para trocar.", imj, ChatKind.System);
+                return;
+            case 1:
+                ieo.AddChat("Esse jogador nao existe.", imj, ChatKind.System);
+                return;
+            case 4:
+                ieo.AddChat("A troca foi recusada.", imj, ChatKind.System);
+                return;
+            default:
+                ieo.AddChat("O jogador esta ocupado agora.", imj, ChatKind.System);
+                return;
+        }
+    }
+
+    private void HandleTrocaItemAck(Packet p)
+    {
+        int resultado = Trade.ParseAddAck(p.Data);
+
+        string? erro = resultado switch
+        {
+            0 => null,
+            1 => "O outro jogador nao aguenta esse peso.",
+            3 => "Limite de itens na troca atingido.",
+            4 => "O outro jogador nao tem espaco para esse item.",
+            _ => "Esse item nao pode ser trocado.",
+        };
+
+        if (erro != null)
+        {
+            ieo.AddChat(erro, imj, ChatKind.System);
+        }
+    }
+
+    private void HandleTrocaCancelada(Packet p)
+    {
+        if (Trade.IsOpen)
+        {
+            ieo.AddChat("A troca foi cancelada.", imi, ChatKind.System);
+        }
+
+        Trade.End();
+    }
+
+    private void HandleTrocaConcluida(Packet p)
+    {
+        ieo.AddChat(p.Data[2] == 0 ? "Troca concluida!" : "A troca falhou.", p.Data[2] == 0 ? new Color(0.6f, 1f, 0.6f) : imj, ChatKind.System);
+        Trade.End();
+    }
+}

@@ -1,0 +1,461 @@
+using Godot;
+using EvneVik.Core;
+using EvneVik.Data;
+using EvneVik.Effects;
+using EvneVik.Net;
+using EvneVik.Render;
+using EvneVik.UI;
+using EvneVik.World;
+
+namespace EvneVik.Game;
+
+public partial class WorldScene : Node
+{
+	private void E(Packet p)
+	{
+		var aid = BitConverter.ToUInt32(p.Data, 2);
+		var tgt = BitConverter.ToUInt32(p.Data, 6);
+		var tempo = BitConverter.ToInt32(p.Data, 14);
+		var hp    = BitConverter.ToInt32(p.Data, 22);
+		var hits  = BitConverter.ToUInt16(p.Data, 27);
+		var type  = p.Data[29];
+		var extra = BitConverter.ToInt32(p.Data, 30);
+		iej.TryGetValue(aid, out var src); iej.TryGetValue(tgt, out var dst);
+		if (iof) EvneVik.Core.Log.Info($"[testskill] golpe comum de {aid} em {tgt}: {hp} x{hits}, tipo {type}, t={EffectManager.Now:0}");
+		A(src, dst);
+		switch (type)
+		{
+			case 2: // bloquear/suportar: pose de bloqueio sem prazo
+				src?.PlayAction(2, float.PositiveInfinity);
+				if (src is not null && src == ien) igb = true;
+				return;
+			case 3: // fim da pose
+				src?.Sprite.SetAction(0, true, true);
+				if (src is not null && src == ien) igb = false;
+				return;
+			case 1:
+				src?.PlayAction(3, 400f);
+				return;
+			default:
+				if (src is not null)
+				{
+					if (dst is not null && dst != src)
+						src.ServerDir = PathFinder.ServerDir(Mathf.RoundToInt(dst.CellX - src.CellX), Mathf.RoundToInt(dst.CellY - src.CellY));
+					if (tempo > 0) src.GolpeMs = tempo;
+					src.Attack(tempo);
+				}
+				if (dst is not null)
+				{
+					var soar = hp + extra;
+					double atraso = System.Math.Clamp(tempo, 100, 1000) / 1000d * 0.5;
+					// projétil: flecha para arco de jogador; efeito próprio de alguns monstros a partir de 2 células
+					string? proj = src is null || dst == src ? null
+						: src.Kind == EntityKind.Player && EvneVik.Data.WeaponActionTable.IsBow(src.Weapon) ? "ef_arrow_projectile"
+						: src.Kind == EntityKind.Monster && iga.TryGetValue(src.Job, out var efeito)
+						  && Mathf.Abs(src.CellX - dst.CellX) + Mathf.Abs(src.CellY - dst.CellY) >= 2f ? efeito : null;
+					if (proj is not null)
+					{
+						double voo = System.Math.Clamp(tempo, 100, 1000) * 0.55;
+						iel?.Spawn(proj, new EffectContext { Owner = dst, Other = src, StartMs = EffectManager.Now + voo });
+						atraso = (voo + 160d) / 1000d;   // o golpe soa 160 ms depois do disparo
+					}
+					GetTree().CreateTimer(atraso, processAlways: true).Timeout += () =>
+					{ if (GodotObject.IsInstanceValid(src) && GodotObject.IsInstanceValid(dst)) SomDeArma.SoarGolpe(src, dst, soar, hits); };
+				}
+				return;
+		}
+	}
+
+	/// <summary>Memoriza a origem do dano dado a um alvo: o som de pancada depende de quem atacou.</summary>
+	private void A(Entity? src, Entity? dst)
+	{
+		if (src is null || dst is null || src == dst) return;
+		igd[dst.Id] = (src, EffectManager.Now);
+		if (igd.Count > 600) igd.Clear();
+	}
+	/// <summary>Som de pancada no alvo, escolhido pelo atacante memorizado (vale por até 4 s; no máximo um a cada 70 ms por alvo).</summary>
+	private void a(Entity dst)
+	{
+		if (iek?.Root is null || !igd.TryGetValue(dst.Id, out var h)) return;
+		var agora = EffectManager.Now;
+		if (agora - h.Item2 > 4000 || !GodotObject.IsInstanceValid(h.Item1)) return;
+		if (ige.TryGetValue(dst.Id, out var o) && agora - o < 70) return;
+		ige[dst.Id] = agora;
+		if (ige.Count > 600) ige.Clear();
+		if (dst.IsPlayerLike && dst.Sprite is not null && dst.Sprite.CorpoTemSons)
+			return; // o próprio corpo já toca o som
+		string? p = dst.IsPlayerLike
+		? EvneVik.Data.SonsDeArma.DeQuemApanha(dst.Job)
+		: h.Item1.Kind == EntityKind.Player
+			? EvneVik.Data.SonsDeArma.DoAcerto(h.Item1.Weapon, h.Item1.Job)   // arma do jogador atacante
+			: "_enemy_hit_normal" + (1 + System.Random.Shared.Next(4));
+		if (p is not null) SoundManager.PlayAt(p, dst.Position, iek.Root);
+	}
+
+	/// <summary>Toca um som na posição do alvo (ou do próprio jogador, se o alvo não estiver na tela).</summary>
+	private void A(string wav, uint target)
+	{
+		Entity? e = iej.TryGetValue(target, out var m) ? m : ien;
+		if (e is not null && iek is not null) EvneVik.Effects.SoundManager.PlayAt(wav, e.Position, iek.Root);
+	}
+
+	/// <summary>Repete os sons registrados, cada um no seu intervalo.</summary>
+	private void W()
+	{
+		if (igf.Count == 0) return;
+		var agora = Godot.Time.GetTicksMsec();
+		// copia as chaves: o dicionário é alterado dentro do loop
+		foreach (var k in new List<string>(igf.Keys))
+		{
+			var (wav, target, count, next) = igf[k];
+			if (agora < next) continue;
+			A(wav, target);
+			igf[k] = (wav, target, count, agora + (ulong)count);
+		}
+	}
+	/// <summary>Com 90% do peso ou mais não se ataca nem usa habilidade; avisa no chat no máximo a cada 3 s.</summary>
+	private bool w()
+	{
+		if (ieo.MaxWeight <= 0 || ieo.Weight * 10L < ieo.MaxWeight * 9L) return false;
+		double t = Godot.Time.GetTicksMsec();
+		if (t - igg > 3000) { igg = t; ieo.AddChat("Voce esta com 90% do peso ou mais: nao pode atacar nem usar habilidades.", new Color(1f, 0.55f, 0.45f), ChatKind.System); }
+		return true;
+	}
+	private void A(Entity alvo, int hpOrHeal, bool mine, bool eNoJogador)
+	{
+		if (iem?.Camera is null || !GodotObject.IsInstanceValid(alvo)) return;
+		float s = Mathf.Clamp(60f / Mathf.Max(10f, iem.Distance), 0.6f, 1.6f);
+		// som da pancada
+		if (hpOrHeal > 0) a(alvo);
+		if (hpOrHeal <= 0 && !MostrarErros) return;   // "Errou" só aparece com /error
+		eNoJogador |= ReferenceEquals(alvo, ien) || alvo.Id == Session.AccountId;
+		var style = hpOrHeal <= 0 ? FloatingText.Style.Miss
+		: eNoJogador ? FloatingText.Style.PlayerHit
+		: mine ? FloatingText.Style.YourHit
+		: FloatingText.Style.MobHit;
+		if (Core.Log.Diag) Core.Log.Info($"[dano] {hpOrHeal} em {alvo.Name} (id {alvo.Id}, tipo {alvo.Kind}) noJogador={eNoJogador} estilo={style}");
+		FloatingText.Number(Entity.NameLayer, iem.Camera, alvo,
+							hpOrHeal > 0 ? hpOrHeal.ToString("N0") : Lang.T("Errou"), style, s);
+		if (hpOrHeal > 0 && !eNoJogador && alvo.Kind == EntityKind.Monster) A(alvo, s);
+		if (style == FloatingText.Style.Critical)   // texto CRITICO! subindo
+		{
+			var crit = FloatingText.Spawn(Entity.NameLayer, iem.Camera, alvo, Lang.T("CRITICO!"),
+										  new Color(1f, 0.55f, 0.15f), 12, new Vector2(0, -104f * s));
+			// contorno vermelho escuro em volta do laranja
+			crit.AddThemeColorOverride("font_outline_color", new Color(0.25f, 0.05f, 0f));
+			crit.PopFrom = 1.6f; crit.Duration = .9f; crit.RiseSpeed = 20f;
+		}
+	}
+	/// <summary>Atualiza o nome na tela quando o servidor manda o de uma entidade (o que vem depois de '#' não aparece).</summary>
+	private void A(uint id, string name)
+	{
+		if (iej.TryGetValue(id, out var e))
+		{
+			int h = name.IndexOf('#'); e.Name = h >= 0 ? name[..h] : name; e.UpdateName();
+		}
+	}
+	/// <summary>Tira o "nome : " do começo da fala, para o balão mostrar só o texto.</summary>
+	private static string g(string fala)
+	{
+		int i = fala.IndexOf(" : ", StringComparison.Ordinal);
+		return i < 0 ? fala : fala[(i + 3)..];
+	}
+	private void e(Packet p)
+	{
+		var autor = BitConverter.ToUInt32(p.Data, 4);
+		string txt = Core.Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(p.Data.Length - 8));
+		if (CharSelectScreen.EhFalaDosPontos(txt)) return;   // fala dos pontos, não vai para o chat comum
+		bool eNPC = iej.TryGetValue(autor, out var no) && no.Kind is EntityKind.Npc or EntityKind.NpcEvent;
+		if (eNPC || !SemConversaNoChat) ieo.AddGameChat(txt, Godot.Colors.White, ChatKind.General, eNPC ? Core.Translator.Source.NpcChat : Core.Translator.Source.PlayerChat);
+		if (!eNPC) ChatRooms.Fala(txt);
+		// balão acima de quem falou
+		if (!eNPC && no is not null && !SemConversaNoBalao) no.Falar(g(txt));
+	}
+	// ================================= Chat whisper ==================================
+
+	private void F(Packet p)  // nick (24) + mensagem
+	{
+		var de = Core.Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(24));
+		var txt = Core.Enc.ToDisplay(new BinReader(p.Data, 33).FixedString(p.Data.Length - 33));
+		igk = de;
+		F(de);
+		var aberta = PmWindow.Recebeu(de, txt);
+		// sem janela de conversa aberta: vai para o chat, em amarelo
+		if (!aberta) ieo.AddGameChat("(" + de + ") : " + txt, new Color(1f, 0.85f, 0.3f),
+ChatKind.Whisper, Core.Translator.Source.PlayerChat);
+	}
+
+	/// <summary>Emoção de uma entidade na tela.</summary>
+	private void f(Packet p)
+	{
+		if (!iej.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) return;
+		A(e, p.Data[6]);   // emoção
+	}
+
+	/// <summary>Mostra a emoção recebida: visual próprio, imagem ou quadro da folha de emoções.</summary>
+	private void A(Entity src, int tipo)
+	{
+		if (Emotes.De(tipo) is not null) { EmoteVisual.Mostrar(src, tipo); return; }
+		var imagem = EmotesRo.Textura(EmotesRo.De(tipo));
+		if (imagem is not null) { iel?.EmoteImagem(src, imagem); return; }
+		iel?.Emote(src, EmotesRo.Quadro(tipo));
+	}
+
+	private void E(int tipo)
+	{
+		if (GameClient.Instance.Map is null) return;
+		double now = Godot.Time.GetTicksMsec() / 1000.0;
+		double restante = 2.05 - (now - igi);
+		if (restante > 0)
+		{ if (igj < 0) GetTree().CreateTimer(restante, processAlways: true).Timeout += CM; igj = tipo; return; }
+		igi = now;
+		GameClient.Instance.Map.Send(new PacketWriter(0xbf, 3).U8(tipo), false);
+	}
+	private void G(Packet p)  // aid(4) + hp(4) + max(4)
+	{
+		if (p.Data.Length < 14) return;
+		var aid = BitConverter.ToUInt32(p.Data, 2);
+		if (!iej.TryGetValue(aid, out var e)) return; // inclui o próprio jogador
+		e.Hp = BitConverter.ToInt32(p.Data, 6);
+		e.MaxHp = BitConverter.ToInt32(p.Data, 10);
+	}
+	private void g(Packet p)
+	{
+		var aid = BitConverter.ToUInt32(p.Data, 2);
+		int type = p.Data[6];
+		int a = BitConverter.ToInt32(p.Data, 7);
+		int val2 = BitConverter.ToInt32(p.Data, 11);
+		if (type == 0 && b(aid, a)) return;
+		if (!iej.TryGetValue(aid, out var e)) return;
+		switch (type)
+		{
+			case 0:                           // classe
+				e.Job = a;
+				if (ReferenceEquals(e, ien))
+				{
+					var me = Session.Current;
+					if (me is not null)
+					{
+						Core.Log.Info($"[visual] servidor mudou minha classe visivel: {a} (de verdade {me.Job}, armadura de forma: {ab()})");
+						bool rec = Godot.Time.GetTicksMsec() - ihr < 6000;
+						if (a == me.Job) me.JobVisual = 0;
+						else if (ab() || rec || a is 4048 or 4241 or 4316)
+						{ me.JobVisual = a; e.ApplyStates(true); break; }   // só o visual muda; a classe real fica
+						else me.JobVisual = 0;
+					}
+				}
+				if (ReferenceEquals(e, ien))
+				{
+					if (Session.Current is not null) Session.Current.Job = a;
+					ieo.TrocarClasse(a); e.ApplyStates(true);
+				}
+				break;
+			case 1:  e.Hair = a; break;                              // cabelo
+			case 2:  e.Weapon = a; e.Shield = val2; break;           // arma e escudo
+			case 3:  e.HeadBottom = a; break;
+			case 4:  e.HeadTop = a; break;
+			case 5:  e.HeadMid = a; break;
+			case 6:  e.HairColor = a; break;
+			case 7:  e.ClothesColor = a; break;
+			case 8:  e.Shield = a; break;
+			case 12: e.Robe = a; break;                              // capa
+			case 13: e.BodyStyle = a;                                // roupa
+				if (ReferenceEquals(e, ien) && Session.Current is not null) { Session.Current.Body = a; Core.Log.Info($"[visual] servidor mudou minha roupa: {a} (desenho: {SpritePaths.RoupaPath(e.Job, e.Sex, a) ?? "normal"})"); }
+				break;
+			case 9: case 10: case 11: return; // não usados
+			default: return;
+		}
+		if (ReferenceEquals(e, ien) && Session.Current is not null)
+		{
+			var me = Session.Current;
+			me.Hair = e.Hair; me.HairColor = e.HairColor; me.ClothesColor = e.ClothesColor;
+			me.HeadTop = e.HeadTop; me.HeadMid = e.HeadMid; me.HeadBottom = e.HeadBottom;
+			me.Robe = e.Robe; me.Weapon = e.Weapon; me.Shield = e.Shield;
+			if (type == 2 || type == 8) Core.Log.Info($"[visual] servidor mudou minha arma/escudo: tipo {type}, arma {e.Weapon}, escudo {e.Shield}");
+		}
+		e.RefreshLook();
+		// o retrato não muda com arma ou escudo
+		if (ReferenceEquals(e, ien) && type is not (2 or 8))
+			ieo.AtualizarRetrato(new CharInfo { Job = e.Job, Sex = e.Sex, Hair = e.Hair, HairColor = e.HairColor, ClothesColor = e.ClothesColor,
+												 HeadTop = e.HeadTop, HeadMid = e.HeadMid, HeadBottom = e.HeadBottom, Robe = e.Robe });
+	}
+
+	private void A(int tipo, long valor)
+	{
+		a(tipo, valor);
+		CharStats.OnParam(tipo, valor);
+		if (Session.Current is { } meta)
+			switch (tipo)
+			{
+				case 3: case 4: case 9: case 10: break;
+				case 5: meta.Hp = (int)valor; break;
+				case 6: meta.MaxHp = (int)valor; break;
+				case 7: meta.Sp = (int)valor; break;
+				case 8: meta.MaxSp = (int)valor; break;
+				case 11: meta.BaseLevel = (int)valor; break;
+				case 55: meta.JobLevel = (int)valor; break;
+				case 1: meta.BaseExp = valor; break;
+				case 2: meta.JobExp = valor; break;
+				case 20: meta.Zeny = (int)valor; break;
+			}
+		switch (tipo)
+		{
+			case 0:   // velocidade
+				if (Session.Current is not null) Session.Current.Speed = (short)valor;
+				if (ien is not null) { if (Core.Log.Diag) Core.Log.Info($"[diag] velocidade (status): {ien.Speed} -> {valor}"); ien.Speed = valor; }
+				break;
+			case 5:   // HP
+				e((int)valor);
+				ieo.Hp = (int)valor;
+				if (ien is not null) ien.Hp = (int)valor;
+				if (valor <= 0) ien?.Die();
+				break;
+			case 6: ieo.MaxHp = (int)valor; break;
+			case 7: ieo.Sp = (int)valor; break;
+			case 8: ieo.MaxSp = (int)valor; break;
+			case 11:
+				if (ier && ieo.BaseLevel > 0 && valor > ieo.BaseLevel) { ieo.Toast(Core.Lang.F("Nivel de base {0}!", valor), new(1f, .85f, .3f), "▲"); EvneVik.Effects.SoundManager.PlayUi("levelup", .8f); ien?.Sprite?.Comemorar(4d); }
+				ieo.BaseLevel = (int)valor; break;
+			case 55:
+				if (ier && ieo.JobLevel > 0 && valor > ieo.JobLevel) { ieo.Toast(Core.Lang.F("Nivel de classe {0}!", valor), new(.5f, .85f, 1f), "▲"); EvneVik.Effects.SoundManager.PlayUi("effect/st_job_level_up", .8f); ien?.Sprite?.Comemorar(4d); }
+				ieo.JobLevel = (int)valor; break;
+			case 1: ieo.BaseExp = valor; break;
+			case 2: ieo.JobExp = valor; break;
+			case 22: ieo.NextBaseExp = valor; break;
+			case 23: ieo.NextJobExp = valor; break;
+			case 20: ieo.Zeny = valor; break;
+			case 24: ieo.Weight = (int)valor; break;
+			case 25: ieo.MaxWeight = (int)valor; break;
+			case 3: case 4: case 9: case 10: case 21: break;
+		}
+		ieo.RefreshStatus();
+	}
+
+	// ================================= Chat: barra de comandos ==================================
+	private void H(string msg)
+	{
+		if (string.IsNullOrWhiteSpace(msg) || GameClient.Instance.Map is null) return;
+		if (msg[0] == '/') { I(msg); return; }
+		// @fulano → mensagem privada
+		if (msg[0] == '@' && l(msg)) return;
+		if (msg[0] == '$') { Guild.Chat?.Invoke(msg.TrimStart('$').Trim()); return; } // $fala → chat de guilda
+		if (msg[0] == '%') { o(msg.TrimStart('%').Trim()); return; }                 // %fala → chat de grupo
+		// o pacote leva "nome : fala"
+		string line = Core.Enc.ToDisplay(Session.Current!.Name) + " : " + msg;
+		var w = new PacketWriter(0xf3, line.Length + 8).U16(0);
+		w.Bytes(Core.Enc.FromDisplay(line)).U8(0);
+		GameClient.Instance.Map.Send(w, true);
+	}
+	private bool h(string msg)
+	{
+		var m = System.Text.RegularExpressions.Regex.Match(msg.Trim().ToLowerInvariant(), @"^/([a-z]{3})\s*\+\s*(\d+)?$");
+		if (!m.Success) return false;
+		int lvl = m.Groups[2].Success && int.TryParse(m.Groups[2].Value, out int n) ? n : 1;
+		if (lvl <= 0) return true;
+		int i = Array.IndexOf(igm, m.Groups[1].Value);
+		int p = Array.IndexOf(ign, m.Groups[1].Value);
+		if (i >= 0) GameClient.Instance.Map?.Send(new PacketWriter(187, 5).U16(13 + i).U8(Math.Min(lvl, 255)), false);
+		else if (p >= 0) GameClient.Instance.Map?.Send(new PacketWriter(0xb24, 6).U16(219 + p).U16(Math.Min(lvl, 999)), false);
+		else return false;
+		return true;
+	}
+	private void I(string msg)
+	{
+		if (h(msg)) return;
+		if (D(msg)) return;
+		string cmdRaw = msg.Trim().ToLowerInvariant();
+		if (cmdRaw is "/troca" or "/trocarapida" or "/equipswitch") { TrocaRapidaWindow.Alternar(); return; }
+		string cmd = msg.Split(' ', 2)[0].ToLowerInvariant();
+		switch (cmd)
+		{
+			case "/colecao" or "/colecoes": aK(); break;
+			case "/roleta": ar(); break;
+			case "/fecharcompra": aR(); break;
+			case "/mercenario" or "/merc": b(false); break;
+			case "/cash" or "/loja": au(); break;
+			case "/blacksmith" or "/ferreiros": g(0); break;
+			case "/alchemist" or "/alquimistas": g(1); break;
+			case "/taekwon" or "/taekwons": g(2); break;
+			case "/pk": g(3); break;
+			case "/bg": A(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1] : "", 1); break;
+			case "/bgsair": if (msg.Split(' ', 2).Length > 1) GameClient.Instance.Map?.Send(new PacketWriter(0x8da, 26).Fixed(msg.Split(' ', 2)[1].Trim(), 24, true), false); break;
+			case "/guildskill" or "/habilidadesguilda": az(); break;
+			case "/aliancas" or "/alliance": BA(); break;
+			case "/cargo": O(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1] : ""); break;
+			case "/bank" or "/banco": aN(); break;
+			case "/pontos" or "/goldpc": av(); break;
+			case "/presenca" or "/attendance": aO(); break;
+			case "/fps": GraphicsSettings.MostrarFps = !GraphicsSettings.MostrarFps; ClientConfig.Save(); ieo.AddChat(Lang.T(GraphicsSettings.MostrarFps ? "Contador de FPS ligado. [/fps ON]" : "Contador de FPS desligado. [/fps OFF]"), new Color(.7f, .85f, 1f), ChatKind.System); break;
+			case "/assist" or "/assistente" or "/auto":
+				ieo.AssistenteWin.Toggle(); break;
+			// /w → /sussurro, /organize → /criargrupo, /invite → /convidar; /r responde o último whisper recebido;
+			// /trade → /comercio, /m e /global → /mundial.
+			case "/onde" or "/where":
+				if (ien is not null) ieo.AddChat($"{Data.MapNames.Display(iek.MapName)} ({iek.MapName}) : {Mathf.RoundToInt(ien.CellX)}, {Mathf.RoundToInt(ien.CellY)}", new Color(.6f, .9f, 1), ChatKind.General);
+				break;
+			case "/weather" or "/clima": J(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1].Trim() : ""); break;
+			case "/chuva": J("chuva"); break;
+			case "/tempestade": J("tempestade"); break;
+			case "/neve": J("neve"); break;
+			case "/neblina": J("neblina"); break;
+			case "/raio": iex.Strike(true); break;
+			case "/hora": L(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1].Trim() : ""); break;   // /hora ou /hora +3
+			case "/tremor" or "/quake": CameraRig.SemTremor = !CameraRig.SemTremor; ClientConfig.Save(); ieo.AddChat(Lang.T(CameraRig.SemTremor ? "Tremor de tela desligado. [/quake OFF]" : "Tremor de tela ligado. [/quake ON]"), new Color(.7f, .85f, 1f), ChatKind.System); break;
+			case "/efeitos" or "/effect" or "/efeito": iel?.Desligar(!EffectManager.Desligados); ClientConfig.Save();
+				GameClient.Instance.Map?.Send(new PacketWriter(0x21D, 6).U32((uint)(EffectManager.Desligados ? 1 : 0)), false);
+				ieo.AddChat(Lang.T(EffectManager.Desligados ? "Efeitos desligados. [/effect OFF]" : "Efeitos ligados. [/effect ON]"), new Color(.7f, .85f, 1f), ChatKind.System); break;
+			case "/comercio" or "/troca" or "/trade" or "/t":
+				B("#trade", msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break;
+			case "/mundial" or "/global" or "/world" or "/m":
+				B("#global", msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break;
+			case "/sentar" or "/sit": A(true); break;
+			case "/levantar" or "/stand": A(false); break;
+			case "/online" or "/quem" or "/who": GameClient.Instance.Map?.Send(new PacketWriter(0xc1, 2), false); break;
+			case "/w":
+				if (msg.Trim().Length != cmd.Length) { i(msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break; }
+				GameClient.Instance.Map?.Send(new PacketWriter(0xc1, 2), false); break; // "/w" sozinho pede a lista de online
+			case "/sussurro" or "/pm":
+				i(msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break;
+			case "/r":
+				if (igk is null) { ieo.AddChat("Ninguem sussurrou para voce ainda.", new Color(1f, .7f, .4f), ChatKind.Whisper); break; }
+				b(igk, msg.Length > 3 ? msg[3..] : "");
+				break;
+			case "/organize" or "/criargrupo":
+				string gname = msg.Length > cmd.Length ? msg[(cmd.Length + 1)..].Trim() : "";
+				if (gname.Length == 0) { ieo.AddChat("Uso: /criargrupo NomeDoGrupo", new Color(1f, .7f, .4f), ChatKind.System); break; }
+				Party.Create?.Invoke(gname); break;
+			case "/convidar" or "/invite":
+				string invName = msg.Length > cmd.Length ? msg[(cmd.Length + 1)..].Trim().Trim('"') : "";
+				if (invName.Length == 0) { ieo.AddChat("Uso: /convidar NomeDoPersonagem", new Color(1f, .7f, .4f), ChatKind.System); break; }
+				Party.Invite?.Invoke(invName); break;
+			case "/criarguilda" or "/guild":
+				string gname2 = msg.Length > cmd.Length ? msg[(cmd.Length + 1)..].Trim() : "";
+				if (gname2.Length == 0) { ieo.AddChat("Uso: /criarguilda NomeDaGuilda (precisa de Emperium)", new Color(1f, .7f, .4f), ChatKind.System); break; }
+				Guild.Create?.Invoke(gname2); break;
+			case "/sairgrupo" or "/leave": Party.Leave?.Invoke(); break;
+			default:
+				var em = EmotesRo.DoComando(cmd.Substring(1));
+				if (em is not null) { E(em.Tipo); break; }
+				ieo.AddChat("Comando desconhecido.", new Color(1f, .5f, .5f), ChatKind.General); break;
+		}
+	}
+
+	private void i(string resto)
+	{
+		resto = resto.Trim();
+		string to; string texto;
+		if (resto.StartsWith('"'))
+		{
+			var fim = resto.IndexOf('"', 1);
+			if (fim < 0) { ieo.AddChat("Uso: /w \"Nome\" mensagem", new Color(1f, .7f, .4f), ChatKind.Whisper); return; }
+			to = resto.Substring(1, fim - 1); texto = resto[(fim + 1)..].Trim();
+		}
+		else
+		{
+			int esp = resto.IndexOf(' ');
+			if (esp < 0) { ieo.AddChat("Uso: /w Nome mensagem  (nomes com espaco entre aspas)", new Color(1f, .7f, .4f), ChatKind.Whisper); return; }
+			to = resto[..esp]; texto = resto[(esp + 1)..].Trim();
+		}
+		b(to, texto);
+	}
+}

@@ -1,0 +1,566 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.Threading.Tasks;
+using Godot;
+using EvneVik.Core;
+using EvneVik.UI;
+using EvneVik.World;
+using EvneVik.Net;
+
+namespace EvneVik.Game;
+
+/// <summary>
+/// Cena do jogo conectada ao servidor: executa os pacotes do mapa recebidos da rede e
+/// envia os movimentos do jogador.
+/// </summary>
+public partial class WorldScene : Node
+{
+    public override void _Process(double delta)
+    {
+        long tWorld = Prof.Begin();
+        try
+        {
+            Bf();
+            y();
+            Z();
+            NetClient map = GameClient.Instance.Map;
+            if (map != null)
+            {
+                long tPacotes = Prof.Begin();
+                int restantes = ifs ? 0 : 400;
+                long inicio = Stopwatch.GetTimestamp();
+                int lidos = 0;
+                while (restantes-- > 0)
+                {
+                    Packet pkt;
+                    if (igy.HasValue)
+                    {
+                        pkt = igy.Value;
+                        igy = null;
+                    }
+                    else if (!map.TryDequeue(out pkt))
+                    {
+                        break;
+                    }
+                    // Passou de 6 ms neste quadro: o pacote fica para o proximo
+                    if (++lidos > 12 && Stopwatch.GetElapsedTime(inicio).TotalMilliseconds > 6)
+                    {
+                        igy = pkt;
+                        break;
+                    }
+                    H(pkt);
+                    if (iei.TryGetValue(pkt.Id, out var handler))
+                    {
+                        long t0 = SoakMinutes > 0 ? Stopwatch.GetTimestamp() : 0;
+                        try
+                        {
+                            handler(pkt);
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Error($"[map] erro tratando 0x{pkt.Id:X4}: {ex}");
+                        }
+                        if (SoakMinutes > 0)
+                        {
+                            double ms = Stopwatch.GetElapsedTime(t0).TotalMilliseconds;
+                            if (ms > 4)
+                                Log.Info($"[lento] pacote 0x{pkt.Id:X4}: {ms:0.0} ms {a()}");
+                        }
+                    }
+                    else if (ihu.Add(pkt.Id))
+                    {
+                        Log.Info($"[map] pacote sem tratamento 0x{pkt.Id:X4} ({pkt.Data.Length} bytes)");
+                    }
+                }
+                Prof.End("w.pacotes", tPacotes);
+                if (GameClient.Instance.Map != map) return;
+                if (!map.Connected)
+                {
+                    K(map.CloseReason ?? "Conexao com o servidor de mapa perdida.");
+                    return;
+                }
+                ieq += delta;
+                if (ieq > (RelogioServidor.Amostras < 6 ? 1 : 10))
+                {
+                    ieq = 0;
+                    RelogioServidor.Enviou();
+                    map.Send(new PacketWriter(0x0360, 6).U32((uint)Time.GetTicksMsec()), false);
+                }
+                if (delta > 5)
+                {
+                    map.ZerarVigia();
+                }
+                else if (map.SegundosSemReceber > 60)
+                {
+                    map.Close("Sem resposta do servidor por 60 segundos. Conexao encerrada.");
+                    K(map.CloseReason);
+                    return;
+                }
+            }
+            d(delta);
+            E(delta);
+            if (ien != null && iek != null)
+            {
+                iem.Target = iek.RoToGlobal(ien.Position);
+                if (ipo != null && GodotObject.IsInstanceValid(ipo))
+                    ipo.Apontar(ien.ServerDir, GetProcessDeltaTime());
+                long tPlacas = Prof.Begin();
+                J(delta);
+                j(delta);
+                k(delta);
+                Prof.End("w.placas", tPlacas);
+                long tPerseguir = Prof.Begin();
+                K(delta);
+                L(delta);
+                Prof.End("w.perseguir", tPerseguir);
+                e(delta);
+                c(delta);
+                N(delta);
+                if (TestSkill > 0 && (iew -= delta) <= 0) Bi();
+                H();
+                if (iov.Count > 0) BL();
+                Bk();
+                Bc();
+
+                if (AutoTalk && TestTalkMapa != null && !(Session.MapName ?? "").StartsWith(TestTalkMapa))
+                    iez = 6;
+                if (AutoTalk && (iez -= delta) <= 0)
+                {
+                    AutoTalk = false;
+                    if (TestNpcNome2 != null)
+                    {
+                        var segundo = new amh { jko = this, jkn = TestNpcNome2, a = TestTalkMapa2 };
+                        TestNpcNome2 = null;
+                        GetTree().CreateTimer(4).Timeout += segundo.A;
+                    }
+                    // NPC mais perto (com o nome pedido, se houver)
+                    Entity alvo = null;
+                    foreach (Entity npc in iej.Values)
+                    {
+                        if (npc.Kind is not (EntityKind.Npc or EntityKind.NpcEvent)) continue;
+                        if (!(npc.Sprite != null && npc.Sprite.HasBody) && DisplayServer.GetName() != "headless") continue;
+                        if (TestNpcNome != null && !(npc.Name ?? "").Contains(TestNpcNome, StringComparison.OrdinalIgnoreCase)) continue;
+                        float dist = Mathf.Abs(npc.CellX - ien.CellX) + Mathf.Abs(npc.CellY - ien.CellY);
+                        if (alvo == null || dist < Mathf.Abs(alvo.CellX - ien.CellX) + Mathf.Abs(alvo.CellY - ien.CellY))
+                            alvo = npc;
+                    }
+                    if (alvo != null)
+                    {
+                        GameClient.Instance.Map.Send(new PacketWriter(0x0090, 7).U32(alvo.Id).U8(1), false);
+                    }
+                    else if (TestNpcNome != null && TestTalkMapa != null)
+                    {
+                        iez = 3;
+                        AutoTalk = true;
+                    }
+                    if (alvo != null && TestFechaLoja)
+                    {
+                        var loja = new ami { jkp = alvo.Id };
+                        if (TestSemAvisoDeLoja)
+                            ieo.Shop.SendNpcShopClose = null;
+                        GetTree().CreateTimer(1.5).Timeout += loja.A;
+                        GetTree().CreateTimer(3).Timeout += CN;
+                        GetTree().CreateTimer(5).Timeout += loja.a;
+                        GetTree().CreateTimer(7).Timeout += Cn;
+                    }
+                }
+
+                // Marcadores do minimapa: servicos da cidade com icone, demais NPCs como ponto
+                ifa.Clear();
+                ifb.Clear();
+                foreach (Entity npc in iej.Values)
+                {
+                    if (npc.Kind is not (EntityKind.Npc or EntityKind.NpcEvent) || npc.Sprite == null || !npc.Sprite.HasBody) continue;
+                    string icone = ServicosDaCidade.Icone(npc.Name);
+                    if (icone != null)
+                        ifb.Add((new Vector2(npc.CellX, npc.CellY), icone, Enc.ToDisplay(npc.Name ?? "").Split('#')[0]));
+                    else
+                        ifa.Add(new Vector2(npc.CellX, npc.CellY));
+                }
+                long tMinimapa = Prof.Begin();
+                ieo.UpdateMinimap(new Vector2(ien.CellX, ien.CellY), ien.ServerDir, ifa, BE());
+                ieo.SetMinimapServicos(ifb);
+                ieo.SetMinimapGuilda(aI());
+                Prof.End("w.minimapa", tMinimapa);
+                if (Party.Members.TryGetValue(Session.AccountId, out PartyMember eu))
+                {
+                    eu.Hp = ieo.Hp;
+                    eu.MaxHp = ieo.MaxHp;
+                    eu.Dead = ien.IsDead;
+                }
+                long tAlvo = Prof.Begin();
+                Bj();
+                aH();
+                Prof.End("w.alvo", tAlvo);
+                C(delta);
+                D(delta);
+                if (iek != null && iek.AguaPorZona && ien != null)
+                {
+                    iek.AguaDaCelula((int)ien.CellX, (int)ien.CellY);
+                    iey.WaterY = iek.WaterY;
+                }
+                ifh?.Atualizar(delta, ien?.GlobalPosition.Y, iek?.WaterY);
+                AtualizarLuzes(delta);
+                l(delta);
+                n(delta);
+                H(delta);
+                W();
+                if (ien != null && iek != null)
+                    ifi.Atualizar(delta, new Vector2(ien.CellX, ien.CellY), iek.Root);
+                long tSoak = Prof.Begin();
+                B(delta);
+                Prof.End("w.soak", tSoak);
+                b(delta);
+
+                long tMouse = Prof.Begin();
+                Vector2 mouse = GetViewport().GetMousePosition();
+                Entity hover = A(mouse);
+                Prof.End("w.mouse", tMouse);
+                if (hover != iet)
+                {
+                    iet?.SetHover(false);
+                    iet = hover;
+                    iet?.SetHover(true);
+                }
+                d(inw != 0 ? hover : null);
+                bool sobreJogador = hover == null && d(mouse) != null;
+                if (sobreJogador != igl)
+                {
+                    igl = sobreJogador;
+                    ien.SetHover(sobreJogador);
+                }
+                GameCursor.Current = CursorPara(mouse, hover);
+                AtualizarSelecaoDoChao(mouse, hover);
+                A(hover == null && !sobreJogador && GetViewport().GuiGetHoveredControl() == null ? a(mouse) : null);
+
+                long tAndar = Prof.Begin();
+                AndarSozinho(delta);
+                F();
+                ae();
+                AtualizarFolego(delta);
+                I(delta);
+                Prof.End("w.andar", tAndar);
+                ieo.ShowDeath(ien.IsDead);
+            }
+        }
+        finally
+        {
+            Prof.End("world", tWorld);
+        }
+    }
+
+    // Voando (e liberado para andar) vale qualquer celula dentro do mapa
+    private bool PodeAndar(int cellX, int cellY)
+    {
+        if (Time.GetTicksMsec() >= ihn && ien != null && ien.Voa)
+            return iek.Gat.InBounds(cellX, cellY);
+        return iek.Gat.IsWalkable(cellX, cellY);
+    }
+
+    // Caminhar sozinho (/andarat): calcula a trilha ate o destino fora da thread principal.
+    private void CaminharAte(Vector2I destino)
+    {
+        var pedido = new amj { jku = this };
+        if (iek == null || ien == null || ien.IsDead) return;
+        pedido.jkq = iek.Gat;
+        if (!PodeAndar(destino.X, destino.Y))
+        {
+            // Celula bloqueada: procura uma livre em volta (ate 6 celulas)
+            bool achou = false;
+            for (int r = 1; r <= 6 && !achou; r++)
+            {
+                for (int dy = -r; dy <= r && !achou; dy++)
+                {
+                    for (int dx = -r; dx <= r && !achou; dx++)
+                    {
+                        if (PodeAndar(destino.X + dx, destino.Y + dy))
+                        {
+                            destino = new Vector2I(destino.X + dx, destino.Y + dy);
+                            achou = true;
+                        }
+                    }
+                }
+            }
+            if (!achou) return;
+        }
+        pedido.jkr = Mathf.RoundToInt(ien.CellX);
+        pedido.a = Mathf.RoundToInt(ien.CellY);
+        ieo.SetWalkTarget(new Vector2(destino.X, destino.Y));
+        pedido.B = ++iho;
+        pedido.jks = destino;
+        pedido.jkt = ien.Voa;
+        Task.Run<List<Vector2I>>(pedido.A).ContinueWith(pedido.A);
+    }
+
+    private void TrilhaCalculada(Task<List<Vector2I>> tarefa, int pedido, Vector2I destino)
+    {
+        // Resposta de um pedido antigo ou cena ja fechada: descarta
+        if (pedido != iho || !GodotObject.IsInstanceValid(this) || ien == null) return;
+        List<Vector2I> trilha = tarefa.IsCompletedSuccessfully ? tarefa.Result : null;
+        if (trilha == null || trilha.Count == 0)
+        {
+            ieo.SetWalkTarget(null);
+            ieo.AddChat("Nao ha caminho ate esse ponto.", new Color(1f, 0.7f, 0.4f), ChatKind.System);
+            return;
+        }
+        ihi = trilha;
+        ihj = destino;
+        ihk = 0;
+        ihl = 0;
+    }
+
+    private void PararCaminharSozinho()
+    {
+        iho++;
+        ihi = null;
+        ins = 0;
+        ieo.SetWalkTarget(null);
+    }
+
+    private void AtualizarFolego(double delta)
+    {
+        Folego.Prever((float)delta);
+        bool digitando = ieo.IsTyping || iep.IsBlocking;
+        if (!digitando)
+        {
+            Control foco = GetViewport().GuiGetFocusOwner();
+            digitando = foco is LineEdit || foco is TextEdit || foco is SpinBox;
+        }
+        bool andando = ien != null && ien.IsWalking;
+        Folego.PedirCorrida(!digitando && !ien.IsDead && andando && !GestoDeCamera()
+            && (Input.IsKeyPressed(Key.Shift) || ControlesToque.PedindoCorrida || TestCorrer));
+        if (Log.Diag && Folego.Ativo && (ihp -= delta) <= 0)
+        {
+            ihp = 0.5;
+            Log.Info($"[folego] {Folego.Atual:0} / {Folego.Maximo} (bloq {Folego.Bloqueado:0}) "
+                + $"exaustao {Folego.Exaustao:0} nivel {Folego.Nivel} {(Folego.Correndo ? "CORRENDO" : "andando")}{(Folego.Forcada ? " FORCADA" : "")}{(Folego.Cansado ? " CANSADO" : "")}{(Folego.Travado ? " TRAVADO" : "")} "
+                + $"vel={ien?.Speed:0} aspd={CharStats.Aspd}");
+        }
+    }
+
+    private static bool GestoDeCamera() => CameraRig.GestoDeCamera;
+
+    private void AndarSozinho(double delta)
+    {
+        if (ihi == null || ien == null) return;
+        if (ien.IsDead || iep.IsBlocking)
+        {
+            if (Log.Diag)
+                Log.Info($"[diag] andar sozinho: parou (morto={ien.IsDead} dialogo={iep.IsBlocking})");
+            PararCaminharSozinho();
+            return;
+        }
+        ihk -= delta;
+        if (ihk > 0) return;
+        ihk = ien.IsWalking ? 0.9 : 0.15;
+        var aqui = new Vector2I(Mathf.RoundToInt(ien.CellX), Mathf.RoundToInt(ien.CellY));
+        if (Mathf.Abs(aqui.X - ihj.X) <= 1 && Mathf.Abs(aqui.Y - ihj.Y) <= 1)
+        {
+            PararCaminharSozinho();
+            return;
+        }
+        // Ponto da trilha mais perto de onde o jogador esta
+        int indice = 0;
+        int menor = int.MaxValue;
+        for (int i = 0; i < ihi.Count; i++)
+        {
+            int dist = Math.Abs(ihi[i].X - aqui.X) + Math.Abs(ihi[i].Y - aqui.Y);
+            if (dist < menor)
+            {
+                menor = dist;
+                indice = i;
+            }
+        }
+        if (aqui == ihm) ihl++;
+        else ihl = 0;
+        ihm = aqui;
+        if (ien.IsWalking) ihl = 0;
+        if (ihl > 6 || menor > 6)
+        {
+            // Parado ou fora da trilha: pede o caminho de novo
+            Vector2I destino = ihj;
+            PararCaminharSozinho();
+            if (ihl <= 12)
+                CaminharAte(destino);
+            return;
+        }
+        Vector2I proximo = ihi[Math.Min(indice + 12, ihi.Count - 1)];
+        if (Time.GetTicksMsec() < ihn)
+        {
+            if (Log.Diag)
+                Log.Info("[diag] andar sozinho: esperando (_semAndarAte)");
+            return;
+        }
+        if (Log.Diag)
+            Log.Info($"[diag] andar sozinho: pede ({proximo.X},{proximo.Y}) de ({aqui.X},{aqui.Y}) andando={ien.IsWalking} parado_ha={ihl}");
+        A(proximo.X, proximo.Y);
+    }
+
+    // Quadrado do chao sob o cursor
+    private void AtualizarSelecaoDoChao(Vector2 mouse, Entity hover)
+    {
+        if (iek == null || iem?.Camera == null) return;
+        if (ihq == null || !GodotObject.IsInstanceValid(ihq) || ihq.GetParent() != iek.Root)
+        {
+            // Marcador fora do mapa atual: recria
+            if (ihq != null && GodotObject.IsInstanceValid(ihq))
+                ihq.QueueFree();
+            ihq = new Render.MarcadorDeCelula();
+            iek.Root.AddChild(ihq);
+        }
+        Vector2I? celula = null;
+        Camera3D cam = iem.Camera;
+        if (hover == null && !igl && GetViewport().GuiGetHoveredControl() == null
+            && !Input.IsMouseButtonPressed(MouseButton.Right)
+            && iek.PickCell(cam.ProjectRayOrigin(mouse), cam.ProjectRayNormal(mouse), out Vector2I cel)
+            && PodeAndar(cel.X, cel.Y))
+        {
+            celula = cel;
+        }
+        if (SemCursorNoChao)
+            celula = null;
+        ihq.Mostrar(iek, celula);
+    }
+
+    private static bool EquipouItemEspecial()
+    {
+        foreach (InvItem item in Inventory.Items.Values)
+        {
+            if (item.IsEquipped && item.ItemId >= 39083 && item.ItemId <= 39085)
+                return true;
+        }
+        return false;
+    }
+
+    // Portal (NPC de visual 45) perto da celula: a celula livre dele ou a mais perto em volta
+    private Vector2I? PortalPerto(Vector2I celula)
+    {
+        foreach (Entity npc in iej.Values)
+        {
+            if (npc.Kind is not (EntityKind.Npc or EntityKind.NpcEvent) || npc.Job != 45) continue;
+            if (Mathf.Abs(npc.CellX - celula.X) > 1.5f || Mathf.Abs(npc.CellY - celula.Y) > 1.5f) continue;
+            if (MapPortals.IsSeamless(Session.MapName, npc.CellX, npc.CellY)) continue;
+            var portal = new Vector2I(Mathf.RoundToInt(npc.CellX), Mathf.RoundToInt(npc.CellY));
+            if (PodeAndar(portal.X, portal.Y))
+                return portal;
+            Vector2I? melhor = null;
+            int menor = int.MaxValue;
+            for (int dx = -2; dx <= 2; dx++)
+            {
+                for (int dy = -2; dy <= 2; dy++)
+                {
+                    if (PodeAndar(portal.X + dx, portal.Y + dy) && dx * dx + dy * dy < menor)
+                    {
+                        menor = dx * dx + dy * dy;
+                        melhor = new Vector2I(portal.X + dx, portal.Y + dy);
+                    }
+                }
+            }
+            return melhor;
+        }
+        return null;
+    }
+
+    private GameCursor.Kind CursorPara(Vector2 mouse, Entity hover)
+    {
+        if (GetViewport().GuiGetHoveredControl() != null) return GameCursor.Kind.Default;
+        if (Input.IsMouseButtonPressed(MouseButton.Right)) return GameCursor.Kind.Rotate;
+        if (inw != 0) return GameCursor.Kind.Target;
+        if (hover != null)
+        {
+            if (hover.Kind is EntityKind.Npc or EntityKind.NpcEvent) return GameCursor.Kind.Talk;
+            if (hover.Kind == EntityKind.Monster && !hover.IsDead) return GameCursor.Kind.Attack;
+            if (C(hover)) return GameCursor.Kind.Attack;
+        }
+        if (a(mouse) != null) return GameCursor.Kind.Pick;
+        Camera3D cam = iem.Camera;
+        if (iek != null && iek.PickCell(cam.ProjectRayOrigin(mouse), cam.ProjectRayNormal(mouse), out Vector2I celula))
+        {
+            foreach (Entity npc in iej.Values)
+            {
+                if (npc.Kind is EntityKind.Npc or EntityKind.NpcEvent && npc.Job == 45
+                    && Mathf.Abs(npc.CellX - celula.X) <= 1.5f && Mathf.Abs(npc.CellY - celula.Y) <= 1.5f
+                    && !MapPortals.IsSeamless(Session.MapName, npc.CellX, npc.CellY))
+                    return GameCursor.Kind.Warp;
+            }
+        }
+        return GameCursor.Kind.Default;
+    }
+
+    // /hora: mostra, trava ou solta a hora do ciclo dia/noite
+    private void ComandoHora(string arg)
+    {
+        var cor = new Color(0.72f, 0.82f, 1f);
+        if (arg is "auto" or "solta" or "")
+        {
+            if (arg != "")
+                CicloDia.Fixa = -1f;
+            ieo.AddChat($"Hora do jogo: {CicloDia.HoraTexto} ({CicloDia.Periodo})" + (CicloDia.Fixa >= 0f ? " — travada" : ""), cor, ChatKind.System);
+            if (arg == "")
+                ieo.AddChat("Uso: /hora 0-23 para travar, /hora auto para soltar.", cor, ChatKind.System);
+            iek?.ApplyLight();
+            return;
+        }
+        if (float.TryParse(arg.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float hora) && hora >= 0f && hora < 24f)
+        {
+            CicloDia.Fixa = hora;
+            iek?.ApplyLight();
+            ieo.AddChat($"Hora travada em {CicloDia.HoraTexto} ({CicloDia.Periodo}).", cor, ChatKind.System);
+            return;
+        }
+        ieo.AddChat("Hora invalida. Use /hora 0-23 ou /hora auto.", new Color(1f, 0.5f, 0.5f), ChatKind.System);
+    }
+
+    private void AtualizarLuzes(double delta)
+    {
+        if ((ihs -= delta) > 0) return;
+        ihs = 0.25;
+        if (iek == null) return;
+        iek.ApplyLight();
+        float noite = !GraphicsSettings.LuzesDoMapa ? 0f
+            : !iek.TemDiaNoite ? 0.16f
+            : GraphicsSettings.CicloDiaNoite ? (1f - CicloDia.Dia) * 0.9f : 0f;
+        Vector3 pos = ien != null ? new Vector3(ien.CellX, 0f, ien.CellY) : Vector3.Zero;
+        Luzes.Atualizar(iek.Root, pos, noite);
+        if (Log.Diag && iht-- <= 0)
+        {
+            iht = 40;
+            Log.Info($"[diag] jogador em {pos}");
+        }
+    }
+
+    public override void _ExitTree()
+    {
+        // Guarda a posicao das janelas
+        UI.PosicaoDasJanelas.GuardarAbertas((ieo as Node)?.GetNodeOrNull("HudRoot"));
+        if (SalvarChatSozinho && ieo != null) SalvarTestChat(true);
+
+        G((string)null);
+        // Sai do mapa: para os efeitos por tela e solta o cursor do sistema operacional
+        RenderingServer.GlobalShaderParameterSet(Core.SN.De("cam_fade"), (Variant)0.0f);
+        RenderingServer.GlobalShaderParameterSet(Core.SN.De("ciclo_luz"), (Variant)Vector3.One);
+        MapView.TintoDeStatus = Vector3.One;
+        Render.GraphicsManager.SemCorAlvo = 0f;
+        World.Ceu.Mostrar = false;
+        Bl();
+        GameCursor.Current = GameCursor.Kind.Default;
+        Guild.Changed -= AtualizarGuildaNoJogador;
+        Party.Changed -= AtualizarGuildaNoJogador;
+    }
+
+    // Quem ja esta logado quando entra na guilda / cria um grupo nao recebe um pacote com o
+    // nome: o personagem de mapa nasceu sem ele.
+    private void AtualizarGuildaNoJogador()
+    {
+        if (ien == null || !GodotObject.IsInstanceValid(ien)) return;
+        ien.PartyName = Party.InParty ? Party.Name : "";
+        ien.GuildId = Guild.Id;
+        ien.GuildName = Guild.InGuild ? Guild.Name : "";
+        GuildMember mim = Session.Current != null && Guild.Members.TryGetValue(Session.Current.CharId, out var m) ? m : null;
+        ien.GuildPosition = mim != null ? Guild.PositionName(mim.Position)
+            : Guild.IsMaster ? Guild.PositionName(0) : "";
+        ien.UpdateName();   // aplica o nome com a guilda
+    }
+}

@@ -1,0 +1,691 @@
+using System;
+using System.Collections.Generic;
+using Godot;
+using MoonSharp.Interpreter;
+using EvneVik.Core;
+using EvneVik.Data;
+using EvneVik.Effects;
+using EvneVik.Net;
+using EvneVik.UI;
+using EvneVik.World;
+
+namespace EvneVik.Game;
+
+public partial class WorldScene : Node
+{
+    private void RegisterGuildHandlers()
+    {
+        Guild.Clear();
+        iei[759] = ajd.isk.g;
+        iei[2939] = ajd.isk.H;
+        iei[2941] = ajd.isk.h;
+        iei[358] = ajd.isk.I;
+        iei[352] = ajd.isk.i;
+        Guild.RenamePosition = ajd.isk.A;
+        Guild.SetMemberPosition = ajd.isk.A;
+        iei[334] = ajd.isk.J;
+        iei[332] = ajd.isk.j;
+        iei[354] = ajd.isk.K;
+        iei[2855] = ajd.isk.k;
+        iei[2861] = ajd.isk.L;
+        iei[2862] = HZ;
+        Guild.PedirCastelo = ajd.isk.g;
+        Guild.IrAoCastelo = ajd.isk.H;
+        iei[372] = ajd.isk.l;
+        iei[342] = ajd.isk.M;
+        iei[2813] = ajd.isk.m;
+        iei[491] = ajd.isk.N;
+        ushort[] opcodes = new ushort[6] { 2782, 2715, 2459, 713, 2957, 316 };
+        foreach (ushort key in opcodes)
+        {
+            iei.TryAdd(key, ajd.isk.n);
+        }
+        iei[2764] = ajd.isk.O;
+        iei[2887] = ajd.isk.o;
+        iei[367] = Aa;
+        iei[338] = ajd.isk.P;
+        iei[498] = Ab;
+        iei[2691] = Ac;
+        iei[2690] = Ad;
+        iei[362] = ajd.isk.p;
+        iei[361] = Ae;
+        iei[359] = Af;
+        iei[383] = Ag;
+        Guild.RequestInfo = ajd.isk.m;
+        Guild.Create = ajd.isk.D;
+        Guild.InviteByName = ajd.isk.d;
+        Guild.InviteByAid = ajd.isk.a;
+        Guild.Leave = ajd.isk.E;
+        Guild.Expel = ajd.isk.A;
+        Guild.SetNotice = ajd.isk.A;
+        Guild.RequestEmblem = ajd.isk.B;
+        Guild.UploadEmblem = Ah;
+        Guild.Chat = Ai;
+    }
+
+    private void SetCompanionTarget(uint targetId)
+    {
+        ihz = EffectManager.Now + 4000.0;
+        foreach (HomunAiState state in ihx.Values)
+        {
+            state.OwnerTarget = targetId;
+        }
+    }
+
+    private void UpdateCompanionAi(double delta)
+    {
+        if (!GraphicsSettings.IaCompanheiro || ien == null || !ier)
+        {
+            return;
+        }
+        ihy += delta;
+        if (ihy < 0.4)
+        {
+            return;
+        }
+        ihy = 0.0;
+        if (Homun.Gid != 0 && Homun.Active && Homun.Alive && !SemIaHomunculo)
+        {
+            UpdateCompanion(Homun.Gid);
+        }
+        if (Mercenario.Gid != 0 && !SemIaMercenario)
+        {
+            UpdateCompanion(Mercenario.Gid);
+        }
+    }
+
+    private void UpdateCompanion(uint companionId)
+    {
+        if (!iej.TryGetValue(companionId, out var companion) || !GodotObject.IsInstanceValid(companion) || companion.IsDead)
+        {
+            return;
+        }
+        if (!ihx.TryGetValue(companionId, out var state))
+        {
+            ihx[companionId] = state = new HomunAiState();
+        }
+        double now = EffectManager.Now;
+        if (now < ihz)
+        {
+            return;
+        }
+        Entity target = null;
+        if (state.OwnerTarget != 0 && iej.TryGetValue(state.OwnerTarget, out var current) && HomunIsEnemy(current))
+        {
+            target = current;
+        }
+        else
+        {
+            state.OwnerTarget = 0u;
+        }
+        if (target == null && !ien.IsDead)
+        {
+            target = FreshEnemyAttackingOwner(now) ?? RecentEnemyFromOwner(ien.Id, now) ?? RecentEnemyFromOwner(companionId, now);
+        }
+        if (target != null)
+        {
+            bool engaged = igd.TryGetValue(target.Id, out (Entity, double) lastHit) && lastHit.Item1 == companion && now - lastHit.Item2 < 3000.0;
+            if (target.Id != state.OwnerTarget || (!engaged && now - state.LastAttackMs > 2500.0))
+            {
+                state.OwnerTarget = target.Id;
+                state.LastAttackMs = now;
+                if (IaNoChat)
+                {
+                    HomunNote(Lang.F("[IA] atacar {0}", target.Name));
+                }
+                GameClient.Instance.Map?.Send(new PacketWriter(563, 11).U32(companionId).U32(target.Id).U8(1));
+            }
+        }
+        else if (Mathf.Max(Mathf.Abs(companion.CellX - ien.CellX), Mathf.Abs(companion.CellY - ien.CellY)) > 3f && now - state.LastFollowMs > 900.0)
+        {
+            state.LastFollowMs = now;
+            if (IaNoChat)
+            {
+                HomunNote(Lang.T("[IA] voltar para perto do dono"));
+            }
+            GameClient.Instance.Map?.Send(new PacketWriter(564, 6).U32(companionId));
+        }
+    }
+
+    private bool HomunIsEnemy(Entity entity)
+    {
+        if (entity == null || !GodotObject.IsInstanceValid(entity) || entity.IsDead || entity.Kind != EntityKind.Monster)
+        {
+            return false;
+        }
+        return Mathf.Max(Mathf.Abs(entity.CellX - ien.CellX), Mathf.Abs(entity.CellY - ien.CellY)) <= 12f;
+    }
+
+    private Entity FreshEnemyAttackingOwner(double now)
+    {
+        Entity result = null;
+        double latest = 0.0;
+        foreach (var (attackerId, hit) in igd)
+        {
+            if ((object)hit.Item1 == ien && !(now - hit.Item2 > 3000.0) && !(hit.Item2 <= latest) && iej.TryGetValue(attackerId, out var attacker) && HomunIsEnemy(attacker))
+            {
+                result = attacker;
+                latest = hit.Item2;
+            }
+        }
+        return result;
+    }
+
+    private Entity RecentEnemyFromOwner(uint ownerId, double now)
+    {
+        if (!igd.TryGetValue(ownerId, out (Entity, double) hit) || !(now - hit.Item2 < 3000.0) || !GodotObject.IsInstanceValid(hit.Item1) || !HomunIsEnemy(hit.Item1))
+        {
+            return null;
+        }
+        return hit.Item1;
+    }
+
+    private void RegisterItemHandlers()
+    {
+        iei[2824] = ajd.isk.Q;
+        iei[2825] = ajd.isk.q;
+        iei[2873] = ajd.isk.R;
+        iei[2827] = ajd.isk.r;
+        iei[2312] = ajd.isk.S;
+        Inventory.Favoritar = ajd.isk.A;
+        Inventory.DesequiparTudo = ajd.isk.N;
+        iei[2990] = Bd;
+        Inventory.IdentificarComLupa = a;
+        iei[2881] = OnItemPickup;
+        iei[2042] = ajd.isk.s;
+        iei[175] = ajd.isk.T;
+        iei[456] = OnItemUsed;
+        iei[2599] = BE;
+        iei[2457] = OnEquipResult;
+        RegisterNpcShopHandlers();
+        Bq();
+        BP();
+        Bd();
+        Be();
+        Bm();
+        RegisterGuildHandlers();
+        Guild.Changed += ZE;
+        Party.Changed += ZE;
+        RA();
+        Rq();
+        BG();
+        Ac();
+        iei[2458] = OnUnequipResult;
+        iei[2781] = OnGroundItemDropped;
+        iei[2045] = Be;
+        iei[157] = OnGroundItemVisible;
+        iei[161] = BF;
+        Inventory.Use = ajd.isk.C;
+        Inventory.Equip = ajd.isk.c;
+        Inventory.Unequip = ajd.isk.D;
+        Inventory.Drop = ajd.isk.A;
+    }
+
+    private void FlushHealFloat()
+    {
+        if (iie <= 0)
+        {
+            return;
+        }
+        if (ien != null && iem?.Camera != null)
+        {
+            FloatingText.Number(Entity.NameLayer, iem.Camera, ien, "+" + iie.ToString("N0"), FloatingText.Style.Heal, Mathf.Clamp(60f / Mathf.Max(10f, iem.Distance), 0.6f, 1.6f));
+        }
+        iie = 0;
+        iif = 0.0;
+    }
+
+    private void UpdateHealFloat(double delta)
+    {
+        if (iif > 0.0 && (iif -= delta) <= 0.0)
+        {
+            FlushHealFloat();
+        }
+    }
+
+    private void TrackHpGain(int hp)
+    {
+        if (iid >= 0 && hp > iid)
+        {
+            iie += hp - iid;
+            if (iie >= Math.Max(8, ieo.MaxHp / 50))
+            {
+                FlushHealFloat();
+            }
+            else
+            {
+                iif = 0.9;
+            }
+        }
+        iid = hp;
+    }
+
+    private void UseItemById(int itemId)
+    {
+        InvItem invItem = Inventory.FindByItemId(itemId);
+        if (invItem == null)
+        {
+            ieo.AddChat(Lang.F("Voce nao tem {0}.", ItemDb.DisplayName(itemId, true)), new Color(1f, 0.5f, 0.5f, 1f), ChatKind.System);
+        }
+        else
+        {
+            InventoryWindow.Activate(invItem);
+        }
+    }
+
+    private void OnItemPickup(Packet packet)
+    {
+        InvItem invItem = Inventory.Pickup(packet.Data);
+        int reason = packet.Data[33];
+        if (invItem == null)
+        {
+            string text = reason switch
+            {
+                2 => "Peso excessivo, voce nao pode carregar mais.",
+                4 => "Voce nao pode carregar mais itens desse tipo.",
+                5 => "Limite de quantidade atingido.",
+                _ => "Nao foi possivel pegar o item."
+            };
+            ieo.AddChat(text, new Color(1f, 0.5f, 0.5f, 1f), ChatKind.System);
+            return;
+        }
+        int amount = BitConverter.ToUInt16(packet.Data, 4);
+        ieo.AddChat(Lang.F("Voce obteve {0} x{1}.", Cartas.NomeComCartas(ItemDb.DisplayName(invItem.ItemId, invItem.Identified), invItem.Cards), amount), new Color(0.55f, 1f, 0.55f, 1f), ChatKind.System);
+        ieo.ItemObtido(ItemDb.Icon(invItem.ItemId, invItem.Identified), Cartas.NomeComCartas(ItemDb.DisplayName(invItem.ItemId, invItem.Identified), invItem.Identified ? invItem.Cards : null), amount);
+    }
+
+    private void OnItemUsed(Packet packet)
+    {
+        int index = BitConverter.ToInt16(packet.Data, 2);
+        uint userId = BitConverter.ToUInt32(packet.Data, 8);
+        int amount = BitConverter.ToInt16(packet.Data, 12);
+        bool success = packet.Data[14] != 0;
+        int itemId = (int)BitConverter.ToUInt32(packet.Data, 4);
+        if (success && userId == Session.AccountId)
+        {
+            iic = Time.GetTicksMsec();
+        }
+        if (success)
+        {
+            PlayItemUseEffect(userId, itemId);
+        }
+        if (userId != Session.AccountId)
+        {
+            return;
+        }
+        if (success)
+        {
+            Inventory.SetAmount(index, amount);
+        }
+        else
+        {
+            ieo.AddChat("Nao e possivel usar este item agora.", new Color(1f, 0.5f, 0.5f, 1f), ChatKind.System);
+        }
+    }
+
+    private void PlayItemUseEffect(uint userId, int itemId)
+    {
+        int effectId = ItemUseEffectId(itemId);
+        if (effectId > 0)
+        {
+            Yt(userId, effectId);
+        }
+    }
+
+    private static int ItemUseEffectId(int itemId)
+    {
+        int result;
+        switch (itemId)
+        {
+            case 501:
+            case 507:
+            case 545:
+            case 569:
+            case 11500:
+            case 11501:
+                result = 204;
+                break;
+            case 502:
+            case 548:
+                result = 205;
+                break;
+            case 503:
+            case 508:
+            case 546:
+            case 11502:
+                result = 206;
+                break;
+            case 504:
+            case 509:
+            case 547:
+            case 11503:
+            case 11504:
+                result = 207;
+                break;
+            case 505:
+            case 510:
+            case 11505:
+                result = 208;
+                break;
+            case 506:
+            case 511:
+                result = 209;
+                break;
+            case 645:
+                result = 218;
+                break;
+            case 656:
+                result = 219;
+                break;
+            case 657:
+                result = 220;
+                break;
+            case 512:
+            case 513:
+            case 514:
+            case 515:
+            case 516:
+            case 517:
+            case 518:
+            case 519:
+            case 520:
+            case 521:
+            case 522:
+            case 523:
+            case 526:
+            case 528:
+            case 529:
+            case 530:
+            case 531:
+            case 532:
+            case 533:
+            case 534:
+            case 535:
+            case 536:
+            case 538:
+            case 539:
+            case 540:
+            case 541:
+            case 542:
+            case 543:
+            case 544:
+                result = 210;
+                break;
+            case 525:
+            case 537:
+            case 607:
+            case 608:
+            case 610:
+                result = 211;
+                break;
+            default:
+                result = 0;
+                break;
+        }
+        return result;
+    }
+
+    private void OnEquipResult(Packet packet)
+    {
+        int index = BitConverter.ToUInt16(packet.Data, 2);
+        int location = (int)BitConverter.ToUInt32(packet.Data, 4);
+        int result = packet.Data[10];
+        if (result == 0 && location != 0)
+        {
+            Inventory.SetWear(index, location);
+            if (ier)
+            {
+                SoundManager.PlayUi("se_equip_item_01", 0.6f);
+            }
+            return;
+        }
+        string text = ((result == 1) ? "Voce nao tem nivel suficiente para equipar." : "Nao foi possivel equipar este item.");
+        ieo.AddChat(text, new Color(1f, 0.5f, 0.5f, 1f), ChatKind.System);
+    }
+
+    private void OnUnequipResult(Packet packet)
+    {
+        int index = BitConverter.ToUInt16(packet.Data, 2);
+        if (packet.Data[8] == 0)
+        {
+            Inventory.SetWear(index, 0);
+        }
+        else if (BitConverter.ToUInt32(packet.Data, 4) == 0 && Inventory.Items.TryGetValue(index, out var item) && item.Type == 10 && item.IsEquipped)
+        {
+            Inventory.SetWear(index, 0);
+        }
+    }
+
+    private void OnGroundItemDropped(Packet packet)
+    {
+        byte[] data = packet.Data;
+        SpawnGroundItem(BitConverter.ToUInt32(data, 2), (int)BitConverter.ToUInt32(data, 6), data[12] != 0, BitConverter.ToInt16(data, 13), BitConverter.ToInt16(data, 15), data[17], data[18], BitConverter.ToInt16(data, 19), true);
+    }
+
+    private void OnGroundItemVisible(Packet packet)
+    {
+        byte[] data = packet.Data;
+        SpawnGroundItem(BitConverter.ToUInt32(data, 2), (int)BitConverter.ToUInt32(data, 6), data[10] != 0, BitConverter.ToUInt16(data, 11), BitConverter.ToUInt16(data, 13), data[17], data[18], BitConverter.ToUInt16(data, 15), false);
+    }
+
+    private void SpawnGroundItem(uint id, int itemId, bool identified, int cellX, int cellY, int subX, int subY, int amount, bool animate)
+    {
+        if (iek == null)
+        {
+            return;
+        }
+        RemoveGroundItem(id);
+        if (iib == null)
+        {
+            iib = GD.Load<Shader>("res://shaders/sprite.gdshader");
+        }
+        Texture2D texture2D = ItemDb.Icon(itemId, identified);
+        Node3D node3D = new Node3D();
+        MeshInstance3D meshInstance3D = new MeshInstance3D
+        {
+            Mesh = new QuadMesh
+            {
+                Size = Vector2.One
+            },
+            MaterialOverride = new ShaderMaterial
+            {
+                Shader = iib
+            },
+            CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
+            CustomAabb = new Aabb(new Vector3(-2f, -2f, -2f), new Vector3(4f, 4f, 4f))
+        };
+        ShaderMaterial material = (ShaderMaterial)meshInstance3D.MaterialOverride;
+        if (texture2D != null)
+        {
+            material.SetShaderParameter(SN.De("tex"), texture2D);
+        }
+        material.SetShaderParameter(SN.De("size_px"), new Vector2(24f, 24f));
+        material.SetShaderParameter(SN.De("offset_px"), new Vector2(0f, -12f));
+        material.SetShaderParameter(SN.De("depth_bias"), 0.3f);
+        node3D.AddChild(meshInstance3D);
+        iek.Root.AddChild(node3D);
+        float x = (float)cellX + (float)(subX - 6) / 12f;
+        float y = (float)cellY + (float)(subY - 6) / 12f;
+        Vector3 vector = iek.RoPosition(x, y);
+        node3D.Position = vector;
+        if (animate)
+        {
+            node3D.Position = vector + new Vector3(0f, -2.5f, 0f);
+            node3D.CreateTween().TweenProperty(node3D, "position", vector, 0.45).SetTrans(Tween.TransitionType.Bounce).SetEase(Tween.EaseType.Out);
+        }
+        iia[id] = new GroundItemView
+        {
+            Id = id,
+            ItemId = itemId,
+            X = cellX,
+            Y = cellY,
+            Amount = amount,
+            Identified = identified,
+            Node = node3D
+        };
+    }
+
+    private void RemoveGroundItem(uint id)
+    {
+        if (!iia.Remove(id, out var item))
+        {
+            return;
+        }
+        if (item == iih)
+        {
+            HoverGroundItem(null);
+        }
+        if (GodotObject.IsInstanceValid(item.Node))
+        {
+            item.Node.QueueFree();
+        }
+    }
+
+    private void ClearGroundItems()
+    {
+        foreach (GroundItemView item in iia.Values)
+        {
+            if (GodotObject.IsInstanceValid(item.Node))
+            {
+                item.Node.QueueFree();
+            }
+        }
+        iia.Clear();
+        HoverGroundItem(null);
+    }
+
+    private void HoverGroundItem(GroundItemView item)
+    {
+        if (item == null)
+        {
+            if (iih != null)
+            {
+                iih = null;
+                if (GodotObject.IsInstanceValid(iig))
+                {
+                    iig.Visible = false;
+                }
+            }
+            return;
+        }
+        if (!GodotObject.IsInstanceValid(iig))
+        {
+            iig = new Label
+            {
+                MouseFilter = Control.MouseFilterEnum.Ignore,
+                ZIndex = 50
+            };
+            iig.AddThemeFontOverride("font", HudStyle.Bold);
+            iig.AddThemeFontSizeOverride("font_size", 12);
+            iig.AddThemeColorOverride("font_color", Colors.White);
+            iig.AddThemeStyleboxOverride("normal", UiTheme.Flat(new Color(0f, 0f, 0f, 0.72f), new Color(0f, 0f, 0f, 0f), 0, 3));
+            Entity.NameLayer?.AddChild(iig);
+        }
+        if (item != iih)
+        {
+            iih = item;
+            iig.Text = " " + Lang.F("{0}: {1} un.", ItemDb.DisplayName(item.ItemId, item.Identified), item.Amount) + " ";
+            iig.ResetSize();
+        }
+        Vector2 vector = iem.Camera.UnprojectPosition(item.Node.GlobalPosition);
+        iig.Position = new Vector2(vector.X - iig.Size.X / 2f, vector.Y - 44f - iig.Size.Y);
+        iig.Visible = true;
+    }
+
+    private GroundItemView GroundItemAt(Vector2 screenPos)
+    {
+        Camera3D camera = iem.Camera;
+        GroundItemView result = null;
+        float bestDistance = (SemImaItem ? 10 : 22);
+        foreach (GroundItemView item in iia.Values)
+        {
+            if (GodotObject.IsInstanceValid(item.Node) && !camera.IsPositionBehind(item.Node.GlobalPosition))
+            {
+                Vector2 point = camera.UnprojectPosition(item.Node.GlobalPosition) + new Vector2(0f, -12f);
+                float distance = point.DistanceTo(screenPos);
+                if (distance < bestDistance)
+                {
+                    bestDistance = distance;
+                    result = item;
+                }
+            }
+        }
+        return result;
+    }
+
+    private bool TryPickGroundItem(Vector2 screenPos)
+    {
+        GroundItemView groundItemView = GroundItemAt(screenPos);
+        if (groundItemView == null)
+        {
+            iii = 0u;
+            return false;
+        }
+        if (ien == null)
+        {
+            return true;
+        }
+        if (InPickupRange(groundItemView))
+        {
+            iii = 0u;
+            GameClient.Instance.Map?.Send(new PacketWriter(866, 6).U32(groundItemView.Id));
+        }
+        else
+        {
+            iii = groundItemView.Id;
+            iij = Time.GetTicksMsec() / 1000.0 + 12.0;
+            GotoCell(new Vector2I(groundItemView.X, groundItemView.Y));
+        }
+        return true;
+    }
+
+    private bool InPickupRange(GroundItemView item)
+    {
+        if (Mathf.Abs(Mathf.RoundToInt(ien.CellX) - item.X) <= 1)
+        {
+            return Mathf.Abs(Mathf.RoundToInt(ien.CellY) - item.Y) <= 1;
+        }
+        return false;
+    }
+
+    private void UpdatePendingPickup()
+    {
+        if (iii == 0 || ien == null)
+        {
+            return;
+        }
+        if (!iia.TryGetValue(iii, out var item) || ien.IsDead || (double)Time.GetTicksMsec() / 1000.0 > iij)
+        {
+            iii = 0u;
+        }
+        else if (InPickupRange(item))
+        {
+            iii = 0u;
+            GameClient.Instance.Map?.Send(new PacketWriter(866, 6).U32(item.Id));
+        }
+    }
+
+    private void RegisterNpcShopHandlers()
+    {
+        OpcaoNpc npc = new OpcaoNpc(this, ieo.Shop);
+        ieo.Shop.NomeDoNpc = npc.Mm;
+        iei[196] = npc.A;
+        iei[2935] = npc.a;
+        iei[2936] = npc.B;
+        iei[2937] = npc.b;
+        ieo.Shop.SendBarter = ajd.isk.A;
+        ieo.Shop.SendBarterClose = ajd.isk.D;
+        iei[199] = npc.C;
+        iei[202] = npc.c;
+        iei[203] = npc.D;
+        ieo.Shop.SendNpcShopClose = ajd.isk.n;
+        ieo.Shop.SendDealType = ajd.isk.A;
+        ieo.Shop.SendBuy = ajd.isk.A;
+        ieo.Shop.SendSell = ajd.isk.a;
+    }
+
+    private void RegisterExtraHandlers()
+    {
+        iei[314] = Bf;
+    }
+}

@@ -1,0 +1,900 @@
+using Godot;
+using EvneVik.Core;
+using EvneVik.Data;
+using EvneVik.Effects;
+using EvneVik.Net;
+using EvneVik.UI;
+using EvneVik.World;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace EvneVik.Game;
+
+public partial class WorldScene : Node
+{
+    private void RegistrarPacotesDiversos()
+    {
+        this.iei[(ushort)2068] = new Action<Packet>(Cd);
+        this.iei[(ushort)2070] = new Action<Packet>(CE);
+        this.iei[(ushort)2072] = new Action<Packet>(Ce);
+        this.iei[(ushort)2084] = new Action<Packet>(CF);
+        this.iei.TryAdd((ushort)2076, new Action<Packet>(Cf));
+        this.iei.TryAdd((ushort)2532, new Action<Packet>(CG));
+    }
+    private void ProcessarHudExtra(double delta)
+    {
+        if (this.ike != null)
+        {
+            this.ike.Visible = this.ier && !this.ifs && !Classico.Ligado;
+        }
+        if (this.ijs != null)
+        {
+            this.ijs.Visible = false;
+        }
+        if ((TestRoleta || TestColecao) && this.ier && this.ikc >= 0.0)
+        {
+            double tempo = this.ikc + delta;
+            this.ikc = tempo;
+            if (tempo > 9.0)
+            {
+                this.ikc = -1.0;
+                if (TestColecao)
+                {
+                    this.aK();
+                    base.GetTree().CreateTimer(3.0, true, false, false).Timeout += new Action(this.CV);
+                    base.GetTree().CreateTimer(5.0, true, false, false).Timeout += new Action(this.Cv);
+                }
+                else
+                {
+                    Log.Info(string.Format("[roleta] teste: antes, andando de ({0},{1})", this.ien.CellX, this.ien.CellY));
+                    GameClient.Instance.Map?.Send(new PacketWriter(863, 5).Pos((int)this.ien.CellX + 4, (int)this.ien.CellY, 0), false);
+                    base.GetTree().CreateTimer(4.0, true, false, false).Timeout += new Action(this.CW);
+                }
+            }
+        }
+        this.aW();
+        ValueTuple<int, bool>? pendente = this.ikq;
+        if (pendente != null && this.ier && !this.ifs && !this.ifn && this.ien != null && !this.ieo.Carregando)
+        {
+            (int valor, bool marcado) = pendente.GetValueOrDefault();
+            this.ikj += delta;
+            if (this.ikj >= 1.5)
+            {
+                this.ikq = null;
+                this.ikj = 0.0;
+                if (!WorldScene.TestSemLogueGanhe)
+                {
+                    LogueGanheWindow.Mostrar((Control)this.ieo.GetChild(0, false), valor, marcado);
+                }
+            }
+        }
+        else
+        {
+            this.ikj = 0.0;
+        }
+        this.i(delta);
+        double restante = this.iko - delta;
+        this.iko = restante;
+        if (restante > 0.0)
+        {
+            return;
+        }
+        this.iko = 0.5;
+        string texto = "";
+        if (this.ikn != null)
+        {
+            texto = this.ikn;
+        }
+        if (texto.Length == 0)
+        {
+            if (this.ikk != null)
+            {
+                this.ikk.Visible = false;
+            }
+            return;
+        }
+        if (this.ikk == null || !Godot.GodotObject.IsInstanceValid(this.ikk))
+        {
+            this.ikk = new Label
+            {
+                HorizontalAlignment = HorizontalAlignment.Right,
+                MouseFilter = Control.MouseFilterEnum.Ignore,
+                AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled
+            };
+            this.ikk.AddThemeFontOverride("font", HudStyle.Bold);
+            this.ikk.AddThemeFontSizeOverride("font_size", 13);
+            this.ikk.AddThemeConstantOverride("outline_size", 5);
+            this.ikk.AddThemeColorOverride("font_outline_color", new Color(0f, 0f, 0f, 0.9f));
+            this.ikk.AddThemeColorOverride("font_color", new Color(1f, 0.92f, 0.55f, 1f));
+            this.ikk.SetAnchorsPreset(Control.LayoutPreset.TopRight, false);
+            this.ikk.OffsetLeft = -330f;
+            this.ikk.OffsetRight = -14f;
+            this.ikk.OffsetTop = 352f;
+            this.ikk.OffsetBottom = 432f;
+            this.ieo.GetChild(0, false).AddChild(this.ikk, false, Node.InternalMode.Disabled);
+        }
+        this.ikk.Visible = true;
+        this.ikk.Text = texto;
+    }
+	private MemorialWindow ObterMemorial()
+	{
+		if (this.ikp == null || !Godot.GodotObject.IsInstanceValid(this.ikp))
+		{
+			return this.ikp = MemorialWindow.Criar((Control)this.ieo.GetChild(0, false));
+		}
+		return this.ikp;
+	}
+	private void RegistrarPacotesDeCampo()
+	{
+		WorldScene.anu handlers = new WorldScene.anu();
+		handlers.jnb = this;
+		this.iei[(ushort)717] = new Action<Packet>(handlers.A);
+		Action<Packet> anterior;
+		handlers.jnc = this.iei.TryGetValue((ushort)718, out anterior) ? anterior : null;
+		this.iei[(ushort)718] = new Action<Packet>(handlers.a);
+		this.iei[(ushort)734] = new Action<Packet>(handlers.B);
+		this.iei[(ushort)732] = new Action<Packet>(handlers.b);
+		this.A(new ushort[]
+		{
+			733,
+			735,
+			2574
+		});
+		this.iei[(ushort)2264] = new Action<Packet>(handlers.C);
+		this.iei[(ushort)2265] = new Action<Packet>(handlers.c);
+		this.iei[(ushort)2267] = new Action<Packet>(handlers.D);
+		this.iei[(ushort)2271] = (WorldScene.ajd.jav ?? (WorldScene.ajd.jav = new Action<Packet>(WorldScene.ajd.isk.aF)));
+	}
+	private void PedirCampoDeBatalha(string campo, int tipo)
+	{
+		if (string.IsNullOrWhiteSpace(campo))
+		{
+			this.ieo.AddChat("Uso: /bg nome-do-campo   (ou /bgsair nome-do-campo)", WorldScene.ijn, ChatKind.System);
+			return;
+		}
+		GameClient.Instance.Map?.Send(new PacketWriter(2263, 28).U16(tipo).Fixed(campo.Trim(), 24, true), false);
+	}
+	private void RegistrarPacotesDeGuilda()
+	{
+		this.iei[(ushort)354] = new Action<Packet>(Cg);
+		Guild.PedirSkills = (WorldScene.ajd.jaw ?? (WorldScene.ajd.jaw = new Action(WorldScene.ajd.isk.x)));
+		Guild.SubirSkill = (WorldScene.ajd.jax ?? (WorldScene.ajd.jax = new Action<int>(WorldScene.ajd.isk.m)));
+		this.iei[(ushort)332] = new Action<Packet>(CH);
+		this.iei[(ushort)352] = new Action<Packet>(Ch);
+	}
+	private void MostrarHabilidadesDaGuilda()
+	{
+		if (!Guild.InGuild)
+		{
+			this.ieo.AddChat("Voce nao esta em uma guilda.", WorldScene.imj, ChatKind.Guild);
+			return;
+		}
+		if (this.ikr.Count == 0)
+		{
+			Guild.RequestInfo?.Invoke();
+			GameClient.Instance.Map?.Send(new PacketWriter(335, 6).U32(3U), false);
+			this.ieo.AddChat("Pedindo as habilidades da guilda... repita o comando.", WorldScene.ijn, ChatKind.Guild);
+			return;
+		}
+		List<string> list = [];
+		foreach (ValueTuple<int, int, string, bool> habilidade in this.ikr)
+		{
+			int skillId = habilidade.Item1;
+			int nivel = habilidade.Item2;
+			string nome = habilidade.Item3;
+			bool podeSubir = habilidade.Item4;
+			list.Add((SkillDb.Name(skillId, nome) ?? nome) + "  Nv." + nivel.ToString() + ((podeSubir && Guild.IsMaster && this.iks > 0) ? "  (+)" : ""));
+		}
+		this.iep.Choose(Lang.F("Habilidades da guilda\nPontos: {0}", [this.iks]) + (Guild.IsMaster ? ("\n" + Lang.T("Clique para subir um nivel.")) : ""), list, new Action<int>(this.k), WorldScene.ajd.jay ?? (WorldScene.ajd.jay = new Action(WorldScene.ajd.isk.Y)));
+	}
+	private void MostrarAliancasDaGuilda()
+	{
+		if (!Guild.InGuild)
+		{
+			this.ieo.AddChat("Voce nao esta em uma guilda.", WorldScene.imj, ChatKind.Guild);
+			return;
+		}
+		if (this.ikt.Count == 0)
+		{
+			GameClient.Instance.Map?.Send(new PacketWriter(335, 6).U32(0U), false);
+			this.ieo.AddChat("Sua guilda nao tem aliadas nem inimigas.", WorldScene.ihw, ChatKind.Guild);
+			return;
+		}
+		foreach (ValueTuple<bool, string> relacao in this.ikt)
+		{
+			bool inimiga = relacao.Item1;
+			string nome = relacao.Item2;
+			this.ieo.AddChat(Lang.F(inimiga ? "Inimiga: {0}" : "Aliada: {0}", [nome]), inimiga ? WorldScene.imj : WorldScene.ihw, ChatKind.Guild);
+		}
+	}
+	private void MudarCargoDaGuilda(string argumentos)
+	{
+		string[] array = (argumentos ?? "").Trim().Split(' ', 2, StringSplitOptions.None);
+		int num;
+		if (array.Length < 2 || !int.TryParse(array[0], out num) || num < 1 || num > 20)
+		{
+			this.ieo.AddChat("Uso: /cargo numero(1-20) novo nome", WorldScene.ijn, ChatKind.Guild);
+			return;
+		}
+		if (!Guild.IsMaster)
+		{
+			this.ieo.AddChat("So o lider da guilda muda os cargos.", WorldScene.imj, ChatKind.Guild);
+			return;
+		}
+		int posicao = num - 1;
+		ValueTuple<int, int> valueTuple;
+		int modo;
+		int imposto;
+		if (this.iku.TryGetValue(posicao, out valueTuple))
+		{
+			modo = valueTuple.Item1;
+			imposto = valueTuple.Item2;
+		}
+		else
+		{
+			modo = 0;
+			imposto = 0;
+		}
+		PacketWriter packetWriter = new PacketWriter(353, 44).U16(44).U32((uint)posicao).U32((uint)modo).U32((uint)posicao).U32((uint)imposto).Fixed(array[1].Trim(), 24, true);
+		GameClient.Instance.Map?.Send(packetWriter, true);
+		GameClient.Instance.Map?.Send(new PacketWriter(335, 6).U32(2U), false);
+	}
+	private void DefinirTodasMontarias(uint id, bool ligado)
+	{
+		Entity entity;
+		if (!this.iej.TryGetValue(id, out entity) || entity.TodasMontarias == ligado)
+		{
+			return;
+		}
+		entity.TodasMontarias = ligado;
+		entity.RefreshLook();
+		entity.ApplyStates(entity == this.ien);
+	}
+	private void AplicarTransformacao(uint id, int status, bool ligado)
+	{
+		int job;
+		switch (status)
+		{
+		case 1675:
+		case 1680:
+		{
+			job = ((status == 1675) ? 4356 : 4357);
+			if (id == Session.AccountId)
+			{
+				if (ligado)
+				{
+					this.ikz = job;
+				}
+				else if (this.ikz == job)
+				{
+					this.ikz = 0;
+				}
+			}
+			Entity entity;
+			if (!this.iej.TryGetValue(id, out entity))
+			{
+				break;
+			}
+			int novo = (ligado ? job : ((entity.Transformado == job) ? 0 : entity.Transformado));
+			if (novo == entity.Transformado)
+			{
+				break;
+			}
+			entity.Transformado = novo;
+			entity.RefreshLook();
+			entity.ApplyStates(entity == this.ien);
+			break;
+		}
+		}
+	}
+	private void AplicarFormaDeMonstro(uint id, int status, bool ligado, int valor)
+	{
+		switch (status)
+		{
+		case 621:
+		case 665:
+		{
+			Entity entity;
+			if (!this.iej.TryGetValue(id, out entity))
+			{
+				break;
+			}
+			int forma = ((ligado && valor > 0) ? valor : 0);
+			if (forma == entity.FormaDeMonstro)
+			{
+				break;
+			}
+			entity.FormaDeMonstro = forma;
+			entity.RefreshLook();
+			entity.PosesDoCorpoNovo();
+			entity.ApplyStates(entity == this.ien);
+			break;
+		}
+		}
+	}
+	private void RegistrarPacotesDeStatus()
+	{
+		WorldScene.anw handlers = new WorldScene.anw();
+		handlers.jnf = this;
+		Action<Packet> action;
+		handlers.jne = this.iei.TryGetValue((ushort)2435, out action) ? action : null;
+		this.iei[(ushort)2435] = new Action<Packet>(handlers.A);
+		Action<Packet> action2;
+		handlers.jng = this.iei.TryGetValue((ushort)2436, out action2) ? action2 : null;
+		this.iei[(ushort)2436] = new Action<Packet>(handlers.a);
+		Action<Packet> action3;
+		handlers.jnh = this.iei.TryGetValue((ushort)406, out action3) ? action3 : null;
+		this.iei[(ushort)406] = new Action<Packet>(handlers.B);
+		this.iei[(ushort)2619] = new Action<Packet>(handlers.b);
+		this.iei[(ushort)464] = new Action<Packet>(handlers.C);
+		this.iei[(ushort)481] = new Action<Packet>(handlers.c);
+		this.iei[(ushort)2920] = new Action<Packet>(handlers.D);
+		this.iei[(ushort)2931] = new Action<Packet>(handlers.d);
+		this.iei[(ushort)2255] = new Action<Packet>(handlers.E);
+		this.iei[(ushort)2019] = new Action<Packet>(handlers.e);
+		this.iei[(ushort)1088] = new Action<Packet>(handlers.F);
+	}
+    private void AplicarAmuletos(uint id, int tipo, int quantidade)
+    {
+        if (this.iel == null)
+        {
+            return;
+        }
+        string marca = "amuletos:" + id.ToString();
+        this.iel.RemoveTag(marca);
+        Entity entity;
+        if (tipo < 1 || tipo > 4 || quantidade <= 0 || !this.iej.TryGetValue(id, out entity))
+        {
+            return;
+        }
+        this.iel.Spawn(string.Format("amuletos_{0}_{1}", tipo, Math.Min(quantidade, 10)), new EffectContext
+        {
+            Owner = entity,
+            Persistent = true,
+            Tag = marca
+        });
+    }
+    private void AplicarEfeitoDeStatus(uint id, int status, bool ligado)
+    {
+        if (this.iel == null)
+        {
+            return;
+        }
+        if (this.ilg == -2)
+        {
+            this.ilg = BuffBar.IdDoEfst("EFST_CONFUSION");
+        }
+        Entity alvo;
+        if (ligado && status == this.ilg && this.ilg > 0 && this.iej.TryGetValue(id, out alvo) && this.iek != null)
+        {
+            SoundManager.PlayAt("_confusion", alvo.Position, this.iek.Root);
+        }
+        this.b(id, status, ligado);
+        if (this.ile == null)
+        {
+            this.ile = new Dictionary<int, string[]>();
+            foreach (KeyValuePair<string, string[]> par in WorldScene.ilc)
+            {
+                int efst = BuffBar.IdDoEfst(par.Key);
+                if (efst > 0)
+                {
+                    this.ile[efst] = par.Value;
+                }
+            }
+            this.ilf = new Dictionary<int, string>();
+            foreach (KeyValuePair<string, string> par in WorldScene.ild)
+            {
+                int efst = BuffBar.IdDoEfst(par.Key);
+                if (efst > 0)
+                {
+                    this.ilf[efst] = par.Value;
+                }
+            }
+        }
+        string[] efeitos;
+        if (!this.ile.TryGetValue(status, out efeitos))
+        {
+            return;
+        }
+        if (EffectManager.Depurar)
+        {
+            Log.Info($"[fx] status {status} em {id}: {(ligado ? "ligou" : "desligou")}");
+        }
+        string marca = $"status:{status}:{id}";
+        bool terminou = !ligado && this.ilf.ContainsKey(status) && this.iel.TemMarca(marca);
+        this.iel.RemoveTag(marca);
+        string efeitoFinal;
+        Entity entidade;
+        if (terminou && this.ilf.TryGetValue(status, out efeitoFinal) && this.iej.TryGetValue(id, out entidade))
+        {
+            this.iel.Spawn(efeitoFinal, new EffectContext
+            {
+                Owner = entidade
+            });
+        }
+        Entity dono;
+        if (!ligado || !this.iej.TryGetValue(id, out dono))
+        {
+            return;
+        }
+        for (int indice = 0; indice < efeitos.Length; indice++)
+        {
+            string efeito = efeitos[indice];
+            this.iel.Spawn(efeito, new EffectContext
+            {
+                Owner = dono,
+                Persistent = true,
+                Tag = marca
+            });
+        }
+    }
+	private void TocarSomDeStatus(uint id, int status)
+	{
+		if (this.iek?.Root == null)
+		{
+			return;
+		}
+		if (this.ili == null)
+		{
+			this.ili = new Dictionary<int, string>();
+			this.ilj = new Dictionary<int, string>();
+			foreach (ValueTuple<string, string, bool> entrada in WorldScene.ilh)
+			{
+				string nomeEfst = entrada.Item1;
+				string som = entrada.Item2;
+				bool doGrupo = entrada.Item3;
+				int efst = BuffBar.IdDoEfst(nomeEfst);
+				if (efst > 0)
+				{
+					(doGrupo ? this.ilj : this.ili)[efst] = Enc.Ko(som);
+				}
+			}
+		}
+		bool proprio = id == Session.AccountId;
+		string arquivo;
+		if (!(this.ili.TryGetValue(status, out arquivo) && proprio))
+		{
+			if (!this.ilj.TryGetValue(status, out arquivo) || (!proprio && !Party.Members.ContainsKey(id)))
+			{
+				return;
+			}
+		}
+		Entity entity;
+		if (this.iej.TryGetValue(id, out entity))
+		{
+			SoundManager.PlayAt(arquivo, entity.Position, this.iek.Root);
+		}
+	}
+	private void AplicarEsferaWarlock(uint id, int status, bool ligado, int elemento)
+	{
+		if (this.iel == null)
+		{
+			return;
+		}
+		if (this.ilk < 0)
+		{
+			this.ilk = BuffBar.IdDoEfst("EFST_SUMMON1");
+		}
+		int indice = status - this.ilk;
+		if (this.ilk <= 0 || indice < 0 || indice > 4)
+		{
+			return;
+		}
+		string marca = string.Format("wlesfera:{0}:{1}", id, indice);
+		this.iel.RemoveTag(marca);
+		Entity entity;
+		if (!ligado || elemento < 68 || elemento > 71 || !this.iej.TryGetValue(id, out entity))
+		{
+			return;
+		}
+		this.iel.Spawn(string.Format("wl_esfera_{0}_{1}", elemento, indice), new EffectContext
+		{
+			Owner = entity,
+			Persistent = true,
+			Tag = marca
+		});
+	}
+	private void AplicarEsferas(uint id, int quantidade)
+	{
+		if (this.iel == null)
+		{
+			return;
+		}
+		string marca = "esferas:" + id.ToString();
+		this.iel.RemoveTag(marca);
+		if (WorldScene.SemEsferas)
+		{
+			return;
+		}
+		Entity entity;
+		if (quantidade <= 0 || !this.iej.TryGetValue(id, out entity))
+		{
+			return;
+		}
+		string prefixoDoJob;
+		switch (entity.Job)
+		{
+		case 4252:
+		case 4280:
+			prefixoDoJob = "espadas_";
+			break;
+		case 4260:
+			prefixoDoJob = "abismo_";
+			break;
+		case 4215:
+		case 4229:
+		case 4306:
+			prefixoDoJob = "moedas_insurgente_";
+			break;
+		case 24:
+		case 4228:
+			prefixoDoJob = "moedas_";
+			break;
+		case 4038:
+			prefixoDoJob = "esferas_bebe_";
+			break;
+		default:
+			prefixoDoJob = "esferas_";
+			break;
+		}
+		string prefixo = prefixoDoJob;
+		bool poucas;
+		if (!(prefixo == "abismo_") && !(prefixo == "moedas_insurgente_"))
+		{
+			poucas = false;
+		}
+		else
+		{
+			poucas = true;
+		}
+		int maximo = (poucas ? 5 : 15);
+		if (EffectDb.Get(prefixo + 1.ToString()) == null)
+		{
+			prefixo = "esferas_";
+		}
+		this.iel.Spawn(prefixo + Math.Min(quantidade, maximo).ToString(), new EffectContext
+		{
+			Owner = entity,
+			Persistent = true,
+			Tag = marca
+		});
+	}
+	private static bool SuprimeAura(int estado)
+	{
+		bool suprime;
+		if (estado >= 99 && estado <= 109)
+		{
+			suprime = true;
+		}
+		else if (estado != 144 && estado != 146)
+		{
+			suprime = estado == 41;
+		}
+		else
+		{
+			suprime = true;
+		}
+		return suprime;
+	}
+	private bool TemEstadoQueSuprimeAura(uint id)
+	{
+		HashSet<int> hashSet;
+		return this.ill.TryGetValue(id, out hashSet) && System.Linq.Enumerable.Any<int>(hashSet, WorldScene.SuprimeAura);
+	}
+	private void AplicarEstadoDeAparencia(uint id, int estado, bool ligado)
+	{
+		if (estado == 43)
+		{
+			if (ligado)
+			{
+				this.ilo.Add(id);
+			}
+			else
+			{
+				this.ilo.Remove(id);
+			}
+			Entity entity;
+			if (this.iej.TryGetValue(id, out entity))
+			{
+				entity.PosturaFixa = ligado;
+			}
+			return;
+		}
+		if (ligado)
+		{
+			HashSet<int> hashSet;
+			if (!this.ill.TryGetValue(id, out hashSet))
+			{
+				this.ill[id] = hashSet = new HashSet<int>();
+			}
+			hashSet.Add(estado);
+		}
+		else
+		{
+			HashSet<int> hashSet2;
+			if (this.ill.TryGetValue(id, out hashSet2) && hashSet2.Remove(estado) && hashSet2.Count == 0)
+			{
+				this.ill.Remove(id);
+			}
+		}
+		if (WorldScene.SuprimeAura(estado))
+		{
+			Entity entity2;
+			if (this.iej.TryGetValue(id, out entity2))
+			{
+				this.AtualizarAura(entity2, (entity2 == this.ien && this.ieo.BaseLevel > 0) ? this.ieo.BaseLevel : entity2.Level);
+			}
+		}
+	}
+	private void ReaplicarChapeus()
+	{
+		this.ilo.RemoveWhere(new Predicate<uint>(this.J));
+		foreach (KeyValuePair<uint, Entity> keyValuePair in this.iej)
+		{
+			uint key = keyValuePair.Key;
+			Entity value = keyValuePair.Value;
+			if (Godot.GodotObject.IsInstanceValid(value))
+			{
+				value.PosturaFixa = this.ilo.Contains(key);
+			}
+		}
+		if (this.iel == null)
+		{
+			return;
+		}
+		foreach (string marca in System.Linq.Enumerable.ToList<string>(this.ilm))
+		{
+			string[] partes = marca.Split(':', StringSplitOptions.None);
+			uint id = uint.Parse(partes[1]);
+			int estado = int.Parse(partes[2]);
+			Entity entity;
+			HashSet<int> hashSet;
+			if (!this.iej.TryGetValue(id, out entity) || WorldScene.EstaEscondida(entity) || !this.ill.TryGetValue(id, out hashSet) || !hashSet.Contains(estado))
+			{
+				this.iel.RemoveTag(marca);
+				this.ilm.Remove(marca);
+			}
+		}
+		foreach (uint idSemEntidade in System.Linq.Enumerable.ToList<uint>(System.Linq.Enumerable.Where<uint>(this.ill.Keys, new Func<uint, bool>(this.j))))
+		{
+			this.ill.Remove(idSemEntidade);
+		}
+		foreach (KeyValuePair<uint, HashSet<int>> keyValuePair2 in this.ill)
+		{
+			uint key2 = keyValuePair2.Key;
+			HashSet<int> value2 = keyValuePair2.Value;
+			Entity entity2;
+			if (!this.iej.TryGetValue(key2, out entity2) || WorldScene.EstaEscondida(entity2))
+			{
+				if (Log.Diag)
+				{
+					Log.Info(string.Format("[chapeu] {0}: {1}", key2, (entity2 == null) ? "fora da tela" : ("escondido " + entity2.EffectState.ToString())));
+				}
+			}
+			else
+			{
+				foreach (int chapeu in value2)
+				{
+					string marca2 = string.Format("hat:{0}:{1}", key2, chapeu);
+					if (!this.ilm.Contains(marca2) && EffectDb.Get("hat_" + chapeu.ToString()) != null)
+					{
+						if ((Log.Diag))
+						{
+							Log.Info(string.Format("[chapeu] desenhando hat_{0} em {1}", chapeu, key2));
+						}
+						this.iel.Spawn("hat_" + chapeu.ToString(), new EffectContext
+						{
+							Owner = entity2,
+							Persistent = true,
+							Tag = marca2
+						});
+						this.ilm.Add(marca2);
+					}
+				}
+			}
+		}
+	}
+	private static bool EstaEscondida(Entity entidade)
+	{
+		return (entidade.EffectState & 16454) != 0;
+	}
+	private void AtualizarAura(Entity entidade, int nivel)
+	{
+		if (entidade == null || this.iel == null || entidade.Kind != EntityKind.Player)
+		{
+			return;
+		}
+		string marca = "aura:" + entidade.Id.ToString();
+		bool ativa = this.ikv.Contains(entidade.Id);
+		if (WorldScene.EstaEscondida(entidade))
+		{
+			if (ativa)
+			{
+				this.ikv.Remove(entidade.Id);
+				this.iel.RemoveTag(marca);
+			}
+			return;
+		}
+		bool suprimida = this.TemEstadoQueSuprimeAura(entidade.Id);
+		bool deOutro = WorldScene.SoMinhaAura && entidade != this.ien;
+		string efeito = ((WorldScene.SemAura || suprimida || deOutro) ? null : AuraDeNivel.Efeito(entidade.Job, nivel));
+		string atual;
+		atual = ativa && this.ilp.TryGetValue(entidade.Id, out string registrado)
+			? registrado
+			: null;
+		if (ativa && atual != efeito)
+		{
+			this.ikv.Remove(entidade.Id);
+			this.ilp.Remove(entidade.Id);
+			this.iel.RemoveTag(marca);
+			ativa = false;
+		}
+		if (efeito != null && !ativa)
+		{
+			this.ikv.Add(entidade.Id);
+			this.ilp[entidade.Id] = efeito;
+			this.iel.Spawn(efeito, new EffectContext
+			{
+				Owner = entidade,
+				Persistent = true,
+				Tag = marca
+			});
+		}
+	}
+	private void AtualizarEfeitosPersistentes(double delta)
+	{
+		this.ilq -= delta;
+		if (this.ilq > 0.0 || this.iel == null)
+		{
+			return;
+		}
+		this.ilq = 1.0;
+		this.ikv.RemoveWhere(new Predicate<uint>(this.K));
+		foreach (uint idSemEntidade in System.Linq.Enumerable.ToList<uint>(System.Linq.Enumerable.Where<uint>(this.ilp.Keys, new Func<uint, bool>(this.k))))
+		{
+			this.ilp.Remove(idSemEntidade);
+		}
+		foreach (Entity entity in this.iej.Values)
+		{
+			if (entity.Kind == EntityKind.Player)
+			{
+				this.AtualizarAura(entity, (entity == this.ien && this.ieo.BaseLevel > 0) ? this.ieo.BaseLevel : entity.Level);
+			}
+		}
+		this.ReaplicarChapeus();
+		this.ReaplicarEfeitosDeMonstro();
+		this.V();
+		if (Log.Diag && this.ien != null)
+		{
+			int pecas = 0;
+			int visiveis = 0;
+			foreach (Node node in this.iel.GetChildren(false))
+			{
+				EffectNode effectNode = node as EffectNode;
+				if (effectNode != null && effectNode.Tag == "aura:" + this.ien.Id.ToString())
+				{
+					pecas++;
+					if (effectNode.Visible && effectNode.IsVisibleInTree())
+					{
+						visiveis++;
+					}
+				}
+			}
+			Log.Info(string.Format("[aura] lista={0} pecas={1} visiveis={2} estado=0x{3:X} nivel={4}", new object[]
+			{
+				this.ikv.Contains(this.ien.Id),
+				pecas,
+				visiveis,
+				this.ien.EffectState,
+				this.ieo.BaseLevel
+			}));
+		}
+	}
+	private void ReaplicarEfeitosDeMonstro()
+	{
+		if (this.iel == null)
+		{
+			return;
+		}
+		foreach (string marca in System.Linq.Enumerable.ToList<string>(this.ils))
+		{
+			uint id = uint.Parse(marca.Split(':', StringSplitOptions.None)[1]);
+			Entity entity;
+			if (!this.iej.TryGetValue(id, out entity) || entity.IsDead || WorldScene.EstaEscondida(entity))
+			{
+				this.iel.RemoveTag(marca);
+				this.ils.Remove(marca);
+			}
+		}
+		string mapa = (Session.MapName ?? "").ToLowerInvariant();
+		bool mapaEspecial = mapa.StartsWith("chef_") || mapa.StartsWith("bio5_");
+		foreach (KeyValuePair<uint, Entity> keyValuePair in this.iej)
+		{
+			uint key = keyValuePair.Key;
+			Entity value = keyValuePair.Value;
+			if (value.Kind == EntityKind.Monster && !value.IsDead && !WorldScene.EstaEscondida(value))
+			{
+				if (mapaEspecial)
+				{
+					string marcaDoMapa = string.Format("mob:{0}:{1}", key, 679);
+					if (!this.ils.Contains(marcaDoMapa))
+					{
+						string efeitoDoMapa = WorldScene.EfeitoDeMonstro(679);
+						if (efeitoDoMapa != null)
+						{
+							this.iel.Spawn(efeitoDoMapa, new EffectContext
+							{
+								Owner = value,
+								Persistent = true,
+								Tag = marcaDoMapa
+							});
+							this.ils.Add(marcaDoMapa);
+						}
+					}
+				}
+				Nullable<ValueTuple<float, int[]>> nullable = ClientData.MonstroTamanhoEfeito(value.Job);
+				if (nullable != null)
+				{
+					ValueTuple<float, int[]> valueTuple = nullable.GetValueOrDefault();
+					foreach (int efeitoId in valueTuple.Item2)
+					{
+						string marcaDoEfeito = string.Format("mob:{0}:{1}", key, efeitoId);
+						if (!this.ils.Contains(marcaDoEfeito))
+						{
+							string efeito = WorldScene.EfeitoDeMonstro(efeitoId);
+							if (efeito != null)
+							{
+								this.iel.Spawn(efeito, new EffectContext
+								{
+									Owner = value,
+									Persistent = true,
+									Tag = marcaDoEfeito
+								});
+								this.ils.Add(marcaDoEfeito);
+							}
+						}
+					}
+				}
+			}
+		}
+	}
+	private static string EfeitoDeMonstro(int efeitoId)
+	{
+		bool ignorado;
+		if (efeitoId == 678 || efeitoId == 680)
+		{
+			ignorado = true;
+		}
+		else
+		{
+			ignorado = false;
+		}
+		if (ignorado)
+		{
+			return null;
+		}
+		bool ignorado2;
+		if (efeitoId == 544 || efeitoId == 1003)
+		{
+			ignorado2 = true;
+		}
+		else
+		{
+			ignorado2 = false;
+		}
+		if (ignorado2)
+		{
+			return null;
+		}
+		if (EffectDb.Get("mob_" + efeitoId.ToString()) != null)
+		{
+			return "mob_" + efeitoId.ToString();
+		}
+		if (EffectDb.Get(efeitoId.ToString()) == null)
+		{
+			return null;
+		}
+		return efeitoId.ToString();
+	}
+}

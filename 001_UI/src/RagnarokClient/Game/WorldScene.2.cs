@@ -1,0 +1,593 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Godot;
+using EvneVik.Core;
+using EvneVik.Data;
+using EvneVik.Net;
+using EvneVik.UI;
+
+namespace EvneVik.Game;
+
+public partial class WorldScene : Node
+{
+    private void ToggleAchievements()
+    {
+        ieo.AchievementWin.Toggle();
+    }
+
+    private void ToggleInventory()
+    {
+        ieo.InventoryWin.Toggle();
+    }
+
+    private void ToggleSkills()
+    {
+        ieo.Skills.Toggle();
+    }
+
+    private void ToggleCharacter()
+    {
+        ieo.Character.Toggle();
+    }
+
+    private void ToggleQuests()
+    {
+        ieo.QuestWin.Toggle();
+    }
+
+    private void ToggleAchievementsFromMenu()
+    {
+        ieo.AchievementWin.Toggle();
+    }
+
+    private void ToggleWorldMap()
+    {
+        ieo.WorldMap.Toggle();
+    }
+
+    private void ToggleHelp()
+    {
+        ieo.HelpWin.Toggle();
+    }
+
+    private void ToggleSettings()
+    {
+        ieo.Settings.Toggle();
+    }
+
+    private void ToggleFriends()
+    {
+        ieo.FriendsWin.Toggle();
+    }
+
+    private void ToggleParty()
+    {
+        ieo.PartyWin.Toggle();
+    }
+
+    private void ToggleGuild()
+    {
+        ieo.GuildWin.Toggle();
+    }
+
+    private void ToggleMail()
+    {
+        ieo.MailWin.Toggle();
+    }
+
+    private void ToggleCompanion()
+    {
+        ieo.CompanionWin.Toggle(0);
+    }
+
+    private void ToggleCart()
+    {
+        ieo.CartWin.Toggle();
+    }
+
+    private void OpenGameMenu()
+    {
+        ieo.OpenGameMenu();
+    }
+
+    /// <summary>Ataca o monstro cuja distância mais se aproxima de <see cref="TestAtaqueDist"/>.</summary>
+    private void TestAttackMonster()
+    {
+        Entity? alvo = null;
+        foreach (Entity m in iej.Values)
+        {
+            if (m.Kind == EntityKind.Monster && !m.IsDead)
+            {
+                if (alvo == null || Mathf.Abs(m.CellX - ien.CellX) + Mathf.Abs(m.CellY - ien.CellY)
+                    < Mathf.Abs(alvo.CellX - ien.CellX) + Mathf.Abs(alvo.CellY - ien.CellY))
+                {
+                    alvo = m;
+                }
+            }
+        }
+        foreach (Entity m in iej.Values)
+        {
+            if (m.Kind == EntityKind.Monster && !m.IsDead && alvo != null
+                && Math.Abs(Math.Max(Mathf.Abs(m.CellX - ien.CellX), Mathf.Abs(m.CellY - ien.CellY)) - TestAtaqueDist)
+                   < Math.Abs(Math.Max(Mathf.Abs(alvo.CellX - ien.CellX), Mathf.Abs(alvo.CellY - ien.CellY)) - TestAtaqueDist))
+            {
+                alvo = m;
+            }
+        }
+        if (alvo != null)
+        {
+            icj = Time.GetTicksMsec();
+            GameClient.Instance.Map?.Send(new PacketWriter(0x0437, 7).U32(alvo.Id).U8(7), false);
+        }
+        Log.Info($"[teste] atacando {alvo?.Id} em ({alvo?.CellX},{alvo?.CellY}), eu em ({ien.CellX},{ien.CellY})");
+    }
+
+    private void TestCartSkill()
+    {
+        ieo.CartWin.Toggle();
+        SkillBook.UseSkill?.Invoke(41, 10);
+    }
+
+    private void TestVendFill()
+    {
+        ieo.VendSetup.TestFill(10, 50);
+    }
+
+    private void TestRefineCommand()
+    {
+        H("@refineui");
+    }
+
+    private void OpenGameMenuFromShortcut()
+    {
+        ieo.OpenGameMenu();
+    }
+
+    private void ShowAlreadyInGuild()
+    {
+        ieo.AddChat("Voce ja esta em uma guilda. Nao foi possivel.", Colors.White, ChatKind.General);
+    }
+
+    private void ToggleHelpFromMenu()
+    {
+        ieo.HelpWin.Toggle();
+    }
+
+    private void TakeScreenshot()
+    {
+        ieo.TakeScreenshot();
+    }
+
+    private void HideHud()
+    {
+        ieo.Visible = false;
+    }
+
+    private void TestEquipBonus()
+    {
+        List<BonusEquip.Resultado>[] resultados = BonusEquip.Calcular();
+        for (int i = 0; i < resultados.Length; i++)
+        {
+            foreach (BonusEquip.Resultado res in resultados[i])
+            {
+                Log.Info($"[bonusequip] {BonusEquip.Categorias[i].Nome}: {res.Valor} | {res.Texto}");
+            }
+        }
+        Log.Info("[bonusequip] fim (" + (BonusEquip.Problema ?? "ok") + ")");
+        ieo.Character.Toggle();
+        BonusEquipWindow.Alternar(ieo);
+    }
+
+    private void TestChatRoomSay()
+    {
+        H("ola sala");
+        Log.Info($"[teste] sala {ChatRooms.InRoom} '{ChatRooms.CurrentTitle}' membros {string.Join(",", ChatRooms.Members)} salas {ChatRooms.ByOwner.Count}");
+    }
+
+    private void TestStatusChanges()
+    {
+        InjectStatusChange(ien.Id, 0, 0, 2);
+        int n = 0;
+        foreach (Entity m in iej.Values.ToList())
+        {
+            if (m != ien && m.Kind == EntityKind.Monster)
+            {
+                InjectStatusChange(m.Id, (short)(n % 2 == 0 ? 2 : 1), (short)(n == 2 ? 1 : 0), 0);
+                if (++n >= 3)
+                {
+                    break;
+                }
+            }
+        }
+        foreach (Entity m in iej.Values)
+        {
+            if (m != ien && m.Kind == EntityKind.Player)
+            {
+                InjectStatusChange(m.Id, 0, 1, 0);
+                Log.Info($"[teste] estado {m.Name} tint {m.Sprite.Tint} alpha {m.Sprite.Alpha} body {m.BodyState} health {m.HealthState}");
+            }
+        }
+        Log.Info($"[teste] eu alpha {ien.Sprite.Alpha} tint {ien.Sprite.Tint}");
+    }
+
+    /// <summary>Simula a chegada de uma mudança de estado (0x229) para a entidade.</summary>
+    private void InjectStatusChange(uint id, short bodyState, short healthState, int effectState)
+    {
+        byte[] data = new byte[15];
+        BitConverter.GetBytes(id).CopyTo(data, 2);
+        BitConverter.GetBytes(bodyState).CopyTo(data, 6);
+        BitConverter.GetBytes(healthState).CopyTo(data, 8);
+        BitConverter.GetBytes(effectState).CopyTo(data, 10);
+        iei[(ushort)0x0229].Invoke(new Packet(0x0229, data));
+    }
+
+    /// <summary>Simula duas marcas de bússola (0x144) perto do personagem.</summary>
+    private void TestCompassMarks()
+    {
+        byte[] data = new byte[23];
+        BitConverter.GetBytes((ushort)0x0144).CopyTo(data, 0);
+        BitConverter.GetBytes(1u).CopyTo(data, 6);
+        BitConverter.GetBytes((uint)(ien.CellX + 12f)).CopyTo(data, 10);
+        BitConverter.GetBytes((uint)(ien.CellY - 8f)).CopyTo(data, 14);
+        data[18] = 1;
+        BitConverter.GetBytes(0xFFCC00u).CopyTo(data, 19);
+        iei[(ushort)0x0144].Invoke(new Packet(0x0144, data));
+        data[18] = 2;
+        BitConverter.GetBytes((uint)(ien.CellX - 60f)).CopyTo(data, 10);
+        BitConverter.GetBytes(0x33AAFFu).CopyTo(data, 19);
+        iei[(ushort)0x0144].Invoke(new Packet(0x0144, data));
+    }
+
+    private void TestGuildChat()
+    {
+        Guild.Chat?.Invoke("ola guilda");
+        ieo.GuildWin.Toggle();
+    }
+
+    private void TestOpenMail()
+    {
+        ieo.MailWin.Toggle();
+    }
+
+    private void TestReadFirstMail()
+    {
+        MailEntry? primeiro = Mail.Inbox.FirstOrDefault();
+        Log.Info($"[teste] correios {Mail.Inbox.Count} primeiro '{primeiro?.Title}' de {primeiro?.Sender}");
+        if (primeiro != null && TestLerMail)
+        {
+            ieo.MailWin.Ler(primeiro);
+            return;
+        }
+        if (primeiro != null)
+        {
+            Mail.RequestRead?.Invoke(primeiro);
+        }
+    }
+
+    private void TestPartyChat()
+    {
+        if (!((CanvasItem)ieo.PartyWin).Visible)
+        {
+            ieo.PartyWin.Toggle();
+        }
+        o("ola grupo");
+    }
+
+    private void TestRespawn()
+    {
+        Log.Info($"[teste] morto {ien?.IsDead} menu {((CanvasItem)ieo.Menu).Visible}");
+        ieo.Respawn?.Invoke();
+        ieo.Menu.Close();
+    }
+
+    private void TestLogAfterRespawn()
+    {
+        Log.Info($"[teste] depois do retorno: morto {ien?.IsDead} menu {((CanvasItem)ieo.Menu).Visible} hp {ieo.Hp}");
+    }
+
+    private void TestEntityEffect1234()
+    {
+        A(ien, 1234, false, false);
+    }
+
+    private void TestEntityEffect5678()
+    {
+        A(ien, 5678, true, false);
+    }
+
+    private void TestEntityEffect321()
+    {
+        A(ien, 321, false, true);
+    }
+
+    private void TestEntityEffectZero()
+    {
+        A(ien, 0, false, false);
+    }
+
+    private void LogAssistantWindow()
+    {
+        Log.Info($"[assistente] janela {ieo.AssistenteWin.GetGlobalRect()} escala {((CanvasItem)ieo.AssistenteWin).GetGlobalTransformWithCanvas().Scale}");
+    }
+
+    private void ShowCharacterWindow()
+    {
+        if (!((CanvasItem)ieo.Character).Visible)
+        {
+            ieo.Character.Toggle();
+        }
+    }
+
+    private void TestEquipItem()
+    {
+        if (TestItem > 0)
+        {
+            InvItem? item = Inventory.FindByItemId(TestItem);
+            if (item != null && !item.IsEquipped)
+            {
+                Inventory.Equip?.Invoke(item);
+            }
+        }
+        ieo.Character.Toggle();
+    }
+
+    private void TestOwnAccount()
+    {
+        e(Session.AccountId);
+    }
+
+    private void TestSkillSelectResponse()
+    {
+        iep.Close();
+        GameClient.Instance.Map?.Send(new PacketWriter(0x0443, 8).U32(1u).U16(3290), false);
+    }
+
+    private void LogGuildPosition()
+    {
+        Log.Info("[cargo] depois: " + Guild.PositionName(0) + " | no personagem: " + ien?.GuildPosition);
+    }
+
+    private void TestWalkEast()
+    {
+        a(new Vector2I((int)ien.CellX + 7, (int)ien.CellY));
+    }
+
+    private void TestPickUpItem()
+    {
+        foreach (aiy item in iia.Values)
+        {
+            if (item.irq == 501)
+            {
+                Log.Info($"[pegar] estou em ({ien.CellX},{ien.CellY}), item em ({item.a},{item.B}), perto={a(item)}; mandando buscar");
+                iii = item.A;
+                iij = Time.GetTicksMsec() / 1000d + 12d;
+                a(new Vector2I(item.a, item.B));
+                return;
+            }
+        }
+    }
+
+    private void TestSelectQuest()
+    {
+        ieo.QuestWin.Selecionar(TestQuestSel);
+    }
+
+    private void OnChatRoomDisplay(Packet p)
+    {
+        A(p.Data);
+    }
+
+    private void OnChatRoomChanged(Packet p)
+    {
+        ChatRoomInfo? sala = A(p.Data);
+        if (sala != null && ChatRooms.InRoom)
+        {
+            if (ChatRooms.CurrentId == sala.Id || sala.Owner == Session.AccountId)
+            {
+                ChatRooms.CurrentTitle = sala.Title;
+                ChatRooms.CurrentLimit = sala.Limit;
+                ChatRooms.CurrentType = sala.Type;
+                ChatRooms.Notify();
+            }
+        }
+    }
+
+    private void OnChatRoomDestroyed(Packet p)
+    {
+        uint id = BitConverter.ToUInt32(p.Data, 2);
+        foreach (var (dono, sala) in ChatRooms.ByOwner)
+        {
+            if (sala.Id == id)
+            {
+                a(dono);
+                break;
+            }
+        }
+        ChatRooms.RemoveById(id);
+    }
+
+    private void OnChatRoomCreated(Packet p)
+    {
+        int resultado = p.Data[2];
+        if (resultado != 0)
+        {
+            ieo.AddChat(resultado == 1 ? "Limite de salas atingido." : "Voce ja tem uma sala com esse nome.", imj, ChatKind.System);
+            return;
+        }
+        ChatRoomInfo sala = new ChatRoomInfo { Owner = Session.AccountId, Limit = idj.Item2, Users = 1, Type = idj.Item3, Title = idj.Item1 };
+        ChatRooms.ByOwner[Session.AccountId] = sala;
+        A(Session.AccountId, sala);
+        ChatRooms.InRoom = true;
+        ChatRooms.CurrentTitle = sala.Title;
+        ChatRooms.CurrentLimit = sala.Limit;
+        ChatRooms.CurrentType = sala.Type;
+        ChatRooms.Members.Clear();
+        ChatRooms.Members.Add((J(), true));
+        ChatRooms.Notify();
+    }
+
+    private void OnChatRoomJoinFailed(Packet p)
+    {
+        string? motivo = p.Data[2] switch
+        {
+            0 => "A sala esta cheia.",
+            1 => "Senha incorreta.",
+            2 => "Voce foi expulso desta sala.",
+            4 => "Zeny insuficiente para entrar.",
+            5 => "Seu nivel e baixo demais para esta sala.",
+            6 => "Seu nivel e alto demais para esta sala.",
+            7 => "Sua classe nao pode entrar nesta sala.",
+            _ => null,
+        };
+        if (motivo != null)
+        {
+            ieo.AddChat(Lang.T(motivo), imj, ChatKind.System);
+        }
+    }
+
+    private void OnChatRoomEntered(Packet p)
+    {
+        byte[] data = p.Data;
+        int fim = Math.Min((int)BitConverter.ToUInt16(data, 2), data.Length);
+        uint id = BitConverter.ToUInt32(data, 4);
+        ChatRooms.Members.Clear();
+        for (int i = 8; i + 28 <= fim; i += 28)
+        {
+            ChatRooms.Members.Add((Enc.ToDisplay(new BinReader(data, i + 4).FixedString(24)), BitConverter.ToUInt32(data, i) == 0u));
+        }
+        ChatRoomInfo? sala = ChatRooms.FindById(id);
+        ChatRooms.InRoom = true;
+        ChatRooms.CurrentId = id;
+        ChatRooms.CurrentTitle = sala?.Title ?? Lang.T("Sala de chat");
+        ChatRooms.CurrentLimit = sala != null ? sala.Limit : ChatRooms.Members.Count;
+        ChatRooms.CurrentType = sala != null ? sala.Type : 1;
+        C(ChatRooms.Members.Count);
+        ChatRooms.Notify();
+    }
+
+    private void OnChatRoomMemberJoined(Packet p)
+    {
+        string nome = Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(24));
+        if (!ChatRooms.Members.Exists(m => m.Item1 == nome))
+        {
+            ChatRooms.Members.Add((nome, false));
+        }
+        C((int)BitConverter.ToUInt16(p.Data, 2));
+        ieo.AddChat(Lang.F("{0} entrou na sala.", nome), idg, ChatKind.System);
+        ChatRooms.Notify();
+    }
+
+    private void OnChatRoomMemberLeft(Packet p)
+    {
+        string nome = Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(24));
+        bool expulso = p.Data[28] != 0;
+        if (nome == J())
+        {
+            if (expulso)
+            {
+                ieo.AddChat("Voce foi expulso da sala.", imj, ChatKind.System);
+            }
+            ChatRooms.LeftRoom();
+            return;
+        }
+        ChatRooms.Members.RemoveAll(m => m.Item1 == nome);
+        C((int)BitConverter.ToUInt16(p.Data, 2));
+        ieo.AddChat(Lang.F(expulso ? "{0} foi expulso da sala." : "{0} saiu da sala.", nome), idg, ChatKind.System);
+        ChatRooms.Notify();
+    }
+
+    private void CreateChatRoom(string titulo, int limite, bool publica, string senha)
+    {
+        idj = (titulo, limite, publica ? 1 : 0);
+        byte[] nome = Enc.FromDisplay(titulo);
+        PacketWriter w = new PacketWriter(0x00D5, 15 + nome.Length).U16(15 + nome.Length).U16(limite).U8(publica ? 1 : 0);
+        w.Bytes(a(publica ? "" : senha, 8)).Bytes(nome);
+        GameClient.Instance.Map?.Send(w, true);
+    }
+
+    private void ChangeChatRoom(string titulo, int limite, bool publica, string senha)
+    {
+        idj = (titulo, limite, publica ? 1 : 0);
+        byte[] nome = Enc.FromDisplay(titulo);
+        PacketWriter w = new PacketWriter(0x00DE, 15 + nome.Length).U16(15 + nome.Length).U16(limite).U8(publica ? 1 : 0);
+        w.Bytes(a(publica ? "" : senha, 8)).Bytes(nome);
+        GameClient.Instance.Map?.Send(w, true);
+    }
+
+    private void SayInChatRoom(string texto)
+    {
+        H(texto);
+    }
+
+    private string CurrentMapName()
+    {
+        return iek?.MapName ?? "";
+    }
+
+    private void OnRouteDisabled()
+    {
+        P(Lang.T("Rota desligada."));
+    }
+
+    private void LeaveChatRoom()
+    {
+        GameClient.Instance.Map?.Send(new PacketWriter(0x00E3, 2), false);
+        if (ChatRooms.ByOwner.ContainsKey(Session.AccountId))
+        {
+            ChatRooms.ByOwner.Remove(Session.AccountId);
+            a(Session.AccountId);
+        }
+        ChatRooms.LeftRoom();
+    }
+
+    private void OnIgnoreResult(Packet p)
+    {
+        int tipo = p.Data[2];
+        int resultado = p.Data[3];
+        string msg = resultado switch
+        {
+            0 => tipo == 0 ? Lang.F("Sussurros de {0} bloqueados.", idm) : Lang.F("Sussurros de {0} liberados.", idm),
+            2 => Lang.T("A lista de bloqueados esta cheia."),
+            _ => tipo == 0 ? Lang.F("{0} ja estava bloqueado.", idm) : Lang.F("{0} nao estava bloqueado.", idm),
+        };
+        C(msg);
+    }
+
+    private void OnIgnoreAllResult(Packet p)
+    {
+        int tipo = p.Data[2];
+        bool jaEstava = p.Data[3] != 0;
+        C(tipo == 0
+            ? Lang.T(jaEstava ? "Voce ja estava bloqueando todos os sussurros." : "Todos os sussurros bloqueados. Use /inall para liberar.")
+            : Lang.T(jaEstava ? "Os sussurros ja estavam liberados." : "Sussurros liberados."));
+    }
+
+    private void OnGuildExpelList(Packet p)
+    {
+        int fim = BitConverter.ToUInt16(p.Data, 2);
+        List<string> nomes = new List<string>();
+        for (int i = 4; i + 68 <= fim; i += 68)
+        {
+            string motivo = Enc.ToDisplay(new BinReader(p.Data, i + 4).FixedString(40));
+            string nome = Enc.ToDisplay(new BinReader(p.Data, i + 44).FixedString(24));
+            nomes.Add(motivo.Length > 0 ? nome + " (" + motivo + ")" : nome);
+        }
+        ieo.AddChat(nomes.Count == 0
+            ? Lang.T("Ninguem foi expulso da guilda.")
+            : Lang.F("Expulsos da guilda ({0}): {1}", nomes.Count, string.Join(", ", nomes)), idl, ChatKind.Guild);
+    }
+
+    private void OnIgnoreList(Packet p)
+    {
+        int fim = BitConverter.ToUInt16(p.Data, 2);
+        List<string> nomes = new List<string>();
+        for (int i = 4; i + 24 <= fim; i += 24)
+        {
+            nomes.Add(Enc.ToDisplay(new BinReader(p.Data, i).FixedString(24)));
+        }
+        C(nomes.Count == 0
+            ? Lang.T("Ninguem bloqueado. Use /ex Nome para bloquear sussurros de alguem.")
+            : Lang.F("Bloqueados ({0}): {1}", nomes.Count, string.Join(", ", nomes)));
+    }
+}

@@ -1,0 +1,118 @@
+using Godot;
+using EvneVik.Core;
+using EvneVik.Effects;
+using EvneVik.Net;
+using EvneVik.UI;
+using EvneVik.World;
+using System.Collections.Generic;
+namespace EvneVik.Game
+{
+    public partial class WorldScene
+    {
+        private double ias = 8;
+        private readonly System.Diagnostics.Stopwatch iaw = System.Diagnostics.Stopwatch.StartNew();
+        private double ibc = -1, ibd = 3;
+        private readonly System.Collections.Generic.List<double> ibe = new List<double>();
+        private readonly System.Collections.Generic.List<Vector2> ibf = new List<Vector2>();
+        private readonly System.Collections.Generic.List<double> ibg = new List<double>();
+        private double ibl = 6.0, ibo = 3.0;
+        private readonly System.Collections.Generic.List<float> ibt = new List<float>();
+        private int ibu = -1;
+        private double ibv = 6.0, ibw = 4.0, iby = -350;
+        private double icb = -1, ice = -1, icf = -1, ici = -1, icj = -1;
+        private readonly System.Collections.Generic.Dictionary<object, double> icu =
+            new Dictionary<object, double>();
+        private readonly System.Collections.Generic.Dictionary<object, int> icv =
+            new Dictionary<object, int>();
+        private readonly System.Collections.Generic.List<(double t, System.Action fn)> icw = new();
+        private readonly System.Collections.Generic.Dictionary<int, bool> icx = new Dictionary<int, bool>();
+        private readonly double[] icy = new double[36];
+        private readonly System.Collections.Generic.Dictionary<AssistenteCfg.Macro, double> idf = new Dictionary<AssistenteCfg.Macro, double>();
+        private readonly System.Collections.Generic.Dictionary<uint, ChatRoomSign> idh = new Dictionary<uint, ChatRoomSign>();
+        private readonly System.Collections.Generic.Dictionary<uint, float> idi = new Dictionary<uint, float>();
+        private string idm = "", idn = "", ido = "", idp = "";
+        private int ieb = -1;
+        private readonly System.Collections.Generic.Dictionary<int, bool> ied = new Dictionary<int, bool>();
+        private readonly System.Collections.Generic.Dictionary<int, (Key k, bool sh, bool ct)> ief = new Dictionary<int, (Key, bool, bool)>();
+        private readonly System.Collections.Generic.Dictionary<int, MouseButton> ieg =
+            new Dictionary<int, MouseButton>();
+        private readonly System.Collections.Generic.Dictionary<ushort, System.Action<Packet>> iei = new Dictionary<ushort, System.Action<Packet>>();
+        private readonly System.Collections.Generic.Dictionary<uint, Entity> iej = new Dictionary<uint, Entity>();
+        private double iew = 10, iez = 3;
+        private readonly System.Collections.Generic.List<Vector2> ifa = new();
+        private readonly System.Collections.Generic.List<(Vector2 pos, string nome, string chat)> ifb = new();
+        private readonly System.Collections.Generic.Dictionary<string, MapView> ife = new();
+        private readonly System.Collections.Generic.HashSet<string> iff = new();
+        private int ifm = -1;
+        private double ifq = 1.0;
+        private readonly System.Collections.Generic.Dictionary<uint, (long phys, long hp, long vit, long sp)> ifx = new();
+        private readonly System.Collections.Generic.HashSet<uint> ifz = new();
+        private readonly System.Collections.Generic.Dictionary<uint, (Entity ent, double t)> igd = new();
+        private readonly System.Collections.Generic.Dictionary<uint, double> ige = new();
+        private readonly System.Collections.Generic.Dictionary<string, (string fn, uint lower, int p, ulong st)> igf = new();
+        private double igi = -10.0;
+        private int igj = -1;
+        private readonly (ulong hash, int tex, byte[] g)[] ihb = new (ulong, int, byte[])[10];
+        private readonly System.Collections.Generic.Dictionary<uint, Vector2> ihg = new();
+        private readonly System.Collections.Generic.HashSet<int> ihu = new();
+        private readonly System.Collections.Generic.Dictionary<uint, HudState> ihx = new();
+        private readonly System.Collections.Generic.Dictionary<uint, AuraState> iia = new();
+        private int iid = -1;
+        private string iim = ""; private int iin = 1;
+        private Vector2I iiu = new(-1, -1);
+        private Vector2 iiv = new(-1, -1);
+        private readonly System.Collections.Generic.Dictionary<uint, (Vector2 p, double t)> iix = new();
+        private readonly System.Collections.Generic.Dictionary<uint, int> ijj = new();
+        private readonly System.Collections.Generic.Dictionary<uint, string> ijv = new();
+        private readonly System.Collections.Generic.List<ShopWindow.BuyEntry> ijx = new();
+        private readonly System.Collections.Generic.Dictionary<int, int> ijy = new();
+        private readonly System.Collections.Generic.List<int> ijz = new();
+        private int ikf = -1;
+        private readonly System.Collections.Generic.HashSet<uint> iki = new();
+        private readonly System.Collections.Generic.List<(int gid, int stock, string name, bool ench)> ikr = new();
+        private readonly System.Collections.Generic.List<(bool fav, string label)> ikt = new();
+        private readonly System.Collections.Generic.Dictionary<int, (int aid, int count)> iku = new();
+        private readonly System.Collections.Generic.HashSet<uint> ikv = new();
+        private int ilg = -2;
+        private int ilk = -1;
+        private readonly System.Collections.Generic.Dictionary<uint, System.Collections.Generic.HashSet<int>> ill = new();
+        private readonly System.Collections.Generic.HashSet<string> ilm =
+            new HashSet<string>();
+        private readonly System.Collections.Generic.HashSet<uint> ilo = new();
+        private readonly System.Collections.Generic.Dictionary<uint, string> ilp = new();
+        private readonly System.Collections.Generic.HashSet<string> ils = new();
+        private readonly System.Collections.Generic.List<MuralhaCeleste.Parede> ilt = new();
+        private readonly System.Collections.Generic.Dictionary<int, ShaderMaterial> ilu = new();
+        private readonly int[] ilz = new int[20 * 20];
+        private readonly int[] ima = new int[20 * 20];
+        private readonly ulong[] imb = new ulong[20 * 20];
+        private readonly ulong[] imc = new ulong[20 * 20];
+        private bool imd = true; private double ims = -1;
+        private bool imv = true;
+        private readonly System.Collections.Generic.Dictionary<uint, (int pqx, int pqy, int x, int y)> inc = new();
+        private string ine = "", ing = "", inh = "";
+        private readonly System.Collections.Generic.Dictionary<uint, Node3D> ioa = new();
+        private readonly System.Collections.Generic.Dictionary<int, int> ioh = new();
+        private readonly System.Collections.Generic.Dictionary<uint, double> iom = new();
+        private readonly System.Collections.Generic.Dictionary<uint, double> ioo = new();
+        private readonly System.Collections.Generic.List<ChatBubble> iot = new();
+        private readonly System.Collections.Generic.List<ChatPost> iov = new();
+        private readonly System.Collections.Generic.Dictionary<uint, double> iox = new();
+        private readonly System.Collections.Generic.Dictionary<uint, (int stance, int frame)> ipd = new();
+        private readonly System.Collections.Generic.Dictionary<uint, int> ipe = new();
+        private readonly System.Collections.Generic.Dictionary<uint, (uint target, double time)> ipf = new();
+        private readonly System.Collections.Generic.Dictionary<uint, EspelhoCristal> ipm = new();
+        private readonly System.Collections.Generic.Dictionary<(uint heroId, int slot), double> ipr = new();
+        private readonly System.Collections.Generic.Dictionary<(uint heroId, int slot), double> ips = new();
+        private readonly System.Collections.Generic.Dictionary<(uint heroId, int slot), double> ipt = new();
+        private readonly System.Collections.Generic.List<Entity> iqg = new();
+        private Vector2I iqj = new(-1, -1);
+        private readonly System.Collections.Generic.Dictionary<uint, ShopSign> iqm = new();
+        private string iqn = "";
+        private readonly System.Collections.Generic.List<AtmosFog> iqt = new();
+        private readonly System.Collections.Generic.List<Vector2I> iqu = new();
+        private readonly System.Collections.Generic.Dictionary<Vector2I, int> iqv = new();
+        private readonly System.Collections.Generic.List<(int ax, string a)> irc = new();
+        private readonly System.Random ire = new();
+    }
+}

@@ -1,0 +1,520 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using Godot;
+using EvneVik.Core;
+using EvneVik.Data;
+using EvneVik.Effects;
+using EvneVik.Net;
+using EvneVik.UI;
+using EvneVik.World;
+
+namespace EvneVik.Game;
+
+/// <summary>Cena 3D do mundo: mapa estilo RO, personagem, HUD flutuante e chat.</summary>
+public partial class WorldScene : Node
+{
+	// Clique do mouse enquanto uma skill espera alvo: roda troca o nivel, direito cancela,
+	// esquerdo escolhe o alvo ou a celula.
+	private bool CliqueComSkillAtiva(InputEventMouseButton ev)
+	{
+		if (inw == 0) return false;
+
+		if (ev.ButtonIndex is MouseButton.WheelUp or MouseButton.WheelDown)
+		{
+			if (!ev.Pressed) return true;
+			int maximo = SkillBook.Skills.TryGetValue(inw, out var sk) ? Math.Max(1, sk.Level) : inx;
+			int novo = Math.Clamp(inx + (ev.ButtonIndex == MouseButton.WheelUp ? 1 : -1), 1, maximo);
+			if (novo != inx)
+			{
+				inx = novo;
+				string target = Core.Lang.T(iny.HasFlag(SkillTarget.Ground) || iny.HasFlag(SkillTarget.Trap)
+					? "o local" : "o alvo");
+				inz!.Text = Core.Lang.F("{0} Nv.{1} - escolha {2} (botao direito cancela)",
+					new object?[] { EvneVik.Data.SkillDb.Name(inw, sk?.Aegis), novo, target });
+			}
+			return true;
+		}
+
+		if (ev.ButtonIndex == MouseButton.Right)
+		{
+			BJ();
+			return true;
+		}
+		if (ev.ButtonIndex != MouseButton.Left) return false;
+
+		if (!(iny.HasFlag(SkillTarget.Ground) || iny.HasFlag(SkillTarget.Trap)))
+		{
+			Entity? alvo = A(ev.Position);
+			if (iny.HasFlag(SkillTarget.Support) && (alvo == null || alvo.Kind != EntityKind.Player))
+				alvo = JogadorSobOMouse(ev.Position) ?? alvo;
+			if (alvo == null && iny.HasFlag(SkillTarget.Support))
+				alvo = ProprioSobOMouse(ev.Position);
+			if (alvo == null)
+			{
+				ieo!.AddChat(Core.Lang.F("{0}: esta habilidade precisa de um alvo.", new object?[] { EvneVik.Data.SkillDb.Name(inw, null) }),
+					new Color(1f, 0.75f, 0.45f), ChatKind.System);
+				BJ();
+				return true;
+			}
+			UsarSkillNoAlvo(inw, inx, alvo.Id);
+		}
+		else
+		{
+			Camera3D cam = iem!.Camera;
+			if (!iek!.PickCell(cam.ProjectRayOrigin(ev.Position), cam.ProjectRayNormal(ev.Position), out var celula))
+				return true;
+			if (inw == 125 || inw == 220)
+			{
+				// Grafite e caixa falante pedem o texto antes de ir para o servidor.
+				int skill = inw;
+				int nivel = inx;
+				TextPrompt.Ask(Core.Lang.T(skill == 220 ? "Grafite" : "Caixa Falante"), Core.Lang.T("O que escrever?"), "",
+					texto => EscreverTextoNoChao(skill, nivel, celula, texto), 20);
+			}
+			else
+			{
+				int difX = celula.X - Mathf.RoundToInt(ien!.CellX);
+				int difY = celula.Y - Mathf.RoundToInt(ien.CellY);
+				if (difX != 0 || difY != 0)
+					ien.ServerDir = PathFinder.ServerDir(difX, difY);
+				ioh[inw] = inx;
+				icb = Time.GetTicksMsec();
+				GameClient.Instance.Map.Send(new PacketWriter(870, 10).U16(inx).U16(inw).U16(celula.X).U16(celula.Y), false);
+			}
+			A(celula);
+		}
+		BJ();
+		return true;
+	}
+
+	// Outro jogador sob o mouse (skills de suporte); o mais perto da camera ganha.
+	private Entity? JogadorSobOMouse(Vector2 mouse)
+	{
+		Camera3D cam = iem!.Camera;
+		Entity? melhor = null;
+		float menor = float.MaxValue;
+		foreach (Entity e in iej.Values)
+		{
+			if (e == ien || e.Kind != EntityKind.Player || e.Sprite == null || !e.Visible || cam.IsPositionBehind(e.GlobalPosition))
+				continue;
+			if (!A(e, cam).HasPoint(mouse))
+				continue;
+			float dist = cam.GlobalPosition.DistanceTo(e.GlobalPosition);
+			if (dist < menor)
+			{
+				menor = dist;
+				melhor = e;
+			}
+		}
+		return melhor;
+	}
+
+	// O proprio personagem sob o mouse, com uma margem que acompanha o zoom.
+	private Entity? ProprioSobOMouse(Vector2 mouse)
+	{
+		Camera3D cam = iem!.Camera;
+		float escala = 60f / Mathf.Max(10f, iem.Distance);
+		Rect2 caixa = A(ien, cam).Grow(14f * escala);
+		return caixa.HasPoint(mouse) ? ien : null;
+	}
+
+	// Fora do alcance: anda ate o alvo antes de usar; senao manda o uso direto.
+	private void UsarSkillNoAlvo(int skill, int nivel, uint alvoId)
+	{
+		iog = skill;
+		icb = Time.GetTicksMsec();
+		int alcance = EvneVik.Data.SkillDb.Range(skill, nivel);
+		if (alcance > 0 && ien != null && alvoId != ien.Id && iej.TryGetValue(alvoId, out var alvo))
+		{
+			int distX = Mathf.Abs(Mathf.RoundToInt(alvo.CellX) - Mathf.RoundToInt(ien.CellX));
+			int distY = Mathf.Abs(Mathf.RoundToInt(alvo.CellY) - Mathf.RoundToInt(ien.CellY));
+			if (Math.Max(distX, distY) > alcance)
+			{
+				aa();
+				imu = alvoId;
+				igq = alvo.Kind == EntityKind.Monster ? alvoId : 0;
+				imw = alcance;
+				imx = skill;
+				imy = nivel;
+				imz = 0d;
+				ina = 12d;
+				inb = new Vector2I(-1, -1);
+				return;
+			}
+		}
+		GameClient.Instance.Map.Send(new PacketWriter(1080, 10).U16(nivel).U16(skill).U32(alvoId), false);
+	}
+
+	// O rotulo da skill em uso segue o mouse.
+	private void PosicionarRotuloDaSkill()
+	{
+		if (!inz!.Visible) return;
+		inz.Position = GetViewport().GetMousePosition() + new Vector2(18f, 14f);
+	}
+
+	// Falha ao usar skill: explica o motivo no chat.
+	private void FalhaDeSkill(Packet p)
+	{
+		int skill = BitConverter.ToUInt16(p.Data, 2);
+		int motivo = p.Data[13];
+		if (p.Data[12] != 0) return;
+		if (SemFalhaDeSkill) return;
+
+		if (skill == 1 && motivo == 83)
+		{
+			ieo!.AddChat(Core.Lang.T("Aqui nao da: ha um NPC perto demais. Afaste-se alguns passos para abrir sala de chat ou loja."),
+				new Color(1f, 0.6f, 0.4f), ChatKind.System);
+			return;
+		}
+		if (skill == 1 && motivo != 0) return;
+
+		if (skill == 1)
+		{
+			int acao = BitConverter.ToInt32(p.Data, 4);
+			if (acao == 1 && (SkillBook.Skills.TryGetValue(1, out var basicas) && basicas.Level >= 2
+				|| SkillBook.Skills.TryGetValue(5018, out var outra) && outra.Level >= 1))
+				return;
+			string oQue = acao switch
+			{
+				0 => "trocar itens (nivel 1)",
+				1 => "usar emotes (nivel 2)",
+				2 => "sentar (nivel 3)",
+				3 => "criar sala de chat (nivel 4)",
+				4 => "criar ou entrar em grupo (nivel 5 a 7)",
+				5 => "gritar no chat",
+				_ => "essa acao",
+			};
+			ieo!.AddChat(Core.Lang.F("Aprenda Habilidades Basicas para {0}.", new object?[] { Core.Lang.T(oQue) }),
+				new Color(1f, 0.6f, 0.4f), ChatKind.System);
+			return;
+		}
+
+		string texto = motivo switch
+		{
+			0 => "Nivel de habilidade insuficiente.",
+			1 => "SP insuficiente.",
+			2 => "HP insuficiente.",
+			3 => "Faltam itens necessarios.",
+			4 => "Aguarde para usar novamente.",
+			5 => "Zeny insuficiente.",
+			6 => "Nao pode ser usada com esta arma.",
+			7 => "Precisa de Gema Vermelha.",
+			8 => "Precisa de Gema Azul.",
+			9 => "Voce esta carregando peso demais.",
+			_ => "Falha ao usar a habilidade.",
+		};
+		ieo!.AddChat(Core.Lang.F("{0}: {1}", new object?[] { EvneVik.Data.SkillDb.Name(skill, null), Core.Lang.T(texto) }),
+			new Color(1f, 0.45f, 0.45f), ChatKind.System);
+		HotBar.Atual?.PararConjuracao();
+	}
+
+	// Inicio de conjuracao: vira para o alvo, efeitos de cast, area no chao e barra de cast.
+	private void InicioDeConjuracao(Packet p)
+	{
+		uint origemId = BitConverter.ToUInt32(p.Data, 2);
+		uint alvoId = BitConverter.ToUInt32(p.Data, 6);
+		int skill = BitConverter.ToUInt16(p.Data, 14);
+		uint tempo = BitConverter.ToUInt32(p.Data, 20);
+		if (!iej.TryGetValue(origemId, out var origem)) return;
+
+		if (iej.TryGetValue(alvoId, out var alvo) && alvo != origem)
+			origem.ServerDir = PathFinder.ServerDir(Mathf.RoundToInt(alvo.CellX - origem.CellX), Mathf.RoundToInt(alvo.CellY - origem.CellY));
+
+		uint elemento = BitConverter.ToUInt32(p.Data, 16);
+		if (iel != null) iel.NivelDaSkill = 0;
+		if (tempo > 0 && iel != null)
+			iel.ConjurouAte[(origem.Id, skill)] = EffectManager.Now + tempo + 2500d;
+		iel?.SkillEffects("beginCastEffectId", skill, origem, alvo, null, 0d, tempo > 0 ? tempo : 400d, null, true);
+
+		int x = BitConverter.ToInt16(p.Data, 10);
+		int y = BitConverter.ToInt16(p.Data, 12);
+		EffPos? chao = x <= 0 || y <= 0 || iek == null
+			? null
+			: new EffPos(x, y, -iek.HeightAt(x + 0.5f, y + 0.5f));
+		iel?.SkillEffects("beginCastGroundEffectId", skill, chao == null && alvo != null ? alvo : origem, origem, chao, 0d,
+			tempo > 0 ? tempo : 1000u, null, false);
+
+		if (chao.HasValue && tempo > 0)
+		{
+			int nivel = origem == ien && ioh.TryGetValue(skill, out int nv) ? nv : 0;
+			int tamanho = EvneVik.Data.SkillDb.Scale(skill, nivel);
+			if (tamanho <= 0)
+				tamanho = EffectDb.CastSize(skill, nivel);
+			if (tamanho > 0)
+				iel?.AlvoNoChao(chao.Value, tamanho, tempo);
+		}
+
+		if (tempo > 0)
+		{
+			origem.PlayAction(origem.IsPlayerLike ? 12 : 0, (float)tempo);
+			origem.StartCast(tempo / 1000f);
+			if (origem == ien)
+				HotBar.Atual?.Conjurar(skill, tempo / 1000f);
+			SkillEffectDef? def = EffectDb.Skill(skill);
+			if (def == null || !def.Flag("hideCastAura"))
+			{
+				string? aura = null;
+				foreach (string id in def?.Ids("castAuraEffectId") ?? Array.Empty<string>())
+					aura = id;
+				// Aura padrao pelo elemento da conjuracao.
+				string? padrao = aura != null ? null : elemento switch
+				{
+					1u => "EF_BEGINSPELL2",
+					2u => "EF_BEGINSPELL5",
+					3u => "EF_BEGINSPELL3",
+					4u => "EF_BEGINSPELL4",
+					5u => "EF_BEGINSPELL7",
+					6u or 8u => "EF_BEGINSPELL6",
+					7u or 9u => "EF_DARKCASTING",
+					_ => "EF_BEGINSPELL",
+				};
+				iel?.Spawn(aura ?? EffectDb.Const(padrao!), new EffectContext { Owner = origem, DurationMs = tempo });
+			}
+		}
+		b(origem, skill);
+	}
+
+	// Efeito de rosto em quatro direcoes (DamageEffectpos.lua), virado para a celula do alvo.
+	private void EfeitoDeRostoDirecional(Entity? quem, float x, float y, int skill)
+	{
+		if (iel == null || quem == null || !iol.TryGetValue(skill, out int efeitoBase)) return;
+		double agora = EffectManager.Now;
+		if (iom.TryGetValue(quem.Id, out double ultimo) && agora - ultimo < 700d) return;
+		float difX = x - quem.CellX;
+		float difY = y - quem.CellY;
+		if (Mathf.Abs(difX) < 0.01f && Mathf.Abs(difY) < 0.01f) return;
+		iom[quem.Id] = agora;
+		float angulo = Mathf.PosMod(Mathf.RadToDeg(Mathf.Atan2(difX, -difY)), 360f);
+		int lado = angulo < 90f ? 1 : angulo < 180f ? 0 : angulo < 270f ? 3 : 2;
+		iel.Spawn((efeitoBase + lado).ToString(), new EffectContext { Owner = quem });
+	}
+
+	// Stun (2005): olhos de atordoado, espelhados conforme a diagonal na tela.
+	private void EfeitoDeAtordoamento(Entity? quem, Entity? outro, int skill)
+	{
+		if (iel == null || quem == null || skill != 2005) return;
+		double agora = EffectManager.Now;
+		if (ioo.TryGetValue(quem.Id, out double ultimo) && agora - ultimo < 700d) return;
+		ioo[quem.Id] = agora;
+		bool diagonal = true;
+		Camera3D? cam = GetViewport()?.GetCamera3D();
+		if (cam != null && outro != null && outro != quem)
+		{
+			Vector2 pQuem = cam.UnprojectPosition(quem.GlobalPosition);
+			Vector2 pOutro = cam.UnprojectPosition(outro.GlobalPosition);
+			diagonal = (pOutro.X - pQuem.X) * (pOutro.Y - pQuem.Y) <= 0f;
+		}
+		iel.Spawn("1690", new EffectContext { Owner = quem });
+		iel.Spawn(diagonal ? "1691" : "1692", new EffectContext { Owner = quem });
+	}
+
+	// Dano de skill: pose do atacante, golpes extras, efeitos antes/depois do golpe e impacto.
+	private void GolpeDeSkill(byte[] dados, int skill, uint origemId, uint alvoId, int atrasoAtaque, int atrasoDano, int dano, int golpes, int acao)
+	{
+		iej.TryGetValue(origemId, out var origem);
+		iej.TryGetValue(alvoId, out var alvo);
+		if (iel != null)
+			iel.NivelDaSkill = dados.Length == 33 ? BitConverter.ToInt16(dados, 28)
+				: dados.Length >= 35 ? BitConverter.ToInt16(dados, 30) : 0;
+
+		if (origem != null)
+		{
+			origem.StopCast();
+			bool noChao = skill is 254 or 339 || ipq.Contains(skill) || (EffectDb.Skill(skill)?.Flag("groundDamage") ?? false);
+			bool virar = !noChao;
+			double agora = EffectManager.Now;
+			A(origem, alvo);
+			if (iof)
+				Log.Info($"[testskill] dano da skill {skill} de {origemId} em {alvoId}: {dano} x{golpes}, acao {acao}, t={agora:0}");
+			bool repetido = ips.TryGetValue((origemId, skill), out double ultimo) && agora - ultimo < 150d;
+			ips[(origemId, skill)] = agora;
+			if (ips.Count > 400)
+				ips.Clear();
+			if (repetido) virar = false;
+			if (virar && alvo != null && alvo != origem)
+				origem.ServerDir = PathFinder.ServerDir(Mathf.RoundToInt(alvo.CellX - origem.CellX), Mathf.RoundToInt(alvo.CellY - origem.CellY));
+
+			string? pose = origem.Kind == EntityKind.Player ? EffectDb.SkillAction(skill) : null;
+			SkillEffectDef? def = EffectDb.Skill(skill);
+			bool apanhando = (acao == 5 || acao == 14) && !(def?.Flag("animaNoRespingo") ?? false);
+			if (atrasoAtaque > 0 && origem.Kind == EntityKind.Player)
+				origem.GolpeMs = atrasoAtaque;
+			int[]? poseCustom = origem.Kind == EntityKind.Player ? A(def) : null;
+
+			if (!(noChao || repetido) && !(origem.Kind == EntityKind.Player && apanhando))
+			{
+				if (origem.Kind != EntityKind.Player)
+					origem.MonsterAction("attack");
+				else if (ioy.TryGetValue(skill, out var combo))
+					A(origem, combo, Math.Max(300, atrasoAtaque));
+				else if (poseCustom != null)
+					A(origem, (poseCustom[0], poseCustom[1], poseCustom[2], poseCustom[3], poseCustom[4]), Math.Max(300, atrasoAtaque));
+				else if (def?.Flag("semPose") != true)
+				{
+					if (pose == "SKILL")
+						origem.PlayAction(12, F(origem));
+					else if (pose == "PICKUP")
+						origem.PlayAction(3, F(origem));
+					else
+					{
+						int duracaoGolpe = Math.Max(300, atrasoAtaque);
+						origem.Attack(duracaoGolpe);
+						if (golpes > 1 && (skill is 136 or 373 or 394))
+						{
+							int repeticoes = Math.Min(golpes, 12);
+							if (origem == ien)
+								ihn = Time.GetTicksMsec() + duracaoGolpe * 0.5 + 200d * (repeticoes - 1) + 300d;
+							for (int golpe = 1; golpe < repeticoes; golpe++)
+							{
+								var posicao = origem.Position;
+								GetTree().CreateTimer(duracaoGolpe / 1000d * 0.5 + 0.2 * golpe, true, false, false).Timeout +=
+									() => GolpeExtra(origem, posicao);
+							}
+						}
+					}
+				}
+			}
+
+			if (!noChao && (!origem.IsPlayerLike || origem == ien))
+				b(origem, skill);
+
+			if (skill == 271 && iel != null)
+			{
+				bool grande = origem.Job is 4016 or 4070 or 4077 or 4106 or 4262 or 4342;
+				iel.Spawn(grande ? "510" : "328", new EffectContext { Owner = origem });
+				iel.Spawn("quake", new EffectContext { Owner = origem });
+			}
+		}
+
+		if (alvo == null) return;
+		if (origem != null && ioi.Contains(skill))
+			origem.FalcaoMergulhar(alvo.Position);
+		if (origem != null && ioj.Contains(skill))
+			origem.WargAvancar(alvo.Position);
+		if (origem != null && alvo != origem)
+			EfeitoDeRostoDirecional(origem, alvo.CellX, alvo.CellY, skill);
+		if (origem != null)
+			EfeitoDeAtordoamento(origem, alvo, skill);
+
+		double inicio = EffectManager.Now;
+		int vezes = Math.Max(1, golpes);
+		for (int n = 0; n < vezes; n++)
+		{
+			double quando = inicio + 200d * n;
+			iel?.SkillEffects("beforeHitEffectId", skill, alvo, origem, null, quando, -1d, null, false);
+			iel?.SkillEffects("beforeHitEffectIdOnCaster", skill, origem, alvo, null, quando, -1d, null, false);
+			if (dano > 0)
+			{
+				iel?.SkillEffects("hitEffectId", skill, alvo, origem, null, quando + atrasoAtaque, -1d, null, false);
+				iel?.SkillEffects("hitEffectIdOnCaster", skill, origem, alvo, null, quando + atrasoAtaque, -1d, null, false);
+			}
+		}
+		iel?.SkillEffects("releaseEffectId", skill, alvo, origem, null, inicio, -1d, null, false);
+		if (origem != null && acao != 5)
+		{
+			iel?.SkillEffects("effectId", skill, alvo, origem, null, inicio + Math.Max(0, atrasoAtaque), -1d, null, false);
+			iel?.SkillEffects("effectIdOnCaster", skill, origem, alvo, null, inicio + Math.Max(0, atrasoAtaque), -1d, null, false);
+		}
+
+		double duracao = Math.Clamp(atrasoDano > 0 ? atrasoDano : atrasoAtaque, 80, 900) / 1000d;
+		double impacto = (EffectDb.Skill(skill)?.Num("impactDelay") ?? 0d) / 1000d;
+		if (impacto > 0d && !EffectDb.Skill(skill)!.Ids("beforeHitEffectId").Any())
+			impacto += Math.Max(0, atrasoAtaque) / 1000d;
+		GetTree().CreateTimer(Math.Max(duracao * 0.5, impacto), true, false, false).Timeout +=
+			() => AoImpacto(alvo, skill, dano, golpes, acao);
+	}
+
+	// Skill usada numa celula: pose, efeitos no chao e efeito de area que dura enquanto a unidade existir.
+	private void UsoDeSkillNoChao(Packet p)
+	{
+		int skill = BitConverter.ToUInt16(p.Data, 2);
+		uint origemId = BitConverter.ToUInt32(p.Data, 4);
+		int x = BitConverter.ToInt16(p.Data, 10);
+		int y = BitConverter.ToInt16(p.Data, 12);
+		if (!iej.TryGetValue(origemId, out var origem)) return;
+		if (iel != null)
+			iel.NivelDaSkill = BitConverter.ToInt16(p.Data, 8);
+		origem.StopCast();
+
+		int difX = x - Mathf.RoundToInt(origem.CellX);
+		int difY = y - Mathf.RoundToInt(origem.CellY);
+		bool repetido = false;
+		if (ipu.Contains(skill))
+		{
+			double agora = EffectManager.Now;
+			repetido = ipt.TryGetValue((origemId, skill), out double ultimo) && agora - ultimo < 2500d;
+			ipt[(origemId, skill)] = agora;
+		}
+		if ((difX != 0 || difY != 0) && !ipq.Contains(skill) && !repetido)
+			origem.ServerDir = PathFinder.ServerDir(difX, difY);
+
+		if (!(ipq.Contains(skill) || repetido))
+		{
+			if (origem.Kind == EntityKind.Player && ioz.TryGetValue(skill, out var combo))
+				A(origem, combo, 500);
+			else
+			{
+				int[]? poseCustom = origem.Kind == EntityKind.Player ? A(EffectDb.Skill(skill)) : null;
+				if (poseCustom != null)
+					A(origem, (poseCustom[0], poseCustom[1], poseCustom[2], poseCustom[3], poseCustom[4]), 500);
+				else if (origem.Kind != EntityKind.Player || !(EffectDb.Skill(skill)?.Flag("semPose") ?? false))
+				{
+					if (origem.Kind == EntityKind.Player)
+						origem.PlayAction(12, F(origem));
+					else
+						origem.MonsterAction("attack");
+				}
+			}
+		}
+		if (!repetido)
+			b(origem, skill);
+
+		var pos = new EffPos(x, y, -iek!.HeightAt(x + 0.5f, y + 0.5f));
+		EfeitoDeRostoDirecional(origem, x, y, skill);
+		if (iok.Contains(skill) && iel != null)
+			origem.FalcaoMergulhar(iel.ToRo(pos));
+
+		double duracao = EffectDb.Skill(skill)?.Num("unitDuration") ?? 0d;
+		iel?.SkillEffects("startEffectId", skill, origem, origem, pos, 0d, -1d, null, false);
+		if (duracao > 0d && iel != null)
+		{
+			string chave = $"uso:{origemId}:{skill}:{EffectManager.Now:0}";
+			iel.SkillEffects("effectId", skill, origem, origem, pos, 0d, -1d, chave, false);
+			var efeito = new aja
+			{
+				A = origemId,
+				irx = chave,
+				iry = EffectManager.Now,
+				a = EffectManager.Now + duracao + 500d,
+				irz = skill,
+				isa = pos,
+			};
+			foreach (var (chaveCast, (quem, quando)) in ipf)
+			{
+				if (quem == origemId && efeito.iry - quando < 1500d)
+					efeito.isb.Add(chaveCast);
+			}
+			iov.Add(efeito);
+			iel.SkillEffects("effectIdOnCaster", skill, origem, origem, null, 0d, -1d, null, false);
+			return;
+		}
+		iel?.SkillEffects("effectId", skill, origem, origem, pos, 0d, -1d, null, false);
+		iel?.SkillEffects("effectIdOnCaster", skill, origem, origem, null, 0d, -1d, null, false);
+	}
+
+	// Janela de troca de carrinho: os modelos liberam conforme o nivel de base.
+	private void EscolherCarrinho()
+	{
+		int lv0 = Session.Current?.BaseLevel ?? 1;
+		var opcoes = new List<int> { 1 };
+		foreach ((int tipo, int jobMin) in new[] { (2, 40), (3, 65), (4, 80), (5, 90),
+			(6, 100), (7, 110), (8, 120), (9, 130), (13, 100) })
+		{
+			if (lv0 > jobMin) opcoes.Add(tipo);
+		}
+		ItemChoiceWindow.Ask(ieo, Core.Lang.T("Trocar carrinho"), Core.Lang.T("Escolha o modelo do carrinho"), opcoes,
+			NomeDoCarrinho, TrocarCarrinho, null, i);
+	}
+}

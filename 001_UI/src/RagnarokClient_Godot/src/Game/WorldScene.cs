@@ -1,0 +1,344 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using Godot;
+using EvneVik.Core;
+using EvneVik.Net;
+using EvneVik.Render;
+using EvneVik.UI;
+using EvneVik.World;
+
+namespace EvneVik.Game;
+
+public partial class WorldScene : Node
+{
+    // teste de hit-test: mede a velocidade da personagem a cada segundo e,
+    // a cada 4 segundos, dispara um clique virtual na próxima celula de TestCliques
+    private void TickClickTest(double dt)
+    {
+        if (TestCliques == null || ien == null || !ier) return;
+        var pos = new Vector2(ien.Position.X, ien.Position.Z);
+        if (ibs)
+        {
+            float speed = (pos - ibr).Length() / (float)Math.Max(0.0001, dt);
+            ibq = Math.Max(ibq, speed);
+            if (speed > 0.5f) ibt.Add(speed);
+        }
+        ibr = pos;
+        ibs = true;
+
+        ibp += dt;
+        if (ibp >= 1)
+        {
+            ibt.Sort();
+            string med = ibt.Count > 0 ? $"{ibt[ibt.Count / 2]:0.0}" : "-";
+            int fast = 0;
+            foreach (float v in ibt)
+                if (v > 9f) fast++;
+            Log.Info($"[teste] ultimo segundo: mediana {med}, maxima {ibq:0.0} celulas/s, quadros acima de 9 c/s: {fast}/{ibt.Count} (normal ~6,7) pos=({ien.CellX:0.0},{ien.CellY:0.0})");
+            ibp = 0;
+            ibq = 0;
+            ibt.Clear();
+        }
+
+        ibo -= dt;
+        if (ibo > 0) return;
+        ibo = 4;
+        var parts = TestCliques.Split('|');
+        var xy = parts[0].Split(',');
+        var cell = new Vector2I(int.Parse(xy[0]), int.Parse(xy[1]));
+        TestCliques = parts.Length > 1 ? string.Join("|", parts, 1, parts.Length - 1) : null;
+        int fromX = Mathf.RoundToInt(ien.CellX), fromY = Mathf.RoundToInt(ien.CellY);
+        var path = PathFinder.FindOficial(iek.Gat, fromX, fromY, cell.X, cell.Y, out bool _, ien.Voa);
+        bool direct = PathFinder.ServidorAceita(iek.Gat, fromX, fromY, path, ien.Voa);
+        Log.Info($"[teste] clique em {cell} (de {fromX},{fromY}; caminho {path.Count}; {(direct ? "direto" : "em trechos")})");
+        aa();
+        A(cell.X, cell.Y);
+    }
+
+    private void TickTests(double dt)
+    {
+        TickClickTest(dt);
+        A(dt);
+
+        // teste: andar até uma celula ("mapa:x,y|x,y|...")
+        if (TestWalkTo != null && TestWalkTo.Contains(':') && ien != null && ier
+            && (Session.MapName ?? "").Contains(TestWalkTo.Split(':')[0]))
+        {
+            ibd -= dt;
+            if (ibd <= 0)
+            {
+                var parts = TestWalkTo.Split(':');
+                var cells = parts[1].Split('|');
+                var xy = cells[0].Split(',');
+                Log.Info($"[teste] andando para {xy[0]},{xy[1]} em {Session.MapName} (cliente em {ien.CellX:0},{ien.CellY:0})");
+                a(new Vector2I(int.Parse(xy[0]), int.Parse(xy[1])));
+                TestWalkTo = cells.Length > 1 ? parts[0] + ":" + string.Join("|", cells, 1, cells.Length - 1) : null;
+                ibd = 6;
+            }
+        }
+
+        // teste de jogabilidade: segura uma direção e registra se o personagem anda
+        // e quanto o frame de pico é
+        if (TestSegurar > 0 && ien != null && ier)
+        {
+            if (ibc < 0) ibc = 12;
+            if (ibc < 11) ibe.Add(dt);
+            if (TestApanhar)
+            {
+                iba -= dt;
+                if (iba <= 0)
+                {
+                    iba = 0.35;
+                    ien.MonsterAction("hurt");
+                }
+            }
+            if (!Prof.On)
+            {
+                Prof.On = true;
+                RenderingServer.ViewportSetMeasureRenderTime(GetViewport().GetViewportRid(), true);
+            }
+            if (ibc < 11 && dt > 0.033)
+            {
+                var rid = GetViewport().GetViewportRid();
+                Log.Info($"[travada] {dt * 1000:0} ms andando entidades={iej.Count} gc={GC.CollectionCount(0)}/{GC.CollectionCount(2)} texturas={SpriteTextures.Created} " +
+                         $"fora={Main.OutsideMs:0.0}ms dentro={Main.InsideMs:0.0}ms desenho_cpu={RenderingServer.ViewportGetMeasuredRenderTimeCpu(rid) + RenderingServer.GetFrameSetupTimeCpu():0.0}ms gpu={RenderingServer.ViewportGetMeasuredRenderTimeGpu(rid):0.0}ms | {Prof.LastFrame()}");
+            }
+            ibc -= dt;
+            if (ibc <= 0)
+            {
+                TestSegurar = 0;
+                b();
+            }
+            else
+            {
+                ibb -= dt;
+                if (ibb <= 0)
+                {
+                    ibb = 0.3;
+                    A(Mathf.RoundToInt(ien.CellX) + TestSegurar, Mathf.RoundToInt(ien.CellY));
+                }
+            }
+        }
+
+        // teste de regressão: esconder a segunda camada do mapa e as entidades para ver se a travada volta
+        if (TestSemModelos && iek?.Root != null && ((Node)iek.Root).GetChildCount() > 1
+            && ((Node)iek.Root).GetChild(1) is Node3D layer && layer.Visible)
+            layer.Visible = false;
+
+        if (TestSemEntidades)
+            foreach (var e in iej.Values)
+                if (e.Visible) e.Visible = false;
+
+        // simular jogo por alguns minutos e medir travadas, trocas de mapa e vazamentos
+        if (SoakMinutes <= 0 || ien == null) return;
+        if (!iay)
+        {
+            iay = true;
+            Prof.On = true;
+            RenderingServer.ViewportSetMeasureRenderTime(GetViewport().GetViewportRid(), true);
+        }
+        iar += dt;
+        int created = SpriteTextures.Created;
+        int newTextures = created - iaz;
+        iaz = created;
+        if (ier) iat = Math.Max(iat, dt);
+        if (dt > 0.05)
+        {
+            double since = (Time.GetTicksMsec() - iax) / 1000d;
+            string when = ifs || ifn ? "atras da tela de carregamento" : since < 3 ? $"{since:0.0}s apos entrar" : "jogando";
+            var rid = GetViewport().GetViewportRid();
+            Log.Info($"[travada] {dt * 1000:0} ms ({when}) entidades={iej.Count} passo={iau % 8} pipelines={a()} gc={GC.CollectionCount(0)}/{GC.CollectionCount(2)} texturas={newTextures} " +
+                     $"fora={Main.OutsideMs:0.0}ms dentro={Main.InsideMs:0.0}ms script={Performance.GetMonitor(Performance.Monitor.TimeProcess) * 1000:0.0}ms desenho_cpu={RenderingServer.ViewportGetMeasuredRenderTimeCpu(rid) + RenderingServer.GetFrameSetupTimeCpu():0.0}ms gpu={RenderingServer.ViewportGetMeasuredRenderTimeGpu(rid):0.0}ms | {Prof.LastFrame()}");
+        }
+        if (iar < ias) return;
+        if (iar > SoakMinutes * 60)
+        {
+            Log.Info("[soak] fim");
+            SoakMinutes = 0;
+            GetTree().Quit();
+            return;
+        }
+        ias = iar + 4;
+        Log.Info($"[soak] passo {iau % 8} pipelines={a()}");
+        switch (iau++ % 8)
+        {
+            case 0:
+                string dest = iaq[iav++ % iaq.Length];
+                LogSoak();
+                iat = 0;
+                H("@warp " + dest + " 0 0");
+                return;
+            case 1:
+                H("@monster poring 6;@monster lunatic 4".Split(';')[0]);
+                H("@monster lunatic 4");
+                return;
+            case 2:
+            case 4:
+                Entity nearest = null;
+                foreach (var m in iej.Values)
+                    if (m.Kind == EntityKind.Monster && !m.IsDead
+                        && (nearest == null || Mathf.Abs(m.CellX - ien.CellX) + Mathf.Abs(m.CellY - ien.CellY) < Mathf.Abs(nearest.CellX - ien.CellX) + Mathf.Abs(nearest.CellY - ien.CellY)))
+                        nearest = m;
+                if (nearest != null)
+                {
+                    GameClient.Instance.Map?.Send(new PacketWriter(0x0437, 7).U32(nearest.Id).U8(7), false);
+                    return;
+                }
+                break;
+            case 3:
+                A("inventario", Bw);
+                A("skills", BX);
+                A("personagem", Bx);
+                A("quest", BY);
+                return;
+            case 5:
+                ieo.InventoryWin.Toggle();
+                ieo.Skills.Toggle();
+                ieo.Character.Toggle();
+                ieo.QuestWin.Toggle();
+                GetTree().CreateTimer(0.1).Timeout += By;
+                GetTree().CreateTimer(1.2).Timeout += Bz;
+                GetTree().CreateTimer(2.4).Timeout += ba;
+                return;
+            case 6:
+                ieo.WorldMap.Toggle();
+                ieo.GuildWin.Toggle();
+                ieo.AchievementWin.Toggle();
+                a(new Vector2I(Mathf.RoundToInt(ien.CellX) + 8, Mathf.RoundToInt(ien.CellY) + 5));
+                return;
+            case 7:
+                H("@heal");
+                break;
+            default:
+                return;
+        }
+    }
+
+    private void LogSoak()
+    {
+        long gcMb = GC.GetTotalMemory(false) / 1048576L;
+        double staticMb = Performance.GetMonitor(Performance.Monitor.MemoryStatic) / 1048576.0;
+        double texMb = Performance.GetMonitor(Performance.Monitor.RenderTextureMemUsed) / 1048576.0;
+        double vramMb = Performance.GetMonitor(Performance.Monitor.RenderVideoMemUsed) / 1048576.0;
+        double nodes = Performance.GetMonitor(Performance.Monitor.ObjectNodeCount);
+        double orphans = Performance.GetMonitor(Performance.Monitor.ObjectOrphanNodeCount);
+        double objects = Performance.GetMonitor(Performance.Monitor.ObjectCount);
+        double resources = Performance.GetMonitor(Performance.Monitor.ObjectResourceCount);
+        long ramMb = (long)(staticMb + gcMb);
+        Log.Info($"[soak] t={iaw.Elapsed.TotalMinutes:0.0}min mapa={Session.MapName} carga={LastMapLoadMs}ms pior={iat * 1000:0}ms fps={Engine.GetFramesPerSecond():0} " +
+                 $"ram={ramMb}MB static={staticMb:0}MB gc={gcMb}MB tex={texMb:0}MB vram={vramMb:0}MB nos={nodes:0} orfaos={orphans:0} obj={objects:0} res={resources:0} entidades={iej.Count} avisos={Log.Warnings} erros={Log.Errors}");
+    }
+
+    // dump de todas as janelas do jogo numa pasta, pra conferir a tela inteira
+    private void TickUiShots(double dt)
+    {
+        if (UiShotsDir == null || !ier) return;
+        ibv -= dt;
+        if (ibv > 0) return;
+        ibv = 0.8;
+        (string Name, Action Open)[] shots =
+        {
+            ("hud", ajd.itc ??= ajd.isk.A),
+            ("inventario", bb),
+            ("habilidades", bC),
+            ("personagem", bc),
+            ("missoes", bD),
+            ("conquistas", bd),
+            ("mapamundi", bE),
+            ("ajuda", be),
+            ("config", bF),
+            ("amigos", bf),
+            ("grupo", bG),
+            ("guilda", bg),
+            ("correio", bH),
+            ("pet", bh),
+            ("carrinho", bI),
+            ("menu", bi),
+        };
+        int idx = ibu / 2;
+        if (ibu < 0)
+        {
+            ibu = 0;
+            return;
+        }
+        if (idx >= shots.Length)
+        {
+            UiShotsDir = null;
+            GetTree().Quit();
+            return;
+        }
+        if (ibu % 2 == 0)
+        {
+            try
+            {
+                shots[idx].Open();
+            }
+            catch (Exception e)
+            {
+                Log.Warn("uishot " + shots[idx].Name + ": " + e.Message);
+            }
+        }
+        else
+        {
+            Directory.CreateDirectory(UiShotsDir);
+            Image img = GetViewport().GetTexture().GetImage();
+            Vector2 size = GetViewport().GetVisibleRect().Size;
+            img.SavePng(Path.Combine(UiShotsDir, $"{(int)size.X}x{(int)size.Y}_{idx:00}_{shots[idx].Name}.png"));
+            try
+            {
+                if (shots[idx].Name == "menu") ieo.Menu.Close();
+                else shots[idx].Open();
+            }
+            catch
+            {
+            }
+        }
+        ibu++;
+    }
+
+    private void ScheduleAfterSecond()
+    {
+        GetTree().CreateTimer(1).Timeout += bJ;
+    }
+
+    private void StartWindowTour(string next)
+    {
+        var state = new aji { jet = next, jeu = this };
+        RunWindowTour(null);
+        GetTree().CreateTimer(18).Timeout += state.A;
+    }
+
+    // abre cada janela do jogo em sequência, uma a cada pouco mais de meio segundo
+    private void RunWindowTour(string next)
+    {
+        var state = new ajj { jev = this, jew = next };
+        (string Name, Action Open)[] windows =
+        {
+            ("inventario", state.A),
+            ("habilidades", state.a),
+            ("personagem", state.B),
+            ("grupo", state.b),
+            ("guilda", state.C),
+            ("amigos", state.c),
+            ("correio", state.D),
+            ("missoes", state.d),
+            ("conquistas", state.E),
+            ("carrinho", state.e),
+            ("mapa-mundi", state.F),
+            ("companheiro", state.f),
+            ("ajuda", state.G),
+            ("configuracoes", state.g),
+            ("menu do jogo", state.H),
+        };
+        double at = 0.6;
+        foreach (var (name, open) in windows)
+        {
+            var step = new ajk { jex = open, jey = name };
+            GetTree().CreateTimer(at).Timeout += step.A;
+            at += 0.55;
+        }
+        if (state.jew == null) return;
+        GetTree().CreateTimer(at + 2).Timeout += state.h;
+    }
+}

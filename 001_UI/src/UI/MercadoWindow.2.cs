@@ -1,0 +1,340 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Godot;
+using EvneVik.Core;
+using EvneVik.Data;
+using EvneVik.Game;
+
+namespace EvneVik.UI;
+
+public partial class MercadoWindow : ThemedWindow
+{
+    /// <summary>Monta a lista de itens da mochila que podem ser anunciados, filtrada pela busca e ordenada.</summary>
+    private void LoadBackpackItems()
+    {
+        ejt.Clear();
+        string needle = b(ekk.Text.Trim());
+        foreach (InvItem it in (Mochila?.Invoke() ?? Array.Empty<InvItem>())
+                 .OrderBy(t => DatabaseState.TabOf(t.ItemId)).ThenBy(t => t.ItemId))
+        {
+            if (it.IsEquipped || !it.Identified || it.Damaged || it.Grade > 0) continue;
+            if (needle != "" && !b(ItemDb.DisplayName(it.ItemId)).Contains(needle) && it.ItemId.ToString() != needle) continue;
+            vg entry = new()
+            {
+                elj = 'I',
+                elk = it.Index,
+                a = it.ItemId,
+                B = it.Amount,
+                b = it.Refine,
+                elt = it,
+            };
+            Array.Copy(it.Cards, entry.elr, 4);
+            ejt.Add(entry);
+        }
+
+        ejz = ejt.Count;
+        ejy = 0;
+        eka = Math.Max(1, ejt.Count);
+
+        if (ekc != null) ekc = ejt.FirstOrDefault(B);
+
+        RefreshList();
+    }
+
+    /// <summary>Atualiza abas, cabeçalhos, linhas da lista e paginação.</summary>
+    private void RefreshList()
+    {
+        if (!IsInstanceValid(this)) return;
+
+        J();
+        int mochilaTotal = eju.Values.Sum();
+
+        for (int ti = 0; ti < ekf.Count; ti++)
+        {
+            int cnt = ti == 0 ? mochilaTotal : eju.GetValueOrDefault(ti);
+            ekf[ti].Text = $"{Lang.T(eiv[ti])} ({cnt})";
+            ekf[ti].SetPressedNoSignal(ti == ejw);
+            ekf[ti].Modulate = (cnt == 0 && ti != ejw && ti != 0)
+                ? new Color(1, 1, 1, 0.5f) : Godot.Colors.White;
+        }
+
+        // A coluna de preço não existe na Mochila; labels refletem a modalidade em foco.
+        ekw.Text = ejv switch { 0 => Lang.T("Ofertas a venda (preco por unidade)"), 1 => Lang.T("Itens da sua mochila que podem ser anunciados"), 2 => Lang.T("Pedidos de compra (quanto pagam por unidade)"), 3 => Lang.T("Suas ofertas e seus pedidos"), 5 => Lang.F("Propostas (valem {0} dias)", ejf), _ => HistorySummary() };
+        ekw.TooltipText = Lang.T("Botao direito numa linha: descricao do item.");
+        ekz.Visible = ejv != 1;
+        ekz.Text = Lang.T(ejv == 4 ? "Valor" : ejv == 2 ? "Paga por unidade" : "Preco unitario");
+        ekx.Text = ejv switch { 0 => Lang.F("{0} ofertas encontradas", ejz), 1 => Lang.F("{0} itens para anunciar", ejz), 2 => Lang.F("{0} pedidos encontrados", ejz), 4 => Lang.F("{0} vendas e compras", ejz), 5 => Lang.F("{0} propostas", ejz), _ => Lang.F("{0} itens", ejz) };
+
+        foreach (Node node in ekh.GetChildren()) node.QueueFree();
+        float width = ekj.Size.X - 12f;
+        for (int i = 0; i < ejt.Count; i++)
+        {
+            vg it = ejt[i];
+            vh lineNode = new() { elu = it, elv = it == ekc, Position = new Vector2(0, i * 56), Size = new Vector2(width, 52) };
+            lineNode.elw = () => A(it);
+            ekh.AddChild(lineNode);
+            lineNode.A(this);
+        }
+        if (ejt.Count == 0)
+        {
+            // Estado vazio
+            float width2 = width / 2f;
+            ekh.AddChild(new vv() { Position = new Vector2(width2 - 46, 34), Size = new Vector2(92, 92), MouseFilter = MouseFilterEnum.Ignore });
+            string leafEmptyText = ejv switch
+            {
+                0 => Lang.T("Nenhuma oferta por aqui ainda."),
+                1 => Lang.T("Nenhum item na mochila para anunciar."),
+                2 => Lang.T("Nenhum pedido de compra encontrado."),
+                3 => Lang.T("Voce nao tem ofertas nem pedidos ativos."),
+                5 => Lang.T("Nenhuma proposta por aqui."),
+                _ => Lang.T("Nenhuma venda ou compra ainda."),
+            };
+            Label empty = MakeLabel(leafEmptyText, 14, true, UiTheme.TextDim);
+            empty.Position = new Vector2(10, 138);
+            empty.Size = new Vector2(width - 20, 22);
+            empty.HorizontalAlignment = HorizontalAlignment.Center;
+            ekh.AddChild(empty);
+            (string text, Action action)? emptyAction = ejv switch
+            {
+                0 => (Lang.T("Seja o primeiro: anunciar um item"), P),
+                2 => (Lang.T("Criar um pedido de compra"), p),
+                3 => (Lang.T("Ver as ofertas"), Q),
+                4 => (Lang.T("Ver as ofertas"), Q),
+                5 => (Lang.T("Ver as ofertas"), Q),
+                _ => null,
+            };
+            if (emptyAction.HasValue)
+            {
+                var (text, action) = emptyAction.Value;
+                Button actionButton = A(text, action, true);
+                A(actionButton);
+                float actionW = HudStyle.Bold.GetStringSize(text, HorizontalAlignment.Left, -1f, 13).X + 44;
+                actionButton.Position = new Vector2(width2 - actionW / 2f, 170);
+                actionButton.Size = new Vector2(actionW, 34);
+                ekh.AddChild(actionButton);
+            }
+        }
+        ekh.CustomMinimumSize = new Vector2(width, Math.Max(ejt.Count == 0 ? 220 : 1, ejt.Count * 56));
+
+        int pages = Math.Max(1, (ejz + eka - 1) / eka);
+        bool paged = ejv == 0 || ejv == 2;
+        eku.Text = paged ? Lang.F("Pagina {0} de {1}", ejy + 1, pages) : Lang.F("{0} itens", ejz);
+        ela.Disabled = !paged || ejy <= 0;
+        elb.Disabled = !paged || ejy + 1 >= pages;
+        BuildDetails();
+    }
+
+    private string HistorySummary()
+    {
+        long[] received = { 0, 0, 0 };
+        long[] paid = { 0, 0, 0 };
+        foreach (vg it in ejt)
+        {
+            if (it.elj != 'H' || it.C > 604800 || it.D is < 0 or > 2) continue;
+            if (it.elp) received[it.D] += it.ell - it.elm; else paid[it.D] += it.ell;
+        }
+        return Lang.F("Ultimos 7 dias:  recebeu {0}  ·  gastou {1}", A(received), A(paid));
+    }
+
+    private static string FormatDuration(int secs)
+    {
+        secs = Math.Max(0, secs);
+        if (secs >= 86400) return $"{secs / 86400}d {secs % 86400 / 3600}h";
+        if (secs >= 3600) return $"{secs / 3600}h {secs % 3600 / 60}m";
+        return $"{Math.Max(1, secs / 60)}m";
+    }
+
+    private static string ItemTitle(vg it) =>
+        (it.b > 0 ? $"+{it.b} " : "") + ItemDb.DisplayName(it.a);
+
+    private Label AddDetailLabel(string label, int size = 12, bool bold = false, Color? color = null, float height = 18f)
+    {
+        Label l = MakeLabel(label, size, bold, color);
+        l.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+        l.Position = new Vector2(10, elh);
+        l.Size = new Vector2(250, height);
+        l.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
+        eli.AddChild(l);
+        elh += height + 2;
+        return l;
+    }
+
+    private SpinBox AddDetailSpin(string label, double val, double max, Action<double> onChange)
+    {
+        AddDetailLabel(label, 11, true, UiTheme.TextDim, 16);
+        SpinBox spin = MakeSpin(Math.Max(1, val), max, 214);
+        spin.MinValue = 1;
+        spin.Position = new Vector2(10, elh);
+        spin.Size = new Vector2(250, 28);
+        spin.ValueChanged += v =>
+        {
+            if (!IsInstanceValid(spin)) return;
+            if (spin.Value < 1) spin.Value = 1;
+            onChange(spin.Value);
+        };
+        spin.GetLineEdit().TextChanged += _ =>
+        {
+            if (!IsInstanceValid(spin)) return;
+            if (double.TryParse(spin.GetLineEdit().Text.Replace(".", "").Replace(",", ""), out double result)) onChange(result);
+        };
+        eli.AddChild(spin);
+        elh += 34;
+        return spin;
+    }
+
+    private Button AddDetailButton(string label, Action onClick, bool primary = true)
+    {
+        Button b = A(label, onClick, primary);
+        if (primary) A(b);
+        b.Position = new Vector2(10, elh);
+        b.Size = new Vector2(250, 34);
+        eli.AddChild(b);
+        elh += 40;
+        return b;
+    }
+
+    private void AddItemHeader(int itemId, string msg, InvItem it)
+    {
+        bool hasArt = ItemDb.Arte(itemId) != null;
+        // Retrato
+        eli.AddChild(new vs { Position = new Vector2(10, elh), Size = new Vector2(70, 70), emd = hasArt, MouseFilter = MouseFilterEnum.Ignore });
+        eli.AddChild(new TextureRect
+        {
+            ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
+            Texture = ItemDb.Arte(itemId) ?? ItemDb.Icon(itemId),
+            StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
+            TextureFilter = hasArt ? CanvasItem.TextureFilterEnum.LinearWithMipmaps : CanvasItem.TextureFilterEnum.Nearest,
+            Position = new Vector2(22, elh + 12), Size = new Vector2(46, 46),
+            MouseFilter = MouseFilterEnum.Ignore,
+        });
+        // Nome
+        Label nLbl = MakeLabel(msg, 16, true);
+        nLbl.Position = new Vector2(90, elh);
+        nLbl.Size = new Vector2(168, 42);
+        nLbl.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+        nLbl.VerticalAlignment = VerticalAlignment.Center;
+        nLbl.MaxLinesVisible = 2;
+        nLbl.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
+        eli.AddChild(nLbl);
+        // Descrição
+        Button descButton = A(Lang.T("Ver descricao"), it.M, false);
+        descButton.Position = new Vector2(90, elh + 44);
+        descButton.Size = new Vector2(110, 24);
+        descButton.AddThemeFontSizeOverride("font_size", 11);
+        descButton.TooltipText = Lang.T("Ver a descricao do item");
+        eli.AddChild(descButton);
+
+        elh += 80;
+        AddSeparator();
+    }
+
+    private void AddSeparator()
+    {
+        eli.AddChild(new ColorRect { Color = new Color(d(), 0.6f), Position = new Vector2(10, elh), Size = new Vector2(246, 1), MouseFilter = MouseFilterEnum.Ignore });
+        elh += 8;
+    }
+
+    private void AddDetailRow(string key, string value, Color? color = null)
+    {
+        Label k = MakeLabel(key, 12, color: UiTheme.TextDim);
+        k.Position = new Vector2(12, elh);
+        k.Size = new Vector2(96, 20);
+        k.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
+        eli.AddChild(k);
+        Label v = MakeLabel(value, 12, true, color);
+        v.ClipText = true;
+        v.Position = new Vector2(110, elh);
+        v.Size = new Vector2(146, 20);
+        v.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
+        v.TooltipText = value;
+        eli.AddChild(v);
+        elh += 22;
+    }
+
+    private void AddQuantityStepper(string label, int max, int val, Action<int> onChange)
+    {
+        Label l = MakeLabel(label, 12, color: UiTheme.TextDim);
+        l.Position = new Vector2(12, elh + 5);
+        l.Size = new Vector2(96, 20);
+        eli.AddChild(l);
+        int curVal = Math.Clamp(val, 1, Math.Max(1, max));
+        var field = new Godot.LineEdit
+        {
+            Text = curVal.ToString(),
+            Alignment = HorizontalAlignment.Center,
+            Position = new Vector2(142, elh),
+            Size = new Vector2(64, 30),
+        };
+        EstiloV3.Campo(field, 12);
+        void sync(int v) { curVal = v; field.Text = v.ToString(); onChange(v); }
+        field.TextChanged += _ =>
+        {
+            if (!IsInstanceValid(field)) return;
+            int pot = int.TryParse(field.Text.Replace(".", "").Replace(",", ""), out int n)
+                ? Math.Clamp(n, 1, Math.Max(1, max)) : 1;
+            curVal = pot;
+            onChange(pot);
+        };
+        field.FocusExited += () => { if (IsInstanceValid(field)) sync(curVal); };
+
+        Button minus = A("-", () => sync(Math.Clamp(curVal - 1, 1, Math.Max(1, max))), false);
+        minus.Position = new Vector2(108, elh);
+        minus.Size = new Vector2(30, 30);
+        Button plus = A("+", () => sync(Math.Clamp(curVal + 1, 1, Math.Max(1, max))), true);
+        A(plus);
+        plus.Position = new Vector2(210, elh);
+        plus.Size = new Vector2(30, 30);
+        eli.AddChild(minus);
+        eli.AddChild(field);
+        eli.AddChild(plus);
+        elh += 38;
+    }
+
+    // Bloco de preço unitário dentro do painel.
+    private Action<long> AddPriceBlock(string label, int maxHint)
+    {
+        Panel block = new() { Position = new Vector2(10, elh), Size = new Vector2(246, 40), MouseFilter = MouseFilterEnum.Ignore };
+        block.AddThemeStyleboxOverride("panel", EstiloV3.Caixa(EstiloV3.C("123047"), EstiloV3.C("384d69"), 1, 6));
+        eli.AddChild(block);
+        Label priceLabel = MakeLabel(label, 13, true);
+        priceLabel.Position = new Vector2(10, 10);
+        priceLabel.Size = new Vector2(100, 20);
+        block.AddChild(priceLabel);
+        elh += 48;
+        return val => set(val, maxHint);
+    }
+
+    private void AddHighlightLabel(int first, int second)
+    {
+        eir = AddDetailLabel("", 11, true, EstiloV3.C("c96a14"), 30);
+        A(first, second);
+    }
+
+    private void BuildDetails()
+    {
+        foreach (Node node in eki.GetChildren()) node.QueueFree();
+        Panel bg = new() { Size = eki.Size, MouseFilter = MouseFilterEnum.Ignore };
+        bg.AddThemeStyleboxOverride("panel", UiTheme.Flat(D(), d(), 1, 8, false));
+        eki.AddChild(bg);
+
+        ScrollContainer scroll = new ScrollContainer { Position = new Vector2(0, 0), Size = eki.Size - new Vector2(0f, 2f), HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
+        eki.AddChild(scroll);
+        eli = new Control { MouseFilter = MouseFilterEnum.Pass };
+        scroll.AddChild(eli);
+        eir = null;
+
+        A(eli, Lang.T(ejv switch
+        {
+            1 => "Anunciar item",
+            2 => "Pedido de compra",
+            5 => "Proposta",
+            4 => "Detalhes",
+            _ => "Detalhes do item",
+        }), 266f);
+        elh = 44;
+        N();
+        eli.CustomMinimumSize = new Vector2(266, elh + 8);
+    }
+
+}

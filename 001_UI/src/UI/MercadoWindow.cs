@@ -1,0 +1,617 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Godot;
+using EvneVik.Core;
+
+namespace EvneVik.UI;
+
+public partial class MercadoWindow : ThemedWindow
+{
+    private void I()
+    {
+        Size = new(1000f, 684f);
+        float top = 98f;
+        Texture2D banner = Imagens.Interface("mercado/banner");
+        if (banner != null)
+        {
+            AddChild(new TextureRect
+            {
+                Texture = banner,
+                ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
+                StretchMode = TextureRect.StretchModeEnum.KeepAspectCovered,
+                Position = new(14f, 32f),
+                Size = new(972f, 64f),
+                TextureFilter = CanvasItem.TextureFilterEnum.LinearWithMipmaps,
+                ClipContents = true,
+                MouseFilter = Control.MouseFilterEnum.Ignore
+            });
+        }
+        else
+        {
+            Panel header = new()
+            {
+                Position = (new Vector2(14f, 34f)),
+                Size = (new Vector2(972f, 62f)),
+                MouseFilter = Control.MouseFilterEnum.Ignore
+            };
+            StyleBoxFlat styleBoxFlat = EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.C(""), 1, 6);
+            styleBoxFlat.ShadowColor = EstiloV3.C("f6dbe5");
+            styleBoxFlat.ShadowSize = 1;
+            styleBoxFlat.ShadowOffset = new(0f, 2f);
+            header.AddThemeStyleboxOverride("panel", styleBoxFlat);
+            AddChild(header);
+            Texture2D logo = a();
+            if (logo != null)
+            {
+                AddChild(new TextureRect
+                {
+                    Texture = logo,
+                    ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
+                    StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
+                    TextureFilter = CanvasItem.TextureFilterEnum.LinearWithMipmaps,
+                    Position = new(24f, 38f),
+                    Size = new(52f, 52f),
+                    MouseFilter = Control.MouseFilterEnum.Ignore
+                });
+            }
+            Label label = ThemedWindow.MakeLabel(Lang.T("Mercado Global"), 26, true, C());
+            label.Position = new(82f, 37f);
+            label.Size = new(360f, 32f);
+            label.AddThemeFontOverride("font", EstiloV3.F(900, true));
+            label.AddThemeColorOverride("font_shadow_color", B() ? new(0f, 0f, 0f, 0.5f) : Colors.White);
+            label.AddThemeConstantOverride("shadow_offset_y", 1);
+            label.AddThemeConstantOverride("shadow_offset_x", 1);
+            AddChild(label);
+            Label label2 = ThemedWindow.MakeLabel(Lang.T("Compre e venda com os jogadores de Valviria Fable"), 12, false, EstiloV3.Apagado);
+            label2.Position = new(83f, 69f);
+            label2.Size = new(340f, 18f);
+            AddChild(label2);
+        }
+        float tabWidth = (972f - 6 * (eiw.Length - 1)) / (float)eiw.Length;
+        for (int i = 0; i < eiw.Length; i++)
+        {
+            int idx = i;
+            Button button = A(Lang.T(eiw[i]), 14);
+            button.Position = new(14f + i * (tabWidth + 6f), top + 6f);
+            button.Size = new(tabWidth, 36f);
+            button.ClipText = true;
+            button.Pressed += delegate
+            {
+                c(idx);
+            };
+            AddChild(button);
+            eke.Add(button);
+        }
+        eks = ThemedWindow.MakeLabel("", 15, true, C());
+        eks.Position = new(314f, 40f);
+        eks.Size = new(654f, 20f);
+        eks.ClipText = true;
+        eks.HorizontalAlignment = HorizontalAlignment.Right;
+        eks.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
+        eks.Visible = false;
+        AddChild(eks);
+        for (int j = 0; j < 3; j++)
+        {
+            ele[j] = new MercadoWindow.vm
+            {
+                emb = j,
+                MouseFilter = Control.MouseFilterEnum.Stop,
+                TooltipText = Lang.T((j == 0) ? "Seu zeny" : ((j == 1) ? "Seu Valviria Cash" : "Suas Moedas RMT"))
+            };
+            AddChild(ele[j]);
+        }
+        ekt = ThemedWindow.MakeLabel("", 11, false, UiTheme.TextDim);
+        ekt.Position = new(596f, 654f);
+        ekt.Size = new(390f, 18f);
+        ekt.ClipText = true;
+        ekt.HorizontalAlignment = HorizontalAlignment.Right;
+        ekt.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
+        AddChild(ekt);
+        float filterY = top + 52f;
+        float searchWidth = 244f;
+        float cursorX = 14f;
+        float NextX(float width)
+        {
+            float start = cursorX;
+            cursorX += width + 6f;
+            return start;
+        }
+        ekk = new LineEdit
+        {
+            PlaceholderText = Lang.T("Buscar item..."),
+            TooltipText = Lang.T("Nome ou ID do item"),
+            Position = new(NextX(searchWidth), filterY),
+            Size = new(searchWidth, 32f),
+            ClearButtonEnabled = true
+        };
+        EstiloV3.Campo(ekk, 12);
+        ekk.TextSubmitted += delegate
+        {
+            j();
+        };
+        AddChild(ekk);
+        Button searchButton = A(Lang.T("Buscar"), delegate
+        {
+            j();
+        }, true);
+        A(searchButton);
+        ((BaseButton)searchButton).Position = (new Vector2(NextX(76f), filterY));
+        ((BaseButton)searchButton).Size = (new Vector2(76f, 32f));
+        AddChild(searchButton);
+        ekl = new OptionButton
+        {
+            Position = new(NextX(142f), filterY),
+            Size = new(142f, 32f),
+            FocusMode = Control.FocusModeEnum.None,
+            ClipText = true
+        };
+        ekl.AddThemeFontOverride("font", HudStyle.Bold);
+        ekl.AddThemeFontSizeOverride("font_size", 12);
+        ekl.ItemSelected += index =>
+        {
+            ejx = ekl.GetItemId((int)index);
+            j();
+        };
+        AddChild(ekl);
+        ekm = new OptionButton
+        {
+            Position = new(NextX(150f), filterY),
+            Size = new(150f, 32f),
+            FocusMode = Control.FocusModeEnum.None,
+            ClipText = true
+        };
+        ekm.AddThemeFontOverride("font", HudStyle.Bold);
+        ekm.AddThemeFontSizeOverride("font_size", 12);
+        ekm.AddItem(Lang.T("Todas as moedas"), -1);
+        ekm.AddItem(Lang.T("So zeny"), -1);
+        ekm.AddItem(Lang.T("So cash"), -1);
+        ekm.AddItem(Lang.T("So RMT"), -1);
+        ekm.ItemSelected += delegate
+        {
+            ekn = ekm.Selected;
+            j();
+        };
+        AddChild(ekm);
+        eko = new OptionButton
+        {
+            Position = new(NextX(96f), filterY),
+            Size = new(96f, 32f),
+            FocusMode = Control.FocusModeEnum.None,
+            ClipText = true,
+            TooltipText = Lang.T("Refino minimo")
+        };
+        eko.AddThemeFontOverride("font", HudStyle.Bold);
+        eko.AddThemeFontSizeOverride("font_size", 12);
+        eko.AddItem(Lang.T("Refino"), 0);
+        for (int k = 1; k <= 20; k++)
+        {
+            eko.AddItem("+" + k + "+", k);
+        }
+        eko.ItemSelected += delegate
+        {
+            ekq = eko.Selected;
+            j();
+        };
+        AddChild(eko);
+        ekp = new()
+        {
+            PlaceholderText = Lang.T("Com carta..."),
+            Position = (new Vector2(NextX(128f), filterY)),
+            Size = (new Vector2(128f, 32f)),
+            ClearButtonEnabled = true,
+            TooltipText = Lang.T("So itens com esta carta (nome ou ID)")
+        };
+        EstiloV3.Campo(ekp, 12);
+        ekp.TextSubmitted += delegate
+        {
+            j();
+        };
+        ekp.TextChanged += delegate
+        {
+            j();
+        };
+        AddChild(ekp);
+        OptionButton[] array = new OptionButton[3] { ekl, ekm, eko };
+        foreach (OptionButton optionButton in array)
+        {
+            optionButton.FitToLongestItem = false;
+            EstiloV3.Opcoes(optionButton, 12);
+        }
+        Button refreshButton = A(Lang.T("Atualizar"), delegate
+        {
+        }, false);
+        ((BaseButton)refreshButton).Position = (new Vector2(886f, filterY));
+        ((BaseButton)refreshButton).Size = (new Vector2(100f, 32f));
+        AddChild(refreshButton);
+        float contentY = filterY + 44f;
+        float contentHeight = 684f - contentY - 40f - 4f;
+        ekg = new()
+        {
+            Position = (new Vector2(14f, contentY)),
+            Size = (new Vector2(184f, contentHeight))
+        };
+        AddChild(ekg);
+        Panel item = new()
+        {
+            Size = ekg.Size,
+            MouseFilter = Control.MouseFilterEnum.Ignore
+        };
+        item.AddThemeStyleboxOverride("panel", UiTheme.Flat(D(), d(), 1, 8, false));
+        ekg.AddChild(item);
+        A(ekg, Lang.T("Categorias"), 184f);
+        float categoryTop = 40f;
+        float categoryHeight = (contentHeight - 46f) / eiv.Length;
+        for (int l = 0; l < eiv.Length; l++)
+        {
+            int idx2 = l;
+            Button button4 = i();
+            button4.Icon = A(l);
+            button4.ExpandIcon = false;
+            button4.AddThemeConstantOverride("icon_max_width", 18);
+            button4.AddThemeConstantOverride("h_separation", 6);
+            button4.Position = (new Vector2(5f, categoryTop + l * categoryHeight));
+            button4.Size = (new Vector2(174f, categoryHeight - 2f));
+            button4.Pressed += delegate
+            {
+                c(idx2);
+            };
+            ekg.AddChild(button4);
+            ekf.Add(button4);
+        }
+        float listX = 208f;
+        float listWidth = 498f;
+        Panel item2 = new()
+        {
+            Position = (new Vector2(listX, contentY)),
+            Size = (new Vector2(listWidth, contentHeight)),
+            MouseFilter = Control.MouseFilterEnum.Ignore
+        };
+        item2.AddThemeStyleboxOverride("panel", UiTheme.Flat(D(), d(), 1, 8, false));
+        AddChild(item2);
+        Control titleArea = new()
+        {
+            Position = (new Vector2(listX, contentY)),
+            Size = (new Vector2(listWidth, 36f)),
+            MouseFilter = Control.MouseFilterEnum.Ignore
+        };
+        AddChild(titleArea);
+        ekw = A(titleArea, "", listWidth);
+        eky = new Control
+        {
+            Position = (new Vector2(listX + 8f, contentY + 40f)),
+            Size = (new Vector2(listWidth - 16f - 12f, 24f)),
+            MouseFilter = Control.MouseFilterEnum.Ignore
+        };
+        AddChild(eky);
+        Panel panel2 = new()
+        {
+            Size = eky.Size,
+            MouseFilter = Control.MouseFilterEnum.Ignore
+        };
+        panel2.AddThemeStyleboxOverride("panel", UiTheme.Flat(f(), new Color(d(), 0.6f), 1, 5, false));
+        eky.AddChild(panel2);
+        (string text, float x, float width, HorizontalAlignment alignment)[] columns =
+        {
+            (Lang.T("Item"), 12f, 200f, HorizontalAlignment.Left),
+            (Lang.T("Quantidade"), eky.Size.X - 250f, 84f, HorizontalAlignment.Center),
+            (Lang.T("Preco unitario"), eky.Size.X - 160f, 150f, HorizontalAlignment.Right)
+        };
+        foreach (var (text, columnX, columnWidth, alignment) in columns)
+        {
+            Label item4 = ThemedWindow.MakeLabel(text, 12, true, UiTheme.TextDim);
+            item4.Position = new(columnX, 3f);
+            item4.Size = new(columnWidth, 18f);
+            item4.HorizontalAlignment = alignment;
+            eky.AddChild(item4);
+            ekz = item4;
+        }
+        ekj = new ScrollContainer
+        {
+            Position = (new Vector2(listX + 8f, contentY + 70f)),
+            Size = (new Vector2(listWidth - 16f, contentHeight - 76f)),
+            HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled
+        };
+        AddChild(ekj);
+        ekh = new Control
+        {
+            MouseFilter = Control.MouseFilterEnum.Pass
+        };
+        ekj.AddChild(ekh);
+        float bottomY = 648f;
+        ekx = ThemedWindow.MakeLabel("", 13, true);
+        ekx.Position = new(18f, bottomY + 5f);
+        ekx.Size = new(224f, 20f);
+        ekx.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
+        AddChild(ekx);
+        float pagerX = listX + listWidth / 2f - 115f;
+        ela = A("<", delegate
+        {
+            if (ejw > 0)
+            {
+                ejw -= 35;
+                if (ejw < 0)
+                {
+                    ejw = 0;
+                }
+                j();
+            }
+        }, false);
+        ela.Position = new(pagerX, bottomY);
+        ela.Size = new(36f, 28f);
+        AddChild(ela);
+        eku = ThemedWindow.MakeLabel("", 12, true);
+        eku.Position = new(pagerX + 40f, bottomY + 4f);
+        eku.Size = new(150f, 20f);
+        eku.HorizontalAlignment = HorizontalAlignment.Center;
+        eku.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
+        AddChild(eku);
+        elb = A(">", delegate
+        {
+            if (ejw + 35 < ejz)
+            {
+                ejw += 35;
+                j();
+            }
+        }, false);
+        elb.Position = new(pagerX + 148f + 46f, bottomY);
+        elb.Size = new(36f, 28f);
+        AddChild(elb);
+        ekv = ThemedWindow.MakeLabel("", 12, true);
+        ekv.Position = new(18f, bottomY + 5f);
+        ekv.Size = new(pagerX - 14f - 10f, 20f);
+        ekv.ClipText = true;
+        ekv.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
+        AddChild(ekv);
+        eki = new Control
+        {
+            Position = new(716f, contentY),
+            Size = new(270f, contentHeight)
+        };
+        AddChild(eki);
+        J();
+    }
+
+    private Button A(string text, int fontSize)
+    {
+        Button button = new()
+        {
+            Text = text,
+            ToggleMode = true,
+            FocusMode = Control.FocusModeEnum.None
+        };
+        ((Node)button).AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
+        EstiloV3.Aba(button, fontSize);
+        return button;
+    }
+
+    private Button i()
+    {
+        Button button = new()
+        {
+            ToggleMode = true,
+            FocusMode = Control.FocusModeEnum.None,
+            MouseDefaultCursorShape = Control.CursorShape.PointingHand,
+            Alignment = HorizontalAlignment.Left,
+            AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled
+        };
+        ((Button)button).ClipText = true;
+        ((Control)button).AddThemeFontOverride("font", HudStyle.Bold);
+        ((Control)button).AddThemeFontSizeOverride("font_size", 12);
+        StyleBoxFlat styleboxFlat = UiTheme.Flat(new Color(0f, 0f, 0f, 0f), default(Color), 0, 6, false);
+        styleboxFlat.ContentMarginLeft = 8f;
+        StyleBoxFlat styleboxFlat2 = UiTheme.Flat(e(), default(Color), 0, 6, false);
+        styleboxFlat2.ContentMarginLeft = 8f;
+        StyleBoxFlat styleboxFlat3 = UiTheme.Flat(F(), b(), 1, 6, false);
+        styleboxFlat3.ContentMarginLeft = 8f;
+        styleboxFlat3.BorderWidthLeft = 4;
+        ((Button)button).AddThemeStyleboxOverride("normal", styleboxFlat);
+        ((Button)button).AddThemeStyleboxOverride("hover", styleboxFlat2);
+        ((Button)button).AddThemeStyleboxOverride("pressed", styleboxFlat3);
+        ((Button)button).AddThemeStyleboxOverride("hover_pressed", styleboxFlat3);
+        ((Button)button).AddThemeStyleboxOverride("focus", new StyleBoxEmpty());
+        string[] array = new string[4] { "font_color", "font_hover_color", "font_pressed_color", "font_hover_pressed_color" };
+        foreach (string text in array)
+        {
+            ((Control)button).AddThemeColorOverride(text, EstiloV3.Tinta);
+        }
+        ((Button)button).AddThemeFontOverride("font", EstiloV3.F(800, false));
+        return button;
+    }
+    private void J()
+    {
+        if (eks == null)
+        {
+            return;
+        }
+        eks.Text = Lang.F("Zeny: {0}  -  Cash: {1}  -  RMT: {2}",
+            (Zeny?.Invoke() ?? 0L).ToString("N0"),
+            ejj.ToString("N0"),
+            ejk.ToString("N0"));
+        float right = 972f;
+        long[] amounts = new long[3]
+        {
+            Zeny?.Invoke() ?? 0L,
+            ejj,
+            ejk
+        };
+        for (int i = 2; i >= 0; i--)
+        {
+            MercadoWindow.vm vm = ele[i];
+            if (vm == null)
+            {
+                continue;
+            }
+            vm.emc = amounts[i].ToString("N0");
+            float width = EstiloV3.F(900, false).GetStringSize(vm.emc, HorizontalAlignment.Left, -1f, 16).X + EstiloV3.F(800, false).GetStringSize(b(i), HorizontalAlignment.Left, -1f, 12).X + 52f;
+            vm.Size = new(width, 34f);
+            vm.Position = new(right - width, 47f);
+            right -= width + 8f;
+            vm.QueueRedraw();
+        }
+        ekt.Text = Lang.F("Ofertas {0}/{1}  ·  Propostas {2}/{3}  ·  Taxa {4}% (RMT sem taxa)  ·  Validade {5} dias", ejd, ejc, ejh, ejg, eiz, ejb);
+    }
+    private void A(string message, bool success)
+    {
+        if (ekv == null)
+        {
+            return;
+        }
+        ekv.Text = message;
+        if (ekx != null)
+        {
+            ekx.Visible = string.IsNullOrEmpty(message);
+        }
+        ekv.AddThemeColorOverride("font_color", success ? new(0.15f, 0.55f, 0.2f, 1f) : new(0.8f, 0.2f, 0.2f, 1f));
+    }
+    private void c(int tab)
+    {
+        ejv = tab;
+        ejw = 0;
+        ejy = 0;
+        ekc = null;
+        ekd = false;
+        for (int i = 0; i < eke.Count; i++)
+        {
+            eke[i].SetPressedNoSignal(i == tab);
+        }
+        ekl.Clear();
+        if (tab == 0)
+        {
+            ekl.AddItem(Lang.T("Menor preco"), 0);
+            ekl.AddItem(Lang.T("Maior preco"), 1);
+            ekl.AddItem(Lang.T("Mais recentes"), 2);
+            ekl.AddItem(Lang.T("Maior refino"), 3);
+        }
+        else if (tab == 2)
+        {
+            ekl.AddItem(Lang.T("Maior preco"), 1);
+            ekl.AddItem(Lang.T("Menor preco"), 0);
+            ekl.AddItem(Lang.T("Mais recentes"), 2);
+            ekl.AddItem(Lang.T("Maior quantidade"), 3);
+        }
+        ejx = 0;
+        if (ekl.ItemCount > 0)
+        {
+            ekl.Select(0);
+            ejx = ekl.GetItemId(0);
+        }
+        bool flag = tab == 0 || tab == 2;
+        ekg.Visible = flag;
+        ekl.Visible = flag;
+        ekm.Visible = flag;
+        eko.Visible = flag;
+        ekp.Visible = flag;
+        ekk.Editable = tab is >= 0 and <= 2;
+        ekk.Text = "";
+        A("", true);
+        j();
+    }
+    private string A(HashSet<int> ids)
+    {
+        string text = b(ekk.Text.Trim());
+        if (text == "")
+        {
+            return "-";
+        }
+        if (int.TryParse(text, out var result))
+        {
+            return result.ToString();
+        }
+        List<int> list = ids.Where((int t2) => t2.ToString().Contains(text) || EvneVik.Core.Database.Itens.NomeExato(t2, s1(t2)).ToLowerInvariant().Contains(text)).Take(30).ToList();
+        if (list.Count != 0)
+        {
+            return string.Join(",", list);
+        }
+        return "0";
+    }
+    private static string b(string value)
+    {
+        string normalized = (value ?? "").ToLowerInvariant().Normalize(System.Text.NormalizationForm.FormD);
+        System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
+        string text = normalized;
+        for (int i = 0; i < text.Length; i++)
+        {
+            char ch = text[i];
+            if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(ch) != System.Globalization.UnicodeCategory.NonSpacingMark)
+            {
+                stringBuilder.Append(ch);
+            }
+        }
+        return stringBuilder.ToString();
+    }
+    private void j()
+    {
+        J();
+        string text = ekp?.Text.Trim() ?? "";
+        ekr = ((text == "") ? 0 : C(text));
+        if (text != "" && ekr == 0 && ejv is 0 or 2)
+        {
+            A(Lang.T("Carta nao encontrada: o filtro de carta ficou desligado."), false);
+        }
+        string filters = $" {ekq} {ekr}";
+        switch (ejv)
+        {
+            case 0:
+                MercadoWindow.Enviar?.Invoke($"lista 0 {ejw} {ejx} {ejy} {A(ejq)} {ekn}{filters}");
+                break;
+            case 2:
+                MercadoWindow.Enviar?.Invoke($"lista 1 {ejw} {ejx} {ejy} {A(ejr)} {ekn}{filters}");
+                break;
+            case 3:
+                MercadoWindow.Enviar?.Invoke("minhas");
+                break;
+            case 4:
+                MercadoWindow.Enviar?.Invoke("vendas");
+                break;
+            case 5:
+                MercadoWindow.Enviar?.Invoke("propostas");
+                break;
+            case 1:
+                k();
+                break;
+        }
+    }
+    private void K()
+    {
+        int listKind;
+        switch (ejv)
+        {
+            case 0:
+                listKind = 0;
+                break;
+            case 2:
+                listKind = 1;
+                break;
+            case 3:
+                listKind = 2;
+                break;
+            case 4:
+                listKind = 3;
+                break;
+            case 5:
+                listKind = 4;
+                break;
+            default:
+                listKind = -1;
+                break;
+        }
+        int expected = listKind;
+        if (ekb != expected)
+        {
+            return;
+        }
+        ejt.Clear();
+        ejt.AddRange(ejs);
+        ejs.Clear();
+        if (ekb >= 2)
+        {
+            ejz = ejt.Count;
+        }
+        if (ekc != null)
+        {
+            ekc = ejt.FirstOrDefault((MercadoWindow.vg offer) => offer.emt == ekc.emt);
+        }
+        L();
+    }
+}

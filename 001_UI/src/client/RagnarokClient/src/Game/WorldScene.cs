@@ -1,0 +1,493 @@
+using System;
+using System.Collections.Generic;
+using EvneVik.Core;
+using EvneVik.Data;
+using EvneVik.Effects;
+using EvneVik.Net;
+using EvneVik.Render;
+using EvneVik.UI;
+using EvneVik.World;
+using Godot;
+
+namespace EvneVik.Game;
+
+public partial class WorldScene : Node
+{
+	public Entity? Player => ien;
+
+	public override void _Ready()
+	{
+		iem = new CameraRig();
+		iem.ProcessPriority = 10;
+		iem.Seguir = PosicaoSeguida;
+		AddChild(iem);
+		AddChild(new NoTardio { ProcessPriority = 200, Acao = ProcessoTardio });
+		// Mundo no espaço clássico do RO (Y e Z invertidos)
+		ifk = new Node3D
+		{
+			Name = "RoSpaceFixo",
+			Transform = new Transform3D(new Basis(new Vector3(1f, 0f, 0f), new Vector3(0f, -1f, 0f), new Vector3(0f, 0f, -1f)), Vector3.Zero)
+		};
+		AddChild(ifk);
+		GraphicsManager.FocusDistance = DistanciaFoco;
+		ifi = new MapaVivo();
+		AddChild(ifi);
+		ifh = new Ambiente();
+		AddChild(ifh);
+		iex = new WeatherSystem { Rig = iem };
+		iex.CellToGlobal = CelulaParaGlobal;
+		iex.PlayerCell = CelulaJogador;
+		iex.ChildEnteredTree += AoEntrarFilhoClima;
+		AddChild(iex);
+		iey = new ReflectionSystem { MainCamera = iem.Camera, GroundY = AlturaChao, Wet = Umidade };
+		AddChild(iey);
+		ieo = new Hud();
+		AddChild(ieo);
+		ieo.ChatSubmitted += EnviarChat;
+		ieo.EmoteEscolhido += EnviarEmote;
+		ieo.PediuSentar += Sentar;
+		CameraRig.RodaOcupada = RodaEmUso;
+		PmWindow.Enviar = EnviarPm;
+		PmWindow.Comando = EnviarChat;
+		ieo.MinimapClicked += AoClicarMinimapa;
+		iex.Changed += AoMudarClima;
+		ieo.Respawn = Renascer;
+		ieo.ReviverComToken = PedirReviverComToken;
+		ieo.BackToCharSelect = VoltarSelecao;
+		ieo.QuitGame = SairDoJogo;
+		iei[0x018B] = OnDisconnectAck;
+
+		var camadaNomes = new CanvasLayer { Layer = 0 };
+		AddChild(camadaNomes);
+		Entity.NameLayer = new Control { MouseFilter = Control.MouseFilterEnum.Ignore };
+		Entity.NameLayer.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
+		camadaNomes.AddChild(Entity.NameLayer);
+
+		iep = new NpcDialog();
+		AddChild(iep);
+		ieo.ShowLoading("Entrando no mapa...");
+
+		iei[0x0283] = OnAccountId;
+		iei[0x02EB] = OnAcceptEnter;
+		iei[0x0A18] = OnAcceptEnter;
+		iei[0x0074] = OnRefuseEnter;
+		iei[0x0081] = OnBan;
+		iei[0x09FF] = OnStandEntry;
+		iei[0x09FE] = OnNewEntry;
+		iei[0x09FD] = OnMoveEntry;
+		iei[0x0080] = OnVanish;
+		iei[0x0086] = OnEntityMove;
+		iei[0x0087] = OnPlayerMove;
+		iei[0x0088] = OnStopMove;
+		iei[0x009C] = OnChangeDirection;
+		iei[0x08C8] = OnAction;
+		iei[0x008D] = OnChat;
+		iei[0x008E] = OnPlayerChat;
+		iei[0x009A] = OnBroadcast;
+		iei[0x01C3] = OnBroadcast2;
+		iei[0x09DE] = OnWhisper;
+		iei[0x09DF] = OnWhisperAck;
+		iei[0x0095] = OnName;
+		iei[0x0A30] = OnNameAll;
+		iei[0x0ADF] = OnNameTitle;
+		iei[0x0195] = OnNameAllOld;
+		iei[0x00B4] = OnNpcSay;
+		iei[0x00B5] = OnNpcNext;
+		iei[0x00B6] = OnNpcClose;
+		iei[0x00B7] = OnNpcMenu;
+		iei[0x0142] = OnNpcInputNumber;
+		iei[0x01D4] = OnNpcInputText;
+		iei[0x0091] = OnMapMove;
+		iei[0x0AC7] = OnServerMove;
+		iei[0x00B0] = OnParChange;
+		iei[0x00B1] = OnLongParChange;
+		iei[0x0ACB] = OnLongParChange2;
+		iei[0x00BD] = OnStatus;
+		iei[0x0141] = OnCoupleStatus;
+		iei[0x00BE] = OnStatusChange;
+		iei[0x00BC] = OnStatusChangeAck;
+		CharStats.Raise = AumentarStatus;
+		CharStats.RaiseTrait = AumentarTrait;
+		iei[0x01D7] = OnSpriteChange;
+		iei[0x0B8C] = OnStatusExtra;
+		iei[0x0148] = OnResurrection;
+		iei[0x00B3] = OnRestartAck;
+		iei[0x007F] = OnServerTime;
+		iei[0x00C0] = OnEmotion;
+		iei[0x0CF2] = OnExtraNotice;
+		iei[0x0977] = OnMonsterHp;
+		iei[0x0229] = OnStateChange;
+		iei[0x0144] = OnCompass;
+		iei[0x01D3] = OnSound;
+		iei[0x01B3] = OnShowImage;
+
+		iep.Send = EnviarNpc;
+		iep.NpcName = NomeDoNpc;
+		iep.SendVariable = EnviarNpcVariavel;
+		iep.AbrirEstilista = AbrirEstilista;
+		iep.AbrirCorNick = AbrirCorNick;
+		iep.AbrirDoacao = AbrirDoacao;
+		iep.RespostaDoacao = DoacaoWindow.Resposta;
+		DoacaoWindow.AbrirLoja = AbrirLojaDoacao;
+		CorNickWindow.Personagem = PersonagemAtual;
+		iep.AbrirRates = AbrirRates;
+		iep.AbrirGuia = AbrirGuia;
+		iep.AbrirPresenca = AbrirPresenca;
+		PresencaWindow.Restante = PresencaRestante;
+		PresencaWindow.AoMudarPontos = AoMudarPontosPresenca;
+		CoresWindow.Roupa = CorDaRoupa;
+		EstilistaWindow.Visual = VisualEstilista;
+		iep.NpcScreenPosition = PosicaoNaTelaDoNpc;
+
+		ieu = CriarEntidades();
+		SkillBook.Clear();
+		Inventory.Clear();
+		CharStats.Clear();
+		BuffBar.Clear();
+		iei[0x0983] = OnBuffStart;
+		iei[0x0196] = OnBuffChange;
+		iei[0x0984] = OnBuffEnter;
+		ieo.Character.LookProvider = VisualPersonagem;
+		ieo.Character.JobBase = JobBaseAtual;
+		ieo.Character.OpcaoProvider = OpcaoAtual;
+		ieo.Character.RemoverOpcao = RemoverOpcaoVisual;
+		ieo.Character.PedirMostrarEquip = MostrarEquip;
+		iei[0x02DA] = OnShowEquipConfig;
+		iei[0x02D9] = OnConfig;
+
+		RegistrarPacotesInventario();
+		RegistrarPacotesHabilidades();
+		RegistrarPacotesGrupo();
+		RegistrarPacotesLoja();
+		CarregarComandos();
+		SoundManager.SoOTing = SoOTing;
+		ArrastarJanelas.Grudar = !SemJanelasGrudando;
+	}
+
+	void OnAcceptEnter(Packet p)
+	{
+		PosCodec.Decode3(p.Data, 6, out int x, out int y, out int dir);
+		Session.StartX = x;
+		Session.StartY = y;
+		Session.StartDir = dir;
+		EntrarNoMapa(Session.MapName, x, y, dir);
+	}
+
+	// ---------------------------------------------------------------
+	// Pet / homúnculo
+	// ---------------------------------------------------------------
+	void RegistrarPetHomun()
+	{
+		iei[0x01A2] = OnPetProperty;
+		iei[0x01A4] = OnPetChangeState;
+		iei[0x01A3] = OnPetFeed;
+		iei[0x01A6] = OnPetEggList;
+		iei[0x019E] = OnStartCapture;
+		iei[0x01A0] = OnCaptureResult;
+		iei[0x01AA] = OnPetEmotion;
+		Pet.Menu = PetMenu;
+		Pet.Rename = PetRename;
+		Pet.Hatch = HatchEgg;
+		Pet.Capture = PetCapture;
+		Pet.PedirAutoFeed = PetAutoFeed;
+		Homun.PedirAutoFeed = HomunAutoFeed;
+		iei[0x0BA4] = OnHomunInfo;
+		iei[0x0BA5] = OnHomunStats;
+		iei[0x0230] = OnHomunState;
+		iei[0x0235] = OnHomunSkillList;
+		iei[0x0239] = OnHomunSkillUpdate;
+		iei[0x022F] = OnHomunFeed;
+		Homun.Menu = HomunMenu;
+		Homun.Rename = HomunRename;
+		Homun.Follow = HomunFollow;
+		Homun.SkillUp = HomunSkillUp;
+		Homun.UseSkillOn = HomunUseSkill;
+	}
+
+	// Modo captura: clique esquerdo num monstro tenta capturar, direito cancela.
+	bool TratarCliqueCaptura(InputEventMouseButton ev)
+	{
+		if (!iea || !ev.Pressed)
+			return false;
+		if (ev.ButtonIndex == MouseButton.Right)
+		{
+			iea = false;
+			inz.Visible = false;
+			return true;
+		}
+		if (ev.ButtonIndex != MouseButton.Left)
+			return false;
+		Entity? alvo = EntidadeEm(ev.Position);
+		if (alvo == null || alvo.Kind != EntityKind.Monster)
+			return true;
+		CapturaWindow.Comecar(ieo, ClientData.JobSpriteName(alvo.Job), alvo.Name);
+		Pet.Capture?.Invoke(alvo.Id);
+		iea = false;
+		inz.Visible = false;
+		return true;
+	}
+
+	// Alt + clique direito: homúnculo (ou mercenário) ataca o monstro ou anda até a célula.
+	bool TratarComandoAliado(InputEventMouseButton ev)
+	{
+		if (!ev.Pressed || ev.ButtonIndex != MouseButton.Right || !ev.AltPressed)
+			return false;
+		uint aliado = Homun.Gid != 0 && Homun.Active ? Homun.Gid : Mercenario.Gid;
+		if (aliado == 0)
+			return false;
+		Entity? alvo = EntidadeEm(ev.Position);
+		bool monstro = alvo != null && alvo.Kind == EntityKind.Monster;
+		MarcarAlvoAliado(monstro ? alvo!.Id : 0u);
+		if (monstro)
+		{
+			GameClient.Instance.Map?.Send(new PacketWriter(0x0233, 11).U32(aliado).U32(alvo!.Id).U8(1), false);
+		}
+		else
+		{
+			Camera3D cam = iem.Camera;
+			if (iek.PickCell(cam.ProjectRayOrigin(ev.Position), cam.ProjectRayNormal(ev.Position), out Vector2I cel))
+				GameClient.Instance.Map?.Send(new PacketWriter(0x0232, 9).U32(aliado).Pos(cel.X, cel.Y, 0), false);
+		}
+		return true;
+	}
+
+	// ---------------------------------------------------------------
+	// Controle (gamepad)
+	// ---------------------------------------------------------------
+	void PrepararControle()
+	{
+		if (iee)
+			return;
+		iee = true;
+		// Tira os binds de gamepad do InputMap
+		foreach (StringName acao in InputMap.GetActions())
+		{
+			foreach (InputEvent ev in InputMap.ActionGetEvents(acao))
+			{
+				if (ev is InputEventJoypadButton or InputEventJoypadMotion)
+					InputMap.ActionEraseEvent(acao, ev);
+			}
+		}
+		foreach (int dev in Input.GetConnectedJoypads())
+			Log.Info($"[controle] conectado: {Input.GetJoyName(dev)} (#{dev})");
+		GetTree().Root.CallDeferred(Node.MethodName.AddChild, new FiltroDoControle { Name = "FiltroDoControle" });
+		Input.JoyConnectionChanged += AoMudarControle;
+	}
+
+	int PrimeiroControle()
+	{
+		var conectados = Input.GetConnectedJoypads();
+		if (conectados.Count <= 0)
+			return -1;
+		return conectados[0];
+	}
+
+	Vector2 EixoEsquerdo()
+	{
+		int dev = PrimeiroControle();
+		if (dev < 0)
+			return Vector2.Zero;
+		var eixo = new Vector2(Input.GetJoyAxis(dev, JoyAxis.LeftX), -Input.GetJoyAxis(dev, JoyAxis.LeftY));
+		if (!(eixo.Length() < 0.25f))
+			return eixo;
+		return Vector2.Zero;
+	}
+
+	void ProcessarControle(double delta)
+	{
+		PrepararControle();
+		int dev = PrimeiroControle();
+		if (dev < 0)
+			return;
+		// Analógico direito move o cursor
+		var direito = new Vector2(Input.GetJoyAxis(dev, JoyAxis.RightX), Input.GetJoyAxis(dev, JoyAxis.RightY));
+		if (direito.Length() > 0.25f)
+		{
+			Viewport vp = GetViewport();
+			Vector2 destino = vp.GetMousePosition() + direito * direito.Length() * 1100f * (float)delta;
+			Vector2 tela = vp.GetVisibleRect().Size;
+			vp.WarpMouse(new Vector2(Mathf.Clamp(destino.X, 0f, tela.X - 1f), Mathf.Clamp(destino.Y, 0f, tela.Y - 1f)));
+		}
+		bool dialogo = iep.IsBlocking;
+		bool modificador = Input.IsJoyButtonPressed(dev, JoyButton.LeftShoulder);
+		for (int b = 0; b <= 20; b++)
+		{
+			if (b != (int)JoyButton.LeftShoulder)
+				AtualizarBotao(b, Input.IsJoyButtonPressed(dev, (JoyButton)b), dialogo, modificador);
+		}
+		AtualizarBotao(100, Input.GetJoyAxis(dev, JoyAxis.TriggerRight) > 0.5f, dialogo, modificador);
+		AtualizarBotao(101, Input.GetJoyAxis(dev, JoyAxis.TriggerLeft) > 0.5f, dialogo, modificador);
+	}
+
+	void AtualizarBotao(int botao, bool apertado, bool dialogo, bool modificador)
+	{
+		ied.TryGetValue(botao, out bool antes);
+		if (apertado == antes)
+			return;
+		ied[botao] = apertado;
+		if (apertado)
+		{
+			BotaoApertado(botao, dialogo, modificador);
+			return;
+		}
+		if (ief.Remove(botao, out var tecla))
+			EnviarTecla(tecla.Item1, false, tecla.Item2, tecla.Item3);
+		if (ieg.Remove(botao, out MouseButton mouse))
+			EnviarClique(mouse, false);
+	}
+
+	void BotaoApertado(int botao, bool dialogo, bool modificador)
+	{
+		if (dialogo)
+		{
+			switch (botao)
+			{
+				case (int)JoyButton.DpadUp:
+					SegurarTecla(botao, Key.Up);
+					return;
+				case (int)JoyButton.DpadDown:
+					SegurarTecla(botao, Key.Down);
+					return;
+				case (int)JoyButton.A:
+					SegurarTecla(botao, Key.Enter);
+					return;
+				case (int)JoyButton.B:
+					SegurarTecla(botao, Key.Escape);
+					return;
+			}
+		}
+		var acao = ControleCfg.DoBotao(botao, modificador);
+		if (acao == null)
+			return;
+		if (ControleOcupado && acao.Id is not ("clique" or "clique_dir"))
+			return;
+		switch (acao.Id)
+		{
+			case "acao":
+				AcaoContextual();
+				return;
+			case "alvo":
+				ProximoAlvo();
+				return;
+			case "clique":
+				ieg[botao] = MouseButton.Left;
+				EnviarClique(MouseButton.Left, true);
+				return;
+			case "clique_dir":
+				ieg[botao] = MouseButton.Right;
+				EnviarClique(MouseButton.Right, true);
+				return;
+			case "cancelar":
+			case "menu":
+				SegurarTecla(botao, Key.Escape);
+				return;
+		}
+		if (acao.Id.StartsWith("tecla:"))
+		{
+			var tecla = Teclas.De(acao.Id.Substring(6));
+			if (tecla != null && tecla.Tecla != Key.None)
+				SegurarTecla(botao, tecla.Tecla, tecla.Alt, tecla.Ctrl);
+		}
+	}
+
+	void SegurarTecla(int botao, Key tecla, bool alt = false, bool ctrl = false)
+	{
+		ief[botao] = (tecla, alt, ctrl);
+		EnviarTecla(tecla, true, alt, ctrl);
+	}
+
+	static void EnviarTecla(Key tecla, bool apertada, bool alt = false, bool ctrl = false)
+	{
+		var ev = new InputEventKey { Keycode = tecla, PhysicalKeycode = tecla, Pressed = apertada };
+		ev.AltPressed = alt;
+		ev.CtrlPressed = ctrl;
+		Input.ParseInputEvent(ev);
+	}
+
+	void EnviarClique(MouseButton botao, bool apertado)
+	{
+		Vector2 pos = GetViewport().GetMousePosition();
+		var ev = new InputEventMouseButton { ButtonIndex = botao, Pressed = apertado };
+		ev.Position = pos;
+		ev.GlobalPosition = pos;
+		ev.ButtonMask = apertado ? (botao == MouseButton.Left ? MouseButtonMask.Left : MouseButtonMask.Right) : 0;
+		Input.ParseInputEvent(ev);
+	}
+
+	// Botão de ação: fala com o NPC mais próximo, senão ataca o alvo do TAB.
+	void AcaoContextual()
+	{
+		if (ien == null || ien.IsDead || GameClient.Instance.Map == null)
+			return;
+		Entity? npc = null;
+		float melhor = 3.5f;
+		foreach (Entity e in iej.Values)
+		{
+			if (e.Kind is EntityKind.Npc or EntityKind.NpcEvent && e.Sprite != null && e.Sprite.HasBody)
+			{
+				float dist = Mathf.Max(Mathf.Abs(e.CellX - ien.CellX), Mathf.Abs(e.CellY - ien.CellY));
+				if (dist < melhor)
+				{
+					melhor = dist;
+					npc = e;
+				}
+			}
+		}
+		if (npc != null)
+		{
+			GameClient.Instance.Map.Send(new PacketWriter(0x0090, 7).U32(npc.Id).U8(1), false);
+			return;
+		}
+		if (igq != 0 && iej.TryGetValue(igq, out Entity? alvo) && !alvo.IsDead)
+		{
+			if (!AtaqueEmCurso())
+			{
+				imv = true;
+				icj = Time.GetTicksMsec();
+				GameClient.Instance.Map.Send(new PacketWriter(0x0437, 7).U32(alvo.Id).U8(7), false);
+			}
+			return;
+		}
+		AcaoSemAlvo();
+	}
+
+	// TAB: próximo monstro vivo num raio de 15 células.
+	void ProximoAlvo()
+	{
+		if (ien == null)
+			return;
+		var perto = new List<Entity>();
+		foreach (Entity e in iej.Values)
+		{
+			if (e.Kind == EntityKind.Monster && !e.IsDead && Mathf.Max(Mathf.Abs(e.CellX - ien.CellX), Mathf.Abs(e.CellY - ien.CellY)) <= 15f)
+				perto.Add(e);
+		}
+		if (perto.Count == 0)
+		{
+			igq = 0;
+			return;
+		}
+		perto.Sort(CompararDistancia);
+		int atual = perto.FindIndex(EhAlvoAtual);
+		Entity proximo = perto[(atual + 1) % perto.Count];
+		igq = proximo.Id;
+		ieo.AddChat(Lang.F("Alvo: {0}", proximo.Name), new Color(1f, 0.85f, 0.5f, 1f), ChatKind.System);
+	}
+
+	// ---------------------------------------------------------------
+	// Refino / cartas
+	// ---------------------------------------------------------------
+	void RegistrarRefino()
+	{
+		iei[0x0AA0] = OnRefineOpen;
+		iei[0x0AA2] = OnRefineAddItem;
+		iei[0x0188] = OnRefineAck;
+		iei[0x0ADA] = OnRefineStatus;
+		ieo.RefineWin.SelectItem = RefineSelectItem;
+		ieo.RefineWin.Refine = RefineItem;
+		ieo.RefineWin.CloseUi = RefineClose;
+		iei[0x017B] = OnCardList;
+		iei[0x017D] = OnCardResult;
+		Inventory.UseCard = UsarCarta;
+	}
+}

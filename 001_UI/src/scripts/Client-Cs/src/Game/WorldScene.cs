@@ -1,0 +1,621 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using Godot;
+using EvneVik.Core;
+using EvneVik.Effects;
+using EvneVik.Game;
+using EvneVik.Resources;
+using EvneVik.UI;
+using EvneVik.World;
+
+namespace EvneVik.Game
+{
+    public partial class WorldScene : Node
+    {
+        private void ProcessarTestes(double delta)
+        {
+            if (ibw <= 0d)
+                return;
+            ibw -= delta;
+            if (ibw > 0d)
+                return;
+
+            if (TestAbrirTudo != null)
+            {
+                string alvo = TestAbrirTudo;
+                TestAbrirTudo = null;
+                AbrirTudoTeste(alvo);
+            }
+            if (ListaUsados != null)
+            {
+                string lista = ListaUsados;
+                ListaUsados = null;
+                ListarUsadosTeste(lista);
+            }
+            if (TestOpenSkills && !ieo.Skills.Visible)
+                ieo.Skills.Toggle();
+            if (TestOpenAmigos && !ieo.FriendsWin.Visible)
+            {
+                TestOpenAmigos = false;
+                ieo.FriendsWin.Toggle();
+            }
+            if (TestLote2 > 0)
+            {
+                int lote = TestLote2;
+                TestLote2 = 0;
+                GetTree().CreateTimer(3d, true, false, false).Timeout += () => TestarLote2(lote);
+            }
+            if (TestOpenGuilda && !ieo.GuildWin.Visible)
+            {
+                TestOpenGuilda = false;
+                ieo.GuildWin.Toggle();
+            }
+            if (TestTroca)
+            {
+                TestTroca = false;
+                Trade.Begin("Visitante", 275);
+                Trade.Theirs.Add(new Trade.Offer { ItemId = 501, Amount = 30 });
+                Trade.Theirs.Add(new Trade.Offer { ItemId = 1201, Amount = 1 });
+                Trade.TheirZeny = 150000L;
+                Trade.TheirLocked = true;
+                foreach (InvItem item in Inventory.Items.Values)
+                {
+                    Trade.Mine.Add(new Trade.Offer { ItemId = item.ItemId, Amount = 1, Item = item });
+                    if (Trade.Mine.Count >= 3)
+                        break;
+                }
+                Trade.MyZeny = 5000L;
+            }
+            if (TestExtras != null)
+            {
+                string extra = TestExtras;
+                TestExtras = null;
+                if (extra == "cego" || extra == "veneno")
+                {
+                    ieo.TelaDeEstado.Definir(extra == "cego", extra == "veneno");
+                }
+                else if (extra == "troca")
+                {
+                    TrocaRapidaWindow.Alternar();
+                }
+                else if (extra == "sentir")
+                {
+                    byte[] pacote = new byte[29];
+                    EscreverWord(pacote, 0, 396);
+                    EscreverWord(pacote, 2, 1002);
+                    EscreverWord(pacote, 4, 1);
+                    EscreverWord(pacote, 6, 1);
+                    pacote[8] = 60;
+                    EscreverWord(pacote, 12, 2);
+                    EscreverWord(pacote, 14, 3);
+                    EscreverWord(pacote, 16, 5);
+                    EscreverWord(pacote, 18, 21);
+                    foreach ((int indice, int valor) in new (int, int)[] { (0, 25), (1, 100), (2, 150), (3, 175), (4, 100), (5, 100), (6, 100), (7, 100), (8, 100) })
+                        pacote[20 + indice] = (byte)valor;
+                    SentirWindow.Mostrar(pacote);
+                }
+            }
+            if (TestAgencia != null && !AgenciaWindow.Aberta)
+            {
+                AgenciaWindow.TestePublicar = TestAgencia == "publicar";
+                AgenciaWindow.TesteModo = TestAgencia;
+                AgenciaWindow.Alternar(ieo);
+            }
+            if (TestOpenSettings)
+            {
+                TestOpenSettings = false;
+                ieo.Settings.Toggle();
+                if (TestSettingsGrupo > 0)
+                    ieo.Settings.AbrirGrupo(TestSettingsGrupo);
+            }
+            if (TestMemorial != null)
+            {
+                string memorial = TestMemorial;
+                TestMemorial = null;
+                long agora = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                JanelaMemorial().Mostrar(memorial, agora + 1739L, agora + 259L);
+            }
+            if (TestPrevia > 0)
+            {
+                int previa = TestPrevia;
+                TestPrevia = 0;
+                InventoryWindow.ShowInfo?.Invoke(previa, null);
+                PreviaWindow.Abrir(ieo, previa);
+            }
+            if (TestCaptura)
+            {
+                TestCaptura = false;
+                CapturaWindow.Comecar(ieo, "poring", "Poring");
+                GetTree().CreateTimer(1d, true, false, false).Timeout += FinalizarCapturaTeste;
+            }
+            if (TestOpenInstancias != null)
+            {
+                string instancia = TestOpenInstancias;
+                TestOpenInstancias = null;
+                InstanciasWindow.Alternar(ieo);
+                if (int.TryParse(instancia, out int numero))
+                    InstanciasWindow.TesteCriar(numero);
+                else if (instancia == "loja")
+                    InstanciasWindow.TesteLoja();
+            }
+            if (TestOpenEmotes >= 0)
+            {
+                int aba = TestOpenEmotes;
+                TestOpenEmotes = -1;
+                ieo.EmojiWin.AbrirNaAba(aba);
+            }
+            if (TestOpenTeclas >= 0)
+            {
+                int aba = TestOpenTeclas;
+                TestOpenTeclas = -1;
+                ieo.TeclasWin.AbrirNaAba(aba);
+            }
+            if (TestOpenChar)
+            {
+                TestOpenChar = false;
+                ieo.Character.Toggle();
+            }
+            if (TestAbrirCarrinho && Cart.HasCart)
+            {
+                TestAbrirCarrinho = false;
+                ieo.CartWin.Toggle();
+            }
+            if (TestPose != null)
+            {
+                if (ien?.Sprite != null)
+                {
+                    string[] pose = TestPose.Split(',');
+                    int direcao = pose.Length > 2 ? int.Parse(pose[2]) : 0;
+                    ien.Sprite.MovimentoForcado = int.Parse(pose[0]);
+                    ien.Sprite.Direction = direcao;
+                    ien.Sprite.ForcedFrame = int.Parse(pose[1]);
+                }
+            }
+            if (TestEquip != null)
+            {
+                string[] ids = TestEquip.Split(',');
+                if (Inventory.FindByItemId(int.Parse(ids[0])) != null)
+                {
+                    TestEquip = null;
+                    for (int i = 0; i < ids.Length; i++)
+                    {
+                        int itemId = int.Parse(ids[i]);
+                        GetTree().CreateTimer(0.3 + 0.6 * i, true, false, false).Timeout += () => EquiparTeste(itemId);
+                    }
+                }
+            }
+            if (TestMostrarEquip >= 0)
+            {
+                int aba = TestMostrarEquip;
+                TestMostrarEquip = -1;
+                GetTree().CreateTimer(6d, true, false, false).Timeout += () => MostrarEquipTeste(aba);
+            }
+            if (TestAttackNearest)
+            {
+                TestAttackNearest = false;
+                GetTree().CreateTimer(7d, true, false, false).Timeout += AtacarMaisProximo;
+            }
+            if (TestVend)
+            {
+                TestVend = false;
+                InvItem pocao = Inventory.FindByItemId(501);
+                if (pocao != null)
+                    Cart.PutIn?.Invoke(pocao, Math.Min(20, pocao.Amount));
+                GetTree().CreateTimer(1.5, true, false, false).Timeout += VendaEtapa1;
+                GetTree().CreateTimer(3.5, true, false, false).Timeout += VendaEtapa2;
+            }
+            if (TestQuest)
+            {
+                TestQuest = false;
+                GetTree().CreateTimer(6d, true, false, false).Timeout += TestarQuest;
+            }
+            if (TestRefine)
+            {
+                TestRefine = false;
+                GetTree().CreateTimer(3d, true, false, false).Timeout += RefinoEtapa1;
+                GetTree().CreateTimer(5d, true, false, false).Timeout += RefinoEtapa2;
+            }
+            if (TestCard)
+            {
+                TestCard = false;
+                GetTree().CreateTimer(4d, true, false, false).Timeout += TestarCarta;
+            }
+            if (TestCompanion >= 0)
+            {
+                int companheiro = TestCompanion;
+                TestCompanion = -1;
+                GetTree().CreateTimer(3d, true, false, false).Timeout += () => CompanheiroEtapa1(companheiro);
+                GetTree().CreateTimer(7d, true, false, false).Timeout += () => CompanheiroEtapa2(companheiro);
+                GetTree().CreateTimer(9d, true, false, false).Timeout += CompanheiroEtapa3;
+            }
+            if (TestMenu)
+            {
+                TestMenu = false;
+                GetTree().CreateTimer(2d, true, false, false).Timeout += MenuEtapa1;
+                GetTree().CreateTimer(2.5, true, false, false).Timeout += MenuEtapa2;
+            }
+            if (TestHelp)
+            {
+                TestHelp = false;
+                GetTree().CreateTimer(2d, true, false, false).Timeout += TestarAjuda;
+            }
+            if (TestPhoto)
+            {
+                TestPhoto = false;
+                GetTree().CreateTimer(3d, true, false, false).Timeout += TestarFoto;
+            }
+            if (TestSemHud)
+            {
+                TestSemHud = false;
+                GetTree().CreateTimer(4d, true, false, false).Timeout += TestarSemHud;
+            }
+            if (TestMedirHud)
+            {
+                TestMedirHud = false;
+                GetTree().CreateTimer(6d, true, false, false).Timeout += MedirHud;
+            }
+            if (TestAbrirMapa)
+            {
+                TestAbrirMapa = false;
+                AbrirMapaTeste();
+            }
+            if (TestMedirQuadro)
+            {
+                TestMedirQuadro = false;
+                GetTree().CreateTimer(8d, true, false, false).Timeout += MedirQuadro;
+            }
+            if (TestMedirAndando)
+            {
+                TestMedirAndando = false;
+                GetTree().CreateTimer(8d, true, false, false).Timeout += MedirAndando;
+            }
+            if (TestBonusEquip)
+            {
+                TestBonusEquip = false;
+                GetTree().CreateTimer(9d, true, false, false).Timeout += TestarBonusEquip;
+            }
+            if (TestRoom != null)
+            {
+                string sala = TestRoom;
+                TestRoom = null;
+                if (sala == "create")
+                {
+                    GetTree().CreateTimer(3d, true, false, false).Timeout += CriarSalaTeste;
+                }
+                else
+                {
+                    GetTree().CreateTimer(6d, true, false, false).Timeout += EntrarSalaTeste;
+                    GetTree().CreateTimer(9d, true, false, false).Timeout += SalaEtapa2;
+                }
+            }
+            if (TestStates)
+            {
+                TestStates = false;
+                GetTree().CreateTimer(8d, true, false, false).Timeout += TestarEstados;
+            }
+            if (TestMark)
+            {
+                TestMark = false;
+                GetTree().CreateTimer(3d, true, false, false).Timeout += TestarMarca;
+            }
+            if (TestAchievements)
+            {
+                TestAchievements = false;
+                GetTree().CreateTimer(4d, true, false, false).Timeout += TestarConquistas;
+            }
+            if (TestCasteloTp > 0)
+            {
+                int castelo = TestCasteloTp;
+                TestCasteloTp = 0;
+                GetTree().CreateTimer(10d, true, false, false).Timeout += () => TeleportarCastelo(castelo);
+            }
+            if (TestGuild != null)
+            {
+                string guilda = TestGuild;
+                TestGuild = null;
+                GetTree().CreateTimer(3d, true, false, false).Timeout += GuildaEtapa1;
+                GetTree().CreateTimer(6d, true, false, false).Timeout += () => GuildaEtapa2(guilda);
+                GetTree().CreateTimer(10d, true, false, false).Timeout += GuildaEtapa3;
+                GetTree().CreateTimer(11d, true, false, false).Timeout += GuildaEtapa4;
+                GetTree().CreateTimer(14d, true, false, false).Timeout += GuildaEtapa5;
+            }
+            if (TestOpenMail)
+            {
+                TestOpenMail = false;
+                GetTree().CreateTimer(3d, true, false, false).Timeout += CorreioEtapa1;
+                GetTree().CreateTimer(5d, true, false, false).Timeout += CorreioEtapa2;
+                GetTree().CreateTimer(7d, true, false, false).Timeout += CorreioEtapa3;
+            }
+            if (TestSocial != null)
+            {
+                string social = TestSocial;
+                TestSocial = null;
+                GetTree().CreateTimer(3d, true, false, false).Timeout += () => SocialEtapa1(social);
+                GetTree().CreateTimer(6d, true, false, false).Timeout += () => SocialEtapa2(social);
+                GetTree().CreateTimer(8d, true, false, false).Timeout += SocialEtapa3;
+                GetTree().CreateTimer(10d, true, false, false).Timeout += () => SocialEtapa4(social);
+                GetTree().CreateTimer(13d, true, false, false).Timeout += SocialEtapa5;
+            }
+            if (TestParty != null)
+            {
+                string grupo = TestParty;
+                TestParty = null;
+                GetTree().CreateTimer(3d, true, false, false).Timeout += GrupoEtapa1;
+                GetTree().CreateTimer(5d, true, false, false).Timeout += () => GrupoEtapa2(grupo);
+                GetTree().CreateTimer(8d, true, false, false).Timeout += GrupoEtapa3;
+            }
+            if (TestTradeWith != null)
+            {
+                string parceiro = TestTradeWith;
+                TestTradeWith = null;
+                GetTree().CreateTimer(10d, true, false, false).Timeout += () => TrocarCom(parceiro);
+            }
+            if (TestAutoTrade)
+            {
+                TestAutoTrade = false;
+                ConfirmDialog.AutoAnswer = true;
+                bool travou = false;
+                bool confirmou = false;
+                Trade.Changed += () => ResponderTrocaAuto(ref travou, ref confirmou);
+            }
+            if (TestDie)
+            {
+                TestDie = false;
+                GetTree().CreateTimer(28d, true, false, false).Timeout += MorteEtapa1;
+                GetTree().CreateTimer(36d, true, false, false).Timeout += MorteEtapa2;
+            }
+            if (TestWorldMap)
+            {
+                TestWorldMap = false;
+                ieo.WorldMap.Toggle();
+            }
+            if (TestDumpMapa != null)
+            {
+                string destino = TestDumpMapa;
+                TestDumpMapa = null;
+                WorldMapWindow.Despejar(destino);
+            }
+            if (TestNumbers)
+            {
+                TestNumbers = false;
+                float escala = Mathf.Clamp(60f / Mathf.Max(10f, iem.Distance), 0.6f, 1.6f);
+                GetTree().CreateTimer(2d, true, false, false).Timeout += NumerosEtapa1;
+                GetTree().CreateTimer(2.15, true, false, false).Timeout += NumerosEtapa2;
+                GetTree().CreateTimer(2.3, true, false, false).Timeout += NumerosEtapa3;
+                GetTree().CreateTimer(2.35, true, false, false).Timeout += () => NumerosEtapa4(escala);
+                GetTree().CreateTimer(2.4, true, false, false).Timeout += NumerosEtapa5;
+            }
+            if (TestStorage)
+            {
+                TestStorage = false;
+                EnviarComando("@storage");
+                GetTree().CreateTimer(2d, true, false, false).Timeout += ConferirArmazem;
+            }
+            if (TestAbrirRoupa != null)
+            {
+                string roupa = TestAbrirRoupa;
+                TestAbrirRoupa = null;
+                GetTree().CreateTimer(6d, true, false, false).Timeout += () => AbrirRoupaTeste(roupa);
+            }
+            if (TestUseItem > 0)
+            {
+                int itemId = TestUseItem;
+                TestUseItem = 0;
+                GetTree().CreateTimer(5d, true, false, false).Timeout += () => UsarItemTeste(itemId);
+            }
+            if (TestBackToChar)
+            {
+                TestBackToChar = false;
+                ieo.BackToCharSelect?.Invoke();
+            }
+            if (TestReentryStage == 1)
+            {
+                TestReentryStage = 2;
+                GameClient.Instance.AutoChar = "0";
+                ieo.BackToCharSelect?.Invoke();
+                return;
+            }
+            if (TestReentryStage == 2)
+            {
+                TestReentryStage = 0;
+                ieo.Character.Toggle();
+                ieo.InventoryWin.Toggle();
+            }
+            if (TestAssistenteAba >= 0)
+            {
+                int aba = TestAssistenteAba;
+                TestAssistenteAba = -1;
+                GetTree().CreateTimer(6d, true, false, false).Timeout += () => AbrirAssistenteNaAba(aba);
+            }
+            if (TestOpenCharEm > 0d)
+            {
+                double espera = TestOpenCharEm;
+                TestOpenCharEm = 0d;
+                GetTree().CreateTimer(espera, true, false, false).Timeout += AbrirCharTeste;
+            }
+            if (TestEnchant > 0L)
+            {
+                long encanto = TestEnchant;
+                TestEnchant = 0L;
+                GetTree().CreateTimer(4d, true, false, false).Timeout += () => EncantarTeste(encanto);
+            }
+            if (TestMonstroInfo)
+            {
+                TestMonstroInfo = false;
+                GraphicsSettings.MonstroInfo = true;
+                GetTree().CreateTimer(7d, true, false, false).Timeout += ConferirMonstroInfo;
+            }
+            if (TestSeguir)
+            {
+                TestSeguir = false;
+                GetTree().CreateTimer(6d, true, false, false).Timeout += TestarSeguir;
+            }
+            if (TestVerEquip)
+            {
+                TestVerEquip = false;
+                GetTree().CreateTimer(2.5, true, false, false).Timeout += VerEquipEtapa1;
+                GetTree().CreateTimer(4d, true, false, false).Timeout += VerEquipEtapa2;
+                GetTree().CreateTimer(5.5, true, false, false).Timeout += VerEquipEtapa3;
+            }
+            if (TestLink > 0)
+            {
+                int link = TestLink;
+                TestLink = 0;
+                GetTree().CreateTimer(5d, true, false, false).Timeout += () => TestarLink(link);
+            }
+            if (TestCargo != null)
+            {
+                string cargo = TestCargo;
+                TestCargo = null;
+                GetTree().CreateTimer(6d, true, false, false).Timeout += () => CargoEtapa1(cargo);
+                GetTree().CreateTimer(9d, true, false, false).Timeout += CargoEtapa2;
+            }
+            if (TestPresenca)
+            {
+                TestPresenca = false;
+                GetTree().CreateTimer(6d, true, false, false).Timeout += TestarPresenca;
+            }
+            if (TestPegar)
+            {
+                TestPegar = false;
+                int pegos = 0;
+                GetTree().CreateTimer(5d, true, false, false).Timeout += () => PegarEtapa1(ref pegos);
+                GetTree().CreateTimer(7d, true, false, false).Timeout += PegarEtapa2;
+                GetTree().CreateTimer(12d, true, false, false).Timeout += PegarEtapa3;
+                GetTree().CreateTimer(19d, true, false, false).Timeout += () => PegarEtapa4(ref pegos);
+            }
+            if (TestListar != null)
+            {
+                string filtro = TestListar.ToLowerInvariant();
+                TestListar = null;
+                foreach (GrfArchive grf in Vfs.Grfs)
+                {
+                    foreach (string nome in grf.Names)
+                    {
+                        if (nome.Contains(filtro, StringComparison.OrdinalIgnoreCase))
+                            Log.Info("[listar] " + Enc.ToDisplay(nome));
+                    }
+                }
+            }
+            if (TestItemInfo > 0)
+            {
+                int itemId = TestItemInfo;
+                TestItemInfo = 0;
+                GetTree().CreateTimer(5d, true, false, false).Timeout += () => MostrarItemInfoTeste(itemId);
+            }
+            if (TestOnda != null)
+            {
+                string[] onda = TestOnda.Split(',');
+                TestOnda = null;
+                int primeiro = int.Parse(onda[0]);
+                int segundo = int.Parse(onda[1]);
+                string efeito = onda.Length > 2 ? onda[2] : "ef_chimto";
+                GetTree().CreateTimer(6d, true, false, false).Timeout += () => TestarOnda(primeiro, segundo, efeito);
+            }
+            if (TestSerie > 0d)
+            {
+                double inicio = TestSerie;
+                TestSerie = 0d;
+                List<(string, Image)> quadros = new List<(string, Image)>();
+                string pasta = Path.Combine(Path.GetTempPath(), "valviria-teste");
+                for (int i = 0; i < 24; i++)
+                {
+                    int quadro = i;
+                    GetTree().CreateTimer(inicio + quadro * 0.08, true, false, false).Timeout += () => CapturarQuadroSerie(quadros, pasta, quadro);
+                }
+                GetTree().CreateTimer(inicio + 1.92 + 0.3, true, false, false).Timeout += () => SalvarSerie(quadros, pasta);
+            }
+            if (TestPesca != null)
+            {
+                string pesca = TestPesca;
+                TestPesca = null;
+                GetTree().CreateTimer(4d, true, false, false).Timeout += () => TestarPesca(pesca);
+            }
+            if (TestDica > 0)
+            {
+                int dica = TestDica;
+                TestDica = 0;
+                GetTree().CreateTimer(5d, true, false, false).Timeout += () => MostrarDicaTeste(dica);
+            }
+            if (TestSay != null)
+            {
+                string[] falas = TestSay.Split(';');
+                TestSay = null;
+                DizerEmSequencia(falas, 0);
+            }
+            if (TestRepetir != null && TestRepetir.Contains(':'))
+            {
+                string[] repeticao = TestRepetir.Split(':', 2);
+                TestRepetir = null;
+                Timer fim = new Timer { WaitTime = double.Parse(repeticao[0], CultureInfo.InvariantCulture), Autostart = true };
+                AddChild(fim);
+                fim.Timeout += () => RepetirTeste(repeticao);
+            }
+            ProcessarTestesPendentes();
+            if (MercadoWindow.TesteAba >= 0)
+                GetTree().CreateTimer(4d, true, false, false).Timeout += AbrirMercadoTeste;
+            if (TestEmote >= 0)
+            {
+                int emote = TestEmote;
+                TestEmote = -1;
+                Timer repetir = new Timer { WaitTime = 1.5, Autostart = true };
+                AddChild(repetir);
+                repetir.Timeout += () => RepetirEmote(emote);
+                if (ien != null)
+                    MostrarEmote(ien, emote);
+            }
+            if (TestFx != null)
+            {
+                string[] efeitos = TestFx.Split(',');
+                TestFx = null;
+                EffectManager.Depurar = true;
+                GetTree().CreateTimer(3d, true, false, false).Timeout += () => TestarEfeito(efeitos);
+            }
+            if (TestWalkTo != null && !TestWalkTo.Contains(':'))
+            {
+                string[] destino = TestWalkTo.Split(',');
+                AndarPara(new Vector2I(int.Parse(destino[0]), int.Parse(destino[1])));
+                TestWalkTo = null;
+            }
+            if (TestRaiseStat != null)
+            {
+                Log.Info($"[teste] STR antes {CharStats.Base[int.Parse(TestRaiseStat)]} pontos {CharStats.Points}");
+                CharStats.Raise?.Invoke(int.Parse(TestRaiseStat));
+                GetTree().CreateTimer(1.5, true, false, false).Timeout += ConferirAtributo;
+            }
+            if (TestOpenInventory && !ieo.InventoryWin.Visible)
+                ieo.InventoryWin.Toggle();
+            if (TestOpenQuests && !ieo.QuestWin.Visible)
+                ieo.QuestWin.Toggle();
+            if (TestQuestSel > 0u)
+                GetTree().CreateTimer(6d, true, false, false).Timeout += SelecionarQuestTeste;
+            if (TestInvSearch != null)
+                ieo.InventoryWin.SetSearch(TestInvSearch);
+            if (TestInfoItem != null)
+                ieo.ItemInfo.ShowItem(int.Parse(TestInfoItem), Inventory.FindByItemId(int.Parse(TestInfoItem)), false);
+            if (TestInfoSkill != null)
+            {
+                ieo.SkillInfo.Mostrar(int.Parse(TestInfoSkill));
+                TestInfoSkill = null;
+            }
+            if (TestSkillUp != null)
+            {
+                foreach (string id in TestSkillUp.Split(','))
+                    SkillBook.UpgradeSkill?.Invoke(int.Parse(id));
+            }
+            if (TestUseSkill != null)
+            {
+                string[] uso = TestUseSkill.Split('x');
+                int skillId = int.Parse(uso[0]);
+                int vezes = uso.Length > 1 ? int.Parse(uso[1]) : 1;
+                if (!SkillBook.Skills.ContainsKey(skillId))
+                    return;
+                TestUseSkill = null;
+                int usadas = 0;
+                GetTree().CreateTimer(0.5, true, false, false).Timeout += () => UsarSkillTeste(skillId, vezes, ref usadas);
+            }
+        }
+    }
+}
