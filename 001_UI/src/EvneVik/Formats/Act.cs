@@ -1,4 +1,5 @@
 using Godot;
+using System.IO;
 using B = EvneVik.Core.BinReader;
 
 namespace EvneVik.Formats;

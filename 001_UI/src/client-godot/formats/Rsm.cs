@@ -258,6 +258,29 @@ public sealed partial class Rsm
         public Mat4 Matrix = Mat4.Identity;
         public Box Box = new();
         private bool BoxDone;
+
+        /// <summary>Monta a matriz do no sobre a do pai, mede a caixa dos vertices ja transformados
+        /// e desce para os filhos (nos cujo pai tem o nome deste).</summary>
+        public void CalcBoundingBox(Mat4 pai)
+        {
+            if (BoxDone) return;
+            BoxDone = true;
+            var rot = RotKeys.Length > 0 ? Mat4.FromQuat(RotKeys[0].X, RotKeys[0].Y, RotKeys[0].Z, RotKeys[0].W)
+                                         : Mat4.AxisAngle(RotAngle, RotAxis.X, RotAxis.Y, RotAxis.Z);
+            Matrix = pai * Mat4.Translation(Pos.X, Pos.Y, Pos.Z) * rot * Mat4.Scaling(Scale.X, Scale.Y, Scale.Z);
+            var m = IsOnly ? Matrix : Matrix * Mat4.Translation(Offset.X, Offset.Y, Offset.Z);
+            m = m * Mat4.FromMat3(Mat3);
+            foreach (var v in Vertices)
+            {
+                var p = m.TransformPoint(v);
+                Box.Min = Box.Min.Min(p);
+                Box.Max = Box.Max.Max(p);
+            }
+            Box.Finish();
+            if (Owner == null) return;
+            foreach (var filho in Owner.Nodes)
+                if (filho != this && filho.ParentName == Name) filho.CalcBoundingBox(Matrix);
+        }
     }
 
     public sealed class Face { public ushort V0, V1, V2, T0, T1, T2, TexId; public int TwoSide, SmoothGroup; }
