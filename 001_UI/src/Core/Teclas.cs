@@ -173,9 +173,9 @@ public static class Teclas
         >= Key.Kp0 and <= Key.Kp9 => "Num" + (int)(t - Key.Kp0),
         Key.Insert => "Insert", Key.Delete => "Delete", Key.Home => "Home", Key.End => "End",
         Key.Pageup => "PgUp", Key.Pagedown => "PgDn", Key.Tab => "Tab", Key.Space => "Espaco",
-        Key.Enter => "Enter", Key.QuoteLeft => "'", Key.Minus => "-", Key.Equal => "=",
+        Key.Enter => "Enter", Key.Quoteleft => "'", Key.Minus => "-", Key.Equal => "=",
         Key.Comma => ",", Key.Period => ".", Key.Slash => "/", Key.Semicolon => ";", Key.Apostrophe => "~",
-        Key.BracketLeft => "[", Key.BracketRight => "]", Key.Backslash => "\\",
+        Key.Bracketleft => "[", Key.Bracketright => "]", Key.Backslash => "\\",
         _ => OS.GetKeycodeString(t)
     };
 

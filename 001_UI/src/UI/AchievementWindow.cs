@@ -55,7 +55,7 @@ public partial class AchievementWindow : ThemedWindow
         _details.AddThemeColorOverride("default_color", UiTheme.Text);
         AddChild(_details);
 
-        _claim = UiTheme.Button(Lang.T("Resgatar recompensa"), OnClaim, highlight: true);
+        _claim = UiTheme.Button(Lang.T("Resgatar recompensa"), OnClaim, primary: true);
         _claim.Position = new Vector2(W - Pad - 170, H - 46);
         _claim.Size     = new Vector2(170, 32);
         AddChild(_claim);

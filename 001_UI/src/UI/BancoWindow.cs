@@ -112,7 +112,7 @@ public partial class BancoWindow : ThemedWindow
             AddChild(b);
         }
 
-        _ok = EstiloV3.BotaoV3(Lang.T("Depositar"), Fazer, primario: true);
+        _ok = EstiloV3.BotaoV3(Lang.T("Depositar"), Fazer, principal: true);
         _ok.AddThemeFontSizeOverride("font_size", 14);
         _ok.Position = new Vector2(Margem, TopoOk);
         _ok.Size = new Vector2(Largura - Margem * 2, 36);

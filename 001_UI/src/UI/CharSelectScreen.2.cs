@@ -42,7 +42,7 @@ public partial class CharSelectScreen : Control
     /// <summary>Fonte pesada do jogo (Arial Black e similares).</summary>
     private static Font FonteJogo
     {
-        get { return bxi ?? (bxi = new SystemFont { FontNames = new[] { "Arial Black", "Segoe UI Black", "Verdana", "Arial" }, FontWeight = 900, Antialiasing = TextServer.FontAntialiasing.Grayscale }); }
+        get { return bxi ?? (bxi = new SystemFont { FontNames = new[] { "Arial Black", "Segoe UI Black", "Verdana", "Arial" }, FontWeight = 900, Antialiasing = TextServer.FontAntialiasing.Gray }); }
     }
     static float TamanhoBase { get { return 844f; } }
     static float TamanhoPainel { get { return 550f; } }

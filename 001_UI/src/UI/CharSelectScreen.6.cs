@@ -149,7 +149,7 @@ public partial class CharSelectScreen : Control
         public override void _Draw()
         {
             if (Vertical) { DesenharVertical(); return; }
-            Font f = global::A.H.g();
+            Font f = ThemeArt.TitleFont;
             float y = 46f;
             DrawString(f, new Vector2(0, y + 3), cbe, HorizontalAlignment.Center, Size.X, 38, new Color("6b4a12"));
             for (int i = 3; i >= 1; i--) DrawString(f, new Vector2(0, y), cbe, HorizontalAlignment.Center, Size.X, 38, new Color(0.96f, 0.84f, 0.48f, 0.08f * i));
@@ -161,7 +161,7 @@ public partial class CharSelectScreen : Control
 
         private void DesenharVertical()
         {
-            Font f = global::A.H.g();
+            Font f = ThemeArt.TitleFont;
             float y = 56f;
             DrawString(f, new Vector2(0, y + 4), cbe, HorizontalAlignment.Center, Size.X, 46, new Color("5a3a0c"));
             for (int i = 3; i >= 1; i--) DrawString(f, new Vector2(0, y), cbe, HorizontalAlignment.Center, Size.X, 46, new Color(0.96f, 0.84f, 0.48f, 0.08f * i));

@@ -98,7 +98,7 @@ public partial class CharSelectScreen : Control
                     DrawColoredPolygon(brilho, new Color(1, 1, 1, 0.28f));
                 }
             }
-            var fnt = global::A.H.g();
+            var fnt = ThemeArt.TitleFont;
             const int fs = 22;
             if (IconeImg != null)
             {

@@ -477,7 +477,7 @@ public partial class GradeWindow : ThemedWindow
                 Pedir?.Invoke(escolhido, material, passos);
                 EsperarResposta();
             }, 0d);
-        }, primario: true);
+        }, principal: true);
         go.Disabled = !temMaterial || !podeBencao || !temZeny || (_capsula?.Ocupada ?? false);
         go.CustomMinimumSize = new Vector2(larg, 38f);
         go.AddThemeFontSizeOverride("font_size", 14);

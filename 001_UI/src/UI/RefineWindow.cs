@@ -54,9 +54,9 @@ public partial class RefineWindow : ThemedWindow
         _bless = new CheckBox { Text = Lang.T("Usar Bencao do Ferreiro"), FocusMode = Control.FocusModeEnum.None, Visible = false };
         UiTheme.StyleCheckBox(_bless);
         AddChild(_bless);
-        _go = EstiloV3.BotaoV3(Lang.T("Refinar"), DoRefine, destaque: true);
+        _go = EstiloV3.BotaoV3(Lang.T("Refinar"), DoRefine, principal: true);
         AddChild(_go);
-        var fechar = EstiloV3.BotaoV3(Lang.T("Fechar"), Close, destaque: false);
+        var fechar = EstiloV3.BotaoV3(Lang.T("Fechar"), Close, principal: false);
         fechar.Size = new Vector2(84, 30);
         fechar.Position = new Vector2(703, 428);
         AddChild(fechar);

@@ -75,7 +75,7 @@ public partial class TelaModoGrafico : Control
         lbl.AddThemeFontSizeOverride("font_size", 13);
         lbl.AddThemeColorOverride("font_color", UiTheme.Text);
         col.AddChild(lbl);
-        var b = UiTheme.Button(botao, () => Escolher(modo), primario: modo == (ModoGrafico.PlacaSoAguentaLeve ? "leve" : "bonito"));
+        var b = UiTheme.Button(botao, () => Escolher(modo), primary: modo == (ModoGrafico.PlacaSoAguentaLeve ? "leve" : "bonito"));
         b.CustomMinimumSize = new Vector2(0, 42);
         b.Disabled = !habilitado;
         col.AddChild(b);

@@ -44,7 +44,7 @@ public partial class FriendsWindow : ThemedWindow
         EstiloV3.Campo(_novo);
         _novo.TextSubmitted += _ => Adicionar();
         AddChild(_novo);
-        var addBtn = UiTheme.Button(Lang.T("Adicionar"), Adicionar, accent: true);
+        var addBtn = UiTheme.Button(Lang.T("Adicionar"), Adicionar, primary: true);
         EstiloV3.Botao(addBtn, true);
         addBtn.Position = new Vector2(PAD + 2 + 208 + 6, H - RODAPE + 4); addBtn.Size = new Vector2(102, 30);
         AddChild(addBtn);

@@ -62,7 +62,7 @@ public partial class CartWindow : ThemedWindow
         {
             if (Game.SkillBook.Skills.ContainsKey(SkillShop))
                 Game.SkillBook.UseSkill?.Invoke(SkillShop, Game.SkillBook.NivelDeUso(SkillShop));
-        }, gold: true);
+        }, principal: true);
         _loja.Position = new Vector2(12, Size.Y - 40f);
         _loja.Size = new Vector2(Size.X - 24f, 30);
         AddChild(_loja);

@@ -13,7 +13,7 @@ namespace EvneVik.UI;
 /// Estilo v3: Nunito + gradientes + pílulas no branco quase puro — acento
 /// rosa/azul pálido, sombras levíssimas, com variantes escura e clássica.
 /// </summary>
-public static class EstiloV3
+public static partial class EstiloV3
 {
     private static readonly Dictionary<string, string> EscuroRegra = new()
     {
@@ -72,7 +72,7 @@ public static class EstiloV3
     /// <summary>Instância única por (peso, itálico).</summary>
     private static readonly Dictionary<(int, bool), Godot.Font> _fontes = new();
 
-    public static Godot.Font F(int peso, bool italico = false)
+    public static Godot.Font F(int peso = 400, bool italico = false)
     {
         if (Classico.Ligado)
             return peso >= 600 ? Classico.Negrito : Classico.Fonte;
@@ -258,7 +258,7 @@ public static class EstiloV3
     /// <paramref name="direcao"/>: 0 mantém a direção do sprite.</summary>
     /// <param name="pronto">Chamado quando o sprite carrega (true) ou falha (false);
     /// na falha o preview some.</param>
-    public static SpritePreview Bicho(Godot.Control pai, string arquivo, Godot.Rect2 r, System.Action<bool> pronto, int direcao = 0)
+    public static SpritePreview Bicho(Godot.Control pai, string arquivo, Godot.Rect2 r, System.Action<bool> pronto = null, int direcao = 0)
     {
         var det = new SpritePreview { ViewSize = new Vector2I((int)r.Size.X, (int)r.Size.Y), Position = r.Position,
             MouseFilter = Godot.Control.MouseFilterEnum.Ignore, AutoEnquadrar = true, Folga = 1.10f,
@@ -280,7 +280,7 @@ public static class EstiloV3
         ResourceCache.GetTexture($@"{LoginScreen.UiDir}renewalparty\icon_jobs_{job}.bmp");
 
     /// <summary>Botão do tema com a casca v3: rosa quando principal.</summary>
-    public static Godot.Button BotaoV3(string texto, System.Action clique, bool principal)
+    public static Godot.Button BotaoV3(string texto, System.Action clique, bool principal = false)
     {
         var b = UiTheme.Button(texto, clique, principal);
         Botao(b, rosa: principal);

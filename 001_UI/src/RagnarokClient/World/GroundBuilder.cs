@@ -226,7 +226,7 @@ public static class GroundBuilder
         img.GenerateMipmaps(false);
         // Comprime por último, depois dos resize e Convert acima.
         if (GraphicsSettings.CompressTextures)
-            img.Compress(Godot.Image.CompressMode.S3tc, Godot.Image.CompressSource.Srgb);
+            img.Compress(Godot.Image.CompressMode.S3Tc, Godot.Image.CompressSource.Srgb);
         return img;
     }
 
@@ -279,7 +279,7 @@ public static class GroundBuilder
             img.GenerateMipmaps(false);
             // Comprime por último, depois dos resize e Convert acima.
             if (GraphicsSettings.CompressTextures)
-                img.Compress(Godot.Image.CompressMode.S3tc, Godot.Image.CompressSource.Srgb);
+                img.Compress(Godot.Image.CompressMode.S3Tc, Godot.Image.CompressSource.Srgb);
             images.Add(img);
         }
 
@@ -288,7 +288,7 @@ public static class GroundBuilder
         {
             var img = Godot.Image.CreateEmpty(superficieMapa(), superficieMapa(), true, Godot.Image.Format.Rgba8);
             if (GraphicsSettings.CompressTextures)
-                img.Compress(Godot.Image.CompressMode.S3tc, Godot.Image.CompressSource.Srgb);
+                img.Compress(Godot.Image.CompressMode.S3Tc, Godot.Image.CompressSource.Srgb);
             images.Add(img);
         }
 

@@ -10,8 +10,8 @@ public partial class SetaRedonda : BotaoDesenhado
     public override void _Draw()
     {
         var area = new Rect2(Vector2.Zero, Size);
-        A.H.A(this, area, 8f, this._hover ? UiTheme.BotaoPrincipalSobre : A.H.f(), A.H.G());
-        A.H.A(this, area, 8f, A.H.E(), 1.4f);
+        ThemeArt.FillCard(this, area, 8f, this._hover ? UiTheme.BotaoPrincipalSobre : ThemeArt.StrongOrange, ThemeArt.OptionText);
+        ThemeArt.OutlineCard(this, area, 8f, ThemeArt.ButtonHighlight, 1.4f);
 
         Vector2 c = this.Size / 2f;
         float t = 7f;

@@ -9,7 +9,7 @@ public partial class PalcoDoPersonagem : Control
     public override void _Draw()
     {
         var area = new Rect2(Vector2.Zero, Size);
-        A.H.A(this, area, 12f, A.H.b(), UiTheme.TitleBottom);
+        ThemeArt.FillCard(this, area, 12f, ThemeArt.CardBody, UiTheme.TitleBottom);
 
         float cx = this.Size.X / 2f;
         float topo = 26f;
@@ -25,18 +25,18 @@ public partial class PalcoDoPersonagem : Control
         }
 
         arco.Add(new Vector2(cx + rx, baseY));
-        A.H.A(this, arco.ToArray(), new Color(1f, 1f, 1f, 0.85f), UiTheme.SobreLinha);
-        A.H.A(this, arco.ToArray(), A.H.c(), 1.5f);
+        ThemeArt.FillGradient(this, arco.ToArray(), new Color(1f, 1f, 1f, 0.85f), UiTheme.SobreLinha);
+        ThemeArt.Outline(this, arco.ToArray(), ThemeArt.SlotBorder, 1.5f);
 
         foreach (int lado in new[] { -1, 1 })
         {
             float x = cx + (lado * (rx + 16));
             var pilar = new Rect2(x - 8, topo + 40, 16, baseY - topo - 40);
-            A.H.A(this, pilar, 3f, A.H.b(), A.H.c());
-            A.H.A(this, pilar, 3f, A.H.c().Darkened(0.1f), 1f);
+            ThemeArt.FillCard(this, pilar, 3f, ThemeArt.CardBody, ThemeArt.SlotBorder);
+            ThemeArt.OutlineCard(this, pilar, 3f, ThemeArt.SlotBorder.Darkened(0.1f), 1f);
             this.DrawRect(new Rect2(x - 11, topo + 34, 22, 7f), UiTheme.SobreLinha);
         }
 
-        A.H.A(this, area, 12f, A.H.c(), 1.5f);
+        ThemeArt.OutlineCard(this, area, 12f, ThemeArt.SlotBorder, 1.5f);
     }
 }

@@ -137,7 +137,7 @@ public static class ResourceCache
             {
                 img.GenerateMipmaps();
                 if (GraphicsSettings.CompressTextures && img.GetWidth() >= 16 && img.GetHeight() >= 16)
-                    img.Compress(Image.CompressMode.S3tc, Image.CompressSource.Srgb);
+                    img.Compress(Image.CompressMode.S3Tc, Image.CompressSource.Srgb);
             }
             it.SetImage(img);
         }
@@ -158,7 +158,7 @@ public static class ResourceCache
         {
             img.GenerateMipmaps();
             if (GraphicsSettings.CompressTextures && img.GetWidth() >= 16 && img.GetHeight() >= 16)
-                img.Compress(Image.CompressMode.S3tc, Image.CompressSource.Srgb);
+                img.Compress(Image.CompressMode.S3Tc, Image.CompressSource.Srgb);
         }
         // com a textura pronta, a imagem de origem sai do cache
         imgCache.TryRemove(Norm(path), out _); imgHd.TryRemove(Norm(path), out _);

@@ -10,10 +10,10 @@ public static class HudStyle {
 
 	public static Font Font => Classico.Ligado ? Classico.Fonte : (_font ??= new SystemFont {
 		FontNames = new[] { "Verdana", "Tahoma", "Segoe UI", "Noto Sans", "Arial" },
-		FontWeight = 400, Antialiasing = TextServer.FontAntialiasing.Grayscale });
+		FontWeight = 400, Antialiasing = TextServer.FontAntialiasing.Gray });
 	public static Font Bold => Classico.Ligado ? Classico.Negrito : (_bold ??= new SystemFont {
 		FontNames = new[] { "Verdana", "Tahoma", "Segoe UI Semibold", "Noto Sans", "Arial" },
-		FontWeight = 700, Antialiasing = TextServer.FontAntialiasing.Grayscale });
+		FontWeight = 700, Antialiasing = TextServer.FontAntialiasing.Gray });
 
 	/// Texto (traduzido se traduzir): contorno só nas cores claras.
 	public static void Text(CanvasItem ci, Font f, Vector2 pos, string text, int size,

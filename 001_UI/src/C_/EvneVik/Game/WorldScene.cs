@@ -547,7 +547,7 @@ public partial class WorldScene : Node
     private bool A(Godot.InputEventKey evento)
     {
         if (!ModoBatalha || !evento.Pressed || evento.Echo || evento.AltPressed || evento.CtrlPressed || Q) return false;
-        if (evento.Keycode is Godot.Key.Enter or Godot.Key.Kpenter or Godot.Key.Space)
+        if (evento.Keycode is Godot.Key.Enter or Godot.Key.KpEnter or Godot.Key.Space)
         {
             this.ieo.FocarChat();
             return true;

@@ -50,7 +50,7 @@ public partial class ConfirmDialog : ThemedWindow
                                        Size = new Vector2(356, 30) };
         row.AddThemeConstantOverride("separation", 8);
         var bNo  = EstiloV3.BotaoV3(no, () => { Answer(false); });
-        var bYes = EstiloV3.BotaoV3(yes, () => { Answer(true); }, primario: true);
+        var bYes = EstiloV3.BotaoV3(yes, () => { Answer(true); }, principal: true);
         foreach (var b in new[] { bNo, bYes })
             b.CustomMinimumSize = new Vector2(Mathf.Max(96f, b.GetCombinedMinimumSize().X), 30);
         row.AddChild(bNo);
@@ -135,7 +135,7 @@ public partial class TextPrompt : ThemedWindow
                                        Size = new Vector2(356, 30) };
         row.AddThemeConstantOverride("separation", 8);
         var bNo  = EstiloV3.BotaoV3(Lang.T("Cancelar"), Close);
-        var bYes = EstiloV3.BotaoV3(Lang.T("OK"), Confirm, primario: true);
+        var bYes = EstiloV3.BotaoV3(Lang.T("OK"), Confirm, principal: true);
         foreach (var b in new[] { bNo, bYes })
             b.CustomMinimumSize = new Vector2(96, 30);
         row.AddChild(bNo);

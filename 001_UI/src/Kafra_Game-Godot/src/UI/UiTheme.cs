@@ -58,7 +58,7 @@ internal static class ThemeArt
 			{
 				FontNames = new[] { "Palatino Linotype", "Book Antiqua", "Georgia", "Times New Roman" },
 				FontWeight = 700,
-				Antialiasing = TextServer.FontAntialiasing.Grayscale
+				Antialiasing = TextServer.FontAntialiasing.Gray
 			};
 		}
 	}

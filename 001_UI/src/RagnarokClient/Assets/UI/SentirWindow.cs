@@ -41,7 +41,7 @@ public partial class SentirWindow : ThemedWindow
         if (comSprite)
         {
             var moldura = new Panel { Position = new Vector2(12, ay), Size = new Vector2(122, 172) };
-            moldura.AddThemeStyleboxOverride("panel", UiTheme.Flat(UiTheme.PanelInner, UiTheme.SlotBorder, corner: 6));
+            moldura.AddThemeStyleboxOverride("panel", UiTheme.Flat(UiTheme.PanelInner, UiTheme.SlotBorder, radius: 6));
             w.AddChild(moldura);
             var preview = new SpritePreview { ViewSize = new Vector2I(118, 168), Position = new Vector2(14, ay + 2), MouseFilter = Control.MouseFilterEnum.Ignore, OrthoSize = 4f };
             w.AddChild(preview);
@@ -66,7 +66,7 @@ public partial class SentirWindow : ThemedWindow
             int r = d[20 + i];
             float x = 14 + ax / 2 + i % 3 * 100, y = ay + i / 3 * 24;
             var box = new Panel { Position = new Vector2(x, y), Size = new Vector2(96, 21) };
-            box.AddThemeStyleboxOverride("panel", UiTheme.Flat(UiTheme.PanelInner, Tintas[i + 1], corner: 4));
+            box.AddThemeStyleboxOverride("panel", UiTheme.Flat(UiTheme.PanelInner, Tintas[i + 1], radius: 4));
             w.AddChild(box);
             var el = MakeLabel(De(Elementos, i + 1), 10);
             el.Position = new Vector2(6, 3); el.Size = new Vector2(50, 15); el.ClipText = true;
