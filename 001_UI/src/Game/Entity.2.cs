@@ -17,25 +17,25 @@ public partial class Entity : Node3D
 {
     private float ArcoDoPulo()
     {
-        if (!jsn) return 0f;
-        float k = Mathf.Clamp(jsq / jsr, 0f, 1f);
-        return jss * 4f * k * (1f - k);
+        if (!_saltando) return 0f;
+        float k = Mathf.Clamp(_saltoProgresso / _saltoDuracao, 0f, 1f);
+        return _saltoAltura * 4f * k * (1f - k);
     }
 
     /// <summary>Advances the straight slide toward its destination cell.</summary>
     private void AdvanceSlide(double dt)
     {
-        if (!jsn) return;
-        jsq += (float)dt;
-        float k = Mathf.Min(1f, jsq / jsr);
-        Vector2 pos = jso.Lerp(jsp, k);
+        if (!_saltando) return;
+        _saltoProgresso += (float)dt;
+        float k = Mathf.Min(1f, _saltoProgresso / _saltoDuracao);
+        Vector2 pos = _saltoDe.Lerp(_saltoPara, k);
         CellX = pos.X;
         CellY = pos.Y;
         if (k >= 1f)
         {
-            jsn = false;
-            CellX = jsp.X;
-            CellY = jsp.Y;
+            _saltando = false;
+            CellX = _saltoPara.X;
+            CellY = _saltoPara.Y;
         }
     }
 
@@ -43,18 +43,18 @@ public partial class Entity : Node3D
     public void SetPosition(int x, int y, int dir = -1)
     {
         // Already sliding toward this same cell: only take the new facing.
-        if (jsn && x == (int)jsp.X && y == (int)jsp.Y)
+        if (_saltando && x == (int)_saltoPara.X && y == (int)_saltoPara.Y)
         {
             if (dir >= 0) ServerDir = dir;
             return;
         }
-        jsn = false;
+        _saltando = false;
         ClearPath();
         CellX = x;
         CellY = y;
         if (dir >= 0) ServerDir = dir;
         FixarChao();
-        if (!IsDead && !jtj) Sprite?.SetAction(0, true, true);
+        if (!IsDead && !_poseAtiva) Sprite?.SetAction(0, true, true);
     }
 
     /// <summary>Tamanho da fonte dos rótulos: 12 numa janela de 1080 linhas, crescendo com a altura dela.</summary>
@@ -70,44 +70,44 @@ public partial class Entity : Node3D
     private void BuildLabels()
     {
         int fontSize = TamanhoDeTexto;
-        jrt = new Label
+        _nomeLabel = new Label
         {
             HorizontalAlignment = HorizontalAlignment.Center,
             MouseFilter = Control.MouseFilterEnum.Ignore,
             Visible = false,
         };
-        jrt.AddThemeFontSizeOverride("font_size", fontSize);
-        jrt.AddThemeColorOverride("font_color", Colors.White);
-        jrt.AddThemeColorOverride("font_outline_color", new Color(0f, 0f, 0f, 0.9f));
-        jrt.AddThemeConstantOverride("outline_size", 4);
-        NameLayer?.AddChild(jrt);
+        _nomeLabel.AddThemeFontSizeOverride("font_size", fontSize);
+        _nomeLabel.AddThemeColorOverride("font_color", Colors.White);
+        _nomeLabel.AddThemeColorOverride("font_outline_color", new Color(0f, 0f, 0f, 0.9f));
+        _nomeLabel.AddThemeConstantOverride("outline_size", 4);
+        NameLayer?.AddChild(_nomeLabel);
 
         // Emblema e nome da guilda
-        jru = new HBoxContainer
+        _linhaDaGuilda = new HBoxContainer
         {
             MouseFilter = Control.MouseFilterEnum.Ignore,
             Visible = false,
         };
-        jru.AddThemeConstantOverride("separation", 2);
-        jrv = new TextureRect
+        _linhaDaGuilda.AddThemeConstantOverride("separation", 2);
+        _emblemaDaGuilda = new TextureRect
         {
             Size = new Vector2(24f, 24f),
             ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
             StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
             MouseFilter = Control.MouseFilterEnum.Ignore,
         };
-        jrw = new Label
+        _guildaLabel = new Label
         {
             MouseFilter = Control.MouseFilterEnum.Ignore,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        jrw.AddThemeFontSizeOverride("font_size", fontSize);
-        jrw.AddThemeColorOverride("font_color", Colors.White);
-        jrw.AddThemeColorOverride("font_outline_color", new Color(0f, 0f, 0f, 0.9f));
-        jrw.AddThemeConstantOverride("outline_size", 4);
-        jru.AddChild(jrw);
-        jrw.AddChild(jrv);
-        NameLayer?.AddChild(jru);
+        _guildaLabel.AddThemeFontSizeOverride("font_size", fontSize);
+        _guildaLabel.AddThemeColorOverride("font_color", Colors.White);
+        _guildaLabel.AddThemeColorOverride("font_outline_color", new Color(0f, 0f, 0f, 0.9f));
+        _guildaLabel.AddThemeConstantOverride("outline_size", 4);
+        _linhaDaGuilda.AddChild(_guildaLabel);
+        _guildaLabel.AddChild(_emblemaDaGuilda);
+        NameLayer?.AddChild(_linhaDaGuilda);
     }
 
     /// <summary>
@@ -116,7 +116,7 @@ public partial class Entity : Node3D
     /// </summary>
     public void Rehome(MapView map, int x, int y, int dir)
     {
-        jrx = map;
+        _mapa = map;
         ClearPath();
         CellX = x;
         CellY = y;
@@ -138,7 +138,7 @@ public partial class Entity : Node3D
     /// </summary>
     public void WalkTo(int fromX, int fromY, int toX, int toY, double? inicioServidor = null)
     {
-        if (jrx == null) return;
+        if (_mapa == null) return;
 
         if (IsDead)
         {
@@ -150,7 +150,7 @@ public partial class Entity : Node3D
 
         if (fromX == toX && fromY == toY)
         {
-            if (!jsc)
+            if (!_walking)
             {
                 if (new Vector2(CellX, CellY).DistanceTo(new Vector2(toX, toY)) > 0.01f)
                     StopAt(toX, toY);
@@ -160,13 +160,13 @@ public partial class Entity : Node3D
 
         // Authoritative server path goes first.
         List<Vector2I> steps =
-            PathFinder.FindOficial(jrx.Gat, fromX, fromY, toX, toY, out bool naoAchou, Voa);
+            PathFinder.FindOficial(_mapa.Gat, fromX, fromY, toX, toY, out bool naoAchou, Voa);
         Vector2 animFrom = new(fromX, fromY);
         // Own player: retry from the current client cell.
         if (steps.Count == 0 && Kind == EntityKind.Player && Id == IdDoJogador)
         {
             Vector2I cur = new(Mathf.RoundToInt(CellX), Mathf.RoundToInt(CellY));
-            steps = PathFinder.FindOficial(jrx.Gat, cur.X, cur.Y, toX, toY, out naoAchou, Voa);
+            steps = PathFinder.FindOficial(_mapa.Gat, cur.X, cur.Y, toX, toY, out naoAchou, Voa);
             animFrom = new Vector2(CellX, CellY);
         }
 
@@ -174,7 +174,7 @@ public partial class Entity : Node3D
         if (steps.Count == 0 && naoAchou)
         {
             if (Log.Diag) Log.Info($"[diag] busca desistiu (149 pontos): {Name} ({fromX},{fromY}) -> ({toX},{toY}), fica parado como o oficial");
-            bool estavaAndando = jsc;
+            bool estavaAndando = _walking;
             ClearPath();
             if (estavaAndando && !IsDead && Sprite != null && Sprite.Action == 1)
                 Sprite.SetAction(0, true, true);
@@ -201,11 +201,11 @@ public partial class Entity : Node3D
     /// <summary>Começa a andar até a célula antes da resposta do servidor, só se o servidor for aceitar o caminho.</summary>
     public void PreMover(int toX, int toY)
     {
-        if (jrx == null || IsDead) return;
+        if (_mapa == null || IsDead) return;
         Vector2I cur = new(Mathf.RoundToInt(CellX), Mathf.RoundToInt(CellY));
         if (cur.X == toX && cur.Y == toY) return;
-        var p = PathFinder.FindOficial(jrx.Gat, cur.X, cur.Y, toX, toY, out _, Voa);
-        if (!PathFinder.ServidorAceita(jrx.Gat, cur.X, cur.Y, p, Voa)) return;
+        var p = PathFinder.FindOficial(_mapa.Gat, cur.X, cur.Y, toX, toY, out _, Voa);
+        if (!PathFinder.ServidorAceita(_mapa.Gat, cur.X, cur.Y, p, Voa)) return;
         AndarPorTotal(new Vector2(CellX, CellY), p, RelogioServidor.Agora);
     }
 
@@ -216,27 +216,27 @@ public partial class Entity : Node3D
         ComputarPulo(De, p, agora, Speed);
         // O caminho inteiro já teria terminado no relógio atual: recalcula a partir de agora, mais rápido
         double terminaAntes = RelogioServidor.Agora;
-        if (jrz.Count > 0 && jrz[^1] <= terminaAntes)
+        if (_pathTempos.Count > 0 && _pathTempos[^1] <= terminaAntes)
             ComputarPulo(De, p, terminaAntes, Speed * 10f / 13f);
-        bool jaAndava = jsc;
-        jsc = jry.Count > 1;
-        jsa = -1;
-        if (jsc && !IsDead && Sprite != null && (!jaAndava || Sprite.Action != 1))
+        bool jaAndava = _walking;
+        _walking = _path.Count > 1;
+        _rotaSeg = -1;
+        if (_walking && !IsDead && Sprite != null && (!jaAndava || Sprite.Action != 1))
         {
             if (!jaAndava) Sprite.DistanciaAndada = 0f;
             Sprite.SetAction(1, true, true);
-            jsd = 0;
-            jtg = -1;
+            _actionTimer = 0;
+            _afterAction = -1;
         }
     }
 
     private void ComputarPulo(Vector2 De, List<Vector2I> p, double agora,
         float velocidadeMsPorCelula)
     {
-        jry.Clear();
-        jrz.Clear();
-        jry.Add(De);
-        jrz.Add(agora);
+        _path.Clear();
+        _pathTempos.Clear();
+        _path.Add(De);
+        _pathTempos.Add(agora);
         double tempo = agora;
         Vector2 anterior = De;
         for (int i = 0; i < p.Count; i++)
@@ -247,15 +247,15 @@ public partial class Entity : Node3D
                 ? (int)(anterior.DistanceTo(here) * velocidadeMsPorCelula)
                 : (here.X != anterior.X && here.Y != anterior.Y
                     ? (int)(velocidadeMsPorCelula * 1.414f) : (int)velocidadeMsPorCelula);
-            jry.Add(here);
-            jrz.Add(tempo);
+            _path.Add(here);
+            _pathTempos.Add(tempo);
             anterior = here;
         }
     }
 
     /// <summary>Milliseconds left until the current walk reaches its last waypoint (0 when not walking).</summary>
-    public double TempoRestanteMs => jsc && jrz.Count > 0
-        ? Math.Max(0, jrz[^1] - RelogioServidor.Agora) : 0;
+    public double TempoRestanteMs => _walking && _pathTempos.Count > 0
+        ? Math.Max(0, _pathTempos[^1] - RelogioServidor.Agora) : 0;
 
     /// <summary>
     /// Advance position along the path based on the server clock, snapping to the last
@@ -264,28 +264,28 @@ public partial class Entity : Node3D
     private void AvancarPasso()
     {
         double now = RelogioServidor.Agora;
-        double lastNow = double.IsNaN(jsb) ? now : jsb;
-        jsb = now;
+        double lastNow = double.IsNaN(_ultimaHora) ? now : _ultimaHora;
+        _ultimaHora = now;
 
-        if (!jsc || jry.Count < 2) return;
-        int last = jry.Count - 1;
+        if (!_walking || _path.Count < 2) return;
+        int last = _path.Count - 1;
 
         int seg = 1;
-        while (seg <= last && jrz[seg] <= now) seg++;
+        while (seg <= last && _pathTempos[seg] <= now) seg++;
 
         if (seg > last)
         {
-            CellX = jry[last].X; CellY = jry[last].Y;
-            jsc = false;
-            jsa = -1;
+            CellX = _path[last].X; CellY = _path[last].Y;
+            _walking = false;
+            _rotaSeg = -1;
             EndFastSlide();
             if (!IsDead && Sprite != null)
                 Sprite.SetAction(0, true, true);
             return;
         }
 
-        Vector2 to = jry[seg];
-        double dt = jrz[seg] - lastNow;
+        Vector2 to = _path[seg];
+        double dt = _pathTempos[seg] - lastNow;
         double elapsed = now - lastNow;
 
         if (dt > 0 && elapsed > 0)
@@ -308,24 +308,24 @@ public partial class Entity : Node3D
             }
         }
 
-        if (seg != jsa)
+        if (seg != _rotaSeg)
         {
-            Vector2 ant = jry[seg - 1];
-            jsa = seg;
-            StartDirectionAnim(ant, jry[seg]);
+            Vector2 ant = _path[seg - 1];
+            _rotaSeg = seg;
+            StartDirectionAnim(ant, _path[seg]);
         }
     }
 
     /// <summary>True while a fast slide is in progress.</summary>
-    public bool DeslizandoRapido => jsw && jsc;
+    public bool DeslizandoRapido => _deslizeRapido && _walking;
 
     /// <summary>True while walking along a path.</summary>
-    public bool Andando => jsc;
+    public bool Andando => _walking;
 
     /// <summary>Move in a straight line at the fast slide speed, holding the slide frame.</summary>
     public void DeslizarRapido(int x, int y)
     {
-        if (jrx == null || IsDead || Sprite == null)
+        if (_mapa == null || IsDead || Sprite == null)
         {
             SetPosition(x, y);
             return;
@@ -337,51 +337,51 @@ public partial class Entity : Node3D
             SetPosition(x, y);
             return;
         }
-        jsn = false;
+        _saltando = false;
         ClearPath();
         ComputarPulo(new Vector2(CellX, CellY), steps, RelogioServidor.Agora, VelocidadeDoDeslize);
-        jsc = jry.Count > 1;
-        jsa = -1;
-        jsw = true;
-        jsd = 0;
-        jtg = -1;
+        _walking = _path.Count > 1;
+        _rotaSeg = -1;
+        _deslizeRapido = true;
+        _actionTimer = 0;
+        _afterAction = -1;
         Sprite.SetAction(1, true, true);
         Sprite.ForcedFrame = 7;
     }
 
     private void EndFastSlide()
     {
-        if (!jsw) return;
-        jsw = false;
+        if (!_deslizeRapido) return;
+        _deslizeRapido = false;
         if (Sprite != null) Sprite.ForcedFrame = -1;
     }
 
     private void ClearPath()
     {
         EndFastSlide();
-        jry.Clear();
-        jrz.Clear();
-        jsa = -1;
-        jsc = false;
+        _path.Clear();
+        _pathTempos.Clear();
+        _rotaSeg = -1;
+        _walking = false;
     }
 
     /// <summary>Golpe/dano em curso.</summary>
     public bool EmGolpeOuDano =>
-        !IsDead && jsd > 0 && Sprite != null
+        !IsDead && _actionTimer > 0 && Sprite != null
         && Sprite.Action is 3 or 5 or 10 or 11;
 
     // Modelos 3D (.gr2): troca pelo desenho 2D alternativo quando ele existe.
     private static string TrocarkGr2(string? modelo)
     {
         if (modelo == null || !modelo.EndsWith(".gr2", StringComparison.OrdinalIgnoreCase)) return modelo!;
-        if (jtc.TryGetValue(modelo, out string? ja)) return ja;
+        if (TrocasDeSprite.TryGetValue(modelo, out string? ja)) return ja;
         string resultado = modelo;
-        if (jtb.TryGetValue(modelo, out string[]? tentativas))
+        if (SpritesDosModelos.TryGetValue(modelo, out string[]? tentativas))
             foreach (string t in tentativas)
                 if (Vfs.Exists(SpritePaths.MonsterPath(t) + ".spr")
                     || Vfs.Exists(SpritePaths.NpcPath(t) + ".spr")) { resultado = t; break; }
         Log.Info($"Modelo 3D {modelo}: {(resultado == modelo ? "nenhum desenho no lugar" : $"usando o desenho \"{resultado}\"")}");
-        return jtc[modelo] = resultado;
+        return TrocasDeSprite[modelo] = resultado;
     }
 
     private void StartDirectionAnim(Vector2 from, Vector2 to)
@@ -390,8 +390,8 @@ public partial class Entity : Node3D
         int dy = Mathf.RoundToInt(to.Y) - Mathf.RoundToInt(from.Y);
         if (!IsDead)
         {
-            Passos.Tocar(this, jrx);
-            Pegadas.Marcar(this, jrx, from, to);
+            Passos.Tocar(this, _mapa);
+            Pegadas.Marcar(this, _mapa, from, to);
         }
 
         if (dx != 0 || dy != 0)
@@ -405,15 +405,15 @@ public partial class Entity : Node3D
         if (!IsDead && Sprite.Action != 1)
         {
             Sprite.SetAction(1, true, true);
-            jsd = 0;
-            jtg = -1;
+            _actionTimer = 0;
+            _afterAction = -1;
         }
     }
 
     /// <summary>Stop walking and snap to a cell.</summary>
     public void StopAt(int x, int y)
     {
-        bool wasWalking = jsc;
+        bool wasWalking = _walking;
         ClearPath();
         CellX = x;
         CellY = y;
@@ -426,7 +426,7 @@ public partial class Entity : Node3D
     /// <summary>Golpe recebido andando: para no lugar e volta ao parado.</summary>
     public void PararPorGolpe()
     {
-        if (!jsc || IsDead || TesteSemPararGolpe) return;
+        if (!_walking || IsDead || TesteSemPararGolpe) return;
         ClearPath();
         if (Sprite != null && Sprite.Action == 1)
             Sprite.SetAction(0, true, true);
@@ -434,14 +434,14 @@ public partial class Entity : Node3D
 
     private void DiscardUnusedPath()
     {
-        if (!jsc || jsa < 1 || jsa + 1 >= jry.Count) return;
+        if (!_walking || _rotaSeg < 1 || _rotaSeg + 1 >= _path.Count) return;
         // Drops the waypoints after the segment currently being walked.
-        int firstRemove = jsa + 1;
-        jry.RemoveRange(firstRemove, jry.Count - firstRemove);
-        jrz.RemoveRange(firstRemove, jrz.Count - firstRemove);
+        int firstRemove = _rotaSeg + 1;
+        _path.RemoveRange(firstRemove, _path.Count - firstRemove);
+        _pathTempos.RemoveRange(firstRemove, _pathTempos.Count - firstRemove);
     }
 
-    public bool IsWalking => jsc;
+    public bool IsWalking => _walking;
 
     public void PlayAction(int action, float durationMs)
     {
@@ -452,11 +452,11 @@ public partial class Entity : Node3D
 
     public void PosesDoCorpoNovo()
     {
-        jtg = -1;
-        jth = 0;
-        jsd = 0;
+        _afterAction = -1;
+        _readyTimer = 0;
+        _actionTimer = 0;
         if (Sprite != null && !IsDead)
-            Sprite.SetAction(jsc ? 1 : 0, true, true);
+            Sprite.SetAction(_walking ? 1 : 0, true, true);
     }
 
     private static int AcaoDisfarcado(int action) => action switch
@@ -478,8 +478,8 @@ public partial class Entity : Node3D
             return;
         }
         RunActionTimed(acao, ms);
-        int sequencia = ++jti;
-        jtj = true;
+        int sequencia = ++_poseSeq;
+        _poseAtiva = true;
         if (animMs > 0 && de > 0)
         {
             Sprite.ForcedFrame = de;
@@ -507,34 +507,34 @@ public partial class Entity : Node3D
 
     private void SoltarPoseDeSkill()
     {
-        if (!jtj) return;
-        jtj = false;
-        jti++;
-        if (Sprite != null && !jsw) Sprite.ForcedFrame = -1;
+        if (!_poseAtiva) return;
+        _poseAtiva = false;
+        _poseSeq++;
+        if (Sprite != null && !_deslizeRapido) Sprite.ForcedFrame = -1;
     }
 
     private void RunActionTimed(int action, float ms)
     {
         SoltarPoseDeSkill();
-        jtg = -1;
+        _afterAction = -1;
 
         if (Sprite == null || IsDead) return;
         if (action == 12 && Job is 4218 or 4220 or 4308 or (>= 4351 and <= 4355)
             && Kind == EntityKind.Player)
             action = 4;
         Sprite.SetAction(action, false, true);
-        jsd = ms / 1000d;
+        _actionTimer = ms / 1000d;
     }
 
     public void Die()
     {
-        if (IsDead && Sprite != null && Sprite.Action == (TemAcoesDeJogador() ? 8 : 4)) return;
+        if (IsDead && Sprite != null && Sprite.Action == (UsaCorpoDeJogador() ? 8 : 4)) return;
         IsDead = true;
-        jsd = 0;
-        jtg = -1;
-        jth = 0;
+        _actionTimer = 0;
+        _afterAction = -1;
+        _readyTimer = 0;
         DiscardUnusedPath();
-        Sprite?.SetAction(TemAcoesDeJogador() ? 8 : 4, false, true);
+        Sprite?.SetAction(UsaCorpoDeJogador() ? 8 : 4, false, true);
         float altura = Sprite != null ? Mathf.Max(0.8f, Sprite.AlturaCelulas) : 1.5f;
         Morte.Estourar(GetParent(), GlobalPosition, altura, new Color(0.82f, 0.8f, 0.78f, 1f));
     }
@@ -542,7 +542,7 @@ public partial class Entity : Node3D
     public void Revive() { IsDead = false; Sprite?.SetAction(0, true, true); }
 
     /// <summary>Parado, sem ação em curso e vivo.</summary>
-    public bool Ocioso => !jsc && jsd <= 0 && !IsDead;
+    public bool Ocioso => !_walking && _actionTimer <= 0 && !IsDead;
 
     /// <summary>Attack the target. attackMotionMs = full attack cycle, clamped to 150..1500 ms.</summary>
     public void Attack(int attackMotionMs)
@@ -554,7 +554,7 @@ public partial class Entity : Node3D
         {
             Sprite.SetAction(WeaponActionTable.AttackAction(Job, Sex, ItemTables.ArmaDoGolpe(Weapon, Shield)), false, true);
             Sprite.ActionDurationMs = full;
-            jsd = full / 1000d + 0.05;
+            _actionTimer = full / 1000d + 0.05;
             if (Log.Diag)
             {
                 var (ac, aa, am, am2) = Sprite.QuadrosCorpoEArma();
@@ -566,7 +566,7 @@ public partial class Entity : Node3D
                 string? som = SonsDeArma.DoGolpe(Weapon);
                 if (som != null) GetTree().CreateTimer(full / 1000d * 0.35).Timeout += () => NoSomAtual(som);
             }
-            jtg = 4;
+            _afterAction = 4;
             return;
         }
 
@@ -578,11 +578,11 @@ public partial class Entity : Node3D
     {
         int action = what switch
         {
-            "attack" => jsj ? 10 : (!IsPlayerLike ? 2 : 5),
-            "hurt" => TemAcoesDeJogador() ? 6 : 3,
+            "attack" => _corpoHumano ? 10 : (!IsPlayerLike ? 2 : 5),
+            "hurt" => UsaCorpoDeJogador() ? 6 : 3,
             _ => 0,
         };
-        if (what == "hurt" && jsc)
+        if (what == "hurt" && _walking)
         {
             if (TesteSemPararGolpe) return;
             if (Log.Diag) Log.Info($"[diag] {Name} apanhou andando: para no lugar (como o oficial)");
@@ -604,18 +604,18 @@ public partial class Entity : Node3D
                 Corpo3D.Emblema(GuildaDaBandeira != 0 && Guild.Emblems.TryGetValue(GuildaDaBandeira, out var brasao) ? brasao : null);
             }
             AdvanceSlide(delta);
-            if (!jsc) jsb = RelogioServidor.Agora;
-            if (jsc) AvancarPasso();
-            else if (jsd > 0)
+            if (!_walking) _ultimaHora = RelogioServidor.Agora;
+            if (_walking) AvancarPasso();
+            else if (_actionTimer > 0)
             {
-                jsd -= delta;
-                if (jsd <= 0 && !IsDead)
+                _actionTimer -= delta;
+                if (_actionTimer <= 0 && !IsDead)
                 {
-                    if (jtg >= 0)
+                    if (_afterAction >= 0)
                     {
-                        Sprite.SetAction(FormaDeMonstro != 0 ? AcaoDisfarcado(jtg) : jtg, true, true);
-                        jtg = -1;
-                        jth = 3;
+                        Sprite.SetAction(FormaDeMonstro != 0 ? AcaoDisfarcado(_afterAction) : _afterAction, true, true);
+                        _afterAction = -1;
+                        _readyTimer = 3;
                     }
                     else
                     {
@@ -623,10 +623,10 @@ public partial class Entity : Node3D
                     }
                 }
             }
-            else if (jth > 0)
+            else if (_readyTimer > 0)
             {
-                jth -= delta;
-                if (jth <= 0 && !IsDead
+                _readyTimer -= delta;
+                if (_readyTimer <= 0 && !IsDead
                     && Sprite.Action == 4 && !PosturaFixa)
                     Sprite.SetAction(0, true, true);
             }
@@ -645,7 +645,7 @@ public partial class Entity : Node3D
             {
                 Corpo3D.Virar(ServerDir, delta);
                 if (IsDead) Corpo3D.Morreu();
-                else if (jsc) Corpo3D.Andando();
+                else if (_walking) Corpo3D.Andando();
                 else Corpo3D.Parado();
             }
 
@@ -653,7 +653,7 @@ public partial class Entity : Node3D
             PosicionarRotulos();
             if (Sprite != null)
             {
-                float salto = ArcoDoPulo() + ArcoDeSalto(delta);
+                float salto = ArcoDoPulo() + AlturaDeFlutuar(delta);
                 Vector3 pos = Sprite.Position;
                 if (pos.Y != -salto)
                     Sprite.Position = new Vector3(pos.X, -salto, pos.Z);
@@ -673,8 +673,8 @@ public partial class Entity : Node3D
         shader.SetShaderParameter(SN.De("tex"), tex);
         shader.SetShaderParameter(SN.De("size_px"), size);
         shader.SetShaderParameter(SN.De("offset_px"), offset);
-        shader.SetShaderParameter(SN.De("dir_chao"), jrx.DirSombra);
-        shader.SetShaderParameter(SN.De("comprimento"), jrx.ComprimentoSombra);
+        shader.SetShaderParameter(SN.De("dir_chao"), _mapa.DirSombra);
+        shader.SetShaderParameter(SN.De("comprimento"), _mapa.ComprimentoSombra);
         shader.SetShaderParameter(SN.De("forca"), strength);
     }
 }

@@ -12,92 +12,92 @@ public partial class Entity : Node3D
     private void H()
     {
         bool semSprite = Corpo3D != null && GodotObject.IsInstanceValid(Corpo3D);
-        if (Sprite == null || (!Sprite.HasBody && !semSprite) || jrx == null)
+        if (Sprite == null || (!Sprite.HasBody && !semSprite) || _mapa == null)
         {
-            if (jtk != null)
+            if (_shadow != null)
             {
-                jtk.Visible = false;
+                _shadow.Visible = false;
             }
             return;
         }
         float tamanho = 0.5f;
-        if (jtk == null)
+        if (_shadow == null)
         {
             jtn ??= new PlaneMesh { Size = new Vector2(2f, 2f) };
             jto ??= new ShaderMaterial { Shader = GD.Load<Shader>("res://shaders/shadow_blob.gdshader") };
-            jtk = new MeshInstance3D { Mesh = jtn, MaterialOverride = jto, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off, Layers = 1u << 1, Name = "GroundShadow" };
-            AddChild(jtk, false, 0);
+            _shadow = new MeshInstance3D { Mesh = jtn, MaterialOverride = jto, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off, Layers = 1u << 1, Name = "GroundShadow" };
+            AddChild(_shadow, false, 0);
         }
         if (!semSprite && GraphicsSettings.SombraDesenhada && Sprite.SombraTex != null)
         {
-            jtp ??= new ShaderMaterial { Shader = GD.Load<Shader>("res://shaders/shadow_sprite.gdshader") };
-            if (jtk.MaterialOverride != jtp)
+            _shadowSpriteMat ??= new ShaderMaterial { Shader = GD.Load<Shader>("res://shaders/shadow_sprite.gdshader") };
+            if (_shadow.MaterialOverride != _shadowSpriteMat)
             {
-                jtk.MaterialOverride = jtp;
+                _shadow.MaterialOverride = _shadowSpriteMat;
             }
-            jtk.Transform = Transform3D.Identity;
-            jtk.Visible = true;
-            float forca = 0.8f * Mathf.Clamp(Sprite.Alpha, 0f, 1f) * jrx.ForcaSombraCiclo;
-            if (jrx.WaterY is float agua)
+            _shadow.Transform = Transform3D.Identity;
+            _shadow.Visible = true;
+            float forca = 0.8f * Mathf.Clamp(Sprite.Alpha, 0f, 1f) * _mapa.ForcaSombraCiclo;
+            if (_mapa.WaterY is float agua)
             {
                 forca *= Mathf.Clamp((GlobalPosition.Y - agua) / 0.6f + 1f, 0f, 1f);
             }
-            A(jtp, Sprite.SombraTex, Sprite.SombraTam, Sprite.SombraPos, forca);
+            AplicarShader(_shadowSpriteMat, Sprite.SombraTex, Sprite.SombraTam, Sprite.SombraPos, forca);
             if (forca <= 0.001f)
             {
-                jtk.Visible = false;
+                _shadow.Visible = false;
             }
-            if (Sprite.SombraCabecaTex != null && jtk.Visible)
+            if (Sprite.SombraCabecaTex != null && _shadow.Visible)
             {
-                if (jtq == null)
+                if (_shadowCabeca == null)
                 {
-                    jtr = new ShaderMaterial { Shader = GD.Load<Shader>("res://shaders/shadow_sprite.gdshader") };
-                    jtq = new MeshInstance3D { Mesh = jtn, MaterialOverride = jtr, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off, Layers = 1u << 1, Name = "GroundShadowHead" };
-                    AddChild(jtq, false, 0);
+                    _shadowCabecaMat = new ShaderMaterial { Shader = GD.Load<Shader>("res://shaders/shadow_sprite.gdshader") };
+                    _shadowCabeca = new MeshInstance3D { Mesh = jtn, MaterialOverride = _shadowCabecaMat, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off, Layers = 1u << 1, Name = "GroundShadowHead" };
+                    AddChild(_shadowCabeca, false, 0);
                 }
-                jtq.Visible = true;
-                A(jtr, Sprite.SombraCabecaTex, Sprite.SombraCabecaTam, Sprite.SombraCabecaPos, forca);
+                _shadowCabeca.Visible = true;
+                AplicarShader(_shadowCabecaMat, Sprite.SombraCabecaTex, Sprite.SombraCabecaTam, Sprite.SombraCabecaPos, forca);
             }
-            else if (jtq != null)
+            else if (_shadowCabeca != null)
             {
-                jtq.Visible = false;
+                _shadowCabeca.Visible = false;
             }
             return;
         }
-        if (jtq != null)
+        if (_shadowCabeca != null)
         {
-            jtq.Visible = false;
+            _shadowCabeca.Visible = false;
         }
-        if (jtk.MaterialOverride != jto)
+        if (_shadow.MaterialOverride != jto)
         {
-            jtk.MaterialOverride = jto;
+            _shadow.MaterialOverride = jto;
         }
-        if (jtm < 0f)
+        if (_shadowR < 0f)
         {
-            jtm = semSprite ? Mathf.Clamp(Corpo3D!.Raio, 0.6f, 6f) : Mathf.Clamp(Sprite.BodyExtent().Item2 * 1.15f, 0.7f, 2.6f);
+            _shadowR = semSprite ? Mathf.Clamp(Corpo3D!.Raio, 0.6f, 6f) : Mathf.Clamp(Sprite.BodyExtent().Item2 * 1.15f, 0.7f, 2.6f);
         }
-        tamanho = jtm;
+        tamanho = _shadowR;
         float x = CellX + 0.5f, z = CellY + 0.5f;
-        float dx = jrx.HeightAt(x + 0.5f, z) - jrx.HeightAt(x - 0.5f, z);
-        float dz = jrx.HeightAt(x, z + 0.5f) - jrx.HeightAt(x, z - 0.5f);
+        float dx = _mapa.HeightAt(x + 0.5f, z) - _mapa.HeightAt(x - 0.5f, z);
+        float dz = _mapa.HeightAt(x, z + 0.5f) - _mapa.HeightAt(x, z - 0.5f);
         Vector3 u = new Vector3(1f, dx, 0f).Normalized(), f = new Vector3(0f, dz, 1f).Normalized();
         Vector3 r = f.Cross(u).Normalized();
-        jtk.Transform = new Transform3D(new Basis(u * tamanho, r, f * tamanho * 0.72f), new Vector3(0f, -0.2f, 0f));
-        jtk.Visible = true;
-        float intensidade = (semSprite ? 0.6f : 0.42f) * Mathf.Clamp(Sprite.Alpha, 0f, 1f) * jrx.ForcaSombraCiclo;
-        if (jrx.WaterY is float agua2)
+        _shadow.Transform = new Transform3D(new Basis(u * tamanho, r, f * tamanho * 0.72f), new Vector3(0f, -0.2f, 0f));
+        _shadow.Visible = true;
+        float intensidade = (semSprite ? 0.6f : 0.42f) * Mathf.Clamp(Sprite.Alpha, 0f, 1f) * _mapa.ForcaSombraCiclo;
+        if (_mapa.WaterY is float agua2)
         {
             intensidade *= Mathf.Clamp((GlobalPosition.Y - agua2) / 0.6f + 1f, 0f, 1f);
         }
         if (intensidade <= 0.001f)
         {
-            jtk.Visible = false;
+            _shadow.Visible = false;
             return;
         }
-        if (!Mathf.IsEqualApprox(intensidade, jtl))
+        if (!Mathf.IsEqualApprox(intensidade, _shadowStrength))
         {
-            jtl = intensidade;
-            jtk.SetInstanceShaderParameter(SN.De("strength"), intensidade);
+            _shadowStrength = intensidade;
+            _shadow.SetInstanceShaderParameter(SN.De("strength"), intensidade);
         }
     }
 
@@ -107,11 +107,11 @@ public partial class Entity : Node3D
         {
             return;
         }
-        Vector3 alvo = GraphicsSettings.LuzDoChaoNosPersonagens && jrx != null ? jrx.LuzDoChaoEm(CellX, CellY) : Vector3.One;
-        if (jrx?.WaterY is float agua)
+        Vector3 alvo = GraphicsSettings.LuzDoChaoNosPersonagens && _mapa != null ? _mapa.LuzDoChaoEm(CellX, CellY) : Vector3.One;
+        if (_mapa?.WaterY is float agua)
         {
             // Personagens escurecem e ficam azulados dentro d'água.
-            if (jrx.Gat != null && !jrx.Gat.IsWalkable(Mathf.FloorToInt(CellX), Mathf.FloorToInt(CellY)))
+            if (_mapa.Gat != null && !_mapa.Gat.IsWalkable(Mathf.FloorToInt(CellX), Mathf.FloorToInt(CellY)))
             {
                 float fator = Mathf.Clamp((agua - GlobalPosition.Y) / 1.5f, 0f, 1f);
                 if (fator > 0f)
@@ -120,27 +120,27 @@ public partial class Entity : Node3D
                 }
             }
         }
-        jts = jtt ? jts.Lerp(alvo, 1f - Mathf.Exp(-delta * 8f)) : alvo;
-        jtt = true;
+        _luzDoChao = _luzIniciada ? _luzDoChao.Lerp(alvo, 1f - Mathf.Exp(-delta * 8f)) : alvo;
+        _luzIniciada = true;
         // Quantiza em degraus de 1/128 para o sprite só ser atualizado quando a mudança é visível.
-        Vector3 deg = (jts * 128f).Round() / 128f;
+        Vector3 deg = (_luzDoChao * 128f).Round() / 128f;
         if (deg != Sprite.LuzDoChao)
         {
             Sprite.LuzDoChao = deg;
         }
     }
 
-    private void h()
+    private void FixarChao()
     {
-        if (jrx == null)
+        if (_mapa == null)
         {
             return;
         }
         float cx = CellX + Nado.X, cy = CellY + Nado.Y;
-        Vector3 pos = jrx.RoPosition(cx, cy);
+        Vector3 pos = _mapa.RoPosition(cx, cy);
         if (Kind == EntityKind.Npc || Kind == EntityKind.NpcEvent)
         {
-            if (jrx.WaterY is float y && pos.Y > -y && !jrx.Gat.IsWalkable((int)cx, (int)cy))
+            if (_mapa.WaterY is float y && pos.Y > -y && !_mapa.Gat.IsWalkable((int)cx, (int)cy))
             {
                 pos.Y = Mathf.Min(pos.Y, -y + 0.5f);
             }
@@ -155,15 +155,15 @@ public partial class Entity : Node3D
         {
             return;
         }
-        if (jtu == null)
+        if (_castBar == null)
         {
-            jtu = new();
-            NameLayer.AddChild(jtu);
+            _castBar = new();
+            NameLayer.AddChild(_castBar);
         }
-        jtu.A(seconds);
+        _castBar.Begin(seconds);
     }
     /// <summary>Fecha a barra de cast (se houver).</summary>
-    public void StopCast() => jtu?.A();
+    public void StopCast() => _castBar?.End();
 
     /// <summary>Posiciona na tela as barras, o balão de fala, a barra de cast, a marca de missão e o nome/guilda acima do personagem.</summary>
     public void UpdateNameScreen(Camera3D cam)
@@ -177,19 +177,19 @@ public partial class Entity : Node3D
         {
             if (Sprite.MovimentoAtual == 0)
             {
-                jtd = barrasAltura;
-                jte = splatsAltura;
+                _alturaEmPe = barrasAltura;
+                _baixoEmPe = splatsAltura;
             }
-            else if (jtd > 0f)
+            else if (_alturaEmPe > 0f)
             {
-                barrasAltura = jtd;
-                splatsAltura = jte;
+                barrasAltura = _alturaEmPe;
+                splatsAltura = _baixoEmPe;
             }
         }
         else if ((Kind == EntityKind.Npc || Kind == EntityKind.NpcEvent) && Sprite != null)
         {
-            jtf = float.IsNaN(jtf) ? splatsAltura : Mathf.Max(jtf, splatsAltura);
-            splatsAltura = jtf;
+            _baixoNpc = float.IsNaN(_baixoNpc) ? splatsAltura : Mathf.Max(_baixoNpc, splatsAltura);
+            splatsAltura = _baixoNpc;
         }
         float above = splatsAltura + Alturas.BarraDeVida;
         Vector2 pos = cam.UnprojectPosition(GlobalPosition - CameraUp(cam) * above);
@@ -206,23 +206,23 @@ public partial class Entity : Node3D
             {
                 jtv = new();
                 NameLayer.AddChild(jtv);
-                TreeExiting += k;
+                TreeExiting += RemoverBarraDeVida;
             }
             (float Hp, float Sp, bool MostraSp) b = barras.Value;
             float ap = (Id == Session.AccountId || Id == 0) && b.MostraSp && CharStats.TemAp ? Mathf.Clamp((float)CharStats.Ap / Math.Max(1, CharStats.MaxAp), 0f, 1f) : -1f;
-            if (!Mathf.IsEqualApprox(jtv.jud, b.Hp) || !Mathf.IsEqualApprox(jtv.jue, b.Sp) || jtv.juf != b.MostraSp || !Mathf.IsEqualApprox(jtv.b, ap))
+            if (!Mathf.IsEqualApprox(jtv.Hp, b.Hp) || !Mathf.IsEqualApprox(jtv.Sp, b.Sp) || jtv.HasSp != b.MostraSp || !Mathf.IsEqualApprox(jtv.Ap, ap))
             {
-                jtv.jud = b.Hp;
-                jtv.jue = b.Sp;
-                jtv.juf = b.MostraSp;
-                jtv.b = ap;
+                jtv.Hp = b.Hp;
+                jtv.Sp = b.Sp;
+                jtv.HasSp = b.MostraSp;
+                jtv.Ap = ap;
                 jtv.QueueRedraw();
             }
             float escala = Mathf.Clamp(60f / Mathf.Max(10f, cam.GlobalPosition.DistanceTo(GlobalPosition)) * 1f, 0.8f, 5f);
             float scaleMult = Mathf.Max(1.15f, escala * 1.15f) * Alturas.TamanhoDaBarra;
-            if (!Mathf.IsEqualApprox(jtv.C, scaleMult))
+            if (!Mathf.IsEqualApprox(jtv.Escala, scaleMult))
             {
-                jtv.C = scaleMult;
+                jtv.Escala = scaleMult;
                 jtv.QueueRedraw();
             }
             int linhas = b.MostraSp ? (ap >= 0f ? 3 : 2) : 1;
@@ -247,80 +247,80 @@ public partial class Entity : Node3D
         {
             jtv.Visible = false;
         }
-        if (jsk != null && GodotObject.IsInstanceValid(jsk) && jsk.Visible)
+        if (_balao != null && GodotObject.IsInstanceValid(_balao) && _balao.Visible)
         {
-            if (Time.GetTicksMsec() > jsl || cam.IsPositionBehind(GlobalPosition))
+            if (Time.GetTicksMsec() > _balaoAte || cam.IsPositionBehind(GlobalPosition))
             {
-                jsk.Visible = false;
+                _balao.Visible = false;
             }
             else
             {
                 Alturas.Conferir();
                 float altura = (Sprite?.AlturaCelulas ?? 1.6f) + Alturas.Fala;
                 Vector2 p = cam.UnprojectPosition(GlobalPosition + CameraUp(cam) * altura);
-                jsk.Position = new Vector2(Mathf.Round(p.X - jsk.Size.X / 2f), Mathf.Round(p.Y - jsk.Size.Y - 8f));
+                _balao.Position = new Vector2(Mathf.Round(p.X - _balao.Size.X / 2f), Mathf.Round(p.Y - _balao.Size.Y - 8f));
             }
         }
         PosicionarMarcaDeMissao(cam);
-        if (jtu != null && jtu.Visible && !cam.IsPositionBehind(GlobalPosition))
+        if (_castBar != null && _castBar.Visible && !cam.IsPositionBehind(GlobalPosition))
         {
             Vector2 c = cam.UnprojectPosition(GlobalPosition + CameraUp(cam) * ((Sprite?.AlturaCelulas ?? 1.6f) + Alturas.BarraDeConjuracao));
-            jtu.Position = new Vector2(Mathf.Round(c.X - jtu.Size.X / 2f), Mathf.Round(c.Y - jtu.Size.Y - 4f));
+            _castBar.Position = new Vector2(Mathf.Round(c.X - _castBar.Size.X / 2f), Mathf.Round(c.Y - _castBar.Size.Y - 4f));
         }
-        if (jrt == null || !jrt.Visible)
+        if (_nomeLabel == null || !_nomeLabel.Visible)
         {
             return;
         }
         if (cam.IsPositionBehind(GlobalPosition))
         {
-            jrt.Position = new Vector2(-9999, 0f); jru.Position = jrt.Position; return;
+            _nomeLabel.Position = new Vector2(-9999, 0f); _linhaDaGuilda.Position = _nomeLabel.Position; return;
         }
         Vector2 namePos = pos;
         // Com a informação de monstro ligada, o nome é refeito sempre que o HP muda.
-        if (Kind == EntityKind.Monster && GraphicsSettings.MonstroInfo && Hp != jtx)
+        if (Kind == EntityKind.Monster && GraphicsSettings.MonstroInfo && Hp != _hpNoNome)
         {
-            jtx = Hp;
+            _hpNoNome = Hp;
             UpdateName();
-            jrt.Visible = true;
+            _nomeLabel.Visible = true;
         }
-        if (jrt.Text != jtw)
+        if (_nomeLabel.Text != jtw)
         {
-            jtw = jrt.Text;
-            jty = jrt.GetMinimumSize();
-            jrt.Size = jty;
+            jtw = _nomeLabel.Text;
+            jty = _nomeLabel.GetMinimumSize();
+            _nomeLabel.Size = jty;
         }
         Vector2 titleSize = jty;
         float nameY = Mathf.Round(namePos.Y + 6f + barsTop);
-        if (jru.Visible)
+        if (_linhaDaGuilda.Visible)
         {
             Guild.EnsureEmblem(GuildId);
-            jrv.Visible = GuildId != 0 && Guild.Emblems.ContainsKey(GuildId) && !WorldScene.SemEmblema;
-            if (jrv.Visible)
+            _emblemaDaGuilda.Visible = GuildId != 0 && Guild.Emblems.ContainsKey(GuildId) && !WorldScene.SemEmblema;
+            if (_emblemaDaGuilda.Visible)
             {
-                jrv.Texture = Guild.Emblems[GuildId];
+                _emblemaDaGuilda.Texture = Guild.Emblems[GuildId];
             }
-            Vector2 guildSize = jru.GetCombinedMinimumSize();
-            jru.Size = guildSize;
-            float iconW = jrv.Visible ? 28f : 0f;
+            Vector2 guildSize = _linhaDaGuilda.GetCombinedMinimumSize();
+            _linhaDaGuilda.Size = guildSize;
+            float iconW = _emblemaDaGuilda.Visible ? 28f : 0f;
             float rowW = iconW + Mathf.Max(titleSize.X, guildSize.X);
             float left = Mathf.Round(namePos.X - rowW / 2f);
             Vector2 nameDest = new Vector2(left + iconW, nameY);
-            if (jrt.Position != nameDest)
+            if (_nomeLabel.Position != nameDest)
             {
-                jrt.Position = nameDest;
+                _nomeLabel.Position = nameDest;
             }
-            jru.Position = new Vector2(left + iconW, nameY + titleSize.Y - 4f);
-            if (jrv.Visible)
+            _linhaDaGuilda.Position = new Vector2(left + iconW, nameY + titleSize.Y - 4f);
+            if (_emblemaDaGuilda.Visible)
             {
                 float ttlrowH = titleSize.Y - 4f + guildSize.Y;
-                jrv.Position = new Vector2(-iconW, -(titleSize.Y - 4f) + Mathf.Round((ttlrowH - 24f) / 2f));
+                _emblemaDaGuilda.Position = new Vector2(-iconW, -(titleSize.Y - 4f) + Mathf.Round((ttlrowH - 24f) / 2f));
             }
             return;
         }
         Vector2 nameCentro = new Vector2(Mathf.Round(namePos.X - titleSize.X / 2f), nameY);
-        if (jrt.Position != nameCentro)
+        if (_nomeLabel.Position != nameCentro)
         {
-            jrt.Position = nameCentro;
+            _nomeLabel.Position = nameCentro;
         }
     }
 
@@ -328,7 +328,7 @@ public partial class Entity : Node3D
     private static Vector3 CameraUp(Camera3D cam) => cam.GlobalTransform.Basis.Y;
 
     /// <summary>Nome sem o trecho a partir de '#', convertido para exibição.</summary>
-    private string NomeExibicao
+    public string NomeExibicao
     {
         get
         {
@@ -344,14 +344,14 @@ public partial class Entity : Node3D
 
     public override void _ExitTree()
     {
-        jtu?.QueueFree();
-        jtu = null;
-        jrt?.QueueFree();
-        jrt = null;
-        jru?.QueueFree();
-        jru = null;
-        jrv = null;
-        jrw = null;
+        _castBar?.QueueFree();
+        _castBar = null;
+        _nomeLabel?.QueueFree();
+        _nomeLabel = null;
+        _linhaDaGuilda?.QueueFree();
+        _linhaDaGuilda = null;
+        _emblemaDaGuilda = null;
+        _guildaLabel = null;
     }
 
     public void SetCameraDirection(int camDir)
@@ -369,9 +369,9 @@ public partial class Entity : Node3D
         MissaoCor = cor;
         if (tipo < 0)
         {
-            if (jtz != null && GodotObject.IsInstanceValid(jtz))
+            if (_marcaDeMissao != null && GodotObject.IsInstanceValid(_marcaDeMissao))
             {
-                jtz.Visible = false;
+                _marcaDeMissao.Visible = false;
             }
             return;
         }
@@ -379,24 +379,24 @@ public partial class Entity : Node3D
         {
             return;
         }
-        if (jtz == null || !GodotObject.IsInstanceValid(jtz))
+        if (_marcaDeMissao == null || !GodotObject.IsInstanceValid(_marcaDeMissao))
         {
-            jtz = new MarcaDeMissao();
-            NameLayer.AddChild(jtz);
-            TreeExiting += L;
+            _marcaDeMissao = new MarcaDeMissao();
+            NameLayer.AddChild(_marcaDeMissao);
+            TreeExiting += RemoverMarcaDeMissao;
         }
-        jtz.Definir(tipo, cor);
-        jtz.Visible = true;
+        _marcaDeMissao.Definir(tipo, cor);
+        _marcaDeMissao.Visible = true;
     }
 
     private void PosicionarMarcaDeMissao(Camera3D cam)
     {
-        if (jtz == null || !GodotObject.IsInstanceValid(jtz) || MissaoTipo < 0)
+        if (_marcaDeMissao == null || !GodotObject.IsInstanceValid(_marcaDeMissao) || MissaoTipo < 0)
         {
             return;
         }
         bool escondida = !Visible || HiddenForOthers || cam.IsPositionBehind(GlobalPosition);
-        jtz.Visible = !escondida;
+        _marcaDeMissao.Visible = !escondida;
         if (escondida)
         {
             return;
@@ -404,12 +404,12 @@ public partial class Entity : Node3D
         Alturas.Conferir();
         float altura = (Sprite?.AlturaCelulas ?? 1.6f) + Alturas.Fala;
         Vector2 p = cam.UnprojectPosition(GlobalPosition + CameraUp(cam) * altura);
-        float topo = p.Y - jtz.Size.Y - 4f;
+        float topo = p.Y - _marcaDeMissao.Size.Y - 4f;
         // Com o balão de fala aberto, a marca fica logo acima dele.
-        if (jsk != null && GodotObject.IsInstanceValid(jsk) && jsk.Visible)
+        if (_balao != null && GodotObject.IsInstanceValid(_balao) && _balao.Visible)
         {
-            topo = jsk.Position.Y - jtz.Size.Y - 2f;
+            topo = _balao.Position.Y - _marcaDeMissao.Size.Y - 2f;
         }
-        jtz.Position = new Vector2(Mathf.Round(p.X - jtz.Size.X / 2f), Mathf.Round(topo));
+        _marcaDeMissao.Position = new Vector2(Mathf.Round(p.X - _marcaDeMissao.Size.X / 2f), Mathf.Round(topo));
     }
 }

@@ -110,19 +110,19 @@ public partial class Entity : Node3D
 
   private void TocarSomDeEstado()
   {
-    if (jrp < 0) { jrp = BodyState; _healthStateAnterior = HealthState; return; }
+    if (_corpoAntes < 0) { _corpoAntes = BodyState; _healthStateAnterior = HealthState; return; }
     string som = null;
-    if (BodyState != jrp)
+    if (BodyState != _corpoAntes)
     {
       som = BodyState switch
       {
-        1 when jrp != 6 => "_stonecurse",
+        1 when _corpoAntes != 6 => "_stonecurse",
         3 => "_stun",
         6 => "_stonecurse",
         _ => null
       };
-      if (BodyState == 0 && jrp is 1 or 6) som = "_stone_explosion";
-      else if (BodyState == 0 && jrp is 2 or 9) som = "_frozen_explosion";
+      if (BodyState == 0 && _corpoAntes is 1 or 6) som = "_stone_explosion";
+      else if (BodyState == 0 && _corpoAntes is 2 or 9) som = "_frozen_explosion";
     }
     int novo = HealthState & ~_healthStateAnterior;
     if (som == null && novo != 0)
@@ -132,7 +132,7 @@ public partial class Entity : Node3D
         : (novo & 0x04) != 0 ? "_silence"
         : (novo & 0x10) != 0 ? "_blind" : null;
     }
-    jrp = BodyState; _healthStateAnterior = HealthState;
+    _corpoAntes = BodyState; _healthStateAnterior = HealthState;
     if (som != null && IsInsideTree()
       && GetParent() is Node3D cena) SoundManager.PlayAt(som, Position, cena);
   }
@@ -202,12 +202,12 @@ public partial class Entity : Node3D
     _mapa = map;
     AddToGroup("entities");
     Sprite = new EntitySprite();
-    Sprite.SomDoAtaque = j;
+    Sprite.SomDoAtaque = SomDaArma;
     AddChild(Sprite);
-    E();
+    BuildLabels();
     RefreshLook();
     UpdateName();
-    h();
+    FixarChao();
   }
 
   string _chaveDoVisual;
@@ -225,7 +225,7 @@ public partial class Entity : Node3D
     _chaveDoVisual = chave;
 
     Sprite.IsPlayerType = IsPlayerLike;
-    jtm = -1f;
+    _shadowR = -1f;
     foreach (SpritePartKind k in System.Enum.GetValues(typeof(SpritePartKind))) Sprite.RemovePart(k);
     if (Job is 45 or 111 or 139 or 2337) return;
     if (IsPlayerLike)
@@ -285,7 +285,7 @@ public partial class Entity : Node3D
       if (Corpo3D != null) return;
     }
     string nome = ClientData.JobSpriteName(JobDoCorpo());
-    nome = B(nome);
+    nome = TrocarkGr2(nome);
     if (nome == null) { Log.Warn($"Sprite desconhecido para classe {Job}"); return; }
     string caminho = FormaDeMonstro == 0 && (Kind is EntityKind.Npc or EntityKind.NpcEvent || Job >= 45 && Job < 1000 || Job >= 10000)
         ? SpritePaths.NpcPath(nome) : SpritePaths.MonsterPath(nome);
@@ -318,7 +318,7 @@ public partial class Entity : Node3D
       if (acao != null) { string pad = SpritePaths.MonsterPath("x"); Sprite.TrocarAnimacaoDoCorpo(pad[..^1] + acao); }
     }
     if (!Sprite.HasBody) Sprite.SetPart(SpritePartKind.Body, caminho.Contains(@"\npc\") ? SpritePaths.MonsterPath(nome) : SpritePaths.NpcPath(nome));
-    if (!Sprite.HasBody && jta.Add(Job)) Log.Warn($"Sprite nao encontrado para a classe {Job}: \"{nome}\"");
+    if (!Sprite.HasBody && JobsEspeciais.Add(Job)) Log.Warn($"Sprite nao encontrado para a classe {Job}: \"{nome}\"");
     if (Job is 31778 or 31779)
     {
       byte[] paleta = Sprite.PaletaDaPeca(SpritePartKind.Body);
@@ -344,12 +344,12 @@ public partial class Entity : Node3D
   bool _corpoHumano;
   bool UsaCorpoDeJogador() => (IsPlayerLike || _corpoHumano);
 
-  static string CaminhoDeCorpoHumano(string nome) => (nome.StartsWith(jsh) || nome.StartsWith(jsi))
+  static string CaminhoDeCorpoHumano(string nome) => (nome.StartsWith(PastaMasculina) || nome.StartsWith(PastaFeminina))
       ? $"data\\sprite\\{SpritePaths.Human}\\{Enc.Ko("몸통")}\\{nome}" : null;
 
   static string ArmaDoSoldado(string nomeDoCorpo)
   {
-    foreach (var (cor, corPt) in jsg)
+    foreach (var (cor, corPt) in ArmasDosMercenarios)
     {
       if (nomeDoCorpo.Contains(cor))
         return $"data\\sprite\\{SpritePaths.Human}\\{Enc.Ko("용병")}\\{cor}_{corPt}";
@@ -387,7 +387,7 @@ public partial class Entity : Node3D
     {
       _balao = new ChatBubble();
       NameLayer.AddChild(_balao);
-      TreeExiting += new System.Action(K);
+      TreeExiting += new System.Action(RemoverBalao);
     }
     _balao.SetText(texto);
     _balao.Visible = true;
@@ -401,7 +401,7 @@ public partial class Entity : Node3D
     MonstrosRes.Pegar(Job, out (long hp, int res, int mres) dados);
     long max = MaxHp > 0 ? MaxHp : dados.hp;
     long atual = MaxHp > 0 ? Hp : max;
-    return $"HP {atual.ToString("N0", jsm)} / {max.ToString("N0", jsm)}  ·  RES {dados.res}  ·  MRES {dados.mres}";
+    return $"HP {atual.ToString("N0", CulturaBr)} / {max.ToString("N0", CulturaBr)}  ·  RES {dados.res}  ·  MRES {dados.mres}";
   }
 
   string _chaveDaPassiva;
@@ -410,8 +410,6 @@ public partial class Entity : Node3D
   MeshInstance3D _passivaMalha;
   ShaderMaterial _passivaMaterial;
   bool _passivaLigada;
-  apk _estadoExtra;
-  apo _estadoVisual;
   public Godot.Vector2 Nado;
   public int MissaoCor;
   public ulong PuloPedidoEm;
@@ -470,7 +468,7 @@ public partial class Entity : Node3D
   public static System.Action<Entity, string> AnotarAtraso;
   public void Saltar(int x, int y)
   {
-    f();
+    ClearPath();
     _saltoDe = new Vector2(CellX, CellY);
     _saltoPara = new Vector2(x, y);
     float dist = _saltoDe.DistanceTo(_saltoPara);

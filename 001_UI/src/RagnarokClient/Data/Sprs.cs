@@ -1,6 +1,5 @@
 using System;
 using EvneVik.Resources;
-using EvneVik.Game.Character;
 using EvneVik.Core;
 
 namespace EvneVik.Data

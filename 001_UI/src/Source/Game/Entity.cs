@@ -59,10 +59,10 @@ namespace EvneVik.Game
 
         private void RemoverBalao()
         {
-            if (GodotObject.IsInstanceValid(jsk))
+            if (GodotObject.IsInstanceValid(_balao))
             {
-                jsk.QueueFree();
-                jsk = null;
+                _balao.QueueFree();
+                _balao = null;
             }
         }
 
@@ -78,10 +78,10 @@ namespace EvneVik.Game
 
         private void RemoverMarcaDeMissao()
         {
-            if (GodotObject.IsInstanceValid(jtz))
+            if (GodotObject.IsInstanceValid(_marcaDeMissao))
             {
-                jtz.QueueFree();
-                jtz = null;
+                _marcaDeMissao.QueueFree();
+                _marcaDeMissao = null;
             }
         }
 
@@ -127,7 +127,7 @@ namespace EvneVik.Game
                     (Godot.Time.GetTicksMsec() / 1000.0 - _start) / Godot.Mathf.Max(0.01, _duration), 0, 1);
                 HudStyle.GlossBar(this, new Godot.Rect2(Godot.Vector2.Zero, Size), progresso,
                     new Godot.Color(0.2f, 0.75f, 0.35f, 1f),
-                    new Godot.Color(0.6f, 1f, 0.6f, 1f));
+                    new Godot.Color(0.6f, 1f, 0.6f, 1f), null);
             }
         }
 

@@ -45,7 +45,7 @@ public partial class FalcaoVisual : Node3D
 			// Warg: Baby_Warg se Job==4098 e o sprite existir, senão Warg.
 			string mob = @"data\sprite\" + Enc.Ko("몬스터") + @"\", monstro = _dono.Job == 4098 && Vfs.Exists(mob + Enc.Ko("베이비워그") + ".spr") ? Enc.Ko("베이비워그") : Enc.Ko("워그");
 			_sprite.IsPlayerType = false;
-			_sprite.SetPart(SpritePartKind.Body, mob + monstro, null, noAggregate: false, newStream: false, lightness: false);
+			_sprite.SetPart(SpritePartKind.Body, mob + monstro, null, false, false, false);
 			_sprite.SetAction(0);
 			return;
 		}

@@ -1,0 +1,7 @@
+namespace EvneVik.UI;
+
+public partial class SpritePreview
+{
+    /// <summary>Mostra o primeiro dos arquivos de monstro (ou NPC) que existir; false se nenhum.</summary>
+    public bool Carregar(IEnumerable<string> arquivos) => arquivos.Any(MostrarMonstro);
+}
