@@ -33,7 +33,7 @@ public partial class MusicPlayer : Node
         _maps = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
         // a tabela do client (pack) mais musicas que o pack nao tem (musicas_extras)
         var table = ClientData.ReadTable("musicas_mapas.txt", @"data\mp3nametable.txt");
-        var extras = ClientData.ReadTable("musicas_extras.txt");
+        var extras = ClientData.ReadTable("musicas_extras.txt", null);
         if (table == null && extras == null) return;
         string txt = (table != null ? Enc.Latin1.GetString(table) : "") + "\n"
             + (extras != null ? Enc.Latin1.GetString(extras) : "");

@@ -14,24 +14,24 @@ public partial class WorldScene
     private void aR(Packet packet) => A((int)BitConverter.ToUInt16(packet.Data, 2), BitConverter.ToInt64(packet.Data, 4));
 
     /// <summary>Atualiza a Status do HUD com os atributos recebidos.</summary>
-    private void ar(Packet packet) => ieo.SetStats(packet.Data);
+    private void ar(Packet packet) => _hud.SetStats(packet.Data);
 
     /// <summary>Resposta ao pedido de subir atributo. Em erro, avisa no chat.</summary>
     private void aS(Packet packet)
     {
         if (!CharStats.ParseRaiseAck(packet.Data))
-            ieo.AddChat("Pontos de atributo insuficientes.", new Color(1f, 0.5f, 0.5f), ChatKind.System);
+            _hud.AddChat("Pontos de atributo insuficientes.", new Color(1f, 0.5f, 0.5f), ChatKind.System);
     }
 
     private void @as(Packet packet)
     {
-        if (!iej.TryGetValue(BitConverter.ToUInt32(packet.Data, 2), out var entity)) return;
+        if (!_entidades.TryGetValue(BitConverter.ToUInt32(packet.Data, 2), out var entity)) return;
         entity.Revive();
-        if ((object)entity == ien)
+        if ((object)entity == _jogador)
         {
-            ieo.ShowDeath(on: false);
+            _hud.ShowDeath(on: false);
             // fecha o menu de morte
-            if (ieo.Menu.IsDeath) ieo.Menu.Close();
+            if (_hud.Menu.IsDeath) _hud.Menu.Close();
         }
     }
 
@@ -40,13 +40,13 @@ public partial class WorldScene
     private void aT(Packet packet)
     {
         uint id = BitConverter.ToUInt32(packet.Data, 2);
-        if (!iej.TryGetValue(id, out var entity)) return;
+        if (!_entidades.TryGetValue(id, out var entity)) return;
         entity.BodyState = BitConverter.ToInt16(packet.Data, 6);
         entity.HealthState = BitConverter.ToInt16(packet.Data, 8);
         entity.EffectState = BitConverter.ToInt32(packet.Data, 10);
-        if ((object)entity == ien && Session.Current != null) Session.Current.Option = entity.EffectState;
-        if ((object)entity == ien) ieo.TelaDeEstado?.Definir((entity.HealthState & 16) != 0, (entity.HealthState & 1) != 0);
-        entity.ApplyStates((object)entity == ien);
+        if ((object)entity == _jogador && Session.Current != null) Session.Current.Option = entity.EffectState;
+        if ((object)entity == _jogador) _hud.TelaDeEstado?.Definir((entity.HealthState & 16) != 0, (entity.HealthState & 1) != 0);
+        entity.ApplyStates((object)entity == _jogador);
         b(entity);
         c(entity, 0);
     }
@@ -58,7 +58,7 @@ public partial class WorldScene
         Color marca = new Color((float)((rgb >> 16) & 255L) / 255f, (float)((rgb >> 8) & 255L) / 255f, (float)(rgb & 255L) / 255f);
         // 0 = vermelho padrão
         if (rgb == 0L) marca = new Color(1f, 0.3f, 0.3f);
-        this.ieo.SetMinimapMark((int)packet.Data[18], (int)BitConverter.ToUInt32(packet.Data, 10), (int)BitConverter.ToUInt32(packet.Data, 14), (int)BitConverter.ToUInt32(packet.Data, 6), marca);
+        this._hud.SetMinimapMark((int)packet.Data[18], (int)BitConverter.ToUInt32(packet.Data, 10), (int)BitConverter.ToUInt32(packet.Data, 14), (int)BitConverter.ToUInt32(packet.Data, 6), marca);
     }
 
     /// <summary>Som mandado pelo servidor: type 1 = em loop, 2 = para o loop,
@@ -73,7 +73,7 @@ public partial class WorldScene
         if (sound.EndsWith(".wav", StringComparison.OrdinalIgnoreCase)) sound = sound[..^4];
         string soundKey = serverTick + ":" + sound;
         if (type == 2) { igf.Remove(soundKey); return; }
-        if (ien == null || iek == null) return;
+        if (_jogador == null || _mapa == null) return;
         A(sound, serverTick);
         if (type == 1) igf[soundKey] = (sound, serverTick, Math.Max(500, loopMs), Time.GetTicksMsec() + (ulong)Math.Max(500, loopMs));
     }
@@ -83,44 +83,44 @@ public partial class WorldScene
     {
         var image = new BinReader(packet.Data, 2).FixedString(64);
         var position = packet.Data[66];
-        iep.Cutin(image, position);
+        _dialogoNpc.Cutin(image, position);
     }
 
     private string h(uint id)
     {
-        if (!iej.TryGetValue(id, out var entity) || string.IsNullOrEmpty(entity.Name)) return null;
+        if (!_entidades.TryGetValue(id, out var entity) || string.IsNullOrEmpty(entity.Name)) return null;
         var name = Enc.ToDisplay(entity.Name);
         return name.Split('#')[0];
     }
 
     private void A(int hair, int hairColor, int clothesColor, Action<string> onConfirm)
     {
-        EstilistaWindow.Abrir(this.ieo, hair, hairColor, clothesColor, onConfirm);
+        EstilistaWindow.Abrir(this._hud, hair, hairColor, clothesColor, onConfirm);
     }
 
     private void A(int currentColor, Action<string> onConfirm)
     {
-        CorNickWindow.Abrir(this.ieo, currentColor, onConfirm);
+        CorNickWindow.Abrir(this._hud, currentColor, onConfirm);
     }
 
     private void a(string text, Action<string> onConfirm)
     {
-        DoacaoWindow.Abrir(this.ieo, text, onConfirm);
+        DoacaoWindow.Abrir(this._hud, text, onConfirm);
     }
 
     private void A(string text, Action<int> onConfirm)
     {
-        RatesWindow.Abrir(this.ieo, text, onConfirm);
+        RatesWindow.Abrir(this._hud, text, onConfirm);
     }
 
     private void a(string text, Action<int> onConfirm)
     {
-        GuiaUpWindow.Abrir(this.ieo, text, onConfirm);
+        GuiaUpWindow.Abrir(this._hud, text, onConfirm);
     }
 
     private void B(string text, Action<int> onConfirm)
     {
-        PresencaWindow.Abrir(this.ieo, text, onConfirm);
+        PresencaWindow.Abrir(this._hud, text, onConfirm);
     }
 
     /// <summary>Segundos que faltam do timer.
@@ -133,23 +133,23 @@ public partial class WorldScene
 
     private void K(int value) { ikf = value; }
     /// <summary>Estilo de corpo do player (0 fora do mapa).</summary>
-    private int Cj() => ien?.BodyStyle ?? 0;
+    private int Cj() => _jogador?.BodyStyle ?? 0;
 
     private (int job, int sex, int hair, int hairc, int ccolor, int vtop, int vmid, int vbottom, int robe)? CK()
     {
-        if (this.ien != null)
-            return (this.ien.Job, this.ien.Sex, this.ien.Hair, this.ien.HairColor, this.ien.ClothesColor, this.ien.HeadTop, this.ien.HeadMid, this.ien.HeadBottom, this.ien.Robe);
+        if (this._jogador != null)
+            return (this._jogador.Job, this._jogador.Sex, this._jogador.Hair, this._jogador.HairColor, this._jogador.ClothesColor, this._jogador.HeadTop, this._jogador.HeadMid, this._jogador.HeadBottom, this._jogador.Robe);
         return null;
     }
 
     private Vector2? I(uint id)
     {
-        if (!iej.TryGetValue(id, out var entity) || iem?.Camera == null)
+        if (!_entidades.TryGetValue(id, out var entity) || _camera?.Camera == null)
             return null;
-        if (iem.Camera.IsPositionBehind(entity.GlobalPosition))
+        if (_camera.Camera.IsPositionBehind(entity.GlobalPosition))
             return null;
-        var scale = 60f / Mathf.Max(10f, iem.Distance);
-        return iem.Camera.UnprojectPosition(entity.GlobalPosition) - new Vector2(0f, 70f * scale);
+        var scale = 60f / Mathf.Max(10f, _camera.Distance);
+        return _camera.Camera.UnprojectPosition(entity.GlobalPosition) - new Vector2(0f, 70f * scale);
     }
 
     /// <summary>Status de um char visível: atualiza o carrinho e, se for o
@@ -157,7 +157,7 @@ public partial class WorldScene
     private void aV(Packet packet)
     {
         if (BitConverter.ToUInt16(packet.Data, 2) == 673
-            && iej.TryGetValue(BitConverter.ToUInt32(packet.Data, 4), out var other))
+            && _entidades.TryGetValue(BitConverter.ToUInt32(packet.Data, 4), out var other))
             other.SetCart(packet.Data[8] != 0 ? (int)BitConverter.ToUInt32(packet.Data, 17) : 0);
         // buff do próprio player: atualiza a barra de buffs
         if (BitConverter.ToUInt32(packet.Data, 4) != Session.AccountId) return;
@@ -169,7 +169,7 @@ public partial class WorldScene
     private void av(Packet packet)
     {
         if (BitConverter.ToUInt16(packet.Data, 2) == 673
-            && packet.Data[8] == 0 && iej.TryGetValue(BitConverter.ToUInt32(packet.Data, 4), out var other))
+            && packet.Data[8] == 0 && _entidades.TryGetValue(BitConverter.ToUInt32(packet.Data, 4), out var other))
             other.SetCart(0);
         if (BitConverter.ToUInt32(packet.Data, 4) != Session.AccountId) return;
         BuffBar.Set(BitConverter.ToUInt16(packet.Data, 2), packet.Data[8] != 0);
@@ -179,7 +179,7 @@ public partial class WorldScene
     /// se for o próprio player, a barra de buffs.</summary>
     private void aW(Packet packet)
     {
-        if (BitConverter.ToUInt16(packet.Data, 6) == 673 && iej.TryGetValue(BitConverter.ToUInt32(packet.Data, 2), out var other))
+        if (BitConverter.ToUInt16(packet.Data, 6) == 673 && _entidades.TryGetValue(BitConverter.ToUInt32(packet.Data, 2), out var other))
             other.SetCart((int)BitConverter.ToUInt32(packet.Data, 16));
         if (BitConverter.ToUInt32(packet.Data, 2) != Session.AccountId) return;
         BuffBar.Set(BitConverter.ToUInt16(packet.Data, 6), true,
@@ -190,25 +190,25 @@ public partial class WorldScene
     /// cabeça, arma, escudo, capa); null fora do mapa.</summary>
     private (int job, int sex, int hair, int hairc, int ccolor, int vtop, int vmid, int vbottom, int weapon, int shield, int robe)? Ck()
     {
-        if (this.ien != null)
-            return (this.ien.LookJob, this.ien.Sex, this.ien.Hair, this.ien.HairColor, this.ien.ClothesColor, this.ien.HeadTop, this.ien.HeadMid, this.ien.HeadBottom, this.ien.Weapon, this.ien.Shield, this.ien.Robe);
+        if (this._jogador != null)
+            return (this._jogador.LookJob, this._jogador.Sex, this._jogador.Hair, this._jogador.HairColor, this._jogador.ClothesColor, this._jogador.HeadTop, this._jogador.HeadMid, this._jogador.HeadBottom, this._jogador.Weapon, this._jogador.Shield, this._jogador.Robe);
         return null;
     }
 
     /// <summary>Job do player. Char que ainda não entrou no mapa = 0.</summary>
-    private int CL() => ien?.Job ?? 0;
+    private int CL() => _jogador?.Job ?? 0;
 
     /// <summary>Acessório visível do player: "Falcao", o nome da montaria ou
     /// "Carrinho". Null se nenhum.</summary>
     private string Cl()
     {
-        if ((object)ien != null)
+        if ((object)_jogador != null)
         {
             // falcão tem prioridade
-            if ((ien.EffectState & 16) != 0) return "Falcao";
-            string mount = Montarias.NomeDaOpcao(ien.Job, ien.EffectState);
+            if ((_jogador.EffectState & 16) != 0) return "Falcao";
+            string mount = Montarias.NomeDaOpcao(_jogador.Job, _jogador.EffectState);
             if (mount != null) return mount;
-            if (ien.CartType > 0) return "Carrinho";
+            if (_jogador.CartType > 0) return "Carrinho";
         }
         return null;
     }
@@ -217,7 +217,7 @@ public partial class WorldScene
     private void aw(Packet packet)
     {
         if (Log.Diag) Log.Info($"[equip] mostrar equipamento ao entrar: {packet.Data[2]}");
-        ieo.Character.MostrarEquipConfirmado(packet.Data[2] != 0);
+        _hud.Character.MostrarEquipConfirmado(packet.Data[2] != 0);
     }
 
     /// <summary>Opção confirmada pelo servidor (type 0=mostrar equip, 2=auto-feeding
@@ -235,8 +235,8 @@ public partial class WorldScene
                 Homun.AutoFeedConfirmado(on);
                 break;
             case 0:
-                ieo.Character.MostrarEquipConfirmado(on);
-                ieo.AddChat(Lang.T(on
+                _hud.Character.MostrarEquipConfirmado(on);
+                _hud.AddChat(Lang.T(on
                     ? "Os outros jogadores agora podem ver o seu equipamento."
                     : "Os outros jogadores nao podem mais ver o seu equipamento."),
                     new Color(0.75f, 0.85f, 1f), ChatKind.System);
@@ -248,13 +248,13 @@ public partial class WorldScene
     private void ax(Packet packet)
     {
         this.ify = BitConverter.ToUInt32(packet.Data, 2);
-        this.ifx[this.ify] = (BitConverter.ToUInt32(packet.Data, 6), BitConverter.ToUInt32(packet.Data, 10), BitConverter.ToUInt32(packet.Data, 14), BitConverter.ToUInt32(packet.Data, 18));
+        this._barrasConhecidas[this.ify] = (BitConverter.ToUInt32(packet.Data, 6), BitConverter.ToUInt32(packet.Data, 10), BitConverter.ToUInt32(packet.Data, 14), BitConverter.ToUInt32(packet.Data, 18));
     }
 
     /// <summary>Atualiza um dos quatro valores do id atual (tipos 5 a 8).</summary>
     private void aY(Packet packet)
     {
-        if (ify == 0 || !ifx.TryGetValue(ify, out var values)) return;
+        if (ify == 0 || !_barrasConhecidas.TryGetValue(ify, out var values)) return;
         long value = BitConverter.ToUInt32(packet.Data, 4);
         switch (BitConverter.ToUInt16(packet.Data, 2))
         {
@@ -263,26 +263,26 @@ public partial class WorldScene
             case 7: values.Item3 = value; break;
             case 8: values.Item4 = value; break;
         }
-        ifx[ify] = values;
+        _barrasConhecidas[ify] = values;
     }
 
     private void ay(Packet packet)
     {
-        ifx[BitConverter.ToUInt32(packet.Data, 2)] = (BitConverter.ToUInt32(packet.Data, 6), BitConverter.ToUInt32(packet.Data, 10), 0L, 0L);
+        _barrasConhecidas[BitConverter.ToUInt32(packet.Data, 2)] = (BitConverter.ToUInt32(packet.Data, 6), BitConverter.ToUInt32(packet.Data, 10), 0L, 0L);
     }
 
     /// <summary>Atualiza o primeiro ou o segundo valor de outro id (tipos 5 e 6).</summary>
     private void aZ(Packet packet)
     {
         uint id = BitConverter.ToUInt32(packet.Data, 2);
-        ifx.TryGetValue(id, out var values);
+        _barrasConhecidas.TryGetValue(id, out var values);
         long value = BitConverter.ToUInt32(packet.Data, 8);
         switch (BitConverter.ToUInt16(packet.Data, 6))
         {
             case 5: values.Item1 = value; break;
             case 6: values.Item2 = value; break;
         }
-        ifx[id] = values;
+        _barrasConhecidas[id] = values;
     }
 
     private void CM()
@@ -294,7 +294,7 @@ public partial class WorldScene
 
     private bool A((Entity, double) entry)
     {
-        return (object)entry.Item1 == ien && EffectManager.Now - entry.Item2 < 2000.0;
+        return (object)entry.Item1 == _jogador && EffectManager.Now - entry.Item2 < 2000.0;
     }
 
     private void Cm()
@@ -306,18 +306,18 @@ public partial class WorldScene
 
     private void A(Entity entity, string text)
     {
-        if ((object)entity == ien || entity.Id == Pet.Gid || entity.Id == Homun.Gid) k(text);
+        if ((object)entity == _jogador || entity.Id == Pet.Gid || entity.Id == Homun.Gid) k(text);
     }
 
     private void CN()
     {
-        Log.Info($"[loja] aberta={ieo.Shop.Visible}: fechando sem comprar");
-        ieo.Shop.Close();
+        Log.Info($"[loja] aberta={_hud.Shop.Visible}: fechando sem comprar");
+        _hud.Shop.Close();
     }
 
     private void Cn()
     {
-        Log.Info($"[loja] abriu de novo={ieo.Shop.Visible}");
+        Log.Info($"[loja] abriu de novo={_hud.Shop.Visible}");
     }
 
     /// <summary>Resposta ao pedido de ir ao castelo (0 = ok).</summary>
@@ -325,7 +325,7 @@ public partial class WorldScene
     {
         int result = BitConverter.ToInt16(packet.Data, 2);
         if (result != 0)
-            ieo.AddChat(Lang.T(result == 1 ? "Voce nao tem zeny para ir ao castelo." : "Nao e possivel ir ao castelo agora."), ihw, ChatKind.Guild);
+            _hud.AddChat(Lang.T(result == 1 ? "Voce nao tem zeny para ir ao castelo." : "Nao e possivel ir ao castelo agora."), ihw, ChatKind.Guild);
     }
 
     /// <summary>Aviso da guilda; mostra no chat quando chega o primeiro.</summary>
@@ -334,7 +334,7 @@ public partial class WorldScene
         bool wasEmpty = Guild.NoticeTitle.Length == 0 && Guild.NoticeText.Length == 0;
         Guild.ParseNotice(packet.Data);
         if (wasEmpty && (Guild.NoticeTitle.Length > 0 || Guild.NoticeText.Length > 0))
-            ieo.AddGameChat($"[{Guild.Name}] {Guild.NoticeTitle} {Guild.NoticeText}".Trim(), ihw, ChatKind.Guild, Translator.Source.PlayerChat);
+            _hud.AddGameChat($"[{Guild.Name}] {Guild.NoticeTitle} {Guild.NoticeText}".Trim(), ihw, ChatKind.Guild, Translator.Source.PlayerChat);
     }
 
     /// <summary>Estado de um membro da guilda (entrou/saiu do jogo).</summary>
@@ -342,7 +342,7 @@ public partial class WorldScene
     {
         var member = Guild.ParseStatus(packet.Data);
         if (member != null && !member.IsMe)
-            ieo.AddChat(Lang.F(member.Online ? "[Guilda] {0} entrou no jogo." : "[Guilda] {0} saiu do jogo.", member.Name), ihw, ChatKind.Guild);
+            _hud.AddChat(Lang.F(member.Online ? "[Guilda] {0} entrou no jogo." : "[Guilda] {0} saiu do jogo.", member.Name), ihw, ChatKind.Guild);
     }
 
     /// <summary>Membro saiu da guilda.</summary>
@@ -351,13 +351,13 @@ public partial class WorldScene
         uint charId = BitConverter.ToUInt32(packet.Data, 2);
         if (Session.Current != null && charId == Session.Current.CharId)
         {
-            ieo.AddChat("Voce saiu da guilda.", ihw, ChatKind.Guild);
+            _hud.AddChat("Voce saiu da guilda.", ihw, ChatKind.Guild);
             Guild.Clear();
             return;
         }
         string name = Guild.RemoveMember(charId);
         if (name != null)
-            ieo.AddChat(Lang.F("[Guilda] {0} saiu da guilda.", name), ihw, ChatKind.Guild);
+            _hud.AddChat(Lang.F("[Guilda] {0} saiu da guilda.", name), ihw, ChatKind.Guild);
         Guild.RequestInfo?.Invoke();
     }
 
@@ -368,13 +368,13 @@ public partial class WorldScene
         string reason = Enc.ToDisplay(new BinReader(packet.Data, 2).FixedString(40));
         if (Session.Current != null && charId == Session.Current.CharId)
         {
-            ieo.AddChat(Lang.F("Voce foi expulso da guilda. Motivo: {0}", reason), imj, ChatKind.Guild);
+            _hud.AddChat(Lang.F("Voce foi expulso da guilda. Motivo: {0}", reason), imj, ChatKind.Guild);
             Guild.Clear();
             return;
         }
         string name = Guild.RemoveMember(charId);
         if (name != null)
-            ieo.AddChat(Lang.F("[Guilda] {0} foi expulso. Motivo: {1}", name, reason), ihw, ChatKind.Guild);
+            _hud.AddChat(Lang.F("[Guilda] {0} foi expulso. Motivo: {1}", name, reason), ihw, ChatKind.Guild);
         Guild.RequestInfo?.Invoke();
     }
 
@@ -388,7 +388,7 @@ public partial class WorldScene
             2 => "O jogador entrou na guilda!",
             _ => "A guilda esta cheia.",
         };
-        ieo.AddChat(message, packet.Data[2] == 2 ? ihw : imj, ChatKind.Guild);
+        _hud.AddChat(message, packet.Data[2] == 2 ? ihw : imj, ChatKind.Guild);
         if (packet.Data[2] == 2) Guild.RequestInfo?.Invoke();
     }
 
@@ -402,14 +402,14 @@ public partial class WorldScene
             2 => "Ja existe uma guilda com esse nome.",
             _ => "Voce precisa de um Emperium para criar uma guilda.",
         };
-        ieo.AddChat(message, packet.Data[2] == 0 ? ihw : imj, ChatKind.Guild);
+        _hud.AddChat(message, packet.Data[2] == 0 ? ihw : imj, ChatKind.Guild);
     }
 
     /// <summary>Mensagem do chat da guilda.</summary>
     private void BD(Packet packet)
     {
         string text = Enc.ToDisplay(new BinReader(packet.Data, 4).FixedString(packet.Data.Length - 4));
-        ieo.AddGameChat(text, ihv, ChatKind.Guild, Translator.Source.PlayerChat);
+        _hud.AddGameChat(text, ihv, ChatKind.Guild, Translator.Source.PlayerChat);
     }
 
     /// <summary>Envia o emblema da guilda.</summary>
@@ -418,7 +418,7 @@ public partial class WorldScene
         var writer = new PacketWriter(339, 4 + emblem.Length).U16(4 + emblem.Length);
         writer.Bytes(emblem);
         GameClient.Instance.Map?.Send(writer, true);
-        ieo.AddChat("Emblema enviado.", ihw, ChatKind.Guild);
+        _hud.AddChat("Emblema enviado.", ihw, ChatKind.Guild);
     }
 
     /// <summary>Envia uma mensagem no chat da guilda.</summary>
@@ -426,7 +426,7 @@ public partial class WorldScene
     {
         if (!Guild.InGuild)
         {
-            ieo.AddChat("Voce nao esta em uma guilda.", imj, ChatKind.Guild);
+            _hud.AddChat("Voce nao esta em uma guilda.", imj, ChatKind.Guild);
             return;
         }
         byte[] bytes = Enc.FromDisplay(Enc.ToDisplay(Session.Current.Name) + " : " + message);
@@ -439,14 +439,14 @@ public partial class WorldScene
     private void Bd(Packet packet)
     {
         if (packet.Data.Length > 2 && packet.Data[2] != 0)
-            ieo.AddChat(Lang.T("Nao foi possivel tirar o equipamento agora."), new Color(1f, 0.5f, 0.5f), ChatKind.System);
+            _hud.AddChat(Lang.T("Nao foi possivel tirar o equipamento agora."), new Color(1f, 0.5f, 0.5f), ChatKind.System);
     }
 
     /// <summary>Pede ao servidor pra identificar o item com uma Lupa.</summary>
     private void B(InvItem item)
     {
         if (item == null || item.Identified) return;
-        if (!Inventory.TemLupa()) { ieo.AddChat(Lang.T("Voce precisa de uma Lupa para identificar."), new Color(1f, 0.5f, 0.5f), ChatKind.System); return; }
+        if (!Inventory.TemLupa()) { _hud.AddChat(Lang.T("Voce precisa de uma Lupa para identificar."), new Color(1f, 0.5f, 0.5f), ChatKind.System); return; }
         GameClient.Instance.Map?.Send(new PacketWriter(2613, 4).U16(item.Index));
     }
 
@@ -455,16 +455,16 @@ public partial class WorldScene
     {
         var type = BitConverter.ToUInt16(packet.Data, 2);
         var amount = BitConverter.ToInt32(packet.Data, 4);
-        if (amount <= 0 || ien == null || iem?.Camera == null) return;
-        var scale = Mathf.Clamp(60f / Mathf.Max(10f, iem.Distance), 0.6f, 1.6f);
+        if (amount <= 0 || _jogador == null || _camera?.Camera == null) return;
+        var scale = Mathf.Clamp(60f / Mathf.Max(10f, _camera.Distance), 0.6f, 1.6f);
         if (type == 5)
         {
-            FloatingText.Number(Entity.NameLayer, iem.Camera, ien, "+" + amount.ToString("N0"), FloatingText.Style.Heal, scale);
+            FloatingText.Number(Entity.NameLayer, _camera.Camera, _jogador, "+" + amount.ToString("N0"), FloatingText.Style.Heal, scale);
             return;
         }
         if (type == 7)
         {
-            FloatingText.Number(Entity.NameLayer, iem.Camera, ien, "+" + amount.ToString("N0") + " SP", FloatingText.Style.Sp, scale);
+            FloatingText.Number(Entity.NameLayer, _camera.Camera, _jogador, "+" + amount.ToString("N0") + " SP", FloatingText.Style.Sp, scale);
             return;
         }
     }
@@ -491,8 +491,8 @@ public partial class WorldScene
             text = Lang.F("{0} conseguiu {1} de {2}!", name, itemName, source);
         }
         else text = Lang.F("{0} conseguiu {1}!", name, itemName);
-        ieo.AddChat(text, new Color(1f, 0.82f, 0.3f), ChatKind.Broadcast);
-        ieo.Toast(text, new Color(1f, 0.78f, 0.25f), "★");
+        _hud.AddChat(text, new Color(1f, 0.82f, 0.3f), ChatKind.Broadcast);
+        _hud.Toast(text, new Color(1f, 0.78f, 0.25f), "★");
     }
 
     private void BF(Packet packet) => D(BitConverter.ToUInt32(packet.Data, 2));
@@ -522,19 +522,19 @@ public partial class WorldScene
             var x = (int)BitConverter.ToUInt32(data, 3);
             var y = (int)BitConverter.ToUInt32(data, 7);
             // uma marca fixa só pro chefe
-            ieo.SetMinimapMark(990900, x, y, 1, new Color(1f, 0.25f, 0.25f));
-            if (state == 2) ieo.AddChat(Lang.F("{0} esta neste mapa! Veja no minimapa.", (object)bossName), new Color(1f, 0.6f, 0.4f), ChatKind.System);
+            _hud.SetMinimapMark(990900, x, y, 1, new Color(1f, 0.25f, 0.25f));
+            if (state == 2) _hud.AddChat(Lang.F("{0} esta neste mapa! Veja no minimapa.", (object)bossName), new Color(1f, 0.6f, 0.4f), ChatKind.System);
         }
         else if (state == 3)
         {
-            ieo.SetMinimapMark(990900, 0, 0, 2);
+            _hud.SetMinimapMark(990900, 0, 0, 2);
             var fromHour = BitConverter.ToUInt16(data, 11);
             var fromMinute = BitConverter.ToUInt16(data, 13);
             var toHour = BitConverter.ToUInt16(data, 15);
             var toMinute = BitConverter.ToUInt16(data, 17);
-            ieo.AddChat(Lang.F("{0} foi derrotado. Volta entre {1}h{2:00} e {3}h{4:00}.", (object)bossName, (object)fromHour, (object)fromMinute, (object)toHour, (object)toMinute), new Color(1f, 0.85f, 0.5f), ChatKind.System);
+            _hud.AddChat(Lang.F("{0} foi derrotado. Volta entre {1}h{2:00} e {3}h{4:00}.", (object)bossName, (object)fromHour, (object)fromMinute, (object)toHour, (object)toMinute), new Color(1f, 0.85f, 0.5f), ChatKind.System);
         }
-        else { ieo.SetMinimapMark(990900, 0, 0, 2); ieo.AddChat(Lang.T("Nao ha nenhum chefe neste mapa."), new Color(0.8f, 0.8f, 0.8f), ChatKind.System); }
+        else { _hud.SetMinimapMark(990900, 0, 0, 2); _hud.AddChat(Lang.T("Nao ha nenhum chefe neste mapa."), new Color(0.8f, 0.8f, 0.8f), ChatKind.System); }
     }
 
     /// <summary>Posição de um char no minimapa; coordenada negativa apaga a marca.</summary>
@@ -547,10 +547,10 @@ public partial class WorldScene
         var markId = 990950 + (int)(charId % 40u);
         if (x < 0 || y < 0)
         {
-            ieo.SetMinimapMark(markId, 0, 0, 2);
+            _hud.SetMinimapMark(markId, 0, 0, 2);
             return;
         }
-        ieo.SetMinimapMark(markId, x, y, 1, new Color(0.9f, 0.1f, 0.2f));
+        _hud.SetMinimapMark(markId, x, y, 1, new Color(0.9f, 0.1f, 0.2f));
     }
 
     /// <summary>Posição de outro char, guardada com o instante em que chegou.</summary>
@@ -568,6 +568,6 @@ public partial class WorldScene
     /// <summary>Remove o efeito mandado pelo servidor pelo tag srv:id:efeito.</summary>
     private void Bh(Packet packet)
     {
-        iel?.RemoveTag($"srv:{BitConverter.ToUInt32(packet.Data, 2)}:{BitConverter.ToUInt32(packet.Data, 6)}");
+        _efeitos?.RemoveTag($"srv:{BitConverter.ToUInt32(packet.Data, 2)}:{BitConverter.ToUInt32(packet.Data, 6)}");
     }
 }

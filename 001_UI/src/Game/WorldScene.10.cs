@@ -23,39 +23,39 @@ public partial class WorldScene : Node
     // Aproxima o jogador do alvo marcado (ataque ou habilidade); ao chegar no alcance, manda a acao.
     private void AtualizarAproximacao(double delta)
     {
-        if (imu == 0u)
+        if (_actorId == 0u)
         {
-            imx = 0;
+            _castStep = 0;
             return;
         }
-        if (ien == null) return;
-        ina -= delta;
-        if (ina <= 0d || ien.IsDead || !iej.TryGetValue(imu, out var alvo) || alvo.IsDead)
+        if (_jogador == null) return;
+        _castTick -= delta;
+        if (_castTick <= 0d || _jogador.IsDead || !_entidades.TryGetValue(_actorId, out var alvo) || alvo.IsDead)
         {
-            imu = 0u;
+            _actorId = 0u;
             return;
         }
-        if ((imz -= delta) > 0d) return;
-        imz = 0.2;
+        if ((_castStart -= delta) > 0d) return;
+        _castStart = 0.2;
         int alvoX = Mathf.RoundToInt(alvo.CellX), alvoY = Mathf.RoundToInt(alvo.CellY);
-        int meuX = Mathf.RoundToInt(ien.CellX), meuY = Mathf.RoundToInt(ien.CellY);
-        if (Math.Max(Math.Abs(alvoX - meuX), Math.Abs(alvoY - meuY)) <= imw)
+        int meuX = Mathf.RoundToInt(_jogador.CellX), meuY = Mathf.RoundToInt(_jogador.CellY);
+        if (Math.Max(Math.Abs(alvoX - meuX), Math.Abs(alvoY - meuY)) <= _castTotal)
         {
-            if (imx != 0)
+            if (_castStep != 0)
             {
-                GameClient.Instance.Map?.Send(new PacketWriter(1080, 10).U16(imy).U16(imx).U32(imu), false);
-                imx = 0;
+                GameClient.Instance.Map?.Send(new PacketWriter(1080, 10).U16(imy).U16(_castStep).U32(_actorId), false);
+                _castStep = 0;
             }
             else if (!w())
             {
-                icj = Time.GetTicksMsec();
-                GameClient.Instance.Map?.Send(new PacketWriter(1079, 7).U32(imu).U8(imv ? 7 : 0), false);
+                _actionAt = Time.GetTicksMsec();
+                GameClient.Instance.Map?.Send(new PacketWriter(1079, 7).U32(_actorId).U8(imv ? 7 : 0), false);
             }
-            imu = 0u;
+            _actorId = 0u;
             return;
         }
         var destino = new Vector2I(alvoX, alvoY);
-        for (int r = Math.Max(1, imw); r >= 1; r--)
+        for (int r = Math.Max(1, _castTotal); r >= 1; r--)
         {
             var celula = new Vector2I(alvoX + Math.Clamp(meuX - alvoX, -r, r), alvoY + Math.Clamp(meuY - alvoY, -r, r));
             if (C(celula.X, celula.Y))
@@ -64,30 +64,30 @@ public partial class WorldScene : Node
                 break;
             }
         }
-        if (destino != inb)
+        if (destino != _lastCastCell)
         {
-            inb = destino;
+            _lastCastCell = destino;
             A(destino.X, destino.Y);
         }
     }
 
     private void AplicarMissao(Entity ent)
     {
-        if (inc.TryGetValue(ent.Id, out var missao)) ent.DefinirMissao(missao.Item3, missao.Item4);
+        if (_missoesNoMinimapa.TryGetValue(ent.Id, out var missao)) ent.DefinirMissao(missao.Item3, missao.Item4);
     }
 
     private void RegistrarConquistasEMissoes()
     {
-        iei[2552] = ajd.isk.ak;
-        iei[2553] = Cn;
-        iei[2302] = ajd.isk.aL;
-        iei[2554] = ajd.isk.al;
-        iei[692] = ajd.isk.aM;
-        iei[695] = ajd.isk.am;
-        iei[1094] = CO;
-        iei[2595] = ajd.isk.aN;
-        iei[2596] = Co;
-        iei[2598] = CP;
+        _handlers[2552] = ajd.isk.ak;
+        _handlers[2553] = Cn;
+        _handlers[2302] = ajd.isk.aL;
+        _handlers[2554] = ajd.isk.al;
+        _handlers[692] = ajd.isk.aM;
+        _handlers[695] = ajd.isk.am;
+        _handlers[1094] = CO;
+        _handlers[2595] = ajd.isk.aN;
+        _handlers[2596] = Co;
+        _handlers[2598] = CP;
         Achievements.Text(0u);
         Achievements.ClaimReward = ajd.isk.C;
         Quests.Text(0u);
@@ -98,12 +98,12 @@ public partial class WorldScene : Node
     // Anel pulsante embaixo do alvo selecionado; some quando nao ha alvo.
     private void MostrarAnelDoAlvo(Entity alvo)
     {
-        if (alvo == null || !GodotObject.IsInstanceValid(alvo) || iek == null)
+        if (alvo == null || !GodotObject.IsInstanceValid(alvo) || _mapa == null)
         {
-            if (inn != null && GodotObject.IsInstanceValid(inn)) inn.Visible = false;
+            if (marcadorAlvo != null && GodotObject.IsInstanceValid(marcadorAlvo)) marcadorAlvo.Visible = false;
             return;
         }
-        if (inn == null || !GodotObject.IsInstanceValid(inn))
+        if (marcadorAlvo == null || !GodotObject.IsInstanceValid(marcadorAlvo))
         {
             var anel = new MeshInstance3D { Mesh = new TorusMesh { InnerRadius = 0.62f, OuterRadius = 0.78f, Rings = 28, RingSegments = 4 } };
             anel.Scale = new Vector3(1f, 0.05f, 1f);
@@ -114,13 +114,13 @@ public partial class WorldScene : Node
                 Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
                 AlbedoColor = new Color(1f, 0.25f, 0.2f, 0.9f),
             };
-            inn = anel;
-            iek.Root.AddChild(inn);
+            marcadorAlvo = anel;
+            _mapa.Root.AddChild(marcadorAlvo);
         }
-        inn.Visible = true;
-        inn.Position = alvo.Position + new Vector3(0f, -0.06f, 0f);
+        marcadorAlvo.Visible = true;
+        marcadorAlvo.Position = alvo.Position + new Vector3(0f, -0.06f, 0f);
         float escala = 1f + 0.08f * Mathf.Sin(Time.GetTicksMsec() / 110f);
-        inn.Scale = new Vector3(escala, 0.05f, escala);
+        marcadorAlvo.Scale = new Vector3(escala, 0.05f, escala);
     }
 
     private void IniciarNavegacao(string nome, string mapa, int x, int y)
@@ -137,7 +137,7 @@ public partial class WorldScene : Node
 
     private void LimparMarcasDoMinimapa()
     {
-        for (int i = 0; i < inp; i++) ieo.SetMinimapMark(990100 + i, 0, 0, 2, Colors.White);
+        for (int i = 0; i < inp; i++) _hud.SetMinimapMark(990100 + i, 0, 0, 2, Colors.White);
         inp = 0;
     }
 
@@ -159,12 +159,12 @@ public partial class WorldScene : Node
 
     private void AtualizarNavegacao(double delta)
     {
-        if (!ind || iek == null || ien == null) return;
+        if (!ind || _mapa == null || _jogador == null) return;
         if ((ink -= delta) > 0d) return;
         ink = 0.4;
-        string mapaAtual = iek.MapName.Replace(".gat", "");
-        int meuX = Mathf.RoundToInt(ien.CellX);
-        int meuY = Mathf.RoundToInt(ien.CellY);
+        string mapaAtual = _mapa.MapName.Replace(".gat", "");
+        int meuX = Mathf.RoundToInt(_jogador.CellX);
+        int meuY = Mathf.RoundToInt(_jogador.CellY);
         int x, y;
         if (mapaAtual.Equals(ing, StringComparison.OrdinalIgnoreCase))
         {
@@ -194,7 +194,7 @@ public partial class WorldScene : Node
             return;
         }
 
-        var gat = iek.Gat;
+        var gat = _mapa.Gat;
         if (!gat.IsWalkable(x, y))
         {
             bool achou = false;
@@ -226,7 +226,7 @@ public partial class WorldScene : Node
                 CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
                 MaterialOverride = new ShaderMaterial { Shader = GD.Load<Shader>("res://shaders/seta_navegacao.gdshader") },
             };
-            iek.Root.AddChild(inl);
+            _mapa.Root.AddChild(inl);
         }
         inm.ClearSurfaces();
         LimparMarcasDoMinimapa();
@@ -246,8 +246,8 @@ public partial class WorldScene : Node
         {
             var de = caminho[i];
             var ate = caminho[i + 1];
-            var centro = iek.RoPosition(de.X, de.Y) + new Vector3(0f, -0.07f, 0f);
-            var dir = iek.RoPosition(ate.X, ate.Y) - iek.RoPosition(de.X, de.Y);
+            var centro = _mapa.RoPosition(de.X, de.Y) + new Vector3(0f, -0.07f, 0f);
+            var dir = _mapa.RoPosition(ate.X, ate.Y) - _mapa.RoPosition(de.X, de.Y);
             dir.Y = 0f;
             if (dir.LengthSquared() < 0.0001f) continue;
             dir = dir.Normalized();
@@ -263,11 +263,11 @@ public partial class WorldScene : Node
             Vertice(frente - lado * 1.15f, 1f, 0f);
             Vertice(frente + lado * 1.15f, 1f, 1f);
             setas++;
-            if (inp < 60) ieo.SetMinimapMark(990100 + inp++, de.X, de.Y, 1, new Color(0.78f, 0.9f, 0.1f));
+            if (inp < 60) _hud.SetMinimapMark(990100 + inp++, de.X, de.Y, 1, new Color(0.78f, 0.9f, 0.1f));
         }
 
         var fim = caminho[caminho.Count - 1];
-        var centroFim = iek.RoPosition(fim.X, fim.Y) + new Vector3(0f, -0.08f, 0f);
+        var centroFim = _mapa.RoPosition(fim.X, fim.Y) + new Vector3(0f, -0.08f, 0f);
         var corAro = new Color(1f, 0.85f, 0.15f, 0.95f);
         for (int s = 0; s < 28; s++)
         {
@@ -291,19 +291,19 @@ public partial class WorldScene : Node
 
     private RuneWindow BuscaRunas()
     {
-        if (inq != null && GodotObject.IsInstanceValid(inq)) return inq;
-        inq = new RuneWindow();
-        ieo.GetNode<Control>("HudRoot").AddChild(inq);
+        if (runas != null && GodotObject.IsInstanceValid(runas)) return runas;
+        runas = new RuneWindow();
+        _hud.GetNode<Control>("HudRoot").AddChild(runas);
         var gc = GameClient.Instance;
-        inq.PedirTag = tagId => gc?.Map?.Send(new PacketWriter(2768, 6).U32((uint)tagId), false);
-        inq.AtivarRuna = (placa, runa) => gc?.Map?.Send(new PacketWriter(2776, 16).U32((uint)placa).U32((uint)runa).ZeroFill(8), false);
-        inq.AtivarTabua = (idx, op) => gc?.Map?.Send(new PacketWriter(2798, 16).U32((uint)idx).U32((uint)op).ZeroFill(8), false);
-        inq.Reforcar = (idx, mats) => gc?.Map?.Send(new PacketWriter(2826, 26).U32((uint)idx).ZeroFill(6).AppendRaw(mats).ZeroFill(2), false);
-        inq.Usar = (invIdx, slot) => gc?.Map?.Send(new PacketWriter(2841, 26).U16(invIdx).U32((uint)slot).ZeroFill(20), false);
-        inq.Desmontar = (it, qtd) => gc?.Map?.Send(new PacketWriter(2789, 24).U32((uint)it.Index).U32((uint)qtd).ZeroFill(16), false);
-        inq.Closed += () => gc?.FecharRunas();
-        if (inr.Item1 != 0) inq.EmUso(inr.Item1, inr.Item2);
-        return inq;
+        runas.PedirTag = tagId => gc?.Map?.Send(new PacketWriter(2768, 6).U32((uint)tagId), false);
+        runas.AtivarRuna = (placa, runa) => gc?.Map?.Send(new PacketWriter(2776, 16).U32((uint)placa).U32((uint)runa).ZeroFill(8), false);
+        runas.AtivarTabua = (idx, op) => gc?.Map?.Send(new PacketWriter(2798, 16).U32((uint)idx).U32((uint)op).ZeroFill(8), false);
+        runas.Reforcar = (idx, mats) => gc?.Map?.Send(new PacketWriter(2826, 26).U32((uint)idx).ZeroFill(6).AppendRaw(mats).ZeroFill(2), false);
+        runas.Usar = (invIdx, slot) => gc?.Map?.Send(new PacketWriter(2841, 26).U16(invIdx).U32((uint)slot).ZeroFill(20), false);
+        runas.Desmontar = (it, qtd) => gc?.Map?.Send(new PacketWriter(2789, 24).U32((uint)it.Index).U32((uint)qtd).ZeroFill(16), false);
+        runas.Closed += () => gc?.FecharRunas();
+        if (inr.Item1 != 0) runas.EmUso(inr.Item1, inr.Item2);
+        return runas;
     }
 
     // Roteiro de teste da janela de runas: cada passo roda num timer, conforme TestRunasAcao.
@@ -330,45 +330,45 @@ public partial class WorldScene : Node
 
     private void RegistrarPacotesExtras()
     {
-        iei[3039] = Cp;
-        iei[3020] = CQ;
-        iei[3021] = Cq;
-        iei[3023] = CR;
-        iei[3025] = Cr;
-        iei[3027] = CS;
+        _handlers[3039] = Cp;
+        _handlers[3020] = CQ;
+        _handlers[3021] = Cq;
+        _handlers[3023] = CR;
+        _handlers[3025] = Cr;
+        _handlers[3027] = CS;
         Action<Packet> lista = Cs;
-        iei[3029] = lista;
-        iei[3031] = lista;
-        iei[3058] = CT;
-        iei[3033] = Ct;
+        _handlers[3029] = lista;
+        _handlers[3031] = lista;
+        _handlers[3058] = CT;
+        _handlers[3033] = Ct;
     }
 
     private void SeguirPersonagem(Entity alvo)
     {
         aa();
-        imu = 0u;
+        _actorId = 0u;
         ins = alvo.Id;
         inu = 0d;
         inv = new Vector2I(-1, -1);
-        ieo.AddChat(Lang.F("Seguindo {0}.", alvo.Name), new Color(0.7f, 0.85f, 1f), ChatKind.System);
+        _hud.AddChat(Lang.F("Seguindo {0}.", alvo.Name), new Color(0.7f, 0.85f, 1f), ChatKind.System);
     }
 
     // Mantem o jogador a ate 2 celulas do personagem seguido.
     private void AtualizarSeguir(double delta)
     {
-        if (ins == 0u || ien == null) return;
-        if (ien.IsDead || !iej.TryGetValue(ins, out var alvo) || alvo.IsDead)
+        if (ins == 0u || _jogador == null) return;
+        if (_jogador.IsDead || !_entidades.TryGetValue(ins, out var alvo) || alvo.IsDead)
         {
-            string nome = iej.TryGetValue(ins, out var ent) ? ent.Name : null;
+            string nome = _entidades.TryGetValue(ins, out var ent) ? ent.Name : null;
             ins = 0u;
-            if (!ien.IsDead)
-                ieo.AddChat(nome != null ? Lang.F("Parou de seguir {0}.", nome) : Lang.T("Parou de seguir: o personagem saiu de vista."), new Color(0.7f, 0.85f, 1f), ChatKind.System);
+            if (!_jogador.IsDead)
+                _hud.AddChat(nome != null ? Lang.F("Parou de seguir {0}.", nome) : Lang.T("Parou de seguir: o personagem saiu de vista."), new Color(0.7f, 0.85f, 1f), ChatKind.System);
             return;
         }
         if ((inu -= delta) > 0d) return;
         inu = 0.25;
         int alvoX = Mathf.RoundToInt(alvo.CellX), alvoY = Mathf.RoundToInt(alvo.CellY);
-        int meuX = Mathf.RoundToInt(ien.CellX), meuY = Mathf.RoundToInt(ien.CellY);
+        int meuX = Mathf.RoundToInt(_jogador.CellX), meuY = Mathf.RoundToInt(_jogador.CellY);
         if (Math.Max(Math.Abs(alvoX - meuX), Math.Abs(alvoY - meuY)) <= 2)
         {
             inv = new Vector2I(-1, -1);
@@ -393,42 +393,42 @@ public partial class WorldScene : Node
 
     private void ConfigurarHabilidades()
     {
-        iei[271] = ajd.isk.an;
-        iei[270] = ajd.isk.aO;
-        iei[2017] = ajd.isk.ao;
-        iei[273] = ajd.isk.aP;
-        iei[1089] = ajd.isk.ap;
-        iei[272] = L;
-        iei[315] = CU;
-        iei[2842] = l;
-        iei[478] = Cu;
-        iei[277] = CV;
-        iei[279] = M;
+        _handlers[271] = ajd.isk.an;
+        _handlers[270] = ajd.isk.aO;
+        _handlers[2017] = ajd.isk.ao;
+        _handlers[273] = ajd.isk.aP;
+        _handlers[1089] = ajd.isk.ap;
+        _handlers[272] = L;
+        _handlers[315] = CU;
+        _handlers[2842] = l;
+        _handlers[478] = Cu;
+        _handlers[277] = CV;
+        _handlers[279] = M;
         af();
-        iei[2507] = m;
-        iei[1085] = ajd.isk.aQ;
-        iei[2848] = N;
-        iei[2506] = n;
-        iei[288] = Cv;
-        iei[411] = CW;
-        iei[457] = O;
-        iei[401] = Cw;
-        iei[499] = CX;
-        iei[3216] = Cx;
-        iei[2921] = CY;
-        iei[2625] = Cy;
+        _handlers[2507] = m;
+        _handlers[1085] = ajd.isk.aQ;
+        _handlers[2848] = N;
+        _handlers[2506] = n;
+        _handlers[288] = Cv;
+        _handlers[411] = CW;
+        _handlers[457] = O;
+        _handlers[401] = Cw;
+        _handlers[499] = CX;
+        _handlers[3216] = Cx;
+        _handlers[2921] = CY;
+        _handlers[2625] = Cy;
         SkillBook.UseSkill = UsarHabilidade;
         SkillBook.UpgradeSkill = ajd.isk.N;
-        ieo.HotkeyActivated += AoAtivarAtalho;
-        ieo.AtacarMaisProximo += BF;
-        ieo.HotkeyChanged += ajd.isk.A;
-        inz = new Label { Visible = false, MouseFilter = Control.MouseFilterEnum.Ignore };
-        inz.AddThemeFontOverride("font", HudStyle.Bold);
-        inz.AddThemeFontSizeOverride("font_size", 12);
-        inz.AddThemeColorOverride("font_color", new Color(1f, 0.9f, 0.5f));
-        inz.AddThemeConstantOverride("outline_size", 4);
-        inz.AddThemeColorOverride("font_outline_color", Colors.Black);
-        Entity.NameLayer.AddChild(inz);
+        _hud.HotkeyActivated += AoAtivarAtalho;
+        _hud.AtacarMaisProximo += BF;
+        _hud.HotkeyChanged += ajd.isk.A;
+        skillLabel = new Label { Visible = false, MouseFilter = Control.MouseFilterEnum.Ignore };
+        skillLabel.AddThemeFontOverride("font", HudStyle.Bold);
+        skillLabel.AddThemeFontSizeOverride("font_size", 12);
+        skillLabel.AddThemeColorOverride("font_color", new Color(1f, 0.9f, 0.5f));
+        skillLabel.AddThemeConstantOverride("outline_size", 4);
+        skillLabel.AddThemeColorOverride("font_outline_color", Colors.Black);
+        Entity.NameLayer.AddChild(skillLabel);
     }
 
     private void AoMudarStatus(int tipo, long valor)
@@ -438,7 +438,7 @@ public partial class WorldScene : Node
 
     private void AoAtivarAtalho(int slot)
     {
-        var atalho = ieo.HotBar.Entries[slot];
+        var atalho = _hud.HotBar.Entries[slot];
         if (atalho.Empty) return;
         if (!atalho.IsSkill)
         {
@@ -454,10 +454,10 @@ public partial class WorldScene : Node
     // Habilidade so em si mesmo vai direto; as outras entram no modo de mira ate o jogador escolher.
     private void UsarHabilidade(int skillId, int nivel)
     {
-        if (ien == null || GameClient.Instance.Map == null) return;
+        if (_jogador == null || GameClient.Instance.Map == null) return;
         if (!SkillBook.Skills.TryGetValue(skillId, out var skill) || skill.Level <= 0)
         {
-            ieo.AddChat("Voce ainda nao aprendeu essa habilidade.", new Color(1f, 0.5f, 0.5f), ChatKind.System);
+            _hud.AddChat("Voce ainda nao aprendeu essa habilidade.", new Color(1f, 0.5f, 0.5f), ChatKind.System);
             return;
         }
         if (skill.IsPassive) return;
@@ -465,15 +465,15 @@ public partial class WorldScene : Node
         nivel = Math.Clamp(nivel, 1, skill.Level);
         if (skill.Inf.HasFlag(SkillTarget.Self) && !skill.Inf.HasFlag(SkillTarget.Attack) && !skill.Inf.HasFlag(SkillTarget.Support) && !skill.Inf.HasFlag(SkillTarget.Ground))
         {
-            A(skillId, nivel, ien.Id);
+            A(skillId, nivel, _jogador.Id);
             return;
         }
         inw = skillId;
         inx = nivel;
         iny = skill.Inf;
         string alvo = Lang.T(skill.Inf.HasFlag(SkillTarget.Ground) || skill.Inf.HasFlag(SkillTarget.Trap) ? "o local" : "o alvo");
-        inz.Text = Lang.F("{0} Nv.{1} - escolha {2} (botao direito cancela)", SkillDb.Name(skillId, skill.Aegis), nivel, alvo);
-        inz.Visible = true;
+        skillLabel.Text = Lang.F("{0} Nv.{1} - escolha {2} (botao direito cancela)", SkillDb.Name(skillId, skill.Aegis), nivel, alvo);
+        skillLabel.Visible = true;
     }
 
     private void UsarHabilidadeNoChaoComTexto(int skillId, int nivel, int x, int y, string texto)
@@ -520,25 +520,25 @@ public partial class WorldScene : Node
         }
         if (skillId == 125 || skillId == 220)
         {
-            UsarHabilidadeNoChaoComTexto(skillId, skill.Level, (int)ien.CellX + 2, (int)ien.CellY, "Teste do Servidor Exemplo");
-            Log.Info($"[testskill] {skillId} nv {skill.Level}: no chao com frase em ({(int)ien.CellX + 2},{(int)ien.CellY})");
+            UsarHabilidadeNoChaoComTexto(skillId, skill.Level, (int)_jogador.CellX + 2, (int)_jogador.CellY, "Teste do Servidor Exemplo");
+            Log.Info($"[testskill] {skillId} nv {skill.Level}: no chao com frase em ({(int)_jogador.CellX + 2},{(int)_jogador.CellY})");
             return;
         }
         if (skill.Inf.HasFlag(SkillTarget.Ground) || skill.Inf.HasFlag(SkillTarget.Trap))
         {
             ioh[skillId] = skill.Level;
-            GameClient.Instance.Map.Send(new PacketWriter(870, 10).U16(skill.Level).U16(skillId).U16((int)ien.CellX + TestSkillDist).U16((int)ien.CellY), false);
-            Log.Info($"[testskill] {skillId} nv {skill.Level}: no chao em ({ien.CellX + TestSkillDist},{ien.CellY})");
+            GameClient.Instance.Map.Send(new PacketWriter(870, 10).U16(skill.Level).U16(skillId).U16((int)_jogador.CellX + TestSkillDist).U16((int)_jogador.CellY), false);
+            Log.Info($"[testskill] {skillId} nv {skill.Level}: no chao em ({_jogador.CellX + TestSkillDist},{_jogador.CellY})");
             return;
         }
-        var alvo = ien;
+        var alvo = _jogador;
         if (skill.Inf.HasFlag(SkillTarget.Attack))
         {
             alvo = null;
-            foreach (var ent in iej.Values)
+            foreach (var ent in _entidades.Values)
             {
                 if (ent.Kind != EntityKind.Monster || ent.IsDead) continue;
-                if (alvo == null || Mathf.Abs(ent.CellX - ien.CellX) + Mathf.Abs(ent.CellY - ien.CellY) < Mathf.Abs(alvo.CellX - ien.CellX) + Mathf.Abs(alvo.CellY - ien.CellY))
+                if (alvo == null || Mathf.Abs(ent.CellX - _jogador.CellX) + Mathf.Abs(ent.CellY - _jogador.CellY) < Mathf.Abs(alvo.CellX - _jogador.CellX) + Mathf.Abs(alvo.CellY - _jogador.CellY))
                     alvo = ent;
             }
             if (alvo == null)
@@ -548,12 +548,12 @@ public partial class WorldScene : Node
             }
         }
         A(skillId, skill.Level, alvo.Id);
-        Log.Info($"[testskill] {skillId} nv {skill.Level}: em {(alvo == ien ? "si mesmo" : "monstro " + alvo.Id)}");
+        Log.Info($"[testskill] {skillId} nv {skill.Level}: em {(alvo == _jogador ? "si mesmo" : "monstro " + alvo.Id)}");
     }
 
     private void CancelarMira()
     {
         inw = 0;
-        inz.Visible = false;
+        skillLabel.Visible = false;
     }
 }

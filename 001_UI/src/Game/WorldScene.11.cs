@@ -13,25 +13,25 @@ public partial class WorldScene : Node
 {
     private void PosicionarPlacasDeLoja()
     {
-        if (iqm.Count == 0 || iem?.Camera == null)
+        if (_vendingShops.Count == 0 || _camera?.Camera == null)
         {
             return;
         }
-        Camera3D camera = iem.Camera;
-        foreach (var (id, placa) in iqm)
+        Camera3D camera = _camera.Camera;
+        foreach (var (id, placa) in _vendingShops)
         {
             if (!GodotObject.IsInstanceValid(placa))
             {
                 continue;
             }
-            if (!iej.TryGetValue(id, out Entity? entity) || camera.IsPositionBehind(entity.GlobalPosition))
+            if (!_entidades.TryGetValue(id, out Entity? entity) || camera.IsPositionBehind(entity.GlobalPosition))
             {
                 placa.Visible = false;
             }
             else
             {
                 Vector2 tela = camera.UnprojectPosition(entity.GlobalPosition);
-                float escala = Mathf.Clamp(60f / Mathf.Max(10f, iem.Distance), 0.6f, 1.5f);
+                float escala = Mathf.Clamp(60f / Mathf.Max(10f, _camera.Distance), 0.6f, 1.5f);
                 placa.Visible = true;
                 placa.Position = new Vector2(tela.X - placa.Size.X / 2f, tela.Y - 140f * escala);
             }
@@ -63,13 +63,13 @@ public partial class WorldScene : Node
         }
         iqt.Clear();
         iqu.Clear();
-        iqv.Clear();
+        _cellMarks.Clear();
         iqw = false;
     }
 
     private void AtualizarVidaNaAgua(double delta)
     {
-        if (iek == null || ien == null)
+        if (_mapa == null || _jogador == null)
         {
             return;
         }
@@ -87,7 +87,7 @@ public partial class WorldScene : Node
         }
         float dt = (float)delta;
         iqx += dt;
-        int dir = iem?.SpriteDirection ?? 0;
+        int dir = _camera?.SpriteDirection ?? 0;
         AnimarCardumes();
         foreach (ajb peixe in iqt)
         {
@@ -97,7 +97,7 @@ public partial class WorldScene : Node
         {
             Entity? enfeite = iqt.Count > 0 && GodotObject.IsInstanceValid(iqt[0].A) ? iqt[0].A : null;
             Entity? cardume = null;
-            foreach (Entity entity in iej.Values)
+            foreach (Entity entity in _entidades.Values)
             {
                 if (EhCardume(entity) && entity.Visible)
                 {
@@ -111,10 +111,10 @@ public partial class WorldScene : Node
 
     private bool EhAgua(int x, int y)
     {
-        Gat gat = iek.Gat;
-        if (gat.InBounds(x, y) && !gat.IsWalkable(x, y) && iek.WaterY is float nivel)
+        Gat gat = _mapa.Gat;
+        if (gat.InBounds(x, y) && !gat.IsWalkable(x, y) && _mapa.WaterY is float nivel)
         {
-            return iek.RoPosition(x, y).Y > -nivel;
+            return _mapa.RoPosition(x, y).Y > -nivel;
         }
         return false;
     }
@@ -122,7 +122,7 @@ public partial class WorldScene : Node
     private void PrepararVidaNaAgua()
     {
         iqw = true;
-        Gat gat = iek.Gat;
+        Gat gat = _mapa.Gat;
         Func<int, int, bool> terra = (x, y) => gat.InBounds(x, y) && gat.IsWalkable(x, y);
         for (int y = 0; y < gat.Height; y++)
         {
@@ -137,7 +137,7 @@ public partial class WorldScene : Node
                     if (TemVizinho(x, y, dist, terra))
                     {
                         iqu.Add(new Vector2I(x, y));
-                        iqv[new Vector2I(x, y)] = dist;
+                        _cellMarks[new Vector2I(x, y)] = dist;
                         break;
                     }
                 }
@@ -163,7 +163,7 @@ public partial class WorldScene : Node
 
     private bool EhFundo(Vector2 pos)
     {
-        return iqv.TryGetValue(new Vector2I((int)pos.X, (int)pos.Y), out int dist) && dist >= 2;
+        return _cellMarks.TryGetValue(new Vector2I((int)pos.X, (int)pos.Y), out int dist) && dist >= 2;
     }
 
     private Vector2 SortearDestino(Vector2 origem)
@@ -229,7 +229,7 @@ public partial class WorldScene : Node
 
     private void AnimarCardumes()
     {
-        foreach (Entity entity in iej.Values)
+        foreach (Entity entity in _entidades.Values)
         {
             if (!EhCardume(entity))
             {
@@ -259,7 +259,7 @@ public partial class WorldScene : Node
 
     private void RegistrarHandlersDeEstado()
     {
-        iei[(ushort)650] = ci;
+        _handlers[(ushort)650] = ci;
     }
 
     private void DefinirVirtudePacote(Entity entity, int opcoes)
@@ -286,7 +286,7 @@ public partial class WorldScene : Node
                 }
             }
         }
-        if (!ira.TryGetValue(id, out var value) || !iej.TryGetValue(gid, out var value2))
+        if (!ira.TryGetValue(id, out var value) || !_entidades.TryGetValue(gid, out var value2))
         {
             return false;
         }
@@ -392,7 +392,7 @@ public partial class WorldScene : Node
     /// come in the state this branch drops; what comes and is not there raises.</summary>
     private void SincronizarVirtudes(Entity entity, int novo)
     {
-        if (iel == null || entity == null || !GodotObject.IsInstanceValid(entity))
+        if (_efeitos == null || entity == null || !GodotObject.IsInstanceValid(entity))
         {
             return;
         }
@@ -420,12 +420,12 @@ public partial class WorldScene : Node
             {
                 if (!AplicarVirtudeLocal(entity, item6, enabled: false))
                 {
-                    iel.RemoveTag(TagDeVirtude(item6, entity.Id));
+                    _efeitos.RemoveTag(TagDeVirtude(item6, entity.Id));
                 }
                 entity.VirtudeNaTela.Remove(item6);
                 if (item6 == "655" && !flag)
                 {
-                    iel.Spawn("656", new Effects.EffectContext
+                    _efeitos.Spawn("656", new Effects.EffectContext
                     {
                         Owner = entity,
                         Silent = true
@@ -450,8 +450,8 @@ public partial class WorldScene : Node
                     continue;
                 }
                 string text = TagDeVirtude(item9, entity.Id);
-                iel.RemoveTag(text);
-                iel.Spawn(item9, new Effects.EffectContext
+                _efeitos.RemoveTag(text);
+                _efeitos.Spawn(item9, new Effects.EffectContext
                 {
                     Owner = entity,
                     Persistent = true,
@@ -489,7 +489,7 @@ public partial class WorldScene : Node
             e.FuriaNoCorpo = enabled;
             if (!enabled && GodotObject.IsInstanceValid(e))
             {
-                e.ApplyStates(e == ien);
+                e.ApplyStates(e == _jogador);
             }
             IniciarTimerDeRastro();
             return true;
@@ -514,11 +514,11 @@ public partial class WorldScene : Node
 
     private void TickDeRastro()
     {
-        if (iek == null)
+        if (_mapa == null)
         {
             return;
         }
-        foreach (var (_, entity2) in iej)
+        foreach (var (_, entity2) in _entidades)
         {
             if (entity2 == null || !GodotObject.IsInstanceValid(entity2) || entity2.Sprite == null || entity2.IsDead)
             {
@@ -551,7 +551,7 @@ public partial class WorldScene : Node
         {
             if (!AplicarVirtudeLocal(entity, item, enabled: false))
             {
-                iel?.RemoveTag(TagDeVirtude(item, entity.Id));
+                _efeitos?.RemoveTag(TagDeVirtude(item, entity.Id));
             }
         }
         entity.VirtudeNaTela.Clear();
@@ -583,7 +583,7 @@ public partial class WorldScene : Node
         {
             e.EncolhidoPeloEswoo = encolher;
             float tamanho = ((!encolher) ? 1f : 0.6f);
-            iel?.Spawn((!encolher) ? "540" : "420", new Effects.EffectContext
+            _efeitos?.Spawn((!encolher) ? "540" : "420", new Effects.EffectContext
             {
                 Owner = e,
                 Silent = true

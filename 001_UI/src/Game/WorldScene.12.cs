@@ -23,7 +23,7 @@ public partial class WorldScene
     void OnMapLoad(Packet p) { idq = BitConverter.ToUInt16(p.Data, 2); idr = BitConverter.ToUInt16(p.Data, 4); }
     void OnGuildLeft(Packet p)
     {
-        if (idn.Length > 0) ieo.AddChat(Lang.F("Voce saiu do cla {0}.", idn), idt, ChatKind.Guild);
+        if (idn.Length > 0) _hud.AddChat(Lang.F("Voce saiu do cla {0}.", idn), idt, ChatKind.Guild);
         idn = "";
     }
     void OnGuildMsg(Packet p)
@@ -31,7 +31,7 @@ public partial class WorldScene
         if (p.Data.Length < 28) return;
         string who = Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(24));
         string msg = Enc.ToDisplay(new BinReader(p.Data, 28).FixedString(p.Data.Length - 28));
-        ieo.AddChat($"[{Lang.T("Cla")}] {who}: {msg}", idt, ChatKind.Guild);
+        _hud.AddChat($"[{Lang.T("Cla")}] {who}: {msg}", idt, ChatKind.Guild);
     }
     void OnEvolveResult(Packet p)
     {
@@ -45,7 +45,7 @@ public partial class WorldScene
             5 => "Evolucao falhou: o mascote precisa estar Leal.",
             _ => "Evolucao falhou."
         };
-        ieo.AddChat(Lang.T(text), r == 6 ? new Color(0.6f, 1f, 0.6f) : imj, ChatKind.System);
+        _hud.AddChat(Lang.T(text), r == 6 ? new Color(0.6f, 1f, 0.6f) : imj, ChatKind.System);
     }
     void OnOpenBook(Packet p)
     {
@@ -76,9 +76,9 @@ public partial class WorldScene
     void OnPetState(Packet p)
     {
         Pet.ParseState(p.Data);
-        if (p.Data[2] == 4 && iej.TryGetValue(BitConverter.ToUInt32(p.Data, 3), out Entity? petEnt)) petEnt.PlayAction(0, 900f);
+        if (p.Data[2] == 4 && _entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 3), out Entity? petEnt)) petEnt.PlayAction(0, 900f);
         // trocou de acessorio/figurino -> reveste o bicho (troca de roupa)
-        if (p.Data[2] == 3 && iej.TryGetValue(BitConverter.ToUInt32(p.Data, 3), out Entity? pet))
+        if (p.Data[2] == 3 && _entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 3), out Entity? pet))
         {
             pet.AcessorioDoMascote = BitConverter.ToInt32(p.Data, 7);
             Log.Info($"[mascote] acessorio {pet.AcessorioDoMascote} em {pet.Id} (tipo {pet.Kind}): animacao \"{ClientData.AnimacaoDoAcessorioDePet(pet.AcessorioDoMascote) ?? "(nao esta na tabela)"}\"");
@@ -95,7 +95,7 @@ public partial class WorldScene
     {
         int r = p.Data[2];
         int food = (int)BitConverter.ToUInt32(p.Data, 3);
-        ieo.AddChat(r == 1
+        _hud.AddChat(r == 1
             ? Lang.F("Voce alimentou o pet com {0}.", ItemDb.DisplayName(food, true))
             : Lang.F("Voce nao tem {0} para alimentar o pet.", ItemDb.DisplayName(food, true)),
             r == 1 ? idz : imj, ChatKind.System);
@@ -109,59 +109,59 @@ public partial class WorldScene
         {
             if (Inventory.Items.TryGetValue(idx, out InvItem? egg)) eggs.Add(egg.ItemId);
         }
-        if (eggs.Count == 0) { ieo.AddChat("Voce nao tem ovos de pet.", imj, ChatKind.System); return; }
+        if (eggs.Count == 0) { _hud.AddChat("Voce nao tem ovos de pet.", imj, ChatKind.System); return; }
         if (ConfirmDialog.AutoAnswer) { Pet.Hatch?.Invoke(indices[0]); return; }
-        ItemChoiceWindow.Ask(ieo, Lang.T("Chocar ovo"), Lang.T("Escolha o ovo do pet:"), eggs, EggLabel, i => HatchChosen(indices, i), null, null);
+        ItemChoiceWindow.Ask(_hud, Lang.T("Chocar ovo"), Lang.T("Escolha o ovo do pet:"), eggs, EggLabel, i => HatchChosen(indices, i), null, null);
     }
     void OnPetCapture(Packet p)
     {
         iea = true;
-        inz.Text = Lang.T("Clique no monstro para tentar capturar (botao direito cancela)");
-        inz.Visible = true;
+        skillLabel.Text = Lang.T("Clique no monstro para tentar capturar (botao direito cancela)");
+        skillLabel.Visible = true;
     }
     void OnPetCaptureResult(Packet p)
     {
         CapturaWindow.Resultado(p.Data[2] == 1);
-        ieo.AddChat(p.Data[2] == 1 ? "Captura bem-sucedida! Um ovo foi para o seu inventario." : "A captura falhou.",
+        _hud.AddChat(p.Data[2] == 1 ? "Captura bem-sucedida! Um ovo foi para o seu inventario." : "A captura falhou.",
             p.Data[2] == 1 ? idz : imj, ChatKind.System);
     }
     void OnPetEmotion(Packet p)
     {
         uint targetId = BitConverter.ToUInt32(p.Data, 2);
         int x = BitConverter.ToInt32(p.Data, 6);
-        if (x >= 0 && x < 100 && iej.TryGetValue(targetId, out Entity? e)) ShowEmotion(e, x);
+        if (x >= 0 && x < 100 && _entidades.TryGetValue(targetId, out Entity? e)) ShowEmotion(e, x);
     }
     void SendPickEgg(int index) { ieb = index; GameClient.Instance.Map?.Send(new PacketWriter(423, 4).U16(index)); }
     void OnHomunInfo(Packet p)
     {
         bool wasActive = Homun.Active;
         Homun.ParseInfo(p.Data);
-        if (Homun.Vaporized && wasActive) ieo.AddChat(Lang.F("{0} esta descansando.", Homun.Name), idz, ChatKind.System);
+        if (Homun.Vaporized && wasActive) _hud.AddChat(Lang.F("{0} esta descansando.", Homun.Name), idz, ChatKind.System);
     }
     void OnHomunFeedResult(Packet p)
     {
         int r = p.Data[2], food = (int)BitConverter.ToUInt32(p.Data, 3);
-        ieo.AddChat(r == 1 ? Lang.F("Voce alimentou {0} com {1}.", Homun.Name, ItemDb.DisplayName(food, true))
+        _hud.AddChat(r == 1 ? Lang.F("Voce alimentou {0} com {1}.", Homun.Name, ItemDb.DisplayName(food, true))
             : Lang.F("Voce nao tem {0} para alimentar o homunculo.", ItemDb.DisplayName(food, true)),
             r == 1 ? idz : imj, ChatKind.System);
     }
     void JoyCtrl(long device, bool on)
     {
         Log.Info($"[controle] {(on ? "conectado" : "desconectado")}: {Input.GetJoyName((int)device)} (#{device})");
-        if (on && IsInstanceValid(this) && ieo != null)
-            ieo.AddChat(Lang.F("Controle conectado: {0}. Para escolher os botoes: Esc > Configurar controle.", Input.GetJoyName((int)device)), new Color(0.6f, 0.9f, 1f), ChatKind.System);
+        if (on && IsInstanceValid(this) && _hud != null)
+            _hud.AddChat(Lang.F("Controle conectado: {0}. Para escolher os botoes: Esc > Configurar controle.", Input.GetJoyName((int)device)), new Color(0.6f, 0.9f, 1f), ChatKind.System);
     }
     int CloserTarget(Entity a, Entity b)
     {
-        float da = Mathf.Abs(a.CellX - ien.CellX) + Mathf.Abs(a.CellY - ien.CellY);
-        float db = Mathf.Abs(b.CellX - ien.CellX) + Mathf.Abs(b.CellY - ien.CellY);
+        float da = Mathf.Abs(a.CellX - _jogador.CellX) + Mathf.Abs(a.CellY - _jogador.CellY);
+        float db = Mathf.Abs(b.CellX - _jogador.CellX) + Mathf.Abs(b.CellY - _jogador.CellY);
         return da.CompareTo(db);
     }
     bool HideName(Entity e) => e.Id == igq;
     void OnRefineUi(Packet p)
     {
-        ieo.RefineWin.ServerOpen();
-        ieo.ShowInventory();
+        _hud.RefineWin.ServerOpen();
+        _hud.ShowInventory();
     }
     void OnRefineList(Packet p)
     {
@@ -177,24 +177,24 @@ public partial class WorldScene
                 Zeny = BitConverter.ToInt32(p.Data, o + 5)
             });
         }
-        ieo.RefineWin.SetMaterials(idx, info, mats);
+        _hud.RefineWin.SetMaterials(idx, info, mats);
     }
     void OnRefineResult(Packet p)
     {
         int r = BitConverter.ToUInt16(p.Data, 2), idx = BitConverter.ToUInt16(p.Data, 4), val = BitConverter.ToUInt16(p.Data, 6);
         if (Inventory.Items.TryGetValue(idx, out InvItem? it) && r != 1) { it.Refine = val; Inventory.Notify(); }
-        ieo.RefineWin.ShowResult(r, idx, val);
-        if (!ieo.RefineWin.Visible)
+        _hud.RefineWin.ShowResult(r, idx, val);
+        if (!_hud.RefineWin.Visible)
         {
             string s = r switch { 0 => Lang.F("Refino bem-sucedido! (+{0})", val), 2 => Lang.F("O refino falhou e o item caiu para +{0}.", val), _ => "O refino falhou." };
-            ieo.AddChat(s, r == 0 ? new Color(0.6f, 1f, 0.6f, 1f) : imj, ChatKind.System);
+            _hud.AddChat(s, r == 0 ? new Color(0.6f, 1f, 0.6f, 1f) : imj, ChatKind.System);
         }
     }
     void OnRefineBroadcast(Packet p)
     {
         string who = Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(24));
         int itemId = (int)BitConverter.ToUInt32(p.Data, 26), refine = (sbyte)p.Data[30], success = p.Data[31];
-        ieo.AddChat(Lang.F(success == 1 ? "{0} refinou {1} para +{2}!" : "{0} falhou ao refinar {1} para +{2}.",
+        _hud.AddChat(Lang.F(success == 1 ? "{0} refinou {1} para +{2}!" : "{0} falhou ao refinar {1} para +{2}.",
             who, ItemDb.DisplayName(itemId, true), refine), new Color(1f, 0.85f, 0.4f), ChatKind.Broadcast);
     }
     void OnInsertUi(Packet p)
@@ -207,20 +207,20 @@ public partial class WorldScene
             int idx = BitConverter.ToUInt16(p.Data, o);
             if (Inventory.Items.ContainsKey(idx)) opts.Add(idx);
         }
-        if (opts.Count == 0) { ieo.AddChat("Nenhum equipamento pode receber essa carta.", imj, ChatKind.System); return; }
-        ItemChoiceWindow.Ask(ieo, Lang.T("Encaixar carta"), Lang.F("Onde colocar {0}?", ItemDb.DisplayName(it.ItemId, true)),
+        if (opts.Count == 0) { _hud.AddChat("Nenhum equipamento pode receber essa carta.", imj, ChatKind.System); return; }
+        ItemChoiceWindow.Ask(_hud, Lang.T("Encaixar carta"), Lang.F("Onde colocar {0}?", ItemDb.DisplayName(it.ItemId, true)),
             opts, CardTargetLabel, i => { GameClient.Instance.Map?.Send(new PacketWriter(375, 4).U16(it.Index).U16(i)); }, InsertSupported, null);
     }
     internal static string SlotName(InvItem it) => (it.Refine > 0 ? $"+{it.Refine} " : "") + ItemDb.DisplayName(it.ItemId, true);
     void OnInsertResult(Packet p)
     {
         int eq = BitConverter.ToUInt16(p.Data, 2), card = BitConverter.ToUInt16(p.Data, 4);
-        if (p.Data[6] != 0) { ieo.AddChat("Nao foi possivel encaixar a carta.", imj, ChatKind.System); return; }
+        if (p.Data[6] != 0) { _hud.AddChat("Nao foi possivel encaixar a carta.", imj, ChatKind.System); return; }
         if (Inventory.Items.TryGetValue(card, out InvItem? cardIt) && Inventory.Items.TryGetValue(eq, out InvItem? eqIt))
         {
             for (int s = 0; s < 4; s++) if (eqIt.Cards[s] == 0) { eqIt.Cards[s] = cardIt.ItemId; break; }
             Inventory.SetAmount(card, cardIt.Amount - 1);
-            ieo.AddChat(Lang.F("{0} encaixada em {1}!", ItemDb.DisplayName(cardIt.ItemId, true), ItemDb.DisplayName(eqIt.ItemId, true)), new Color(0.6f, 1f, 0.6f), ChatKind.System);
+            _hud.AddChat(Lang.F("{0} encaixada em {1}!", ItemDb.DisplayName(cardIt.ItemId, true), ItemDb.DisplayName(eqIt.ItemId, true)), new Color(0.6f, 1f, 0.6f), ChatKind.System);
             Inventory.Notify();
         }
     }
@@ -228,30 +228,30 @@ public partial class WorldScene
 
     Vector3? PlayerGlobalPosition()
     {
-        if (ien == null || iek == null || !GodotObject.IsInstanceValid(ien)) return null;
-        return iek.RoToGlobal(ien.Position);
+        if (_jogador == null || _mapa == null || !GodotObject.IsInstanceValid(_jogador)) return null;
+        return _mapa.RoToGlobal(_jogador.Position);
     }
-    float CameraDistance() => iem.Distance;
+    float CameraDistance() => _camera.Distance;
     Vector3? CellToGlobal(float x, float y)
     {
-        if (iek == null) return null;
-        x = Mathf.Clamp(x, 1, iek.Gat.Width - 2);
-        y = Mathf.Clamp(y, 1, iek.Gat.Height - 2);
-        return iek.RoToGlobal(iek.RoPosition(x, y));
+        if (_mapa == null) return null;
+        x = Mathf.Clamp(x, 1, _mapa.Gat.Width - 2);
+        y = Mathf.Clamp(y, 1, _mapa.Gat.Height - 2);
+        return _mapa.RoToGlobal(_mapa.RoPosition(x, y));
     }
-    Vector2 PlayerCell() => ien != null ? new Vector2(ien.CellX, ien.CellY) : Vector2.Zero;
+    Vector2 PlayerCell() => _jogador != null ? new Vector2(_jogador.CellX, _jogador.CellY) : Vector2.Zero;
     float? PlayerWaterHeight()
     {
-        if (ien == null || !ier) return null;
-        return ien.GlobalPosition.Y;
+        if (_jogador == null || !_mapaPronto) return null;
+        return _jogador.GlobalPosition.Y;
     }
-    float WaterWetness() => iex.Wetness;
+    float WaterWetness() => _clima.Wetness;
     void ResnapPosition()
     {
-        if (ier && ien != null) SetAgua(null);
+        if (_mapaPronto && _jogador != null) SetAgua(null);
     }
     bool FreeCameraHeld() => inw != 0 || (Rapida2 && Input.IsKeyPressed(Key.Ctrl));
-    void SetWeather(WeatherKind k) => ieo.SetWeather(k);
+    void SetWeather(WeatherKind k) => _hud.SetWeather(k);
 
     void BeginExitProbe()
     {
@@ -273,7 +273,7 @@ public partial class WorldScene
         }
         string msg = Lang.T("Voce nao pode sair agora: espere 10 segundos depois de lutar.");
         Say(msg);
-        ieo.Toast(msg, new Color(1, 0.45f, 0.4f), "!");
+        _hud.Toast(msg, new Color(1, 0.45f, 0.4f), "!");
     }
     void QuitNow() => GetTree().Quit(0);
     void OnMapReject(Packet p) => Voltar($"Entrada no mapa recusada (codigo {p.Data[2]})");
@@ -286,12 +286,12 @@ public partial class WorldScene
         string s = Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(p.Data.Length - 4));
         if (s.StartsWith("[PK]")) s = Embaralhar(s);
         if (MercadoWindow.Mensagem(s) || Friends.MensagemClasse(s) || PasseWindow.Mensagem(s) || CashTopWindow.Mensagem(s) || AlbumPeixesWindow.Mensagem(s) || CharSelectScreen.MensagemPontos(s) || CoresLivres.Mensagem(s)) return;
-        ieo.AddGameChat(s, new Color(0.6f, 1f, 0.6f), ChatKind.Self, s.Contains(" : ") ? Translator.Source.Talk : Translator.Source.Chat);
+        _hud.AddGameChat(s, new Color(0.6f, 1f, 0.6f), ChatKind.Self, s.Contains(" : ") ? Translator.Source.Talk : Translator.Source.Chat);
         ChatRooms.Fala(s);
-        if (s.Contains(" : ")) ien?.Falar(TransbordarChat(s));
+        if (s.Contains(" : ")) _jogador?.Falar(TransbordarChat(s));
     }
-    void OnBroadcast(Packet p) => ieo.AddGameChat(Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(p.Data.Length - 4)), new Color(1f, 1f, 0.4f), ChatKind.Broadcast, Translator.Source.Server);
-    void OnBroadcast2(Packet p) => ieo.AddGameChat(Enc.ToDisplay(new BinReader(p.Data, 16).FixedString(p.Data.Length - 16)), new Color(1f, 1f, 0.4f), ChatKind.Broadcast, Translator.Source.Server);
+    void OnBroadcast(Packet p) => _hud.AddGameChat(Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(p.Data.Length - 4)), new Color(1f, 1f, 0.4f), ChatKind.Broadcast, Translator.Source.Server);
+    void OnBroadcast2(Packet p) => _hud.AddGameChat(Enc.ToDisplay(new BinReader(p.Data, 16).FixedString(p.Data.Length - 16)), new Color(1f, 1f, 0.4f), ChatKind.Broadcast, Translator.Source.Server);
     void OnWhisperResult(Packet p)
     {
         string? s = p.Data[2] switch {
@@ -301,14 +301,14 @@ public partial class WorldScene
             3 => "Esse jogador esta ignorando todas as mensagens.",
             _ => "Nao foi possivel enviar a mensagem."
         };
-        if (s != null) ieo.AddChat(s, new Color(1f, 0.5f, 0.5f), ChatKind.Whisper);
+        if (s != null) _hud.AddChat(s, new Color(1f, 0.5f, 0.5f), ChatKind.Whisper);
     }
     void OnNameReply(Packet p) => ShowName(BitConverter.ToUInt32(p.Data, 2), new BinReader(p.Data, 6).FixedString(24));
     void OnInfoRespond(Packet p)
     {
         uint id = BitConverter.ToUInt32(p.Data, 2);
         ShowName(id, new BinReader(p.Data, 6).FixedString(24));
-        if (iej.TryGetValue(id, out Entity? e))
+        if (_entidades.TryGetValue(id, out Entity? e))
         {
             e.PartyName = Enc.ToDisplay(new BinReader(p.Data, 30).FixedString(24));
             e.GuildName = Enc.ToDisplay(new BinReader(p.Data, 54).FixedString(24));
@@ -334,12 +334,12 @@ public partial class WorldScene
     }
     void OnProfile(Packet p) => ShowName(BitConverter.ToUInt32(p.Data, 2), new BinReader(p.Data, 10).FixedString(24));
     void OnRequestName(Packet p) => ShowName(BitConverter.ToUInt32(p.Data, 2), new BinReader(p.Data, 6).FixedString(24));
-    void OnNpcContinue(Packet p) => iep.Say(BitConverter.ToUInt32(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(p.Data.Length - 8)));
-    void OnNpcNext(Packet p) => iep.WaitNext(BitConverter.ToUInt32(p.Data, 2));
-    void OnNpcClose(Packet p) => iep.WaitClose(BitConverter.ToUInt32(p.Data, 2));
-    void OnNpcMenu(Packet p) => iep.Menu(BitConverter.ToUInt32(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(p.Data.Length - 8)));
-    void OnNpcNum(Packet p) => iep.InputNumber(BitConverter.ToUInt32(p.Data, 2));
-    void OnNpcText(Packet p) => iep.InputText(BitConverter.ToUInt32(p.Data, 2));
+    void OnNpcContinue(Packet p) => _dialogoNpc.Say(BitConverter.ToUInt32(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(p.Data.Length - 8)));
+    void OnNpcNext(Packet p) => _dialogoNpc.WaitNext(BitConverter.ToUInt32(p.Data, 2));
+    void OnNpcClose(Packet p) => _dialogoNpc.WaitClose(BitConverter.ToUInt32(p.Data, 2));
+    void OnNpcMenu(Packet p) => _dialogoNpc.Menu(BitConverter.ToUInt32(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(p.Data.Length - 8)));
+    void OnNpcNum(Packet p) => _dialogoNpc.InputNumber(BitConverter.ToUInt32(p.Data, 2));
+    void OnNpcText(Packet p) => _dialogoNpc.InputText(BitConverter.ToUInt32(p.Data, 2));
     void OnVanish(Packet p) => Vanish(BitConverter.ToUInt16(p.Data, 2), BitConverter.ToInt32(p.Data, 4));
     void OnVanish2(Packet p) => Vanish(BitConverter.ToUInt16(p.Data, 2), BitConverter.ToInt32(p.Data, 4));
 }

@@ -6,7 +6,7 @@ using EvneVik.Core;
 using EvneVik.Data;
 using EvneVik.Effects;
 using EvneVik.Net;
-using EvneVik.Rendering;
+using EvneVik.Render;
 using EvneVik.UI;
 namespace EvneVik.Game;
 /// <summary>Map view: parses the server's map/world packets and drives an Entity per visible unit.</summary>
@@ -32,8 +32,8 @@ public partial class WorldScene : Node
             text = text[4..];
             cor = new Color(1f, 0.75f, 0.3f);
         }
-        ieo.Anuncio(text, cor); // gritos na barra em cima + no chat da aba Geral
-        ieo.AddGameChat(text, cor, ChatKind.Broadcast, Translator.Source.Server);
+        _hud.Anuncio(text, cor); // gritos na barra em cima + no chat da aba Geral
+        _hud.AddGameChat(text, cor, ChatKind.Broadcast, Translator.Source.Server);
     }
     private void CpMsg(Packet p)
     {
@@ -42,23 +42,23 @@ public partial class WorldScene : Node
         if (color.Luminance < 0.25f) color = color.Lerp(Colors.White, 0.5f);
         string text = Enc.ToDisplay(new BinReader(p.Data, 16).FixedString(p.Data.Length - 16));
         if (TwitchAviso.Mensagem(text) || CoresLivres.Mensagem(text)) return;
-        ieo.Anuncio(text, color);                      // gritos na barra em cima...
-        ieo.AddGameChat(text, color, ChatKind.Broadcast, Translator.Source.Server); // ...e no chat da aba "Geral"
+        _hud.Anuncio(text, color);                      // gritos na barra em cima...
+        _hud.AddGameChat(text, color, ChatKind.Broadcast, Translator.Source.Server); // ...e no chat da aba "Geral"
     }
     private void CpEmoticon(Packet p)
     {
-        if (iej.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) Emote(e, BitConverter.ToInt16(p.Data, 8));
+        if (_entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) Emote(e, BitConverter.ToInt16(p.Data, 8));
     }
-    private void CpEmotionCant(Packet p) => ieo.AddChat("Voce nao pode usar esse emote agora.", imj, ChatKind.System);
+    private void CpEmotionCant(Packet p) => _hud.AddChat("Voce nao pode usar esse emote agora.", imj, ChatKind.System);
     private void CpQuestAdd(Packet p)
     {
         var q = Quests.ParseAddV4(p.Data);
-        ieo.AddChat(Lang.F("Nova missao: {0}", Quests.Title(q.Id)), new(1f, 0.85f, 0.45f), ChatKind.System);
-        ieo.Toast(Lang.F("Nova missao: {0}", Quests.Title(q.Id)), new(1f, 0.75f, 0.3f), "!");
+        _hud.AddChat(Lang.F("Nova missao: {0}", Quests.Title(q.Id)), new(1f, 0.85f, 0.45f), ChatKind.System);
+        _hud.Toast(Lang.F("Nova missao: {0}", Quests.Title(q.Id)), new(1f, 0.75f, 0.3f), "!");
     }
-    private void CpNextSay(Packet p) => iep.Say(BitConverter.ToUInt32(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 9).FixedString(p.Data.Length - 9)));
-    private void CpNextShow(Packet p) => iep.WaitNext(BitConverter.ToUInt32(p.Data, 2));
-    private void CpNextClear(Packet p) => iep.ClearText(BitConverter.ToUInt32(p.Data, 2));
+    private void CpNextSay(Packet p) => _dialogoNpc.Say(BitConverter.ToUInt32(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 9).FixedString(p.Data.Length - 9)));
+    private void CpNextShow(Packet p) => _dialogoNpc.WaitNext(BitConverter.ToUInt32(p.Data, 2));
+    private void CpNextClear(Packet p) => _dialogoNpc.ClearText(BitConverter.ToUInt32(p.Data, 2));
     private void CpGlobalMsg(Packet p)
     {
         uint id = BitConverter.ToUInt32(p.Data, 4);
@@ -69,21 +69,21 @@ public partial class WorldScene : Node
             || CoresLivres.Mensagem(text)) return;
         if (id == 0 && text.StartsWith("[Trade]"))
         {
-            ieo.AddChat(Lang.T("[Comercio]") + text[7..], color, ChatKind.Trade);
+            _hud.AddChat(Lang.T("[Comercio]") + text[7..], color, ChatKind.Trade);
             return;
         }
         if (id == 0 && text.StartsWith("[Global]"))
         {
-            ieo.AddChat("[Mundial]" + text[8..], color, ChatKind.World);
+            _hud.AddChat("[Mundial]" + text[8..], color, ChatKind.World);
             return;
         }
-        ieo.AddGameChat(text, color, ChatKind.General, Translator.Source.Npc);
-        if (iej.TryGetValue(id, out var e)) e.Falar(ChatToCodes(text));
+        _hud.AddGameChat(text, color, ChatKind.General, Translator.Source.Npc);
+        if (_entidades.TryGetValue(id, out var e)) e.Falar(ChatToCodes(text));
     }
 
     private void CpJob(Packet p) // units change job class
     {
-        if (!iej.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) return;
+        if (!_entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) return;
         e.Job = (int)BitConverter.ToUInt32(p.Data, 7);
         e.RefreshLook();
     }
@@ -92,18 +92,18 @@ public partial class WorldScene : Node
     {
         uint cast = BitConverter.ToUInt32(p.Data, 6);
         int seq = ++ijm;
-        ien?.StartCast(cast);
-        GetTree().CreateTimer(Math.Max(0.05, cast)).Timeout += () => { if (seq == ijm) ien?.StopCast(); };
+        _jogador?.StartCast(cast);
+        GetTree().CreateTimer(Math.Max(0.05, cast)).Timeout += () => { if (seq == ijm) _jogador?.StopCast(); };
     }
 
     private void CpUseSkillCancel(Packet p)
     {
         ijm++;
-        ien?.StopCast();
+        _jogador?.StopCast();
     }
     private void CpCastingSkill(Packet p)
     {
-        if (iej.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e))
+        if (_entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e))
             e.StartCast(BitConverter.ToUInt32(p.Data, 10));
     }
     private void CpWarpList(Packet p) // "/menu": skill warps show their destinations
@@ -117,48 +117,48 @@ public partial class WorldScene : Node
         }
         var labels = new List<string>();
         foreach (var name in names) labels.Add(name.Equals("Random", StringComparison.OrdinalIgnoreCase) ? Lang.T("Lugar aleatorio") : MapNames.Display(name));
-        iep.Choose(SkillDb.Name(skill) ?? Lang.T("Destino"), labels, i => GameClient.Instance.Map?.Send(new WarpMenuPacket(skill, (ushort)i)), () => GameClient.Instance.Map?.Send(new WarpMenuPacket(skill, 255)));
+        _dialogoNpc.Choose(SkillDb.Name(skill) ?? Lang.T("Destino"), labels, i => GameClient.Instance.Map?.Send(new WarpMenuPacket(skill, (ushort)i)), () => GameClient.Instance.Map?.Send(new WarpMenuPacket(skill, 255)));
     }
     private void CpUseSkillGnd(Packet p)
     {
         int skill = BitConverter.ToUInt16(p.Data, 2);
         int level = BitConverter.ToUInt16(p.Data, 8);
         SkillTarget targetType = (SkillTarget)(int)BitConverter.ToUInt32(p.Data, 4);
-        if (ien == null) return;
+        if (_jogador == null) return;
         // Self-only skills are cast right away at yourself; the others wait for a clicked target or cell.
         bool needsGround = targetType.HasFlag(SkillTarget.Ground) || targetType.HasFlag(SkillTarget.Trap);
         if (targetType.HasFlag(SkillTarget.Self) && !targetType.HasFlag(SkillTarget.Attack) && !targetType.HasFlag(SkillTarget.Support) && !targetType.HasFlag(SkillTarget.Ground))
-            UseSkill(skill, level, ien.Id);
+            UseSkill(skill, level, _jogador.Id);
         else
         {
             inw = skill;
             inx = level;
             iny = targetType;
-            inz.Text = Lang.F("{0} Nv.{1} - escolha {2} (botao direito cancela)", SkillDb.Name(skill), level, Lang.T(needsGround ? "o local" : "o alvo"));
-            inz.Visible = true;
+            skillLabel.Text = Lang.F("{0} Nv.{1} - escolha {2} (botao direito cancela)", SkillDb.Name(skill), level, Lang.T(needsGround ? "o local" : "o alvo"));
+            skillLabel.Visible = true;
         }
     }
     private void CpMvp(Packet p)
     {
-        ieo.AddChat(Lang.F("Voce recebeu o premio de MVP: {0}", ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, 2), true)), new Color(1f, 0.85f, 0.35f), ChatKind.System);
+        _hud.AddChat(Lang.F("Voce recebeu o premio de MVP: {0}", ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, 2), true)), new Color(1f, 0.85f, 0.35f), ChatKind.System);
     }
     private void CpMvpExp(Packet p)
     {
-        ieo.AddChat(Lang.F("Parabens! Voce foi o MVP e ganhou {0} de experiencia.", BitConverter.ToUInt32(p.Data, 2).ToString("N0")), new Color(1f, 0.85f, 0.35f), ChatKind.System);
+        _hud.AddChat(Lang.F("Parabens! Voce foi o MVP e ganhou {0} de experiencia.", BitConverter.ToUInt32(p.Data, 2).ToString("N0")), new Color(1f, 0.85f, 0.35f), ChatKind.System);
     }
     private void CpMvpEffect(Packet p) // the monster just killed was the MVP: a golden burst over it
     {
-        if (!iej.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) return;
+        if (!_entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) return;
         string? eff = EffectDb.Const("EF_MVP");
-        if (eff != null) iel?.Spawn(eff, new EffectContext { Owner = e });
+        if (eff != null) _efeitos?.Spawn(eff, new EffectContext { Owner = e });
         Ann(e, "MVP !!", new Color(1f, 0.9f, 0.3f), 16, -110f, 2f, 14f);
     }
     private void CpInstanceCreated(Packet p) // reservation of an instance dungeon (created or queued)
     {
-        ieo.AddChat(Lang.F("Instancia reservada: {0} (posicao {1} na fila)", InstanciasWindow.NomeEmPortugues(Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(61))), BitConverter.ToUInt16(p.Data, 63)), new Color(0.75f, 0.9f, 1f), ChatKind.System);
+        _hud.AddChat(Lang.F("Instancia reservada: {0} (posicao {1} na fila)", InstanciasWindow.NomeEmPortugues(Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(61))), BitConverter.ToUInt16(p.Data, 63)), new Color(0.75f, 0.9f, 1f), ChatKind.System);
     }
-    private void CpInstanceQueue(Packet p) => ieo.AddChat(Lang.F("Instancia: posicao {0} na fila", BitConverter.ToUInt16(p.Data, 2)), new Color(0.75f, 0.9f, 1f), ChatKind.System);
-    private void CpInstanceReady(Packet p) => ieo.AddChat(Lang.F("Instancia pronta: {0}", Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(61))), new Color(0.75f, 0.9f, 1f), ChatKind.System);
+    private void CpInstanceQueue(Packet p) => _hud.AddChat(Lang.F("Instancia: posicao {0} na fila", BitConverter.ToUInt16(p.Data, 2)), new Color(0.75f, 0.9f, 1f), ChatKind.System);
+    private void CpInstanceReady(Packet p) => _hud.AddChat(Lang.F("Instancia pronta: {0}", Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(61))), new Color(0.75f, 0.9f, 1f), ChatKind.System);
     private void CpInstanceStateChange(Packet p)
     {
         string? msg = BitConverter.ToUInt32(p.Data, 2) switch
@@ -170,7 +170,7 @@ public partial class WorldScene : Node
             4 => "Nao foi possivel criar a instancia.",
             _ => "O estado da instancia mudou.",
         };
-        if (msg != null) ieo.AddChat(Lang.T(msg), new Color(0.75f, 0.9f, 1f), ChatKind.System);
+        if (msg != null) _hud.AddChat(Lang.T(msg), new Color(0.75f, 0.9f, 1f), ChatKind.System);
     }
     private void CpGuildLeave(Packet p) // someone left the guild
     {
@@ -178,13 +178,13 @@ public partial class WorldScene : Node
         string message = Enc.ToDisplay(new BinReader(p.Data, 26).FixedString(40));
         if (MyName(who))
         {
-            ieo.AddChat("Voce saiu da guilda.", ihw, ChatKind.Guild);
+            _hud.AddChat("Voce saiu da guilda.", ihw, ChatKind.Guild);
             Guild.Clear();
         }
         else
         {
             ForgetMember(who);
-            ieo.AddChat(Lang.F("[Guilda] {0} saiu da guilda. {1}", who, message).Trim(), ihw, ChatKind.Guild);
+            _hud.AddChat(Lang.F("[Guilda] {0} saiu da guilda. {1}", who, message).Trim(), ihw, ChatKind.Guild);
             Guild.RequestInfo?.Invoke();
         }
     }
@@ -194,26 +194,26 @@ public partial class WorldScene : Node
         string reason = Enc.ToDisplay(new BinReader(p.Data, 26).FixedString(40));
         if (MyName(who))
         {
-            ieo.AddChat(Lang.F("Voce foi expulso da guilda. Motivo: {0}", reason), imj, ChatKind.Guild);
+            _hud.AddChat(Lang.F("Voce foi expulso da guilda. Motivo: {0}", reason), imj, ChatKind.Guild);
             Guild.Clear();
         }
         else
         {
             ForgetMember(who);
-            ieo.AddChat(Lang.F("[Guilda] {0} foi expulso. Motivo: {1}", who, reason), ihw, ChatKind.Guild);
+            _hud.AddChat(Lang.F("[Guilda] {0} foi expulso. Motivo: {1}", who, reason), ihw, ChatKind.Guild);
             Guild.RequestInfo?.Invoke();
         }
     }
     private void CpGuildBreakResult(Packet p) // the guild was disbanded (ok) or the attempt failed
     {
         bool ok = BitConverter.ToInt32(p.Data, 2) == 0;
-        ieo.AddChat(ok ? "A guilda foi desfeita." : "Nao foi possivel desfazer a guilda (ainda ha membros?).", ok ? ihw : imj, ChatKind.Guild);
+        _hud.AddChat(ok ? "A guilda foi desfeita." : "Nao foi possivel desfazer a guilda (ainda ha membros?).", ok ? ihw : imj, ChatKind.Guild);
         if (ok) Guild.Clear();
     }
-    private void CpGuildAllyResult(Packet p) => ieo.AddChat(p.Data[2] switch { 0 => "Essa guilda ja e sua aliada.", 1 => "A proposta de alianca foi recusada.", 2 => "Alianca firmada!", 3 => "A outra guilda ja tem aliancas demais.", 4 => "Sua guilda ja tem aliancas demais.", _ => "Nao foi possivel firmar a alianca." }, p.Data[2] == 2 ? ihw : imj, ChatKind.Guild);
-    private void CpGuildHostileResult(Packet p) => ieo.AddChat(p.Data[2] switch { 0 => "Guilda declarada inimiga.", 1 => "A lista de guildas inimigas esta cheia.", 2 => "Essa guilda ja e sua inimiga.", _ => "Nao foi possivel declarar inimizade." }, p.Data[2] == 0 ? ihw : imj, ChatKind.Guild);
-    private void CpGuildRelationBreak(Packet p) => ieo.AddChat(BitConverter.ToInt32(p.Data, 6) == 0 ? "Uma alianca da guilda foi desfeita." : "Uma inimizade da guilda foi desfeita.", ihw, ChatKind.Guild);
-    private void CpGuildRelationAdd(Packet p) => ieo.AddChat(Lang.F(BitConverter.ToInt32(p.Data, 2) == 0 ? "Nova guilda aliada: {0}" : "Nova guilda inimiga: {0}", Enc.ToDisplay(new BinReader(p.Data, 10).FixedString(24))), ihw, ChatKind.Guild);
+    private void CpGuildAllyResult(Packet p) => _hud.AddChat(p.Data[2] switch { 0 => "Essa guilda ja e sua aliada.", 1 => "A proposta de alianca foi recusada.", 2 => "Alianca firmada!", 3 => "A outra guilda ja tem aliancas demais.", 4 => "Sua guilda ja tem aliancas demais.", _ => "Nao foi possivel firmar a alianca." }, p.Data[2] == 2 ? ihw : imj, ChatKind.Guild);
+    private void CpGuildHostileResult(Packet p) => _hud.AddChat(p.Data[2] switch { 0 => "Guilda declarada inimiga.", 1 => "A lista de guildas inimigas esta cheia.", 2 => "Essa guilda ja e sua inimiga.", _ => "Nao foi possivel declarar inimizade." }, p.Data[2] == 0 ? ihw : imj, ChatKind.Guild);
+    private void CpGuildRelationBreak(Packet p) => _hud.AddChat(BitConverter.ToInt32(p.Data, 6) == 0 ? "Uma alianca da guilda foi desfeita." : "Uma inimizade da guilda foi desfeita.", ihw, ChatKind.Guild);
+    private void CpGuildRelationAdd(Packet p) => _hud.AddChat(Lang.F(BitConverter.ToInt32(p.Data, 2) == 0 ? "Nova guilda aliada: {0}" : "Nova guilda inimiga: {0}", Enc.ToDisplay(new BinReader(p.Data, 10).FixedString(24))), ihw, ChatKind.Guild);
     private void CpMercInfo(Packet p) // mercenary stats
     {
         bool first = Mercenario.Gid != BitConverter.ToUInt32(p.Data, 2);
@@ -239,7 +239,7 @@ public partial class WorldScene : Node
         Mercenario.Abates = BitConverter.ToInt32(p.Data, 74);
         Mercenario.Avisar();
         if (iof) Log.Info($"[testskill] mercenario {Mercenario.Nome} nv {Mercenario.Nivel}, HP {Mercenario.Hp}/{Mercenario.MaxHp}, atk {Mercenario.Atk}, contrato {(int)(Mercenario.FimDoContrato - Godot.Time.GetTicksMsec() / 1000.0)} s");
-        if (first) ieo.AddChat(Lang.F("Mercenario contratado: {0} (nivel {1}). Ctrl+R abre a ficha; Alt + botao direito manda atacar ou andar.", Mercenario.Nome, Mercenario.Nivel), ija, ChatKind.System);
+        if (first) _hud.AddChat(Lang.F("Mercenario contratado: {0} (nivel {1}). Ctrl+R abre a ficha; Alt + botao direito manda atacar ou andar.", Mercenario.Nome, Mercenario.Nivel), ija, ChatKind.System);
     }
 
     private void CpCompraItemlist(Packet p) // montar a tela da loja de compra
@@ -247,10 +247,9 @@ public partial class WorldScene : Node
         int itens = p.Data[2];
         Log.Info($"[compra] montar loja: {itens} itens");
         var janela = new MinhaCompraWindow();
-        ieo.GetNode<Control>("HudRoot").AddChild(janela);
-        janela.Montar(itens, ieo.Zeny,
-            (decara, valor, _) => GameClient.Instance.Map?.Send(new BuyingStoreRes(decara, checked((uint)valor))),
-            () => GameClient.Instance.Map?.Send(new BuyingStoreClose()));
+        _hud.GetNode<Control>("HudRoot").AddChild(janela);
+        janela.Montar(itens, _hud.Zeny,
+            OpenBuyingStore, SendEmptyBuyingStore);
         if (TestCompra > 0) GetTree().CreateTimer(1d).Timeout += janela.Testar;
     }
     private void CpCompraFail(Packet p) // a loja de compra nao pode abrir
@@ -263,25 +262,25 @@ public partial class WorldScene : Node
             8 => Lang.T("Sem informacao de compra para esse item."),
             _ => Lang.T("Nao foi possivel abrir a loja de compra. Confira se o item pode ser comprado em loja, se voce tem ao menos um dele e se o lugar permite."),
         };
-        ieo.AddChat(aviso, imj, ChatKind.System);
+        _hud.AddChat(aviso, imj, ChatKind.System);
     }
     private void CpCompraRes(Packet p) // nosso pedido de compra foi montado
     {
         ijq = true;
         int itens = (p.Data.Length - 12) / 11;
         Log.Info($"[compra] loja aberta: {itens} itens, limite {BitConverter.ToUInt32(p.Data, 8)} z");
-        ieo.AddChat(Lang.F("Sua loja de compra abriu: {0} itens, limite de {1} z. Digite /fecharcompra para fechar.", itens, BitConverter.ToUInt32(p.Data, 8).ToString("N0")), ija, ChatKind.System);
+        _hud.AddChat(Lang.F("Sua loja de compra abriu: {0} itens, limite de {1} z. Digite /fecharcompra para fechar.", itens, BitConverter.ToUInt32(p.Data, 8).ToString("N0")), ija, ChatKind.System);
         for (int pos = 12; pos + 11 <= p.Data.Length; pos += 11)
-            ieo.AddChat(Lang.F("  compro {0} x{1} por {2} z cada", ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, pos + 7), true), BitConverter.ToUInt16(p.Data, pos + 4), BitConverter.ToUInt32(p.Data, pos).ToString("N0")), ija, ChatKind.System);
+            _hud.AddChat(Lang.F("  compro {0} x{1} por {2} z cada", ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, pos + 7), true), BitConverter.ToUInt16(p.Data, pos + 4), BitConverter.ToUInt32(p.Data, pos).ToString("N0")), ija, ChatKind.System);
     }
     private void CpCompraNotifica(Packet p) // compramos um item; zeny e limite restantes chegam no proprio aviso
     {
-        ieo.AddChat(Lang.F("Sua loja comprou {0} x{1} por {2} z (limite restante: {3} z).", ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, 2), true), BitConverter.ToUInt16(p.Data, 6), BitConverter.ToUInt32(p.Data, 8).ToString("N0"), BitConverter.ToUInt32(p.Data, 12).ToString("N0")), new Color(0.6f, 1f, 0.6f), ChatKind.System);
+        _hud.AddChat(Lang.F("Sua loja comprou {0} x{1} por {2} z (limite restante: {3} z).", ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, 2), true), BitConverter.ToUInt16(p.Data, 6), BitConverter.ToUInt32(p.Data, 8).ToString("N0"), BitConverter.ToUInt32(p.Data, 12).ToString("N0")), new Color(0.6f, 1f, 0.6f), ChatKind.System);
     }
     private void CpCompraClose(Packet p) // limite de zeny gasto ou tudo comprado
     {
         ijq = false;
-        ieo.AddChat(BitConverter.ToInt16(p.Data, 2) == 3 ? "Sua loja de compra fechou: o limite de zeny foi gasto." : "Sua loja de compra fechou: tudo o que voce queria foi comprado.", ija, ChatKind.System);
+        _hud.AddChat(BitConverter.ToInt16(p.Data, 2) == 3 ? "Sua loja de compra fechou: o limite de zeny foi gasto." : "Sua loja de compra fechou: tudo o que voce queria foi comprado.", ija, ChatKind.System);
     }
     private void RunPendingAction()
     {
@@ -291,7 +290,7 @@ public partial class WorldScene : Node
     }
     private void CpRouletteOpen(Packet p) // roulette window
     {
-        if (p.Data[2] != 0) { ieo.AddChat("A roleta nao esta disponivel agora.", imj, ChatKind.System); return; }
+        if (p.Data[2] != 0) { _hud.AddChat("A roleta nao esta disponivel agora.", imj, ChatKind.System); return; }
         var roleta = GetRoleta();
         roleta.Estagio = p.Data[7];
         roleta.Moedas(BitConverter.ToInt32(p.Data, 13), BitConverter.ToInt32(p.Data, 17), BitConverter.ToInt32(p.Data, 21));

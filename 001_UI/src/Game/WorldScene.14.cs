@@ -22,19 +22,19 @@ public partial class WorldScene : Node
             _ => "Nao ha premio para receber agora.",
         };
 
-        if (ijr != null && GodotObject.IsInstanceValid(ijr))
+        if (roleta != null && GodotObject.IsInstanceValid(roleta))
         {
             if (p.Data[2] == 0)
             {
-                ijr.Recebido();
+                roleta.Recebido();
             }
             else
             {
-                ijr.Sorteado(Lang.T(msg), true);
+                roleta.Sorteado(Lang.T(msg), true);
             }
         }
 
-        ieo.AddChat(msg, p.Data[2] == 0 ? new Color(0.6f, 1f, 0.6f) : imj, ChatKind.System);
+        _hud.AddChat(msg, p.Data[2] == 0 ? new Color(0.6f, 1f, 0.6f) : imj, ChatKind.System);
 
         if (TestRoleta)
         {
@@ -45,19 +45,19 @@ public partial class WorldScene : Node
 
     private void RoletaTesteAndar()
     {
-        ijr?.Close();
-        Log.Info($"[roleta] teste: andando de ({ien.CellX},{ien.CellY})");
-        GameClient.Instance.Map?.Send(new PacketWriter(863, 5).Pos((int)ien.CellX - 4, (int)ien.CellY, 0), false);
+        roleta?.Close();
+        Log.Info($"[roleta] teste: andando de ({_jogador.CellX},{_jogador.CellY})");
+        GameClient.Instance.Map?.Send(new PacketWriter(863, 5).Pos((int)_jogador.CellX - 4, (int)_jogador.CellY, 0), false);
     }
 
     private void RoletaTesteChegou()
     {
-        Log.Info($"[roleta] teste: agora em ({ien.CellX},{ien.CellY})");
+        Log.Info($"[roleta] teste: agora em ({_jogador.CellX},{_jogador.CellY})");
     }
 
     private void RoletaTesteAntes()
     {
-        Log.Info($"[roleta] teste: antes, agora em ({ien.CellX},{ien.CellY})");
+        Log.Info($"[roleta] teste: antes, agora em ({_jogador.CellX},{_jogador.CellY})");
         ar();
     }
 
@@ -91,9 +91,9 @@ public partial class WorldScene : Node
 
         Entity? dono = null;
 
-        foreach (Entity ent in iej.Values)
+        foreach (Entity ent in _entidades.Values)
         {
-            if (ent.Kind == ObjectType.Player && ent.Name == nome)
+            if (ent.Kind == EntityKind.Player && ent.Name == nome)
             {
                 dono = ent;
                 break;
@@ -104,14 +104,14 @@ public partial class WorldScene : Node
             ? (dono.LookJob, dono.Sex, dono.Hair, dono.HairColor, dono.ClothesColor, dono.HeadTop, dono.HeadMid, dono.HeadBottom, dono.Weapon, dono.Shield, dono.Robe)
             : (BitConverter.ToInt16(p.Data, 28), p.Data[46], BitConverter.ToInt16(p.Data, 30), BitConverter.ToInt16(p.Data, 40), BitConverter.ToInt16(p.Data, 42), BitConverter.ToInt16(p.Data, 34), BitConverter.ToInt16(p.Data, 36), BitConverter.ToInt16(p.Data, 32), 0, 0, BitConverter.ToInt16(p.Data, 38));
 
-        CharacterWindow.VerEquipamento.Abrir(ieo, nome, itens, look);
+        CharacterWindow.VerEquipamento.Abrir(_hud, nome, itens, look);
     }
 
     private void HandleNomePorCid(Packet p)
     {
         uint cid = BitConverter.ToUInt32(p.Data, 4);
         string nome = Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(24));
-        ijv[cid] = nome;
+        _charNames[cid] = nome;
         NomesPorCid.Chegou(cid, nome);
     }
 
@@ -119,7 +119,7 @@ public partial class WorldScene : Node
     {
         uint cid = BitConverter.ToUInt32(p.Data, 2);
         string nome = Enc.ToDisplay(new BinReader(p.Data, 6).FixedString(24));
-        ijv[cid] = nome;
+        _charNames[cid] = nome;
         NomesPorCid.Chegou(cid, nome);
     }
 
@@ -135,7 +135,7 @@ public partial class WorldScene : Node
             _ => "Ranking",
         };
 
-        ieo.AddChat(Lang.T(titulo), ijn, ChatKind.System);
+        _hud.AddChat(Lang.T(titulo), ijn, ChatKind.System);
 
         for (int i = 0; i < 10 && 4 + i * 28 + 28 <= p.Data.Length; i++)
         {
@@ -143,13 +143,13 @@ public partial class WorldScene : Node
 
             if (nome.Length != 0)
             {
-                ieo.AddChat($"  {i + 1}. {nome}  -  {BitConverter.ToUInt32(p.Data, 4 + i * 28 + 24):N0}", new Color(0.9f, 0.92f, 1f), ChatKind.System);
+                _hud.AddChat($"  {i + 1}. {nome}  -  {BitConverter.ToUInt32(p.Data, 4 + i * 28 + 24):N0}", new Color(0.9f, 0.92f, 1f), ChatKind.System);
             }
         }
 
         if (p.Data.Length >= 288)
         {
-            ieo.AddChat(Lang.F("  Seus pontos: {0}", BitConverter.ToUInt32(p.Data, 284).ToString("N0")), new Color(0.9f, 0.92f, 1f), ChatKind.System);
+            _hud.AddChat(Lang.F("  Seus pontos: {0}", BitConverter.ToUInt32(p.Data, 284).ToString("N0")), new Color(0.9f, 0.92f, 1f), ChatKind.System);
         }
     }
 
@@ -169,7 +169,7 @@ public partial class WorldScene : Node
 
         foreach (uint id in ids)
         {
-            if (id != 0u && !ijv.ContainsKey(id))
+            if (id != 0u && !_charNames.ContainsKey(id))
             {
                 GameClient.Instance.Map?.Send(new PacketWriter(873, 6).U32(id), false);
             }
@@ -209,15 +209,15 @@ public partial class WorldScene : Node
             return;
         }
 
-        PresencaWindow.AbrirJa(ieo);
+        PresencaWindow.AbrirJa(_hud);
         av();
     }
 
     private void AlternarRoleta()
     {
-        if (ijr != null && GodotObject.IsInstanceValid(ijr) && ijr.Visible)
+        if (roleta != null && GodotObject.IsInstanceValid(roleta) && roleta.Visible)
         {
-            ijr.Close();
+            roleta.Close();
             return;
         }
 
@@ -231,25 +231,25 @@ public partial class WorldScene : Node
 
     private void RefreshLookDe(uint id)
     {
-        if (iej.TryGetValue(id, out Entity? ent))
+        if (_entidades.TryGetValue(id, out Entity? ent))
         {
             ent.RefreshLook();
         }
 
-        if (ien != null && ien.Id == id)
+        if (_jogador != null && _jogador.Id == id)
         {
-            ien.RefreshLook();
+            _jogador.RefreshLook();
         }
     }
 
     private void AbrirCores(string arg)
     {
-        CoresWindow.Abrir(ieo, arg);
+        CoresWindow.Abrir(_hud, arg);
     }
 
     private void AbrirRoupa(string arg)
     {
-        RoupaWindow.Abrir(ieo, arg);
+        RoupaWindow.Abrir(_hud, arg);
     }
 
     private void AbrirPasse()
@@ -269,12 +269,12 @@ public partial class WorldScene : Node
 
     private long ZenyAtual()
     {
-        return ieo.Zeny;
+        return _hud.Zeny;
     }
 
     private void AvisoResultado(string texto, bool ok)
     {
-        ieo.AddChat(texto, ok ? new Color(0.6f, 1f, 0.6f) : new Color(1f, 0.5f, 0.5f), ChatKind.System);
+        _hud.AddChat(texto, ok ? new Color(0.6f, 1f, 0.6f) : new Color(1f, 0.5f, 0.5f), ChatKind.System);
     }
 
     private void HandlePresenca(Packet p)
@@ -287,7 +287,7 @@ public partial class WorldScene : Node
 
     private void HandleCashPontos(Packet p)
     {
-        ijw = BitConverter.ToUInt32(p.Data, 2);
+        cashSaldo = BitConverter.ToUInt32(p.Data, 2);
 
         if (ijx.Count > 0)
         {
@@ -326,8 +326,8 @@ public partial class WorldScene : Node
     private void HandleCashCompra(Packet p)
     {
         int resultado = BitConverter.ToUInt16(p.Data, 6);
-        ijw = BitConverter.ToUInt32(p.Data, 8);
-        CashShopWindow.MudarSaldo(ijw);
+        cashSaldo = BitConverter.ToUInt32(p.Data, 8);
+        CashShopWindow.MudarSaldo(cashSaldo);
 
         string msg = resultado switch
         {
@@ -338,7 +338,7 @@ public partial class WorldScene : Node
             _ => "Nao foi possivel comprar {0}. Saldo: {1}",
         };
 
-        ieo.AddChat(Lang.F(msg, ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, 2), true), ijw.ToString("N0")), resultado == 0 ? new Color(0.6f, 1f, 0.6f) : imj, ChatKind.System);
+        _hud.AddChat(Lang.F(msg, ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, 2), true), cashSaldo.ToString("N0")), resultado == 0 ? new Color(0.6f, 1f, 0.6f) : imj, ChatKind.System);
     }
 
     private void HandleCompradorAbriu(Packet p)
@@ -378,11 +378,11 @@ public partial class WorldScene : Node
 
         if (venda.Count == 0)
         {
-            ieo.AddChat("Voce nao tem nenhum dos itens que essa loja compra.", ijn, ChatKind.System);
+            _hud.AddChat("Voce nao tem nenhum dos itens que essa loja compra.", ijn, ChatKind.System);
             return;
         }
 
-        ieo.Shop.OpenSellCom(venda, itens => VenderParaComprador(compradorId, lojaId, itens));
+        _hud.Shop.OpenSellCom(venda, itens => VenderParaComprador(compradorId, lojaId, itens));
     }
 
     private void HandleCompradorFalhou(Packet p)
@@ -395,27 +395,27 @@ public partial class WorldScene : Node
             _ => "Nao foi possivel vender para essa loja.",
         };
 
-        ieo.AddChat(msg, imj, ChatKind.System);
+        _hud.AddChat(msg, imj, ChatKind.System);
     }
 
     private void HandleCompradorVenda(Packet p)
     {
-        ieo.AddChat("Venda feita para a loja de compra.", new Color(0.6f, 1f, 0.6f), ChatKind.System);
+        _hud.AddChat("Venda feita para a loja de compra.", new Color(0.6f, 1f, 0.6f), ChatKind.System);
     }
 
     private void HandleCompradorVenda2(Packet p)
     {
-        ieo.AddChat("Venda feita para a loja de compra.", new Color(0.6f, 1f, 0.6f), ChatKind.System);
+        _hud.AddChat("Venda feita para a loja de compra.", new Color(0.6f, 1f, 0.6f), ChatKind.System);
     }
 
     private void ColecaoPedirDetalhe()
     {
-        ijh?.Pedir.Invoke("DETAIL", "1", ColecaoDetalhe);
+        colecao?.Pedir.Invoke("DETAIL", "1", ColecaoDetalhe);
     }
 
     private void FecharColecao()
     {
-        ijh?.Close();
+        colecao?.Close();
     }
 
     private void HandleGuildSkills(Packet p)
@@ -467,17 +467,17 @@ public partial class WorldScene : Node
 
     private bool OutroForaDaVista(uint id)
     {
-        return id != Session.AccountId && !iej.ContainsKey(id);
+        return id != Session.AccountId && !_entidades.ContainsKey(id);
     }
 
     private bool OutroForaDaVista2(uint id)
     {
-        return id != Session.AccountId && !iej.ContainsKey(id);
+        return id != Session.AccountId && !_entidades.ContainsKey(id);
     }
 
     private bool ForaDaVista(uint id)
     {
-        return !iej.ContainsKey(id);
+        return !_entidades.ContainsKey(id);
     }
 
     private bool NaoMarcado(uint id)
@@ -521,8 +521,8 @@ public partial class WorldScene : Node
 
         if (novo && !membro.IsMe && Party.Members.Count > 1)
         {
-            ieo.AddChat(Lang.F("{0} entrou no grupo.", membro.Name), imh, ChatKind.Party);
-            ieo.Toast(Lang.F("{0} entrou no grupo", membro.Name), new Color(0.4f, 0.75f, 1f), "+");
+            _hud.AddChat(Lang.F("{0} entrou no grupo.", membro.Name), imh, ChatKind.Party);
+            _hud.Toast(Lang.F("{0} entrou no grupo", membro.Name), new Color(0.4f, 0.75f, 1f), "+");
         }
     }
 
@@ -532,7 +532,7 @@ public partial class WorldScene : Node
 
         if (Party.Members.TryGetValue(BitConverter.ToUInt32(p.Data, 6), out var lider))
         {
-            ieo.AddChat(Lang.F("{0} agora e o lider do grupo.", lider.Name), imh, ChatKind.Party);
+            _hud.AddChat(Lang.F("{0} agora e o lider do grupo.", lider.Name), imh, ChatKind.Party);
         }
     }
 
@@ -544,7 +544,7 @@ public partial class WorldScene : Node
         string msg = id == Session.AccountId
             ? (tipo == 1 ? Lang.T("Voce foi expulso do grupo.") : Lang.T("Voce saiu do grupo."))
             : (tipo == 1 ? Lang.F("{0} foi expulso do grupo.", nome) : Lang.F("{0} saiu do grupo.", nome));
-        ieo.AddChat(msg, imh, ChatKind.Party);
+        _hud.AddChat(msg, imh, ChatKind.Party);
     }
 
     private void HandlePartyCriado(Packet p)
@@ -560,11 +560,11 @@ public partial class WorldScene : Node
 
         if (erro == null)
         {
-            ieo.AddChat("Grupo criado! Convide jogadores pela janela do grupo (Alt+Z).", imh, ChatKind.Party);
+            _hud.AddChat("Grupo criado! Convide jogadores pela janela do grupo (Alt+Z).", imh, ChatKind.Party);
             return;
         }
 
-        ieo.AddChat(erro, imj, ChatKind.Party);
+        _hud.AddChat(erro, imj, ChatKind.Party);
     }
 
     private void HandlePartyConviteResposta(Packet p)
@@ -585,20 +585,20 @@ public partial class WorldScene : Node
             _ => Lang.T("Nao foi possivel convidar."),
         };
 
-        ieo.AddChat(msg, resposta == 2 ? imh : imj, ChatKind.Party);
+        _hud.AddChat(msg, resposta == 2 ? imh : imj, ChatKind.Party);
     }
 
     private void HandlePartyChat(Packet p)
     {
         string texto = Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(p.Data.Length - 8));
-        ieo.AddGameChat(texto, img, ChatKind.Party, Translator.Source.PlayerChat);
+        _hud.AddGameChat(texto, img, ChatKind.Party, Translator.Source.PlayerChat);
     }
 
     private void ConvidarParaGrupo(string nome)
     {
         if (!Party.InParty)
         {
-            ieo.AddChat("Crie um grupo antes de convidar.", imj, ChatKind.Party);
+            _hud.AddChat("Crie um grupo antes de convidar.", imj, ChatKind.Party);
             return;
         }
 
@@ -616,7 +616,7 @@ public partial class WorldScene : Node
         if (RecusarTrocas)
         {
             Trade.Answer?.Invoke(false);
-            ieo.AddChat(Lang.F("Pedido de troca de {0} recusado (/notrade).", nome), new Color(0.8f, 0.8f, 0.8f), ChatKind.System);
+            _hud.AddChat(Lang.F("Pedido de troca de {0} recusado (/notrade).", nome), new Color(0.8f, 0.8f, 0.8f), ChatKind.System);
             return;
         }
 
@@ -634,16 +634,16 @@ public partial class WorldScene : Node
                 Trade.Begin(Trade.PartnerName, nivel);
                 return;
             case 0:
-                ieo.AddChat("O jogador esta longe demais para trocar.", imj, ChatKind.System);
+                _hud.AddChat("O jogador esta longe demais para trocar.", imj, ChatKind.System);
                 return;
             case 1:
-                ieo.AddChat("Esse jogador nao existe.", imj, ChatKind.System);
+                _hud.AddChat("Esse jogador nao existe.", imj, ChatKind.System);
                 return;
             case 4:
-                ieo.AddChat("A troca foi recusada.", imj, ChatKind.System);
+                _hud.AddChat("A troca foi recusada.", imj, ChatKind.System);
                 return;
             default:
-                ieo.AddChat("O jogador esta ocupado agora.", imj, ChatKind.System);
+                _hud.AddChat("O jogador esta ocupado agora.", imj, ChatKind.System);
                 return;
         }
     }
@@ -663,7 +663,7 @@ public partial class WorldScene : Node
 
         if (erro != null)
         {
-            ieo.AddChat(erro, imj, ChatKind.System);
+            _hud.AddChat(erro, imj, ChatKind.System);
         }
     }
 
@@ -671,7 +671,7 @@ public partial class WorldScene : Node
     {
         if (Trade.IsOpen)
         {
-            ieo.AddChat("A troca foi cancelada.", imi, ChatKind.System);
+            _hud.AddChat("A troca foi cancelada.", imi, ChatKind.System);
         }
 
         Trade.End();
@@ -679,7 +679,7 @@ public partial class WorldScene : Node
 
     private void HandleTrocaConcluida(Packet p)
     {
-        ieo.AddChat(p.Data[2] == 0 ? "Troca concluida!" : "A troca falhou.", p.Data[2] == 0 ? new Color(0.6f, 1f, 0.6f) : imj, ChatKind.System);
+        _hud.AddChat(p.Data[2] == 0 ? "Troca concluida!" : "A troca falhou.", p.Data[2] == 0 ? new Color(0.6f, 1f, 0.6f) : imj, ChatKind.System);
         Trade.End();
     }
 }

@@ -15,15 +15,15 @@ public partial class WorldScene : Node
 	/// <summary>Pedido de troca para um jogador.</summary>
 	private void AskTrade(uint gid)
 	{
-		if (iej.TryGetValue(gid, out var e)) Trade.PartnerName = e.Name;
+		if (_entidades.TryGetValue(gid, out var e)) Trade.PartnerName = e.Name;
 		GameClient.Instance.Map?.Send(new PacketWriter(0x0E4, 6).U32(gid), false);
 		var sis = Lang.F("Pedido de troca enviado para {0}.", Trade.PartnerName);
-		ieo.AddChat(sis, imi, ChatKind.System);
+		_hud.AddChat(sis, imi, ChatKind.System);
 	}
 
 	private void SetTradeZeny(long z)
 	{
-		z = Math.Clamp(z, 0, ieo.Zeny);
+		z = Math.Clamp(z, 0, _hud.Zeny);
 		GameClient.Instance.Map?.Send(new PacketWriter(0x0E8, 8).U16(0).U32((uint)z), false);
 		Trade.SetMyZeny(z);
 	}
@@ -31,9 +31,9 @@ public partial class WorldScene : Node
 	private void OnQuestAdd(Packet p)
 	{
 		var q = Quests.ParseAdd(p.Data);
-		ieo.AddChat(Lang.F("Nova missao: {0}", Quests.Title(q.Id)),
+		_hud.AddChat(Lang.F("Nova missao: {0}", Quests.Title(q.Id)),
 			new Color(1f, 0.85f, 0.45f), ChatKind.System);
-		ieo.Toast(Lang.F("Nova missao: {0}", Quests.Title(q.Id)),
+		_hud.Toast(Lang.F("Nova missao: {0}", Quests.Title(q.Id)),
 			new Color(1f, 0.75f, 0.3f), "!");
 	}
 	// Marcador da missao no minimapa: id, XY, abates atuais, abates necessarios.
@@ -43,25 +43,25 @@ public partial class WorldScene : Node
 		uint mobGid = BitConverter.ToUInt32(md, 2);
 		int x = BitConverter.ToUInt16(md, 6), y = BitConverter.ToUInt16(md, 8);
 		int cur = BitConverter.ToUInt16(md, 10), need = BitConverter.ToUInt16(md, 12);
-		if (cur >= 9999) inc.Remove(mobGid);
-		else inc[mobGid] = (x, y, cur, need);
-		if (iej.TryGetValue(mobGid, out var ent) && Godot.GodotObject.IsInstanceValid(ent))
+		if (cur >= 9999) _missoesNoMinimapa.Remove(mobGid);
+		else _missoesNoMinimapa[mobGid] = (x, y, cur, need);
+		if (_entidades.TryGetValue(mobGid, out var ent) && Godot.GodotObject.IsInstanceValid(ent))
 			ent.DefinirMissao(cur >= 9999 ? -1 : cur, need);
-		ieo.SetMinimapQuests(inc.Values);
+		_hud.SetMinimapQuests(_missoesNoMinimapa.Values);
 	}
 	private void OnAchievementUpdate(Packet p)
 	{
 		var upd = Achievements.ParseUpdate(p.Data);
 		if (upd == null) return;
 		var titulo = Achievements.Title(upd.Id);
-		ieo.AddChat(Lang.F("Conquista concluida: {0}", titulo), new Color(1f, 0.85f, 0.35f), ChatKind.System);
-		ieo.Toast(Lang.F("Conquista: {0}", titulo), new Color(1f, 0.78f, 0.25f), "★");
+		_hud.AddChat(Lang.F("Conquista concluida: {0}", titulo), new Color(1f, 0.85f, 0.35f), ChatKind.System);
+		_hud.Toast(Lang.F("Conquista: {0}", titulo), new Color(1f, 0.78f, 0.25f), "★");
 	}
 	private void OnAchievementReward(Packet p)
 	{
 		bool ok = p.Data[2] != 0; uint id = BitConverter.ToUInt32(p.Data, 3);
 		Achievements.RewardAck(id, ok);
-		ieo.AddChat(ok ? Lang.F("Recompensa de \"{0}\" resgatada!", Achievements.Title(id))
+		_hud.AddChat(ok ? Lang.F("Recompensa de \"{0}\" resgatada!", Achievements.Title(id))
 			: Lang.T("Nenhuma recompensa para resgatar."), ok ? new Color(0.6f, 1f, 0.6f) : imj, ChatKind.System);
 	}
 	private void EmitirSegmento(Vector3 a, float u0, float u1, ref MatLaser mat)
@@ -75,10 +75,10 @@ public partial class WorldScene : Node
 	{
 		if (p.Data[2] == 0)
 		{
-			if (inq != null && GodotObject.IsInstanceValid(inq)) inq.Close();
+			if (runas != null && GodotObject.IsInstanceValid(runas)) runas.Close();
 			return;
 		}
-		var win = RunesWindow();
+		var win = BuscaRunas();
 		GameClient.Instance.Map?.Send(new PacketWriter(0xBE0, 3).U8(1), false);
 		win.Abrir();
 		if (TestRunas) { Log.Info("[runas] janela aberta"); PrintRunicUi(win); }
@@ -91,7 +91,7 @@ public partial class WorldScene : Node
 		for (int i = 0; i < n && 9 + i * 4 + 4 <= p.Data.Length; i++)
 			lista.Add((int)BitConverter.ToUInt32(p.Data, 9 + i * 4));
 		if (TestRunas) Log.Info($"[runas] tag {tag}: {lista.Count} runas ativadas");
-		RunesWindow().RunasDaTag(tag, lista);
+		BuscaRunas().RunasDaTag(tag, lista);
 	}
 	private void OnBoards(Packet p)
 	{
@@ -105,23 +105,23 @@ public partial class WorldScene : Node
 				(int)BitConverter.ToUInt16(p.Data, o + 6)));
 		}
 		if (TestRunas) Log.Info($"[runas] tag {tag}: {lista.Count} tabuas ativadas");
-		RunesWindow().TabuasDaTag(tag, lista);
+		BuscaRunas().TabuasDaTag(tag, lista);
 	}
 	private void OnRuneActiveResult(Packet p)
 	{
 		if (TestRunas) Log.Info($"[runas] ativar runa: resultado {p.Data[2]}");
-		RunesWindow().ResultadoRuna(p.Data[2], BitConverter.ToUInt16(p.Data, 3), (int)BitConverter.ToUInt32(p.Data, 5));
+		BuscaRunas().ResultadoRuna(p.Data[2], BitConverter.ToUInt16(p.Data, 3), (int)BitConverter.ToUInt32(p.Data, 5));
 	}
 	private void OnBoardActiveResult(Packet p)
 	{
 		if (TestRunas) Log.Info($"[runas] ativar tabua: resultado {p.Data[2]}");
-		RunesWindow().ResultadoTabua(p.Data[2], BitConverter.ToUInt16(p.Data, 3),
+		BuscaRunas().ResultadoTabua(p.Data[2], BitConverter.ToUInt16(p.Data, 3),
 			(int)BitConverter.ToUInt32(p.Data, 5), BitConverter.ToUInt16(p.Data, 9), BitConverter.ToUInt16(p.Data, 11));
 	}
 	private void OnRuneReinforceResult(Packet p)
 	{
 		if (TestRunas) Log.Info($"[runas] reforco: resultado {p.Data[2]} grau {BitConverter.ToUInt16(p.Data, 9)} falhas {BitConverter.ToUInt16(p.Data, 11)}");
-		RunesWindow().ResultadoReforco(p.Data[2], BitConverter.ToUInt16(p.Data, 3),
+		BuscaRunas().ResultadoReforco(p.Data[2], BitConverter.ToUInt16(p.Data, 3),
 			(int)BitConverter.ToUInt32(p.Data, 5), BitConverter.ToUInt16(p.Data, 9), BitConverter.ToUInt16(p.Data, 11));
 	}
 	private void OnRuneInUse(Packet p)
@@ -129,14 +129,14 @@ public partial class WorldScene : Node
 		int tag = BitConverter.ToUInt16(p.Data, 3), board = (int)BitConverter.ToUInt32(p.Data, 5);
 		if (TestRunas) Log.Info($"[runas] em uso: tag {tag} tabua {board}");
 		if (tag != 0) inr = board != 0 ? (tag, board) : default;
-		if (inq != null && GodotObject.IsInstanceValid(inq)) inq.EmUso(tag, board);
+		if (runas != null && GodotObject.IsInstanceValid(runas)) runas.EmUso(tag, board);
 	}
 
 	private void OnBoardInUse(Packet p)
 	{
 		int tag = BitConverter.ToUInt16(p.Data, 3), board = (int)BitConverter.ToUInt32(p.Data, 5);
 		inr = (tag, board);
-		if (inq != null && GodotObject.IsInstanceValid(inq)) inq.EmUso(tag, board);
+		if (runas != null && GodotObject.IsInstanceValid(runas)) runas.EmUso(tag, board);
 	}
 	/// <summary>(id u32) x8 @2, (qtd u16) x8 @34 — resultado @50.</summary>
 	private void OnRuneReturn(Packet p)
@@ -149,7 +149,7 @@ public partial class WorldScene : Node
 		}
 		int res = p.Data[50];
 		if (TestRunas) Log.Info($"[runas] desmontar: resultado {res}, {itens.Count} itens");
-		RunesWindow().ResultadoDesmonte(res, itens);
+		BuscaRunas().ResultadoDesmonte(res, itens);
 	}
 	private void OnAmmoAction(Packet p)
 	{
@@ -162,7 +162,7 @@ public partial class WorldScene : Node
 			3 => Lang.T("Municao equipada."),
 			_ => null,
 		};
-		if (msg != null) ieo.AddChat(msg, cmd == 3 ? new Color(0.75f, 0.9f, 1f) : imj, ChatKind.System);
+		if (msg != null) _hud.AddChat(msg, cmd == 3 ? new Color(0.75f, 0.9f, 1f) : imj, ChatKind.System);
 	}
 	private void OnSkillDamage(Packet p)
 	{
@@ -194,18 +194,18 @@ public partial class WorldScene : Node
 	{
 		var txt = Enc.ToDisplay(new BinReader(p.Data, 6).FixedString(p.Data.Length - 6));
 		if (!string.IsNullOrWhiteSpace(txt))
-			ieo.AddChat(Lang.F("Caixa Falante: {0}", txt), new Color(1f, 0.85f, 0.4f), ChatKind.System);
+			_hud.AddChat(Lang.F("Caixa Falante: {0}", txt), new Color(1f, 0.85f, 0.4f), ChatKind.System);
 	}
 	private void OnNotifyEffect0(Packet p)
 	{
 		uint who = BitConverter.ToUInt32(p.Data, 2);
 		int effId = (int)BitConverter.ToUInt32(p.Data, 6);
-		if (who == Session.AccountId && iex.OnServerEffect(effId)) return;
+		if (who == Session.AccountId && _clima.OnServerEffect(effId)) return;
 		PlayCastWithFx(who, effId);
 	}
 	private void OnStatusChange(Packet p)
 	{
-		iex.SyncServer(
+		_clima.SyncServer(
 			(long)BitConverter.ToUInt64(p.Data, 2),
 			p.Data[10]);
 	}
@@ -216,14 +216,14 @@ public partial class WorldScene : Node
 	// Efeito no chao: sem XY no pacote, usa a celula da entidade.
 	private void OnSkillEffect(Packet p)
 	{
-		if (iel == null || iek == null) return;
+		if (_efeitos == null || _mapa == null) return;
 		uint gid = BitConverter.ToUInt32(p.Data, 2);
 		int effectId = BitConverter.ToUInt16(p.Data, 6), level = BitConverter.ToUInt16(p.Data, 8);
 		int targetX = BitConverter.ToInt16(p.Data, 10), targetY = BitConverter.ToInt16(p.Data, 12);
 		int duracao = (int)BitConverter.ToUInt32(p.Data, 14);
 		if (targetX <= 0 || targetY <= 0)
 		{
-			if (iej.TryGetValue(gid, out var alvo))
+			if (_entidades.TryGetValue(gid, out var alvo))
 			{
 				targetX = Mathf.RoundToInt(alvo.CellX);
 				targetY = Mathf.RoundToInt(alvo.CellY);
@@ -233,18 +233,18 @@ public partial class WorldScene : Node
 		int grau = SkillDb.Scale(effectId, level);
 		if (grau <= 0) grau = EffectDb.CastSize(effectId, level);
 		if (grau <= 0) grau = 5;
-		iel.AlvoNoChao(new EffPos(targetX, targetY, -iek.HeightAt(targetX + 0.5f, targetY + 0.5f)),
+		_efeitos.AlvoNoChao(new EffPos(targetX, targetY, -_mapa.HeightAt(targetX + 0.5f, targetY + 0.5f)),
 			grau, Math.Max(duracao, 500));
 	}
 	private void OnFriendLogin(Packet p)
 	{
 		bool antes = Friends.List.TryGetValue(BitConverter.ToUInt32(p.Data, 6), out var ant) && ant.Online;
 		var f = Friends.ParseState(p.Data);
-		if (ier && AvisoDeLogin && f.Online != antes && ant != null)
+		if (_mapaPronto && AvisoDeLogin && f.Online != antes && ant != null)
 		{
-			ieo.AddChat(Lang.F(f.Online ? "{0} entrou no jogo." : "{0} saiu do jogo.", f.Name),
+			_hud.AddChat(Lang.F(f.Online ? "{0} entrou no jogo." : "{0} saiu do jogo.", f.Name),
 				ipv, ChatKind.System);
-			if (f.Online) ieo.Toast(Lang.F("{0} esta online", f.Name), new Color(0.45f, 0.9f, 0.45f), "♥");
+			if (f.Online) _hud.Toast(Lang.F("{0} esta online", f.Name), new Color(0.45f, 0.9f, 0.45f), "♥");
 		}
 	}
 	private void OnFriendAddAck(Packet p)
@@ -260,33 +260,33 @@ public partial class WorldScene : Node
 			2 => Lang.T("Sua lista de amigos esta cheia."),
 			_ => Lang.F("A lista de amigos de {0} esta cheia.", nome),
 		};
-		ieo.AddChat(msg, res == 0 ? ipv : imj, ChatKind.System);
+		_hud.AddChat(msg, res == 0 ? ipv : imj, ChatKind.System);
 	}
 
 	private void SendRequest(string name)
 	{
 		var w = new PacketWriter(0x202, 26); w.Bytes(ToServerBytes(name, 24));
 		GameClient.Instance.Map?.Send(w, false);
-		ieo.AddChat(Lang.F("Pedido de amizade enviado para {0}.", name), ipv, ChatKind.System);
+		_hud.AddChat(Lang.F("Pedido de amizade enviado para {0}.", name), ipv, ChatKind.System);
 	}
 
 	// ===== correio =====
-	private void OnAlarm(Packet p) { Mail.HasUnread = p.Data[2] != 0; ieo.SetMailIcon(Mail.HasUnread); }
+	private void OnAlarm(Packet p) { Mail.HasUnread = p.Data[2] != 0; _hud.SetMailIcon(Mail.HasUnread); }
 	private void OnZenyAck(Packet p)
 	{
 		if (p.Data[11] == 0)
 			Mail.ClearedZeny(BitConverter.ToUInt64(p.Data, 2));
-		else ieo.AddChat("Voce nao pode carregar mais zeny.", imj, ChatKind.System);
+		else _hud.AddChat("Voce nao pode carregar mais zeny.", imj, ChatKind.System);
 	}
 	private void OnGetItemAck(Packet p)
 	{
 		if (p.Data[11] == 0)
 			Mail.ClearedItems(BitConverter.ToUInt64(p.Data, 2));
-		else ieo.AddChat("Sem espaco ou peso para pegar os itens.", imj, ChatKind.System);
+		else _hud.AddChat("Sem espaco ou peso para pegar os itens.", imj, ChatKind.System);
 	}
 	private void OnWriteStartAck(Packet p)
 	{
-		if (p.Data[26] != 1) ieo.AddChat("Nao e possivel escrever agora (feche armazem ou troca).", imj, ChatKind.System);
+		if (p.Data[26] != 1) _hud.AddChat("Nao e possivel escrever agora (feche armazem ou troca).", imj, ChatKind.System);
 	}
 
 	// ===== anexo / grupo / carrinho =====
@@ -313,31 +313,31 @@ public partial class WorldScene : Node
 			Mail.ItemAttached(it);
 		}
 		else if (msg != null)
-			ieo.AddChat(msg, imj, ChatKind.System);
+			_hud.AddChat(msg, imj, ChatKind.System);
 	}
 	private void OnPartyJoinReq(Packet p)
 	{
 		Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(24));
 		string party = Enc.ToDisplay(new BinReader(p.Data, 26).FixedString(24));
 		bool recusou = BitConverter.ToUInt32(p.Data, 54) != 0;
-		ieo.AddChat(recusou ? Lang.F("O lider do grupo [{0}] recusou o seu pedido de entrada.", party)
+		_hud.AddChat(recusou ? Lang.F("O lider do grupo [{0}] recusou o seu pedido de entrada.", party)
 			: Lang.F("O lider do grupo [{0}] aprovou o seu pedido de entrada.", party),
 			recusou ? imj : new Color(0.6f, 1f, 0.6f), ChatKind.System);
 	}
 	private void OnCartOff(Packet p)
 	{
 		Cart.Off();
-		ieo.CartWin.Close();
+		_hud.CartWin.Close();
 	}
 	private void OnCartItemAck(Packet p)
 	{
-		ieo.AddChat(p.Data[2] == 0 ? "Peso do carrinho excedido." : "O carrinho esta cheio.", new Color(1, .5f, .5f), ChatKind.System);
+		_hud.AddChat(p.Data[2] == 0 ? "Peso do carrinho excedido." : "O carrinho esta cheio.", new Color(1, .5f, .5f), ChatKind.System);
 	}
 
 	// ===== lojas de jogadores =====
 	private void OnVendingSetup(Packet p)
 	{
-		ieo.VendSetup.Begin(BitConverter.ToUInt16(p.Data, 2));
+		_hud.VendSetup.Begin(BitConverter.ToUInt16(p.Data, 2));
 	}
 
 	private void OnItemArrowList(Packet p)
@@ -352,18 +352,18 @@ public partial class WorldScene : Node
 		{
 			if (TestVendCurrency != 0)
 			{
-				ieo.VendSetup.Currency = VendCurrency.Name(TestVendCurrency);
+				_hud.VendSetup.Currency = VendCurrency.Name(TestVendCurrency);
 				SendMakeArrow(TestVendCurrency);
 				return;
 			}
-			ItemChoiceWindow.Ask(ieo, Lang.T("Moeda da loja"),
+			ItemChoiceWindow.Ask(_hud, Lang.T("Moeda da loja"),
 				Lang.T("Em qual moeda os compradores vao pagar?"),
 				ids,
 				VendCurrency.Describe,
 				ChooseVendCurrency);
 			return;
 		}
-		ItemChoiceWindow.Ask(ieo, Lang.T("Criar flechas"),
+		ItemChoiceWindow.Ask(_hud, Lang.T("Criar flechas"),
 			Lang.T("Escolha o item para transformar em flechas:"),
 			ids, ArrowMaterials.Describe, WorldScene.SendMakeArrow);
 	}
@@ -371,7 +371,7 @@ public partial class WorldScene : Node
 	private void ChooseVendCurrency(int currency)
 	{
 		if (currency != 0)
-			ieo.VendSetup.Currency = VendCurrency.Name(currency);
+			_hud.VendSetup.Currency = VendCurrency.Name(currency);
 		SendMakeArrow(currency);
 	}
 
@@ -394,7 +394,7 @@ public partial class WorldScene : Node
 			_ => "Nao foi possivel abrir a loja.",
 		};
 		if (msg != null)
-			ieo.AddChat(msg, new Color(1f, 0.5f, 0.5f), ChatKind.System);
+			_hud.AddChat(msg, new Color(1f, 0.5f, 0.5f), ChatKind.System);
 	}
 	private void OnShopOwn(Packet p)
 	{
@@ -407,15 +407,15 @@ public partial class WorldScene : Node
 			InvItem it = ReadNormal(d, off, off + 9, off + 8, off + 13, off + 15, off + 56, qtd);
 			itens.Add((idx, it.ItemId, qtd, price, it));
 		}
-		ieo.VendMine.Title = string.IsNullOrEmpty(iqn) ? Lang.T("Minha loja") : VendCurrency.Split(iqn, out _);
-		ieo.VendMine.SetItems(itens, ieo.VendSetup.Currency);
-		if (ieo.VendMine.SendClose == null) ieo.VendMine.SendClose = FecharLojaPrópria;
+		_hud.VendMine.Title = string.IsNullOrEmpty(iqn) ? Lang.T("Minha loja") : VendCurrency.Split(iqn, out _);
+		_hud.VendMine.SetItems(itens, _hud.VendSetup.Currency);
+		if (_hud.VendMine.SendClose == null) _hud.VendMine.SendClose = FecharLojaPrópria;
 	}
 	/// <summary>Fecha a propria loja.</summary>
 	private void FecharLojaPrópria()
 	{
 		GameClient.Instance.Map?.Send(new PacketWriter(0x12E, 2), false);
-		ieo.VendMine.Close();
+		_hud.VendMine.Close();
 		RemoveVendingBadge(Session.AccountId);
 	}
 	private void OnShopSold(Packet p)
@@ -423,8 +423,8 @@ public partial class WorldScene : Node
 		var q = p.Data;
 		int idx = BitConverter.ToUInt16(q, 2), qtd = BitConverter.ToUInt16(q, 4);
 		int ganho = BitConverter.ToInt32(q, 14);
-		ieo.VendMine.Sold(idx, qtd, ganho);
-		ieo.AddChat(Lang.F("Voce vendeu {0} item(ns) na sua loja.", qtd), new Color(0.6f, 1f, 0.6f), ChatKind.System);
+		_hud.VendMine.Sold(idx, qtd, ganho);
+		_hud.AddChat(Lang.F("Voce vendeu {0} item(ns) na sua loja.", qtd), new Color(0.6f, 1f, 0.6f), ChatKind.System);
 		SoundManager.PlayUi("effect/ef_steal", 0.8f);
 	}
 	private void OnVendingBadge(Packet p)
@@ -451,8 +451,8 @@ public partial class WorldScene : Node
 			it.Location = (int)BitConverter.ToUInt32(d, off + 56);
 			itens.Add((idx, it.ItemId, qtd, price, it));
 		}
-		var nome = iqm.TryGetValue(gid, out var sign) ? sign.ShopTitle : Lang.T("Loja");
-		ieo.VendBuy.Show(gid, loja, nome, itens);
+		var nome = _vendingShops.TryGetValue(gid, out var sign) ? sign.ShopTitle : Lang.T("Loja");
+		_hud.VendBuy.Show(gid, loja, nome, itens);
 	}
 	private void OnVendingResult(Packet p)
 	{
@@ -466,8 +466,8 @@ public partial class WorldScene : Node
 			6 => "A loja mudou. Abra de novo.",
 			_ => "Nao foi possivel comprar.",
 		};
-		if (m == null) ieo.AddChat("Compra realizada.", new Color(0.6f, 1f, 0.6f), ChatKind.System);
-		else ieo.AddChat(m, new Color(1f, 0.5f, 0.5f), ChatKind.System);
+		if (m == null) _hud.AddChat("Compra realizada.", new Color(0.6f, 1f, 0.6f), ChatKind.System);
+		else _hud.AddChat(m, new Color(1f, 0.5f, 0.5f), ChatKind.System);
 	}
 
 	private void OnRefreshToggled(bool enabled)

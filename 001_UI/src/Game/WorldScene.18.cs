@@ -35,7 +35,6 @@ public partial class WorldScene : Node
     void RequestUnit(uint id) => GameClient.Instance.Map?.Send(new PacketWriter(873, 6).U32(id), false);
     void SendOpcode084A() => GameClient.Instance.Map?.Send(new PacketWriter(2122, 2), false);
     IEnumerable<InvItem> InventoryItems() => Inventory.Items.Values;
-    void IgnorePacket(Packet p) { }
     void LogCollectionDetail(string text)
     {
         Log.Info("[colecao] detalhe: " + (text == null ? "sem resposta" : text.Length > 300 ? text.Substring(0, 300) + "..." : text));
@@ -120,7 +119,7 @@ public partial class WorldScene : Node
     void CommitTrade() => GameClient.Instance.Map?.Send(new PacketWriter(239, 2), false);
     void RequestTradeWith(string name)
     {
-        foreach (Entity entity in _entities.Values)
+        foreach (Entity entity in _entidades.Values)
         {
             if (entity.Kind == EntityKind.Player && entity.Name == name)
             {
@@ -333,23 +332,9 @@ public partial class WorldScene : Node
             sprite.TamanhoGeral = size;
     }
     void RunDeferred(int n) => OnDeferredAction(n);
-    void ShowHealPreview(float delay) => FloatingText.Number(Entity.NameLayer, _view.Camera, _player, "+1,500", FloatingText.Style.Heal, delay);
+    void ShowHealPreview(float delay) => FloatingText.Number(Entity.NameLayer, _camera.Camera, _jogador, "+1,500", FloatingText.Style.Heal, delay);
 
     // === HUD shortcuts ========================================================
-    void ToggleInventory() => _hud.InventoryWin.Toggle();
-    void ToggleSkills() => _hud.Skills.Toggle();
-    void ToggleCharacter() => _hud.Character.Toggle();
-    void ToggleParty() => _hud.PartyWin.Toggle();
-    void ToggleGuild() => _hud.GuildWin.Toggle();
-    void ToggleFriends() => _hud.FriendsWin.Toggle();
-    void ToggleMail() => _hud.MailWin.Toggle();
-    void ToggleQuests() => _hud.QuestWin.Toggle();
-    void ToggleAchievements() => _hud.AchievementWin.Toggle();
-    void ToggleCart() => _hud.CartWin.Toggle();
-    void ToggleWorldMap() => _hud.WorldMap.Toggle();
-    void ToggleCompanion() => _hud.CompanionWin.Toggle(0);
-    void ToggleHelp() => _hud.HelpWin.Toggle();
-    void ToggleSettings() => _hud.Settings.Toggle();
     void ShowGameMenu() => _hud.OpenGameMenu();
 
     // === Debug dumps ==========================================================

@@ -22,7 +22,7 @@ public partial class WorldScene
             6 => "Saldo insuficiente.",
             _ => "Nao foi possivel comprar.",
         };
-        _chat.AddChat(msg, code == 0 ? new Color(0.6f, 1.0f, 0.6f) : ColBad, ChatKind.System);
+        _hud.AddChat(msg, code == 0 ? new Color(0.6f, 1.0f, 0.6f) : ColBad, ChatKind.System);
     }
 
     /// <summary>Janela de itens alugáveis. Cada registro tem 19 bytes: itemId U32 @0, type U8 @4,
@@ -42,23 +42,21 @@ public partial class WorldScene
             long tp = BitConverter.ToUInt32(p.Data, off + 9);
             dias.Add(tp > 30000 ? -1 : (int)tp);
         }
-        _prompt.Close();
-        _shop.OpenBuyCom(lista, "z", _shop.ZenyProvider?.Invoke() ?? 0L, ComprarRentalCash,
+        _dialogoNpc.Close();
+        _hud.Shop.OpenBuyCom(lista, "z", _hud.Shop.ZenyProvider?.Invoke() ?? 0L, ComprarRentalCash,
             () => { }, dias.ToArray());
     }
 
     private void OnBuyResult(Packet p)
     {
         bool ok = BitConverter.ToUInt16(p.Data, 4) == 0;
-        _chat.AddChat(ok ? "Compra realizada." : "Nao foi possivel comprar.", ok ? new Color(0.6f, 1.0f, 0.6f) : ColBad, ChatKind.System);
+        _hud.AddChat(ok ? "Compra realizada." : "Nao foi possivel comprar.", ok ? new Color(0.6f, 1.0f, 0.6f) : ColBad, ChatKind.System);
     }
 
     private void ResponderPedido(uint id, bool aceito)
     {
         GameClient.Instance.Map?.Send(new PacketWriter(0x172, 10).U32(id).U32(aceito ? 1u : 0u));
     }
-
-    private long ZenyAtual() => _chat.Zeny;
 
     private void OnBancoSaldo(Packet p)
     {
@@ -82,7 +80,7 @@ public partial class WorldScene
             BancoWindow.Atualizar(this, _bancoSaldo, Lang.T(msg), res != 0);
             return;
         }
-        _chat.AddChat(Lang.T(msg) + " " + Lang.F("No banco: {0} z", _bancoSaldo.ToString("N0")), res == 0 ? new Color(0.6f, 1.0f, 0.6f) : ColBad, ChatKind.System);
+        _hud.AddChat(Lang.T(msg) + " " + Lang.F("No banco: {0} z", _bancoSaldo.ToString("N0")), res == 0 ? new Color(0.6f, 1.0f, 0.6f) : ColBad, ChatKind.System);
     }
 
     private void OnBancoDeposito(Packet p) => OnBancoResultado(p, true);
@@ -100,11 +98,11 @@ public partial class WorldScene
                 LogueGanheWindow.Receber = VerRankLogueGanhe;
                 _premiacao = ((int)(val / 10), val % 10 != 0);
                 break;
-            case 8: GradeWindow.Abrir(_chat); break;
-            case 10: EnchantWindow.Abrir(_chat, val); break;
+            case 8: GradeWindow.Abrir(_hud); break;
+            case 10: EnchantWindow.Abrir(_hud, val); break;
             default:
                 string nome = op switch { 2 or 3 => "macro", 6 => "missoes", 8 => "encantamento por grau", 10 => "encantamento", _ => "janela " + op };
-                _chat.AddChat(Lang.F("O servidor pediu a janela de {0}, que este cliente ainda nao tem.", Lang.T(nome)), new Color(1.0f, 0.75f, 0.45f), ChatKind.System);
+                _hud.AddChat(Lang.F("O servidor pediu a janela de {0}, que este cliente ainda nao tem.", Lang.T(nome)), new Color(1.0f, 0.75f, 0.45f), ChatKind.System);
                 if (op == 8) GameClient.Instance.Map?.Send(new PacketWriter(0xb5c, 2));
                 else if (op == 10) GameClient.Instance.Map?.Send(new PacketWriter(0xba0, 2));
                 break;
@@ -119,16 +117,16 @@ public partial class WorldScene
     {
         _handlers[cmd] = p =>
         {
-            _chat.AddChat(Lang.F("O servidor pediu a janela de {0}, que este cliente ainda nao tem.", Lang.T(nome)), new Color(1.0f, 0.75f, 0.45f), ChatKind.System);
+            _hud.AddChat(Lang.F("O servidor pediu a janela de {0}, que este cliente ainda nao tem.", Lang.T(nome)), new Color(1.0f, 0.75f, 0.45f), ChatKind.System);
             GameClient.Instance.Map?.Send(new PacketWriter(resposta, 2));
         };
     }
 
-    private void OnLaphineSintese(Packet p) => LaphineWindow.Abrir(_chat, (int)BitConverter.ToUInt32(p.Data, 2), true);
+    private void OnLaphineSintese(Packet p) => LaphineWindow.Abrir(_hud, (int)BitConverter.ToUInt32(p.Data, 2), true);
 
-    private void OnLaphineMelhoria(Packet p) => LaphineWindow.Abrir(_chat, (int)BitConverter.ToUInt32(p.Data, 2), false);
+    private void OnLaphineMelhoria(Packet p) => LaphineWindow.Abrir(_hud, (int)BitConverter.ToUInt32(p.Data, 2), false);
 
-    private void OnLaphineReforma(Packet p) => LaphineWindow.AbrirReforma(_chat, BitConverter.ToInt32(p.Data, 2));
+    private void OnLaphineReforma(Packet p) => LaphineWindow.AbrirReforma(_hud, BitConverter.ToInt32(p.Data, 2));
 
     private void OnExpansaoMochilaPedido(Packet p)
     {
@@ -147,7 +145,7 @@ public partial class WorldScene
             4 => "A mochila ja esta no tamanho maximo.",
             _ => "Nao foi possivel expandir a mochila.",
         };
-        _chat.AddChat(Lang.T(msg), new Color(1.0f, 0.75f, 0.45f), ChatKind.System);
+        _hud.AddChat(Lang.T(msg), new Color(1.0f, 0.75f, 0.45f), ChatKind.System);
     }
 
     private void OnExpansaoMochilaResultado(Packet p)
@@ -161,13 +159,13 @@ public partial class WorldScene
             4 => "A mochila ja esta no tamanho maximo.",
             _ => "Nao foi possivel expandir a mochila.",
         };
-        _chat.AddChat(Lang.T(msg), res == 0 ? new Color(0.6f, 1.0f, 0.6f) : new Color(1.0f, 0.75f, 0.45f), ChatKind.System);
+        _hud.AddChat(Lang.T(msg), res == 0 ? new Color(0.6f, 1.0f, 0.6f) : new Color(1.0f, 0.75f, 0.45f), ChatKind.System);
     }
 
     private void OnExpansaoMochilaTamanho(Packet p)
     {
         InventoryWindow.Expansao = BitConverter.ToUInt16(p.Data, 2);
-        _chat.InventoryWin?.QueueRedraw();
+        _hud.InventoryWin?.QueueRedraw();
     }
 
     private void OnGradeAnuncio(Packet p)
@@ -177,8 +175,8 @@ public partial class WorldScene
         string grau = GradeWindow.Letra(BitConverter.ToInt16(p.Data, 30));
         bool ok = p.Data[32] != 0;
         string msg = Lang.F(ok ? "{0} conseguiu o grau {1} em {2}!" : "{0} falhou ao tentar o grau {1} em {2}.", quem, grau, item);
-        _chat.AddChat(msg, ColInfo, ChatKind.Broadcast);
-        if (ok) _chat.Anuncio(msg, new Color(1.0f, 0.6f, 0.95f));
+        _hud.AddChat(msg, ColInfo, ChatKind.Broadcast);
+        if (ok) _hud.Anuncio(msg, new Color(1.0f, 0.6f, 0.95f));
     }
 
     private void EnviarEnchantSelecionar(long uid, int slot)
@@ -208,14 +206,14 @@ public partial class WorldScene
 
     private void OnPresencaDiaria(Packet p)
     {
-        _chat.AddChat(Lang.T("Presenca diaria registrada. A recompensa chega pelo correio."), new Color(0.6f, 1.0f, 0.6f), ChatKind.System);
+        _hud.AddChat(Lang.T("Presenca diaria registrada. A recompensa chega pelo correio."), new Color(0.6f, 1.0f, 0.6f), ChatKind.System);
         LogueGanheWindow.Recebido();
     }
 
     private void OnEstilistaResultado(Packet p)
     {
         bool ok = p.Data[2] == 0;
-        _chat.AddChat(ok ? "Visual trocado!" : "O estilista nao pode fazer essa troca (zeny ou item faltando).", ok ? new Color(0.6f, 1.0f, 0.6f) : ColBad, ChatKind.System);
+        _hud.AddChat(ok ? "Visual trocado!" : "O estilista nao pode fazer essa troca (zeny ou item faltando).", ok ? new Color(0.6f, 1.0f, 0.6f) : ColBad, ChatKind.System);
     }
 
     private void PerguntarEstilo(string[] nomes, int linhaNum)
@@ -237,7 +235,7 @@ public partial class WorldScene
         if (ids.Count == 0) return;
         var nomes = new List<string>();
         foreach (int id in ids) nomes.Add(SkillDb.Name(id) ?? Lang.F("Habilidade {0}", id));
-        _prompt.Choose(Lang.T("Desejo Arcano\nQual magia?"), nomes, i => GameClient.Instance.Map?.Send(new PacketWriter(0x1ce, 6).U32((uint)ids[i])), CancelarDesejoArcano);
+        _dialogoNpc.Choose(Lang.T("Desejo Arcano\nQual magia?"), nomes, i => GameClient.Instance.Map?.Send(new PacketWriter(0x1ce, 6).U32((uint)ids[i])), CancelarDesejoArcano);
     }
 
     private void OnDesejoArcano(Packet p)
@@ -267,7 +265,7 @@ public partial class WorldScene
         {
             nomes.Add(id == 3290 ? Lang.T("Ver equipamentos") : id == 3291 ? Lang.T("Estatisticas de Battleground") : id == 3292 ? Lang.T("Estatisticas de WoE") : SkillDb.Name(id) ?? Lang.F("Habilidade {0}", id));
         }
-        _prompt.Choose(Lang.T(verEquip ? "O que voce quer ver?" : "Qual habilidade?"), nomes, i => GameClient.Instance.Map?.Send(new PacketWriter(0x443, 8).U32(alvo).U16(ids[i])), () => GameClient.Instance.Map?.Send(new PacketWriter(0x443, 8).U32(alvo).U16(0)));
+        _dialogoNpc.Choose(Lang.T(verEquip ? "O que voce quer ver?" : "Qual habilidade?"), nomes, i => GameClient.Instance.Map?.Send(new PacketWriter(0x443, 8).U32(alvo).U16(ids[i])), () => GameClient.Instance.Map?.Send(new PacketWriter(0x443, 8).U32(alvo).U16(0)));
     }
 
     /// <summary>Identificar: ids de slot dos itens não identificados.</summary>
@@ -290,16 +288,16 @@ public partial class WorldScene
         bool ok = p.Data[4] == 0;
         if (ok && Inventory.Items.TryGetValue(id, out var it)) { it.Identified = true; Inventory.Notify(); }
         if (!ok)
-            _chat.AddChat("Nao foi possivel identificar o item.", ColBad, ChatKind.System);
+            _hud.AddChat("Nao foi possivel identificar o item.", ColBad, ChatKind.System);
     }
 
     /// <summary>Para o visual de cast da entidade e, se for o herói, a conjuração da barra de atalhos.</summary>
     private void OnSkillUnitAck(Packet p)
     {
-        if (_entities.TryGetValue(System.BitConverter.ToUInt32(p.Data, 2), out var uId))
+        if (_entidades.TryGetValue(System.BitConverter.ToUInt32(p.Data, 2), out var uId))
         {
             uId.StopCast();
-            if (uId == _heroi) HotBar.Atual?.PararConjuracao();
+            if (uId == _jogador) HotBar.Atual?.PararConjuracao();
         }
     }
 
@@ -320,7 +318,7 @@ public partial class WorldScene
         string nome = ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, 6));
         int res = BitConverter.ToInt32(p.Data, 2);
         string msg = res switch { 0 => "Refino deu certo: {0}", 1 => "O refino falhou e {0} foi destruido.", 2 => "O refino falhou e {0} baixou de nivel.", _ => "Faltam materiais para refinar {0}." };
-        _chat.AddChat(Lang.F(msg, nome), res == 0 ? new Color(0.6f, 1.0f, 0.6f) : ColBad, ChatKind.System);
+        _hud.AddChat(Lang.F(msg, nome), res == 0 ? new Color(0.6f, 1.0f, 0.6f) : ColBad, ChatKind.System);
     }
 
     /// <summary>Consertar: ids + bytes do registro original, reenviados na escolha.</summary>
@@ -341,7 +339,7 @@ public partial class WorldScene
     private void OnNpcItemRepairAck(Packet p)
     {
         bool ok = p.Data[4] == 0;
-        _chat.AddChat(ok ? "Item consertado." : "Nao foi possivel consertar o item.", ok ? new Color(0.6f, 1.0f, 0.6f) : ColBad, ChatKind.System);
+        _hud.AddChat(ok ? "Item consertado." : "Nao foi possivel consertar o item.", ok ? new Color(0.6f, 1.0f, 0.6f) : ColBad, ChatKind.System);
     }
 
     /// <summary>Fabricar: registros de 16 bytes, o id do item no começo.</summary>
@@ -361,7 +359,7 @@ public partial class WorldScene
         string nome = ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, 4));
         int res = BitConverter.ToInt16(p.Data, 2);
         bool ok = res == 0 || res == 2;
-        _chat.AddChat(ok ? Lang.F("Voce fez: {0}", nome) : Lang.F("A fabricacao de {0} falhou.", nome), ok ? new Color(0.6f, 1.0f, 0.6f) : ColBad, ChatKind.System);
+        _hud.AddChat(ok ? Lang.F("Voce fez: {0}", nome) : Lang.F("A fabricacao de {0} falhou.", nome), ok ? new Color(0.6f, 1.0f, 0.6f) : ColBad, ChatKind.System);
     }
 
     /// <summary>Preparar: lista os itens possíveis; a escolha volta com o valor do cabeçalho.</summary>
@@ -389,7 +387,7 @@ public partial class WorldScene
     private void EnviarCompraTeste(MinhaCompraWindow janela)
     {
         var w = new PacketWriter(0x811, 99).U16(99).U32(1000).U8(1).Fixed("Teste da Loja Exemplo", 80, ascii: true).U32((uint)TestCompra).U16(5).U32(100);
-        GameClient.Instance.Map?.Send(w, localEcho: true);
+        GameClient.Instance.Map?.Send(w, true);
         janela.Encerrar();
     }
 
@@ -408,14 +406,14 @@ public partial class WorldScene
             3 => "Ranking de PK",
             _ => "Ranking",
         };
-        _chat.AddChat(Lang.T(titulo), ColInfo, ChatKind.System);
+        _hud.AddChat(Lang.T(titulo), ColInfo, ChatKind.System);
         for (int i = 0; i < 10; i++)
         {
             if (ids[i] == 0) continue;
             string nome = _charNames.TryGetValue(ids[i], out var nm) && nm.Length > 0 ? nm : "?";
-            _chat.AddChat($"  {i + 1}. {nome}  -  {pts[i]:N0}", new Color(0.9f, 0.92f, 1.0f), ChatKind.System);
+            _hud.AddChat($"  {i + 1}. {nome}  -  {pts[i]:N0}", new Color(0.9f, 0.92f, 1.0f), ChatKind.System);
         }
-        _chat.AddChat(Lang.F("  Seus pontos: {0}", meus.ToString("N0")), new Color(0.9f, 0.92f, 1.0f), ChatKind.System);
+        _hud.AddChat(Lang.F("  Seus pontos: {0}", meus.ToString("N0")), new Color(0.9f, 0.92f, 1.0f), ChatKind.System);
     }
 
     private void AtualizarAreaSeAtual(int seq)

@@ -27,8 +27,8 @@ public partial class WorldScene : Node
         r.Title = Enc.ToDisplay(new BinReader(p, 17).FixedString(Math.Max(0, len - 17)));
         ChatRooms.ByOwner[owner] = r;
         if (iof || EffectManager.Depurar)
-            Log.Info($"[sala] {r.Title} de {owner} limite {r.Limit} tipo {r.Type} entidade {(iej.TryGetValue(owner, out var es) ? es.Kind.ToString() : "nao")} camada {Entity.NameLayer != null}");
-        if (r.Type != 3 || (r.Limit == 0 && iej.TryGetValue(owner, out var oe) &&
+            Log.Info($"[sala] {r.Title} de {owner} limite {r.Limit} tipo {r.Type} entidade {(_entidades.TryGetValue(owner, out var es) ? es.Kind.ToString() : "nao")} camada {Entity.NameLayer != null}");
+        if (r.Type != 3 || (r.Limit == 0 && _entidades.TryGetValue(owner, out var oe) &&
             (oe.Kind == EntityKind.Npc || oe.Kind == EntityKind.NpcEvent))) AtualizarPlaca(owner, r);
         ChatRooms.Notify();
         return r;
@@ -44,7 +44,7 @@ public partial class WorldScene : Node
             sign.Clicked = () => AbrirSala(owner);   // clique na placa abre a janela da sala
         }
         sign.Room = room;
-        sign.DeNpc = room.Limit == 0 && iej.TryGetValue(owner, out var ent) &&
+        sign.DeNpc = room.Limit == 0 && _entidades.TryGetValue(owner, out var ent) &&
             (ent.Kind == EntityKind.Npc || ent.Kind == EntityKind.NpcEvent);
         sign.Icone = sign.DeNpc ? LojaIco(room.Title) : null;
         sign.Refresh();
@@ -162,7 +162,7 @@ public partial class WorldScene : Node
             GameClient.Instance.Map?.Send(new PacketWriter(0x090, 7).U32(owner).U8(1));
             return;
         }
-        if (owner == Session.AccountId || ChatRooms.InRoom && ChatRooms.CurrentId == room.Id) ieo.ChatRoomWin.Open();
+        if (owner == Session.AccountId || ChatRooms.InRoom && ChatRooms.CurrentId == room.Id) _hud.ChatRoomWin.Open();
         else if (room.Private) TextPrompt.Ask(Lang.T("Sala privada"), Lang.F("Senha da sala \"{0}\"", room.Title), Lang.T("Senha"), s => ChatRooms.Join?.Invoke(room.Id, s), 8);
         else ChatRooms.Join?.Invoke(room.Id, "");
     }
@@ -182,14 +182,14 @@ public partial class WorldScene : Node
     // Placas de sala no ecra, acima do dono, com escala pela distancia da camera.
     void PosicionarPlacas()
     {
-        if (idh.Count == 0 || iem?.Camera == null) return;
-        var cam = iem.Camera;
+        if (idh.Count == 0 || _camera?.Camera == null) return;
+        var cam = _camera.Camera;
         foreach (var (owner, sign) in idh)
         {
             if (!GodotObject.IsInstanceValid(sign)) continue;
-            if (!iej.TryGetValue(owner, out var e) || cam.IsPositionBehind(e.GlobalPosition) || e.HiddenForOthers) { sign.Visible = false; continue; }
+            if (!_entidades.TryGetValue(owner, out var e) || cam.IsPositionBehind(e.GlobalPosition) || e.HiddenForOthers) { sign.Visible = false; continue; }
             var s = cam.UnprojectPosition(e.GlobalPosition);
-            var k = Mathf.Clamp(60f / Mathf.Max(10f, iem.Distance), .6f, 1.5f);
+            var k = Mathf.Clamp(60f / Mathf.Max(10f, _camera.Distance), .6f, 1.5f);
             sign.Visible = true;
             float full = e.Sprite?.MovimentoAtual == 2 ? 165 : 198;
             if (sign.DeNpc)
@@ -204,13 +204,13 @@ public partial class WorldScene : Node
             {
                 var signY = s.Y - full * k;
                 if (e.Sprite != null) signY = Mathf.Min(signY, cam.UnprojectPosition(e.GlobalPosition + cam.GlobalTransform.Basis.Y * (e.Sprite.AlturaCelulas + .25f)).Y - sign.Size.Y);
-                sign.Position = new Vector2(s.X - sign.Size.X / 2, signY - (iqm.ContainsKey(owner) ? 32 : 0));
+                sign.Position = new Vector2(s.X - sign.Size.X / 2, signY - (_vendingShops.ContainsKey(owner) ? 32 : 0));
             }
         }
     }
 
     // Fala de um comando (/clan, /in, /bangbang): cor de canal de aviso no chat.
-    void Aviso(string t) => ieo.AddChat(t, idl, ChatKind.System);
+    void Aviso(string t) => _hud.AddChat(t, idl, ChatKind.System);
 
     // ---- chat do jogador -> comandos do servidor ----
     private static byte[] PackMsg(string s)
@@ -223,10 +223,10 @@ public partial class WorldScene : Node
 
     void RegistrarBloqueios()
     {
-        iei[0xd1] = s;
-        iei[0xd2] = T;
-        iei[0xb7c] = t;
-        iei[0xd4] = U;
+        _handlers[0xd1] = s;
+        _handlers[0xd2] = T;
+        _handlers[0xb7c] = t;
+        _handlers[0xd4] = U;
     }
 
     // Aviso de opcao ligada ou desligada por comando.
@@ -278,8 +278,8 @@ public partial class WorldScene : Node
             case "/sound": AudioSettings.Effects = AudioSettings.Effects > 0f ? 0f : .6f; AudioSettings.Apply(); ClientConfig.Save(); Alternado("Sound", AudioSettings.Effects > 0f); return true;
             case "/bgm":   AudioSettings.Music = AudioSettings.Music > 0f ? 0f : .5f;   AudioSettings.Apply(); ClientConfig.Save(); Alternado("BGM", AudioSettings.Music > 0f); return true;
             case "/miss":     MostrarErros = !MostrarErros; Alternado("Miss", MostrarErros); return true;
-            case "/aura":     SemAura = !SemAura; if (SemAura) { foreach (var id in ikv) iel?.RemoveTag("aura:" + id); ikv.Clear(); } Alternado("Aura", !SemAura); return true;
-            case "/showname": GraphicsSettings.PlayerNamesOnHover = !GraphicsSettings.PlayerNamesOnHover; ClientConfig.Save(); foreach (var pe in iej.Values) pe.UpdateName(); Alternado("Showname", !GraphicsSettings.PlayerNamesOnHover); return true;   // showname: nomes so com mouseover
+            case "/aura":     SemAura = !SemAura; if (SemAura) { foreach (var id in ikv) _efeitos?.RemoveTag("aura:" + id); ikv.Clear(); } Alternado("Aura", !SemAura); return true;
+            case "/showname": GraphicsSettings.PlayerNamesOnHover = !GraphicsSettings.PlayerNamesOnHover; ClientConfig.Save(); foreach (var pe in _entidades.Values) pe.UpdateName(); Alternado("Showname", !GraphicsSettings.PlayerNamesOnHover); return true;   // showname: nomes so com mouseover
             case "/camera":  // troca o estilo de camera
                 GraphicsSettings.CameraStyle = GraphicsSettings.CameraStyle == 0 ? 1 : 0;
                 ClientConfig.Save();
@@ -297,15 +297,15 @@ public partial class WorldScene : Node
     // /bangbang e /bingbing: gira o personagem uma direcao (-1 ou 1) e avisa o servidor.
     void Gira(int d)
     {
-        if (ien == null) return;
-        ien.HeadDir = 0; ien.ServerDir = (ien.ServerDir + d % 8 + 8) % 8;
-        GameClient.Instance.Map?.Send(new PacketWriter((ushort)0x361, 5).U16(0).U8(ien.ServerDir));
+        if (_jogador == null) return;
+        _jogador.HeadDir = 0; _jogador.ServerDir = (_jogador.ServerDir + d % 8 + 8) % 8;
+        GameClient.Instance.Map?.Send(new PacketWriter((ushort)0x361, 5).U16(0).U8(_jogador.ServerDir));
     }
 
     // /doridori: abana a cabeca, um passo a cada 0,25 s, e volta a olhar em frente no fim.
     void Gesto(int vezes)
     {
-        if (ien == null) return;
+        if (_jogador == null) return;
         var total = Math.Abs(vezes);
         var prim = vezes > 0 ? 1 : 2;
         for (int i = 0; i < total; i++)
@@ -314,9 +314,9 @@ public partial class WorldScene : Node
             var indice = i;
             GetTree().CreateTimer(0.25d * i).Timeout += () =>
             {
-                if (ien == null) return;
+                if (_jogador == null) return;
                 var cabeca = indice == total - 1 ? 0 : passo;
-                GameClient.Instance.Map?.Send(new PacketWriter((ushort)0x361, 5).U16((ushort)cabeca).U8(ien.ServerDir));
+                GameClient.Instance.Map?.Send(new PacketWriter((ushort)0x361, 5).U16((ushort)cabeca).U8(_jogador.ServerDir));
             };
         }
     }
@@ -330,21 +330,21 @@ public partial class WorldScene : Node
         if (nums.Length == 0)
         {
             P(null);
-            ieo.SetMinimapMark(990001, 0, 0, 2, Colors.White);  // navegacao desligada: tira a marca
+            _hud.SetMinimapMark(990001, 0, 0, 2, Colors.White);  // navegacao desligada: tira a marca
             Aviso(Lang.T("Navegacao desligada. Uso: /navi x y"));
             return;
         }
         // /navi mapa x y com outro mapa: navega ate la
-        if (nums.Length == 3 && iek != null && !nums[0].Equals(iek.MapName.Replace(".gat", ""), StringComparison.OrdinalIgnoreCase))
+        if (nums.Length == 3 && _mapa != null && !nums[0].Equals(_mapa.MapName.Replace(".gat", ""), StringComparison.OrdinalIgnoreCase))
         {
             if (int.TryParse(nums[1], out var mx) && int.TryParse(nums[2], out var my)) A($"{nums[0]} {mx}, {my}", nums[0], mx, my);
             else Aviso(Lang.T("Uso: /navi mapa x y"));
             return;
         }
         if (nums.Length < 2 || !int.TryParse(nums[^2], out var x) || !int.TryParse(nums[^1], out var y)) { Aviso(Lang.T("Uso: /navi x y")); return; }
-        ieo.SetMinimapMark(990001, x, y, 1, new Color(1f, 0.85f, 0.2f));
-        if (iek != null) A($"{x}, {y}", iek.MapName, x, y);
-        var dx = x - Mathf.RoundToInt(ien.CellX); var dy = y - Mathf.RoundToInt(ien.CellY);
+        _hud.SetMinimapMark(990001, x, y, 1, new Color(1f, 0.85f, 0.2f));
+        if (_mapa != null) A($"{x}, {y}", _mapa.MapName, x, y);
+        var dx = x - Mathf.RoundToInt(_jogador.CellX); var dy = y - Mathf.RoundToInt(_jogador.CellY);
         var dirs = new[] { "leste", "nordeste", "norte", "noroeste", "oeste", "sudoeste", "sul", "sudeste" };
         var d = (int)Math.Round(Math.Atan2(dy, dx) / (Math.PI / 4)) is var t && ((t % 8) + 8) % 8 is var q ? dirs[q] : "";
         Aviso(Lang.F("Ponto {0}, {1} marcado no minimapa: {2} celulas a {3}.", x, y, (int)Math.Sqrt(dx * dx + dy * dy), Lang.T(d)));
@@ -353,17 +353,17 @@ public partial class WorldScene : Node
     void Clan()
     {
         if (idn.Length == 0) { Aviso(Lang.T("Voce nao esta em um cla.")); return; }
-        ieo.AddChat(Lang.F("Cla {0} - mestre {1}, base em {2}. Online: {3} de {4}. Para falar: /clan mensagem", idn, ido, idp, idq, idr), idt, ChatKind.Guild);
+        _hud.AddChat(Lang.F("Cla {0} - mestre {1}, base em {2}. Online: {3} de {4}. Para falar: /clan mensagem", idn, ido, idp, idq, idr), idt, ChatKind.Guild);
     }
 
     void RegistrarClan()
     {
         n();
-        iei[0x98a] = u;
-        iei[0x988] = V;
-        iei[0x989] = v;
-        iei[0x98e] = W;
-        iei[0x9fc] = w;
-        iei[0x294] = X;
+        _handlers[0x98a] = u;
+        _handlers[0x988] = V;
+        _handlers[0x989] = v;
+        _handlers[0x98e] = W;
+        _handlers[0x9fc] = w;
+        _handlers[0x294] = X;
     }
 }

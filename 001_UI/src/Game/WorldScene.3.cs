@@ -53,12 +53,12 @@ public partial class WorldScene : Node
         SilenciarSons();
         _vendendo = _comprando = false;
         if (_ocarinaTocando != null) PararOcarina();
-        _cenario?.Limpar();
+        mapaVivo?.Limpar();
         LimparEfeitosDoMapa();
         _mapa?.QueueFree();
         _mapa = null;
 
-        _agua?.Reiniciar();
+        reflexos?.Reiniciar();
         _dialogoNpc.Close();
         Stopwatch cronometro = Stopwatch.StartNew();
         if (_mapasVizinhos.Remove(MapPortals.Norm(mapa), out MapView pronto))
@@ -80,7 +80,7 @@ public partial class WorldScene : Node
         _hud.WarmUpWindows();
         ResourceCache.NewMap();
         _ = Task.Run(() =>
-            new MapBuilder(Session.Resources, FilesMap.Get(mapa)).Build())
+            MapView.Load(mapa))
             .ContinueWith(t => Callable.From(() =>
                 AplicarMapaBuscado(t, deTroca, mapa, x, y, dir, cronometro)).CallDeferred());
     }
@@ -118,7 +118,7 @@ public partial class WorldScene : Node
         _mapasVizinhosCarregando.Add(chave);
         string mapaDeOrigem = Session.MapName;
         _ = Task.Run(() =>
-            new MapBuilder(Session.Resources, FilesMap.Get(chave)).Build())
+            MapView.Load(chave))
             .ContinueWith(t => Callable.From(() =>
                 GuardarMapaVizinho(chave, mapaDeOrigem, t)).CallDeferred());
     }
@@ -189,19 +189,19 @@ public partial class WorldScene : Node
 
         _mapa = carga.Result;
         EvneVik.World.Luzes.Usar(_mapa.LuzesDoMapa);
-        _cenario.Montar(_mapa.Rsw, _mapa.Gnd);
+        mapaVivo.Montar(_mapa.Rsw, _mapa.Gnd);
         EvneVik.World.GroundBuilder.Usar(_mapa.ChaoHd);
         AddChild(_mapa);
         _mapa.ForceUpdateTransform();
         _mapa.Root.ForceUpdateTransform();
         _mapa.ApplyLight();
         _mapa.Root.AddChild(_marcadorNoChao);
-        _agua.WaterY = _mapa.WaterY;
+        reflexos.WaterY = _mapa.WaterY;
         _efeitos = new EffectManager();
         EffectManager.Eu = () => _jogador;
         _efeitos.Init(_mapa);
-        _efeitos.CameraYaw = () => _camera.AngleDeg;
-        _efeitos.CameraPitch = () => _camera.PitchDeg;
+        _efeitos.CameraYaw = () => _camera.Yaw;
+        _efeitos.CameraPitch = () => _camera.Pitch;
         _efeitos.ProcessPriority = 50;   // efeitos animam depois da MapView
         _mapa.Root.AddChild(_efeitos);
 
@@ -278,7 +278,7 @@ public partial class WorldScene : Node
         Ceu.Mostrar = _mapa?.MostrarCeu ?? false;
         _hud.SetWeather(_clima.Kind);
         MusicPlayer.PlayMap(mapa);
-        _trilhaDoMapa?.EntrarNoMapa(mapa);
+        ambiente?.EntrarNoMapa(mapa);
         if (!string.IsNullOrEmpty(TestWeather) && WeatherSystem.Names.TryGetValue(TestWeather, out var climaDeTeste))
         {
             _clima.SetManual(climaDeTeste);

@@ -20,18 +20,18 @@ public partial class WorldScene : Node
 		var hits  = BitConverter.ToUInt16(p.Data, 27);
 		var type  = p.Data[29];
 		var extra = BitConverter.ToInt32(p.Data, 30);
-		iej.TryGetValue(aid, out var src); iej.TryGetValue(tgt, out var dst);
+		_entidades.TryGetValue(aid, out var src); _entidades.TryGetValue(tgt, out var dst);
 		if (iof) EvneVik.Core.Log.Info($"[testskill] golpe comum de {aid} em {tgt}: {hp} x{hits}, tipo {type}, t={EffectManager.Now:0}");
 		A(src, dst);
 		switch (type)
 		{
 			case 2: // bloquear/suportar: pose de bloqueio sem prazo
 				src?.PlayAction(2, float.PositiveInfinity);
-				if (src is not null && src == ien) igb = true;
+				if (src is not null && src == _jogador) igb = true;
 				return;
 			case 3: // fim da pose
 				src?.Sprite.SetAction(0, true, true);
-				if (src is not null && src == ien) igb = false;
+				if (src is not null && src == _jogador) igb = false;
 				return;
 			case 1:
 				src?.PlayAction(3, 400f);
@@ -56,7 +56,7 @@ public partial class WorldScene : Node
 					if (proj is not null)
 					{
 						double voo = System.Math.Clamp(tempo, 100, 1000) * 0.55;
-						iel?.Spawn(proj, new EffectContext { Owner = dst, Other = src, StartMs = EffectManager.Now + voo });
+						_efeitos?.Spawn(proj, new EffectContext { Owner = dst, Other = src, StartMs = EffectManager.Now + voo });
 						atraso = (voo + 160d) / 1000d;   // o golpe soa 160 ms depois do disparo
 					}
 					GetTree().CreateTimer(atraso, processAlways: true).Timeout += () =>
@@ -76,7 +76,7 @@ public partial class WorldScene : Node
 	/// <summary>Som de pancada no alvo, escolhido pelo atacante memorizado (vale por até 4 s; no máximo um a cada 70 ms por alvo).</summary>
 	private void a(Entity dst)
 	{
-		if (iek?.Root is null || !igd.TryGetValue(dst.Id, out var h)) return;
+		if (_mapa?.Root is null || !igd.TryGetValue(dst.Id, out var h)) return;
 		var agora = EffectManager.Now;
 		if (agora - h.Item2 > 4000 || !GodotObject.IsInstanceValid(h.Item1)) return;
 		if (ige.TryGetValue(dst.Id, out var o) && agora - o < 70) return;
@@ -89,14 +89,14 @@ public partial class WorldScene : Node
 		: h.Item1.Kind == EntityKind.Player
 			? EvneVik.Data.SonsDeArma.DoAcerto(h.Item1.Weapon, h.Item1.Job)   // arma do jogador atacante
 			: "_enemy_hit_normal" + (1 + System.Random.Shared.Next(4));
-		if (p is not null) SoundManager.PlayAt(p, dst.Position, iek.Root);
+		if (p is not null) SoundManager.PlayAt(p, dst.Position, _mapa.Root);
 	}
 
 	/// <summary>Toca um som na posição do alvo (ou do próprio jogador, se o alvo não estiver na tela).</summary>
 	private void A(string wav, uint target)
 	{
-		Entity? e = iej.TryGetValue(target, out var m) ? m : ien;
-		if (e is not null && iek is not null) EvneVik.Effects.SoundManager.PlayAt(wav, e.Position, iek.Root);
+		Entity? e = _entidades.TryGetValue(target, out var m) ? m : _jogador;
+		if (e is not null && _mapa is not null) EvneVik.Effects.SoundManager.PlayAt(wav, e.Position, _mapa.Root);
 	}
 
 	/// <summary>Repete os sons registrados, cada um no seu intervalo.</summary>
@@ -116,30 +116,30 @@ public partial class WorldScene : Node
 	/// <summary>Com 90% do peso ou mais não se ataca nem usa habilidade; avisa no chat no máximo a cada 3 s.</summary>
 	private bool w()
 	{
-		if (ieo.MaxWeight <= 0 || ieo.Weight * 10L < ieo.MaxWeight * 9L) return false;
+		if (_hud.MaxWeight <= 0 || _hud.Weight * 10L < _hud.MaxWeight * 9L) return false;
 		double t = Godot.Time.GetTicksMsec();
-		if (t - igg > 3000) { igg = t; ieo.AddChat("Voce esta com 90% do peso ou mais: nao pode atacar nem usar habilidades.", new Color(1f, 0.55f, 0.45f), ChatKind.System); }
+		if (t - igg > 3000) { igg = t; _hud.AddChat("Voce esta com 90% do peso ou mais: nao pode atacar nem usar habilidades.", new Color(1f, 0.55f, 0.45f), ChatKind.System); }
 		return true;
 	}
 	private void A(Entity alvo, int hpOrHeal, bool mine, bool eNoJogador)
 	{
-		if (iem?.Camera is null || !GodotObject.IsInstanceValid(alvo)) return;
-		float s = Mathf.Clamp(60f / Mathf.Max(10f, iem.Distance), 0.6f, 1.6f);
+		if (_camera?.Camera is null || !GodotObject.IsInstanceValid(alvo)) return;
+		float s = Mathf.Clamp(60f / Mathf.Max(10f, _camera.Distance), 0.6f, 1.6f);
 		// som da pancada
 		if (hpOrHeal > 0) a(alvo);
 		if (hpOrHeal <= 0 && !MostrarErros) return;   // "Errou" só aparece com /error
-		eNoJogador |= ReferenceEquals(alvo, ien) || alvo.Id == Session.AccountId;
+		eNoJogador |= ReferenceEquals(alvo, _jogador) || alvo.Id == Session.AccountId;
 		var style = hpOrHeal <= 0 ? FloatingText.Style.Miss
-		: eNoJogador ? FloatingText.Style.PlayerHit
-		: mine ? FloatingText.Style.YourHit
-		: FloatingText.Style.MobHit;
+		: eNoJogador ? FloatingText.Style.Hurt
+		: mine ? FloatingText.Style.Damage
+		: FloatingText.Style.Plain;
 		if (Core.Log.Diag) Core.Log.Info($"[dano] {hpOrHeal} em {alvo.Name} (id {alvo.Id}, tipo {alvo.Kind}) noJogador={eNoJogador} estilo={style}");
-		FloatingText.Number(Entity.NameLayer, iem.Camera, alvo,
+		FloatingText.Number(Entity.NameLayer, _camera.Camera, alvo,
 							hpOrHeal > 0 ? hpOrHeal.ToString("N0") : Lang.T("Errou"), style, s);
 		if (hpOrHeal > 0 && !eNoJogador && alvo.Kind == EntityKind.Monster) A(alvo, s);
 		if (style == FloatingText.Style.Critical)   // texto CRITICO! subindo
 		{
-			var crit = FloatingText.Spawn(Entity.NameLayer, iem.Camera, alvo, Lang.T("CRITICO!"),
+			var crit = FloatingText.Spawn(Entity.NameLayer, _camera.Camera, alvo, Lang.T("CRITICO!"),
 										  new Color(1f, 0.55f, 0.15f), 12, new Vector2(0, -104f * s));
 			// contorno vermelho escuro em volta do laranja
 			crit.AddThemeColorOverride("font_outline_color", new Color(0.25f, 0.05f, 0f));
@@ -149,7 +149,7 @@ public partial class WorldScene : Node
 	/// <summary>Atualiza o nome na tela quando o servidor manda o de uma entidade (o que vem depois de '#' não aparece).</summary>
 	private void A(uint id, string name)
 	{
-		if (iej.TryGetValue(id, out var e))
+		if (_entidades.TryGetValue(id, out var e))
 		{
 			int h = name.IndexOf('#'); e.Name = h >= 0 ? name[..h] : name; e.UpdateName();
 		}
@@ -165,8 +165,8 @@ public partial class WorldScene : Node
 		var autor = BitConverter.ToUInt32(p.Data, 4);
 		string txt = Core.Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(p.Data.Length - 8));
 		if (CharSelectScreen.EhFalaDosPontos(txt)) return;   // fala dos pontos, não vai para o chat comum
-		bool eNPC = iej.TryGetValue(autor, out var no) && no.Kind is EntityKind.Npc or EntityKind.NpcEvent;
-		if (eNPC || !SemConversaNoChat) ieo.AddGameChat(txt, Godot.Colors.White, ChatKind.General, eNPC ? Core.Translator.Source.NpcChat : Core.Translator.Source.PlayerChat);
+		bool eNPC = _entidades.TryGetValue(autor, out var no) && no.Kind is EntityKind.Npc or EntityKind.NpcEvent;
+		if (eNPC || !SemConversaNoChat) _hud.AddGameChat(txt, Godot.Colors.White, ChatKind.General, eNPC ? Core.Translator.Source.NpcChat : Core.Translator.Source.PlayerChat);
 		if (!eNPC) ChatRooms.Fala(txt);
 		// balão acima de quem falou
 		if (!eNPC && no is not null && !SemConversaNoBalao) no.Falar(g(txt));
@@ -181,14 +181,14 @@ public partial class WorldScene : Node
 		F(de);
 		var aberta = PmWindow.Recebeu(de, txt);
 		// sem janela de conversa aberta: vai para o chat, em amarelo
-		if (!aberta) ieo.AddGameChat("(" + de + ") : " + txt, new Color(1f, 0.85f, 0.3f),
+		if (!aberta) _hud.AddGameChat("(" + de + ") : " + txt, new Color(1f, 0.85f, 0.3f),
 ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 	}
 
 	/// <summary>Emoção de uma entidade na tela.</summary>
 	private void f(Packet p)
 	{
-		if (!iej.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) return;
+		if (!_entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) return;
 		A(e, p.Data[6]);   // emoção
 	}
 
@@ -197,8 +197,8 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 	{
 		if (Emotes.De(tipo) is not null) { EmoteVisual.Mostrar(src, tipo); return; }
 		var imagem = EmotesRo.Textura(EmotesRo.De(tipo));
-		if (imagem is not null) { iel?.EmoteImagem(src, imagem); return; }
-		iel?.Emote(src, EmotesRo.Quadro(tipo));
+		if (imagem is not null) { _efeitos?.EmoteImagem(src, imagem); return; }
+		_efeitos?.Emote(src, EmotesRo.Quadro(tipo));
 	}
 
 	private void E(int tipo)
@@ -215,7 +215,7 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 	{
 		if (p.Data.Length < 14) return;
 		var aid = BitConverter.ToUInt32(p.Data, 2);
-		if (!iej.TryGetValue(aid, out var e)) return; // inclui o próprio jogador
+		if (!_entidades.TryGetValue(aid, out var e)) return; // inclui o próprio jogador
 		e.Hp = BitConverter.ToInt32(p.Data, 6);
 		e.MaxHp = BitConverter.ToInt32(p.Data, 10);
 	}
@@ -226,12 +226,12 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 		int a = BitConverter.ToInt32(p.Data, 7);
 		int val2 = BitConverter.ToInt32(p.Data, 11);
 		if (type == 0 && b(aid, a)) return;
-		if (!iej.TryGetValue(aid, out var e)) return;
+		if (!_entidades.TryGetValue(aid, out var e)) return;
 		switch (type)
 		{
 			case 0:                           // classe
 				e.Job = a;
-				if (ReferenceEquals(e, ien))
+				if (ReferenceEquals(e, _jogador))
 				{
 					var me = Session.Current;
 					if (me is not null)
@@ -244,10 +244,10 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 						else me.JobVisual = 0;
 					}
 				}
-				if (ReferenceEquals(e, ien))
+				if (ReferenceEquals(e, _jogador))
 				{
 					if (Session.Current is not null) Session.Current.Job = a;
-					ieo.TrocarClasse(a); e.ApplyStates(true);
+					_hud.TrocarClasse(a); e.ApplyStates(true);
 				}
 				break;
 			case 1:  e.Hair = a; break;                              // cabelo
@@ -260,12 +260,12 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 			case 8:  e.Shield = a; break;
 			case 12: e.Robe = a; break;                              // capa
 			case 13: e.BodyStyle = a;                                // roupa
-				if (ReferenceEquals(e, ien) && Session.Current is not null) { Session.Current.Body = a; Core.Log.Info($"[visual] servidor mudou minha roupa: {a} (desenho: {SpritePaths.RoupaPath(e.Job, e.Sex, a) ?? "normal"})"); }
+				if (ReferenceEquals(e, _jogador) && Session.Current is not null) { Session.Current.Body = a; Core.Log.Info($"[visual] servidor mudou minha roupa: {a} (desenho: {SpritePaths.RoupaPath(e.Job, e.Sex, a) ?? "normal"})"); }
 				break;
 			case 9: case 10: case 11: return; // não usados
 			default: return;
 		}
-		if (ReferenceEquals(e, ien) && Session.Current is not null)
+		if (ReferenceEquals(e, _jogador) && Session.Current is not null)
 		{
 			var me = Session.Current;
 			me.Hair = e.Hair; me.HairColor = e.HairColor; me.ClothesColor = e.ClothesColor;
@@ -275,8 +275,8 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 		}
 		e.RefreshLook();
 		// o retrato não muda com arma ou escudo
-		if (ReferenceEquals(e, ien) && type is not (2 or 8))
-			ieo.AtualizarRetrato(new CharInfo { Job = e.Job, Sex = e.Sex, Hair = e.Hair, HairColor = e.HairColor, ClothesColor = e.ClothesColor,
+		if (ReferenceEquals(e, _jogador) && type is not (2 or 8))
+			_hud.AtualizarRetrato(new CharInfo { Job = e.Job, Sex = e.Sex, Hair = e.Hair, HairColor = e.HairColor, ClothesColor = e.ClothesColor,
 												 HeadTop = e.HeadTop, HeadMid = e.HeadMid, HeadBottom = e.HeadBottom, Robe = e.Robe });
 	}
 
@@ -302,37 +302,37 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 		{
 			case 0:   // velocidade
 				if (Session.Current is not null) Session.Current.Speed = (short)valor;
-				if (ien is not null) { if (Core.Log.Diag) Core.Log.Info($"[diag] velocidade (status): {ien.Speed} -> {valor}"); ien.Speed = valor; }
+				if (_jogador is not null) { if (Core.Log.Diag) Core.Log.Info($"[diag] velocidade (status): {_jogador.Speed} -> {valor}"); _jogador.Speed = valor; }
 				break;
 			case 5:   // HP
 				e((int)valor);
-				ieo.Hp = (int)valor;
-				if (ien is not null) ien.Hp = (int)valor;
-				if (valor <= 0) ien?.Die();
+				_hud.Hp = (int)valor;
+				if (_jogador is not null) _jogador.Hp = (int)valor;
+				if (valor <= 0) _jogador?.Die();
 				break;
-			case 6: ieo.MaxHp = (int)valor; break;
-			case 7: ieo.Sp = (int)valor; break;
-			case 8: ieo.MaxSp = (int)valor; break;
+			case 6: _hud.MaxHp = (int)valor; break;
+			case 7: _hud.Sp = (int)valor; break;
+			case 8: _hud.MaxSp = (int)valor; break;
 			case 11:
-				if (ier && ieo.BaseLevel > 0 && valor > ieo.BaseLevel) { ieo.Toast(Core.Lang.F("Nivel de base {0}!", valor), new(1f, .85f, .3f), "▲"); EvneVik.Effects.SoundManager.PlayUi("levelup", .8f); ien?.Sprite?.Comemorar(4d); }
-				ieo.BaseLevel = (int)valor; break;
+				if (_mapaPronto && _hud.BaseLevel > 0 && valor > _hud.BaseLevel) { _hud.Toast(Core.Lang.F("Nivel de base {0}!", valor), new(1f, .85f, .3f), "▲"); EvneVik.Effects.SoundManager.PlayUi("levelup", .8f); _jogador?.Sprite?.Comemorar(4d); }
+				_hud.BaseLevel = (int)valor; break;
 			case 55:
-				if (ier && ieo.JobLevel > 0 && valor > ieo.JobLevel) { ieo.Toast(Core.Lang.F("Nivel de classe {0}!", valor), new(.5f, .85f, 1f), "▲"); EvneVik.Effects.SoundManager.PlayUi("effect/st_job_level_up", .8f); ien?.Sprite?.Comemorar(4d); }
-				ieo.JobLevel = (int)valor; break;
-			case 1: ieo.BaseExp = valor; break;
-			case 2: ieo.JobExp = valor; break;
-			case 22: ieo.NextBaseExp = valor; break;
-			case 23: ieo.NextJobExp = valor; break;
-			case 20: ieo.Zeny = valor; break;
-			case 24: ieo.Weight = (int)valor; break;
-			case 25: ieo.MaxWeight = (int)valor; break;
+				if (_mapaPronto && _hud.JobLevel > 0 && valor > _hud.JobLevel) { _hud.Toast(Core.Lang.F("Nivel de classe {0}!", valor), new(.5f, .85f, 1f), "▲"); EvneVik.Effects.SoundManager.PlayUi("effect/st_job_level_up", .8f); _jogador?.Sprite?.Comemorar(4d); }
+				_hud.JobLevel = (int)valor; break;
+			case 1: _hud.BaseExp = valor; break;
+			case 2: _hud.JobExp = valor; break;
+			case 22: _hud.NextBaseExp = valor; break;
+			case 23: _hud.NextJobExp = valor; break;
+			case 20: _hud.Zeny = valor; break;
+			case 24: _hud.Weight = (int)valor; break;
+			case 25: _hud.MaxWeight = (int)valor; break;
 			case 3: case 4: case 9: case 10: case 21: break;
 		}
-		ieo.RefreshStatus();
+		_hud.RefreshStatus();
 	}
 
 	// ================================= Chat: barra de comandos ==================================
-	private void H(string msg)
+	private void EnviarChat(string msg)
 	{
 		if (string.IsNullOrWhiteSpace(msg) || GameClient.Instance.Map is null) return;
 		if (msg[0] == '/') { I(msg); return; }
@@ -385,25 +385,25 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 			case "/bank" or "/banco": aN(); break;
 			case "/pontos" or "/goldpc": av(); break;
 			case "/presenca" or "/attendance": aO(); break;
-			case "/fps": GraphicsSettings.MostrarFps = !GraphicsSettings.MostrarFps; ClientConfig.Save(); ieo.AddChat(Lang.T(GraphicsSettings.MostrarFps ? "Contador de FPS ligado. [/fps ON]" : "Contador de FPS desligado. [/fps OFF]"), new Color(.7f, .85f, 1f), ChatKind.System); break;
+			case "/fps": GraphicsSettings.MostrarFps = !GraphicsSettings.MostrarFps; ClientConfig.Save(); _hud.AddChat(Lang.T(GraphicsSettings.MostrarFps ? "Contador de FPS ligado. [/fps ON]" : "Contador de FPS desligado. [/fps OFF]"), new Color(.7f, .85f, 1f), ChatKind.System); break;
 			case "/assist" or "/assistente" or "/auto":
-				ieo.AssistenteWin.Toggle(); break;
+				_hud.AssistenteWin.Toggle(); break;
 			// /w → /sussurro, /organize → /criargrupo, /invite → /convidar; /r responde o último whisper recebido;
 			// /trade → /comercio, /m e /global → /mundial.
 			case "/onde" or "/where":
-				if (ien is not null) ieo.AddChat($"{Data.MapNames.Display(iek.MapName)} ({iek.MapName}) : {Mathf.RoundToInt(ien.CellX)}, {Mathf.RoundToInt(ien.CellY)}", new Color(.6f, .9f, 1), ChatKind.General);
+				if (_jogador is not null) _hud.AddChat($"{Data.MapNames.Display(_mapa.MapName)} ({_mapa.MapName}) : {Mathf.RoundToInt(_jogador.CellX)}, {Mathf.RoundToInt(_jogador.CellY)}", new Color(.6f, .9f, 1), ChatKind.General);
 				break;
 			case "/weather" or "/clima": J(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1].Trim() : ""); break;
 			case "/chuva": J("chuva"); break;
 			case "/tempestade": J("tempestade"); break;
 			case "/neve": J("neve"); break;
 			case "/neblina": J("neblina"); break;
-			case "/raio": iex.Strike(true); break;
+			case "/raio": _clima.Strike(true); break;
 			case "/hora": L(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1].Trim() : ""); break;   // /hora ou /hora +3
-			case "/tremor" or "/quake": CameraRig.SemTremor = !CameraRig.SemTremor; ClientConfig.Save(); ieo.AddChat(Lang.T(CameraRig.SemTremor ? "Tremor de tela desligado. [/quake OFF]" : "Tremor de tela ligado. [/quake ON]"), new Color(.7f, .85f, 1f), ChatKind.System); break;
-			case "/efeitos" or "/effect" or "/efeito": iel?.Desligar(!EffectManager.Desligados); ClientConfig.Save();
+			case "/tremor" or "/quake": CameraRig.SemTremor = !CameraRig.SemTremor; ClientConfig.Save(); _hud.AddChat(Lang.T(CameraRig.SemTremor ? "Tremor de tela desligado. [/quake OFF]" : "Tremor de tela ligado. [/quake ON]"), new Color(.7f, .85f, 1f), ChatKind.System); break;
+			case "/efeitos" or "/effect" or "/efeito": _efeitos?.Desligar(!EffectManager.Desligados); ClientConfig.Save();
 				GameClient.Instance.Map?.Send(new PacketWriter(0x21D, 6).U32((uint)(EffectManager.Desligados ? 1 : 0)), false);
-				ieo.AddChat(Lang.T(EffectManager.Desligados ? "Efeitos desligados. [/effect OFF]" : "Efeitos ligados. [/effect ON]"), new Color(.7f, .85f, 1f), ChatKind.System); break;
+				_hud.AddChat(Lang.T(EffectManager.Desligados ? "Efeitos desligados. [/effect OFF]" : "Efeitos ligados. [/effect ON]"), new Color(.7f, .85f, 1f), ChatKind.System); break;
 			case "/comercio" or "/troca" or "/trade" or "/t":
 				B("#trade", msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break;
 			case "/mundial" or "/global" or "/world" or "/m":
@@ -417,26 +417,26 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 			case "/sussurro" or "/pm":
 				i(msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break;
 			case "/r":
-				if (igk is null) { ieo.AddChat("Ninguem sussurrou para voce ainda.", new Color(1f, .7f, .4f), ChatKind.Whisper); break; }
+				if (igk is null) { _hud.AddChat("Ninguem sussurrou para voce ainda.", new Color(1f, .7f, .4f), ChatKind.Whisper); break; }
 				b(igk, msg.Length > 3 ? msg[3..] : "");
 				break;
 			case "/organize" or "/criargrupo":
 				string gname = msg.Length > cmd.Length ? msg[(cmd.Length + 1)..].Trim() : "";
-				if (gname.Length == 0) { ieo.AddChat("Uso: /criargrupo NomeDoGrupo", new Color(1f, .7f, .4f), ChatKind.System); break; }
+				if (gname.Length == 0) { _hud.AddChat("Uso: /criargrupo NomeDoGrupo", new Color(1f, .7f, .4f), ChatKind.System); break; }
 				Party.Create?.Invoke(gname); break;
 			case "/convidar" or "/invite":
 				string invName = msg.Length > cmd.Length ? msg[(cmd.Length + 1)..].Trim().Trim('"') : "";
-				if (invName.Length == 0) { ieo.AddChat("Uso: /convidar NomeDoPersonagem", new Color(1f, .7f, .4f), ChatKind.System); break; }
+				if (invName.Length == 0) { _hud.AddChat("Uso: /convidar NomeDoPersonagem", new Color(1f, .7f, .4f), ChatKind.System); break; }
 				Party.Invite?.Invoke(invName); break;
 			case "/criarguilda" or "/guild":
 				string gname2 = msg.Length > cmd.Length ? msg[(cmd.Length + 1)..].Trim() : "";
-				if (gname2.Length == 0) { ieo.AddChat("Uso: /criarguilda NomeDaGuilda (precisa de Emperium)", new Color(1f, .7f, .4f), ChatKind.System); break; }
+				if (gname2.Length == 0) { _hud.AddChat("Uso: /criarguilda NomeDaGuilda (precisa de Emperium)", new Color(1f, .7f, .4f), ChatKind.System); break; }
 				Guild.Create?.Invoke(gname2); break;
 			case "/sairgrupo" or "/leave": Party.Leave?.Invoke(); break;
 			default:
 				var em = EmotesRo.DoComando(cmd.Substring(1));
 				if (em is not null) { E(em.Tipo); break; }
-				ieo.AddChat("Comando desconhecido.", new Color(1f, .5f, .5f), ChatKind.General); break;
+				_hud.AddChat("Comando desconhecido.", new Color(1f, .5f, .5f), ChatKind.General); break;
 		}
 	}
 
@@ -447,13 +447,13 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 		if (resto.StartsWith('"'))
 		{
 			var fim = resto.IndexOf('"', 1);
-			if (fim < 0) { ieo.AddChat("Uso: /w \"Nome\" mensagem", new Color(1f, .7f, .4f), ChatKind.Whisper); return; }
+			if (fim < 0) { _hud.AddChat("Uso: /w \"Nome\" mensagem", new Color(1f, .7f, .4f), ChatKind.Whisper); return; }
 			to = resto.Substring(1, fim - 1); texto = resto[(fim + 1)..].Trim();
 		}
 		else
 		{
 			int esp = resto.IndexOf(' ');
-			if (esp < 0) { ieo.AddChat("Uso: /w Nome mensagem  (nomes com espaco entre aspas)", new Color(1f, .7f, .4f), ChatKind.Whisper); return; }
+			if (esp < 0) { _hud.AddChat("Uso: /w Nome mensagem  (nomes com espaco entre aspas)", new Color(1f, .7f, .4f), ChatKind.Whisper); return; }
 			to = resto[..esp]; texto = resto[(esp + 1)..].Trim();
 		}
 		b(to, texto);

@@ -29,7 +29,7 @@ public partial class WorldScene : Node
             if (map != null)
             {
                 long tPacotes = Prof.Begin();
-                int restantes = ifs ? 0 : 400;
+                int restantes = _carregando ? 0 : 400;
                 long inicio = Stopwatch.GetTimestamp();
                 int lidos = 0;
                 while (restantes-- > 0)
@@ -50,8 +50,8 @@ public partial class WorldScene : Node
                         igy = pkt;
                         break;
                     }
-                    H(pkt);
-                    if (iei.TryGetValue(pkt.Id, out var handler))
+                    EnviarChat(pkt);
+                    if (_handlers.TryGetValue(pkt.Id, out var handler))
                     {
                         long t0 = SoakMinutes > 0 ? Stopwatch.GetTimestamp() : 0;
                         try
@@ -101,11 +101,11 @@ public partial class WorldScene : Node
             }
             d(delta);
             E(delta);
-            if (ien != null && iek != null)
+            if (_jogador != null && _mapa != null)
             {
-                iem.Target = iek.RoToGlobal(ien.Position);
-                if (ipo != null && GodotObject.IsInstanceValid(ipo))
-                    ipo.Apontar(ien.ServerDir, GetProcessDeltaTime());
+                _camera.Target = _mapa.RoToGlobal(_jogador.Position);
+                if (gaviao != null && GodotObject.IsInstanceValid(gaviao))
+                    gaviao.Apontar(_jogador.ServerDir, GetProcessDeltaTime());
                 long tPlacas = Prof.Begin();
                 J(delta);
                 j(delta);
@@ -119,7 +119,7 @@ public partial class WorldScene : Node
                 c(delta);
                 N(delta);
                 if (TestSkill > 0 && (iew -= delta) <= 0) Bi();
-                H();
+                EnviarChat();
                 if (iov.Count > 0) BL();
                 Bk();
                 Bc();
@@ -137,13 +137,13 @@ public partial class WorldScene : Node
                     }
                     // NPC mais perto (com o nome pedido, se houver)
                     Entity alvo = null;
-                    foreach (Entity npc in iej.Values)
+                    foreach (Entity npc in _entidades.Values)
                     {
                         if (npc.Kind is not (EntityKind.Npc or EntityKind.NpcEvent)) continue;
                         if (!(npc.Sprite != null && npc.Sprite.HasBody) && DisplayServer.GetName() != "headless") continue;
                         if (TestNpcNome != null && !(npc.Name ?? "").Contains(TestNpcNome, StringComparison.OrdinalIgnoreCase)) continue;
-                        float dist = Mathf.Abs(npc.CellX - ien.CellX) + Mathf.Abs(npc.CellY - ien.CellY);
-                        if (alvo == null || dist < Mathf.Abs(alvo.CellX - ien.CellX) + Mathf.Abs(alvo.CellY - ien.CellY))
+                        float dist = Mathf.Abs(npc.CellX - _jogador.CellX) + Mathf.Abs(npc.CellY - _jogador.CellY);
+                        if (alvo == null || dist < Mathf.Abs(alvo.CellX - _jogador.CellX) + Mathf.Abs(alvo.CellY - _jogador.CellY))
                             alvo = npc;
                     }
                     if (alvo != null)
@@ -159,7 +159,7 @@ public partial class WorldScene : Node
                     {
                         var loja = new ami { jkp = alvo.Id };
                         if (TestSemAvisoDeLoja)
-                            ieo.Shop.SendNpcShopClose = null;
+                            _hud.Shop.SendNpcShopClose = null;
                         GetTree().CreateTimer(1.5).Timeout += loja.A;
                         GetTree().CreateTimer(3).Timeout += CN;
                         GetTree().CreateTimer(5).Timeout += loja.a;
@@ -170,7 +170,7 @@ public partial class WorldScene : Node
                 // Marcadores do minimapa: servicos da cidade com icone, demais NPCs como ponto
                 ifa.Clear();
                 ifb.Clear();
-                foreach (Entity npc in iej.Values)
+                foreach (Entity npc in _entidades.Values)
                 {
                     if (npc.Kind is not (EntityKind.Npc or EntityKind.NpcEvent) || npc.Sprite == null || !npc.Sprite.HasBody) continue;
                     string icone = ServicosDaCidade.Icone(npc.Name);
@@ -180,15 +180,15 @@ public partial class WorldScene : Node
                         ifa.Add(new Vector2(npc.CellX, npc.CellY));
                 }
                 long tMinimapa = Prof.Begin();
-                ieo.UpdateMinimap(new Vector2(ien.CellX, ien.CellY), ien.ServerDir, ifa, BE());
-                ieo.SetMinimapServicos(ifb);
-                ieo.SetMinimapGuilda(aI());
+                _hud.UpdateMinimap(new Vector2(_jogador.CellX, _jogador.CellY), _jogador.ServerDir, ifa, BE());
+                _hud.SetMinimapServicos(ifb);
+                _hud.SetMinimapGuilda(aI());
                 Prof.End("w.minimapa", tMinimapa);
                 if (Party.Members.TryGetValue(Session.AccountId, out PartyMember eu))
                 {
-                    eu.Hp = ieo.Hp;
-                    eu.MaxHp = ieo.MaxHp;
-                    eu.Dead = ien.IsDead;
+                    eu.Hp = _hud.Hp;
+                    eu.MaxHp = _hud.MaxHp;
+                    eu.Dead = _jogador.IsDead;
                 }
                 long tAlvo = Prof.Begin();
                 Bj();
@@ -196,19 +196,19 @@ public partial class WorldScene : Node
                 Prof.End("w.alvo", tAlvo);
                 C(delta);
                 D(delta);
-                if (iek != null && iek.AguaPorZona && ien != null)
+                if (_mapa != null && _mapa.AguaPorZona && _jogador != null)
                 {
-                    iek.AguaDaCelula((int)ien.CellX, (int)ien.CellY);
-                    iey.WaterY = iek.WaterY;
+                    _mapa.AguaDaCelula((int)_jogador.CellX, (int)_jogador.CellY);
+                    reflexos.WaterY = _mapa.WaterY;
                 }
-                ifh?.Atualizar(delta, ien?.GlobalPosition.Y, iek?.WaterY);
+                ambiente?.Atualizar(delta, _jogador?.GlobalPosition.Y, _mapa?.WaterY);
                 AtualizarLuzes(delta);
                 l(delta);
                 n(delta);
-                H(delta);
+                EnviarChat(delta);
                 W();
-                if (ien != null && iek != null)
-                    ifi.Atualizar(delta, new Vector2(ien.CellX, ien.CellY), iek.Root);
+                if (_jogador != null && _mapa != null)
+                    mapaVivo.Atualizar(delta, new Vector2(_jogador.CellX, _jogador.CellY), _mapa.Root);
                 long tSoak = Prof.Begin();
                 B(delta);
                 Prof.End("w.soak", tSoak);
@@ -229,7 +229,7 @@ public partial class WorldScene : Node
                 if (sobreJogador != igl)
                 {
                     igl = sobreJogador;
-                    ien.SetHover(sobreJogador);
+                    _jogador.SetHover(sobreJogador);
                 }
                 GameCursor.Current = CursorPara(mouse, hover);
                 AtualizarSelecaoDoChao(mouse, hover);
@@ -242,7 +242,7 @@ public partial class WorldScene : Node
                 AtualizarFolego(delta);
                 I(delta);
                 Prof.End("w.andar", tAndar);
-                ieo.ShowDeath(ien.IsDead);
+                _hud.ShowDeath(_jogador.IsDead);
             }
         }
         finally
@@ -254,17 +254,17 @@ public partial class WorldScene : Node
     // Voando (e liberado para andar) vale qualquer celula dentro do mapa
     private bool PodeAndar(int cellX, int cellY)
     {
-        if (Time.GetTicksMsec() >= ihn && ien != null && ien.Voa)
-            return iek.Gat.InBounds(cellX, cellY);
-        return iek.Gat.IsWalkable(cellX, cellY);
+        if (Time.GetTicksMsec() >= ihn && _jogador != null && _jogador.Voa)
+            return _mapa.Gat.InBounds(cellX, cellY);
+        return _mapa.Gat.IsWalkable(cellX, cellY);
     }
 
     // Caminhar sozinho (/andarat): calcula a trilha ate o destino fora da thread principal.
     private void CaminharAte(Vector2I destino)
     {
         var pedido = new amj { jku = this };
-        if (iek == null || ien == null || ien.IsDead) return;
-        pedido.jkq = iek.Gat;
+        if (_mapa == null || _jogador == null || _jogador.IsDead) return;
+        pedido.jkq = _mapa.Gat;
         if (!PodeAndar(destino.X, destino.Y))
         {
             // Celula bloqueada: procura uma livre em volta (ate 6 celulas)
@@ -285,24 +285,24 @@ public partial class WorldScene : Node
             }
             if (!achou) return;
         }
-        pedido.jkr = Mathf.RoundToInt(ien.CellX);
-        pedido.a = Mathf.RoundToInt(ien.CellY);
-        ieo.SetWalkTarget(new Vector2(destino.X, destino.Y));
+        pedido.jkr = Mathf.RoundToInt(_jogador.CellX);
+        pedido.a = Mathf.RoundToInt(_jogador.CellY);
+        _hud.SetWalkTarget(new Vector2(destino.X, destino.Y));
         pedido.B = ++iho;
         pedido.jks = destino;
-        pedido.jkt = ien.Voa;
+        pedido.jkt = _jogador.Voa;
         Task.Run<List<Vector2I>>(pedido.A).ContinueWith(pedido.A);
     }
 
     private void TrilhaCalculada(Task<List<Vector2I>> tarefa, int pedido, Vector2I destino)
     {
         // Resposta de um pedido antigo ou cena ja fechada: descarta
-        if (pedido != iho || !GodotObject.IsInstanceValid(this) || ien == null) return;
+        if (pedido != iho || !GodotObject.IsInstanceValid(this) || _jogador == null) return;
         List<Vector2I> trilha = tarefa.IsCompletedSuccessfully ? tarefa.Result : null;
         if (trilha == null || trilha.Count == 0)
         {
-            ieo.SetWalkTarget(null);
-            ieo.AddChat("Nao ha caminho ate esse ponto.", new Color(1f, 0.7f, 0.4f), ChatKind.System);
+            _hud.SetWalkTarget(null);
+            _hud.AddChat("Nao ha caminho ate esse ponto.", new Color(1f, 0.7f, 0.4f), ChatKind.System);
             return;
         }
         ihi = trilha;
@@ -316,27 +316,27 @@ public partial class WorldScene : Node
         iho++;
         ihi = null;
         ins = 0;
-        ieo.SetWalkTarget(null);
+        _hud.SetWalkTarget(null);
     }
 
     private void AtualizarFolego(double delta)
     {
         Folego.Prever((float)delta);
-        bool digitando = ieo.IsTyping || iep.IsBlocking;
+        bool digitando = _hud.IsTyping || _dialogoNpc.IsBlocking;
         if (!digitando)
         {
             Control foco = GetViewport().GuiGetFocusOwner();
             digitando = foco is LineEdit || foco is TextEdit || foco is SpinBox;
         }
-        bool andando = ien != null && ien.IsWalking;
-        Folego.PedirCorrida(!digitando && !ien.IsDead && andando && !GestoDeCamera()
+        bool andando = _jogador != null && _jogador.IsWalking;
+        Folego.PedirCorrida(!digitando && !_jogador.IsDead && andando && !GestoDeCamera()
             && (Input.IsKeyPressed(Key.Shift) || ControlesToque.PedindoCorrida || TestCorrer));
         if (Log.Diag && Folego.Ativo && (ihp -= delta) <= 0)
         {
             ihp = 0.5;
             Log.Info($"[folego] {Folego.Atual:0} / {Folego.Maximo} (bloq {Folego.Bloqueado:0}) "
                 + $"exaustao {Folego.Exaustao:0} nivel {Folego.Nivel} {(Folego.Correndo ? "CORRENDO" : "andando")}{(Folego.Forcada ? " FORCADA" : "")}{(Folego.Cansado ? " CANSADO" : "")}{(Folego.Travado ? " TRAVADO" : "")} "
-                + $"vel={ien?.Speed:0} aspd={CharStats.Aspd}");
+                + $"vel={_jogador?.Speed:0} aspd={CharStats.Aspd}");
         }
     }
 
@@ -344,18 +344,18 @@ public partial class WorldScene : Node
 
     private void AndarSozinho(double delta)
     {
-        if (ihi == null || ien == null) return;
-        if (ien.IsDead || iep.IsBlocking)
+        if (ihi == null || _jogador == null) return;
+        if (_jogador.IsDead || _dialogoNpc.IsBlocking)
         {
             if (Log.Diag)
-                Log.Info($"[diag] andar sozinho: parou (morto={ien.IsDead} dialogo={iep.IsBlocking})");
+                Log.Info($"[diag] andar sozinho: parou (morto={_jogador.IsDead} dialogo={_dialogoNpc.IsBlocking})");
             PararCaminharSozinho();
             return;
         }
         ihk -= delta;
         if (ihk > 0) return;
-        ihk = ien.IsWalking ? 0.9 : 0.15;
-        var aqui = new Vector2I(Mathf.RoundToInt(ien.CellX), Mathf.RoundToInt(ien.CellY));
+        ihk = _jogador.IsWalking ? 0.9 : 0.15;
+        var aqui = new Vector2I(Mathf.RoundToInt(_jogador.CellX), Mathf.RoundToInt(_jogador.CellY));
         if (Mathf.Abs(aqui.X - ihj.X) <= 1 && Mathf.Abs(aqui.Y - ihj.Y) <= 1)
         {
             PararCaminharSozinho();
@@ -376,7 +376,7 @@ public partial class WorldScene : Node
         if (aqui == ihm) ihl++;
         else ihl = 0;
         ihm = aqui;
-        if (ien.IsWalking) ihl = 0;
+        if (_jogador.IsWalking) ihl = 0;
         if (ihl > 6 || menor > 6)
         {
             // Parado ou fora da trilha: pede o caminho de novo
@@ -394,34 +394,34 @@ public partial class WorldScene : Node
             return;
         }
         if (Log.Diag)
-            Log.Info($"[diag] andar sozinho: pede ({proximo.X},{proximo.Y}) de ({aqui.X},{aqui.Y}) andando={ien.IsWalking} parado_ha={ihl}");
+            Log.Info($"[diag] andar sozinho: pede ({proximo.X},{proximo.Y}) de ({aqui.X},{aqui.Y}) andando={_jogador.IsWalking} parado_ha={ihl}");
         A(proximo.X, proximo.Y);
     }
 
     // Quadrado do chao sob o cursor
     private void AtualizarSelecaoDoChao(Vector2 mouse, Entity hover)
     {
-        if (iek == null || iem?.Camera == null) return;
-        if (ihq == null || !GodotObject.IsInstanceValid(ihq) || ihq.GetParent() != iek.Root)
+        if (_mapa == null || _camera?.Camera == null) return;
+        if (marcadorDeCelula == null || !GodotObject.IsInstanceValid(marcadorDeCelula) || marcadorDeCelula.GetParent() != _mapa.Root)
         {
             // Marcador fora do mapa atual: recria
-            if (ihq != null && GodotObject.IsInstanceValid(ihq))
-                ihq.QueueFree();
-            ihq = new Render.MarcadorDeCelula();
-            iek.Root.AddChild(ihq);
+            if (marcadorDeCelula != null && GodotObject.IsInstanceValid(marcadorDeCelula))
+                marcadorDeCelula.QueueFree();
+            marcadorDeCelula = new Render.MarcadorDeCelula();
+            _mapa.Root.AddChild(marcadorDeCelula);
         }
         Vector2I? celula = null;
-        Camera3D cam = iem.Camera;
+        Camera3D cam = _camera.Camera;
         if (hover == null && !igl && GetViewport().GuiGetHoveredControl() == null
             && !Input.IsMouseButtonPressed(MouseButton.Right)
-            && iek.PickCell(cam.ProjectRayOrigin(mouse), cam.ProjectRayNormal(mouse), out Vector2I cel)
+            && _mapa.PickCell(cam.ProjectRayOrigin(mouse), cam.ProjectRayNormal(mouse), out Vector2I cel)
             && PodeAndar(cel.X, cel.Y))
         {
             celula = cel;
         }
         if (SemCursorNoChao)
             celula = null;
-        ihq.Mostrar(iek, celula);
+        marcadorDeCelula.Mostrar(_mapa, celula);
     }
 
     private static bool EquipouItemEspecial()
@@ -437,7 +437,7 @@ public partial class WorldScene : Node
     // Portal (NPC de visual 45) perto da celula: a celula livre dele ou a mais perto em volta
     private Vector2I? PortalPerto(Vector2I celula)
     {
-        foreach (Entity npc in iej.Values)
+        foreach (Entity npc in _entidades.Values)
         {
             if (npc.Kind is not (EntityKind.Npc or EntityKind.NpcEvent) || npc.Job != 45) continue;
             if (Mathf.Abs(npc.CellX - celula.X) > 1.5f || Mathf.Abs(npc.CellY - celula.Y) > 1.5f) continue;
@@ -475,10 +475,10 @@ public partial class WorldScene : Node
             if (C(hover)) return GameCursor.Kind.Attack;
         }
         if (a(mouse) != null) return GameCursor.Kind.Pick;
-        Camera3D cam = iem.Camera;
-        if (iek != null && iek.PickCell(cam.ProjectRayOrigin(mouse), cam.ProjectRayNormal(mouse), out Vector2I celula))
+        Camera3D cam = _camera.Camera;
+        if (_mapa != null && _mapa.PickCell(cam.ProjectRayOrigin(mouse), cam.ProjectRayNormal(mouse), out Vector2I celula))
         {
-            foreach (Entity npc in iej.Values)
+            foreach (Entity npc in _entidades.Values)
             {
                 if (npc.Kind is EntityKind.Npc or EntityKind.NpcEvent && npc.Job == 45
                     && Mathf.Abs(npc.CellX - celula.X) <= 1.5f && Mathf.Abs(npc.CellY - celula.Y) <= 1.5f
@@ -497,33 +497,33 @@ public partial class WorldScene : Node
         {
             if (arg != "")
                 CicloDia.Fixa = -1f;
-            ieo.AddChat($"Hora do jogo: {CicloDia.HoraTexto} ({CicloDia.Periodo})" + (CicloDia.Fixa >= 0f ? " — travada" : ""), cor, ChatKind.System);
+            _hud.AddChat($"Hora do jogo: {CicloDia.HoraTexto} ({CicloDia.Periodo})" + (CicloDia.Fixa >= 0f ? " — travada" : ""), cor, ChatKind.System);
             if (arg == "")
-                ieo.AddChat("Uso: /hora 0-23 para travar, /hora auto para soltar.", cor, ChatKind.System);
-            iek?.ApplyLight();
+                _hud.AddChat("Uso: /hora 0-23 para travar, /hora auto para soltar.", cor, ChatKind.System);
+            _mapa?.ApplyLight();
             return;
         }
         if (float.TryParse(arg.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float hora) && hora >= 0f && hora < 24f)
         {
             CicloDia.Fixa = hora;
-            iek?.ApplyLight();
-            ieo.AddChat($"Hora travada em {CicloDia.HoraTexto} ({CicloDia.Periodo}).", cor, ChatKind.System);
+            _mapa?.ApplyLight();
+            _hud.AddChat($"Hora travada em {CicloDia.HoraTexto} ({CicloDia.Periodo}).", cor, ChatKind.System);
             return;
         }
-        ieo.AddChat("Hora invalida. Use /hora 0-23 ou /hora auto.", new Color(1f, 0.5f, 0.5f), ChatKind.System);
+        _hud.AddChat("Hora invalida. Use /hora 0-23 ou /hora auto.", new Color(1f, 0.5f, 0.5f), ChatKind.System);
     }
 
     private void AtualizarLuzes(double delta)
     {
         if ((ihs -= delta) > 0) return;
         ihs = 0.25;
-        if (iek == null) return;
-        iek.ApplyLight();
+        if (_mapa == null) return;
+        _mapa.ApplyLight();
         float noite = !GraphicsSettings.LuzesDoMapa ? 0f
-            : !iek.TemDiaNoite ? 0.16f
+            : !_mapa.TemDiaNoite ? 0.16f
             : GraphicsSettings.CicloDiaNoite ? (1f - CicloDia.Dia) * 0.9f : 0f;
-        Vector3 pos = ien != null ? new Vector3(ien.CellX, 0f, ien.CellY) : Vector3.Zero;
-        Luzes.Atualizar(iek.Root, pos, noite);
+        Vector3 pos = _jogador != null ? new Vector3(_jogador.CellX, 0f, _jogador.CellY) : Vector3.Zero;
+        Luzes.Atualizar(_mapa.Root, pos, noite);
         if (Log.Diag && iht-- <= 0)
         {
             iht = 40;
@@ -534,8 +534,8 @@ public partial class WorldScene : Node
     public override void _ExitTree()
     {
         // Guarda a posicao das janelas
-        UI.PosicaoDasJanelas.GuardarAbertas((ieo as Node)?.GetNodeOrNull("HudRoot"));
-        if (SalvarChatSozinho && ieo != null) SalvarTestChat(true);
+        UI.PosicaoDasJanelas.GuardarAbertas((_hud as Node)?.GetNodeOrNull("HudRoot"));
+        if (SalvarChatSozinho && _hud != null) SalvarTestChat(true);
 
         G((string)null);
         // Sai do mapa: para os efeitos por tela e solta o cursor do sistema operacional
@@ -554,13 +554,13 @@ public partial class WorldScene : Node
     // nome: o personagem de mapa nasceu sem ele.
     private void AtualizarGuildaNoJogador()
     {
-        if (ien == null || !GodotObject.IsInstanceValid(ien)) return;
-        ien.PartyName = Party.InParty ? Party.Name : "";
-        ien.GuildId = Guild.Id;
-        ien.GuildName = Guild.InGuild ? Guild.Name : "";
+        if (_jogador == null || !GodotObject.IsInstanceValid(_jogador)) return;
+        _jogador.PartyName = Party.InParty ? Party.Name : "";
+        _jogador.GuildId = Guild.Id;
+        _jogador.GuildName = Guild.InGuild ? Guild.Name : "";
         GuildMember mim = Session.Current != null && Guild.Members.TryGetValue(Session.Current.CharId, out var m) ? m : null;
-        ien.GuildPosition = mim != null ? Guild.PositionName(mim.Position)
+        _jogador.GuildPosition = mim != null ? Guild.PositionName(mim.Position)
             : Guild.IsMaster ? Guild.PositionName(0) : "";
-        ien.UpdateName();   // aplica o nome com a guilda
+        _jogador.UpdateName();   // aplica o nome com a guilda
     }
 }

@@ -16,41 +16,41 @@ public partial class WorldScene : Node
     private void RegisterGuildHandlers()
     {
         Guild.Clear();
-        iei[759] = ajd.isk.g;
-        iei[2939] = ajd.isk.H;
-        iei[2941] = ajd.isk.h;
-        iei[358] = ajd.isk.I;
-        iei[352] = ajd.isk.i;
+        _handlers[759] = ajd.isk.g;
+        _handlers[2939] = ajd.isk.H;
+        _handlers[2941] = ajd.isk.h;
+        _handlers[358] = ajd.isk.I;
+        _handlers[352] = ajd.isk.i;
         Guild.RenamePosition = ajd.isk.A;
         Guild.SetMemberPosition = ajd.isk.A;
-        iei[334] = ajd.isk.J;
-        iei[332] = ajd.isk.j;
-        iei[354] = ajd.isk.K;
-        iei[2855] = ajd.isk.k;
-        iei[2861] = ajd.isk.L;
-        iei[2862] = HZ;
+        _handlers[334] = ajd.isk.J;
+        _handlers[332] = ajd.isk.j;
+        _handlers[354] = ajd.isk.K;
+        _handlers[2855] = ajd.isk.k;
+        _handlers[2861] = ajd.isk.L;
+        _handlers[2862] = HZ;
         Guild.PedirCastelo = ajd.isk.g;
         Guild.IrAoCastelo = ajd.isk.H;
-        iei[372] = ajd.isk.l;
-        iei[342] = ajd.isk.M;
-        iei[2813] = ajd.isk.m;
-        iei[491] = ajd.isk.N;
+        _handlers[372] = ajd.isk.l;
+        _handlers[342] = ajd.isk.M;
+        _handlers[2813] = ajd.isk.m;
+        _handlers[491] = ajd.isk.N;
         ushort[] opcodes = new ushort[6] { 2782, 2715, 2459, 713, 2957, 316 };
         foreach (ushort key in opcodes)
         {
-            iei.TryAdd(key, ajd.isk.n);
+            _handlers.TryAdd(key, ajd.isk.n);
         }
-        iei[2764] = ajd.isk.O;
-        iei[2887] = ajd.isk.o;
-        iei[367] = Aa;
-        iei[338] = ajd.isk.P;
-        iei[498] = Ab;
-        iei[2691] = Ac;
-        iei[2690] = Ad;
-        iei[362] = ajd.isk.p;
-        iei[361] = Ae;
-        iei[359] = Af;
-        iei[383] = Ag;
+        _handlers[2764] = ajd.isk.O;
+        _handlers[2887] = ajd.isk.o;
+        _handlers[367] = Aa;
+        _handlers[338] = ajd.isk.P;
+        _handlers[498] = Ab;
+        _handlers[2691] = Ac;
+        _handlers[2690] = Ad;
+        _handlers[362] = ajd.isk.p;
+        _handlers[361] = Ae;
+        _handlers[359] = Af;
+        _handlers[383] = Ag;
         Guild.RequestInfo = ajd.isk.m;
         Guild.Create = ajd.isk.D;
         Guild.InviteByName = ajd.isk.d;
@@ -74,7 +74,7 @@ public partial class WorldScene : Node
 
     private void UpdateCompanionAi(double delta)
     {
-        if (!GraphicsSettings.IaCompanheiro || ien == null || !ier)
+        if (!GraphicsSettings.IaCompanheiro || _jogador == null || !_mapaPronto)
         {
             return;
         }
@@ -96,7 +96,7 @@ public partial class WorldScene : Node
 
     private void UpdateCompanion(uint companionId)
     {
-        if (!iej.TryGetValue(companionId, out var companion) || !GodotObject.IsInstanceValid(companion) || companion.IsDead)
+        if (!_entidades.TryGetValue(companionId, out var companion) || !GodotObject.IsInstanceValid(companion) || companion.IsDead)
         {
             return;
         }
@@ -110,7 +110,7 @@ public partial class WorldScene : Node
             return;
         }
         Entity target = null;
-        if (state.OwnerTarget != 0 && iej.TryGetValue(state.OwnerTarget, out var current) && HomunIsEnemy(current))
+        if (state.OwnerTarget != 0 && _entidades.TryGetValue(state.OwnerTarget, out var current) && HomunIsEnemy(current))
         {
             target = current;
         }
@@ -118,9 +118,9 @@ public partial class WorldScene : Node
         {
             state.OwnerTarget = 0u;
         }
-        if (target == null && !ien.IsDead)
+        if (target == null && !_jogador.IsDead)
         {
-            target = FreshEnemyAttackingOwner(now) ?? RecentEnemyFromOwner(ien.Id, now) ?? RecentEnemyFromOwner(companionId, now);
+            target = FreshEnemyAttackingOwner(now) ?? RecentEnemyFromOwner(_jogador.Id, now) ?? RecentEnemyFromOwner(companionId, now);
         }
         if (target != null)
         {
@@ -136,7 +136,7 @@ public partial class WorldScene : Node
                 GameClient.Instance.Map?.Send(new PacketWriter(563, 11).U32(companionId).U32(target.Id).U8(1));
             }
         }
-        else if (Mathf.Max(Mathf.Abs(companion.CellX - ien.CellX), Mathf.Abs(companion.CellY - ien.CellY)) > 3f && now - state.LastFollowMs > 900.0)
+        else if (Mathf.Max(Mathf.Abs(companion.CellX - _jogador.CellX), Mathf.Abs(companion.CellY - _jogador.CellY)) > 3f && now - state.LastFollowMs > 900.0)
         {
             state.LastFollowMs = now;
             if (IaNoChat)
@@ -153,7 +153,7 @@ public partial class WorldScene : Node
         {
             return false;
         }
-        return Mathf.Max(Mathf.Abs(entity.CellX - ien.CellX), Mathf.Abs(entity.CellY - ien.CellY)) <= 12f;
+        return Mathf.Max(Mathf.Abs(entity.CellX - _jogador.CellX), Mathf.Abs(entity.CellY - _jogador.CellY)) <= 12f;
     }
 
     private Entity FreshEnemyAttackingOwner(double now)
@@ -162,7 +162,7 @@ public partial class WorldScene : Node
         double latest = 0.0;
         foreach (var (attackerId, hit) in igd)
         {
-            if ((object)hit.Item1 == ien && !(now - hit.Item2 > 3000.0) && !(hit.Item2 <= latest) && iej.TryGetValue(attackerId, out var attacker) && HomunIsEnemy(attacker))
+            if ((object)hit.Item1 == _jogador && !(now - hit.Item2 > 3000.0) && !(hit.Item2 <= latest) && _entidades.TryGetValue(attackerId, out var attacker) && HomunIsEnemy(attacker))
             {
                 result = attacker;
                 latest = hit.Item2;
@@ -182,21 +182,21 @@ public partial class WorldScene : Node
 
     private void RegisterItemHandlers()
     {
-        iei[2824] = ajd.isk.Q;
-        iei[2825] = ajd.isk.q;
-        iei[2873] = ajd.isk.R;
-        iei[2827] = ajd.isk.r;
-        iei[2312] = ajd.isk.S;
+        _handlers[2824] = ajd.isk.Q;
+        _handlers[2825] = ajd.isk.q;
+        _handlers[2873] = ajd.isk.R;
+        _handlers[2827] = ajd.isk.r;
+        _handlers[2312] = ajd.isk.S;
         Inventory.Favoritar = ajd.isk.A;
         Inventory.DesequiparTudo = ajd.isk.N;
-        iei[2990] = Bd;
+        _handlers[2990] = Bd;
         Inventory.IdentificarComLupa = a;
-        iei[2881] = OnItemPickup;
-        iei[2042] = ajd.isk.s;
-        iei[175] = ajd.isk.T;
-        iei[456] = OnItemUsed;
-        iei[2599] = BE;
-        iei[2457] = OnEquipResult;
+        _handlers[2881] = OnItemPickup;
+        _handlers[2042] = ajd.isk.s;
+        _handlers[175] = ajd.isk.T;
+        _handlers[456] = OnItemUsed;
+        _handlers[2599] = BE;
+        _handlers[2457] = OnEquipResult;
         RegisterNpcShopHandlers();
         Bq();
         BP();
@@ -210,11 +210,11 @@ public partial class WorldScene : Node
         Rq();
         BG();
         Ac();
-        iei[2458] = OnUnequipResult;
-        iei[2781] = OnGroundItemDropped;
-        iei[2045] = Be;
-        iei[157] = OnGroundItemVisible;
-        iei[161] = BF;
+        _handlers[2458] = OnUnequipResult;
+        _handlers[2781] = OnGroundItemDropped;
+        _handlers[2045] = Be;
+        _handlers[157] = OnGroundItemVisible;
+        _handlers[161] = BF;
         Inventory.Use = ajd.isk.C;
         Inventory.Equip = ajd.isk.c;
         Inventory.Unequip = ajd.isk.D;
@@ -227,9 +227,9 @@ public partial class WorldScene : Node
         {
             return;
         }
-        if (ien != null && iem?.Camera != null)
+        if (_jogador != null && _camera?.Camera != null)
         {
-            FloatingText.Number(Entity.NameLayer, iem.Camera, ien, "+" + iie.ToString("N0"), FloatingText.Style.Heal, Mathf.Clamp(60f / Mathf.Max(10f, iem.Distance), 0.6f, 1.6f));
+            FloatingText.Number(Entity.NameLayer, _camera.Camera, _jogador, "+" + iie.ToString("N0"), FloatingText.Style.Heal, Mathf.Clamp(60f / Mathf.Max(10f, _camera.Distance), 0.6f, 1.6f));
         }
         iie = 0;
         iif = 0.0;
@@ -248,7 +248,7 @@ public partial class WorldScene : Node
         if (iid >= 0 && hp > iid)
         {
             iie += hp - iid;
-            if (iie >= Math.Max(8, ieo.MaxHp / 50))
+            if (iie >= Math.Max(8, _hud.MaxHp / 50))
             {
                 FlushHealFloat();
             }
@@ -265,7 +265,7 @@ public partial class WorldScene : Node
         InvItem invItem = Inventory.FindByItemId(itemId);
         if (invItem == null)
         {
-            ieo.AddChat(Lang.F("Voce nao tem {0}.", ItemDb.DisplayName(itemId, true)), new Color(1f, 0.5f, 0.5f, 1f), ChatKind.System);
+            _hud.AddChat(Lang.F("Voce nao tem {0}.", ItemDb.DisplayName(itemId, true)), new Color(1f, 0.5f, 0.5f, 1f), ChatKind.System);
         }
         else
         {
@@ -286,12 +286,12 @@ public partial class WorldScene : Node
                 5 => "Limite de quantidade atingido.",
                 _ => "Nao foi possivel pegar o item."
             };
-            ieo.AddChat(text, new Color(1f, 0.5f, 0.5f, 1f), ChatKind.System);
+            _hud.AddChat(text, new Color(1f, 0.5f, 0.5f, 1f), ChatKind.System);
             return;
         }
         int amount = BitConverter.ToUInt16(packet.Data, 4);
-        ieo.AddChat(Lang.F("Voce obteve {0} x{1}.", Cartas.NomeComCartas(ItemDb.DisplayName(invItem.ItemId, invItem.Identified), invItem.Cards), amount), new Color(0.55f, 1f, 0.55f, 1f), ChatKind.System);
-        ieo.ItemObtido(ItemDb.Icon(invItem.ItemId, invItem.Identified), Cartas.NomeComCartas(ItemDb.DisplayName(invItem.ItemId, invItem.Identified), invItem.Identified ? invItem.Cards : null), amount);
+        _hud.AddChat(Lang.F("Voce obteve {0} x{1}.", Cartas.NomeComCartas(ItemDb.DisplayName(invItem.ItemId, invItem.Identified), invItem.Cards), amount), new Color(0.55f, 1f, 0.55f, 1f), ChatKind.System);
+        _hud.ItemObtido(ItemDb.Icon(invItem.ItemId, invItem.Identified), Cartas.NomeComCartas(ItemDb.DisplayName(invItem.ItemId, invItem.Identified), invItem.Identified ? invItem.Cards : null), amount);
     }
 
     private void OnItemUsed(Packet packet)
@@ -319,7 +319,7 @@ public partial class WorldScene : Node
         }
         else
         {
-            ieo.AddChat("Nao e possivel usar este item agora.", new Color(1f, 0.5f, 0.5f, 1f), ChatKind.System);
+            _hud.AddChat("Nao e possivel usar este item agora.", new Color(1f, 0.5f, 0.5f, 1f), ChatKind.System);
         }
     }
 
@@ -433,14 +433,14 @@ public partial class WorldScene : Node
         if (result == 0 && location != 0)
         {
             Inventory.SetWear(index, location);
-            if (ier)
+            if (_mapaPronto)
             {
                 SoundManager.PlayUi("se_equip_item_01", 0.6f);
             }
             return;
         }
         string text = ((result == 1) ? "Voce nao tem nivel suficiente para equipar." : "Nao foi possivel equipar este item.");
-        ieo.AddChat(text, new Color(1f, 0.5f, 0.5f, 1f), ChatKind.System);
+        _hud.AddChat(text, new Color(1f, 0.5f, 0.5f, 1f), ChatKind.System);
     }
 
     private void OnUnequipResult(Packet packet)
@@ -470,7 +470,7 @@ public partial class WorldScene : Node
 
     private void SpawnGroundItem(uint id, int itemId, bool identified, int cellX, int cellY, int subX, int subY, int amount, bool animate)
     {
-        if (iek == null)
+        if (_mapa == null)
         {
             return;
         }
@@ -503,10 +503,10 @@ public partial class WorldScene : Node
         material.SetShaderParameter(SN.De("offset_px"), new Vector2(0f, -12f));
         material.SetShaderParameter(SN.De("depth_bias"), 0.3f);
         node3D.AddChild(meshInstance3D);
-        iek.Root.AddChild(node3D);
+        _mapa.Root.AddChild(node3D);
         float x = (float)cellX + (float)(subX - 6) / 12f;
         float y = (float)cellY + (float)(subY - 6) / 12f;
-        Vector3 vector = iek.RoPosition(x, y);
+        Vector3 vector = _mapa.RoPosition(x, y);
         node3D.Position = vector;
         if (animate)
         {
@@ -587,14 +587,14 @@ public partial class WorldScene : Node
             iig.Text = " " + Lang.F("{0}: {1} un.", ItemDb.DisplayName(item.ItemId, item.Identified), item.Amount) + " ";
             iig.ResetSize();
         }
-        Vector2 vector = iem.Camera.UnprojectPosition(item.Node.GlobalPosition);
+        Vector2 vector = _camera.Camera.UnprojectPosition(item.Node.GlobalPosition);
         iig.Position = new Vector2(vector.X - iig.Size.X / 2f, vector.Y - 44f - iig.Size.Y);
         iig.Visible = true;
     }
 
     private GroundItemView GroundItemAt(Vector2 screenPos)
     {
-        Camera3D camera = iem.Camera;
+        Camera3D camera = _camera.Camera;
         GroundItemView result = null;
         float bestDistance = (SemImaItem ? 10 : 22);
         foreach (GroundItemView item in iia.Values)
@@ -621,7 +621,7 @@ public partial class WorldScene : Node
             iii = 0u;
             return false;
         }
-        if (ien == null)
+        if (_jogador == null)
         {
             return true;
         }
@@ -641,20 +641,20 @@ public partial class WorldScene : Node
 
     private bool InPickupRange(GroundItemView item)
     {
-        if (Mathf.Abs(Mathf.RoundToInt(ien.CellX) - item.X) <= 1)
+        if (Mathf.Abs(Mathf.RoundToInt(_jogador.CellX) - item.X) <= 1)
         {
-            return Mathf.Abs(Mathf.RoundToInt(ien.CellY) - item.Y) <= 1;
+            return Mathf.Abs(Mathf.RoundToInt(_jogador.CellY) - item.Y) <= 1;
         }
         return false;
     }
 
     private void UpdatePendingPickup()
     {
-        if (iii == 0 || ien == null)
+        if (iii == 0 || _jogador == null)
         {
             return;
         }
-        if (!iia.TryGetValue(iii, out var item) || ien.IsDead || (double)Time.GetTicksMsec() / 1000.0 > iij)
+        if (!iia.TryGetValue(iii, out var item) || _jogador.IsDead || (double)Time.GetTicksMsec() / 1000.0 > iij)
         {
             iii = 0u;
         }
@@ -667,25 +667,25 @@ public partial class WorldScene : Node
 
     private void RegisterNpcShopHandlers()
     {
-        OpcaoNpc npc = new OpcaoNpc(this, ieo.Shop);
-        ieo.Shop.NomeDoNpc = npc.Mm;
-        iei[196] = npc.A;
-        iei[2935] = npc.a;
-        iei[2936] = npc.B;
-        iei[2937] = npc.b;
-        ieo.Shop.SendBarter = ajd.isk.A;
-        ieo.Shop.SendBarterClose = ajd.isk.D;
-        iei[199] = npc.C;
-        iei[202] = npc.c;
-        iei[203] = npc.D;
-        ieo.Shop.SendNpcShopClose = ajd.isk.n;
-        ieo.Shop.SendDealType = ajd.isk.A;
-        ieo.Shop.SendBuy = ajd.isk.A;
-        ieo.Shop.SendSell = ajd.isk.a;
+        OpcaoNpc npc = new OpcaoNpc(this, _hud.Shop);
+        _hud.Shop.NomeDoNpc = npc.Mm;
+        _handlers[196] = npc.A;
+        _handlers[2935] = npc.a;
+        _handlers[2936] = npc.B;
+        _handlers[2937] = npc.b;
+        _hud.Shop.SendBarter = ajd.isk.A;
+        _hud.Shop.SendBarterClose = ajd.isk.D;
+        _handlers[199] = npc.C;
+        _handlers[202] = npc.c;
+        _handlers[203] = npc.D;
+        _hud.Shop.SendNpcShopClose = ajd.isk.n;
+        _hud.Shop.SendDealType = ajd.isk.A;
+        _hud.Shop.SendBuy = ajd.isk.A;
+        _hud.Shop.SendSell = ajd.isk.a;
     }
 
     private void RegisterExtraHandlers()
     {
-        iei[314] = Bf;
+        _handlers[314] = Bf;
     }
 }

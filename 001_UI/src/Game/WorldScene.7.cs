@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Godot;
-using EvneVik.Assets;
+using EvneVik.Resources;
 using EvneVik.Core;
 using EvneVik.Data;
 using EvneVik.Net;
@@ -12,46 +12,46 @@ namespace EvneVik.Game;
 
 public partial class WorldScene
 {
-	void A(params ushort[] ids) { foreach (var id in ids) iei.TryAdd(id, X); }
+	void A(params ushort[] ids) { foreach (var id in ids) _handlers.TryAdd(id, X); }
 
 	static Color d(uint c) => new((c & 0xFF) / 255f, ((c >> 8) & 0xFF) / 255f, ((c >> 16) & 0xFF) / 255f, 1f);
 	void aL()
 	{
-		iei[0x7FB] = l;
-		iei[0x09A] = bD;
-		iei[0x1C3] = bd;
-		iei[0xBEA] = bE;
-		iei[0xBEB] = be;
-		iei[0x13C] = x;
-		iei[0xAFF] = Y;
-		iei[0xB0C] = bF;
-		iei[0xAFE] = y;
-		iei[0x8FE] = Z;
-		iei[0x972] = bf;
-		iei[0x973] = bG;
-		iei[0x8D6] = bg;
+		_handlers[0x7FB] = l;
+		_handlers[0x09A] = bD;
+		_handlers[0x1C3] = bd;
+		_handlers[0xBEA] = bE;
+		_handlers[0xBEB] = be;
+		_handlers[0x13C] = x;
+		_handlers[0xAFF] = Y;
+		_handlers[0xB0C] = bF;
+		_handlers[0xAFE] = y;
+		_handlers[0x8FE] = Z;
+		_handlers[0x972] = bf;
+		_handlers[0x973] = bG;
+		_handlers[0x8D6] = bg;
 		A(0xBA1, 0xBA2, 0xBA3, 0xBB5);
-		iei[0x2C1] = bH;
-		iei[0x1B0] = bh;
-		iei[0x2F0] = bI;
-		iei[0x2F2] = bi;
-		iei[0x9D1] = bJ;
-		iei[0x291] = bj;
-		iei[0x7E2] = bK;
-		iei[0x9CD] = bk;
-		iei[0x2C2] = bL;
-		iei[0xA6F] = bl;
-		iei[0xABE] = bM;
-		iei[0x147] = bm;
+		_handlers[0x2C1] = bH;
+		_handlers[0x1B0] = bh;
+		_handlers[0x2F0] = bI;
+		_handlers[0x2F2] = bi;
+		_handlers[0x9D1] = bJ;
+		_handlers[0x291] = bj;
+		_handlers[0x7E2] = bK;
+		_handlers[0x9CD] = bk;
+		_handlers[0x2C2] = bL;
+		_handlers[0xA6F] = bl;
+		_handlers[0xABE] = bM;
+		_handlers[0x147] = bm;
 		al();
 		Bh();
-		iei[0x10A] = bN;
-		iei[0x10B] = bn;
-		iei[0x10C] = bO;
-		iei[0x2CB] = bo;
-		iei[0x2CC] = bP;
-		iei[0x2CD] = bp;
-		iei[0x2CE] = bQ;
+		_handlers[0x10A] = bN;
+		_handlers[0x10B] = bn;
+		_handlers[0x10C] = bO;
+		_handlers[0x2CB] = bo;
+		_handlers[0x2CC] = bP;
+		_handlers[0x2CD] = bp;
+		_handlers[0x2CE] = bQ;
 		aM();
 		aT();
 		aj();
@@ -60,7 +60,7 @@ public partial class WorldScene
 		aq();
 		@as();
 		ai();
-		iei[0xB1D] = z;
+		_handlers[0xB1D] = z;
 		A(0xA15, 0xBF6, 0xBEA, 0xBEB, 0xBED, 0xBEE, 0x1B1, 0x99B, 0x1D6, 0x199,
 			0xB0D, 0xB8D, 0xB1B, 0xB68, 0xB73, 0x1D0, 0x298, 0x299);
 		ak();
@@ -70,7 +70,7 @@ public partial class WorldScene
 	{
 		string texto = extra != null ? EvneVik.Data.MsgStrings.Formatar(id, extra) : EvneVik.Data.MsgStrings.Get(id);
 		if (string.IsNullOrEmpty(texto)) return;
-		ieo.AddGameChat(texto, cor ?? new Color(0.85f, 0.9f, 1f), kind: ChatKind.System, source: Core.Translator.Source.Server);
+		_hud.AddGameChat(texto, cor ?? new Color(0.85f, 0.9f, 1f), kind: ChatKind.System, source: Core.Translator.Source.Server);
 	}
 	void al()
 	{
@@ -78,10 +78,10 @@ public partial class WorldScene
 		var n649 = new Action<Packet>(a);
 		var n2938 = new Action<Packet>(B);
 		var n2894 = new Action<Packet>(b);
-		iei[0x287] = n647;
-		iei[0x289] = n649;
-		iei[0xB7A] = n2938;
-		iei[0xB4E] = n2894;
+		_handlers[0x287] = n647;
+		_handlers[0x289] = n649;
+		_handlers[0xB7A] = n2938;
+		_handlers[0xB4E] = n2894;
 	}
 	void aM()
 	{
@@ -92,14 +92,14 @@ public partial class WorldScene
 	}
 	void am()
 	{
-		iei[0x15A] = bq;
-		iei[0x839] = bR;
-		iei[0x15E] = br;
-		iei[0x171] = aA;
-		iei[0x173] = bS;
-		iei[0x181] = bs;
-		iei[0x184] = bT;
-		iei[0x185] = bt;
+		_handlers[0x15A] = bq;
+		_handlers[0x839] = bR;
+		_handlers[0x15E] = br;
+		_handlers[0x171] = aA;
+		_handlers[0x173] = bS;
+		_handlers[0x181] = bs;
+		_handlers[0x184] = bT;
+		_handlers[0x185] = bt;
 		A(0x163, 0x16D, 0x16C);
 	}
 	static bool M(string nome)
@@ -122,41 +122,41 @@ public partial class WorldScene
 		EvneVik.UI.BancoWindow.PedirFechar = Q;
 		EvneVik.UI.BancoWindow.Depositar = I;
 		EvneVik.UI.BancoWindow.Sacar = i;
-		EvneVik.UI.BancoWindow.ZenyComVoce = () => _cartZeny >= 0 ? (long)_cartZeny : _statZeny;
+		EvneVik.UI.BancoWindow.ZenyComVoce = () => _cartZeny >= 0 ? (long)_cartZeny : ZenyAtual();
 
-		iei[0x9A6] = A;
-		iei[0x9A8] = a;
-		iei[0x9AA] = B;
+		_handlers[0x9A6] = A;
+		_handlers[0x9A8] = a;
+		_handlers[0x9AA] = B;
 		A(0x9B7, 0x9B9);
 	}
 	void aO() => GameClient.Instance.Map?.Send(new PacketWriter(0xA68, 3).U8(5), false);
 	void ao()
 	{
-		iei[0xA4E] = A;
-		iei[0xAB4] = a;
-		iei[0xA50] = aa;
-		iei[0xAB7] = aB;
-		iei[0xB43] = ab;
+		_handlers[0xA4E] = A;
+		_handlers[0xAB4] = a;
+		_handlers[0xA50] = aa;
+		_handlers[0xAB7] = aB;
+		_handlers[0xB43] = ab;
 
 		EvneVik.UI.LaphineWindow.Fechou = d;
 		EvneVik.UI.LaphineWindow.PedirUpgrade = A;
 		EvneVik.UI.LaphineWindow.PedirSintese = A;
-		iei[0xB8F] = B;
-		iei[0xB92] = aC;
+		_handlers[0xB8F] = B;
+		_handlers[0xB92] = aC;
 		EvneVik.UI.LaphineWindow.FechouReforma = R;
 		EvneVik.UI.LaphineWindow.PedirReforma = a;
 		EvneVik.UI.InventoryWindow.PedirExpansao = r;
-		iei[0xB15] = b;
-		iei[0xB17] = C;
-		iei[0xB18] = c;
+		_handlers[0xB15] = b;
+		_handlers[0xB17] = C;
+		_handlers[0xB18] = c;
 
 		EvneVik.UI.GradeWindow.Escolher = J;
 		EvneVik.UI.GradeWindow.Pedir = A;
 		EvneVik.UI.GradeWindow.Fechou = S;
-		EvneVik.UI.GradeWindow.Zeny = () => _statZeny;
-		iei[0xB5A] = ac;
-		iei[0xB5D] = aD;
-		iei[0xB5E] = D;
+		EvneVik.UI.GradeWindow.Zeny = () => ZenyAtual();
+		_handlers[0xB5A] = ac;
+		_handlers[0xB5D] = aD;
+		_handlers[0xB5E] = D;
 
 		// Aprimoramento (encantar)
 		EvneVik.UI.EnchantWindow.Sortear = A;
@@ -164,11 +164,11 @@ public partial class WorldScene
 		EvneVik.UI.EnchantWindow.Melhorar = a;
 		EvneVik.UI.EnchantWindow.Limpar = a;
 		EvneVik.UI.EnchantWindow.Fechou = a;
-		iei[0xB9F] = ad;
-		iei[0xAE2] = d;
-		iei[0xB9A] = E;
-		iei[0xAF0] = e;
-		iei[0xA47] = F;
+		_handlers[0xB9F] = ad;
+		_handlers[0xAE2] = d;
+		_handlers[0xB9A] = E;
+		_handlers[0xAF0] = e;
+		_handlers[0xA47] = F;
 	}
 	void aP()
 	{
@@ -178,70 +178,70 @@ public partial class WorldScene
 			Core.Lang.T("Cor do cabelo"),
 			Core.Lang.T("Cor da roupa")
 		};
-		iep.Choose(Core.Lang.T("Estilista\nO que voce quer trocar?"), opcoes, c => A(opcoes, c), T);
+		_dialogoNpc.Choose(Core.Lang.T("Estilista\nO que voce quer trocar?"), opcoes, c => A(opcoes, c), T);
 	}
 	void ap()
 	{
-		iei[0x1CD] = A; iei[0xAFB] = a;
-		iei[0x442] = B; iei[0x177] = b;
-		iei[0x179] = C; iei[0x1B9] = c;
-		iei[0x221] = D; iei[0x223] = d;
-		iei[0xB65] = E; iei[0x1FE] = e;
-		iei[0x18D] = F; iei[0x18F] = f;
-		iei[0x25A] = G;
+		_handlers[0x1CD] = A; _handlers[0xAFB] = a;
+		_handlers[0x442] = B; _handlers[0x177] = b;
+		_handlers[0x179] = C; _handlers[0x1B9] = c;
+		_handlers[0x221] = D; _handlers[0x223] = d;
+		_handlers[0xB65] = E; _handlers[0x1FE] = e;
+		_handlers[0x18D] = F; _handlers[0x18F] = f;
+		_handlers[0x25A] = G;
 	}
 	void A(string titulo, string texto, List<(int Id, int Item, int Amount)> itens, Action<int> escolheu)
 	{
 		if (itens.Count == 0)
 		{
-			ieo.AddChat("Nao ha nada para escolher.", imj, ChatKind.System);
+			_hud.AddChat("Nao ha nada para escolher.", imj, ChatKind.System);
 			return;
 		}
 		var porItem = new Dictionary<int, (int Item, int Amount)>();
 		var ids = new List<int>();
 		foreach (var (id, item, qtd) in itens) { if (porItem.TryAdd(item, (id, qtd))) ids.Add(item); }
-		ItemChoiceWindow.Ask(ieo, titulo, texto, ids,
+		ItemChoiceWindow.Ask(_hud, titulo, texto, ids,
 			c => porItem.TryGetValue(c, out var escolhido) ? (MapItemInfo.Display(escolhido.Item), BindDeliveryWindow.Secura(escolhido.Item, escolhido.Amount) ? "prometendo-segura" : "") : ("", ""),
 			escolheu, null);
 	}
 	void aQ()
 	{
-		iei[0x29B] = bU;
-		iei[0x2A2] = aE;
+		_handlers[0x29B] = bU;
+		_handlers[0x2A2] = aE;
 		A(0x29D);
 	}
 	void b(bool soAbrir = false)
 	{
-		if (!Mercenario.Ativo) { ieo.AddChat("Voce nao tem um mercenario contratado.", imj, ChatKind.System); return; }
-		if (ijp == null || !GodotObject.IsInstanceValid(ijp))
+		if (!Mercenario.Ativo) { _hud.AddChat("Voce nao tem um mercenario contratado.", imj, ChatKind.System); return; }
+		if (mercenario == null || !GodotObject.IsInstanceValid(mercenario))
 		{
-			ijp = new MercenarioWindow();
-			ieo.GetNode<Control>("HudRoot").AddChild(ijp);
-			ijp.Dispensar = U;
+			mercenario = new MercenarioWindow();
+			_hud.GetNode<Control>("HudRoot").AddChild(mercenario);
+			mercenario.Dispensar = U;
 		}
-		if (ijp.Visible && !soAbrir) ijp.Close();
-		else ijp.Open(new Vector2(40, 260));
+		if (mercenario.Visible && !soAbrir) mercenario.Close();
+		else mercenario.Open(new Vector2(40, 260));
 	}
 	void E(uint gid)
 	{
 		if (gid != Mercenario.Gid || gid == 0) return;
 		Mercenario.Limpar();
-		if (ijp != null && GodotObject.IsInstanceValid(ijp)) ijp.Close();
+		if (mercenario != null && GodotObject.IsInstanceValid(mercenario)) mercenario.Close();
 	}
 	void aq()
 	{
-		iei[0x810] = bu;
-		iei[0x812] = bV;
-		iei[0x813] = bv;
-		iei[0x9E6] = bW;
-		iei[0x81A] = bw;
+		_handlers[0x810] = bu;
+		_handlers[0x812] = bV;
+		_handlers[0x813] = bv;
+		_handlers[0x9E6] = bW;
+		_handlers[0x81A] = bw;
 	}
 	void aR()
 	{
-		if (!ijq) { ieo.AddChat("Voce nao esta com loja de compra aberta.", imj, ChatKind.System); return; }
+		if (!ijq) { _hud.AddChat("Voce nao esta com loja de compra aberta.", imj, ChatKind.System); return; }
 		GameClient.Instance.Map?.Send(new PacketWriter(0x815, 2), false);
 		ijq = false;
-		ieo.AddChat("Loja de compra fechada.", ija, ChatKind.System);
+		_hud.AddChat("Loja de compra fechada.", ija, ChatKind.System);
 	}
 	void A(Action acao)
 	{
@@ -258,13 +258,13 @@ public partial class WorldScene
 	}
 	RoletaWindow aS()
 	{
-		if (ijr != null && GodotObject.IsInstanceValid(ijr)) return ijr;
-		ijr = new RoletaWindow();
-		ieo.GetNode<Control>("HudRoot").AddChild(ijr);
-		ijr.Girar = Cp;
-		ijr.Pegar = CQ;
-		ijr.Closed += W;
-		return ijr;
+		if (roleta != null && GodotObject.IsInstanceValid(roleta)) return roleta;
+		roleta = new RoletaWindow();
+		_hud.GetNode<Control>("HudRoot").AddChild(roleta);
+		roleta.Girar = Cp;
+		roleta.Pegar = CQ;
+		roleta.Closed += W;
+		return roleta;
 	}
 	void @as()
 	{
@@ -274,13 +274,13 @@ public partial class WorldScene
 		ijs.OffsetTop = 322; ijs.OffsetBottom = 346;
 		ijs.AddThemeFontSizeOverride("font_size", 11);
 		ijs.Visible = false;
-		ieo.GetChild(0).AddChild(ijs);
-		ieo.GetChild(0).MoveChild(ijs, 0);         // por baixo dos atalhos e dos avisos da party
+		_hud.GetChild(0).AddChild(ijs);
+		_hud.GetChild(0).MoveChild(ijs, 0);         // por baixo dos atalhos e dos avisos da party
 
-		iei[0xA1A] = bX;
-		iei[0xA1C] = bx;
-		iei[0xA20] = bY;
-		iei[0xA22] = by;
+		_handlers[0xA1A] = bX;
+		_handlers[0xA1C] = bx;
+		_handlers[0xA20] = bY;
+		_handlers[0xA22] = by;
 		A(0xA1E);
 	}
 	void aT()
@@ -300,7 +300,7 @@ public partial class WorldScene
 	}
 	void at()
 	{
-		iei[0xB37] = bZ;
+		_handlers[0xB37] = bZ;
 	}
 	void g(int valor)
 	{
@@ -308,11 +308,11 @@ public partial class WorldScene
 	}
 	void aU()
 	{
-		iei[0xAF7] = bz;
-		iei[0x194] = CA;
+		_handlers[0xAF7] = bz;
+		_handlers[0x194] = CA;
 		NomesPorCid.Perguntar = b;
-		iei[0x97D] = Ca;
-		iei[0xAF6] = CB;
+		_handlers[0x97D] = Ca;
+		_handlers[0xAF6] = CB;
 	}
 	void au()
 	{
@@ -322,24 +322,24 @@ public partial class WorldScene
 	{
 		if (ijx.Count == 0)
 		{
-			ieo.AddChat("A loja de cash esta vazia.", ijn, ChatKind.System);
+			_hud.AddChat("A loja de cash esta vazia.", ijn, ChatKind.System);
 			GameClient.Instance.Map?.Send(new PacketWriter(0x84A, 2), false);
 			return;
 		}
-		EvneVik.UI.CashShopWindow.Abrir(ieo, new List<ShopWindow.BuyEntry>(ijx), ijz.ToArray(),
-			ika, ijw, aw(),
+		EvneVik.UI.CashShopWindow.Abrir(_hud, new List<ShopWindow.BuyEntry>(ijx), ijz.ToArray(),
+			ika, cashSaldo, aw(),
 			A, w);
 	}
 	void i(double delta)
 	{
-		if (!TestCash || !ier || ien == null) return;
+		if (!TestCash || !_mapaPronto || _jogador == null) return;
 		ikc += delta;
-		if (ikd == 0 && ikc > 8) { ikd = 1; Log.Info($"[testcash] abrindo; estou em ({ien.CellX},{ien.CellY})"); au(); }
+		if (ikd == 0 && ikc > 8) { ikd = 1; Log.Info($"[testcash] abrindo; estou em ({_jogador.CellX},{_jogador.CellY})"); au(); }
 		else if (ikd == 1 && ikc > 11 && EvneVik.UI.CashShopWindow.TesteAba < 0) { ikd = 2; Log.Info($"[testcash] janela aberta: {EvneVik.UI.CashShopWindow.Aberta}; fechando"); EvneVik.UI.CashShopWindow.Fechar(); }
 		else if (ikd == 2 && ikc > 12) { ikd = 5; Log.Info("[testcash] abrindo pela segunda vez"); au(); }
 		else if (ikd == 5 && ikc > 15) { ikd = 6; Log.Info($"[testcash] segunda vez, janela aberta: {EvneVik.UI.CashShopWindow.Aberta}; fechando"); EvneVik.UI.CashShopWindow.Fechar(); }
-		else if (ikd == 6 && ikc > 16) { ikd = 3; GameClient.Instance.Map?.Send(new PacketWriter(0x35F, 5).Pos(ien.CellX + 3, ien.CellY), false); Log.Info("[testcash] pedi para andar 3 celulas"); }
-		else if (ikd == 3 && ikc > 20) { ikd = 4; TestCash = false; Log.Info($"[testcash] agora estou em ({ien.CellX},{ien.CellY})"); }
+		else if (ikd == 6 && ikc > 16) { ikd = 3; GameClient.Instance.Map?.Send(new PacketWriter(0x35F, 5).Pos(_jogador.CellX + 3, _jogador.CellY), false); Log.Info("[testcash] pedi para andar 3 celulas"); }
+		else if (ikd == 3 && ikc > 20) { ikd = 4; TestCash = false; Log.Info($"[testcash] agora estou em ({_jogador.CellX},{_jogador.CellY})"); }
 	}
 	void N(string texto)
 	{
@@ -363,10 +363,10 @@ public partial class WorldScene
 	}
 	void aW()
 	{
-		if (ike == null) return;
-		bool cim = ikf >= 0 && ier && !ifs;
+		if (atalhosDoMinimapa == null) return;
+		bool cim = ikf >= 0 && _mapaPronto && !_carregando;
 		double seg = ikg > 0 ? ikg - Time.GetTicksMsec() / 1000.0 : 0;
-		ike.Presenca(Math.Max(0, ikf), seg, cim);
+		atalhosDoMinimapa.Presenca(Math.Max(0, ikf), seg, cim);
 	}
 	/// Moeda do Zeny de cash: primeiro tenta o asset (assets/interface/moeda_cash.png, 28×28);
 	/// se não existir, desenha uma moeda por código.
@@ -400,21 +400,21 @@ public partial class WorldScene
 	}
 	void aX()
 	{
-		ike = new EvneVik.UI.AtalhosDoMinimapa
+		atalhosDoMinimapa = new EvneVik.UI.AtalhosDoMinimapa
 		{
 			AbrirCash = Cr,
 			AbrirPresenca = CS,
 			AbrirMercado = EvneVik.UI.MercadoWindow.Abrir,
 			AbrirRoleta = Cs
 		};
-		ike.SetAnchorsPreset(Control.LayoutPreset.TopRight);
-		ike.OffsetLeft = -248.75f; ike.OffsetRight = ike.OffsetLeft + 237.5f;
-		ike.OffsetTop = 232; ike.OffsetBottom = 323.6f;
-		ike.Visible = false;
-		ieo.Atalhos = ike;
-		ieo.GetChild(0).AddChild(ike);
-		ieo.GetChild(0).MoveChild(ike, 0);             // por baixo dos avisos da party
-		PainelEmCache.Ligar(ike, 12);
+		atalhosDoMinimapa.SetAnchorsPreset(Control.LayoutPreset.TopRight);
+		atalhosDoMinimapa.OffsetLeft = -248.75f; atalhosDoMinimapa.OffsetRight = atalhosDoMinimapa.OffsetLeft + 237.5f;
+		atalhosDoMinimapa.OffsetTop = 232; atalhosDoMinimapa.OffsetBottom = 323.6f;
+		atalhosDoMinimapa.Visible = false;
+		_hud.Atalhos = atalhosDoMinimapa;
+		_hud.GetChild(0).AddChild(atalhosDoMinimapa);
+		_hud.GetChild(0).MoveChild(atalhosDoMinimapa, 0);             // por baixo dos avisos da party
+		PainelEmCache.Ligar(atalhosDoMinimapa, 12);
 		EvneVik.UI.MercadoWindow.Ligar(this);
 		EvneVik.UI.MercadoWindow.Enviar = n;
 		Friends.PedirClasses = CT;
@@ -432,10 +432,10 @@ public partial class WorldScene
 		EvneVik.UI.MercadoWindow.Zeny = Cu;
 		EvneVik.UI.MercadoWindow.Mochila = X;
 		EvneVik.UI.MercadoWindow.Avisar = B;
-		iei[0xA15] = Cb;
-		iei[0xA17] = ae;
-		iei[0xB6E] = CC;
-		iei[0x8CA] = Cc;
-		iei[0x849] = CD;
+		_handlers[0xA15] = Cb;
+		_handlers[0xA17] = ae;
+		_handlers[0xB6E] = CC;
+		_handlers[0x8CA] = Cc;
+		_handlers[0x849] = CD;
 	}
 }

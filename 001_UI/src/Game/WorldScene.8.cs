@@ -15,24 +15,24 @@ public partial class WorldScene : Node
 {
     private void RegistrarPacotesDiversos()
     {
-        this.iei[(ushort)2068] = new Action<Packet>(Cd);
-        this.iei[(ushort)2070] = new Action<Packet>(CE);
-        this.iei[(ushort)2072] = new Action<Packet>(Ce);
-        this.iei[(ushort)2084] = new Action<Packet>(CF);
-        this.iei.TryAdd((ushort)2076, new Action<Packet>(Cf));
-        this.iei.TryAdd((ushort)2532, new Action<Packet>(CG));
+        this._handlers[(ushort)2068] = new Action<Packet>(Cd);
+        this._handlers[(ushort)2070] = new Action<Packet>(CE);
+        this._handlers[(ushort)2072] = new Action<Packet>(Ce);
+        this._handlers[(ushort)2084] = new Action<Packet>(CF);
+        this._handlers.TryAdd((ushort)2076, new Action<Packet>(Cf));
+        this._handlers.TryAdd((ushort)2532, new Action<Packet>(CG));
     }
     private void ProcessarHudExtra(double delta)
     {
-        if (this.ike != null)
+        if (this.atalhosDoMinimapa != null)
         {
-            this.ike.Visible = this.ier && !this.ifs && !Classico.Ligado;
+            this.atalhosDoMinimapa.Visible = this._mapaPronto && !this._carregando && !Classico.Ligado;
         }
         if (this.ijs != null)
         {
             this.ijs.Visible = false;
         }
-        if ((TestRoleta || TestColecao) && this.ier && this.ikc >= 0.0)
+        if ((TestRoleta || TestColecao) && this._mapaPronto && this.ikc >= 0.0)
         {
             double tempo = this.ikc + delta;
             this.ikc = tempo;
@@ -47,25 +47,25 @@ public partial class WorldScene : Node
                 }
                 else
                 {
-                    Log.Info(string.Format("[roleta] teste: antes, andando de ({0},{1})", this.ien.CellX, this.ien.CellY));
-                    GameClient.Instance.Map?.Send(new PacketWriter(863, 5).Pos((int)this.ien.CellX + 4, (int)this.ien.CellY, 0), false);
+                    Log.Info(string.Format("[roleta] teste: antes, andando de ({0},{1})", this._jogador.CellX, this._jogador.CellY));
+                    GameClient.Instance.Map?.Send(new PacketWriter(863, 5).Pos((int)this._jogador.CellX + 4, (int)this._jogador.CellY, 0), false);
                     base.GetTree().CreateTimer(4.0, true, false, false).Timeout += new Action(this.CW);
                 }
             }
         }
         this.aW();
-        ValueTuple<int, bool>? pendente = this.ikq;
-        if (pendente != null && this.ier && !this.ifs && !this.ifn && this.ien != null && !this.ieo.Carregando)
+        ValueTuple<int, bool>? pendente = this._premiacao;
+        if (pendente != null && this._mapaPronto && !this._carregando && !this._telaDeCarregamento && this._jogador != null && !this._hud.Carregando)
         {
             (int valor, bool marcado) = pendente.GetValueOrDefault();
             this.ikj += delta;
             if (this.ikj >= 1.5)
             {
-                this.ikq = null;
+                this._premiacao = null;
                 this.ikj = 0.0;
                 if (!WorldScene.TestSemLogueGanhe)
                 {
-                    LogueGanheWindow.Mostrar((Control)this.ieo.GetChild(0, false), valor, marcado);
+                    LogueGanheWindow.Mostrar((Control)this._hud.GetChild(0, false), valor, marcado);
                 }
             }
         }
@@ -112,69 +112,69 @@ public partial class WorldScene : Node
             this.ikk.OffsetRight = -14f;
             this.ikk.OffsetTop = 352f;
             this.ikk.OffsetBottom = 432f;
-            this.ieo.GetChild(0, false).AddChild(this.ikk, false, Node.InternalMode.Disabled);
+            this._hud.GetChild(0, false).AddChild(this.ikk, false, Node.InternalMode.Disabled);
         }
         this.ikk.Visible = true;
         this.ikk.Text = texto;
     }
 	private MemorialWindow ObterMemorial()
 	{
-		if (this.ikp == null || !Godot.GodotObject.IsInstanceValid(this.ikp))
+		if (this.memorial == null || !Godot.GodotObject.IsInstanceValid(this.memorial))
 		{
-			return this.ikp = MemorialWindow.Criar((Control)this.ieo.GetChild(0, false));
+			return this.memorial = MemorialWindow.Criar((Control)this._hud.GetChild(0, false));
 		}
-		return this.ikp;
+		return this.memorial;
 	}
 	private void RegistrarPacotesDeCampo()
 	{
 		WorldScene.anu handlers = new WorldScene.anu();
 		handlers.jnb = this;
-		this.iei[(ushort)717] = new Action<Packet>(handlers.A);
+		this._handlers[(ushort)717] = new Action<Packet>(handlers.A);
 		Action<Packet> anterior;
-		handlers.jnc = this.iei.TryGetValue((ushort)718, out anterior) ? anterior : null;
-		this.iei[(ushort)718] = new Action<Packet>(handlers.a);
-		this.iei[(ushort)734] = new Action<Packet>(handlers.B);
-		this.iei[(ushort)732] = new Action<Packet>(handlers.b);
+		handlers.jnc = this._handlers.TryGetValue((ushort)718, out anterior) ? anterior : null;
+		this._handlers[(ushort)718] = new Action<Packet>(handlers.a);
+		this._handlers[(ushort)734] = new Action<Packet>(handlers.B);
+		this._handlers[(ushort)732] = new Action<Packet>(handlers.b);
 		this.A(new ushort[]
 		{
 			733,
 			735,
 			2574
 		});
-		this.iei[(ushort)2264] = new Action<Packet>(handlers.C);
-		this.iei[(ushort)2265] = new Action<Packet>(handlers.c);
-		this.iei[(ushort)2267] = new Action<Packet>(handlers.D);
-		this.iei[(ushort)2271] = (WorldScene.ajd.jav ?? (WorldScene.ajd.jav = new Action<Packet>(WorldScene.ajd.isk.aF)));
+		this._handlers[(ushort)2264] = new Action<Packet>(handlers.C);
+		this._handlers[(ushort)2265] = new Action<Packet>(handlers.c);
+		this._handlers[(ushort)2267] = new Action<Packet>(handlers.D);
+		this._handlers[(ushort)2271] = (WorldScene.ajd.jav ?? (WorldScene.ajd.jav = new Action<Packet>(WorldScene.ajd.isk.aF)));
 	}
 	private void PedirCampoDeBatalha(string campo, int tipo)
 	{
 		if (string.IsNullOrWhiteSpace(campo))
 		{
-			this.ieo.AddChat("Uso: /bg nome-do-campo   (ou /bgsair nome-do-campo)", WorldScene.ijn, ChatKind.System);
+			this._hud.AddChat("Uso: /bg nome-do-campo   (ou /bgsair nome-do-campo)", WorldScene.ijn, ChatKind.System);
 			return;
 		}
 		GameClient.Instance.Map?.Send(new PacketWriter(2263, 28).U16(tipo).Fixed(campo.Trim(), 24, true), false);
 	}
 	private void RegistrarPacotesDeGuilda()
 	{
-		this.iei[(ushort)354] = new Action<Packet>(Cg);
+		this._handlers[(ushort)354] = new Action<Packet>(Cg);
 		Guild.PedirSkills = (WorldScene.ajd.jaw ?? (WorldScene.ajd.jaw = new Action(WorldScene.ajd.isk.x)));
 		Guild.SubirSkill = (WorldScene.ajd.jax ?? (WorldScene.ajd.jax = new Action<int>(WorldScene.ajd.isk.m)));
-		this.iei[(ushort)332] = new Action<Packet>(CH);
-		this.iei[(ushort)352] = new Action<Packet>(Ch);
+		this._handlers[(ushort)332] = new Action<Packet>(CH);
+		this._handlers[(ushort)352] = new Action<Packet>(Ch);
 	}
 	private void MostrarHabilidadesDaGuilda()
 	{
 		if (!Guild.InGuild)
 		{
-			this.ieo.AddChat("Voce nao esta em uma guilda.", WorldScene.imj, ChatKind.Guild);
+			this._hud.AddChat("Voce nao esta em uma guilda.", WorldScene.imj, ChatKind.Guild);
 			return;
 		}
 		if (this.ikr.Count == 0)
 		{
 			Guild.RequestInfo?.Invoke();
 			GameClient.Instance.Map?.Send(new PacketWriter(335, 6).U32(3U), false);
-			this.ieo.AddChat("Pedindo as habilidades da guilda... repita o comando.", WorldScene.ijn, ChatKind.Guild);
+			this._hud.AddChat("Pedindo as habilidades da guilda... repita o comando.", WorldScene.ijn, ChatKind.Guild);
 			return;
 		}
 		List<string> list = [];
@@ -186,26 +186,26 @@ public partial class WorldScene : Node
 			bool podeSubir = habilidade.Item4;
 			list.Add((SkillDb.Name(skillId, nome) ?? nome) + "  Nv." + nivel.ToString() + ((podeSubir && Guild.IsMaster && this.iks > 0) ? "  (+)" : ""));
 		}
-		this.iep.Choose(Lang.F("Habilidades da guilda\nPontos: {0}", [this.iks]) + (Guild.IsMaster ? ("\n" + Lang.T("Clique para subir um nivel.")) : ""), list, new Action<int>(this.k), WorldScene.ajd.jay ?? (WorldScene.ajd.jay = new Action(WorldScene.ajd.isk.Y)));
+		this._dialogoNpc.Choose(Lang.F("Habilidades da guilda\nPontos: {0}", [this.iks]) + (Guild.IsMaster ? ("\n" + Lang.T("Clique para subir um nivel.")) : ""), list, new Action<int>(this.k), WorldScene.ajd.jay ?? (WorldScene.ajd.jay = new Action(WorldScene.ajd.isk.Y)));
 	}
 	private void MostrarAliancasDaGuilda()
 	{
 		if (!Guild.InGuild)
 		{
-			this.ieo.AddChat("Voce nao esta em uma guilda.", WorldScene.imj, ChatKind.Guild);
+			this._hud.AddChat("Voce nao esta em uma guilda.", WorldScene.imj, ChatKind.Guild);
 			return;
 		}
 		if (this.ikt.Count == 0)
 		{
 			GameClient.Instance.Map?.Send(new PacketWriter(335, 6).U32(0U), false);
-			this.ieo.AddChat("Sua guilda nao tem aliadas nem inimigas.", WorldScene.ihw, ChatKind.Guild);
+			this._hud.AddChat("Sua guilda nao tem aliadas nem inimigas.", WorldScene.ihw, ChatKind.Guild);
 			return;
 		}
 		foreach (ValueTuple<bool, string> relacao in this.ikt)
 		{
 			bool inimiga = relacao.Item1;
 			string nome = relacao.Item2;
-			this.ieo.AddChat(Lang.F(inimiga ? "Inimiga: {0}" : "Aliada: {0}", [nome]), inimiga ? WorldScene.imj : WorldScene.ihw, ChatKind.Guild);
+			this._hud.AddChat(Lang.F(inimiga ? "Inimiga: {0}" : "Aliada: {0}", [nome]), inimiga ? WorldScene.imj : WorldScene.ihw, ChatKind.Guild);
 		}
 	}
 	private void MudarCargoDaGuilda(string argumentos)
@@ -214,12 +214,12 @@ public partial class WorldScene : Node
 		int num;
 		if (array.Length < 2 || !int.TryParse(array[0], out num) || num < 1 || num > 20)
 		{
-			this.ieo.AddChat("Uso: /cargo numero(1-20) novo nome", WorldScene.ijn, ChatKind.Guild);
+			this._hud.AddChat("Uso: /cargo numero(1-20) novo nome", WorldScene.ijn, ChatKind.Guild);
 			return;
 		}
 		if (!Guild.IsMaster)
 		{
-			this.ieo.AddChat("So o lider da guilda muda os cargos.", WorldScene.imj, ChatKind.Guild);
+			this._hud.AddChat("So o lider da guilda muda os cargos.", WorldScene.imj, ChatKind.Guild);
 			return;
 		}
 		int posicao = num - 1;
@@ -243,13 +243,13 @@ public partial class WorldScene : Node
 	private void DefinirTodasMontarias(uint id, bool ligado)
 	{
 		Entity entity;
-		if (!this.iej.TryGetValue(id, out entity) || entity.TodasMontarias == ligado)
+		if (!this._entidades.TryGetValue(id, out entity) || entity.TodasMontarias == ligado)
 		{
 			return;
 		}
 		entity.TodasMontarias = ligado;
 		entity.RefreshLook();
-		entity.ApplyStates(entity == this.ien);
+		entity.ApplyStates(entity == this._jogador);
 	}
 	private void AplicarTransformacao(uint id, int status, bool ligado)
 	{
@@ -272,7 +272,7 @@ public partial class WorldScene : Node
 				}
 			}
 			Entity entity;
-			if (!this.iej.TryGetValue(id, out entity))
+			if (!this._entidades.TryGetValue(id, out entity))
 			{
 				break;
 			}
@@ -283,7 +283,7 @@ public partial class WorldScene : Node
 			}
 			entity.Transformado = novo;
 			entity.RefreshLook();
-			entity.ApplyStates(entity == this.ien);
+			entity.ApplyStates(entity == this._jogador);
 			break;
 		}
 		}
@@ -296,7 +296,7 @@ public partial class WorldScene : Node
 		case 665:
 		{
 			Entity entity;
-			if (!this.iej.TryGetValue(id, out entity))
+			if (!this._entidades.TryGetValue(id, out entity))
 			{
 				break;
 			}
@@ -308,7 +308,7 @@ public partial class WorldScene : Node
 			entity.FormaDeMonstro = forma;
 			entity.RefreshLook();
 			entity.PosesDoCorpoNovo();
-			entity.ApplyStates(entity == this.ien);
+			entity.ApplyStates(entity == this._jogador);
 			break;
 		}
 		}
@@ -318,37 +318,37 @@ public partial class WorldScene : Node
 		WorldScene.anw handlers = new WorldScene.anw();
 		handlers.jnf = this;
 		Action<Packet> action;
-		handlers.jne = this.iei.TryGetValue((ushort)2435, out action) ? action : null;
-		this.iei[(ushort)2435] = new Action<Packet>(handlers.A);
+		handlers.jne = this._handlers.TryGetValue((ushort)2435, out action) ? action : null;
+		this._handlers[(ushort)2435] = new Action<Packet>(handlers.A);
 		Action<Packet> action2;
-		handlers.jng = this.iei.TryGetValue((ushort)2436, out action2) ? action2 : null;
-		this.iei[(ushort)2436] = new Action<Packet>(handlers.a);
+		handlers.jng = this._handlers.TryGetValue((ushort)2436, out action2) ? action2 : null;
+		this._handlers[(ushort)2436] = new Action<Packet>(handlers.a);
 		Action<Packet> action3;
-		handlers.jnh = this.iei.TryGetValue((ushort)406, out action3) ? action3 : null;
-		this.iei[(ushort)406] = new Action<Packet>(handlers.B);
-		this.iei[(ushort)2619] = new Action<Packet>(handlers.b);
-		this.iei[(ushort)464] = new Action<Packet>(handlers.C);
-		this.iei[(ushort)481] = new Action<Packet>(handlers.c);
-		this.iei[(ushort)2920] = new Action<Packet>(handlers.D);
-		this.iei[(ushort)2931] = new Action<Packet>(handlers.d);
-		this.iei[(ushort)2255] = new Action<Packet>(handlers.E);
-		this.iei[(ushort)2019] = new Action<Packet>(handlers.e);
-		this.iei[(ushort)1088] = new Action<Packet>(handlers.F);
+		handlers.jnh = this._handlers.TryGetValue((ushort)406, out action3) ? action3 : null;
+		this._handlers[(ushort)406] = new Action<Packet>(handlers.B);
+		this._handlers[(ushort)2619] = new Action<Packet>(handlers.b);
+		this._handlers[(ushort)464] = new Action<Packet>(handlers.C);
+		this._handlers[(ushort)481] = new Action<Packet>(handlers.c);
+		this._handlers[(ushort)2920] = new Action<Packet>(handlers.D);
+		this._handlers[(ushort)2931] = new Action<Packet>(handlers.d);
+		this._handlers[(ushort)2255] = new Action<Packet>(handlers.E);
+		this._handlers[(ushort)2019] = new Action<Packet>(handlers.e);
+		this._handlers[(ushort)1088] = new Action<Packet>(handlers.F);
 	}
     private void AplicarAmuletos(uint id, int tipo, int quantidade)
     {
-        if (this.iel == null)
+        if (this._efeitos == null)
         {
             return;
         }
         string marca = "amuletos:" + id.ToString();
-        this.iel.RemoveTag(marca);
+        this._efeitos.RemoveTag(marca);
         Entity entity;
-        if (tipo < 1 || tipo > 4 || quantidade <= 0 || !this.iej.TryGetValue(id, out entity))
+        if (tipo < 1 || tipo > 4 || quantidade <= 0 || !this._entidades.TryGetValue(id, out entity))
         {
             return;
         }
-        this.iel.Spawn(string.Format("amuletos_{0}_{1}", tipo, Math.Min(quantidade, 10)), new EffectContext
+        this._efeitos.Spawn(string.Format("amuletos_{0}_{1}", tipo, Math.Min(quantidade, 10)), new EffectContext
         {
             Owner = entity,
             Persistent = true,
@@ -357,7 +357,7 @@ public partial class WorldScene : Node
     }
     private void AplicarEfeitoDeStatus(uint id, int status, bool ligado)
     {
-        if (this.iel == null)
+        if (this._efeitos == null)
         {
             return;
         }
@@ -366,9 +366,9 @@ public partial class WorldScene : Node
             this.ilg = BuffBar.IdDoEfst("EFST_CONFUSION");
         }
         Entity alvo;
-        if (ligado && status == this.ilg && this.ilg > 0 && this.iej.TryGetValue(id, out alvo) && this.iek != null)
+        if (ligado && status == this.ilg && this.ilg > 0 && this._entidades.TryGetValue(id, out alvo) && this._mapa != null)
         {
-            SoundManager.PlayAt("_confusion", alvo.Position, this.iek.Root);
+            SoundManager.PlayAt("_confusion", alvo.Position, this._mapa.Root);
         }
         this.b(id, status, ligado);
         if (this.ile == null)
@@ -402,26 +402,26 @@ public partial class WorldScene : Node
             Log.Info($"[fx] status {status} em {id}: {(ligado ? "ligou" : "desligou")}");
         }
         string marca = $"status:{status}:{id}";
-        bool terminou = !ligado && this.ilf.ContainsKey(status) && this.iel.TemMarca(marca);
-        this.iel.RemoveTag(marca);
+        bool terminou = !ligado && this.ilf.ContainsKey(status) && this._efeitos.TemMarca(marca);
+        this._efeitos.RemoveTag(marca);
         string efeitoFinal;
         Entity entidade;
-        if (terminou && this.ilf.TryGetValue(status, out efeitoFinal) && this.iej.TryGetValue(id, out entidade))
+        if (terminou && this.ilf.TryGetValue(status, out efeitoFinal) && this._entidades.TryGetValue(id, out entidade))
         {
-            this.iel.Spawn(efeitoFinal, new EffectContext
+            this._efeitos.Spawn(efeitoFinal, new EffectContext
             {
                 Owner = entidade
             });
         }
         Entity dono;
-        if (!ligado || !this.iej.TryGetValue(id, out dono))
+        if (!ligado || !this._entidades.TryGetValue(id, out dono))
         {
             return;
         }
         for (int indice = 0; indice < efeitos.Length; indice++)
         {
             string efeito = efeitos[indice];
-            this.iel.Spawn(efeito, new EffectContext
+            this._efeitos.Spawn(efeito, new EffectContext
             {
                 Owner = dono,
                 Persistent = true,
@@ -431,7 +431,7 @@ public partial class WorldScene : Node
     }
 	private void TocarSomDeStatus(uint id, int status)
 	{
-		if (this.iek?.Root == null)
+		if (this._mapa?.Root == null)
 		{
 			return;
 		}
@@ -461,14 +461,14 @@ public partial class WorldScene : Node
 			}
 		}
 		Entity entity;
-		if (this.iej.TryGetValue(id, out entity))
+		if (this._entidades.TryGetValue(id, out entity))
 		{
-			SoundManager.PlayAt(arquivo, entity.Position, this.iek.Root);
+			SoundManager.PlayAt(arquivo, entity.Position, this._mapa.Root);
 		}
 	}
 	private void AplicarEsferaWarlock(uint id, int status, bool ligado, int elemento)
 	{
-		if (this.iel == null)
+		if (this._efeitos == null)
 		{
 			return;
 		}
@@ -482,13 +482,13 @@ public partial class WorldScene : Node
 			return;
 		}
 		string marca = string.Format("wlesfera:{0}:{1}", id, indice);
-		this.iel.RemoveTag(marca);
+		this._efeitos.RemoveTag(marca);
 		Entity entity;
-		if (!ligado || elemento < 68 || elemento > 71 || !this.iej.TryGetValue(id, out entity))
+		if (!ligado || elemento < 68 || elemento > 71 || !this._entidades.TryGetValue(id, out entity))
 		{
 			return;
 		}
-		this.iel.Spawn(string.Format("wl_esfera_{0}_{1}", elemento, indice), new EffectContext
+		this._efeitos.Spawn(string.Format("wl_esfera_{0}_{1}", elemento, indice), new EffectContext
 		{
 			Owner = entity,
 			Persistent = true,
@@ -497,18 +497,18 @@ public partial class WorldScene : Node
 	}
 	private void AplicarEsferas(uint id, int quantidade)
 	{
-		if (this.iel == null)
+		if (this._efeitos == null)
 		{
 			return;
 		}
 		string marca = "esferas:" + id.ToString();
-		this.iel.RemoveTag(marca);
+		this._efeitos.RemoveTag(marca);
 		if (WorldScene.SemEsferas)
 		{
 			return;
 		}
 		Entity entity;
-		if (quantidade <= 0 || !this.iej.TryGetValue(id, out entity))
+		if (quantidade <= 0 || !this._entidades.TryGetValue(id, out entity))
 		{
 			return;
 		}
@@ -553,7 +553,7 @@ public partial class WorldScene : Node
 		{
 			prefixo = "esferas_";
 		}
-		this.iel.Spawn(prefixo + Math.Min(quantidade, maximo).ToString(), new EffectContext
+		this._efeitos.Spawn(prefixo + Math.Min(quantidade, maximo).ToString(), new EffectContext
 		{
 			Owner = entity,
 			Persistent = true,
@@ -595,7 +595,7 @@ public partial class WorldScene : Node
 				this.ilo.Remove(id);
 			}
 			Entity entity;
-			if (this.iej.TryGetValue(id, out entity))
+			if (this._entidades.TryGetValue(id, out entity))
 			{
 				entity.PosturaFixa = ligado;
 			}
@@ -621,16 +621,16 @@ public partial class WorldScene : Node
 		if (WorldScene.SuprimeAura(estado))
 		{
 			Entity entity2;
-			if (this.iej.TryGetValue(id, out entity2))
+			if (this._entidades.TryGetValue(id, out entity2))
 			{
-				this.AtualizarAura(entity2, (entity2 == this.ien && this.ieo.BaseLevel > 0) ? this.ieo.BaseLevel : entity2.Level);
+				this.AtualizarAura(entity2, (entity2 == this._jogador && this._hud.BaseLevel > 0) ? this._hud.BaseLevel : entity2.Level);
 			}
 		}
 	}
 	private void ReaplicarChapeus()
 	{
 		this.ilo.RemoveWhere(new Predicate<uint>(this.J));
-		foreach (KeyValuePair<uint, Entity> keyValuePair in this.iej)
+		foreach (KeyValuePair<uint, Entity> keyValuePair in this._entidades)
 		{
 			uint key = keyValuePair.Key;
 			Entity value = keyValuePair.Value;
@@ -639,7 +639,7 @@ public partial class WorldScene : Node
 				value.PosturaFixa = this.ilo.Contains(key);
 			}
 		}
-		if (this.iel == null)
+		if (this._efeitos == null)
 		{
 			return;
 		}
@@ -650,9 +650,9 @@ public partial class WorldScene : Node
 			int estado = int.Parse(partes[2]);
 			Entity entity;
 			HashSet<int> hashSet;
-			if (!this.iej.TryGetValue(id, out entity) || WorldScene.EstaEscondida(entity) || !this.ill.TryGetValue(id, out hashSet) || !hashSet.Contains(estado))
+			if (!this._entidades.TryGetValue(id, out entity) || WorldScene.EstaEscondida(entity) || !this.ill.TryGetValue(id, out hashSet) || !hashSet.Contains(estado))
 			{
-				this.iel.RemoveTag(marca);
+				this._efeitos.RemoveTag(marca);
 				this.ilm.Remove(marca);
 			}
 		}
@@ -665,7 +665,7 @@ public partial class WorldScene : Node
 			uint key2 = keyValuePair2.Key;
 			HashSet<int> value2 = keyValuePair2.Value;
 			Entity entity2;
-			if (!this.iej.TryGetValue(key2, out entity2) || WorldScene.EstaEscondida(entity2))
+			if (!this._entidades.TryGetValue(key2, out entity2) || WorldScene.EstaEscondida(entity2))
 			{
 				if (Log.Diag)
 				{
@@ -683,7 +683,7 @@ public partial class WorldScene : Node
 						{
 							Log.Info(string.Format("[chapeu] desenhando hat_{0} em {1}", chapeu, key2));
 						}
-						this.iel.Spawn("hat_" + chapeu.ToString(), new EffectContext
+						this._efeitos.Spawn("hat_" + chapeu.ToString(), new EffectContext
 						{
 							Owner = entity2,
 							Persistent = true,
@@ -701,7 +701,7 @@ public partial class WorldScene : Node
 	}
 	private void AtualizarAura(Entity entidade, int nivel)
 	{
-		if (entidade == null || this.iel == null || entidade.Kind != EntityKind.Player)
+		if (entidade == null || this._efeitos == null || entidade.Kind != EntityKind.Player)
 		{
 			return;
 		}
@@ -712,12 +712,12 @@ public partial class WorldScene : Node
 			if (ativa)
 			{
 				this.ikv.Remove(entidade.Id);
-				this.iel.RemoveTag(marca);
+				this._efeitos.RemoveTag(marca);
 			}
 			return;
 		}
 		bool suprimida = this.TemEstadoQueSuprimeAura(entidade.Id);
-		bool deOutro = WorldScene.SoMinhaAura && entidade != this.ien;
+		bool deOutro = WorldScene.SoMinhaAura && entidade != this._jogador;
 		string efeito = ((WorldScene.SemAura || suprimida || deOutro) ? null : AuraDeNivel.Efeito(entidade.Job, nivel));
 		string atual;
 		atual = ativa && this.ilp.TryGetValue(entidade.Id, out string registrado)
@@ -727,14 +727,14 @@ public partial class WorldScene : Node
 		{
 			this.ikv.Remove(entidade.Id);
 			this.ilp.Remove(entidade.Id);
-			this.iel.RemoveTag(marca);
+			this._efeitos.RemoveTag(marca);
 			ativa = false;
 		}
 		if (efeito != null && !ativa)
 		{
 			this.ikv.Add(entidade.Id);
 			this.ilp[entidade.Id] = efeito;
-			this.iel.Spawn(efeito, new EffectContext
+			this._efeitos.Spawn(efeito, new EffectContext
 			{
 				Owner = entidade,
 				Persistent = true,
@@ -745,7 +745,7 @@ public partial class WorldScene : Node
 	private void AtualizarEfeitosPersistentes(double delta)
 	{
 		this.ilq -= delta;
-		if (this.ilq > 0.0 || this.iel == null)
+		if (this.ilq > 0.0 || this._efeitos == null)
 		{
 			return;
 		}
@@ -755,24 +755,24 @@ public partial class WorldScene : Node
 		{
 			this.ilp.Remove(idSemEntidade);
 		}
-		foreach (Entity entity in this.iej.Values)
+		foreach (Entity entity in this._entidades.Values)
 		{
 			if (entity.Kind == EntityKind.Player)
 			{
-				this.AtualizarAura(entity, (entity == this.ien && this.ieo.BaseLevel > 0) ? this.ieo.BaseLevel : entity.Level);
+				this.AtualizarAura(entity, (entity == this._jogador && this._hud.BaseLevel > 0) ? this._hud.BaseLevel : entity.Level);
 			}
 		}
 		this.ReaplicarChapeus();
 		this.ReaplicarEfeitosDeMonstro();
 		this.V();
-		if (Log.Diag && this.ien != null)
+		if (Log.Diag && this._jogador != null)
 		{
 			int pecas = 0;
 			int visiveis = 0;
-			foreach (Node node in this.iel.GetChildren(false))
+			foreach (Node node in this._efeitos.GetChildren(false))
 			{
 				EffectNode effectNode = node as EffectNode;
-				if (effectNode != null && effectNode.Tag == "aura:" + this.ien.Id.ToString())
+				if (effectNode != null && effectNode.Tag == "aura:" + this._jogador.Id.ToString())
 				{
 					pecas++;
 					if (effectNode.Visible && effectNode.IsVisibleInTree())
@@ -783,33 +783,33 @@ public partial class WorldScene : Node
 			}
 			Log.Info(string.Format("[aura] lista={0} pecas={1} visiveis={2} estado=0x{3:X} nivel={4}", new object[]
 			{
-				this.ikv.Contains(this.ien.Id),
+				this.ikv.Contains(this._jogador.Id),
 				pecas,
 				visiveis,
-				this.ien.EffectState,
-				this.ieo.BaseLevel
+				this._jogador.EffectState,
+				this._hud.BaseLevel
 			}));
 		}
 	}
 	private void ReaplicarEfeitosDeMonstro()
 	{
-		if (this.iel == null)
+		if (this._efeitos == null)
 		{
 			return;
 		}
-		foreach (string marca in System.Linq.Enumerable.ToList<string>(this.ils))
+		foreach (string marca in System.Linq.Enumerable.ToList<string>(this._tagsDoMapa))
 		{
 			uint id = uint.Parse(marca.Split(':', StringSplitOptions.None)[1]);
 			Entity entity;
-			if (!this.iej.TryGetValue(id, out entity) || entity.IsDead || WorldScene.EstaEscondida(entity))
+			if (!this._entidades.TryGetValue(id, out entity) || entity.IsDead || WorldScene.EstaEscondida(entity))
 			{
-				this.iel.RemoveTag(marca);
-				this.ils.Remove(marca);
+				this._efeitos.RemoveTag(marca);
+				this._tagsDoMapa.Remove(marca);
 			}
 		}
 		string mapa = (Session.MapName ?? "").ToLowerInvariant();
 		bool mapaEspecial = mapa.StartsWith("chef_") || mapa.StartsWith("bio5_");
-		foreach (KeyValuePair<uint, Entity> keyValuePair in this.iej)
+		foreach (KeyValuePair<uint, Entity> keyValuePair in this._entidades)
 		{
 			uint key = keyValuePair.Key;
 			Entity value = keyValuePair.Value;
@@ -818,18 +818,18 @@ public partial class WorldScene : Node
 				if (mapaEspecial)
 				{
 					string marcaDoMapa = string.Format("mob:{0}:{1}", key, 679);
-					if (!this.ils.Contains(marcaDoMapa))
+					if (!this._tagsDoMapa.Contains(marcaDoMapa))
 					{
 						string efeitoDoMapa = WorldScene.EfeitoDeMonstro(679);
 						if (efeitoDoMapa != null)
 						{
-							this.iel.Spawn(efeitoDoMapa, new EffectContext
+							this._efeitos.Spawn(efeitoDoMapa, new EffectContext
 							{
 								Owner = value,
 								Persistent = true,
 								Tag = marcaDoMapa
 							});
-							this.ils.Add(marcaDoMapa);
+							this._tagsDoMapa.Add(marcaDoMapa);
 						}
 					}
 				}
@@ -840,18 +840,18 @@ public partial class WorldScene : Node
 					foreach (int efeitoId in valueTuple.Item2)
 					{
 						string marcaDoEfeito = string.Format("mob:{0}:{1}", key, efeitoId);
-						if (!this.ils.Contains(marcaDoEfeito))
+						if (!this._tagsDoMapa.Contains(marcaDoEfeito))
 						{
 							string efeito = WorldScene.EfeitoDeMonstro(efeitoId);
 							if (efeito != null)
 							{
-								this.iel.Spawn(efeito, new EffectContext
+								this._efeitos.Spawn(efeito, new EffectContext
 								{
 									Owner = value,
 									Persistent = true,
 									Tag = marcaDoEfeito
 								});
-								this.ils.Add(marcaDoEfeito);
+								this._tagsDoMapa.Add(marcaDoEfeito);
 							}
 						}
 					}

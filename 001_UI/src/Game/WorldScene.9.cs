@@ -12,7 +12,7 @@ public partial class WorldScene : Node
 {
     private void UpdateMuralhas()
     {
-        bool ev = _map != null && (Session.MapName ?? "").StartsWith("evt_muralha", StringComparison.OrdinalIgnoreCase);
+        bool ev = _mapa != null && (Session.MapName ?? "").StartsWith("evt_muralha", StringComparison.OrdinalIgnoreCase);
         if (MuralhaCeleste.Limpar || !ev)
         {
             MuralhaCeleste.Limpar = false;
@@ -39,7 +39,7 @@ public partial class WorldScene : Node
             }
         }
 
-        float ar = _map!.HeightAt(24, 20);
+        float ar = _mapa!.HeightAt(24, 20);
         UpdateChallengeFloor(ar);
         foreach (var bj in MuralhaCeleste.Novas)
         {
@@ -89,7 +89,7 @@ public partial class WorldScene : Node
             InstanceCount = 20 * 20,
         };
         _mundo = new MultiMeshInstance3D { Name = "PisoDoDesafio", Multimesh = eq, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off };
-        _map!.Root!.AddChild(_mundo);
+        _mapa!.Root!.AddChild(_mundo);
         for (int y = 0; y < 20; y++)
         {
             for (int x = 0; x < 20; x++)
@@ -104,7 +104,7 @@ public partial class WorldScene : Node
 
     private void UpdateChallengeFloor(float dw)
     {
-        if (_map?.Root == null)
+        if (_mapa?.Root == null)
         {
             return;
         }
@@ -269,7 +269,7 @@ public partial class WorldScene : Node
 
     private void SpawnMuralha(MuralhaCeleste.Parede bj)
     {
-        if (_map?.Root == null)
+        if (_mapa?.Root == null)
         {
             return;
         }
@@ -300,7 +300,7 @@ public partial class WorldScene : Node
             }
         }
 
-        _map.Root.AddChild(ew);
+        _mapa.Root.AddChild(ew);
         bj.No = ew;
         bj.No.Visible = false;
         if (Log.Diag)
@@ -331,18 +331,18 @@ public partial class WorldScene : Node
         _handlers[0x0AB2] = OnPartyMemberAlive;
         _handlers[0x0ABD] = OnPartyMemberLevel;
         _handlers[0x07D8] = OnPartyOptions;
-        Party.SetExpShare = on => _doPartyShare(on);
+        Party.SetExpShare = on => SetPartyExpShare(on);
         _handlers[0x07FC] = OnPartyLeaderChanged;
         _handlers[0x0105] = OnPartyMemberLeft;
         _handlers[0x00FA] = OnPartyCreated;
         _handlers[0x02C6] = OnPartyInvite;
         _handlers[0x02C5] = OnPartyInviteResult;
         _handlers[0x0109] = OnPartyChat;
-        Party.Create = _doCreateParty;
-        Party.Invite = _doInviteParty;
-        Party.Leave = _doLeaveParty;
-        Party.Expel = _doExpelParty;
-        Party.MakeLeader = _doLeaderParty;
+        Party.Create = CreateParty;
+        Party.Invite = ConvidarParaGrupo;
+        Party.Leave = LeaveParty;
+        Party.Expel = ExpelPartyMember;
+        Party.MakeLeader = ChangePartyLeader;
     }
 
     private void Enviar(string lr)
@@ -367,7 +367,7 @@ public partial class WorldScene : Node
     private List<(Vector2 At, string What, Texture2D? Face)> GetPartyMarkers()
     {
         var list = new List<(Vector2, string, Texture2D?)>();
-        if (!Party.InParty || _map == null)
+        if (!Party.InParty || _mapa == null)
         {
             return list;
         }
@@ -379,11 +379,11 @@ public partial class WorldScene : Node
                 continue;
             }
 
-            if (_entities.TryGetValue(p.Aid, out Entity? ent))
+            if (_entidades.TryGetValue(p.Aid, out Entity? ent))
             {
                 list.Add((new Vector2(ent.CellX, ent.CellY), p.Name, HeadIcon.Get(ent.Sex, ent.Hair, ent.HairColor)));
             }
-            else if (p.X >= 0 && string.Equals(p.Map.Replace(".gat", ""), _map.MapName.Replace(".gat", ""), StringComparison.OrdinalIgnoreCase))
+            else if (p.X >= 0 && string.Equals(p.Map.Replace(".gat", ""), _mapa.MapName.Replace(".gat", ""), StringComparison.OrdinalIgnoreCase))
             {
                 list.Add((new Vector2(p.X, p.Y), p.Name, null));
             }
@@ -404,13 +404,13 @@ public partial class WorldScene : Node
         _handlers[0x00EE] = OnTradeCancelled;
         _handlers[0x00F0] = OnTradeFinished;
         _handlers[0x00F1] = OnTradeUndo;
-        Trade.Request = o => _doTrade(o);
-        Trade.Answer = accept => _doTradeAnswer(accept);
-        Trade.AddItem = (item, jd) => _doTradeItem(item, jd);
-        Trade.AddZeny = z => TradeZenyBox(z);
-        Trade.Lock = _doTradeOk;
-        Trade.Cancel = _doTradeCancel;
-        Trade.Commit = _doTradeCommit;
+        Trade.Request = o => AskTrade(o);
+        Trade.Answer = accept => SendTradeAnswer(accept);
+        Trade.AddItem = (item, jd) => AddTradeItem(item, jd);
+        Trade.AddZeny = z => SetTradeZeny(z);
+        Trade.Lock = LockTrade;
+        Trade.Cancel = CancelTrade;
+        Trade.Commit = CommitTrade;
     }
 
     private bool HandleRightClick(InputEvent vr)
@@ -452,7 +452,7 @@ public partial class WorldScene : Node
             return OpenHomunMenu(ao);
         }
 
-        if (ent == null || ent == _me || ent.Kind != EntityKind.Player)
+        if (ent == null || ent == _jogador || ent.Kind != EntityKind.Player)
         {
             return false;
         }
@@ -506,7 +506,7 @@ public partial class WorldScene : Node
         if (_petMenu == null)
         {
             _petMenu = new PopupMenu();
-            _petMenu.IdPressed += _onPetMenu;
+            _petMenu.IdPressed += OnPetMenu;
             _hud!.AddChild(_petMenu);
         }
 
@@ -538,7 +538,7 @@ public partial class WorldScene : Node
         if (_homunMenu == null)
         {
             _homunMenu = new PopupMenu();
-            _homunMenu.IdPressed += _onHomunMenu;
+            _homunMenu.IdPressed += OnHomunMenu;
             _hud!.AddChild(_homunMenu);
         }
 
@@ -563,21 +563,21 @@ public partial class WorldScene : Node
 
     private void AttackNearestMonster()
     {
-        if (_me == null || _me.IsDead || GameClient.Instance.Map == null)
+        if (_jogador == null || _jogador.IsDead || GameClient.Instance.Map == null)
         {
             return;
         }
 
         Entity? target = null;
         float td = float.MaxValue;
-        foreach (var ent in _entities.Values)
+        foreach (var ent in _entidades.Values)
         {
             if (ent.Kind != EntityKind.Monster || ent.IsDead)
             {
                 continue;
             }
 
-            float d2 = Mathf.Abs(ent.CellX - _me.CellX) + Mathf.Abs(ent.CellY - _me.CellY);
+            float d2 = Mathf.Abs(ent.CellX - _jogador.CellX) + Mathf.Abs(ent.CellY - _jogador.CellY);
             if (d2 < td)
             {
                 td = d2;
@@ -648,15 +648,15 @@ public partial class WorldScene : Node
         }
 
         _holdFired = true;
-        if (_me != null)
+        if (_jogador != null)
         {
-            AttackCell(new Vector2I(Mathf.RoundToInt(_me.CellX), Mathf.RoundToInt(_me.CellY)));
+            AttackCell(new Vector2I(Mathf.RoundToInt(_jogador.CellX), Mathf.RoundToInt(_jogador.CellY)));
         }
     }
 
     private void _onPlayerMenu(long id)
     {
-        if (!_entities.TryGetValue(_menuTarget, out Entity? ent))
+        if (!_entidades.TryGetValue(_menuTarget, out Entity? ent))
         {
             return;
         }
@@ -702,7 +702,7 @@ public partial class WorldScene : Node
                             {
                                 if (!string.IsNullOrWhiteSpace(n))
                                 {
-                                    _doCreateParty(n.Trim());
+                                    CreateParty(n.Trim());
                                     _pendingPartyInvite = nome;
                                 }
                             }, 23);

@@ -24,7 +24,7 @@ public partial class WorldScene : Node
     private int soakPasso;
     private int soakEstado;
     public static long LastMapLoadMs;
-    private ulong entradaMs;
+    private ulong _entrouNoMapaMs;
     private bool soakIniciado = false;
     private int soakContagem = 0;
     public static bool TestSemModelos = false;
@@ -186,16 +186,16 @@ public partial class WorldScene : Node
 
     public static bool ControleOcupado;
     private InvItem itemSelecionado;
-    private MapView mapView;
-    private EffectManager efeitos;
-    private CameraRig cameraRig;
-    private Entity jogador;
-    private Hud hud;
-    private NpcDialog npcDialog;
+    private MapView _mapa;
+    private EffectManager _efeitos;
+    private CameraRig _camera;
+    private Entity _jogador;
+    private Hud _hud;
+    private NpcDialog _dialogoNpc;
     private double tempoNoMapa;
     private bool medindoEntrada;
     private bool cenaPronta;
-    private Entity alvo;
+    private Entity _alvo;
     private Node3D marcadorAlvo;
     private const int EfeitoDoAlvo = 673;
     public static bool AutoTalk;
@@ -210,7 +210,7 @@ public partial class WorldScene : Node
     public static string TestOnda;
     public static string? TestWeather;
     public static bool TestStrike;
-    private WeatherSystem clima;
+    private WeatherSystem _clima;
     private ReflectionSystem reflexos;
     private static bool climaIniciado;
     private bool reflexosAtivos;
@@ -220,7 +220,7 @@ public partial class WorldScene : Node
     private bool mapaVivoAtivo;
     private Node3D raizEntidades;
     private Entity entidadeSobMouse;
-    private bool telaDeCarregamento;
+    private bool _telaDeCarregamento;
     private int carregamentoEtapa;
     private double carregamentoTempo;
     private int entidadesPendentes;
@@ -272,7 +272,7 @@ public partial class WorldScene : Node
     private int danoContagem;
     private double danoTempo;
     private Label danoLabel;
-    private aiy danoEstado;
+    private GroundItemView danoEstado;
     private uint danoAlvo;
     private double danoAtraso;
     private MeshInstance3D areaMesh;
@@ -344,7 +344,7 @@ public partial class WorldScene : Node
     private PopupMenu menuEntidade;
     private uint menuEntidadeId;
     private Vector2 menuPos;
-    private PopupMenu menuJogador;
+    private PopupMenu _playerMenu;
     private PopupMenu menuChao;
     private const float ZoomMinimo = 0.5f;
     private const float ZoomMaximo = 18f;
@@ -516,9 +516,9 @@ public partial class WorldScene : Node
 
     private void AmostrarFluidez()
     {
-        if (TestSegurar <= 0 || jogador == null || cameraRig?.Camera == null) return;
-        ibf.Add(cameraRig.Camera.UnprojectPosition(jogador.GlobalPosition));
-        var pos = new Vector2(jogador.Position.X, jogador.Position.Z);
+        if (TestSegurar <= 0 || _jogador == null || _camera?.Camera == null) return;
+        ibf.Add(_camera.Camera.UnprojectPosition(_jogador.GlobalPosition));
+        var pos = new Vector2(_jogador.Position.X, _jogador.Position.Z);
         if (fluidezTemPos && ibc < 11.0)
         {
             Vector2 passo = pos - fluidezUltimaPos;
@@ -571,17 +571,17 @@ public partial class WorldScene : Node
 
     private void AvancarTrocaDeMapa(double delta)
     {
-        if (TestTrocar == null || jogador == null) return;
+        if (TestTrocar == null || _jogador == null) return;
         if (!Prof.On)
         {
             Prof.On = true;
             RenderingServer.ViewportSetMeasureRenderTime(GetViewport().GetViewportRid(), true);
         }
-        double segundos = (Time.GetTicksMsec() - entradaMs) / 1000.0;
+        double segundos = (Time.GetTicksMsec() - _entrouNoMapaMs) / 1000.0;
         if (medindoEntrada && segundos < 4.0 && delta > 0.025)
         {
             Rid viewport = GetViewport().GetViewportRid();
-            Log.Info($"[entrada] {delta * 1000:0} ms aos {segundos:0.00}s {(telaDeCarregamento ? "(atras do carregamento)" : "(VISIVEL)")} entidades={iej.Count} texturas={SpriteTextures.Created} "
+            Log.Info($"[entrada] {delta * 1000:0} ms aos {segundos:0.00}s {(_telaDeCarregamento ? "(atras do carregamento)" : "(VISIVEL)")} entidades={_entidades.Count} texturas={SpriteTextures.Created} "
                 + $"fora={Main.OutsideMs:0.0}ms desenho_cpu={RenderingServer.ViewportGetMeasuredRenderTimeCpu(viewport) + RenderingServer.GetFrameSetupTimeCpu():0.0}ms gc={GC.CollectionCount(0)}/{GC.CollectionCount(2)} | {Prof.LastFrame()}");
         }
         if ((ibl -= delta) > 0) return;
@@ -594,6 +594,6 @@ public partial class WorldScene : Node
         ibl = 10.0;
         string mapa = TestTrocar[trocaIndice++ % TestTrocar.Length];
         Log.Info("[entrada] indo para " + mapa);
-        this.H("@warp " + mapa + " 0 0");
+        this.EnviarChat("@warp " + mapa + " 0 0");
     }
 }

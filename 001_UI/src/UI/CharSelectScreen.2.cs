@@ -42,7 +42,7 @@ public partial class CharSelectScreen : Control
     /// <summary>Fonte pesada do jogo (Arial Black e similares).</summary>
     private static Font FonteJogo
     {
-        get { return bxi ?? (bxi = new SystemFont { FontNames = new[] { "Arial Black", "Segoe UI Black", "Verdana", "Arial" }, FontWeight = 900, Antialiasing = TextServer.FontAntialiasing.Gray }); }
+        get { return _fonte ?? (_fonte = new SystemFont { FontNames = new[] { "Arial Black", "Segoe UI Black", "Verdana", "Arial" }, FontWeight = 900, Antialiasing = TextServer.FontAntialiasing.Gray }); }
     }
     static float TamanhoBase { get { return 844f; } }
     static float TamanhoPainel { get { return 550f; } }
@@ -51,30 +51,30 @@ public partial class CharSelectScreen : Control
     public override void _Ready()
     {
         SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect); AddChild(new ThemedBackground(ClientConfig.Fora("assets/login_bg.jpg")));
-        AddChild(new hk { MouseFilter = Control.MouseFilterEnum.Ignore }); H();
+        AddChild(new hk { MouseFilter = Control.MouseFilterEnum.Ignore }); MontarSelecaoHeranca();
         LanguageToggle toggle = new LanguageToggle { Changed = () => { AtualizarContagem(); } };
         toggle.SetAnchorsPreset(Control.LayoutPreset.TopRight, false); toggle.OffsetLeft = -90f; toggle.OffsetRight = -16f; toggle.OffsetTop = 16f; toggle.OffsetBottom = 46f;
         AddChild(toggle);
-        bxs = new iv { cbs = Lang.T("Trocar PIN"), Visible = false, Apertou = () => { MainMenu.Open(this, 0, onClose: AtualizarLista); } };
+        bxs = new BotaoPerigo { Texto = Lang.T("Trocar PIN"), Visible = false, Apertou = () => GameClient.Instance.TrocarPin() };
         bxs.SetAnchorsPreset(Control.LayoutPreset.TopRight, false); bxs.OffsetLeft = -214f; bxs.OffsetRight = -100f; bxs.OffsetTop = 12f; bxs.OffsetBottom = 50f;
         AddChild(bxs);
         GameClient.Instance.CharListChanged += AtualizarLista; GameClient.Instance.CharError += MostrarErro; GameClient.Instance.CharAviso += MostrarAviso;
         GameClient.Instance.ExclusaoSemResposta += AoExclusaoSemResposta; GameClient.Instance.ExclusaoMarcada += AoExclusaoMarcada;
         AtualizarLista(); Reposicionar(); GetViewport().SizeChanged += Reposicionar;
-        if (TestOpenCreate) { Callable.From(V).CallDeferred(); }
+        if (TestOpenCreate) { Callable.From(CriarNaProximaVaga).CallDeferred(); }
         if (TestTrocar) { AbrirMenuDeTeste(); }
     }
-    private async void AbrirMenuDeTeste() { await ToSignal(GetTree().CreateTimer(0.8), SceneTreeTimer.SignalName.Timeout); MainMenu.Open(this, 8); }
+    private async void AbrirMenuDeTeste() { await ToSignal(GetTree().CreateTimer(0.8), SceneTreeTimer.SignalName.Timeout); GameClient.Instance.TrocarPin(); }
 
-    public override void _Process(double d) { ulong agora = Time.GetTicksMsec(); if (byq > 0UL && agora - byp < 6000UL && agora - byq > 80UL) { Log.Info($"[charsel] quadro lento: {agora - byq} ms (aos {agora - byp} ms)"); } byq = agora; if (bxs != null) { bxs.Visible = GameClient.Instance.PinAtivo && bxw == null; string textoPin = Lang.T(GameClient.Instance.SemPin ? "Criar PIN" : "Trocar PIN"); if (bxs.cbs != textoPin) { bxs.cbs = textoPin; bxs.QueueRedraw(); } }        ulong desdeUltimo = agora - byr; if (desdeUltimo >= 1000UL) { byr = agora; if (Session.Characters.Values.Any(c => c.Sprites.Any(s => s.ImfRequerido))) { CharSelectScreen.gh[] cards = bwl; foreach (gh card in cards) { card?.QueueRedraw(); } bwm?.QueueRedraw(); AtualizarContagem(); } } }
-    private void Reposicionar() { if (bwk == null || !GodotObject.IsInstanceValid(bwk)) { return; } I(); }
+    public override void _Process(double d) { ulong agora = Time.GetTicksMsec(); if (byq > 0UL && agora - _abriuEm < 6000UL && agora - byq > 80UL) { Log.Info($"[charsel] quadro lento: {agora - byq} ms (aos {agora - _abriuEm} ms)"); } byq = agora; if (bxs != null) { bxs.Visible = GameClient.Instance.PinAtivo && _sobreposicao == null; string textoPin = Lang.T(GameClient.Instance.SemPin ? "Criar PIN" : "Trocar PIN"); if (bxs.Texto != textoPin) { bxs.Texto = textoPin; bxs.QueueRedraw(); } }        ulong desdeUltimo = agora - byr; if (desdeUltimo >= 1000UL) { byr = agora; if (Session.Characters.Values.Any(c => c.MarcadoParaApagar)) { CartaoChar[] cards = _quadros; foreach (CartaoChar card in cards) { card?.QueueRedraw(); } _caixaDeNome?.QueueRedraw(); AtualizarContagem(); } } }
+    private void Reposicionar() { if (_telaSelecao == null || !GodotObject.IsInstanceValid(_telaSelecao)) { return; } Centralizar(); }
     public override void _ExitTree() { GameClient.Instance.CharListChanged -= AtualizarLista; GameClient.Instance.CharError -= MostrarErro; GameClient.Instance.CharAviso -= MostrarAviso; GameClient.Instance.ExclusaoSemResposta -= AoExclusaoSemResposta; GameClient.Instance.ExclusaoMarcada -= AoExclusaoMarcada; Viewport viewport = GetViewport(); if (viewport != null) { viewport.SizeChanged -= Reposicionar; } }
 
     /// <summary>Enter (ou o Enter do teclado numérico) entra com o personagem selecionado.
     /// Ignorado com um diálogo ou overlay aberto.</summary>
     public override void _UnhandledInput(InputEvent e)
     {
-        if (bxw != null || OverlayAberto) { return; }
+        if (_sobreposicao != null || OverlayAberto) { return; }
         if (e is InputEventKey ev && ev.Pressed && !ev.Echo)
         {
             if (ev.Keycode == Key.Enter || ev.Keycode == Key.KpEnter)
@@ -89,7 +89,7 @@ public partial class CharSelectScreen : Control
 
     public override void _Input(InputEvent e)
     {
-        if (bxw != null || !IsVisibleInTree() || OverlayAberto) { return; }
+        if (_sobreposicao != null || !IsVisibleInTree() || OverlayAberto) { return; }
         if (!(e is InputEventKey ev) || !ev.Pressed) { return; }
         Control foco = GetViewport().GuiGetFocusOwner();
         if (foco is LineEdit || foco is TextEdit) { return; }                // digitando num campo: as setas ficam com ele
@@ -98,34 +98,34 @@ public partial class CharSelectScreen : Control
         MoverSelecao(deltaSlot); GetViewport().SetInputAsHandled();
     }
 
-    private void MoverSelecao(int passo) { int total = A(); A((((bxu < 0 ? 0 : bxu) + passo) + total) % total, false); }
-    private void MostrarErro(string texto) { bxp.SetError(texto); }
-    private void MostrarAviso(string texto) { bxp.SetInfo(texto); }
+    private void MoverSelecao(int passo) { int total = Slots; MostrarVaga((((_selected < 0 ? 0 : _selected) + passo) + total) % total, false); }
+    private void MostrarErro(string texto) { _selecaoStatus.SetError(texto); }
+    private void MostrarAviso(string texto) { _selecaoStatus.SetInfo(texto); }
 
     // === Seleção ============================================================
     private void Entrar()
     {
-        if (bxu >= 0 && Session.Characters.TryGetValue(bxu, out CharInfo info) && info.MarcadoParaApagar) { bxp.SetError(Lang.T("Este personagem esta marcado para exclusao. Cancele a exclusao para jogar com ele.")); return; }
-        if (bxu >= 0 && Session.Characters.ContainsKey(bxu)) { bxp.SetBusy("Entrando no mapa..."); GameClient.Instance.SelectChar(bxu); }
+        if (_selected >= 0 && Session.Characters.TryGetValue(_selected, out CharInfo info) && info.MarcadoParaApagar) { _selecaoStatus.SetError(Lang.T("Este personagem esta marcado para exclusao. Cancele a exclusao para jogar com ele.")); return; }
+        if (_selected >= 0 && Session.Characters.ContainsKey(_selected)) { _selecaoStatus.SetBusy("Entrando no mapa..."); GameClient.Instance.SelectChar(_selected); }
     }
     private void GirarDirecao(int passo)
     {
         bxv = (bxv + passo + 8) % 8;
-        Session.Characters.TryGetValue(bxu, out CharInfo info); bxm?.Show(info, bxv);
+        Session.Characters.TryGetValue(_selected, out CharInfo info); _preview?.Show(info, bxv);
     }
 
     // === Controle de slots / criação ========================================
     private int SlotLivre()
     {
         int maximo = Math.Clamp(Session.MaxSlots, 3, 15);
-        if (bxu >= 0 && !Session.Characters.ContainsKey(bxu)) { return bxu; } // já está num vazio (ex.: acabou de criar)
+        if (_selected >= 0 && !Session.Characters.ContainsKey(_selected)) { return _selected; } // já está num vazio (ex.: acabou de criar)
         for (int slot = 0; slot < maximo; slot++) { if (!Session.Characters.ContainsKey(slot)) { return slot; } }
         return -1;
     }
 
     private void AtualizarLista()
     {
-        h();
+        RefrescarSelecao();
         if (!TestSemAdiantar) { PreAquecer(); }
     }
 
@@ -133,23 +133,20 @@ public partial class CharSelectScreen : Control
     {
         // aquece os sprites dos personagens numa thread, fora da main
         List<CharInfo> alvos = Session.Characters.OrderBy(x => x.Key).Select(x => x.Value).ToList();
-        Task.Run(() => { foreach (CharInfo ci in alvos) {
-
-            CharInfo préviaVerificação = bxm?.Info;
-            if (préviaVerificação != null) { ci.ComposicaoPrévia(CharSprite.IDJobPrevia(préviaVerificação.Class, bxv)); } } });
+        Task.Run(() => adiantarSprites(alvos));
     }
 
-    private void Selecionar(int slot, bool imediato = false) { A(slot, imediato); }
+    private void Selecionar(int slot, bool imediato = false) { MostrarVaga(slot, imediato); }
 
     /// <summary>Distribui os personagens pelos cards em volta do cursor, sem repetir nenhum;
     /// clicar num card seleciona o personagem dele.</summary>
     private void DistribuirCards()
     {
         List<int> IDsEmOrdemEstática = Session.Characters.Keys.OrderBy(createKey => createKey).ToList();
-        int posicaoCursor = IDsEmOrdemEstática.IndexOf(bxu);
+        int posicaoCursor = IDsEmOrdemEstática.IndexOf(_selected);
         int totalOpções = IDsEmOrdemEstática.Count;
-        HashSet<int> engodosDetectados = new HashSet<int> { bxu };
-        foreach ((SpritePreview previa, ib rotuloSprite, int posicaoRelativa) in byo.OrderBy(j => j.Item3).ThenBy(pair => pair.Item1.Info?.Slot ?? 0)) {
+        HashSet<int> engodosDetectados = new HashSet<int> { _selected };
+        foreach ((SpritePreview previa, ib rotuloSprite, int posicaoRelativa) in _previewsAnimados.OrderBy(j => j.Item3).ThenBy(pair => pair.Item1.Info?.Slot ?? 0)) {
             int idParaExibir = -1;
             if (posicaoCursor >= 0 && totalOpções > 1) {
                 int posiçãoPrévia = IDsEmOrdemEstática[((posicaoCursor + posicaoRelativa) % totalOpções + totalOpções) % totalOpções];
@@ -168,12 +165,12 @@ public partial class CharSelectScreen : Control
         FecharDialogo(); ColorRect fundo = new ColorRect { Color = new Color(0f, 0f, 0f, 0.55f) }; fundo.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect); AddChild(fundo);
         ThemedCard card = new ThemedCard { Title = titulo }; card.SetAnchorsPreset(Control.LayoutPreset.Center); fundo.AddChild(card);
         VBoxContainer corpo = new VBoxContainer { Position = new Vector2(22f, 42f), CustomMinimumSize = new Vector2(largura - 44f, 0f) }; corpo.AddThemeConstantOverride("separation", 10); card.AddChild(corpo);
-        Action ajustar = () => { card.Size = new Vector2(largura, corpo.Size.Y + 58f + 22f); card.Position = fundo.GetScreenTransform().AffineInverse() * new Vector2(ESTILO_JOGO.LARGURA / 2f, ESTILO_JOGO.ALTURA / 2f) - card.Size / 2f; };
+        Action ajustar = () => { card.Size = new Vector2(largura, corpo.Size.Y + 58f + 22f); card.Position = fundo.GetScreenTransform().AffineInverse() * GetViewportRect().Size / 2f - card.Size / 2f; };
         corpo.MinimumSizeChanged += ajustar;
         Callable.From(ajustar).CallDeferred();
-        bxw = fundo; return (fundo, card, corpo);
+        _sobreposicao = fundo; return (fundo, card, corpo);
     }
-    private void FecharDialogo() { bxw?.QueueFree(); bxw = null; byu = null; bxa = null; byv = null; byw = null; byx = null; foreach (Control co in byt) { if (GodotObject.IsInstanceValid(co)) { co.Visible = true; } } byt.Clear(); }
+    private void FecharDialogo() { _sobreposicao?.QueueFree(); _sobreposicao = null; _previewDetalhe = null; _animacao = null; _rotuloDetalhe = null; _personagemDetalhe = null; _botaoDetalhe = null; foreach (Control co in _controlesExtras) { if (GodotObject.IsInstanceValid(co)) { co.Visible = true; } } _controlesExtras.Clear(); }
 
     private void AoClicarSlot(int slot) { Selecionar(slot); }
 
@@ -183,11 +180,11 @@ public partial class CharSelectScreen : Control
     /// <summary>Marcar o personagem selecionado para exclusão, ou apagá-lo na hora pelo e-mail da conta.</summary>
     private void PedirExclusao()
     {
-        if (!Session.Characters.TryGetValue(bxu, out CharInfo c)) { return; }
+        if (!Session.Characters.TryGetValue(_selected, out CharInfo c)) { return; }
         if (c.MarcadoParaApagar) { MostrarContagem(c); return; }             // ja marcada: abre so a contagem + cancelar
         var (_, _, z) = AbrirDialogo(Lang.T("Apagar personagem"), 440f);
-        z.AddChild(A(Lang.F("Marcar {0} (Nv {1}) para exclusao?", Enc.ToDisplay(c.Name), c.BaseLevel), new Color(1f, 0.75f, 0.7f, 1f), 13));
-        z.AddChild(A(Lang.T("O personagem fica marcado pelo prazo do servidor e nao pode ser usado. Depois do prazo, voce confirma com a data de nascimento da conta. Antes disso, voce ainda pode cancelar."), new Color(1f, 1f, 1f, 0.8f), 12));
+        z.AddChild(CreateLabel(Lang.F("Marcar {0} (Nv {1}) para exclusao?", Enc.ToDisplay(c.Name), c.BaseLevel), new Color(1f, 0.75f, 0.7f, 1f), 13));
+        z.AddChild(CreateLabel(Lang.T("O personagem fica marcado pelo prazo do servidor e nao pode ser usado. Depois do prazo, voce confirma com a data de nascimento da conta. Antes disso, voce ainda pode cancelar."), new Color(1f, 1f, 1f, 0.8f), 12));
         HBoxContainer hBoxContainer = new HBoxContainer { Alignment = BoxContainer.AlignmentMode.End }; HBoxContainer ac = hBoxContainer; ac.AddThemeConstantOverride("separation", 8);
         Button button = UiTheme.Button(Lang.T("Apagar com e-mail"), () => ApagarComEmail(c)); button.CustomMinimumSize = new Vector2(150f, 36f); button.TooltipText = Lang.T("Jeito antigo: apaga na hora com o e-mail da conta, se o servidor deixar."); Button ak = UiTheme.Button(Lang.T("Cancelar"), FecharDialogo); ak.CustomMinimumSize = new Vector2(100f, 36f);
         Button button2 = UiTheme.Button(Lang.T("Marcar"), () => GameClient.Instance.MarcarExclusao(c.CharId), true); button2.CustomMinimumSize = new Vector2(100f, 36f);
@@ -201,32 +198,32 @@ public partial class CharSelectScreen : Control
     private void MostrarContagem(CharInfo c)
     {
         var (_, _, z) = AbrirDialogo(Lang.T("Exclusao de personagem"), 440f);
-        z.AddChild(A(Lang.F("{0} (Nv {1}) ja esta marcado para exclusao.", Enc.ToDisplay(c.Name), c.BaseLevel), new Color(1f, 0.75f, 0.7f, 1f), 13));
-        byv = A("", new Color(1f, 0.86f, 0.55f, 1f), 15); byw = c; z.AddChild(byv);
+        z.AddChild(CreateLabel(Lang.F("{0} (Nv {1}) ja esta marcado para exclusao.", Enc.ToDisplay(c.Name), c.BaseLevel), new Color(1f, 0.75f, 0.7f, 1f), 13));
+        _rotuloDetalhe = CreateLabel("", new Color(1f, 0.86f, 0.55f, 1f), 15); _personagemDetalhe = c; z.AddChild(_rotuloDetalhe);
         HBoxContainer hBoxContainer = new HBoxContainer { Alignment = BoxContainer.AlignmentMode.End }; HBoxContainer ac = hBoxContainer; ac.AddThemeConstantOverride("separation", 8);
         Button button = UiTheme.Button(Lang.T("Fechar"), FecharDialogo); button.CustomMinimumSize = new Vector2(90f, 36f);
         Button button2 = UiTheme.Button(Lang.T("Cancelar exclusao"), () => GameClient.Instance.CancelarExclusao(c.CharId)); button2.CustomMinimumSize = new Vector2(150f, 36f);
-        byx = UiTheme.Button(Lang.T("Apagar de vez"), () => ConfirmarExclusao(c), true); byx.CustomMinimumSize = new Vector2(130f, 36f);
+        _botaoDetalhe = UiTheme.Button(Lang.T("Apagar de vez"), () => ConfirmarExclusao(c), true); _botaoDetalhe.CustomMinimumSize = new Vector2(130f, 36f);
         ac.AddChild(button);
         ac.AddChild(button2);
-        ac.AddChild(byx);
+        ac.AddChild(_botaoDetalhe);
         z.AddChild(ac); AtualizarContagem();
     }
     /// <summary>Atualiza a contagem e liga o "Apagar de vez" so
     /// quando o prazo venceu. Chamado pelo _Process e ao abrir o dialogo.</summary>
     private void AtualizarContagem()
     {
-        if (byw == null || byv == null || !GodotObject.IsInstanceValid(byv)) { return; }
-        byv.Text = TextoDaContagem(byw);
-        if (byx != null && GodotObject.IsInstanceValid(byx)) { byx.Disabled = !byw.PodeApagarAgora; }
+        if (_personagemDetalhe == null || _rotuloDetalhe == null || !GodotObject.IsInstanceValid(_rotuloDetalhe)) { return; }
+        _rotuloDetalhe.Text = TextoDaContagem(_personagemDetalhe);
+        if (_botaoDetalhe != null && GodotObject.IsInstanceValid(_botaoDetalhe)) { _botaoDetalhe.Disabled = !_personagemDetalhe.PodeApagarAgora; }
     }
     /// <summary>Última confirmação da exclusão: pede a data de nascimento (AAMMDD) ou o e-mail da conta.</summary>
     private void ConfirmarExclusao(CharInfo c)
     {
         var (_, _, z) = AbrirDialogo(Lang.T("Apagar de vez"), 440f);
-        z.AddChild(A(Lang.F("Apagar {0} (Nv {1}) para sempre?\nEssa acao nao pode ser desfeita.", Enc.ToDisplay(c.Name), c.BaseLevel), new Color(1f, 0.75f, 0.7f, 1f), 13));
+        z.AddChild(CreateLabel(Lang.F("Apagar {0} (Nv {1}) para sempre?\nEssa acao nao pode ser desfeita.", Enc.ToDisplay(c.Name), c.BaseLevel), new Color(1f, 0.75f, 0.7f, 1f), 13));
         z.AddChild(LoginScreen.Caption(Lang.T("DATA DE NASCIMENTO DA CONTA (AAMMDD) OU O E-MAIL"))); ThemedField campo = new ThemedField(ThemedField.IconKind.Mail, false); campo.Edit.PlaceholderText = Lang.T("ex.: 950321 - em branco se a conta nao tem"); z.AddChild(campo);
-        Label erro = A("", new Color(1f, 0.6f, 0.55f, 1f), 11); z.AddChild(erro);
+        Label erro = CreateLabel("", new Color(1f, 0.6f, 0.55f, 1f), 11); z.AddChild(erro);
         HBoxContainer hBoxContainer = new HBoxContainer { Alignment = BoxContainer.AlignmentMode.End }; HBoxContainer ac = hBoxContainer; ac.AddThemeConstantOverride("separation", 8);
         Action apagar = () => GameClient.Instance.DeleteChar(c.CharId, campo.Edit.Text);
         Button button = UiTheme.Button(Lang.T("Voltar"), () => MostrarContagem(c)); button.CustomMinimumSize = new Vector2(110f, 36f);
@@ -240,7 +237,7 @@ public partial class CharSelectScreen : Control
     private void ApagarComEmail(CharInfo c)
     {
         var (_, _, z) = AbrirDialogo(Lang.T("Apagar personagem"), 420f);
-        z.AddChild(A(Lang.F("Tem certeza que deseja apagar {0} (Lv {1})?\nEssa acao nao pode ser desfeita.", Enc.ToDisplay(c.Name), c.BaseLevel), new Color(1f, 0.75f, 0.7f, 1f), 13));
+        z.AddChild(CreateLabel(Lang.F("Tem certeza que deseja apagar {0} (Lv {1})?\nEssa acao nao pode ser desfeita.", Enc.ToDisplay(c.Name), c.BaseLevel), new Color(1f, 0.75f, 0.7f, 1f), 13));
         z.AddChild(LoginScreen.Caption("E-MAIL DA CONTA (EM BRANCO SE VOCE NUNCA DEFINIU)")); ThemedField campo = new ThemedField(ThemedField.IconKind.Mail, false); campo.Edit.PlaceholderText = "deixe em branco"; z.AddChild(campo);
         HBoxContainer hBoxContainer = new HBoxContainer { Alignment = BoxContainer.AlignmentMode.End }; HBoxContainer ac = hBoxContainer; ac.AddThemeConstantOverride("separation", 8);
         Button button = UiTheme.Button("Cancelar", FecharDialogo); button.CustomMinimumSize = new Vector2(120f, 36f);
@@ -253,7 +250,7 @@ public partial class CharSelectScreen : Control
     /// <summary>O servidor nao respondeu a marcacao: oferece apagar pelo e-mail da conta.</summary>
     private void AoExclusaoSemResposta(uint charId)
     {
-        bxp.SetError(Lang.T("O servidor nao respondeu a marcacao. Use o e-mail da conta para apagar."));
+        _selecaoStatus.SetError(Lang.T("O servidor nao respondeu a marcacao. Use o e-mail da conta para apagar."));
         foreach (CharInfo c in Session.Characters.Values) { if (c.CharId == charId) { ApagarComEmail(c); return; } }
     }
     /// <summary>Marcacao confirmada: se o personagem ja pode ser apagado, abre a confirmacao final.</summary>

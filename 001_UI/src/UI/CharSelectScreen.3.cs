@@ -5,7 +5,7 @@ using System.Linq;
 namespace EvneVik.UI;
 public partial class CharSelectScreen : Control
 {
-    private sealed partial class ga : Control
+    private sealed partial class CabecalhoJanela : Control
     {
         public Action AoFechar;
 
@@ -48,43 +48,43 @@ public partial class CharSelectScreen : Control
             {
                 base.DrawStyleBox(EstiloV3.Caixa(new Color(0f, 0f, 0f, 0.1f), new Color(0f, 0f, 0f, 0f), 0, 6 + num * 2), new Rect2(rect.Position + new Vector2(-num * 2, -num * 2 + 6), rect.Size + new Vector2(num * 4, num * 4)));
             }
-            base.DrawStyleBox(EstiloV3.Caixa(CharSelectScreen.A(""), CharSelectScreen.A(""), 1, 6), rect);
+            base.DrawStyleBox(EstiloV3.Caixa(CharSelectScreen.Cor(""), CharSelectScreen.Cor(""), 1, 6), rect);
             Color modulate = (UiTheme.Escuro ? new Color(0.42f, 0.52f, 0.85f, 0.28f) : Colors.White);
-            Texture2D texture2D = CharSelectScreen.L();
+            Texture2D texture2D = CharSelectScreen.ImgPainelPreview;
             if (texture2D != null)
             {
                 base.DrawTextureRect(texture2D, new Rect2(1f, 24f, 262f, 189f), tile: false, modulate);
             }
-            Texture2D texture2D2 = CharSelectScreen.l();
+            Texture2D texture2D2 = CharSelectScreen.ImgPainelNome;
             if (texture2D2 != null)
             {
                 base.DrawTextureRect(texture2D2, new Rect2(base.Size.X - 1f - 300f, 238f, 300f, 94f), tile: false, modulate);
             }
-            CharSelectScreen.A(this, new Rect2(1f, 1f, base.Size.X - 2f, 23f), CharSelectScreen.A(""), CharSelectScreen.A("dfe4ef"), 5f);
-            base.DrawRect(new Rect2(1f, 24f, base.Size.X - 2f, 1f), CharSelectScreen.A("aab4cc"));
-            base.DrawCircle(new Vector2(14f, 12f), 6f, CharSelectScreen.A(""));
-            base.DrawCircle(new Vector2(14f, 12f), 5f, CharSelectScreen.A(""));
-            base.DrawCircle(new Vector2(12.5f, 10.5f), 2f, CharSelectScreen.A(""));
-            base.DrawString(EstiloV3.F(800), new Vector2(26f, 17f), byy, HorizontalAlignment.Left, -1f, 12, CharSelectScreen.A("2b3554"));
-            CharSelectScreen.A(this, RetanguloFechar(), _fecharEmFoco ? CharSelectScreen.A("") : CharSelectScreen.A(""), _fecharEmFoco ? CharSelectScreen.A("cfd9ee") : CharSelectScreen.A(""), 4f);
-            base.DrawStyleBox(EstiloV3.Caixa(new Color(0f, 0f, 0f, 0f), _fecharEmFoco ? CharSelectScreen.c() : CharSelectScreen.A(""), 1, 4), RetanguloFechar());
+            CharSelectScreen.DesenharDegrade(this, new Rect2(1f, 1f, base.Size.X - 2f, 23f), CharSelectScreen.Cor(""), CharSelectScreen.Cor("dfe4ef"), 5f);
+            base.DrawRect(new Rect2(1f, 24f, base.Size.X - 2f, 1f), CharSelectScreen.Cor("aab4cc"));
+            base.DrawCircle(new Vector2(14f, 12f), 6f, CharSelectScreen.Cor(""));
+            base.DrawCircle(new Vector2(14f, 12f), 5f, CharSelectScreen.Cor(""));
+            base.DrawCircle(new Vector2(12.5f, 10.5f), 2f, CharSelectScreen.Cor(""));
+            base.DrawString(EstiloV3.F(800), new Vector2(26f, 17f), Titulo, HorizontalAlignment.Left, -1f, 12, CharSelectScreen.Cor("2b3554"));
+            CharSelectScreen.DesenharDegrade(this, RetanguloFechar(), _fecharEmFoco ? CharSelectScreen.Cor("") : CharSelectScreen.Cor(""), _fecharEmFoco ? CharSelectScreen.Cor("cfd9ee") : CharSelectScreen.Cor(""), 4f);
+            base.DrawStyleBox(EstiloV3.Caixa(new Color(0f, 0f, 0f, 0f), _fecharEmFoco ? CharSelectScreen.CorDestaque : CharSelectScreen.Cor(""), 1, 4), RetanguloFechar());
             Vector2 center = RetanguloFechar().GetCenter();
-            base.DrawLine(center + new Vector2(-3.5f, -3.5f), center + new Vector2(3.5f, 3.5f), CharSelectScreen.A("3b4668"), 1.8f, antialiased: true);
-            base.DrawLine(center + new Vector2(3.5f, -3.5f), center + new Vector2(-3.5f, 3.5f), CharSelectScreen.A("3b4668"), 1.8f, antialiased: true);
+            base.DrawLine(center + new Vector2(-3.5f, -3.5f), center + new Vector2(3.5f, 3.5f), CharSelectScreen.Cor("3b4668"), 1.8f, antialiased: true);
+            base.DrawLine(center + new Vector2(3.5f, -3.5f), center + new Vector2(-3.5f, 3.5f), CharSelectScreen.Cor("3b4668"), 1.8f, antialiased: true);
             float num2 = base.Size.Y - 46f - 14f;
-            if (b.Length > 0)
+            if (Grande2.Length > 0)
             {
-                Font font = CharSelectScreen.M();
-                float x = font.GetStringSize(b, HorizontalAlignment.Left, -1f, 34).X;
-                float x2 = font.GetStringSize(byz + " ", HorizontalAlignment.Left, -1f, 31).X;
-                float x3 = font.GetStringSize(bza, HorizontalAlignment.Left, -1f, 18).X;
+                Font font = CharSelectScreen.FonteJogo;
+                float x = font.GetStringSize(Grande2, HorizontalAlignment.Left, -1f, 34).X;
+                float x2 = font.GetStringSize(Grande1 + " ", HorizontalAlignment.Left, -1f, 31).X;
+                float x3 = font.GetStringSize(Pequeno, HorizontalAlignment.Left, -1f, 18).X;
                 float num3 = base.Size.X - 22f;
                 base.DrawSetTransformMatrix(new Transform2D(new Vector2(1f, 0f), new Vector2(-0.16f, 1f), new Vector2(0.16f * num2, 0f)));
                 (float, float, Color)[] array = new(float, float, Color)[3]
                 {
                     (3f, 4f, new Color(0.16f, 0.22f, 0.43f, 0.3f)),
                     (2f, 2f, UiTheme.Escuro ? new Color(0.03f, 0.04f, 0.07f, 0.9f) : Colors.White),
-                    (0f, 0f, CharSelectScreen.A(""))
+                    (0f, 0f, CharSelectScreen.Cor(""))
                 };
                 for (int i = 0; i < array.Length; i++)
                 {
@@ -92,23 +92,23 @@ public partial class CharSelectScreen : Control
                     float item = tuple.Item1;
                     float item2 = tuple.Item2;
                     Color item3 = tuple.Item3;
-                    base.DrawString(font, new Vector2(num3 - x2 - x3 + item, num2 - 33f + item2), byz + " ", HorizontalAlignment.Left, -1f, 31, item3);
-                    base.DrawString(font, new Vector2(num3 - x3 + item, num2 - 33f + item2), bza, HorizontalAlignment.Left, -1f, 18, item3);
-                    base.DrawString(font, new Vector2(num3 - x + item, num2 + item2), b, HorizontalAlignment.Left, -1f, 34, item3);
+                    base.DrawString(font, new Vector2(num3 - x2 - x3 + item, num2 - 33f + item2), Grande1 + " ", HorizontalAlignment.Left, -1f, 31, item3);
+                    base.DrawString(font, new Vector2(num3 - x3 + item, num2 - 33f + item2), Pequeno, HorizontalAlignment.Left, -1f, 18, item3);
+                    base.DrawString(font, new Vector2(num3 - x + item, num2 + item2), Grande2, HorizontalAlignment.Left, -1f, 34, item3);
                 }
                 base.DrawSetTransformMatrix(Transform2D.Identity);
             }
             Rect2 rect2 = new Rect2(1f, base.Size.Y - 46f, base.Size.X - 2f, 45f);
-            base.DrawRect(rect2, CharSelectScreen.A(""));
+            base.DrawRect(rect2, CharSelectScreen.Cor(""));
             for (float num4 = rect2.Position.Y + 2f; num4 < rect2.End.Y; num4 += 3f)
             {
-                base.DrawRect(new Rect2(rect2.Position.X, num4, rect2.Size.X, 1f), CharSelectScreen.A(""));
+                base.DrawRect(new Rect2(rect2.Position.X, num4, rect2.Size.X, 1f), CharSelectScreen.Cor(""));
             }
-            base.DrawRect(new Rect2(1f, rect2.Position.Y, base.Size.X - 2f, 1f), CharSelectScreen.A("b9c3da"));
+            base.DrawRect(new Rect2(1f, rect2.Position.Y, base.Size.X - 2f, 1f), CharSelectScreen.Cor("b9c3da"));
         }
     }
 
-    private readonly gh[] _quadros = new gh[3];
+    private readonly CartaoChar[] _quadros = new CartaoChar[3];
 
     private int _selected = -1;
 
@@ -124,21 +124,21 @@ public partial class CharSelectScreen : Control
 
     private void IrParaPagina(int pagina)
     {
-        int value = Math.Min(A() - 1, pagina * 3 + ((_selected >= 0) ? (_selected % 3) : 0));
-        A(value, false);
+        int value = Math.Min(Slots - 1, pagina * 3 + ((_selected >= 0) ? (_selected % 3) : 0));
+        MostrarVaga(value, false);
     }
 
     private void AcaoSelecionado()
     {
         if (EvneVik.Game.Session.Characters.ContainsKey(_selected))
-            p();
+            Entrar();
         else
-            C(_selected);
+            AbrirCriacao(_selected);
     }
 
     private void CriarNaProximaVaga()
     {
-        C(Q());
+        AbrirCriacao(SlotLivre());
     }
 
     private static readonly Dictionary<string, string> CoresEscuras = new Dictionary<string, string>

@@ -5,7 +5,6 @@ using EvneVik.Core;
 using EvneVik.Data;
 using EvneVik.Effects;
 using EvneVik.Game;
-using EvneVik.Player;
 
 namespace EvneVik.UI
 {
@@ -33,31 +32,31 @@ namespace EvneVik.UI
                 Color fund, borda, linha, txt;
                 if (Desligado)
                 {
-                    fund = Hex("f4f6fa"); borda = Hex("e9edf4"); linha = Hex("");
-                    txt = Hex("aab3c6");
+                    fund = Cor("f4f6fa"); borda = Cor("e9edf4"); linha = Cor("");
+                    txt = Cor("aab3c6");
                 }
                 else if (Principal)
                 {
-                    fund = _apertado ? Hex("") : _hover ? Hex("") : Hex("");
-                    borda = _apertado ? Hex("") : Hex("");
-                    linha = Hex("");
+                    fund = _apertado ? Cor("") : _hover ? Cor("") : Cor("");
+                    borda = _apertado ? Cor("") : Cor("");
+                    linha = Cor("");
                     txt = Colors.White;
                 }
                 else if (Perigo)
                 {
-                    fund = _apertado ? Hex("ecd2d2") : Hex("");
-                    borda = _hover ? Hex("") : Hex("f1dede");
-                    linha = _hover ? Hex("a85b5b") : Hex("c08a8a");
-                    txt = ContagemPerigo();
+                    fund = _apertado ? Cor("ecd2d2") : Cor("");
+                    borda = _hover ? Cor("") : Cor("f1dede");
+                    linha = _hover ? Cor("a85b5b") : Cor("c08a8a");
+                    txt = CorAlerta;
                 }
                 else
                 {
-                    fund = _apertado ? Hex("d3dbec") : Hex("");
-                    borda = _hover ? Hex("e6ecf8") : Hex("dbe2f0");
-                    linha = _hover ? CorAcento() : Hex("8796bb");
-                    txt = Hex("");
+                    fund = _apertado ? Cor("d3dbec") : Cor("");
+                    borda = _hover ? Cor("e6ecf8") : Cor("dbe2f0");
+                    linha = _hover ? CorDestaque : Cor("8796bb");
+                    txt = Cor("");
                 }
-                BordaChanfrada(this, r, fund, borda, 4);
+                DesenharDegrade(this, r, fund, borda, 4);
                 DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), linha, 1, 4), r);
                 if (Principal && !Desligado)
                     DrawLine(new Vector2(4, 1.5f), new Vector2(Size.X - 4, 1.5f), new Color(1, 1, 1, .4f), 1);
@@ -79,27 +78,27 @@ namespace EvneVik.UI
             {
                 if (!(e is InputEventMouseButton mb) || !mb.Pressed || mb.ButtonIndex != MouseButton.Left) return;
                 if (SetaRect(false).HasPoint(mb.Position) && Pagina > 0) MudarPara?.Invoke(Pagina - 1);
-                else if (SetaRect(true).HasPoint(mb.Position) && Pagina < bzo - 1) MudarPara?.Invoke(Pagina + 1);
+                else if (SetaRect(true).HasPoint(mb.Position) && Pagina < Paginas - 1) MudarPara?.Invoke(Pagina + 1);
                 AcceptEvent();
             }
 
             public override void _Draw()
             {
-                if (bzo <= 1) return;
+                if (Paginas <= 1) return;
                 for (int i = 0; i < 2; i++)
                 {
                     bool seta = i == 1;
                     var r = SetaRect(seta);
-                    bool pode = seta ? Pagina < bzo - 1 : Pagina > 0;
-                    BordaChanfrada(this, r, Hex(""), Hex(""), 4);
-                    DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), Hex(""), 1, 4), r);
+                    bool pode = seta ? Pagina < Paginas - 1 : Pagina > 0;
+                    DesenharDegrade(this, r, Cor(""), Cor(""), 4);
+                    DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), Cor(""), 1, 4), r);
                     Vector2 c = r.GetCenter();
-                    var col = new Color(ContagemRoxa(), pode ? 1f : .3f);
+                    var col = new Color(CorRotulo, pode ? 1f : .3f);
                     float f = seta ? 1 : -1;
                     DrawPolyline(new[] { c + new Vector2(-2 * f, -4), c + new Vector2(2 * f, 0), c + new Vector2(-2 * f, 4) }, col, 2, true);
                 }
-                DrawString(EstiloV3.F(800), new Vector2(0, 16), Lang.F("Pagina {0} de {1}", Pagina + 1, bzo),
-                    HorizontalAlignment.Center, Size.X, 11, CorTextoSecundario());
+                DrawString(EstiloV3.F(800), new Vector2(0, 16), Lang.F("Pagina {0} de {1}", Pagina + 1, Paginas),
+                    HorizontalAlignment.Center, Size.X, 11, CorSecundaria);
             }
         }
 
@@ -146,17 +145,17 @@ namespace EvneVik.UI
             {
                 var r = new Rect2(Vector2.Zero, Size);
                 if (_escolhida)
-                    DrawStyleBox(EstiloV3.Caixa(new Color(CorAcento(), .18f), new Color(0, 0, 0, 0), 0, 6), r.Grow(3));
+                    DrawStyleBox(EstiloV3.Caixa(new Color(CorDestaque, .18f), new Color(0, 0, 0, 0), 0, 6), r.Grow(3));
 
-                Color ouro = Hex("");
+                Color ouro = Cor("");
                 if (_escolhida)
-                    BordaChanfrada(this, r, new Color(0.357f, 0.482f, 0.835f, UiTheme.Escuro ? .22f : .12f), new Color(ouro, .8f), 3);
+                    DesenharDegrade(this, r, new Color(0.357f, 0.482f, 0.835f, UiTheme.Escuro ? .22f : .12f), new Color(ouro, .8f), 3);
                 else
                     DrawStyleBox(EstiloV3.Caixa(new Color(ouro, .72f), new Color(0, 0, 0, 0), 0, 3), r);
-                DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), _escolhida ? CorAcento() : (_hover ? Hex("") : CorBordaCartao()), 2, 3), r);
+                DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), _escolhida ? CorDestaque : (_hover ? Cor("") : CorBorda), 2, 3), r);
 
                 DrawString(EstiloV3.F(800), new Vector2(7, 15), (_numero + 1).ToString(),
-                    HorizontalAlignment.Left, -1, 10, Hex(""));
+                    HorizontalAlignment.Left, -1, 10, Cor(""));
 
                 if (_info == null)
                 {
@@ -164,24 +163,24 @@ namespace EvneVik.UI
                     DrawCircle(new Vector2(Size.X / 2, Size.Y * 0.7f), 34, new Color(.27f, .29f, .35f, .25f));
                     DrawSetTransformMatrix(Transform2D.Identity);
                     DrawString(EstiloV3.F(800), new Vector2(0, 78), Lang.T("Vaga livre"),
-                        HorizontalAlignment.Center, Size.X, 12, Hex(""));
+                        HorizontalAlignment.Center, Size.X, 12, Cor(""));
                     var criar = new Rect2(Size.X / 2 - 34, 90, 68, 24);
-                    BordaChanfrada(this, criar, Hex(""), Hex("dbe2f0"), 4);
-                    DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), Hex("8796bb"), 1, 4), criar);
+                    DesenharDegrade(this, criar, Cor(""), Cor("dbe2f0"), 4);
+                    DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), Cor("8796bb"), 1, 4), criar);
                     DrawString(EstiloV3.F(900), new Vector2(criar.Position.X, criar.Position.Y + 16.5f), Lang.T("Criar"),
-                        HorizontalAlignment.Center, criar.Size.X, 12, Hex(""));
+                        HorizontalAlignment.Center, criar.Size.X, 12, Cor(""));
                     return;
                 }
 
                 string nv = Lang.F("Nv {0}", _info.BaseLevel);
                 float lw = EstiloV3.F(900).GetStringSize(nv, HorizontalAlignment.Left, -1, 10).X + 14;
                 var pLv = new Rect2(Size.X - lw - 6, 6, lw, 17);
-                DrawStyleBox(EstiloV3.Caixa(ContagemRoxa(), new Color(0, 0, 0, 0), 0, 8), pLv);
+                DrawStyleBox(EstiloV3.Caixa(CorRotulo, new Color(0, 0, 0, 0), 0, 8), pLv);
                 DrawString(EstiloV3.F(900), new Vector2(pLv.Position.X, pLv.Position.Y + 12.5f), nv,
                     HorizontalAlignment.Center, pLv.Size.X, 10, Colors.White);
 
                 DrawString(EstiloV3.F(900), new Vector2(4, Size.Y - 26), Enc.ToDisplay(_info.Name),
-                    HorizontalAlignment.Center, Size.X - 8, 13, ContaPreta());
+                    HorizontalAlignment.Center, Size.X - 8, 13, CorTexto);
 
                 string job = JobNames.Get(_info.Job);
                 var icJob = EstiloV3.IconeDaClasse(_info.Job);
@@ -191,14 +190,14 @@ namespace EvneVik.UI
                 if (icJob != null)
                     DrawTextureRect(icJob, new Rect2(x0, Size.Y - 22, 18, 18), false);
                 DrawString(EstiloV3.F(700), new Vector2(x0 + gx, Size.Y - 8), job,
-                    HorizontalAlignment.Left, -1, 11, CorTextoSecundario());
+                    HorizontalAlignment.Left, -1, 11, CorSecundaria);
 
                 if (_info.MarcadoParaApagar)
                 {
                     var pd = new Rect2(22, 6, 112, 17);
-                    DrawStyleBox(EstiloV3.Caixa(Hex("fdeeee"), Hex("e9b0ad"), 1, 8), pd);
+                    DrawStyleBox(EstiloV3.Caixa(Cor("fdeeee"), Cor("e9b0ad"), 1, 8), pd);
                     DrawString(EstiloV3.F(800), new Vector2(pd.Position.X, pd.Position.Y + 12.5f), TextoDaContagem(_info, true),
-                        HorizontalAlignment.Center, pd.Size.X, 9, ContagemPerigo());
+                        HorizontalAlignment.Center, pd.Size.X, 9, CorAlerta);
                 }
             }
         }

@@ -83,11 +83,11 @@ public partial class CharSelectScreen : Control
             var r = new Rect2(Vector2.Zero, Size);
             if (Ligado)
             {
-                Fig(this, r, new Color("fff"), new Color("326cdc"), 4);
+                DesenharDegrade(this, r, new Color("fff"), new Color("326cdc"), 4);
             }
             else
             {
-                Fig(this, r, Colors.White,
+                DesenharDegrade(this, r, Colors.White,
                     _hover ? new Color("e6ecf8") : new Color("dbe2f0"), 4);
             }
             DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), Ligado ? new Color("326cdc") : (_hover ? EstiloV3.Borda : EstiloV3.BordaFraca), 1, 4), r);
@@ -111,11 +111,11 @@ public partial class CharSelectScreen : Control
             var r = new Rect2(Vector2.Zero, Size);
             if (Desligado)
             {
-                Fig(this, r, new Color("f4f6fa"), new Color("eceff5"), 4);
+                DesenharDegrade(this, r, new Color("f4f6fa"), new Color("eceff5"), 4);
             }
             else
             {
-                Fig(this, r, _apertado ? new Color("d3dbec") : Colors.White, _hover ? new Color("e6ecf8") : new Color("dbe2f0"), 4);
+                DesenharDegrade(this, r, _apertado ? new Color("d3dbec") : Colors.White, _hover ? new Color("e6ecf8") : new Color("dbe2f0"), 4);
             }
             DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), Desligado ? new Color("e1e4ea") : (_hover ? EstiloV3.Borda : new Color("8796bb")), 1, 4), r);
             DrawString(EstiloV3.F(), new Vector2(0, (Size.Y / 2) + 4.5f), Texto, HorizontalAlignment.Center, Size.X, Texto.Length == 1 && char.IsLetterOrDigit(Texto[0]) ? 12 : 13, Desligado ? new Color("9aa5b5") : new Color("3b4759"));
@@ -142,7 +142,7 @@ public partial class CharSelectScreen : Control
 
         private Vector2 Centro => new(Size.X / 2, Size.Y / 2);
 
-        private readonly HB[] _chips = new HB[6];
+        private readonly hb[] _chips = new hb[6];
         private const float Raio = 92;
 
         // Chips em volta do radar, um por vertice; AtualizarChips so atualiza valores e tooltips.
@@ -155,7 +155,7 @@ public partial class CharSelectScreen : Control
                 var pos = Centro + d * Raio;
                 if (Mathf.Abs(d.X) < 0.1f) pos.Y += Mathf.Sign(d.Y) * 22;
                 else { pos.X += Mathf.Sign(d.X) * 30; pos.Y += Mathf.Sign(d.Y) * 6; }
-                var h = new HB { Texto = Lang.T(_abrev[stat]), Stat = stat, OnClick = (s, delta) => OnChip?.Invoke(s, delta), Position = pos - new Vector2(23, 19), Size = new Vector2(46, 38), CustomMinimumSize = new Vector2(46, 38) };
+                var h = new hb { Nome = Lang.T(_abrev[stat]), Indice = stat, Apertou = (s, delta) => OnChip?.Invoke(s, delta), Position = pos - new Vector2(23, 19), Size = new Vector2(46, 38), CustomMinimumSize = new Vector2(46, 38) };
                 AddChild(h);
                 _chips[stat] = h;
             }
@@ -163,7 +163,7 @@ public partial class CharSelectScreen : Control
         public void AtualizarChips()
         {
             for (int i = 0; i < 6; i++)
-                if (_chips[i] != null) { _chips[i].S = Valores[i]; _chips[i].Full = Restam < Custo(i); _chips[i].TooltipText = Lang.F("{0}: clique sobe (custa {1}), botao direito desce", Lang.T(_abrev[i]), Custo(i)); _chips[i].QueueRedraw(); }
+                if (_chips[i] != null) { _chips[i].Valor = Valores[i]; _chips[i].Cheio = Restam < Custo(i); _chips[i].TooltipText = Lang.F("{0}: clique sobe (custa {1}), botao direito desce", Lang.T(_abrev[i]), Custo(i)); _chips[i].QueueRedraw(); }
         }
 
         public override void _Draw()

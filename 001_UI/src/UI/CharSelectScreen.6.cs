@@ -42,21 +42,21 @@ public partial class CharSelectScreen : Control
         {
             Rect2 caixa = new Rect2(Vector2.Zero, Size);
             if (_apertado)
-                CharSelectScreen.A(this, caixa, CharSelectScreen.A(""), CharSelectScreen.A(""), 6f);
+                CharSelectScreen.DesenharDegrade(this, caixa, CharSelectScreen.Cor(""), CharSelectScreen.Cor(""), 6f);
             else
-                CharSelectScreen.A(this, caixa, CharSelectScreen.A(""), _hover ? CharSelectScreen.A("dfe7f7") : CharSelectScreen.A("e6ebf5"), 6f);
+                CharSelectScreen.DesenharDegrade(this, caixa, CharSelectScreen.Cor(""), _hover ? CharSelectScreen.Cor("dfe7f7") : CharSelectScreen.Cor("e6ebf5"), 6f);
             StyleBox estilo = EstiloV3.Caixa(new Color(0, 0, 0, 0),
-                _apertado ? CharSelectScreen.A("ebf0f7") :
-                _hover ? CharSelectScreen.c() :
-                Cheio ? CharSelectScreen.A("c9d0de") : CharSelectScreen.A("e5ecf6"), 1, 6);
+                _apertado ? CharSelectScreen.Cor("ebf0f7") :
+                _hover ? CharSelectScreen.CorDestaque :
+                Cheio ? CharSelectScreen.Cor("c9d0de") : CharSelectScreen.Cor("e5ecf6"), 1, 6);
             DrawStyleBox(estilo, caixa);
-            DrawString(EstiloV3.F(900, false), new Vector2(0, 15), Nome, HorizontalAlignment.Center, Size.X, 10, _apertado ? Colors.White : CharSelectScreen.E());
-            DrawString(EstiloV3.F(900, false), new Vector2(0, 31), Valor.ToString(), HorizontalAlignment.Center, Size.X, 13, _apertado ? Colors.White : CharSelectScreen.d());
+            DrawString(EstiloV3.F(900, false), new Vector2(0, 15), Nome, HorizontalAlignment.Center, Size.X, 10, _apertado ? Colors.White : CharSelectScreen.CorRotulo);
+            DrawString(EstiloV3.F(900, false), new Vector2(0, 31), Valor.ToString(), HorizontalAlignment.Center, Size.X, 13, _apertado ? Colors.White : CharSelectScreen.CorTexto);
         }
     }
 
     /// <summary>Distribuidor dos pontos iniciais entre os seis atributos.</summary>
-    private sealed partial class hf : Control
+    private sealed partial class PainelStatsLayer : Control
     {
         private static readonly string[] Nome = new[] { "FOR", "AGI", "VIT", "INT", "DES", "SOR" };
         private const float AltLinha = 23f, Passo = 26f, ColMenos = 138f, ColMais = 163f, ResTop = 161f;
@@ -64,17 +64,17 @@ public partial class CharSelectScreen : Control
         public int Restam = 48;
         public Func<int, int> Custo = _ => 2;
         public Action<int, int> Ajustar;
-        private readonly gs[] _menos = new gs[6], _mais = new gs[6];
+        private readonly BotaoDanger[] _menos = new BotaoDanger[6], _mais = new BotaoDanger[6];
 
         public void Montar()
         {
             for (int i = 0; i < 6; i++)
             {
                 int x = i;
-                _menos[i] = new gs { bzw = "−", Apertou = () => Ajustar?.Invoke(x, -1) };
-                _mais[i] = new gs { bzw = "+", Apertou = () => Ajustar?.Invoke(x, 1) };
-                CharSelectScreen.A(_menos[i], new Rect2(ColMenos, i * Passo + 1, 22, Passo - 5));
-                CharSelectScreen.A(_mais[i], new Rect2(ColMais, i * Passo + 1, 22, Passo - 5));
+                _menos[i] = new BotaoDanger { Texto = "−", Apertou = () => Ajustar?.Invoke(x, -1) };
+                _mais[i] = new BotaoDanger { Texto = "+", Apertou = () => Ajustar?.Invoke(x, 1) };
+                CharSelectScreen.FixarRodape(_menos[i], new Rect2(ColMenos, i * Passo + 1, 22, Passo - 5));
+                CharSelectScreen.FixarRodape(_mais[i], new Rect2(ColMais, i * Passo + 1, 22, Passo - 5));
                 AddChild(_menos[i]); AddChild(_mais[i]);
             }
         }
@@ -97,26 +97,26 @@ public partial class CharSelectScreen : Control
             for (int i = 0; i < 6; i++)
             {
                 float y = i * Passo;
-                DrawRect(new Rect2(0, y, 44, AltLinha), CharSelectScreen.F(), true);
-                DrawRect(new Rect2(44, y, 91, AltLinha), CharSelectScreen.f(), true);
+                DrawRect(new Rect2(0, y, 44, AltLinha), CharSelectScreen.CorFundoClaro, true);
+                DrawRect(new Rect2(44, y, 91, AltLinha), CharSelectScreen.CorFundo, true);
                 DrawString(EstiloV3.F(900, false), new Vector2(6, y + 16), Lang.T(Nome[i]),
-                    HorizontalAlignment.Left, -1, 12, CharSelectScreen.E());
+                    HorizontalAlignment.Left, -1, 12, CharSelectScreen.CorRotulo);
                 DrawString(EstiloV3.F(900, false), new Vector2(44, y + 16.5f), Valores[i].ToString(),
-                    HorizontalAlignment.Right, 84, 13, CharSelectScreen.d());
+                    HorizontalAlignment.Right, 84, 13, CharSelectScreen.CorTexto);
                 DrawString(EstiloV3.F(800, false), new Vector2(ColMais + 22, y + 15),
                     Custo(i).ToString(),
-                    HorizontalAlignment.Right, Size.X - ColMais - 22, 10, CharSelectScreen.A("6b7798"));
+                    HorizontalAlignment.Right, Size.X - ColMais - 22, 10, CharSelectScreen.Cor("6b7798"));
             }
-            DrawRect(new Rect2(0, ResTop, 92, 26), CharSelectScreen.c(), true);
-            DrawRect(new Rect2(92, ResTop, Size.X - 92, 26), CharSelectScreen.f(), true);
+            DrawRect(new Rect2(0, ResTop, 92, 26), CharSelectScreen.CorDestaque, true);
+            DrawRect(new Rect2(92, ResTop, Size.X - 92, 26), CharSelectScreen.CorFundo, true);
             DrawString(EstiloV3.F(900, false), new Vector2(6, ResTop + 17.5f), Lang.T("Pontos"),
                 HorizontalAlignment.Left, -1, 12, Godot.Colors.White);
             DrawString(EstiloV3.F(900, false), new Vector2(92, ResTop + 18.5f), Lang.F("{0} / {1}", Restam, 48),
-                HorizontalAlignment.Right, Size.X - 92 - 8, 15, Restam > 0 ? CharSelectScreen.d() : CharSelectScreen.A(""));
+                HorizontalAlignment.Right, Size.X - 92 - 8, 15, Restam > 0 ? CharSelectScreen.CorTexto : CharSelectScreen.Cor(""));
             Font tinyFont = EstiloV3.F(700, false);
             string longDesc = Lang.T("O numero pequeno e o custo do proximo ponto. Os pontos que sobrarem ficam para distribuir no jogo.");
             DrawMultilineString(tinyFont, new Vector2(0, ResTop + 44), longDesc,
-                HorizontalAlignment.Left, Size.X, 10, -1, CharSelectScreen.e());
+                HorizontalAlignment.Left, Size.X, 10, -1, CharSelectScreen.CorSecundaria);
         }
     }
 

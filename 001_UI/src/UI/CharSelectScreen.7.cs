@@ -45,7 +45,7 @@ public partial class CharSelectScreen : Control
         public override void _Draw()
         {
             if (!Session.Characters.TryGetValue(Slot, out var ch)) return;
-            if (Escura) { DesenhaVazia(ch); return; }
+            if (Escura) { DesenharCard(ch); return; }
             Rect2 card = new(_dx, 0, Size.X - 4, Size.Y);
             if (_on) DrawStyleBox(EstiloV3.Caixa(new Color(EstiloV3.Azul, 0.18f), new Color(0, 0, 0, 0), 0, 10), card.Grow(2));
             DrawStyleBox(EstiloV3.Caixa(_on ? EstiloV3.PapelSel : EstiloV3.Papel, _on ? EstiloV3.Azul : _hoverEntra ? EstiloV3.AzulForte : EstiloV3.Linha, 1, 8), card);

@@ -25,7 +25,7 @@ public partial class CharSelectScreen : Control
             if(_sel) DrawStyleBox(EstiloV3.Caixa(new Color(EstiloV3.Azul,.18f),new Color(0,0,0,0),0,11),r.Grow(2));
             DrawStyleBox(EstiloV3.Caixa(_sel?EstiloV3.C("f6f8fe"):EstiloV3.Papel,_sel?EstiloV3.Azul:_hover?EstiloV3.C("b7c4dc"):EstiloV3.Linha,1,9),r);
             DrawString(EstiloV3.F(900),new Vector2(0,Size.Y-24),Nome,HorizontalAlignment.Center,Size.X,13,EstiloV3.Marinho);
-            DrawString(EstiloV3.F(800),new Vector2(4,Size.Y-9),Encurtar(Descricao,Size.X-8),HorizontalAlignment.Center,Size.X-8,9,EstiloV3.Apagado);
+            DrawString(EstiloV3.F(800),new Vector2(4,Size.Y-9),FitText(Descricao,Size.X-8),HorizontalAlignment.Center,Size.X-8,9,EstiloV3.Apagado);
             var p=new Vector2(Size.X-14,14);DrawCircle(p,9,_sel?EstiloV3.Azul:EstiloV3.C("c4d0de"));DrawCircle(p,7,_sel?EstiloV3.Azul:EstiloV3.Papel);
             if(_sel)DrawPolyline(new[]{p+new Vector2(-4,0),p+new Vector2(-1,3),p+new Vector2(4,-3)},Colors.White,2,true);
         }

@@ -26,11 +26,11 @@ public partial class CharSelectScreen : Control
     private const int SlotPitch = 48;
     private const int FooterInset = 20;
 
-    private ClassicSelectLayer _telaSelecao;
-    private PainelDeNomeLayer _caixaDeNome;
-    private PillLayer _paginador;
-    private HourglassButtonLayer _botaoEntrar;
-    private HourglassButtonLayer _botaoApagar;
+    private CabecalhoJanela _telaSelecao;
+    private GradeStatus _caixaDeNome;
+    private PaginacaoControl _paginador;
+    private BotaoRotulo _botaoEntrar;
+    private BotaoRotulo _botaoApagar;
 
     private int _paginaVisivel;
 
@@ -48,7 +48,7 @@ public partial class CharSelectScreen : Control
     private const float StepPorPagina = 24f;
     private const float CaixaNomeH = 46f;
 
-    private ClassicSelectLayer _janelaCriacao;
+    private CabecalhoJanela _janelaCriacao;
     private static Texture2D _imgHuman;
     private static Texture2D _imgDoram;
     private static Texture2D _imgMale;
@@ -61,13 +61,13 @@ public partial class CharSelectScreen : Control
     private BoxContainer _caixaLista;
     private ScrollContainer _rolagem;
     private SpritePreview _preview;
-    private ListaLayer _lista;
-    private CabecalhoLayer _cabecalho;
+    private CharRow _lista;
+    private CabecalhoJanela _cabecalho;
     private StatusLine _selecaoStatus;
-    private DetalheLayer _detalhe;
-    private BotaoLayer _botaoAnterior;
-    private BotaoLayer _botaoProximo;
-    private JanelaV3 _janelaV3;
+    private PainelBarras _detalhe;
+    private SetaNav _botaoAnterior;
+    private SetaNav _botaoProximo;
+    private CabecalhoJanela _janelaV3;
     private int _indiceLista;
     private Control _telaCriacao;
     private Control _painelExtra;
@@ -211,7 +211,7 @@ public partial class CharSelectScreen : Control
 
     /// <summary>No tema escuro troca a cor pela da paleta escura, quando houver.</summary>
     private static Color Cor(string hex)
-        => new Color(UiTheme.Escuro && bwz.TryGetValue(hex, out var escuro) ? escuro : hex);
+        => new Color(UiTheme.Escuro && CoresEscuras.TryGetValue(hex, out var escuro) ? escuro : hex);
 
     private static Color CorDestaque => Cor("");
     private static Color CorBorda => Cor("");
@@ -225,37 +225,37 @@ public partial class CharSelectScreen : Control
 
     private void MontarSelecaoHeranca()
     {
-        _telaSelecao = new ClassicSelectLayer
+        _telaSelecao = new CabecalhoJanela
         {
             Titulo = Idioma.T("Selecionar Personagem"),
             Size = new Vector2(BaseW, BaseH),
-            TituloVermelho = Idioma.T("Escolha"),
-            TituloAzul = Idioma.T("seu"),
-            TituloBranco = Idioma.T("Personagem"),
-            Fechar = () => ClosingMainWindow(),
+            Grande1 = Idioma.T("Escolha"),
+            Pequeno = Idioma.T("seu"),
+            Grande2 = Idioma.T("Personagem"),
+            AoFechar = () => ClosingMainWindow(),
         };
         AddChild(_telaSelecao);
         for (int slot = 0; slot < 3; slot++)
         {
             int s = slot;
-            var bloco = new CharSlotLayer
+            var bloco = new CartaoChar
             {
                 Position = new Vector2(70 + slot * 216, 46f),
                 Size = new Vector2(186f, 196f),
             };
-            bloco.Selecionar = () => MostrarVaga(_paginaVisivel * 3 + s);
-            bloco.ApertouEntrar = () => { MostrarVaga(_paginaVisivel * 3 + s); Entrar(); };
+            bloco.ClicaSimples = () => MostrarVaga(_paginaVisivel * 3 + s);
+            bloco.ClicaDuplo = () => { MostrarVaga(_paginaVisivel * 3 + s); Entrar(); };
             _telaSelecao.AddChild(bloco);
-            bwl[s] = bloco;
+            _quadros[s] = bloco;
         }
-        _paginador = new PillLayer
+        _paginador = new PaginacaoControl
         {
             Position = new Vector2(0f, 254f),
             Size = new Vector2(760f, 24f),
         };
-        _paginador.MudouPagina = TrocarPagina;
+        _paginador.MudarPara = IrParaPagina;
         _telaSelecao.AddChild(_paginador);
-        _caixaDeNome = new PainelDeNomeLayer
+        _caixaDeNome = new GradeStatus
         {
             Position = new Vector2(22f, 290f),
             Size = new Vector2(424f, 144f),
@@ -265,26 +265,26 @@ public partial class CharSelectScreen : Control
         float ry = 444;
         _selecaoStatus = new StatusLine { Claro = !UiTheme.Escuro, Position = new Vector2(8, ry + 11), Size = new Vector2(330, 24) };
         _telaSelecao.AddChild(_selecaoStatus);
-        _botaoEntrar = new HourglassButtonLayer
+        _botaoEntrar = new BotaoRotulo
         {
             Texto = Idioma.T("Entrar"),
-            Destacado = true,
+            Principal = true,
             Apertou = Entrar,
         };
         FixarRodape(_botaoEntrar, new Rect2(642, ry + 8, 104, 30));
         _telaSelecao.AddChild(_botaoEntrar);
-        var botaoVoltar = new HourglassButtonLayer
+        var botaoVoltar = new BotaoRotulo
         {
             Texto = Idioma.T("Voltar"),
             Apertou = () => ClosingMainWindow(),
         };
         FixarRodape(botaoVoltar, new Rect2(550, ry + 9, 84, 28));
         _telaSelecao.AddChild(botaoVoltar);
-        _botaoApagar = new HourglassButtonLayer
+        _botaoApagar = new BotaoRotulo
         {
             Texto = Idioma.T("Apagar"),
-            Perigoso = true,
-            Apertou = Apagar,
+            Perigo = true,
+            Apertou = PedirExclusao,
         };
         FixarRodape(_botaoApagar, new Rect2(458, ry + 9, 84, 28));
         _telaSelecao.AddChild(_botaoApagar);
@@ -300,32 +300,32 @@ public partial class CharSelectScreen : Control
 
     private void RefrescarSelecao()
     {
-        if (bxu < 0 || bxu >= Slots || !Session.Characters.ContainsKey(bxu))
+        if (_selected < 0 || _selected >= Slots || !Session.Characters.ContainsKey(_selected))
         {
-            bxu = ClientConfig.VagaLembrada(Session.AccountId);
-            if (!Session.Characters.ContainsKey(bxu))
-                bxu = Session.Characters.Count > 0 ? Session.Characters.Keys.Min() : 0;
+            _selected = ClientConfig.VagaLembrada(Session.AccountId);
+            if (!Session.Characters.ContainsKey(_selected))
+                _selected = Session.Characters.Count > 0 ? Session.Characters.Keys.Min() : 0;
         }
-        MostrarVaga(bxu, true);
+        MostrarVaga(_selected, true);
     }
 
     private void MostrarVaga(int vaga, bool inicial = false)
     {
         if (_telaSelecao == null) return;
         vaga = Math.Clamp(vaga, 0, Slots - 1);
-        bxu = vaga;
+        _selected = vaga;
         _paginaVisivel = vaga / 3;
         for (int slot = 0; slot < 3; slot++)
         {
             int i = _paginaVisivel * 3 + slot;
             Session.Characters.TryGetValue(i, out var ch);
-            bwl[slot].Definir(ch, i, i < Slots, i == vaga);
+            _quadros[slot].Mostra(ch, i, i < Slots, i == vaga);
         }
         _paginador.Pagina = _paginaVisivel;
         _paginador.Paginas = Paginas;
         _paginador.QueueRedraw();
         Session.Characters.TryGetValue(vaga, out var sel);
-        _caixaDeNome.Personagem = sel;
+        _caixaDeNome.Char = sel;
         _caixaDeNome.QueueRedraw();
         _botaoEntrar.Texto = sel != null ? Idioma.T("Entrar") : Idioma.T("Criar");
         _botaoEntrar.Desligado = sel is { MarcadoParaApagar: true };
@@ -359,24 +359,24 @@ public partial class CharSelectScreen : Control
         var form = new FormCriacao { Slot = slot, Tela = this };
         if (form.Slot < 0) { _selecaoStatus.SetError(Idioma.T("Nao ha vagas livres.")); return; }
         FecharCriacao();
-        byt.Clear();
+        _controlesExtras.Clear();
         if (_telaSelecao != null && _telaSelecao.Visible)
         {
-            byt.Add(_telaSelecao);
+            _controlesExtras.Add(_telaSelecao);
             _telaSelecao.Visible = false;
         }
         var telaCriacao = new Control { MouseFilter = MouseFilterEnum.Stop };
         telaCriacao.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         AddChild(telaCriacao);
         _telaCriacao = telaCriacao;
-        var janela = new ClassicSelectLayer
+        var janela = new CabecalhoJanela
         {
             Titulo = Idioma.T("Criar Personagem"),
             Size = new Vector2(CriarBaseW, CriarBaseH),
-            TituloVermelho = Idioma.T("Crie"),
-            TituloAzul = Idioma.T("seu"),
-            TituloBranco = Idioma.T("Personagem"),
-            Fechar = FecharCriacao,
+            Grande1 = Idioma.T("Crie"),
+            Pequeno = Idioma.T("seu"),
+            Grande2 = Idioma.T("Personagem"),
+            AoFechar = FecharCriacao,
         };
         telaCriacao.AddChild(janela);
         _janelaCriacao = janela;
@@ -395,36 +395,36 @@ public partial class CharSelectScreen : Control
         };
         form.AbaHumano = null; form.AbaDoram = null; form.AbaHomem = null; form.AbaMulher = null;
         form.Preview = null;
-        form.Cores = new List<CorSwatchLayer>();
+        form.Cores = new List<BotaoPagina>();
         form.ContadorCabelo = form.Contador = form.Aviso = null;
         form.Hexagono = null; form.Painel = null; form.Nome = null; form.BotaoCriar = null;
         form.SelecaoHexagono = -1;
         form.SelecaoPainel = -1;
 
         float faixa = 24f;
-        form.AbaHumano = new CreateSexTab
+        form.AbaHumano = new BotaoV3
         {
             Texto = Idioma.T("Humano"), Icone = ImgHuman, Apertou = form.EscolherHumano,
         };
-        form.AbaDoram = new CreateSexTab
+        form.AbaDoram = new BotaoV3
         {
-            Texto = Idioma.T("Doram"), Icone = ImgDoram, Novidade = ImgBadge,
+            Texto = Idioma.T("Doram"), Icone = ImgDoram, Selo = ImgBadge,
             Apertou = form.EscolherDoram,
         };
         FixarRodape(form.AbaHumano, new Rect2(22f, faixa + 16f, 104f, 26f));
         FixarRodape(form.AbaDoram, new Rect2(130f, faixa + 16f, 104f, 26f));
         janela.AddChild(form.AbaHumano);
         janela.AddChild(form.AbaDoram);
-        form.AbaHomem = new CreateSexTab
+        form.AbaHomem = new BotaoV3
         {
             Texto = Idioma.T("Masculino"), Icone = ImgMale,
-            CorTexto = Cor(""),
+            CorIcone = Cor(""),
             Apertou = form.EscolherMasculino,
         };
-        form.AbaMulher = new CreateSexTab
+        form.AbaMulher = new BotaoV3
         {
             Texto = Idioma.T("Feminino"), Icone = ImgFemale,
-            CorTexto = Cor("e0587f"),
+            CorIcone = Cor("e0587f"),
             Apertou = form.EscolherFeminino,
         };
         FixarRodape(form.AbaHomem, new Rect2(22f, faixa + 48f, 104f, 26f));
@@ -441,13 +441,13 @@ public partial class CharSelectScreen : Control
             MouseFilter = MouseFilterEnum.Ignore,
         };
         janela.AddChild(form.Preview);
-        var esquerda = new SetaLayer
+        var esquerda = new BotaoDanger
         {
-            Simbolo = "◀", TooltipText = Idioma.T("Cabelo anterior"), Apertou = form.CabeloAnterior,
+            Texto = "◀", TooltipText = Idioma.T("Cabelo anterior"), Apertou = form.CabeloAnterior,
         };
-        var direita = new SetaLayer
+        var direita = new BotaoDanger
         {
-            Simbolo = "▶", TooltipText = Idioma.T("Proximo cabelo"), Apertou = form.ProximoCabelo,
+            Texto = "▶", TooltipText = Idioma.T("Proximo cabelo"), Apertou = form.ProximoCabelo,
         };
         FixarRodape(esquerda, new Rect2(22f, faixa + 236f, 24f, 24f));
         FixarRodape(direita, new Rect2(210f, faixa + 236f, 24f, 24f));
@@ -460,11 +460,11 @@ public partial class CharSelectScreen : Control
         for (int i = 1; i <= 9; i++)
         {
             int indice = i;
-            var swatch = new CorSwatchLayer
+            var swatch = new BotaoPagina
             {
-                Indice = i,
-                Textura = Imagens.Interface($"criar/color_{i:00}"),
-                TexturaAtiva = Imagens.Interface($"criar/color_{i:00}_on"),
+                Numero = i,
+                Com = Imagens.Interface($"criar/color_{i:00}"),
+                Vazio = Imagens.Interface($"criar/color_{i:00}_on"),
             };
             swatch.Apertou = () => form.EscolherCor(indice);
             FixarRodape(swatch, new Rect2(33.5f + (i - 1) * 21, faixa + 268f, 20f, 20f));
@@ -485,19 +485,19 @@ public partial class CharSelectScreen : Control
         form.Contador.HorizontalAlignment = HorizontalAlignment.Right;
         FixarRodape(form.Contador, new Rect2(190f, faixa + 336f, 44f, 16f));
         janela.AddChild(form.Contador);
-        form.Hexagono = new HexagonoLayer
+        form.Hexagono = new RadarV3
         {
             Position = new Vector2(262f, faixa + 26f),
             Size = new Vector2(250f, 250f),
-            Mudou = form.MudouStat,
+            OnChip = form.MudouStat,
         };
         janela.AddChild(form.Hexagono);
-        form.Hexagono.Montar();
+        form.Hexagono.MontarChips();
         form.Painel = new PainelStatsLayer
         {
             Position = new Vector2(536f, faixa + 30f),
             Size = new Vector2(204f, 236f),
-            Mudou = form.MudouStat,
+            Ajustar = form.MudouStat,
         };
         janela.AddChild(form.Painel);
         form.Painel.Montar();
@@ -510,22 +510,22 @@ public partial class CharSelectScreen : Control
         };
         janela.AddChild(form.Status);
         form.Status.SetInfo(Idioma.T("Clique no hexagono para subir; botao direito desce."));
-        form.BotaoCriar = new HourglassButtonLayer
+        form.BotaoCriar = new BotaoRotulo
         {
             Texto = Idioma.T("Criar"),
-            Destacado = true,
+            Principal = true,
             Apertou = form.Criar,
         };
         FixarRodape(form.BotaoCriar, new Rect2(642f, rodapeY + 8f, 104f, 30f));
         janela.AddChild(form.BotaoCriar);
-        var cancelarCriacao = new HourglassButtonLayer
+        var cancelarCriacao = new BotaoRotulo
         {
             Texto = Idioma.T("Cancelar"),
             Apertou = FecharCriacao,
         };
         FixarRodape(cancelarCriacao, new Rect2(542f, rodapeY + 9f, 92f, 28f));
         janela.AddChild(cancelarCriacao);
-        var botaoZerar = new HourglassButtonLayer
+        var botaoZerar = new BotaoRotulo
         {
             Texto = Idioma.T("Zerar"),
             TooltipText = Idioma.T("Volta todos os atributos para 1"),
@@ -583,11 +583,11 @@ public partial class CharSelectScreen : Control
         "make_character_ver2\\bt_female_on.bmp", new Rect2I(19, 2, 24, 21),
         cor => cor.R8 == 255 && cor.G8 == 0 && cor.B8 == 255);
 
-    private static Texture2D ImgBadge => _imgBadge ??= CarregarBmp("make_character\\badge_new.bmp");
+    private static Texture2D ImgBadge => _imgBadge ??= SemCorChave("make_character\\badge_new.bmp");
 
     private static Texture2D ImgPainelPreview
-        => _imgPainelPreview ??= RecorteDoFundo(new Rect2I(3, 18, 197, 142), true, false, 36f);
+        => _imgPainelPreview ??= TituloWinMake(new Rect2I(3, 18, 197, 142), true, false, 36f);
 
     private static Texture2D ImgPainelNome
-        => _imgPainelNome ??= RecorteDoFundo(new Rect2I(358, 180, 216, 68), false, true, 30f);
+        => _imgPainelNome ??= TituloWinMake(new Rect2I(358, 180, 216, 68), false, true, 30f);
 }

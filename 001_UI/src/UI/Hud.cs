@@ -1117,7 +1117,7 @@ public partial class Hud : CanvasLayer
 	public void SetMinimap(string map, int gatW, int gatH) => _minimap!.SetMap(map, gatW, gatH);
 	public void SetWeather(WeatherKind kind) => _minimap!.SetWeather(kind);
 
-	public void SetMinimapMark(int id, int x, int y, int type, Color color)
+	public void SetMinimapMark(int id, int x, int y, int type, Color color = default)
 	{
 		if (type == 2) _minimap!.Marks.Remove(id);
 		else _minimap!.Marks[id] = (new Vector2(x, y), color, type == 0 ? Time.GetTicksMsec() + 15000 : 0UL);

@@ -114,7 +114,7 @@ public partial class InstanciasWindow : ThemedWindow
 
     // dados da instância (imagem + nível + prêmio) a partir do campo `db`
     private static Dictionary<string, (string file, int lv, int premio)>? _instPt;
-    public static (Godot.Texture2D? img, int lv, int premio)? DadosDaInstancia(string db)
+    public static (Godot.Texture2D? Imagem, int Nivel, int TotalMoeda)? DadosDaInstancia(string db)
     {
         if (_instPt == null)
         {

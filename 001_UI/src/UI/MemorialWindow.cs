@@ -272,7 +272,7 @@ public partial class MemorialWindow : ThemedWindow
         var bc = CentroMin;
         DrawCircle(bc + new Vector2(0f, 1f), 8f, new Color(0f, 0f, 0f, 0.12f));
         DrawCircle(bc, _sobreMin ? 8.5f : 8f, _sobreMin ? EstiloV3.Azul : EstiloV3.Papel);
-        DrawArc(bc, 8f, 0f, Mathf.Tau, 32, _sobreMin ? EstiloV3.Marinho.Clareia(0.05f) : EstiloV3.Linha, 1.2f, true);
+        DrawArc(bc, 8f, 0f, Mathf.Tau, 32, _sobreMin ? EstiloV3.Marinho.Lightened(0.05f) : EstiloV3.Linha, 1.2f, true);
         DrawLine(bc + new Vector2(-3.5f, 0f), bc + new Vector2(3.5f, 0f),
             _sobreMin ? Colors.White : EstiloV3.Apagado, 1.8f, true);
         var banner = new Rect2(Margem, BannerY, Size.X - Margem * 2, AlturaBanner);

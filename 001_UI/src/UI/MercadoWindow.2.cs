@@ -13,31 +13,31 @@ public partial class MercadoWindow : ThemedWindow
     /// <summary>Monta a lista de itens da mochila que podem ser anunciados, filtrada pela busca e ordenada.</summary>
     private void LoadBackpackItems()
     {
-        ejt.Clear();
-        string needle = b(ekk.Text.Trim());
+        linhasMinhas.Clear();
+        string needle = Buscar(ekk.Text.Trim());
         foreach (InvItem it in (Mochila?.Invoke() ?? Array.Empty<InvItem>())
-                 .OrderBy(t => DatabaseState.TabOf(t.ItemId)).ThenBy(t => t.ItemId))
+                 .OrderBy(t => t.Tab).ThenBy(t => t.ItemId))
         {
             if (it.IsEquipped || !it.Identified || it.Damaged || it.Grade > 0) continue;
-            if (needle != "" && !b(ItemDb.DisplayName(it.ItemId)).Contains(needle) && it.ItemId.ToString() != needle) continue;
-            vg entry = new()
+            if (needle != "" && !Buscar(ItemDb.DisplayName(it.ItemId)).Contains(needle) && it.ItemId.ToString() != needle) continue;
+            Oferta entry = new()
             {
-                elj = 'I',
-                elk = it.Index,
-                a = it.ItemId,
-                B = it.Amount,
-                b = it.Refine,
-                elt = it,
+                tipo = 'I',
+                id = it.Index,
+                itemId = it.ItemId,
+                Amount = it.Amount,
+                refino = it.Refine,
+                item = it,
             };
-            Array.Copy(it.Cards, entry.elr, 4);
-            ejt.Add(entry);
+            Array.Copy(it.Cards, entry.cartas, 4);
+            linhasMinhas.Add(entry);
         }
 
-        ejz = ejt.Count;
+        ejz = linhasMinhas.Count;
         ejy = 0;
-        eka = Math.Max(1, ejt.Count);
+        _porPag = Math.Max(1, linhasMinhas.Count);
 
-        if (ekc != null) ekc = ejt.FirstOrDefault(B);
+        if (ekc != null) ekc = linhasMinhas.FirstOrDefault(MesmoItem);
 
         RefreshList();
     }
@@ -48,14 +48,14 @@ public partial class MercadoWindow : ThemedWindow
         if (!IsInstanceValid(this)) return;
 
         J();
-        int mochilaTotal = eju.Values.Sum();
+        int mochilaTotal = qtdPorItem.Values.Sum();
 
-        for (int ti = 0; ti < ekf.Count; ti++)
+        for (int ti = 0; ti < botoesCat.Count; ti++)
         {
-            int cnt = ti == 0 ? mochilaTotal : eju.GetValueOrDefault(ti);
-            ekf[ti].Text = $"{Lang.T(eiv[ti])} ({cnt})";
-            ekf[ti].SetPressedNoSignal(ti == ejw);
-            ekf[ti].Modulate = (cnt == 0 && ti != ejw && ti != 0)
+            int cnt = ti == 0 ? mochilaTotal : qtdPorItem.GetValueOrDefault(ti);
+            botoesCat[ti].Text = $"{Lang.T(Categorias[ti])} ({cnt})";
+            botoesCat[ti].SetPressedNoSignal(ti == ejw);
+            botoesCat[ti].Modulate = (cnt == 0 && ti != ejw && ti != 0)
                 ? new Color(1, 1, 1, 0.5f) : Godot.Colors.White;
         }
 
@@ -68,19 +68,19 @@ public partial class MercadoWindow : ThemedWindow
 
         foreach (Node node in ekh.GetChildren()) node.QueueFree();
         float width = ekj.Size.X - 12f;
-        for (int i = 0; i < ejt.Count; i++)
+        for (int i = 0; i < linhasMinhas.Count; i++)
         {
-            vg it = ejt[i];
-            vh lineNode = new() { elu = it, elv = it == ekc, Position = new Vector2(0, i * 56), Size = new Vector2(width, 52) };
-            lineNode.elw = () => A(it);
+            Oferta it = linhasMinhas[i];
+            CardItem lineNode = new() { dados = it, selecionado = it == ekc, Position = new Vector2(0, i * 56), Size = new Vector2(width, 52) };
+            lineNode.aoClicar = () => A(it);
             ekh.AddChild(lineNode);
-            lineNode.A(this);
+            lineNode.Montar(this);
         }
-        if (ejt.Count == 0)
+        if (linhasMinhas.Count == 0)
         {
             // Estado vazio
             float width2 = width / 2f;
-            ekh.AddChild(new vv() { Position = new Vector2(width2 - 46, 34), Size = new Vector2(92, 92), MouseFilter = MouseFilterEnum.Ignore });
+            ekh.AddChild(new Emblema() { Position = new Vector2(width2 - 46, 34), Size = new Vector2(92, 92), MouseFilter = MouseFilterEnum.Ignore });
             string leafEmptyText = ejv switch
             {
                 0 => Lang.T("Nenhuma oferta por aqui ainda."),
@@ -97,11 +97,11 @@ public partial class MercadoWindow : ThemedWindow
             ekh.AddChild(empty);
             (string text, Action action)? emptyAction = ejv switch
             {
-                0 => (Lang.T("Seja o primeiro: anunciar um item"), P),
-                2 => (Lang.T("Criar um pedido de compra"), p),
-                3 => (Lang.T("Ver as ofertas"), Q),
-                4 => (Lang.T("Ver as ofertas"), Q),
-                5 => (Lang.T("Ver as ofertas"), Q),
+                0 => (Lang.T("Seja o primeiro: anunciar um item"), OnModo1),
+                2 => (Lang.T("Criar um pedido de compra"), IniciarPedido),
+                3 => (Lang.T("Ver as ofertas"), OnModo0),
+                4 => (Lang.T("Ver as ofertas"), OnModo0),
+                5 => (Lang.T("Ver as ofertas"), OnModo0),
                 _ => null,
             };
             if (emptyAction.HasValue)
@@ -115,9 +115,9 @@ public partial class MercadoWindow : ThemedWindow
                 ekh.AddChild(actionButton);
             }
         }
-        ekh.CustomMinimumSize = new Vector2(width, Math.Max(ejt.Count == 0 ? 220 : 1, ejt.Count * 56));
+        ekh.CustomMinimumSize = new Vector2(width, Math.Max(linhasMinhas.Count == 0 ? 220 : 1, linhasMinhas.Count * 56));
 
-        int pages = Math.Max(1, (ejz + eka - 1) / eka);
+        int pages = Math.Max(1, (ejz + _porPag - 1) / _porPag);
         bool paged = ejv == 0 || ejv == 2;
         eku.Text = paged ? Lang.F("Pagina {0} de {1}", ejy + 1, pages) : Lang.F("{0} itens", ejz);
         ela.Disabled = !paged || ejy <= 0;
@@ -129,15 +129,15 @@ public partial class MercadoWindow : ThemedWindow
     {
         long[] received = { 0, 0, 0 };
         long[] paid = { 0, 0, 0 };
-        foreach (vg it in ejt)
+        foreach (Oferta it in linhasMinhas)
         {
-            if (it.elj != 'H' || it.C > 604800 || it.D is < 0 or > 2) continue;
-            if (it.elp) received[it.D] += it.ell - it.elm; else paid[it.D] += it.ell;
+            if (it.tipo != 'H' || it.Validade > 604800 || it.Moeda is < 0 or > 2) continue;
+            if (it.MeuComprar) received[it.Moeda] += it.Preco - it.Imposto; else paid[it.Moeda] += it.Preco;
         }
-        return Lang.F("Ultimos 7 dias:  recebeu {0}  ·  gastou {1}", A(received), A(paid));
+        return Lang.F("Ultimos 7 dias:  recebeu {0}  ·  gastou {1}", FormatarValores(received), FormatarValores(paid));
     }
 
-    private static string FormatDuration(int secs)
+    private static string Dias(int secs)
     {
         secs = Math.Max(0, secs);
         if (secs >= 86400) return $"{secs / 86400}d {secs % 86400 / 3600}h";
@@ -145,10 +145,10 @@ public partial class MercadoWindow : ThemedWindow
         return $"{Math.Max(1, secs / 60)}m";
     }
 
-    private static string ItemTitle(vg it) =>
-        (it.b > 0 ? $"+{it.b} " : "") + ItemDb.DisplayName(it.a);
+    private static string ItemTitle(Oferta it) =>
+        (it.refino > 0 ? $"+{it.refino} " : "") + ItemDb.DisplayName(it.itemId);
 
-    private Label AddDetailLabel(string label, int size = 12, bool bold = false, Color? color = null, float height = 18f)
+    private Label Texto(string label, int size = 12, bool bold = false, Color? color = null, float height = 18f)
     {
         Label l = MakeLabel(label, size, bold, color);
         l.AutowrapMode = TextServer.AutowrapMode.WordSmart;
@@ -160,9 +160,9 @@ public partial class MercadoWindow : ThemedWindow
         return l;
     }
 
-    private SpinBox AddDetailSpin(string label, double val, double max, Action<double> onChange)
+    private SpinBox Spin(string label, double val, double max, Action<double> onChange)
     {
-        AddDetailLabel(label, 11, true, UiTheme.TextDim, 16);
+        Texto(label, 11, true, UiTheme.TextDim, 16);
         SpinBox spin = MakeSpin(Math.Max(1, val), max, 214);
         spin.MinValue = 1;
         spin.Position = new Vector2(10, elh);
@@ -183,7 +183,7 @@ public partial class MercadoWindow : ThemedWindow
         return spin;
     }
 
-    private Button AddDetailButton(string label, Action onClick, bool primary = true)
+    private Button Button(string label, Action onClick, bool primary = true)
     {
         Button b = A(label, onClick, primary);
         if (primary) A(b);
@@ -198,7 +198,7 @@ public partial class MercadoWindow : ThemedWindow
     {
         bool hasArt = ItemDb.Arte(itemId) != null;
         // Retrato
-        eli.AddChild(new vs { Position = new Vector2(10, elh), Size = new Vector2(70, 70), emd = hasArt, MouseFilter = MouseFilterEnum.Ignore });
+        eli.AddChild(new MolduraItem { Position = new Vector2(10, elh), Size = new Vector2(70, 70), Arte = hasArt, MouseFilter = MouseFilterEnum.Ignore });
         eli.AddChild(new TextureRect
         {
             ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
@@ -218,7 +218,7 @@ public partial class MercadoWindow : ThemedWindow
         nLbl.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
         eli.AddChild(nLbl);
         // Descrição
-        Button descButton = A(Lang.T("Ver descricao"), it.M, false);
+        Button descButton = A(Lang.T("Ver descricao"), () => InventoryWindow.ShowInfo?.Invoke(itemId, it), false);
         descButton.Position = new Vector2(90, elh + 44);
         descButton.Size = new Vector2(110, 24);
         descButton.AddThemeFontSizeOverride("font_size", 11);
@@ -235,7 +235,7 @@ public partial class MercadoWindow : ThemedWindow
         elh += 8;
     }
 
-    private void AddDetailRow(string key, string value, Color? color = null)
+    private void Texto(string key, string value, Color? color = null)
     {
         Label k = MakeLabel(key, 12, color: UiTheme.TextDim);
         k.Position = new Vector2(12, elh);
@@ -307,7 +307,7 @@ public partial class MercadoWindow : ThemedWindow
 
     private void AddHighlightLabel(int first, int second)
     {
-        eir = AddDetailLabel("", 11, true, EstiloV3.C("c96a14"), 30);
+        eir = Texto("", 11, true, EstiloV3.C("c96a14"), 30);
         A(first, second);
     }
 
@@ -333,7 +333,7 @@ public partial class MercadoWindow : ThemedWindow
             _ => "Detalhes do item",
         }), 266f);
         elh = 44;
-        N();
+        Montar();
         eli.CustomMinimumSize = new Vector2(266, elh + 8);
     }
 

@@ -46,23 +46,23 @@ namespace EvneVik.UI
 				return;
 			}
 			Oferta o = ekc;
-			Texto(o.Nome, CorAnuncio(o), o.ElaMesmo());
-			switch (o.Aba)
+			AddItemHeader(o.itemId, ItemTitle(o), o.Item());
+			switch (o.tipo)
 			{
 				case 'O':
 					Texto(Lang.T("Vendedor"), o.MinhaOferta ? Lang.T("voce") : o.Vendedor);
 					Texto(Lang.T("Disponivel"), "x" + o.Amount);
 					Texto(Lang.T("Validade"), Dias(o.Validade));
-					if (o.Cartas.Any(c => c != 0))
-						Texto(Lang.T("Cartas: ") + string.Join(", ", o.Cartas.Where(c => c != 0).Select(c => ItemDb.DisplayName(c, true))), 11, false, null, 34);
-					Anuncio();
+					if (o.cartas.Any(c => c != 0))
+						Texto(Lang.T("Cartas: ") + string.Join(", ", o.cartas.Where(c => c != 0).Select(c => ItemDb.DisplayName(c, true))), 11, false, null, 34);
+					AddSeparator();
 					// Preco unitario, nao o total da oferta.
 					var rotUnit = ThemedWindow.MakeLabel(Lang.T("Preco unitario"), 12, false, UiTheme.TextDim);
 					rotUnit.Position = new Vector2(12, elh + 4); rotUnit.Size = new Vector2(110, 20);
 					eli.AddChild(rotUnit);
 					LayoutPreco(eli, o.Preco, o.Moeda, 256, elh);
 					elh += 32;
-					LinhaPreco(o.Nome, o.Moeda);
+					LinhaPreco(ItemTitle(o), o.Moeda);
 					if (o.MinhaOferta)
 						Button(Lang.T("Cancelar oferta"), CancelarNoServidor, false);
 					else
@@ -102,7 +102,7 @@ namespace EvneVik.UI
 					Texto(Preco(o.Preco, o.Moeda), 16, true, CorMoeda(o.Moeda), 22).Size = new Vector2(184, 22);
 					Texto(Lang.F("Preco da oferta: {0} cada", Preco(o.PrecoOferta, o.Moeda)), 11, false, UiTheme.TextDim, 18);
 					Texto(Lang.F("Total: {0}", Preco(o.Preco * o.Amount, o.Moeda)), 13, true);
-					LinhaPreco(o.Nome, o.Moeda);
+					LinhaPreco(ItemTitle(o), o.Moeda);
 					if (o.MinhaOferta)
 					{
 						Texto(Lang.T("O valor fica reservado ate o vendedor responder."), 11, false, UiTheme.TextDim, 30);
@@ -121,22 +121,22 @@ namespace EvneVik.UI
 				case 'P':
 					Texto(Lang.F("Quem pediu: {0}", o.MinhaOferta ? Lang.T("voce") : o.Vendedor));
 					Texto(Lang.F("Quer: {0}  -  vence em {1}", o.Amount, Dias(o.Validade)));
-					bool ccard = o.RefinoMin > 0 || o.Carta > 0;
-					if (o.RefinoMin > 0) Texto(Lang.F("Refino: +{0} ou mais", o.RefinoMin), 12, true, EstiloV3.Marinho);
+					bool ccard = o.refino > 0 || o.Carta > 0;
+					if (o.refino > 0) Texto(Lang.F("Refino: +{0} ou mais", o.refino), 12, true, EstiloV3.Marinho);
 					if (o.Carta > 0) Texto(Lang.F("Com a carta: {0}", ItemDb.DisplayName(o.Carta, true)), 12, true, EstiloV3.Marinho, 34);
 					// O preco de cada unidade vai em destaque.
 					Texto(Lang.T("Paga por unidade"), 11, true, UiTheme.TextDim, 16);
 					IconeMoeda(eli, o.Moeda, 260, elh + 3);
 					Texto(Preco(o.Preco, o.Moeda), 16, true, CorMoeda(o.Moeda), 22).Size = new Vector2(184, 22);
-					LinhaPreco(o.Nome, o.Moeda);
+					LinhaPreco(ItemTitle(o), o.Moeda);
 					if (o.MinhaOferta)
 						Button(Lang.T("Cancelar pedido"), CancelarPedido, false);
 					else
 					{
 						var dar = new Entregar { Este = this };
 						IEnumerable<InvItem> itens = Mochila?.Invoke() ?? Enumerable.Empty<InvItem>();
-						dar.item = ccard ? itens.Where(it => it.ItemId == o.Item && it.Refine >= o.RefinoMin && it.Cards.Where(c => c > 0).SequenceEqual(new[] { o.Carta }) && it.Equiped == null).OrderBy(it => it.Refine).ThenBy(it => level(it.ItemId)).FirstOrDefault()
-							: itens.Where(it => it.ItemId == o.Item && !it.Cards.Any(c => c > 0) && it.RefineAll == 0 && it.SocketAll == 0 && it.Essences == 0 && it.Equiped == null).OrderByDescending(it => it.Amount).FirstOrDefault();
+						dar.item = ccard ? itens.Where(it => it.ItemId == o.itemId && it.Refine >= o.refino && it.Cards.Where(c => c > 0).SequenceEqual(new[] { o.Carta }) && !it.IsEquipped).OrderBy(it => it.Refine).ThenBy(it => it.Grade).FirstOrDefault()
+							: itens.Where(it => it.ItemId == o.itemId && !it.Cards.Any(c => c > 0) && it.Refine == 0 && it.Grade == 0 && !it.TemOpcoes && !it.IsEquipped).OrderByDescending(it => it.Amount).FirstOrDefault();
 						if (dar.item == null)
 							Texto(ccard ? Lang.T("Voce nao tem na mochila um desses que cumpra o pedido (refino e carta), desequipado.") : Lang.T("Voce nao tem esse item na mochila (sem refino, cartas ou encantamentos e desequipado)."), 11, false, new Color(0.8f, 0.2f, 0.2f), 50);
 						else
@@ -175,7 +175,7 @@ namespace EvneVik.UI
 						Spin(Lang.F("Quantidade (voce tem {0})", anuncio.Este.ekc.Amount), anuncio.Este.ekc.Amount, anuncio.Este.ekc.Amount, anuncio.MudouQuantidade);
 					Seletor(new Action<int>(anuncio.MudouMoeda));
 					Spin(Lang.T("Preco por unidade"), 2000000000, 1, anuncio.MudouPreco);
-					LinhaPreco(o.Nome, anuncio.moeda);
+					LinhaPreco(ItemTitle(o), anuncio.moeda);
 					anuncio.preco = 1;
 					anuncio.aviso = Texto("", 12, true, new Color(0.15f, 0.55f, 0.2f), 36);
 					anuncio.Atualizar();
@@ -217,7 +217,7 @@ namespace EvneVik.UI
 			EstiloV3.Campo(campo, 12);
 			eli.AddChild(campo);
 			elh += 34;
-			voltar.onde = Texto("", 12, true, CorAviso(), 34);
+			voltar.onde = Texto("", 12, true, corLaranja, 34);
 			voltar.max = 0;
 			voltar.quantidade = 1;
 			voltar.qtd = 1;
@@ -235,7 +235,7 @@ namespace EvneVik.UI
 			EstiloV3.Campo(voltar.cartaCampo, 12);
 			eli.AddChild(voltar.cartaCampo);
 			elh += 32;
-			voltar.carta0 = Texto("", 11, true, CorAviso(), 18);
+			voltar.carta0 = Texto("", 11, true, corLaranja, 18);
 			voltar.cartaCampo.TextChanged += voltar.MudouCarta;
 			Seletor(new Action<int>(voltar.MudouMoeda));
 			Spin(Lang.T("Preco por unidade"), 2000000000, 1, voltar.MudouPreco);

@@ -68,11 +68,11 @@ public partial class MercadoWindow : ThemedWindow
             label2.Size = new(340f, 18f);
             AddChild(label2);
         }
-        float tabWidth = (972f - 6 * (eiw.Length - 1)) / (float)eiw.Length;
-        for (int i = 0; i < eiw.Length; i++)
+        float tabWidth = (972f - 6 * (NomesAbas.Length - 1)) / (float)NomesAbas.Length;
+        for (int i = 0; i < NomesAbas.Length; i++)
         {
             int idx = i;
-            Button button = A(Lang.T(eiw[i]), 14);
+            Button button = Button(Lang.T(NomesAbas[i]), 14);
             button.Position = new(14f + i * (tabWidth + 6f), top + 6f);
             button.Size = new(tabWidth, 36f);
             button.ClipText = true;
@@ -81,7 +81,7 @@ public partial class MercadoWindow : ThemedWindow
                 c(idx);
             };
             AddChild(button);
-            eke.Add(button);
+            botoesAba.Add(button);
         }
         eks = ThemedWindow.MakeLabel("", 15, true, C());
         eks.Position = new(314f, 40f);
@@ -93,13 +93,13 @@ public partial class MercadoWindow : ThemedWindow
         AddChild(eks);
         for (int j = 0; j < 3; j++)
         {
-            ele[j] = new MercadoWindow.vm
+            paineisMoeda[j] = new CaixaMoeda
             {
-                emb = j,
+                Moeda = j,
                 MouseFilter = Control.MouseFilterEnum.Stop,
                 TooltipText = Lang.T((j == 0) ? "Seu zeny" : ((j == 1) ? "Seu Valviria Cash" : "Suas Moedas RMT"))
             };
-            AddChild(ele[j]);
+            AddChild(paineisMoeda[j]);
         }
         ekt = ThemedWindow.MakeLabel("", 11, false, UiTheme.TextDim);
         ekt.Position = new(596f, 654f);
@@ -241,8 +241,8 @@ public partial class MercadoWindow : ThemedWindow
         ekg.AddChild(item);
         A(ekg, Lang.T("Categorias"), 184f);
         float categoryTop = 40f;
-        float categoryHeight = (contentHeight - 46f) / eiv.Length;
-        for (int l = 0; l < eiv.Length; l++)
+        float categoryHeight = (contentHeight - 46f) / Categorias.Length;
+        for (int l = 0; l < Categorias.Length; l++)
         {
             int idx2 = l;
             Button button4 = i();
@@ -257,7 +257,7 @@ public partial class MercadoWindow : ThemedWindow
                 c(idx2);
             };
             ekg.AddChild(button4);
-            ekf.Add(button4);
+            botoesCat.Add(button4);
         }
         float listX = 208f;
         float listWidth = 498f;
@@ -372,7 +372,7 @@ public partial class MercadoWindow : ThemedWindow
         J();
     }
 
-    private Button A(string text, int fontSize)
+    private Button Button(string text, int fontSize)
     {
         Button button = new()
         {
@@ -437,13 +437,13 @@ public partial class MercadoWindow : ThemedWindow
         };
         for (int i = 2; i >= 0; i--)
         {
-            MercadoWindow.vm vm = ele[i];
+            CaixaMoeda vm = paineisMoeda[i];
             if (vm == null)
             {
                 continue;
             }
-            vm.emc = amounts[i].ToString("N0");
-            float width = EstiloV3.F(900, false).GetStringSize(vm.emc, HorizontalAlignment.Left, -1f, 16).X + EstiloV3.F(800, false).GetStringSize(b(i), HorizontalAlignment.Left, -1f, 12).X + 52f;
+            vm.Valor = amounts[i].ToString("N0");
+            float width = EstiloV3.F(900, false).GetStringSize(vm.Valor, HorizontalAlignment.Left, -1f, 16).X + EstiloV3.F(800, false).GetStringSize(b(i), HorizontalAlignment.Left, -1f, 12).X + 52f;
             vm.Size = new(width, 34f);
             vm.Position = new(right - width, 47f);
             right -= width + 8f;
@@ -471,9 +471,9 @@ public partial class MercadoWindow : ThemedWindow
         ejy = 0;
         ekc = null;
         ekd = false;
-        for (int i = 0; i < eke.Count; i++)
+        for (int i = 0; i < botoesAba.Count; i++)
         {
-            eke[i].SetPressedNoSignal(i == tab);
+            botoesAba[i].SetPressedNoSignal(i == tab);
         }
         ekl.Clear();
         if (tab == 0)
@@ -509,7 +509,7 @@ public partial class MercadoWindow : ThemedWindow
     }
     private string A(HashSet<int> ids)
     {
-        string text = b(ekk.Text.Trim());
+        string text = Buscar(ekk.Text.Trim());
         if (text == "")
         {
             return "-";
@@ -525,7 +525,7 @@ public partial class MercadoWindow : ThemedWindow
         }
         return "0";
     }
-    private static string b(string value)
+    private static string Buscar(string value)
     {
         string normalized = (value ?? "").ToLowerInvariant().Normalize(System.Text.NormalizationForm.FormD);
         System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
@@ -544,7 +544,7 @@ public partial class MercadoWindow : ThemedWindow
     {
         J();
         string text = ekp?.Text.Trim() ?? "";
-        ekr = ((text == "") ? 0 : C(text));
+        ekr = ((text == "") ? 0 : BuscarCarta(text));
         if (text != "" && ekr == 0 && ejv is 0 or 2)
         {
             A(Lang.T("Carta nao encontrada: o filtro de carta ficou desligado."), false);
@@ -553,10 +553,10 @@ public partial class MercadoWindow : ThemedWindow
         switch (ejv)
         {
             case 0:
-                MercadoWindow.Enviar?.Invoke($"lista 0 {ejw} {ejx} {ejy} {A(ejq)} {ekn}{filters}");
+                MercadoWindow.Enviar?.Invoke($"lista 0 {ejw} {ejx} {ejy} {A(vistos)} {ekn}{filters}");
                 break;
             case 2:
-                MercadoWindow.Enviar?.Invoke($"lista 1 {ejw} {ejx} {ejy} {A(ejr)} {ekn}{filters}");
+                MercadoWindow.Enviar?.Invoke($"lista 1 {ejw} {ejx} {ejy} {A(pendentes)} {ekn}{filters}");
                 break;
             case 3:
                 MercadoWindow.Enviar?.Invoke("minhas");
@@ -568,7 +568,7 @@ public partial class MercadoWindow : ThemedWindow
                 MercadoWindow.Enviar?.Invoke("propostas");
                 break;
             case 1:
-                k();
+                LoadBackpackItems();
                 break;
         }
     }
@@ -601,17 +601,17 @@ public partial class MercadoWindow : ThemedWindow
         {
             return;
         }
-        ejt.Clear();
-        ejt.AddRange(ejs);
-        ejs.Clear();
+        linhasMinhas.Clear();
+        linhasMinhas.AddRange(linhas);
+        linhas.Clear();
         if (ekb >= 2)
         {
-            ejz = ejt.Count;
+            ejz = linhasMinhas.Count;
         }
         if (ekc != null)
         {
-            ekc = ejt.FirstOrDefault((MercadoWindow.vg offer) => offer.emt == ekc.emt);
+            ekc = linhasMinhas.FirstOrDefault((MercadoWindow.Oferta offer) => offer.id == ekc.id);
         }
-        L();
+        RefreshList();
     }
 }

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using RoGrf;
 using EvneVik.Core;
 using EvneVik.Data;
 using EvneVik.Resources;
-using EvneVik.Scene;
 using EvneVik.World;
 
 namespace EvneVik.UI;
@@ -728,6 +726,14 @@ public partial class MiniMap : Godot.Control
         DrawStyleBox(box, r);
         DrawLine(r.Position + new Godot.Vector2(12, 4), new Godot.Vector2(r.End.X - 12, r.Position.Y + 4), new Godot.Color(1f, 1f, 1f, 0.12f), 2f);
         HudStyle.Text(this, HudStyle.Bold, new Godot.Vector2(r.Position.X, r.Position.Y + 17), _title, 13, UiTheme.TituloLetra, 0, Godot.HorizontalAlignment.Center, r.Size.X);
+    }
+
+    // Faixa escura arredondada sob os textos do minimapa; a borda acende no hover.
+    private void Pill(Godot.Rect2 r, bool hover)
+    {
+        Godot.StyleBoxFlat box = UiTheme.Flat(new Godot.Color(0.08f, 0.08f, 0.1f, 0.82f), hover ? UiTheme.OrangeLight : new Godot.Color(UiTheme.Orange, 0.6f), 1, (int)(r.Size.Y / 2));
+        box.AntiAliasing = true;
+        DrawStyleBox(box, r);
     }
 
     // Clima: faixa com o nome do clima e o botão com o ícone.

@@ -86,7 +86,7 @@ public partial class PartyFrames : Control
             var row = new Rect2(0, y, W, RowH);
             bool caido = m.Online && (m.Dead || (m.MaxHp > 0 && m.Hp <= 0));
             DrawStyleBox(EstiloV3.Caixa(new Color(EstiloV3.Papel, 0.9f), m.Leader ? EstiloV3.C("f0c766") : EstiloV3.C(""), 1, 5), row);
-            var ico = !caido && m.Online ? EstiloV3.IconeDaClasse(m.Job) : (PartyWindow.IconePorJob(m.Job) ?? EstiloV3.IconeDaClasse(m.Job));
+            var ico = !caido && m.Online ? EstiloV3.IconeDaClasse(m.Job) : (PartyWindow.IconeCaido(m.Job) ?? EstiloV3.IconeDaClasse(m.Job));
             if (ico != null) DrawTextureRect(ico, new Rect2(5, y + 6, 22, 22), false, new Color(1, 1, 1, m.Online ? 1f : 0.6f));
             DrawString(EstiloV3.F(900), new Vector2(32, y + 14), (m.Leader ? "♛ " : "") + m.Name, HorizontalAlignment.Left, 138, 11,
                 m.Online ? EstiloV3.Tinta : EstiloV3.Apagado);

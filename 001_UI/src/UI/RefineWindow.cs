@@ -6,7 +6,7 @@ using EvneVik.Core;
 using EvneVik.Data;
 using EvneVik.Effects;
 using EvneVik.Game;
-using EvneVik.Network;
+using EvneVik.Net;
 using EvneVik.Resources;
 namespace EvneVik.UI;
 public partial class RefineWindow : ThemedWindow

@@ -4,7 +4,7 @@ using System.Text.Json;
 using Godot;
 using EvneVik.Core;
 using EvneVik.Data;
-using EvneVik.Network;
+using EvneVik.Net;
 
 namespace EvneVik.UI;
 

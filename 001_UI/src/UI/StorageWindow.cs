@@ -130,12 +130,12 @@ public partial class StorageWindow : ThemedWindow
         IEnumerable<InvItem> itens = Storage.Items.Values;
         if (filtro.Length > 0)
         {
-            string q = InventoryWindow.A(filtro.ToLowerInvariant());
-            itens = itens.Where(i => InventoryWindow.A(ItemDb.DisplayName(i.ItemId, i.Identified).ToLowerInvariant()).Contains(q) || i.ItemId.ToString() == filtro);
+            string q = InventoryWindow.Fold(filtro.ToLowerInvariant());
+            itens = itens.Where(i => InventoryWindow.Fold(ItemDb.DisplayName(i.ItemId, i.Identified).ToLowerInvariant()).Contains(q) || i.ItemId.ToString() == filtro);
         }
         else
             // Sem busca cada aba é uma aba; na busca o item aparece em qualquer aba.
-            itens = itens.Where(i => InventoryWindow.A(i, _tab));
+            itens = itens.Where(i => InventoryWindow.Pertence(i, _tab));
 
         // Ordenação local, como na mochila.
         return _ordem switch

@@ -166,7 +166,7 @@ public partial class TeclasWindow : ThemedWindow
         if (k.Keycode == Key.Delete && !k.AltPressed && !k.CtrlPressed && !k.ShiftPressed)
         {
             _captura = null;
-            Teclas.Definir(a, Key.None);
+            Teclas.Definir(a, Key.None, false, false, false);
             Dizer("Acao sem tecla.");
             return;
         }

@@ -519,11 +519,11 @@ public partial class MailWindow : ThemedWindow
     // ---------- drag de item do inventário pra anexar ----------
 
     public override bool _CanDropData(Vector2 atPosition, Variant data)
-        => _folha.Visible && _escrita.Visible && StorageWindow.TryInvPayload(data, out _);
+        => _folha.Visible && _escrita.Visible && StorageWindow.TryInvItem(data, out _);
 
     public override void _DropData(Vector2 atPosition, Variant data)
     {
-        if (!StorageWindow.TryInvPayload(data, out var it)) return;
+        if (!StorageWindow.TryInvItem(data, out var it)) return;
         AmountDialog.Ask(this, Lang.T("Anexar item"), ItemDb.DisplayName(it.ItemId, it.Identified), it.Amount,
             n => Mail.AttachItem?.Invoke(it, n));
     }

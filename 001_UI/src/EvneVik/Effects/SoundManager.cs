@@ -99,7 +99,7 @@ public static class SoundManager
 
     /// <summary>O som de botão: o escolhido pelo jogador (OGG) ou, sem escolha, o padrão do GRF.
     /// Em <paramref name="preview"/> o anterior é cortado e não há intervalo mínimo.</summary>
-    public static void PlayButton(bool primary, bool preview = false)
+    public static void PlayButton(bool primary = false, bool preview = false)
     {
         string escolhido = primary ? GraphicsSettings.UiConfirmSound : GraphicsSettings.UiClickSound;
         if (string.IsNullOrEmpty(escolhido))          // nada escolhido: o de sempre

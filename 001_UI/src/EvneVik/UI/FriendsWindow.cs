@@ -87,7 +87,7 @@ public partial class FriendsWindow : ThemedWindow
         var lista = Friends.Ordered.Where(f => (!_soOnline || f.Online) && (filtro.Length == 0 || f.Name.ToLowerInvariant().Contains(filtro))).ToList();
         if (lista.Count == 0)
         {
-            var vazio = MakeLabel(Lang.T(Friends.List.Count == 0 ? "Nenhum amigo ainda.\nDigite o nome embaixo ou use\no botao direito num jogador." : _soOnline ? "Nenhum amigo online agora." : "Nenhum amigo com esse nome."), 12, tone: EstiloV3.Apagado);
+            var vazio = MakeLabel(Lang.T(Friends.List.Count == 0 ? "Nenhum amigo ainda.\nDigite o nome embaixo ou use\no botao direito num jogador." : _soOnline ? "Nenhum amigo online agora." : "Nenhum amigo com esse nome."), 12, color: EstiloV3.Apagado);
             vazio.AddThemeFontOverride("font", EstiloV3.F(700)); vazio.HorizontalAlignment = HorizontalAlignment.Center;
             vazio.CustomMinimumSize = new Vector2(W - PAD * 2 - 10 - 4, 120); vazio.VerticalAlignment = VerticalAlignment.Center;
             _rows.AddChild(vazio);
@@ -98,7 +98,7 @@ public partial class FriendsWindow : ThemedWindow
             if (secao != f.Online)
             {
                 secao = f.Online;
-                var rot = MakeLabel(Lang.T(f.Online ? "ONLINE" : "OFFLINE"), 10, true, tone: EstiloV3.Apagado);
+                var rot = MakeLabel(Lang.T(f.Online ? "ONLINE" : "OFFLINE"), 10, true, color: EstiloV3.Apagado);
                 rot.AddThemeFontOverride("font", EstiloV3.F(900));   //rótulo da seção
                 _rows.AddChild(rot);
             }

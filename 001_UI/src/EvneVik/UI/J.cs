@@ -12,15 +12,15 @@ namespace EvneVik.UI;
 // Tela de selecao/criacao/delecao de personagem
 public partial class CharSelectScreen : Control
 {
-    sealed partial class iy : Control
+    sealed partial class CharRow : Control
     {
         void DesenharCard(CharInfo ce)
         {
-            Rect2 card = new Rect2(1, 4 - cbz, Size.X - 2, Size.Y - 6);
+            Rect2 card = new Rect2(1, 4 - _dx, Size.X - 2, Size.Y - 6);
             // sombra suave embaixo do card
             DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0.35f), new Color(0, 0, 0, 0), 0, 8), new Rect2(card.Position + new Vector2(0, 3), card.Size));
             // card: selecionado ganha fundo dourado destacado; hover ganha borda dourada
-            if (cby)
+            if (_on)
             {
                 var pts = EstiloV3.Cantos(card, 8).ToArray();
                 DrawPolygon(pts, EstiloV3.Degrade(pts, card, new Color(0.24f, 0.18f, 0.08f, 0.92f), new Color(0.12f, 0.1f, 0.08f, 0.92f)));
@@ -28,7 +28,7 @@ public partial class CharSelectScreen : Control
             }
             else
             {
-                DrawStyleBox(EstiloV3.Caixa(new Color(0.07f, 0.1f, 0.2f, 0.85f), cbx ? new Color("f2c24e") : new Color(0.55f, 0.68f, 0.92f, 0.35f), 1, 8), card);
+                DrawStyleBox(EstiloV3.Caixa(new Color(0.07f, 0.1f, 0.2f, 0.85f), _hoverEntra ? new Color("f2c24e") : new Color(0.55f, 0.68f, 0.92f, 0.35f), 1, 8), card);
             }
             // icone da classe acima do nome
             var icone = EstiloV3.IconeDaClasse(ce.Job);
@@ -41,10 +41,10 @@ public partial class CharSelectScreen : Control
                 DrawString(EstiloV3.F(900), new Vector2(card.Position.X + 2, card.Position.Y + 74), TextoDaContagem(ce, true), HorizontalAlignment.Center, card.Size.X - 4, 11, new Color(1f, 0.55f, 0.5f, 1f));
             }
             else
-                DrawString(EstiloV3.F(800), new Vector2(card.Position.X + 4, card.Position.Y + 74), Lang.F("Nv {0}", ce.BaseLevel), HorizontalAlignment.Center, card.Size.X - 8, 11, cby ? new Color("f2c24e") : new Color(0.7f, 0.77f, 0.9f, 1f));
+                DrawString(EstiloV3.F(800), new Vector2(card.Position.X + 4, card.Position.Y + 74), Lang.F("Nv {0}", ce.BaseLevel), HorizontalAlignment.Center, card.Size.X - 8, 11, _on ? new Color("f2c24e") : new Color(0.7f, 0.77f, 0.9f, 1f));
         }
 
-        void DefinirDesl(float x) { cbz = x; QueueRedraw(); }
+        void DefinirDesl(float x) { _dx = x; QueueRedraw(); }
     }
 
     // Card de criar personagem: tracejado nos 4 lados e botao com "+"
@@ -105,7 +105,7 @@ public partial class CharSelectScreen : Control
     }
 
     // Painel de detalhes do personagem selecionado: status, zeny e onde parou
-    sealed partial class jf : Control
+    sealed partial class PainelBarras : Control
     {
         public CharInfo Ch;
         public override void _Draw()
@@ -137,9 +137,9 @@ public partial class CharSelectScreen : Control
             {
                 string rate = Entity.TituloDaRate(ex.Item2 > 0 ? 900000 + ex.Item2 : 0);
                 CardRow(ref yy, null, "escudo", ex.Item5.Length > 0 ? ex.Item5 : Lang.T("Sem cla"), rate.Length > 0 ? rate : Lang.T("Cla"));
-                CardRow(ref yy, null, "relogio", FormatTempo(ex.Item1), Lang.T("Ultimo acesso"));
-                if (ex.Item3 >= 0) BarraNoCard(ref yy, Lang.T("Exp. base"), ex.Item3);
-                if (ex.Item4 >= 0) BarraNoCard(ref yy, Lang.T("Exp. classe"), ex.Item4);
+                CardRow(ref yy, null, "relogio", QuandoFoi(ex.Item1), Lang.T("Ultimo acesso"));
+                if (ex.Item3 >= 0) BarraProgresso(ref yy, Lang.T("Exp. base"), ex.Item3);
+                if (ex.Item4 >= 0) BarraProgresso(ref yy, Lang.T("Exp. classe"), ex.Item4);
             }
         }
         void DrawBar(float y, string rotulo, int cur, int max, Color corIni, Color corFim)

@@ -169,7 +169,7 @@ namespace EvneVik.Data
         /// <summary>Deixa so as tabuas da lista do servidor; sem a lista, ficam todas.</summary>
         static void CarregarTabuas()
         {
-            byte[]? raw = ClientData.ReadTable("runas/tabuas_do_servidor.txt");
+            byte[]? raw = ClientData.ReadTable("runas/tabuas_do_servidor.txt", null);
             if (raw == null)
             {
                 TagsDoServidor = Tabuas.Keys.OrderBy(t => t).ToArray();

@@ -13,155 +13,155 @@ public partial class WorldScene : Node
 {
     private void ToggleAchievements()
     {
-        ieo.AchievementWin.Toggle();
+        _hud.AchievementWin.Toggle();
     }
 
     private void ToggleInventory()
     {
-        ieo.InventoryWin.Toggle();
+        _hud.InventoryWin.Toggle();
     }
 
     private void ToggleSkills()
     {
-        ieo.Skills.Toggle();
+        _hud.Skills.Toggle();
     }
 
     private void ToggleCharacter()
     {
-        ieo.Character.Toggle();
+        _hud.Character.Toggle();
     }
 
     private void ToggleQuests()
     {
-        ieo.QuestWin.Toggle();
+        _hud.QuestWin.Toggle();
     }
 
     private void ToggleAchievementsFromMenu()
     {
-        ieo.AchievementWin.Toggle();
+        _hud.AchievementWin.Toggle();
     }
 
     private void ToggleWorldMap()
     {
-        ieo.WorldMap.Toggle();
+        _hud.WorldMap.Toggle();
     }
 
     private void ToggleHelp()
     {
-        ieo.HelpWin.Toggle();
+        _hud.HelpWin.Toggle();
     }
 
     private void ToggleSettings()
     {
-        ieo.Settings.Toggle();
+        _hud.Settings.Toggle();
     }
 
     private void ToggleFriends()
     {
-        ieo.FriendsWin.Toggle();
+        _hud.FriendsWin.Toggle();
     }
 
     private void ToggleParty()
     {
-        ieo.PartyWin.Toggle();
+        _hud.PartyWin.Toggle();
     }
 
     private void ToggleGuild()
     {
-        ieo.GuildWin.Toggle();
+        _hud.GuildWin.Toggle();
     }
 
     private void ToggleMail()
     {
-        ieo.MailWin.Toggle();
+        _hud.MailWin.Toggle();
     }
 
     private void ToggleCompanion()
     {
-        ieo.CompanionWin.Toggle(0);
+        _hud.CompanionWin.Toggle(0);
     }
 
     private void ToggleCart()
     {
-        ieo.CartWin.Toggle();
+        _hud.CartWin.Toggle();
     }
 
     private void OpenGameMenu()
     {
-        ieo.OpenGameMenu();
+        _hud.OpenGameMenu();
     }
 
     /// <summary>Ataca o monstro cuja distância mais se aproxima de <see cref="TestAtaqueDist"/>.</summary>
     private void TestAttackMonster()
     {
         Entity? alvo = null;
-        foreach (Entity m in iej.Values)
+        foreach (Entity m in _entidades.Values)
         {
             if (m.Kind == EntityKind.Monster && !m.IsDead)
             {
-                if (alvo == null || Mathf.Abs(m.CellX - ien.CellX) + Mathf.Abs(m.CellY - ien.CellY)
-                    < Mathf.Abs(alvo.CellX - ien.CellX) + Mathf.Abs(alvo.CellY - ien.CellY))
+                if (alvo == null || Mathf.Abs(m.CellX - _jogador.CellX) + Mathf.Abs(m.CellY - _jogador.CellY)
+                    < Mathf.Abs(alvo.CellX - _jogador.CellX) + Mathf.Abs(alvo.CellY - _jogador.CellY))
                 {
                     alvo = m;
                 }
             }
         }
-        foreach (Entity m in iej.Values)
+        foreach (Entity m in _entidades.Values)
         {
             if (m.Kind == EntityKind.Monster && !m.IsDead && alvo != null
-                && Math.Abs(Math.Max(Mathf.Abs(m.CellX - ien.CellX), Mathf.Abs(m.CellY - ien.CellY)) - TestAtaqueDist)
-                   < Math.Abs(Math.Max(Mathf.Abs(alvo.CellX - ien.CellX), Mathf.Abs(alvo.CellY - ien.CellY)) - TestAtaqueDist))
+                && Math.Abs(Math.Max(Mathf.Abs(m.CellX - _jogador.CellX), Mathf.Abs(m.CellY - _jogador.CellY)) - TestAtaqueDist)
+                   < Math.Abs(Math.Max(Mathf.Abs(alvo.CellX - _jogador.CellX), Mathf.Abs(alvo.CellY - _jogador.CellY)) - TestAtaqueDist))
             {
                 alvo = m;
             }
         }
         if (alvo != null)
         {
-            icj = Time.GetTicksMsec();
+            _actionAt = Time.GetTicksMsec();
             GameClient.Instance.Map?.Send(new PacketWriter(0x0437, 7).U32(alvo.Id).U8(7), false);
         }
-        Log.Info($"[teste] atacando {alvo?.Id} em ({alvo?.CellX},{alvo?.CellY}), eu em ({ien.CellX},{ien.CellY})");
+        Log.Info($"[teste] atacando {alvo?.Id} em ({alvo?.CellX},{alvo?.CellY}), eu em ({_jogador.CellX},{_jogador.CellY})");
     }
 
     private void TestCartSkill()
     {
-        ieo.CartWin.Toggle();
+        _hud.CartWin.Toggle();
         SkillBook.UseSkill?.Invoke(41, 10);
     }
 
     private void TestVendFill()
     {
-        ieo.VendSetup.TestFill(10, 50);
+        _hud.VendSetup.TestFill(10, 50);
     }
 
     private void TestRefineCommand()
     {
-        H("@refineui");
+        EnviarChat("@refineui");
     }
 
     private void OpenGameMenuFromShortcut()
     {
-        ieo.OpenGameMenu();
+        _hud.OpenGameMenu();
     }
 
     private void ShowAlreadyInGuild()
     {
-        ieo.AddChat("Voce ja esta em uma guilda. Nao foi possivel.", Colors.White, ChatKind.General);
+        _hud.AddChat("Voce ja esta em uma guilda. Nao foi possivel.", Colors.White, ChatKind.General);
     }
 
     private void ToggleHelpFromMenu()
     {
-        ieo.HelpWin.Toggle();
+        _hud.HelpWin.Toggle();
     }
 
     private void TakeScreenshot()
     {
-        ieo.TakeScreenshot();
+        _hud.TakeScreenshot();
     }
 
     private void HideHud()
     {
-        ieo.Visible = false;
+        _hud.Visible = false;
     }
 
     private void TestEquipBonus()
@@ -175,23 +175,23 @@ public partial class WorldScene : Node
             }
         }
         Log.Info("[bonusequip] fim (" + (BonusEquip.Problema ?? "ok") + ")");
-        ieo.Character.Toggle();
-        BonusEquipWindow.Alternar(ieo);
+        _hud.Character.Toggle();
+        BonusEquipWindow.Alternar(_hud);
     }
 
     private void TestChatRoomSay()
     {
-        H("ola sala");
+        EnviarChat("ola sala");
         Log.Info($"[teste] sala {ChatRooms.InRoom} '{ChatRooms.CurrentTitle}' membros {string.Join(",", ChatRooms.Members)} salas {ChatRooms.ByOwner.Count}");
     }
 
     private void TestStatusChanges()
     {
-        InjectStatusChange(ien.Id, 0, 0, 2);
+        InjectStatusChange(_jogador.Id, 0, 0, 2);
         int n = 0;
-        foreach (Entity m in iej.Values.ToList())
+        foreach (Entity m in _entidades.Values.ToList())
         {
-            if (m != ien && m.Kind == EntityKind.Monster)
+            if (m != _jogador && m.Kind == EntityKind.Monster)
             {
                 InjectStatusChange(m.Id, (short)(n % 2 == 0 ? 2 : 1), (short)(n == 2 ? 1 : 0), 0);
                 if (++n >= 3)
@@ -200,15 +200,15 @@ public partial class WorldScene : Node
                 }
             }
         }
-        foreach (Entity m in iej.Values)
+        foreach (Entity m in _entidades.Values)
         {
-            if (m != ien && m.Kind == EntityKind.Player)
+            if (m != _jogador && m.Kind == EntityKind.Player)
             {
                 InjectStatusChange(m.Id, 0, 1, 0);
                 Log.Info($"[teste] estado {m.Name} tint {m.Sprite.Tint} alpha {m.Sprite.Alpha} body {m.BodyState} health {m.HealthState}");
             }
         }
-        Log.Info($"[teste] eu alpha {ien.Sprite.Alpha} tint {ien.Sprite.Tint}");
+        Log.Info($"[teste] eu alpha {_jogador.Sprite.Alpha} tint {_jogador.Sprite.Tint}");
     }
 
     /// <summary>Simula a chegada de uma mudança de estado (0x229) para a entidade.</summary>
@@ -219,7 +219,7 @@ public partial class WorldScene : Node
         BitConverter.GetBytes(bodyState).CopyTo(data, 6);
         BitConverter.GetBytes(healthState).CopyTo(data, 8);
         BitConverter.GetBytes(effectState).CopyTo(data, 10);
-        iei[(ushort)0x0229].Invoke(new Packet(0x0229, data));
+        _handlers[(ushort)0x0229].Invoke(new Packet(0x0229, data));
     }
 
     /// <summary>Simula duas marcas de bússola (0x144) perto do personagem.</summary>
@@ -228,26 +228,21 @@ public partial class WorldScene : Node
         byte[] data = new byte[23];
         BitConverter.GetBytes((ushort)0x0144).CopyTo(data, 0);
         BitConverter.GetBytes(1u).CopyTo(data, 6);
-        BitConverter.GetBytes((uint)(ien.CellX + 12f)).CopyTo(data, 10);
-        BitConverter.GetBytes((uint)(ien.CellY - 8f)).CopyTo(data, 14);
+        BitConverter.GetBytes((uint)(_jogador.CellX + 12f)).CopyTo(data, 10);
+        BitConverter.GetBytes((uint)(_jogador.CellY - 8f)).CopyTo(data, 14);
         data[18] = 1;
         BitConverter.GetBytes(0xFFCC00u).CopyTo(data, 19);
-        iei[(ushort)0x0144].Invoke(new Packet(0x0144, data));
+        _handlers[(ushort)0x0144].Invoke(new Packet(0x0144, data));
         data[18] = 2;
-        BitConverter.GetBytes((uint)(ien.CellX - 60f)).CopyTo(data, 10);
+        BitConverter.GetBytes((uint)(_jogador.CellX - 60f)).CopyTo(data, 10);
         BitConverter.GetBytes(0x33AAFFu).CopyTo(data, 19);
-        iei[(ushort)0x0144].Invoke(new Packet(0x0144, data));
+        _handlers[(ushort)0x0144].Invoke(new Packet(0x0144, data));
     }
 
     private void TestGuildChat()
     {
         Guild.Chat?.Invoke("ola guilda");
-        ieo.GuildWin.Toggle();
-    }
-
-    private void TestOpenMail()
-    {
-        ieo.MailWin.Toggle();
+        _hud.GuildWin.Toggle();
     }
 
     private void TestReadFirstMail()
@@ -256,7 +251,7 @@ public partial class WorldScene : Node
         Log.Info($"[teste] correios {Mail.Inbox.Count} primeiro '{primeiro?.Title}' de {primeiro?.Sender}");
         if (primeiro != null && TestLerMail)
         {
-            ieo.MailWin.Ler(primeiro);
+            _hud.MailWin.Ler(primeiro);
             return;
         }
         if (primeiro != null)
@@ -267,55 +262,55 @@ public partial class WorldScene : Node
 
     private void TestPartyChat()
     {
-        if (!((CanvasItem)ieo.PartyWin).Visible)
+        if (!((CanvasItem)_hud.PartyWin).Visible)
         {
-            ieo.PartyWin.Toggle();
+            _hud.PartyWin.Toggle();
         }
         o("ola grupo");
     }
 
     private void TestRespawn()
     {
-        Log.Info($"[teste] morto {ien?.IsDead} menu {((CanvasItem)ieo.Menu).Visible}");
-        ieo.Respawn?.Invoke();
-        ieo.Menu.Close();
+        Log.Info($"[teste] morto {_jogador?.IsDead} menu {((CanvasItem)_hud.Menu).Visible}");
+        _hud.Respawn?.Invoke();
+        _hud.Menu.Close();
     }
 
     private void TestLogAfterRespawn()
     {
-        Log.Info($"[teste] depois do retorno: morto {ien?.IsDead} menu {((CanvasItem)ieo.Menu).Visible} hp {ieo.Hp}");
+        Log.Info($"[teste] depois do retorno: morto {_jogador?.IsDead} menu {((CanvasItem)_hud.Menu).Visible} hp {_hud.Hp}");
     }
 
     private void TestEntityEffect1234()
     {
-        A(ien, 1234, false, false);
+        A(_jogador, 1234, false, false);
     }
 
     private void TestEntityEffect5678()
     {
-        A(ien, 5678, true, false);
+        A(_jogador, 5678, true, false);
     }
 
     private void TestEntityEffect321()
     {
-        A(ien, 321, false, true);
+        A(_jogador, 321, false, true);
     }
 
     private void TestEntityEffectZero()
     {
-        A(ien, 0, false, false);
+        A(_jogador, 0, false, false);
     }
 
     private void LogAssistantWindow()
     {
-        Log.Info($"[assistente] janela {ieo.AssistenteWin.GetGlobalRect()} escala {((CanvasItem)ieo.AssistenteWin).GetGlobalTransformWithCanvas().Scale}");
+        Log.Info($"[assistente] janela {_hud.AssistenteWin.GetGlobalRect()} escala {((CanvasItem)_hud.AssistenteWin).GetGlobalTransformWithCanvas().Scale}");
     }
 
     private void ShowCharacterWindow()
     {
-        if (!((CanvasItem)ieo.Character).Visible)
+        if (!((CanvasItem)_hud.Character).Visible)
         {
-            ieo.Character.Toggle();
+            _hud.Character.Toggle();
         }
     }
 
@@ -329,7 +324,7 @@ public partial class WorldScene : Node
                 Inventory.Equip?.Invoke(item);
             }
         }
-        ieo.Character.Toggle();
+        _hud.Character.Toggle();
     }
 
     private void TestOwnAccount()
@@ -339,30 +334,30 @@ public partial class WorldScene : Node
 
     private void TestSkillSelectResponse()
     {
-        iep.Close();
+        _dialogoNpc.Close();
         GameClient.Instance.Map?.Send(new PacketWriter(0x0443, 8).U32(1u).U16(3290), false);
     }
 
     private void LogGuildPosition()
     {
-        Log.Info("[cargo] depois: " + Guild.PositionName(0) + " | no personagem: " + ien?.GuildPosition);
+        Log.Info("[cargo] depois: " + Guild.PositionName(0) + " | no personagem: " + _jogador?.GuildPosition);
     }
 
     private void TestWalkEast()
     {
-        a(new Vector2I((int)ien.CellX + 7, (int)ien.CellY));
+        a(new Vector2I((int)_jogador.CellX + 7, (int)_jogador.CellY));
     }
 
     private void TestPickUpItem()
     {
-        foreach (aiy item in iia.Values)
+        foreach (GroundItemView item in iia.Values)
         {
-            if (item.irq == 501)
+            if (item.ItemId == 501)
             {
-                Log.Info($"[pegar] estou em ({ien.CellX},{ien.CellY}), item em ({item.a},{item.B}), perto={a(item)}; mandando buscar");
-                iii = item.A;
+                Log.Info($"[pegar] estou em ({_jogador.CellX},{_jogador.CellY}), item em ({item.X},{item.Y}), perto={a(item)}; mandando buscar");
+                iii = item.Id;
                 iij = Time.GetTicksMsec() / 1000d + 12d;
-                a(new Vector2I(item.a, item.B));
+                a(new Vector2I(item.X, item.Y));
                 return;
             }
         }
@@ -370,7 +365,7 @@ public partial class WorldScene : Node
 
     private void TestSelectQuest()
     {
-        ieo.QuestWin.Selecionar(TestQuestSel);
+        _hud.QuestWin.Selecionar(TestQuestSel);
     }
 
     private void OnChatRoomDisplay(Packet p)
@@ -412,7 +407,7 @@ public partial class WorldScene : Node
         int resultado = p.Data[2];
         if (resultado != 0)
         {
-            ieo.AddChat(resultado == 1 ? "Limite de salas atingido." : "Voce ja tem uma sala com esse nome.", imj, ChatKind.System);
+            _hud.AddChat(resultado == 1 ? "Limite de salas atingido." : "Voce ja tem uma sala com esse nome.", imj, ChatKind.System);
             return;
         }
         ChatRoomInfo sala = new ChatRoomInfo { Owner = Session.AccountId, Limit = idj.Item2, Users = 1, Type = idj.Item3, Title = idj.Item1 };
@@ -442,7 +437,7 @@ public partial class WorldScene : Node
         };
         if (motivo != null)
         {
-            ieo.AddChat(Lang.T(motivo), imj, ChatKind.System);
+            _hud.AddChat(Lang.T(motivo), imj, ChatKind.System);
         }
     }
 
@@ -474,7 +469,7 @@ public partial class WorldScene : Node
             ChatRooms.Members.Add((nome, false));
         }
         C((int)BitConverter.ToUInt16(p.Data, 2));
-        ieo.AddChat(Lang.F("{0} entrou na sala.", nome), idg, ChatKind.System);
+        _hud.AddChat(Lang.F("{0} entrou na sala.", nome), idg, ChatKind.System);
         ChatRooms.Notify();
     }
 
@@ -486,14 +481,14 @@ public partial class WorldScene : Node
         {
             if (expulso)
             {
-                ieo.AddChat("Voce foi expulso da sala.", imj, ChatKind.System);
+                _hud.AddChat("Voce foi expulso da sala.", imj, ChatKind.System);
             }
             ChatRooms.LeftRoom();
             return;
         }
         ChatRooms.Members.RemoveAll(m => m.Item1 == nome);
         C((int)BitConverter.ToUInt16(p.Data, 2));
-        ieo.AddChat(Lang.F(expulso ? "{0} foi expulso da sala." : "{0} saiu da sala.", nome), idg, ChatKind.System);
+        _hud.AddChat(Lang.F(expulso ? "{0} foi expulso da sala." : "{0} saiu da sala.", nome), idg, ChatKind.System);
         ChatRooms.Notify();
     }
 
@@ -517,12 +512,12 @@ public partial class WorldScene : Node
 
     private void SayInChatRoom(string texto)
     {
-        H(texto);
+        EnviarChat(texto);
     }
 
     private string CurrentMapName()
     {
-        return iek?.MapName ?? "";
+        return _mapa?.MapName ?? "";
     }
 
     private void OnRouteDisabled()
@@ -573,7 +568,7 @@ public partial class WorldScene : Node
             string nome = Enc.ToDisplay(new BinReader(p.Data, i + 44).FixedString(24));
             nomes.Add(motivo.Length > 0 ? nome + " (" + motivo + ")" : nome);
         }
-        ieo.AddChat(nomes.Count == 0
+        _hud.AddChat(nomes.Count == 0
             ? Lang.T("Ninguem foi expulso da guilda.")
             : Lang.F("Expulsos da guilda ({0}): {1}", nomes.Count, string.Join(", ", nomes)), idl, ChatKind.Guild);
     }

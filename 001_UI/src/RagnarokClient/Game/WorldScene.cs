@@ -26,7 +26,7 @@ public partial class WorldScene : Node
 		Act.Frame[]? frames = act != null && act.Actions.Count > 1
 			? act.Actions[1].Frames
 			: act != null && act.Actions.Count > 0 ? act.Actions[0].Frames : null;
-		Image? image = spr != null && frames != null && frames.Length != 0 ? EmojiWindow.A(spr, frames[0]) : null;
+		Image? image = spr != null && frames != null && frames.Length != 0 ? EmojiWindow.Compor(spr, frames[0]) : null;
 
 		return iop[cartType] = image != null
 			? ImageTexture.CreateFromImage(image)
@@ -36,14 +36,14 @@ public partial class WorldScene : Node
 	/// <summary>Starts the song tiles around a caster, replacing any it already had.</summary>
 	private void StartSongTiles(Entity caster, int skillId)
 	{
-		if (iel == null || iek == null || !ioq.TryGetValue(skillId, out string? effect) || EffectDb.Get(effect) == null)
+		if (_efeitos == null || _mapa == null || !ioq.TryGetValue(skillId, out string? effect) || EffectDb.Get(effect) == null)
 			return;
 
 		for (int i = iot.Count - 1; i >= 0; i--)
 		{
 			if (iot[i].A == caster)
 			{
-				iel.RemoveTag(iot[i].a);
+				_efeitos.RemoveTag(iot[i].a);
 				iot.RemoveAt(i);
 			}
 		}
@@ -73,9 +73,9 @@ public partial class WorldScene : Node
 				int y = song.irv + dy;
 				string effect = song.irt == "288_tapete" ? "288_tapete_" + (1 + (int)(GD.Randi() % 8u)).ToString() : song.irt;
 
-				iel.Spawn(effect, new EffectContext
+				_efeitos.Spawn(effect, new EffectContext
 				{
-					Position = new EffPos(x, y, -iek.HeightAt(x + 0.5f, y + 0.5f)),
+					Position = new EffPos(x, y, -_mapa.HeightAt(x + 0.5f, y + 0.5f)),
 					Persistent = true,
 					Tag = song.a
 				});
@@ -86,7 +86,7 @@ public partial class WorldScene : Node
 	/// <summary>Drops song tiles whose caster is gone or expired, and moves them along when the caster changes cell.</summary>
 	private void UpdateSongTiles()
 	{
-		if (iot.Count == 0 || iel == null || iek == null)
+		if (iot.Count == 0 || _efeitos == null || _mapa == null)
 			return;
 
 		for (int i = iot.Count - 1; i >= 0; i--)
@@ -95,12 +95,12 @@ public partial class WorldScene : Node
 
 			if (!GodotObject.IsInstanceValid(song.A) || !song.A.IsInsideTree() || song.A.IsDead || !song.A.Visible || EffectManager.Now > song.irw)
 			{
-				iel.RemoveTag(song.a);
+				_efeitos.RemoveTag(song.a);
 				iot.RemoveAt(i);
 			}
 			else if (Mathf.RoundToInt(song.A.CellX) != song.iru || Mathf.RoundToInt(song.A.CellY) != song.irv)
 			{
-				iel.RemoveTag(song.a);
+				_efeitos.RemoveTag(song.a);
 				SpawnSongTiles(song);
 			}
 		}
@@ -117,22 +117,22 @@ public partial class WorldScene : Node
 		if (iof)
 			Log.Info($"[testskill] resposta de suporte: skill {skillId} valor {value} alvo {targetId} resultado {p.Data[16]}");
 
-		if (iel != null)
-			iel.NivelDaSkill = value > 0 && value <= 20 ? value : 0;
+		if (_efeitos != null)
+			_efeitos.NivelDaSkill = value > 0 && value <= 20 ? value : 0;
 
-		if (skillId == 2005 && iej.TryGetValue(sourceId, out Entity? mirrored))
+		if (skillId == 2005 && _entidades.TryGetValue(sourceId, out Entity? mirrored))
 			A(mirrored, null, skillId);
 
-		iej.TryGetValue(sourceId, out Entity? source);
-		iej.TryGetValue(targetId, out Entity? target);
+		_entidades.TryGetValue(sourceId, out Entity? source);
+		_entidades.TryGetValue(targetId, out Entity? target);
 
-		if (source != null && source == ien)
+		if (source != null && source == _jogador)
 			BuffBar.SkillDoJogador(skillId, value);
-		else if (target != null && target == ien)
+		else if (target != null && target == _jogador)
 			BuffBar.SkillRecebida(skillId);
 
 		if (source != null && skillId == 425 && value >= 1 && value <= 7)
-			iel?.Spawn((466 + value).ToString(), new EffectContext { Owner = source });
+			_efeitos?.Spawn((466 + value).ToString(), new EffectContext { Owner = source });
 
 		if (source != null && (skillId == 426 || skillId == 5023))
 			source.PuloPedidoEm = Time.GetTicksMsec();
@@ -168,16 +168,16 @@ public partial class WorldScene : Node
 
 		if (target != null)
 		{
-			iel?.SkillEffects("effectId", skillId, target, source, null, 0d, -1d, null, false);
+			_efeitos?.SkillEffects("effectId", skillId, target, source, null, 0d, -1d, null, false);
 
 			if (p.Data[16] != 0)
-				iel?.SkillEffects("successEffectId", skillId, target, source, null, 0d, -1d, null, false);
+				_efeitos?.SkillEffects("successEffectId", skillId, target, source, null, 0d, -1d, null, false);
 		}
 
 		if (source != null && targetId == sourceId)
 			StartSongTiles(source, skillId);
 
-		if (source != null && source == ien && skillId == 154)
+		if (source != null && source == _jogador && skillId == 154)
 			BK();
 
 		if (source != null && targetId == sourceId && !ioq.ContainsKey(skillId))
@@ -185,21 +185,21 @@ public partial class WorldScene : Node
 			SkillEffectDef? def = EffectDb.Skill(skillId);
 
 			if (def != null && def.Has("groundEffectId") && !def.Has("effectId"))
-				iel?.SkillEffects("groundEffectId", skillId, source, source, null, 0d, -1d, null, false);
+				_efeitos?.SkillEffects("groundEffectId", skillId, source, source, null, 0d, -1d, null, false);
 		}
 
 		if (source != null)
 		{
-			iel?.SkillEffects("effectIdOnCaster", skillId, source, target, null, 0d, -1d, null, false);
+			_efeitos?.SkillEffects("effectIdOnCaster", skillId, source, target, null, 0d, -1d, null, false);
 
 			if (p.Data[16] != 0)
-				iel?.SkillEffects("successEffectIdOnCaster", skillId, source, target, null, 0d, -1d, null, false);
+				_efeitos?.SkillEffects("successEffectIdOnCaster", skillId, source, target, null, 0d, -1d, null, false);
 		}
 
 		bool isHeal = target != null && (skillId == 28 || skillId == 70 || skillId == 2043 || skillId == 2051);
 
 		if (isHeal && value > 0)
-			FloatingText.Number(Entity.NameLayer, iem.Camera, target, "+" + value.ToString("N0"), FloatingText.Style.Heal, Mathf.Clamp(60f / Mathf.Max(10f, iem.Distance), 0.6f, 1.6f));
+			FloatingText.Number(Entity.NameLayer, _camera.Camera, target, "+" + value.ToString("N0"), FloatingText.Style.Heal, Mathf.Clamp(60f / Mathf.Max(10f, _camera.Distance), 0.6f, 1.6f));
 	}
 
 	/// <summary>The hotkey list: up to 36 entries of 7 bytes (type, id, count).</summary>
@@ -221,7 +221,7 @@ public partial class WorldScene : Node
 				Id = (int)BitConverter.ToUInt32(p.Data, offset + 1),
 				Count = BitConverter.ToUInt16(p.Data, offset + 5)
 			};
-			ieo.HotBar.SetEntry(i, entry, false);
+			_hud.HotBar.SetEntry(i, entry, false);
 		}
 	}
 
@@ -236,10 +236,10 @@ public partial class WorldScene : Node
 
 			if (now > area.a || area.isb.Count == 0 && now > area.iry + 1500d)
 			{
-				iel?.RemoveTag(area.irx);
+				_efeitos?.RemoveTag(area.irx);
 
 				if (area.irz > 0)
-					iel?.SkillEffects("endEffectId", area.irz, null, null, area.isa, 0d, -1d, null, false);
+					_efeitos?.SkillEffects("endEffectId", area.irz, null, null, area.isa, 0d, -1d, null, false);
 
 				iov.RemoveAt(i);
 			}
@@ -249,7 +249,7 @@ public partial class WorldScene : Node
 	/// <summary>Four translucent copies of the caster that spread out and vanish.</summary>
 	private void SpreadMirageClones(Entity source)
 	{
-		if (iek == null || source == null || !GodotObject.IsInstanceValid(source))
+		if (_mapa == null || source == null || !GodotObject.IsInstanceValid(source))
 			return;
 
 		Vector3[] offsets =
@@ -280,15 +280,15 @@ public partial class WorldScene : Node
 				BodyStyle = source.BodyStyle,
 				ServerDir = source.ServerDir
 			};
-			iek.Root.AddChild(clone);
-			clone.Init(iek);
+			_mapa.Root.AddChild(clone);
+			clone.Init(_mapa);
 			clone.SetPosition(Mathf.RoundToInt(source.CellX), Mathf.RoundToInt(source.CellY), -1);
 
 			if (clone.Sprite != null)
 				clone.Sprite.Alpha = 0.4f;
 
-			if (iem != null)
-				clone.SetCameraDirection(iem.SpriteDirection);
+			if (_camera != null)
+				clone.SetCameraDirection(_camera.SpriteDirection);
 
 			Vector3 destination = clone.Position + offset;
 			Tween tween = clone.CreateTween();
@@ -378,7 +378,7 @@ public partial class WorldScene : Node
 			for (int i = 0; i < times.Length; i++)
 			{
 				double t = times[i];
-				caster.GetTree().CreateTimer(Math.Max(0, t) / 1000.0).Timeout += () => Log.Info("[testskill] pose de ataque de skill - ação " + sprite.Action + " - em " + t.ToString("0") + "ms - ritmo: " + sprite.GetDebugInfo());
+				caster.GetTree().CreateTimer(Math.Max(0, t) / 1000.0).Timeout += () => Log.Info("[testskill] pose de ataque de skill - ação " + sprite.Action + " - em " + t.ToString("0") + "ms - ritmo: " + sprite.QuadrosDasPecas());
 			}
 		}
 	}
@@ -386,7 +386,7 @@ public partial class WorldScene : Node
 	/// <summary>Leaves a trail of white afterimages behind an actor.</summary>
 	private void StartAfterImageTrail(Entity target)
 	{
-		if (iek == null || target == null || !GodotObject.IsInstanceValid(target))
+		if (_mapa == null || target == null || !GodotObject.IsInstanceValid(target))
 			return;
 
 		SpawnAfterImage(target, Colors.White);
@@ -430,7 +430,7 @@ public partial class WorldScene : Node
 	/// <summary>A frozen, tinted copy of the actor's current frame that fades out in 0.3 s.</summary>
 	private void SpawnAfterImage(Entity source, Color tint)
 	{
-		if (iek == null || source.Sprite == null)
+		if (_mapa == null || source.Sprite == null)
 			return;
 
 		int action = source.Sprite.Action;
@@ -454,15 +454,15 @@ public partial class WorldScene : Node
 			BodyStyle = source.BodyStyle,
 			ServerDir = source.ServerDir
 		};
-		iek.Root.AddChild(ghost);
-		ghost.Init(iek);
+		_mapa.Root.AddChild(ghost);
+		ghost.Init(_mapa);
 		ghost.SetPosition(Mathf.RoundToInt(source.CellX), Mathf.RoundToInt(source.CellY), -1);
 		ghost.CellX = source.CellX;
 		ghost.CellY = source.CellY;
 		ghost.Position = source.Position;
 
-		if (iem != null)
-			ghost.SetCameraDirection(iem.SpriteDirection);
+		if (_camera != null)
+			ghost.SetCameraDirection(_camera.SpriteDirection);
 
 		if (ghost.Sprite != null)
 		{
@@ -485,7 +485,7 @@ public partial class WorldScene : Node
 	/// <summary>Switches a ground unit's effect to another unit type; false when the unit isn't known.</summary>
 	private bool SwapUnitEffect(uint unitId, int unitType)
 	{
-		if (!ioa.ContainsKey(unitId) || !ipd.TryGetValue(unitId, out var cell) || iel == null || iek == null)
+		if (!ioa.ContainsKey(unitId) || !ipd.TryGetValue(unitId, out var cell) || _efeitos == null || _mapa == null)
 			return false;
 
 		if (ipe.TryGetValue(unitId, out int current) && current == unitType)
@@ -493,13 +493,13 @@ public partial class WorldScene : Node
 
 		ipe[unitId] = unitType;
 		string? effect = EffectDb.Unit(unitType);
-		iel.RemoveTag("unit:" + unitId.ToString());
+		_efeitos.RemoveTag("unit:" + unitId.ToString());
 
 		if (effect != null && EffectDb.Get(effect) != null)
 		{
-			iel.Spawn(effect, new EffectContext
+			_efeitos.Spawn(effect, new EffectContext
 			{
-				Position = new EffPos(cell.Item1, cell.Item2, -iek.HeightAt(cell.Item1 + 0.5f, cell.Item2 + 0.5f)),
+				Position = new EffPos(cell.Item1, cell.Item2, -_mapa.HeightAt(cell.Item1 + 0.5f, cell.Item2 + 0.5f)),
 				Persistent = true,
 				Tag = "unit:" + unitId.ToString(),
 				DonoId = ipf.TryGetValue(unitId, out var owner) ? owner.Item1 : 0u
@@ -512,7 +512,7 @@ public partial class WorldScene : Node
 	/// <summary>A ground unit appeared: its effect, a mirage clone, or (in diagnostic mode) a colored marker.</summary>
 	private void OnGroundUnit(Packet p)
 	{
-		if (iek == null)
+		if (_mapa == null)
 			return;
 
 		uint unitId = BitConverter.ToUInt32(p.Data, 4);
@@ -539,7 +539,7 @@ public partial class WorldScene : Node
 
 		ipf[unitId] = (ownerId, EffectManager.Now);
 
-		if (unitType == 294 && iej.TryGetValue(ownerId, out Entity? caster))
+		if (unitType == 294 && _entidades.TryGetValue(ownerId, out Entity? caster))
 		{
 			var clone = new Entity
 			{
@@ -559,8 +559,8 @@ public partial class WorldScene : Node
 				BodyStyle = caster.BodyStyle,
 				ServerDir = caster.ServerDir
 			};
-			iek.Root.AddChild(clone);
-			clone.Init(iek);
+			_mapa.Root.AddChild(clone);
+			clone.Init(_mapa);
 			clone.SetPosition(x, y, -1);
 
 			if (clone.Sprite != null)
@@ -599,11 +599,11 @@ public partial class WorldScene : Node
 		if (iof)
 			Log.Info($"[testskill] unidade no chao: tipo {unitType} em ({x},{y}), efeito {effect ?? "(nenhum)"}");
 
-		if (effect != null && EffectDb.Get(effect) != null && iel != null)
+		if (effect != null && EffectDb.Get(effect) != null && _efeitos != null)
 		{
-			iel.Spawn(effect, new EffectContext
+			_efeitos.Spawn(effect, new EffectContext
 			{
-				Position = new EffPos(x, y, -iek.HeightAt(x + 0.5f, y + 0.5f)),
+				Position = new EffPos(x, y, -_mapa.HeightAt(x + 0.5f, y + 0.5f)),
 				Persistent = true,
 				Tag = "unit:" + unitId.ToString(),
 				DonoId = ownerId
@@ -630,8 +630,8 @@ public partial class WorldScene : Node
 		material.BlendMode = BaseMaterial3D.BlendModeEnum.Add;
 		marker.MaterialOverride = material;
 		marker.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
-		iek.Root.AddChild(marker);
-		marker.Position = iek.RoPosition(x, y) + new Vector3(0f, -0.06f, 0f);
+		_mapa.Root.AddChild(marker);
+		marker.Position = _mapa.RoPosition(x, y) + new Vector3(0f, -0.06f, 0f);
 
 		Tween pulse = marker.CreateTween().SetLoops(0);
 		pulse.TweenProperty(marker, "scale", new Vector3(1.1f, 1f, 1.1f), 0.5);
@@ -662,7 +662,7 @@ public partial class WorldScene : Node
 	/// <summary>Graffiti on the ground: a billboard label with the unit's text.</summary>
 	private void OnGraffiti(Packet p)
 	{
-		if (iek == null || p.Data.Length < 17)
+		if (_mapa == null || p.Data.Length < 17)
 			return;
 
 		uint unitId = BitConverter.ToUInt32(p.Data, 2);
@@ -700,9 +700,9 @@ public partial class WorldScene : Node
 			OutlineModulate = new Color(0f, 0f, 0f, 0.9f),
 			OutlineSize = 10,
 			NoDepthTest = false,
-			Position = iek.RoPosition(x, y) + new Vector3(0f, -0.6f, 0f)
+			Position = _mapa.RoPosition(x, y) + new Vector3(0f, -0.6f, 0f)
 		};
-		iek.Root.AddChild(label);
+		_mapa.Root.AddChild(label);
 		ioa[unitId] = label;
 	}
 
@@ -722,7 +722,7 @@ public partial class WorldScene : Node
 		if (node != null && GodotObject.IsInstanceValid(node))
 			node.QueueFree();
 
-		iel?.RemoveTag("unit:" + unitId.ToString());
+		_efeitos?.RemoveTag("unit:" + unitId.ToString());
 	}
 
 	/// <summary>A special effect the server plays on an actor.</summary>
@@ -742,10 +742,10 @@ public partial class WorldScene : Node
 			return;
 		}
 
-		if (iel == null)
+		if (_efeitos == null)
 			return;
 
-		iej.TryGetValue(actorId, out Entity? actor);
+		_entidades.TryGetValue(actorId, out Entity? actor);
 
 		if (actor == null)
 			return;
@@ -754,21 +754,21 @@ public partial class WorldScene : Node
 			return;
 
 		List<EffectDef>? defs = EffectDb.Get(effectId.ToString());
-		bool persistent = defs != null && defs.Exists(def => def.Loop);
+		bool persistent = defs != null && defs.Exists(def => def.Truthy("repeat"));
 
-		iel.Spawn(effectId.ToString(), new EffectContext { Owner = actor, Tag = persistent ? $"srv:{actorId}:{effectId}" : null });
+		_efeitos.Spawn(effectId.ToString(), new EffectContext { Owner = actor, Tag = persistent ? $"srv:{actorId}:{effectId}" : null });
 	}
 
 	/// <summary>Whether the actor stands within 4 cells of the local player.</summary>
 	private bool IsNearPlayer(Entity actor)
 	{
-		return ien != null && Mathf.Abs(ien.CellX - actor.CellX) <= 4f && Mathf.Abs(ien.CellY - actor.CellY) <= 4f;
+		return _jogador != null && Mathf.Abs(_jogador.CellX - actor.CellX) <= 4f && Mathf.Abs(_jogador.CellY - actor.CellY) <= 4f;
 	}
 
 	/// <summary>Opens or closes an actor's crystal mirror area; the HUD's mirror world follows when the player is close.</summary>
 	private void ToggleCrystalMirror(uint actorId, bool open)
 	{
-		if (iek == null)
+		if (_mapa == null)
 			return;
 
 		if (ipm.TryGetValue(actorId, out var mirror) && GodotObject.IsInstanceValid(mirror))
@@ -781,22 +781,22 @@ public partial class WorldScene : Node
 
 		if (!open)
 		{
-			ieo.MundoEspelho(false);
+			_hud.MundoEspelho(false);
 
 			return;
 		}
 
-		Entity? owner = actorId == Session.AccountId ? ien : iej.TryGetValue(actorId, out Entity? found) ? found : null;
+		Entity? owner = actorId == Session.AccountId ? _jogador : _entidades.TryGetValue(actorId, out Entity? found) ? found : null;
 
 		if (owner == null)
 			return;
 
-		EspelhoCristal? opened = EspelhoCristal.Abrir(iek, owner.CellX, owner.CellY, 17f);
+		EspelhoCristal? opened = EspelhoCristal.Abrir(_mapa, owner.CellX, owner.CellY, 17f);
 
 		if (opened != null)
 			ipm[actorId] = opened;
 
 		if (IsNearPlayer(owner))
-			ieo.MundoEspelho(true);
+			_hud.MundoEspelho(true);
 	}
 }

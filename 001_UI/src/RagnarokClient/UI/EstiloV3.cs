@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using EvneVik.Audio;
+using EvneVik.Effects;
 using EvneVik.Core;
-using EvneVik.Entities;
-using EvneVik.Renderer2D;
+using EvneVik.Game;
+using EvneVik.Render;
 using EvneVik.Resources;
 
 namespace EvneVik.UI;

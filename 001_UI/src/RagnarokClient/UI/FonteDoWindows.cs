@@ -95,7 +95,7 @@ public static class FonteDoWindows
 
         var ff = new FontFile();
         ff.FixedSize = H;
-        ff.FixedSizeScaleMode = TextServer.FixedSizeScaleMode.Disabled;
+        ff.FixedSizeScaleMode = TextServer.FixedSizeScaleMode.Disable;
         ff.Antialiasing = TextServer.FontAntialiasing.None;
         ff.GenerateMipmaps = false;
         ff.Fallbacks = new Godot.Collections.Array<Font> { new SystemFont {

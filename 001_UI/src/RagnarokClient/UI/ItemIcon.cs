@@ -43,6 +43,6 @@ public partial class ItemIcon : Control
         if (tex != null) DrawTextureRect(tex, new Rect2(r.GetCenter() - new Vector2(16, 16), new Vector2(32, 32)), false);
         if (_amount > 1)
             HudStyle.Text(this, HudStyle.Bold, new Vector2(0, Size.Y - 4), _amount.ToString(), 11, Colors.White, 3,
-                HorizontalAlignment.Right, Size.X - 4, outlined: true);
+                HorizontalAlignment.Right, Size.X - 4);
     }
 }

@@ -320,7 +320,7 @@ public partial class JanelaBasica : Control
             return;
         }
 
-        Classico.Texto(this, new Vector2(17, 13), s.CharName, 12, Colors.Black, corEscura: false);
+        Classico.Texto(this, new Vector2(17, 13), s.CharName, 12, Colors.Black, traduzir: false);
         string xp = s.NextBaseExp > 1 ? (Fracao(s.BaseExp, s.NextBaseExp) * 100).ToString("0.0", CultureInfo.InvariantCulture) : "100";
         string nivel = $"Nv. {s.BaseLevel} / {s.ClassName} / Nv. {s.JobLevel} / Exp. {xp} %";
         string hpsp = $"HP. {s.Hp} / {s.MaxHp}  |  SP. {s.Sp} / {s.MaxSp}";
@@ -365,7 +365,7 @@ public partial class JanelaBasica : Control
         // Nome e classe, HP, SP, niveis de base e classe com a exp, peso e zeny.
         if (s != null)
         {
-            Classico.Texto(this, new Vector2(9, 32), s.CharName, corEscura: false);
+            Classico.Texto(this, new Vector2(9, 32), s.CharName, traduzir: false);
             Classico.Texto(this, new Vector2(8, 47), s.ClassName, fonte: Classico.FonteArial(14));
             Barra(55, "HP", s.Hp, s.MaxHp, s.MaxHp > 0 && s.Hp * 4 < s.MaxHp);
             Barra(70, "SP", s.Sp, s.MaxSp, false);

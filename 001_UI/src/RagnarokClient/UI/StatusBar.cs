@@ -29,7 +29,7 @@ public partial class StatusLine : Control
             sbE.SetBorderWidthAll(1); sbE.SetCornerRadiusAll(5);
             DrawStyleBox(sbE, r);
             DrawCircle(c, 8, new Color(0.9f, 0.3f, 0.2f, 1f));
-            HudStyle.Text(this, HudStyle.Bold, new Vector2(c.X - 8, c.Y + 5), "!", 13, Colors.White, size: 16, align: HorizontalAlignment.Center);
+            HudStyle.Text(this, HudStyle.Bold, new Vector2(c.X - 8, c.Y + 5), "!", 13, Colors.White, width: 16, align: HorizontalAlignment.Center);
         }
         else if (_kind == Kind.Busy)
         {
@@ -39,7 +39,7 @@ public partial class StatusLine : Control
         var col = Claro ? (_kind == Kind.Error ? new Color("9a2f2f") : _kind == Kind.Busy ? new Color("3d5aa8") : new Color("4f5b7c")) : (_kind == Kind.Error ? new Color(1f, 0.78f, 0.72f) : _kind == Kind.Busy ? UiTheme.OrangeLight : UiTheme.TextDim);
         var f = HudStyle.Font; var txt = _text;
         while (txt.Length > 4 && f.GetStringSize(txt, fontSize: 12).X > Size.X - 38) txt = txt[..^4] + "...";
-        HudStyle.Text(this, _kind == Kind.Info ? HudStyle.Font : HudStyle.Bold, new Vector2(32, c.Y + 4.5f), txt, 12, col, 2, HorizontalAlignment.Left, size: -1);
+        HudStyle.Text(this, _kind == Kind.Info ? HudStyle.Font : HudStyle.Bold, new Vector2(32, c.Y + 4.5f), txt, 12, col, 2, HorizontalAlignment.Left, width: -1);
         TooltipText = _text;
     }
 }

@@ -32,7 +32,7 @@ public partial class TwitchAviso : Control
     private static readonly Color TextoSuave = new("e6deef");
     private static readonly Color TextoSubtitulo = new("b3a6c4");
     private static readonly Dictionary<int, Font> Fontes = new();
-    private static readonly HttpClient Http = new()
+    private static readonly System.Net.Http.HttpClient Http = new()
     {
         Timeout = TimeSpan.FromSeconds(8)
     };

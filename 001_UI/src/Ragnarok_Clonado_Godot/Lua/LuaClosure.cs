@@ -4,15 +4,15 @@ namespace EvneVik.Lua;
 public sealed class LuaClosure : LuaFunction
 {
     public readonly Proto Proto;
-    internal readonly Upvalue[] Upvals;
+    internal readonly Upvalue[] Upvalues;
 
     internal LuaClosure(Proto p)
     {
         Proto = p;
-        Upvals = new Upvalue[p.NumUpvalues];
+        Upvalues = new Upvalue[p.NumUpvalues];
     }
 
-    public override object?[] Call(LuaState state, object?[] args) => state.Run(this, args);
+    public override object?[] Call(LuaState state, object?[] args) => state.Execute(this, args);
 }
 
 /// <summary>Upvalue: aberto aponta para um slot da pilha; fechado guarda o próprio valor.</summary>

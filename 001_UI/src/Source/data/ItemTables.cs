@@ -1,3 +1,4 @@
+using System.IO;
 using Godot;
 using EvneVik.Lua;
 using EvneVik.Core;

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Godot;
 using EvneVik.Core;
+using EvneVik.Data;
 using EvneVik.Game;
 
 namespace EvneVik.UI;
@@ -194,6 +195,18 @@ public partial class ChatRoomWindow : ThemedWindow
         if (d == 1) { ChatRooms.Kick?.Invoke(_target); return; }
         if (d == 2) { ChatRooms.GiveOwner?.Invoke(_target); return; }
         if (d == 3) Hud.Instance?.StartWhisper(_target);
+    }
+
+    // uma fala da sala ("nome : texto") vira um balao; a minha fica do lado direito
+    private void AoFalar(string texto)
+    {
+        string eu = Enc.ToDisplay(Session.Current?.Name ?? "");
+        bool meu = eu.Length > 0 && texto.StartsWith(eu + " : ", StringComparison.Ordinal);
+        _conversa?.Adicionar(ItemLink.ParaBbcode(texto.Replace("[", "[lb]"), meu ? "#ffe9a8" : "#1f55c0"), meu, DateTime.Now.ToString("HH:mm"), m =>
+        {
+            if (ItemLink.DoLink(m) is { } it) InventoryWindow.ShowInfo?.Invoke(it.ItemId, it);
+            else InventoryWindow.AbrirNavi(m);
+        });
     }
 
     private void AoEnviar(string e)

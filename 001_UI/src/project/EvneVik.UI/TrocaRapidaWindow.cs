@@ -47,11 +47,11 @@ public partial class TrocaRapidaWindow : ThemedWindow
 
         float y = 36f;
         var dica = MakeLabel(Lang.T("Guarde aqui um segundo conjunto de equipamentos."),
-            11, fg: UiTheme.TextDim);
+            11, color: UiTheme.TextDim);
         dica.Position = new Vector2(14, y); dica.Size = new Vector2(Pw - 28f, 16f); dica.ClipText = true;
         AddChild(dica);
         var dica2 = MakeLabel(Lang.T("Trocar tudo veste este e guarda o que estava no corpo."),
-            11, fg: UiTheme.TextDim);
+            11, color: UiTheme.TextDim);
         dica2.Position = new Vector2(14, y + 17f); dica2.Size = new Vector2(Pw - 28f, 16f); dica2.ClipText = true;
         AddChild(dica2);
         y += 40f;
@@ -66,7 +66,7 @@ public partial class TrocaRapidaWindow : ThemedWindow
         _lista = new VBoxContainer { CustomMinimumSize = new Vector2(Pw - 40f, 0) };
         _lista.AddThemeConstantOverride("separation", 4);
         scroll.AddChild(_lista);
-        _vazio = MakeLabel(Lang.T("Nenhum equipamento guardado."), 12, fg: UiTheme.TextDim);
+        _vazio = MakeLabel(Lang.T("Nenhum equipamento guardado."), 12, color: UiTheme.TextDim);
         _vazio.Position = new Vector2(14, y + 30f); _vazio.Size = new Vector2(Pw - 28f, 20f);
         _vazio.HorizontalAlignment = HorizontalAlignment.Center;
         AddChild(_vazio);

@@ -69,7 +69,7 @@ public partial class WorldScene : Node
             C(Lang.T("Este mascote nao tem evolucao.")); return;
         }
         var porJob = evolucoes.ToDictionary(evol => evol.A);
-        ItemChoiceWindow.Ask(ieo, Lang.T("Evoluir mascote"),
+        ItemChoiceWindow.Ask(_hud, Lang.T("Evoluir mascote"),
             Lang.T("Escolha a evolucao (o mascote precisa estar Leal):"),
             evolucoes.Select(evol => evol.A).ToList(),
             alvo => (d(alvo), string.Join(", ", porJob[alvo].iro.Select(item => $"{item.Item1} ({item.Item2})"))),
@@ -82,9 +82,9 @@ public partial class WorldScene : Node
 
     private void n()
     {
-        iei[0x00CD] = x;
-        iei[0x01E0] = Y;
-        iei[0x0214] = y;
+        _handlers[0x00CD] = x;
+        _handlers[0x01E0] = Y;
+        _handlers[0x0214] = y;
     }
 
     /// Resolve o alvo de um comando: número vira id da conta; texto procura o
@@ -92,7 +92,7 @@ public partial class WorldScene : Node
     private uint E(string alvo)
     {
         if (uint.TryParse(alvo, out uint id)) return id;
-        var entity = iej.Values.FirstOrDefault(ent => string.Equals(ent.m(), alvo.Trim(),
+        var entity = _entidades.Values.FirstOrDefault(ent => string.Equals(ent.NomeExibicao, alvo.Trim(),
             StringComparison.OrdinalIgnoreCase));
         if (entity == null) C(Lang.F("{0} nao esta na tela. Use o numero da conta.", alvo));
         return entity?.Id ?? 0;
@@ -337,7 +337,7 @@ public partial class WorldScene : Node
                 SemFalhaDeSkill = true;
                 ClientConfig.Save();
                 O();
-                foreach (var entity in iej.Values) entity.UpdateName();
+                foreach (var entity in _entidades.Values) entity.UpdateName();
                 C(Lang.T("Set 1: ataque continuo sem Ctrl, nomes sempre e sem aviso de falha de skill."));
                 return true;
             case "/set2":
@@ -360,7 +360,7 @@ public partial class WorldScene : Node
             case "/fog":
                 GraphicsSettings.NeblinaOficial = !GraphicsSettings.NeblinaOficial;
                 ClientConfig.Save();
-                this.iex?.Reaplicar();
+                this._clima?.Reaplicar();
                 A("Fog", GraphicsSettings.NeblinaOficial);
                 return true;
             case "/lightmap":
@@ -382,17 +382,17 @@ public partial class WorldScene : Node
             case "/mable":
                 SemEsferas = !SemEsferas; O();
                 if (SemEsferas)
-                    foreach (var idCarga in iej.Keys) iel?.RemoveTag("esferas:" + idCarga);
+                    foreach (var idCarga in _entidades.Keys) _efeitos?.RemoveTag("esferas:" + idCarga);
                 A("Mable", !SemEsferas);
                 return true;
             case "/emblem":
                 SemEmblema = !SemEmblema; O();
-                foreach (var entity in iej.Values) entity.UpdateName();
+                foreach (var entity in _entidades.Values) entity.UpdateName();
                 A("Emblem", !SemEmblema);
                 return true;
             case "/showshop":
                 SemPlacasDeLoja = !SemPlacasDeLoja; O();
-                foreach (var sinal in iqm.Values)
+                foreach (var sinal in _vendingShops.Values)
                     if (GodotObject.IsInstanceValid(sinal)) sinal.Visible = !SemPlacasDeLoja;
                 A("ShowShop", !SemPlacasDeLoja);
                 return true;
@@ -403,17 +403,17 @@ public partial class WorldScene : Node
                     : "Clique na placa abre a loja. [/shopping ON]"));
                 return true;
             case "/cashshop":
-                if (ike != null && GodotObject.IsInstanceValid(ike)) ike.Visible = !ike.Visible;
+                if (atalhosDoMinimapa != null && GodotObject.IsInstanceValid(atalhosDoMinimapa)) atalhosDoMinimapa.Visible = !atalhosDoMinimapa.Visible;
                 return true;
             case "/minimap":
-                this.ieo.AlternarMinimapa();
+                this._hud.AlternarMinimapa();
                 return true;
             case "/roulette":
                 C(Lang.T("A roleta abre pelo comando /roleta."));
                 return true;
 
             case "/help" or "/h":
-                this.ieo.HelpWin.Toggle();
+                this._hud.HelpWin.Toggle();
                 return true;
 
             case "/hoai":
@@ -463,17 +463,17 @@ public partial class WorldScene : Node
             case "/monsterhp":
                 GraphicsSettings.MonstroInfo = !GraphicsSettings.MonstroInfo;
                 ClientConfig.Save();
-                foreach (var entity in iej.Values)
+                foreach (var entity in _entidades.Values)
                     if (entity.Kind == EntityKind.Monster) entity.UpdateName();
                 A("MonsterHP", GraphicsSettings.MonstroInfo);
                 return true;
 
             case "/eqopen":
-                this.ieo.AddChat(Lang.T("O equipamento de todos os jogadores fica sempre visivel."),
+                this._hud.AddChat(Lang.T("O equipamento de todos os jogadores fica sempre visivel."),
                     new Color(0.75f, 0.85f, 1f), ChatKind.System);
                 return true;
             case "/emotion":
-                this.ieo.EmojiWin.Toggle();
+                this._hud.EmojiWin.Toggle();
                 return true;
             default: return false;
         }
@@ -482,7 +482,7 @@ public partial class WorldScene : Node
     /// Tira as auras desenhadas e esvazia a lista delas.
     private void P()
     {
-        foreach (uint id in ikv) this.iel?.RemoveTag("aura:" + id);
+        foreach (uint id in ikv) this._efeitos?.RemoveTag("aura:" + id);
         ikv.Clear();
     }
 
@@ -490,7 +490,7 @@ public partial class WorldScene : Node
     /// não avisa nada no chat.
     private void A(bool silencioso)
     {
-        var linhas = this.ieo.LinhasDoChat();
+        var linhas = this._hud.LinhasDoChat();
         if (linhas.Count == 0) { if (!silencioso) C(Lang.T("O chat esta vazio.")); return; }
         try
         {
@@ -540,7 +540,7 @@ public partial class WorldScene : Node
     }
 
     /// O jogador está digitando no chat ou em qualquer outra caixa de texto.
-    private bool Q => this.ieo.IsTyping || this.GetViewport().GuiGetFocusOwner() is LineEdit or TextEdit or SpinBox;
+    private bool Q => this._hud.IsTyping || this.GetViewport().GuiGetFocusOwner() is LineEdit or TextEdit or SpinBox;
 
     /// /bm: Q a O viram a linha 2 da barra, A a L a linha 3, Z a . a linha 1, e Enter
     /// ou Espaço abre o chat.
@@ -549,7 +549,7 @@ public partial class WorldScene : Node
         if (!ModoBatalha || !evento.Pressed || evento.Echo || evento.AltPressed || evento.CtrlPressed || Q) return false;
         if (evento.Keycode is Godot.Key.Enter or Godot.Key.KpEnter or Godot.Key.Space)
         {
-            this.ieo.FocarChat();
+            this._hud.FocarChat();
             return true;
         }
         int linha = -1, coluna = -1;

@@ -111,11 +111,11 @@ public partial class TradeWindow : ThemedWindow
         QueueRedraw();
     }
 
-    public override bool _CanDropData(Vector2 atPosition,Variant data)=>!Game.Trade.MyLocked&&StorageWindow.TryGetItem(data,out _);
+    public override bool _CanDropData(Vector2 atPosition,Variant data)=>!Game.Trade.MyLocked&&StorageWindow.TryInvItem(data,out _);
     public override void _DropData(Vector2 atPosition,Variant data)=>DropItem(this,data);
     internal static void DropItem(Node near,Variant data)
     {
-        if(Game.Trade.MyLocked||!StorageWindow.TryGetItem(data,out InvItem item))return;
+        if(Game.Trade.MyLocked||!StorageWindow.TryInvItem(data,out InvItem item))return;
         AmountDialog.Ask(near,Lang.T("Oferecer na troca"),ItemDb.DisplayName(item.ItemId,item.Identified),item.Amount,
             amount=>Game.Trade.AddItem?.Invoke(item,amount));
     }
@@ -187,7 +187,7 @@ public partial class TradeWindow : ThemedWindow
 
         // We are dropping something: when it comes from the client inventory (and our offer is still open)
         // we request the trade item with the client.
-        public override bool _CanDropData(Vector2 atPosition,Variant data)=>_mine&&!Game.Trade.MyLocked&&StorageWindow.TryGetItem(data,out _);
+        public override bool _CanDropData(Vector2 atPosition,Variant data)=>_mine&&!Game.Trade.MyLocked&&StorageWindow.TryInvItem(data,out _);
         public override void _DropData(Vector2 atPosition,Variant data){if(_mine)TradeWindow.DropItem(this,data);}
 
         // Leaving the panel clears the hover highlight.

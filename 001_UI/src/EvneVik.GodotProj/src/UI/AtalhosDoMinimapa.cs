@@ -115,7 +115,7 @@ public partial class AtalhosDoMinimapa : Control
         fundoRot.SetBorderWidthAll(1); fundoRot.SetCornerRadiusAll(9);
         DrawStyleBox(fundoRot, rot);
         HudStyle.Text(this, fonte, new Vector2(rot.Position.X, rot.Position.Y + 13), _faixa, 10, TextoMidia,
-            outline: ContornoDoPonto == 0 ? 0 : 2, halign: HorizontalAlignment.Center, largura: rot.Size.X, corpada: true);
+            outline: ContornoDoPonto == 0 ? 0 : 2, align: HorizontalAlignment.Center, width: rot.Size.X);
     }
 
     // ---------- BOTÃO REDONDO ----------
@@ -172,7 +172,7 @@ public partial class AtalhosDoMinimapa : Control
                 DrawCircle(p + new Vector2(-1.8f, -2f), 2.6f, new Color(0.8f, 1f, 0.62f, 0.95f));
             }
             HudStyle.Text(this, HudStyle.Bold, new Vector2(-14f, 65.3f), Rotulo, 11,
-                TextoDoNome(_sobre), outline: ContornoDoPonto, halign: HorizontalAlignment.Center, largura: 79.3f, corpada: true);
+                TextoDoNome(_sobre), outline: ContornoDoPonto, align: HorizontalAlignment.Center, width: 79.3f);
         }
     }
 }

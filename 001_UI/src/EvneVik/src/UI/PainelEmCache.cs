@@ -82,7 +82,6 @@ namespace EvneVik.UI
 				Snap2DTransformsToPixel = raiz.Snap2DTransformsToPixel,
 				Snap2DVerticesToPixel = raiz.Snap2DVerticesToPixel,
 				CanvasItemDefaultTextureFilter = raiz.CanvasItemDefaultTextureFilter,
-				OversamplingOverride = raiz.GetOversampling(),
 			};
 			AddChild(_vp);
 

@@ -3,7 +3,7 @@ using Godot;
 using EvneVik.Core;
 using EvneVik.Net;
 using EvneVik.Net.Packets;
-using EvneVik.Ui;
+using EvneVik.UI;
 
 namespace EvneVik.Game;
 

@@ -20,7 +20,7 @@ public partial class CharSelectScreen : Control
             foreach (var slot in vagas)
             {
                 var sw = Stopwatch.StartNew();
-                a(slot, false);
+                MostrarVaga(slot, false);
                 Log.Info($"[teste trocar] volta {passada} vaga {slot} ({Session.Characters[slot].Name}): {sw.Elapsed.TotalMilliseconds:0.0} ms");
                 await ToSignal(GetTree().CreateTimer(0.4), SceneTreeTimer.SignalName.Timeout);
             }

@@ -14,7 +14,7 @@ public partial class LivroWindow : ThemedWindow
         if (root == null) return;
         if (_atual != null && GodotObject.IsInstanceValid(_atual)) _atual.Close();
 
-        var w = new LivroWindow { Title = string.IsNullOrEmpty(titulo) ? "Livro".T() : titulo, Hint = "Esc" };
+        var w = new LivroWindow { Title = string.IsNullOrEmpty(titulo) ? EvneVik.Core.Lang.T("Livro") : titulo, Hint = "Esc" };
         _atual = w;
         root.AddChild(w);
         w.Size = new Vector2(W, H);

@@ -57,7 +57,7 @@ public partial class SentirWindow : ThemedWindow
         F("Defesa", defesa.ToString());
         F("Defesa magica", mdef.ToString());
         ay += 6;
-        var sub = MakeLabel(Lang.T("Dano recebido por elemento"), 11, bold: true, colour: UiTheme.TextDim);
+        var sub = MakeLabel(Lang.T("Dano recebido por elemento"), 11, bold: true, color: UiTheme.TextDim);
         sub.Position = new Vector2(14, ay);
         w.AddChild(sub);
         ay += 20;
@@ -71,7 +71,7 @@ public partial class SentirWindow : ThemedWindow
             var el = MakeLabel(De(Elementos, i + 1), 10);
             el.Position = new Vector2(6, 3); el.Size = new Vector2(50, 15); el.ClipText = true;
             box.AddChild(el);
-            var pct = MakeLabel(r + "%", 11, bold: true, colour: r > 100 ? new Color(0.85f, 0.25f, 0.2f) : r < 100 ? new Color(0.2f, 0.45f, 0.85f) : UiTheme.Text);
+            var pct = MakeLabel(r + "%", 11, bold: true, color: r > 100 ? new Color(0.85f, 0.25f, 0.2f) : r < 100 ? new Color(0.2f, 0.45f, 0.85f) : UiTheme.Text);
             pct.Position = new Vector2(54, 2); pct.Size = new Vector2(36, 16);
             pct.HorizontalAlignment = HorizontalAlignment.Right;
             box.AddChild(pct);
@@ -82,10 +82,10 @@ public partial class SentirWindow : ThemedWindow
 
         void F(string rotulo, string valor, Color? colour = null)
         {
-            var rot = MakeLabel(Lang.T(rotulo), 12, bold: false, colour: UiTheme.TextDim);
+            var rot = MakeLabel(Lang.T(rotulo), 12, bold: false, color: UiTheme.TextDim);
             rot.Position = new Vector2(14 + ax, ay);
             w.AddChild(rot);
-            var val = MakeLabel(valor, 12, bold: true, colour: colour);
+            var val = MakeLabel(valor, 12, bold: true, color: colour);
             val.Position = new Vector2(130 + ax, ay); val.Size = new Vector2(180, 18); val.ClipText = true;
             w.AddChild(val);
             ay += 21;

@@ -10,7 +10,7 @@ public partial class WorldScene : Node
     {
         if (p.Data.Length < 18) return;
         uint id = BitConverter.ToUInt32(p.Data, 2);
-        if (!iej.TryGetValue(id, out var e)) return;
+        if (!_entidades.TryGetValue(id, out var e)) return;
         RemoverEntidade(e, (int)BitConverter.ToUInt32(p.Data, 14));
     }
 

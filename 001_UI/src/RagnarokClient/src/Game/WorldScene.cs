@@ -31,7 +31,7 @@ public partial class WorldScene : Node
 				inx = novo;
 				string target = Core.Lang.T(iny.HasFlag(SkillTarget.Ground) || iny.HasFlag(SkillTarget.Trap)
 					? "o local" : "o alvo");
-				inz!.Text = Core.Lang.F("{0} Nv.{1} - escolha {2} (botao direito cancela)",
+				skillLabel!.Text = Core.Lang.F("{0} Nv.{1} - escolha {2} (botao direito cancela)",
 					new object?[] { EvneVik.Data.SkillDb.Name(inw, sk?.Aegis), novo, target });
 			}
 			return true;
@@ -53,7 +53,7 @@ public partial class WorldScene : Node
 				alvo = ProprioSobOMouse(ev.Position);
 			if (alvo == null)
 			{
-				ieo!.AddChat(Core.Lang.F("{0}: esta habilidade precisa de um alvo.", new object?[] { EvneVik.Data.SkillDb.Name(inw, null) }),
+				_hud!.AddChat(Core.Lang.F("{0}: esta habilidade precisa de um alvo.", new object?[] { EvneVik.Data.SkillDb.Name(inw, null) }),
 					new Color(1f, 0.75f, 0.45f), ChatKind.System);
 				BJ();
 				return true;
@@ -62,8 +62,8 @@ public partial class WorldScene : Node
 		}
 		else
 		{
-			Camera3D cam = iem!.Camera;
-			if (!iek!.PickCell(cam.ProjectRayOrigin(ev.Position), cam.ProjectRayNormal(ev.Position), out var celula))
+			Camera3D cam = _camera!.Camera;
+			if (!_mapa!.PickCell(cam.ProjectRayOrigin(ev.Position), cam.ProjectRayNormal(ev.Position), out var celula))
 				return true;
 			if (inw == 125 || inw == 220)
 			{
@@ -75,10 +75,10 @@ public partial class WorldScene : Node
 			}
 			else
 			{
-				int difX = celula.X - Mathf.RoundToInt(ien!.CellX);
-				int difY = celula.Y - Mathf.RoundToInt(ien.CellY);
+				int difX = celula.X - Mathf.RoundToInt(_jogador!.CellX);
+				int difY = celula.Y - Mathf.RoundToInt(_jogador.CellY);
 				if (difX != 0 || difY != 0)
-					ien.ServerDir = PathFinder.ServerDir(difX, difY);
+					_jogador.ServerDir = PathFinder.ServerDir(difX, difY);
 				ioh[inw] = inx;
 				icb = Time.GetTicksMsec();
 				GameClient.Instance.Map.Send(new PacketWriter(870, 10).U16(inx).U16(inw).U16(celula.X).U16(celula.Y), false);
@@ -92,12 +92,12 @@ public partial class WorldScene : Node
 	// Outro jogador sob o mouse (skills de suporte); o mais perto da camera ganha.
 	private Entity? JogadorSobOMouse(Vector2 mouse)
 	{
-		Camera3D cam = iem!.Camera;
+		Camera3D cam = _camera!.Camera;
 		Entity? melhor = null;
 		float menor = float.MaxValue;
-		foreach (Entity e in iej.Values)
+		foreach (Entity e in _entidades.Values)
 		{
-			if (e == ien || e.Kind != EntityKind.Player || e.Sprite == null || !e.Visible || cam.IsPositionBehind(e.GlobalPosition))
+			if (e == _jogador || e.Kind != EntityKind.Player || e.Sprite == null || !e.Visible || cam.IsPositionBehind(e.GlobalPosition))
 				continue;
 			if (!A(e, cam).HasPoint(mouse))
 				continue;
@@ -114,10 +114,10 @@ public partial class WorldScene : Node
 	// O proprio personagem sob o mouse, com uma margem que acompanha o zoom.
 	private Entity? ProprioSobOMouse(Vector2 mouse)
 	{
-		Camera3D cam = iem!.Camera;
-		float escala = 60f / Mathf.Max(10f, iem.Distance);
-		Rect2 caixa = A(ien, cam).Grow(14f * escala);
-		return caixa.HasPoint(mouse) ? ien : null;
+		Camera3D cam = _camera!.Camera;
+		float escala = 60f / Mathf.Max(10f, _camera.Distance);
+		Rect2 caixa = A(_jogador, cam).Grow(14f * escala);
+		return caixa.HasPoint(mouse) ? _jogador : null;
 	}
 
 	// Fora do alcance: anda ate o alvo antes de usar; senao manda o uso direto.
@@ -126,21 +126,21 @@ public partial class WorldScene : Node
 		iog = skill;
 		icb = Time.GetTicksMsec();
 		int alcance = EvneVik.Data.SkillDb.Range(skill, nivel);
-		if (alcance > 0 && ien != null && alvoId != ien.Id && iej.TryGetValue(alvoId, out var alvo))
+		if (alcance > 0 && _jogador != null && alvoId != _jogador.Id && _entidades.TryGetValue(alvoId, out var alvo))
 		{
-			int distX = Mathf.Abs(Mathf.RoundToInt(alvo.CellX) - Mathf.RoundToInt(ien.CellX));
-			int distY = Mathf.Abs(Mathf.RoundToInt(alvo.CellY) - Mathf.RoundToInt(ien.CellY));
+			int distX = Mathf.Abs(Mathf.RoundToInt(alvo.CellX) - Mathf.RoundToInt(_jogador.CellX));
+			int distY = Mathf.Abs(Mathf.RoundToInt(alvo.CellY) - Mathf.RoundToInt(_jogador.CellY));
 			if (Math.Max(distX, distY) > alcance)
 			{
 				aa();
-				imu = alvoId;
+				_actorId = alvoId;
 				igq = alvo.Kind == EntityKind.Monster ? alvoId : 0;
-				imw = alcance;
-				imx = skill;
+				_castTotal = alcance;
+				_castStep = skill;
 				imy = nivel;
-				imz = 0d;
-				ina = 12d;
-				inb = new Vector2I(-1, -1);
+				_castStart = 0d;
+				_castTick = 12d;
+				_lastCastCell = new Vector2I(-1, -1);
 				return;
 			}
 		}
@@ -150,8 +150,8 @@ public partial class WorldScene : Node
 	// O rotulo da skill em uso segue o mouse.
 	private void PosicionarRotuloDaSkill()
 	{
-		if (!inz!.Visible) return;
-		inz.Position = GetViewport().GetMousePosition() + new Vector2(18f, 14f);
+		if (!skillLabel!.Visible) return;
+		skillLabel.Position = GetViewport().GetMousePosition() + new Vector2(18f, 14f);
 	}
 
 	// Falha ao usar skill: explica o motivo no chat.
@@ -164,7 +164,7 @@ public partial class WorldScene : Node
 
 		if (skill == 1 && motivo == 83)
 		{
-			ieo!.AddChat(Core.Lang.T("Aqui nao da: ha um NPC perto demais. Afaste-se alguns passos para abrir sala de chat ou loja."),
+			_hud!.AddChat(Core.Lang.T("Aqui nao da: ha um NPC perto demais. Afaste-se alguns passos para abrir sala de chat ou loja."),
 				new Color(1f, 0.6f, 0.4f), ChatKind.System);
 			return;
 		}
@@ -186,7 +186,7 @@ public partial class WorldScene : Node
 				5 => "gritar no chat",
 				_ => "essa acao",
 			};
-			ieo!.AddChat(Core.Lang.F("Aprenda Habilidades Basicas para {0}.", new object?[] { Core.Lang.T(oQue) }),
+			_hud!.AddChat(Core.Lang.F("Aprenda Habilidades Basicas para {0}.", new object?[] { Core.Lang.T(oQue) }),
 				new Color(1f, 0.6f, 0.4f), ChatKind.System);
 			return;
 		}
@@ -205,7 +205,7 @@ public partial class WorldScene : Node
 			9 => "Voce esta carregando peso demais.",
 			_ => "Falha ao usar a habilidade.",
 		};
-		ieo!.AddChat(Core.Lang.F("{0}: {1}", new object?[] { EvneVik.Data.SkillDb.Name(skill, null), Core.Lang.T(texto) }),
+		_hud!.AddChat(Core.Lang.F("{0}: {1}", new object?[] { EvneVik.Data.SkillDb.Name(skill, null), Core.Lang.T(texto) }),
 			new Color(1f, 0.45f, 0.45f), ChatKind.System);
 		HotBar.Atual?.PararConjuracao();
 	}
@@ -217,40 +217,40 @@ public partial class WorldScene : Node
 		uint alvoId = BitConverter.ToUInt32(p.Data, 6);
 		int skill = BitConverter.ToUInt16(p.Data, 14);
 		uint tempo = BitConverter.ToUInt32(p.Data, 20);
-		if (!iej.TryGetValue(origemId, out var origem)) return;
+		if (!_entidades.TryGetValue(origemId, out var origem)) return;
 
-		if (iej.TryGetValue(alvoId, out var alvo) && alvo != origem)
+		if (_entidades.TryGetValue(alvoId, out var alvo) && alvo != origem)
 			origem.ServerDir = PathFinder.ServerDir(Mathf.RoundToInt(alvo.CellX - origem.CellX), Mathf.RoundToInt(alvo.CellY - origem.CellY));
 
 		uint elemento = BitConverter.ToUInt32(p.Data, 16);
-		if (iel != null) iel.NivelDaSkill = 0;
-		if (tempo > 0 && iel != null)
-			iel.ConjurouAte[(origem.Id, skill)] = EffectManager.Now + tempo + 2500d;
-		iel?.SkillEffects("beginCastEffectId", skill, origem, alvo, null, 0d, tempo > 0 ? tempo : 400d, null, true);
+		if (_efeitos != null) _efeitos.NivelDaSkill = 0;
+		if (tempo > 0 && _efeitos != null)
+			_efeitos.ConjurouAte[(origem.Id, skill)] = EffectManager.Now + tempo + 2500d;
+		_efeitos?.SkillEffects("beginCastEffectId", skill, origem, alvo, null, 0d, tempo > 0 ? tempo : 400d, null, true);
 
 		int x = BitConverter.ToInt16(p.Data, 10);
 		int y = BitConverter.ToInt16(p.Data, 12);
-		EffPos? chao = x <= 0 || y <= 0 || iek == null
+		EffPos? chao = x <= 0 || y <= 0 || _mapa == null
 			? null
-			: new EffPos(x, y, -iek.HeightAt(x + 0.5f, y + 0.5f));
-		iel?.SkillEffects("beginCastGroundEffectId", skill, chao == null && alvo != null ? alvo : origem, origem, chao, 0d,
+			: new EffPos(x, y, -_mapa.HeightAt(x + 0.5f, y + 0.5f));
+		_efeitos?.SkillEffects("beginCastGroundEffectId", skill, chao == null && alvo != null ? alvo : origem, origem, chao, 0d,
 			tempo > 0 ? tempo : 1000u, null, false);
 
 		if (chao.HasValue && tempo > 0)
 		{
-			int nivel = origem == ien && ioh.TryGetValue(skill, out int nv) ? nv : 0;
+			int nivel = origem == _jogador && ioh.TryGetValue(skill, out int nv) ? nv : 0;
 			int tamanho = EvneVik.Data.SkillDb.Scale(skill, nivel);
 			if (tamanho <= 0)
 				tamanho = EffectDb.CastSize(skill, nivel);
 			if (tamanho > 0)
-				iel?.AlvoNoChao(chao.Value, tamanho, tempo);
+				_efeitos?.AlvoNoChao(chao.Value, tamanho, tempo);
 		}
 
 		if (tempo > 0)
 		{
 			origem.PlayAction(origem.IsPlayerLike ? 12 : 0, (float)tempo);
 			origem.StartCast(tempo / 1000f);
-			if (origem == ien)
+			if (origem == _jogador)
 				HotBar.Atual?.Conjurar(skill, tempo / 1000f);
 			SkillEffectDef? def = EffectDb.Skill(skill);
 			if (def == null || !def.Flag("hideCastAura"))
@@ -270,7 +270,7 @@ public partial class WorldScene : Node
 					7u or 9u => "EF_DARKCASTING",
 					_ => "EF_BEGINSPELL",
 				};
-				iel?.Spawn(aura ?? EffectDb.Const(padrao!), new EffectContext { Owner = origem, DurationMs = tempo });
+				_efeitos?.Spawn(aura ?? EffectDb.Const(padrao!), new EffectContext { Owner = origem, DurationMs = tempo });
 			}
 		}
 		b(origem, skill);
@@ -279,7 +279,7 @@ public partial class WorldScene : Node
 	// Efeito de rosto em quatro direcoes (DamageEffectpos.lua), virado para a celula do alvo.
 	private void EfeitoDeRostoDirecional(Entity? quem, float x, float y, int skill)
 	{
-		if (iel == null || quem == null || !iol.TryGetValue(skill, out int efeitoBase)) return;
+		if (_efeitos == null || quem == null || !iol.TryGetValue(skill, out int efeitoBase)) return;
 		double agora = EffectManager.Now;
 		if (iom.TryGetValue(quem.Id, out double ultimo) && agora - ultimo < 700d) return;
 		float difX = x - quem.CellX;
@@ -288,13 +288,13 @@ public partial class WorldScene : Node
 		iom[quem.Id] = agora;
 		float angulo = Mathf.PosMod(Mathf.RadToDeg(Mathf.Atan2(difX, -difY)), 360f);
 		int lado = angulo < 90f ? 1 : angulo < 180f ? 0 : angulo < 270f ? 3 : 2;
-		iel.Spawn((efeitoBase + lado).ToString(), new EffectContext { Owner = quem });
+		_efeitos.Spawn((efeitoBase + lado).ToString(), new EffectContext { Owner = quem });
 	}
 
 	// Stun (2005): olhos de atordoado, espelhados conforme a diagonal na tela.
 	private void EfeitoDeAtordoamento(Entity? quem, Entity? outro, int skill)
 	{
-		if (iel == null || quem == null || skill != 2005) return;
+		if (_efeitos == null || quem == null || skill != 2005) return;
 		double agora = EffectManager.Now;
 		if (ioo.TryGetValue(quem.Id, out double ultimo) && agora - ultimo < 700d) return;
 		ioo[quem.Id] = agora;
@@ -306,17 +306,17 @@ public partial class WorldScene : Node
 			Vector2 pOutro = cam.UnprojectPosition(outro.GlobalPosition);
 			diagonal = (pOutro.X - pQuem.X) * (pOutro.Y - pQuem.Y) <= 0f;
 		}
-		iel.Spawn("1690", new EffectContext { Owner = quem });
-		iel.Spawn(diagonal ? "1691" : "1692", new EffectContext { Owner = quem });
+		_efeitos.Spawn("1690", new EffectContext { Owner = quem });
+		_efeitos.Spawn(diagonal ? "1691" : "1692", new EffectContext { Owner = quem });
 	}
 
 	// Dano de skill: pose do atacante, golpes extras, efeitos antes/depois do golpe e impacto.
 	private void GolpeDeSkill(byte[] dados, int skill, uint origemId, uint alvoId, int atrasoAtaque, int atrasoDano, int dano, int golpes, int acao)
 	{
-		iej.TryGetValue(origemId, out var origem);
-		iej.TryGetValue(alvoId, out var alvo);
-		if (iel != null)
-			iel.NivelDaSkill = dados.Length == 33 ? BitConverter.ToInt16(dados, 28)
+		_entidades.TryGetValue(origemId, out var origem);
+		_entidades.TryGetValue(alvoId, out var alvo);
+		if (_efeitos != null)
+			_efeitos.NivelDaSkill = dados.Length == 33 ? BitConverter.ToInt16(dados, 28)
 				: dados.Length >= 35 ? BitConverter.ToInt16(dados, 30) : 0;
 
 		if (origem != null)
@@ -364,7 +364,7 @@ public partial class WorldScene : Node
 						if (golpes > 1 && (skill is 136 or 373 or 394))
 						{
 							int repeticoes = Math.Min(golpes, 12);
-							if (origem == ien)
+							if (origem == _jogador)
 								ihn = Time.GetTicksMsec() + duracaoGolpe * 0.5 + 200d * (repeticoes - 1) + 300d;
 							for (int golpe = 1; golpe < repeticoes; golpe++)
 							{
@@ -377,14 +377,14 @@ public partial class WorldScene : Node
 				}
 			}
 
-			if (!noChao && (!origem.IsPlayerLike || origem == ien))
+			if (!noChao && (!origem.IsPlayerLike || origem == _jogador))
 				b(origem, skill);
 
-			if (skill == 271 && iel != null)
+			if (skill == 271 && _efeitos != null)
 			{
 				bool grande = origem.Job is 4016 or 4070 or 4077 or 4106 or 4262 or 4342;
-				iel.Spawn(grande ? "510" : "328", new EffectContext { Owner = origem });
-				iel.Spawn("quake", new EffectContext { Owner = origem });
+				_efeitos.Spawn(grande ? "510" : "328", new EffectContext { Owner = origem });
+				_efeitos.Spawn("quake", new EffectContext { Owner = origem });
 			}
 		}
 
@@ -403,19 +403,19 @@ public partial class WorldScene : Node
 		for (int n = 0; n < vezes; n++)
 		{
 			double quando = inicio + 200d * n;
-			iel?.SkillEffects("beforeHitEffectId", skill, alvo, origem, null, quando, -1d, null, false);
-			iel?.SkillEffects("beforeHitEffectIdOnCaster", skill, origem, alvo, null, quando, -1d, null, false);
+			_efeitos?.SkillEffects("beforeHitEffectId", skill, alvo, origem, null, quando, -1d, null, false);
+			_efeitos?.SkillEffects("beforeHitEffectIdOnCaster", skill, origem, alvo, null, quando, -1d, null, false);
 			if (dano > 0)
 			{
-				iel?.SkillEffects("hitEffectId", skill, alvo, origem, null, quando + atrasoAtaque, -1d, null, false);
-				iel?.SkillEffects("hitEffectIdOnCaster", skill, origem, alvo, null, quando + atrasoAtaque, -1d, null, false);
+				_efeitos?.SkillEffects("hitEffectId", skill, alvo, origem, null, quando + atrasoAtaque, -1d, null, false);
+				_efeitos?.SkillEffects("hitEffectIdOnCaster", skill, origem, alvo, null, quando + atrasoAtaque, -1d, null, false);
 			}
 		}
-		iel?.SkillEffects("releaseEffectId", skill, alvo, origem, null, inicio, -1d, null, false);
+		_efeitos?.SkillEffects("releaseEffectId", skill, alvo, origem, null, inicio, -1d, null, false);
 		if (origem != null && acao != 5)
 		{
-			iel?.SkillEffects("effectId", skill, alvo, origem, null, inicio + Math.Max(0, atrasoAtaque), -1d, null, false);
-			iel?.SkillEffects("effectIdOnCaster", skill, origem, alvo, null, inicio + Math.Max(0, atrasoAtaque), -1d, null, false);
+			_efeitos?.SkillEffects("effectId", skill, alvo, origem, null, inicio + Math.Max(0, atrasoAtaque), -1d, null, false);
+			_efeitos?.SkillEffects("effectIdOnCaster", skill, origem, alvo, null, inicio + Math.Max(0, atrasoAtaque), -1d, null, false);
 		}
 
 		double duracao = Math.Clamp(atrasoDano > 0 ? atrasoDano : atrasoAtaque, 80, 900) / 1000d;
@@ -433,9 +433,9 @@ public partial class WorldScene : Node
 		uint origemId = BitConverter.ToUInt32(p.Data, 4);
 		int x = BitConverter.ToInt16(p.Data, 10);
 		int y = BitConverter.ToInt16(p.Data, 12);
-		if (!iej.TryGetValue(origemId, out var origem)) return;
-		if (iel != null)
-			iel.NivelDaSkill = BitConverter.ToInt16(p.Data, 8);
+		if (!_entidades.TryGetValue(origemId, out var origem)) return;
+		if (_efeitos != null)
+			_efeitos.NivelDaSkill = BitConverter.ToInt16(p.Data, 8);
 		origem.StopCast();
 
 		int difX = x - Mathf.RoundToInt(origem.CellX);
@@ -471,17 +471,17 @@ public partial class WorldScene : Node
 		if (!repetido)
 			b(origem, skill);
 
-		var pos = new EffPos(x, y, -iek!.HeightAt(x + 0.5f, y + 0.5f));
+		var pos = new EffPos(x, y, -_mapa!.HeightAt(x + 0.5f, y + 0.5f));
 		EfeitoDeRostoDirecional(origem, x, y, skill);
-		if (iok.Contains(skill) && iel != null)
-			origem.FalcaoMergulhar(iel.ToRo(pos));
+		if (iok.Contains(skill) && _efeitos != null)
+			origem.FalcaoMergulhar(_efeitos.ToRo(pos));
 
 		double duracao = EffectDb.Skill(skill)?.Num("unitDuration") ?? 0d;
-		iel?.SkillEffects("startEffectId", skill, origem, origem, pos, 0d, -1d, null, false);
-		if (duracao > 0d && iel != null)
+		_efeitos?.SkillEffects("startEffectId", skill, origem, origem, pos, 0d, -1d, null, false);
+		if (duracao > 0d && _efeitos != null)
 		{
 			string chave = $"uso:{origemId}:{skill}:{EffectManager.Now:0}";
-			iel.SkillEffects("effectId", skill, origem, origem, pos, 0d, -1d, chave, false);
+			_efeitos.SkillEffects("effectId", skill, origem, origem, pos, 0d, -1d, chave, false);
 			var efeito = new aja
 			{
 				A = origemId,
@@ -497,11 +497,11 @@ public partial class WorldScene : Node
 					efeito.isb.Add(chaveCast);
 			}
 			iov.Add(efeito);
-			iel.SkillEffects("effectIdOnCaster", skill, origem, origem, null, 0d, -1d, null, false);
+			_efeitos.SkillEffects("effectIdOnCaster", skill, origem, origem, null, 0d, -1d, null, false);
 			return;
 		}
-		iel?.SkillEffects("effectId", skill, origem, origem, pos, 0d, -1d, null, false);
-		iel?.SkillEffects("effectIdOnCaster", skill, origem, origem, null, 0d, -1d, null, false);
+		_efeitos?.SkillEffects("effectId", skill, origem, origem, pos, 0d, -1d, null, false);
+		_efeitos?.SkillEffects("effectIdOnCaster", skill, origem, origem, null, 0d, -1d, null, false);
 	}
 
 	// Janela de troca de carrinho: os modelos liberam conforme o nivel de base.
@@ -514,7 +514,7 @@ public partial class WorldScene : Node
 		{
 			if (lv0 > jobMin) opcoes.Add(tipo);
 		}
-		ItemChoiceWindow.Ask(ieo, Core.Lang.T("Trocar carrinho"), Core.Lang.T("Escolha o modelo do carrinho"), opcoes,
+		ItemChoiceWindow.Ask(_hud, Core.Lang.T("Trocar carrinho"), Core.Lang.T("Escolha o modelo do carrinho"), opcoes,
 			NomeDoCarrinho, TrocarCarrinho, null, i);
 	}
 }

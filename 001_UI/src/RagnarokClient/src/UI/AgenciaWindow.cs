@@ -522,7 +522,7 @@ public partial class AgenciaWindow : ThemedWindow
             _registro.Close();
             return;
         }
-        _registro = AgenciaRegistro.Abrir(this, _meu);
+        _registro = AgenciaRegistro.Mostrar(this, _meu);
     }
 
     private void Limpar()

@@ -68,13 +68,13 @@ namespace EvneVik.UI
             _nome = nome;
             _monstro = new SpritePreview { Position = Centro };
             AddChild(_monstro);
-            if (!string.IsNullOrWhiteSpace(desenho)) _ = _monstro.Carregar(ItemSprite.MobSpriteWithFlipCandidates(desenho));
+            if (!string.IsNullOrWhiteSpace(desenho)) _monstro.MostrarMonstro(desenho);
             _titulo = Rotulo(Core.Lang.T("Captura de mascote"), 15, true, Gold, 46);
             _texto = Rotulo(Core.Lang.T("Capturando") + "...", 12, false, new Color(0.85f, 0.88f, 0.98f), 70);
             _sub = Rotulo(nome, 11, false, new Color("9FA8CC"), 92);
             _posMonstro = _monstro.Position;
 
-            _ok = MakeButton(Core.Lang.T("Fechar"), 140, 26);
+            _ok = UiTheme.Button(Core.Lang.T("Fechar"), null); _ok.Size = new Vector2(140, 26);
             _ok.Position = new Vector2(90, 200);
             _ok.Visible = false;
             _ok.Pressed += Close;

@@ -27,11 +27,11 @@ public partial class ChaoParaSoltar : Control
     }
 
     public override bool _CanDropData(Vector2 atPosition, Variant data)
-        => StorageWindow.TryGetItem(data, out _);
+        => StorageWindow.TryInvItem(data, out _);
 
     public override void _DropData(Vector2 atPosition, Variant data)
     {
-        if (!StorageWindow.TryGetItem(data, out InvItem it)) return;
+        if (!StorageWindow.TryInvItem(data, out InvItem it)) return;
         if (it.Amount <= 1) { Inventory.Drop?.Invoke(it, 1); return; }
         AmountDialog.Ask(this, Lang.T("Jogar no chao"),
             ItemDb.DisplayName(it.ItemId, it.Identified), it.Amount,

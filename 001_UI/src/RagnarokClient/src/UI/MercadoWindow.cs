@@ -35,8 +35,8 @@ namespace EvneVik.UI
         private static readonly HashSet<int> pendentes = new HashSet<int>();
         public static int TesteAba = -1;
 
-        private readonly List<vg> linhas = new List<vg>();
-        private readonly List<vg> linhasMinhas = new List<vg>();
+        private readonly List<Oferta> linhas = new List<Oferta>();
+        private readonly List<Oferta> linhasMinhas = new List<Oferta>();
         private readonly Dictionary<int, int> qtdPorItem = new Dictionary<int, int>();
 
         private int _porPag = 12; // quantidade de cards por pagina
@@ -62,41 +62,41 @@ namespace EvneVik.UI
             }
         }
 
-        private sealed class vg
+        private sealed class Oferta
         {
             public char tipo;
-            public int id, itemId, qtd, refino, infoA, infoB, infoC, infoD;
-            public long valor0, valor1, valor2;
-            public bool flagA, flagB;
-            public string nome = "";
+            public int id, itemId, Amount, refino, Validade, Moeda, Carta, infoD;
+            public long Preco, Imposto, PrecoOferta;
+            public bool MinhaOferta, MeuComprar;
+            public string Vendedor = "";
             public int[] cartas = new int[4];
             public (int Id, int Value)[] opcoes = new (int, int)[5];
             public InvItem item;
             public InvItem Item()
             {
-                var it = item ?? new InvItem { ItemId = itemId, Amount = Math.Max(1, qtd), Refine = refino };
+                var it = item ?? new InvItem { ItemId = itemId, Amount = Math.Max(1, Amount), Refine = refino };
                 if (item == null) { Array.Copy(cartas, it.Cards, 4); Array.Copy(opcoes, it.Opcoes, 5); }
                 return it;
             }
         }
         private void OnModo1() { c(1); }
 
-        private bool Mesma(vg v) => v.tipo == ekc.tipo && v.id == ekc.id;
-        private bool MesmoItem(vg v) => v.id == ekc.id && v.itemId == ekc.itemId;
+        private bool Mesma(Oferta v) => v.tipo == ekc.tipo && v.id == ekc.id;
+        private bool MesmoItem(Oferta v) => v.id == ekc.id && v.itemId == ekc.itemId;
 
         private partial class CardItem : Control
         {
-            public vg dados;
+            public Oferta dados;
             public bool selecionado;
             public Action aoClicar;
             private bool sobre;
         }
 
-        private void IniciarPedido() { ekd = true; m(); }
+        private void IniciarPedido() { ekd = true; BuildDetails(); }
 
         private readonly List<Button> botoesAba = new();
         private readonly List<Button> botoesCat = new();
-        private readonly vm[] paineisMoeda = new vm[3];
+        private readonly CaixaMoeda[] paineisMoeda = new CaixaMoeda[3];
         private void OnModo0() { c(0); }
 
         internal static string FormatarValores(long[] s)
@@ -105,7 +105,7 @@ namespace EvneVik.UI
             for (int i = 0; i < 3; i++)
             {
                 if (s[i] > 0)
-                    r.Add(A(s[i], i));
+                    r.Add(Preco(s[i], i));
             }
             return r.Count == 0 ? "0" : string.Join(" + ", r);
         }

@@ -16,8 +16,8 @@ public partial class WorldScene : Node
     // a cada 4 segundos, dispara um clique virtual na próxima celula de TestCliques
     private void TickClickTest(double dt)
     {
-        if (TestCliques == null || ien == null || !ier) return;
-        var pos = new Vector2(ien.Position.X, ien.Position.Z);
+        if (TestCliques == null || _jogador == null || !_mapaPronto) return;
+        var pos = new Vector2(_jogador.Position.X, _jogador.Position.Z);
         if (ibs)
         {
             float speed = (pos - ibr).Length() / (float)Math.Max(0.0001, dt);
@@ -35,7 +35,7 @@ public partial class WorldScene : Node
             int fast = 0;
             foreach (float v in ibt)
                 if (v > 9f) fast++;
-            Log.Info($"[teste] ultimo segundo: mediana {med}, maxima {ibq:0.0} celulas/s, quadros acima de 9 c/s: {fast}/{ibt.Count} (normal ~6,7) pos=({ien.CellX:0.0},{ien.CellY:0.0})");
+            Log.Info($"[teste] ultimo segundo: mediana {med}, maxima {ibq:0.0} celulas/s, quadros acima de 9 c/s: {fast}/{ibt.Count} (normal ~6,7) pos=({_jogador.CellX:0.0},{_jogador.CellY:0.0})");
             ibp = 0;
             ibq = 0;
             ibt.Clear();
@@ -48,9 +48,9 @@ public partial class WorldScene : Node
         var xy = parts[0].Split(',');
         var cell = new Vector2I(int.Parse(xy[0]), int.Parse(xy[1]));
         TestCliques = parts.Length > 1 ? string.Join("|", parts, 1, parts.Length - 1) : null;
-        int fromX = Mathf.RoundToInt(ien.CellX), fromY = Mathf.RoundToInt(ien.CellY);
-        var path = PathFinder.FindOficial(iek.Gat, fromX, fromY, cell.X, cell.Y, out bool _, ien.Voa);
-        bool direct = PathFinder.ServidorAceita(iek.Gat, fromX, fromY, path, ien.Voa);
+        int fromX = Mathf.RoundToInt(_jogador.CellX), fromY = Mathf.RoundToInt(_jogador.CellY);
+        var path = PathFinder.FindOficial(_mapa.Gat, fromX, fromY, cell.X, cell.Y, out bool _, _jogador.Voa);
+        bool direct = PathFinder.ServidorAceita(_mapa.Gat, fromX, fromY, path, _jogador.Voa);
         Log.Info($"[teste] clique em {cell} (de {fromX},{fromY}; caminho {path.Count}; {(direct ? "direto" : "em trechos")})");
         aa();
         A(cell.X, cell.Y);
@@ -62,7 +62,7 @@ public partial class WorldScene : Node
         A(dt);
 
         // teste: andar até uma celula ("mapa:x,y|x,y|...")
-        if (TestWalkTo != null && TestWalkTo.Contains(':') && ien != null && ier
+        if (TestWalkTo != null && TestWalkTo.Contains(':') && _jogador != null && _mapaPronto
             && (Session.MapName ?? "").Contains(TestWalkTo.Split(':')[0]))
         {
             ibd -= dt;
@@ -71,7 +71,7 @@ public partial class WorldScene : Node
                 var parts = TestWalkTo.Split(':');
                 var cells = parts[1].Split('|');
                 var xy = cells[0].Split(',');
-                Log.Info($"[teste] andando para {xy[0]},{xy[1]} em {Session.MapName} (cliente em {ien.CellX:0},{ien.CellY:0})");
+                Log.Info($"[teste] andando para {xy[0]},{xy[1]} em {Session.MapName} (cliente em {_jogador.CellX:0},{_jogador.CellY:0})");
                 a(new Vector2I(int.Parse(xy[0]), int.Parse(xy[1])));
                 TestWalkTo = cells.Length > 1 ? parts[0] + ":" + string.Join("|", cells, 1, cells.Length - 1) : null;
                 ibd = 6;
@@ -80,7 +80,7 @@ public partial class WorldScene : Node
 
         // teste de jogabilidade: segura uma direção e registra se o personagem anda
         // e quanto o frame de pico é
-        if (TestSegurar > 0 && ien != null && ier)
+        if (TestSegurar > 0 && _jogador != null && _mapaPronto)
         {
             if (ibc < 0) ibc = 12;
             if (ibc < 11) ibe.Add(dt);
@@ -90,7 +90,7 @@ public partial class WorldScene : Node
                 if (iba <= 0)
                 {
                     iba = 0.35;
-                    ien.MonsterAction("hurt");
+                    _jogador.MonsterAction("hurt");
                 }
             }
             if (!Prof.On)
@@ -101,7 +101,7 @@ public partial class WorldScene : Node
             if (ibc < 11 && dt > 0.033)
             {
                 var rid = GetViewport().GetViewportRid();
-                Log.Info($"[travada] {dt * 1000:0} ms andando entidades={iej.Count} gc={GC.CollectionCount(0)}/{GC.CollectionCount(2)} texturas={SpriteTextures.Created} " +
+                Log.Info($"[travada] {dt * 1000:0} ms andando entidades={_entidades.Count} gc={GC.CollectionCount(0)}/{GC.CollectionCount(2)} texturas={SpriteTextures.Created} " +
                          $"fora={Main.OutsideMs:0.0}ms dentro={Main.InsideMs:0.0}ms desenho_cpu={RenderingServer.ViewportGetMeasuredRenderTimeCpu(rid) + RenderingServer.GetFrameSetupTimeCpu():0.0}ms gpu={RenderingServer.ViewportGetMeasuredRenderTimeGpu(rid):0.0}ms | {Prof.LastFrame()}");
             }
             ibc -= dt;
@@ -116,22 +116,22 @@ public partial class WorldScene : Node
                 if (ibb <= 0)
                 {
                     ibb = 0.3;
-                    A(Mathf.RoundToInt(ien.CellX) + TestSegurar, Mathf.RoundToInt(ien.CellY));
+                    A(Mathf.RoundToInt(_jogador.CellX) + TestSegurar, Mathf.RoundToInt(_jogador.CellY));
                 }
             }
         }
 
         // teste de regressão: esconder a segunda camada do mapa e as entidades para ver se a travada volta
-        if (TestSemModelos && iek?.Root != null && ((Node)iek.Root).GetChildCount() > 1
-            && ((Node)iek.Root).GetChild(1) is Node3D layer && layer.Visible)
+        if (TestSemModelos && _mapa?.Root != null && ((Node)_mapa.Root).GetChildCount() > 1
+            && ((Node)_mapa.Root).GetChild(1) is Node3D layer && layer.Visible)
             layer.Visible = false;
 
         if (TestSemEntidades)
-            foreach (var e in iej.Values)
+            foreach (var e in _entidades.Values)
                 if (e.Visible) e.Visible = false;
 
         // simular jogo por alguns minutos e medir travadas, trocas de mapa e vazamentos
-        if (SoakMinutes <= 0 || ien == null) return;
+        if (SoakMinutes <= 0 || _jogador == null) return;
         if (!iay)
         {
             iay = true;
@@ -142,13 +142,13 @@ public partial class WorldScene : Node
         int created = SpriteTextures.Created;
         int newTextures = created - iaz;
         iaz = created;
-        if (ier) iat = Math.Max(iat, dt);
+        if (_mapaPronto) iat = Math.Max(iat, dt);
         if (dt > 0.05)
         {
-            double since = (Time.GetTicksMsec() - iax) / 1000d;
-            string when = ifs || ifn ? "atras da tela de carregamento" : since < 3 ? $"{since:0.0}s apos entrar" : "jogando";
+            double since = (Time.GetTicksMsec() - _entrouNoMapaMs) / 1000d;
+            string when = _carregando || _telaDeCarregamento ? "atras da tela de carregamento" : since < 3 ? $"{since:0.0}s apos entrar" : "jogando";
             var rid = GetViewport().GetViewportRid();
-            Log.Info($"[travada] {dt * 1000:0} ms ({when}) entidades={iej.Count} passo={iau % 8} pipelines={a()} gc={GC.CollectionCount(0)}/{GC.CollectionCount(2)} texturas={newTextures} " +
+            Log.Info($"[travada] {dt * 1000:0} ms ({when}) entidades={_entidades.Count} passo={iau % 8} pipelines={a()} gc={GC.CollectionCount(0)}/{GC.CollectionCount(2)} texturas={newTextures} " +
                      $"fora={Main.OutsideMs:0.0}ms dentro={Main.InsideMs:0.0}ms script={Performance.GetMonitor(Performance.Monitor.TimeProcess) * 1000:0.0}ms desenho_cpu={RenderingServer.ViewportGetMeasuredRenderTimeCpu(rid) + RenderingServer.GetFrameSetupTimeCpu():0.0}ms gpu={RenderingServer.ViewportGetMeasuredRenderTimeGpu(rid):0.0}ms | {Prof.LastFrame()}");
         }
         if (iar < ias) return;
@@ -167,18 +167,18 @@ public partial class WorldScene : Node
                 string dest = iaq[iav++ % iaq.Length];
                 LogSoak();
                 iat = 0;
-                H("@warp " + dest + " 0 0");
+                EnviarChat("@warp " + dest + " 0 0");
                 return;
             case 1:
-                H("@monster poring 6;@monster lunatic 4".Split(';')[0]);
-                H("@monster lunatic 4");
+                EnviarChat("@monster poring 6;@monster lunatic 4".Split(';')[0]);
+                EnviarChat("@monster lunatic 4");
                 return;
             case 2:
             case 4:
                 Entity nearest = null;
-                foreach (var m in iej.Values)
+                foreach (var m in _entidades.Values)
                     if (m.Kind == EntityKind.Monster && !m.IsDead
-                        && (nearest == null || Mathf.Abs(m.CellX - ien.CellX) + Mathf.Abs(m.CellY - ien.CellY) < Mathf.Abs(nearest.CellX - ien.CellX) + Mathf.Abs(nearest.CellY - ien.CellY)))
+                        && (nearest == null || Mathf.Abs(m.CellX - _jogador.CellX) + Mathf.Abs(m.CellY - _jogador.CellY) < Mathf.Abs(nearest.CellX - _jogador.CellX) + Mathf.Abs(nearest.CellY - _jogador.CellY)))
                         nearest = m;
                 if (nearest != null)
                 {
@@ -193,22 +193,22 @@ public partial class WorldScene : Node
                 A("quest", BY);
                 return;
             case 5:
-                ieo.InventoryWin.Toggle();
-                ieo.Skills.Toggle();
-                ieo.Character.Toggle();
-                ieo.QuestWin.Toggle();
+                _hud.InventoryWin.Toggle();
+                _hud.Skills.Toggle();
+                _hud.Character.Toggle();
+                _hud.QuestWin.Toggle();
                 GetTree().CreateTimer(0.1).Timeout += By;
                 GetTree().CreateTimer(1.2).Timeout += Bz;
                 GetTree().CreateTimer(2.4).Timeout += ba;
                 return;
             case 6:
-                ieo.WorldMap.Toggle();
-                ieo.GuildWin.Toggle();
-                ieo.AchievementWin.Toggle();
-                a(new Vector2I(Mathf.RoundToInt(ien.CellX) + 8, Mathf.RoundToInt(ien.CellY) + 5));
+                _hud.WorldMap.Toggle();
+                _hud.GuildWin.Toggle();
+                _hud.AchievementWin.Toggle();
+                a(new Vector2I(Mathf.RoundToInt(_jogador.CellX) + 8, Mathf.RoundToInt(_jogador.CellY) + 5));
                 return;
             case 7:
-                H("@heal");
+                EnviarChat("@heal");
                 break;
             default:
                 return;
@@ -227,13 +227,13 @@ public partial class WorldScene : Node
         double resources = Performance.GetMonitor(Performance.Monitor.ObjectResourceCount);
         long ramMb = (long)(staticMb + gcMb);
         Log.Info($"[soak] t={iaw.Elapsed.TotalMinutes:0.0}min mapa={Session.MapName} carga={LastMapLoadMs}ms pior={iat * 1000:0}ms fps={Engine.GetFramesPerSecond():0} " +
-                 $"ram={ramMb}MB static={staticMb:0}MB gc={gcMb}MB tex={texMb:0}MB vram={vramMb:0}MB nos={nodes:0} orfaos={orphans:0} obj={objects:0} res={resources:0} entidades={iej.Count} avisos={Log.Warnings} erros={Log.Errors}");
+                 $"ram={ramMb}MB static={staticMb:0}MB gc={gcMb}MB tex={texMb:0}MB vram={vramMb:0}MB nos={nodes:0} orfaos={orphans:0} obj={objects:0} res={resources:0} entidades={_entidades.Count} avisos={Log.Warnings} erros={Log.Errors}");
     }
 
     // dump de todas as janelas do jogo numa pasta, pra conferir a tela inteira
     private void TickUiShots(double dt)
     {
-        if (UiShotsDir == null || !ier) return;
+        if (UiShotsDir == null || !_mapaPronto) return;
         ibv -= dt;
         if (ibv > 0) return;
         ibv = 0.8;
@@ -287,7 +287,7 @@ public partial class WorldScene : Node
             img.SavePng(Path.Combine(UiShotsDir, $"{(int)size.X}x{(int)size.Y}_{idx:00}_{shots[idx].Name}.png"));
             try
             {
-                if (shots[idx].Name == "menu") ieo.Menu.Close();
+                if (shots[idx].Name == "menu") _hud.Menu.Close();
                 else shots[idx].Open();
             }
             catch

@@ -324,32 +324,32 @@ public partial class WorldScene : Node
 
     private void Bw()
     {
-        this.ieo.InventoryWin.Toggle();
+        this._hud.InventoryWin.Toggle();
     }
 
     private void BX()
     {
-        this.ieo.Skills.Toggle();
+        this._hud.Skills.Toggle();
     }
 
     private void Bx()
     {
-        this.ieo.Character.Toggle();
+        this._hud.Character.Toggle();
     }
 
     private void BY()
     {
-        this.ieo.QuestWin.Toggle();
+        this._hud.QuestWin.Toggle();
     }
 
     private void By()
     {
-        this.A("mapa", () => ieo.WorldMap.Toggle());
+        this.A("mapa", () => _hud.WorldMap.Toggle());
     }
 
     private void BZ()
     {
-        this.ieo.WorldMap.Toggle();
+        this._hud.WorldMap.Toggle();
     }
 
     private void Bz()
@@ -359,7 +359,7 @@ public partial class WorldScene : Node
 
     private void bA()
     {
-        this.ieo.GuildWin.Toggle();
+        this._hud.GuildWin.Toggle();
     }
 
     private void ba()

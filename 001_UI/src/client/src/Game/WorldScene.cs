@@ -4,11 +4,10 @@ using System.Threading.Tasks;
 using Godot;
 using EvneVik;
 using EvneVik.Core;
-using EvneVik.Game.Entities;
 using EvneVik.Net;
 using EvneVik.Net.Packets;
 using EvneVik.Render;
-using EvneVik.Ui;
+using EvneVik.UI;
 
 namespace EvneVik.Game;
 

@@ -11,7 +11,7 @@ public partial class AgenciaRegistro : ThemedWindow
     private const float Largura = 330f;
     private const float Altura = 292f;
 
-    internal static AgenciaRegistro? Mostrar(AgenciaWindow janela, AgenciaWindow.Registro? atual)
+    internal static AgenciaRegistro? Mostrar(AgenciaWindow janela, AgenciaWindow.Anuncio? atual)
     {
         var win = new AgenciaRegistro { Title = Lang.T("Registro de grupo"), V3 = true };
         janela.GetParent().AddChild(win);
@@ -20,7 +20,7 @@ public partial class AgenciaRegistro : ThemedWindow
         return win;
     }
 
-    private void Construir(AgenciaWindow janela, AgenciaWindow.Registro? atual)
+    private void Construir(AgenciaWindow janela, AgenciaWindow.Anuncio? atual)
     {
         Size = new Vector2(Largura, Altura);
         float y = 40f;
@@ -28,20 +28,20 @@ public partial class AgenciaRegistro : ThemedWindow
 
         // Faixa de nivel (de ate) que o grupo procura.
         Campo("Nivel");
-        var spinMin = MakeSpin(999, atual?.Min ?? Mathf.Max(1, nivel - 15), 70);
+        var spinMin = MakeSpin(999, atual?.NivelMin ?? Mathf.Max(1, nivel - 15), 70);
         spinMin.MinValue = 1;
         spinMin.Position = new Vector2(100, y);
         AddChild(spinMin);
         var ate = MakeLabel("~", 12, true); ate.Position = new Vector2(188, y + 5);
         AddChild(ate);
-        var spinMax = MakeSpin(999, atual?.Max ?? Mathf.Min(999, nivel + 15), 70);
+        var spinMax = MakeSpin(999, atual?.NivelMax ?? Mathf.Min(999, nivel + 15), 70);
         spinMax.MinValue = 1;
         spinMax.Position = new Vector2(204, y);
         AddChild(spinMax);
         y += 36;
 
         Campo("Objetivo");
-        var obj = AgenciaWindow.MakeOption(170, false);
+        var obj = AgenciaWindow.ListaDeObjetivos(170, false);
         obj.Position = new Vector2(100, y + 1);
         AddChild(obj);
         obj.Select(obj.GetItemIndex(Mathf.Clamp(atual?.Objetivo ?? 3, 1, AgenciaWindow.Objetivos.Length - 1)));
@@ -54,10 +54,10 @@ public partial class AgenciaRegistro : ThemedWindow
         {
             var cb = new CheckBox
             {
-                Text = Lang.T(AgenciaWindow.Funcoes[i].nome),
+                Text = Lang.T(AgenciaWindow.Funcoes[i].Item2),
                 FocusMode = Control.FocusModeEnum.None,
                 ButtonPressed = atual?.Funcoes[i] ?? false,
-                Icon = AgenciaWindow.JobIcon(i, true),
+                Icon = AgenciaWindow.IconeFuncao(i, true),
                 ExpandIcon = true,
                 Position = new Vector2(100 + (i % 2) * 108, y + (i / 2) * 28),
                 Size = new Vector2(104, 26)
@@ -78,7 +78,7 @@ public partial class AgenciaRegistro : ThemedWindow
         Campo("Recado");
         var txt = new LineEdit
         {
-            Text = atual?.Texto ?? "",
+            Text = atual?.Recado ?? "",
             PlaceholderText = Lang.T("Escreva o recado do grupo"),
             MaxLength = 80
         };
@@ -120,15 +120,15 @@ public partial class AgenciaRegistro : ThemedWindow
         void OkClicado()
         {
             if (!GodotObject.IsInstanceValid(janela)) { Close(); return; }
-            var reg = new AgenciaWindow.Registro
+            var reg = new AgenciaWindow.Anuncio
             {
-                Min = (int)System.Math.Min(spinMin.Value, spinMax.Value),
-                Max = (int)System.Math.Max(spinMin.Value, spinMax.Value),
+                NivelMin = (int)System.Math.Min(spinMin.Value, spinMax.Value),
+                NivelMax = (int)System.Math.Max(spinMin.Value, spinMax.Value),
                 Objetivo = obj.GetSelectedId(),
                 Funcoes = fun.Select(cb => cb.ButtonPressed).ToArray(),
-                Texto = txt.Text.Trim()
+                Recado = txt.Text.Trim()
             };
-            janela.SalvarRegistro(reg);
+            janela.Publicar(reg);
             Close();
         }
     }

@@ -204,9 +204,9 @@ public partial class NavegacaoWindow : ThemedWindow
             {
                 if (ReferenceEquals(_sel, objeto))
                     r.DrawRect(new Rect2(Vector2.Zero, r.Size), new Color(UiTheme.Orange, 0.18f));
-                HudStyle.Text(r, HudStyle.Bold, new Vector2(6f, 17f), tag, 11, cor, 2, outline: true);
-                HudStyle.Text(r, HudStyle.Bold, new Vector2(24f, 17f), titulo, 11, UiTheme.Text, 0, maxWidth: r.Size.X - 110f, outline: true);
-                HudStyle.Text(r, HudStyle.Font, new Vector2(r.Size.X - 84f, 17f), texto2, 10, UiTheme.TextDim, 0, HorizontalAlignment.Right, maxWidth: 80f, outline: true);
+                HudStyle.Text(r, HudStyle.Bold, new Vector2(6f, 17f), tag, 11, cor, 2);
+                HudStyle.Text(r, HudStyle.Bold, new Vector2(24f, 17f), titulo, 11, UiTheme.Text, 0, width: r.Size.X - 110f);
+                HudStyle.Text(r, HudStyle.Font, new Vector2(r.Size.X - 84f, 17f), texto2, 10, UiTheme.TextDim, 0, HorizontalAlignment.Right, width: 80f);
             };
             linha.LeftClick = () =>
             {

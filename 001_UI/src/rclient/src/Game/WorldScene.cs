@@ -21,15 +21,15 @@ public partial class WorldScene : Node
         string resta = segundos >= 3600
             ? Lang.F("{0}h{1:00}", segundos / 3600, segundos % 3600 / 60)
             : Lang.F("{0} min", Math.Max(1L, segundos / 60));
-        ieo.AddChat(Lang.F("{0}: item alugado, some em {1}.", ItemDb.DisplayName(item, true), resta), new Color(1f, 0.85f, 0.5f, 1), ChatKind.System);
+        _hud.AddChat(Lang.F("{0}: item alugado, some em {1}.", ItemDb.DisplayName(item, true), resta), new Color(1f, 0.85f, 0.5f, 1), ChatKind.System);
     }
 
     void HandleItemRentalExpired(Packet p)
     {
         int item = (int)BitConverter.ToUInt32(p.Data, 4);
         string texto = Lang.F("O aluguel de {0} acabou e o item sumiu.", ItemDb.DisplayName(item, true));
-        ieo.AddChat(texto, new Color(1f, 0.6f, 0.4f, 1), ChatKind.System);
-        ieo.Toast(texto, new Color(1f, 0.6f, 0.4f, 1), "!");
+        _hud.AddChat(texto, new Color(1f, 0.6f, 0.4f, 1), ChatKind.System);
+        _hud.Toast(texto, new Color(1f, 0.6f, 0.4f, 1), "!");
     }
 
     void HandleShoplistBuyAck(Packet p)
@@ -38,7 +38,7 @@ public partial class WorldScene : Node
         int qtd = BitConverter.ToUInt16(p.Data, 4);
         long preco = BitConverter.ToUInt32(p.Data, 6);
         string nome = Inventory.Items.TryGetValue(index, out var inv) ? ItemDb.DisplayName(inv.ItemId, true) : Lang.T("item");
-        ieo.AddChat(Lang.F("Loja de compra: comprou {0}x {1} por {2} zeny.", qtd, nome, (preco * qtd).ToString("N0")), new Color(0.6f, 1f, 0.6f, 1), ChatKind.System);
+        _hud.AddChat(Lang.F("Loja de compra: comprou {0}x {1} por {2} zeny.", qtd, nome, (preco * qtd).ToString("N0")), new Color(0.6f, 1f, 0.6f, 1), ChatKind.System);
     }
 
     void HandleMercenaryEquipList(Packet p)
@@ -50,23 +50,23 @@ public partial class WorldScene : Node
         for (int i = 0, o = 8; i < total && o + 93 <= d.Length; i++, o += 93)
             entradas.Add(new RegistroArmazemGuildaWindow.Entrada((int)BitConverter.ToUInt32(d, o + 4), BitConverter.ToInt32(d, o + 8), d[o + 12] != 0,
                 BitConverter.ToInt32(d, o + 13), Enc.ToDisplay(new BinReader(d, o + 44).FixedString(24)), Enc.ToDisplay(new BinReader(d, o + 68).FixedString(24))));
-        RegistroArmazemGuildaWindow.Mostrar(ieo, pagina, entradas);
+        RegistroArmazemGuildaWindow.Mostrar(_hud, pagina, entradas);
     }
 
     void HandleGuildMemberStatus(Packet p)
     {
         uint charId = BitConverter.ToUInt32(p.Data, 6);
         bool online = BitConverter.ToUInt32(p.Data, 10) != 0;
-        if (!ier || !AvisoDeLogin) return;
+        if (!_mapaPronto || !AvisoDeLogin) return;
         var eu = Session.Current;
         int meuId = eu == null ? 0 : (int)eu.CharId;
         if ((int)charId == meuId || !Guild.Members.TryGetValue(charId, out var membro)) return;
-        ieo.AddChat(Lang.F(online ? "[Guilda] {0} entrou no jogo." : "[Guilda] {0} saiu do jogo.", membro.Name), new Color(0.55f, 0.95f, 0.6f, 1), ChatKind.Guild);
+        _hud.AddChat(Lang.F(online ? "[Guilda] {0} entrou no jogo." : "[Guilda] {0} saiu do jogo.", membro.Name), new Color(0.55f, 0.95f, 0.6f, 1), ChatKind.Guild);
     }
 
     void HandlePvpRank(Packet p)
     {
-        ieo.AddChat(Lang.F("PvP: {0} vitorias, {1} derrotas, {2} pontos.", BitConverter.ToInt32(p.Data, 10), BitConverter.ToInt32(p.Data, 14), BitConverter.ToInt32(p.Data, 18)),
+        _hud.AddChat(Lang.F("PvP: {0} vitorias, {1} derrotas, {2} pontos.", BitConverter.ToInt32(p.Data, 10), BitConverter.ToInt32(p.Data, 14), BitConverter.ToInt32(p.Data, 18)),
             new Color(1f, 0.7f, 0.5f, 1), ChatKind.System);
     }
 
@@ -79,17 +79,17 @@ public partial class WorldScene : Node
             2 => "Nao foi possivel adotar: a pessoa ja e casada.",
             _ => "Nao foi possivel adotar.",
         };
-        ieo.AddChat(Lang.T(msg), imj, ChatKind.System);
+        _hud.AddChat(Lang.T(msg), imj, ChatKind.System);
     }
 
     void HandleDivorceDone(Packet p)
     {
-        ieo.AddChat(Lang.F("Voce e {0} se divorciaram.", Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(24))), new Color(1f, 0.7f, 0.7f, 1), ChatKind.System);
+        _hud.AddChat(Lang.F("Voce e {0} se divorciaram.", Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(24))), new Color(1f, 0.7f, 0.7f, 1), ChatKind.System);
     }
 
     void HandleMove(Packet p)
     {
-        if (!iej.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) return;
+        if (!_entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) return;
         int cx = BitConverter.ToInt16(p.Data, 6), cy = BitConverter.ToInt16(p.Data, 8);
         if (p.Id == 0x1FF && e.PuloPedidoEm > 0 && Time.GetTicksMsec() - e.PuloPedidoEm < 1500)
         {
@@ -109,14 +109,14 @@ public partial class WorldScene : Node
 
     void HandleChangeCell(Packet p)
     {
-        var g = iek?.Gat;
+        var g = _mapa?.Gat;
         int cx = BitConverter.ToInt16(p.Data, 2), cy = BitConverter.ToInt16(p.Data, 4);
         if (g != null && g.InBounds(cx, cy)) g.Types[cx + cy * g.Width] = BitConverter.ToInt16(p.Data, 6);
     }
 
     void HandleGlobalMessage(Packet p)
     {
-        if (p.Data.Length <= 8 || !iej.TryGetValue(BitConverter.ToUInt32(p.Data, 4), out var e)) return;
+        if (p.Data.Length <= 8 || !_entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 4), out var e)) return;
         string t = Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(p.Data.Length - 8));
         if (!string.IsNullOrWhiteSpace(t)) e.Falar(t);
     }
@@ -128,9 +128,9 @@ public partial class WorldScene : Node
         if (v == 657)
         {
             int total = p.Data.Length >= 14 ? BitConverter.ToInt32(p.Data, 10) : 0;
-            if (total > 0 && iem?.Camera != null && iej.TryGetValue(aid, out var e))
-                FloatingText.Number(Entity.NameLayer, iem.Camera, e, "+" + total.ToString("N0"),
-                    FloatingText.Style.Heal, Mathf.Clamp(60f / Mathf.Max(10f, iem.Distance), 0.6f, 1.6f));
+            if (total > 0 && _camera?.Camera != null && _entidades.TryGetValue(aid, out var e))
+                FloatingText.Number(Entity.NameLayer, _camera.Camera, e, "+" + total.ToString("N0"),
+                    FloatingText.Style.Heal, Mathf.Clamp(60f / Mathf.Max(10f, _camera.Distance), 0.6f, 1.6f));
             return;
         }
         AtualizarRecuperacao(aid, v);
@@ -139,13 +139,13 @@ public partial class WorldScene : Node
     void HandleQuickSet(Packet p)
     {
         if (BitConverter.ToUInt16(p.Data, 8) == 0) TrocaRapidaWindow.Conjunto[BitConverter.ToUInt16(p.Data, 2)] = BitConverter.ToInt32(p.Data, 4);
-        else ieo.AddChat(Lang.T("Este item nao pode ser guardado na troca rapida."), imj, ChatKind.System);
+        else _hud.AddChat(Lang.T("Este item nao pode ser guardado na troca rapida."), imj, ChatKind.System);
         TrocaRapidaWindow.Atualizar();
     }
 
     void HandleEquipmentAck(Packet p)
     {
-        if (BitConverter.ToUInt16(p.Data, 2) != 0) ieo.AddChat(Lang.T("Nao foi possivel trocar o equipamento agora."), imj, ChatKind.System);
+        if (BitConverter.ToUInt16(p.Data, 2) != 0) _hud.AddChat(Lang.T("Nao foi possivel trocar o equipamento agora."), imj, ChatKind.System);
         TrocaRapidaWindow.Atualizar();
     }
 
@@ -163,7 +163,7 @@ public partial class WorldScene : Node
 
     void HandleOnlineCount(Packet p)
     {
-        ieo.AddChat(Lang.F("Jogadores online: {0}", BitConverter.ToInt32(p.Data, 2)), ija, ChatKind.System);
+        _hud.AddChat(Lang.F("Jogadores online: {0}", BitConverter.ToInt32(p.Data, 2)), ija, ChatKind.System);
     }
 
     void HandleMemoResult(Packet p)
@@ -174,7 +174,7 @@ public partial class WorldScene : Node
             1 => "Nivel de Portal insuficiente para memorizar outro ponto.",
             _ => "Voce nao pode memorizar um ponto aqui.",
         };
-        ieo.AddChat(Lang.T(msg), p.Data[2] == 0 ? ija : imj, ChatKind.System);
+        _hud.AddChat(Lang.T(msg), p.Data[2] == 0 ? ija : imj, ChatKind.System);
     }
 
     void HandleTeleportFail(Packet p)
@@ -185,30 +185,30 @@ public partial class WorldScene : Node
             1 => "Voce nao tem pontos de teleporte memorizados.",
             _ => "Essa habilidade nao pode ser usada aqui.",
         };
-        ieo.AddChat(Lang.T(msg), imj, ChatKind.System);
+        _hud.AddChat(Lang.T(msg), imj, ChatKind.System);
     }
 
     void HandleEquipDamaged(Packet p)
     {
         if (BitConverter.ToUInt32(p.Data, 4) != Session.AccountId) return;
-        ieo.AddChat("Um equipamento seu foi danificado. Procure um Ferreiro para consertar.", imj, ChatKind.System);
+        _hud.AddChat("Um equipamento seu foi danificado. Procure um Ferreiro para consertar.", imj, ChatKind.System);
     }
 
     void HandleItemBound(Packet p)
     {
         if (Inventory.Items.TryGetValue(BitConverter.ToInt16(p.Data, 2), out var inv))
-            ieo.AddChat(Lang.F("{0} agora esta preso ao seu personagem.", ItemDb.DisplayName(inv.ItemId, true)), ija, ChatKind.System);
+            _hud.AddChat(Lang.F("{0} agora esta preso ao seu personagem.", ItemDb.DisplayName(inv.ItemId, true)), ija, ChatKind.System);
     }
 
     void HandleItemMoveFail(Packet p)
     {
-        ieo.AddChat("Nao foi possivel mover o item.", imj, ChatKind.System);
+        _hud.AddChat("Nao foi possivel mover o item.", imj, ChatKind.System);
     }
 
     void HandleMsgString(Packet p)
     {
         string texto = MsgStrings.Get(BitConverter.ToInt32(p.Data, 4));
-        if (!string.IsNullOrEmpty(texto)) ieo.AddChat(texto, imj, ChatKind.System);
+        if (!string.IsNullOrEmpty(texto)) _hud.AddChat(texto, imj, ChatKind.System);
     }
 
     void HandleRankPoints(Packet p)
@@ -220,7 +220,7 @@ public partial class WorldScene : Node
             2 => "Taekwon",
             _ => "fama",
         };
-        ieo.AddChat(Lang.F("Ranking de {0}: +{1} (total {2})", Lang.T(ranking), BitConverter.ToInt32(p.Data, 4), BitConverter.ToInt32(p.Data, 8)), ija, ChatKind.System);
+        _hud.AddChat(Lang.F("Ranking de {0}: +{1} (total {2})", Lang.T(ranking), BitConverter.ToInt32(p.Data, 4), BitConverter.ToInt32(p.Data, 8)), ija, ChatKind.System);
     }
 
     void HandleNavigation(Packet p)
@@ -233,7 +233,7 @@ public partial class WorldScene : Node
         string nome = MapNames.Display(mapa);
         if (tipo == 0 && x > 0 && y > 0) IniciarNavegacao($"{nome} {x}, {y}", mapa, x, y);
         else IniciarNavegacao(nome, mapa, -1, -1);
-        ieo.AddChat(Lang.F("Navegacao: siga as setas ate {0}.", nome), ija, ChatKind.System);
+        _hud.AddChat(Lang.F("Navegacao: siga as setas ate {0}.", nome), ija, ChatKind.System);
     }
 
     void HandleStarPlace(Packet p)
@@ -245,7 +245,7 @@ public partial class WorldScene : Node
             1 => "Lua",
             _ => "Estrelas",
         };
-        if (mapa.Length > 0) ieo.AddChat(Lang.F("{0}: {1}", Lang.T(tipo), mapa), ija, ChatKind.System);
+        if (mapa.Length > 0) _hud.AddChat(Lang.F("{0}: {1}", Lang.T(tipo), mapa), ija, ChatKind.System);
     }
 
     void HandlePartyPickup(Packet p)
@@ -253,7 +253,7 @@ public partial class WorldScene : Node
         uint aid = BitConverter.ToUInt32(p.Data, 2);
         if (aid == Session.AccountId) return;
         string quem = Party.Members.TryGetValue(aid, out var membro) ? membro.Name : Lang.T("Alguem do grupo");
-        ieo.AddChat(Lang.F("{0} pegou {1}.", quem, ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, 6), p.Data[10] != 0)), new Color(0.7f, 1f, 0.75f, 1), ChatKind.System);
+        _hud.AddChat(Lang.F("{0} pegou {1}.", quem, ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, 6), p.Data[10] != 0)), new Color(0.7f, 1f, 0.75f, 1), ChatKind.System);
     }
 
     void HandleItemObtained(Packet p)
@@ -261,13 +261,13 @@ public partial class WorldScene : Node
         if (p.Data.Length < 34) return;
         string quem = Enc.ToDisplay(new BinReader(p.Data, 10).FixedString(24));
         string item = ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, 5), true);
-        if (quem.Length > 0) ieo.Anuncio(Lang.F("{0} obteve {1}!", quem, item), new Color(1f, 0.9f, 0.45f, 1));
+        if (quem.Length > 0) _hud.Anuncio(Lang.F("{0} obteve {1}!", quem, item), new Color(1f, 0.9f, 0.45f, 1));
     }
 
     void HandleRates(Packet p)
     {
         if (p.Data.Length < 16) return;
-        ieo.AddChat(Lang.F("Taxas: experiencia {0}%, drop {1}%, perda ao morrer {2}%",
+        _hud.AddChat(Lang.F("Taxas: experiencia {0}%, drop {1}%, perda ao morrer {2}%",
             BitConverter.ToInt32(p.Data, 4) / 1000, BitConverter.ToInt32(p.Data, 12) / 1000, BitConverter.ToInt32(p.Data, 8) / 1000), ija, ChatKind.System);
     }
 
@@ -278,8 +278,8 @@ public partial class WorldScene : Node
 
     string NomeDoCompanheiro(uint aid, uint charId)
     {
-        if (iej.TryGetValue(aid, out var e) && !string.IsNullOrEmpty(e.Name)) return e.Name;
-        if (ijv.TryGetValue(charId, out var nome)) return nome;
+        if (_entidades.TryGetValue(aid, out var e) && !string.IsNullOrEmpty(e.Name)) return e.Name;
+        if (_charNames.TryGetValue(charId, out var nome)) return nome;
         GameClient.Instance.Map?.Send(new PacketWriter(0x368, 6).U32(aid), false);
         return Lang.T("Companheiro");
     }
@@ -299,7 +299,7 @@ public partial class WorldScene : Node
             if (lista.Count >= 2) itens.Add(itemId);
         if (itens.Count == 0)
         {
-            ieo.AddChat("Nao ha pilhas para juntar.", imj, ChatKind.System);
+            _hud.AddChat("Nao ha pilhas para juntar.", imj, ChatKind.System);
             return;
         }
         ItemChoiceWindow.Ask(this, Lang.T("Juntar itens"), Lang.T("Qual item voce quer juntar numa pilha so?"), itens,
@@ -316,23 +316,23 @@ public partial class WorldScene : Node
             2 => "Nao da para juntar: passaria do limite de uma pilha.",
             _ => "Esses itens nao podem ser juntados.",
         };
-        ieo.AddChat(msg, p.Data[6] == 0 ? ija : imj, ChatKind.System);
+        _hud.AddChat(msg, p.Data[6] == 0 ? ija : imj, ChatKind.System);
     }
 
     void HandleShopSearchOpen(Packet p)
     {
         int efeito = BitConverter.ToInt16(p.Data, 2);
         int buscas = p.Data.Length <= 4 ? 0 : p.Data[4];
-        if (ijb == null || !GodotObject.IsInstanceValid(ijb))
+        if (buscaLojas == null || !GodotObject.IsInstanceValid(buscaLojas))
         {
-            ijb = new BuscaLojasWindow();
-            ieo.GetNode<Control>("HudRoot").AddChild(ijb);
-            ijb.Buscar = BuscarLojas;
-            ijb.MaisResultados = MaisResultadosDaBusca;
-            ijb.Escolheu = LojaEscolhida;
-            ijb.Closed += BuscaFechada;
+            buscaLojas = new BuscaLojasWindow();
+            _hud.GetNode<Control>("HudRoot").AddChild(buscaLojas);
+            buscaLojas.Buscar = BuscarLojas;
+            buscaLojas.MaisResultados = MaisResultadosDaBusca;
+            buscaLojas.Escolheu = LojaEscolhida;
+            buscaLojas.Closed += BuscaFechada;
         }
-        ijb.Abrir(efeito == 1, buscas);
+        buscaLojas.Abrir(efeito == 1, buscas);
         EvneVik.Core.Log.Info($"[busca] janela aberta: efeito {efeito}, {buscas} buscas");
         if (TestBusca != null) GetTree().CreateTimer(1.0).Timeout += BuscaDeTeste;
     }
@@ -342,7 +342,7 @@ public partial class WorldScene : Node
         List<int> itens = BuscaLojasWindow.ItensPorNome(nome);
         if (itens.Count == 0)
         {
-            ijb.Aviso(Lang.F("Nenhum item com \"{0}\" no nome.", nome));
+            buscaLojas.Aviso(Lang.F("Nenhum item com \"{0}\" no nome.", nome));
             return;
         }
         var w = new PacketWriter(0x835, 15 + itens.Count * 4).U16(15 + itens.Count * 4).U8(modo ? 1 : 0).U32(2000000000u).U32(0u).U8(itens.Count).U8(0);
@@ -350,7 +350,7 @@ public partial class WorldScene : Node
         GameClient.Instance.Map?.Send(w, true);
     }
 
-    void BuscaDeTeste() => ijb.Buscar(false, TestBusca);
+    void BuscaDeTeste() => buscaLojas.Buscar(false, TestBusca);
 
     void HandleShopSearchResults(Packet p)
     {
@@ -367,8 +367,8 @@ public partial class WorldScene : Node
                 Refino = p.Data[o + 140],
             });
         EvneVik.Core.Log.Info($"[busca] {resultados.Count} resultados (primeira pagina: {p.Data[4]}, tem mais: {p.Data[5]}, buscas restantes: {p.Data[6]})");
-        if (ijb != null && GodotObject.IsInstanceValid(ijb))
-            ijb.Resultados(resultados, p.Data[4] != 0, p.Data[5] != 0, p.Data[6]);
+        if (buscaLojas != null && GodotObject.IsInstanceValid(buscaLojas))
+            buscaLojas.Resultados(resultados, p.Data[4] != 0, p.Data[5] != 0, p.Data[6]);
     }
 
     void HandleShopSearchFail(Packet p)
@@ -383,41 +383,41 @@ public partial class WorldScene : Node
             _ => "A busca falhou.",
         };
         EvneVik.Core.Log.Info("[busca] falhou: " + msg);
-        if (ijb != null && GodotObject.IsInstanceValid(ijb) && ijb.Visible)
+        if (buscaLojas != null && GodotObject.IsInstanceValid(buscaLojas) && buscaLojas.Visible)
         {
-            ijb.Aviso(Lang.T(msg));
+            buscaLojas.Aviso(Lang.T(msg));
             return;
         }
-        ieo.AddChat(msg, imj, ChatKind.System);
+        _hud.AddChat(msg, imj, ChatKind.System);
     }
 
     void HandleShopPosition(Packet p)
     {
         int x = BitConverter.ToInt16(p.Data, 2);
         int y = BitConverter.ToInt16(p.Data, 4);
-        ieo.SetMinimapMark(266, x, y, 0, new Color(1f, 0.85f, 0.2f, 1));
-        ieo.AddChat(Lang.F("A loja fica em ({0}, {1}) neste mapa. Marquei no minimapa.", x, y), ija, ChatKind.System);
+        _hud.SetMinimapMark(266, x, y, 0, new Color(1f, 0.85f, 0.2f, 1));
+        _hud.AddChat(Lang.F("A loja fica em ({0}, {1}) neste mapa. Marquei no minimapa.", x, y), ija, ChatKind.System);
     }
 
     void HandleCaptchaStart(Packet p)
     {
-        ijc = new byte[BitConverter.ToUInt16(p.Data, 2)];
+        captchaDados = new byte[BitConverter.ToUInt16(p.Data, 2)];
         ijd = 0;
-        ije = null;
+        captchaTextura = null;
     }
 
     void HandleCaptchaChunk(Packet p)
     {
-        if (ijc == null) return;
-        int n = Math.Min(p.Data.Length - 8, ijc.Length - ijd);
+        if (captchaDados == null) return;
+        int n = Math.Min(p.Data.Length - 8, captchaDados.Length - ijd);
         if (n > 0)
         {
-            Array.Copy(p.Data, 8, ijc, ijd, n);
+            Array.Copy(p.Data, 8, captchaDados, ijd, n);
             ijd += n;
         }
-        if (ijd < ijc.Length) return;
-        ije = ImagemDoCaptcha(ijc);
-        ijc = null;
+        if (ijd < captchaDados.Length) return;
+        captchaTextura = ImagemDoCaptcha(captchaDados);
+        captchaDados = null;
         GameClient.Instance.Map?.Send(new PacketWriter(0xA5A, 2), false);
     }
 
@@ -425,13 +425,13 @@ public partial class WorldScene : Node
     {
         int tentativas = p.Data[2];
         double segundos = BitConverter.ToInt32(p.Data, 3) / 1000d;
-        EvneVik.Core.Log.Info($"[captcha] pedido: {tentativas} tentativas, {segundos:0} s, imagem {(ije != null ? "ok" : "AUSENTE")}");
-        if (ijf == null || !GodotObject.IsInstanceValid(ijf))
+        EvneVik.Core.Log.Info($"[captcha] pedido: {tentativas} tentativas, {segundos:0} s, imagem {(captchaTextura != null ? "ok" : "AUSENTE")}");
+        if (captcha == null || !GodotObject.IsInstanceValid(captcha))
         {
-            ijf = new CaptchaWindow();
-            ieo.GetNode<Control>("HudRoot").AddChild(ijf);
+            captcha = new CaptchaWindow();
+            _hud.GetNode<Control>("HudRoot").AddChild(captcha);
         }
-        ijf.Mostrar(ije, tentativas, segundos, RespostaDoCaptcha);
+        captcha.Mostrar(captchaTextura, tentativas, segundos, RespostaDoCaptcha);
         if (TestCaptcha != null) GetTree().CreateTimer(1.5).Timeout += () => CaptchaDeTeste(tentativas);
     }
 
@@ -439,22 +439,22 @@ public partial class WorldScene : Node
     {
         int resultado = BitConverter.ToInt32(p.Data, 2);
         EvneVik.Core.Log.Info($"[captcha] fim: {resultado}");
-        if (ijf != null && GodotObject.IsInstanceValid(ijf)) ijf.Encerrar();
-        ijf = null;
+        if (captcha != null && GodotObject.IsInstanceValid(captcha)) captcha.Encerrar();
+        captcha = null;
         string msg = resultado == 1 ? "Resposta errada na verificacao."
             : resultado == 2 ? "Verificacao concluida. Bom jogo!"
             : "O tempo da verificacao acabou.";
-        ieo.AddChat(msg, resultado == 2 ? new Color(0.6f, 1f, 0.6f, 1) : imj, ChatKind.System);
+        _hud.AddChat(msg, resultado == 2 ? new Color(0.6f, 1f, 0.6f, 1) : imj, ChatKind.System);
     }
 
     void Consultar(string acao, string valor, Action<string>? retorno)
     {
-        Consultar($"{acao}|{valor}|{ien?.Name}|{Session.AccountId}", retorno);
+        Consultar($"{acao}|{valor}|{_jogador?.Name}|{Session.AccountId}", retorno);
     }
 
     void FecharConsulta()
     {
-        Consultar("CLOSE|" + ien?.Name, null);
+        Consultar("CLOSE|" + _jogador?.Name, null);
     }
 
     void HandleStateFlags(Packet p)

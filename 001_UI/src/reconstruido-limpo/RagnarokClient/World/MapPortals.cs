@@ -37,7 +37,7 @@ public static class MapPortals
     {
         if (byMap != null) return;
         byMap = new();
-        var raw = EvneVik.Data.ClientData.ReadTable("portais.txt");
+        var raw = EvneVik.Data.ClientData.ReadTable("portais.txt", null);
         if (raw == null) return;
         int n = 0;
         foreach (var ln in EvneVik.Core.Enc.Latin1.GetString(raw).Split('\n'))

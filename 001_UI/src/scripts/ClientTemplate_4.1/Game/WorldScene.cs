@@ -4,7 +4,6 @@ using EvneVik.Data;
 using EvneVik.Effects;
 using EvneVik.Net;
 using EvneVik.Render;
-using EvneVik.Sprites;
 using EvneVik.UI;
 using EvneVik.World;
 using System;
@@ -18,47 +17,47 @@ public partial class WorldScene
 	void Revistar(bool on)
 	{
 		GraphicsManager.SemCorAlvo = on ? 1f : 0f;
-		if (on && ien is not null && iek is not null && ipn is null)
+		if (on && _jogador is not null && _mapa is not null && ipn is null)
 		{
 			var sim = new Entity { Id = 0, Kind = EntityKind.Player,
-				Job = ien.Job, Sex = ien.Sex, Hair = ien.Hair,
-				HairColor = ien.HairColor, ClothesColor = ien.ClothesColor,
-				HeadTop = ien.HeadTop, HeadMid = ien.HeadMid, HeadBottom = ien.HeadBottom,
-				Weapon = ien.Weapon, Shield = ien.Shield, Robe = ien.Robe,
-				BodyStyle = ien.BodyStyle, ServerDir = ien.ServerDir };
-			iek.Root.AddChild(sim);
-			sim.Init(iek);
-			sim.SetPosition((int)Mathf.Round(ien.CellX), (int)Mathf.Round(ien.CellY));
-			sim.BarsProvider = ien.BarsProvider;
+				Job = _jogador.Job, Sex = _jogador.Sex, Hair = _jogador.Hair,
+				HairColor = _jogador.HairColor, ClothesColor = _jogador.ClothesColor,
+				HeadTop = _jogador.HeadTop, HeadMid = _jogador.HeadMid, HeadBottom = _jogador.HeadBottom,
+				Weapon = _jogador.Weapon, Shield = _jogador.Shield, Robe = _jogador.Robe,
+				BodyStyle = _jogador.BodyStyle, ServerDir = _jogador.ServerDir };
+			_mapa.Root.AddChild(sim);
+			sim.Init(_mapa);
+			sim.SetPosition((int)Mathf.Round(_jogador.CellX), (int)Mathf.Round(_jogador.CellY));
+			sim.BarsProvider = _jogador.BarsProvider;
 			ipn = sim;
-			ipp = ien.BarsProvider;
-			ien.BarsProvider = null;
-			ien.SemDesenho = true;
-			ien.Voa = true;
-			ien.ApplyStates(true);
-			ipo = GaviaoEspiritual.Criar(ien, iek);
+			ipp = _jogador.BarsProvider;
+			_jogador.BarsProvider = null;
+			_jogador.SemDesenho = true;
+			_jogador.Voa = true;
+			_jogador.ApplyStates(true);
+			gaviao = GaviaoEspiritual.Criar(_jogador, _mapa);
 		}
 		else if (!on) Desfazer();
-		ieo?.AddChat(on ? Lang.T("Voce virou um gaviao. Ninguem te ve, e voce so pode olhar - mas voa por cima de tudo.")
+		_hud?.AddChat(on ? Lang.T("Voce virou um gaviao. Ninguem te ve, e voce so pode olhar - mas voa por cima de tudo.")
 			               : Lang.T("Voce voltou para o corpo."),
 			new Color(0.75f, 0.8f, 0.95f), ChatKind.System);
 	}
 	void Desfazer()
 	{
-		if (ipo is not null) { if (GodotObject.IsInstanceValid(ipo)) ipo.QueueFree(); ipo = null; }
+		if (gaviao is not null) { if (GodotObject.IsInstanceValid(gaviao)) gaviao.QueueFree(); gaviao = null; }
 		if (ipn is not null) { if (GodotObject.IsInstanceValid(ipn)) ipn.QueueFree(); ipn = null; }
-		if (ien is not null && GodotObject.IsInstanceValid(ien))
+		if (_jogador is not null && GodotObject.IsInstanceValid(_jogador))
 		{
-			if (ipp is not null) ien.BarsProvider = ipp;
-			ien.SemDesenho = false;
-			ien.Voa = false;
-			ien.ApplyStates(true);
+			if (ipp is not null) _jogador.BarsProvider = ipp;
+			_jogador.SemDesenho = false;
+			_jogador.Voa = false;
+			_jogador.ApplyStates(true);
 		}
 		ipp = null;
 	}
 	void LimparFacadas()
 	{
-		foreach (var f in iot) iel?.RemoveTag(f.a);
+		foreach (var f in iot) _efeitos?.RemoveTag(f.a);
 		iot.Clear();
 		foreach (var n in ioa.Values)
 			if (n is not null && GodotObject.IsInstanceValid(n)) n.QueueFree();
@@ -68,14 +67,14 @@ public partial class WorldScene
 	void GritouSkill(Entity quem, int id)
 	{
 		if (quem is null || id == 0) return;
-		if (quem.Kind != EntityKind.Player && quem.Kind != EntityKind.Homunculus && quem.Kind != EntityKind.Mercenary) return;
+		if (quem.Kind != EntityKind.Player && quem.Kind != EntityKind.Homunculus && quem.Kind != EntityKind.Merc) return;
 		if (ipq.Contains(id)) return;
 		var agora = EffectManager.Now;
 		if (ipr.TryGetValue((quem.Id, id), out var ultimo) && agora - ultimo < 250) return;
 		ipr[(quem.Id, id)] = agora;
 		var nome = SkillDb.NomeDoGrito(id);
 		if (string.IsNullOrEmpty(nome)) return;
-		var cam = iem?.Camera;
+		var cam = _camera?.Camera;
 		if (cam is null || !GodotObject.IsInstanceValid(quem)) return;
 		// Logo ACIMA da cabeca, pela projecao 2D da camera.
 		var alto = (quem.Sprite?.AlturaCelulas ?? 1.6f) + 0.35f;
@@ -90,9 +89,9 @@ public partial class WorldScene
 	void FloatNoMundo(Entity alvo, string texto, Color cor, int size,
 		float subida = -70f, float duracao = 1f, float deriva = 40f)
 	{
-		var cam = iem?.Camera;
+		var cam = _camera?.Camera;
 		if (cam is null || !GodotObject.IsInstanceValid(alvo)) return;
-		var esc = Mathf.Clamp(60f / Mathf.Max(10f, iem.Distance), 0.6f, 1.6f);
+		var esc = Mathf.Clamp(60f / Mathf.Max(10f, _camera.Distance), 0.6f, 1.6f);
 		var i = FloatingText.Spawn(Entity.NameLayer, cam, alvo, texto, cor, size,
 			new Vector2(0, subida * esc));
 		i.Duration = duracao;
@@ -100,43 +99,43 @@ public partial class WorldScene
 	}
 	void RegistrarPacotes()
 	{
-		iei[0x201] = (p) => OnFriendsList(p);
-		iei[0x206] = OnFriendLogin;
-		iei[0x207] = (p) => OnFriendRequest(p);
-		iei[0x209] = OnFriendOutcome;
-		iei[0x20A] = (p) => OnFriendRemoved(p);
+		_handlers[0x201] = (p) => OnFriendsList(p);
+		_handlers[0x206] = OnFriendLogin;
+		_handlers[0x207] = (p) => OnFriendRequest(p);
+		_handlers[0x209] = OnFriendOutcome;
+		_handlers[0x20A] = (p) => OnFriendRemoved(p);
 		Friends.Add = AddFriend;
 		Friends.Remove = (f) => RemoveFriend(f);
-		iei[0x9E7] = OnMailUnread;
-		iei[0xAC2] = (p) => OnMailList(p);
-		iei[0xB63] = (p) => OnMailListV2(p);
-		iei[0x9F2] = OnMailZenyResult;
-		iei[0x9F4] = OnMailItemResult;
-		iei[0x9F6] = (p) => OnMailDeleted(p);
-		iei[0xA12] = OnMailRecipientCheck;
-		iei[0xA51] = (p) => OnMailNameCheck(p);
-		iei[0xB3F] = OnMailRead;
-		iei[0xA07] = (p) => OnMailAttachResult(p);
-		iei[0x9ED] = (p) => OnMailWriteResult(p);
+		_handlers[0x9E7] = OnMailUnread;
+		_handlers[0xAC2] = (p) => OnMailList(p);
+		_handlers[0xB63] = (p) => OnMailListV2(p);
+		_handlers[0x9F2] = OnMailZenyResult;
+		_handlers[0x9F4] = OnMailItemResult;
+		_handlers[0x9F6] = (p) => OnMailDeleted(p);
+		_handlers[0xA12] = OnMailRecipientCheck;
+		_handlers[0xA51] = (p) => OnMailNameCheck(p);
+		_handlers[0xB3F] = OnMailRead;
+		_handlers[0xA07] = (p) => OnMailAttachResult(p);
+		_handlers[0x9ED] = (p) => OnMailWriteResult(p);
 		AgenciaWindow.PedirEntrada = (c, nl) => GameClient.Instance.Map?.Send(new PacketWriter((ushort)0x985, 10).U32(c).U32((nl > 9999) ? 9999 : nl), false);
-		iei[0xAE7] = (p) => OnMailWindowResult(p);
-		iei[0xAFA] = OnMailSent;
+		_handlers[0xAE7] = (p) => OnMailWindowResult(p);
+		_handlers[0xAFA] = OnMailSent;
 
-		Mail.Open = () => PacketCatalog.Enviar(_mapServer, "MailboxOpen");
-		Mail.Refresh = () => PacketCatalog.Enviar(_mapServer, "MailRefresh");
-		Mail.RequestRead = (m) => PacketCatalog.Enviar(_mapServer, "MailRead", "mailId", m.MailId);
-		Mail.TakeZeny = (m) => PacketCatalog.Enviar(_mapServer, "MailGetZeny", "mailId", m.MailId);
-		Mail.TakeItems = (m) => PacketCatalog.Enviar(_mapServer, "MailGetItem", "mailId", m.MailId);
-		Mail.Delete = (m) => PacketCatalog.Enviar(_mapServer, "MailDelete", "mailId", m.MailId);
-		Mail.BeginWrite = (rcpt) => PacketCatalog.Enviar(_mapServer, "MailWindowOpen", "recipient", rcpt);
-		Mail.CheckName = (rcpt) => PacketCatalog.Enviar(_mapServer, "MailRecipientCheck", "recipient", rcpt);
-		Mail.AttachItem = (it, amt) => PacketCatalog.Enviar(_mapServer, "MailAttach", "invIndex", it.Index, "amount", amt);
-		Mail.DetachItem = (mailIdx, att) => PacketCatalog.Enviar(_mapServer, "MailRemoveItem", "attachIndex", att);
-		Mail.CancelWrite = () => PacketCatalog.Enviar(_mapServer, "MailWindowClose");
-		Mail.Send = (rcpt, nid, title, body, zeny) => PacketCatalog.Enviar(_mapServer, "MailSend",
+		Mail.Open = () => PacketCatalog.Enviar(MapClient(), "MailboxOpen");
+		Mail.Refresh = () => PacketCatalog.Enviar(MapClient(), "MailRefresh");
+		Mail.RequestRead = (m) => PacketCatalog.Enviar(MapClient(), "MailRead", "mailId", m.Id);
+		Mail.TakeZeny = (m) => PacketCatalog.Enviar(MapClient(), "MailGetZeny", "mailId", m.Id);
+		Mail.TakeItems = (m) => PacketCatalog.Enviar(MapClient(), "MailGetItem", "mailId", m.Id);
+		Mail.Delete = (m) => PacketCatalog.Enviar(MapClient(), "MailDelete", "mailId", m.Id);
+		Mail.BeginWrite = (rcpt) => PacketCatalog.Enviar(MapClient(), "MailWindowOpen", "recipient", rcpt);
+		Mail.CheckName = (rcpt) => PacketCatalog.Enviar(MapClient(), "MailRecipientCheck", "recipient", rcpt);
+		Mail.AttachItem = (it, amt) => PacketCatalog.Enviar(MapClient(), "MailAttach", "invIndex", it.Index, "amount", amt);
+		Mail.DetachItem = (mailIdx, att) => PacketCatalog.Enviar(MapClient(), "MailRemoveItem", "attachIndex", att);
+		Mail.CancelWrite = () => PacketCatalog.Enviar(MapClient(), "MailWindowClose");
+		Mail.Send = (rcpt, nid, title, body, zeny) => PacketCatalog.Enviar(MapClient(), "MailSend",
 			"receiver", rcpt, "charId", nid, "title", title, "msg", body, "zenyAmount", zeny);
 	}
-	bool EuSouUmaIlusao => ien is not null && BuffBar.Ativo(IdIlusao);
+	bool EuSouUmaIlusao => _jogador is not null && BuffBar.Ativo(IdIlusao);
 	static int IdIlusao
 	{ get
 		{
@@ -152,7 +151,7 @@ public partial class WorldScene
 	{
 		const float MORTA = 0.5f, VEL_TINTA = 0.005f;
 		bool morto = false;
-		if (ien is not null)
+		if (_jogador is not null)
 			foreach (var s in ipx)
 				if (BuffBar.Ativo(s)) { morto = true; break; }
 		float alvo = morto ? MORTA : 1f;
@@ -161,7 +160,7 @@ public partial class WorldScene
 		float passo = (float)(VEL_TINTA * dt * 1000d / 24d);
 		float m = Mathf.MoveToward(tint.X, alvo, passo);
 		MapView.TintoDeStatus = new Vector3(m, m, 1f);         // G/B vao com o R: nao tinge a cor
-		iek?.ApplyLight();
+		_mapa?.ApplyLight();
 	}
 	void AtualizarAlucinacao(double dt)
 	{
@@ -183,7 +182,7 @@ public partial class WorldScene
 		}
 		iqc.Visible = iqb > 0.001f;
 		iqe.SetShaderParameter(SN.De("forca"), iqb);
-		if (!eu || iek is null || ien is null) return;
+		if (!eu || _mapa is null || _jogador is null) return;
 		// SO quem e ilusao gera as fantasias -- para (e apaga) se o jogador perde o status.
 		double agora = Time.GetTicksMsec();
 		if (agora < iqf) return;
@@ -195,13 +194,13 @@ public partial class WorldScene
 		iqg.RemoveAll(e => !GodotObject.IsInstanceValid(e));
 		if (iqg.Count >= 4) return;
 		var escolha = new List<Entity>();
-		foreach (var e in iej.Values)
+		foreach (var e in _entidades.Values)
 			if (GodotObject.IsInstanceValid(e) && !e.IsDead && e.Sprite is not null && e.Visible
-				&& (e.Kind == EntityKind.Player || e.Kind == EntityKind.NPC
+				&& (e.Kind == EntityKind.Player || e.Kind == EntityKind.Npc
 					|| e.Kind == EntityKind.Monster)
-				&& Mathf.Abs(e.CellX - ien.CellX) <= 12 && Mathf.Abs(e.CellY - ien.CellY) <= 12)
+				&& Mathf.Abs(e.CellX - _jogador.CellX) <= 12 && Mathf.Abs(e.CellY - _jogador.CellY) <= 12)
 				escolha.Add(e);
-		escolha.Add(ien);                          // voce tambem pode estar por perto
+		escolha.Add(_jogador);                          // voce tambem pode estar por perto
 		Entity falso;
 		if (iqh.Next(5) == 0)
 			falso = new Entity { Id = 0, Kind = EntityKind.Monster, Job = 1079 };
@@ -219,15 +218,15 @@ public partial class WorldScene
 		int x = 0, y = 0; bool ok = false;
 		for (int t = 0; t < 12 && !ok; t++)
 		{
-			x = (int)Mathf.Round(ien.CellX) + iqh.Next(-6, 7);
-			y = (int)Mathf.Round(ien.CellY) + iqh.Next(-6, 7);
-			ok = (x != (int)ien.CellX || y != (int)ien.CellY) && iek.Gat.IsWalkable(x, y);
+			x = (int)Mathf.Round(_jogador.CellX) + iqh.Next(-6, 7);
+			y = (int)Mathf.Round(_jogador.CellY) + iqh.Next(-6, 7);
+			ok = (x != (int)_jogador.CellX || y != (int)_jogador.CellY) && _mapa.Gat.IsWalkable(x, y);
 		}
 		if (!ok) return;
-		iek.Root.AddChild(falso);
-		falso.Init(iek);
+		_mapa.Root.AddChild(falso);
+		falso.Init(_mapa);
 		falso.SetPosition(x, y);
-		if (iem is not null) falso.SetCameraDirection(iem.SpriteDirection);  // mesma direcao dos outros
+		if (_camera is not null) falso.SetCameraDirection(_camera.SpriteDirection);  // mesma direcao dos outros
 		iqg.Add(falso);
 		// Some SOZINHO.
 		var tw = falso.CreateTween();
@@ -250,7 +249,7 @@ public partial class WorldScene
 	}
 	void TocarAtaqueSosia(Entity sosia, float delay)
 	{
-		if (!EuSouUmaIlusao || iem?.Camera is null) return;
+		if (!EuSouUmaIlusao || _camera?.Camera is null) return;
 		int n = 1 + iqh.Next(2);                      // 1 ou 2 golpes "no nada"
 		for (int q = 0; q < n; q++)
 		{
@@ -264,23 +263,23 @@ public partial class WorldScene
 	void RegistrarPacotesHomEMercenario()
 	{
 		Storage.Clear();
-		iei[0xF2] = (p) => OnStorageList(p);
-		iei[0xB44] = (p) => OnStorageOpen(p);
-		iei[0xF6] = (p) => OnStorageOpen(p);
-		iei[0xF8] = (p) => SystemSound.Tocar("silk-winding");
-		Storage.PutIn = (it, amt) => PacketCatalog.Enviar(_mapServer, "MoveToStore",
+		_handlers[0xF2] = (p) => OnStorageList(p);
+		_handlers[0xB44] = (p) => OnStorageOpen(p);
+		_handlers[0xF6] = (p) => OnStorageOpen(p);
+		_handlers[0xF8] = (p) => SystemSound.Tocar("silk-winding");
+		Storage.PutIn = (it, amt) => PacketCatalog.Enviar(MapClient(), "MoveToStore",
 			"invIndex", it.Index, "amount", amt);
-		Storage.TakeOut = (it, amt) => PacketCatalog.Enviar(_mapServer, "MoveFromStore",
+		Storage.TakeOut = (it, amt) => PacketCatalog.Enviar(MapClient(), "MoveFromStore",
 			"storeIndex", it.Index, "amount", amt);
-		Storage.ParaCarrinho = (it, amt) => PacketCatalog.Enviar(_mapServer, "MoveFromStoreToCart",
+		Storage.ParaCarrinho = (it, amt) => PacketCatalog.Enviar(MapClient(), "MoveFromStoreToCart",
 			"storeIndex", it.Index, "amount", amt);
-		Cart.ParaArmazem = (it, amt) => PacketCatalog.Enviar(_mapServer, "MoveStoreToCart",
+		Cart.ParaArmazem = (it, amt) => PacketCatalog.Enviar(MapClient(), "MoveStoreToCart",
 			"invIndex", it.Index, "amount", amt);
 		Storage.Close = () => SystemSound.Tocar("silk-scroll", 1.10f);
 	}
 	void AtualizarHover(double dt)
 	{
-		if (ien is null || iek is null) return;
+		if (_jogador is null || _mapa is null) return;
 		RodarAutomacoesTestes();
 		Vector2I dir = DirecaoDoTeclado();
 		if (dir == Vector2I.Zero)
@@ -288,16 +287,16 @@ public partial class WorldScene
 			if (iql)
 			{
 				iql = false;
-				int px = (int)Mathf.Round(ien.CellX), py = (int)Mathf.Round(ien.CellY);
-				if (ien.IsWalking && TileWalkable(px + iqk.X, py + iqk.Y))
+				int px = (int)Mathf.Round(_jogador.CellX), py = (int)Mathf.Round(_jogador.CellY);
+				if (_jogador.IsWalking && TileWalkable(px + iqk.X, py + iqk.Y))
 					WalkTo(px + iqk.X, py + iqk.Y);
 			}
 			iqj = new Vector2I(-1, -1);
 			return;
 		}
-		int cx = (int)Mathf.Round(ien.CellX), cy = (int)Mathf.Round(ien.CellY);
+		int cx = (int)Mathf.Round(_jogador.CellX), cy = (int)Mathf.Round(_jogador.CellY);
 		bool mesma = dir == iqk;
-		if (mesma && ien.IsWalking && iqj.X >= 0 &&
+		if (mesma && _jogador.IsWalking && iqj.X >= 0 &&
 			Math.Max(Math.Abs(iqj.X - cx), Math.Abs(iqj.Y - cy)) > 3) return;
 		if ((iqi -= dt) > 0 && mesma) return;
 		iqi = 0.15;
@@ -310,18 +309,18 @@ public partial class WorldScene
 		}
 		if (alvo.X == cx && alvo.Y == cy)
 		{
-			ien.ServerDir = PathFinder.ServerDir(dir.X, dir.Y);
+			_jogador.ServerDir = PathFinder.ServerDir(dir.X, dir.Y);
 			return;
 		}
-		if (alvo == iqj && ien.IsWalking && mesma) return;
+		if (alvo == iqj && _jogador.IsWalking && mesma) return;
 		iqj = alvo; iqk = dir; iql = true;
 		StopWalking();
-		imu = 0;
+		_actorId = 0;
 		WalkTo(alvo.X, alvo.Y);
 	}
 	void RodarAutomacoesTestes()
 	{
-		if (TestAndarTeclado is null || ien is null) return;
+		if (TestAndarTeclado is null || _jogador is null) return;
 		var teclas = TestAndarTeclado.Split(',');
 		TestAndarTeclado = null;
 		double t = 3;
@@ -347,7 +346,7 @@ public partial class WorldScene
 	}
 	Vector2I DirecaoDoTeclado()
 	{
-		if (ieo.IsTyping || iep.IsBlocking || ien.IsDead || igb || inw != 0) return Vector2I.Zero;
+		if (_hud.IsTyping || _dialogoNpc.IsBlocking || _jogador.IsDead || igb || inw != 0) return Vector2I.Zero;
 		if (GetViewport().GuiGetFocusOwner() is LineEdit or TextEdit) return Vector2I.Zero;
 		if (Input.IsKeyPressed(Key.Alt) || Input.IsKeyPressed(Key.Ctrl)) return Vector2I.Zero;
 		float mx = 0, my = 0;
@@ -363,8 +362,8 @@ public partial class WorldScene
 		mx += joy.Y;
 		my += joy.X;
 		if (mx == 0 && my == 0) return Vector2I.Zero;
-		var cam = iem.Camera;
-		var inv = iek.Root.GlobalTransform.AffineInverse().Basis;
+		var cam = _camera.Camera;
+		var inv = _mapa.Root.GlobalTransform.AffineInverse().Basis;
 		var framente = inv * -cam.GlobalBasis.Z;
 		var direita = inv * cam.GlobalBasis.X;
 		var d = new Vector2(framente.X, framente.Z);
@@ -384,31 +383,31 @@ public partial class WorldScene
 	void RegistrarPacotesCartStorage()
 	{
 		Cart.Clear();
-		iei[0x121] = (p) => OnCart(p);
-		iei[0xB45] = (p) => OnCart(p);
-		iei[0x125] = (p) => OnCartItemAdded(p);
-		iei[0x12B] = OnCartSize;
-		iei[0x12C] = OnCartAddFail;
+		_handlers[0x121] = (p) => OnCart(p);
+		_handlers[0xB45] = (p) => OnCart(p);
+		_handlers[0x125] = (p) => OnCartItemAdded(p);
+		_handlers[0x12B] = OnCartSize;
+		_handlers[0x12C] = OnCartAddFail;
 
-		Cart.PutIn = (it, amt) => PacketCatalog.Enviar(_mapServer, "MoveToCart",
+		Cart.PutIn = (it, amt) => PacketCatalog.Enviar(MapClient(), "MoveToCart",
 			"invIndex", it.Index, "amount", amt);
-		Cart.TakeOut = (it, amt) => PacketCatalog.Enviar(_mapServer, "MoveFromCart",
+		Cart.TakeOut = (it, amt) => PacketCatalog.Enviar(MapClient(), "MoveFromCart",
 			"cartIndex", it.Index, "amount", amt);
 
-		iei[0x12D] = OnCartClosed;
-		iei[0x1AD] = OnCartNotice;
+		_handlers[0x12D] = OnCartClosed;
+		_handlers[0x1AD] = OnCartNotice;
 
-		ieo.VendSetup.SendOpen = EnviarAbrirLoja;
-		ieo.VendSetup.SendCancel = () => PettyVender.Cancelar();
-		iei[0xA28] = OnLojaAberta;
-		iei[0xB40] = OnLojaItens;
-		iei[0x9E5] = OnLojaVendido;
-		iei[0x131] = OnPlacaLoja;
-		iei[0x132] = OnPlacaFechada;
-		iei[0xB3D] = OnLojaCatalogo;
-		ieo.VendBuy.SendBuy = (id, vd, itens) => PacketCatalog.Enviar(_mapServer, "BuyVending",
+		_hud.VendSetup.SendOpen = EnviarAbrirLoja;
+		_hud.VendSetup.SendCancel = () => PettyVender.Cancelar();
+		_handlers[0xA28] = OnLojaAberta;
+		_handlers[0xB40] = OnLojaItens;
+		_handlers[0x9E5] = OnLojaVendido;
+		_handlers[0x131] = OnPlacaLoja;
+		_handlers[0x132] = OnPlacaFechada;
+		_handlers[0xB3D] = OnLojaCatalogo;
+		_hud.VendBuy.SendBuy = (id, vd, itens) => PacketCatalog.Enviar(MapClient(), "BuyVending",
 			"shopId", id, "uniqueId", vd, "entries", itens);
-		iei[0x135] = OnLojaCompraFalhou;
+		_handlers[0x135] = OnLojaCompraFalhou;
 	}
 
 	private static byte[] FixedString(string texto, int tam)
@@ -437,12 +436,12 @@ public partial class WorldScene
 	{
 		var qKey = accountId;
 		ShopSign placa;
-		if (!iqm.TryGetValue(qKey, out placa) ||
+		if (!_vendingShops.TryGetValue(qKey, out placa) ||
 			!GodotObject.IsInstanceValid(placa))
 		{
 			placa = new ShopSign();
 			Entity.NameLayer?.AddChild(placa);
-			iqm[qKey] = placa;
+			_vendingShops[qKey] = placa;
 			var aKey = accountId;
 			placa.Clicked = () => AbrirMinhaLoja(aKey);
 			placa.Visible = !SemPlacasDeLoja;
@@ -452,7 +451,7 @@ public partial class WorldScene
 
 	void RemovePetto(uint accountId)
 	{
-		if (iqm.Remove(accountId, out var placa) &&
+		if (_vendingShops.Remove(accountId, out var placa) &&
 			GodotObject.IsInstanceValid(placa))
 		{
 			placa.QueueFree();
@@ -461,16 +460,16 @@ public partial class WorldScene
 
 	void ClearAllPetto()
 	{
-		foreach (var placa in iqm.Values)
+		foreach (var placa in _vendingShops.Values)
 		{
 			if (GodotObject.IsInstanceValid(placa)) placa.QueueFree();
 		}
-		iqm.Clear();
+		_vendingShops.Clear();
 	}
 
 	bool TemPlaca(uint accountId)
 	{
-		return iqm.ContainsKey(accountId);
+		return _vendingShops.ContainsKey(accountId);
 	}
 
 
@@ -483,7 +482,7 @@ public partial class WorldScene
 				0d);
 			return;
 		}
-		if (accountId == Session.AccountId) { ieo.VendMine.Open(); return; }
+		if (accountId == Session.AccountId) { _hud.VendMine.Open(); return; }
 		if (iki.Contains(accountId))
 		{
 			GameClient.Instance.Map?.Send(new PacketWriter(0x817, 6)

@@ -34,7 +34,7 @@ public partial class MercenarioWindow : ThemedWindow
         UiTheme.Window(this, Size, Title, Hint);
         float top = 48;
 
-        HudStyle.Text(this, HudStyle.Bold, new Vector2(PAD, top), Mercenario.Nome, 14);
+        HudStyle.Text(this, HudStyle.Bold, new Vector2(PAD, top), Mercenario.Nome, 14, UiTheme.Text);
         HudStyle.Text(this, HudStyle.Font, new Vector2(176, top), Lang.F("Nivel {0}", Mercenario.Nivel), 12, UiTheme.TextDim);
         top += 12;
 
@@ -51,9 +51,9 @@ public partial class MercenarioWindow : ThemedWindow
         void linha(string a, int va, string b, int vb)
         {
             HudStyle.Text(this, HudStyle.Font, new Vector2(PAD, top), Lang.T(a), 12, UiTheme.TextDim);
-            HudStyle.Text(this, HudStyle.Bold, new Vector2(76, top), va.ToString("N0"), 12);
+            HudStyle.Text(this, HudStyle.Bold, new Vector2(76, top), va.ToString("N0"), 12, UiTheme.Text);
             HudStyle.Text(this, HudStyle.Font, new Vector2(136, top), Lang.T(b), 12, UiTheme.TextDim);
-            HudStyle.Text(this, HudStyle.Bold, new Vector2(198, top), vb.ToString("N0"), 12);
+            HudStyle.Text(this, HudStyle.Bold, new Vector2(198, top), vb.ToString("N0"), 12, UiTheme.Text);
             top += 20;
         }
         linha("Atk", Mercenario.Atk, "Matk", Mercenario.Matk);

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Godot;
+using EvneVik.Core;
 using EvneVik.Data;
 using EvneVik.Net;
 using EvneVik.UI;
@@ -137,6 +138,15 @@ public partial class MinhaCompraWindow : ThemedWindow
     {
         if (!_feito) { _feito = true; Desistir?.Invoke(); }
         Encerrar();
+    }
+
+    /// <summary>Teste: pede 1 unidade do primeiro item, a 1 zeny cada, e abre a loja.</summary>
+    public void Testar()
+    {
+        if (!IsInstanceValid(this) || _feito) return;
+        if (_itens.Count > 0) { _itens[0].qtd.Value = 1; _itens[0].preco.Value = 1; }
+        Log.Info($"[compra] teste: {_itens.Count} itens na lista");
+        Confirmar();
     }
 
     public void Encerrar()

@@ -82,7 +82,7 @@ public partial class MercadoWindow : ThemedWindow
         }
     }
 
-    private partial class vh : Control
+    private partial class CardItem : Control
     {
         // Monta o card: icone com moldura em sotaque, titulo do item (com slot), texto de status e preco.
         public void Montar(MercadoWindow janela)
@@ -90,18 +90,18 @@ public partial class MercadoWindow : ThemedWindow
             MouseFilter = MouseFilterEnum.Stop;
             MouseDefaultCursorShape = CursorShape.PointingHand;
             TooltipText = " ";
-            var item = elu;
+            var item = dados;
             var icone = new TextureRect
             {
-                ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize, Texture = ItemDb.Icon(item.a, true),
+                ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize, Texture = ItemDb.Icon(item.itemId, true),
                 StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered, TextureFilter = TextureFilterEnum.Nearest,
                 MouseFilter = MouseFilterEnum.Ignore,
                 Position = new Vector2(12, 10), Size = new Vector2(32, 32)
             };
             AddChild(icone);
-            if (item.b > 0)
+            if (item.refino > 0)
             {
-                Label refino = MakeLabel("+" + item.b, 10, true, Colors.White);
+                Label refino = MakeLabel("+" + item.refino, 10, true, Colors.White);
                 refino.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
                 refino.AddThemeStyleboxOverride("normal", EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.C(""), 1, 4));
                 refino.Position = new Vector2(27, 31);
@@ -109,41 +109,41 @@ public partial class MercadoWindow : ThemedWindow
                 refino.HorizontalAlignment = HorizontalAlignment.Center;
                 AddChild(refino);
             }
-            string nm = MercadoWindow.A(item), st, pc = "";
-            switch (item.elj)
+            string nm = MercadoWindow.ItemTitle(item), st, pc = "";
+            switch (item.tipo)
             {
                 case 'O':
-                    st = (item.elo ? Lang.T("Sua oferta") : item.elq) + "  -  " + Lang.F("vence em {0}", MercadoWindow.D(item.C));
-                    if (item.elr.Any(q => q > 0)) st += "  -  " + Lang.T("com cartas");
-                    pc = "x" + item.B;
-                    MercadoWindow.A(item.ell, item.D);
+                    st = (item.MinhaOferta ? Lang.T("Sua oferta") : item.Vendedor) + "  -  " + Lang.F("vence em {0}", MercadoWindow.Dias(item.Validade));
+                    if (item.cartas.Any(q => q > 0)) st += "  -  " + Lang.T("com cartas");
+                    pc = "x" + item.Amount;
+                    MercadoWindow.Preco(item.Preco, item.Moeda);
                     if (janela.ejv == 3) nm = Lang.T("[Oferta] ") + nm;
                     break;
                 case 'P':
-                    st = (item.elo ? Lang.T("Seu pedido") : item.elq) + "  -  " + Lang.F("vence em {0}", MercadoWindow.D(item.C));
-                    if (item.b > 0) st += "  -  " + Lang.F("+{0} ou mais", item.b);
-                    if (item.d > 0) st += "  -  " + Lang.F("com {0}", ItemDb.DisplayName(item.d, true));
-                    pc = "x" + item.B;
-                    MercadoWindow.A(item.ell, item.D);
+                    st = (item.MinhaOferta ? Lang.T("Seu pedido") : item.Vendedor) + "  -  " + Lang.F("vence em {0}", MercadoWindow.Dias(item.Validade));
+                    if (item.refino > 0) st += "  -  " + Lang.F("+{0} ou mais", item.refino);
+                    if (item.Carta > 0) st += "  -  " + Lang.F("com {0}", ItemDb.DisplayName(item.Carta, true));
+                    pc = "x" + item.Amount;
+                    MercadoWindow.Preco(item.Preco, item.Moeda);
                     if (janela.ejv == 3) nm = Lang.T("[Pedido] ") + nm;
                     break;
                 case 'F':
-                    st = (item.elo ? Lang.F("Sua proposta para {0}", item.elq) : Lang.F("Proposta de {0}", item.elq)) +
-                         "  -  " + Lang.F("vence em {0}", MercadoWindow.D(item.C)) +
-                         "  -  " + Lang.F("pedido: {0}", MercadoWindow.A(item.eln, item.D));
-                    pc = "x" + item.B;
-                    MercadoWindow.A(item.ell, item.D);
-                    nm = (item.elo ? Lang.T("[Enviada] ") : Lang.T("[Recebida] ")) + nm;
+                    st = (item.MinhaOferta ? Lang.F("Sua proposta para {0}", item.Vendedor) : Lang.F("Proposta de {0}", item.Vendedor)) +
+                         "  -  " + Lang.F("vence em {0}", MercadoWindow.Dias(item.Validade)) +
+                         "  -  " + Lang.F("pedido: {0}", MercadoWindow.Preco(item.PrecoOferta, item.Moeda));
+                    pc = "x" + item.Amount;
+                    MercadoWindow.Preco(item.Preco, item.Moeda);
+                    nm = (item.MinhaOferta ? Lang.T("[Enviada] ") : Lang.T("[Recebida] ")) + nm;
                     break;
                 case 'H':
-                    st = (item.elp ? Lang.F("Vendido para {0}", item.elq) : Lang.F("Comprado de {0}", item.elq)) +
-                         "  -  " + Lang.F("ha {0}", MercadoWindow.D(item.C));
-                    pc = "x" + item.B;
-                    _ = (!item.elp ? "-" : "+") + MercadoWindow.A(item.elp ? item.ell - item.elm : item.ell, item.D);
+                    st = (item.MeuComprar ? Lang.F("Vendido para {0}", item.Vendedor) : Lang.F("Comprado de {0}", item.Vendedor)) +
+                         "  -  " + Lang.F("ha {0}", MercadoWindow.Dias(item.Validade));
+                    pc = "x" + item.Amount;
+                    _ = (!item.MeuComprar ? "-" : "+") + MercadoWindow.Preco(item.MeuComprar ? item.Preco - item.Imposto : item.Preco, item.Moeda);
                     break;
                 default:
-                    st = item.elt != null && item.elt.Cards.Any(q => q > 0) ? Lang.T("com cartas") : "";
-                    pc = "x" + item.B;
+                    st = item.item != null && item.item.Cards.Any(q => q > 0) ? Lang.T("com cartas") : "";
+                    pc = "x" + item.Amount;
                     break;
             }
             var titulo = MakeLabel(nm, 14, true);
@@ -162,11 +162,11 @@ public partial class MercadoWindow : ThemedWindow
             quantidade.HorizontalAlignment = HorizontalAlignment.Center;
             quantidade.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
             AddChild(quantidade);
-            if (item.elj != 'I')
+            if (item.tipo != 'I')
             {
-                bool historico = item.elj == 'H';
-                long valor = historico && item.elp ? item.ell - item.elm : item.ell;
-                MercadoWindow.A(this, valor, item.D, Size.X - 10, 14, 15, historico && item.elp ? new Color(0.15f, 0.55f, 0.2f) : null, historico ? (item.elp ? "+" : "-") : "");
+                bool historico = item.tipo == 'H';
+                long valor = historico && item.MeuComprar ? item.Preco - item.Imposto : item.Preco;
+                MercadoWindow.LayoutPreco(this, valor, item.Moeda, Size.X - 10, 14, 15, historico && item.MeuComprar ? new Color(0.15f, 0.55f, 0.2f) : null, historico ? (item.MeuComprar ? "+" : "-") : "");
             }
             MouseEntered += AoEntrar;
             MouseExited += AoSair;
@@ -177,38 +177,38 @@ public partial class MercadoWindow : ThemedWindow
             if (e is not InputEventMouseButton mb || !mb.Pressed) return;
             if (mb.ButtonIndex == MouseButton.Left)
             {
-                elw?.Invoke();
+                aoClicar?.Invoke();
                 AcceptEvent();
             }
             else if (mb.ButtonIndex == MouseButton.Right)
             {
-                (InventoryWindow.ShowInfo)?.Invoke(elu.a, elu.A());
+                (InventoryWindow.ShowInfo)?.Invoke(dados.itemId, dados.Item());
                 AcceptEvent();
             }
         }
 
-        public override Control _MakeCustomTooltip(string forText) => InventoryWindow.MakeItemTooltip(elu.a, elu.A(), 0f);
+        public override Control _MakeCustomTooltip(string forText) => InventoryWindow.MakeItemTooltip(dados.itemId, dados.Item(), 0f);
 
         public override void _Draw()
         {
             Rect2 fundo = new(Vector2.Zero, Size);
             DrawStyleBox(UiTheme.Flat(new Color(0, 0, 0, MercadoWindow.B() ? 0.25f : 0.07f), radius: 8), new Rect2(1, 2, Size.X - 1, Size.Y));
-            DrawStyleBox(EstiloV3.Caixa(elv ? MercadoWindow.F() : elx ? MercadoWindow.e() : MercadoWindow.E(), elv ? MercadoWindow.c() : elx ? EstiloV3.C("") : MercadoWindow.d(), elv ? 2 : 1, 4), fundo);
+            DrawStyleBox(EstiloV3.Caixa(selecionado ? MercadoWindow.F() : sobre ? MercadoWindow.e() : MercadoWindow.E(), selecionado ? MercadoWindow.c() : sobre ? EstiloV3.C("") : MercadoWindow.d(), selecionado ? 2 : 1, 4), fundo);
             Rect2 moldura = new(7, 5, 42, 42);
             Vector2[] cantos = EstiloV3.Cantos(moldura, 3);
             DrawPolygon(cantos, EstiloV3.Degrade(cantos, moldura, EstiloV3.C("f7faff"), EstiloV3.C("")));
-            DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), elx || elv ? EstiloV3.C("") : EstiloV3.C(""), 1, 3), moldura);
+            DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), sobre || selecionado ? EstiloV3.C("") : EstiloV3.C(""), 1, 3), moldura);
         }
 
         private void AoEntrar()
         {
-            elx = true;
+            sobre = true;
             QueueRedraw();
         }
 
         private void AoSair()
         {
-            elx = false;
+            sobre = false;
             QueueRedraw();
         }
     }

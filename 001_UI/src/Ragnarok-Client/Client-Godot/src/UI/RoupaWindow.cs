@@ -479,6 +479,32 @@ public partial class RoupaWindow : ThemedWindow
         Pilula(a, new Rect2(x - w / 2, chao + 12, w, 18), legenda, new Color(0, 0, 0, 0.65f), Colors.White, 10);
     }
 
+    // Lista das roupas que dá para vestir (favoritas primeiro): ícone, nome, nível e a estrela de favorita.
+    private void PintarLado(PreviewArea a)
+    {
+        a.DrawString(F(900), new Vector2(4, 20), Lang.T("Roupas disponiveis"), HorizontalAlignment.Left, a.Size.X - 8, 14, Tinta);
+        var lista = _opcoes.SelectMany(j => TemEstilo2(j) ? new[] { (j, 0), (j, 1) } : new[] { (j, 0) })
+            .OrderByDescending(e => _favoritos.Contains(e.Item1)).ToList();
+        float y = 34f, h = 52f;
+        foreach (var e in lista)
+        {
+            if (y + h > a.Size.Y) break;
+            var r = new Rect2(0, y, a.Size.X - 4, h - 6);
+            bool esc = e == _escolhido, sobre = a.Sobre(r);
+            a.DrawStyleBox(Caixa(esc ? new Color(_realce, 0.25f) : sobre ? C("f4f8fe") : Papel, esc ? _realce : Linha, esc ? 2 : 1, 8), r);
+            if (IconeDaClasse(e.Item1) is { } ic) a.DrawTextureRect(ic, new Rect2(r.Position + new Vector2(8, 8), new Vector2(30, 30)), false);
+            a.DrawString(F(900), r.Position + new Vector2(48, 20), Nome(e), HorizontalAlignment.Left, r.Size.X - 90, 12, Tinta);
+            a.DrawString(F(700), r.Position + new Vector2(48, 36), Nivel(e.Item1) + (e == _atual ? "  ·  " + Lang.T("vestindo") : ""), HorizontalAlignment.Left, r.Size.X - 90, 10, Apagado);
+            var estrela = new Rect2(r.End.X - 32, r.Position.Y + 10, 24, 24);
+            bool fav = _favoritos.Contains(e.Item1);
+            a.DrawString(F(900), new Vector2(estrela.Position.X, estrela.End.Y - 5), fav ? "★" : "☆", HorizontalAlignment.Center, estrela.Size.X, 18, fav ? _realce : Apagado);
+            int job = e.Item1, estilo = e.Item2;
+            a.Alvo(r, () => Escolher(job, estilo));
+            a.Alvo(estrela, () => { Favoritar(job); Atualizar(); });
+            y += h;
+        }
+    }
+
     private void PintarControles(PreviewArea a)
     {
         a.DrawString(F(700), new Vector2(0, 19), Lang.T("Pose"), HorizontalAlignment.Left, 50, 11, Apagado);

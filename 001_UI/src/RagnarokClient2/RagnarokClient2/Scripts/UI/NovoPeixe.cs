@@ -59,7 +59,7 @@ namespace EvneVik.UI
         public override void _Draw()
         {
             var bx = Data.PeixesDoAlbum.Lista[_peixe];
-            Color raio = AlbumPeixesWindow.bhv[bx.Raridade];
+            Color raio = AlbumPeixesWindow.cores[bx.Raridade];
             Rect2 srt = new Rect2(Vector2.Zero, Size);
             var cnt = EstiloV3.Cantos(srt, 14);
             DrawPolygon(cnt, EstiloV3.Degrade(cnt, srt, EstiloV3.C("17608f"), EstiloV3.C("082640")));

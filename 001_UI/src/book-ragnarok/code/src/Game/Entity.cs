@@ -2,7 +2,7 @@ using Godot;
 using EvneVik.Core;
 using EvneVik.Data;
 using EvneVik.Effects;
-using EvneVik.Graphics;
+using EvneVik.Render;
 using EvneVik.Net;
 
 namespace EvneVik.Game;
@@ -66,7 +66,7 @@ public partial class Entity : Node3D
     private TextureRect _emblem;
     private Label _guildLabel;
 
-    private GameMap _map;
+    private World.MapView _map;
     private int _rotaSeg;
     private ulong _ultimaHora;
     private bool _walking;

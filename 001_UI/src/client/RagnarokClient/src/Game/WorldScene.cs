@@ -13,49 +13,49 @@ namespace EvneVik.Game;
 
 public partial class WorldScene : Node
 {
-	public Entity? Player => ien;
+	public Entity? Player => _jogador;
 
 	public override void _Ready()
 	{
-		iem = new CameraRig();
-		iem.ProcessPriority = 10;
-		iem.Seguir = PosicaoSeguida;
-		AddChild(iem);
+		_camera = new CameraRig();
+		_camera.ProcessPriority = 10;
+		_camera.Seguir = PosicaoSeguida;
+		AddChild(_camera);
 		AddChild(new NoTardio { ProcessPriority = 200, Acao = ProcessoTardio });
 		// Mundo no espaço clássico do RO (Y e Z invertidos)
-		ifk = new Node3D
+		_raizDoJogador = new Node3D
 		{
 			Name = "RoSpaceFixo",
 			Transform = new Transform3D(new Basis(new Vector3(1f, 0f, 0f), new Vector3(0f, -1f, 0f), new Vector3(0f, 0f, -1f)), Vector3.Zero)
 		};
-		AddChild(ifk);
+		AddChild(_raizDoJogador);
 		GraphicsManager.FocusDistance = DistanciaFoco;
-		ifi = new MapaVivo();
-		AddChild(ifi);
-		ifh = new Ambiente();
-		AddChild(ifh);
-		iex = new WeatherSystem { Rig = iem };
-		iex.CellToGlobal = CelulaParaGlobal;
-		iex.PlayerCell = CelulaJogador;
-		iex.ChildEnteredTree += AoEntrarFilhoClima;
-		AddChild(iex);
-		iey = new ReflectionSystem { MainCamera = iem.Camera, GroundY = AlturaChao, Wet = Umidade };
-		AddChild(iey);
-		ieo = new Hud();
-		AddChild(ieo);
-		ieo.ChatSubmitted += EnviarChat;
-		ieo.EmoteEscolhido += EnviarEmote;
-		ieo.PediuSentar += Sentar;
+		mapaVivo = new MapaVivo();
+		AddChild(mapaVivo);
+		ambiente = new Ambiente();
+		AddChild(ambiente);
+		_clima = new WeatherSystem { Rig = _camera };
+		_clima.CellToGlobal = CelulaParaGlobal;
+		_clima.PlayerCell = CelulaJogador;
+		_clima.ChildEnteredTree += AoEntrarFilhoClima;
+		AddChild(_clima);
+		reflexos = new ReflectionSystem { MainCamera = _camera.Camera, GroundY = AlturaChao, Wet = Umidade };
+		AddChild(reflexos);
+		_hud = new Hud();
+		AddChild(_hud);
+		_hud.ChatSubmitted += EnviarChat;
+		_hud.EmoteEscolhido += EnviarEmote;
+		_hud.PediuSentar += Sentar;
 		CameraRig.RodaOcupada = RodaEmUso;
 		PmWindow.Enviar = EnviarPm;
 		PmWindow.Comando = EnviarChat;
-		ieo.MinimapClicked += AoClicarMinimapa;
-		iex.Changed += AoMudarClima;
-		ieo.Respawn = Renascer;
-		ieo.ReviverComToken = PedirReviverComToken;
-		ieo.BackToCharSelect = VoltarSelecao;
-		ieo.QuitGame = SairDoJogo;
-		iei[0x018B] = OnDisconnectAck;
+		_hud.MinimapClicked += AoClicarMinimapa;
+		_clima.Changed += AoMudarClima;
+		_hud.Respawn = Renascer;
+		_hud.ReviverComToken = PedirReviverComToken;
+		_hud.BackToCharSelect = VoltarSelecao;
+		_hud.QuitGame = SairDoJogo;
+		_handlers[0x018B] = OnDisconnectAck;
 
 		var camadaNomes = new CanvasLayer { Layer = 0 };
 		AddChild(camadaNomes);
@@ -63,97 +63,97 @@ public partial class WorldScene : Node
 		Entity.NameLayer.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
 		camadaNomes.AddChild(Entity.NameLayer);
 
-		iep = new NpcDialog();
-		AddChild(iep);
-		ieo.ShowLoading("Entrando no mapa...");
+		_dialogoNpc = new NpcDialog();
+		AddChild(_dialogoNpc);
+		_hud.ShowLoading("Entrando no mapa...");
 
-		iei[0x0283] = OnAccountId;
-		iei[0x02EB] = OnAcceptEnter;
-		iei[0x0A18] = OnAcceptEnter;
-		iei[0x0074] = OnRefuseEnter;
-		iei[0x0081] = OnBan;
-		iei[0x09FF] = OnStandEntry;
-		iei[0x09FE] = OnNewEntry;
-		iei[0x09FD] = OnMoveEntry;
-		iei[0x0080] = OnVanish;
-		iei[0x0086] = OnEntityMove;
-		iei[0x0087] = OnPlayerMove;
-		iei[0x0088] = OnStopMove;
-		iei[0x009C] = OnChangeDirection;
-		iei[0x08C8] = OnAction;
-		iei[0x008D] = OnChat;
-		iei[0x008E] = OnPlayerChat;
-		iei[0x009A] = OnBroadcast;
-		iei[0x01C3] = OnBroadcast2;
-		iei[0x09DE] = OnWhisper;
-		iei[0x09DF] = OnWhisperAck;
-		iei[0x0095] = OnName;
-		iei[0x0A30] = OnNameAll;
-		iei[0x0ADF] = OnNameTitle;
-		iei[0x0195] = OnNameAllOld;
-		iei[0x00B4] = OnNpcSay;
-		iei[0x00B5] = OnNpcNext;
-		iei[0x00B6] = OnNpcClose;
-		iei[0x00B7] = OnNpcMenu;
-		iei[0x0142] = OnNpcInputNumber;
-		iei[0x01D4] = OnNpcInputText;
-		iei[0x0091] = OnMapMove;
-		iei[0x0AC7] = OnServerMove;
-		iei[0x00B0] = OnParChange;
-		iei[0x00B1] = OnLongParChange;
-		iei[0x0ACB] = OnLongParChange2;
-		iei[0x00BD] = OnStatus;
-		iei[0x0141] = OnCoupleStatus;
-		iei[0x00BE] = OnStatusChange;
-		iei[0x00BC] = OnStatusChangeAck;
+		_handlers[0x0283] = OnAccountId;
+		_handlers[0x02EB] = OnAcceptEnter;
+		_handlers[0x0A18] = OnAcceptEnter;
+		_handlers[0x0074] = OnRefuseEnter;
+		_handlers[0x0081] = OnBan;
+		_handlers[0x09FF] = OnStandEntry;
+		_handlers[0x09FE] = OnNewEntry;
+		_handlers[0x09FD] = OnMoveEntry;
+		_handlers[0x0080] = OnVanish;
+		_handlers[0x0086] = OnEntityMove;
+		_handlers[0x0087] = OnPlayerMove;
+		_handlers[0x0088] = OnStopMove;
+		_handlers[0x009C] = OnChangeDirection;
+		_handlers[0x08C8] = OnAction;
+		_handlers[0x008D] = OnChat;
+		_handlers[0x008E] = OnPlayerChat;
+		_handlers[0x009A] = OnBroadcast;
+		_handlers[0x01C3] = OnBroadcast2;
+		_handlers[0x09DE] = OnWhisper;
+		_handlers[0x09DF] = OnWhisperAck;
+		_handlers[0x0095] = OnName;
+		_handlers[0x0A30] = OnNameAll;
+		_handlers[0x0ADF] = OnNameTitle;
+		_handlers[0x0195] = OnNameAllOld;
+		_handlers[0x00B4] = OnNpcSay;
+		_handlers[0x00B5] = OnNpcNext;
+		_handlers[0x00B6] = OnNpcClose;
+		_handlers[0x00B7] = OnNpcMenu;
+		_handlers[0x0142] = OnNpcInputNumber;
+		_handlers[0x01D4] = OnNpcInputText;
+		_handlers[0x0091] = OnMapMove;
+		_handlers[0x0AC7] = OnServerMove;
+		_handlers[0x00B0] = OnParChange;
+		_handlers[0x00B1] = OnLongParChange;
+		_handlers[0x0ACB] = OnLongParChange2;
+		_handlers[0x00BD] = OnStatus;
+		_handlers[0x0141] = OnCoupleStatus;
+		_handlers[0x00BE] = OnStatusChange;
+		_handlers[0x00BC] = OnStatusChangeAck;
 		CharStats.Raise = AumentarStatus;
 		CharStats.RaiseTrait = AumentarTrait;
-		iei[0x01D7] = OnSpriteChange;
-		iei[0x0B8C] = OnStatusExtra;
-		iei[0x0148] = OnResurrection;
-		iei[0x00B3] = OnRestartAck;
-		iei[0x007F] = OnServerTime;
-		iei[0x00C0] = OnEmotion;
-		iei[0x0CF2] = OnExtraNotice;
-		iei[0x0977] = OnMonsterHp;
-		iei[0x0229] = OnStateChange;
-		iei[0x0144] = OnCompass;
-		iei[0x01D3] = OnSound;
-		iei[0x01B3] = OnShowImage;
+		_handlers[0x01D7] = OnSpriteChange;
+		_handlers[0x0B8C] = OnStatusExtra;
+		_handlers[0x0148] = OnResurrection;
+		_handlers[0x00B3] = OnRestartAck;
+		_handlers[0x007F] = OnServerTime;
+		_handlers[0x00C0] = OnEmotion;
+		_handlers[0x0CF2] = OnExtraNotice;
+		_handlers[0x0977] = OnMonsterHp;
+		_handlers[0x0229] = OnStateChange;
+		_handlers[0x0144] = OnCompass;
+		_handlers[0x01D3] = OnSound;
+		_handlers[0x01B3] = OnShowImage;
 
-		iep.Send = EnviarNpc;
-		iep.NpcName = NomeDoNpc;
-		iep.SendVariable = EnviarNpcVariavel;
-		iep.AbrirEstilista = AbrirEstilista;
-		iep.AbrirCorNick = AbrirCorNick;
-		iep.AbrirDoacao = AbrirDoacao;
-		iep.RespostaDoacao = DoacaoWindow.Resposta;
+		_dialogoNpc.Send = EnviarNpc;
+		_dialogoNpc.NpcName = NomeDoNpc;
+		_dialogoNpc.SendVariable = EnviarNpcVariavel;
+		_dialogoNpc.AbrirEstilista = AbrirEstilista;
+		_dialogoNpc.AbrirCorNick = AbrirCorNick;
+		_dialogoNpc.AbrirDoacao = AbrirDoacao;
+		_dialogoNpc.RespostaDoacao = DoacaoWindow.Resposta;
 		DoacaoWindow.AbrirLoja = AbrirLojaDoacao;
 		CorNickWindow.Personagem = PersonagemAtual;
-		iep.AbrirRates = AbrirRates;
-		iep.AbrirGuia = AbrirGuia;
-		iep.AbrirPresenca = AbrirPresenca;
+		_dialogoNpc.AbrirRates = AbrirRates;
+		_dialogoNpc.AbrirGuia = AbrirGuia;
+		_dialogoNpc.AbrirPresenca = AbrirPresenca;
 		PresencaWindow.Restante = PresencaRestante;
 		PresencaWindow.AoMudarPontos = AoMudarPontosPresenca;
 		CoresWindow.Roupa = CorDaRoupa;
 		EstilistaWindow.Visual = VisualEstilista;
-		iep.NpcScreenPosition = PosicaoNaTelaDoNpc;
+		_dialogoNpc.NpcScreenPosition = PosicaoNaTelaDoNpc;
 
 		ieu = CriarEntidades();
 		SkillBook.Clear();
 		Inventory.Clear();
 		CharStats.Clear();
 		BuffBar.Clear();
-		iei[0x0983] = OnBuffStart;
-		iei[0x0196] = OnBuffChange;
-		iei[0x0984] = OnBuffEnter;
-		ieo.Character.LookProvider = VisualPersonagem;
-		ieo.Character.JobBase = JobBaseAtual;
-		ieo.Character.OpcaoProvider = OpcaoAtual;
-		ieo.Character.RemoverOpcao = RemoverOpcaoVisual;
-		ieo.Character.PedirMostrarEquip = MostrarEquip;
-		iei[0x02DA] = OnShowEquipConfig;
-		iei[0x02D9] = OnConfig;
+		_handlers[0x0983] = OnBuffStart;
+		_handlers[0x0196] = OnBuffChange;
+		_handlers[0x0984] = OnBuffEnter;
+		_hud.Character.LookProvider = VisualPersonagem;
+		_hud.Character.JobBase = JobBaseAtual;
+		_hud.Character.OpcaoProvider = OpcaoAtual;
+		_hud.Character.RemoverOpcao = RemoverOpcaoVisual;
+		_hud.Character.PedirMostrarEquip = MostrarEquip;
+		_handlers[0x02DA] = OnShowEquipConfig;
+		_handlers[0x02D9] = OnConfig;
 
 		RegistrarPacotesInventario();
 		RegistrarPacotesHabilidades();
@@ -178,25 +178,25 @@ public partial class WorldScene : Node
 	// ---------------------------------------------------------------
 	void RegistrarPetHomun()
 	{
-		iei[0x01A2] = OnPetProperty;
-		iei[0x01A4] = OnPetChangeState;
-		iei[0x01A3] = OnPetFeed;
-		iei[0x01A6] = OnPetEggList;
-		iei[0x019E] = OnStartCapture;
-		iei[0x01A0] = OnCaptureResult;
-		iei[0x01AA] = OnPetEmotion;
+		_handlers[0x01A2] = OnPetProperty;
+		_handlers[0x01A4] = OnPetChangeState;
+		_handlers[0x01A3] = OnPetFeed;
+		_handlers[0x01A6] = OnPetEggList;
+		_handlers[0x019E] = OnStartCapture;
+		_handlers[0x01A0] = OnCaptureResult;
+		_handlers[0x01AA] = OnPetEmotion;
 		Pet.Menu = PetMenu;
 		Pet.Rename = PetRename;
 		Pet.Hatch = HatchEgg;
 		Pet.Capture = PetCapture;
 		Pet.PedirAutoFeed = PetAutoFeed;
 		Homun.PedirAutoFeed = HomunAutoFeed;
-		iei[0x0BA4] = OnHomunInfo;
-		iei[0x0BA5] = OnHomunStats;
-		iei[0x0230] = OnHomunState;
-		iei[0x0235] = OnHomunSkillList;
-		iei[0x0239] = OnHomunSkillUpdate;
-		iei[0x022F] = OnHomunFeed;
+		_handlers[0x0BA4] = OnHomunInfo;
+		_handlers[0x0BA5] = OnHomunStats;
+		_handlers[0x0230] = OnHomunState;
+		_handlers[0x0235] = OnHomunSkillList;
+		_handlers[0x0239] = OnHomunSkillUpdate;
+		_handlers[0x022F] = OnHomunFeed;
 		Homun.Menu = HomunMenu;
 		Homun.Rename = HomunRename;
 		Homun.Follow = HomunFollow;
@@ -212,7 +212,7 @@ public partial class WorldScene : Node
 		if (ev.ButtonIndex == MouseButton.Right)
 		{
 			iea = false;
-			inz.Visible = false;
+			skillLabel.Visible = false;
 			return true;
 		}
 		if (ev.ButtonIndex != MouseButton.Left)
@@ -220,10 +220,10 @@ public partial class WorldScene : Node
 		Entity? alvo = EntidadeEm(ev.Position);
 		if (alvo == null || alvo.Kind != EntityKind.Monster)
 			return true;
-		CapturaWindow.Comecar(ieo, ClientData.JobSpriteName(alvo.Job), alvo.Name);
+		CapturaWindow.Comecar(_hud, ClientData.JobSpriteName(alvo.Job), alvo.Name);
 		Pet.Capture?.Invoke(alvo.Id);
 		iea = false;
-		inz.Visible = false;
+		skillLabel.Visible = false;
 		return true;
 	}
 
@@ -244,8 +244,8 @@ public partial class WorldScene : Node
 		}
 		else
 		{
-			Camera3D cam = iem.Camera;
-			if (iek.PickCell(cam.ProjectRayOrigin(ev.Position), cam.ProjectRayNormal(ev.Position), out Vector2I cel))
+			Camera3D cam = _camera.Camera;
+			if (_mapa.PickCell(cam.ProjectRayOrigin(ev.Position), cam.ProjectRayNormal(ev.Position), out Vector2I cel))
 				GameClient.Instance.Map?.Send(new PacketWriter(0x0232, 9).U32(aliado).Pos(cel.X, cel.Y, 0), false);
 		}
 		return true;
@@ -308,7 +308,7 @@ public partial class WorldScene : Node
 			Vector2 tela = vp.GetVisibleRect().Size;
 			vp.WarpMouse(new Vector2(Mathf.Clamp(destino.X, 0f, tela.X - 1f), Mathf.Clamp(destino.Y, 0f, tela.Y - 1f)));
 		}
-		bool dialogo = iep.IsBlocking;
+		bool dialogo = _dialogoNpc.IsBlocking;
 		bool modificador = Input.IsJoyButtonPressed(dev, JoyButton.LeftShoulder);
 		for (int b = 0; b <= 20; b++)
 		{
@@ -417,15 +417,15 @@ public partial class WorldScene : Node
 	// Botão de ação: fala com o NPC mais próximo, senão ataca o alvo do TAB.
 	void AcaoContextual()
 	{
-		if (ien == null || ien.IsDead || GameClient.Instance.Map == null)
+		if (_jogador == null || _jogador.IsDead || GameClient.Instance.Map == null)
 			return;
 		Entity? npc = null;
 		float melhor = 3.5f;
-		foreach (Entity e in iej.Values)
+		foreach (Entity e in _entidades.Values)
 		{
 			if (e.Kind is EntityKind.Npc or EntityKind.NpcEvent && e.Sprite != null && e.Sprite.HasBody)
 			{
-				float dist = Mathf.Max(Mathf.Abs(e.CellX - ien.CellX), Mathf.Abs(e.CellY - ien.CellY));
+				float dist = Mathf.Max(Mathf.Abs(e.CellX - _jogador.CellX), Mathf.Abs(e.CellY - _jogador.CellY));
 				if (dist < melhor)
 				{
 					melhor = dist;
@@ -438,12 +438,12 @@ public partial class WorldScene : Node
 			GameClient.Instance.Map.Send(new PacketWriter(0x0090, 7).U32(npc.Id).U8(1), false);
 			return;
 		}
-		if (igq != 0 && iej.TryGetValue(igq, out Entity? alvo) && !alvo.IsDead)
+		if (igq != 0 && _entidades.TryGetValue(igq, out Entity? alvo) && !alvo.IsDead)
 		{
 			if (!AtaqueEmCurso())
 			{
 				imv = true;
-				icj = Time.GetTicksMsec();
+				_actionAt = Time.GetTicksMsec();
 				GameClient.Instance.Map.Send(new PacketWriter(0x0437, 7).U32(alvo.Id).U8(7), false);
 			}
 			return;
@@ -454,12 +454,12 @@ public partial class WorldScene : Node
 	// TAB: próximo monstro vivo num raio de 15 células.
 	void ProximoAlvo()
 	{
-		if (ien == null)
+		if (_jogador == null)
 			return;
 		var perto = new List<Entity>();
-		foreach (Entity e in iej.Values)
+		foreach (Entity e in _entidades.Values)
 		{
-			if (e.Kind == EntityKind.Monster && !e.IsDead && Mathf.Max(Mathf.Abs(e.CellX - ien.CellX), Mathf.Abs(e.CellY - ien.CellY)) <= 15f)
+			if (e.Kind == EntityKind.Monster && !e.IsDead && Mathf.Max(Mathf.Abs(e.CellX - _jogador.CellX), Mathf.Abs(e.CellY - _jogador.CellY)) <= 15f)
 				perto.Add(e);
 		}
 		if (perto.Count == 0)
@@ -471,7 +471,7 @@ public partial class WorldScene : Node
 		int atual = perto.FindIndex(EhAlvoAtual);
 		Entity proximo = perto[(atual + 1) % perto.Count];
 		igq = proximo.Id;
-		ieo.AddChat(Lang.F("Alvo: {0}", proximo.Name), new Color(1f, 0.85f, 0.5f, 1f), ChatKind.System);
+		_hud.AddChat(Lang.F("Alvo: {0}", proximo.Name), new Color(1f, 0.85f, 0.5f, 1f), ChatKind.System);
 	}
 
 	// ---------------------------------------------------------------
@@ -479,15 +479,15 @@ public partial class WorldScene : Node
 	// ---------------------------------------------------------------
 	void RegistrarRefino()
 	{
-		iei[0x0AA0] = OnRefineOpen;
-		iei[0x0AA2] = OnRefineAddItem;
-		iei[0x0188] = OnRefineAck;
-		iei[0x0ADA] = OnRefineStatus;
-		ieo.RefineWin.SelectItem = RefineSelectItem;
-		ieo.RefineWin.Refine = RefineItem;
-		ieo.RefineWin.CloseUi = RefineClose;
-		iei[0x017B] = OnCardList;
-		iei[0x017D] = OnCardResult;
+		_handlers[0x0AA0] = OnRefineOpen;
+		_handlers[0x0AA2] = OnRefineAddItem;
+		_handlers[0x0188] = OnRefineAck;
+		_handlers[0x0ADA] = OnRefineStatus;
+		_hud.RefineWin.SelectItem = RefineSelectItem;
+		_hud.RefineWin.Refine = RefineItem;
+		_hud.RefineWin.CloseUi = RefineClose;
+		_handlers[0x017B] = OnCardList;
+		_handlers[0x017D] = OnCardResult;
 		Inventory.UseCard = UsarCarta;
 	}
 }

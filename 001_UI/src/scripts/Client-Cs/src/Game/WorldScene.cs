@@ -34,12 +34,12 @@ namespace EvneVik.Game
                 ListaUsados = null;
                 ListarUsadosTeste(lista);
             }
-            if (TestOpenSkills && !ieo.Skills.Visible)
-                ieo.Skills.Toggle();
-            if (TestOpenAmigos && !ieo.FriendsWin.Visible)
+            if (TestOpenSkills && !_hud.Skills.Visible)
+                _hud.Skills.Toggle();
+            if (TestOpenAmigos && !_hud.FriendsWin.Visible)
             {
                 TestOpenAmigos = false;
-                ieo.FriendsWin.Toggle();
+                _hud.FriendsWin.Toggle();
             }
             if (TestLote2 > 0)
             {
@@ -47,10 +47,10 @@ namespace EvneVik.Game
                 TestLote2 = 0;
                 GetTree().CreateTimer(3d, true, false, false).Timeout += () => TestarLote2(lote);
             }
-            if (TestOpenGuilda && !ieo.GuildWin.Visible)
+            if (TestOpenGuilda && !_hud.GuildWin.Visible)
             {
                 TestOpenGuilda = false;
-                ieo.GuildWin.Toggle();
+                _hud.GuildWin.Toggle();
             }
             if (TestTroca)
             {
@@ -74,7 +74,7 @@ namespace EvneVik.Game
                 TestExtras = null;
                 if (extra == "cego" || extra == "veneno")
                 {
-                    ieo.TelaDeEstado.Definir(extra == "cego", extra == "veneno");
+                    _hud.TelaDeEstado.Definir(extra == "cego", extra == "veneno");
                 }
                 else if (extra == "troca")
                 {
@@ -101,14 +101,14 @@ namespace EvneVik.Game
             {
                 AgenciaWindow.TestePublicar = TestAgencia == "publicar";
                 AgenciaWindow.TesteModo = TestAgencia;
-                AgenciaWindow.Alternar(ieo);
+                AgenciaWindow.Alternar(_hud);
             }
             if (TestOpenSettings)
             {
                 TestOpenSettings = false;
-                ieo.Settings.Toggle();
+                _hud.Settings.Toggle();
                 if (TestSettingsGrupo > 0)
-                    ieo.Settings.AbrirGrupo(TestSettingsGrupo);
+                    _hud.Settings.AbrirGrupo(TestSettingsGrupo);
             }
             if (TestMemorial != null)
             {
@@ -122,19 +122,19 @@ namespace EvneVik.Game
                 int previa = TestPrevia;
                 TestPrevia = 0;
                 InventoryWindow.ShowInfo?.Invoke(previa, null);
-                PreviaWindow.Abrir(ieo, previa);
+                PreviaWindow.Abrir(_hud, previa);
             }
             if (TestCaptura)
             {
                 TestCaptura = false;
-                CapturaWindow.Comecar(ieo, "poring", "Poring");
+                CapturaWindow.Comecar(_hud, "poring", "Poring");
                 GetTree().CreateTimer(1d, true, false, false).Timeout += FinalizarCapturaTeste;
             }
             if (TestOpenInstancias != null)
             {
                 string instancia = TestOpenInstancias;
                 TestOpenInstancias = null;
-                InstanciasWindow.Alternar(ieo);
+                InstanciasWindow.Alternar(_hud);
                 if (int.TryParse(instancia, out int numero))
                     InstanciasWindow.TesteCriar(numero);
                 else if (instancia == "loja")
@@ -144,33 +144,33 @@ namespace EvneVik.Game
             {
                 int aba = TestOpenEmotes;
                 TestOpenEmotes = -1;
-                ieo.EmojiWin.AbrirNaAba(aba);
+                _hud.EmojiWin.AbrirNaAba(aba);
             }
             if (TestOpenTeclas >= 0)
             {
                 int aba = TestOpenTeclas;
                 TestOpenTeclas = -1;
-                ieo.TeclasWin.AbrirNaAba(aba);
+                _hud.TeclasWin.AbrirNaAba(aba);
             }
             if (TestOpenChar)
             {
                 TestOpenChar = false;
-                ieo.Character.Toggle();
+                _hud.Character.Toggle();
             }
             if (TestAbrirCarrinho && Cart.HasCart)
             {
                 TestAbrirCarrinho = false;
-                ieo.CartWin.Toggle();
+                _hud.CartWin.Toggle();
             }
             if (TestPose != null)
             {
-                if (ien?.Sprite != null)
+                if (_jogador?.Sprite != null)
                 {
                     string[] pose = TestPose.Split(',');
                     int direcao = pose.Length > 2 ? int.Parse(pose[2]) : 0;
-                    ien.Sprite.MovimentoForcado = int.Parse(pose[0]);
-                    ien.Sprite.Direction = direcao;
-                    ien.Sprite.ForcedFrame = int.Parse(pose[1]);
+                    _jogador.Sprite.MovimentoForcado = int.Parse(pose[0]);
+                    _jogador.Sprite.Direction = direcao;
+                    _jogador.Sprite.ForcedFrame = int.Parse(pose[1]);
                 }
             }
             if (TestEquip != null)
@@ -369,7 +369,7 @@ namespace EvneVik.Game
             if (TestWorldMap)
             {
                 TestWorldMap = false;
-                ieo.WorldMap.Toggle();
+                _hud.WorldMap.Toggle();
             }
             if (TestDumpMapa != null)
             {
@@ -380,7 +380,7 @@ namespace EvneVik.Game
             if (TestNumbers)
             {
                 TestNumbers = false;
-                float escala = Mathf.Clamp(60f / Mathf.Max(10f, iem.Distance), 0.6f, 1.6f);
+                float escala = Mathf.Clamp(60f / Mathf.Max(10f, _camera.Distance), 0.6f, 1.6f);
                 GetTree().CreateTimer(2d, true, false, false).Timeout += NumerosEtapa1;
                 GetTree().CreateTimer(2.15, true, false, false).Timeout += NumerosEtapa2;
                 GetTree().CreateTimer(2.3, true, false, false).Timeout += NumerosEtapa3;
@@ -408,20 +408,20 @@ namespace EvneVik.Game
             if (TestBackToChar)
             {
                 TestBackToChar = false;
-                ieo.BackToCharSelect?.Invoke();
+                _hud.BackToCharSelect?.Invoke();
             }
             if (TestReentryStage == 1)
             {
                 TestReentryStage = 2;
                 GameClient.Instance.AutoChar = "0";
-                ieo.BackToCharSelect?.Invoke();
+                _hud.BackToCharSelect?.Invoke();
                 return;
             }
             if (TestReentryStage == 2)
             {
                 TestReentryStage = 0;
-                ieo.Character.Toggle();
-                ieo.InventoryWin.Toggle();
+                _hud.Character.Toggle();
+                _hud.InventoryWin.Toggle();
             }
             if (TestAssistenteAba >= 0)
             {
@@ -563,8 +563,8 @@ namespace EvneVik.Game
                 Timer repetir = new Timer { WaitTime = 1.5, Autostart = true };
                 AddChild(repetir);
                 repetir.Timeout += () => RepetirEmote(emote);
-                if (ien != null)
-                    MostrarEmote(ien, emote);
+                if (_jogador != null)
+                    MostrarEmote(_jogador, emote);
             }
             if (TestFx != null)
             {
@@ -585,19 +585,19 @@ namespace EvneVik.Game
                 CharStats.Raise?.Invoke(int.Parse(TestRaiseStat));
                 GetTree().CreateTimer(1.5, true, false, false).Timeout += ConferirAtributo;
             }
-            if (TestOpenInventory && !ieo.InventoryWin.Visible)
-                ieo.InventoryWin.Toggle();
-            if (TestOpenQuests && !ieo.QuestWin.Visible)
-                ieo.QuestWin.Toggle();
+            if (TestOpenInventory && !_hud.InventoryWin.Visible)
+                _hud.InventoryWin.Toggle();
+            if (TestOpenQuests && !_hud.QuestWin.Visible)
+                _hud.QuestWin.Toggle();
             if (TestQuestSel > 0u)
                 GetTree().CreateTimer(6d, true, false, false).Timeout += SelecionarQuestTeste;
             if (TestInvSearch != null)
-                ieo.InventoryWin.SetSearch(TestInvSearch);
+                _hud.InventoryWin.SetSearch(TestInvSearch);
             if (TestInfoItem != null)
-                ieo.ItemInfo.ShowItem(int.Parse(TestInfoItem), Inventory.FindByItemId(int.Parse(TestInfoItem)), false);
+                _hud.ItemInfo.ShowItem(int.Parse(TestInfoItem), Inventory.FindByItemId(int.Parse(TestInfoItem)), false);
             if (TestInfoSkill != null)
             {
-                ieo.SkillInfo.Mostrar(int.Parse(TestInfoSkill));
+                _hud.SkillInfo.Mostrar(int.Parse(TestInfoSkill));
                 TestInfoSkill = null;
             }
             if (TestSkillUp != null)

@@ -187,6 +187,29 @@ public partial class SkillInfoWindow : Control
         return info;
     }
 
+    // Corpo, tabela dos niveis (a linha do nivel aprendido em destaque) e notas, em BBCode.
+    string Pintar(Info info)
+    {
+        var sb = new System.Text.StringBuilder();
+        foreach (var l in info.Corpo) sb.Append(InventoryWindow.Cores(l)).Append('\n');
+        if (info.Niveis.Count > 0)
+        {
+            int cols = Math.Max(info.Cabecalho?.Length ?? 0, info.Niveis.Max(n => n.Length)) + 1;
+            void Linha(string nv, string[] cel, string fundo, bool negrito)
+            {
+                foreach (var c in cel.Prepend(nv).Concat(Enumerable.Repeat("", cols - 1 - cel.Length)))
+                    sb.Append($"[cell bg={fundo} padding=4,2,4,2]").Append(negrito ? "[b]" : "").Append(InventoryWindow.Cores(c)).Append(negrito ? "[/b]" : "").Append("[/cell]");
+            }
+            sb.Append($"[table={cols}]");
+            if (info.Cabecalho != null) Linha(Lang.T("Nv"), info.Cabecalho, "#dbe6f6", true);
+            for (int i = 0; i < info.Niveis.Count; i++)
+                Linha((i + 1).ToString(), info.Niveis[i], i + 1 == _nivel ? "#fff1c9" : i % 2 == 0 ? "#ffffff" : "#f3f7fd", i + 1 == _nivel);
+            sb.Append("[/table]\n");
+        }
+        foreach (var l in info.Notas) sb.Append(InventoryWindow.Cores(l)).Append('\n');
+        return sb.ToString().TrimEnd('\n');
+    }
+
     public override void _Process(double delta)
     {
         if (!Visible) return;

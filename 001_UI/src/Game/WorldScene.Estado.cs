@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using Godot;
+using EvneVik.Net;
+using EvneVik.Render;
+using EvneVik.UI;
+
+namespace EvneVik.Game;
+
+/// <summary>Estado da cena que as outras partes leem e nenhuma declara.</summary>
+public partial class WorldScene
+{
+    // Mapa: entrada, troca, tela de carregamento e coleta de lixo
+    private bool _mapaPronto, _carregando, _trocaSemTela, _coletaPendente, _efeitoDeChegadaFeito, _jogadorTransparente, _pontosEnviados;
+    private int _geracaoDoMapa, _framesEstaveis, _direcaoAoTrocar = -1;
+    private double _tempoNaTela, _menorFrame, _tempoParado, _tempoDesdeEntrada, _tempoAteChecarPortais;
+    private ulong _mapaProntoMs;
+    private Node3D _raizDoJogador;
+    private Entity _jogadorPreservado, _ultimoNpc;
+    private int _transformado;
+    private readonly HashSet<uint> _portaisComEfeito = new(), _comEstadoVisual = new(), _alvosDoMapa = new(), _pedidosDoMapa = new();
+    private readonly Dictionary<int, Vector2I> _marcadoresDoMapa = new();
+    private readonly Dictionary<uint, string> _lojasDoMapa = new();
+    private readonly Dictionary<uint, ChatBubble> _baloesDoMapa = new();
+    private readonly MarcadorDeCelula _marcadorNoChao = new();
+
+    // Cliques, caminhada e ataque
+    private Vector2I? _destinoDaCaminhada, _celulaClicada;
+    private double _tempoDePreMovimento = -1, _touchAt = -1, _diagSkill = -1, _castTick, _castStart;
+    private ulong _cliqueEmMs, _ultimoCliqueMs, _ultimoSentarMs;
+    private bool _sentado, _holdFired, _atkOnStop, _vendendo, _comprando, _medindoFps;
+    private Vector2 _touchPos, _rmPos;
+    private uint _menuTarget, _actorId;
+    private int _castStep, _castTotal, _areaSeq, _cartZeny = -1;
+    private Vector2I _lastCastCell = new(-1, -1);
+    private long _bancoSaldo;
+    private (int, bool)? _premiacao;
+    private string _pendingPartyInvite;
+    private PopupMenu _petMenu, _homunMenu;
+    private MultiMeshInstance3D _mundo;
+    private AudioStreamPlayer _ocarinaTocando;
+
+    // Nomes gerados sem par descritivo
+    private bool iea, iee, ind, iof, iqw, ies, ijq, igb, igl, idk, ibs, iay, iql;
+    private int inw, inx, ihl, iks, iie, ijd, inp, iqa, ini, inj, ijm, iho, ikz, iau, imy, idq, idr, ikb, iog, iht, iaz, iou, iav, ikd;
+    private uint igq, ins, iii, ify;
+    private double ikg, ihk, iif, ikj, iko, iar, iat, ink, inu, ieq, ihn, ihy, iij, ilq, ibp, iba, ibb, idv, igg, ihp, ihs, ihz, iqf, iqi, ikc;
+    private float ibq, iqb, iqx;
+    private ulong ijt, ihr, iic;
+    private string igk, ikn;
+    private Vector2 ibr;
+    private Vector2I iqk, ihj, ihm, inv;
+    private (int, int) inr;
+    private (string, int, int) idj;
+    private SkillTarget iny;
+    private Packet? igy;
+    private Entity iet, ipn;
+    private InvItem ieh;
+    private GroundItemView iih;
+    private Func<(float, float, bool)?> ipp;
+    private Action iju;
+    private List<Vector2I> ihi;
+    private Dictionary<int, int> ira;
+    private Dictionary<int, List<ait>> idu;
+    private Dictionary<int, string[]> ile;
+    private Dictionary<int, string> ilf, ili, ilj;
+    private Label ikk, iig;
+    private Button ijs;
+    private Control igr;
+    private MeshInstance3D inl;
+    private ImmediateMesh inm;
+    private Godot.Timer ird;
+    private Shader iib;
+    private ImageTexture ikh;
+    private CanvasLayer iqc;
+    private ColorRect iqd;
+    private ShaderMaterial iqe;
+}
