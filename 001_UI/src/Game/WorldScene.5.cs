@@ -50,7 +50,7 @@ public partial class WorldScene : Node
                         igy = pkt;
                         break;
                     }
-                    EnviarChat(pkt);
+                    H(pkt);
                     if (_handlers.TryGetValue(pkt.Id, out var handler))
                     {
                         long t0 = SoakMinutes > 0 ? Stopwatch.GetTimestamp() : 0;
@@ -119,7 +119,7 @@ public partial class WorldScene : Node
                 c(delta);
                 N(delta);
                 if (TestSkill > 0 && (iew -= delta) <= 0) Bi();
-                EnviarChat();
+                H();
                 if (iov.Count > 0) BL();
                 Bk();
                 Bc();
@@ -205,7 +205,7 @@ public partial class WorldScene : Node
                 AtualizarLuzes(delta);
                 l(delta);
                 n(delta);
-                EnviarChat(delta);
+                H(delta);
                 W();
                 if (_jogador != null && _mapa != null)
                     mapaVivo.Atualizar(delta, new Vector2(_jogador.CellX, _jogador.CellY), _mapa.Root);
