@@ -65,6 +65,7 @@ public partial class SpritePreview : SubViewportContainer
     /// <summary>Troca o personagem (rosto, roupa, arma…) e a direção. Antes do <c>_Ready</c> fica guardado para depois.</summary>
     public void Show(CharInfo c, int direction = 0)
     {
+        Info = c;
         if (_root == null) { _pend = (c, direction); return; }
         _sprite?.QueueFree(); _sprite = null;
         if (c == null) return;

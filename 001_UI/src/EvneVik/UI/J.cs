@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using A;
 using Godot;
 using EvneVik.Core;
 using EvneVik.Data;
@@ -167,8 +166,8 @@ public partial class CharSelectScreen : Control
             Vector2 o = new Vector2(16, card.GetCenter().Y);
             if (icone != null)
                 DrawTextureRect(icone, new Rect2(o - new Vector2(9, 9), new Vector2(18, 18)), false);
-            else if (desenhado == "pino") H.Pino(this, o + new Vector2(0, -2), EstiloV3.Azul);
-            else if (desenhado == "escudo") H.Escudo(this, o, 8, EstiloV3.Azul, Colors.White);
+            else if (desenhado == "pino") ThemeArt.Pin(this, o + new Vector2(0, -2), EstiloV3.Azul);
+            else if (desenhado == "escudo") ThemeArt.Shield(this, o, 8, EstiloV3.Azul, Colors.White);
             else if (desenhado == "relogio")
             {
                 DrawArc(o, 7, 0, Mathf.Tau, 24, EstiloV3.Azul, 1.6f, true);
