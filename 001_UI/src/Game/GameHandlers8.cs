@@ -86,63 +86,63 @@ public partial class WorldScene
         _dialogoNpc.Cutin(image, position);
     }
 
-    private string h(uint id)
+    private string NomeDoNpc(uint id)
     {
         if (!_entidades.TryGetValue(id, out var entity) || string.IsNullOrEmpty(entity.Name)) return null;
         var name = Enc.ToDisplay(entity.Name);
         return name.Split('#')[0];
     }
 
-    private void A(int hair, int hairColor, int clothesColor, Action<string> onConfirm)
+    private void AbrirEstilista(int hair, int hairColor, int clothesColor, Action<string> onConfirm)
     {
         EstilistaWindow.Abrir(this._hud, hair, hairColor, clothesColor, onConfirm);
     }
 
-    private void A(int currentColor, Action<string> onConfirm)
+    private void AbrirCorNick(int currentColor, Action<string> onConfirm)
     {
         CorNickWindow.Abrir(this._hud, currentColor, onConfirm);
     }
 
-    private void a(string text, Action<string> onConfirm)
+    private void AbrirDoacao(string text, Action<string> onConfirm)
     {
         DoacaoWindow.Abrir(this._hud, text, onConfirm);
     }
 
-    private void A(string text, Action<int> onConfirm)
+    private void AbrirRates(string text, Action<int> onConfirm)
     {
         RatesWindow.Abrir(this._hud, text, onConfirm);
     }
 
-    private void a(string text, Action<int> onConfirm)
+    private void AbrirGuia(string text, Action<int> onConfirm)
     {
         GuiaUpWindow.Abrir(this._hud, text, onConfirm);
     }
 
-    private void B(string text, Action<int> onConfirm)
+    private void AbrirPresenca(string text, Action<int> onConfirm)
     {
         PresencaWindow.Abrir(this._hud, text, onConfirm);
     }
 
     /// <summary>Segundos que faltam do timer.
     /// 0 = nenhum timer ativo.</summary>
-    private double CJ()
+    private double PresencaRestante()
     {
         if (!(ikg > 0.0)) return 0.0;
         return ikg - Time.GetTicksMsec() / 1000.0;
     }
 
-    private void K(int value) { ikf = value; }
+    private void AoMudarPontosPresenca(int value) { ikf = value; }
     /// <summary>Estilo de corpo do player (0 fora do mapa).</summary>
-    private int Cj() => _jogador?.BodyStyle ?? 0;
+    private int CorDaRoupa() => _jogador?.BodyStyle ?? 0;
 
-    private (int job, int sex, int hair, int hairc, int ccolor, int vtop, int vmid, int vbottom, int robe)? CK()
+    private (int job, int sex, int hair, int hairc, int ccolor, int vtop, int vmid, int vbottom, int robe)? VisualEstilista()
     {
         if (this._jogador != null)
             return (this._jogador.Job, this._jogador.Sex, this._jogador.Hair, this._jogador.HairColor, this._jogador.ClothesColor, this._jogador.HeadTop, this._jogador.HeadMid, this._jogador.HeadBottom, this._jogador.Robe);
         return null;
     }
 
-    private Vector2? I(uint id)
+    private Vector2? PosicaoNaTelaDoNpc(uint id)
     {
         if (!_entidades.TryGetValue(id, out var entity) || _camera?.Camera == null)
             return null;
@@ -188,7 +188,7 @@ public partial class WorldScene
 
     /// <summary>Aparência do player (lookJob, sexo, cabelo, cores, visuais de
     /// cabeça, arma, escudo, capa); null fora do mapa.</summary>
-    private (int job, int sex, int hair, int hairc, int ccolor, int vtop, int vmid, int vbottom, int weapon, int shield, int robe)? Ck()
+    private (int job, int sex, int hair, int hairc, int ccolor, int vtop, int vmid, int vbottom, int weapon, int shield, int robe)? VisualPersonagem()
     {
         if (this._jogador != null)
             return (this._jogador.LookJob, this._jogador.Sex, this._jogador.Hair, this._jogador.HairColor, this._jogador.ClothesColor, this._jogador.HeadTop, this._jogador.HeadMid, this._jogador.HeadBottom, this._jogador.Weapon, this._jogador.Shield, this._jogador.Robe);
@@ -196,11 +196,11 @@ public partial class WorldScene
     }
 
     /// <summary>Job do player. Char que ainda não entrou no mapa = 0.</summary>
-    private int CL() => _jogador?.Job ?? 0;
+    private int JobBaseAtual() => _jogador?.Job ?? 0;
 
     /// <summary>Acessório visível do player: "Falcao", o nome da montaria ou
     /// "Carrinho". Null se nenhum.</summary>
-    private string Cl()
+    private string OpcaoAtual()
     {
         if ((object)_jogador != null)
         {
@@ -368,7 +368,7 @@ public partial class WorldScene
         string reason = Enc.ToDisplay(new BinReader(packet.Data, 2).FixedString(40));
         if (Session.Current != null && charId == Session.Current.CharId)
         {
-            _hud.AddChat(Lang.F("Voce foi expulso da guilda. Motivo: {0}", reason), imj, ChatKind.Guild);
+            _hud.AddChat(Lang.F("Voce foi expulso da guilda. Motivo: {0}", reason), ColBad, ChatKind.Guild);
             Guild.Clear();
             return;
         }
@@ -388,7 +388,7 @@ public partial class WorldScene
             2 => "O jogador entrou na guilda!",
             _ => "A guilda esta cheia.",
         };
-        _hud.AddChat(message, packet.Data[2] == 2 ? ihw : imj, ChatKind.Guild);
+        _hud.AddChat(message, packet.Data[2] == 2 ? ihw : ColBad, ChatKind.Guild);
         if (packet.Data[2] == 2) Guild.RequestInfo?.Invoke();
     }
 
@@ -402,7 +402,7 @@ public partial class WorldScene
             2 => "Ja existe uma guilda com esse nome.",
             _ => "Voce precisa de um Emperium para criar uma guilda.",
         };
-        _hud.AddChat(message, packet.Data[2] == 0 ? ihw : imj, ChatKind.Guild);
+        _hud.AddChat(message, packet.Data[2] == 0 ? ihw : ColBad, ChatKind.Guild);
     }
 
     /// <summary>Mensagem do chat da guilda.</summary>
@@ -426,7 +426,7 @@ public partial class WorldScene
     {
         if (!Guild.InGuild)
         {
-            _hud.AddChat("Voce nao esta em uma guilda.", imj, ChatKind.Guild);
+            _hud.AddChat("Voce nao esta em uma guilda.", ColBad, ChatKind.Guild);
             return;
         }
         byte[] bytes = Enc.FromDisplay(Enc.ToDisplay(Session.Current.Name) + " : " + message);

@@ -58,7 +58,7 @@ public partial class WorldScene : Node
         for (int r = Math.Max(1, _castTotal); r >= 1; r--)
         {
             var celula = new Vector2I(alvoX + Math.Clamp(meuX - alvoX, -r, r), alvoY + Math.Clamp(meuY - alvoY, -r, r));
-            if (C(celula.X, celula.Y))
+            if (PodeAndar(celula.X, celula.Y))
             {
                 destino = celula;
                 break;
@@ -67,7 +67,7 @@ public partial class WorldScene : Node
         if (destino != _lastCastCell)
         {
             _lastCastCell = destino;
-            A(destino.X, destino.Y);
+            AndarAteCelula(destino);
         }
     }
 
@@ -147,14 +147,14 @@ public partial class WorldScene : Node
         ind = false;
         LimparMarcasDoMinimapa();
         if (inl != null && GodotObject.IsInstanceValid(inl)) inl.Visible = false;
-        if (mensagem != null) C(mensagem);
+        if (mensagem != null) MostrarMensagem(mensagem);
     }
 
     private void AvisarNavegacao(string mensagem)
     {
         if (mensagem == inh) return;
         inh = mensagem;
-        C(mensagem);
+        MostrarMensagem(mensagem);
     }
 
     private void AtualizarNavegacao(double delta)
@@ -296,11 +296,11 @@ public partial class WorldScene : Node
         _hud.GetNode<Control>("HudRoot").AddChild(runas);
         var gc = GameClient.Instance;
         runas.PedirTag = tagId => gc?.Map?.Send(new PacketWriter(2768, 6).U32((uint)tagId), false);
-        runas.AtivarRuna = (placa, runa) => gc?.Map?.Send(new PacketWriter(2776, 16).U32((uint)placa).U32((uint)runa).ZeroFill(8), false);
-        runas.AtivarTabua = (idx, op) => gc?.Map?.Send(new PacketWriter(2798, 16).U32((uint)idx).U32((uint)op).ZeroFill(8), false);
-        runas.Reforcar = (idx, mats) => gc?.Map?.Send(new PacketWriter(2826, 26).U32((uint)idx).ZeroFill(6).AppendRaw(mats).ZeroFill(2), false);
-        runas.Usar = (invIdx, slot) => gc?.Map?.Send(new PacketWriter(2841, 26).U16(invIdx).U32((uint)slot).ZeroFill(20), false);
-        runas.Desmontar = (it, qtd) => gc?.Map?.Send(new PacketWriter(2789, 24).U32((uint)it.Index).U32((uint)qtd).ZeroFill(16), false);
+        runas.AtivarRuna = (placa, runa) => gc?.Map?.Send(new PacketWriter(2776, 16).U32((uint)placa).U32((uint)runa).Zero(8), false);
+        runas.AtivarTabua = (idx, op) => gc?.Map?.Send(new PacketWriter(2798, 16).U32((uint)idx).U32((uint)op).Zero(8), false);
+        runas.Reforcar = (idx, mats) => gc?.Map?.Send(new PacketWriter(2826, 26).U32((uint)idx).Zero(6).Bytes(mats).Zero(2), false);
+        runas.Usar = (invIdx, slot) => gc?.Map?.Send(new PacketWriter(2841, 26).U16(invIdx).U32((uint)slot).Zero(20), false);
+        runas.Desmontar = (it, qtd) => gc?.Map?.Send(new PacketWriter(2789, 24).U32((uint)it.Index).U32((uint)qtd).Zero(16), false);
         runas.Closed += () => gc?.FecharRunas();
         if (inr.Item1 != 0) runas.EmUso(inr.Item1, inr.Item2);
         return runas;
@@ -345,7 +345,7 @@ public partial class WorldScene : Node
 
     private void SeguirPersonagem(Entity alvo)
     {
-        aa();
+        PararCaminharSozinho();
         _actorId = 0u;
         ins = alvo.Id;
         inu = 0d;
@@ -378,7 +378,7 @@ public partial class WorldScene : Node
         for (int r = 2; r >= 1; r--)
         {
             var celula = new Vector2I(alvoX + Math.Clamp(meuX - alvoX, -r, r), alvoY + Math.Clamp(meuY - alvoY, -r, r));
-            if (C(celula.X, celula.Y))
+            if (PodeAndar(celula.X, celula.Y))
             {
                 destino = celula;
                 break;
@@ -387,7 +387,7 @@ public partial class WorldScene : Node
         if (destino != inv)
         {
             inv = destino;
-            A(destino.X, destino.Y);
+            AndarAteCelula(destino);
         }
     }
 

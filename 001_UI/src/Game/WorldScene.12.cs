@@ -45,32 +45,32 @@ public partial class WorldScene
             5 => "Evolucao falhou: o mascote precisa estar Leal.",
             _ => "Evolucao falhou."
         };
-        _hud.AddChat(Lang.T(text), r == 6 ? new Color(0.6f, 1f, 0.6f) : imj, ChatKind.System);
+        _hud.AddChat(Lang.T(text), r == 6 ? new Color(0.6f, 1f, 0.6f) : ColBad, ChatKind.System);
     }
     void OnOpenBook(Packet p)
     {
         int bookId = (int)BitConverter.ToUInt32(p.Data, 2);
         byte[]? raw = null;
         try { raw = Vfs.Read($@"data\book\{bookId}.txt"); } catch { }
-        if (raw == null || raw.Length == 0) { Say(Lang.F("Nao achei o texto do livro {0} nos dados do jogo.", bookId)); return; }
+        if (raw == null || raw.Length == 0) { MostrarMensagem(Lang.F("Nao achei o texto do livro {0} nos dados do jogo.", bookId)); return; }
         string text = Enc.ToDisplay(System.Text.Encoding.Latin1.GetString(raw));
         LivroWindow.Mostrar(ItemDb.DisplayName(bookId, true), text);
     }
-    void OnDropResult(Packet p) => Say(Lang.T(p.Data[2] != 0 ? "Jogador derrubado." : "Nao foi possivel derrubar."));
+    void OnDropResult(Packet p) => MostrarMensagem(Lang.T(p.Data[2] != 0 ? "Jogador derrubado." : "Nao foi possivel derrubar."));
     void OnGm(Packet p)
     {
         string name = Enc.ToDisplay(new BinReader(p.Data, 6).FixedString(24));
-        Say(Lang.F("Conta {0}: {1}", BitConverter.ToUInt32(p.Data, 2),
+        MostrarMensagem(Lang.F("Conta {0}: {1}", BitConverter.ToUInt32(p.Data, 2),
             name.Length > 0 ? name : Lang.T("nome nao informado pelo servidor")));
     }
     void OnParameters(Packet p)
     {
         int W(int o) => BitConverter.ToInt16(p.Data, o);
-        Say(Lang.F("FOR {0}  AGI {1}  VIT {2}  INT {3}  DES {4}  SOR {5}",
+        MostrarMensagem(Lang.F("FOR {0}  AGI {1}  VIT {2}  INT {3}  DES {4}  SOR {5}",
             p.Data[2], p.Data[4], p.Data[6], p.Data[8], p.Data[10], p.Data[12]));
-        Say(Lang.F("ATQ {0}+{1}  ATQM {2}~{3}  DEF {4}+{5}  DEFM {6}+{7}",
+        MostrarMensagem(Lang.F("ATQ {0}+{1}  ATQM {2}~{3}  DEF {4}+{5}  DEFM {6}+{7}",
             W(14), W(16), W(20), W(18), W(22), W(24), W(26), W(28)));
-        Say(Lang.F("Precisao {0}  Esquiva {1}+{2}  Critico {3}  ASPD {4}",
+        MostrarMensagem(Lang.F("Precisao {0}  Esquiva {1}+{2}  Critico {3}  ASPD {4}",
             W(30), W(32), W(34), W(36), W(38)));
     }
     void OnPetState(Packet p)
@@ -98,7 +98,7 @@ public partial class WorldScene
         _hud.AddChat(r == 1
             ? Lang.F("Voce alimentou o pet com {0}.", ItemDb.DisplayName(food, true))
             : Lang.F("Voce nao tem {0} para alimentar o pet.", ItemDb.DisplayName(food, true)),
-            r == 1 ? idz : imj, ChatKind.System);
+            r == 1 ? idz : ColBad, ChatKind.System);
     }
     void OnPetEggList(Packet p)
     {
@@ -109,7 +109,7 @@ public partial class WorldScene
         {
             if (Inventory.Items.TryGetValue(idx, out InvItem? egg)) eggs.Add(egg.ItemId);
         }
-        if (eggs.Count == 0) { _hud.AddChat("Voce nao tem ovos de pet.", imj, ChatKind.System); return; }
+        if (eggs.Count == 0) { _hud.AddChat("Voce nao tem ovos de pet.", ColBad, ChatKind.System); return; }
         if (ConfirmDialog.AutoAnswer) { Pet.Hatch?.Invoke(indices[0]); return; }
         ItemChoiceWindow.Ask(_hud, Lang.T("Chocar ovo"), Lang.T("Escolha o ovo do pet:"), eggs, EggLabel, i => HatchChosen(indices, i), null, null);
     }
@@ -123,7 +123,7 @@ public partial class WorldScene
     {
         CapturaWindow.Resultado(p.Data[2] == 1);
         _hud.AddChat(p.Data[2] == 1 ? "Captura bem-sucedida! Um ovo foi para o seu inventario." : "A captura falhou.",
-            p.Data[2] == 1 ? idz : imj, ChatKind.System);
+            p.Data[2] == 1 ? idz : ColBad, ChatKind.System);
     }
     void OnPetEmotion(Packet p)
     {
@@ -143,7 +143,7 @@ public partial class WorldScene
         int r = p.Data[2], food = (int)BitConverter.ToUInt32(p.Data, 3);
         _hud.AddChat(r == 1 ? Lang.F("Voce alimentou {0} com {1}.", Homun.Name, ItemDb.DisplayName(food, true))
             : Lang.F("Voce nao tem {0} para alimentar o homunculo.", ItemDb.DisplayName(food, true)),
-            r == 1 ? idz : imj, ChatKind.System);
+            r == 1 ? idz : ColBad, ChatKind.System);
     }
     void JoyCtrl(long device, bool on)
     {
@@ -157,7 +157,7 @@ public partial class WorldScene
         float db = Mathf.Abs(b.CellX - _jogador.CellX) + Mathf.Abs(b.CellY - _jogador.CellY);
         return da.CompareTo(db);
     }
-    bool HideName(Entity e) => e.Id == igq;
+    bool EhAlvoAtual(Entity e) => e.Id == igq;
     void OnRefineUi(Packet p)
     {
         _hud.RefineWin.ServerOpen();
@@ -187,7 +187,7 @@ public partial class WorldScene
         if (!_hud.RefineWin.Visible)
         {
             string s = r switch { 0 => Lang.F("Refino bem-sucedido! (+{0})", val), 2 => Lang.F("O refino falhou e o item caiu para +{0}.", val), _ => "O refino falhou." };
-            _hud.AddChat(s, r == 0 ? new Color(0.6f, 1f, 0.6f, 1f) : imj, ChatKind.System);
+            _hud.AddChat(s, r == 0 ? new Color(0.6f, 1f, 0.6f, 1f) : ColBad, ChatKind.System);
         }
     }
     void OnRefineBroadcast(Packet p)
@@ -207,7 +207,7 @@ public partial class WorldScene
             int idx = BitConverter.ToUInt16(p.Data, o);
             if (Inventory.Items.ContainsKey(idx)) opts.Add(idx);
         }
-        if (opts.Count == 0) { _hud.AddChat("Nenhum equipamento pode receber essa carta.", imj, ChatKind.System); return; }
+        if (opts.Count == 0) { _hud.AddChat("Nenhum equipamento pode receber essa carta.", ColBad, ChatKind.System); return; }
         ItemChoiceWindow.Ask(_hud, Lang.T("Encaixar carta"), Lang.F("Onde colocar {0}?", ItemDb.DisplayName(it.ItemId, true)),
             opts, CardTargetLabel, i => { GameClient.Instance.Map?.Send(new PacketWriter(375, 4).U16(it.Index).U16(i)); }, InsertSupported, null);
     }
@@ -215,7 +215,7 @@ public partial class WorldScene
     void OnInsertResult(Packet p)
     {
         int eq = BitConverter.ToUInt16(p.Data, 2), card = BitConverter.ToUInt16(p.Data, 4);
-        if (p.Data[6] != 0) { _hud.AddChat("Nao foi possivel encaixar a carta.", imj, ChatKind.System); return; }
+        if (p.Data[6] != 0) { _hud.AddChat("Nao foi possivel encaixar a carta.", ColBad, ChatKind.System); return; }
         if (Inventory.Items.TryGetValue(card, out InvItem? cardIt) && Inventory.Items.TryGetValue(eq, out InvItem? eqIt))
         {
             for (int s = 0; s < 4; s++) if (eqIt.Cards[s] == 0) { eqIt.Cards[s] = cardIt.ItemId; break; }
@@ -272,7 +272,7 @@ public partial class WorldScene
             return;
         }
         string msg = Lang.T("Voce nao pode sair agora: espere 10 segundos depois de lutar.");
-        Say(msg);
+        MostrarMensagem(msg);
         _hud.Toast(msg, new Color(1, 0.45f, 0.4f), "!");
     }
     void QuitNow() => GetTree().Quit(0);

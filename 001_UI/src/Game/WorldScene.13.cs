@@ -49,7 +49,7 @@ public partial class WorldScene : Node
     {
         if (_entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) Emote(e, BitConverter.ToInt16(p.Data, 8));
     }
-    private void CpEmotionCant(Packet p) => _hud.AddChat("Voce nao pode usar esse emote agora.", imj, ChatKind.System);
+    private void CpEmotionCant(Packet p) => _hud.AddChat("Voce nao pode usar esse emote agora.", ColBad, ChatKind.System);
     private void CpQuestAdd(Packet p)
     {
         var q = Quests.ParseAddV4(p.Data);
@@ -194,7 +194,7 @@ public partial class WorldScene : Node
         string reason = Enc.ToDisplay(new BinReader(p.Data, 26).FixedString(40));
         if (MyName(who))
         {
-            _hud.AddChat(Lang.F("Voce foi expulso da guilda. Motivo: {0}", reason), imj, ChatKind.Guild);
+            _hud.AddChat(Lang.F("Voce foi expulso da guilda. Motivo: {0}", reason), ColBad, ChatKind.Guild);
             Guild.Clear();
         }
         else
@@ -207,11 +207,11 @@ public partial class WorldScene : Node
     private void CpGuildBreakResult(Packet p) // the guild was disbanded (ok) or the attempt failed
     {
         bool ok = BitConverter.ToInt32(p.Data, 2) == 0;
-        _hud.AddChat(ok ? "A guilda foi desfeita." : "Nao foi possivel desfazer a guilda (ainda ha membros?).", ok ? ihw : imj, ChatKind.Guild);
+        _hud.AddChat(ok ? "A guilda foi desfeita." : "Nao foi possivel desfazer a guilda (ainda ha membros?).", ok ? ihw : ColBad, ChatKind.Guild);
         if (ok) Guild.Clear();
     }
-    private void CpGuildAllyResult(Packet p) => _hud.AddChat(p.Data[2] switch { 0 => "Essa guilda ja e sua aliada.", 1 => "A proposta de alianca foi recusada.", 2 => "Alianca firmada!", 3 => "A outra guilda ja tem aliancas demais.", 4 => "Sua guilda ja tem aliancas demais.", _ => "Nao foi possivel firmar a alianca." }, p.Data[2] == 2 ? ihw : imj, ChatKind.Guild);
-    private void CpGuildHostileResult(Packet p) => _hud.AddChat(p.Data[2] switch { 0 => "Guilda declarada inimiga.", 1 => "A lista de guildas inimigas esta cheia.", 2 => "Essa guilda ja e sua inimiga.", _ => "Nao foi possivel declarar inimizade." }, p.Data[2] == 0 ? ihw : imj, ChatKind.Guild);
+    private void CpGuildAllyResult(Packet p) => _hud.AddChat(p.Data[2] switch { 0 => "Essa guilda ja e sua aliada.", 1 => "A proposta de alianca foi recusada.", 2 => "Alianca firmada!", 3 => "A outra guilda ja tem aliancas demais.", 4 => "Sua guilda ja tem aliancas demais.", _ => "Nao foi possivel firmar a alianca." }, p.Data[2] == 2 ? ihw : ColBad, ChatKind.Guild);
+    private void CpGuildHostileResult(Packet p) => _hud.AddChat(p.Data[2] switch { 0 => "Guilda declarada inimiga.", 1 => "A lista de guildas inimigas esta cheia.", 2 => "Essa guilda ja e sua inimiga.", _ => "Nao foi possivel declarar inimizade." }, p.Data[2] == 0 ? ihw : ColBad, ChatKind.Guild);
     private void CpGuildRelationBreak(Packet p) => _hud.AddChat(BitConverter.ToInt32(p.Data, 6) == 0 ? "Uma alianca da guilda foi desfeita." : "Uma inimizade da guilda foi desfeita.", ihw, ChatKind.Guild);
     private void CpGuildRelationAdd(Packet p) => _hud.AddChat(Lang.F(BitConverter.ToInt32(p.Data, 2) == 0 ? "Nova guilda aliada: {0}" : "Nova guilda inimiga: {0}", Enc.ToDisplay(new BinReader(p.Data, 10).FixedString(24))), ihw, ChatKind.Guild);
     private void CpMercInfo(Packet p) // mercenary stats
@@ -262,7 +262,7 @@ public partial class WorldScene : Node
             8 => Lang.T("Sem informacao de compra para esse item."),
             _ => Lang.T("Nao foi possivel abrir a loja de compra. Confira se o item pode ser comprado em loja, se voce tem ao menos um dele e se o lugar permite."),
         };
-        _hud.AddChat(aviso, imj, ChatKind.System);
+        _hud.AddChat(aviso, ColBad, ChatKind.System);
     }
     private void CpCompraRes(Packet p) // nosso pedido de compra foi montado
     {
@@ -290,7 +290,7 @@ public partial class WorldScene : Node
     }
     private void CpRouletteOpen(Packet p) // roulette window
     {
-        if (p.Data[2] != 0) { _hud.AddChat("A roleta nao esta disponivel agora.", imj, ChatKind.System); return; }
+        if (p.Data[2] != 0) { _hud.AddChat("A roleta nao esta disponivel agora.", ColBad, ChatKind.System); return; }
         var roleta = GetRoleta();
         roleta.Estagio = p.Data[7];
         roleta.Moedas(BitConverter.ToInt32(p.Data, 13), BitConverter.ToInt32(p.Data, 17), BitConverter.ToInt32(p.Data, 21));

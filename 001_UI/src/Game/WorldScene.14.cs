@@ -34,7 +34,7 @@ public partial class WorldScene : Node
             }
         }
 
-        _hud.AddChat(msg, p.Data[2] == 0 ? new Color(0.6f, 1f, 0.6f) : imj, ChatKind.System);
+        _hud.AddChat(msg, p.Data[2] == 0 ? new Color(0.6f, 1f, 0.6f) : ColBad, ChatKind.System);
 
         if (TestRoleta)
         {
@@ -198,7 +198,7 @@ public partial class WorldScene : Node
             return;
         }
 
-        au();
+        AbrirLojaDoacao();
     }
 
     private void AlternarPresenca()
@@ -338,7 +338,7 @@ public partial class WorldScene : Node
             _ => "Nao foi possivel comprar {0}. Saldo: {1}",
         };
 
-        _hud.AddChat(Lang.F(msg, ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, 2), true), cashSaldo.ToString("N0")), resultado == 0 ? new Color(0.6f, 1f, 0.6f) : imj, ChatKind.System);
+        _hud.AddChat(Lang.F(msg, ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, 2), true), cashSaldo.ToString("N0")), resultado == 0 ? new Color(0.6f, 1f, 0.6f) : ColBad, ChatKind.System);
     }
 
     private void HandleCompradorAbriu(Packet p)
@@ -395,7 +395,7 @@ public partial class WorldScene : Node
             _ => "Nao foi possivel vender para essa loja.",
         };
 
-        _hud.AddChat(msg, imj, ChatKind.System);
+        _hud.AddChat(msg, ColBad, ChatKind.System);
     }
 
     private void HandleCompradorVenda(Packet p)
@@ -564,7 +564,7 @@ public partial class WorldScene : Node
             return;
         }
 
-        _hud.AddChat(erro, imj, ChatKind.Party);
+        _hud.AddChat(erro, ColBad, ChatKind.Party);
     }
 
     private void HandlePartyConviteResposta(Packet p)
@@ -585,25 +585,25 @@ public partial class WorldScene : Node
             _ => Lang.T("Nao foi possivel convidar."),
         };
 
-        _hud.AddChat(msg, resposta == 2 ? imh : imj, ChatKind.Party);
+        _hud.AddChat(msg, resposta == 2 ? imh : ColBad, ChatKind.Party);
     }
 
     private void HandlePartyChat(Packet p)
     {
         string texto = Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(p.Data.Length - 8));
-        _hud.AddGameChat(texto, img, ChatKind.Party, Translator.Source.PlayerChat);
+        _hud.AddGameChat(texto, PartyChatColor, ChatKind.Party, Translator.Source.PlayerChat);
     }
 
     private void ConvidarParaGrupo(string nome)
     {
         if (!Party.InParty)
         {
-            _hud.AddChat("Crie um grupo antes de convidar.", imj, ChatKind.Party);
+            _hud.AddChat("Crie um grupo antes de convidar.", ColBad, ChatKind.Party);
             return;
         }
 
         PacketWriter w = new PacketWriter(708, 26);
-        w.Bytes(a(nome, 24));
+        w.Bytes(NameBytes(nome, 24));
         GameClient.Instance.Map?.Send(w, false);
     }
 
@@ -634,16 +634,16 @@ public partial class WorldScene : Node
                 Trade.Begin(Trade.PartnerName, nivel);
                 return;
             case 0:
-                _hud.AddChat("O jogador esta longe demais para trocar.", imj, ChatKind.System);
+                _hud.AddChat("O jogador esta longe demais para trocar.", ColBad, ChatKind.System);
                 return;
             case 1:
-                _hud.AddChat("Esse jogador nao existe.", imj, ChatKind.System);
+                _hud.AddChat("Esse jogador nao existe.", ColBad, ChatKind.System);
                 return;
             case 4:
-                _hud.AddChat("A troca foi recusada.", imj, ChatKind.System);
+                _hud.AddChat("A troca foi recusada.", ColBad, ChatKind.System);
                 return;
             default:
-                _hud.AddChat("O jogador esta ocupado agora.", imj, ChatKind.System);
+                _hud.AddChat("O jogador esta ocupado agora.", ColBad, ChatKind.System);
                 return;
         }
     }
@@ -663,7 +663,7 @@ public partial class WorldScene : Node
 
         if (erro != null)
         {
-            _hud.AddChat(erro, imj, ChatKind.System);
+            _hud.AddChat(erro, ColBad, ChatKind.System);
         }
     }
 
@@ -671,7 +671,7 @@ public partial class WorldScene : Node
     {
         if (Trade.IsOpen)
         {
-            _hud.AddChat("A troca foi cancelada.", imi, ChatKind.System);
+            _hud.AddChat("A troca foi cancelada.", ColInfo, ChatKind.System);
         }
 
         Trade.End();
@@ -679,7 +679,7 @@ public partial class WorldScene : Node
 
     private void HandleTrocaConcluida(Packet p)
     {
-        _hud.AddChat(p.Data[2] == 0 ? "Troca concluida!" : "A troca falhou.", p.Data[2] == 0 ? new Color(0.6f, 1f, 0.6f) : imj, ChatKind.System);
+        _hud.AddChat(p.Data[2] == 0 ? "Troca concluida!" : "A troca falhou.", p.Data[2] == 0 ? new Color(0.6f, 1f, 0.6f) : ColBad, ChatKind.System);
         Trade.End();
     }
 }

@@ -18,7 +18,7 @@ public partial class WorldScene : Node
 		if (_entidades.TryGetValue(gid, out var e)) Trade.PartnerName = e.Name;
 		GameClient.Instance.Map?.Send(new PacketWriter(0x0E4, 6).U32(gid), false);
 		var sis = Lang.F("Pedido de troca enviado para {0}.", Trade.PartnerName);
-		_hud.AddChat(sis, imi, ChatKind.System);
+		_hud.AddChat(sis, ColInfo, ChatKind.System);
 	}
 
 	private void SetTradeZeny(long z)
@@ -62,7 +62,7 @@ public partial class WorldScene : Node
 		bool ok = p.Data[2] != 0; uint id = BitConverter.ToUInt32(p.Data, 3);
 		Achievements.RewardAck(id, ok);
 		_hud.AddChat(ok ? Lang.F("Recompensa de \"{0}\" resgatada!", Achievements.Title(id))
-			: Lang.T("Nenhuma recompensa para resgatar."), ok ? new Color(0.6f, 1f, 0.6f) : imj, ChatKind.System);
+			: Lang.T("Nenhuma recompensa para resgatar."), ok ? new Color(0.6f, 1f, 0.6f) : ColBad, ChatKind.System);
 	}
 	private void EmitirSegmento(Vector3 a, float u0, float u1, ref MatLaser mat)
 	{
@@ -162,7 +162,7 @@ public partial class WorldScene : Node
 			3 => Lang.T("Municao equipada."),
 			_ => null,
 		};
-		if (msg != null) _hud.AddChat(msg, cmd == 3 ? new Color(0.75f, 0.9f, 1f) : imj, ChatKind.System);
+		if (msg != null) _hud.AddChat(msg, cmd == 3 ? new Color(0.75f, 0.9f, 1f) : ColBad, ChatKind.System);
 	}
 	private void OnSkillDamage(Packet p)
 	{
@@ -260,7 +260,7 @@ public partial class WorldScene : Node
 			2 => Lang.T("Sua lista de amigos esta cheia."),
 			_ => Lang.F("A lista de amigos de {0} esta cheia.", nome),
 		};
-		_hud.AddChat(msg, res == 0 ? ipv : imj, ChatKind.System);
+		_hud.AddChat(msg, res == 0 ? ipv : ColBad, ChatKind.System);
 	}
 
 	private void SendRequest(string name)
@@ -276,17 +276,17 @@ public partial class WorldScene : Node
 	{
 		if (p.Data[11] == 0)
 			Mail.ClearedZeny(BitConverter.ToUInt64(p.Data, 2));
-		else _hud.AddChat("Voce nao pode carregar mais zeny.", imj, ChatKind.System);
+		else _hud.AddChat("Voce nao pode carregar mais zeny.", ColBad, ChatKind.System);
 	}
 	private void OnGetItemAck(Packet p)
 	{
 		if (p.Data[11] == 0)
 			Mail.ClearedItems(BitConverter.ToUInt64(p.Data, 2));
-		else _hud.AddChat("Sem espaco ou peso para pegar os itens.", imj, ChatKind.System);
+		else _hud.AddChat("Sem espaco ou peso para pegar os itens.", ColBad, ChatKind.System);
 	}
 	private void OnWriteStartAck(Packet p)
 	{
-		if (p.Data[26] != 1) _hud.AddChat("Nao e possivel escrever agora (feche armazem ou troca).", imj, ChatKind.System);
+		if (p.Data[26] != 1) _hud.AddChat("Nao e possivel escrever agora (feche armazem ou troca).", ColBad, ChatKind.System);
 	}
 
 	// ===== anexo / grupo / carrinho =====
@@ -313,7 +313,7 @@ public partial class WorldScene : Node
 			Mail.ItemAttached(it);
 		}
 		else if (msg != null)
-			_hud.AddChat(msg, imj, ChatKind.System);
+			_hud.AddChat(msg, ColBad, ChatKind.System);
 	}
 	private void OnPartyJoinReq(Packet p)
 	{
@@ -322,7 +322,7 @@ public partial class WorldScene : Node
 		bool recusou = BitConverter.ToUInt32(p.Data, 54) != 0;
 		_hud.AddChat(recusou ? Lang.F("O lider do grupo [{0}] recusou o seu pedido de entrada.", party)
 			: Lang.F("O lider do grupo [{0}] aprovou o seu pedido de entrada.", party),
-			recusou ? imj : new Color(0.6f, 1f, 0.6f), ChatKind.System);
+			recusou ? ColBad : new Color(0.6f, 1f, 0.6f), ChatKind.System);
 	}
 	private void OnCartOff(Packet p)
 	{

@@ -655,17 +655,17 @@ public partial class WorldScene : Node
 
         internal void A(uint roomId, string password)
         {
-            GameClient.Instance.Map?.Send(new PacketWriter(217, 14).U32(roomId).Bytes(WorldScene.a(password ?? "", 8)), false);
+            GameClient.Instance.Map?.Send(new PacketWriter(217, 14).U32(roomId).Bytes(WorldScene.NameBytes(password ?? "", 8)), false);
         }
 
         internal void B(string name)
         {
-            GameClient.Instance.Map?.Send(new PacketWriter(226, 26).Bytes(WorldScene.a(name, 24)), false);
+            GameClient.Instance.Map?.Send(new PacketWriter(226, 26).Bytes(WorldScene.NameBytes(name, 24)), false);
         }
 
         internal void b(string name)
         {
-            GameClient.Instance.Map?.Send(new PacketWriter(224, 30).U32(0u).Bytes(WorldScene.a(name, 24)), false);
+            GameClient.Instance.Map?.Send(new PacketWriter(224, 30).U32(0u).Bytes(WorldScene.NameBytes(name, 24)), false);
         }
 
         internal bool a(FriendInfo friend)
@@ -713,7 +713,7 @@ public partial class WorldScene : Node
 
         internal void C(string name)
         {
-            GameClient.Instance.Map?.Send(new PacketWriter(421, 26).Bytes(WorldScene.a(name, 24)), false);
+            GameClient.Instance.Map?.Send(new PacketWriter(421, 26).Bytes(WorldScene.NameBytes(name, 24)), false);
         }
 
         internal void A(uint id)
@@ -758,7 +758,7 @@ public partial class WorldScene : Node
 
         internal void c(string name)
         {
-            GameClient.Instance.Map?.Send(new PacketWriter(561, 26).Bytes(WorldScene.a(name, 24)), false);
+            GameClient.Instance.Map?.Send(new PacketWriter(561, 26).Bytes(WorldScene.NameBytes(name, 24)), false);
         }
 
         internal void C(bool value)

@@ -215,12 +215,12 @@ public partial class WorldScene : Node
 
         PacketWriter writer = new PacketWriter(357, 30);
         int charId = Session.Current == null ? 0 : (int)Session.Current.CharId;
-        map.Send(writer.U32((uint)charId).Bytes(EncodeFixed(name, 24)));
+        map.Send(writer.U32((uint)charId).Bytes(NameBytes(name, 24)));
     }
 
     private static void InviteToGuildByName(string name)
     {
-        GameClient.Instance.Map?.Send(new PacketWriter(2326, 26).Bytes(EncodeFixed(name, 24)));
+        GameClient.Instance.Map?.Send(new PacketWriter(2326, 26).Bytes(NameBytes(name, 24)));
     }
 
     private static void InviteToGuild(uint accountId)
@@ -246,17 +246,17 @@ public partial class WorldScene : Node
 
         PacketWriter writer = new PacketWriter(345, 54).U32(Guild.Id).U32(Session.AccountId);
         int charId = Session.Current == null ? 0 : (int)Session.Current.CharId;
-        map.Send(writer.U32((uint)charId).Bytes(EncodeFixed(reason ?? "", 40)));
+        map.Send(writer.U32((uint)charId).Bytes(NameBytes(reason ?? "", 40)));
     }
 
     private static void ExpelGuildMember(GuildMember member, string reason)
     {
-        GameClient.Instance.Map?.Send(new PacketWriter(347, 54).U32(Guild.Id).U32(member.Aid).U32(member.Cid).Bytes(EncodeFixed(reason ?? "", 40)));
+        GameClient.Instance.Map?.Send(new PacketWriter(347, 54).U32(Guild.Id).U32(member.Aid).U32(member.Cid).Bytes(NameBytes(reason ?? "", 40)));
     }
 
     private static void SetGuildNotice(string subject, string body)
     {
-        GameClient.Instance.Map?.Send(new PacketWriter(366, 186).U32(Guild.Id).Bytes(EncodeFixed(subject, 60)).Bytes(EncodeFixed(body, 120)));
+        GameClient.Instance.Map?.Send(new PacketWriter(366, 186).U32(Guild.Id).Bytes(NameBytes(subject, 60)).Bytes(NameBytes(body, 120)));
     }
 
     private static void RequestGuildEmblem(uint guildId)

@@ -250,7 +250,7 @@ public partial class WorldScene : Node
                 // cumprimenta cada amigo online por fala privada; /hi mensagem troca o "Hi"
                 var amigosOn = Friends.List.Values.Where(f => f.Online).ToList();
                 if (amigosOn.Count == 0) { Aviso(Lang.T("Nenhum amigo online para cumprimentar.")); return true; }
-                foreach (var f in amigosOn) b(f.Name, valor.Length > 0 ? valor : "Hi");
+                foreach (var f in amigosOn) EnviarPm(f.Name, valor.Length > 0 ? valor : "Hi");
                 Aviso(Lang.F("Cumprimento enviado para {0} amigo(s).", amigosOn.Count));
                 return true;
             case "/q": ChatRooms.Leave?.Invoke(); return true;

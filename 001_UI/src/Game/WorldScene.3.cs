@@ -268,7 +268,7 @@ public partial class WorldScene : Node
         {
             var (dx, dy) = PathFinder.DirStep(_direcaoAoTrocar);
             _direcaoAoTrocar = -1;
-            CallDeferred(MethodName.ContinueWalk, x + dx * 4, y + dy * 4);
+            Callable.From(() => ContinueWalk(x + dx * 4, y + dy * 4)).CallDeferred();
         }
 
         MostrarEfeitoDeChegada();
@@ -442,7 +442,7 @@ public partial class WorldScene : Node
             }
         }
         if (dados.Length >= 61 + desloc)
-            AplicarVirtude(ent, BitConverter.ToInt32(dados, 57 + desloc));
+            DefinirVirtudePacote(ent, BitConverter.ToInt32(dados, 57 + desloc));
     }
 
     void ConcluirUnidade(Entity ent, byte[] dados, int posNivel, int posHp, int posNome)
@@ -472,7 +472,7 @@ public partial class WorldScene : Node
         if (string.IsNullOrEmpty(ent.Name))
             GameClient.Instance.Map.Send(new PacketWriter(872, 6).U32(ent.Id), false);
         if (ent.Id == IdDoClone) AtualizarVisibilidadeDoJogador();
-        AtualizarIndicadores(ent);
+        AplicarMissao(ent);
     }
 
     uint IdDoClone => (uint)(-(int)Session.AccountId);

@@ -372,7 +372,7 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 			case "/roleta": ar(); break;
 			case "/fecharcompra": aR(); break;
 			case "/mercenario" or "/merc": b(false); break;
-			case "/cash" or "/loja": au(); break;
+			case "/cash" or "/loja": AbrirLojaDoacao(); break;
 			case "/blacksmith" or "/ferreiros": g(0); break;
 			case "/alchemist" or "/alquimistas": g(1); break;
 			case "/taekwon" or "/taekwons": g(2); break;
@@ -408,8 +408,8 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 				B("#trade", msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break;
 			case "/mundial" or "/global" or "/world" or "/m":
 				B("#global", msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break;
-			case "/sentar" or "/sit": A(true); break;
-			case "/levantar" or "/stand": A(false); break;
+			case "/sentar" or "/sit": SalvarTestChat(true); break;
+			case "/levantar" or "/stand": SalvarTestChat(false); break;
 			case "/online" or "/quem" or "/who": GameClient.Instance.Map?.Send(new PacketWriter(0xc1, 2), false); break;
 			case "/w":
 				if (msg.Trim().Length != cmd.Length) { i(msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break; }
@@ -418,7 +418,7 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 				i(msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break;
 			case "/r":
 				if (igk is null) { _hud.AddChat("Ninguem sussurrou para voce ainda.", new Color(1f, .7f, .4f), ChatKind.Whisper); break; }
-				b(igk, msg.Length > 3 ? msg[3..] : "");
+				EnviarPm(igk, msg.Length > 3 ? msg[3..] : "");
 				break;
 			case "/organize" or "/criargrupo":
 				string gname = msg.Length > cmd.Length ? msg[(cmd.Length + 1)..].Trim() : "";
@@ -456,6 +456,6 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 			if (esp < 0) { _hud.AddChat("Uso: /w Nome mensagem  (nomes com espaco entre aspas)", new Color(1f, .7f, .4f), ChatKind.Whisper); return; }
 			to = resto[..esp]; texto = resto[(esp + 1)..].Trim();
 		}
-		b(to, texto);
+		EnviarPm(to, texto);
 	}
 }

@@ -66,7 +66,7 @@ public partial class WorldScene : Node
                         {
                             double ms = Stopwatch.GetElapsedTime(t0).TotalMilliseconds;
                             if (ms > 4)
-                                Log.Info($"[lento] pacote 0x{pkt.Id:X4}: {ms:0.0} ms {a()}");
+                                Log.Info($"[lento] pacote 0x{pkt.Id:X4}: {ms:0.0} ms {ContadoresDePipeline()}");
                         }
                     }
                     else if (ihu.Add(pkt.Id))
@@ -99,8 +99,8 @@ public partial class WorldScene : Node
                     return;
                 }
             }
-            d(delta);
-            E(delta);
+            AtualizarTelaDeCarregamento(delta);
+            ColetarLixoAposCarregar(delta);
             if (_jogador != null && _mapa != null)
             {
                 _camera.Target = _mapa.RoToGlobal(_jogador.Position);
@@ -112,15 +112,15 @@ public partial class WorldScene : Node
                 k(delta);
                 Prof.End("w.placas", tPlacas);
                 long tPerseguir = Prof.Begin();
-                K(delta);
-                L(delta);
+                AtualizarAproximacao(delta);
+                AtualizarSeguir(delta);
                 Prof.End("w.perseguir", tPerseguir);
                 e(delta);
                 c(delta);
                 N(delta);
-                if (TestSkill > 0 && (iew -= delta) <= 0) Bi();
+                if (TestSkill > 0 && (iew -= delta) <= 0) ExecutarTesteHabilidade();
                 H();
-                if (iov.Count > 0) BL();
+                if (iov.Count > 0) ExpireAreaCasts();
                 Bk();
                 Bc();
 
@@ -180,7 +180,7 @@ public partial class WorldScene : Node
                         ifa.Add(new Vector2(npc.CellX, npc.CellY));
                 }
                 long tMinimapa = Prof.Begin();
-                _hud.UpdateMinimap(new Vector2(_jogador.CellX, _jogador.CellY), _jogador.ServerDir, ifa, BE());
+                _hud.UpdateMinimap(new Vector2(_jogador.CellX, _jogador.CellY), _jogador.ServerDir, ifa, GetPartyMarkers());
                 _hud.SetMinimapServicos(ifb);
                 _hud.SetMinimapGuilda(aI());
                 Prof.End("w.minimapa", tMinimapa);
@@ -206,17 +206,17 @@ public partial class WorldScene : Node
                 l(delta);
                 n(delta);
                 H(delta);
-                W();
+                UpdateMuralhas();
                 if (_jogador != null && _mapa != null)
                     mapaVivo.Atualizar(delta, new Vector2(_jogador.CellX, _jogador.CellY), _mapa.Root);
                 long tSoak = Prof.Begin();
-                B(delta);
+                TickTests(delta);
                 Prof.End("w.soak", tSoak);
-                b(delta);
+                TickUiShots(delta);
 
                 long tMouse = Prof.Begin();
                 Vector2 mouse = GetViewport().GetMousePosition();
-                Entity hover = A(mouse);
+                Entity hover = EntidadeEm(mouse);
                 Prof.End("w.mouse", tMouse);
                 if (hover != iet)
                 {
@@ -225,7 +225,7 @@ public partial class WorldScene : Node
                     iet?.SetHover(true);
                 }
                 d(inw != 0 ? hover : null);
-                bool sobreJogador = hover == null && d(mouse) != null;
+                bool sobreJogador = hover == null && ProprioSobOMouse(mouse) != null;
                 if (sobreJogador != igl)
                 {
                     igl = sobreJogador;
@@ -237,8 +237,8 @@ public partial class WorldScene : Node
 
                 long tAndar = Prof.Begin();
                 AndarSozinho(delta);
-                F();
-                ae();
+                UpdatePendingPickup();
+                AmostrarFluidez();
                 AtualizarFolego(delta);
                 I(delta);
                 Prof.End("w.andar", tAndar);
@@ -395,7 +395,7 @@ public partial class WorldScene : Node
         }
         if (Log.Diag)
             Log.Info($"[diag] andar sozinho: pede ({proximo.X},{proximo.Y}) de ({aqui.X},{aqui.Y}) andando={_jogador.IsWalking} parado_ha={ihl}");
-        A(proximo.X, proximo.Y);
+        AndarAteCelula(proximo);
     }
 
     // Quadrado do chao sob o cursor

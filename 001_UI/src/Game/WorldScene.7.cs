@@ -14,7 +14,7 @@ public partial class WorldScene
 {
 	void A(params ushort[] ids) { foreach (var id in ids) _handlers.TryAdd(id, X); }
 
-	static Color d(uint c) => new((c & 0xFF) / 255f, ((c >> 8) & 0xFF) / 255f, ((c >> 16) & 0xFF) / 255f, 1f);
+	static Color ColorOf(uint c) => new((c & 0xFF) / 255f, ((c >> 8) & 0xFF) / 255f, ((c >> 16) & 0xFF) / 255f, 1f);
 	void aL()
 	{
 		_handlers[0x7FB] = l;
@@ -66,7 +66,7 @@ public partial class WorldScene
 		ak();
 	}
 	/// Linha do MsgStringTable no chat da janela. `cor` sobrescreve a cor padrão.
-	void A(int id, string? extra, Color? cor)
+	void ApplyStatus(int id, string? extra, Color? cor)
 	{
 		string texto = extra != null ? EvneVik.Data.MsgStrings.Formatar(id, extra) : EvneVik.Data.MsgStrings.Get(id);
 		if (string.IsNullOrEmpty(texto)) return;
@@ -127,7 +127,7 @@ public partial class WorldScene
 		_handlers[0x9A6] = A;
 		_handlers[0x9A8] = a;
 		_handlers[0x9AA] = B;
-		A(0x9B7, 0x9B9);
+		A((ushort)0x9B7, (ushort)0x9B9);
 	}
 	void aO() => GameClient.Instance.Map?.Send(new PacketWriter(0xA68, 3).U8(5), false);
 	void ao()
@@ -190,11 +190,11 @@ public partial class WorldScene
 		_handlers[0x18D] = F; _handlers[0x18F] = f;
 		_handlers[0x25A] = G;
 	}
-	void A(string titulo, string texto, List<(int Id, int Item, int Amount)> itens, Action<int> escolheu)
+	void EscolherItemAlvo(string titulo, string texto, List<(int Id, int Item, int Amount)> itens, Action<int> escolheu)
 	{
 		if (itens.Count == 0)
 		{
-			_hud.AddChat("Nao ha nada para escolher.", imj, ChatKind.System);
+			_hud.AddChat("Nao ha nada para escolher.", ColBad, ChatKind.System);
 			return;
 		}
 		var porItem = new Dictionary<int, (int Item, int Amount)>();
@@ -212,7 +212,7 @@ public partial class WorldScene
 	}
 	void b(bool soAbrir = false)
 	{
-		if (!Mercenario.Ativo) { _hud.AddChat("Voce nao tem um mercenario contratado.", imj, ChatKind.System); return; }
+		if (!Mercenario.Ativo) { _hud.AddChat("Voce nao tem um mercenario contratado.", ColBad, ChatKind.System); return; }
 		if (mercenario == null || !GodotObject.IsInstanceValid(mercenario))
 		{
 			mercenario = new MercenarioWindow();
@@ -238,7 +238,7 @@ public partial class WorldScene
 	}
 	void aR()
 	{
-		if (!ijq) { _hud.AddChat("Voce nao esta com loja de compra aberta.", imj, ChatKind.System); return; }
+		if (!ijq) { _hud.AddChat("Voce nao esta com loja de compra aberta.", ColBad, ChatKind.System); return; }
 		GameClient.Instance.Map?.Send(new PacketWriter(0x815, 2), false);
 		ijq = false;
 		_hud.AddChat("Loja de compra fechada.", ija, ChatKind.System);
@@ -256,7 +256,7 @@ public partial class WorldScene
 	{
 		GameClient.Instance.Map?.Send(new PacketWriter(0xA19, 2), false);
 	}
-	RoletaWindow aS()
+	RoletaWindow GetRoleta()
 	{
 		if (roleta != null && GodotObject.IsInstanceValid(roleta)) return roleta;
 		roleta = new RoletaWindow();
@@ -314,7 +314,7 @@ public partial class WorldScene
 		_handlers[0x97D] = Ca;
 		_handlers[0xAF6] = CB;
 	}
-	void au()
+	void AbrirLojaDoacao()
 	{
 		GameClient.Instance.Map?.Send(new PacketWriter(0x844, 2), false);   // list_cash_item_all_req: abrir a loja de cash
 	}
@@ -334,9 +334,9 @@ public partial class WorldScene
 	{
 		if (!TestCash || !_mapaPronto || _jogador == null) return;
 		ikc += delta;
-		if (ikd == 0 && ikc > 8) { ikd = 1; Log.Info($"[testcash] abrindo; estou em ({_jogador.CellX},{_jogador.CellY})"); au(); }
+		if (ikd == 0 && ikc > 8) { ikd = 1; Log.Info($"[testcash] abrindo; estou em ({_jogador.CellX},{_jogador.CellY})"); AbrirLojaDoacao(); }
 		else if (ikd == 1 && ikc > 11 && EvneVik.UI.CashShopWindow.TesteAba < 0) { ikd = 2; Log.Info($"[testcash] janela aberta: {EvneVik.UI.CashShopWindow.Aberta}; fechando"); EvneVik.UI.CashShopWindow.Fechar(); }
-		else if (ikd == 2 && ikc > 12) { ikd = 5; Log.Info("[testcash] abrindo pela segunda vez"); au(); }
+		else if (ikd == 2 && ikc > 12) { ikd = 5; Log.Info("[testcash] abrindo pela segunda vez"); AbrirLojaDoacao(); }
 		else if (ikd == 5 && ikc > 15) { ikd = 6; Log.Info($"[testcash] segunda vez, janela aberta: {EvneVik.UI.CashShopWindow.Aberta}; fechando"); EvneVik.UI.CashShopWindow.Fechar(); }
 		else if (ikd == 6 && ikc > 16) { ikd = 3; GameClient.Instance.Map?.Send(new PacketWriter(0x35F, 5).Pos(_jogador.CellX + 3, _jogador.CellY), false); Log.Info("[testcash] pedi para andar 3 celulas"); }
 		else if (ikd == 3 && ikc > 20) { ikd = 4; TestCash = false; Log.Info($"[testcash] agora estou em ({_jogador.CellX},{_jogador.CellY})"); }

@@ -167,7 +167,7 @@ public partial class WorldScene : Node
 	{
 		if (!Guild.InGuild)
 		{
-			this._hud.AddChat("Voce nao esta em uma guilda.", WorldScene.imj, ChatKind.Guild);
+			this._hud.AddChat("Voce nao esta em uma guilda.", WorldScene.ColBad, ChatKind.Guild);
 			return;
 		}
 		if (this.ikr.Count == 0)
@@ -192,7 +192,7 @@ public partial class WorldScene : Node
 	{
 		if (!Guild.InGuild)
 		{
-			this._hud.AddChat("Voce nao esta em uma guilda.", WorldScene.imj, ChatKind.Guild);
+			this._hud.AddChat("Voce nao esta em uma guilda.", WorldScene.ColBad, ChatKind.Guild);
 			return;
 		}
 		if (this.ikt.Count == 0)
@@ -205,7 +205,7 @@ public partial class WorldScene : Node
 		{
 			bool inimiga = relacao.Item1;
 			string nome = relacao.Item2;
-			this._hud.AddChat(Lang.F(inimiga ? "Inimiga: {0}" : "Aliada: {0}", [nome]), inimiga ? WorldScene.imj : WorldScene.ihw, ChatKind.Guild);
+			this._hud.AddChat(Lang.F(inimiga ? "Inimiga: {0}" : "Aliada: {0}", [nome]), inimiga ? WorldScene.ColBad : WorldScene.ihw, ChatKind.Guild);
 		}
 	}
 	private void MudarCargoDaGuilda(string argumentos)
@@ -219,7 +219,7 @@ public partial class WorldScene : Node
 		}
 		if (!Guild.IsMaster)
 		{
-			this._hud.AddChat("So o lider da guilda muda os cargos.", WorldScene.imj, ChatKind.Guild);
+			this._hud.AddChat("So o lider da guilda muda os cargos.", WorldScene.ColBad, ChatKind.Guild);
 			return;
 		}
 		int posicao = num - 1;

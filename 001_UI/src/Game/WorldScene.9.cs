@@ -441,7 +441,7 @@ public partial class WorldScene : Node
 
     private bool OpenPlayerMenu(Vector2 ao)
     {
-        var ent = EntityAt(ao);
+        var ent = EntidadeEm(ao);
         if (ent != null && Pet.Active && Pet.Gid != 0 && ent.Id == Pet.Gid)
         {
             return OpenPetMenu(ao);

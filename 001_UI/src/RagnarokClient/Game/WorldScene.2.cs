@@ -407,7 +407,7 @@ public partial class WorldScene : Node
         int resultado = p.Data[2];
         if (resultado != 0)
         {
-            _hud.AddChat(resultado == 1 ? "Limite de salas atingido." : "Voce ja tem uma sala com esse nome.", imj, ChatKind.System);
+            _hud.AddChat(resultado == 1 ? "Limite de salas atingido." : "Voce ja tem uma sala com esse nome.", ColBad, ChatKind.System);
             return;
         }
         ChatRoomInfo sala = new ChatRoomInfo { Owner = Session.AccountId, Limit = idj.Item2, Users = 1, Type = idj.Item3, Title = idj.Item1 };
@@ -437,7 +437,7 @@ public partial class WorldScene : Node
         };
         if (motivo != null)
         {
-            _hud.AddChat(Lang.T(motivo), imj, ChatKind.System);
+            _hud.AddChat(Lang.T(motivo), ColBad, ChatKind.System);
         }
     }
 
@@ -481,7 +481,7 @@ public partial class WorldScene : Node
         {
             if (expulso)
             {
-                _hud.AddChat("Voce foi expulso da sala.", imj, ChatKind.System);
+                _hud.AddChat("Voce foi expulso da sala.", ColBad, ChatKind.System);
             }
             ChatRooms.LeftRoom();
             return;
@@ -497,7 +497,7 @@ public partial class WorldScene : Node
         idj = (titulo, limite, publica ? 1 : 0);
         byte[] nome = Enc.FromDisplay(titulo);
         PacketWriter w = new PacketWriter(0x00D5, 15 + nome.Length).U16(15 + nome.Length).U16(limite).U8(publica ? 1 : 0);
-        w.Bytes(a(publica ? "" : senha, 8)).Bytes(nome);
+        w.Bytes(NameBytes(publica ? "" : senha, 8)).Bytes(nome);
         GameClient.Instance.Map?.Send(w, true);
     }
 
@@ -506,7 +506,7 @@ public partial class WorldScene : Node
         idj = (titulo, limite, publica ? 1 : 0);
         byte[] nome = Enc.FromDisplay(titulo);
         PacketWriter w = new PacketWriter(0x00DE, 15 + nome.Length).U16(15 + nome.Length).U16(limite).U8(publica ? 1 : 0);
-        w.Bytes(a(publica ? "" : senha, 8)).Bytes(nome);
+        w.Bytes(NameBytes(publica ? "" : senha, 8)).Bytes(nome);
         GameClient.Instance.Map?.Send(w, true);
     }
 
@@ -546,14 +546,14 @@ public partial class WorldScene : Node
             2 => Lang.T("A lista de bloqueados esta cheia."),
             _ => tipo == 0 ? Lang.F("{0} ja estava bloqueado.", idm) : Lang.F("{0} nao estava bloqueado.", idm),
         };
-        C(msg);
+        MostrarMensagem(msg);
     }
 
     private void OnIgnoreAllResult(Packet p)
     {
         int tipo = p.Data[2];
         bool jaEstava = p.Data[3] != 0;
-        C(tipo == 0
+        MostrarMensagem(tipo == 0
             ? Lang.T(jaEstava ? "Voce ja estava bloqueando todos os sussurros." : "Todos os sussurros bloqueados. Use /inall para liberar.")
             : Lang.T(jaEstava ? "Os sussurros ja estavam liberados." : "Sussurros liberados."));
     }
@@ -581,7 +581,7 @@ public partial class WorldScene : Node
         {
             nomes.Add(Enc.ToDisplay(new BinReader(p.Data, i).FixedString(24)));
         }
-        C(nomes.Count == 0
+        MostrarMensagem(nomes.Count == 0
             ? Lang.T("Ninguem bloqueado. Use /ex Nome para bloquear sussurros de alguem.")
             : Lang.F("Bloqueados ({0}): {1}", nomes.Count, string.Join(", ", nomes)));
     }

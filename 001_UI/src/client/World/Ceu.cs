@@ -4,7 +4,7 @@ using EvneVik.Core;
 namespace EvneVik.World;
 
 /// Cor do ceu da cena 3D usando o clima atual.
-public static class Ceu
+public static partial class Ceu
 {
     public static bool Mostrar;
 

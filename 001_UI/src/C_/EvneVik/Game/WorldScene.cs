@@ -63,10 +63,10 @@ public partial class WorldScene : Node
     /// Pergunta a evolução do mascote chamado.
     private void N()
     {
-        if (!Pet.Active) { C(Lang.T("Chame o mascote primeiro.")); return; }
+        if (!Pet.Active) { MostrarMensagem(Lang.T("Chame o mascote primeiro.")); return; }
         if (!m().TryGetValue(Pet.Job, out var evolucoes) || evolucoes.Count == 0)
         {
-            C(Lang.T("Este mascote nao tem evolucao.")); return;
+            MostrarMensagem(Lang.T("Este mascote nao tem evolucao.")); return;
         }
         var porJob = evolucoes.ToDictionary(evol => evol.A);
         ItemChoiceWindow.Ask(_hud, Lang.T("Evoluir mascote"),
@@ -94,7 +94,7 @@ public partial class WorldScene : Node
         if (uint.TryParse(alvo, out uint id)) return id;
         var entity = _entidades.Values.FirstOrDefault(ent => string.Equals(ent.NomeExibicao, alvo.Trim(),
             StringComparison.OrdinalIgnoreCase));
-        if (entity == null) C(Lang.F("{0} nao esta na tela. Use o numero da conta.", alvo));
+        if (entity == null) MostrarMensagem(Lang.F("{0} nao esta na tela. Use o numero da conta.", alvo));
         return entity?.Id ?? 0;
     }
 
@@ -134,8 +134,8 @@ public partial class WorldScene : Node
                     return true;
                 }
                 if (Enc.FromDisplay(args).Length < 24)
-                    mapa?.Send(new PacketWriter(0x013F, 26).Bytes(a(args, 24)), false);
-                else mapa?.Send(new PacketWriter(0x09CE, 102).Bytes(a(args, 100)), false);
+                    mapa?.Send(new PacketWriter(0x013F, 26).Bytes(NameBytes(args, 24)), false);
+                else mapa?.Send(new PacketWriter(0x09CE, 102).Bytes(NameBytes(args, 100)), false);
                 return true;
 
             case "/manner":
@@ -271,24 +271,24 @@ public partial class WorldScene : Node
         {
             case "/notrade" or "/nt":
                 RecusarTrocas = !RecusarTrocas; O();
-                C(Lang.T(RecusarTrocas ? "Pedidos de troca: recusando todos. [/notrade ON]"
+                MostrarMensagem(Lang.T(RecusarTrocas ? "Pedidos de troca: recusando todos. [/notrade ON]"
                     : "Pedidos de troca: aceitando. [/notrade OFF]"));
                 return true;
             case "/medirfps": Bb(); return true;
-            case "/savechat": A(false); return true;
+            case "/savechat": SalvarTestChat(false); return true;
             case "/autosavechat":
                 SalvarChatSozinho = !SalvarChatSozinho; O();
                 A("AutoSaveChat", SalvarChatSozinho);
                 return true;
             case "/q1" or "/quickspell":
                 Rapida1 = !Rapida1; O();
-                C(Lang.T(Rapida1
+                MostrarMensagem(Lang.T(Rapida1
                     ? "Skill rapida: clique direito usa a skill do F9. [/q1 ON]"
                     : "Skill rapida do clique direito desligada. [/q1 OFF]"));
                 return true;
             case "/q2" or "/quickspell2":
                 Rapida2 = !Rapida2; O();
-                C(Lang.T(Rapida2
+                MostrarMensagem(Lang.T(Rapida2
                     ? "Skill rapida: Ctrl + roda do mouse usa F7 (para cima) e F8 (para baixo). [/q2 ON]"
                     : "Skill rapida da roda desligada. [/q2 OFF]"));
                 return true;
@@ -297,7 +297,7 @@ public partial class WorldScene : Node
                 A("Q3", Rapida1);
                 return true;
             case "/noshift" or "/ns":
-                C(Lang.T("Aqui as skills de suporte ja miram em quem voce clicar, sem precisar de Shift."));
+                MostrarMensagem(Lang.T("Aqui as skills de suporte ja miram em quem voce clicar, sem precisar de Shift."));
                 return true;
             case "/sf" or "/skillfail":
                 SemFalhaDeSkill = !SemFalhaDeSkill; O();
@@ -305,30 +305,30 @@ public partial class WorldScene : Node
                 return true;
             case "/nm" or "/notalkmsg":
                 SemConversaNoChat = !SemConversaNoChat; O();
-                C(Lang.T(SemConversaNoChat
+                MostrarMensagem(Lang.T(SemConversaNoChat
                     ? "Conversas dos outros escondidas no chat. [/notalkmsg ON]"
                     : "Conversas dos outros aparecem no chat. [/notalkmsg OFF]"));
                 return true;
             case "/nm2" or "/notalkmsg2":
                 SemConversaNoBalao = !SemConversaNoBalao; O();
-                C(Lang.T(SemConversaNoBalao
+                MostrarMensagem(Lang.T(SemConversaNoBalao
                     ? "Baloes de fala dos outros escondidos. [/notalkmsg2 ON]"
                     : "Baloes de fala dos outros aparecem. [/notalkmsg2 OFF]"));
                 return true;
             case "/am" or "/automsg":
                 RespostaAutomatica = args.Trim(); O();
-                C(RespostaAutomatica.Length > 0
+                MostrarMensagem(RespostaAutomatica.Length > 0
                     ? Lang.F("Resposta automatica ligada: \"{0}\" (quem cochichar com voce parado ha 2 minutos recebe isso). [/am OFF: /am sem texto]", RespostaAutomatica)
                     : Lang.T("Resposta automatica desligada."));
                 return true;
             case "/bm" or "/battlemode":
                 ModoBatalha = !ModoBatalha; O();
-                C(Lang.T(ModoBatalha
+                MostrarMensagem(Lang.T(ModoBatalha
                     ? "Modo batalha: Q a O = linha 2 da barra, A a L = linha 3, Z a . = linha 1. Enter ou Espaco abre o chat. [/bm ON]"
                     : "Modo batalha desligado. [/bm OFF]"));
                 return true;
             case "/bc" or "/battlechat":
-                if (args.Length == 0) C(Lang.T("Uso: /bc mensagem (chat do time no Campo de Batalha)"));
+                if (args.Length == 0) MostrarMensagem(Lang.T("Uso: /bc mensagem (chat do time no Campo de Batalha)"));
                 else e(args);
                 return true;
 
@@ -338,18 +338,18 @@ public partial class WorldScene : Node
                 ClientConfig.Save();
                 O();
                 foreach (var entity in _entidades.Values) entity.UpdateName();
-                C(Lang.T("Set 1: ataque continuo sem Ctrl, nomes sempre e sem aviso de falha de skill."));
+                MostrarMensagem(Lang.T("Set 1: ataque continuo sem Ctrl, nomes sempre e sem aviso de falha de skill."));
                 return true;
             case "/set2":
                 Rapida1 = Rapida2 = true;
                 O();
-                C(Lang.T("Set 2: skills rapidas ligadas (/q1 e /q2)."));
+                MostrarMensagem(Lang.T("Set 2: skills rapidas ligadas (/q1 e /q2)."));
                 return true;
             case "/set3":
                 Rapida1 = Rapida2 = false;
                 SemFalhaDeSkill = false;
                 O();
-                C(Lang.T("Set 3: opcoes dos sets voltaram ao padrao."));
+                MostrarMensagem(Lang.T("Set 3: opcoes dos sets voltaram ao padrao."));
                 return true;
 
             case "/mineffect":
@@ -376,7 +376,7 @@ public partial class WorldScene : Node
             case "/aura2":
                 SoMinhaAura = !SoMinhaAura; O();
                 P();
-                C(Lang.T(SoMinhaAura ? "Aura: so a sua aparece (a dos outros some). [/aura2 ON]"
+                MostrarMensagem(Lang.T(SoMinhaAura ? "Aura: so a sua aparece (a dos outros some). [/aura2 ON]"
                     : "Aura de todos aparece. [/aura2 OFF]"));
                 return true;
             case "/mable":
@@ -398,7 +398,7 @@ public partial class WorldScene : Node
                 return true;
             case "/sh" or "/shopping":
                 LojaSemClique = !LojaSemClique; O();
-                C(Lang.T(LojaSemClique
+                MostrarMensagem(Lang.T(LojaSemClique
                     ? "Clique na placa nao abre mais a loja (use o botao direito no vendedor). [/shopping OFF]"
                     : "Clique na placa abre a loja. [/shopping ON]"));
                 return true;
@@ -409,7 +409,7 @@ public partial class WorldScene : Node
                 this._hud.AlternarMinimapa();
                 return true;
             case "/roulette":
-                C(Lang.T("A roleta abre pelo comando /roleta."));
+                MostrarMensagem(Lang.T("A roleta abre pelo comando /roleta."));
                 return true;
 
             case "/help" or "/h":
@@ -429,7 +429,7 @@ public partial class WorldScene : Node
                 A("TraceAI", IaNoChat);
                 return true;
             case "/tip":
-                C(LoadingScreen.DicaAleatoria());
+                MostrarMensagem(LoadingScreen.DicaAleatoria());
                 return true;
             case "/pvpinfo":
                 GameClient.Instance.Map?.Send(new PacketWriter(0x020F, 10)
@@ -441,17 +441,17 @@ public partial class WorldScene : Node
                 return true;
             case "/tingonly":
                 SoOTing = !SoOTing; O(); SoundManager.SoOTing = SoOTing;
-                C(Lang.T(SoOTing ? "Sons do jogo desligados; so o aviso de entrada na sala de chat toca. [/tingonly ON]"
+                MostrarMensagem(Lang.T(SoOTing ? "Sons do jogo desligados; so o aviso de entrada na sala de chat toca. [/tingonly ON]"
                     : "Sons do jogo de volta. [/tingonly OFF]"));
                 return true;
             case "/wi" or "/window":
                 SemJanelasGrudando = !SemJanelasGrudando; O(); ArrastarJanelas.Grudar = !SemJanelasGrudando;
-                C(Lang.T(SemJanelasGrudando ? "Janelas soltas (nao grudam). [/window OFF]"
+                MostrarMensagem(Lang.T(SemJanelasGrudando ? "Janelas soltas (nao grudam). [/window OFF]"
                     : "Janelas grudam na borda e umas nas outras. [/window ON]"));
                 return true;
             case "/li" or "/loginout":
                 AvisoDeLogin = !AvisoDeLogin; O();
-                C(Lang.T(AvisoDeLogin ? "Avisos de amigos e guilda entrando e saindo: ligados. [/loginout ON]"
+                MostrarMensagem(Lang.T(AvisoDeLogin ? "Avisos de amigos e guilda entrando e saindo: ligados. [/loginout ON]"
                     : "Avisos de amigos e guilda entrando e saindo: desligados. [/loginout OFF]"));
                 return true;
             case "/snap":
@@ -488,10 +488,10 @@ public partial class WorldScene : Node
 
     /// Salva as linhas do chat num arquivo em user://chat. Em modo silencioso
     /// não avisa nada no chat.
-    private void A(bool silencioso)
+    private void SalvarTestChat(bool silencioso)
     {
         var linhas = this._hud.LinhasDoChat();
-        if (linhas.Count == 0) { if (!silencioso) C(Lang.T("O chat esta vazio.")); return; }
+        if (linhas.Count == 0) { if (!silencioso) MostrarMensagem(Lang.T("O chat esta vazio.")); return; }
         try
         {
             string pasta = ProjectSettings.GlobalizePath("user://chat");
@@ -500,9 +500,9 @@ public partial class WorldScene : Node
             foreach (char invalido in Path.GetInvalidFileNameChars()) nome = nome.Replace(invalido, '_');
             string caminho = Path.Combine(pasta, nome);
             File.WriteAllLines(caminho, linhas, System.Text.Encoding.UTF8);
-            if (!silencioso) C(Lang.F("Chat salvo em {0}", caminho));
+            if (!silencioso) MostrarMensagem(Lang.F("Chat salvo em {0}", caminho));
         }
-        catch (Exception ex) { if (!silencioso) C(Lang.F("Nao deu para salvar o chat: {0}", ex.Message)); }
+        catch (Exception ex) { if (!silencioso) MostrarMensagem(Lang.F("Nao deu para salvar o chat: {0}", ex.Message)); }
     }
 
     /// Manda uma mensagem no chat do time do Campo de Batalha.
@@ -523,9 +523,9 @@ public partial class WorldScene : Node
                 if (entry.Active && obj.Total > 0)
                 {
                     total++;
-                    C(Lang.F("{0}: {1} {2}/{3}", Quests.Title(entry.Id), obj.MobName, obj.Killed, obj.Total));
+                    MostrarMensagem(Lang.F("{0}: {1} {2}/{3}", Quests.Title(entry.Id), obj.MobName, obj.Killed, obj.Total));
                 }
-        if (total == 0) C(Lang.T("Nenhuma cacada nas missoes ativas."));
+        if (total == 0) MostrarMensagem(Lang.T("Nenhuma cacada nas missoes ativas."));
     }
 
     /// Responde o cochicho com a resposta automática, no máximo a cada 10s.
@@ -536,7 +536,7 @@ public partial class WorldScene : Node
         double agora = EffectManager.Now;
         if (agora - idv < 10_000) return;
         idv = agora;
-        b(remetente, "[Resposta automatica] " + RespostaAutomatica);
+        EnviarPm(remetente, "[Resposta automatica] " + RespostaAutomatica);
     }
 
     /// O jogador está digitando no chat ou em qualquer outra caixa de texto.

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Godot;
 using EvneVik.Core;
 using EvneVik.Net;
-using EvneVik.Net.Packets;
 using EvneVik.UI;
 
 namespace EvneVik.Game;

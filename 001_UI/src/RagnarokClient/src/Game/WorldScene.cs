@@ -132,7 +132,7 @@ public partial class WorldScene : Node
 			int distY = Mathf.Abs(Mathf.RoundToInt(alvo.CellY) - Mathf.RoundToInt(_jogador.CellY));
 			if (Math.Max(distX, distY) > alcance)
 			{
-				aa();
+				PararCaminharSozinho();
 				_actorId = alvoId;
 				igq = alvo.Kind == EntityKind.Monster ? alvoId : 0;
 				_castTotal = alcance;

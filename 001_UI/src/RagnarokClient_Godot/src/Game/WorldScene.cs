@@ -52,8 +52,8 @@ public partial class WorldScene : Node
         var path = PathFinder.FindOficial(_mapa.Gat, fromX, fromY, cell.X, cell.Y, out bool _, _jogador.Voa);
         bool direct = PathFinder.ServidorAceita(_mapa.Gat, fromX, fromY, path, _jogador.Voa);
         Log.Info($"[teste] clique em {cell} (de {fromX},{fromY}; caminho {path.Count}; {(direct ? "direto" : "em trechos")})");
-        aa();
-        A(cell.X, cell.Y);
+        PararCaminharSozinho();
+        AndarAteCelula(cell);
     }
 
     private void TickTests(double dt)
@@ -116,7 +116,7 @@ public partial class WorldScene : Node
                 if (ibb <= 0)
                 {
                     ibb = 0.3;
-                    A(Mathf.RoundToInt(_jogador.CellX) + TestSegurar, Mathf.RoundToInt(_jogador.CellY));
+                    AndarAteCelula(new Vector2I(Mathf.RoundToInt(_jogador.CellX) + TestSegurar, Mathf.RoundToInt(_jogador.CellY)));
                 }
             }
         }
@@ -148,7 +148,7 @@ public partial class WorldScene : Node
             double since = (Time.GetTicksMsec() - _entrouNoMapaMs) / 1000d;
             string when = _carregando || _telaDeCarregamento ? "atras da tela de carregamento" : since < 3 ? $"{since:0.0}s apos entrar" : "jogando";
             var rid = GetViewport().GetViewportRid();
-            Log.Info($"[travada] {dt * 1000:0} ms ({when}) entidades={_entidades.Count} passo={iau % 8} pipelines={a()} gc={GC.CollectionCount(0)}/{GC.CollectionCount(2)} texturas={newTextures} " +
+            Log.Info($"[travada] {dt * 1000:0} ms ({when}) entidades={_entidades.Count} passo={iau % 8} pipelines={ContadoresDePipeline()} gc={GC.CollectionCount(0)}/{GC.CollectionCount(2)} texturas={newTextures} " +
                      $"fora={Main.OutsideMs:0.0}ms dentro={Main.InsideMs:0.0}ms script={Performance.GetMonitor(Performance.Monitor.TimeProcess) * 1000:0.0}ms desenho_cpu={RenderingServer.ViewportGetMeasuredRenderTimeCpu(rid) + RenderingServer.GetFrameSetupTimeCpu():0.0}ms gpu={RenderingServer.ViewportGetMeasuredRenderTimeGpu(rid):0.0}ms | {Prof.LastFrame()}");
         }
         if (iar < ias) return;
@@ -160,7 +160,7 @@ public partial class WorldScene : Node
             return;
         }
         ias = iar + 4;
-        Log.Info($"[soak] passo {iau % 8} pipelines={a()}");
+        Log.Info($"[soak] passo {iau % 8} pipelines={ContadoresDePipeline()}");
         switch (iau++ % 8)
         {
             case 0:
@@ -240,21 +240,21 @@ public partial class WorldScene : Node
         (string Name, Action Open)[] shots =
         {
             ("hud", ajd.itc ??= ajd.isk.A),
-            ("inventario", bb),
-            ("habilidades", bC),
-            ("personagem", bc),
-            ("missoes", bD),
-            ("conquistas", bd),
-            ("mapamundi", bE),
-            ("ajuda", be),
-            ("config", bF),
-            ("amigos", bf),
-            ("grupo", bG),
-            ("guilda", bg),
-            ("correio", bH),
-            ("pet", bh),
-            ("carrinho", bI),
-            ("menu", bi),
+            ("inventario", ToggleInventory),
+            ("habilidades", ToggleSkills),
+            ("personagem", ToggleCharacter),
+            ("missoes", ToggleQuests),
+            ("conquistas", ToggleAchievements),
+            ("mapamundi", ToggleWorldMap),
+            ("ajuda", ToggleHelp),
+            ("config", ToggleSettings),
+            ("amigos", ToggleFriends),
+            ("grupo", ToggleParty),
+            ("guilda", ToggleGuild),
+            ("correio", ToggleMail),
+            ("pet", ToggleCompanion),
+            ("carrinho", ToggleCart),
+            ("menu", OpenGameMenu),
         };
         int idx = ibu / 2;
         if (ibu < 0)

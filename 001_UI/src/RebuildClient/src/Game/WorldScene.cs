@@ -144,10 +144,10 @@ public partial class WorldScene : Node
         ("EFST_CHASEWALK2", "lava_golem_move", false),
         ("EFST_GRAVITYCONTROL", "effect/t_캐스팅", false),
     };
-    private static readonly Godot.Color img = new Godot.Color(0.55f, 0.85f, 1f);
+    private static readonly Godot.Color PartyChatColor = new Godot.Color(0.55f, 0.85f, 1f);
     private static readonly Godot.Color imh = new Godot.Color(0.6f, 0.9f, 1f);
-    private static readonly Godot.Color imi = new Godot.Color(1f, 0.85f, 0.45f);
-    private static readonly Godot.Color imj = new Godot.Color(1f, 0.5f, 0.45f);
+    private static readonly Godot.Color ColInfo = new Godot.Color(1f, 0.85f, 0.45f);
+    private static readonly Godot.Color ColBad = new Godot.Color(1f, 0.5f, 0.45f);
     private static readonly HashSet<int> ioi = new HashSet<int> { 129, 381, 5326, 5329, 6520 };
     private static readonly HashSet<int> ioj = new HashSet<int> { 2243, 2244 };
     private static readonly HashSet<int> iok = new HashSet<int> { 130, 131 };

@@ -5,7 +5,6 @@ using Godot;
 using EvneVik;
 using EvneVik.Core;
 using EvneVik.Net;
-using EvneVik.Net.Packets;
 using EvneVik.Render;
 using EvneVik.UI;
 

@@ -79,7 +79,7 @@ public partial class WorldScene : Node
             2 => "Nao foi possivel adotar: a pessoa ja e casada.",
             _ => "Nao foi possivel adotar.",
         };
-        _hud.AddChat(Lang.T(msg), imj, ChatKind.System);
+        _hud.AddChat(Lang.T(msg), ColBad, ChatKind.System);
     }
 
     void HandleDivorceDone(Packet p)
@@ -139,13 +139,13 @@ public partial class WorldScene : Node
     void HandleQuickSet(Packet p)
     {
         if (BitConverter.ToUInt16(p.Data, 8) == 0) TrocaRapidaWindow.Conjunto[BitConverter.ToUInt16(p.Data, 2)] = BitConverter.ToInt32(p.Data, 4);
-        else _hud.AddChat(Lang.T("Este item nao pode ser guardado na troca rapida."), imj, ChatKind.System);
+        else _hud.AddChat(Lang.T("Este item nao pode ser guardado na troca rapida."), ColBad, ChatKind.System);
         TrocaRapidaWindow.Atualizar();
     }
 
     void HandleEquipmentAck(Packet p)
     {
-        if (BitConverter.ToUInt16(p.Data, 2) != 0) _hud.AddChat(Lang.T("Nao foi possivel trocar o equipamento agora."), imj, ChatKind.System);
+        if (BitConverter.ToUInt16(p.Data, 2) != 0) _hud.AddChat(Lang.T("Nao foi possivel trocar o equipamento agora."), ColBad, ChatKind.System);
         TrocaRapidaWindow.Atualizar();
     }
 
@@ -174,7 +174,7 @@ public partial class WorldScene : Node
             1 => "Nivel de Portal insuficiente para memorizar outro ponto.",
             _ => "Voce nao pode memorizar um ponto aqui.",
         };
-        _hud.AddChat(Lang.T(msg), p.Data[2] == 0 ? ija : imj, ChatKind.System);
+        _hud.AddChat(Lang.T(msg), p.Data[2] == 0 ? ija : ColBad, ChatKind.System);
     }
 
     void HandleTeleportFail(Packet p)
@@ -185,13 +185,13 @@ public partial class WorldScene : Node
             1 => "Voce nao tem pontos de teleporte memorizados.",
             _ => "Essa habilidade nao pode ser usada aqui.",
         };
-        _hud.AddChat(Lang.T(msg), imj, ChatKind.System);
+        _hud.AddChat(Lang.T(msg), ColBad, ChatKind.System);
     }
 
     void HandleEquipDamaged(Packet p)
     {
         if (BitConverter.ToUInt32(p.Data, 4) != Session.AccountId) return;
-        _hud.AddChat("Um equipamento seu foi danificado. Procure um Ferreiro para consertar.", imj, ChatKind.System);
+        _hud.AddChat("Um equipamento seu foi danificado. Procure um Ferreiro para consertar.", ColBad, ChatKind.System);
     }
 
     void HandleItemBound(Packet p)
@@ -202,13 +202,13 @@ public partial class WorldScene : Node
 
     void HandleItemMoveFail(Packet p)
     {
-        _hud.AddChat("Nao foi possivel mover o item.", imj, ChatKind.System);
+        _hud.AddChat("Nao foi possivel mover o item.", ColBad, ChatKind.System);
     }
 
     void HandleMsgString(Packet p)
     {
         string texto = MsgStrings.Get(BitConverter.ToInt32(p.Data, 4));
-        if (!string.IsNullOrEmpty(texto)) _hud.AddChat(texto, imj, ChatKind.System);
+        if (!string.IsNullOrEmpty(texto)) _hud.AddChat(texto, ColBad, ChatKind.System);
     }
 
     void HandleRankPoints(Packet p)
@@ -299,7 +299,7 @@ public partial class WorldScene : Node
             if (lista.Count >= 2) itens.Add(itemId);
         if (itens.Count == 0)
         {
-            _hud.AddChat("Nao ha pilhas para juntar.", imj, ChatKind.System);
+            _hud.AddChat("Nao ha pilhas para juntar.", ColBad, ChatKind.System);
             return;
         }
         ItemChoiceWindow.Ask(this, Lang.T("Juntar itens"), Lang.T("Qual item voce quer juntar numa pilha so?"), itens,
@@ -316,7 +316,7 @@ public partial class WorldScene : Node
             2 => "Nao da para juntar: passaria do limite de uma pilha.",
             _ => "Esses itens nao podem ser juntados.",
         };
-        _hud.AddChat(msg, p.Data[6] == 0 ? ija : imj, ChatKind.System);
+        _hud.AddChat(msg, p.Data[6] == 0 ? ija : ColBad, ChatKind.System);
     }
 
     void HandleShopSearchOpen(Packet p)
@@ -388,7 +388,7 @@ public partial class WorldScene : Node
             buscaLojas.Aviso(Lang.T(msg));
             return;
         }
-        _hud.AddChat(msg, imj, ChatKind.System);
+        _hud.AddChat(msg, ColBad, ChatKind.System);
     }
 
     void HandleShopPosition(Packet p)
@@ -444,7 +444,7 @@ public partial class WorldScene : Node
         string msg = resultado == 1 ? "Resposta errada na verificacao."
             : resultado == 2 ? "Verificacao concluida. Bom jogo!"
             : "O tempo da verificacao acabou.";
-        _hud.AddChat(msg, resultado == 2 ? new Color(0.6f, 1f, 0.6f, 1) : imj, ChatKind.System);
+        _hud.AddChat(msg, resultado == 2 ? new Color(0.6f, 1f, 0.6f, 1) : ColBad, ChatKind.System);
     }
 
     void Consultar(string acao, string valor, Action<string>? retorno)

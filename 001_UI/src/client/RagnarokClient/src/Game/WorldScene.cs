@@ -19,7 +19,7 @@ public partial class WorldScene : Node
 	{
 		_camera = new CameraRig();
 		_camera.ProcessPriority = 10;
-		_camera.Seguir = PosicaoSeguida;
+		_camera.Seguir = PlayerGlobalPosition;
 		AddChild(_camera);
 		AddChild(new NoTardio { ProcessPriority = 200, Acao = ProcessoTardio });
 		// Mundo no espaço clássico do RO (Y e Z invertidos)
@@ -29,32 +29,32 @@ public partial class WorldScene : Node
 			Transform = new Transform3D(new Basis(new Vector3(1f, 0f, 0f), new Vector3(0f, -1f, 0f), new Vector3(0f, 0f, -1f)), Vector3.Zero)
 		};
 		AddChild(_raizDoJogador);
-		GraphicsManager.FocusDistance = DistanciaFoco;
+		GraphicsManager.FocusDistance = CameraDistance;
 		mapaVivo = new MapaVivo();
 		AddChild(mapaVivo);
 		ambiente = new Ambiente();
 		AddChild(ambiente);
 		_clima = new WeatherSystem { Rig = _camera };
-		_clima.CellToGlobal = CelulaParaGlobal;
-		_clima.PlayerCell = CelulaJogador;
+		_clima.CellToGlobal = CellToGlobal;
+		_clima.PlayerCell = PlayerCell;
 		_clima.ChildEnteredTree += AoEntrarFilhoClima;
 		AddChild(_clima);
-		reflexos = new ReflectionSystem { MainCamera = _camera.Camera, GroundY = AlturaChao, Wet = Umidade };
+		reflexos = new ReflectionSystem { MainCamera = _camera.Camera, GroundY = PlayerWaterHeight, Wet = WaterWetness };
 		AddChild(reflexos);
 		_hud = new Hud();
 		AddChild(_hud);
 		_hud.ChatSubmitted += EnviarChat;
 		_hud.EmoteEscolhido += EnviarEmote;
 		_hud.PediuSentar += Sentar;
-		CameraRig.RodaOcupada = RodaEmUso;
+		CameraRig.RodaOcupada = FreeCameraHeld;
 		PmWindow.Enviar = EnviarPm;
 		PmWindow.Comando = EnviarChat;
 		_hud.MinimapClicked += AoClicarMinimapa;
-		_clima.Changed += AoMudarClima;
+		_clima.Changed += SetWeather;
 		_hud.Respawn = Renascer;
 		_hud.ReviverComToken = PedirReviverComToken;
 		_hud.BackToCharSelect = VoltarSelecao;
-		_hud.QuitGame = SairDoJogo;
+		_hud.QuitGame = BeginExitProbe;
 		_handlers[0x018B] = OnDisconnectAck;
 
 		var camadaNomes = new CanvasLayer { Layer = 0 };
@@ -106,8 +106,8 @@ public partial class WorldScene : Node
 		_handlers[0x0141] = OnCoupleStatus;
 		_handlers[0x00BE] = OnStatusChange;
 		_handlers[0x00BC] = OnStatusChangeAck;
-		CharStats.Raise = AumentarStatus;
-		CharStats.RaiseTrait = AumentarTrait;
+		CharStats.Raise = RaiseStatus;
+		CharStats.RaiseTrait = RaiseTraitStatus;
 		_handlers[0x01D7] = OnSpriteChange;
 		_handlers[0x0B8C] = OnStatusExtra;
 		_handlers[0x0148] = OnResurrection;
@@ -129,7 +129,7 @@ public partial class WorldScene : Node
 		_dialogoNpc.AbrirDoacao = AbrirDoacao;
 		_dialogoNpc.RespostaDoacao = DoacaoWindow.Resposta;
 		DoacaoWindow.AbrirLoja = AbrirLojaDoacao;
-		CorNickWindow.Personagem = PersonagemAtual;
+		CorNickWindow.Personagem = CurrentCharacter;
 		_dialogoNpc.AbrirRates = AbrirRates;
 		_dialogoNpc.AbrirGuia = AbrirGuia;
 		_dialogoNpc.AbrirPresenca = AbrirPresenca;
@@ -150,8 +150,8 @@ public partial class WorldScene : Node
 		_hud.Character.LookProvider = VisualPersonagem;
 		_hud.Character.JobBase = JobBaseAtual;
 		_hud.Character.OpcaoProvider = OpcaoAtual;
-		_hud.Character.RemoverOpcao = RemoverOpcaoVisual;
-		_hud.Character.PedirMostrarEquip = MostrarEquip;
+		_hud.Character.RemoverOpcao = RequestCartOff;
+		_hud.Character.PedirMostrarEquip = SendShowEquipConfig;
 		_handlers[0x02DA] = OnShowEquipConfig;
 		_handlers[0x02D9] = OnConfig;
 
@@ -187,7 +187,7 @@ public partial class WorldScene : Node
 		_handlers[0x01AA] = OnPetEmotion;
 		Pet.Menu = PetMenu;
 		Pet.Rename = PetRename;
-		Pet.Hatch = HatchEgg;
+		Pet.Hatch = SendPickEgg;
 		Pet.Capture = PetCapture;
 		Pet.PedirAutoFeed = PetAutoFeed;
 		Homun.PedirAutoFeed = HomunAutoFeed;
@@ -237,7 +237,7 @@ public partial class WorldScene : Node
 			return false;
 		Entity? alvo = EntidadeEm(ev.Position);
 		bool monstro = alvo != null && alvo.Kind == EntityKind.Monster;
-		MarcarAlvoAliado(monstro ? alvo!.Id : 0u);
+		SetCompanionTarget(monstro ? alvo!.Id : 0u);
 		if (monstro)
 		{
 			GameClient.Instance.Map?.Send(new PacketWriter(0x0233, 11).U32(aliado).U32(alvo!.Id).U8(1), false);
@@ -271,7 +271,7 @@ public partial class WorldScene : Node
 		foreach (int dev in Input.GetConnectedJoypads())
 			Log.Info($"[controle] conectado: {Input.GetJoyName(dev)} (#{dev})");
 		GetTree().Root.CallDeferred(Node.MethodName.AddChild, new FiltroDoControle { Name = "FiltroDoControle" });
-		Input.JoyConnectionChanged += AoMudarControle;
+		Input.JoyConnectionChanged += JoyCtrl;
 	}
 
 	int PrimeiroControle()
@@ -467,7 +467,7 @@ public partial class WorldScene : Node
 			igq = 0;
 			return;
 		}
-		perto.Sort(CompararDistancia);
+		perto.Sort(CloserTarget);
 		int atual = perto.FindIndex(EhAlvoAtual);
 		Entity proximo = perto[(atual + 1) % perto.Count];
 		igq = proximo.Id;
@@ -488,6 +488,6 @@ public partial class WorldScene : Node
 		_hud.RefineWin.CloseUi = RefineClose;
 		_handlers[0x017B] = OnCardList;
 		_handlers[0x017D] = OnCardResult;
-		Inventory.UseCard = UsarCarta;
+		Inventory.UseCard = RequestCardSlots;
 	}
 }

@@ -1,0 +1,243 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime;
+using System.Threading.Tasks;
+using Godot;
+using EvneVik.Core;
+using EvneVik.Net;
+using EvneVik.UI;
+using EvneVik.World;
+
+namespace EvneVik.Game;
+
+/// <summary>Ciclo de vida da cena: entrada e troca de mapa, cliques, andar e os eventos do HUD.</summary>
+public partial class WorldScene
+{
+    /// <summary>Depois que a câmera andou no quadro: o que fica na tela sobre o mundo.</summary>
+    private void ProcessoTardio(double delta)
+    {
+        PosicionarPlacasDeLoja();
+        PosicionarPlacas();
+        PosicionarRotuloDaSkill();
+    }
+
+    /// <summary>Primeira entrada no mapa (0x02EB): monta o mapa e põe o jogador.</summary>
+    private void EntrarNoMapa(string mapa, int x, int y, int dir)
+    {
+        Session.MapName = mapa;
+        _direcaoAoTrocar = -1;
+        AgendarDespejoDeTexturas();
+        TrocarDeMapa(mapa, x, y, dir);
+    }
+
+    /// <summary>Pede ao servidor para andar até a célula e marca o destino no chão.</summary>
+    private void AndarAteCelula(Vector2I celula)
+    {
+        if (_jogador == null || _jogador.IsDead || _mapa == null || GameClient.Instance.Map == null) return;
+        _destinoDaCaminhada = _celulaClicada = celula;
+        _cliqueEmMs = _ultimoCliqueMs = Time.GetTicksMsec();
+        _diagSkill = Time.GetTicksMsec();
+        if (GodotObject.IsInstanceValid(_marcadorNoChao)) _marcadorNoChao.Mostrar(_mapa, celula);
+        GameClient.Instance.Map.Send(new PacketWriter(0x035F, 5).Pos(celula.X, celula.Y), false);
+    }
+
+    /// <summary>O servidor aceitou o passo (0x0087).</summary>
+    private void AoConfirmarAndar()
+    {
+        _celulaClicada = null;
+        _tempoDePreMovimento = -1;
+    }
+
+    private void AoClicarMinimapa(Vector2I celula) => CaminharAte(celula);
+
+    private void Sentar() => AlternarSentar();
+
+    private void EnviarEmote(int emote) => GameClient.Instance.Map?.Send(new PacketWriter(0x00BF, 3).U8(emote), false);
+
+    /// <summary>Cochicho (0x0096): nome em 24 bytes e o texto terminado em zero.</summary>
+    private void EnviarPm(string nome, string texto)
+    {
+        if (string.IsNullOrWhiteSpace(nome) || string.IsNullOrEmpty(texto) || GameClient.Instance.Map == null) return;
+        byte[] corpo = Enc.FromDisplay(texto);
+        var w = new PacketWriter(0x0096, 29 + corpo.Length).U16(0).Bytes(NameBytes(nome, 24));
+        GameClient.Instance.Map.Send(w.Bytes(corpo).U8(0), true);
+    }
+
+    /// <summary>Texto em bytes do servidor num campo de tamanho fixo, terminado em zero.</summary>
+    private static byte[] NameBytes(string texto, int tamanho)
+    {
+        var campo = new byte[tamanho];
+        byte[] bytes = Enc.FromDisplay(texto ?? "");
+        Array.Copy(bytes, campo, Math.Min(bytes.Length, tamanho - 1));
+        return campo;
+    }
+
+    private void Renascer() => GameClient.Instance.Map?.Send(new PacketWriter(0x00B2, 3).U8(0), false);
+
+    private void VoltarSelecao() => GameClient.Instance.Map?.Send(new PacketWriter(0x00B2, 3).U8(1), false);
+
+    private void PedirReviverComToken() => GameClient.Instance.Map?.Send(new PacketWriter(0x0292, 2), false);
+
+    private void EnviarNpc(PacketWriter w) => GameClient.Instance.Map?.Send(w, false);
+
+    private void EnviarNpcVariavel(PacketWriter w) => GameClient.Instance.Map?.Send(w, true);
+
+    private void AoEntrarFilhoClima(Node no) => ajd.isk.A(no);
+
+    private void MostrarMensagem(string texto) => _hud.AddChat(texto, ColInfo, ChatKind.System);
+
+    private void MostrarErro(string texto)
+    {
+        Log.Error(texto);
+        _hud.HideMapLoading();
+        _hud.AddChat(texto, ColBad, ChatKind.System);
+    }
+
+    // Mascote, homúnculo e refino: os pedidos ao servidor
+    private void PetMenu(int acao) => ajd.isk.D(acao);
+    private void PetRename(string nome) => ajd.isk.C(nome);
+    private void PetCapture(uint id) => ajd.isk.A(id);
+    private void PetAutoFeed(bool ligado) => ajd.isk.B(ligado);
+    private void HomunAutoFeed(bool ligado) => ajd.isk.b(ligado);
+    private void HomunMenu(int acao) => ajd.isk.d(acao);
+    private void HomunRename(string nome) => ajd.isk.c(nome);
+    private void HomunFollow(bool seguir) => ajd.isk.C(seguir);
+    private void HomunSkillUp(int skill) => ajd.isk.E(skill);
+    private void HomunUseSkill(uint alvo, int skill, int nivel) => ajd.isk.A(alvo, skill, nivel);
+    private void RefineSelectItem(InvItem item) => ajd.isk.b(item);
+    private void RefineItem(InvItem item, int material, bool bencao) => ajd.isk.A(item, material, bencao);
+    private void RefineClose() => ajd.isk.j();
+
+    /// <summary>Entidade sob o mouse (não o jogador); a mais perto da câmera ganha.</summary>
+    private Entity EntidadeEm(Vector2 mouse)
+    {
+        Camera3D cam = _camera?.Camera;
+        if (cam == null) return null;
+        Entity melhor = null;
+        float menor = float.MaxValue;
+        foreach (Entity e in _entidades.Values)
+        {
+            if (e == _jogador || e.Sprite == null || !e.Visible || cam.IsPositionBehind(e.GlobalPosition) || !A(e, cam).HasPoint(mouse)) continue;
+            float dist = cam.GlobalPosition.DistanceTo(e.GlobalPosition);
+            if (dist < menor) { menor = dist; melhor = e; }
+        }
+        return melhor;
+    }
+
+    /// <summary>Caixa da entidade na tela, do pé até a cabeça, na escala do zoom.</summary>
+    private Rect2 A(Entity e, Camera3D cam)
+    {
+        float escala = 60f / Mathf.Max(10f, _camera.Distance);
+        Vector2 pe = cam.UnprojectPosition(e.GlobalPosition);
+        return new Rect2(pe.X - 18f * escala, pe.Y - 72f * escala, 36f * escala, 76f * escala);
+    }
+
+    /// <summary>Ataque pedido há menos de meio segundo: não repete.</summary>
+    private bool AtaqueEmCurso() => Time.GetTicksMsec() - _actionAt < 500;
+
+    private void AcaoSemAlvo() => ProximoAlvo();
+
+    // Troca de mapa: o que pertence ao mapa que sai
+    private void LimparSelecao()
+    {
+        _actorId = igq = ins = 0;
+        iet = null;
+        MostrarAnelDoAlvo(null);
+        _hud.SetWalkTarget(null);
+        _destinoDaCaminhada = _celulaClicada = null;
+    }
+
+    private void FecharJanelasDoMapa()
+    {
+        _hud.Shop.Close();
+        if (captcha != null && GodotObject.IsInstanceValid(captcha)) captcha.Encerrar();
+    }
+
+    private void LimparEstadoDoMapa()
+    {
+        ClearGroundItems();
+        LimparPlacas();
+        foreach (ShopSign placa in _vendingShops.Values) if (GodotObject.IsInstanceValid(placa)) placa.QueueFree();
+        foreach (Node3D no in ioa.Values) if (GodotObject.IsInstanceValid(no)) no.QueueFree();
+        _vendingShops.Clear(); ioa.Clear(); ipd.Clear(); ipe.Clear(); ipf.Clear();
+        iot.Clear(); iov.Clear(); igd.Clear(); ige.Clear(); ill.Clear(); ilo.Clear(); ilp.Clear();
+        PararCaminharSozinho();
+    }
+
+    private void LimparEfeitosDoMapa()
+    {
+        ikv.Clear();
+        ipm.Clear();
+        _efeitos = null;
+    }
+
+    /// <summary>Para os sons em laço que o mapa pediu.</summary>
+    private void SilenciarSons() => igf.Clear();
+
+    private void PararOcarina()
+    {
+        if (GodotObject.IsInstanceValid(_ocarinaTocando)) _ocarinaTocando.QueueFree();
+        _ocarinaTocando = null;
+    }
+
+    /// <summary>Esquece o que se guardava de uma unidade que saiu da vista.</summary>
+    private void LimparEstadoDe(uint id)
+    {
+        igd.Remove(id); ige.Remove(id); ill.Remove(id); ilo.Remove(id); _barrasConhecidas.Remove(id);
+    }
+
+    /// <summary>A unidade sumiu: deixa de ser alvo, seguida ou mira.</summary>
+    private void EsquecerEntidade(uint id)
+    {
+        if (_actorId == id) _actorId = 0;
+        if (igq == id) igq = 0;
+        if (ins == id) ins = 0;
+        if (iet?.Id == id) iet = null;
+    }
+
+    /// <summary>Mapa vizinho montado em segundo plano: guarda se o jogador ainda está no mapa de origem.</summary>
+    private void GuardarMapaVizinho(string chave, string mapaDeOrigem, Task<MapView> carga)
+    {
+        _mapasVizinhosCarregando.Remove(chave);
+        if (!carga.IsCompletedSuccessfully) return;
+        if (IsInsideTree() && mapaDeOrigem == Session.MapName && !_mapasVizinhos.ContainsKey(chave)) _mapasVizinhos[chave] = carga.Result;
+        else carga.Result.QueueFree();
+    }
+
+    /// <summary>Antes da coleta depois de entrar: compacta também os objetos grandes.</summary>
+    private static void LiberarRecursosNaoUsados() => GCSettings.LargeObjectHeapCompactionMode = GCLargeObjectHeapCompactionMode.CompactOnce;
+
+    /// <summary>Manda os pontos iniciais guardados até o servidor responder.</summary>
+    private void ContinuarEnvioDosPontos(int envio)
+    {
+        string cmd = CharSelectScreen.PontosParaEnviar(envio);
+        if (cmd == null || !IsInsideTree()) return;
+        EnviarChat(cmd);
+        AgendarEnvioDosPontos(3d, envio);
+    }
+
+    private void MostrarVirtudes(Entity ent) => SincronizarVirtudes(ent, 0);
+
+    private void ReforcarClimaDeTeste(World.WeatherKind clima)
+    {
+        if (_clima.Kind != clima) _clima.SetManual(clima);
+    }
+
+    // Comandos de GM: uso, por nome (24 bytes) e por conta (id ou nome na tela)
+    private void Uso(string uso) => MostrarMensagem(Lang.F("Uso: {0}", uso));
+
+    private bool PorNome(ushort opcode, string uso, string args)
+    {
+        if (args.Length == 0) Uso(uso);
+        else GameClient.Instance.Map?.Send(new PacketWriter(opcode, 26).Bytes(NameBytes(args, 24)), false);
+        return true;
+    }
+
+    private bool PorConta(ushort opcode, string uso, string args)
+    {
+        if (args.Length == 0) { Uso(uso); return true; }
+        uint id = E(args);
+        if (id != 0) GameClient.Instance.Map?.Send(new PacketWriter(opcode, 6).U32(id), false);
+        return true;
+    }
+}
