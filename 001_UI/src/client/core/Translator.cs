@@ -21,8 +21,9 @@ public static class Translator
     public static bool Ativo = true;
     /// <summary>Fontes que ficam no original.</summary>
     public static readonly HashSet<Source> Desligadas = new();
-    /// <summary>Endereço do serviço: {0} idioma de origem, {1} de destino, {2} texto.</summary>
-    public static string Servico = "https://translate.googleapis.com/translate_a/single?client=gtx&dt=t&sl={0}&tl={1}&q={2}";
+    /// <summary>Endereço do serviço (client.cfg, [traducao] servico): {0} idioma de origem, {1} de destino, {2} texto;
+    /// responde [[["tradução", ...], ...]]. Vazio: só o cache.</summary>
+    public static string Servico = "";
     /// <summary>Pasta dos arquivos de cache; null guarda só na memória.</summary>
     public static string? Pasta;
     public static event Action? Updated;
@@ -117,7 +118,7 @@ public static class Translator
         var nova = new List<Action<string>>();
         var lista = pedidos.GetOrAdd(chave, nova);
         if (pronto != null) lock (lista) lista.Add(pronto);
-        if (ReferenceEquals(lista, nova) && DateTime.UtcNow >= pausaAte) _ = Buscar(texto, nossos.ContainsKey(texto) ? "pt" : "auto", idioma, chave);
+        if (ReferenceEquals(lista, nova) && Servico != "" && DateTime.UtcNow >= pausaAte) _ = Buscar(texto, nossos.ContainsKey(texto) ? "pt" : "auto", idioma, chave);
         else if (ReferenceEquals(lista, nova)) pedidos.TryRemove(chave, out _);
     }
 
