@@ -206,7 +206,7 @@ public partial class WorldScene : Node
                 l(delta);
                 n(delta);
                 H(delta);
-                UpdateMuralhas();
+                W();
                 if (_jogador != null && _mapa != null)
                     mapaVivo.Atualizar(delta, new Vector2(_jogador.CellX, _jogador.CellY), _mapa.Root);
                 long tSoak = Prof.Begin();

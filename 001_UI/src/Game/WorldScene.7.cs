@@ -261,8 +261,8 @@ public partial class WorldScene
 		if (roleta != null && GodotObject.IsInstanceValid(roleta)) return roleta;
 		roleta = new RoletaWindow();
 		_hud.GetNode<Control>("HudRoot").AddChild(roleta);
-		roleta.Girar = Cp;
-		roleta.Pegar = CQ;
+		roleta.Girar = RouletteGenerate;
+		roleta.Pegar = RouletteReceiveItem;
 		roleta.Closed += W;
 		return roleta;
 	}
@@ -402,10 +402,10 @@ public partial class WorldScene
 	{
 		atalhosDoMinimapa = new EvneVik.UI.AtalhosDoMinimapa
 		{
-			AbrirCash = Cr,
-			AbrirPresenca = CS,
+			AbrirCash = AlternarCashShop,
+			AbrirPresenca = AlternarPresenca,
 			AbrirMercado = EvneVik.UI.MercadoWindow.Abrir,
-			AbrirRoleta = Cs
+			AbrirRoleta = AlternarRoleta
 		};
 		atalhosDoMinimapa.SetAnchorsPreset(Control.LayoutPreset.TopRight);
 		atalhosDoMinimapa.OffsetLeft = -248.75f; atalhosDoMinimapa.OffsetRight = atalhosDoMinimapa.OffsetLeft + 237.5f;
@@ -417,20 +417,20 @@ public partial class WorldScene
 		PainelEmCache.Ligar(atalhosDoMinimapa, 12);
 		EvneVik.UI.MercadoWindow.Ligar(this);
 		EvneVik.UI.MercadoWindow.Enviar = n;
-		Friends.PedirClasses = CT;
+		Friends.PedirClasses = AbrirAmigosClasse;
 		EvneVik.Data.CoresLivres.Enviar = N;
 		EvneVik.Data.CoresLivres.Mudou = i;
 		EvneVik.Data.CoresLivres.Abrir = r;
 		EvneVik.Data.CoresLivres.AbrirVisual = S;
-		EvneVik.UI.PasseWindow.Pedir = Ct;
+		EvneVik.UI.PasseWindow.Pedir = AbrirPasse;
 		EvneVik.UI.PasseWindow.Perto = this;
-		EvneVik.UI.AlbumPeixesWindow.Pedir = CU;
+		EvneVik.UI.AlbumPeixesWindow.Pedir = AbrirAlbumPeixes;
 		EvneVik.UI.AlbumPeixesWindow.Perto = this;
 		EvneVik.UI.CashTopWindow.Enviar = N;
 		EvneVik.UI.CashTopWindow.Perto = this;
-		Friends.PedirClassePorNome = s;
-		EvneVik.UI.MercadoWindow.Zeny = Cu;
-		EvneVik.UI.MercadoWindow.Mochila = X;
+		Friends.PedirClassePorNome = ClassePm;
+		EvneVik.UI.MercadoWindow.Zeny = ZenyAtual;
+		EvneVik.UI.MercadoWindow.Mochila = InventoryItems;
 		EvneVik.UI.MercadoWindow.Avisar = B;
 		_handlers[0xA15] = Cb;
 		_handlers[0xA17] = ae;

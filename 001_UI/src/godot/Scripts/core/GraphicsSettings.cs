@@ -250,7 +250,7 @@ public static class GraphicsSettings
         vp.ScreenSpaceAA = Antialias switch
         {
             1 => Viewport.ScreenSpaceAAEnum.Fxaa,
-            2 or 3 => Viewport.ScreenSpaceAAEnum.Smaa,
+            2 or 3 => Viewport.ScreenSpaceAAEnum.Fxaa, // o Godot 4.4 não tem SMAA
             _ => Viewport.ScreenSpaceAAEnum.Disabled,
         };
         vp.Scaling3DMode = Viewport.Scaling3DModeEnum.Bilinear;
