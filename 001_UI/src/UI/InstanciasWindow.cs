@@ -371,7 +371,7 @@ public partial class InstanciasWindow : ThemedWindow
     // ================================================================ linhas
 
     /// <summary>Linha da lista de instâncias.</summary>
-    private sealed class EstampaLinha : Control
+    private sealed partial class EstampaLinha : Control
     {
         private readonly InstanciasWindow _janela;
         private readonly StampData _d;
@@ -410,7 +410,7 @@ public partial class InstanciasWindow : ThemedWindow
     }
 
     // caixas de valores: prêmio, nível mínimo e jogadores
-    private sealed class EstampaValores : Control
+    private sealed partial class EstampaValores : Control
     {
         private readonly InstanciasWindow _janela;
         public EstampaValores(InstanciasWindow janela) { _janela = janela; }
@@ -436,7 +436,7 @@ public partial class InstanciasWindow : ThemedWindow
     }
 
     // moldura da imagem
-    private sealed class EstampaImagem : Control
+    private sealed partial class EstampaImagem : Control
     {
         public EstampaImagem() { MouseFilter = MouseFilterEnum.Pass; }
         public override void _Draw() => DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(EstiloV3.HexSurface), EstiloV3.C("c7d6ec"), 1, 6), new Rect2(Vector2.Zero, Size));

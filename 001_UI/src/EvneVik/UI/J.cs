@@ -47,7 +47,7 @@ public partial class CharSelectScreen : Control
     }
 
     // Card de criar personagem: tracejado nos 4 lados e botao com "+"
-    sealed class jc : Control
+    sealed partial class jc : Control
     {
         public bool Compacto;
         public event Action OnClick;
