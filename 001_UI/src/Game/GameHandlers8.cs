@@ -29,7 +29,7 @@ public partial class WorldScene
         entity.Revive();
         if ((object)entity == _jogador)
         {
-            _hud.ShowDeath(on: false);
+            _hud.ShowDeath(false);
             // fecha o menu de morte
             if (_hud.Menu.IsDeath) _hud.Menu.Close();
         }
@@ -478,12 +478,12 @@ public partial class WorldScene
         var itemId = BitConverter.ToUInt32(data, 5);
         var nameLength = Math.Clamp((int)data[9], 0, 24);
         var name = Enc.ToDisplay(new BinReader(data, 10).FixedString(nameLength));
-        string itemName = ItemDb.DisplayName((int)itemId, named: true);
+        string itemName = ItemDb.DisplayName((int)itemId, true);
         string text;
         if (kind == 0 && data.Length >= 39)
         {
             var sourceItemId = BitConverter.ToUInt32(data, 35);
-            text = Lang.F("{0} tirou {1} de {2}!", name, itemName, ItemDb.DisplayName((int)sourceItemId, named: true));
+            text = Lang.F("{0} tirou {1} de {2}!", name, itemName, ItemDb.DisplayName((int)sourceItemId, true));
         }
         else if (kind == 1 && data.Length > 35)
         {

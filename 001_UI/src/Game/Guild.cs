@@ -88,6 +88,8 @@ public static class Guild
     public static System.Action<string, string> SetNotice;
     public static System.Action<byte[]> UploadEmblem;
     public static System.Action<uint> RequestEmblem;
+    /// <summary>Propor aliança ou declarar inimiga a guilda do personagem clicado.</summary>
+    public static System.Action<uint> Alliance, Opposition;
     public static System.Action<int> PedirCastelo, IrAoCastelo;
     public static System.Action<int, string> RenamePosition;
     public static System.Action<GuildMember, int> SetMemberPosition;

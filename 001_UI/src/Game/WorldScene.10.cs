@@ -89,10 +89,10 @@ public partial class WorldScene : Node
         _handlers[2596] = Co;
         _handlers[2598] = CP;
         Achievements.Text(0u);
-        Achievements.ClaimReward = ajd.isk.C;
+        Achievements.ClaimReward = ClaimAchievementReward;
         Quests.Text(0u);
-        Quests.SetActive = ajd.isk.A;
-        QuestWindow.Navegar = d;
+        Quests.SetActive = SetQuestActive;
+        QuestWindow.Navegar = Navegar;
     }
 
     // Anel pulsante embaixo do alvo selecionado; some quando nao ha alvo.
@@ -298,7 +298,7 @@ public partial class WorldScene : Node
         runas.PedirTag = tagId => gc?.Map?.Send(new PacketWriter(2768, 6).U32((uint)tagId), false);
         runas.AtivarRuna = (placa, runa) => gc?.Map?.Send(new PacketWriter(2776, 16).U32((uint)placa).U32((uint)runa).Zero(8), false);
         runas.AtivarTabua = (idx, op) => gc?.Map?.Send(new PacketWriter(2798, 16).U32((uint)idx).U32((uint)op).Zero(8), false);
-        runas.Reforcar = (idx, mats) => gc?.Map?.Send(new PacketWriter(2826, 26).U32((uint)idx).Zero(6).Bytes(mats).Zero(2), false);
+        runas.Reforcar = (idx, mats) => gc?.Map?.Send(new PacketWriter(2826, 26).U32((uint)idx).Zero(6).U32((uint)mats).Zero(2), false);
         runas.Usar = (invIdx, slot) => gc?.Map?.Send(new PacketWriter(2841, 26).U16(invIdx).U32((uint)slot).Zero(20), false);
         runas.Desmontar = (it, qtd) => gc?.Map?.Send(new PacketWriter(2789, 24).U32((uint)it.Index).U32((uint)qtd).Zero(16), false);
         runas.Closed += () => gc?.FecharRunas();
@@ -420,8 +420,8 @@ public partial class WorldScene : Node
         SkillBook.UseSkill = UsarHabilidade;
         SkillBook.UpgradeSkill = ajd.isk.N;
         _hud.HotkeyActivated += AoAtivarAtalho;
-        _hud.AtacarMaisProximo += BF;
-        _hud.HotkeyChanged += ajd.isk.A;
+        _hud.AtacarMaisProximo += AttackNearestMonster;
+        _hud.HotkeyChanged += SaveHotkey;
         skillLabel = new Label { Visible = false, MouseFilter = Control.MouseFilterEnum.Ignore };
         skillLabel.AddThemeFontOverride("font", HudStyle.Bold);
         skillLabel.AddThemeFontSizeOverride("font_size", 12);
@@ -442,7 +442,7 @@ public partial class WorldScene : Node
         if (atalho.Empty) return;
         if (!atalho.IsSkill)
         {
-            F(atalho.Id);
+            UseItemById(atalho.Id);
             return;
         }
         int nivel = atalho.Count;
@@ -465,7 +465,7 @@ public partial class WorldScene : Node
         nivel = Math.Clamp(nivel, 1, skill.Level);
         if (skill.Inf.HasFlag(SkillTarget.Self) && !skill.Inf.HasFlag(SkillTarget.Attack) && !skill.Inf.HasFlag(SkillTarget.Support) && !skill.Inf.HasFlag(SkillTarget.Ground))
         {
-            A(skillId, nivel, _jogador.Id);
+            UsarSkillNoAlvo(skillId, nivel, _jogador.Id);
             return;
         }
         inw = skillId;
@@ -547,7 +547,7 @@ public partial class WorldScene : Node
                 return;
             }
         }
-        A(skillId, skill.Level, alvo.Id);
+        UsarSkillNoAlvo(skillId, skill.Level, alvo.Id);
         Log.Info($"[testskill] {skillId} nv {skill.Level}: em {(alvo == _jogador ? "si mesmo" : "monstro " + alvo.Id)}");
     }
 

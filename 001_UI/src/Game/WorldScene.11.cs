@@ -536,7 +536,7 @@ public partial class WorldScene : Node
                 {
                     continue;
                 }
-                A(entity2, value);
+                SpawnAfterImage(entity2, value);
             }
         }
     }

@@ -278,9 +278,9 @@ public partial class WorldScene
     void QuitNow() => GetTree().Quit(0);
     void OnMapReject(Packet p) => Voltar($"Entrada no mapa recusada (codigo {p.Data[2]})");
     void OnDropped(Packet p) => Voltar(GameClient.MotivoDaQueda(p.Data[2]));
-    void OnWalk(Packet p) => OnMove(p, MoveKind.Self);
-    void OnMove2(Packet p) => OnMove(p, MoveKind.Move);
-    void OnMove3(Packet p) => OnMove(p, MoveKind.Position);
+    void OnWalk(Packet p) => AoAndarJogador(p);
+    void OnMove2(Packet p) => AoAndarUnidade(p);
+    void OnMove3(Packet p) => AoPararUnidade(p);
     void OnChat(Packet p)
     {
         string s = Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(p.Data.Length - 4));
@@ -288,7 +288,7 @@ public partial class WorldScene
         if (MercadoWindow.Mensagem(s) || Friends.MensagemClasse(s) || PasseWindow.Mensagem(s) || CashTopWindow.Mensagem(s) || AlbumPeixesWindow.Mensagem(s) || CharSelectScreen.MensagemPontos(s) || CoresLivres.Mensagem(s)) return;
         _hud.AddGameChat(s, new Color(0.6f, 1f, 0.6f), ChatKind.Self, s.Contains(" : ") ? Translator.Source.Talk : Translator.Source.Chat);
         ChatRooms.Fala(s);
-        if (s.Contains(" : ")) _jogador?.Falar(TransbordarChat(s));
+        if (s.Contains(" : ")) _jogador?.Falar(g(s));
     }
     void OnBroadcast(Packet p) => _hud.AddGameChat(Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(p.Data.Length - 4)), new Color(1f, 1f, 0.4f), ChatKind.Broadcast, Translator.Source.Server);
     void OnBroadcast2(Packet p) => _hud.AddGameChat(Enc.ToDisplay(new BinReader(p.Data, 16).FixedString(p.Data.Length - 16)), new Color(1f, 1f, 0.4f), ChatKind.Broadcast, Translator.Source.Server);
@@ -340,6 +340,6 @@ public partial class WorldScene
     void OnNpcMenu(Packet p) => _dialogoNpc.Menu(BitConverter.ToUInt32(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(p.Data.Length - 8)));
     void OnNpcNum(Packet p) => _dialogoNpc.InputNumber(BitConverter.ToUInt32(p.Data, 2));
     void OnNpcText(Packet p) => _dialogoNpc.InputText(BitConverter.ToUInt32(p.Data, 2));
-    void OnVanish(Packet p) => Vanish(BitConverter.ToUInt16(p.Data, 2), BitConverter.ToInt32(p.Data, 4));
-    void OnVanish2(Packet p) => Vanish(BitConverter.ToUInt16(p.Data, 2), BitConverter.ToInt32(p.Data, 4));
+    void OnVanish(Packet p) => AoSumirUnidade(p);
+    void OnVanish2(Packet p) => AoSumirUnidade(p);
 }

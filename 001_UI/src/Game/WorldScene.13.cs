@@ -47,7 +47,7 @@ public partial class WorldScene : Node
     }
     private void CpEmoticon(Packet p)
     {
-        if (_entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) Emote(e, BitConverter.ToInt16(p.Data, 8));
+        if (_entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) ShowEmotion(e, BitConverter.ToInt16(p.Data, 8));
     }
     private void CpEmotionCant(Packet p) => _hud.AddChat("Voce nao pode usar esse emote agora.", ColBad, ChatKind.System);
     private void CpQuestAdd(Packet p)
@@ -78,7 +78,7 @@ public partial class WorldScene : Node
             return;
         }
         _hud.AddGameChat(text, color, ChatKind.General, Translator.Source.Npc);
-        if (_entidades.TryGetValue(id, out var e)) e.Falar(ChatToCodes(text));
+        if (_entidades.TryGetValue(id, out var e)) e.Falar(g(text));
     }
 
     private void CpJob(Packet p) // units change job class
@@ -109,7 +109,7 @@ public partial class WorldScene : Node
     private void CpWarpList(Packet p) // "/menu": skill warps show their destinations
     {
         ushort skill = BitConverter.ToUInt16(p.Data, 4);
-        var names = new List<string>();
+        var names = WarpMenuPacket.Destinos = new List<string>();
         for (int i = 6; i + 16 <= p.Data.Length; i += 16)
         {
             string mapName = new BinReader(p.Data, i).FixedString(16);
@@ -128,7 +128,7 @@ public partial class WorldScene : Node
         // Self-only skills are cast right away at yourself; the others wait for a clicked target or cell.
         bool needsGround = targetType.HasFlag(SkillTarget.Ground) || targetType.HasFlag(SkillTarget.Trap);
         if (targetType.HasFlag(SkillTarget.Self) && !targetType.HasFlag(SkillTarget.Attack) && !targetType.HasFlag(SkillTarget.Support) && !targetType.HasFlag(SkillTarget.Ground))
-            UseSkill(skill, level, _jogador.Id);
+            UsarSkillNoAlvo(skill, level, _jogador.Id);
         else
         {
             inw = skill;
@@ -151,7 +151,7 @@ public partial class WorldScene : Node
         if (!_entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) return;
         string? eff = EffectDb.Const("EF_MVP");
         if (eff != null) _efeitos?.Spawn(eff, new EffectContext { Owner = e });
-        Ann(e, "MVP !!", new Color(1f, 0.9f, 0.3f), 16, -110f, 2f, 14f);
+        FloatNoMundo(e, "MVP !!", new Color(1f, 0.9f, 0.3f), 16, -110f, 2f, 14f);
     }
     private void CpInstanceCreated(Packet p) // reservation of an instance dungeon (created or queued)
     {

@@ -175,7 +175,7 @@ public partial class WorldScene : Node
             }
         }
 
-        base.GetTree().CreateTimer(0.8, true, false, false).Timeout += () => MostrarRankingPontos(tipo, ids, pontos, meusPontos);
+        base.GetTree().CreateTimer(0.8, true, false, false).Timeout += () => MostrarRanking(tipo, ids, pontos, meusPontos);
     }
 
     private void ComprarCash(List<(int, int)> itens)
@@ -345,14 +345,14 @@ public partial class WorldScene : Node
     {
         uint id = BitConverter.ToUInt32(p.Data, 2);
         iki.Add(id);
-        a(id, Lang.T("Compro: ") + Enc.ToDisplay(new BinReader(p.Data, 6).FixedString(80)));
+        SetPetto(id, Lang.T("Compro: ") + Enc.ToDisplay(new BinReader(p.Data, 6).FixedString(80)));
     }
 
     private void HandleCompradorFechou(Packet p)
     {
         uint id = BitConverter.ToUInt32(p.Data, 2);
         iki.Remove(id);
-        G(id);
+        RemovePetto(id);
     }
 
     private void HandleCompradorLista(Packet p)
@@ -410,7 +410,7 @@ public partial class WorldScene : Node
 
     private void ColecaoPedirDetalhe()
     {
-        colecao?.Pedir.Invoke("DETAIL", "1", ColecaoDetalhe);
+        colecao?.Pedir.Invoke("DETAIL", "1", LogCollectionDetail);
     }
 
     private void FecharColecao()
@@ -620,7 +620,7 @@ public partial class WorldScene : Node
             return;
         }
 
-        ConfirmDialog.Ask(Lang.T("Pedido de troca"), Lang.F("{0} (Nv. {1}) quer trocar itens com voce.", nome, nivel), Lang.T("Aceitar"), Lang.T("Recusar"), ResponderTroca, 20.0);
+        ConfirmDialog.Ask(Lang.T("Pedido de troca"), Lang.F("{0} (Nv. {1}) quer trocar itens com voce.", nome, nivel), Lang.T("Aceitar"), Lang.T("Recusar"), AnswerTrade, 20.0);
     }
 
     private void HandleTrocaResposta(Packet p)

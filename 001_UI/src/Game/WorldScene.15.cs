@@ -81,7 +81,7 @@ public partial class WorldScene : Node
 		var win = BuscaRunas();
 		GameClient.Instance.Map?.Send(new PacketWriter(0xBE0, 3).U8(1), false);
 		win.Abrir();
-		if (TestRunas) { Log.Info("[runas] janela aberta"); PrintRunicUi(win); }
+		if (TestRunas) { Log.Info("[runas] janela aberta"); ExecutarTesteRunas(win); }
 	}
 	/// <summary>Lista de runas de uma tag.</summary>
 	private void OnRunas(Packet p)
@@ -167,7 +167,7 @@ public partial class WorldScene : Node
 	private void OnSkillDamage(Packet p)
 	{
 		var d = p.Data;
-		EfeitoSkill(d, (int)BitConverter.ToUInt16(d, 2),
+		GolpeDeSkill(d, (int)BitConverter.ToUInt16(d, 2),
 			BitConverter.ToUInt32(d, 4), BitConverter.ToUInt32(d, 8),
 			BitConverter.ToInt32(d, 16), BitConverter.ToInt32(d, 20), BitConverter.ToInt32(d, 24),
 			BitConverter.ToInt16(d, 30), (sbyte)d[32]);
@@ -175,7 +175,7 @@ public partial class WorldScene : Node
 	private void OnSkillDamageGround(Packet p)
 	{
 		var d = p.Data;
-		EfeitoSkill(d, (int)BitConverter.ToUInt16(d, 2),
+		GolpeDeSkill(d, (int)BitConverter.ToUInt16(d, 2),
 			BitConverter.ToUInt32(d, 4), BitConverter.ToUInt32(d, 8),
 			BitConverter.ToInt32(d, 16), BitConverter.ToInt32(d, 20),
 			BitConverter.ToInt16(d, 28), BitConverter.ToInt16(d, 32), (sbyte)d[34]);
@@ -188,7 +188,7 @@ public partial class WorldScene : Node
 			0 => 371, 1 => 158, 7 => 338, 8 => 337, 9 => 582, 2 => 155, 3 => 154, 5 => 305, 6 => 306,
 			_ => -1,
 		};
-		if (doping >= 0) PlayCastWithFx(BitConverter.ToUInt32(p.Data, 2), doping);
+		if (doping >= 0) OnServerEffect(BitConverter.ToUInt32(p.Data, 2), doping);
 	}
 	private void OnEmotion(Packet p)
 	{
@@ -201,7 +201,7 @@ public partial class WorldScene : Node
 		uint who = BitConverter.ToUInt32(p.Data, 2);
 		int effId = (int)BitConverter.ToUInt32(p.Data, 6);
 		if (who == Session.AccountId && _clima.OnServerEffect(effId)) return;
-		PlayCastWithFx(who, effId);
+		OnServerEffect(who, effId);
 	}
 	private void OnStatusChange(Packet p)
 	{
@@ -211,7 +211,7 @@ public partial class WorldScene : Node
 	}
 	private void OnNotifyEffect(Packet p)
 	{
-		PlayCastWithFx(BitConverter.ToUInt32(p.Data, 2), (int)BitConverter.ToUInt32(p.Data, 6));
+		OnServerEffect(BitConverter.ToUInt32(p.Data, 2), (int)BitConverter.ToUInt32(p.Data, 6));
 	}
 	// Efeito no chao: sem XY no pacote, usa a celula da entidade.
 	private void OnSkillEffect(Packet p)
@@ -265,7 +265,7 @@ public partial class WorldScene : Node
 
 	private void SendRequest(string name)
 	{
-		var w = new PacketWriter(0x202, 26); w.Bytes(ToServerBytes(name, 24));
+		var w = new PacketWriter(0x202, 26); w.Bytes(NameBytes(name, 24));
 		GameClient.Instance.Map?.Send(w, false);
 		_hud.AddChat(Lang.F("Pedido de amizade enviado para {0}.", name), ipv, ChatKind.System);
 	}
@@ -359,13 +359,13 @@ public partial class WorldScene : Node
 			ItemChoiceWindow.Ask(_hud, Lang.T("Moeda da loja"),
 				Lang.T("Em qual moeda os compradores vao pagar?"),
 				ids,
-				VendCurrency.Describe,
+				CurrencyLabel,
 				ChooseVendCurrency);
 			return;
 		}
 		ItemChoiceWindow.Ask(_hud, Lang.T("Criar flechas"),
 			Lang.T("Escolha o item para transformar em flechas:"),
-			ids, ArrowMaterials.Describe, WorldScene.SendMakeArrow);
+			ids, CurrencyItemLabel, WorldScene.SendMakeArrow);
 	}
 	internal static void SendMakeArrow(int id) => GameClient.Instance.Map?.Send(new PacketWriter(0x1AE, 6).U32((uint)id), false);
 	private void ChooseVendCurrency(int currency)
@@ -380,7 +380,7 @@ public partial class WorldScene : Node
 		iqn = data;
 		var w = new PacketWriter(0x1B2, 85 + items.Count * 8)
 			.U16(85 + items.Count * 8)
-			.Bytes(ToServerBytes(data, 80)).U8(1);
+			.Bytes(NameBytes(data, 80)).U8(1);
 		foreach (var (id, qtd, preco) in items)
 			w.U16(id).U16(qtd).U32((uint)preco);
 		GameClient.Instance.Map?.Send(w, true);
@@ -404,7 +404,7 @@ public partial class WorldScene : Node
 		{
 			int price = (int)BitConverter.ToUInt32(d, off);
 			int idx = BitConverter.ToInt16(d, off + 4), qtd = BitConverter.ToInt16(d, off + 6);
-			InvItem it = ReadNormal(d, off, off + 9, off + 8, off + 13, off + 15, off + 56, qtd);
+			InvItem it = LerItem(d, off, off + 9, off + 8, off + 13, off + 15, off + 56, qtd);
 			itens.Add((idx, it.ItemId, qtd, price, it));
 		}
 		_hud.VendMine.Title = string.IsNullOrEmpty(iqn) ? Lang.T("Minha loja") : VendCurrency.Split(iqn, out _);
@@ -416,7 +416,7 @@ public partial class WorldScene : Node
 	{
 		GameClient.Instance.Map?.Send(new PacketWriter(0x12E, 2), false);
 		_hud.VendMine.Close();
-		RemoveVendingBadge(Session.AccountId);
+		RemovePetto(Session.AccountId);
 	}
 	private void OnShopSold(Packet p)
 	{
@@ -431,11 +431,11 @@ public partial class WorldScene : Node
 	{
 		uint acc = BitConverter.ToUInt32(p.Data, 2);
 		string title = Enc.ToDisplay(new BinReader(p.Data, 6).FixedString(80));
-		DrawVendingBadge(acc, title);
+		SetPetto(acc, title);
 	}
 	private void OnVendingClosed(Packet p)
 	{
-		RemoveVendingBadge(BitConverter.ToUInt32(p.Data, 2));
+		RemovePetto(BitConverter.ToUInt32(p.Data, 2));
 	}
 	private void OnVendingItemList(Packet p)
 	{
@@ -447,7 +447,7 @@ public partial class WorldScene : Node
 		{
 			int price = (int)BitConverter.ToUInt32(d, off);
 			int qtd = BitConverter.ToUInt16(d, off + 4), idx = BitConverter.ToInt16(d, off + 6);
-			InvItem it = ReadNormal(d, off, off + 9, off + 8, off + 13, off + 15, off + 62, qtd);
+			InvItem it = LerItem(d, off, off + 9, off + 8, off + 13, off + 15, off + 62, qtd);
 			it.Location = (int)BitConverter.ToUInt32(d, off + 56);
 			itens.Add((idx, it.ItemId, qtd, price, it));
 		}

@@ -807,7 +807,7 @@ public partial class WorldScene : Node
                 }
             }
             free = Math.Max(1, free);
-            return (WorldScene.A(item), EvneVik.Core.Lang.F("{0} slot(s) livre(s)", new object[] { free }));
+            return (WorldScene.SlotName(item), EvneVik.Core.Lang.F("{0} slot(s) livre(s)", new object[] { free }));
         }
 
         internal int F(int index)

@@ -650,7 +650,7 @@ public partial class WorldScene : Node
         uint inviterId = BitConverter.ToUInt32(packet.Data, 2);
         string guildName = Enc.ToDisplay(new BinReader(packet.Data, 6).FixedString(24));
         ConfirmDialog.Ask(Lang.T("Alianca"), Lang.F("A guilda \"{0}\" propoe uma alianca. Aceitar?", guildName),
-            Lang.T("Aceitar"), Lang.T("Recusar"), accept => AnswerAlliance(inviterId, accept), 30);
+            Lang.T("Aceitar"), Lang.T("Recusar"), accept => ResponderPedido(inviterId, accept), 30);
     }
 
     private static void CloseBank()

@@ -43,7 +43,7 @@ public partial class WorldScene
             dias.Add(tp > 30000 ? -1 : (int)tp);
         }
         _dialogoNpc.Close();
-        _hud.Shop.OpenBuyCom(lista, "z", _hud.Shop.ZenyProvider?.Invoke() ?? 0L, ComprarRentalCash,
+        _hud.Shop.OpenBuyCom(lista, "z", _hud.Shop.ZenyProvider?.Invoke() ?? 0L, BuyCashItems,
             () => { }, dias.ToArray());
     }
 
@@ -53,7 +53,7 @@ public partial class WorldScene
         _hud.AddChat(ok ? "Compra realizada." : "Nao foi possivel comprar.", ok ? new Color(0.6f, 1.0f, 0.6f) : ColBad, ChatKind.System);
     }
 
-    private void ResponderPedido(uint id, bool aceito)
+    private static void ResponderPedido(uint id, bool aceito)
     {
         GameClient.Instance.Map?.Send(new PacketWriter(0x172, 10).U32(id).U32(aceito ? 1u : 0u));
     }
@@ -95,7 +95,7 @@ public partial class WorldScene
             case 0: CloseAllWindows(); break;
             case 1: OpenStorage(); break;
             case 7:
-                LogueGanheWindow.Receber = VerRankLogueGanhe;
+                LogueGanheWindow.Receber = Send2799Request;
                 _premiacao = ((int)(val / 10), val % 10 != 0);
                 break;
             case 8: GradeWindow.Abrir(_hud); break;
@@ -135,7 +135,7 @@ public partial class WorldScene
         if (res == 0)
         {
             ConfirmDialog.Ask(Lang.T("Expandir a mochila"), Lang.F("Usar 1 {0} para aumentar a mochila em 10 espacos?", ItemDb.DisplayName(itemId)),
-                Lang.T("Usar"), Lang.T("Cancelar"), ConfirmarExpansaoMochila, 0d);
+                Lang.T("Usar"), Lang.T("Cancelar"), Send2838Or2841Request, 0d);
             return;
         }
         string msg = res switch
@@ -231,11 +231,11 @@ public partial class WorldScene
 
     private void EscolherMagia(List<int> ids)
     {
-        ids.RemoveAll(NaoEDesejoArcano);
+        ids.RemoveAll(IsNotPositive);
         if (ids.Count == 0) return;
         var nomes = new List<string>();
         foreach (int id in ids) nomes.Add(SkillDb.Name(id) ?? Lang.F("Habilidade {0}", id));
-        _dialogoNpc.Choose(Lang.T("Desejo Arcano\nQual magia?"), nomes, i => GameClient.Instance.Map?.Send(new PacketWriter(0x1ce, 6).U32((uint)ids[i])), CancelarDesejoArcano);
+        _dialogoNpc.Choose(Lang.T("Desejo Arcano\nQual magia?"), nomes, i => GameClient.Instance.Map?.Send(new PacketWriter(0x1ce, 6).U32((uint)ids[i])), CancelAutoSpell);
     }
 
     private void OnDesejoArcano(Packet p)
@@ -257,7 +257,7 @@ public partial class WorldScene
         uint alvo = BitConverter.ToUInt32(p.Data, 4);
         var ids = new List<int>();
         for (int off = 8; off + 2 <= p.Data.Length; off += 2) ids.Add(BitConverter.ToUInt16(p.Data, off));
-        ids.RemoveAll(HabilidadeIgnorada);
+        ids.RemoveAll(IsNotPositiveValue);
         if (ids.Count == 0) return;
         bool verEquip = ids.Contains(3290);
         var nomes = new List<string>();
@@ -386,7 +386,7 @@ public partial class WorldScene
 
     private void EnviarCompraTeste(MinhaCompraWindow janela)
     {
-        var w = new PacketWriter(0x811, 99).U16(99).U32(1000).U8(1).Fixed("Teste da Loja Exemplo", 80, ascii: true).U32((uint)TestCompra).U16(5).U32(100);
+        var w = new PacketWriter(0x811, 99).U16(99).U32(1000).U8(1).Fixed("Teste da Loja Exemplo", 80, display: false).U32((uint)TestCompra).U16(5).U32(100);
         GameClient.Instance.Map?.Send(w, true);
         janela.Encerrar();
     }

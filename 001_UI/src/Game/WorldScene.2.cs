@@ -329,7 +329,7 @@ public partial class WorldScene : Node
         var nums = destino.Split([' ', ',', '/'], StringSplitOptions.RemoveEmptyEntries);
         if (nums.Length == 0)
         {
-            P(null);
+            PararNavegacao(null);
             _hud.SetMinimapMark(990001, 0, 0, 2, Colors.White);  // navegacao desligada: tira a marca
             Aviso(Lang.T("Navegacao desligada. Uso: /navi x y"));
             return;
@@ -337,13 +337,13 @@ public partial class WorldScene : Node
         // /navi mapa x y com outro mapa: navega ate la
         if (nums.Length == 3 && _mapa != null && !nums[0].Equals(_mapa.MapName.Replace(".gat", ""), StringComparison.OrdinalIgnoreCase))
         {
-            if (int.TryParse(nums[1], out var mx) && int.TryParse(nums[2], out var my)) A($"{nums[0]} {mx}, {my}", nums[0], mx, my);
+            if (int.TryParse(nums[1], out var mx) && int.TryParse(nums[2], out var my)) IniciarNavegacao($"{nums[0]} {mx}, {my}", nums[0], mx, my);
             else Aviso(Lang.T("Uso: /navi mapa x y"));
             return;
         }
         if (nums.Length < 2 || !int.TryParse(nums[^2], out var x) || !int.TryParse(nums[^1], out var y)) { Aviso(Lang.T("Uso: /navi x y")); return; }
         _hud.SetMinimapMark(990001, x, y, 1, new Color(1f, 0.85f, 0.2f));
-        if (_mapa != null) A($"{x}, {y}", _mapa.MapName, x, y);
+        if (_mapa != null) IniciarNavegacao($"{x}, {y}", _mapa.MapName, x, y);
         var dx = x - Mathf.RoundToInt(_jogador.CellX); var dy = y - Mathf.RoundToInt(_jogador.CellY);
         var dirs = new[] { "leste", "nordeste", "norte", "noroeste", "oeste", "sudoeste", "sul", "sudeste" };
         var d = (int)Math.Round(Math.Atan2(dy, dx) / (Math.PI / 4)) is var t && ((t % 8) + 8) % 8 is var q ? dirs[q] : "";

@@ -60,7 +60,7 @@ public partial class WorldScene : Node
 						atraso = (voo + 160d) / 1000d;   // o golpe soa 160 ms depois do disparo
 					}
 					GetTree().CreateTimer(atraso, processAlways: true).Timeout += () =>
-					{ if (GodotObject.IsInstanceValid(src) && GodotObject.IsInstanceValid(dst)) SomDeArma.SoarGolpe(src, dst, soar, hits); };
+					{ if (GodotObject.IsInstanceValid(src) && GodotObject.IsInstanceValid(dst)) { A(src, dst); if (soar > 0) a(dst); } };
 				}
 				return;
 		}
@@ -147,7 +147,7 @@ public partial class WorldScene : Node
 		}
 	}
 	/// <summary>Atualiza o nome na tela quando o servidor manda o de uma entidade (o que vem depois de '#' não aparece).</summary>
-	private void A(uint id, string name)
+	private void ShowName(uint id, string name)
 	{
 		if (_entidades.TryGetValue(id, out var e))
 		{
@@ -189,11 +189,11 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 	private void f(Packet p)
 	{
 		if (!_entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) return;
-		A(e, p.Data[6]);   // emoção
+		ShowEmotion(e, p.Data[6]);   // emoção
 	}
 
 	/// <summary>Mostra a emoção recebida: visual próprio, imagem ou quadro da folha de emoções.</summary>
-	private void A(Entity src, int tipo)
+	private void ShowEmotion(Entity src, int tipo)
 	{
 		if (Emotes.De(tipo) is not null) { EmoteVisual.Mostrar(src, tipo); return; }
 		var imagem = EmotesRo.Textura(EmotesRo.De(tipo));
@@ -225,7 +225,7 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 		int type = p.Data[6];
 		int a = BitConverter.ToInt32(p.Data, 7);
 		int val2 = BitConverter.ToInt32(p.Data, 11);
-		if (type == 0 && b(aid, a)) return;
+		if (type == 0 && SwapUnitEffect(aid, a)) return;
 		if (!_entidades.TryGetValue(aid, out var e)) return;
 		switch (type)
 		{
@@ -236,10 +236,10 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 					var me = Session.Current;
 					if (me is not null)
 					{
-						Core.Log.Info($"[visual] servidor mudou minha classe visivel: {a} (de verdade {me.Job}, armadura de forma: {ab()})");
+						Core.Log.Info($"[visual] servidor mudou minha classe visivel: {a} (de verdade {me.Job}, armadura de forma: {EquipouItemEspecial()})");
 						bool rec = Godot.Time.GetTicksMsec() - ihr < 6000;
 						if (a == me.Job) me.JobVisual = 0;
-						else if (ab() || rec || a is 4048 or 4241 or 4316)
+						else if (EquipouItemEspecial() || rec || a is 4048 or 4241 or 4316)
 						{ me.JobVisual = a; e.ApplyStates(true); break; }   // só o visual muda; a classe real fica
 						else me.JobVisual = 0;
 					}
@@ -282,7 +282,7 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 
 	private void A(int tipo, long valor)
 	{
-		a(tipo, valor);
+		AoMudarStatus(tipo, valor);
 		CharStats.OnParam(tipo, valor);
 		if (Session.Current is { } meta)
 			switch (tipo)
@@ -305,7 +305,7 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 				if (_jogador is not null) { if (Core.Log.Diag) Core.Log.Info($"[diag] velocidade (status): {_jogador.Speed} -> {valor}"); _jogador.Speed = valor; }
 				break;
 			case 5:   // HP
-				e((int)valor);
+				TrackHpGain((int)valor);
 				_hud.Hp = (int)valor;
 				if (_jogador is not null) _jogador.Hp = (int)valor;
 				if (valor <= 0) _jogador?.Die();
@@ -362,7 +362,7 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 	private void I(string msg)
 	{
 		if (h(msg)) return;
-		if (D(msg)) return;
+		if (ComandoChat(msg)) return;
 		string cmdRaw = msg.Trim().ToLowerInvariant();
 		if (cmdRaw is "/troca" or "/trocarapida" or "/equipswitch") { TrocaRapidaWindow.Alternar(); return; }
 		string cmd = msg.Split(' ', 2)[0].ToLowerInvariant();
@@ -379,9 +379,9 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 			case "/pk": g(3); break;
 			case "/bg": A(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1] : "", 1); break;
 			case "/bgsair": if (msg.Split(' ', 2).Length > 1) GameClient.Instance.Map?.Send(new PacketWriter(0x8da, 26).Fixed(msg.Split(' ', 2)[1].Trim(), 24, true), false); break;
-			case "/guildskill" or "/habilidadesguilda": az(); break;
-			case "/aliancas" or "/alliance": BA(); break;
-			case "/cargo": O(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1] : ""); break;
+			case "/guildskill" or "/habilidadesguilda": MostrarHabilidadesDaGuilda(); break;
+			case "/aliancas" or "/alliance": MostrarAliancasDaGuilda(); break;
+			case "/cargo": MudarCargoDaGuilda(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1] : ""); break;
 			case "/bank" or "/banco": aN(); break;
 			case "/pontos" or "/goldpc": av(); break;
 			case "/presenca" or "/attendance": aO(); break;
@@ -399,7 +399,7 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 			case "/neve": J("neve"); break;
 			case "/neblina": J("neblina"); break;
 			case "/raio": _clima.Strike(true); break;
-			case "/hora": L(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1].Trim() : ""); break;   // /hora ou /hora +3
+			case "/hora": ComandoHora(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1].Trim() : ""); break;   // /hora ou /hora +3
 			case "/tremor" or "/quake": CameraRig.SemTremor = !CameraRig.SemTremor; ClientConfig.Save(); _hud.AddChat(Lang.T(CameraRig.SemTremor ? "Tremor de tela desligado. [/quake OFF]" : "Tremor de tela ligado. [/quake ON]"), new Color(.7f, .85f, 1f), ChatKind.System); break;
 			case "/efeitos" or "/effect" or "/efeito": _efeitos?.Desligar(!EffectManager.Desligados); ClientConfig.Save();
 				GameClient.Instance.Map?.Send(new PacketWriter(0x21D, 6).U32((uint)(EffectManager.Desligados ? 1 : 0)), false);

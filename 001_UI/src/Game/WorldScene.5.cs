@@ -22,8 +22,8 @@ public partial class WorldScene : Node
         long tWorld = Prof.Begin();
         try
         {
-            Bf();
-            y();
+            CheckTouchHold();
+            UpdateMuralhas();
             Z();
             NetClient map = GameClient.Instance.Map;
             if (map != null)
@@ -78,7 +78,7 @@ public partial class WorldScene : Node
                 if (GameClient.Instance.Map != map) return;
                 if (!map.Connected)
                 {
-                    K(map.CloseReason ?? "Conexao com o servidor de mapa perdida.");
+                    Voltar(map.CloseReason ?? "Conexao com o servidor de mapa perdida.");
                     return;
                 }
                 ieq += delta;
@@ -95,7 +95,7 @@ public partial class WorldScene : Node
                 else if (map.SegundosSemReceber > 60)
                 {
                     map.Close("Sem resposta do servidor por 60 segundos. Conexao encerrada.");
-                    K(map.CloseReason);
+                    Voltar(map.CloseReason);
                     return;
                 }
             }
@@ -107,21 +107,21 @@ public partial class WorldScene : Node
                 if (gaviao != null && GodotObject.IsInstanceValid(gaviao))
                     gaviao.Apontar(_jogador.ServerDir, GetProcessDeltaTime());
                 long tPlacas = Prof.Begin();
-                J(delta);
-                j(delta);
-                k(delta);
+                UpdateHealFloat(delta);
+                AtualizarEfeitosPersistentes(delta);
+                ProcessarControle(delta);
                 Prof.End("w.placas", tPlacas);
                 long tPerseguir = Prof.Begin();
                 AtualizarAproximacao(delta);
                 AtualizarSeguir(delta);
                 Prof.End("w.perseguir", tPerseguir);
-                e(delta);
-                c(delta);
-                N(delta);
+                AtualizarNavegacao(delta);
+                VerificarPortaisProximos(delta);
+                UpdateCompanionAi(delta);
                 if (TestSkill > 0 && (iew -= delta) <= 0) ExecutarTesteHabilidade();
                 H();
                 if (iov.Count > 0) ExpireAreaCasts();
-                Bk();
+                UpdateSongTiles();
                 Bc();
 
                 if (AutoTalk && TestTalkMapa != null && !(Session.MapName ?? "").StartsWith(TestTalkMapa))
@@ -194,8 +194,8 @@ public partial class WorldScene : Node
                 Bj();
                 aH();
                 Prof.End("w.alvo", tAlvo);
-                C(delta);
-                D(delta);
+                AtualizarEfeitos(delta);
+                AtualizarVidaNaAgua(delta);
                 if (_mapa != null && _mapa.AguaPorZona && _jogador != null)
                 {
                     _mapa.AguaDaCelula((int)_jogador.CellX, (int)_jogador.CellY);
@@ -203,9 +203,9 @@ public partial class WorldScene : Node
                 }
                 ambiente?.Atualizar(delta, _jogador?.GlobalPosition.Y, _mapa?.WaterY);
                 AtualizarLuzes(delta);
-                l(delta);
-                n(delta);
-                H(delta);
+                ProcessarHudExtra(delta);
+                AvancarTrocaDeMapa(delta);
+                ProcessarTestes(delta);
                 W();
                 if (_jogador != null && _mapa != null)
                     mapaVivo.Atualizar(delta, new Vector2(_jogador.CellX, _jogador.CellY), _mapa.Root);
@@ -233,14 +233,14 @@ public partial class WorldScene : Node
                 }
                 GameCursor.Current = CursorPara(mouse, hover);
                 AtualizarSelecaoDoChao(mouse, hover);
-                A(hover == null && !sobreJogador && GetViewport().GuiGetHoveredControl() == null ? a(mouse) : null);
+                HoverGroundItem(hover == null && !sobreJogador && GetViewport().GuiGetHoveredControl() == null ? GroundItemAt(mouse) : null);
 
                 long tAndar = Prof.Begin();
                 AndarSozinho(delta);
                 UpdatePendingPickup();
                 AmostrarFluidez();
                 AtualizarFolego(delta);
-                I(delta);
+                AtualizarHover(delta);
                 Prof.End("w.andar", tAndar);
                 _hud.ShowDeath(_jogador.IsDead);
             }
@@ -474,7 +474,7 @@ public partial class WorldScene : Node
             if (hover.Kind == EntityKind.Monster && !hover.IsDead) return GameCursor.Kind.Attack;
             if (C(hover)) return GameCursor.Kind.Attack;
         }
-        if (a(mouse) != null) return GameCursor.Kind.Pick;
+        if (GroundItemAt(mouse) != null) return GameCursor.Kind.Pick;
         Camera3D cam = _camera.Camera;
         if (_mapa != null && _mapa.PickCell(cam.ProjectRayOrigin(mouse), cam.ProjectRayNormal(mouse), out Vector2I celula))
         {

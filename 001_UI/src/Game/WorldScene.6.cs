@@ -21,16 +21,16 @@ public partial class WorldScene : Node
         _handlers[2941] = ajd.isk.h;
         _handlers[358] = ajd.isk.I;
         _handlers[352] = ajd.isk.i;
-        Guild.RenamePosition = ajd.isk.A;
-        Guild.SetMemberPosition = ajd.isk.A;
+        Guild.RenamePosition = ChangeGuildPosition;
+        Guild.SetMemberPosition = SetMemberPosition;
         _handlers[334] = ajd.isk.J;
         _handlers[332] = ajd.isk.j;
         _handlers[354] = ajd.isk.K;
         _handlers[2855] = ajd.isk.k;
         _handlers[2861] = ajd.isk.L;
         _handlers[2862] = HZ;
-        Guild.PedirCastelo = ajd.isk.g;
-        Guild.IrAoCastelo = ajd.isk.H;
+        Guild.PedirCastelo = RequestCastleInfo;
+        Guild.IrAoCastelo = RequestCastleTeleport;
         _handlers[372] = ajd.isk.l;
         _handlers[342] = ajd.isk.M;
         _handlers[2813] = ajd.isk.m;
@@ -52,15 +52,15 @@ public partial class WorldScene : Node
         _handlers[359] = Af;
         _handlers[383] = Ag;
         Guild.RequestInfo = ajd.isk.m;
-        Guild.Create = ajd.isk.D;
-        Guild.InviteByName = ajd.isk.d;
-        Guild.InviteByAid = ajd.isk.a;
-        Guild.Leave = ajd.isk.E;
-        Guild.Expel = ajd.isk.A;
-        Guild.SetNotice = ajd.isk.A;
-        Guild.RequestEmblem = ajd.isk.B;
-        Guild.UploadEmblem = Ah;
-        Guild.Chat = Ai;
+        Guild.Create = CreateGuild;
+        Guild.InviteByName = InviteToGuildByName;
+        Guild.InviteByAid = InviteToGuild;
+        Guild.Leave = LeaveGuild;
+        Guild.Expel = ExpelGuildMember;
+        Guild.SetNotice = SetGuildNotice;
+        Guild.RequestEmblem = RequestGuildEmblem;
+        Guild.UploadEmblem = B;
+        Guild.Chat = R;
     }
 
     private void SetCompanionTarget(uint targetId)
@@ -187,10 +187,10 @@ public partial class WorldScene : Node
         _handlers[2873] = ajd.isk.R;
         _handlers[2827] = ajd.isk.r;
         _handlers[2312] = ajd.isk.S;
-        Inventory.Favoritar = ajd.isk.A;
+        Inventory.Favoritar = SetItemFavorite;
         Inventory.DesequiparTudo = ajd.isk.N;
         _handlers[2990] = Bd;
-        Inventory.IdentificarComLupa = a;
+        Inventory.IdentificarComLupa = B;
         _handlers[2881] = OnItemPickup;
         _handlers[2042] = ajd.isk.s;
         _handlers[175] = ajd.isk.T;
@@ -204,8 +204,8 @@ public partial class WorldScene : Node
         Be();
         Bm();
         RegisterGuildHandlers();
-        Guild.Changed += ZE;
-        Party.Changed += ZE;
+        Guild.Changed += AtualizarGuildaNoJogador;
+        Party.Changed += AtualizarGuildaNoJogador;
         RA();
         Rq();
         BG();
@@ -215,10 +215,10 @@ public partial class WorldScene : Node
         _handlers[2045] = Be;
         _handlers[157] = OnGroundItemVisible;
         _handlers[161] = BF;
-        Inventory.Use = ajd.isk.C;
-        Inventory.Equip = ajd.isk.c;
-        Inventory.Unequip = ajd.isk.D;
-        Inventory.Drop = ajd.isk.A;
+        Inventory.Use = UseItem;
+        Inventory.Equip = EquipItem;
+        Inventory.Unequip = UnequipItem;
+        Inventory.Drop = DropItem;
     }
 
     private void FlushHealFloat()
@@ -328,7 +328,7 @@ public partial class WorldScene : Node
         int effectId = ItemUseEffectId(itemId);
         if (effectId > 0)
         {
-            Yt(userId, effectId);
+            OnServerEffect(userId, effectId);
         }
     }
 
@@ -634,7 +634,7 @@ public partial class WorldScene : Node
         {
             iii = groundItemView.Id;
             iij = Time.GetTicksMsec() / 1000.0 + 12.0;
-            GotoCell(new Vector2I(groundItemView.X, groundItemView.Y));
+            AndarAteCelula(new Vector2I(groundItemView.X, groundItemView.Y));
         }
         return true;
     }
@@ -673,15 +673,15 @@ public partial class WorldScene : Node
         _handlers[2935] = npc.a;
         _handlers[2936] = npc.B;
         _handlers[2937] = npc.b;
-        _hud.Shop.SendBarter = ajd.isk.A;
+        _hud.Shop.SendBarter = SendNpcBuyList;
         _hud.Shop.SendBarterClose = ajd.isk.D;
         _handlers[199] = npc.C;
         _handlers[202] = npc.c;
         _handlers[203] = npc.D;
         _hud.Shop.SendNpcShopClose = ajd.isk.n;
-        _hud.Shop.SendDealType = ajd.isk.A;
-        _hud.Shop.SendBuy = ajd.isk.A;
-        _hud.Shop.SendSell = ajd.isk.a;
+        _hud.Shop.SendDealType = SelectDealType;
+        _hud.Shop.SendBuy = SendNpcBuyList;
+        _hud.Shop.SendSell = SendNpcSellList;
     }
 
     private void RegisterExtraHandlers()

@@ -102,9 +102,9 @@ public partial class WorldScene
 		_handlers[0x185] = bt;
 		A(0x163, 0x16D, 0x16C);
 	}
-	static bool M(string nome)
+	static bool MyName(string nome)
 		=> Session.Current != null && string.Equals(Enc.ToDisplay(Session.Current.Name), nome, StringComparison.Ordinal);
-	static void m(string nome)
+	static void ForgetMember(string nome)
 	{
 		foreach (var membro in Guild.Members.Values)
 		{
@@ -119,9 +119,9 @@ public partial class WorldScene
 	void an()
 	{
 		EvneVik.UI.BancoWindow.PedirAbrir = aN;
-		EvneVik.UI.BancoWindow.PedirFechar = Q;
-		EvneVik.UI.BancoWindow.Depositar = I;
-		EvneVik.UI.BancoWindow.Sacar = i;
+		EvneVik.UI.BancoWindow.PedirFechar = CloseBank;
+		EvneVik.UI.BancoWindow.Depositar = BankDeposit;
+		EvneVik.UI.BancoWindow.Sacar = BankWithdraw;
 		EvneVik.UI.BancoWindow.ZenyComVoce = () => _cartZeny >= 0 ? (long)_cartZeny : ZenyAtual();
 
 		_handlers[0x9A6] = A;
@@ -138,32 +138,32 @@ public partial class WorldScene
 		_handlers[0xAB7] = aB;
 		_handlers[0xB43] = ab;
 
-		EvneVik.UI.LaphineWindow.Fechou = d;
-		EvneVik.UI.LaphineWindow.PedirUpgrade = A;
-		EvneVik.UI.LaphineWindow.PedirSintese = A;
+		EvneVik.UI.LaphineWindow.Fechou = CloseItemWindow;
+		EvneVik.UI.LaphineWindow.PedirUpgrade = Send2742Request;
+		EvneVik.UI.LaphineWindow.PedirSintese = SendItemMaterials;
 		_handlers[0xB8F] = B;
 		_handlers[0xB92] = aC;
-		EvneVik.UI.LaphineWindow.FechouReforma = R;
-		EvneVik.UI.LaphineWindow.PedirReforma = a;
-		EvneVik.UI.InventoryWindow.PedirExpansao = r;
+		EvneVik.UI.LaphineWindow.FechouReforma = Send2960Request;
+		EvneVik.UI.LaphineWindow.PedirReforma = Send2961Request;
+		EvneVik.UI.InventoryWindow.PedirExpansao = Send2836Request;
 		_handlers[0xB15] = b;
 		_handlers[0xB17] = C;
 		_handlers[0xB18] = c;
 
-		EvneVik.UI.GradeWindow.Escolher = J;
-		EvneVik.UI.GradeWindow.Pedir = A;
-		EvneVik.UI.GradeWindow.Fechou = S;
+		EvneVik.UI.GradeWindow.Escolher = RequestGradeMaterials;
+		EvneVik.UI.GradeWindow.Pedir = RequestGradeUpgrade;
+		EvneVik.UI.GradeWindow.Fechou = CloseGradeWindow;
 		EvneVik.UI.GradeWindow.Zeny = () => ZenyAtual();
 		_handlers[0xB5A] = ac;
 		_handlers[0xB5D] = aD;
 		_handlers[0xB5E] = D;
 
 		// Aprimoramento (encantar)
-		EvneVik.UI.EnchantWindow.Sortear = A;
-		EvneVik.UI.EnchantWindow.Perfeito = A;
-		EvneVik.UI.EnchantWindow.Melhorar = a;
-		EvneVik.UI.EnchantWindow.Limpar = a;
-		EvneVik.UI.EnchantWindow.Fechou = a;
+		EvneVik.UI.EnchantWindow.Sortear = EnviarEnchantSelecionar;
+		EvneVik.UI.EnchantWindow.Perfeito = EnviarEnchantAplicar;
+		EvneVik.UI.EnchantWindow.Melhorar = EnviarEnchantOpcao;
+		EvneVik.UI.EnchantWindow.Limpar = EnviarEnchantReiniciar;
+		EvneVik.UI.EnchantWindow.Fechou = EnviarEnchantFechar;
 		_handlers[0xB9F] = ad;
 		_handlers[0xAE2] = d;
 		_handlers[0xB9A] = E;
@@ -178,7 +178,7 @@ public partial class WorldScene
 			Core.Lang.T("Cor do cabelo"),
 			Core.Lang.T("Cor da roupa")
 		};
-		_dialogoNpc.Choose(Core.Lang.T("Estilista\nO que voce quer trocar?"), opcoes, c => A(opcoes, c), T);
+		_dialogoNpc.Choose(Core.Lang.T("Estilista\nO que voce quer trocar?"), opcoes, c => PerguntarEstilo(opcoes, c), DoNothing);
 	}
 	void ap()
 	{
@@ -217,7 +217,7 @@ public partial class WorldScene
 		{
 			mercenario = new MercenarioWindow();
 			_hud.GetNode<Control>("HudRoot").AddChild(mercenario);
-			mercenario.Dispensar = U;
+			mercenario.Dispensar = ConfirmDismissMercenary;
 		}
 		if (mercenario.Visible && !soAbrir) mercenario.Close();
 		else mercenario.Open(new Vector2(40, 260));
@@ -250,7 +250,7 @@ public partial class WorldScene
 		bool armed = iju != null;
 		iju = acao;
 		if (armed) return;
-		GetTree().CreateTimer(wait / 1000.0).Timeout += CP;
+		GetTree().CreateTimer(wait / 1000.0).Timeout += RunPendingAction;
 	}
 	void ar()
 	{
@@ -263,7 +263,7 @@ public partial class WorldScene
 		_hud.GetNode<Control>("HudRoot").AddChild(roleta);
 		roleta.Girar = RouletteGenerate;
 		roleta.Pegar = RouletteReceiveItem;
-		roleta.Closed += W;
+		roleta.Closed += RouletteClose;
 		return roleta;
 	}
 	void @as()
@@ -310,7 +310,7 @@ public partial class WorldScene
 	{
 		_handlers[0xAF7] = bz;
 		_handlers[0x194] = CA;
-		NomesPorCid.Perguntar = b;
+		NomesPorCid.Perguntar = RequestUnit;
 		_handlers[0x97D] = Ca;
 		_handlers[0xAF6] = CB;
 	}
@@ -328,7 +328,7 @@ public partial class WorldScene
 		}
 		EvneVik.UI.CashShopWindow.Abrir(_hud, new List<ShopWindow.BuyEntry>(ijx), ijz.ToArray(),
 			ika, cashSaldo, aw(),
-			A, w);
+			BuyCashItems, SendOpcode084A);
 	}
 	void i(double delta)
 	{
@@ -338,7 +338,7 @@ public partial class WorldScene
 		else if (ikd == 1 && ikc > 11 && EvneVik.UI.CashShopWindow.TesteAba < 0) { ikd = 2; Log.Info($"[testcash] janela aberta: {EvneVik.UI.CashShopWindow.Aberta}; fechando"); EvneVik.UI.CashShopWindow.Fechar(); }
 		else if (ikd == 2 && ikc > 12) { ikd = 5; Log.Info("[testcash] abrindo pela segunda vez"); AbrirLojaDoacao(); }
 		else if (ikd == 5 && ikc > 15) { ikd = 6; Log.Info($"[testcash] segunda vez, janela aberta: {EvneVik.UI.CashShopWindow.Aberta}; fechando"); EvneVik.UI.CashShopWindow.Fechar(); }
-		else if (ikd == 6 && ikc > 16) { ikd = 3; GameClient.Instance.Map?.Send(new PacketWriter(0x35F, 5).Pos(_jogador.CellX + 3, _jogador.CellY), false); Log.Info("[testcash] pedi para andar 3 celulas"); }
+		else if (ikd == 6 && ikc > 16) { ikd = 3; GameClient.Instance.Map?.Send(new PacketWriter(0x35F, 5).Pos((int)_jogador.CellX + 3, (int)_jogador.CellY), false); Log.Info("[testcash] pedi para andar 3 celulas"); }
 		else if (ikd == 3 && ikc > 20) { ikd = 4; TestCash = false; Log.Info($"[testcash] agora estou em ({_jogador.CellX},{_jogador.CellY})"); }
 	}
 	void N(string texto)
@@ -419,9 +419,9 @@ public partial class WorldScene
 		EvneVik.UI.MercadoWindow.Enviar = n;
 		Friends.PedirClasses = AbrirAmigosClasse;
 		EvneVik.Data.CoresLivres.Enviar = N;
-		EvneVik.Data.CoresLivres.Mudou = i;
-		EvneVik.Data.CoresLivres.Abrir = r;
-		EvneVik.Data.CoresLivres.AbrirVisual = S;
+		EvneVik.Data.CoresLivres.Mudou = RefreshLookDe;
+		EvneVik.Data.CoresLivres.Abrir = AbrirCores;
+		EvneVik.Data.CoresLivres.AbrirVisual = AbrirRoupa;
 		EvneVik.UI.PasseWindow.Pedir = AbrirPasse;
 		EvneVik.UI.PasseWindow.Perto = this;
 		EvneVik.UI.AlbumPeixesWindow.Pedir = AbrirAlbumPeixes;
@@ -431,7 +431,7 @@ public partial class WorldScene
 		Friends.PedirClassePorNome = ClassePm;
 		EvneVik.UI.MercadoWindow.Zeny = ZenyAtual;
 		EvneVik.UI.MercadoWindow.Mochila = InventoryItems;
-		EvneVik.UI.MercadoWindow.Avisar = B;
+		EvneVik.UI.MercadoWindow.Avisar = Aviso;
 		_handlers[0xA15] = Cb;
 		_handlers[0xA17] = ae;
 		_handlers[0xB6E] = CC;

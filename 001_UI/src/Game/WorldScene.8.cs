@@ -42,14 +42,14 @@ public partial class WorldScene : Node
                 if (TestColecao)
                 {
                     this.aK();
-                    base.GetTree().CreateTimer(3.0, true, false, false).Timeout += new Action(this.CV);
-                    base.GetTree().CreateTimer(5.0, true, false, false).Timeout += new Action(this.Cv);
+                    base.GetTree().CreateTimer(3.0, true, false, false).Timeout += new Action(this.ColecaoPedirDetalhe);
+                    base.GetTree().CreateTimer(5.0, true, false, false).Timeout += new Action(this.FecharColecao);
                 }
                 else
                 {
                     Log.Info(string.Format("[roleta] teste: antes, andando de ({0},{1})", this._jogador.CellX, this._jogador.CellY));
                     GameClient.Instance.Map?.Send(new PacketWriter(863, 5).Pos((int)this._jogador.CellX + 4, (int)this._jogador.CellY, 0), false);
-                    base.GetTree().CreateTimer(4.0, true, false, false).Timeout += new Action(this.CW);
+                    base.GetTree().CreateTimer(4.0, true, false, false).Timeout += new Action(this.RoletaTesteAntes);
                 }
             }
         }
@@ -186,7 +186,7 @@ public partial class WorldScene : Node
 			bool podeSubir = habilidade.Item4;
 			list.Add((SkillDb.Name(skillId, nome) ?? nome) + "  Nv." + nivel.ToString() + ((podeSubir && Guild.IsMaster && this.iks > 0) ? "  (+)" : ""));
 		}
-		this._dialogoNpc.Choose(Lang.F("Habilidades da guilda\nPontos: {0}", [this.iks]) + (Guild.IsMaster ? ("\n" + Lang.T("Clique para subir um nivel.")) : ""), list, new Action<int>(this.k), WorldScene.ajd.jay ?? (WorldScene.ajd.jay = new Action(WorldScene.ajd.isk.Y)));
+		this._dialogoNpc.Choose(Lang.F("Habilidades da guilda\nPontos: {0}", [this.iks]) + (Guild.IsMaster ? ("\n" + Lang.T("Clique para subir um nivel.")) : ""), list, new Action<int>(this.SubirGuildSkill), WorldScene.ajd.jay ?? (WorldScene.ajd.jay = new Action(WorldScene.ajd.isk.Y)));
 	}
 	private void MostrarAliancasDaGuilda()
 	{
@@ -370,7 +370,7 @@ public partial class WorldScene : Node
         {
             SoundManager.PlayAt("_confusion", alvo.Position, this._mapa.Root);
         }
-        this.b(id, status, ligado);
+        this.AplicarEstadoDeAparencia(id, status, ligado);
         if (this.ile == null)
         {
             this.ile = new Dictionary<int, string[]>();
@@ -629,7 +629,7 @@ public partial class WorldScene : Node
 	}
 	private void ReaplicarChapeus()
 	{
-		this.ilo.RemoveWhere(new Predicate<uint>(this.J));
+		this.ilo.RemoveWhere(new Predicate<uint>(this.OutroForaDaVista));
 		foreach (KeyValuePair<uint, Entity> keyValuePair in this._entidades)
 		{
 			uint key = keyValuePair.Key;
@@ -656,7 +656,7 @@ public partial class WorldScene : Node
 				this.ilm.Remove(marca);
 			}
 		}
-		foreach (uint idSemEntidade in System.Linq.Enumerable.ToList<uint>(System.Linq.Enumerable.Where<uint>(this.ill.Keys, new Func<uint, bool>(this.j))))
+		foreach (uint idSemEntidade in System.Linq.Enumerable.ToList<uint>(System.Linq.Enumerable.Where<uint>(this.ill.Keys, new Func<uint, bool>(this.OutroForaDaVista2))))
 		{
 			this.ill.Remove(idSemEntidade);
 		}
@@ -750,8 +750,8 @@ public partial class WorldScene : Node
 			return;
 		}
 		this.ilq = 1.0;
-		this.ikv.RemoveWhere(new Predicate<uint>(this.K));
-		foreach (uint idSemEntidade in System.Linq.Enumerable.ToList<uint>(System.Linq.Enumerable.Where<uint>(this.ilp.Keys, new Func<uint, bool>(this.k))))
+		this.ikv.RemoveWhere(new Predicate<uint>(this.ForaDaVista));
+		foreach (uint idSemEntidade in System.Linq.Enumerable.ToList<uint>(System.Linq.Enumerable.Where<uint>(this.ilp.Keys, new Func<uint, bool>(this.NaoMarcado))))
 		{
 			this.ilp.Remove(idSemEntidade);
 		}

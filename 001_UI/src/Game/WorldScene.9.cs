@@ -585,7 +585,7 @@ public partial class WorldScene : Node
             }
         }
 
-        if (target == null || ActionPending())
+        if (target == null || AtaqueEmCurso())
         {
             return;
         }
@@ -667,7 +667,7 @@ public partial class WorldScene : Node
                 _hud!.StartWhisper(ent.Name);
                 break;
             case 7:
-                RequestEquipment(ent.Id);
+                e(ent.Id);
                 break;
             case 8:
                 ConfirmDialog.Ask(Lang.T("Alianca"), Lang.F("Propor alianca para a guilda {0}?", ent.GuildName), Lang.T("Propor"), Lang.T("Cancelar"), ok =>
@@ -710,7 +710,7 @@ public partial class WorldScene : Node
 
                 break;
             case 4:
-                OpenVendingShop(ent.Id);
+                AbrirMinhaLoja(ent.Id);
                 break;
             case 5:
                 Guild.InviteByAid?.Invoke(ent.Id);
@@ -737,7 +737,7 @@ public partial class WorldScene : Node
 
         _actorId = BitConverter.ToUInt32(vr.Data, 2);
         _castStep = 0;
-        _castTotal = Math.Max(1, BitConverter.ToInt16(vr.Data, 14));
+        _castTotal = Math.Max(1, (int)BitConverter.ToInt16(vr.Data, 14));
         _castStart = 0;
         _castTick = 12;
         _lastCastCell = new Vector2I(-1, -1);

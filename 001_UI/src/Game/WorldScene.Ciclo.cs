@@ -26,6 +26,7 @@ public partial class WorldScene
     {
         Session.MapName = mapa;
         _direcaoAoTrocar = -1;
+        CarregarAssistente();
         AgendarDespejoDeTexturas();
         TrocarDeMapa(mapa, x, y, dir);
     }

@@ -381,10 +381,10 @@ public partial class CharSelectScreen : Control
         telaCriacao.AddChild(janela);
         _janelaCriacao = janela;
         Centralizar();
-        form.Cabelo = 1;
-        form.CorCabelo = 0;
+        form.Cabelo = TestCreateLook?[0] ?? 1;
+        form.CorCabelo = TestCreateLook?[1] ?? 0;
         form.Genero = Session.Sex != 0 ? 1 : 0;
-        form.Classe = 0;
+        form.Classe = TestCreateClasse % CustomJobs.Iniciais.Length;
         form.Valores = new[] { 1, 1, 1, 1, 1, 1 };
         form.Personagem = new CharInfo
         {

@@ -345,7 +345,7 @@ public partial class WorldScene : Node
 
     private void TestWalkEast()
     {
-        a(new Vector2I((int)_jogador.CellX + 7, (int)_jogador.CellY));
+        AndarAteCelula(new Vector2I((int)_jogador.CellX + 7, (int)_jogador.CellY));
     }
 
     private void TestPickUpItem()
@@ -354,10 +354,10 @@ public partial class WorldScene : Node
         {
             if (item.ItemId == 501)
             {
-                Log.Info($"[pegar] estou em ({_jogador.CellX},{_jogador.CellY}), item em ({item.X},{item.Y}), perto={a(item)}; mandando buscar");
+                Log.Info($"[pegar] estou em ({_jogador.CellX},{_jogador.CellY}), item em ({item.X},{item.Y}), perto={InPickupRange(item)}; mandando buscar");
                 iii = item.Id;
                 iij = Time.GetTicksMsec() / 1000d + 12d;
-                a(new Vector2I(item.X, item.Y));
+                AndarAteCelula(new Vector2I(item.X, item.Y));
                 return;
             }
         }
@@ -370,12 +370,12 @@ public partial class WorldScene : Node
 
     private void OnChatRoomDisplay(Packet p)
     {
-        A(p.Data);
+        RegistrarSala(p.Data);
     }
 
     private void OnChatRoomChanged(Packet p)
     {
-        ChatRoomInfo? sala = A(p.Data);
+        ChatRoomInfo? sala = RegistrarSala(p.Data);
         if (sala != null && ChatRooms.InRoom)
         {
             if (ChatRooms.CurrentId == sala.Id || sala.Owner == Session.AccountId)
@@ -395,7 +395,7 @@ public partial class WorldScene : Node
         {
             if (sala.Id == id)
             {
-                a(dono);
+                RemoverPlaca(dono);
                 break;
             }
         }
@@ -412,7 +412,7 @@ public partial class WorldScene : Node
         }
         ChatRoomInfo sala = new ChatRoomInfo { Owner = Session.AccountId, Limit = idj.Item2, Users = 1, Type = idj.Item3, Title = idj.Item1 };
         ChatRooms.ByOwner[Session.AccountId] = sala;
-        A(Session.AccountId, sala);
+        AtualizarPlaca(Session.AccountId, sala);
         ChatRooms.InRoom = true;
         ChatRooms.CurrentTitle = sala.Title;
         ChatRooms.CurrentLimit = sala.Limit;
@@ -522,7 +522,7 @@ public partial class WorldScene : Node
 
     private void OnRouteDisabled()
     {
-        P(Lang.T("Rota desligada."));
+        PararNavegacao(Lang.T("Rota desligada."));
     }
 
     private void LeaveChatRoom()
@@ -531,7 +531,7 @@ public partial class WorldScene : Node
         if (ChatRooms.ByOwner.ContainsKey(Session.AccountId))
         {
             ChatRooms.ByOwner.Remove(Session.AccountId);
-            a(Session.AccountId);
+            RemoverPlaca(Session.AccountId);
         }
         ChatRooms.LeftRoom();
     }

@@ -163,7 +163,7 @@ public partial class WorldScene : Node
 					source.PlayAction(source.IsPlayerLike ? 12 : 0, AttackDurationMs(source));
 			}
 
-			b(source, skillId);
+			GritouSkill(source, skillId);
 		}
 
 		if (target != null)
@@ -178,7 +178,7 @@ public partial class WorldScene : Node
 			StartSongTiles(source, skillId);
 
 		if (source != null && source == _jogador && skillId == 154)
-			BK();
+			EscolherCarrinho();
 
 		if (source != null && targetId == sourceId && !ioq.ContainsKey(skillId))
 		{
@@ -737,7 +737,7 @@ public partial class WorldScene : Node
 
 		if (effectId == 5004 || effectId == 5005)
 		{
-			c(effectId == 5004);
+			Revistar(effectId == 5004);
 
 			return;
 		}
@@ -750,7 +750,7 @@ public partial class WorldScene : Node
 		if (actor == null)
 			return;
 
-		if (D(actor, effectId))
+		if (AplicarEswoo(actor, effectId))
 			return;
 
 		List<EffectDef>? defs = EffectDb.Get(effectId.ToString());

@@ -274,11 +274,11 @@ public partial class WorldScene : Node
                 MostrarMensagem(Lang.T(RecusarTrocas ? "Pedidos de troca: recusando todos. [/notrade ON]"
                     : "Pedidos de troca: aceitando. [/notrade OFF]"));
                 return true;
-            case "/medirfps": Bb(); return true;
+            case "/medirfps": MedirFps(); return true;
             case "/savechat": SalvarTestChat(false); return true;
             case "/autosavechat":
                 SalvarChatSozinho = !SalvarChatSozinho; O();
-                A("AutoSaveChat", SalvarChatSozinho);
+                Alternado("AutoSaveChat", SalvarChatSozinho);
                 return true;
             case "/q1" or "/quickspell":
                 Rapida1 = !Rapida1; O();
@@ -294,14 +294,14 @@ public partial class WorldScene : Node
                 return true;
             case "/q3":
                 Rapida2 = Rapida1 = !Rapida1 || !Rapida2; O();
-                A("Q3", Rapida1);
+                Alternado("Q3", Rapida1);
                 return true;
             case "/noshift" or "/ns":
                 MostrarMensagem(Lang.T("Aqui as skills de suporte ja miram em quem voce clicar, sem precisar de Shift."));
                 return true;
             case "/sf" or "/skillfail":
                 SemFalhaDeSkill = !SemFalhaDeSkill; O();
-                A("SkillFail", !SemFalhaDeSkill);
+                Alternado("SkillFail", !SemFalhaDeSkill);
                 return true;
             case "/nm" or "/notalkmsg":
                 SemConversaNoChat = !SemConversaNoChat; O();
@@ -355,23 +355,23 @@ public partial class WorldScene : Node
             case "/mineffect":
                 EffectManager.EfeitosMinimos = !EffectManager.EfeitosMinimos;
                 ClientConfig.Save();
-                A("MinEffect", EffectManager.EfeitosMinimos);
+                Alternado("MinEffect", EffectManager.EfeitosMinimos);
                 return true;
             case "/fog":
                 GraphicsSettings.NeblinaOficial = !GraphicsSettings.NeblinaOficial;
                 ClientConfig.Save();
                 this._clima?.Reaplicar();
-                A("Fog", GraphicsSettings.NeblinaOficial);
+                Alternado("Fog", GraphicsSettings.NeblinaOficial);
                 return true;
             case "/lightmap":
                 GraphicsSettings.LuzDoChaoNosPersonagens = !GraphicsSettings.LuzDoChaoNosPersonagens;
                 ClientConfig.Save();
-                A("Lightmap", GraphicsSettings.LuzDoChaoNosPersonagens);
+                Alternado("Lightmap", GraphicsSettings.LuzDoChaoNosPersonagens);
                 return true;
             case "/objlight":
                 GraphicsSettings.LuzesDoMapa = !GraphicsSettings.LuzesDoMapa;
                 ClientConfig.Save();
-                A("ObjLight", GraphicsSettings.LuzesDoMapa);
+                Alternado("ObjLight", GraphicsSettings.LuzesDoMapa);
                 return true;
             case "/aura2":
                 SoMinhaAura = !SoMinhaAura; O();
@@ -383,18 +383,18 @@ public partial class WorldScene : Node
                 SemEsferas = !SemEsferas; O();
                 if (SemEsferas)
                     foreach (var idCarga in _entidades.Keys) _efeitos?.RemoveTag("esferas:" + idCarga);
-                A("Mable", !SemEsferas);
+                Alternado("Mable", !SemEsferas);
                 return true;
             case "/emblem":
                 SemEmblema = !SemEmblema; O();
                 foreach (var entity in _entidades.Values) entity.UpdateName();
-                A("Emblem", !SemEmblema);
+                Alternado("Emblem", !SemEmblema);
                 return true;
             case "/showshop":
                 SemPlacasDeLoja = !SemPlacasDeLoja; O();
                 foreach (var sinal in _vendingShops.Values)
                     if (GodotObject.IsInstanceValid(sinal)) sinal.Visible = !SemPlacasDeLoja;
-                A("ShowShop", !SemPlacasDeLoja);
+                Alternado("ShowShop", !SemPlacasDeLoja);
                 return true;
             case "/sh" or "/shopping":
                 LojaSemClique = !LojaSemClique; O();
@@ -418,15 +418,15 @@ public partial class WorldScene : Node
 
             case "/hoai":
                 SemIaHomunculo = !SemIaHomunculo; O();
-                A("HoAI", !SemIaHomunculo);
+                Alternado("HoAI", !SemIaHomunculo);
                 return true;
             case "/merai":
                 SemIaMercenario = !SemIaMercenario; O();
-                A("MerAI", !SemIaMercenario);
+                Alternado("MerAI", !SemIaMercenario);
                 return true;
             case "/traceai":
                 IaNoChat = !IaNoChat;
-                A("TraceAI", IaNoChat);
+                Alternado("TraceAI", IaNoChat);
                 return true;
             case "/tip":
                 MostrarMensagem(LoadingScreen.DicaAleatoria());
@@ -455,17 +455,17 @@ public partial class WorldScene : Node
                     : "Avisos de amigos e guilda entrando e saindo: desligados. [/loginout OFF]"));
                 return true;
             case "/snap":
-                SemImaMonstro = !SemImaMonstro; O(); this.A("Snap", !SemImaMonstro); return true;
+                SemImaMonstro = !SemImaMonstro; O(); this.Alternado("Snap", !SemImaMonstro); return true;
             case "/skillsnap":
-                ImaNaSkill = !ImaNaSkill; O(); this.A("SkillSnap", ImaNaSkill); return true;
+                ImaNaSkill = !ImaNaSkill; O(); this.Alternado("SkillSnap", ImaNaSkill); return true;
             case "/itemsnap":
-                SemImaItem = !SemImaItem; O(); this.A("ItemSnap", !SemImaItem); return true;
+                SemImaItem = !SemImaItem; O(); this.Alternado("ItemSnap", !SemImaItem); return true;
             case "/monsterhp":
                 GraphicsSettings.MonstroInfo = !GraphicsSettings.MonstroInfo;
                 ClientConfig.Save();
                 foreach (var entity in _entidades.Values)
                     if (entity.Kind == EntityKind.Monster) entity.UpdateName();
-                A("MonsterHP", GraphicsSettings.MonstroInfo);
+                Alternado("MonsterHP", GraphicsSettings.MonstroInfo);
                 return true;
 
             case "/eqopen":
@@ -564,7 +564,7 @@ public partial class WorldScene : Node
         else if (evento.Keycode == Godot.Key.Comma) { linha = 0; coluna = 7; }
         else if (evento.Keycode == Godot.Key.Period) { linha = 0; coluna = 8; }
         if (linha < 0 || coluna < 0) return false;
-        this.I(linha * 9 + coluna);
+        this.AoAtivarAtalho(linha * 9 + coluna);
         return true;
     }
 }

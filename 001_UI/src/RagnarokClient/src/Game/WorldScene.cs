@@ -39,14 +39,14 @@ public partial class WorldScene : Node
 
 		if (ev.ButtonIndex == MouseButton.Right)
 		{
-			BJ();
+			CancelarMira();
 			return true;
 		}
 		if (ev.ButtonIndex != MouseButton.Left) return false;
 
 		if (!(iny.HasFlag(SkillTarget.Ground) || iny.HasFlag(SkillTarget.Trap)))
 		{
-			Entity? alvo = A(ev.Position);
+			Entity? alvo = EntidadeEm(ev.Position);
 			if (iny.HasFlag(SkillTarget.Support) && (alvo == null || alvo.Kind != EntityKind.Player))
 				alvo = JogadorSobOMouse(ev.Position) ?? alvo;
 			if (alvo == null && iny.HasFlag(SkillTarget.Support))
@@ -55,7 +55,7 @@ public partial class WorldScene : Node
 			{
 				_hud!.AddChat(Core.Lang.F("{0}: esta habilidade precisa de um alvo.", new object?[] { EvneVik.Data.SkillDb.Name(inw, null) }),
 					new Color(1f, 0.75f, 0.45f), ChatKind.System);
-				BJ();
+				CancelarMira();
 				return true;
 			}
 			UsarSkillNoAlvo(inw, inx, alvo.Id);
@@ -85,7 +85,7 @@ public partial class WorldScene : Node
 			}
 			A(celula);
 		}
-		BJ();
+		CancelarMira();
 		return true;
 	}
 
@@ -273,7 +273,7 @@ public partial class WorldScene : Node
 				_efeitos?.Spawn(aura ?? EffectDb.Const(padrao!), new EffectContext { Owner = origem, DurationMs = tempo });
 			}
 		}
-		b(origem, skill);
+		GritouSkill(origem, skill);
 	}
 
 	// Efeito de rosto em quatro direcoes (DamageEffectpos.lua), virado para a celula do alvo.
@@ -341,22 +341,22 @@ public partial class WorldScene : Node
 			bool apanhando = (acao == 5 || acao == 14) && !(def?.Flag("animaNoRespingo") ?? false);
 			if (atrasoAtaque > 0 && origem.Kind == EntityKind.Player)
 				origem.GolpeMs = atrasoAtaque;
-			int[]? poseCustom = origem.Kind == EntityKind.Player ? A(def) : null;
+			int[]? poseCustom = origem.Kind == EntityKind.Player ? ReadOfficialPose(def) : null;
 
 			if (!(noChao || repetido) && !(origem.Kind == EntityKind.Player && apanhando))
 			{
 				if (origem.Kind != EntityKind.Player)
 					origem.MonsterAction("attack");
 				else if (ioy.TryGetValue(skill, out var combo))
-					A(origem, combo, Math.Max(300, atrasoAtaque));
+					PlaySkillPose(origem, combo, Math.Max(300, atrasoAtaque));
 				else if (poseCustom != null)
-					A(origem, (poseCustom[0], poseCustom[1], poseCustom[2], poseCustom[3], poseCustom[4]), Math.Max(300, atrasoAtaque));
+					PlaySkillPose(origem, (poseCustom[0], poseCustom[1], poseCustom[2], poseCustom[3], poseCustom[4]), Math.Max(300, atrasoAtaque));
 				else if (def?.Flag("semPose") != true)
 				{
 					if (pose == "SKILL")
-						origem.PlayAction(12, F(origem));
+						origem.PlayAction(12, AttackDurationMs(origem));
 					else if (pose == "PICKUP")
-						origem.PlayAction(3, F(origem));
+						origem.PlayAction(3, AttackDurationMs(origem));
 					else
 					{
 						int duracaoGolpe = Math.Max(300, atrasoAtaque);
@@ -378,7 +378,7 @@ public partial class WorldScene : Node
 			}
 
 			if (!noChao && (!origem.IsPlayerLike || origem == _jogador))
-				b(origem, skill);
+				GritouSkill(origem, skill);
 
 			if (skill == 271 && _efeitos != null)
 			{
@@ -453,23 +453,23 @@ public partial class WorldScene : Node
 		if (!(ipq.Contains(skill) || repetido))
 		{
 			if (origem.Kind == EntityKind.Player && ioz.TryGetValue(skill, out var combo))
-				A(origem, combo, 500);
+				PlaySkillPose(origem, combo, 500);
 			else
 			{
-				int[]? poseCustom = origem.Kind == EntityKind.Player ? A(EffectDb.Skill(skill)) : null;
+				int[]? poseCustom = origem.Kind == EntityKind.Player ? ReadOfficialPose(EffectDb.Skill(skill)) : null;
 				if (poseCustom != null)
-					A(origem, (poseCustom[0], poseCustom[1], poseCustom[2], poseCustom[3], poseCustom[4]), 500);
+					PlaySkillPose(origem, (poseCustom[0], poseCustom[1], poseCustom[2], poseCustom[3], poseCustom[4]), 500);
 				else if (origem.Kind != EntityKind.Player || !(EffectDb.Skill(skill)?.Flag("semPose") ?? false))
 				{
 					if (origem.Kind == EntityKind.Player)
-						origem.PlayAction(12, F(origem));
+						origem.PlayAction(12, AttackDurationMs(origem));
 					else
 						origem.MonsterAction("attack");
 				}
 			}
 		}
 		if (!repetido)
-			b(origem, skill);
+			GritouSkill(origem, skill);
 
 		var pos = new EffPos(x, y, -_mapa!.HeightAt(x + 0.5f, y + 0.5f));
 		EfeitoDeRostoDirecional(origem, x, y, skill);
@@ -515,6 +515,6 @@ public partial class WorldScene : Node
 			if (lv0 > jobMin) opcoes.Add(tipo);
 		}
 		ItemChoiceWindow.Ask(_hud, Core.Lang.T("Trocar carrinho"), Core.Lang.T("Escolha o modelo do carrinho"), opcoes,
-			NomeDoCarrinho, TrocarCarrinho, null, i);
+			CartLabel, ChangeCart, null, CartIcon);
 	}
 }

@@ -72,7 +72,7 @@ public partial class WorldScene : Node
                 var cells = parts[1].Split('|');
                 var xy = cells[0].Split(',');
                 Log.Info($"[teste] andando para {xy[0]},{xy[1]} em {Session.MapName} (cliente em {_jogador.CellX:0},{_jogador.CellY:0})");
-                a(new Vector2I(int.Parse(xy[0]), int.Parse(xy[1])));
+                AndarAteCelula(new Vector2I(int.Parse(xy[0]), int.Parse(xy[1])));
                 TestWalkTo = cells.Length > 1 ? parts[0] + ":" + string.Join("|", cells, 1, cells.Length - 1) : null;
                 ibd = 6;
             }
@@ -108,7 +108,7 @@ public partial class WorldScene : Node
             if (ibc <= 0)
             {
                 TestSegurar = 0;
-                b();
+                RelatarFluidez();
             }
             else
             {
@@ -205,7 +205,7 @@ public partial class WorldScene : Node
                 _hud.WorldMap.Toggle();
                 _hud.GuildWin.Toggle();
                 _hud.AchievementWin.Toggle();
-                a(new Vector2I(Mathf.RoundToInt(_jogador.CellX) + 8, Mathf.RoundToInt(_jogador.CellY) + 5));
+                AndarAteCelula(new Vector2I(Mathf.RoundToInt(_jogador.CellX) + 8, Mathf.RoundToInt(_jogador.CellY) + 5));
                 return;
             case 7:
                 EnviarChat("@heal");

@@ -19,7 +19,7 @@ public partial class WorldScene : Node
     public static int TestAtaqueDist = 9;
     public static int TestMostrarEquip = -1;
     public static bool TesteSemPreMover = true;
-    private static AssistenteCfg ick = new AssistenteCfg();
+    public static AssistenteCfg Assistente = new AssistenteCfg();
     private static readonly HashSet<int> idd = new HashSet<int>();
     private static readonly Color idg = new Color(0.6f, 0.85f, 1f);
     private static readonly Color idl = new Color(0.7f, 0.85f, 1f);
@@ -197,7 +197,7 @@ public partial class WorldScene : Node
             registro.b++;
             return;
         }
-        registro = new ais { A = cx, a = cy.GetPath().ToString(), B = A(cy), b = 1 };
+        registro = new ais { A = cx, a = cy.GetPath().ToString(), B = GrupoDoNo(cy), b = 1 };
         Godot.Image.Format formato = Godot.Image.Format.Rgba8;
         bool flag = false;
         int num;
@@ -231,7 +231,7 @@ public partial class WorldScene : Node
                 registro.irm = texture2D.GetHeight();
             }
         }
-        num = A(formato, out _);
+        num = BytesPorPixel(formato, out _);
         smallestFrameBytes = registro.irl * (long)registro.irm * registro.irn;
         registro.irj = ((num < 0) ? (smallestFrameBytes / 2) : (smallestFrameBytes * num));
         if (flag)

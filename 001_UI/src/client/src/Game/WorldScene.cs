@@ -89,6 +89,8 @@ public partial class WorldScene : Node
             Engine.MaxFps=0;DisplayServer.WindowSetVsyncMode(DisplayServer.VSyncMode.Disabled);
             var todos=new List<CanvasItem>();
             Pegar(_hud,0);
+            // Controles visíveis da HUD, até dois níveis abaixo das janelas.
+            void Pegar(Node no,int nivel){foreach(Node f in no.GetChildren())if(f is CanvasItem ci&&ci.Visible){todos.Add(ci);if(nivel<2)Pegar(f,nivel+1);}}
             async Task<(double,double,double,double)> Medir()
             {
                 await ToSignal(GetTree(),SceneTree.SignalName.ProcessFrame);

@@ -156,9 +156,9 @@ public partial class WorldScene : Node
         if (opcoes.Count == 0) return;
         uint tcId = BitConverter.ToUInt32(p.Data, 4);
         ItemChoiceWindow.Ask(this, Lang.T("Trocar carrinho"), Lang.T("Escolha o modelo do carrinho"), opcoes,
-            id => CartItems.Info(id),
+            id => CartLabel(id),
             id => TrocarCarrinho(tcId, id),
-            null, IconeCarrinho);
+            null, CartIcon);
     }
 
     void HandleOnlineCount(Packet p)
@@ -328,9 +328,9 @@ public partial class WorldScene : Node
             buscaLojas = new BuscaLojasWindow();
             _hud.GetNode<Control>("HudRoot").AddChild(buscaLojas);
             buscaLojas.Buscar = BuscarLojas;
-            buscaLojas.MaisResultados = MaisResultadosDaBusca;
-            buscaLojas.Escolheu = LojaEscolhida;
-            buscaLojas.Closed += BuscaFechada;
+            buscaLojas.MaisResultados = RequestStoreSearchNextPage;
+            buscaLojas.Escolheu = ClickStoreSearchResult;
+            buscaLojas.Closed += CloseStoreSearch;
         }
         buscaLojas.Abrir(efeito == 1, buscas);
         EvneVik.Core.Log.Info($"[busca] janela aberta: efeito {efeito}, {buscas} buscas");

@@ -104,7 +104,7 @@ public partial class WorldScene
 		_handlers[0x207] = (p) => OnFriendRequest(p);
 		_handlers[0x209] = OnFriendOutcome;
 		_handlers[0x20A] = (p) => OnFriendRemoved(p);
-		Friends.Add = AddFriend;
+		Friends.Add = SendRequest;
 		Friends.Remove = (f) => RemoveFriend(f);
 		_handlers[0x9E7] = OnMailUnread;
 		_handlers[0xAC2] = (p) => OnMailList(p);
@@ -288,8 +288,8 @@ public partial class WorldScene
 			{
 				iql = false;
 				int px = (int)Mathf.Round(_jogador.CellX), py = (int)Mathf.Round(_jogador.CellY);
-				if (_jogador.IsWalking && TileWalkable(px + iqk.X, py + iqk.Y))
-					WalkTo(px + iqk.X, py + iqk.Y);
+				if (_jogador.IsWalking && PodeAndar(px + iqk.X, py + iqk.Y))
+					AndarAteCelula(new Vector2I(px + iqk.X, py + iqk.Y));
 			}
 			iqj = new Vector2I(-1, -1);
 			return;
@@ -304,7 +304,7 @@ public partial class WorldScene
 		for (int s = 1; s <= 8; s++)
 		{
 			var t = new Vector2I(cx + dir.X * s, cy + dir.Y * s);
-			if (!TileWalkable(t.X, t.Y)) break;
+			if (!PodeAndar(t.X, t.Y)) break;
 			alvo = t;
 		}
 		if (alvo.X == cx && alvo.Y == cy)
@@ -314,9 +314,9 @@ public partial class WorldScene
 		}
 		if (alvo == iqj && _jogador.IsWalking && mesma) return;
 		iqj = alvo; iqk = dir; iql = true;
-		StopWalking();
+		PararCaminharSozinho();
 		_actorId = 0;
-		WalkTo(alvo.X, alvo.Y);
+		AndarAteCelula(alvo);
 	}
 	void RodarAutomacoesTestes()
 	{
@@ -358,7 +358,7 @@ public partial class WorldScene
 		if (AndarPeloTeclado("andar_cima_dir")) { mx += 1; my += 1; }
 		if (AndarPeloTeclado("andar_baixo_esq")) { mx -= 1; my -= 1; }
 		if (AndarPeloTeclado("andar_baixo_dir")) { mx -= 1; my += 1; }
-		var joy = EixoDoControle();
+		var joy = EixoEsquerdo();
 		mx += joy.Y;
 		my += joy.X;
 		if (mx == 0 && my == 0) return Vector2I.Zero;
@@ -397,8 +397,8 @@ public partial class WorldScene
 		_handlers[0x12D] = OnCartClosed;
 		_handlers[0x1AD] = OnCartNotice;
 
-		_hud.VendSetup.SendOpen = EnviarAbrirLoja;
-		_hud.VendSetup.SendCancel = () => PettyVender.Cancelar();
+		_hud.VendSetup.SendOpen = OpenVendingShop;
+		_hud.VendSetup.SendCancel = () => CancelVendingOpen();
 		_handlers[0xA28] = OnLojaAberta;
 		_handlers[0xB40] = OnLojaItens;
 		_handlers[0x9E5] = OnLojaVendido;

@@ -139,7 +139,7 @@ public partial class WorldScene : Node
 		EstilistaWindow.Visual = VisualEstilista;
 		_dialogoNpc.NpcScreenPosition = PosicaoNaTelaDoNpc;
 
-		ieu = CriarEntidades();
+		raizEntidades = CriarEntidades();
 		SkillBook.Clear();
 		Inventory.Clear();
 		CharStats.Clear();

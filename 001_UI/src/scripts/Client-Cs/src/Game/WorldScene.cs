@@ -115,7 +115,7 @@ namespace EvneVik.Game
                 string memorial = TestMemorial;
                 TestMemorial = null;
                 long agora = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                JanelaMemorial().Mostrar(memorial, agora + 1739L, agora + 259L);
+                ObterMemorial().Mostrar(memorial, agora + 1739L, agora + 259L);
             }
             if (TestPrevia > 0)
             {
@@ -195,7 +195,7 @@ namespace EvneVik.Game
             if (TestAttackNearest)
             {
                 TestAttackNearest = false;
-                GetTree().CreateTimer(7d, true, false, false).Timeout += AtacarMaisProximo;
+                GetTree().CreateTimer(7d, true, false, false).Timeout += TestAttackMonster;
             }
             if (TestVend)
             {
@@ -203,8 +203,8 @@ namespace EvneVik.Game
                 InvItem pocao = Inventory.FindByItemId(501);
                 if (pocao != null)
                     Cart.PutIn?.Invoke(pocao, Math.Min(20, pocao.Amount));
-                GetTree().CreateTimer(1.5, true, false, false).Timeout += VendaEtapa1;
-                GetTree().CreateTimer(3.5, true, false, false).Timeout += VendaEtapa2;
+                GetTree().CreateTimer(1.5, true, false, false).Timeout += TestCartSkill;
+                GetTree().CreateTimer(3.5, true, false, false).Timeout += TestVendFill;
             }
             if (TestQuest)
             {
@@ -214,7 +214,7 @@ namespace EvneVik.Game
             if (TestRefine)
             {
                 TestRefine = false;
-                GetTree().CreateTimer(3d, true, false, false).Timeout += RefinoEtapa1;
+                GetTree().CreateTimer(3d, true, false, false).Timeout += TestRefineCommand;
                 GetTree().CreateTimer(5d, true, false, false).Timeout += RefinoEtapa2;
             }
             if (TestCard)
@@ -249,7 +249,7 @@ namespace EvneVik.Game
             if (TestSemHud)
             {
                 TestSemHud = false;
-                GetTree().CreateTimer(4d, true, false, false).Timeout += TestarSemHud;
+                GetTree().CreateTimer(4d, true, false, false).Timeout += HideHud;
             }
             if (TestMedirHud)
             {
@@ -269,12 +269,12 @@ namespace EvneVik.Game
             if (TestMedirAndando)
             {
                 TestMedirAndando = false;
-                GetTree().CreateTimer(8d, true, false, false).Timeout += MedirAndando;
+                GetTree().CreateTimer(8d, true, false, false).Timeout += TestFPS;
             }
             if (TestBonusEquip)
             {
                 TestBonusEquip = false;
-                GetTree().CreateTimer(9d, true, false, false).Timeout += TestarBonusEquip;
+                GetTree().CreateTimer(9d, true, false, false).Timeout += TestEquipBonus;
             }
             if (TestRoom != null)
             {
@@ -287,18 +287,18 @@ namespace EvneVik.Game
                 else
                 {
                     GetTree().CreateTimer(6d, true, false, false).Timeout += EntrarSalaTeste;
-                    GetTree().CreateTimer(9d, true, false, false).Timeout += SalaEtapa2;
+                    GetTree().CreateTimer(9d, true, false, false).Timeout += TestChatRoomSay;
                 }
             }
             if (TestStates)
             {
                 TestStates = false;
-                GetTree().CreateTimer(8d, true, false, false).Timeout += TestarEstados;
+                GetTree().CreateTimer(8d, true, false, false).Timeout += TestStatusChanges;
             }
             if (TestMark)
             {
                 TestMark = false;
-                GetTree().CreateTimer(3d, true, false, false).Timeout += TestarMarca;
+                GetTree().CreateTimer(3d, true, false, false).Timeout += TestCompassMarks;
             }
             if (TestAchievements)
             {
@@ -319,13 +319,13 @@ namespace EvneVik.Game
                 GetTree().CreateTimer(6d, true, false, false).Timeout += () => GuildaEtapa2(guilda);
                 GetTree().CreateTimer(10d, true, false, false).Timeout += GuildaEtapa3;
                 GetTree().CreateTimer(11d, true, false, false).Timeout += GuildaEtapa4;
-                GetTree().CreateTimer(14d, true, false, false).Timeout += GuildaEtapa5;
+                GetTree().CreateTimer(14d, true, false, false).Timeout += TestGuildChat;
             }
             if (TestOpenMail)
             {
                 TestOpenMail = false;
                 GetTree().CreateTimer(3d, true, false, false).Timeout += CorreioEtapa1;
-                GetTree().CreateTimer(5d, true, false, false).Timeout += CorreioEtapa2;
+                GetTree().CreateTimer(5d, true, false, false).Timeout += TestReadFirstMail;
                 GetTree().CreateTimer(7d, true, false, false).Timeout += CorreioEtapa3;
             }
             if (TestSocial != null)
@@ -344,27 +344,25 @@ namespace EvneVik.Game
                 TestParty = null;
                 GetTree().CreateTimer(3d, true, false, false).Timeout += GrupoEtapa1;
                 GetTree().CreateTimer(5d, true, false, false).Timeout += () => GrupoEtapa2(grupo);
-                GetTree().CreateTimer(8d, true, false, false).Timeout += GrupoEtapa3;
+                GetTree().CreateTimer(8d, true, false, false).Timeout += TestPartyChat;
             }
             if (TestTradeWith != null)
             {
                 string parceiro = TestTradeWith;
                 TestTradeWith = null;
-                GetTree().CreateTimer(10d, true, false, false).Timeout += () => TrocarCom(parceiro);
+                GetTree().CreateTimer(10d, true, false, false).Timeout += () => RequestTradeWith(parceiro);
             }
             if (TestAutoTrade)
             {
                 TestAutoTrade = false;
                 ConfirmDialog.AutoAnswer = true;
-                bool travou = false;
-                bool confirmou = false;
-                Trade.Changed += () => ResponderTrocaAuto(ref travou, ref confirmou);
+                Trade.Changed += new TradeWatch { Scene = this }.Tick;
             }
             if (TestDie)
             {
                 TestDie = false;
-                GetTree().CreateTimer(28d, true, false, false).Timeout += MorteEtapa1;
-                GetTree().CreateTimer(36d, true, false, false).Timeout += MorteEtapa2;
+                GetTree().CreateTimer(28d, true, false, false).Timeout += TestRespawn;
+                GetTree().CreateTimer(36d, true, false, false).Timeout += TestLogAfterRespawn;
             }
             if (TestWorldMap)
             {
@@ -381,16 +379,16 @@ namespace EvneVik.Game
             {
                 TestNumbers = false;
                 float escala = Mathf.Clamp(60f / Mathf.Max(10f, _camera.Distance), 0.6f, 1.6f);
-                GetTree().CreateTimer(2d, true, false, false).Timeout += NumerosEtapa1;
-                GetTree().CreateTimer(2.15, true, false, false).Timeout += NumerosEtapa2;
-                GetTree().CreateTimer(2.3, true, false, false).Timeout += NumerosEtapa3;
-                GetTree().CreateTimer(2.35, true, false, false).Timeout += () => NumerosEtapa4(escala);
-                GetTree().CreateTimer(2.4, true, false, false).Timeout += NumerosEtapa5;
+                GetTree().CreateTimer(2d, true, false, false).Timeout += TestEntityEffect1234;
+                GetTree().CreateTimer(2.15, true, false, false).Timeout += TestEntityEffect5678;
+                GetTree().CreateTimer(2.3, true, false, false).Timeout += TestEntityEffect321;
+                GetTree().CreateTimer(2.35, true, false, false).Timeout += () => ShowHealPreview(escala);
+                GetTree().CreateTimer(2.4, true, false, false).Timeout += TestEntityEffectZero;
             }
             if (TestStorage)
             {
                 TestStorage = false;
-                EnviarComando("@storage");
+                EnviarChat("@storage");
                 GetTree().CreateTimer(2d, true, false, false).Timeout += ConferirArmazem;
             }
             if (TestAbrirRoupa != null)
@@ -433,7 +431,7 @@ namespace EvneVik.Game
             {
                 double espera = TestOpenCharEm;
                 TestOpenCharEm = 0d;
-                GetTree().CreateTimer(espera, true, false, false).Timeout += AbrirCharTeste;
+                GetTree().CreateTimer(espera, true, false, false).Timeout += ShowCharacterWindow;
             }
             if (TestEnchant > 0L)
             {
@@ -455,7 +453,7 @@ namespace EvneVik.Game
             if (TestVerEquip)
             {
                 TestVerEquip = false;
-                GetTree().CreateTimer(2.5, true, false, false).Timeout += VerEquipEtapa1;
+                GetTree().CreateTimer(2.5, true, false, false).Timeout += TestOwnAccount;
                 GetTree().CreateTimer(4d, true, false, false).Timeout += VerEquipEtapa2;
                 GetTree().CreateTimer(5.5, true, false, false).Timeout += VerEquipEtapa3;
             }
@@ -470,7 +468,7 @@ namespace EvneVik.Game
                 string cargo = TestCargo;
                 TestCargo = null;
                 GetTree().CreateTimer(6d, true, false, false).Timeout += () => CargoEtapa1(cargo);
-                GetTree().CreateTimer(9d, true, false, false).Timeout += CargoEtapa2;
+                GetTree().CreateTimer(9d, true, false, false).Timeout += LogGuildPosition;
             }
             if (TestPresenca)
             {
@@ -482,8 +480,8 @@ namespace EvneVik.Game
                 TestPegar = false;
                 int pegos = 0;
                 GetTree().CreateTimer(5d, true, false, false).Timeout += () => PegarEtapa1(ref pegos);
-                GetTree().CreateTimer(7d, true, false, false).Timeout += PegarEtapa2;
-                GetTree().CreateTimer(12d, true, false, false).Timeout += PegarEtapa3;
+                GetTree().CreateTimer(7d, true, false, false).Timeout += TestWalkEast;
+                GetTree().CreateTimer(12d, true, false, false).Timeout += TestPickUpItem;
                 GetTree().CreateTimer(19d, true, false, false).Timeout += () => PegarEtapa4(ref pegos);
             }
             if (TestListar != null)
@@ -503,7 +501,7 @@ namespace EvneVik.Game
             {
                 int itemId = TestItemInfo;
                 TestItemInfo = 0;
-                GetTree().CreateTimer(5d, true, false, false).Timeout += () => MostrarItemInfoTeste(itemId);
+                GetTree().CreateTimer(5d, true, false, false).Timeout += () => ShowItemInfo(itemId);
             }
             if (TestOnda != null)
             {
@@ -564,7 +562,7 @@ namespace EvneVik.Game
                 AddChild(repetir);
                 repetir.Timeout += () => RepetirEmote(emote);
                 if (_jogador != null)
-                    MostrarEmote(_jogador, emote);
+                    ShowEmotion(_jogador, emote);
             }
             if (TestFx != null)
             {
@@ -576,7 +574,7 @@ namespace EvneVik.Game
             if (TestWalkTo != null && !TestWalkTo.Contains(':'))
             {
                 string[] destino = TestWalkTo.Split(',');
-                AndarPara(new Vector2I(int.Parse(destino[0]), int.Parse(destino[1])));
+                AndarAteCelula(new Vector2I(int.Parse(destino[0]), int.Parse(destino[1])));
                 TestWalkTo = null;
             }
             if (TestRaiseStat != null)
@@ -590,7 +588,7 @@ namespace EvneVik.Game
             if (TestOpenQuests && !_hud.QuestWin.Visible)
                 _hud.QuestWin.Toggle();
             if (TestQuestSel > 0u)
-                GetTree().CreateTimer(6d, true, false, false).Timeout += SelecionarQuestTeste;
+                GetTree().CreateTimer(6d, true, false, false).Timeout += TestSelectQuest;
             if (TestInvSearch != null)
                 _hud.InventoryWin.SetSearch(TestInvSearch);
             if (TestInfoItem != null)
