@@ -11,19 +11,19 @@ namespace EvneVik.Game;
 
 public partial class WorldScene
 {
-    private void aR(Packet packet) => A((int)BitConverter.ToUInt16(packet.Data, 2), BitConverter.ToInt64(packet.Data, 4));
+    private void OnLongParChange2(Packet packet) => A((int)BitConverter.ToUInt16(packet.Data, 2), BitConverter.ToInt64(packet.Data, 4));
 
     /// <summary>Atualiza a Status do HUD com os atributos recebidos.</summary>
-    private void ar(Packet packet) => _hud.SetStats(packet.Data);
+    private void OnStatus(Packet packet) => _hud.SetStats(packet.Data);
 
     /// <summary>Resposta ao pedido de subir atributo. Em erro, avisa no chat.</summary>
-    private void aS(Packet packet)
+    private void OnStatusChangeAck(Packet packet)
     {
         if (!CharStats.ParseRaiseAck(packet.Data))
             _hud.AddChat("Pontos de atributo insuficientes.", new Color(1f, 0.5f, 0.5f), ChatKind.System);
     }
 
-    private void @as(Packet packet)
+    private void OnResurrection(Packet packet)
     {
         if (!_entidades.TryGetValue(BitConverter.ToUInt32(packet.Data, 2), out var entity)) return;
         entity.Revive();
@@ -37,7 +37,7 @@ public partial class WorldScene
 
     /// <summary>Estado (corpo/saúde/efeito) de uma entidade visível. Grava nos
     /// campos da entidade e, se for o player, atualiza a sessão e a tela de estado.</summary>
-    private void aT(Packet packet)
+    private void OnStateChange(Packet packet)
     {
         uint id = BitConverter.ToUInt32(packet.Data, 2);
         if (!_entidades.TryGetValue(id, out var entity)) return;
@@ -52,7 +52,7 @@ public partial class WorldScene
     }
 
     /// <summary>Marca no minimapa com cor RGB vinda do servidor.</summary>
-    private void at(Packet packet)
+    private void OnCompass(Packet packet)
     {
         uint rgb = BitConverter.ToUInt32(packet.Data, 19);
         Color marca = new Color((float)((rgb >> 16) & 255L) / 255f, (float)((rgb >> 8) & 255L) / 255f, (float)(rgb & 255L) / 255f);
@@ -63,7 +63,7 @@ public partial class WorldScene
 
     /// <summary>Som mandado pelo servidor: type 1 = em loop, 2 = para o loop,
     /// outro = toca uma vez.</summary>
-    private void aU(Packet packet)
+    private void OnSound(Packet packet)
     {
         var reader = new BinReader(packet.Data, 2);
         string sound = reader.FixedString(24);
@@ -79,7 +79,7 @@ public partial class WorldScene
     }
 
     /// <summary>Cutin do NPC.</summary>
-    private void au(Packet packet)
+    private void OnShowImage(Packet packet)
     {
         var image = new BinReader(packet.Data, 2).FixedString(64);
         var position = packet.Data[66];
@@ -154,7 +154,7 @@ public partial class WorldScene
 
     /// <summary>Status de um char visível: atualiza o carrinho e, se for o
     /// próprio player, a barra de buffs.</summary>
-    private void aV(Packet packet)
+    private void OnBuffStart(Packet packet)
     {
         if (BitConverter.ToUInt16(packet.Data, 2) == 673
             && _entidades.TryGetValue(BitConverter.ToUInt32(packet.Data, 4), out var other))
@@ -166,7 +166,7 @@ public partial class WorldScene
 
     /// <summary>Status sem tempo: tira o carrinho quando desliga e atualiza a
     /// barra de buffs do próprio player.</summary>
-    private void av(Packet packet)
+    private void OnBuffChange(Packet packet)
     {
         if (BitConverter.ToUInt16(packet.Data, 2) == 673
             && packet.Data[8] == 0 && _entidades.TryGetValue(BitConverter.ToUInt32(packet.Data, 4), out var other))
@@ -177,7 +177,7 @@ public partial class WorldScene
 
     /// <summary>Status ligado em uma entidade visível: atualiza o carrinho e,
     /// se for o próprio player, a barra de buffs.</summary>
-    private void aW(Packet packet)
+    private void OnBuffEnter(Packet packet)
     {
         if (BitConverter.ToUInt16(packet.Data, 6) == 673 && _entidades.TryGetValue(BitConverter.ToUInt32(packet.Data, 2), out var other))
             other.SetCart((int)BitConverter.ToUInt32(packet.Data, 16));
@@ -214,7 +214,7 @@ public partial class WorldScene
     }
 
     /// <summary>Confirmação de mostrar o equipamento aos outros.</summary>
-    private void aw(Packet packet)
+    private void OnShowEquipConfig(Packet packet)
     {
         if (Log.Diag) Log.Info($"[equip] mostrar equipamento ao entrar: {packet.Data[2]}");
         _hud.Character.MostrarEquipConfirmado(packet.Data[2] != 0);
@@ -222,7 +222,7 @@ public partial class WorldScene
 
     /// <summary>Opção confirmada pelo servidor (type 0=mostrar equip, 2=auto-feeding
     /// de pet, 3=auto-feeding de homun).</summary>
-    private void aX(Packet packet)
+    private void OnConfig(Packet packet)
     {
         uint type = BitConverter.ToUInt32(packet.Data, 2);
         bool on = BitConverter.ToUInt32(packet.Data, 6) != 0;
@@ -245,14 +245,14 @@ public partial class WorldScene
     }
 
     /// <summary>Guarda os quatro valores do id atual.</summary>
-    private void ax(Packet packet)
+    private void AoReceber081D(Packet packet)
     {
         this.ify = BitConverter.ToUInt32(packet.Data, 2);
         this._barrasConhecidas[this.ify] = (BitConverter.ToUInt32(packet.Data, 6), BitConverter.ToUInt32(packet.Data, 10), BitConverter.ToUInt32(packet.Data, 14), BitConverter.ToUInt32(packet.Data, 18));
     }
 
     /// <summary>Atualiza um dos quatro valores do id atual (tipos 5 a 8).</summary>
-    private void aY(Packet packet)
+    private void AoReceber081E(Packet packet)
     {
         if (ify == 0 || !_barrasConhecidas.TryGetValue(ify, out var values)) return;
         long value = BitConverter.ToUInt32(packet.Data, 4);
@@ -266,13 +266,13 @@ public partial class WorldScene
         _barrasConhecidas[ify] = values;
     }
 
-    private void ay(Packet packet)
+    private void AoReceber0B6B(Packet packet)
     {
         _barrasConhecidas[BitConverter.ToUInt32(packet.Data, 2)] = (BitConverter.ToUInt32(packet.Data, 6), BitConverter.ToUInt32(packet.Data, 10), 0L, 0L);
     }
 
     /// <summary>Atualiza o primeiro ou o segundo valor de outro id (tipos 5 e 6).</summary>
-    private void aZ(Packet packet)
+    private void AoReceber0B6C(Packet packet)
     {
         uint id = BitConverter.ToUInt32(packet.Data, 2);
         _barrasConhecidas.TryGetValue(id, out var values);
@@ -321,7 +321,7 @@ public partial class WorldScene
     }
 
     /// <summary>Resposta ao pedido de ir ao castelo (0 = ok).</summary>
-    private void az(Packet packet)
+    private void HZ(Packet packet)
     {
         int result = BitConverter.ToInt16(packet.Data, 2);
         if (result != 0)
@@ -329,7 +329,7 @@ public partial class WorldScene
     }
 
     /// <summary>Aviso da guilda; mostra no chat quando chega o primeiro.</summary>
-    private void BA(Packet packet)
+    private void Aa(Packet packet)
     {
         bool wasEmpty = Guild.NoticeTitle.Length == 0 && Guild.NoticeText.Length == 0;
         Guild.ParseNotice(packet.Data);
@@ -338,7 +338,7 @@ public partial class WorldScene
     }
 
     /// <summary>Estado de um membro da guilda (entrou/saiu do jogo).</summary>
-    private void Ba(Packet packet)
+    private void Ab(Packet packet)
     {
         var member = Guild.ParseStatus(packet.Data);
         if (member != null && !member.IsMe)
@@ -346,7 +346,7 @@ public partial class WorldScene
     }
 
     /// <summary>Membro saiu da guilda.</summary>
-    private void BB(Packet packet)
+    private void Ac(Packet packet)
     {
         uint charId = BitConverter.ToUInt32(packet.Data, 2);
         if (Session.Current != null && charId == Session.Current.CharId)
@@ -362,7 +362,7 @@ public partial class WorldScene
     }
 
     /// <summary>Membro expulso da guilda, com o motivo.</summary>
-    private void Bb(Packet packet)
+    private void Ad(Packet packet)
     {
         uint charId = BitConverter.ToUInt32(packet.Data, 42);
         string reason = Enc.ToDisplay(new BinReader(packet.Data, 2).FixedString(40));
@@ -379,7 +379,7 @@ public partial class WorldScene
     }
 
     /// <summary>Resultado do convite pra guilda.</summary>
-    private void BC(Packet packet)
+    private void Ae(Packet packet)
     {
         string message = packet.Data[2] switch
         {
@@ -393,7 +393,7 @@ public partial class WorldScene
     }
 
     /// <summary>Resultado da criação de guilda.</summary>
-    private void Bc(Packet packet)
+    private void Af(Packet packet)
     {
         string message = packet.Data[2] switch
         {
@@ -406,7 +406,7 @@ public partial class WorldScene
     }
 
     /// <summary>Mensagem do chat da guilda.</summary>
-    private void BD(Packet packet)
+    private void Ag(Packet packet)
     {
         string text = Enc.ToDisplay(new BinReader(packet.Data, 4).FixedString(packet.Data.Length - 4));
         _hud.AddGameChat(text, ihv, ChatKind.Guild, Translator.Source.PlayerChat);

@@ -78,16 +78,16 @@ public partial class WorldScene : Node
 
     private void RegistrarConquistasEMissoes()
     {
-        _handlers[2552] = ajd.isk.ak;
-        _handlers[2553] = Cn;
-        _handlers[2302] = ajd.isk.aL;
-        _handlers[2554] = ajd.isk.al;
-        _handlers[692] = ajd.isk.aM;
-        _handlers[695] = ajd.isk.am;
+        _handlers[2552] = OnQuestList;
+        _handlers[2553] = OnQuestAdd;
+        _handlers[2302] = OnQuestHuntInfo;
+        _handlers[2554] = OnQuestHuntUpdate;
+        _handlers[692] = OnQuestRemoved;
+        _handlers[695] = OnQuestActive;
         _handlers[1094] = CO;
-        _handlers[2595] = ajd.isk.aN;
-        _handlers[2596] = Co;
-        _handlers[2598] = CP;
+        _handlers[2595] = OnAchievementList;
+        _handlers[2596] = OnAchievementUpdate;
+        _handlers[2598] = OnAchievementReward;
         Achievements.Text(0u);
         Achievements.ClaimReward = ClaimAchievementReward;
         Quests.Text(0u);
@@ -330,17 +330,17 @@ public partial class WorldScene : Node
 
     private void RegistrarPacotesExtras()
     {
-        _handlers[3039] = Cp;
-        _handlers[3020] = CQ;
-        _handlers[3021] = Cq;
-        _handlers[3023] = CR;
-        _handlers[3025] = Cr;
-        _handlers[3027] = CS;
-        Action<Packet> lista = Cs;
+        _handlers[3039] = OnRuneTablet;
+        _handlers[3020] = OnRunas;
+        _handlers[3021] = OnBoards;
+        _handlers[3023] = OnRuneActiveResult;
+        _handlers[3025] = OnBoardActiveResult;
+        _handlers[3027] = OnRuneReinforceResult;
+        Action<Packet> lista = OnRuneInUse;
         _handlers[3029] = lista;
         _handlers[3031] = lista;
-        _handlers[3058] = CT;
-        _handlers[3033] = Ct;
+        _handlers[3058] = OnRuneReturn;
+        _handlers[3033] = OnBoardInUse;
     }
 
     private void SeguirPersonagem(Entity alvo)
@@ -393,30 +393,30 @@ public partial class WorldScene : Node
 
     private void ConfigurarHabilidades()
     {
-        _handlers[271] = ajd.isk.an;
-        _handlers[270] = ajd.isk.aO;
-        _handlers[2017] = ajd.isk.ao;
-        _handlers[273] = ajd.isk.aP;
-        _handlers[1089] = ajd.isk.ap;
-        _handlers[272] = L;
-        _handlers[315] = CU;
-        _handlers[2842] = l;
-        _handlers[478] = Cu;
-        _handlers[277] = CV;
-        _handlers[279] = M;
+        _handlers[271] = OnSkillList;
+        _handlers[270] = OnSkillUpdate;
+        _handlers[2017] = OnSkillUpdateInfo;
+        _handlers[273] = OnSkillAdd;
+        _handlers[1089] = OnSkillRemove;
+        _handlers[272] = FalhaDeSkill;
+        _handlers[315] = OnAmmoAction;
+        _handlers[2842] = InicioDeConjuracao;
+        _handlers[478] = OnSkillDamage;
+        _handlers[277] = OnSkillDamageGround;
+        _handlers[279] = UsoDeSkillNoChao;
         af();
-        _handlers[2507] = m;
-        _handlers[1085] = ajd.isk.aQ;
-        _handlers[2848] = N;
-        _handlers[2506] = n;
+        _handlers[2507] = OnSupportSkill;
+        _handlers[1085] = OnSkillCooldown;
+        _handlers[2848] = OnHotkeys;
+        _handlers[2506] = OnGroundUnit;
         _handlers[288] = Cv;
-        _handlers[411] = CW;
-        _handlers[457] = O;
+        _handlers[411] = OnNotifyEffect;
+        _handlers[457] = OnGraffiti;
         _handlers[401] = Cw;
-        _handlers[499] = CX;
-        _handlers[3216] = Cx;
-        _handlers[2921] = CY;
-        _handlers[2625] = Cy;
+        _handlers[499] = OnNotifyEffect0;
+        _handlers[3216] = HandleFolego;
+        _handlers[2921] = OnMapEffectChange;
+        _handlers[2625] = OnSkillEffect;
         SkillBook.UseSkill = UsarHabilidade;
         SkillBook.UpgradeSkill = ajd.isk.N;
         _hud.HotkeyActivated += AoAtivarAtalho;

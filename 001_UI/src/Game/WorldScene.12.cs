@@ -73,7 +73,7 @@ public partial class WorldScene
         MostrarMensagem(Lang.F("Precisao {0}  Esquiva {1}+{2}  Critico {3}  ASPD {4}",
             W(30), W(32), W(34), W(36), W(38)));
     }
-    void OnPetState(Packet p)
+    void OnPetChangeState(Packet p)
     {
         Pet.ParseState(p.Data);
         if (p.Data[2] == 4 && _entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 3), out Entity? petEnt)) petEnt.PlayAction(0, 900f);
@@ -91,7 +91,7 @@ public partial class WorldScene
             ieb = -1;
         }
     }
-    void OnPetFeedResult(Packet p)
+    void OnPetFeed(Packet p)
     {
         int r = p.Data[2];
         int food = (int)BitConverter.ToUInt32(p.Data, 3);
@@ -113,13 +113,13 @@ public partial class WorldScene
         if (ConfirmDialog.AutoAnswer) { Pet.Hatch?.Invoke(indices[0]); return; }
         ItemChoiceWindow.Ask(_hud, Lang.T("Chocar ovo"), Lang.T("Escolha o ovo do pet:"), eggs, EggLabel, i => HatchChosen(indices, i), null, null);
     }
-    void OnPetCapture(Packet p)
+    void OnStartCapture(Packet p)
     {
         iea = true;
         skillLabel.Text = Lang.T("Clique no monstro para tentar capturar (botao direito cancela)");
         skillLabel.Visible = true;
     }
-    void OnPetCaptureResult(Packet p)
+    void OnCaptureResult(Packet p)
     {
         CapturaWindow.Resultado(p.Data[2] == 1);
         _hud.AddChat(p.Data[2] == 1 ? "Captura bem-sucedida! Um ovo foi para o seu inventario." : "A captura falhou.",
@@ -138,7 +138,7 @@ public partial class WorldScene
         Homun.ParseInfo(p.Data);
         if (Homun.Vaporized && wasActive) _hud.AddChat(Lang.F("{0} esta descansando.", Homun.Name), idz, ChatKind.System);
     }
-    void OnHomunFeedResult(Packet p)
+    void OnHomunFeed(Packet p)
     {
         int r = p.Data[2], food = (int)BitConverter.ToUInt32(p.Data, 3);
         _hud.AddChat(r == 1 ? Lang.F("Voce alimentou {0} com {1}.", Homun.Name, ItemDb.DisplayName(food, true))
@@ -158,12 +158,12 @@ public partial class WorldScene
         return da.CompareTo(db);
     }
     bool EhAlvoAtual(Entity e) => e.Id == igq;
-    void OnRefineUi(Packet p)
+    void OnRefineOpen(Packet p)
     {
         _hud.RefineWin.ServerOpen();
         _hud.ShowInventory();
     }
-    void OnRefineList(Packet p)
+    void OnRefineAddItem(Packet p)
     {
         int idx = BitConverter.ToInt16(p.Data, 4);
         int info = (sbyte)p.Data[6];
@@ -179,7 +179,7 @@ public partial class WorldScene
         }
         _hud.RefineWin.SetMaterials(idx, info, mats);
     }
-    void OnRefineResult(Packet p)
+    void OnRefineAck(Packet p)
     {
         int r = BitConverter.ToUInt16(p.Data, 2), idx = BitConverter.ToUInt16(p.Data, 4), val = BitConverter.ToUInt16(p.Data, 6);
         if (Inventory.Items.TryGetValue(idx, out InvItem? it) && r != 1) { it.Refine = val; Inventory.Notify(); }
@@ -190,14 +190,14 @@ public partial class WorldScene
             _hud.AddChat(s, r == 0 ? new Color(0.6f, 1f, 0.6f, 1f) : ColBad, ChatKind.System);
         }
     }
-    void OnRefineBroadcast(Packet p)
+    void OnRefineStatus(Packet p)
     {
         string who = Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(24));
         int itemId = (int)BitConverter.ToUInt32(p.Data, 26), refine = (sbyte)p.Data[30], success = p.Data[31];
         _hud.AddChat(Lang.F(success == 1 ? "{0} refinou {1} para +{2}!" : "{0} falhou ao refinar {1} para +{2}.",
             who, ItemDb.DisplayName(itemId, true), refine), new Color(1f, 0.85f, 0.4f), ChatKind.Broadcast);
     }
-    void OnInsertUi(Packet p)
+    void OnCardList(Packet p)
     {
         var it = ieh;
         if (it == null) return;
@@ -212,7 +212,7 @@ public partial class WorldScene
             opts, CardTargetLabel, i => { GameClient.Instance.Map?.Send(new PacketWriter(375, 4).U16(it.Index).U16(i)); }, InsertSupported, null);
     }
     internal static string SlotName(InvItem it) => (it.Refine > 0 ? $"+{it.Refine} " : "") + ItemDb.DisplayName(it.ItemId, true);
-    void OnInsertResult(Packet p)
+    void OnCardResult(Packet p)
     {
         int eq = BitConverter.ToUInt16(p.Data, 2), card = BitConverter.ToUInt16(p.Data, 4);
         if (p.Data[6] != 0) { _hud.AddChat("Nao foi possivel encaixar a carta.", ColBad, ChatKind.System); return; }
@@ -261,7 +261,7 @@ public partial class WorldScene
         GetTree().CreateTimer(3.0).Timeout += ExitProbeTimeout; // se o servidor nao responder, sai na mesma -- nunca trava
     }
     void ExitProbeTimeout() { if (ies) GetTree().Quit(0); }
-    void OnDisconnectResult(Packet p)
+    void OnDisconnectAck(Packet p)
     {
         bool refused = BitConverter.ToInt16(p.Data, 2) == 0;
         bool wasExit = ies;
@@ -276,12 +276,12 @@ public partial class WorldScene
         _hud.Toast(msg, new Color(1, 0.45f, 0.4f), "!");
     }
     void QuitNow() => GetTree().Quit(0);
-    void OnMapReject(Packet p) => Voltar($"Entrada no mapa recusada (codigo {p.Data[2]})");
-    void OnDropped(Packet p) => Voltar(GameClient.MotivoDaQueda(p.Data[2]));
-    void OnWalk(Packet p) => AoAndarJogador(p);
-    void OnMove2(Packet p) => AoAndarUnidade(p);
-    void OnMove3(Packet p) => AoPararUnidade(p);
-    void OnChat(Packet p)
+    void OnRefuseEnter(Packet p) => Voltar($"Entrada no mapa recusada (codigo {p.Data[2]})");
+    void OnBan(Packet p) => Voltar(GameClient.MotivoDaQueda(p.Data[2]));
+    void OnPlayerMove(Packet p) => AoAndarJogador(p);
+    void OnEntityMove(Packet p) => AoAndarUnidade(p);
+    void OnStopMove(Packet p) => AoPararUnidade(p);
+    void OnPlayerChat(Packet p)
     {
         string s = Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(p.Data.Length - 4));
         if (s.StartsWith("[PK]")) s = Embaralhar(s);
@@ -292,7 +292,7 @@ public partial class WorldScene
     }
     void OnBroadcast(Packet p) => _hud.AddGameChat(Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(p.Data.Length - 4)), new Color(1f, 1f, 0.4f), ChatKind.Broadcast, Translator.Source.Server);
     void OnBroadcast2(Packet p) => _hud.AddGameChat(Enc.ToDisplay(new BinReader(p.Data, 16).FixedString(p.Data.Length - 16)), new Color(1f, 1f, 0.4f), ChatKind.Broadcast, Translator.Source.Server);
-    void OnWhisperResult(Packet p)
+    void OnWhisperAck(Packet p)
     {
         string? s = p.Data[2] switch {
             0 => null,
@@ -303,8 +303,8 @@ public partial class WorldScene
         };
         if (s != null) _hud.AddChat(s, new Color(1f, 0.5f, 0.5f), ChatKind.Whisper);
     }
-    void OnNameReply(Packet p) => ShowName(BitConverter.ToUInt32(p.Data, 2), new BinReader(p.Data, 6).FixedString(24));
-    void OnInfoRespond(Packet p)
+    void OnName(Packet p) => ShowName(BitConverter.ToUInt32(p.Data, 2), new BinReader(p.Data, 6).FixedString(24));
+    void OnNameAll(Packet p)
     {
         uint id = BitConverter.ToUInt32(p.Data, 2);
         ShowName(id, new BinReader(p.Data, 6).FixedString(24));
@@ -332,14 +332,14 @@ public partial class WorldScene
             e.UpdateName();
         }
     }
-    void OnProfile(Packet p) => ShowName(BitConverter.ToUInt32(p.Data, 2), new BinReader(p.Data, 10).FixedString(24));
-    void OnRequestName(Packet p) => ShowName(BitConverter.ToUInt32(p.Data, 2), new BinReader(p.Data, 6).FixedString(24));
-    void OnNpcContinue(Packet p) => _dialogoNpc.Say(BitConverter.ToUInt32(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(p.Data.Length - 8)));
+    void OnNameTitle(Packet p) => ShowName(BitConverter.ToUInt32(p.Data, 2), new BinReader(p.Data, 10).FixedString(24));
+    void OnNameAllOld(Packet p) => ShowName(BitConverter.ToUInt32(p.Data, 2), new BinReader(p.Data, 6).FixedString(24));
+    void OnNpcSay(Packet p) => _dialogoNpc.Say(BitConverter.ToUInt32(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(p.Data.Length - 8)));
     void OnNpcNext(Packet p) => _dialogoNpc.WaitNext(BitConverter.ToUInt32(p.Data, 2));
     void OnNpcClose(Packet p) => _dialogoNpc.WaitClose(BitConverter.ToUInt32(p.Data, 2));
     void OnNpcMenu(Packet p) => _dialogoNpc.Menu(BitConverter.ToUInt32(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(p.Data.Length - 8)));
-    void OnNpcNum(Packet p) => _dialogoNpc.InputNumber(BitConverter.ToUInt32(p.Data, 2));
-    void OnNpcText(Packet p) => _dialogoNpc.InputText(BitConverter.ToUInt32(p.Data, 2));
+    void OnNpcInputNumber(Packet p) => _dialogoNpc.InputNumber(BitConverter.ToUInt32(p.Data, 2));
+    void OnNpcInputText(Packet p) => _dialogoNpc.InputText(BitConverter.ToUInt32(p.Data, 2));
     void OnVanish(Packet p) => AoSumirUnidade(p);
     void OnVanish2(Packet p) => AoSumirUnidade(p);
 }

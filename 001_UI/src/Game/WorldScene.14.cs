@@ -514,7 +514,7 @@ public partial class WorldScene : Node
         return valor;
     }
 
-    private void HandlePartyMembro(Packet p)
+    private void OnPartyMemberInfo(Packet p)
     {
         bool novo = !Party.Members.ContainsKey(BitConverter.ToUInt32(p.Data, 2));
         PartyMember membro = Party.ParseMember(p.Data);
@@ -526,7 +526,7 @@ public partial class WorldScene : Node
         }
     }
 
-    private void HandlePartyLider(Packet p)
+    private void OnPartyLeaderChanged(Packet p)
     {
         Party.ParseLeader(p.Data);
 
@@ -536,7 +536,7 @@ public partial class WorldScene : Node
         }
     }
 
-    private void HandlePartySaiu(Packet p)
+    private void OnPartyMemberLeft(Packet p)
     {
         uint id = BitConverter.ToUInt32(p.Data, 2);
         int tipo = p.Data[30];
@@ -547,7 +547,7 @@ public partial class WorldScene : Node
         _hud.AddChat(msg, imh, ChatKind.Party);
     }
 
-    private void HandlePartyCriado(Packet p)
+    private void OnPartyCreated(Packet p)
     {
         string? erro = p.Data[2] switch
         {
@@ -567,7 +567,7 @@ public partial class WorldScene : Node
         _hud.AddChat(erro, ColBad, ChatKind.Party);
     }
 
-    private void HandlePartyConviteResposta(Packet p)
+    private void OnPartyInviteResult(Packet p)
     {
         string nome = Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(24));
         int resposta = BitConverter.ToInt32(p.Data, 26);
@@ -588,7 +588,7 @@ public partial class WorldScene : Node
         _hud.AddChat(msg, resposta == 2 ? imh : ColBad, ChatKind.Party);
     }
 
-    private void HandlePartyChat(Packet p)
+    private void OnPartyChat(Packet p)
     {
         string texto = Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(p.Data.Length - 8));
         _hud.AddGameChat(texto, PartyChatColor, ChatKind.Party, Translator.Source.PlayerChat);
@@ -607,7 +607,7 @@ public partial class WorldScene : Node
         GameClient.Instance.Map?.Send(w, false);
     }
 
-    private void HandleTrocaPedido(Packet p)
+    private void OnTradeRequest(Packet p)
     {
         string nome = Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(24));
         int nivel = BitConverter.ToUInt16(p.Data, 30);
@@ -623,7 +623,7 @@ public partial class WorldScene : Node
         ConfirmDialog.Ask(Lang.T("Pedido de troca"), Lang.F("{0} (Nv. {1}) quer trocar itens com voce.", nome, nivel), Lang.T("Aceitar"), Lang.T("Recusar"), AnswerTrade, 20.0);
     }
 
-    private void HandleTrocaResposta(Packet p)
+    private void OnTradeStart(Packet p)
     {
         int resultado = p.Data[2];
         int nivel = BitConverter.ToUInt16(p.Data, 7);
@@ -648,7 +648,7 @@ public partial class WorldScene : Node
         }
     }
 
-    private void HandleTrocaItemAck(Packet p)
+    private void OnTradeItemAdded(Packet p)
     {
         int resultado = Trade.ParseAddAck(p.Data);
 
@@ -667,7 +667,7 @@ public partial class WorldScene : Node
         }
     }
 
-    private void HandleTrocaCancelada(Packet p)
+    private void OnTradeCancelled(Packet p)
     {
         if (Trade.IsOpen)
         {
@@ -677,7 +677,7 @@ public partial class WorldScene : Node
         Trade.End();
     }
 
-    private void HandleTrocaConcluida(Packet p)
+    private void OnTradeFinished(Packet p)
     {
         _hud.AddChat(p.Data[2] == 0 ? "Troca concluida!" : "A troca falhou.", p.Data[2] == 0 ? new Color(0.6f, 1f, 0.6f) : ColBad, ChatKind.System);
         Trade.End();

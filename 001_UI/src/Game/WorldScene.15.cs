@@ -37,7 +37,7 @@ public partial class WorldScene : Node
 			new Color(1f, 0.75f, 0.3f), "!");
 	}
 	// Marcador da missao no minimapa: id, XY, abates atuais, abates necessarios.
-	private void OnMonsterHp(Packet p)
+	private void CO(Packet p)
 	{
 		var md = p.Data;
 		uint mobGid = BitConverter.ToUInt32(md, 2);
@@ -190,7 +190,7 @@ public partial class WorldScene : Node
 		};
 		if (doping >= 0) OnServerEffect(BitConverter.ToUInt32(p.Data, 2), doping);
 	}
-	private void OnEmotion(Packet p)
+	private void Cw(Packet p)
 	{
 		var txt = Enc.ToDisplay(new BinReader(p.Data, 6).FixedString(p.Data.Length - 6));
 		if (!string.IsNullOrWhiteSpace(txt))
@@ -203,7 +203,7 @@ public partial class WorldScene : Node
 		if (who == Session.AccountId && _clima.OnServerEffect(effId)) return;
 		OnServerEffect(who, effId);
 	}
-	private void OnStatusChange(Packet p)
+	private void OnExtraNotice(Packet p)
 	{
 		_clima.SyncServer(
 			(long)BitConverter.ToUInt64(p.Data, 2),
@@ -247,7 +247,7 @@ public partial class WorldScene : Node
 			if (f.Online) _hud.Toast(Lang.F("{0} esta online", f.Name), new Color(0.45f, 0.9f, 0.45f), "♥");
 		}
 	}
-	private void OnFriendAddAck(Packet p)
+	private void OnFriendOutcome(Packet p)
 	{
 		int res = BitConverter.ToUInt16(p.Data, 2);
 		uint acc = BitConverter.ToUInt32(p.Data, 4), aid = BitConverter.ToUInt32(p.Data, 8);
@@ -271,20 +271,20 @@ public partial class WorldScene : Node
 	}
 
 	// ===== correio =====
-	private void OnAlarm(Packet p) { Mail.HasUnread = p.Data[2] != 0; _hud.SetMailIcon(Mail.HasUnread); }
-	private void OnZenyAck(Packet p)
+	private void OnMailUnread(Packet p) { Mail.HasUnread = p.Data[2] != 0; _hud.SetMailIcon(Mail.HasUnread); }
+	private void OnMailZenyResult(Packet p)
 	{
 		if (p.Data[11] == 0)
 			Mail.ClearedZeny(BitConverter.ToUInt64(p.Data, 2));
 		else _hud.AddChat("Voce nao pode carregar mais zeny.", ColBad, ChatKind.System);
 	}
-	private void OnGetItemAck(Packet p)
+	private void OnMailItemResult(Packet p)
 	{
 		if (p.Data[11] == 0)
 			Mail.ClearedItems(BitConverter.ToUInt64(p.Data, 2));
 		else _hud.AddChat("Sem espaco ou peso para pegar os itens.", ColBad, ChatKind.System);
 	}
-	private void OnWriteStartAck(Packet p)
+	private void OnMailRecipientCheck(Packet p)
 	{
 		if (p.Data[26] != 1) _hud.AddChat("Nao e possivel escrever agora (feche armazem ou troca).", ColBad, ChatKind.System);
 	}
@@ -329,7 +329,7 @@ public partial class WorldScene : Node
 		Cart.Off();
 		_hud.CartWin.Close();
 	}
-	private void OnCartItemAck(Packet p)
+	private void OnCartAddFail(Packet p)
 	{
 		_hud.AddChat(p.Data[2] == 0 ? "Peso do carrinho excedido." : "O carrinho esta cheio.", new Color(1, .5f, .5f), ChatKind.System);
 	}
@@ -385,7 +385,7 @@ public partial class WorldScene : Node
 			w.U16(id).U16(qtd).U32((uint)preco);
 		GameClient.Instance.Map?.Send(w, true);
 	}
-	private void OnOpenShop(Packet p)
+	private void OnLojaAberta(Packet p)
 	{
 		string? msg = p.Data[2] switch
 		{
@@ -396,7 +396,7 @@ public partial class WorldScene : Node
 		if (msg != null)
 			_hud.AddChat(msg, new Color(1f, 0.5f, 0.5f), ChatKind.System);
 	}
-	private void OnShopOwn(Packet p)
+	private void OnLojaItens(Packet p)
 	{
 		var d = p.Data;
 		var itens = new List<(int Index, int Id, int Qtd, int Preco, InvItem Item)>();
@@ -418,7 +418,7 @@ public partial class WorldScene : Node
 		_hud.VendMine.Close();
 		RemovePetto(Session.AccountId);
 	}
-	private void OnShopSold(Packet p)
+	private void OnLojaVendido(Packet p)
 	{
 		var q = p.Data;
 		int idx = BitConverter.ToUInt16(q, 2), qtd = BitConverter.ToUInt16(q, 4);
@@ -427,17 +427,17 @@ public partial class WorldScene : Node
 		_hud.AddChat(Lang.F("Voce vendeu {0} item(ns) na sua loja.", qtd), new Color(0.6f, 1f, 0.6f), ChatKind.System);
 		SoundManager.PlayUi("effect/ef_steal", 0.8f);
 	}
-	private void OnVendingBadge(Packet p)
+	private void OnPlacaLoja(Packet p)
 	{
 		uint acc = BitConverter.ToUInt32(p.Data, 2);
 		string title = Enc.ToDisplay(new BinReader(p.Data, 6).FixedString(80));
 		SetPetto(acc, title);
 	}
-	private void OnVendingClosed(Packet p)
+	private void OnPlacaFechada(Packet p)
 	{
 		RemovePetto(BitConverter.ToUInt32(p.Data, 2));
 	}
-	private void OnVendingItemList(Packet p)
+	private void OnLojaCatalogo(Packet p)
 	{
 		var d = p.Data;
 		uint gid = BitConverter.ToUInt32(d, 4);
@@ -454,7 +454,7 @@ public partial class WorldScene : Node
 		var nome = _vendingShops.TryGetValue(gid, out var sign) ? sign.ShopTitle : Lang.T("Loja");
 		_hud.VendBuy.Show(gid, loja, nome, itens);
 	}
-	private void OnVendingResult(Packet p)
+	private void OnLojaCompraFalhou(Packet p)
 	{
 		string? m = p.Data[6] switch
 		{

@@ -10,7 +10,7 @@ namespace EvneVik.Game;
 
 public partial class WorldScene : Node
 {
-    private static void HandleNeedStats(Packet packet)
+    private static void OnStatusChange(Packet packet)
     {
         CharStats.ParseNeed(packet.Data);
     }
@@ -25,7 +25,7 @@ public partial class WorldScene : Node
         GameClient.Instance.Map?.Send(new PacketWriter(2852, 6).U16(219 + stat).U16(1));
     }
 
-    private static void HandlePlayBgm(Packet packet)
+    private static void OnStatusExtra(Packet packet)
     {
         int mode = packet.Data[4];
         if (mode == 2)
@@ -37,12 +37,12 @@ public partial class WorldScene : Node
         MusicPlayer.Play(Enc.Latin1.GetString(packet.Data, 5, Math.Max(0, packet.Data.Length - 5)).TrimEnd('\0'), mode != 1);
     }
 
-    private static void HandleReturnToCharSelect(Packet packet)
+    private static void OnRestartAck(Packet packet)
     {
         GameClient.Instance.ReturnToCharSelect();
     }
 
-    private static void HandleServerClock(Packet packet)
+    private static void OnServerTime(Packet packet)
     {
         RelogioServidor.Recebeu(BitConverter.ToUInt32(packet.Data, 2));
     }

@@ -66,10 +66,10 @@ public partial class WorldScene : Node
 
     // === Party ================================================================
     void OnPartyList(Packet p) => Party.ParseList(p.Data);
-    void OnPartyHp(Packet p) => Party.ParseHp(p.Data);
-    void OnPartyPosition(Packet p) => Party.ParsePosition(p.Data);
-    void OnPartyAlive(Packet p) => Party.ParseAlive(p.Data);
-    void OnPartyInfo(Packet p) => Party.ParseInfo(p.Data);
+    void OnPartyMemberHp(Packet p) => Party.ParseHp(p.Data);
+    void OnPartyMemberPosition(Packet p) => Party.ParsePosition(p.Data);
+    void OnPartyMemberAlive(Packet p) => Party.ParseAlive(p.Data);
+    void OnPartyMemberLevel(Packet p) => Party.ParseInfo(p.Data);
     void OnPartyOptions(Packet p) => Party.ParseOptions(p.Data);
     void SetPartyExpShare(bool share) => GameClient.Instance.Map?.Send(new PacketWriter(258, 6).U32((uint)(share ? 1 : 0)), false);
     void OnPartyInvite(Packet p)
@@ -99,9 +99,9 @@ public partial class WorldScene : Node
 
     // === Trade ================================================================
     void AnswerTrade(bool ok) => Trade.Answer?.Invoke(ok);
-    void OnTradeTheirItem(Packet p) => Trade.ParseTheirItem(p.Data);
-    void OnTradeLock(Packet p) => Trade.ParseLock(p.Data);
-    void OnTradeReset(Packet p)
+    void OnTradeOtherItem(Packet p) => Trade.ParseTheirItem(p.Data);
+    void OnTradeLocked(Packet p) => Trade.ParseLock(p.Data);
+    void OnTradeUndo(Packet p)
     {
         Trade.Committed = false;
         Trade.TheirLocked = false;
@@ -211,14 +211,14 @@ public partial class WorldScene : Node
         if (type != 0)
             GameClient.Instance.Map?.Send(new PacketWriter(431, 4).U16(type), false);
     }
-    void OnCartInfo(Packet p) => Cart.ParseInfo(p.Data);
+    void OnCart(Packet p) => Cart.ParseInfo(p.Data);
     void OnCartAdd(Packet p) => Cart.ParseAdd(p.Data);
     void OnCartRemove(Packet p) => Cart.ParseDelete(p.Data);
     void PutInCart(InvItem item, int qtd) => GameClient.Instance.Map?.Send(new PacketWriter(294, 8).U16(item.Index).U32((uint)Math.Clamp(qtd, 1, item.Amount)), false);
     void TakeFromCart(InvItem item, int qtd) => GameClient.Instance.Map?.Send(new PacketWriter(295, 8).U16(item.Index).U32((uint)Math.Clamp(qtd, 1, item.Amount)), false);
 
     // === Friends ==============================================================
-    void OnFriendList(Packet p) => Friends.ParseList(p.Data);
+    void OnFriendsList(Packet p) => Friends.ParseList(p.Data);
     void OnFriendRequest(Packet p)
     {
         uint aid = BitConverter.ToUInt32(p.Data, 2);
@@ -237,16 +237,16 @@ public partial class WorldScene : Node
     }
     void OnMailRead(Packet p) => Mail.ParseRead(p.Data);
     void OnMailDeleted(Packet p) => Mail.Deleted(BitConverter.ToUInt64(p.Data, 3));
-    void OnMailReceiverChecked(Packet p)
+    void OnMailNameCheck(Packet p)
     {
         Mail.ReceiverChecked(BitConverter.ToUInt32(p.Data, 2), Enc.ToDisplay(new BinReader(p.Data, 10).FixedString(24)));
     }
-    void OnMailItemDetached(Packet p)
+    void OnMailAttachResult(Packet p)
     {
         if (p.Data[2] == 1)
             Mail.ItemDetached(BitConverter.ToUInt16(p.Data, 3), BitConverter.ToUInt16(p.Data, 5));
     }
-    void OnMailSent(Packet p)
+    void OnMailWriteResult(Packet p)
     {
         Mail.Sent(p.Data[2]);
         if (p.Data[2] == 0)
@@ -292,7 +292,7 @@ public partial class WorldScene : Node
     }
 
     // === Storage ==============================================================
-    void OnStorageInfo(Packet p) => Storage.ParseInfo(p.Data);
+    void OnStorageList(Packet p) => Storage.ParseInfo(p.Data);
     void OnStorageAdd(Packet p) => Storage.ParseAdd(p.Data);
     void OnStorageRemove(Packet p) => Storage.ParseDelete(p.Data);
     void OnStorageClosed(Packet p) => Storage.ServerClosed();

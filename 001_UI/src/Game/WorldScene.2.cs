@@ -223,10 +223,10 @@ public partial class WorldScene : Node
 
     void RegistrarBloqueios()
     {
-        _handlers[0xd1] = s;
-        _handlers[0xd2] = T;
-        _handlers[0xb7c] = t;
-        _handlers[0xd4] = U;
+        _handlers[0xd1] = OnIgnoreResult;
+        _handlers[0xd2] = OnIgnoreAllResult;
+        _handlers[0xb7c] = OnGuildExpelList;
+        _handlers[0xd4] = OnIgnoreList;
     }
 
     // Aviso de opcao ligada ou desligada por comando.
@@ -359,11 +359,11 @@ public partial class WorldScene : Node
     void RegistrarClan()
     {
         n();
-        _handlers[0x98a] = u;
-        _handlers[0x988] = V;
-        _handlers[0x989] = v;
-        _handlers[0x98e] = W;
-        _handlers[0x9fc] = w;
-        _handlers[0x294] = X;
+        _handlers[0x98a] = OnGuildInfo;
+        _handlers[0x988] = OnMapLoad;
+        _handlers[0x989] = OnGuildLeft;
+        _handlers[0x98e] = OnGuildMsg;
+        _handlers[0x9fc] = OnEvolveResult;
+        _handlers[0x294] = OnOpenBook;
     }
 }

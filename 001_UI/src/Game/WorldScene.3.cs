@@ -317,7 +317,7 @@ public partial class WorldScene : Node
         GC.Collect();
     }
 
-    void AoTrocarMapa(Packet pacote)
+    void OnMapMove(Packet pacote)
     {
         GradeWindow.Fechar();
         if (_dialogoNpc.CutinVisible) _dialogoNpc.Cutin("", 255);
@@ -351,7 +351,7 @@ public partial class WorldScene : Node
         TrocarDeMapa(mapa, x, y, 0);
     }
 
-    void AoTrocarServidorDeMapa(Packet pacote)
+    void OnServerMove(Packet pacote)
     {
         BinReader leitor = pacote.Reader(2);
         Session.MapName = leitor.FixedString(16);
@@ -609,7 +609,7 @@ public partial class WorldScene : Node
             ent.StopAt(x, y);
     }
 
-    void AoMudarDirecao(Packet pacote)
+    void OnChangeDirection(Packet pacote)
     {
         uint id = BitConverter.ToUInt32(pacote.Data, 2);
         if (!_entidades.TryGetValue(id, out Entity ent)) return;

@@ -11,7 +11,7 @@ namespace EvneVik.Game;
 
 public partial class WorldScene : Node
 {
-	private void E(Packet p)
+	private void OnAction(Packet p)
 	{
 		var aid = BitConverter.ToUInt32(p.Data, 2);
 		var tgt = BitConverter.ToUInt32(p.Data, 6);
@@ -160,7 +160,7 @@ public partial class WorldScene : Node
 		int i = fala.IndexOf(" : ", StringComparison.Ordinal);
 		return i < 0 ? fala : fala[(i + 3)..];
 	}
-	private void e(Packet p)
+	private void OnChat(Packet p)
 	{
 		var autor = BitConverter.ToUInt32(p.Data, 4);
 		string txt = Core.Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(p.Data.Length - 8));
@@ -173,7 +173,7 @@ public partial class WorldScene : Node
 	}
 	// ================================= Chat whisper ==================================
 
-	private void F(Packet p)  // nick (24) + mensagem
+	private void OnWhisper(Packet p)  // nick (24) + mensagem
 	{
 		var de = Core.Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(24));
 		var txt = Core.Enc.ToDisplay(new BinReader(p.Data, 33).FixedString(p.Data.Length - 33));
@@ -186,7 +186,7 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 	}
 
 	/// <summary>Emoção de uma entidade na tela.</summary>
-	private void f(Packet p)
+	private void OnEmotion(Packet p)
 	{
 		if (!_entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) return;
 		ShowEmotion(e, p.Data[6]);   // emoção
@@ -211,7 +211,7 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 		igi = now;
 		GameClient.Instance.Map.Send(new PacketWriter(0xbf, 3).U8(tipo), false);
 	}
-	private void G(Packet p)  // aid(4) + hp(4) + max(4)
+	private void OnMonsterHp(Packet p)  // aid(4) + hp(4) + max(4)
 	{
 		if (p.Data.Length < 14) return;
 		var aid = BitConverter.ToUInt32(p.Data, 2);
@@ -219,7 +219,7 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 		e.Hp = BitConverter.ToInt32(p.Data, 6);
 		e.MaxHp = BitConverter.ToInt32(p.Data, 10);
 	}
-	private void g(Packet p)
+	private void OnSpriteChange(Packet p)
 	{
 		var aid = BitConverter.ToUInt32(p.Data, 2);
 		int type = p.Data[6];

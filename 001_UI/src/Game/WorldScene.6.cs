@@ -16,38 +16,38 @@ public partial class WorldScene : Node
     private void RegisterGuildHandlers()
     {
         Guild.Clear();
-        _handlers[759] = ajd.isk.g;
-        _handlers[2939] = ajd.isk.H;
-        _handlers[2941] = ajd.isk.h;
-        _handlers[358] = ajd.isk.I;
-        _handlers[352] = ajd.isk.i;
+        _handlers[759] = HandleGuildId;
+        _handlers[2939] = HandleGuildInfo;
+        _handlers[2941] = HandleGuildMembersInField;
+        _handlers[358] = HandleGuildPositions;
+        _handlers[352] = HandleGuildPositionInfo;
         Guild.RenamePosition = ChangeGuildPosition;
         Guild.SetMemberPosition = SetMemberPosition;
         _handlers[334] = ajd.isk.J;
-        _handlers[332] = ajd.isk.j;
-        _handlers[354] = ajd.isk.K;
-        _handlers[2855] = ajd.isk.k;
-        _handlers[2861] = ajd.isk.L;
+        _handlers[332] = HandleGuildRelacoes;
+        _handlers[354] = HandleGuildSkills;
+        _handlers[2855] = HandleGuildCastles;
+        _handlers[2861] = HandleGuildCastleInfo;
         _handlers[2862] = HZ;
         Guild.PedirCastelo = RequestCastleInfo;
         Guild.IrAoCastelo = RequestCastleTeleport;
-        _handlers[372] = ajd.isk.l;
-        _handlers[342] = ajd.isk.M;
-        _handlers[2813] = ajd.isk.m;
-        _handlers[491] = ajd.isk.N;
+        _handlers[372] = HandleGuildPositionChanged;
+        _handlers[342] = HandleGuildRefresh;
+        _handlers[2813] = HandleGuildEmblemChanged;
+        _handlers[491] = Bg;
         ushort[] opcodes = new ushort[6] { 2782, 2715, 2459, 713, 2957, 316 };
         foreach (ushort key in opcodes)
         {
-            _handlers.TryAdd(key, ajd.isk.n);
+            _handlers.TryAdd(key, IgnorePacket);
         }
-        _handlers[2764] = ajd.isk.O;
-        _handlers[2887] = ajd.isk.o;
+        _handlers[2764] = OnNotifyExp;
+        _handlers[2887] = HandleMercenaryEquipList;
         _handlers[367] = Aa;
-        _handlers[338] = ajd.isk.P;
+        _handlers[338] = HandleGuildEmblem;
         _handlers[498] = Ab;
         _handlers[2691] = Ac;
         _handlers[2690] = Ad;
-        _handlers[362] = ajd.isk.p;
+        _handlers[362] = HandleGuildInvite;
         _handlers[361] = Ae;
         _handlers[359] = Af;
         _handlers[383] = Ag;
@@ -182,18 +182,18 @@ public partial class WorldScene : Node
 
     private void RegisterItemHandlers()
     {
-        _handlers[2824] = ajd.isk.Q;
-        _handlers[2825] = ajd.isk.q;
-        _handlers[2873] = ajd.isk.R;
-        _handlers[2827] = ajd.isk.r;
-        _handlers[2312] = ajd.isk.S;
+        _handlers[2824] = HandleItemListStart;
+        _handlers[2825] = HandleNormalItemList;
+        _handlers[2873] = HandleEquipItemList;
+        _handlers[2827] = HandleItemListEnd;
+        _handlers[2312] = HandleFavoriteChanged;
         Inventory.Favoritar = SetItemFavorite;
         Inventory.DesequiparTudo = ajd.isk.N;
         _handlers[2990] = Bd;
         Inventory.IdentificarComLupa = B;
         _handlers[2881] = OnItemPickup;
-        _handlers[2042] = ajd.isk.s;
-        _handlers[175] = ajd.isk.T;
+        _handlers[2042] = HandleItemRemoved;
+        _handlers[175] = HandleItemUsedUp;
         _handlers[456] = OnItemUsed;
         _handlers[2599] = BE;
         _handlers[2457] = OnEquipResult;

@@ -12,46 +12,46 @@ namespace EvneVik.Game;
 
 public partial class WorldScene
 {
-	void A(params ushort[] ids) { foreach (var id in ids) _handlers.TryAdd(id, X); }
+	void A(params ushort[] ids) { foreach (var id in ids) _handlers.TryAdd(id, IgnorePacket); }
 
 	static Color ColorOf(uint c) => new((c & 0xFF) / 255f, ((c >> 8) & 0xFF) / 255f, ((c >> 16) & 0xFF) / 255f, 1f);
 	void aL()
 	{
-		_handlers[0x7FB] = l;
-		_handlers[0x09A] = bD;
-		_handlers[0x1C3] = bd;
-		_handlers[0xBEA] = bE;
-		_handlers[0xBEB] = be;
-		_handlers[0x13C] = x;
-		_handlers[0xAFF] = Y;
-		_handlers[0xB0C] = bF;
-		_handlers[0xAFE] = y;
-		_handlers[0x8FE] = Z;
-		_handlers[0x972] = bf;
-		_handlers[0x973] = bG;
-		_handlers[0x8D6] = bg;
+		_handlers[0x7FB] = InicioDeConjuracao;
+		_handlers[0x09A] = CpAnn;
+		_handlers[0x1C3] = CpMsg;
+		_handlers[0xBEA] = CpEmoticon;
+		_handlers[0xBEB] = CpEmotionCant;
+		_handlers[0x13C] = HandleWearChanged;
+		_handlers[0xAFF] = HandleQuestList;
+		_handlers[0xB0C] = CpQuestAdd;
+		_handlers[0xAFE] = HandleQuestHuntUpdate;
+		_handlers[0x8FE] = HandleQuestHuntInfo;
+		_handlers[0x972] = CpNextSay;
+		_handlers[0x973] = CpNextShow;
+		_handlers[0x8D6] = CpNextClear;
 		A(0xBA1, 0xBA2, 0xBA3, 0xBB5);
-		_handlers[0x2C1] = bH;
-		_handlers[0x1B0] = bh;
-		_handlers[0x2F0] = bI;
-		_handlers[0x2F2] = bi;
-		_handlers[0x9D1] = bJ;
-		_handlers[0x291] = bj;
-		_handlers[0x7E2] = bK;
-		_handlers[0x9CD] = bk;
-		_handlers[0x2C2] = bL;
-		_handlers[0xA6F] = bl;
-		_handlers[0xABE] = bM;
-		_handlers[0x147] = bm;
+		_handlers[0x2C1] = CpGlobalMsg;
+		_handlers[0x1B0] = CpJob;
+		_handlers[0x2F0] = CpUseSkillCast;
+		_handlers[0x2F2] = CpUseSkillCancel;
+		_handlers[0x9D1] = CpCastingSkill;
+		_handlers[0x291] = CpStatus;
+		_handlers[0x7E2] = CpStatusTxt;
+		_handlers[0x9CD] = CpChar;
+		_handlers[0x2C2] = CpTxt;
+		_handlers[0xA6F] = CpSts;
+		_handlers[0xABE] = CpWarpList;
+		_handlers[0x147] = CpUseSkillGnd;
 		al();
 		Bh();
-		_handlers[0x10A] = bN;
-		_handlers[0x10B] = bn;
-		_handlers[0x10C] = bO;
-		_handlers[0x2CB] = bo;
-		_handlers[0x2CC] = bP;
-		_handlers[0x2CD] = bp;
-		_handlers[0x2CE] = bQ;
+		_handlers[0x10A] = CpMvp;
+		_handlers[0x10B] = CpMvpExp;
+		_handlers[0x10C] = CpMvpEffect;
+		_handlers[0x2CB] = CpInstanceCreated;
+		_handlers[0x2CC] = CpInstanceQueue;
+		_handlers[0x2CD] = CpInstanceReady;
+		_handlers[0x2CE] = CpInstanceStateChange;
 		aM();
 		aT();
 		aj();
@@ -60,7 +60,7 @@ public partial class WorldScene
 		aq();
 		@as();
 		ai();
-		_handlers[0xB1D] = z;
+		_handlers[0xB1D] = IgnorePacket;
 		A(0xA15, 0xBF6, 0xBEA, 0xBEB, 0xBED, 0xBEE, 0x1B1, 0x99B, 0x1D6, 0x199,
 			0xB0D, 0xB8D, 0xB1B, 0xB68, 0xB73, 0x1D0, 0x298, 0x299);
 		ak();
@@ -74,10 +74,10 @@ public partial class WorldScene
 	}
 	void al()
 	{
-		var n647 = new Action<Packet>(A);
-		var n649 = new Action<Packet>(a);
-		var n2938 = new Action<Packet>(B);
-		var n2894 = new Action<Packet>(b);
+		var n647 = new Action<Packet>(OnRentalCashList);
+		var n649 = new Action<Packet>(AddServerMsg);
+		var n2938 = new Action<Packet>(OnNpcMarketOpen);
+		var n2894 = new Action<Packet>(OnBuyResult);
 		_handlers[0x287] = n647;
 		_handlers[0x289] = n649;
 		_handlers[0xB7A] = n2938;
@@ -92,14 +92,14 @@ public partial class WorldScene
 	}
 	void am()
 	{
-		_handlers[0x15A] = bq;
-		_handlers[0x839] = bR;
-		_handlers[0x15E] = br;
-		_handlers[0x171] = aA;
-		_handlers[0x173] = bS;
-		_handlers[0x181] = bs;
-		_handlers[0x184] = bT;
-		_handlers[0x185] = bt;
+		_handlers[0x15A] = CpGuildLeave;
+		_handlers[0x839] = CpGuildBanned;
+		_handlers[0x15E] = CpGuildBreakResult;
+		_handlers[0x171] = HandleAllianceRequest;
+		_handlers[0x173] = CpGuildAllyResult;
+		_handlers[0x181] = CpGuildHostileResult;
+		_handlers[0x184] = CpGuildRelationBreak;
+		_handlers[0x185] = CpGuildRelationAdd;
 		A(0x163, 0x16D, 0x16C);
 	}
 	static bool MyName(string nome)
@@ -124,39 +124,39 @@ public partial class WorldScene
 		EvneVik.UI.BancoWindow.Sacar = BankWithdraw;
 		EvneVik.UI.BancoWindow.ZenyComVoce = () => _cartZeny >= 0 ? (long)_cartZeny : ZenyAtual();
 
-		_handlers[0x9A6] = A;
-		_handlers[0x9A8] = a;
-		_handlers[0x9AA] = B;
+		_handlers[0x9A6] = OnBancoSaldo;
+		_handlers[0x9A8] = OnBancoDeposito;
+		_handlers[0x9AA] = OnBancoSaque;
 		A((ushort)0x9B7, (ushort)0x9B9);
 	}
 	void aO() => GameClient.Instance.Map?.Send(new PacketWriter(0xA68, 3).U8(5), false);
 	void ao()
 	{
-		_handlers[0xA4E] = A;
-		_handlers[0xAB4] = a;
-		_handlers[0xA50] = aa;
-		_handlers[0xAB7] = aB;
-		_handlers[0xB43] = ab;
+		_handlers[0xA4E] = OnLaphineSintese;
+		_handlers[0xAB4] = OnLaphineMelhoria;
+		_handlers[0xA50] = HandleLaphineSuccess;
+		_handlers[0xAB7] = HandleLaphineFailure;
+		_handlers[0xB43] = HandleItemDetails;
 
 		EvneVik.UI.LaphineWindow.Fechou = CloseItemWindow;
 		EvneVik.UI.LaphineWindow.PedirUpgrade = Send2742Request;
 		EvneVik.UI.LaphineWindow.PedirSintese = SendItemMaterials;
-		_handlers[0xB8F] = B;
-		_handlers[0xB92] = aC;
+		_handlers[0xB8F] = OnLaphineReforma;
+		_handlers[0xB92] = HandleRefineResult;
 		EvneVik.UI.LaphineWindow.FechouReforma = Send2960Request;
 		EvneVik.UI.LaphineWindow.PedirReforma = Send2961Request;
 		EvneVik.UI.InventoryWindow.PedirExpansao = Send2836Request;
-		_handlers[0xB15] = b;
-		_handlers[0xB17] = C;
-		_handlers[0xB18] = c;
+		_handlers[0xB15] = OnExpansaoMochilaPedido;
+		_handlers[0xB17] = OnExpansaoMochilaResultado;
+		_handlers[0xB18] = OnExpansaoMochilaTamanho;
 
 		EvneVik.UI.GradeWindow.Escolher = RequestGradeMaterials;
 		EvneVik.UI.GradeWindow.Pedir = RequestGradeUpgrade;
 		EvneVik.UI.GradeWindow.Fechou = CloseGradeWindow;
 		EvneVik.UI.GradeWindow.Zeny = () => ZenyAtual();
-		_handlers[0xB5A] = ac;
-		_handlers[0xB5D] = aD;
-		_handlers[0xB5E] = D;
+		_handlers[0xB5A] = HandleGradeMaterials;
+		_handlers[0xB5D] = HandleGradeResult;
+		_handlers[0xB5E] = OnGradeAnuncio;
 
 		// Aprimoramento (encantar)
 		EvneVik.UI.EnchantWindow.Sortear = EnviarEnchantSelecionar;
@@ -164,11 +164,11 @@ public partial class WorldScene
 		EvneVik.UI.EnchantWindow.Melhorar = EnviarEnchantOpcao;
 		EvneVik.UI.EnchantWindow.Limpar = EnviarEnchantReiniciar;
 		EvneVik.UI.EnchantWindow.Fechou = EnviarEnchantFechar;
-		_handlers[0xB9F] = ad;
-		_handlers[0xAE2] = d;
-		_handlers[0xB9A] = E;
-		_handlers[0xAF0] = e;
-		_handlers[0xA47] = F;
+		_handlers[0xB9F] = HandleEnchantResult;
+		_handlers[0xAE2] = OnRemoteActionCurto;
+		_handlers[0xB9A] = OnRemoteActionLongo;
+		_handlers[0xAF0] = OnPresencaDiaria;
+		_handlers[0xA47] = OnEstilistaResultado;
 	}
 	void aP()
 	{
@@ -182,13 +182,13 @@ public partial class WorldScene
 	}
 	void ap()
 	{
-		_handlers[0x1CD] = A; _handlers[0xAFB] = a;
-		_handlers[0x442] = B; _handlers[0x177] = b;
-		_handlers[0x179] = C; _handlers[0x1B9] = c;
-		_handlers[0x221] = D; _handlers[0x223] = d;
-		_handlers[0xB65] = E; _handlers[0x1FE] = e;
-		_handlers[0x18D] = F; _handlers[0x18F] = f;
-		_handlers[0x25A] = G;
+		_handlers[0x1CD] = OnDesejoArcano; _handlers[0xAFB] = OnDesejoArcanoLista;
+		_handlers[0x442] = OnChooseSkill; _handlers[0x177] = OnUseSkillSeekStore;
+		_handlers[0x179] = OnUseSkillSeekAck; _handlers[0x1B9] = OnSkillUnitAck;
+		_handlers[0x221] = OnNpcRepairList; _handlers[0x223] = OnNpcRepairAck;
+		_handlers[0xB65] = OnNpcItemRepairList; _handlers[0x1FE] = OnNpcItemRepairAck;
+		_handlers[0x18D] = OnNpcMakableList; _handlers[0x18F] = OnNpcMakableAck;
+		_handlers[0x25A] = OnNpcProductionReady;
 	}
 	void EscolherItemAlvo(string titulo, string texto, List<(int Id, int Item, int Amount)> itens, Action<int> escolheu)
 	{
@@ -206,8 +206,8 @@ public partial class WorldScene
 	}
 	void aQ()
 	{
-		_handlers[0x29B] = bU;
-		_handlers[0x2A2] = aE;
+		_handlers[0x29B] = CpMercInfo;
+		_handlers[0x2A2] = HandleMercenaryStat;
 		A(0x29D);
 	}
 	void b(bool soAbrir = false)
@@ -230,11 +230,11 @@ public partial class WorldScene
 	}
 	void aq()
 	{
-		_handlers[0x810] = bu;
-		_handlers[0x812] = bV;
-		_handlers[0x813] = bv;
-		_handlers[0x9E6] = bW;
-		_handlers[0x81A] = bw;
+		_handlers[0x810] = CpCompraItemlist;
+		_handlers[0x812] = CpCompraFail;
+		_handlers[0x813] = CpCompraRes;
+		_handlers[0x9E6] = CpCompraNotifica;
+		_handlers[0x81A] = CpCompraClose;
 	}
 	void aR()
 	{
@@ -277,10 +277,10 @@ public partial class WorldScene
 		_hud.GetChild(0).AddChild(ijs);
 		_hud.GetChild(0).MoveChild(ijs, 0);         // por baixo dos atalhos e dos avisos da party
 
-		_handlers[0xA1A] = bX;
-		_handlers[0xA1C] = bx;
-		_handlers[0xA20] = bY;
-		_handlers[0xA22] = by;
+		_handlers[0xA1A] = CpRouletteOpen;
+		_handlers[0xA1C] = CpRouletteInfo;
+		_handlers[0xA20] = CpRouletteResult;
+		_handlers[0xA22] = HandleRoletaPremio;
 		A(0xA1E);
 	}
 	void aT()
@@ -300,7 +300,7 @@ public partial class WorldScene
 	}
 	void at()
 	{
-		_handlers[0xB37] = bZ;
+		_handlers[0xB37] = HandleVerEquipamento;
 	}
 	void g(int valor)
 	{
@@ -308,11 +308,11 @@ public partial class WorldScene
 	}
 	void aU()
 	{
-		_handlers[0xAF7] = bz;
-		_handlers[0x194] = CA;
+		_handlers[0xAF7] = HandleNomePorCid;
+		_handlers[0x194] = HandleNomePorCidCurto;
 		NomesPorCid.Perguntar = RequestUnit;
-		_handlers[0x97D] = Ca;
-		_handlers[0xAF6] = CB;
+		_handlers[0x97D] = HandleRanking;
+		_handlers[0xAF6] = HandleRankingPontos;
 	}
 	void AbrirLojaDoacao()
 	{
@@ -432,10 +432,10 @@ public partial class WorldScene
 		EvneVik.UI.MercadoWindow.Zeny = ZenyAtual;
 		EvneVik.UI.MercadoWindow.Mochila = InventoryItems;
 		EvneVik.UI.MercadoWindow.Avisar = Aviso;
-		_handlers[0xA15] = Cb;
+		_handlers[0xA15] = HandlePresenca;
 		_handlers[0xA17] = ae;
-		_handlers[0xB6E] = CC;
-		_handlers[0x8CA] = Cc;
-		_handlers[0x849] = CD;
+		_handlers[0xB6E] = HandleCashPontos;
+		_handlers[0x8CA] = HandleCashItens;
+		_handlers[0x849] = HandleCashCompra;
 	}
 }

@@ -15,12 +15,12 @@ public partial class WorldScene : Node
 {
     private void RegistrarPacotesDiversos()
     {
-        this._handlers[(ushort)2068] = new Action<Packet>(Cd);
-        this._handlers[(ushort)2070] = new Action<Packet>(CE);
-        this._handlers[(ushort)2072] = new Action<Packet>(Ce);
-        this._handlers[(ushort)2084] = new Action<Packet>(CF);
-        this._handlers.TryAdd((ushort)2076, new Action<Packet>(Cf));
-        this._handlers.TryAdd((ushort)2532, new Action<Packet>(CG));
+        this._handlers[(ushort)2068] = new Action<Packet>(HandleCompradorAbriu);
+        this._handlers[(ushort)2070] = new Action<Packet>(HandleCompradorFechou);
+        this._handlers[(ushort)2072] = new Action<Packet>(HandleCompradorLista);
+        this._handlers[(ushort)2084] = new Action<Packet>(HandleCompradorFalhou);
+        this._handlers.TryAdd((ushort)2076, new Action<Packet>(HandleShoplistBuyAck));
+        this._handlers.TryAdd((ushort)2532, new Action<Packet>(HandleCompradorVenda));
     }
     private void ProcessarHudExtra(double delta)
     {
@@ -144,7 +144,7 @@ public partial class WorldScene : Node
 		this._handlers[(ushort)2264] = new Action<Packet>(handlers.C);
 		this._handlers[(ushort)2265] = new Action<Packet>(handlers.c);
 		this._handlers[(ushort)2267] = new Action<Packet>(handlers.D);
-		this._handlers[(ushort)2271] = (WorldScene.ajd.jav ?? (WorldScene.ajd.jav = new Action<Packet>(WorldScene.ajd.isk.aF)));
+		this._handlers[(ushort)2271] = new Action<Packet>(OnBattlefieldInvite);
 	}
 	private void PedirCampoDeBatalha(string campo, int tipo)
 	{
@@ -157,11 +157,11 @@ public partial class WorldScene : Node
 	}
 	private void RegistrarPacotesDeGuilda()
 	{
-		this._handlers[(ushort)354] = new Action<Packet>(Cg);
+		this._handlers[(ushort)354] = new Action<Packet>(HandleGuildSkills);
 		Guild.PedirSkills = (WorldScene.ajd.jaw ?? (WorldScene.ajd.jaw = new Action(WorldScene.ajd.isk.x)));
 		Guild.SubirSkill = (WorldScene.ajd.jax ?? (WorldScene.ajd.jax = new Action<int>(WorldScene.ajd.isk.m)));
-		this._handlers[(ushort)332] = new Action<Packet>(CH);
-		this._handlers[(ushort)352] = new Action<Packet>(Ch);
+		this._handlers[(ushort)332] = new Action<Packet>(HandleGuildRelacoes);
+		this._handlers[(ushort)352] = new Action<Packet>(HandleGuildTabela);
 	}
 	private void MostrarHabilidadesDaGuilda()
 	{

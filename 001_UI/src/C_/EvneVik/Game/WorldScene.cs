@@ -82,9 +82,9 @@ public partial class WorldScene : Node
 
     private void n()
     {
-        _handlers[0x00CD] = x;
-        _handlers[0x01E0] = Y;
-        _handlers[0x0214] = y;
+        _handlers[0x00CD] = OnDropResult;
+        _handlers[0x01E0] = OnGm;
+        _handlers[0x0214] = OnParameters;
     }
 
     /// Resolve o alvo de um comando: número vira id da conta; texto procura o

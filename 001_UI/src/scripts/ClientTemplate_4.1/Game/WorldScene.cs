@@ -108,7 +108,7 @@ public partial class WorldScene
 		Friends.Remove = (f) => RemoveFriend(f);
 		_handlers[0x9E7] = OnMailUnread;
 		_handlers[0xAC2] = (p) => OnMailList(p);
-		_handlers[0xB63] = (p) => OnMailListV2(p);
+		_handlers[0xB63] = (p) => OnMailList(p);
 		_handlers[0x9F2] = OnMailZenyResult;
 		_handlers[0x9F4] = OnMailItemResult;
 		_handlers[0x9F6] = (p) => OnMailDeleted(p);
@@ -118,8 +118,8 @@ public partial class WorldScene
 		_handlers[0xA07] = (p) => OnMailAttachResult(p);
 		_handlers[0x9ED] = (p) => OnMailWriteResult(p);
 		AgenciaWindow.PedirEntrada = (c, nl) => GameClient.Instance.Map?.Send(new PacketWriter((ushort)0x985, 10).U32(c).U32((nl > 9999) ? 9999 : nl), false);
-		_handlers[0xAE7] = (p) => OnMailWindowResult(p);
-		_handlers[0xAFA] = OnMailSent;
+		_handlers[0xAE7] = (p) => OnAgencyRequest(p);
+		_handlers[0xAFA] = OnPartyJoinReq;
 
 		Mail.Open = () => PacketCatalog.Enviar(MapClient(), "MailboxOpen");
 		Mail.Refresh = () => PacketCatalog.Enviar(MapClient(), "MailRefresh");
@@ -264,8 +264,8 @@ public partial class WorldScene
 	{
 		Storage.Clear();
 		_handlers[0xF2] = (p) => OnStorageList(p);
-		_handlers[0xB44] = (p) => OnStorageOpen(p);
-		_handlers[0xF6] = (p) => OnStorageOpen(p);
+		_handlers[0xB44] = (p) => OnStorageAdd(p);
+		_handlers[0xF6] = (p) => OnStorageRemove(p);
 		_handlers[0xF8] = (p) => SystemSound.Tocar("silk-winding");
 		Storage.PutIn = (it, amt) => PacketCatalog.Enviar(MapClient(), "MoveToStore",
 			"invIndex", it.Index, "amount", amt);
@@ -384,9 +384,9 @@ public partial class WorldScene
 	{
 		Cart.Clear();
 		_handlers[0x121] = (p) => OnCart(p);
-		_handlers[0xB45] = (p) => OnCart(p);
-		_handlers[0x125] = (p) => OnCartItemAdded(p);
-		_handlers[0x12B] = OnCartSize;
+		_handlers[0xB45] = (p) => OnCartAdd(p);
+		_handlers[0x125] = (p) => OnCartRemove(p);
+		_handlers[0x12B] = OnCartOff;
 		_handlers[0x12C] = OnCartAddFail;
 
 		Cart.PutIn = (it, amt) => PacketCatalog.Enviar(MapClient(), "MoveToCart",
@@ -394,8 +394,8 @@ public partial class WorldScene
 		Cart.TakeOut = (it, amt) => PacketCatalog.Enviar(MapClient(), "MoveFromCart",
 			"cartIndex", it.Index, "amount", amt);
 
-		_handlers[0x12D] = OnCartClosed;
-		_handlers[0x1AD] = OnCartNotice;
+		_handlers[0x12D] = OnVendingSetup;
+		_handlers[0x1AD] = OnItemArrowList;
 
 		_hud.VendSetup.SendOpen = OpenVendingShop;
 		_hud.VendSetup.SendCancel = () => CancelVendingOpen();
