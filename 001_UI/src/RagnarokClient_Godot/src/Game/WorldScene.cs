@@ -59,7 +59,7 @@ public partial class WorldScene : Node
     private void TickTests(double dt)
     {
         TickClickTest(dt);
-        A(dt);
+        ProcessarTestes(dt);
 
         // teste: andar até uma celula ("mapa:x,y|x,y|...")
         if (TestWalkTo != null && TestWalkTo.Contains(':') && _jogador != null && _mapaPronto

@@ -1,0 +1,429 @@
+using System;
+using System.Collections.Generic;
+using Godot;
+using EvneVik.Core;
+using EvneVik.Data;
+using EvneVik.Net;
+using EvneVik.UI;
+
+namespace EvneVik.Game;
+
+public partial class WorldScene
+{
+	// ---------------------------------------------------------------
+	// Registro dos pacotes do servidor de mapa, por grupo
+	// ---------------------------------------------------------------
+
+	/// <summary>Itens: mochila, carrinho, armazém, pet/homúnculo, refino e cartas.</summary>
+	void RegistrarPacotesInventario()
+	{
+		RegisterItemHandlers();
+		RegistrarPacotesHomEMercenario();
+		_handlers[0x00F8] += OnStorageClosed;
+		RegistrarPacotesCartStorage();
+		RegistrarPetHomun();
+		RegistrarRefino();
+	}
+
+	/// <summary>Habilidades, estados, missões, conquistas e a janela de runas.</summary>
+	void RegistrarPacotesHabilidades()
+	{
+		ConfigurarHabilidades();
+		RegistrarPacotesDeStatus();
+		RegistrarHandlersDeEstado();
+		RegistrarConquistasEMissoes();
+		RegistrarPacotesExtras();
+	}
+
+	/// <summary>Grupo, troca, guilda, clã, amigos, correio e bloqueios.</summary>
+	void RegistrarPacotesGrupo()
+	{
+		SetupPartyHandlers();
+		_handlers[0x0AE5] = OnPartyList;
+		SetupTradeHandlers();
+		RegistrarPacotesDeGuilda();
+		RegistrarClan();
+		RegistrarPacotes();
+		RegistrarBloqueios();
+		_handlers[0x00D6] = OnChatRoomCreated;
+		_handlers[0x00D7] = OnChatRoomDisplay;
+		_handlers[0x00D8] = OnChatRoomDestroyed;
+		_handlers[0x00DA] = OnChatRoomJoinFailed;
+		_handlers[0x00DB] = OnChatRoomEntered;
+		_handlers[0x00DC] = OnChatRoomMemberJoined;
+		_handlers[0x00DD] = OnChatRoomMemberLeft;
+		_handlers[0x00DF] = OnChatRoomChanged;
+		_handlers[0x00E1] = ajd.isk.A;
+	}
+
+	/// <summary>Lojas, mensagens, NPCs e o resto; o campo de batalha por último (encadeia o aviso da masmorra).</summary>
+	void RegistrarPacotesLoja()
+	{
+		RegistrarPacotesDiversos();
+		RegistrarHandlersExtras();
+		RegisterExtraHandlers();
+		aL();
+		RegistrarPacotesDeCampo();
+	}
+
+	/// <summary>Troca rápida de equipamento.</summary>
+	void Bq()
+	{
+		_handlers[0x0A98] = HandleQuickSet;
+		_handlers[0x0A9A] = HandleQuickSwitchRemoved;
+		_handlers[0x0A9B] = HandleQuickSwitchList;
+		_handlers[0x0A9D] = HandleEquipmentAck;
+	}
+
+	/// <summary>Juntar pilhas de itens.</summary>
+	void BP()
+	{
+		_handlers[0x096D] = HandleMergeList;
+		_handlers[0x096F] = HandleMergeAck;
+	}
+
+	/// <summary>Itens alugados: prazo e fim.</summary>
+	void Bd()
+	{
+		_handlers[0x0298] = HandleItemRented;
+		_handlers[0x0299] = HandleItemRentalExpired;
+	}
+
+	/// <summary>Equipamento danificado e item preso ao personagem.</summary>
+	void Be()
+	{
+		_handlers[0x02BB] = HandleEquipDamaged;
+		_handlers[0x02D3] = HandleItemBound;
+	}
+
+	/// <summary>Busca de lojas.</summary>
+	void Bm()
+	{
+		_handlers[0x0836] = HandleShopSearchResults;
+		_handlers[0x0837] = HandleShopSearchFail;
+		_handlers[0x083A] = HandleShopSearchOpen;
+		_handlers[0x083D] = HandleShopPosition;
+	}
+
+	/// <summary>Adoção e divórcio.</summary>
+	void RA()
+	{
+		_handlers[0x01F6] = HandleAdoptionRequest;
+		_handlers[0x0216] = HandleAdoptionReply;
+		_handlers[0x0205] = HandleDivorceDone;
+	}
+
+	/// <summary>Lugares do Sol, da Lua e das Estrelas.</summary>
+	void Rq()
+	{
+		_handlers[0x0253] = HandleFeelSaveRequest;
+		_handlers[0x020E] = HandleStarPlace;
+	}
+
+	void BG() => _handlers[0x0293] = BG;
+	void Ac() => _handlers[0x016D] = HandleGuildMemberStatus;
+	void Bh() => _handlers[0x0B0D] = Bh;
+
+	/// <summary>Navegação, células do mapa, teleporte e memória de portal.</summary>
+	void aj()
+	{
+		_handlers[0x08E2] = HandleNavigation;
+		_handlers[0x0192] = HandleChangeCell;
+		_handlers[0x0189] = HandleTeleportFail;
+		_handlers[0x011E] = HandleMemoResult;
+	}
+
+	/// <summary>Saltos e deslizes: reposicionam a unidade.</summary>
+	void aJ()
+	{
+		_handlers[0x01FF] = HandleMove;
+		_handlers[0x08D2] = HandleMove;
+	}
+
+	/// <summary>Número de jogadores online e a verificação anti-macro (imagem em pedaços, pergunta, fim).</summary>
+	void ai()
+	{
+		_handlers[0x00C2] = HandleOnlineCount;
+		_handlers[0x0A57] = HandleCaptchaStart;
+		_handlers[0x0A58] = HandleCaptchaChunk;
+		_handlers[0x0A5B] = HandleCaptchaRequest;
+		_handlers[0x0A5D] = HandleCaptchaEnd;
+	}
+	void ak() => _handlers[0x0210] = HandlePvpRank;
+	void ax() => _handlers[0x018C] = HandleSentir;
+	void ay() => _handlers[0x097F] = HandlePeco;
+	void aZ() => _handlers[0x097B] = HandleRates;
+	void Ba() => _handlers[0x0AA5] = HandleGuildMembers;
+	void BU() => _handlers[0x097E] = HandleRankPoints;
+	void af() => _handlers[0x07E6] = HandleMsgString;
+
+	// ---------------------------------------------------------------
+	// Tratadores
+	// ---------------------------------------------------------------
+
+	/// <summary>Conta confirmada pelo servidor de mapa.</summary>
+	void OnAccountId(Packet p) => Session.AccountId = BitConverter.ToUInt32(p.Data, 2);
+
+	void OnStandEntry(Packet p) => AoReceberUnidade(p, TipoDeUnidade.Parado);
+	void OnNewEntry(Packet p) => AoReceberUnidade(p, TipoDeUnidade.Surgindo);
+	void OnMoveEntry(Packet p) => AoReceberUnidade(p, TipoDeUnidade.Andando);
+
+	/// <summary>Parâmetro do personagem: tipo (u16) e valor (i32 / u32).</summary>
+	void OnParChange(Packet p) => A((int)BitConverter.ToUInt16(p.Data, 2), (long)BitConverter.ToInt32(p.Data, 4));
+	void OnLongParChange(Packet p) => A((int)BitConverter.ToUInt16(p.Data, 2), (long)BitConverter.ToUInt32(p.Data, 4));
+
+	/// <summary>Opção (efeitos do corpo), nível e virtude de uma entidade visível.</summary>
+	void ci(Packet p)
+	{
+		if (!_entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) return;
+		e.EffectState = BitConverter.ToInt32(p.Data, 6);
+		e.Level = BitConverter.ToInt32(p.Data, 10);
+		DefinirVirtudePacote(e, BitConverter.ToInt32(p.Data, 14));
+		e.ApplyStates(e == _jogador);
+	}
+
+	/// <summary>Fim de uma unidade de habilidade no chão.</summary>
+	void Cv(Packet p) => RemoveGroundUnit(BitConverter.ToUInt32(p.Data, 2));
+
+	/// <summary>Resposta ao pedido de NPC chamado por comando (0 = criado).</summary>
+	void ae(Packet p)
+	{
+		if (BitConverter.ToInt32(p.Data, 2) != 0)
+			_hud.AddChat(Lang.T("Nao foi possivel chamar o NPC agora."), ColBad, ChatKind.System);
+	}
+
+	/// <summary>Experiência ganha (o servidor só manda com /showexp): conta, quantidade, 1 base / 2 classe, origem 1 = missão.</summary>
+	void OnNotifyExp(Packet p)
+	{
+		if (BitConverter.ToUInt32(p.Data, 2) != Session.AccountId) return;
+		string qtd = BitConverter.ToInt64(p.Data, 6).ToString("N0");
+		string texto = Lang.F(BitConverter.ToUInt16(p.Data, 14) == 2 ? "Experiencia de classe: +{0}" : "Experiencia de base: +{0}", qtd);
+		if (BitConverter.ToInt16(p.Data, 16) == 1) texto += " " + Lang.T("(missao)");
+		_hud.AddChat(texto, ColInfo, ChatKind.System);
+	}
+
+	/// <summary>Mercado do NPC: 19 bytes por item (id, tipo, preço, estoque, peso, local).</summary>
+	void OnNpcMarketOpen(Packet p)
+	{
+		var itens = new List<ShopWindow.BuyEntry>();
+		for (int o = 4; o + 19 <= p.Data.Length; o += 19)
+			itens.Add(new ShopWindow.BuyEntry { ItemId = (int)BitConverter.ToUInt32(p.Data, o), Type = p.Data[o + 4], Price = BitConverter.ToInt32(p.Data, o + 5) });
+		_hud.Shop.OpenBuyCom(itens, "z", _hud.Zeny, BuyMarketItems, CloseMarket);
+	}
+
+	/// <summary>Estado (buff) ligado ou desligado: efeitos, som, virtude, esferas do Arcano, formas e montarias.</summary>
+	void AplicarStatus(uint id, int status, bool ligado, int valor)
+	{
+		AplicarEfstDeVirtude(id, status, ligado);
+		AplicarEfeitoDeStatus(id, status, ligado);
+		if (ligado) TocarSomDeStatus(id, status);
+		AplicarEsferaWarlock(id, status, ligado, valor);
+		AplicarTransformacao(id, status, ligado);
+		AplicarFormaDeMonstro(id, status, ligado, valor);
+		if (status == BuffBar.IdDoEfst("EFST_ALL_RIDING")) DefinirTodasMontarias(id, ligado);
+	}
+
+	/// <summary>Menus da janela da guilda: o bit 0x80 só vem para o mestre.</summary>
+	private sealed partial class ajd
+	{
+		internal void J(Packet packet) => Guild.IsMaster = (BitConverter.ToInt32(packet.Data, 2) & 0x80) != 0;
+	}
+
+	/// <summary>Loja do NPC: guarda o NPC da conversa e abre na janela da loja as listas que ele manda.</summary>
+	private sealed class OpcaoNpc
+	{
+		private readonly WorldScene cena;
+		private readonly ShopWindow loja;
+		private uint npc;
+
+		public OpcaoNpc(WorldScene cena, ShopWindow loja)
+		{
+			this.cena = cena;
+			this.loja = loja;
+		}
+
+		/// <summary>Nome do NPC da loja aberta.</summary>
+		public string Mm() => cena._entidades.TryGetValue(npc, out var e) ? e.Name : "";
+
+		/// <summary>Comprar ou vender?</summary>
+		public void A(Packet p)
+		{
+			npc = BitConverter.ToUInt32(p.Data, 2);
+			loja.OpenDealType(npc);
+		}
+
+		/// <summary>Lista de compra, 19 bytes por item: preço, preço com desconto, tipo, id, local, visual.</summary>
+		public void a(Packet p)
+		{
+			var itens = new List<ShopWindow.BuyEntry>();
+			for (int o = 4; o + 19 <= p.Data.Length; o += 19)
+				itens.Add(new ShopWindow.BuyEntry { Price = BitConverter.ToInt32(p.Data, o + 4), Type = p.Data[o + 8], ItemId = (int)BitConverter.ToUInt32(p.Data, o + 9) });
+			loja.OpenBuy(itens);
+		}
+
+		/// <summary>Troca por itens: id, tipo, estoque, moeda, quanto da moeda, peso, índice (25 bytes; 31 com visual e local).</summary>
+		public void B(Packet p)
+		{
+			int tam = (p.Data.Length - 4) % 31 == 0 ? 31 : 25;
+			var itens = new List<ShopWindow.BuyEntry>();
+			for (int o = 4; o + tam <= p.Data.Length; o += tam)
+				itens.Add(new ShopWindow.BuyEntry
+				{
+					ItemId = (int)BitConverter.ToUInt32(p.Data, o), Type = p.Data[o + 4],
+					Moeda = (int)BitConverter.ToUInt32(p.Data, o + 9), Price = BitConverter.ToInt32(p.Data, o + 13),
+				});
+			loja.OpenBarter(itens);
+		}
+
+		/// <summary>Troca expandida: id, tipo, estoque, peso, índice, zeny, visual, local, e N moedas de 12 bytes (id, refino, quanto, tipo); vale a primeira.</summary>
+		public void b(Packet p)
+		{
+			var itens = new List<ShopWindow.BuyEntry>();
+			for (int o = 4; o + 31 <= p.Data.Length;)
+			{
+				int moedas = BitConverter.ToInt32(p.Data, o + 27);
+				var item = new ShopWindow.BuyEntry { ItemId = (int)BitConverter.ToUInt32(p.Data, o), Type = p.Data[o + 4], Price = BitConverter.ToInt32(p.Data, o + 17) };
+				if (moedas > 0 && o + 43 <= p.Data.Length)
+				{
+					item.Moeda = (int)BitConverter.ToUInt32(p.Data, o + 31);
+					item.Price = BitConverter.ToInt32(p.Data, o + 37);
+				}
+				itens.Add(item);
+				o += 31 + Math.Max(0, moedas) * 12;
+			}
+			loja.OpenBarter(itens);
+		}
+
+		/// <summary>Lista de venda, 10 bytes por item: índice, preço, preço com Lábia.</summary>
+		public void C(Packet p)
+		{
+			var itens = new List<ShopWindow.SellEntry>();
+			for (int o = 4; o + 10 <= p.Data.Length; o += 10)
+				itens.Add(new ShopWindow.SellEntry { Index = BitConverter.ToUInt16(p.Data, o), Price = BitConverter.ToInt32(p.Data, o + 6) });
+			loja.OpenSell(itens);
+		}
+
+		/// <summary>Resultado da compra.</summary>
+		public void c(Packet p)
+		{
+			int r = p.Data[2];
+			string texto = r switch
+			{
+				0 => "Compra realizada.",
+				1 => "Zeny insuficiente.",
+				2 => "Peso excedido.",
+				3 => "Voce nao pode carregar tantos tipos de itens.",
+				_ => "Nao foi possivel comprar.",
+			};
+			cena._hud.AddChat(Lang.T(texto), r == 0 ? new Color(0.6f, 1f, 0.6f) : ColBad, ChatKind.System);
+		}
+
+		/// <summary>Resultado da venda.</summary>
+		public void D(Packet p)
+		{
+			bool ok = p.Data[2] == 0;
+			cena._hud.AddChat(Lang.T(ok ? "Venda realizada." : "Nao foi possivel vender."), ok ? new Color(0.6f, 1f, 0.6f) : ColBad, ChatKind.System);
+		}
+	}
+
+	/// <summary>Pacotes de campo: masmorra memorial e campos de batalha (fila, chat, placar).</summary>
+	private sealed class anu
+	{
+		public WorldScene jnb;
+		/// <summary>Quem já tratava o aviso da masmorra (o chat).</summary>
+		public Action<Packet> jnc;
+
+		/// <summary>Masmorra memorial: nome (61), fim e fim sem jogadores (segundos).</summary>
+		public void A(Packet p) => jnb.ObterMemorial().Mostrar(Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(61)), BitConverter.ToUInt32(p.Data, 63), BitConverter.ToUInt32(p.Data, 67));
+
+		/// <summary>Aviso da masmorra: 0 = novo prazo, outro = acabou.</summary>
+		public void a(Packet p)
+		{
+			jnc?.Invoke(p);
+			var janela = jnb.ObterMemorial();
+			if (BitConverter.ToUInt32(p.Data, 2) == 0) janela.NovoLimite(BitConverter.ToUInt32(p.Data, 6));
+			else janela.Acabou();
+		}
+
+		/// <summary>Placar do campo de batalha: pontos dos dois lados.</summary>
+		public void B(Packet p) => jnb._hud.AddChat(Lang.F("Placar: {0} x {1}", BitConverter.ToUInt16(p.Data, 2), BitConverter.ToUInt16(p.Data, 4)), ColInfo, ChatKind.System);
+
+		/// <summary>Chat do campo de batalha: conta, nome (24), fala.</summary>
+		public void b(Packet p)
+		{
+			string nome = Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(24));
+			string fala = Enc.ToDisplay(new BinReader(p.Data, 32).FixedString(p.Data.Length - 32));
+			jnb._hud.AddGameChat(nome + " : " + fala, new Color(1f, 0.7f, 0.35f), ChatKind.Party, Translator.Source.PlayerChat);
+		}
+
+		/// <summary>Inscrição na fila: resultado (1 = aceita) e o campo.</summary>
+		public void C(Packet p)
+		{
+			string campo = Enc.ToDisplay(new BinReader(p.Data, 3).FixedString(24));
+			bool ok = p.Data[2] == 1;
+			jnb._hud.AddChat(ok ? Lang.F("Voce entrou na fila de {0}.", campo) : Lang.F("Nao foi possivel entrar na fila de {0} (codigo {1}).", campo, p.Data[2]), ok ? ColInfo : ColBad, ChatKind.System);
+		}
+
+		/// <summary>Posição na fila.</summary>
+		public void c(Packet p) => jnb._hud.AddChat(Lang.F("Fila de {0}: posicao {1}.", Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(24)), BitConverter.ToUInt32(p.Data, 26)), ColInfo, ChatKind.System);
+
+		/// <summary>Saída da fila: resultado (1 = saiu) e o campo.</summary>
+		public void D(Packet p)
+		{
+			string campo = Enc.ToDisplay(new BinReader(p.Data, 3).FixedString(24));
+			jnb._hud.AddChat(p.Data[2] == 1 ? Lang.F("Voce saiu da fila de {0}.", campo) : Lang.F("Nao foi possivel sair da fila de {0}.", campo), ColInfo, ChatKind.System);
+		}
+	}
+
+	/// <summary>Visual dos estados: buffs (passam antes a quem já os tratava), chapéus, esferas e amuletos.</summary>
+	private sealed class anw
+	{
+		public WorldScene jnf;
+		public Action<Packet> jne, jng, jnh;
+
+		/// <summary>Estado com tempo: índice, conta, ligado, total, resta, valor 1.</summary>
+		public void A(Packet p)
+		{
+			jne?.Invoke(p);
+			jnf.AplicarStatus(BitConverter.ToUInt32(p.Data, 4), BitConverter.ToUInt16(p.Data, 2), p.Data[8] != 0, BitConverter.ToInt32(p.Data, 17));
+		}
+
+		/// <summary>Estado de quem entra na visão: conta, índice, total, resta, valor 1.</summary>
+		public void a(Packet p)
+		{
+			jng?.Invoke(p);
+			jnf.AplicarStatus(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToUInt16(p.Data, 6), true, BitConverter.ToInt32(p.Data, 16));
+		}
+
+		/// <summary>Estado sem tempo: índice, conta, ligado.</summary>
+		public void B(Packet p)
+		{
+			jnh?.Invoke(p);
+			jnf.AplicarStatus(BitConverter.ToUInt32(p.Data, 4), BitConverter.ToUInt16(p.Data, 2), p.Data[8] != 0, 0);
+		}
+
+		/// <summary>Chapéus com efeito: conta, ligado e os ids (u16).</summary>
+		public void b(Packet p)
+		{
+			uint id = BitConverter.ToUInt32(p.Data, 4);
+			for (int o = 9; o + 2 <= p.Data.Length; o += 2)
+				jnf.AplicarEstadoDeAparencia(id, BitConverter.ToUInt16(p.Data, o), p.Data[8] != 0);
+			jnf.ReaplicarChapeus();
+		}
+
+		/// <summary>Esferas, moedas e afins: conta e quantidade.</summary>
+		public void C(Packet p) => jnf.AplicarEsferas(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToInt16(p.Data, 6));
+		public void c(Packet p) => C(p);
+		public void D(Packet p) => C(p);
+		public void d(Packet p) => C(p);
+
+		/// <summary>Amuletos: conta, tipo e quantidade.</summary>
+		public void E(Packet p) => jnf.AplicarAmuletos(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToUInt16(p.Data, 6), BitConverter.ToUInt16(p.Data, 8));
+
+		/// <summary>Janela de escolha de itens da habilidade, que este cliente não tem.</summary>
+		public void e(Packet p) => jnf._hud.AddChat(Lang.F("O servidor pediu a janela de {0}, que este cliente ainda nao tem.", Lang.T("itens da habilidade")), ColBad, ChatKind.System);
+
+		/// <summary>Escudos do Milênio: conta, quantidade e estado (0 = acabaram).</summary>
+		public void F(Packet p) => jnf.AplicarEsferas(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToUInt16(p.Data, 8) == 0 ? 0 : BitConverter.ToUInt16(p.Data, 6));
+	}
+}
