@@ -80,7 +80,7 @@ public partial class WorldScene : Node
     {
         _handlers[2552] = OnQuestList;
         _handlers[2553] = OnQuestAdd;
-        _handlers[2302] = OnQuestHuntInfo;
+        _handlers[2302] = HandleQuestHuntInfo;
         _handlers[2554] = OnQuestHuntUpdate;
         _handlers[692] = OnQuestRemoved;
         _handlers[695] = OnQuestActive;

@@ -32,6 +32,7 @@ public partial class WorldScene
 		RegistrarPacotesDeStatus();
 		RegistrarHandlersDeEstado();
 		RegistrarConquistasEMissoes();
+		_handlers[0x02B2] = OnQuestHuntInfo;
 		RegistrarPacotesExtras();
 	}
 
