@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text;
 using Godot;
 
@@ -13,6 +14,8 @@ static class Dados
         return m.ToArray();
     }
     public static void I(this BinaryWriter w, params int[] v) { foreach (int x in v) w.Write(x); }
+    public static void H(this BinaryWriter w, params int[] v) { foreach (int x in v) w.Write((ushort)x); }
+    public static void B(this BinaryWriter w, params int[] v) { foreach (int x in v) w.Write((byte)x); }
     public static void F(this BinaryWriter w, params float[] v) { foreach (float x in v) w.Write(x); }
     public static void V(this BinaryWriter w, Vector3 v) => w.F(v.X, v.Y, v.Z);
     public static void Nome(this BinaryWriter w, string s, int n) { var b = new byte[n]; Encoding.Latin1.GetBytes(s, b); w.Write(b); }
@@ -111,4 +114,30 @@ static class Dados
         if (vertices.Length >= 3) { foreach (ushort s in new ushort[] { 0, 1, 2, 0, 0, 0, 0, 0 }) w.Write(s); w.I(1, 0); }
         w.I(0);
     };
+
+    static byte[] Zlib(byte[] d)
+    {
+        var m = new MemoryStream();
+        using (var z = new ZLibStream(m, CompressionLevel.Optimal)) z.Write(d);
+        return m.ToArray();
+    }
+
+    /// <summary>GRF 0x200 com as entradas (nome, conteudo, marcas) em zlib logo apos o cabecalho
+    /// e a tabela, tambem em zlib, no fim; semente 3.</summary>
+    public static byte[] Grf(params (string Nome, byte[] Dados, byte Marcas)[] arquivos) => Of(w =>
+    {
+        var corpo = new MemoryStream();
+        var tabela = Of(t =>
+        {
+            foreach (var (nome, dados, marcas) in arquivos)
+            {
+                byte[] z = Zlib(dados);
+                t.Write(Encoding.Latin1.GetBytes(nome + "\0")); t.I(z.Length, z.Length, dados.Length); t.B(marcas); t.I((int)corpo.Length);
+                corpo.Write(z);
+            }
+        });
+        byte[] zt = Zlib(tabela);
+        w.Write("Master of Magic\0"u8); w.Write(new byte[14]); w.I((int)corpo.Length, 3, arquivos.Length + 10, 0x200);
+        w.Write(corpo.ToArray()); w.I(zt.Length, tabela.Length); w.Write(zt);
+    });
 }

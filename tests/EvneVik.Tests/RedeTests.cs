@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using EvneVik.Net;
 using Xunit;
 
@@ -36,5 +38,58 @@ public class RedeTests
     {
         PosCodec.Decode6(new byte[] { 37, 140, 132, 177, 144, 0x88 }, 0, out int x0, out int y0, out int x1, out int y1);
         Assert.Equal((150, 200, 300, 400), (x0, y0, x1, y1));
+    }
+
+    /// <summary>Cliente ligado a um servidor de teste em 127.0.0.1 e o lado do servidor.</summary>
+    static async Task<(NetClient Cliente, TcpClient Servidor)> Conectar()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var cli = new NetClient("char");
+        var aceito = l.AcceptTcpClientAsync();
+        await cli.ConnectAsync("127.0.0.1", ((IPEndPoint)l.LocalEndpoint).Port);
+        var srv = await aceito;
+        l.Stop();
+        return (cli, srv);
+    }
+
+    static void Esperar(Func<bool> condicao) => Assert.True(SpinWait.SpinUntil(condicao, 5000));
+
+    [Fact]
+    public async Task NetClient_SeparaOsPacotesEEnviaOsPedidos()
+    {
+        var (cli, srv) = await Conectar();
+        using var _ = cli;
+        using var s = srv.GetStream();
+        cli.ExpectRawAccountId();
+        s.Write(new byte[] { 1, 2, 3, 4, 0x81, 0, 5, 0x6B, 0 });   // conta crua, 0081 (3 bytes) e o comeco do 006B variavel
+        await Task.Delay(50);
+        s.Write(new byte[] { 7, 0, 9, 8, 7 });
+        var lidos = new List<Packet>();
+        Esperar(() => { while (cli.TryDequeue(out var p)) lidos.Add(p); return lidos.Count == 3; });
+        Assert.Equal(new ushort[] { 0xFFFF, 0x81, 0x6B }, lidos.Select(p => p.Id));
+        Assert.Equal(new[] { new byte[] { 1, 2, 3, 4 }, new byte[] { 0x81, 0, 5 }, new byte[] { 0x6B, 0, 7, 0, 9, 8, 7 } }, lidos.Select(p => p.Data));
+
+        PacketCatalog.Enviar(cli, "MoveToStore", "invIndex", 3, "amount", 2);
+        PacketCatalog.Enviar(cli, "BuyVending", "shopId", 7, "uniqueId", 9, "entries", new[] { (2, 5) });
+        var recebido = new byte[24];
+        s.ReadTimeout = 5000;
+        s.ReadExactly(recebido);
+        Assert.Equal(new byte[] { 0x64, 3, 3, 0, 2, 0, 0, 0, 1, 8, 16, 0, 7, 0, 0, 0, 9, 0, 0, 0, 5, 0, 2, 0 }, recebido);
+        Assert.Throws<ArgumentException>(() => PacketCatalog.Enviar(cli, "Voar"));
+    }
+
+    [Theory]
+    [InlineData(new byte[0], null)]   // o servidor fechou
+    [InlineData(new byte[] { 0x34, 0x12 }, "pacote desconhecido 0x1234")]
+    [InlineData(new byte[] { 0x6B, 0, 2, 0, 9, 9 }, "tamanho invalido (2) no pacote 0x006B")]
+    public async Task NetClient_FechaNoIdDesconhecidoOuNoTamanhoInvalido(byte[] dados, string motivo)
+    {
+        var (cli, srv) = await Conectar();
+        using (srv) srv.GetStream().Write(dados);
+        Esperar(() => !cli.Connected);
+        if (motivo == null) Assert.Null(cli.CloseReason);
+        else Assert.Equal("[char] " + motivo, cli.CloseReason);
+        Assert.False(cli.TemPacote);
     }
 }

@@ -48,7 +48,7 @@ public partial class WorldScene
         if ((object)entity == _jogador) _hud.TelaDeEstado?.Definir((entity.HealthState & 16) != 0, (entity.HealthState & 1) != 0);
         entity.ApplyStates((object)entity == _jogador);
         b(entity);
-        c(entity, 0);
+        SincronizarVirtudes(entity, 0);
     }
 
     /// <summary>Marca no minimapa com cor RGB vinda do servidor.</summary>
@@ -495,7 +495,7 @@ public partial class WorldScene
         _hud.Toast(text, new Color(1f, 0.78f, 0.25f), "★");
     }
 
-    private void BF(Packet packet) => D(BitConverter.ToUInt32(packet.Data, 2));
+    private void BF(Packet packet) => RemoveGroundItem(BitConverter.ToUInt32(packet.Data, 2));
 
     private void Bf(Packet packet) => iin = Math.Max(1, (int)BitConverter.ToUInt16(packet.Data, 2));
 

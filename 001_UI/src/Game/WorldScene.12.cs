@@ -285,7 +285,7 @@ public partial class WorldScene
     {
         string s = Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(p.Data.Length - 4));
         if (s.StartsWith("[PK]")) s = Embaralhar(s);
-        if (MercadoWindow.Mensagem(s) || Friends.MensagemClasse(s) || PasseWindow.Mensagem(s) || CashTopWindow.Mensagem(s) || AlbumPeixesWindow.Mensagem(s) || CharSelectScreen.MensagemPontos(s) || CoresLivres.Mensagem(s)) return;
+        if (MercadoWindow.Mensagem(s) || Friends.MensagemClasse(s) || PasseWindow.Mensagem(s) || CashTopWindow.Mensagem(s) || AlbumPeixesWindow.Mensagem(s) || CharSelectScreen.MensagemPontos(s) || CoresLivres.Mensagem(s) || RespostaDaConsulta(s)) return;
         _hud.AddGameChat(s, new Color(0.6f, 1f, 0.6f), ChatKind.Self, s.Contains(" : ") ? Translator.Source.Talk : Translator.Source.Chat);
         ChatRooms.Fala(s);
         if (s.Contains(" : ")) _jogador?.Falar(g(s));

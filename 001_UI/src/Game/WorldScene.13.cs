@@ -66,7 +66,7 @@ public partial class WorldScene : Node
         string text = Enc.ToDisplay(new BinReader(p.Data, 12).FixedString(p.Data.Length - 12));
         if (MercadoWindow.Mensagem(text) || Friends.MensagemClasse(text) || PasseWindow.Mensagem(text)
             || CashTopWindow.Mensagem(text) || AlbumPeixesWindow.Mensagem(text) || CharSelectScreen.MensagemPontos(text)
-            || CoresLivres.Mensagem(text)) return;
+            || CoresLivres.Mensagem(text) || RespostaDaConsulta(text)) return;
         if (id == 0 && text.StartsWith("[Trade]"))
         {
             _hud.AddChat(Lang.T("[Comercio]") + text[7..], color, ChatKind.Trade);

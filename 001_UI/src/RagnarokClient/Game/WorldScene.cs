@@ -121,7 +121,7 @@ public partial class WorldScene : Node
 			_efeitos.NivelDaSkill = value > 0 && value <= 20 ? value : 0;
 
 		if (skillId == 2005 && _entidades.TryGetValue(sourceId, out Entity? mirrored))
-			A(mirrored, null, skillId);
+			EfeitoDeAtordoamento(mirrored, null, skillId);
 
 		_entidades.TryGetValue(sourceId, out Entity? source);
 		_entidades.TryGetValue(targetId, out Entity? target);
