@@ -53,7 +53,7 @@ public partial class WorldScene
 
     private void Sentar() => AlternarSentar();
 
-    private void EnviarEmote(int emote) => GameClient.Instance.Map?.Send(new PacketWriter(0x00BF, 3).U8(emote), false);
+    private void EnviarEmote(int emote) => E(emote);
 
     /// <summary>Cochicho (0x0096): nome em 24 bytes e o texto terminado em zero.</summary>
     private void EnviarPm(string nome, string texto)
@@ -73,11 +73,11 @@ public partial class WorldScene
         return campo;
     }
 
-    private void Renascer() => GameClient.Instance.Map?.Send(new PacketWriter(0x00B2, 3).U8(0), false);
+    private void Renascer() => ajd.isk.K();
 
-    private void VoltarSelecao() => GameClient.Instance.Map?.Send(new PacketWriter(0x00B2, 3).U8(1), false);
+    private void VoltarSelecao() => ajd.isk.L();
 
-    private void PedirReviverComToken() => GameClient.Instance.Map?.Send(new PacketWriter(0x0292, 2), false);
+    private void PedirReviverComToken() => ajd.isk.k();
 
     private void EnviarNpc(PacketWriter w) => GameClient.Instance.Map?.Send(w, false);
 

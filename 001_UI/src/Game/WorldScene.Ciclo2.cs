@@ -227,13 +227,7 @@ public partial class WorldScene
     }
 
     /// <summary>Chat do grupo (0x0108): "nome : fala".</summary>
-    private void o(string fala)
-    {
-        if (fala.Length == 0) return;
-        if (!Party.InParty) { MostrarMensagem(Lang.T("Voce nao esta em um grupo.")); return; }
-        byte[] linha = Enc.FromDisplay(J() + " : " + fala);
-        GameClient.Instance.Map?.Send(new PacketWriter(0x0108, linha.Length + 5).U16(0).Bytes(linha).U8(0), true);
-    }
+    private void o(string fala) => Enviar(fala);
 
     /// <summary>Fala num canal (#trade, #global): vai pelo chat comum com o nome do canal na frente.</summary>
     private void B(string canal, string texto)
@@ -275,7 +269,7 @@ public partial class WorldScene
     }
 
     /// <summary>Nota da IA do homúnculo/mercenário no chat (/traceai).</summary>
-    private void HomunNote(string texto) => _hud.AddChat(texto, new Color(0.7f, 0.85f, 1f), ChatKind.System);
+    private void HomunNote(string texto) => Aviso(texto);
 
     /// <summary>Confirmou fechar a loja de compra.</summary>
     private void ConfirmarFecharLoja(bool ok)
