@@ -4,7 +4,6 @@ using System.Linq;
 using Godot;
 using EvneVik.Core;
 using EvneVik.Data;
-using EvneVik.Effects;
 using EvneVik.Game;
 
 namespace EvneVik.UI;
@@ -95,9 +94,9 @@ public partial class ChatBox : Control
 
     private static Button Botao(string texto, Action acao, string dica)
     {
-        var b = new Button { Text = texto, FocusMode = FocusModeEnum.None, TooltipText = Lang.T(dica), CustomMinimumSize = new Vector2(26, 26) };
-        UiTheme.StyleButton(b);
-        b.Pressed += () => { SoundManager.PlayButton(); acao(); };
+        var b = UiTheme.Button(texto, acao);
+        b.TooltipText = Lang.T(dica);
+        b.CustomMinimumSize = new Vector2(26, 26);
         return b;
     }
 

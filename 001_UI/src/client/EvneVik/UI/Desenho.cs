@@ -10,7 +10,7 @@ public static class Desenho
 {
     public static readonly Color AzulAco = new("2b4a7e"), AzulBrilho = new("3d8bff"), AzulClaro = new("7fb6ff"),
         AzulIcone = new("3a6fd8"), AzulPressionado = new("1f5fd0"), AzulProfundo = new("1a3f8f"),
-        Cromado = new("9fb3cf"), CromadoClaro = new("dbe5f2"), Vermelho = new("d23a3a"),
+        Cromado = new("9fb3cf"), CromadoClaro = new("dbe5f2"), Vermelho = ThemeArt.DangerRed,
         Vidro = new(0.96f, 0.98f, 1f, 0.92f), VidroBorda = new(0.85f, 0.91f, 0.98f, 0.92f), BordaBotao = new("0f3a8a");
 
     /// <summary>Fonte dos títulos e do botão de entrar.</summary>
