@@ -85,7 +85,9 @@ namespace EvneVik.UI
 				string faixa = _w._busca.Length > 0 ? Core.Lang.F("Busca: {0}", _w._busca)
 					: favoritos ? Core.Lang.T("Favoritos") : $"{_romanos[_w._cap % _romanos.Length]} · {_w.Rotulo(_w._cap)}";
 				DrawString(Serif, new Vector2(_pagE.Position.X + 24, 62), faixa, HorizontalAlignment.Left, _pagE.Size.X - 48, 18, _w.Cor(_w._cap));
-				var it = _w.Sel();
+				// Redesenhado a cada quadro: a lista filtrada é feita uma vez só, para a escolha e a contagem.
+				var lista = _w.Filtrados();
+				var it = _w._sel >= 0 && _w._sel < lista.Count ? lista[_w._sel] : null;
 				var d = _pagD;
 				if (it == null)
 					DrawString(Serif, new Vector2(d.Position.X, d.Position.Y + 200), Core.Lang.T("Escolha um mapa na lista"), HorizontalAlignment.Center, d.Size.X, 15, _cCinza);
@@ -102,7 +104,7 @@ namespace EvneVik.UI
 					}
 					DrawString(EstiloV3.F(700), new Vector2(d.Position.X + 24, 326), Core.Lang.T("Monstros"), HorizontalAlignment.Left, -1, 11, _cCinza);
 				}
-				Rodape(_pagE, Core.Lang.F("{0} mapa(s)", _w.Filtrados().Count));
+				Rodape(_pagE, Core.Lang.F("{0} mapa(s)", lista.Count));
 				Rodape(_pagD, favoritos ? Core.Lang.T("Favoritos") : Core.Lang.F("Faixa {0} de {1}", _w._cap + 1, _w._mapas.Count));
 				Seta(SetaEsq, "‹", _w._cap > 0);
 				Seta(SetaDir, "›", _w._cap < _w._mapas.Count);
