@@ -132,7 +132,7 @@ static class Dados
             foreach (var (nome, dados, marcas) in arquivos)
             {
                 byte[] z = Zlib(dados);
-                t.Write(Encoding.Latin1.GetBytes(nome + "\0")); t.I(z.Length, z.Length, dados.Length); t.B(marcas); t.I((int)corpo.Length);
+                t.Nome(nome, nome.Length + 1); t.I(z.Length, z.Length, dados.Length); t.B(marcas); t.I((int)corpo.Length);
                 corpo.Write(z);
             }
         });

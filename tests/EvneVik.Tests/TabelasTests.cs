@@ -45,7 +45,7 @@ public class TabelasTests
         object[] k = { "a", "x", 5.0, "F", 2.0, "n", "T" };
         w.I(k.Length);
         foreach (object c in k)
-            if (c is string s) { w.B(4); w.I(s.Length + 1); w.Write(Encoding.ASCII.GetBytes(s + "\0")); }
+            if (c is string s) { w.B(4); w.I(s.Length + 1); w.Nome(s, s.Length + 1); }
             else { w.B(3); w.Write((double)c); }
         w.I(0, 0, 0, 0);   // funcoes, linhas, locais, nomes de upvalues
     });
