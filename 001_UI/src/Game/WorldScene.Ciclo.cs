@@ -42,6 +42,35 @@ public partial class WorldScene
         GameClient.Instance.Map.Send(new PacketWriter(0x035F, 5).Pos(celula.X, celula.Y), false);
     }
 
+    /// <summary>Clique ou tecla que a interface deixou passar (os cliques do controle também chegam aqui): mira da skill, captura,
+    /// comando do aliado, menu do botão direito, toque longo e as teclas do /bm; o clique esquerdo faz o que o cursor mostra
+    /// (CursorPara): fala com o NPC, ataca o monstro (ou, com Ctrl, o jogador), pega o item, entra no portal ou anda até a célula.</summary>
+    public override void _UnhandledInput(InputEvent e)
+    {
+        if (e is InputEventMouseButton clique && (CliqueComSkillAtiva(clique) || TratarCliqueCaptura(clique) || TratarComandoAliado(clique))
+            || HandleRightClick(e) || HandleTouch(e) || e is InputEventKey tecla && A(tecla))
+        {
+            GetViewport().SetInputAsHandled();
+            return;
+        }
+        if (e is not InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left } esquerdo) return;
+        Entity alvo = EntidadeEm(esquerdo.Position);
+        if (alvo != null && alvo.Kind is EntityKind.Npc or EntityKind.NpcEvent)
+            GameClient.Instance.Map?.Send(new PacketWriter(0x0090, 7).U32(alvo.Id).U8(1), false);
+        else if (alvo != null && (alvo.Kind == EntityKind.Monster && !alvo.IsDead || C(alvo)))
+            AttackCell(new Vector2I(Mathf.RoundToInt(alvo.CellX), Mathf.RoundToInt(alvo.CellY)));
+        else if (!TryPickGroundItem(esquerdo.Position))
+        {
+            Camera3D cam = _camera.Camera;
+            if (_mapa == null || !_mapa.PickCell(cam.ProjectRayOrigin(esquerdo.Position), cam.ProjectRayNormal(esquerdo.Position), out Vector2I celula)) return;
+            Vector2I? portal = PortalPerto(celula);
+            if (portal == null && !PodeAndar(celula.X, celula.Y)) return;
+            PararCaminharSozinho();
+            AndarAteCelula(portal ?? celula);
+        }
+        GetViewport().SetInputAsHandled();
+    }
+
     /// <summary>O servidor aceitou o passo (0x0087).</summary>
     private void AoConfirmarAndar()
     {
