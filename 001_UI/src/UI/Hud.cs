@@ -631,6 +631,10 @@ public partial class Hud : CanvasLayer
 			{ CompanionWin!.Toggle(0); GetViewport().SetInputAsHandled(); }
 			else if (Teclas.Bate("homunculo", key))
 			{ CompanionWin!.Toggle(1); GetViewport().SetInputAsHandled(); }
+			else if (Teclas.Bate("mercenario", key))
+			{ ChatSubmitted?.Invoke("/merc"); GetViewport().SetInputAsHandled(); }
+			else if (Teclas.Bate("memorial", key))
+			{ foreach (var c in GetChild(0).GetChildren()) if (c is MemorialWindow m) m.AlternarPeloAtalho(); GetViewport().SetInputAsHandled(); }
 			else if (Teclas.Bate("guilda", key))
 			{ GuildWin!.Toggle(); GetViewport().SetInputAsHandled(); }
 			else if (Teclas.Bate("navegacao", key))
