@@ -117,7 +117,7 @@ public partial class WorldScene
 		_handlers[0xB3F] = OnMailRead;
 		_handlers[0xA07] = (p) => OnMailAttachResult(p);
 		_handlers[0x9ED] = (p) => OnMailWriteResult(p);
-		AgenciaWindow.PedirEntrada = (c, nl) => GameClient.Instance.Map?.Send(new PacketWriter((ushort)0x985, 10).U32(c).U32((nl > 9999) ? 9999 : nl), false);
+		AgenciaWindow.PedirEntrada = RequestAgencyJoin;
 		_handlers[0xAE7] = (p) => OnAgencyRequest(p);
 		_handlers[0xAFA] = OnPartyJoinReq;
 
