@@ -209,7 +209,7 @@ public partial class WorldScene
         }
         if (opts.Count == 0) { _hud.AddChat("Nenhum equipamento pode receber essa carta.", ColBad, ChatKind.System); return; }
         ItemChoiceWindow.Ask(_hud, Lang.T("Encaixar carta"), Lang.F("Onde colocar {0}?", ItemDb.DisplayName(it.ItemId, true)),
-            opts, CardTargetLabel, i => { GameClient.Instance.Map?.Send(new PacketWriter(375, 4).U16(it.Index).U16(i)); }, InsertSupported, null);
+            opts, CardTargetLabel, i => { GameClient.Instance.Map?.Send(new PacketWriter(380, 6).U16(it.Index).U16(i)); }, InsertSupported, null);
     }
     internal static string SlotName(InvItem it) => (it.Refine > 0 ? $"+{it.Refine} " : "") + ItemDb.DisplayName(it.ItemId, true);
     void OnCardResult(Packet p)
