@@ -310,9 +310,9 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 				if (_jogador is not null) _jogador.Hp = (int)valor;
 				if (valor <= 0) _jogador?.Die();
 				break;
-			case 6: _hud.MaxHp = (int)valor; break;
-			case 7: _hud.Sp = (int)valor; break;
-			case 8: _hud.MaxSp = (int)valor; break;
+			case 6: _hud.MaxHp = (int)valor; if (_jogador is not null) _jogador.MaxHp = (int)valor; break;
+			case 7: _hud.Sp = (int)valor; if (_jogador is not null) _jogador.Sp = (int)valor; break;
+			case 8: _hud.MaxSp = (int)valor; if (_jogador is not null) _jogador.MaxSp = (int)valor; break;
 			case 11:
 				if (_mapaPronto && _hud.BaseLevel > 0 && valor > _hud.BaseLevel) { _hud.Toast(Core.Lang.F("Nivel de base {0}!", valor), new(1f, .85f, .3f), "▲"); EvneVik.Effects.SoundManager.PlayUi("levelup", .8f); _jogador?.Sprite?.Comemorar(4d); }
 				_hud.BaseLevel = (int)valor; break;
