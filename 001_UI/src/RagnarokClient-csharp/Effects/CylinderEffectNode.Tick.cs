@@ -13,6 +13,7 @@ namespace EvneVik.Effects
         {
             if (TimeOver(now) || _mi == null) return false;
             double ms = now - StartMs, dur = EndMs > 0 ? EndMs - StartMs : Math.Max(1, _def.N("duration", 1000));
+            if (Persistent && dur > 0 && ms > dur) ms %= dur;   // persistente (portal): repete o ciclo
             float t = (float)(ms / 1000.0 * 60.0);
             var mat = (ShaderMaterial)_mi.MaterialOverride;
             float altura = P("height", (float)_def.N("height", 1), t);
