@@ -516,6 +516,7 @@ public partial class WorldScene : Node
     {
         uint id = BitConverter.ToUInt32(pacote.Data, 2);
         int tipo = pacote.Data[6];
+        E(id);   // o mercenario que sai (fim do contrato, morte) leva a ficha
         if (!_entidades.TryGetValue(id, out Entity ent)) return;
         if (ent == _jogador)
         {
