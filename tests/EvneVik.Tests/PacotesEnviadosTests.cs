@@ -1,0 +1,109 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using EvneVik.Game;
+using EvneVik.Net;
+using EvneVik.UI;
+using Xunit;
+
+namespace EvneVik.Tests;
+
+/// <summary>
+/// Os pedidos do mundo ao servidor de mapa, lidos do lado de um servidor de teste em 127.0.0.1, e o estado
+/// que os handlers deixam. GameClient, WorldScene, Hud e Entity são nós do motor: saem sem construtor
+/// (nada do motor roda) e levam só os campos que o caminho lê.
+/// </summary>
+public sealed class PacotesEnviadosTests : IDisposable
+{
+    const BindingFlags Privado = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+    readonly TcpListener _escuta = new(IPAddress.Loopback, 0);
+    readonly NetClient _mapa = new("map");
+    readonly TcpClient _servidor;
+    readonly WorldScene _mundo = SemMotor<WorldScene>();
+
+    public PacotesEnviadosTests()
+    {
+        _escuta.Start();
+        var aceito = _escuta.AcceptTcpClientAsync();
+        _mapa.ConnectAsync("127.0.0.1", ((IPEndPoint)_escuta.LocalEndpoint).Port).Wait();
+        _servidor = aceito.Result;
+        var jogo = SemMotor<GameClient>();
+        typeof(GameClient).GetProperty("Map")!.SetValue(jogo, _mapa);
+        typeof(GameClient).GetProperty("Instance")!.SetValue(null, jogo);
+        Campo(_mundo, "_handlers", new Dictionary<ushort, Action<Packet>>());
+        Campo(_mundo, "_entidades", new Dictionary<uint, Entity>());
+    }
+
+    public void Dispose()
+    {
+        typeof(GameClient).GetProperty("Instance")!.SetValue(null, null);
+        _mapa.Dispose();
+        _servidor.Dispose();
+        _escuta.Stop();
+    }
+
+    /// <summary>Um nó do motor sem construtor nem finalizador: só os campos.</summary>
+    static T SemMotor<T>()
+    {
+        var o = (T)RuntimeHelpers.GetUninitializedObject(typeof(T));
+        GC.SuppressFinalize(o);
+        return o;
+    }
+
+    static void Campo(object dono, string nome, object valor) => dono.GetType().GetField(nome, Privado)!.SetValue(dono, valor);
+
+    void Chamar(string metodo, params object[] argumentos) =>
+        typeof(WorldScene).GetMethod(metodo, Privado, argumentos.Select(a => a.GetType()).ToArray())!.Invoke(_mundo, argumentos);
+
+    byte[] Recebido(int tamanho)
+    {
+        var bytes = new byte[tamanho];
+        var s = _servidor.GetStream();
+        s.ReadTimeout = 5000;
+        s.ReadExactly(bytes);
+        return bytes;
+    }
+
+    [Fact]
+    public void Captcha_ARespostaSaiComo0A5C()
+    {
+        Chamar("RespostaDoCaptcha", "x7Kq");
+        Assert.Equal(Dados.Of(w => { w.H(0x0A5C); w.Nome("x7Kq", 16); }), Recebido(18));
+    }
+
+    [Fact]
+    public void Agencia_PedirEntradaManda0AE6ComPersonagemEConta()
+    {
+        Chamar("RegistrarPacotes");
+        AgenciaWindow.PedirEntrada(150001, 2000001);
+        Assert.Equal(Dados.Of(w => { w.H(0x0AE6); w.I(150001, 2000001); }), Recebido(10));
+    }
+
+    [Fact]
+    public void Status_MaxHpSpEMaxSpChegamAoPersonagemDoJogador()
+    {
+        var hud = SemMotor<Hud>();
+        Campo(hud, "_status", SemMotor<StatusPanel>());
+        var jogador = SemMotor<Entity>();
+        jogador.MaxHp = 500;   // o da seleção de personagem
+        Campo(_mundo, "_hud", hud);
+        Campo(_mundo, "_jogador", jogador);
+        Chamar("A", 6, 900L);
+        Chamar("A", 7, 40L);
+        Chamar("A", 8, 80L);
+        Assert.Equal((900, 40, 80), (jogador.MaxHp, jogador.Sp, jogador.MaxSp));
+        Assert.Equal((900, 40, 80), (hud.MaxHp, hud.Sp, hud.MaxSp));
+    }
+
+    [Fact]
+    public void Mercenario_SoOSeuSumirLimpaAFicha()
+    {
+        void Sumir(uint id) => Chamar("AoSumirUnidade", new Packet(0x0080, Dados.Of(w => { w.H(0x0080); w.I((int)id); w.B(0); })));
+        Mercenario.Gid = 77;
+        Sumir(78);
+        Assert.True(Mercenario.Ativo);
+        Sumir(77);
+        Assert.False(Mercenario.Ativo);
+    }
+}
