@@ -16,6 +16,8 @@ public partial class SettingsWindow : ThemedWindow
     private static readonly string[] Abas = { "Video", "Som", "Jogo", "Interface" };
     private const float W = 470, H = 470;
     private int _aba;
+    /// <summary>Passos da escala da interface: os que UiTheme.SetScale guarda (0,6 a 1,6), de 10 % como no Setup.exe.</summary>
+    private static readonly float[] Escalas = { 0.6f, 0.7f, 0.8f, 0.9f, 1f, 1.1f, 1.2f, 1.3f, 1.4f, 1.5f, 1.6f };
     private VBoxContainer _lista;
 
     public override void _Ready()
@@ -75,10 +77,10 @@ public partial class SettingsWindow : ThemedWindow
         for (int i = 0; i < Abas.Length; i++) EstiloV3.AbaDesenhada(this, AbaRect(i), Lang.T(Abas[i]), i == _aba);
     }
 
-    /// <summary>Grava o client.cfg e reaplica o que depende da tela.</summary>
+    /// <summary>Grava o client.cfg e reaplica o que depende da tela (o viewport e o pós-processamento).</summary>
     private void Salvar()
     {
-        GraphicsSettings.ApplyViewport(GetViewport());
+        Render.GraphicsManager.Instance?.Apply();
         ClientConfig.Save();
     }
 
@@ -111,11 +113,10 @@ public partial class SettingsWindow : ThemedWindow
         Linha(rotulo, c);
     }
 
-    private void Volume(string rotulo, float atual, Action<float> mudou)
+    private void Volume(string rotulo, float atual, Action<float> mudou, float minimo = 0)
     {
-        var s = new HSlider { MinValue = 0, MaxValue = 1, Step = 0.05, Value = atual, CustomMinimumSize = new Vector2(0, 24) };
-        s.ValueChanged += v => { mudou((float)v); AudioSettings.Apply(); };
-        s.DragEnded += _ => ClientConfig.Save();
+        var s = new HSlider { MinValue = minimo, MaxValue = 1, Step = 0.05, Value = atual, CustomMinimumSize = new Vector2(0, 24) };
+        s.ValueChanged += v => { mudou((float)v); AudioSettings.Apply(); Salvar(); };
         Linha(rotulo, s);
     }
 
@@ -135,12 +136,19 @@ public partial class SettingsWindow : ThemedWindow
                 Escolha("Antisserrilhado", GraphicsSettings.AaLabels, GraphicsSettings.Antialias, v => GraphicsSettings.Antialias = v);
                 Escolha("Resolucao 3D", Array.ConvertAll(GraphicsSettings.ScaleSteps, s => $"{s * 100:0}%"),
                     Array.IndexOf(GraphicsSettings.ScaleSteps, GraphicsSettings.RenderScale), i => GraphicsSettings.RenderScale = GraphicsSettings.ScaleSteps[i]);
+                Volume("Nitidez", GraphicsSettings.Sharpness, v => GraphicsSettings.Sharpness = v);
                 Escolha("Reflexo na agua", GraphicsSettings.ReflectionLabels, GraphicsSettings.Reflections, v => GraphicsSettings.Reflections = v);
                 Escolha("Visual", GraphicsSettings.VisualLabels, GraphicsSettings.Visual, v => GraphicsSettings.Visual = v);
                 Escolha("Clima", GraphicsSettings.WeatherLabels, GraphicsSettings.WeatherQuality, v => GraphicsSettings.WeatherQuality = v);
                 Caixa("Ciclo de dia e noite", GraphicsSettings.CicloDiaNoite, v => GraphicsSettings.CicloDiaNoite = v);
                 Caixa("Luzes do mapa", GraphicsSettings.LuzesDoMapa, v => GraphicsSettings.LuzesDoMapa = v);
                 Caixa("Mostrar FPS", GraphicsSettings.MostrarFps, v => GraphicsSettings.MostrarFps = v);
+                Caixa("Mapa cinza", GraphicsSettings.MapaCinza, v => GraphicsSettings.MapaCinza = v);
+                Caixa("Esconder objetos do mapa", GraphicsSettings.EscondeObjetos, v => GraphicsSettings.EscondeObjetos = v);
+                Volume("Meus efeitos", EvneVik.Effects.EffectManager.OpacidadeMinha, v => EvneVik.Effects.EffectManager.OpacidadeMinha = v, 0.1f);
+                Volume("Efeitos dos outros", EvneVik.Effects.EffectManager.OpacidadeAlheia, v => EvneVik.Effects.EffectManager.OpacidadeAlheia = v, 0.1f);
+                Escolha("Renderizador (reinicia o jogo)", Array.ConvertAll(GraphicsSettings.Renderers, r => r.Rotulo), Array.FindIndex(GraphicsSettings.Renderers, r => r.Codigo == GraphicsSettings.ChosenRenderer),
+                    i => { GraphicsSettings.SetRenderer(GraphicsSettings.Renderers[i].Codigo); GraphicsSettings.Restart(GetTree()); });
                 break;
             case 1:
                 Caixa("Sem som", AudioSettings.Muted, v => { AudioSettings.Muted = v; AudioSettings.Apply(); });
@@ -149,6 +157,8 @@ public partial class SettingsWindow : ThemedWindow
                 Volume("Clima", AudioSettings.Weather, v => AudioSettings.Weather = v);
                 Volume("Musica", AudioSettings.Music, v => AudioSettings.Music = v);
                 Caixa("Sons da interface", GraphicsSettings.UiSounds, v => GraphicsSettings.UiSounds = v);
+                Escolha("Som do clique", GraphicsSettings.UiSoundLabels, Array.IndexOf(GraphicsSettings.UiSoundFiles, GraphicsSettings.UiClickSound), i => { GraphicsSettings.UiClickSound = GraphicsSettings.UiSoundFiles[i]; Effects.SoundManager.PlayButton(false, true); });
+                Escolha("Som de confirmacao", GraphicsSettings.UiSoundLabels, Array.IndexOf(GraphicsSettings.UiSoundFiles, GraphicsSettings.UiConfirmSound), i => { GraphicsSettings.UiConfirmSound = GraphicsSettings.UiSoundFiles[i]; Effects.SoundManager.PlayButton(true, true); });
                 Caixa("Passos", GraphicsSettings.PassosSom, v => GraphicsSettings.PassosSom = v);
                 break;
             case 2:
@@ -166,8 +176,8 @@ public partial class SettingsWindow : ThemedWindow
                 break;
             default:
                 Escolha("Tema", new[] { "Claro", "Escuro" }, UiTheme.Escuro ? 1 : 0, v => { UiTheme.Aplicar(v == 1 ? "escuro" : "claro"); Hud.Instance?.AplicarModoClassico(); });
-                Escolha("Escala da interface", Array.ConvertAll(GraphicsSettings.ScaleSteps, s => $"{s * 100:0}%"),
-                    Array.IndexOf(GraphicsSettings.ScaleSteps, UiTheme.Scale), i => UiTheme.SetScale(GraphicsSettings.ScaleSteps[i]));
+                Escolha("Escala da interface", Array.ConvertAll(Escalas, s => $"{s * 100:0}%"),
+                    Array.IndexOf(Escalas, UiTheme.Scale), i => UiTheme.SetScale(Escalas[i]));
                 Escolha("Idioma", Array.ConvertAll(Lang.Languages, l => l.Nome), Array.FindIndex(Lang.Languages, l => l.Codigo == Lang.Language), i => Lang.SetLanguage(Lang.Languages[i].Codigo));
                 Caixa("Modo classico", GraphicsSettings.ModoClassico, v => { GraphicsSettings.ModoClassico = v; Hud.Instance?.AplicarModoClassico(); });
                 Caixa("Minimapa redondo", GraphicsSettings.MinimapaRedondo, v => GraphicsSettings.MinimapaRedondo = v);
