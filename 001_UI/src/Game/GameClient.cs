@@ -108,7 +108,7 @@ public partial class GameClient : Godot.Node
         onChar[0x0070] = OnExclusaoRecusada;
         onChar[0x0081] = OnDesconectado;
         onChar[0x0187] = _ => { };
-        ShowLogin();
+        ShowLogin(CrashReport.PreviousCrash);
     }
 
     /// <summary>Texto do motivo de uma desconexao pelo codigo do servidor.</summary>

@@ -50,7 +50,7 @@ public partial class CharSelectScreen : Control
 
     public override void _Ready()
     {
-        SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect); AddChild(new ThemedBackground(ClientConfig.Fora("assets/login_bg.jpg")));
+        SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect); AddChild(new ThemedBackground(ClientConfig.Fora("assets/login_bg.jpg"), fromDisk: true, blur: true));
         AddChild(new hk { MouseFilter = Control.MouseFilterEnum.Ignore }); MontarSelecaoHeranca();
         LanguageToggle toggle = new LanguageToggle { Changed = () => { AtualizarContagem(); } };
         toggle.SetAnchorsPreset(Control.LayoutPreset.TopRight, false); toggle.OffsetLeft = -90f; toggle.OffsetRight = -16f; toggle.OffsetTop = 16f; toggle.OffsetBottom = 46f;

@@ -33,7 +33,7 @@ public partial class LoginScreen : Control
     public override void _Ready()
     {
         SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
-        AddChild(new ThemedBackground(ClientConfig.Fora("assets/login_bg.jpg")));
+        AddChild(new ThemedBackground(ClientConfig.Fora("assets/login_bg.jpg"), fromDisk: true, blur: true));
         var card = new ThemedCard { Title = Lang.T("Entrar") };
         card.SetAnchorsPreset(LayoutPreset.Center, keepOffsets: false);
         card.OffsetLeft = -180; card.OffsetRight = 180; card.OffsetTop = -160; card.OffsetBottom = 160;
@@ -57,7 +57,7 @@ public partial class LoginScreen : Control
         string salva = LoginSalvo.SenhaDe(ClientConfig.LastUser);
         if (salva != null) { _senha.Edit.Text = salva; _lembrar.ButtonPressed = true; }
         _usuario.Edit.TextSubmitted += _ => _senha.Edit.GrabFocus();
-        _senha.Edit.TextSubmitted += _ => Entrar();
+        _senha.Edit.TextSubmitted += _ => { if (!_entrar.Disabled) Entrar(); };   // "Conectando...": o Enter não repete o login
         if (!string.IsNullOrEmpty(Message)) _status.SetError(Message);
         (_usuario.Edit.Text.Length == 0 ? _usuario.Edit : _senha.Edit).CallDeferred(Control.MethodName.GrabFocus);
     }

@@ -21,7 +21,7 @@ public partial class TelaAtualizacao : Godot.Control
     {
         SetAnchorsAndOffsetsPreset(Godot.Control.LayoutPreset.FullRect);
 
-        AddChild(new EvneVik.UI.ThemedBackground(EvneVik.Core.ClientConfig.Fora("assets/login_bg.jpg")));
+        AddChild(new EvneVik.UI.ThemedBackground(EvneVik.Core.ClientConfig.Fora("assets/login_bg.jpg"), fromDisk: true, blur: true));
         var logo = new EvneVik.UI.GameLogo();
         logo.SetAnchorsPreset(Godot.Control.LayoutPreset.CenterTop);
         logo.OffsetLeft = -260; logo.OffsetRight = 260;
