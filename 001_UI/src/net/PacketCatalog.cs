@@ -41,7 +41,7 @@ public static class PacketCatalog
         "0AA2:-1 0AA5:-1 0AB2:7 0AB4:6 0AB7:4 0ABD:10 0ABE:-1 0AC2:-1 0AC4:-1 0AC5:156 0AC7:156 0ACB:12 0ACC:18 " +
         "0ADA:32 0ADD:24 0ADE:6 0ADF:58 0AE2:7 0AE4:89 0AE5:-1 0AE7:38 0AF0:10 0AF6:88 0AF7:32 0AFA:58 0AFB:-1 0AFD:-1 " +
         "0AFE:-1 0AFF:-1 0B08:-1 0B09:-1 0B0A:-1 0B0B:4 0B0C:-1 0B0D:10 0B15:7 0B17:3 0B18:4 0B1A:29 0B1B:2 0B1D:2 " +
-        "0B20:271 0B27:-1 0B2D:11 0B2E:4 0B37:-1 0B39:-1 0B3D:-1 0B3F:-1 0B40:-1 0B41:70 0B42:62 0B43:48 0B44:-1 " +
+        "0B20:271 0B27:-1 0B2D:11 0B2E:4 0B37:-1 0B39:-1 0B3D:-1 0B3F:64 0B40:-1 0B41:70 0B42:62 0B43:48 0B44:-1 " +
         "0B45:-1 0B47:-1 0B4E:-1 0B5A:-1 0B5D:10 0B5E:33 0B63:-1 0B65:-1 0B68:8 0B69:10 0B6B:14 0B6C:12 0B6E:14 " +
         "0B6F:177 0B72:-1 0B73:8 0B77:-1 0B78:-1 0B79:-1 0B7A:-1 0B7B:118 0B7C:-1 0B7D:-1 0B8C:-1 0B8D:-1 0B8F:6 " +
         "0B92:5 0B9A:11 0B9F:10 0BA4:85 0BA5:12 0BAE:3 0BCC:-1 0BCD:-1 0BCF:9 0BD1:13 0BD3:13 0BD5:9 0BD7:9 0BD9:9 " +
@@ -58,15 +58,8 @@ public static class PacketCatalog
     {
         ["MailboxOpen"] = (0x0AC0, "mailId:q _:s16"),
         ["MailRefresh"] = (0x0AC1, "mailId:q _:s16"),
-        ["MailRead"] = (0x09EA, "openType:b mailId:q"),
-        ["MailGetZeny"] = (0x09F1, "mailId:q openType:b"),
-        ["MailGetItem"] = (0x09F3, "mailId:q openType:b"),
-        ["MailDelete"] = (0x09F5, "openType:b mailId:q"),
-        ["MailWindowOpen"] = (0x0A08, "recipient:s24"),
         ["MailRecipientCheck"] = (0x0A13, "recipient:s24"),
         ["MailAttach"] = (0x0A04, "invIndex:w amount:w"),
-        ["MailRemoveItem"] = (0x0A06, "attachIndex:w amount:w"),
-        ["MailWindowClose"] = (0x0A03, ""),
         ["MoveToStore"] = (0x0364, "invIndex:w amount:l"),
         ["MoveFromStore"] = (0x0365, "storeIndex:w amount:l"),
         ["MoveFromStoreToCart"] = (0x0128, "storeIndex:w amount:l"),

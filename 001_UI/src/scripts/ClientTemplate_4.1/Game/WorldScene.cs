@@ -108,13 +108,13 @@ public partial class WorldScene
 		Friends.Remove = (f) => RemoveFriend(f);
 		_handlers[0x9E7] = OnMailUnread;
 		_handlers[0xAC2] = (p) => OnMailList(p);
-		_handlers[0xB63] = (p) => OnMailList(p);
+		_handlers[0xB63] = OnMailRead;
 		_handlers[0x9F2] = OnMailZenyResult;
 		_handlers[0x9F4] = OnMailItemResult;
 		_handlers[0x9F6] = (p) => OnMailDeleted(p);
 		_handlers[0xA12] = OnMailRecipientCheck;
 		_handlers[0xA51] = (p) => OnMailNameCheck(p);
-		_handlers[0xB3F] = OnMailRead;
+		_handlers[0xB3F] = OnAttachResult;
 		_handlers[0xA07] = (p) => OnMailAttachResult(p);
 		_handlers[0x9ED] = (p) => OnMailWriteResult(p);
 		AgenciaWindow.PedirEntrada = RequestAgencyJoin;
@@ -123,15 +123,15 @@ public partial class WorldScene
 
 		Mail.Open = () => PacketCatalog.Enviar(MapClient(), "MailboxOpen");
 		Mail.Refresh = () => PacketCatalog.Enviar(MapClient(), "MailRefresh");
-		Mail.RequestRead = (m) => PacketCatalog.Enviar(MapClient(), "MailRead", "mailId", m.Id);
-		Mail.TakeZeny = (m) => PacketCatalog.Enviar(MapClient(), "MailGetZeny", "mailId", m.Id);
-		Mail.TakeItems = (m) => PacketCatalog.Enviar(MapClient(), "MailGetItem", "mailId", m.Id);
-		Mail.Delete = (m) => PacketCatalog.Enviar(MapClient(), "MailDelete", "mailId", m.Id);
-		Mail.BeginWrite = (rcpt) => PacketCatalog.Enviar(MapClient(), "MailWindowOpen", "recipient", rcpt);
+		Mail.RequestRead = ReadMail;
+		Mail.TakeZeny = TakeMailZeny;
+		Mail.TakeItems = TakeMailItems;
+		Mail.Delete = DeleteMail;
+		Mail.BeginWrite = OpenMailWrite;
 		Mail.CheckName = (rcpt) => PacketCatalog.Enviar(MapClient(), "MailRecipientCheck", "recipient", rcpt);
 		Mail.AttachItem = (it, amt) => PacketCatalog.Enviar(MapClient(), "MailAttach", "invIndex", it.Index, "amount", amt);
-		Mail.DetachItem = (mailIdx, att) => PacketCatalog.Enviar(MapClient(), "MailRemoveItem", "attachIndex", att);
-		Mail.CancelWrite = () => PacketCatalog.Enviar(MapClient(), "MailWindowClose");
+		Mail.DetachItem = DetachMailItem;
+		Mail.CancelWrite = CancelMailWrite;
 		Mail.Send = (rcpt, nid, title, body, zeny) => PacketCatalog.Enviar(MapClient(), "MailSend",
 			"receiver", rcpt, "charId", nid, "title", title, "msg", body, "zenyAmount", zeny);
 	}
