@@ -40,7 +40,7 @@ public sealed class GrfArchive : IDisposable
         try
         {
             var cab = new byte[Cabecalho];
-            _arquivo.ReadExactly(cab, 0, Math.Min(Cabecalho, (int)_arquivo.Length));
+            _arquivo.ReadExactly(cab, 0, (int)Math.Min(Cabecalho, _arquivo.Length));
             if (PacoteValviria.EhPacote(cab))
             {
                 _pacote = true;
@@ -77,9 +77,11 @@ public sealed class GrfArchive : IDisposable
     public static string NormalizePath(string path)
     {
         var sb = new StringBuilder(path.Length);
+        bool segundo = false;   // o byte depois de um primeiro byte CP949 (0x81–0xFE)
         foreach (char c in path)
         {
-            char d = c == '/' ? '\\' : c is >= 'A' and <= 'Z' ? (char)(c + 32) : c;
+            char d = c == '/' ? '\\' : c is >= 'A' and <= 'Z' && !segundo ? (char)(c + 32) : c;
+            segundo = !segundo && c is >= '\x81' and <= '\xFE';
             if (d == '\\' && (sb.Length == 0 || sb[^1] == '\\')) continue;
             sb.Append(d);
         }
