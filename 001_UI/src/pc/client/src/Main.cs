@@ -208,8 +208,6 @@ public partial class Main : Node
     private void Iniciar()
     {
         Memoria("antes dos dados");
-        Resources.Vfs.Init(ClientConfig.ClientPath, ClientConfig.ReadFolderFirst);
-        Memoria("GRFs abertos");
         Resources.Vfs.CollectFromGrf = ClientConfig.CollectFromGrf && !_args.ContainsKey("nocollect") && !ClientConfig.NoCelular;
         if (_args.TryGetValue("guardadados", out var gd)) Net.Guarda.TestDados = gd;
         if (Core.Atualizacao.Ativa || Net.Guarda.TestDados != null)
@@ -217,6 +215,8 @@ public partial class Main : Node
             Resources.Vfs.CollectFromGrf = false;
             Net.Guarda.ProtegerDados();
         }
+        Resources.Vfs.Init(ClientConfig.ClientPath, ClientConfig.ReadFolderFirst);   // depois da chave: o Valviria.pkg abre com ela
+        Memoria("GRFs abertos");
         var root = new WorldEnvironment { Environment = new Godot.Environment { BackgroundMode = Godot.Environment.BGMode.Color, BackgroundColor = Colors.Black, TonemapMode = Godot.Environment.ToneMapper.Linear } };
         AddChild(root);
         AddChild(new Core.MusicPlayer());
