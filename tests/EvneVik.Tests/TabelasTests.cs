@@ -113,8 +113,6 @@ public class TabelasTests
     public async Task Translator_UsaOCacheEPedeAoServicoOQueFalta()
     {
         Assert.Equal("Espada", Translator.Get("Sword", Translator.Source.Item));
-        Translator.Desligadas.Add(Translator.Source.Npc);
-        Assert.Equal("Sword", Translator.Get("Sword", Translator.Source.Npc));
         Translator.Nosso("Apple");
         Assert.Equal(("Apple", "123"), (Translator.Get("Apple", Translator.Source.Item), Translator.Get("123", Translator.Source.Chat)));
 

@@ -18,12 +18,9 @@ public static class Translator
 {
     public enum Source { Item, Skill, Quest, Npc, NpcChat, PlayerChat, Chat, Talk, Server }
 
-    public static bool Ativo = true;
-    /// <summary>Fontes que ficam no original.</summary>
-    public static readonly HashSet<Source> Desligadas = new();
     /// <summary>Endereço do serviço (client.cfg, [traducao] servico): {0} idioma de origem, {1} de destino, {2} texto;
     /// responde [[["tradução", ...], ...]]. Vazio: só o cache.</summary>
-    public static string Servico = "";
+    public static string Servico = "https://translate.googleapis.com/translate_a/single?client=gtx&dt=t&sl={0}&tl={1}&q={2}";
     /// <summary>Pasta dos arquivos de cache; null guarda só na memória.</summary>
     public static string? Pasta;
     public static event Action? Updated;
@@ -41,20 +38,14 @@ public static class Translator
     public static void Load(ConfigFile cfg)
     {
         principal = SynchronizationContext.Current;
-        Ativo = (bool)cfg.GetValue("traducao", "ligada", Ativo);
         Servico = (string)cfg.GetValue("traducao", "servico", Servico);
-        Desligadas.Clear();
-        foreach (var n in ((string)cfg.GetValue("traducao", "desligadas", "")).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-            if (Enum.TryParse(n, true, out Source s)) Desligadas.Add(s);
         Pasta = ClientConfig.SystemDir;
         caches.Clear();
     }
 
     public static void Save(ConfigFile cfg)
     {
-        cfg.SetValue("traducao", "ligada", Ativo);
         cfg.SetValue("traducao", "servico", Servico);
-        cfg.SetValue("traducao", "desligadas", string.Join(",", Desligadas));
     }
 
     /// <summary>A tradução já conhecida; sem ela devolve o original e pede a tradução.</summary>
@@ -94,7 +85,7 @@ public static class Translator
     }
 
     private static bool Precisa(string texto, Source fonte) =>
-        Ativo && !Desligadas.Contains(fonte) && !string.IsNullOrWhiteSpace(texto) && texto.Any(char.IsLetter)
+        !string.IsNullOrWhiteSpace(texto) && texto.Any(char.IsLetter)
         && !(Lang.EhPortugues && nossos.ContainsKey(texto));
 
     private static string? Arquivo(string idioma) => Pasta is null ? null : Path.Combine(Pasta, $"traducoes_{idioma}.json");

@@ -144,6 +144,7 @@ public static class ClientConfig
         { // primeira execução (exe não traz client.cfg): cria o arquivo com os padrões já definidos
             if (NoCelular) LerCelulaJson();
             else { var (h, p) = EnderecoOficial; LoginHost = h; LoginPort = p; }
+            Translator.Load(cfg);   // sem client.cfg: o serviço padrão e a pasta do cache
             AudioSettings.Apply(); Save(); return;
         }
         DataFolder = (string)cfg.GetValue("client", "path", DataFolder);
