@@ -1,0 +1,122 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text;
+using EvneVik.Core;
+using EvneVik.Net;
+using EvneVik.Resources;
+using Xunit;
+
+namespace EvneVik.Tests;
+
+/// <summary>Nenhum teste sai desta máquina: o serviço de tradução padrão fica guardado e o Translator começa sem serviço.</summary>
+static class SemServicoDeTraducao
+{
+    public static string Padrao = "";
+
+    [ModuleInitializer]
+    internal static void Apagar() => (Padrao, Translator.Servico) = (Translator.Servico, "");
+}
+
+/// <summary>GRF de mais de 2 GiB, nomes coreanos, o pacote cifrado, tamanhos de pacotes e o serviço de tradução padrão.</summary>
+[Collection("Estado do jogo")]
+public class ArquivosGrandesTests
+{
+    static readonly byte[] Texto = Encoding.ASCII.GetBytes("ola mundo");
+
+    [Fact]
+    public void GrfArchive_AbreUmGrfDeMaisDe2GiB()
+    {
+        byte[] grf = Dados.Grf((@"data\a.txt", Texto, 1));
+        int corpo = 0x2E + BitConverter.ToInt32(grf, 30);
+        const uint Longe = 0x9000_0000;   // a tabela depois de 2,25 GiB (arquivo esparso)
+        using var f = new Temp(grf[..corpo]);
+        using (var s = new FileStream(f.Caminho, FileMode.Open))
+        {
+            s.Position = 30; s.Write(BitConverter.GetBytes(Longe));
+            s.Position = 0x2E + Longe; s.Write(grf, corpo, grf.Length - corpo);
+        }
+        using var g = new GrfArchive(f.Caminho);
+        Assert.Equal(Texto, g.Read(@"data\A.txt"));
+    }
+
+    [Fact]
+    public void GrfArchive_GuardaOsNomesCoreanosComoEstao()
+    {
+        using var f = new Temp(Dados.Grf((Enc.Ko(@"data\갂\Arq.TXT"), Texto, 1)));
+        using var g = new GrfArchive(f.Caminho);
+        Assert.Equal(@"data\갂\arq.txt", Enc.ToDiskPath(g.Names.Single()));   // 갂 = 81 41: o 41 não vira 61
+        Assert.Equal(Texto, g.Read(Enc.Ko("DATA/갂/arq.txt")));
+        // depois do segundo byte (mesmo um de 0x81 a 0xFE, como o A1 de 가) as letras voltam a ser ASCII
+        Assert.Equal(Enc.Ko("갂a가b"), GrfArchive.NormalizePath(Enc.Ko("갂A가B")));
+    }
+
+    static byte[] Cifrar(byte[] claro, byte[] chave)
+    {
+        var b = new byte[12 + claro.Length + 16];
+        RandomNumberGenerator.Fill(b.AsSpan(0, 12));
+        using var aes = new AesGcm(chave, 16);
+        aes.Encrypt(b.AsSpan(0, 12), claro, b.AsSpan(12, claro.Length), b.AsSpan(12 + claro.Length));
+        return b;
+    }
+
+    [Fact]
+    public void PacoteValviria_AbreSoDepoisDaChave()
+    {
+        const string Senha = "senha dos dados";
+        byte[] chave = SHA256.HashData(Encoding.UTF8.GetBytes(Senha)), arquivo = Cifrar(Texto, chave);
+        var toc = new MemoryStream();
+        using (var z = new ZLibStream(toc, CompressionLevel.Optimal))
+            z.Write(Dados.Of(w => { w.I(1); w.H(10); w.Nome(@"data\a.txt", 10); w.Write(24L); w.I(arquivo.Length, Texto.Length); w.B(1); }));
+        byte[] tocCifrado = Cifrar(toc.ToArray(), chave);
+        using var f = new Temp(Dados.Of(w =>
+        {
+            w.Write("LUMINIPK"u8); w.I(2); w.Write(24L + arquivo.Length); w.I(tocCifrado.Length);
+            w.Write(arquivo); w.Write(tocCifrado);
+        }));
+        Assert.Throws<InvalidDataException>(() => new GrfArchive(f.Caminho));   // antes de ProtegerDados não há chave
+        Guarda.TestDados = Senha;   // --guardadados=
+        Guarda.ProtegerDados();
+        using var g = new GrfArchive(f.Caminho);
+        Assert.Equal(Texto, g.Read("data/A.txt"));
+    }
+
+    [Fact]
+    public void NetClient_SeparaOsPacotesDeTamanhoFixoQueOCatalogoNaoTinha()
+    {
+        var tamanhos = new (int Id, int Tamanho)[] { (0x0B45, 58), (0x0B44, 58), (0x0A22, 7), (0x0BA1, 3), (0x0BA2, 10), (0x0BA3, 10), (0x0BB5, 10) };
+        var cli = new NetClient("mapa");
+        foreach (var (id, n) in tamanhos)   // o u16 do offset 2 (o índice do item em 0B44/0B45) não é tamanho
+            cli.Receber(Dados.Of(w => { w.H(id); w.B(7); w.Write(new byte[n - 3]); }));
+        var lidos = new List<(int, int)>();
+        while (cli.TryDequeue(out var p)) lidos.Add((p.Id, p.Data.Length));
+        Assert.Equal(tamanhos, lidos);
+    }
+
+    [Fact]
+    public async Task Translator_OServicoPadraoPedeEResponde()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        Translator.Servico = SemServicoDeTraducao.Padrao.Replace("https://translate.googleapis.com", $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}");
+        var pronto = new TaskCompletionSource<string>();
+        Translator.Translate("Good night", Translator.Source.Chat, pronto.SetResult);
+        string pedido;
+        using (var c = await l.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(5)))
+        {
+            var s = c.GetStream();
+            var r = new StreamReader(s);
+            pedido = r.ReadLine()!;
+            while (r.ReadLine() is { Length: > 0 }) { }
+            byte[] corpo = """[[["Boa noite","Good night",null,null,10]],null,"en",null,null,null,1]"""u8.ToArray();   // a resposta de dt=t
+            s.Write(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: {corpo.Length}\r\nConnection: close\r\n\r\n"));
+            s.Write(corpo);
+        }
+        l.Stop();
+        Translator.Servico = "";
+        Assert.Equal("Boa noite", await pronto.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.StartsWith("GET /translate_a/single?client=gtx&dt=t&sl=auto&tl=pt&q=Good%20night ", pedido);
+    }
+}
