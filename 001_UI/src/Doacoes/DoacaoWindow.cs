@@ -883,10 +883,10 @@ public partial class DoacaoWindow : ThemedWindow
 		{
 			var r = new Rect2(Vector2.Zero, Size);
 			DrawStyleBox(EstiloV3.Caixa(EstiloV3.Papel,
-				On ? EstiloV3.C("") : Sobre ? EstiloV3.C("") : EstiloV3.C("d3deef"), 2, 8), r);
+				On ? EstiloV3.C("4a78c9") : Sobre ? EstiloV3.C("8fb0e0") : EstiloV3.C("d3deef"), 2, 8), r);
 			if (On)
 				DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0),
-					new Color(EstiloV3.C(""), 0.18f), 3, 10), r.Grow(2f));
+					new Color(EstiloV3.C("4a78c9"), 0.18f), 3, 10), r.Grow(2f));
 			var icone = new Rect2(10f, (Size.Y - 34f) / 2f, 34f, 34f);
 			Vector2[] cantos = EstiloV3.Cantos(icone, 8f);
 			DrawPolygon(cantos, EstiloV3.Degrade(cantos, icone,
@@ -910,11 +910,11 @@ public partial class DoacaoWindow : ThemedWindow
 			DrawString(EstiloV3.F(900, false), new Vector2(54f, Size.Y / 2f - 3f), Nome,
 				HorizontalAlignment.Left, Size.X - 60f, 13, EstiloV3.C("3b4660"));
 			DrawString(EstiloV3.F(800, false), new Vector2(54f, Size.Y / 2f + 13f), Sub,
-				HorizontalAlignment.Left, Size.X - 60f, 10, EstiloV3.C(""));
+				HorizontalAlignment.Left, Size.X - 60f, 10, EstiloV3.C("7a88a3"));
 			if (On)
 			{
 				var o = new Vector2(Size.X - 12f, 12f);
-				DrawCircle(o, 8f, EstiloV3.C(""));
+				DrawCircle(o, 8f, EstiloV3.C("3bb46a"));
 				DrawPolyline(new[] { o + new Vector2(-4f, 0f), o + new Vector2(-1f, 3f),
 					o + new Vector2(4f, -3f) }, Colors.White, 2f);
 			}
@@ -935,8 +935,8 @@ public partial class DoacaoWindow : ThemedWindow
 		public override void _Draw()
 		{
 			Vector2 c = Size / 2f;
-			DrawArc(c, 6f, 0f, Mathf.Tau, 24, new Color(EstiloV3.C(""), 0.25f), 2.5f, true);
-			DrawArc(c, 6f, _a, _a + 1.6f, 12, EstiloV3.C(""), 2.5f, true);
+			DrawArc(c, 6f, 0f, Mathf.Tau, 24, new Color(EstiloV3.C("4a78c9"), 0.25f), 2.5f, true);
+			DrawArc(c, 6f, _a, _a + 1.6f, 12, EstiloV3.C("4a78c9"), 2.5f, true);
 		}
 	}
 
@@ -947,7 +947,7 @@ public partial class DoacaoWindow : ThemedWindow
 
 		public override void _Draw()
 		{
-			DrawCircle(Size / 2f, 10f, EstiloV3.C(""));
+			DrawCircle(Size / 2f, 10f, EstiloV3.C("32bcad"));
 			DrawString(EstiloV3.F(900, false), new Vector2(0f, Size.Y / 2f + 4f), N.ToString(),
 				HorizontalAlignment.Center, Size.X, 11, Colors.White);
 		}

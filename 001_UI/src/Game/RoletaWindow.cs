@@ -252,11 +252,11 @@ public partial class RoletaWindow : ThemedWindow
         Rect2 fala = new(12, top + 12, 186, 0);
         Vector2 dims = serif.GetMultilineStringSize(Lang.T(_fala), HorizontalAlignment.Left, fala.Size.X - 20, 12);
         fala.Size = new Vector2(fala.Size.X, Mathf.Max(56, dims.Y + 34));
-        DrawStyleBox(Caixa(Papel, C(""), 12, 1), fala);
+        DrawStyleBox(Caixa(Papel, C("c6d6ee"), 12, 1), fala);
         // rabinho da fala apontando para a Kafra
         Vector2[] verts = new Vector2[] { new Vector2(fala.Position.X + 34, fala.End.Y - 1), new Vector2(fala.Position.X + 50, fala.End.Y - 1), new Vector2(fala.Position.X + 40, fala.End.Y + 9) };
         DrawColoredPolygon(verts, Papel);
-        DrawPolyline(new Vector2[] { verts[0], verts[2], verts[1] }, C(""), 1, true);
+        DrawPolyline(new Vector2[] { verts[0], verts[2], verts[1] }, C("c6d6ee"), 1, true);
         DrawString(bold, fala.Position + new Vector2(10, 18), Lang.T("Kafra da Sorte"), HorizontalAlignment.Left, -1, 12, Destaque);
         DrawMultilineString(serif, fala.Position + new Vector2(10, 34), Lang.T(_fala),
             HorizontalAlignment.Left, fala.Size.X - 20, 12, -1, Tinta);
@@ -288,7 +288,7 @@ public partial class RoletaWindow : ThemedWindow
                 Rect2 r = new(xIni + (s * (Casa + Espaco)), row, Casa, Casa);
                 _casas.Add((r, f, s));
                 bool aceso = atual && s == _luz;
-                Color prev = aceso ? C("") : atual ? Papel : C("");
+                Color prev = aceso ? C("e8f0fc") : atual ? Papel : C("f5f8fc");
                 Color bordaPrev = aceso ? Destaque : atual ? BordaAtual : Borda;
                 if (aceso) { DrawStyleBox(Caixa(new Color(Destaque, 0.25f), new Color(0, 0, 0, 0), 11, 1), r.Grow(3)); }
                 DrawStyleBox(Caixa(prev, bordaPrev, 8, aceso ? 2 : 1), r);
@@ -318,14 +318,14 @@ public partial class RoletaWindow : ThemedWindow
         Rect2 caixa = new(rx + (rw / 2f) - 42, recebido.Position.Y + 30, 84, 84);
         if (_premio is (int item, int qtd))
         {
-            DrawStyleBox(Caixa(C(""), Destaque, 14, 2), caixa);
+            DrawStyleBox(Caixa(C("fff6d8"), Destaque, 14, 2), caixa);
             Texture2D? icone = ItemDb.Icon(item);
             if (icone != null) { DrawTextureRect(icone, caixa.Grow(-14), false); }
             DrawMultilineString(bold, new Vector2(rx + 6, caixa.End.Y + 18), ItemDb.DisplayName(item) + " x" + qtd, HorizontalAlignment.Center, rw - 12, 12, 2, Tinta);
         }
         else
         {
-            DrawStyleBox(Caixa(Fundo, C(""), 14, 1), caixa);
+            DrawStyleBox(Caixa(Fundo, C("d3deef"), 14, 1), caixa);
             if (_poring != null) { DrawTextureRect(_poring, caixa.Grow(-14), false, new Color(1, 1, 1, 0.35f)); }
             DrawString(bold, new Vector2(rx, caixa.End.Y + 20), Lang.T("Gire para ganhar"), HorizontalAlignment.Center, rw, 12, TextoSuave);
         }

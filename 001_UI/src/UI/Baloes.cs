@@ -43,7 +43,7 @@ public partial class Baloes : ScrollContainer
             SizeFlagsHorizontal = meu ? SizeFlags.ShrinkEnd : SizeFlags.ShrinkBegin,
             MouseFilter = Control.MouseFilterEnum.Pass,
         };
-        StyleBoxFlat caixa = EstiloV3.Caixa(meu ? EstiloV3.C("") : EstiloV3.C("eef4fd"),
+        StyleBoxFlat caixa = EstiloV3.Caixa(meu ? EstiloV3.C("4a78c9") : EstiloV3.C("eef4fd"),
                                             meu ? new Color(0f, 0f, 0f, 0f) : EstiloV3.Linha,
                                             meu ? 0 : 1, 10);
         if (meu) caixa.CornerRadiusBottomRight = 3;

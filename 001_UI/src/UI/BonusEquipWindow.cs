@@ -150,7 +150,7 @@ public partial class BonusEquipWindow : ThemedWindow
 				{
 					PanelContainer faixa = new();
 					faixa.AddThemeStyleboxOverride("panel", EstiloV3.Caixa(
-						EstiloV3.C("dfd8d2"), EstiloV3.C(""), 0, 4));
+						EstiloV3.C("dfd8d2"), EstiloV3.C("dfd8d2"), 0, 4));
 					faixa.AddChild(linha);
 					_lista.AddChild(faixa);
 				}

@@ -48,7 +48,7 @@ public partial class CharSelectScreen : Control
             {
                 base.DrawStyleBox(EstiloV3.Caixa(new Color(0f, 0f, 0f, 0.1f), new Color(0f, 0f, 0f, 0f), 0, 6 + num * 2), new Rect2(rect.Position + new Vector2(-num * 2, -num * 2 + 6), rect.Size + new Vector2(num * 4, num * 4)));
             }
-            base.DrawStyleBox(EstiloV3.Caixa(CharSelectScreen.Cor(""), CharSelectScreen.Cor(""), 1, 6), rect);
+            base.DrawStyleBox(EstiloV3.Caixa(CharSelectScreen.Cor("ffffff"), CharSelectScreen.Cor("7d8bb0"), 1, 6), rect);
             Color modulate = (UiTheme.Escuro ? new Color(0.42f, 0.52f, 0.85f, 0.28f) : Colors.White);
             Texture2D texture2D = CharSelectScreen.ImgPainelPreview;
             if (texture2D != null)
@@ -60,14 +60,14 @@ public partial class CharSelectScreen : Control
             {
                 base.DrawTextureRect(texture2D2, new Rect2(base.Size.X - 1f - 300f, 238f, 300f, 94f), tile: false, modulate);
             }
-            CharSelectScreen.DesenharDegrade(this, new Rect2(1f, 1f, base.Size.X - 2f, 23f), CharSelectScreen.Cor(""), CharSelectScreen.Cor("dfe4ef"), 5f);
+            CharSelectScreen.DesenharDegrade(this, new Rect2(1f, 1f, base.Size.X - 2f, 23f), CharSelectScreen.Cor("f4f6fb"), CharSelectScreen.Cor("dfe4ef"), 5f);
             base.DrawRect(new Rect2(1f, 24f, base.Size.X - 2f, 1f), CharSelectScreen.Cor("aab4cc"));
-            base.DrawCircle(new Vector2(14f, 12f), 6f, CharSelectScreen.Cor(""));
-            base.DrawCircle(new Vector2(14f, 12f), 5f, CharSelectScreen.Cor(""));
-            base.DrawCircle(new Vector2(12.5f, 10.5f), 2f, CharSelectScreen.Cor(""));
+            base.DrawCircle(new Vector2(14f, 12f), 6f, CharSelectScreen.Cor("3d62c4"));
+            base.DrawCircle(new Vector2(14f, 12f), 5f, CharSelectScreen.Cor("6f93e8"));
+            base.DrawCircle(new Vector2(12.5f, 10.5f), 2f, CharSelectScreen.Cor("86a6f0"));
             base.DrawString(EstiloV3.F(800), new Vector2(26f, 17f), Titulo, HorizontalAlignment.Left, -1f, 12, CharSelectScreen.Cor("2b3554"));
-            CharSelectScreen.DesenharDegrade(this, RetanguloFechar(), _fecharEmFoco ? CharSelectScreen.Cor("") : CharSelectScreen.Cor(""), _fecharEmFoco ? CharSelectScreen.Cor("cfd9ee") : CharSelectScreen.Cor(""), 4f);
-            base.DrawStyleBox(EstiloV3.Caixa(new Color(0f, 0f, 0f, 0f), _fecharEmFoco ? CharSelectScreen.CorDestaque : CharSelectScreen.Cor(""), 1, 4), RetanguloFechar());
+            CharSelectScreen.DesenharDegrade(this, RetanguloFechar(), _fecharEmFoco ? CharSelectScreen.Cor("e6ecf8") : CharSelectScreen.Cor("ffffff"), _fecharEmFoco ? CharSelectScreen.Cor("cfd9ee") : CharSelectScreen.Cor("e3e8f2"), 4f);
+            base.DrawStyleBox(EstiloV3.Caixa(new Color(0f, 0f, 0f, 0f), _fecharEmFoco ? CharSelectScreen.CorDestaque : CharSelectScreen.Cor("aab4cc"), 1, 4), RetanguloFechar());
             Vector2 center = RetanguloFechar().GetCenter();
             base.DrawLine(center + new Vector2(-3.5f, -3.5f), center + new Vector2(3.5f, 3.5f), CharSelectScreen.Cor("3b4668"), 1.8f, antialiased: true);
             base.DrawLine(center + new Vector2(3.5f, -3.5f), center + new Vector2(-3.5f, 3.5f), CharSelectScreen.Cor("3b4668"), 1.8f, antialiased: true);
@@ -84,7 +84,7 @@ public partial class CharSelectScreen : Control
                 {
                     (3f, 4f, new Color(0.16f, 0.22f, 0.43f, 0.3f)),
                     (2f, 2f, UiTheme.Escuro ? new Color(0.03f, 0.04f, 0.07f, 0.9f) : Colors.White),
-                    (0f, 0f, CharSelectScreen.Cor(""))
+                    (0f, 0f, CharSelectScreen.Cor("2f3e6e"))
                 };
                 for (int i = 0; i < array.Length; i++)
                 {
@@ -99,10 +99,10 @@ public partial class CharSelectScreen : Control
                 base.DrawSetTransformMatrix(Transform2D.Identity);
             }
             Rect2 rect2 = new Rect2(1f, base.Size.Y - 46f, base.Size.X - 2f, 45f);
-            base.DrawRect(rect2, CharSelectScreen.Cor(""));
+            base.DrawRect(rect2, CharSelectScreen.Cor("e3e8f2"));
             for (float num4 = rect2.Position.Y + 2f; num4 < rect2.End.Y; num4 += 3f)
             {
-                base.DrawRect(new Rect2(rect2.Position.X, num4, rect2.Size.X, 1f), CharSelectScreen.Cor(""));
+                base.DrawRect(new Rect2(rect2.Position.X, num4, rect2.Size.X, 1f), CharSelectScreen.Cor("dfe4ef"));
             }
             base.DrawRect(new Rect2(1f, rect2.Position.Y, base.Size.X - 2f, 1f), CharSelectScreen.Cor("b9c3da"));
         }

@@ -32,29 +32,29 @@ namespace EvneVik.UI
                 Color fund, borda, linha, txt;
                 if (Desligado)
                 {
-                    fund = Cor("f4f6fa"); borda = Cor("e9edf4"); linha = Cor("");
+                    fund = Cor("f4f6fa"); borda = Cor("e9edf4"); linha = Cor("e2e7f1");
                     txt = Cor("aab3c6");
                 }
                 else if (Principal)
                 {
-                    fund = _apertado ? Cor("") : _hover ? Cor("") : Cor("");
-                    borda = _apertado ? Cor("") : Cor("");
-                    linha = Cor("");
+                    fund = _apertado ? Cor("3d62c4") : _hover ? Cor("86a6f0") : Cor("6f93e8");
+                    borda = _apertado ? Cor("2e4a96") : Cor("3d62c4");
+                    linha = Cor("2e4a96");
                     txt = Colors.White;
                 }
                 else if (Perigo)
                 {
-                    fund = _apertado ? Cor("ecd2d2") : Cor("");
-                    borda = _hover ? Cor("") : Cor("f1dede");
+                    fund = _apertado ? Cor("ecd2d2") : Cor("f7e3e3");
+                    borda = _hover ? Cor("ecd2d2") : Cor("f1dede");
                     linha = _hover ? Cor("a85b5b") : Cor("c08a8a");
                     txt = CorAlerta;
                 }
                 else
                 {
-                    fund = _apertado ? Cor("d3dbec") : Cor("");
+                    fund = _apertado ? Cor("d3dbec") : Cor("ffffff");
                     borda = _hover ? Cor("e6ecf8") : Cor("dbe2f0");
                     linha = _hover ? CorDestaque : Cor("8796bb");
-                    txt = Cor("");
+                    txt = Cor("2b3554");
                 }
                 DesenharDegrade(this, r, fund, borda, 4);
                 DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), linha, 1, 4), r);
@@ -90,8 +90,8 @@ namespace EvneVik.UI
                     bool seta = i == 1;
                     var r = SetaRect(seta);
                     bool pode = seta ? Pagina < Paginas - 1 : Pagina > 0;
-                    DesenharDegrade(this, r, Cor(""), Cor(""), 4);
-                    DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), Cor(""), 1, 4), r);
+                    DesenharDegrade(this, r, Cor("ffffff"), Cor("dbe2f0"), 4);
+                    DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), Cor("8796bb"), 1, 4), r);
                     Vector2 c = r.GetCenter();
                     var col = new Color(CorRotulo, pode ? 1f : .3f);
                     float f = seta ? 1 : -1;
@@ -147,15 +147,15 @@ namespace EvneVik.UI
                 if (_escolhida)
                     DrawStyleBox(EstiloV3.Caixa(new Color(CorDestaque, .18f), new Color(0, 0, 0, 0), 0, 6), r.Grow(3));
 
-                Color ouro = Cor("");
+                Color ouro = Cor("ffffff");
                 if (_escolhida)
                     DesenharDegrade(this, r, new Color(0.357f, 0.482f, 0.835f, UiTheme.Escuro ? .22f : .12f), new Color(ouro, .8f), 3);
                 else
                     DrawStyleBox(EstiloV3.Caixa(new Color(ouro, .72f), new Color(0, 0, 0, 0), 0, 3), r);
-                DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), _escolhida ? CorDestaque : (_hover ? Cor("") : CorBorda), 2, 3), r);
+                DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), _escolhida ? CorDestaque : (_hover ? Cor("7d8bb0") : CorBorda), 2, 3), r);
 
                 DrawString(EstiloV3.F(800), new Vector2(7, 15), (_numero + 1).ToString(),
-                    HorizontalAlignment.Left, -1, 10, Cor(""));
+                    HorizontalAlignment.Left, -1, 10, Cor("8796bb"));
 
                 if (_info == null)
                 {
@@ -163,12 +163,12 @@ namespace EvneVik.UI
                     DrawCircle(new Vector2(Size.X / 2, Size.Y * 0.7f), 34, new Color(.27f, .29f, .35f, .25f));
                     DrawSetTransformMatrix(Transform2D.Identity);
                     DrawString(EstiloV3.F(800), new Vector2(0, 78), Lang.T("Vaga livre"),
-                        HorizontalAlignment.Center, Size.X, 12, Cor(""));
+                        HorizontalAlignment.Center, Size.X, 12, Cor("3b4668"));
                     var criar = new Rect2(Size.X / 2 - 34, 90, 68, 24);
-                    DesenharDegrade(this, criar, Cor(""), Cor("dbe2f0"), 4);
+                    DesenharDegrade(this, criar, Cor("ffffff"), Cor("dbe2f0"), 4);
                     DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), Cor("8796bb"), 1, 4), criar);
                     DrawString(EstiloV3.F(900), new Vector2(criar.Position.X, criar.Position.Y + 16.5f), Lang.T("Criar"),
-                        HorizontalAlignment.Center, criar.Size.X, 12, Cor(""));
+                        HorizontalAlignment.Center, criar.Size.X, 12, Cor("4b5e9c"));
                     return;
                 }
 

@@ -42,9 +42,9 @@ public partial class CharSelectScreen : Control
         {
             Rect2 caixa = new Rect2(Vector2.Zero, Size);
             if (_apertado)
-                CharSelectScreen.DesenharDegrade(this, caixa, CharSelectScreen.Cor(""), CharSelectScreen.Cor(""), 6f);
+                CharSelectScreen.DesenharDegrade(this, caixa, CharSelectScreen.Cor("6f93e8"), CharSelectScreen.Cor("3d62c4"), 6f);
             else
-                CharSelectScreen.DesenharDegrade(this, caixa, CharSelectScreen.Cor(""), _hover ? CharSelectScreen.Cor("dfe7f7") : CharSelectScreen.Cor("e6ebf5"), 6f);
+                CharSelectScreen.DesenharDegrade(this, caixa, CharSelectScreen.Cor("ffffff"), _hover ? CharSelectScreen.Cor("dfe7f7") : CharSelectScreen.Cor("e6ebf5"), 6f);
             StyleBox estilo = EstiloV3.Caixa(new Color(0, 0, 0, 0),
                 _apertado ? CharSelectScreen.Cor("ebf0f7") :
                 _hover ? CharSelectScreen.CorDestaque :
@@ -112,7 +112,7 @@ public partial class CharSelectScreen : Control
             DrawString(EstiloV3.F(900, false), new Vector2(6, ResTop + 17.5f), Lang.T("Pontos"),
                 HorizontalAlignment.Left, -1, 12, Godot.Colors.White);
             DrawString(EstiloV3.F(900, false), new Vector2(92, ResTop + 18.5f), Lang.F("{0} / {1}", Restam, 48),
-                HorizontalAlignment.Right, Size.X - 92 - 8, 15, Restam > 0 ? CharSelectScreen.CorTexto : CharSelectScreen.Cor(""));
+                HorizontalAlignment.Right, Size.X - 92 - 8, 15, Restam > 0 ? CharSelectScreen.CorTexto : CharSelectScreen.Cor("3bb46a"));
             Font tinyFont = EstiloV3.F(700, false);
             string longDesc = Lang.T("O numero pequeno e o custo do proximo ponto. Os pontos que sobrarem ficam para distribuir no jogo.");
             DrawMultilineString(tinyFont, new Vector2(0, ResTop + 44), longDesc,

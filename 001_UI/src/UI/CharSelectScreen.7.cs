@@ -145,7 +145,7 @@ public partial class CharSelectScreen : Control
             float radius = Size.X / 2f;
             DrawCircle(cnt + new Vector2(0, 3), radius, new Color(0, 0, 0, 0.25f));
             DrawCircle(cnt, radius, _hover ? EstiloV3.Azul : EstiloV3.Papel);
-            DrawArc(cnt, radius - 0.5f, 0, Mathf.Pi * 2, 32, EstiloV3.C(""), 1f, true);
+            DrawArc(cnt, radius - 0.5f, 0, Mathf.Pi * 2, 32, EstiloV3.C("b9c9e6"), 1f, true);
             DrawString(EstiloV3.F(900), new Vector2(0, cnt.Y + radius * 0.42f), Texto, HorizontalAlignment.Center, Size.X, (int)(radius * 1.1f), _hover ? Colors.White : EstiloV3.Azul);
         }
     }

@@ -213,15 +213,15 @@ public partial class CharSelectScreen : Control
     private static Color Cor(string hex)
         => new Color(UiTheme.Escuro && CoresEscuras.TryGetValue(hex, out var escuro) ? escuro : hex);
 
-    private static Color CorDestaque => Cor("");
-    private static Color CorBorda => Cor("");
+    private static Color CorDestaque => Cor("3d62c4");
+    private static Color CorBorda => Cor("b9c3da");
     private static Color CorTexto => Cor("26314f");
     private static Color CorRotulo => Cor("33427a");
     private static Color CorSecundaria => Cor("5b6789");
     private static Color CorFundoClaro => Cor("c9d3ea");
     private static Color CorFundo => Cor("e8edf7");
-    private static Color CorAlerta => Cor("");
-    private static Color CorSucesso => Cor("");
+    private static Color CorAlerta => Cor("9a2f2f");
+    private static Color CorSucesso => Cor("3bb46a");
 
     private void MontarSelecaoHeranca()
     {
@@ -418,7 +418,7 @@ public partial class CharSelectScreen : Control
         form.AbaHomem = new BotaoV3
         {
             Texto = Idioma.T("Masculino"), Icone = ImgMale,
-            CorIcone = Cor(""),
+            CorIcone = Cor("6f93e8"),
             Apertou = form.EscolherMasculino,
         };
         form.AbaMulher = new BotaoV3
@@ -453,7 +453,7 @@ public partial class CharSelectScreen : Control
         FixarRodape(direita, new Rect2(210f, faixa + 236f, 24f, 24f));
         janela.AddChild(esquerda);
         janela.AddChild(direita);
-        form.ContadorCabelo = Rotulo("", 11, Cor(""), 800);
+        form.ContadorCabelo = Rotulo("", 11, Cor("3b4668"), 800);
         form.ContadorCabelo.HorizontalAlignment = HorizontalAlignment.Center;
         FixarRodape(form.ContadorCabelo, new Rect2(50f, faixa + 239f, 156f, 18f));
         janela.AddChild(form.ContadorCabelo);
@@ -481,7 +481,7 @@ public partial class CharSelectScreen : Control
         form.Aviso = Rotulo("", 10, CorSecundaria, 800);
         FixarRodape(form.Aviso, new Rect2(66f, faixa + 336f, 130f, 16f));
         janela.AddChild(form.Aviso);
-        form.Contador = Rotulo("0/23", 10, Cor(""), 800);
+        form.Contador = Rotulo("0/23", 10, Cor("8796bb"), 800);
         form.Contador.HorizontalAlignment = HorizontalAlignment.Right;
         FixarRodape(form.Contador, new Rect2(190f, faixa + 336f, 44f, 16f));
         janela.AddChild(form.Contador);
@@ -552,7 +552,7 @@ public partial class CharSelectScreen : Control
     {
         foreach (var (estado, borda) in new (string, Color)[]
                  {
-                     ("normal", Cor("")), ("focus", CorDestaque), ("read_only", Cor("")),
+                     ("normal", Cor("b9c3da")), ("focus", CorDestaque), ("read_only", Cor("d3dbec")),
                  })
         {
             StyleBoxFlat caixa = EstiloV3.Caixa(Cor("f3f5fa"), borda, 1, 3);

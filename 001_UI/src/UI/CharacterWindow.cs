@@ -580,13 +580,13 @@ public partial class CharacterWindow : Control
         var topo = new Rect2(10, TopoCabecalho, W - 20, AlturaCabecalho);
         DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("dbe6f6"), new Color(0, 0, 0, 0), 0, 5),
             new Rect2(topo.Position + new Vector2(0, 2), topo.Size));
-        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.C(""), 1, 5), topo);
+        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("ffffff"), EstiloV3.C("d3deef"), 1, 5), topo);
         var emblema = new Rect2(topo.Position.X + 8, topo.Position.Y + (topo.Size.Y - 36) / 2f, 36, 36);
         for (int h = 3; h >= 1; h--)
             DrawStyleBox(EstiloV3.Caixa(new Color(EstiloV3.Azul, 0.08f), new Color(0, 0, 0, 0), 0, 6 + h), emblema.Grow(h * 1.5f));
         var pontos = EstiloV3.Cantos(emblema, 5);
         DrawPolygon(pontos, EstiloV3.Degrade(pontos, emblema, EstiloV3.C("f7faff"), EstiloV3.C("d7e2f2")));
-        DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), EstiloV3.C(""), 1, 5), emblema);
+        DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), EstiloV3.C("b9c9e6"), 1, 5), emblema);
         var marca = EstiloV3.IconeDaClasse(JobBase?.Invoke() ?? LookProvider?.Invoke()?.Item1 ?? 0);
         if (marca != null)
             DrawTextureRect(marca, new Rect2(emblema.GetCenter() - new Vector2(15, 15), new Vector2(30, 30)), false);
@@ -604,7 +604,7 @@ public partial class CharacterWindow : Control
             var barra = new Rect2(topo.End.X - 210, topo.Position.Y + 9, 200, 15);
             Barra(barra, barras.Hp, barras.MaxHp, EstiloV3.C("ff7684"), EstiloV3.Vermelho, "HP");
             Barra(new Rect2(barra.Position + new Vector2(0, 19), barra.Size), barras.Sp, barras.MaxSp,
-                EstiloV3.C("70b9f4"), EstiloV3.C(""), "SP");
+                EstiloV3.C("70b9f4"), EstiloV3.C("4a78c9"), "SP");
         }
         int pts = CharStats.Points, ptst = CharStats.TraitPoints;
         if (pts != _ptsMostrados)
@@ -621,13 +621,13 @@ public partial class CharacterWindow : Control
         {
             var aba = AbaRect(i);
             bool ativa = i == _aba;
-            var shape = new StyleBoxFlat { BgColor = ativa ? EstiloV3.Azul : EstiloV3.C(""), BorderColor = ativa ? EstiloV3.C("") : EstiloV3.C(""),
+            var shape = new StyleBoxFlat { BgColor = ativa ? EstiloV3.Azul : EstiloV3.C("eef3fa"), BorderColor = ativa ? EstiloV3.C("2f5fb8") : EstiloV3.C("c6d6ee"),
                 AntiAliasing = true, CornerRadiusTopLeft = 5, CornerRadiusTopRight = 5 };
             shape.SetBorderWidthAll(1);
             shape.BorderWidthBottom = 0;
             if (ativa) { shape.ShadowColor = new Color(EstiloV3.Azul, 0.3f); shape.ShadowSize = 2; }
             DrawStyleBox(shape, new Rect2(aba.Position, aba.Size + new Vector2(0, 2)));
-            var cor = ativa ? Colors.White : EstiloV3.C("");
+            var cor = ativa ? Colors.White : EstiloV3.C("4a5a7c");
             DrawString(EstiloV3.F(800), new Vector2(aba.Position.X + 14, aba.Position.Y + 19), Lang.T(Abas[i]), fontSize: 13, modulate: cor);
             if (i == 0)
                 continue;
@@ -640,7 +640,7 @@ public partial class CharacterWindow : Control
                 chip.Size.X, fontSize: 10, modulate: ativa ? Colors.White : EstiloV3.Azul);
         }
         var painel = new Rect2(Margem, TopoPainel, W - 2 * Margem, AlturaDoQuadro);
-        var shapepainel = new StyleBoxFlat { BgColor = EstiloV3.C(""), BorderColor = EstiloV3.Linha,
+        var shapepainel = new StyleBoxFlat { BgColor = EstiloV3.C("f7faff"), BorderColor = EstiloV3.Linha,
             AntiAliasing = true, CornerRadiusTopRight = 4, CornerRadiusBottomLeft = 4, CornerRadiusBottomRight = 4 };
         shapepainel.SetBorderWidthAll(1);
         DrawStyleBox(shapepainel, painel);
@@ -688,9 +688,9 @@ public partial class CharacterWindow : Control
             var tab = ChipRect(i);
             bool ativo = i == _vista;
             DrawStyleBox(EstiloV3.Caixa(ativo ? EstiloV3.Azul : EstiloV3.Papel,
-                ativo ? EstiloV3.C("") : EstiloV3.C(""), 1, 5), tab);
+                ativo ? EstiloV3.C("2f5fb8") : EstiloV3.C("c6d6ee"), 1, 5), tab);
             DrawString(EstiloV3.F(800), new Vector2(tab.Position.X, tab.End.Y - 5.5f), Lang.T(i == 0 ? "Equip. sombrio" : "Visual"),
-                HorizontalAlignment.Center, tab.Size.X, 11, ativo ? Colors.White : EstiloV3.C(""));
+                HorizontalAlignment.Center, tab.Size.X, 11, ativo ? Colors.White : EstiloV3.C("4a5a7c"));
         }
     }
 
@@ -777,7 +777,7 @@ public partial class CharacterWindow : Control
             var r = PlusRect(primeiro + i);
             bool sobe = CanRaise(primeiro + i);
             DrawStyleBox(EstiloV3.Caixa(sobe ? primeiro + i == _hoverPlus ? EstiloV3.C("48C774") : EstiloV3.Azul : EstiloV3.C("eef3fa"),
-                sobe ? EstiloV3.C("") : EstiloV3.C(""), 1, 4), r);
+                sobe ? EstiloV3.C("2f5fb8") : EstiloV3.C("c6d6ee"), 1, 4), r);
             var c = r.GetCenter();
             var ringColor = sobe ? Colors.White : EstiloV3.C("9aa6bb");
             DrawLine(c + new Vector2(-4.5f, 0), c + new Vector2(4.5f, 0), ringColor, 2);
@@ -929,13 +929,13 @@ public partial class CharacterWindow : Control
             var item = Item;
             var icone = IconRect;
             if (!Compacto && _hover && item != null)
-                DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f4f8fe"), EstiloV3.C(""), 1, 4),
+                DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f4f8fe"), EstiloV3.C("b9c9e6"), 1, 4),
                     new Rect2(-3, -3, Size.X + 6, Size.Y + 6));
             if (item != null)
             {
                 var pontos = EstiloV3.Cantos(icone, 4);
-                DrawPolygon(pontos, EstiloV3.Degrade(pontos, icone, EstiloV3.C("f7faff"), EstiloV3.C("")));
-                DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), _hover ? EstiloV3.C("") : EstiloV3.C(""), 1, 4), icone);
+                DrawPolygon(pontos, EstiloV3.Degrade(pontos, icone, EstiloV3.C("f7faff"), EstiloV3.C("e3ebf7")));
+                DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), _hover ? EstiloV3.C("8fb0e0") : EstiloV3.C("c6d6ee"), 1, 4), icone);
                 var tex = ItemDb.Icon(item.ItemId, item.Identified);
                 if (tex != null)
                     DrawTextureRect(tex, new Rect2(icone.GetCenter() - new Vector2(14, 14), new Vector2(28, 28)), false);
@@ -950,10 +950,10 @@ public partial class CharacterWindow : Control
                     (new Vector2(icone.Position.X, icone.End.Y), icone.Position),
                 };
                 foreach (var (de, para) in lados)
-                    DrawDashedLine(de, para, _hover ? EstiloV3.C("") : EstiloV3.C(""), 1, 3, true);
+                    DrawDashedLine(de, para, _hover ? EstiloV3.C("8fb0e0") : EstiloV3.C("a3b2cc"), 1, 3, true);
                 var vazio = IconeVazio(_mask);
                 if (vazio != null)
-                    DrawTextureRect(vazio, icone.Grow(-8), false, new Color(EstiloV3.C(""), _hover ? 0.5f : 0.3f));
+                    DrawTextureRect(vazio, icone.Grow(-8), false, new Color(EstiloV3.C("5c77b5"), _hover ? 0.5f : 0.3f));
             }
             if (Compacto)
             {

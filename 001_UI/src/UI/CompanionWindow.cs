@@ -367,9 +367,9 @@ public partial class CompanionWindow : ThemedWindow
     /// <summary>Auto-alimentar: caixa com o icone da comida e o estado ligado/desligado.</summary>
     private void AutoFeed(Rect2 r, bool on)
     {
-        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.C("cfdef2"), 1, 7), r);
+        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("eef6ff"), EstiloV3.C("cfdef2"), 1, 7), r);
         var ic = new Rect2(r.Position.X + 8, r.Position.Y + 9, 34, 34);
-        DrawStyleBox(EstiloV3.Caixa(EstiloV3.Papel, EstiloV3.C(""), 1, 6), ic);
+        DrawStyleBox(EstiloV3.Caixa(EstiloV3.Papel, EstiloV3.C("c6d6ee"), 1, 6), ic);
         var tx = ItemDb.Icon(_tab == 0 ? 537 : 6098, true);
         if (tx is not null) DrawTextureRect(tx, ic.Grow(-5), false);
         DrawString(EstiloV3.F(), new Vector2(ic.End.X + 10, r.GetCenter().Y - 1), Lang.T("Alimentar sozinho"),
@@ -489,7 +489,7 @@ public partial class CompanionWindow : ThemedWindow
         public override void _Draw()
         {
             var r = new Rect2(Vector2.Zero, Size);
-            DrawStyleBox(EstiloV3.Caixa(_sobre ? EstiloV3.Azul : EstiloV3.Papel, _sobre ? EstiloV3.C("") : EstiloV3.C(""), 1, 6), r);
+            DrawStyleBox(EstiloV3.Caixa(_sobre ? EstiloV3.Azul : EstiloV3.Papel, _sobre ? EstiloV3.C("2f5fb8") : EstiloV3.C("c6d6ee"), 1, 6), r);
             Color cor = _sobre ? Colors.White : EstiloV3.Azul;
             Vector2 c = Size / 2;
             DrawLine(c + new Vector2(-5, 5), c + new Vector2(4, -4), cor, 3, true);
@@ -541,14 +541,14 @@ public partial class CompanionWindow : ThemedWindow
         {
             DrawStyleBox(EstiloV3.Caixa(EstiloV3.Papel, EstiloV3.Linha, 1, 6), new Rect2(Vector2.Zero, Size));
             var ic = new Rect2(6, (Size.Y - 30) / 2, 30, 30);
-            DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.C(""), 1, 5), ic);
+            DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f7faff"), EstiloV3.C("c6d6ee"), 1, 5), ic);
             var tex = SkillDb.Icon(Skill.Id);
             if (tex is not null) DrawTextureRect(tex, new Rect2(ic.GetCenter() - new Vector2(12, 12), new Vector2(24, 24)), false);
             DrawString(EstiloV3.F(), new Vector2(ic.End.X + 9, Size.Y / 2 + 4.5f), SkillDb.Name(Skill.Id, Enc.ToDisplay(Skill.Name)), HorizontalAlignment.Left, Size.X - 150, 12, EstiloV3.Tinta);
             DrawString(EstiloV3.F(), new Vector2(0, Size.Y / 2 + 4.5f), Lang.F("Nv {0}", Skill.Level), HorizontalAlignment.Right, Size.X - 42, 11, EstiloV3.Azul);
             var mais = Mais;
             bool pode = PodeSubir;
-            DrawStyleBox(EstiloV3.Caixa(pode ? (_sobreMais ? EstiloV3.C("") : EstiloV3.Azul) : EstiloV3.C(""), pode ? EstiloV3.C("") : EstiloV3.Linha, 1, 6), mais);
+            DrawStyleBox(EstiloV3.Caixa(pode ? (_sobreMais ? EstiloV3.C("2f5fb8") : EstiloV3.Azul) : EstiloV3.C("eef3fa"), pode ? EstiloV3.C("2f5fb8") : EstiloV3.Linha, 1, 6), mais);
             DrawString(EstiloV3.F(), new Vector2(mais.Position.X, mais.End.Y - 6), "+", HorizontalAlignment.Center, mais.Size.X, 14, pode ? Colors.White : EstiloV3.Apagado);
         }
     }

@@ -772,7 +772,7 @@ public partial class EnchantWindow : ThemedWindow
     {
         // Caixa com borda dourada e texto em tinta; vermelho quando forte.
         var fundo = new PanelContainer();
-        var caixa = EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.C("e0b25a"), 1, 8);
+        var caixa = EstiloV3.Caixa(EstiloV3.C("fff8e0"), EstiloV3.C("e0b25a"), 1, 8);
         caixa.ContentMarginLeft = caixa.ContentMarginRight = 10;
         caixa.ContentMarginTop = caixa.ContentMarginBottom = 8;
         fundo.AddThemeStyleboxOverride("panel", caixa);
@@ -874,7 +874,7 @@ public partial class EnchantWindow : ThemedWindow
         _acao.Disabled = !pode || fazer == null;
         _fazer = pode ? fazer : null;
         _pergunta = pergunta;
-        var claro = perigo ? EstiloV3.C("fff0d8") : EstiloV3.C("");
+        var claro = perigo ? EstiloV3.C("fff0d8") : EstiloV3.C("c7b1f6");
         var escuro = perigo ? EstiloV3.Vermelho : RoxoEscuro;
         _acao.AddThemeStyleboxOverride("normal", CaixaAcao(escuro.Lerp(claro, 0.35f), escuro.Darkened(0.2f)));
         _acao.AddThemeStyleboxOverride("hover", CaixaAcao(claro, Dourado));
@@ -1244,12 +1244,12 @@ public partial class EnchantWindow : ThemedWindow
             var fonte = EstiloV3.F(900);
             if (_item == null)
             {
-                DrawString(fonte, new Vector2(0, centro.Y + 5), Core.Lang.T("Escolha um equipamento na lista"), HorizontalAlignment.Center, Size.X, 13, EstiloV3.C(""));
+                DrawString(fonte, new Vector2(0, centro.Y + 5), Core.Lang.T("Escolha um equipamento na lista"), HorizontalAlignment.Center, Size.X, 13, EstiloV3.C("c9a6ff"));
                 return;
             }
             int encantados = _slots.Count(s => _item.Cards[s] != 0);
             DrawString(fonte, new Vector2(0, 26), NomeCompleto(_item), HorizontalAlignment.Center, Size.X, 15, Colors.White);
-            DrawString(EstiloV3.F(800), new Vector2(0, 42), Core.Lang.F("{0} de {1} slots encantados", encantados, _slots.Count), HorizontalAlignment.Center, Size.X, 10, EstiloV3.C(""));
+            DrawString(EstiloV3.F(800), new Vector2(0, 42), Core.Lang.F("{0} de {1} slots encantados", encantados, _slots.Count), HorizontalAlignment.Center, Size.X, 10, EstiloV3.C("bea0ff"));
 
             // Cartao do equipamento, flutuando de leve.
             float flutua = Mathf.Sin(_t * 2) * 4;
@@ -1310,7 +1310,7 @@ public partial class EnchantWindow : ThemedWindow
                 }
                 else
                 {
-                    DrawCircle(pos, 20 * escala, EstiloV3.C(""));
+                    DrawCircle(pos, 20 * escala, EstiloV3.C("3d3478"));
                 }
                 if (encanto != 0)
                 {
@@ -1322,7 +1322,7 @@ public partial class EnchantWindow : ThemedWindow
                     }
                 }
                 var nome = encanto != 0 ? NomeCurto(encanto) : Core.Lang.F("Slot {0} - vazio", slot + 1);
-                var corNome = encanto != 0 ? EstiloV3.C("") : EstiloV3.C("");
+                var corNome = encanto != 0 ? EstiloV3.C("ffe58a") : EstiloV3.C("b3a6c4");
                 DrawString(fonte, new Vector2(pos.X - 80 + 1, pos.Y + 38), nome, HorizontalAlignment.Center, 160, 10, new Color(0, 0, 0, 0.7f));
                 DrawString(fonte, new Vector2(pos.X - 80, pos.Y + 37), nome, HorizontalAlignment.Center, 160, 10, corNome);
                 if (slot == _proximo && encanto == 0)
@@ -1378,7 +1378,7 @@ public partial class EnchantWindow : ThemedWindow
                         esquerda += 23;
                     }
                 }
-                DrawString(fonte, new Vector2(esquerda, faixa.Position.Y + 19), texto, HorizontalAlignment.Left, -1, 13, new Color(_certo ? EstiloV3.C("") : Colors.White, opacidade));
+                DrawString(fonte, new Vector2(esquerda, faixa.Position.Y + 19), texto, HorizontalAlignment.Left, -1, 13, new Color(_certo ? EstiloV3.C("5a3a0c") : Colors.White, opacidade));
             }
         }
 

@@ -293,7 +293,7 @@ public partial class EstilistaWindow : ThemedWindow
             HorizontalAlignment.Center, lateral.Size.X, 10, EstiloV3.Apagado);
 
         var titulo = Lang.T(_abaNome[(int)_aba]);
-        DrawString(EstiloV3.F(900), new Vector2(GridX, Corpo + 14), titulo, 0, -1, 13, Escuro ? EstiloV3.C("") : EstiloV3.Marinho);
+        DrawString(EstiloV3.F(900), new Vector2(GridX, Corpo + 14), titulo, 0, -1, 13, Escuro ? EstiloV3.C("9fbcff") : EstiloV3.Marinho);
         var larguraTitulo = EstiloV3.F(900).GetStringSize(titulo, 0, -1, 13).X;
         var total = _aba == Tab.Favoritos ? Lang.F("{0} penteados", _favoritosCabelo.Count) : Lang.F("{0} opcoes", _max[(int)_aba] - _min[(int)_aba] + 1);
         DrawString(EstiloV3.F(800), new Vector2(GridX + larguraTitulo + 8, Corpo + 14), total, 0, -1, 10, EstiloV3.Apagado);
@@ -302,10 +302,10 @@ public partial class EstilistaWindow : ThemedWindow
 
         // Página atual / total.
         DrawString(EstiloV3.F(900), new Vector2(GridX + 36, Cabeca + GradeA + 31),
-            Lang.F("Pagina {0} / {1}", _pagina + 1, Paginas), HorizontalAlignment.Center, 120, 11, Escuro ? EstiloV3.C("") : EstiloV3.C("14224d"));
+            Lang.F("Pagina {0} / {1}", _pagina + 1, Paginas), HorizontalAlignment.Center, 120, 11, Escuro ? EstiloV3.C("d6dceb") : EstiloV3.C("14224d"));
 
         var rodape = new Rect2(6f, Pe - 52f, Janela - 12f, 46f);
-        DrawRect(rodape, Escuro ? EstiloV3.C("") : EstiloV3.Fundo2);
+        DrawRect(rodape, Escuro ? EstiloV3.C("1a1f2a") : EstiloV3.Fundo2);
         DrawRect(new Rect2(rodape.Position, new Vector2(rodape.Size.X, 1)), borda2);
     }
 

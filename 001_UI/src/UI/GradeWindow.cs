@@ -224,7 +224,7 @@ public partial class GradeWindow : ThemedWindow
         float esq = Margem + LarguraLista + 8f + LarguraResultado + 8f;
         EstiloV3.Quadro(this, new Rect2(esq, Topo, W - esq - Margem, AltCorpo));
         var rodape = new Rect2(5f, Size.Y - 50f, Size.X - 10f, 45f);
-        DrawRect(rodape, EstiloV3.C(""));
+        DrawRect(rodape, EstiloV3.C("f5f8fc"));
         DrawRect(new Rect2(rodape.Position, new Vector2(rodape.Size.X, 1f)), EstiloV3.Linha);
         DrawString(EstiloV3.F(700), new Vector2(12f, rodape.GetCenter().Y + 4f),
             Lang.T("Ao subir de grau o refino volta a +0  ·  botao direito no item: descricao"),

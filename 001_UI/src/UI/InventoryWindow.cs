@@ -160,10 +160,10 @@ public partial class InventoryWindow : ThemedWindow
             Lang.F("{0} zeny", zeny.ToString("N0")), $"{usados}/{max}", usados >= max);
         GradeV3.Lupa(this, new Vector2(24, BuscaY + 13));
         GradeV3.DesenharAbas(this, GridX, GridY, _tab, Buscando);
-        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.Linha, 1, 3), new Rect2(90f, GridY, GridW, LinhasVisiveis * Celula).Grow(2));
+        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f7faff"), EstiloV3.Linha, 1, 3), new Rect2(90f, GridY, GridW, LinhasVisiveis * Celula).Grow(2));
 
         var rp = new Rect2(12, RodapeY, Size.X - 24, Rodape);
-        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.Linha, 1, 6), rp);
+        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f5f8fc"), EstiloV3.Linha, 1, 6), rp);
         DrawString(EstiloV3.F(900), new Vector2(22, RodapeY + 21), Lang.T("Peso"), HorizontalAlignment.Left, -1, 11, EstiloV3.Apagado);
         string num = $"{peso / 10:N0}/{Math.Max(1, pesoMax) / 10:N0}";
         float nw = EstiloV3.F(900).GetStringSize(num, HorizontalAlignment.Left, -1, 11).X;
@@ -173,8 +173,8 @@ public partial class InventoryWindow : ThemedWindow
         {
             var r = OrdemRect(i);
             bool ativo = i == _ordem;
-            DrawStyleBox(EstiloV3.Caixa(ativo ? EstiloV3.C("") : EstiloV3.Papel, ativo ? EstiloV3.Azul : EstiloV3.C(""), 1, 10), r);
-            DrawString(EstiloV3.F(800), new Vector2(r.Position.X, r.End.Y - 5.5f), Lang.T(Ordens[i]), HorizontalAlignment.Center, r.Size.X, 10, ativo ? EstiloV3.Azul : EstiloV3.C(""));
+            DrawStyleBox(EstiloV3.Caixa(ativo ? EstiloV3.C("e8f0fc") : EstiloV3.Papel, ativo ? EstiloV3.Azul : EstiloV3.C("c6d6ee"), 1, 10), r);
+            DrawString(EstiloV3.F(800), new Vector2(r.Position.X, r.End.Y - 5.5f), Lang.T(Ordens[i]), HorizontalAlignment.Center, r.Size.X, 10, ativo ? EstiloV3.Azul : EstiloV3.C("4a5a7c"));
         }
         if (PedirExpansao != null)
         {

@@ -237,7 +237,7 @@ public partial class ItemInfoWindow : Control
                 };
                 l.AddThemeColorOverride("font_color", EstiloV3.C("aeb7c4"));
                 l.AddThemeFontSizeOverride("font_size", 13);
-                l.AddThemeStyleboxOverride("normal", EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.C(""), 1, 4));
+                l.AddThemeStyleboxOverride("normal", EstiloV3.Caixa(EstiloV3.C("e9edf3"), EstiloV3.C("c6d0e0"), 1, 4));
                 _vagas.AddChild(l);
             }
             else
@@ -252,7 +252,7 @@ public partial class ItemInfoWindow : Control
                     TooltipText = cid > 0 ? ItemDb.DisplayName(cid, true) : Lang.T("Slot vazio"),
                     Disabled = cid == 0,
                 };
-                var caixa = EstiloV3.Caixa(new Color(EstiloV3.C("f7faff"), cid > 0 ? 1f : 0.5f), EstiloV3.C(""), 1, 4);
+                var caixa = EstiloV3.Caixa(new Color(EstiloV3.C("f7faff"), cid > 0 ? 1f : 0.5f), EstiloV3.C("c6d6ee"), 1, 4);
                 foreach (var estado in new[] { "normal", "hover", "pressed", "disabled" })
                     b.AddThemeStyleboxOverride(estado, caixa);
                 b.AddThemeStyleboxOverride("focus", new StyleBoxEmpty());

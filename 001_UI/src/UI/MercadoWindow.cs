@@ -35,7 +35,7 @@ public partial class MercadoWindow : ThemedWindow
                 Size = (new Vector2(972f, 62f)),
                 MouseFilter = Control.MouseFilterEnum.Ignore
             };
-            StyleBoxFlat styleBoxFlat = EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.C(""), 1, 6);
+            StyleBoxFlat styleBoxFlat = EstiloV3.Caixa(EstiloV3.C("fff9fb"), EstiloV3.C("e9b6c8"), 1, 6);
             styleBoxFlat.ShadowColor = EstiloV3.C("f6dbe5");
             styleBoxFlat.ShadowSize = 1;
             styleBoxFlat.ShadowOffset = new(0f, 2f);

@@ -61,7 +61,7 @@ public partial class PartyFrames : Control
         float pct = maxHp > 0 ? Mathf.Clamp(hp / (float)maxHp, 0f, 1f) : 1f;
         if (!caido && pct > 0)
         {
-            var claro = pct <= .25f ? EstiloV3.C("") : pct <= .5f ? EstiloV3.C("") : EstiloV3.C("6fd39a");
+            var claro = pct <= .25f ? EstiloV3.C("f6a06a") : pct <= .5f ? EstiloV3.C("f8c27a") : EstiloV3.C("6fd39a");
             var cor = pct <= .25f ? EstiloV3.Vermelho : pct <= .5f ? EstiloV3.C("f39a3c") : EstiloV3.C("2fae64");
             var seg = new Rect2(r.Position, new Vector2(Mathf.Max(r.Size.Y, r.Size.X * pct), r.Size.Y));
             // Gradiente horizontal por borda (vertex colors) nas cápsulas da v3.
@@ -85,7 +85,7 @@ public partial class PartyFrames : Control
             if (m.IsMe) continue;
             var row = new Rect2(0, y, W, RowH);
             bool caido = m.Online && (m.Dead || (m.MaxHp > 0 && m.Hp <= 0));
-            DrawStyleBox(EstiloV3.Caixa(new Color(EstiloV3.Papel, 0.9f), m.Leader ? EstiloV3.C("f0c766") : EstiloV3.C(""), 1, 5), row);
+            DrawStyleBox(EstiloV3.Caixa(new Color(EstiloV3.Papel, 0.9f), m.Leader ? EstiloV3.C("f0c766") : EstiloV3.C("d3deef"), 1, 5), row);
             var ico = !caido && m.Online ? EstiloV3.IconeDaClasse(m.Job) : (PartyWindow.IconeCaido(m.Job) ?? EstiloV3.IconeDaClasse(m.Job));
             if (ico != null) DrawTextureRect(ico, new Rect2(5, y + 6, 22, 22), false, new Color(1, 1, 1, m.Online ? 1f : 0.6f));
             DrawString(EstiloV3.F(900), new Vector2(32, y + 14), (m.Leader ? "♛ " : "") + m.Name, HorizontalAlignment.Left, 138, 11,

@@ -197,7 +197,7 @@ public partial class PreviaWindow : ThemedWindow
             float r = Size.X / 2f;
             DrawCircle(c + new Vector2(0, 3), r, new Color(0, 0, 0, 0.2f));
             DrawCircle(c, r, _hover ? EstiloV3.Azul : EstiloV3.Papel);
-            DrawArc(c, r - 0.5f, 0, Mathf.Tau, 32, EstiloV3.C(""), 1, true);
+            DrawArc(c, r - 0.5f, 0, Mathf.Tau, 32, EstiloV3.C("b9c9e6"), 1, true);
             DrawString(EstiloV3.F(900), new Vector2(0, c.Y + r * 0.42f), Texto, HorizontalAlignment.Center, Size.X, (int)(r * 1.1f), _hover ? Colors.White : EstiloV3.Azul);
         }
     }

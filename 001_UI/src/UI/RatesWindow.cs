@@ -642,7 +642,7 @@ public partial class RatesWindow : ThemedWindow
                 Color[] cores = new Color[cantos.Length];
                 for (int i = 0; i < cantos.Length; i++)
                 {
-                    cores[i] = EstiloV3.C("").Lerp(EstiloV3.C("e88a26"), (cantos[i].X - barra.Position.X) / Math.Max(1f, barra.Size.X));
+                    cores[i] = EstiloV3.C("f8c27a").Lerp(EstiloV3.C("e88a26"), (cantos[i].X - barra.Position.X) / Math.Max(1f, barra.Size.X));
                 }
                 DrawPolygon(cantos, cores);
                 return;
@@ -702,7 +702,7 @@ public partial class RatesWindow : ThemedWindow
                     new Vector2[] { new(-62f, -8f), new(62f, -8f), new(62f, 8f), new(-62f, 8f) },
                     new Color[] { EstiloV3.C("ffd970"), EstiloV3.C("ffd970"), EstiloV3.C("f0b23a"), EstiloV3.C("f0b23a") });
                 _porCima.DrawRect(new Rect2(-62f, 8f, 124f, 1.5f), new Color(0f, 0f, 0f, 0.18f));
-                _porCima.DrawString(fonte, new Vector2(-62f, 3.5f), Lang.T("TEMPORADA"), HorizontalAlignment.Center, 124f, 9, EstiloV3.C(""));
+                _porCima.DrawString(fonte, new Vector2(-62f, 3.5f), Lang.T("TEMPORADA"), HorizontalAlignment.Center, 124f, 9, EstiloV3.C("6b4a12"));
                 _porCima.DrawSetTransform(Vector2.Zero, 0f, Vector2.One);
             }
             if (_sel)

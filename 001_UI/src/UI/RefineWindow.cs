@@ -249,7 +249,7 @@ public partial class RefineWindow : ThemedWindow
         base._Draw();
         DrawString(EstiloV3.F(900), new Vector2(R, Topo + 10), Lang.T("EQUIPAMENTOS"), HorizontalAlignment.Left, -1, 11, EstiloV3.Azul);
         var lista = new Rect2(R, Topo + 50, LW, H - Topo - 50 - 56);
-        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.Linha, 1, 4), lista);
+        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f7faff"), EstiloV3.Linha, 1, 4), lista);
         Vector2 forja = ForjaPos;
         var rolha = new Rect2(forja, new Vector2(FW, FH));
         DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0.18f), new Color(0, 0, 0, 0), 0, 8), new Rect2(forja + new Vector2(0, 4), rolha.Size));
@@ -257,13 +257,13 @@ public partial class RefineWindow : ThemedWindow
         int q = ofs + (loop ? _quadro % frames : Math.Min(_quadro, frames - 1));
         var tex = Arte($"{post}_{q:00}");
         if (tex != null) { DrawTextureRect(tex, rolha, false); }
-        else { DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("dfe8f6"), EstiloV3.C(""), 1, 6), rolha); }
-        DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), EstiloV3.C(""), 1, 6), rolha);
+        else { DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("dfe8f6"), EstiloV3.C("b9c9e6"), 1, 6), rolha); }
+        DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), EstiloV3.C("a3b2cc"), 1, 6), rolha);
         var barra = new Rect2(forja + new Vector2(64, 12), new Vector2(134, 20));
         if (_sel != null)
         {
             string porcento = _fase == Fase.Resultado ? ("+" + _sel.Refine + " " + Lang.T("SUCESSO!")) : _fase == Fase.Falhou ? (Lang.T("Falhou") + " · +" + _nivelResultado) : ("+" + _sel.Refine + "  →  +" + (_sel.Refine + 1));
-            var cor = _fase == Fase.Resultado ? EstiloV3.C("e0603f") : _fase == Fase.Falhou ? EstiloV3.C("e0473f") : EstiloV3.C("");
+            var cor = _fase == Fase.Resultado ? EstiloV3.C("e0603f") : _fase == Fase.Falhou ? EstiloV3.C("e0473f") : EstiloV3.C("2a3f8f");
             DrawString(EstiloV3.F(900), new Vector2(barra.Position.X, barra.End.Y - 5), porcento, HorizontalAlignment.Center, barra.Size.X, 12, cor);
         }
         if (_sel != null && _fase != Fase.Vazio)
@@ -319,7 +319,7 @@ public partial class RefineWindow : ThemedWindow
         DrawString(EstiloV3.F(900), new Vector2(X, Topo + 14), ItemDb.DisplayName(_sel.ItemId), HorizontalAlignment.Left, W, 15, EstiloV3.Marinho);
         DrawString(EstiloV3.F(800), new Vector2(X, Topo + 31), Lang.T(_sel.IsEquipped ? "equipado" : "na mochila"), HorizontalAlignment.Left, W, 11, EstiloV3.Apagado);
         var st = new Rect2(X, Topo + 42, W, 52);
-        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.Linha, 1, 5), st);
+        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f7faff"), EstiloV3.Linha, 1, 5), st);
         int chance = _matSel >= 0 && _matSel < _mats.Count ? _mats[_matSel].Chance : 0;
         var CorChance = chance >= 60 ? EstiloV3.Verde : chance >= 25 ? EstiloV3.C("f39a3c") : EstiloV3.Vermelho;
         DrawString(EstiloV3.F(800), new Vector2(st.Position.X + 10, st.Position.Y + 22), Lang.T("Chance de sucesso"), HorizontalAlignment.Left, -1, 10, EstiloV3.Apagado);
@@ -330,7 +330,7 @@ public partial class RefineWindow : ThemedWindow
         {
             var p = new Rect2(barrar.Position, new Vector2(Math.Max(8, barrar.Size.X * chance / 100f), barrar.Size.Y));
             Color CorFim, CorComeco;
-            if (chance >= 60) { CorComeco = EstiloV3.C(""); CorFim = EstiloV3.C("3bb46a"); }
+            if (chance >= 60) { CorComeco = EstiloV3.C("6fd39a"); CorFim = EstiloV3.C("3bb46a"); }
             else if (chance >= 25) { CorComeco = EstiloV3.C("f8c27a"); CorFim = EstiloV3.C("f39a3c"); }
             else { CorComeco = EstiloV3.C("f6a06a"); CorFim = EstiloV3.C("e0473f"); }
             var pts = EstiloV3.Cantos(p, 4);
@@ -347,7 +347,7 @@ public partial class RefineWindow : ThemedWindow
             int tem = Tem(m.ItemId);
             bool sel = i == _matSel;
             Color apa = new(1, 1, 1, tem > 0 ? 1f : 0.5f);
-            DrawStyleBox(EstiloV3.Caixa(sel ? EstiloV3.C("") : EstiloV3.Papel, sel ? EstiloV3.Azul : EstiloV3.Linha, 1, 5), baixar);
+            DrawStyleBox(EstiloV3.Caixa(sel ? EstiloV3.C("e8f0fc") : EstiloV3.Papel, sel ? EstiloV3.Azul : EstiloV3.Linha, 1, 5), baixar);
             var ic = ItemDb.Icon(m.ItemId);
             if (ic != null) { DrawTextureRect(ic, new Rect2(baixar.Position + new Vector2(5, 3), new Vector2(24, 24)), false, apa); }
             string s = (ProtectiveIds.Contains(m.ItemId) ? Lang.T("protege") + " · " : "") + "x" + tem;
@@ -394,11 +394,11 @@ public partial class RefineWindow : ThemedWindow
         public override void _Draw()
         {
             var casa = new Rect2(Vector2.Zero, Size);
-            DrawStyleBox(EstiloV3.Caixa(Escolhida ? EstiloV3.C("") : _sobre ? EstiloV3.C("f4f8fe") : EstiloV3.Papel, Escolhida ? EstiloV3.Azul : _sobre ? EstiloV3.C("") : EstiloV3.Linha, 1, 5), casa);
+            DrawStyleBox(EstiloV3.Caixa(Escolhida ? EstiloV3.C("e8f0fc") : _sobre ? EstiloV3.C("f4f8fe") : EstiloV3.Papel, Escolhida ? EstiloV3.Azul : _sobre ? EstiloV3.C("b9c9e6") : EstiloV3.Linha, 1, 5), casa);
             var colorido = new Rect2(6, (Size.Y - 34) / 2, 34, 34);
             var pts = EstiloV3.Cantos(colorido, 5);
-            DrawPolygon(pts, EstiloV3.Degrade(pts, colorido, EstiloV3.C("f7faff"), EstiloV3.C("")));
-            DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), EstiloV3.C(""), 1, 5), colorido);
+            DrawPolygon(pts, EstiloV3.Degrade(pts, colorido, EstiloV3.C("f7faff"), EstiloV3.C("e3ebf7")));
+            DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), EstiloV3.C("c6d6ee"), 1, 5), colorido);
             var ic = ItemDb.Icon(Item.ItemId);
             if (ic != null) { DrawTextureRect(ic, new Rect2(colorido.GetCenter() - new Vector2(12, 12), new Vector2(24, 24)), false); }
             string pr = "+" + Item.Refine;

@@ -71,7 +71,7 @@ public partial class RegistroArmazemGuildaWindow : ThemedWindow
                 row.AddChild(new TextureRect { Texture = ItemDb.Icon(en.ItemId, true), CustomMinimumSize = new Vector2(24, 24), ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize, StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered });
 
                 string coisa = (en.Refino > 0 ? "+" + en.Refino + " " : "") + ItemDb.DisplayName(en.ItemId, true);
-                Label ln = MakeLabel(Lang.F(en.Colocou ? "{0} colocou {1}x {2}" : "{0} tirou {1}x {2}", en.Quem, System.Math.Abs(en.Qtd), coisa), 12, false, en.Colocou ? EstiloV3.C("") : EstiloV3.C("b5452f"));
+                Label ln = MakeLabel(Lang.F(en.Colocou ? "{0} colocou {1}x {2}" : "{0} tirou {1}x {2}", en.Quem, System.Math.Abs(en.Qtd), coisa), 12, false, en.Colocou ? EstiloV3.C("3bb46a") : EstiloV3.C("b5452f"));
                 ln.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
                 ln.ClipText = true;
                 row.AddChild(ln);

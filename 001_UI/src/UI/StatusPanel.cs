@@ -209,7 +209,7 @@ public partial class StatusPanel : Control
         DrawStyleBox(EstiloV3.Caixa(new Color(0.08f, 0.16f, 0.31f, 0.25f), default, 0, 14), new Rect2(1, 5, 318, altura - 6));
         DrawStyleBox(EstiloV3.Caixa(EstiloV3.Papel, EstiloV3.Linha, 1, 14), caixa);
         Vector2[] cantos = EstiloV3.Cantos(caixa.Grow(-1), 13);
-        DrawPolygon(cantos, EstiloV3.Degrade(cantos, caixa, EstiloV3.Papel, EstiloV3.C("")));
+        DrawPolygon(cantos, EstiloV3.Degrade(cantos, caixa, EstiloV3.Papel, EstiloV3.C("eef4fd")));
         // The avatar ring
         DrawCircle(CentroDoRetrato, 41, EstiloV3.Azul);
         DrawCircle(CentroDoRetrato, 39, Colors.White);
@@ -245,7 +245,7 @@ public partial class StatusPanel : Control
         float xBarra = x0 + 22, wBarra = w - 22;
         Rotulo("HP", new Vector2(x0, y + 11.5f), critico ? EstiloV3.Vermelho : EstiloV3.Apagado);
         Barra(new Rect2(xBarra, y, wBarra, 15), _hp, _hpTrail,
-            critico ? (EstiloV3.C(""), EstiloV3.Vermelho) : (EstiloV3.C("7fe08f"), EstiloV3.C("")), $"{Hp:N0} / {MaxHp:N0}", pisca);
+            critico ? (EstiloV3.C("ff8f7a"), EstiloV3.Vermelho) : (EstiloV3.C("7fe08f"), EstiloV3.C("3bb46a")), $"{Hp:N0} / {MaxHp:N0}", pisca);
         y += AlturaDaBarra;
         Rotulo("SP", new Vector2(x0, y + 11.5f), EstiloV3.Apagado);
         Barra(new Rect2(xBarra, y, wBarra, 15), _sp, _spTrail, (EstiloV3.C("8fbaff"), EstiloV3.C("3a62ad")), $"{Sp:N0} / {MaxSp:N0}", 1);
@@ -264,7 +264,7 @@ public partial class StatusPanel : Control
         }
         float meia = (w - 10) / 2;
         Fina(new Vector2(x0, y + 2), meia, "XP", _xp, EstiloV3.C("ffd970"), EstiloV3.C("f0a92a"));
-        Fina(new Vector2(x0 + meia + 10, y + 2), meia, "JB", _job, EstiloV3.C(""), EstiloV3.C(""));
+        Fina(new Vector2(x0 + meia + 10, y + 2), meia, "JB", _job, EstiloV3.C("c7b1f6"), EstiloV3.C("9a6cf0"));
 
         // The level badge below the avatar; it pops on a level-up.
         string nivel = Lang.T("Nv") + " " + BaseLevel;
@@ -306,7 +306,7 @@ public partial class StatusPanel : Control
     {
         DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("dde6f3"), default, 0, 5), r);
         if (rastro > v + 0.002f)
-            DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), default, 0, 5),
+            DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f6dbe5"), default, 0, 5),
                 new Rect2(r.Position, new Vector2(Mathf.Max(10, r.Size.X * Mathf.Clamp(rastro, 0, 1)), r.Size.Y)));
         if (v > 0.002f)
         {
@@ -332,11 +332,11 @@ public partial class StatusPanel : Control
             DrawRect(new Rect2(new Vector2(dentro.End.X - wBloq, dentro.Position.Y), new Vector2(wBloq, dentro.Size.Y)), new Color(0.28f, 0.28f, 0.31f, 0.6f));
         }
         if (_folegoTrail > _folego + 0.002f)
-            DrawRect(new Rect2(dentro.Position, new Vector2(dentro.Size.X * _folegoTrail, dentro.Size.Y)), EstiloV3.C(""));
+            DrawRect(new Rect2(dentro.Position, new Vector2(dentro.Size.X * _folegoTrail, dentro.Size.Y)), EstiloV3.C("f6dbe5"));
         float frac = Mathf.Clamp(_folego, 0, 1);
         Color cor = frac > 0.5f ? EstiloV3.C("3bb46a") : frac > 0.2f ? EstiloV3.C("e0a92a") : EstiloV3.Vermelho;
         if (Folego.Cansado)
-            cor = EstiloV3.C("");
+            cor = EstiloV3.C("aab4c4");
         float alfa = 1;
         if (Folego.Critico && !Folego.Cansado)
             alfa = 0.78f + 0.22f * Mathf.Sin((float)_time * 6.5f);

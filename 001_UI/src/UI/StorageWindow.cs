@@ -213,12 +213,12 @@ public partial class StorageWindow : ThemedWindow
                 HorizontalAlignment.Left, -1, 10, EstiloV3.Azul);
 
         // Moldura da grade.
-        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.Linha, 1, 3),
+        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f7faff"), EstiloV3.Linha, 1, 3),
             new Rect2(90f, GridY, GridW, LinhasVisiveis * Celula).Grow(2));
 
         // Rodapé: espaço do armazém e ordenação.
         var rp = new Rect2(12, RodapeY, Size.X - 24, Rodape + 24);
-        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.Linha, 1, 6), rp);
+        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f5f8fc"), EstiloV3.Linha, 1, 6), rp);
         DrawString(EstiloV3.F(900), new Vector2(22, RodapeY + 21), Lang.T("Espaco"),
             HorizontalAlignment.Left, -1, 11, EstiloV3.Apagado);
         string num = Lang.F("{0} de {1}", Storage.Count, Storage.MaxCount);
@@ -233,10 +233,10 @@ public partial class StorageWindow : ThemedWindow
         {
             var r = OrdemRect(i);
             bool ativo = i == _ordem;
-            DrawStyleBox(EstiloV3.Caixa(ativo ? EstiloV3.C("") : EstiloV3.Papel, ativo ? EstiloV3.Azul : EstiloV3.C(""), 1, 10), r);
+            DrawStyleBox(EstiloV3.Caixa(ativo ? EstiloV3.C("e8f0fc") : EstiloV3.Papel, ativo ? EstiloV3.Azul : EstiloV3.C("c6d6ee"), 1, 10), r);
             DrawString(EstiloV3.F(800), new Vector2(r.Position.X, r.End.Y - 5.5f),
                 Lang.T(Ordens[i]), HorizontalAlignment.Center, r.Size.X, 10,
-                ativo ? EstiloV3.Azul : EstiloV3.C(""));
+                ativo ? EstiloV3.Azul : EstiloV3.C("4a5a7c"));
         }
 
         GradeV3.Dicas(this, new Vector2(22, RodapeY + 76), rp.Size.X - 20, ("Arrastar", "do inventario/carrinho guarda"), ("Duplo clique", "retira"), ("Alt + botao dir.", "manda para a mochila"));

@@ -244,7 +244,7 @@ public partial class WorldMapWindow : ThemedWindow
                 b.FocusMode = Control.FocusModeEnum.None; b.ClipText = true; b.Alignment = HorizontalAlignment.Left;
                 b.CustomMinimumSize = new Vector2(Lado - 16, 24); b.MouseDefaultCursorShape = CursorShape.PointingHand;
                 var nor = EstiloV3.Caixa(EstiloV3.Papel, EstiloV3.Linha, 1, 5); nor.ContentMarginLeft = 8;
-                var hov = EstiloV3.Caixa(EstiloV3.C("eaf0f9"), EstiloV3.C(""), 1, 5); hov.ContentMarginLeft = 8;
+                var hov = EstiloV3.Caixa(EstiloV3.C("eaf0f9"), EstiloV3.C("b9c9e6"), 1, 5); hov.ContentMarginLeft = 8;
                 b.AddThemeStyleboxOverride("normal", nor); b.AddThemeStyleboxOverride("hover", hov); b.AddThemeStyleboxOverride("pressed", hov);
                 b.AddThemeStyleboxOverride("focus", new StyleBoxEmpty()); b.AddThemeFontOverride("font", EstiloV3.F(800, false));
                 b.AddThemeFontSizeOverride("font_size", 11);
@@ -382,7 +382,7 @@ public partial class WorldMapWindow : ThemedWindow
         var tex = Foto(mundo);
         if (tex == null) return;
         var r = ImageRect(tex);
-        DrawStyleBox(new StyleBoxFlat { BgColor = Colors.Black, BorderColor = EstiloV3.C(""), ShadowColor = new Color(0, 0, 0, 0.35f), ShadowSize = 6, CornerRadiusTopLeft = 4, CornerRadiusTopRight = 4, CornerRadiusBottomLeft = 4, CornerRadiusBottomRight = 4, BorderWidthLeft = 1, BorderWidthTop = 1, BorderWidthRight = 1, BorderWidthBottom = 1 }, r.Grow(2));
+        DrawStyleBox(new StyleBoxFlat { BgColor = Colors.Black, BorderColor = EstiloV3.C("a3b2cc"), ShadowColor = new Color(0, 0, 0, 0.35f), ShadowSize = 6, CornerRadiusTopLeft = 4, CornerRadiusTopRight = 4, CornerRadiusBottomLeft = 4, CornerRadiusBottomRight = 4, BorderWidthLeft = 1, BorderWidthTop = 1, BorderWidthRight = 1, BorderWidthBottom = 1 }, r.Grow(2));
         DrawTextureRect(tex, r, false);
         float sc = r.Size.X / tex.GetSize().X; // coordenada da foto do mundo → na tela
 
@@ -454,7 +454,7 @@ public partial class WorldMapWindow : ThemedWindow
             var onde = mundo.Areas.FirstOrDefault(a => a.Map == mapa);
             if (onde == null) continue;
             porMapa[mapa] = porMapa.GetValueOrDefault(mapa) + 1;
-            Joia(centro(onde) + new Vector2(12 * porMapa[mapa], 10), 5, EstiloV3.C("3bb46a"), EstiloV3.C(""));
+            Joia(centro(onde) + new Vector2(12 * porMapa[mapa], 10), 5, EstiloV3.C("3bb46a"), EstiloV3.C("e5f7ec"));
         }
 
         // ---- Rota até o destino e a posição do personagem
@@ -536,7 +536,7 @@ public partial class WorldMapWindow : ThemedWindow
         Marca("wm.lado");
         float cabecalho = 68;
         var lado = new Rect2(LadoX, cabecalho, Lado, Size.Y - cabecalho - Rodape - 6);
-        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.Linha, 1, 8), lado);
+        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f7faff"), EstiloV3.Linha, 1, 8), lado);
 
         // mostrar no mapa — as quatro camadas
         float y0 = cabecalho + 44 + (_achados.GetChildCount() > 0 ? _achados.GetMinimumSize().Y + 8 : 0);
@@ -576,7 +576,7 @@ public partial class WorldMapWindow : ThemedWindow
         Linha(2, Lang.T("Calabouco"), c => Icone(Ico("wv_dunpos"), c, 11));
         Linha(3, Lang.T("Campo facil ... dificil"), c => { Icone(Ico("mob1"), c, 18); Icone(Ico("mob5"), c + new Vector2(150, 0), 18); });
         Linha(4, Lang.T("Dirigivel"), c => Icone(Ico("wv_airplen32"), c, 20));
-        Linha(5, Lang.T("Grupo"), c => Joia(c, 4.5f, EstiloV3.C("3bb46a"), EstiloV3.C("")));
+        Linha(5, Lang.T("Grupo"), c => Joia(c, 4.5f, EstiloV3.C("3bb46a"), EstiloV3.C("e5f7ec")));
 
         // lugar escolhido
         float caixaY = y0 + 160 + 8;
@@ -634,7 +634,7 @@ public partial class WorldMapWindow : ThemedWindow
 
         // ---- A barra da parte de baixo
         var wh = new Rect2(5, Size.Y - 30, Size.X - 10, 25);
-        DrawRect(wh, EstiloV3.C(""), true);
+        DrawRect(wh, EstiloV3.C("f5f8fc"), true);
         DrawRect(new Rect2(wh.Position, new Vector2(wh.Size.X, 1)), EstiloV3.Linha, true);
         var hint = _destino != null
             ? Lang.F("Siga as setas ate {0} (no jogo elas tambem aparecem no chao)", _destino.Nome)

@@ -194,8 +194,8 @@ public partial class PartyWindow : ThemedWindow
         for (int g = 3; g >= 1; g--)
             DrawStyleBox(EstiloV3.Caixa(new Color(EstiloV3.Azul, 0.08f), new Color(0, 0, 0, 0), 0, 6 + g), ic.Grow(g * 1.5f));
         var icPts = EstiloV3.Cantos(ic, 6);
-        DrawPolygon(icPts, EstiloV3.Degrade(icPts, ic, EstiloV3.C("f7faff"), EstiloV3.C("")));
-        DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), EstiloV3.C(""), 1, 6), ic);
+        DrawPolygon(icPts, EstiloV3.Degrade(icPts, ic, EstiloV3.C("f7faff"), EstiloV3.C("e3ebf7")));
+        DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), EstiloV3.C("b9c9e6"), 1, 6), ic);
         var imgIc = ResourceCache.GetTexture($"{LoginScreen.UiDir}achievement_re\\icon_party.bmp");
         if (imgIc != null) DrawTextureRect(imgIc, new Rect2(ic.GetCenter() - new Vector2(19, 16), new Vector2(38, 32)), false);
         float fonteX = ic.End.X + 10;
@@ -225,7 +225,7 @@ public partial class PartyWindow : ThemedWindow
 
         // PAINEL da lista: fundo claro + borda fina arredondada
         var lista = new Rect2(10, TOPO, LARG - 20, ALTURA_LISTA);
-        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.Linha, 1, 4), lista);
+        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f7faff"), EstiloV3.Linha, 1, 4), lista);
         if (!Party.InParty)
         {
             // sem grupo: pictograma de pessoas + texto, no mesmo painel arredondado da lista (sai assim que entrar num grupo)
@@ -241,7 +241,7 @@ public partial class PartyWindow : ThemedWindow
 
         // RODAPÉ: faixa clara com linha no topo + dica
         var rodape = new Rect2(5, TOPO + ALTURA_LISTA + 8, LARG - 10, 44);
-        DrawRect(rodape, EstiloV3.C(""));
+        DrawRect(rodape, EstiloV3.C("f5f8fc"));
         DrawRect(new Rect2(rodape.Position, new Vector2(rodape.Size.X, 1)), EstiloV3.Linha);
         if (Party.InParty && !_convidando)
             DrawString(EstiloV3.F(700), new Vector2(12, TOPO + ALTURA_LISTA + 34), Core.Lang.T(Party.IAmLeader ? "Botao direito num membro: opcoes do lider" : "Convide amigos para cacar juntos"),
@@ -253,8 +253,8 @@ public partial class PartyWindow : ThemedWindow
     {
         float larg = EstiloV3.F(900).GetStringSize(valor, HorizontalAlignment.Left, -1, 10).X + 14;
         var chip = new Rect2(direita - larg, y, larg, 16);
-        DrawStyleBox(EstiloV3.Caixa(clicavel ? EstiloV3.C("") : EstiloV3.Papel,
-            clicavel ? EstiloV3.C("") : EstiloV3.Linha, 1, 8), chip);
+        DrawStyleBox(EstiloV3.Caixa(clicavel ? EstiloV3.C("e8f0fc") : EstiloV3.Papel,
+            clicavel ? EstiloV3.C("8fb0e0") : EstiloV3.Linha, 1, 8), chip);
         DrawString(EstiloV3.F(900), new Vector2(chip.Position.X, chip.End.Y - 4), valor, HorizontalAlignment.Center, larg, 10, EstiloV3.Azul);
         DrawString(EstiloV3.F(800), new Vector2(0, chip.End.Y - 4), nome, HorizontalAlignment.Right, chip.Position.X - 5, 10, EstiloV3.Apagado);
         return chip;
@@ -305,7 +305,7 @@ public partial class PartyWindow : ThemedWindow
             bool dead = _m.Online && (_m.Dead || (_m.MaxHp > 0 && _m.Hp <= 0));
             float a = _m.Online ? 1f : 0.6f;
 
-            DrawStyleBox(EstiloV3.Caixa(new Color(_hover ? EstiloV3.C("f4f8fe") : EstiloV3.Papel, a), _hover ? EstiloV3.C("") : EstiloV3.Linha, 1, 4), rect);
+            DrawStyleBox(EstiloV3.Caixa(new Color(_hover ? EstiloV3.C("f4f8fe") : EstiloV3.Papel, a), _hover ? EstiloV3.C("b9c9e6") : EstiloV3.Linha, 1, 4), rect);
             if (_m.IsMe)
                 DrawStyleBox(new StyleBoxFlat { BgColor = EstiloV3.Azul, CornerRadiusTopLeft = 4, CornerRadiusBottomLeft = 4 },
                     new Rect2(rect.Position, new Vector2(3, rect.Size.Y)));
@@ -313,8 +313,8 @@ public partial class PartyWindow : ThemedWindow
             // AVATAR — brasão redondo com gradiente
             var ic = new Rect2(9, rect.Position.Y + (rect.Size.Y - 34) / 2, 34, 34);
             var icPts = EstiloV3.Cantos(ic, 5);
-            DrawPolygon(icPts, EstiloV3.Degrade(icPts, ic, EstiloV3.C("f7faff"), EstiloV3.C("")));
-            DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), EstiloV3.C(""), 1, 5), ic);
+            DrawPolygon(icPts, EstiloV3.Degrade(icPts, ic, EstiloV3.C("f7faff"), EstiloV3.C("e3ebf7")));
+            DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), EstiloV3.C("c6d6ee"), 1, 5), ic);
             var icon = !dead && _m.Online ? EstiloV3.IconeDaClasse(_m.Job) : PartyWindow.IconeCaido(_m.Job) ?? EstiloV3.IconeDaClasse(_m.Job);
             if (icon != null)
                 DrawTextureRect(icon, new Rect2(ic.GetCenter() - new Vector2(12.5f, 12.5f), new Vector2(25, 25)), false, new Color(1, 1, 1, a));
@@ -362,7 +362,7 @@ public partial class PartyWindow : ThemedWindow
                     var barraSp = new Rect2(barra.Position.X, barra.End.Y + 4, barra.Size.X, 6);
                     DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("e3ebf7"), new Color(0, 0, 0, 0), 0, 3), barraSp);
                     float relSp = Mathf.Clamp((float)sp / spm, 0f, 1f);
-                    if (relSp > 0) DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), new Color(0, 0, 0, 0), 0, 3),
+                    if (relSp > 0) DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("4a78c9"), new Color(0, 0, 0, 0), 0, 3),
                         new Rect2(barraSp.Position, new Vector2(Mathf.Max(6, barraSp.Size.X * relSp), barraSp.Size.Y)));
                 }
             }

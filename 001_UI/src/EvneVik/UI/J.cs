@@ -85,8 +85,8 @@ public partial class CharSelectScreen : Control
                 DrawString(EstiloV3.F(900), new Vector2(0, box.Position.Y + 66), Lang.T("Criar"), HorizontalAlignment.Center, Size.X, 13, tinta2);
                 return;
             }
-            if (_hover) DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), new Color(0, 0, 0, 0), 0, 8), box);
-            Color tinta = _hover ? EstiloV3.Azul : EstiloV3.C("");
+            if (_hover) DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("e8f0fc"), new Color(0, 0, 0, 0), 0, 8), box);
+            Color tinta = _hover ? EstiloV3.Azul : EstiloV3.C("a3b2cc");
             var lados = new (Vector2 de, Vector2 para)[] { (box.Position, new Vector2(box.End.X, box.Position.Y)), (new Vector2(box.End.X, box.Position.Y), box.End), (box.End, new Vector2(box.Position.X, box.End.Y)), (new Vector2(box.Position.X, box.End.Y), box.Position) };
             foreach (var (de, para) in lados)
             {

@@ -149,11 +149,11 @@ public partial class CartWindow : ThemedWindow
         GradeV3.Lupa(this, new Vector2(24, BuscaY + 13));
         GradeV3.DesenharAbas(this, 12, GridY, _tab, busca);
 
-        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.Linha, 1, 3),
+        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f7faff"), EstiloV3.Linha, 1, 3),
             new Rect2(90, GridY, GridW, 230f).Grow(2));
 
         var rodape = new Rect2(12, RodapeY, Size.X - 24f, 56);
-        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.Linha, 1, 6), rodape);
+        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f5f8fc"), EstiloV3.Linha, 1, 6), rodape);
         DrawString(EstiloV3.F(), new Vector2(22, RodapeY + 21), Lang.T("Peso"),
             HorizontalAlignment.Left, -1, 11, EstiloV3.Apagado);
         string peso = $"{Game.Cart.Weight / 10:N0}/{Game.Cart.MaxWeight / 10:N0}";

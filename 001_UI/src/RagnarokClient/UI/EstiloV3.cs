@@ -182,7 +182,7 @@ public static partial class EstiloV3
             new[] { C("eef4fd"), C("eef4fd"), Papel, Papel });
         ci.DrawRect(new Godot.Rect2(6, faixa.End.Y, tam.X - 12, 1), Linha);
         ci.DrawString(F(900), new Godot.Vector2(15, 24), titulo,
-            Godot.HorizontalAlignment.Left, -1, 13, C(""));
+            Godot.HorizontalAlignment.Left, -1, 13, C("2a3f8f"));
         DesenharX(ci, tam, sobreX);
     }
 
@@ -452,14 +452,14 @@ public static partial class EstiloV3
             Godot.Color cima, baixo, borda, texto;
             if (Desligado)
             {
-                cima = C("");
+                cima = C("f3f6fb");
                 baixo = C("e6ebf2");
-                borda = C("");
+                borda = C("c6d6ee");
                 texto = C("9aa6bb");
             }
             else if (Rosa)
             {
-                cima = C("").Lightened(_sobre * 0.08f);
+                cima = C("f07aa0").Lightened(_sobre * 0.08f);
                 baixo = C("ea6890").Lightened(_sobre * 0.08f);
                 borda = C("d0567f");
                 texto = Godot.Colors.White;
@@ -468,8 +468,8 @@ public static partial class EstiloV3
             {
                 cima = UiTheme.Escuro ? C("2e3849") : Godot.Colors.White;
                 baixo = C("dfe7f3").Lerp(C("e9f0fa"), _sobre);
-                borda = C("");
-                texto = C("");
+                borda = C("c6d6ee");
+                texto = C("5c77b5");
             }
             if (Rosa && !Desligado)
             {

@@ -557,7 +557,7 @@ public partial class CashShopWindow
             // arte do item: caixa clara arredondada
             var ic = new Rect2(8, 8, 56, 56);
             if (_comArte)
-                DrawStyleBox(EstiloV3.Caixa(ItemDb.FundoDaArte, EstiloV3.C(""), 1, 3), ic);
+                DrawStyleBox(EstiloV3.Caixa(ItemDb.FundoDaArte, EstiloV3.C("c6d6ee"), 1, 3), ic);
             else
             {
                 var poly = EstiloV3.Cantos(ic, 3f);

@@ -555,13 +555,13 @@ public partial class SkillWindow : Control
 
         var cabecalho = new Rect2(8f, 36f, Size.X - 24f + 8f, 42f);
         DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("dbe6f6"), nada, 0, 5), new Rect2(cabecalho.Position + new Vector2(0f, 2f), cabecalho.Size));
-        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.C(""), 1, 5), cabecalho);
+        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("ffffff"), EstiloV3.C("d3deef"), 1, 5), cabecalho);
         var emblema = new Rect2(cabecalho.Position.X + 8f, cabecalho.Position.Y + (cabecalho.Size.Y - 34f) / 2f, 34f, 34f);
         for (int y = 3; y >= 1; y--)
             DrawStyleBox(EstiloV3.Caixa(new Color(EstiloV3.Azul, 0.08f), nada, 0, 6 + y), emblema.Grow(y * 1.5f));
         Vector2[] cantos = EstiloV3.Cantos(emblema, 5f);
-        DrawPolygon(cantos, EstiloV3.Degrade(cantos, emblema, EstiloV3.C("f7faff"), EstiloV3.C("")));
-        DrawStyleBox(EstiloV3.Caixa(nada, EstiloV3.C(""), 1, 5), emblema);
+        DrawPolygon(cantos, EstiloV3.Degrade(cantos, emblema, EstiloV3.C("f7faff"), EstiloV3.C("e3ebf7")));
+        DrawStyleBox(EstiloV3.Caixa(nada, EstiloV3.C("b9c9e6"), 1, 5), emblema);
         Texture2D icone = IconeDaClasse(_job);
         if (icone != null)
             DrawTextureRect(icone, new Rect2(emblema.GetCenter() - new Vector2(14f, 14f), new Vector2(28f, 28f)), false);
@@ -593,8 +593,8 @@ public partial class SkillWindow : Control
             bool ativa = i == _tab;
             var caixa = new StyleBoxFlat
             {
-                BgColor = ativa ? EstiloV3.Azul : EstiloV3.C(""),
-                BorderColor = ativa ? EstiloV3.C("") : EstiloV3.C(""),
+                BgColor = ativa ? EstiloV3.Azul : EstiloV3.C("eef3fa"),
+                BorderColor = ativa ? EstiloV3.C("2f5fb8") : EstiloV3.C("c6d6ee"),
                 AntiAliasing = true,
                 CornerRadiusTopLeft = 5,
                 CornerRadiusTopRight = 5
@@ -617,7 +617,7 @@ public partial class SkillWindow : Control
                     x += 20f;
                 }
             }
-            Color cor = ativa ? Colors.White : EstiloV3.C("");
+            Color cor = ativa ? Colors.White : EstiloV3.C("4a5a7c");
             bool cabeSelo = aba.Size.X >= TabWidthLivre(i) - 2f;
             DrawString(EstiloV3.F(800, false), new Vector2(x, aba.Position.Y + 17f), TabName(i), HorizontalAlignment.Left, aba.End.X - x - (cabeSelo ? 30 : 4), 12, cor);
             if (cabeSelo)
@@ -633,7 +633,7 @@ public partial class SkillWindow : Control
         var grade = new Rect2(Pad, GridTop, 476f, _rows * CellSize);
         var moldura = new StyleBoxFlat
         {
-            BgColor = EstiloV3.C(""),
+            BgColor = EstiloV3.C("f7faff"),
             BorderColor = EstiloV3.Linha,
             AntiAliasing = true,
             CornerRadiusTopRight = 4,
@@ -644,7 +644,7 @@ public partial class SkillWindow : Control
         DrawStyleBox(moldura, grade.Grow(3f));
 
         var rodape = new Rect2(5f, Size.Y - FooterH - 5f, Size.X - 10f, FooterH);
-        DrawRect(rodape, EstiloV3.C(""));
+        DrawRect(rodape, EstiloV3.C("f5f8fc"));
         DrawRect(new Rect2(rodape.Position, new Vector2(rodape.Size.X, 1f)), EstiloV3.Linha);
         bool avisando = _aviso != null && Time.GetTicksMsec() / 1000d < _avisoAte;
         if (avisando)
@@ -657,12 +657,12 @@ public partial class SkillWindow : Control
             Rect2 aplicar = AplicarRect;
             Vector2[] cantosAplicar = EstiloV3.Cantos(aplicar, 5f);
             DrawStyleBox(EstiloV3.Caixa(new Color(EstiloV3.Azul, 0.35f), nada, 0, 7), aplicar.Grow(2f));
-            DrawPolygon(cantosAplicar, EstiloV3.Degrade(cantosAplicar, aplicar, EstiloV3.C(""), EstiloV3.C("")));
-            DrawStyleBox(EstiloV3.Caixa(nada, EstiloV3.C(""), 1, 5), aplicar);
+            DrawPolygon(cantosAplicar, EstiloV3.Degrade(cantosAplicar, aplicar, EstiloV3.C("4a78c9"), EstiloV3.C("2f5fb8")));
+            DrawStyleBox(EstiloV3.Caixa(nada, EstiloV3.C("2f5fb8"), 1, 5), aplicar);
             DrawString(EstiloV3.F(900, false), new Vector2(aplicar.Position.X, aplicar.Position.Y + 19f), Lang.F("Aplicar ({0})", TotalReservado), HorizontalAlignment.Center, aplicar.Size.X, 12, Colors.White);
             Rect2 cancelar = CancelarRect;
-            DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("eef3fa"), EstiloV3.C(""), 1, 5), cancelar);
-            DrawString(EstiloV3.F(800, false), new Vector2(cancelar.Position.X, cancelar.Position.Y + 19f), Lang.T("Cancelar"), HorizontalAlignment.Center, cancelar.Size.X, 12, EstiloV3.C(""));
+            DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("eef3fa"), EstiloV3.C("c6d6ee"), 1, 5), cancelar);
+            DrawString(EstiloV3.F(800, false), new Vector2(cancelar.Position.X, cancelar.Position.Y + 19f), Lang.T("Cancelar"), HorizontalAlignment.Center, cancelar.Size.X, 12, EstiloV3.C("5c77b5"));
             return;
         }
         if (!avisando)
@@ -1001,7 +1001,7 @@ public partial class SkillWindow : Control
             bool completa = max > 0 && nivel >= max;
             float dy = _hover ? -1 : 0;
             if (_hover)
-                DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f4f8fe"), EstiloV3.C(""), 1, 4), new Rect2(1f, 1f + dy, 66f, 66f));
+                DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f4f8fe"), EstiloV3.C("b9c9e6"), 1, 4), new Rect2(1f, 1f + dy, 66f, 66f));
 
             var caixa = new Rect2(17f, 4f + dy, 34f, 34f);
             if (completa)
@@ -1010,8 +1010,8 @@ public partial class SkillWindow : Control
                     DrawStyleBox(EstiloV3.Caixa(new Color(0.91f, 0.68f, 0.16f, 0.12f), nada, 0, 4 + y), caixa.Grow(y * 1.5f));
             }
             Vector2[] cantos = EstiloV3.Cantos(caixa, 4f);
-            DrawPolygon(cantos, EstiloV3.Degrade(cantos, caixa, EstiloV3.C("f7faff"), EstiloV3.C("")));
-            DrawStyleBox(EstiloV3.Caixa(nada, completa ? EstiloV3.C("f0c766") : _hover ? EstiloV3.C("") : EstiloV3.C(""), 1, 4), caixa);
+            DrawPolygon(cantos, EstiloV3.Degrade(cantos, caixa, EstiloV3.C("f7faff"), EstiloV3.C("e3ebf7")));
+            DrawStyleBox(EstiloV3.Caixa(nada, completa ? EstiloV3.C("f0c766") : _hover ? EstiloV3.C("8fb0e0") : EstiloV3.C("c6d6ee"), 1, 4), caixa);
             if (icone != null)
             {
                 DrawTextureRect(icone, new Rect2(caixa.GetCenter() - new Vector2(12f, 12f), new Vector2(24f, 24f)), false,
@@ -1020,8 +1020,8 @@ public partial class SkillWindow : Control
             if (trancada)
             {
                 Vector2 cadeado = caixa.End - new Vector2(3f, 4f);
-                DrawArc(cadeado + new Vector2(0f, -4f), 2.6f, MathF.PI, MathF.PI * 2f, 8, EstiloV3.C(""), 1.4f, true);
-                DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("e0a23a"), EstiloV3.C(""), 1, 1), new Rect2(cadeado + new Vector2(-4f, -3f), new Vector2(8f, 6f)));
+                DrawArc(cadeado + new Vector2(0f, -4f), 2.6f, MathF.PI, MathF.PI * 2f, 8, EstiloV3.C("7a88a3"), 1.4f, true);
+                DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("e0a23a"), EstiloV3.C("b47a0c"), 1, 1), new Rect2(cadeado + new Vector2(-4f, -3f), new Vector2(8f, 6f)));
             }
 
             string texto = max > 0 ? $"{nivel}/{max}" : nivel.ToString();
@@ -1068,9 +1068,9 @@ public partial class SkillWindow : Control
                 if (!pode && !_hover)
                     return;
                 if (pode)
-                    DrawStyleBox(EstiloV3.Caixa(new Color(EstiloV3.Azul, _hover ? 1f : 0.85f), EstiloV3.C(""), 1, 4), plus);
+                    DrawStyleBox(EstiloV3.Caixa(new Color(EstiloV3.Azul, _hover ? 1f : 0.85f), EstiloV3.C("2f5fb8"), 1, 4), plus);
                 else
-                    DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.C("8e99ad"), 1, 4), plus);
+                    DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("aab4c4"), EstiloV3.C("8e99ad"), 1, 4), plus);
                 Vector2 centro = plus.GetCenter();
                 DrawLine(centro + new Vector2(-4f, 0f), centro + new Vector2(4f, 0f), Colors.White, 2f);
                 DrawLine(centro + new Vector2(0f, -4f), centro + new Vector2(0f, 4f), Colors.White, 2f);

@@ -1174,7 +1174,7 @@ public partial class NpcDialog : CanvasLayer
                 new[] { EstiloV3.C("eef4fd"), EstiloV3.C("eef4fd"), EstiloV3.Papel, EstiloV3.Papel });
             DrawRect(new Rect2(6, faixa.End.Y, Size.X - 12, 1), EstiloV3.Linha);
             string titulo = string.IsNullOrEmpty(Titulo) ? "..." : Titulo;
-            DrawString(EstiloV3.F(900), new Vector2(15, 24), titulo, HorizontalAlignment.Left, Size.X - 30, 13, EstiloV3.C(""));
+            DrawString(EstiloV3.F(900), new Vector2(15, 24), titulo, HorizontalAlignment.Left, Size.X - 30, 13, EstiloV3.C("2a3f8f"));
             float larguraAba = Mathf.Min(Size.X - 40, EstiloV3.F(900).GetStringSize(titulo, HorizontalAlignment.Left, -1, 10).X + 18);
             var aba = new Rect2(14, faixa.End.Y + 1, larguraAba, 16);
             StyleBoxFlat estilo = EstiloV3.Caixa(EstiloV3.Azul, new Color(0, 0, 0, 0), 0, 6);
@@ -1283,13 +1283,13 @@ public partial class NpcDialog : CanvasLayer
                 return;
             }
             var caixa = new Rect2(_desl, 0, Size.X - 4, Size.Y);
-            DrawStyleBox(EstiloV3.Caixa(ativo ? EstiloV3.C("") : EstiloV3.Papel, ativo ? EstiloV3.Azul : EstiloV3.Linha, 1, 6), caixa);
+            DrawStyleBox(EstiloV3.Caixa(ativo ? EstiloV3.C("e8f0fc") : EstiloV3.Papel, ativo ? EstiloV3.Azul : EstiloV3.Linha, 1, 6), caixa);
             float x = caixa.Position.X + 10;
             if (_numero > 0)
             {
                 float largura = _numero < 10 ? 20 : _numero < 100 ? 24 : 30;
                 var selo = new Rect2(x, (Size.Y - 20) / 2, largura, 20);
-                DrawStyleBox(EstiloV3.Caixa(ativo ? EstiloV3.Azul : EstiloV3.C(""), ativo ? EstiloV3.C("") : EstiloV3.C(""), 1, 5), selo);
+                DrawStyleBox(EstiloV3.Caixa(ativo ? EstiloV3.Azul : EstiloV3.C("eef3fa"), ativo ? EstiloV3.C("2f5fb8") : EstiloV3.C("c6d6ee"), 1, 5), selo);
                 DrawString(EstiloV3.F(900), new Vector2(selo.Position.X, selo.End.Y - 5.5f), _numero.ToString(), HorizontalAlignment.Center, largura, 10, ativo ? Colors.White : EstiloV3.Azul);
                 x = selo.End.X + 9;
             }

@@ -153,7 +153,7 @@ public partial class AgenciaWindow : ThemedWindow
             lista.AddThemeColorOverride(cor, EstiloV3.Tinta);
         lista.AddThemeFontOverride("font", EstiloV3.F(800, false));
 
-        var caixa = EstiloV3.Caixa(EstiloV3.Papel, EstiloV3.C(""), 1, 4);
+        var caixa = EstiloV3.Caixa(EstiloV3.Papel, EstiloV3.C("d3deef"), 1, 4);
         caixa.ContentMarginLeft = 8f;
         caixa.ContentMarginRight = 22f;
         caixa.ContentMarginTop = 3f;
@@ -164,13 +164,13 @@ public partial class AgenciaWindow : ThemedWindow
         var menu = lista.GetPopup();
         menu.AddThemeFontOverride("font", HudStyle.Font);
         menu.AddThemeFontSizeOverride("font_size", 12);
-        var fundo = EstiloV3.Caixa(EstiloV3.Papel, EstiloV3.C(""), 1, 6);
+        var fundo = EstiloV3.Caixa(EstiloV3.Papel, EstiloV3.C("c6d6ee"), 1, 6);
         fundo.ContentMarginLeft = fundo.ContentMarginRight = 4f;
         fundo.ContentMarginTop = fundo.ContentMarginBottom = 4f;
         fundo.ShadowColor = new Color(0f, 0f, 0f, 0.3f);
         fundo.ShadowSize = 6;
         menu.AddThemeStyleboxOverride("panel", fundo);
-        menu.AddThemeStyleboxOverride("hover", EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.C(""), 1, 4));
+        menu.AddThemeStyleboxOverride("hover", EstiloV3.Caixa(EstiloV3.C("e9f0fb"), EstiloV3.C("b9c9e6"), 1, 4));
         menu.AddThemeColorOverride("font_color", EstiloV3.Tinta);
         menu.AddThemeColorOverride("font_hover_color", EstiloV3.Azul);
         menu.AddThemeConstantOverride("v_separation", 8);
@@ -205,7 +205,7 @@ public partial class AgenciaWindow : ThemedWindow
         y += AlturaBanner;
 
         var barra = new Panel { Position = new Vector2(Margem, y), Size = new Vector2(Largura - 2 * Margem, 38f) };
-        barra.AddThemeStyleboxOverride("panel", EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.Linha, 1, 5));
+        barra.AddThemeStyleboxOverride("panel", EstiloV3.Caixa(EstiloV3.C("f7faff"), EstiloV3.Linha, 1, 5));
         AddChild(barra);
         float larguraBarra = barra.Size.X;
         float x = 8f;
@@ -340,7 +340,7 @@ public partial class AgenciaWindow : ThemedWindow
             Size = new Vector2(Largura - 2 * Margem, 38f),
             Visible = false,
         };
-        var fundo = EstiloV3.Caixa(EstiloV3.C("eef6ff"), EstiloV3.C(""), 1, 6);
+        var fundo = EstiloV3.Caixa(EstiloV3.C("eef6ff"), EstiloV3.C("b9c9e6"), 1, 6);
         fundo.ContentMarginLeft = 12f;
         fundo.ContentMarginRight = 6f;
         fundo.ContentMarginTop = 4f;
@@ -586,11 +586,11 @@ public partial class AgenciaWindow : ThemedWindow
                 CustomMinimumSize = new Vector2(0f, aberto ? LinhaAberta : LinhaFechada),
                 MouseFilter = Control.MouseFilterEnum.Stop,
             };
-            var estilo = EstiloV3.Caixa(aberto ? EstiloV3.C("") : EstiloV3.Papel, aberto ? EstiloV3.Azul : EstiloV3.Linha, 1, 4);
+            var estilo = EstiloV3.Caixa(aberto ? EstiloV3.C("e8f0fc") : EstiloV3.Papel, aberto ? EstiloV3.Azul : EstiloV3.Linha, 1, 4);
             linha.AddThemeStyleboxOverride("panel", estilo);
             if (!aberto)
             {
-                var realce = EstiloV3.Caixa(EstiloV3.C("f4f8fe"), EstiloV3.C(""), 1, 4);
+                var realce = EstiloV3.Caixa(EstiloV3.C("f4f8fe"), EstiloV3.C("b9c9e6"), 1, 4);
                 linha.MouseEntered += () => linha.AddThemeStyleboxOverride("panel", realce);
                 linha.MouseExited += () => linha.AddThemeStyleboxOverride("panel", estilo);
             }

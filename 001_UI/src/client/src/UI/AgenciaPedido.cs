@@ -27,7 +27,7 @@ public partial class AgenciaPedido : ThemedWindow
         // Cartao com o personagem do pedido.
         var cartao = new Panel { Position = new Vector2(14, y), Size = new Vector2(Largura - 28, 62) };
         cartao.AddThemeStyleboxOverride("panel", EstiloV3.Caixa(
-            EstiloV3.C(""), EstiloV3.C(""), 1, 6));
+            EstiloV3.C("f7faff"), EstiloV3.C("d3deef"), 1, 6));
         win.AddChild(cartao);
         var nomeLabel = MakeLabel(nome, 15, true);
         nomeLabel.Position = new Vector2(12, 8);

@@ -89,7 +89,7 @@ public partial class AgenciaRegistro : ThemedWindow
         y += 38;
 
         var nota = new Panel { Position = new Vector2(1, y), Size = new Vector2(Largura - 2, 30) };
-        nota.AddThemeStyleboxOverride("panel", EstiloV3.Caixa(EstiloV3.C("eef6ff"), EstiloV3.C(""), 1, 0));
+        nota.AddThemeStyleboxOverride("panel", EstiloV3.Caixa(EstiloV3.C("eef6ff"), EstiloV3.C("b9c9e6"), 1, 0));
         AddChild(nota);
         var dica = MakeLabel(Lang.T("So o lider do grupo pode registrar."), 11, true, EstiloV3.Azul);
         dica.Position = new Vector2(0, 6);

@@ -224,7 +224,7 @@ public partial class PasseWindow : ThemedWindow
         {
             DrawTextureRectRegion(chapeu, cam, new Rect2(0, 18, W, 420));
         }
-        else DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.C(""), 2, 4), cam);
+        else DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("fffaf0"), EstiloV3.C("c9a36a"), 2, 4), cam);
 
         // rodape com a dica de como subir de nivel
         float rodapeY = FimCampos;
@@ -263,14 +263,14 @@ public partial class PasseWindow : ThemedWindow
         DrawString(poder, new Vector2(708 - w2, cy + 4), rotulo, HorizontalAlignment.Left, -1, 11, CorTextoEscuro);
 
         var trilho = new Rect2(CamposX + w1 + 12, cy - 6, Pista - w1 - w2 - 24, 12);
-        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), new Color(0, 0, 0, 0), 0, 6), trilho);
+        DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("e6e1d6"), new Color(0, 0, 0, 0), 0, 6), trilho);
         float frac = !SabeDados ? 0 : tudo ? 1 : System.Math.Clamp((float)Recebido / ExqMax, 0, 1);
         if (frac > 0)
         {
             var cheio = new Rect2(trilho.Position, new Vector2(System.Math.Max(12, trilho.Size.X * frac), trilho.Size.Y));
             var cantos = EstiloV3.Cantos(cheio, Cura);
             var cor = new Color[cantos.Length];
-            for (int i = 0; i < cantos.Length; i++) cor[i] = EstiloV3.C("").Lerp(EstiloV3.C("e870c8"), (cantos[i].X - cheio.Position.X) / cheio.Size.X);
+            for (int i = 0; i < cantos.Length; i++) cor[i] = EstiloV3.C("9a6cf0").Lerp(EstiloV3.C("e870c8"), (cantos[i].X - cheio.Position.X) / cheio.Size.X);
             DrawPolygon(cantos, cor);
             // brilho no topo da barra
             DrawStyleBox(EstiloV3.Caixa(new Color(1, 1, 1, .35f), new Color(0, 0, 0, 0), 0, 2),
@@ -284,7 +284,7 @@ public partial class PasseWindow : ThemedWindow
     {
         const float aw = 340, ah = 66;
         var faixa = new Rect2(Margem + CamposX + Pista / 2 - aw / 2, Topo + CamposY + 150, aw, ah);
-        ci.DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.C("c9a36a"), 2, 10), faixa);
+        ci.DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("fffaf0"), EstiloV3.C("c9a36a"), 2, 10), faixa);
         ci.DrawString(EstiloV3.F(900, false), new Vector2(faixa.Position.X, faixa.Position.Y + 26), Lang.T("Voce ainda nao tem o Passe deste mes"),
             HorizontalAlignment.Center, faixa.Size.X, 14, CorTitulo);
         ci.DrawString(EstiloV3.F(700, false), new Vector2(faixa.Position.X, faixa.Position.Y + 48),
@@ -314,7 +314,7 @@ public partial class PasseWindow : ThemedWindow
                 var cheio = new Rect2(trilho.Position, new Vector2(System.Math.Max(5, trilho.Size.X * System.Math.Clamp(frac, 0f, 1f)), trilho.Size.Y));
                 var cantos = EstiloV3.Cantos(cheio, 2.5f);
                 var cor = new Color[cantos.Length];
-                for (int i = 0; i < cantos.Length; i++) cor[i] = EstiloV3.C("").Lerp(EstiloV3.C("ff9f43"), (cantos[i].X - cheio.Position.X) / cheio.Size.X);
+                for (int i = 0; i < cantos.Length; i++) cor[i] = EstiloV3.C("ffd36b").Lerp(EstiloV3.C("ff9f43"), (cantos[i].X - cheio.Position.X) / cheio.Size.X);
                 DrawPolygon(cantos, cor);
             }
         }
@@ -334,21 +334,21 @@ public partial class PasseWindow : ThemedWindow
         for (int i = 0; i < pontos.Length; i++) baixo[i] = pontos[i] + new Vector2(0, 2);
         DrawColoredPolygon(baixo, new Color(0, 0, 0, .30f));
         var cores = new Color[pontos.Length];
-        for (int i = 0; i < pontos.Length; i++) cores[i] = EstiloV3.C("").Lerp(EstiloV3.C("b07a1a"), ((pontos[i].Y - (c.Y - 34)) / 68f));
+        for (int i = 0; i < pontos.Length; i++) cores[i] = EstiloV3.C("ffe08a").Lerp(EstiloV3.C("b07a1a"), ((pontos[i].Y - (c.Y - 34)) / 68f));
         DrawPolygon(pontos, cores);
         var pontos2 = new Vector2[pontos.Length + 1]; pontos.CopyTo(pontos2, 0); pontos2[pontos2.Length - 1] = pontos[0];
-        DrawPolyline(pontos2, EstiloV3.C(""), 1, true);
+        DrawPolyline(pontos2, EstiloV3.C("6b4a12"), 1, true);
         // disco metalico: aneis concentricos
         for (int i = 0; i < 10; i++)
         {
             float f = i / 9f;
-            DrawCircle(c + new Vector2(-3 * f, -3 * f), 24 - 12 * f, EstiloV3.C("").Lerp(EstiloV3.C(""), f));
+            DrawCircle(c + new Vector2(-3 * f, -3 * f), 24 - 12 * f, EstiloV3.C("d99a1e").Lerp(EstiloV3.C("ffe9a8"), f));
         }
-        DrawArc(c, 24, 0, 6.2831855f, 48, EstiloV3.C(""), 2, true);
+        DrawArc(c, 24, 0, 6.2831855f, 48, EstiloV3.C("a3730c"), 2, true);
         DrawArc(c, 19, 3.3929203f, 4.8694687f, 12, new Color(1, 1, 1, .5f), 3, true);
         int depelar = numero.Length > 1 ? 22 : 26;
         var pt = new Vector2(c.X - 30, c.Y + depelar * .36f - 2);
-        DrawStringOutline(EstiloV3.F(900, false), pt, numero, HorizontalAlignment.Center, 60, depelar, 5, EstiloV3.C(""));
+        DrawStringOutline(EstiloV3.F(900, false), pt, numero, HorizontalAlignment.Center, 60, depelar, 5, EstiloV3.C("5a3a0c"));
         DrawString(EstiloV3.F(900, false), pt, numero, HorizontalAlignment.Center, 60, depelar, Colors.White);
 
         // faixa "NIVEL" embaixo
@@ -358,7 +358,7 @@ public partial class PasseWindow : ThemedWindow
         var faixa = EstiloV3.Cantos(fx, 7);
         DrawPolygon(faixa, EstiloV3.Degrade(faixa, fx, EstiloV3.C("ffe08a"), EstiloV3.C("e3a32a")));
         DrawStyleBox(EstiloV3.Caixa(new Color(0,0,0,0), EstiloV3.C("b07a1a"), 1, 7), fx);
-        DrawString(EstiloV3.F(900, false), new Vector2(fx.Position.X, fx.End.Y - 3.5f), rotNivel, HorizontalAlignment.Center, fx.Size.X, 9, EstiloV3.C(""));
+        DrawString(EstiloV3.F(900, false), new Vector2(fx.Position.X, fx.End.Y - 3.5f), rotNivel, HorizontalAlignment.Center, fx.Size.X, 9, EstiloV3.C("6b4a12"));
     }
 
     /// <summary>Painel do premio bonus na coluna esquerda: titulo com trofeu, quadro do item e a chance.</summary>
@@ -367,7 +367,7 @@ public partial class PasseWindow : ThemedWindow
         var r = new Rect2(ColunaX - 45, BonusTopo, 90, 110);
         DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, .3f), new Color(0, 0, 0, 0), 0, 7), new Rect2(r.Position + new Vector2(0, 2), r.Size));
         var cantos = EstiloV3.Cantos(r, 7);
-        DrawPolygon(cantos, EstiloV3.Degrade(cantos, r, EstiloV3.C(""), EstiloV3.C("")));
+        DrawPolygon(cantos, EstiloV3.Degrade(cantos, r, EstiloV3.C("fff8eb"), EstiloV3.C("f0d49a")));
         DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), EstiloV3.C("e6b14d"), 1, 7), r);
         string rotulo = Lang.T("Bonus").ToUpperInvariant();
         // centralizado juntando o trofeu e o texto
@@ -438,8 +438,8 @@ public partial class PasseWindow : ThemedWindow
             if (Proximo)
                 DrawStyleBox(EstiloV3.Caixa(new Color(.94f, .63f, .13f, .18f + .22f * osso), new Color(0, 0, 0, 0), 0, 10), r.Grow(3 + 2*osso));
             DrawStyleBox(EstiloV3.Caixa(new Color(.35f, .24f, .08f, .18f), new Color(0, 0, 0, 0), 0, 7), new Rect2(0, 1, Size.X, Size.Y));
-            DrawStyleBox(EstiloV3.Caixa(Entregue ? EstiloV3.C("f3efe6") : Proximo ? EstiloV3.C("fffaf0") : EstiloV3.C(""),
-                Proximo ? EstiloV3.C("f0a020") : EstiloV3.C(""), Proximo ? 2 : 1, 7), r);
+            DrawStyleBox(EstiloV3.Caixa(Entregue ? EstiloV3.C("f3efe6") : Proximo ? EstiloV3.C("fffaf0") : EstiloV3.C("faf7f0"),
+                Proximo ? EstiloV3.C("f0a020") : EstiloV3.C("e9d9a6"), Proximo ? 2 : 1, 7), r);
 
             if (premio != null)
             {
@@ -458,8 +458,8 @@ public partial class PasseWindow : ThemedWindow
             // numero do nivel num circulo no canto superior esquerdo
             var sino = new Vector2(5.5f, 4.5f);
             DrawCircle(sino + new Vector2(0, 1), 10.5f, new Color(0, 0, 0, .2f));
-            DrawCircle(sino, 10.5f, EstiloV3.C(""));
-            DrawCircle(sino, 9, Entregue ? EstiloV3.C("") : Proximo ? EstiloV3.C("f0a020") : EstiloV3.C("a8957a"));
+            DrawCircle(sino, 10.5f, EstiloV3.C("fffaf0"));
+            DrawCircle(sino, 9, Entregue ? EstiloV3.C("5fb98a") : Proximo ? EstiloV3.C("f0a020") : EstiloV3.C("a8957a"));
             DrawString(EstiloV3.F(900, false), new Vector2(sino.X - 10, sino.Y + 3.5f), Ind.ToString(),
                 HorizontalAlignment.Center, 20, 9, Colors.White);
             // cadeado dos niveis ainda nao alcancados

@@ -173,7 +173,7 @@ public partial class CorNickWindow : ThemedWindow
 	{
 		base._Draw();
 		var panel = Previa;
-		DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("b5ae9f"), EstiloV3.C(""), 1, 8), panel);
+		DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("b5ae9f"), EstiloV3.C("857a63"), 1, 8), panel);
 		// listras diagonais no fundo da previa
 		for (int gy = 0; gy < 18; gy++) DrawLine(new Vector2(panel.Position.X + gy * 24 - 120, panel.End.Y), new Vector2(panel.Position.X + gy * 24 + 180, panel.Position.Y), new Color(1, 1, 1, 0.05f), 10);
 		var pers = Personagem?.Invoke();

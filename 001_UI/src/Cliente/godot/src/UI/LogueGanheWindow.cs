@@ -263,7 +263,7 @@ public partial class LogueGanheWindow : ThemedWindow
         if (!_fada[0]) { DesenharPoring(this, new Godot.Vector2(30, 36), _t, 0.72f); }
         if (!_fada[1]) { DesenharPoring(this, new Godot.Vector2(L - 46, 36), _t, 0.72f, true, 0.4f); }
         DrawString(F(900), new Godot.Vector2(0, 27), Lang.T("Logue e Ganhe do Valviria Fable"),
-                   Godot.HorizontalAlignment.Center, L, 14, C(""));
+                   Godot.HorizontalAlignment.Center, L, 14, C("2a3f8f"));
         if (_inicio > 0)
         {
             var mini = 11;
@@ -316,7 +316,7 @@ public partial class LogueGanheWindow : ThemedWindow
         {
             var g2 = new Godot.Rect2(bar.Position + Godot.Vector2.One, new Godot.Vector2((bar.Size.X - 2) * _barra, bar.Size.Y - 2));
             var pq = Cantos(g2, 2f);
-            DrawPolygon(pq, pq.Select(x => C("").Lerp(Rosa, (x.X - g2.Position.X) / Godot.Mathf.Max(1, g2.Size.X))).ToArray());
+            DrawPolygon(pq, pq.Select(x => C("ff9cbc").Lerp(Rosa, (x.X - g2.Position.X) / Godot.Mathf.Max(1, g2.Size.X))).ToArray());
         }
         foreach (int p in Escolhidos)
         {
@@ -363,7 +363,7 @@ public partial class LogueGanheWindow : ThemedWindow
         bool passado = exibido <= _dias;
         bool ultimoready = _dias >= _itens.Count;
         var bigR = new Godot.Rect2(xn, GradeY, LadoL, 92);
-        var bordaBalao = seleciona ? C("") : C("c6d6ee");
+        var bordaBalao = seleciona ? C("e9b6c8") : C("c6d6ee");
         DrawStyleBox(Caixa(seleciona ? C("f6dbe5") : C("e3ebf7"), new Godot.Color(0, 0, 0, 0), 0, 6),
                      new Godot.Rect2(bigR.Position + new Godot.Vector2(0, 2), bigR.Size));
         DrawStyleBox(Caixa(Papel, bordaBalao, 1, 6), bigR);
@@ -505,15 +505,15 @@ public partial class LogueGanheWindow : ThemedWindow
             // sobe um pouco com o mouse em cima
             float dy = EHoje ? 0f : -1f * _sobre;
             var bloco = new Godot.Rect2(0, dy, Size.X, Size.Y);   // a caixa inteira
-            Godot.Color fundo = Recebido ? C("") : EHoje ? C("") : Papel;
-            Godot.Color Kborda = EHoje ? Rosa : Final ? C("e8ad2a") : marco ? C("efd391") : C("cfdcef").Lerp(C(""), _sobre);
+            Godot.Color fundo = Recebido ? C("edf1f8") : EHoje ? C("fff3f7") : Papel;
+            Godot.Color Kborda = EHoje ? Rosa : Final ? C("e8ad2a") : marco ? C("efd391") : C("cfdcef").Lerp(C("8fb0e0"), _sobre);
             if (EHoje)
             {
                 float pulso = 0.5f - 0.5f * Godot.Mathf.Cos((float)(_t / 1.6 * 2 * System.Math.PI));
                 for (int r = 4; r >= 1; r--)
                 { DrawStyleBox(Caixa(new Godot.Color(Rosa, 0.18f * pulso), new Godot.Color(0, 0, 0, 0), 0, 2 + r), bloco.Grow(r * 1.5f)); }
             }
-            if (Final && !Recebido) { var cc = Cantos(bloco, 2f); DrawPolygon(cc, Degrade(cc, bloco, C(""), C("ffefc2"))); }
+            if (Final && !Recebido) { var cc = Cantos(bloco, 2f); DrawPolygon(cc, Degrade(cc, bloco, C("fff8e0"), C("ffefc2"))); }
             else { DrawStyleBox(Caixa(fundo, new Godot.Color(0, 0, 0, 0), 0, 2), bloco); }
             DrawStyleBox(Caixa(new Godot.Color(0, 0, 0, 0), Kborda, EHoje ? 2 : 1, 2), bloco);
             // a celula escolhida ganha um tracejado em volta
@@ -533,8 +533,8 @@ public partial class LogueGanheWindow : ThemedWindow
             float pul = EHoje ? -2f * (0.5f - 0.5f * Godot.Mathf.Cos((float)(_t / 1.6 * 2 * System.Math.PI))) : 0;
             var icoR = new Godot.Rect2((Size.X - 34) / 2, dy + 4 + pul, 34, 34);
             var ic = Cantos(icoR, 2f);
-            DrawPolygon(ic, Final ? Degrade(ic, icoR, C(""), C("ffe39a")) : Degrade(ic, icoR, C("f7faff"), C("")));
-            DrawStyleBox(Caixa(new Godot.Color(0, 0, 0, 0), Final ? C("f0c766") : C(""), 1, 2), icoR);
+            DrawPolygon(ic, Final ? Degrade(ic, icoR, C("fff6d8"), C("ffe39a")) : Degrade(ic, icoR, C("f7faff"), C("e3ebf7")));
+            DrawStyleBox(Caixa(new Godot.Color(0, 0, 0, 0), Final ? C("f0c766") : C("c6d6ee"), 1, 2), icoR);
             var tex = ItemDb.Icon(Item);
             if (tex != null) { DrawTextureRect(tex, new Godot.Rect2(icoR.GetCenter() - new Godot.Vector2(12, 12), new Godot.Vector2(24, 24)), false,
                                              modulate: new Godot.Color(1, 1, 1, Recebido ? 0.55f : 1)); }
@@ -543,11 +543,11 @@ public partial class LogueGanheWindow : ThemedWindow
             var qcel = new Godot.Vector2(icoR.End.X-1, icoR.Position.Y + 9);
             foreach (var off in new Godot.Vector2[] { new(-1, 0), new(1, 0), new(0, -1), new(0, 1) })
                 DrawString(F(900), qcel + off - new Godot.Vector2(30, 0), txtQtd, Godot.HorizontalAlignment.Right, 30, 9, Papel);
-            DrawString(F(900), qcel - new Godot.Vector2(30, 0), txtQtd, Godot.HorizontalAlignment.Right, 30, 9, C(""));
+            DrawString(F(900), qcel - new Godot.Vector2(30, 0), txtQtd, Godot.HorizontalAlignment.Right, 30, 9, C("3b4660"));
             // faixa dos dias especiais
             if (Final | marco)
             {
-                DrawRect(new Godot.Rect2(3, dy + Size.Y - 17, Size.X - 6, 2), Final ? C("e8ad2a") : C(""));
+                DrawRect(new Godot.Rect2(3, dy + Size.Y - 17, Size.X - 6, 2), Final ? C("e8ad2a") : C("f0c766"));
             }
             if (marco)
             {
@@ -563,8 +563,8 @@ public partial class LogueGanheWindow : ThemedWindow
                 DrawSetTransform(c, 0, new Godot.Vector2(sc, sc));
                 var m = new[] { new Godot.Vector2(-10, 0), new Godot.Vector2(-3, 8), new Godot.Vector2(11, -9) };
                 DrawPolyline(new[] { m[0] + new Godot.Vector2(1, 2), m[1] + new Godot.Vector2(1, 2), m[2] + new Godot.Vector2(1, 2) }, new Godot.Color(0.31f, 0.39f, 0.55f, 0.25f * k), 6.5f, true);
-                DrawPolyline(m, new Godot.Color(C(""), k), 7f, true);
-                DrawPolyline(m, new Godot.Color(C(""), k), 3.6f, true);
+                DrawPolyline(m, new Godot.Color(C("ffffff"), k), 7f, true);
+                DrawPolyline(m, new Godot.Color(C("3bb46a"), k), 3.6f, true);
                 DrawSetTransform(Godot.Vector2.Zero);
             }
         }

@@ -58,9 +58,9 @@ public partial class MercadoWindow : ThemedWindow
         {
             Rect2 area = new(Vector2.Zero, Size);
             for (int k = 4; k >= 1; k--) DrawStyleBox(UiTheme.Flat(new Color(b(), 0.07f), radius: 14 + k * 2), area.Grow(k * 2));
-            StyleBoxFlat caixa = EstiloV3.Caixa(Arte ? ItemDb.FundoDaArte : EstiloV3.C("f7faff"), EstiloV3.C(""), 1, 6);
+            StyleBoxFlat caixa = EstiloV3.Caixa(Arte ? ItemDb.FundoDaArte : EstiloV3.C("f7faff"), EstiloV3.C("b8c7df"), 1, 6);
             DrawStyleBox(caixa, area);
-            DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), EstiloV3.C(""), 1, 4), area.Grow(-5));
+            DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), EstiloV3.C("d3deef"), 1, 4), area.Grow(-5));
             if (!Vazia) return;
             Vector2 centro = area.GetCenter();
             DrawCircle(centro, 22, new Color(b(), 0.25f));
@@ -103,7 +103,7 @@ public partial class MercadoWindow : ThemedWindow
             {
                 Label refino = MakeLabel("+" + item.refino, 10, true, Colors.White);
                 refino.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
-                refino.AddThemeStyleboxOverride("normal", EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.C(""), 1, 4));
+                refino.AddThemeStyleboxOverride("normal", EstiloV3.Caixa(EstiloV3.C("4a78c9"), EstiloV3.C("2f5fb8"), 1, 4));
                 refino.Position = new Vector2(27, 31);
                 refino.Size = new Vector2(22, 14);
                 refino.HorizontalAlignment = HorizontalAlignment.Center;
@@ -193,11 +193,11 @@ public partial class MercadoWindow : ThemedWindow
         {
             Rect2 fundo = new(Vector2.Zero, Size);
             DrawStyleBox(UiTheme.Flat(new Color(0, 0, 0, MercadoWindow.B() ? 0.25f : 0.07f), radius: 8), new Rect2(1, 2, Size.X - 1, Size.Y));
-            DrawStyleBox(EstiloV3.Caixa(selecionado ? MercadoWindow.F() : sobre ? MercadoWindow.e() : MercadoWindow.E(), selecionado ? MercadoWindow.c() : sobre ? EstiloV3.C("") : MercadoWindow.d(), selecionado ? 2 : 1, 4), fundo);
+            DrawStyleBox(EstiloV3.Caixa(selecionado ? MercadoWindow.F() : sobre ? MercadoWindow.e() : MercadoWindow.E(), selecionado ? MercadoWindow.c() : sobre ? EstiloV3.C("8fb0e0") : MercadoWindow.d(), selecionado ? 2 : 1, 4), fundo);
             Rect2 moldura = new(7, 5, 42, 42);
             Vector2[] cantos = EstiloV3.Cantos(moldura, 3);
-            DrawPolygon(cantos, EstiloV3.Degrade(cantos, moldura, EstiloV3.C("f7faff"), EstiloV3.C("")));
-            DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), sobre || selecionado ? EstiloV3.C("") : EstiloV3.C(""), 1, 3), moldura);
+            DrawPolygon(cantos, EstiloV3.Degrade(cantos, moldura, EstiloV3.C("f7faff"), EstiloV3.C("e3ebf7")));
+            DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), sobre || selecionado ? EstiloV3.C("5c77b5") : EstiloV3.C("b8c7df"), 1, 3), moldura);
         }
 
         private void AoEntrar()

@@ -891,7 +891,7 @@ public partial class CoresWindow : ThemedWindow
     void Chip(Area a, Rect2 r, string s, bool on)
     {
         bool sobre = a.Sobre(r);
-        a.DrawStyleBox(EstiloV3.Caixa(on ? EstiloV3.Azul : EstiloV3.C(""), on ? EstiloV3.C("") : sobre ? EstiloV3.Azul : EstiloV3.Linha, 1, (int)(r.Size.Y / 2f)), r);
+        a.DrawStyleBox(EstiloV3.Caixa(on ? EstiloV3.Azul : EstiloV3.C("eef3fa"), on ? EstiloV3.C("2f5fb8") : sobre ? EstiloV3.Azul : EstiloV3.Linha, 1, (int)(r.Size.Y / 2f)), r);
         a.DrawString(EstiloV3.F(800, false), new Vector2(r.Position.X, r.Position.Y + r.Size.Y / 2f + 4f), s, HorizontalAlignment.Center, r.Size.X, 11, on ? Colors.White : EstiloV3.Tinta);
     }
 
@@ -1024,7 +1024,7 @@ public partial class CoresWindow : ThemedWindow
             var r = new Rect2(i * (w + 8f), topo, w, h);
             string s = Conjunto(i);
             bool sobre = a.Sobre(r);
-            a.DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), sobre ? EstiloV3.Azul : EstiloV3.Linha, 1, 10), r);
+            a.DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f7faff"), sobre ? EstiloV3.Azul : EstiloV3.Linha, 1, 10), r);
             if (s != "")
             {
                 var tex = Boneco(0, 0, 0, CoresLivres.Escolha.Ler(s), null);
@@ -1040,7 +1040,7 @@ public partial class CoresWindow : ThemedWindow
 
             string acao = Lang.T(s == "" ? "Guardar" : "Trocar");
             var rb = new Rect2(r.End.X - Largura(acao, 9) - 18f, r.Position.Y + 5f, Largura(acao, 9) + 12f, 16f);
-            Pilula(a, rb, acao, a.Sobre(rb) ? EstiloV3.Azul : EstiloV3.C(""), Colors.White, 9);
+            Pilula(a, rb, acao, a.Sobre(rb) ? EstiloV3.Azul : EstiloV3.C("8fb0e0"), Colors.White, 9);
             a.Clicavel(rb, () => GuardarConjunto(slot));
         }
     }
@@ -1051,7 +1051,7 @@ public partial class CoresWindow : ThemedWindow
         _sobreLado = null;
 
         var abas = new Rect2(0f, 0f, w, 36f);
-        a.DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.Linha, 1, 10), abas);
+        a.DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f5f8fc"), EstiloV3.Linha, 1, 10), abas);
         string[] nomes = { "Roupa", "Cabelo", "Pele" };
         float aw = (w - 8f) / 3f;
         for (int i = 0; i < 3; i++)
@@ -1060,7 +1060,7 @@ public partial class CoresWindow : ThemedWindow
             var r = new Rect2(4f + i * aw, 4f, aw - (i < 2 ? 3 : 0), 28f);
             bool on = _modo == modo;
             if (on)
-                a.DrawStyleBox(EstiloV3.Caixa(EstiloV3.Azul, EstiloV3.C(""), 1, 8), r);
+                a.DrawStyleBox(EstiloV3.Caixa(EstiloV3.Azul, EstiloV3.C("2f5fb8"), 1, 8), r);
             else if (a.Sobre(r))
                 a.DrawStyleBox(EstiloV3.Caixa(new Color(EstiloV3.Azul, 0.12f), new Color(0f, 0f, 0f, 0f), 0, 8), r);
             a.DrawString(EstiloV3.F(800, false), new Vector2(r.Position.X, r.Position.Y + 19f), Lang.T(nomes[i]), HorizontalAlignment.Center, r.Size.X, 12, on ? Colors.White : EstiloV3.Tinta);
@@ -1107,7 +1107,7 @@ public partial class CoresWindow : ThemedWindow
             bool junta = !sel && juntas.Contains(c.Chave);
             bool sobre = a.Sobre(r);
             if (sobre) _sobreLado = (c.Tipo, c.Chave);
-            a.DrawStyleBox(EstiloV3.Caixa(sel ? EstiloV3.C("") : EstiloV3.Papel, sel || junta ? EstiloV3.Azul : sobre ? EstiloV3.C("") : EstiloV3.Linha, sel ? 2 : 1, 9), r);
+            a.DrawStyleBox(EstiloV3.Caixa(sel ? EstiloV3.C("e8f0fc") : EstiloV3.Papel, sel || junta ? EstiloV3.Azul : sobre ? EstiloV3.C("b9c9e6") : EstiloV3.Linha, sel ? 2 : 1, 9), r);
             a.DrawStyleBox(EstiloV3.Caixa(c.Original, new Color(0f, 0f, 0f, 0.35f), 1, 3), new Rect2(r.Position.X + 9f, r.Position.Y + 16f, 11f, 11f));
             a.DrawStyleBox(EstiloV3.Caixa(c.Atual, new Color(0f, 0f, 0f, 0.45f), 1, 5), new Rect2(r.Position.X + 23f, r.Position.Y + 9f, 22f, 22f));
             a.DrawString(EstiloV3.F(800, false), new Vector2(r.Position.X + 53f, r.Position.Y + 18f), c.Nome, HorizontalAlignment.Left, cw - 58f, 12, sel ? EstiloV3.Marinho : EstiloV3.Tinta);
@@ -1118,7 +1118,7 @@ public partial class CoresWindow : ThemedWindow
             a.DrawString(EstiloV3.F(700, false), new Vector2(2f, 212f), Lang.T("Clique direito num cartao volta a cor original."), HorizontalAlignment.Left, -1f, 10, EstiloV3.Apagado);
 
         var area = new Rect2(0f, AreaCores, w, a.Size.Y - AreaCores);
-        a.DrawStyleBox(EstiloV3.Caixa(EstiloV3.C(""), EstiloV3.Linha, 1, 10), area);
+        a.DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("f7faff"), EstiloV3.Linha, 1, 10), area);
         string[] seletores = { "Amostras", "Roda", "Cores do jogo" };
         float sx = 12f;
         for (int i = 0; i < 3; i++)

@@ -534,7 +534,7 @@ public partial class RoupaWindow : ThemedWindow
     private void Chip(PreviewArea a, Rect2 r, string s, bool on)
     {
         bool sobre = a.Sobre(r);
-        a.DrawStyleBox(Caixa(on ? Azul : C(""), on ? C("") : sobre ? Azul : Linha, 1, (int)(r.Size.Y / 2)), r);
+        a.DrawStyleBox(Caixa(on ? Azul : C("eef3fa"), on ? C("2f5fb8") : sobre ? Azul : Linha, 1, (int)(r.Size.Y / 2)), r);
         a.DrawString(F(800), new Vector2(r.Position.X, r.Position.Y + r.Size.Y / 2 + 4), s, HorizontalAlignment.Center, r.Size.X, 11, on ? Colors.White : Tinta);
     }
 

@@ -69,11 +69,11 @@ namespace EvneVik.UI
             DrawRect(new Rect2(rel, 3, 24, Size.Y - 6), new Color(1, 1, 1, 0.06f));
 
             var caixa = EstiloV3.F(900);
-            DrawString(caixa, new Vector2(118, 30), Lang.T("Novo no album!"), HorizontalAlignment.Left, -1, 13, EstiloV3.C(""));
+            DrawString(caixa, new Vector2(118, 30), Lang.T("Novo no album!"), HorizontalAlignment.Left, -1, 13, EstiloV3.C("ffd970"));
             DrawStringOutline(caixa, new Vector2(118, 58), Lang.T(bx.Nome), HorizontalAlignment.Left, Size.X - 126, 19, 3, new Color(0, 0, 0, 0.55f));
             DrawString(caixa, new Vector2(118, 58), Lang.T(bx.Nome), HorizontalAlignment.Left, Size.X - 126, 19, Colors.White);
             DrawString(caixa, new Vector2(118, 80), Lang.T(Data.PeixesDoAlbum.Raridades[bx.Raridade]), HorizontalAlignment.Left, -1, 12, raio);
-            DrawString(EstiloV3.F(700), new Vector2(118, 98), Lang.T("Clique para ver o album"), HorizontalAlignment.Left, -1, 9, EstiloV3.C(""));
+            DrawString(EstiloV3.F(700), new Vector2(118, 98), Lang.T("Clique para ver o album"), HorizontalAlignment.Left, -1, 9, EstiloV3.C("bfe0ff"));
         }
     }
 }
