@@ -36,15 +36,15 @@ public static class UiTheme
         Color P(string claro, string escuro) => new(Escuro ? escuro : claro);
         Text = P("3b4660", "d6dceb"); TextDim = P("7a88a3", "8f9bb5"); TextOnDark = P("f5f8fc", "eef2fb");
         Orange = P("d9761c", "f08c2e"); OrangeLight = P("b07d10", "f0c766");
-        Red = P("e0473f", "ff6b63"); RedDark = P("f6dbe5", "6e1f24");
-        PanelBg = new(P("f5f8fc", "1a1f2a"), 0.96f); PanelInner = new(P("ffffff", "222a38"), 0.9f);
+        Red = P("e0473f", "ff6b63"); RedDark = P("f6dbe5", "3a2230");
+        PanelBg = new(P("f5f8fc", "1a1f2a"), 0.96f); PanelInner = new(P("ffffff", "161b25"), 0.9f);
         PanelBorder = P("b8c7df", "3a465c"); SlotBg = P("edf1f8", "232a37"); SlotBorder = P("a9bbd8", "4a5873");
-        TitleTop = P("e8f0fc", "263553"); TitleBottom = P("d9e7fa", "2b3446"); TituloLetra = P("2a3f8f", "e6b84a");
-        CampoBg = P("ffffff", "161b25"); BotaoBg = P("eef3fa", "263042"); BotaoSobre = P("dfe7f3", "2e3849");
+        TitleTop = P("e8f0fc", "263553"); TitleBottom = P("d9e7fa", "2b3446"); TituloLetra = P("2a3f8f", "9fbcff");
+        CampoBg = P("ffffff", "161b25"); BotaoBg = P("eef3fa", "263042"); BotaoSobre = P("dfe7f3", "262e3d");
         BotaoPrincipalSobre = Orange.Lightened(0.15f); BordaForte = P("5c77b5", "8aa6e6");
         Selecionado = P("d6e2f3", "333d4f"); AbaApagada = P("e6ebf2", "1c222c"); SobreLinha = P("e9f0fb", "232b39");
         MenuAro = P("c6d6ee", "3a465c"); MenuAroSobre = P("8fb0e0", "5a7cb8");
-        MenuMiolo = P("ffffff", "1f2633"); MenuMioloSobre = P("eaf6ff", "22324a");
+        MenuMiolo = P("ffffff", "161b25"); MenuMioloSobre = P("eaf6ff", "22324a");
     }
 
     /// <summary>Cor legível sobre o fundo do tema: clareia as escuras no escuro, escurece as claras no claro.</summary>
