@@ -1,0 +1,39 @@
+// Camada de sprite com mistura (meio transparente, ou efeito de imagem em mistura comum): o mesmo
+// quadrado do sprite.gdshader; folga_do_chao, quando >= 0, é o mínimo que a camada é puxada para a
+// câmera, para sair do chão.
+shader_type spatial;
+render_mode unshaded, cull_disabled, skip_vertex_transform, blend_mix;
+
+uniform sampler2D tex : source_color, filter_linear, repeat_disable;
+uniform vec4 tint : source_color = vec4(1.0);
+uniform vec2 size_px = vec2(1.0);
+uniform vec2 offset_px = vec2(0.0);
+uniform float angle_deg = 0.0;
+uniform float depth_bias = 0.0;
+uniform float shade = 1.0;
+uniform vec3 luz_chao = vec3(1.0);
+uniform float folga_do_chao = -1.0;
+
+global uniform vec3 ciclo_luz;
+global uniform vec3 weather_tint;
+global uniform float weather_flash;
+global uniform vec4 fog_color;
+global uniform vec2 fog_range;
+
+void vertex() {
+	vec2 p = VERTEX.xy * size_px;
+	float a = radians(angle_deg);
+	p = vec2(p.x * cos(a) + p.y * sin(a), p.y * cos(a) - p.x * sin(a));
+	p += vec2(offset_px.x, -offset_px.y);
+	vec3 v = (MODELVIEW_MATRIX * vec4(0.0, 0.0, 0.0, 1.0)).xyz + vec3(p / 35.0, 0.0);
+	float puxa = folga_do_chao >= 0.0 ? max(depth_bias, folga_do_chao) : depth_bias;
+	float len = length(v);
+	VERTEX = v * (max(len - puxa, 0.05) / len);
+}
+
+void fragment() {
+	vec4 c = texture(tex, UV) * tint;
+	vec3 cor = c.rgb * shade * luz_chao * ciclo_luz * weather_tint * (1.0 + weather_flash);
+	ALBEDO = mix(cor, fog_color.rgb, fog_color.a * smoothstep(fog_range.x, fog_range.y, length(VERTEX)));
+	ALPHA = c.a;
+}
