@@ -62,9 +62,8 @@ public partial class CharSelectScreen : Control
         GameClient.Instance.ExclusaoSemResposta += AoExclusaoSemResposta; GameClient.Instance.ExclusaoMarcada += AoExclusaoMarcada;
         AtualizarLista(); Reposicionar(); GetViewport().SizeChanged += Reposicionar;
         if (TestOpenCreate) { Callable.From(CriarNaProximaVaga).CallDeferred(); }
-        if (TestTrocar) { AbrirMenuDeTeste(); }
+        if (TestTrocar) { adiantarDesenho(); }
     }
-    private async void AbrirMenuDeTeste() { await ToSignal(GetTree().CreateTimer(0.8), SceneTreeTimer.SignalName.Timeout); GameClient.Instance.TrocarPin(); }
 
     public override void _Process(double d) { ulong agora = Time.GetTicksMsec(); if (byq > 0UL && agora - _abriuEm < 6000UL && agora - byq > 80UL) { Log.Info($"[charsel] quadro lento: {agora - byq} ms (aos {agora - _abriuEm} ms)"); } byq = agora; if (bxs != null) { bxs.Visible = GameClient.Instance.PinAtivo && _sobreposicao == null; string textoPin = Lang.T(GameClient.Instance.SemPin ? "Criar PIN" : "Trocar PIN"); if (bxs.Texto != textoPin) { bxs.Texto = textoPin; bxs.QueueRedraw(); } }        ulong desdeUltimo = agora - byr; if (desdeUltimo >= 1000UL) { byr = agora; if (Session.Characters.Values.Any(c => c.MarcadoParaApagar)) { CartaoChar[] cards = _quadros; foreach (CartaoChar card in cards) { card?.QueueRedraw(); } _caixaDeNome?.QueueRedraw(); AtualizarContagem(); } } }
     private void Reposicionar() { if (_telaSelecao == null || !GodotObject.IsInstanceValid(_telaSelecao)) { return; } Centralizar(); }

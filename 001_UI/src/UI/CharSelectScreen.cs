@@ -244,7 +244,7 @@ public partial class CharSelectScreen : Control
                 Size = new Vector2(186f, 196f),
             };
             bloco.ClicaSimples = () => MostrarVaga(_paginaVisivel * 3 + s);
-            bloco.ClicaDuplo = () => { MostrarVaga(_paginaVisivel * 3 + s); Entrar(); };
+            bloco.ClicaDuplo = () => { MostrarVaga(_paginaVisivel * 3 + s); AcaoSelecionado(); };
             _telaSelecao.AddChild(bloco);
             _quadros[s] = bloco;
         }
@@ -269,7 +269,7 @@ public partial class CharSelectScreen : Control
         {
             Texto = Idioma.T("Entrar"),
             Principal = true,
-            Apertou = Entrar,
+            Apertou = AcaoSelecionado,
         };
         FixarRodape(_botaoEntrar, new Rect2(642, ry + 8, 104, 30));
         _telaSelecao.AddChild(_botaoEntrar);
