@@ -673,8 +673,8 @@ public partial class WorldScene : Node
         _handlers[2935] = npc.a;
         _handlers[2936] = npc.B;
         _handlers[2937] = npc.b;
-        _hud.Shop.SendBarter = SendNpcBuyList;
-        _hud.Shop.SendBarterClose = ajd.isk.D;
+        _hud.Shop.SendBarter = l => SendBuyList(npc.Expandida, l);
+        _hud.Shop.SendBarterClose = () => CloseBuyWindow(npc.Expandida);
         _handlers[199] = npc.C;
         _handlers[202] = npc.c;
         _handlers[203] = npc.D;

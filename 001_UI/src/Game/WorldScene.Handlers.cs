@@ -236,6 +236,8 @@ public partial class WorldScene
 		private readonly WorldScene cena;
 		private readonly ShopWindow loja;
 		private uint npc;
+		/// <summary>A troca aberta é a expandida (0x0B79), que compra e fecha com os pacotes dela.</summary>
+		public bool Expandida;
 
 		public OpcaoNpc(WorldScene cena, ShopWindow loja)
 		{
@@ -266,12 +268,13 @@ public partial class WorldScene
 		public void B(Packet p)
 		{
 			int tam = (p.Data.Length - 4) % 31 == 0 ? 31 : 25;
+			Expandida = false;
 			var itens = new List<ShopWindow.BuyEntry>();
 			for (int o = 4; o + tam <= p.Data.Length; o += tam)
 				itens.Add(new ShopWindow.BuyEntry
 				{
 					ItemId = (int)BitConverter.ToUInt32(p.Data, o), Type = p.Data[o + 4],
-					Moeda = (int)BitConverter.ToUInt32(p.Data, o + 9), Price = BitConverter.ToInt32(p.Data, o + 13),
+					Moeda = (int)BitConverter.ToUInt32(p.Data, o + 9), Price = BitConverter.ToInt32(p.Data, o + 13), Indice = BitConverter.ToInt32(p.Data, o + 21),
 				});
 			loja.OpenBarter(itens);
 		}
@@ -279,11 +282,12 @@ public partial class WorldScene
 		/// <summary>Troca expandida: id, tipo, estoque, peso, índice, zeny, visual, local, e N moedas de 12 bytes (id, refino, quanto, tipo); vale a primeira.</summary>
 		public void b(Packet p)
 		{
+			Expandida = true;
 			var itens = new List<ShopWindow.BuyEntry>();
 			for (int o = 4; o + 31 <= p.Data.Length;)
 			{
 				int moedas = BitConverter.ToInt32(p.Data, o + 27);
-				var item = new ShopWindow.BuyEntry { ItemId = (int)BitConverter.ToUInt32(p.Data, o), Type = p.Data[o + 4], Price = BitConverter.ToInt32(p.Data, o + 17) };
+				var item = new ShopWindow.BuyEntry { ItemId = (int)BitConverter.ToUInt32(p.Data, o), Type = p.Data[o + 4], Price = BitConverter.ToInt32(p.Data, o + 17), Indice = BitConverter.ToInt32(p.Data, o + 13) };
 				if (moedas > 0 && o + 43 <= p.Data.Length)
 				{
 					item.Moeda = (int)BitConverter.ToUInt32(p.Data, o + 31);

@@ -13,8 +13,8 @@ namespace EvneVik.UI;
 ///  de aluguel e ao comprador ambulante, que passam as próprias ações.</summary>
 public partial class ShopWindow : ThemedWindow
 {
-    /// <summary>Item à venda: preço em zeny ou, com <see cref="Moeda"/>, em unidades desse item.</summary>
-    public sealed class BuyEntry { public int ItemId, Price, Type, Moeda; }
+    /// <summary>Item à venda: preço em zeny ou, com <see cref="Moeda"/>, em unidades desse item; <see cref="Indice"/> é a posição na loja de troca.</summary>
+    public sealed class BuyEntry { public int ItemId, Price, Type, Moeda, Indice; }
     /// <summary>Item da mochila que a loja compra (índice na mochila e preço unitário).</summary>
     public sealed class SellEntry { public int Index, Price; }
 
@@ -26,7 +26,7 @@ public partial class ShopWindow : ThemedWindow
     public Action<List<(int ItemId, int Qtd)>> SendBuy;
     public Action<List<(int Index, int Qtd)>> SendSell;
     public Action SendNpcShopClose;
-    public Action<List<(int ItemId, int Qtd)>> SendBarter;
+    public Action<List<(int ItemId, int Indice, int Qtd)>> SendBarter;
     public Action SendBarterClose;
     /// <summary>Teste: id do item que é comprado sozinho (1 unidade) quando a loja abre.</summary>
     public static string TestAuto;
@@ -106,16 +106,17 @@ public partial class ShopWindow : ThemedWindow
     /// <summary>Lista de venda para o NPC.</summary>
     public void OpenSell(List<SellEntry> itens) => OpenSellCom(itens, l => SendSell?.Invoke(l), () => SendNpcShopClose?.Invoke());
 
-    /// <summary>Loja de troca: cada item custa unidades de outro item.</summary>
+    /// <summary>Loja de troca: cada item custa unidades de outro item; a compra leva a posição de cada um na loja.</summary>
     public void OpenBarter(List<BuyEntry> itens)
-        => OpenBuyCom(itens, "", 0, l => SendBarter?.Invoke(l), () => SendBarterClose?.Invoke());
+        => OpenBuyCom(itens, "", 0, null, () => SendBarterClose?.Invoke(), porPosicao: l => SendBarter?.Invoke(l.ConvertAll(c => (itens[c.Item1].ItemId, itens[c.Item1].Indice, c.Item2))));
 
-    /// <summary>Abre a compra com as ações dadas; <paramref name="dias"/> é o prazo de aluguel de cada item (-1 = permanente).</summary>
-    public void OpenBuyCom(List<BuyEntry> itens, string moeda, long saldo, Action<List<(int ItemId, int Qtd)>> comprar, Action fechou, int[] dias = null)
+    /// <summary>Abre a compra com as ações dadas; <paramref name="dias"/> é o prazo de aluguel de cada item (-1 = permanente);
+    /// <paramref name="porPosicao"/>, no lugar de <paramref name="comprar"/>, recebe a posição de cada item na lista.</summary>
+    public void OpenBuyCom(List<BuyEntry> itens, string moeda, long saldo, Action<List<(int ItemId, int Qtd)>> comprar, Action fechou, int[] dias = null, Action<List<(int, int)>> porPosicao = null)
     {
         Limpar("Comprar", fechou);
         _compra = itens; _venda = null; _moeda = moeda; _saldo = saldo; _dias = dias;
-        _confirmar = l => comprar(l);
+        _confirmar = porPosicao ?? (l => comprar(l.ConvertAll(c => (itens[c.Item1].ItemId, c.Item2))));
         for (int i = 0; i < itens.Count; i++) _itens.AddChild(Linha(i, itens[i].ItemId, null, Preco(i)));
         Botoes("Comprar");
         Open();
@@ -131,7 +132,7 @@ public partial class ShopWindow : ThemedWindow
     {
         Limpar("Vender", fechou);
         _venda = itens; _compra = null; _moeda = "z"; _dias = null;
-        _confirmar = l => vender(l);
+        _confirmar = l => vender(l.ConvertAll(c => (itens[c.Item1].Index, c.Item2)));
         for (int i = 0; i < itens.Count; i++)
             if (Inventory.Items.TryGetValue(itens[i].Index, out var it))
                 _itens.AddChild(Linha(i, it.ItemId, it, $"{itens[i].Price:N0} z"));
@@ -219,11 +220,11 @@ public partial class ShopWindow : ThemedWindow
             Hud.Instance?.AddChat(_moeda == "z" ? "Zeny insuficiente." : "Saldo insuficiente.", new Color(1f, 0.5f, 0.45f), ChatKind.System);
             return;
         }
-        var lista = _carrinho.Select(kv => (_compra != null ? _compra[kv.Key].ItemId : _venda[kv.Key].Index, kv.Value)).ToList();
+        var lista = _carrinho.Select(kv => (kv.Key, kv.Value)).ToList();
         var confirmar = _confirmar;
         _carrinho.Clear();
-        Close();
         confirmar?.Invoke(lista);
+        Close();
     }
 
     public override void _Draw()
