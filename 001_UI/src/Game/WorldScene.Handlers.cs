@@ -55,6 +55,8 @@ public partial class WorldScene
 		_handlers[0x00DD] = OnChatRoomMemberLeft;
 		_handlers[0x00DF] = OnChatRoomChanged;
 		_handlers[0x00E1] = ajd.isk.A;
+		ChatRooms.Create = CreateChatRoom; ChatRooms.Change = ChangeChatRoom; ChatRooms.Leave = LeaveChatRoom; ChatRooms.Enviar = SayInChatRoom;
+		ChatRooms.Join = ajd.isk.A; ChatRooms.Kick = ajd.isk.B; ChatRooms.GiveOwner = ajd.isk.b;
 	}
 
 	/// <summary>Lojas, mensagens, NPCs e o resto; o campo de batalha por último (encadeia o aviso da masmorra).</summary>
@@ -74,6 +76,7 @@ public partial class WorldScene
 		_handlers[0x0A9A] = HandleQuickSwitchRemoved;
 		_handlers[0x0A9B] = HandleQuickSwitchList;
 		_handlers[0x0A9D] = HandleEquipmentAck;
+		TrocaRapidaWindow.Guardar = AddToQuickSwitch; TrocaRapidaWindow.Tirar = RemoveFromQuickSwitch; TrocaRapidaWindow.TrocarTudo = DoQuickSwitch;
 	}
 
 	/// <summary>Juntar pilhas de itens.</summary>

@@ -275,7 +275,7 @@ public partial class WorldScene
 			"storeIndex", it.Index, "amount", amt);
 		Cart.ParaArmazem = (it, amt) => PacketCatalog.Enviar(MapClient(), "MoveStoreToCart",
 			"invIndex", it.Index, "amount", amt);
-		Storage.Close = () => SystemSound.Tocar("silk-scroll", 1.10f);
+		Storage.Close = () => { SystemSound.Tocar("silk-scroll", 1.10f); CloseStorage(); };
 	}
 	void AtualizarHover(double dt)
 	{
