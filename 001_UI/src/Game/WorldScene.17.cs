@@ -236,6 +236,18 @@ public partial class WorldScene : Node
         map.Send(writer.U32((uint)charId));
     }
 
+    /// <summary>Propõe aliança à guilda do personagem (0x0170: a conta dele, a minha e o meu personagem).</summary>
+    private static void RequestGuildAlliance(uint accountId)
+    {
+        GameClient.Instance.Map?.Send(new PacketWriter(368, 14).U32(accountId).U32(Session.AccountId).U32(Session.Current?.CharId ?? 0));
+    }
+
+    /// <summary>Declara inimiga a guilda do personagem (0x0180: a conta dele).</summary>
+    private static void RequestGuildOpposition(uint accountId)
+    {
+        GameClient.Instance.Map?.Send(new PacketWriter(384, 6).U32(accountId));
+    }
+
     private static void LeaveGuild(string reason)
     {
         NetClient map = GameClient.Instance.Map;

@@ -55,6 +55,8 @@ public partial class WorldScene : Node
         Guild.Create = CreateGuild;
         Guild.InviteByName = InviteToGuildByName;
         Guild.InviteByAid = InviteToGuild;
+        Guild.Alliance = RequestGuildAlliance;
+        Guild.Opposition = RequestGuildOpposition;
         Guild.Leave = LeaveGuild;
         Guild.Expel = ExpelGuildMember;
         Guild.SetNotice = SetGuildNotice;

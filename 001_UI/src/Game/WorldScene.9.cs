@@ -661,7 +661,7 @@ public partial class WorldScene : Node
                         {
                             if (ok)
                             {
-                                Guild.Alliance?.Invoke(ent.GuildId);
+                                Guild.Alliance?.Invoke(ent.Id);
                             }
                         }, 0);
                 break;
@@ -670,7 +670,7 @@ public partial class WorldScene : Node
                         {
                             if (ok)
                             {
-                                Guild.Opposition?.Invoke(ent.GuildId);
+                                Guild.Opposition?.Invoke(ent.Id);
                             }
                         }, 0);
                 break;
