@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using Godot;
 using EvneVik.Resources;
@@ -426,6 +427,9 @@ public partial class WorldScene
 		EvneVik.UI.PasseWindow.Perto = this;
 		EvneVik.UI.AlbumPeixesWindow.Pedir = AbrirAlbumPeixes;
 		EvneVik.UI.AlbumPeixesWindow.Perto = this;
+		NavegacaoWindow.Ir = IniciarNavegacao; NavegacaoWindow.MapaAtual = CurrentMapName; NavegacaoWindow.Parar = OnRouteDisabled;
+		AssistenteEquipado = () => Inventory.Items.Values.Where(i => i.IsEquipped).Select(i => new AssistenteCfg.Peca { ItemId = i.ItemId, Refino = i.Refine }).ToList();
+		Entity.AnotarAtraso = A;
 		EvneVik.UI.CashTopWindow.Enviar = N;
 		EvneVik.UI.CashTopWindow.Perto = this;
 		Friends.PedirClassePorNome = ClassePm;

@@ -428,8 +428,8 @@ public partial class WorldScene
 		/// <summary>Amuletos: conta, tipo e quantidade.</summary>
 		public void E(Packet p) => jnf.AplicarAmuletos(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToUInt16(p.Data, 6), BitConverter.ToUInt16(p.Data, 8));
 
-		/// <summary>Janela de escolha de itens da habilidade, que este cliente não tem.</summary>
-		public void e(Packet p) => jnf._hud.AddChat(Lang.F("O servidor pediu a janela de {0}, que este cliente ainda nao tem.", Lang.T("itens da habilidade")), ColBad, ChatKind.System);
+		/// <summary>Janela de escolha de itens da habilidade (trocar material, análise): o tipo, e a resposta com as escolhas.</summary>
+		public void e(Packet p) => ListaDeMateriaisWindow.Abrir(jnf, (int)BitConverter.ToUInt32(p.Data, 2), jnf.SendItemListWindow);
 
 		/// <summary>Escudos do Milênio: conta, quantidade e estado (0 = acabaram).</summary>
 		public void F(Packet p) => jnf.AplicarEsferas(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToUInt16(p.Data, 8) == 0 ? 0 : BitConverter.ToUInt16(p.Data, 6));
