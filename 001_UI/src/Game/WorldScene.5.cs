@@ -205,7 +205,6 @@ public partial class WorldScene : Node
                 AtualizarLuzes(delta);
                 ProcessarHudExtra(delta);
                 AvancarTrocaDeMapa(delta);
-                ProcessarTestes(delta);
                 W();
                 if (_jogador != null && _mapa != null)
                     mapaVivo.Atualizar(delta, new Vector2(_jogador.CellX, _jogador.CellY), _mapa.Root);
