@@ -151,7 +151,9 @@ public partial class ChatBox : Control
         if (fonte is { } f) texto = Translator.Get(texto, f);
         string s = ItemLink.ParaBbcode(texto.Replace("[", "[lb]"), "#" + UiTheme.Legivel(new Color(0.45f, 0.75f, 1f)).ToHtml(false));
         int sep = canal is ChatKind.System or ChatKind.Broadcast ? -1 : s.IndexOf(" : ", StringComparison.Ordinal);
-        if (sep > 0 && s.IndexOf('[', 0, sep) < 0) s = $"[url=nick:{s[..sep]}]{s[..sep]}[/url]{s[sep..]}";
+        // cochicho recebido, "(Fulano) : oi": o nick é o de dentro dos parênteses
+        string nick = sep > 1 && canal == ChatKind.Whisper && s[0] == '(' && s[sep - 1] == ')' ? s[1..(sep - 1)] : sep > 0 ? s[..sep] : "";
+        if (sep > 0 && s.IndexOf('[', 0, sep) < 0) s = $"[url=nick:{nick}]{s[..sep]}[/url]{s[sep..]}";
         return $"[color=#{cor.ToHtml(false)}]{s}[/color]";
     }
 
