@@ -15,8 +15,8 @@ namespace EvneVik.UI;
 public partial class BuffBar : Control
 {
     /// <summary>Foi arrastada para uma posição própria (client.cfg).</summary>
-    public static bool Solta;
-    public static Vector2 PosSalva;
+    public static bool Solta => PosSalva.X >= 0f;
+    public static Vector2 PosSalva = new(-1f, -1f);
     /// <summary>Altura do topo da coluna no modo clássico; negativa fora dele.</summary>
     public static float TopoClassico = -1;
     /// <summary>Devolve a barra ao lugar padrão (abaixo do status).</summary>
@@ -159,9 +159,8 @@ public partial class BuffBar : Control
     {
         if (e is InputEventMouseButton { ButtonIndex: MouseButton.Right, Pressed: true } && Solta)
         {
-            Solta = false;
+            PosSalva = new Vector2(-1f, -1f);
             VoltarAoLugar?.Invoke();
-            PosSalva = Position;
             ClientConfig.Save();
             AcceptEvent();
         }
@@ -176,7 +175,6 @@ public partial class BuffBar : Control
         {
             if (_arrastando)
             {
-                Solta = true;
                 Position = PosSalva = (Position + m.Position - _agarre).Clamp(Vector2.Zero, UiTheme.ViewSize(this) - Size);
                 AcceptEvent();
             }
