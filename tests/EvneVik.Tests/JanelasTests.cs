@@ -1,0 +1,87 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Godot;
+using EvneVik.Game;
+using EvneVik.Net;
+using EvneVik.UI;
+using Xunit;
+
+namespace EvneVik.Tests;
+
+/// <summary>As regras das janelas em que os botoes se apoiam: o nick clicavel do chat, a sala de chat e os
+/// pacotes da loja de troca e da guilda.</summary>
+[Collection("Estado do jogo")]
+public class JanelasTests
+{
+    static string Linha(string texto, ChatKind canal) =>
+        (string)typeof(ChatBox).GetMethod("Bb", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [texto, Colors.White, canal, null])!;
+
+    [Fact]
+    public void ChatBox_ONickDoCochichoRecebidoVemSemParenteses()
+    {
+        Assert.Contains("[url=nick:Fulano](Fulano)[/url] : oi", Linha("(Fulano) : oi", ChatKind.Whisper));
+        Assert.Contains("[url=nick:Fulano(GM)]Fulano(GM)[/url] : oi", Linha("Fulano(GM) : oi", ChatKind.General));   // fora do cochicho o nome fica inteiro
+        Assert.Contains("[url=nick:(Fulano)]", Linha("(Fulano) : oi", ChatKind.General));
+        Assert.DoesNotContain("[url=", Linha("Servidor : reinicia em 5 minutos", ChatKind.System));
+        Assert.DoesNotContain("[url=", Linha("so uma frase", ChatKind.Whisper));
+    }
+
+    [Fact]
+    public void ChatRooms_ExpulsoSaiDaSalaEASalaSomeDaLista()
+    {
+        ChatRooms.Clear();
+        ChatRooms.ByOwner[100] = new ChatRoomInfo { Owner = 100, Id = 7, Title = "Vendo pocoes", Type = 1 };
+        ChatRooms.ByOwner[200] = new ChatRoomInfo { Owner = 200, Id = 8, Type = 0 };
+        (ChatRooms.InRoom, ChatRooms.CurrentId) = (true, 7);
+        ChatRooms.Members.Add(("Ana", true));
+        ChatRooms.Fala("Ana : oi");
+        Assert.Equal(("Vendo pocoes", false, true), (ChatRooms.FindById(7).Title, ChatRooms.FindById(7).Private, ChatRooms.FindById(8).Private));
+        ChatRooms.RemoveById(8);   // outra sala: continuo na minha
+        Assert.Equal((true, 1), (ChatRooms.InRoom, ChatRooms.ByOwner.Count));
+        ChatRooms.RemoveById(7);   // a minha sala sumiu sem o Leave: saio dela
+        Assert.Equal((false, 0u, 0, 0), (ChatRooms.InRoom, ChatRooms.CurrentId, ChatRooms.Members.Count, ChatRooms.ByOwner.Count));
+        int falas = ChatRooms.Historico.Count;
+        ChatRooms.Fala("Ana : ainda ai?");   // fora da sala nada entra no historico
+        Assert.Equal(falas, ChatRooms.Historico.Count);
+    }
+
+    /// <summary>Chama o envio do WorldScene com o GameClient ligado a um servidor de teste em 127.0.0.1
+    /// (o objeto sem construtor nao chama o motor) e devolve os bytes que chegaram.</summary>
+    static async Task<byte[]> Enviado(string envio, params object[] argumentos)
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        using var cli = new NetClient("map");
+        var aceito = l.AcceptTcpClientAsync();
+        await cli.ConnectAsync("127.0.0.1", ((IPEndPoint)l.LocalEndpoint).Port);
+        using var srv = await aceito;
+        l.Stop();
+        var jogo = (GameClient)RuntimeHelpers.GetUninitializedObject(typeof(GameClient));
+        GC.SuppressFinalize(jogo);
+        var instancia = typeof(GameClient).GetProperty("Instance")!;
+        instancia.SetValue(null, jogo);
+        typeof(GameClient).GetProperty("Map")!.SetValue(jogo, cli);
+        try { typeof(WorldScene).GetMethod(envio, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, argumentos); }
+        finally { instancia.SetValue(null, null); }
+        var s = srv.GetStream();
+        s.ReadTimeout = 5000;
+        var b = new byte[64];
+        return b[..s.Read(b)];
+    }
+
+    [Fact]
+    public async Task Envios_TrocaCompraPelaPosicaoNaLojaEGuildaPelaContaDoAlvo()
+    {
+        var compra = new List<(int, int, int)> { (501, 3, 2) };   // item, posicao na loja, quantidade
+        Assert.Equal(new byte[] { 0x0F, 0x0B, 18, 0, 0xF5, 1, 0, 0, 2, 0, 0, 0, 0, 0, 3, 0, 0, 0 }, await Enviado("SendBuyList", false, compra));
+        Assert.Equal(new byte[] { 0x57, 0x0B, 16, 0, 0xF5, 1, 0, 0, 3, 0, 0, 0, 2, 0, 0, 0 }, await Enviado("SendBuyList", true, compra));
+        Assert.Equal(new byte[] { 0x12, 0x0B }, await Enviado("CloseBuyWindow", false));
+        Assert.Equal(new byte[] { 0x58, 0x0B }, await Enviado("CloseBuyWindow", true));
+        (Session.AccountId, Session.Current) = (0x11, new CharInfo { CharId = 0x22 });
+        Assert.Equal(new byte[] { 0x70, 1, 0x33, 0, 0, 0, 0x11, 0, 0, 0, 0x22, 0, 0, 0 }, await Enviado("RequestGuildAlliance", 0x33u));
+        Assert.Equal(new byte[] { 0x80, 1, 0x33, 0, 0, 0 }, await Enviado("RequestGuildOpposition", 0x33u));
+        Session.Current = null;
+    }
+}
