@@ -14,6 +14,7 @@ namespace EvneVik.Tests;
 /// que os handlers deixam. GameClient, WorldScene, Hud e Entity são nós do motor: saem sem construtor
 /// (nada do motor roda) e levam só os campos que o caminho lê.
 /// </summary>
+[Collection("Estado do jogo")]
 public sealed class PacotesEnviadosTests : IDisposable
 {
     const BindingFlags Privado = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
