@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using EvneVik.Game;
 using EvneVik.Net;
 using Xunit;
@@ -34,13 +32,9 @@ public class CorreioTests
     [Fact]
     public async Task NetClient_SeparaOAnexoDoCorreioPeloTamanhoFixo()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        using var cli = new NetClient("map");
-        var aceito = l.AcceptTcpClientAsync();
-        await cli.ConnectAsync("127.0.0.1", ((IPEndPoint)l.LocalEndpoint).Port);
-        using var srv = await aceito;
-        l.Stop();
+        var (cli, srv) = await RedeTests.Conectar();
+        using var _ = cli;
+        using var __ = srv;
         var anexo = Dados.Of(w => { w.H(0x0B3F); w.B(0); w.H(5, 3); w.I(501); w.Write(new byte[53]); });
         srv.GetStream().Write(anexo.Concat(new byte[] { 0x81, 0, 5 }).ToArray());   // 0x0B3F (64 bytes) e um 0081
         var lidos = new List<Packet>();

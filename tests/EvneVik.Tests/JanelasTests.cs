@@ -1,7 +1,4 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using Godot;
 using EvneVik.Game;
 using EvneVik.Net;
@@ -51,15 +48,10 @@ public class JanelasTests
     /// (o objeto sem construtor nao chama o motor) e devolve os bytes que chegaram.</summary>
     static async Task<byte[]> Enviado(string envio, params object[] argumentos)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        using var cli = new NetClient("map");
-        var aceito = l.AcceptTcpClientAsync();
-        await cli.ConnectAsync("127.0.0.1", ((IPEndPoint)l.LocalEndpoint).Port);
-        using var srv = await aceito;
-        l.Stop();
-        var jogo = (GameClient)RuntimeHelpers.GetUninitializedObject(typeof(GameClient));
-        GC.SuppressFinalize(jogo);
+        var (cli, srv) = await RedeTests.Conectar();
+        using var _ = cli;
+        using var __ = srv;
+        var jogo = PacotesEnviadosTests.SemMotor<GameClient>();
         var instancia = typeof(GameClient).GetProperty("Instance")!;
         instancia.SetValue(null, jogo);
         typeof(GameClient).GetProperty("Map")!.SetValue(jogo, cli);

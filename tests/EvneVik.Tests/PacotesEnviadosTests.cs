@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -18,17 +17,13 @@ namespace EvneVik.Tests;
 public sealed class PacotesEnviadosTests : IDisposable
 {
     const BindingFlags Privado = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-    readonly TcpListener _escuta = new(IPAddress.Loopback, 0);
-    readonly NetClient _mapa = new("map");
+    readonly NetClient _mapa;
     readonly TcpClient _servidor;
     readonly WorldScene _mundo = SemMotor<WorldScene>();
 
     public PacotesEnviadosTests()
     {
-        _escuta.Start();
-        var aceito = _escuta.AcceptTcpClientAsync();
-        _mapa.ConnectAsync("127.0.0.1", ((IPEndPoint)_escuta.LocalEndpoint).Port).Wait();
-        _servidor = aceito.Result;
+        (_mapa, _servidor) = RedeTests.Conectar().Result;
         var jogo = SemMotor<GameClient>();
         typeof(GameClient).GetProperty("Map")!.SetValue(jogo, _mapa);
         typeof(GameClient).GetProperty("Instance")!.SetValue(null, jogo);
@@ -41,11 +36,10 @@ public sealed class PacotesEnviadosTests : IDisposable
         typeof(GameClient).GetProperty("Instance")!.SetValue(null, null);
         _mapa.Dispose();
         _servidor.Dispose();
-        _escuta.Stop();
     }
 
     /// <summary>Um nó do motor sem construtor nem finalizador: só os campos.</summary>
-    static T SemMotor<T>()
+    internal static T SemMotor<T>()
     {
         var o = (T)RuntimeHelpers.GetUninitializedObject(typeof(T));
         GC.SuppressFinalize(o);

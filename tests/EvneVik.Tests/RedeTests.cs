@@ -41,7 +41,7 @@ public class RedeTests
     }
 
     /// <summary>Cliente ligado a um servidor de teste em 127.0.0.1 e o lado do servidor.</summary>
-    static async Task<(NetClient Cliente, TcpClient Servidor)> Conectar()
+    internal static async Task<(NetClient Cliente, TcpClient Servidor)> Conectar()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
