@@ -1,7 +1,6 @@
 using System.Reflection;
 using Godot;
 using EvneVik.Game;
-using EvneVik.Net;
 using EvneVik.UI;
 using Xunit;
 
