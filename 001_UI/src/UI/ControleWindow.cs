@@ -50,6 +50,49 @@ public partial class ControleWindow : ThemedWindow
 
     public bool ComL1 => _comL1;
 
+    // Monta a janela: o estado do controle no cabeçalho, as duas camadas (sem/com L1) acima
+    // do desenho, um cartão por botão nas colunas em volta dele, o aviso e o "padrão" embaixo.
+    public override void _Ready()
+    {
+        base._Ready();
+        Title = Lang.T("Configurar controle");
+        Size = new Vector2(LargW, AltW);
+        _status = MakeLabel("", 12);
+        _status.Position = new Vector2(50, 40);
+        _status.Size = new Vector2(LargW - 64, 18);
+        AddChild(_status);
+        float meio = (Pad.Size.X - 8) / 2;
+        _semL1 = UiTheme.Button("", MostrarSemL1);
+        _semL1.Position = new Vector2(Pad.Position.X, 70);
+        _semL1.Size = new Vector2(meio, 28);
+        AddChild(_semL1);
+        _comL1Btn = UiTheme.Button("", MostrarComL1);
+        _comL1Btn.Position = new Vector2(Pad.End.X - meio, 70);
+        _comL1Btn.Size = new Vector2(meio, 28);
+        AddChild(_comL1Btn);
+        _desenho = new Desenho { Position = Pad.Position, Size = Pad.Size, MouseFilter = MouseFilterEnum.Ignore };
+        AddChild(_desenho);
+        foreach (var l in Linhas)
+        {
+            float x = l.Lado == 0 ? Colu : l.Lado == 1 ? LargW - Colu - LargCartao : (LargW - LargCartao) / 2;
+            float y = l.Lado == 2 ? Pad.End.Y : 62 + Colu + l.Pos * (Disco + 12);
+            var c = new Cartao { Botao = l.Botao, Lado = l.Lado, Ponto = Pad.Position + l.Ponto, Janela = this, Position = new Vector2(x, y), Size = new Vector2(LargCartao, Disco) };
+            AddChild(c);
+            _cartoes.Add(c);
+        }
+        _aviso = MakeLabel("", 12, false, UiTheme.TextDim);
+        _aviso.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+        _aviso.Position = new Vector2(Colu, AltW - 68);
+        _aviso.Size = new Vector2(LargW - Colu * 3 - 160, 54);
+        AddChild(_aviso);
+        var padrao = UiTheme.Button(Lang.T("Restaurar padrao"), RestaurarPadrao);
+        padrao.Position = new Vector2(LargW - Colu - 160, AltW - 44);
+        padrao.Size = new Vector2(160, 30);
+        AddChild(padrao);
+        ControleCfg.Mudou += Atualizar;
+        Input.JoyConnectionChanged += Conexao;
+    }
+
     public override void _ExitTree()
     {
         ControleCfg.Mudou -= Atualizar;
