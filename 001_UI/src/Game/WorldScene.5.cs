@@ -545,6 +545,7 @@ public partial class WorldScene : Node
         World.Ceu.Mostrar = false;
         Bl();
         GameCursor.Current = GameCursor.Kind.Default;
+        MusicPlayer.Stop();
         Guild.Changed -= AtualizarGuildaNoJogador;
         Party.Changed -= AtualizarGuildaNoJogador;
     }

@@ -178,6 +178,8 @@ public partial class WorldScene : Node
 	// ---------------------------------------------------------------
 	void RegistrarPetHomun()
 	{
+		Pet.Clear();
+		Homun.Clear();
 		_handlers[0x01A2] = ajd.isk.a;
 		_handlers[0x01A4] = OnPetChangeState;
 		_handlers[0x01A3] = OnPetFeed;
