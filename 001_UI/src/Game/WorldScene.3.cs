@@ -118,7 +118,7 @@ public partial class WorldScene : Node
         _mapasVizinhosCarregando.Add(chave);
         string mapaDeOrigem = Session.MapName;
         _ = Task.Run(() =>
-            MapView.Load(chave))
+            Carga.EmSegundoPlano(() => MapView.Load(chave)))
             .ContinueWith(t => Callable.From(() =>
                 GuardarMapaVizinho(chave, mapaDeOrigem, t)).CallDeferred());
     }
@@ -273,6 +273,7 @@ public partial class WorldScene : Node
 
         MostrarEfeitoDeChegada();
         AtualizarHudDoMapa();
+        UI.PosicaoDasJanelas.ReabrirAbertas(_hud.GetNodeOrNull("HudRoot"));
         _clima.EnterMap(mapa, _mapa?.AoArLivre ?? true);
         Ceu.Entrar(mapa, _mapa?.AoArLivre ?? true);
         Ceu.Mostrar = _mapa?.MostrarCeu ?? false;
