@@ -377,7 +377,7 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 			case "/alchemist" or "/alquimistas": g(1); break;
 			case "/taekwon" or "/taekwons": g(2); break;
 			case "/pk": g(3); break;
-			case "/bg": A(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1] : "", 1); break;
+			case "/bg": PedirCampoDeBatalha(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1] : "", 1); break;
 			case "/bgsair": if (msg.Split(' ', 2).Length > 1) GameClient.Instance.Map?.Send(new PacketWriter(0x8da, 26).Fixed(msg.Split(' ', 2)[1].Trim(), 24, true), false); break;
 			case "/guildskill" or "/habilidadesguilda": MostrarHabilidadesDaGuilda(); break;
 			case "/aliancas" or "/alliance": MostrarAliancasDaGuilda(); break;
@@ -434,6 +434,7 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 				Guild.Create?.Invoke(gname2); break;
 			case "/sairgrupo" or "/leave": Party.Leave?.Invoke(); break;
 			default:
+				if (Emotes.DoComando(cmd.Substring(1)) is { } em3d) { E(em3d.Numero); break; }
 				var em = EmotesRo.DoComando(cmd.Substring(1));
 				if (em is not null) { E(em.Tipo); break; }
 				_hud.AddChat("Comando desconhecido.", new Color(1f, .5f, .5f), ChatKind.General); break;

@@ -265,7 +265,7 @@ public partial class WorldScene
             _hud.GetNode<Control>("HudRoot").AddChild(colecao);
         }
         if (colecao.Visible) colecao.Close();
-        else colecao.Open();
+        else { colecao.Open(); colecao.Carregando(); Consultar("GRID", "x", colecao.Grade); }
     }
 
     /// <summary>Nota da IA do homúnculo/mercenário no chat (/traceai).</summary>
