@@ -10,6 +10,7 @@ public partial class FiltroDoControle : Node
 {
     public override void _Input(InputEvent e)
     {
+        Core.Teclas.Observar(e);
         if (e is InputEventJoypadButton or InputEventJoypadMotion) GetViewport().SetInputAsHandled();
     }
 }
