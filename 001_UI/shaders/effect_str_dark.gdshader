@@ -3,7 +3,7 @@
 // quadrado virado para a câmera a 35 pixels por célula, erguido vertical_base no mundo; a UV vai de
 // uv_rect.xy a uv_rect.zw.
 shader_type spatial;
-render_mode unshaded, cull_disabled, depth_draw_never, skip_vertex_transform, blend_mix;
+render_mode unshaded, cull_disabled, depth_draw_never, skip_vertex_transform, blend_premul_alpha;
 
 uniform sampler2D tex : source_color, filter_linear, repeat_disable;
 uniform vec4 tint : source_color = vec4(1.0);
@@ -21,7 +21,7 @@ void vertex() {
 	float a = radians(angle_deg);
 	p = vec2(p.x * cos(a) - p.y * sin(a), p.x * sin(a) + p.y * cos(a)) + offset_px;
 	vec3 centro = (MODELVIEW_MATRIX * vec4(0.0, 0.0, 0.0, 1.0)).xyz + (VIEW_MATRIX * vec4(0.0, vertical_base, 0.0, 0.0)).xyz;
-	VERTEX = centro + vec3(p.x, -p.y, 0.0) / 35.0;
+	VERTEX = centro + vec3(p.x, -p.y, 0.0) / 35.0 * length(MODELVIEW_MATRIX[0].xyz);
 	UV = mix(uv_rect.xy, uv_rect.zw, UV);
 }
 

@@ -21,7 +21,7 @@ void vertex() {
 	float a = radians(angle_deg);
 	p = vec2(p.x * cos(a) - p.y * sin(a), p.x * sin(a) + p.y * cos(a)) + offset_px;
 	vec3 centro = (MODELVIEW_MATRIX * vec4(0.0, 0.0, 0.0, 1.0)).xyz + (VIEW_MATRIX * vec4(0.0, vertical_base, 0.0, 0.0)).xyz;
-	VERTEX = centro + vec3(p.x, -p.y, 0.0) / 35.0;
+	VERTEX = centro + vec3(p.x, -p.y, 0.0) / 35.0 * length(MODELVIEW_MATRIX[0].xyz);
 	UV = mix(uv_rect.xy, uv_rect.zw, UV);
 }
 
