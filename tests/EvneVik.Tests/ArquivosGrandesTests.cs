@@ -103,17 +103,7 @@ public class ArquivosGrandesTests
         Translator.Servico = SemServicoDeTraducao.Padrao.Replace("https://translate.googleapis.com", $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}");
         var pronto = new TaskCompletionSource<string>();
         Translator.Translate("Good night", Translator.Source.Chat, pronto.SetResult);
-        string pedido;
-        using (var c = await l.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(5)))
-        {
-            var s = c.GetStream();
-            var r = new StreamReader(s);
-            pedido = r.ReadLine()!;
-            while (r.ReadLine() is { Length: > 0 }) { }
-            byte[] corpo = """[[["Boa noite","Good night",null,null,10]],null,"en",null,null,null,1]"""u8.ToArray();   // a resposta de dt=t
-            s.Write(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: {corpo.Length}\r\nConnection: close\r\n\r\n"));
-            s.Write(corpo);
-        }
+        string pedido = await TabelasTests.ResponderUmPedido(l, """[[["Boa noite","Good night",null,null,10]],null,"en",null,null,null,1]"""u8.ToArray());   // a resposta de dt=t
         l.Stop();
         Translator.Servico = "";
         Assert.Equal("Boa noite", await pronto.Task.WaitAsync(TimeSpan.FromSeconds(5)));

@@ -109,6 +109,19 @@ public class TabelasTests
         Assert.Equal(("Bash", null), (SkillDb.NomeDoGrito(700), SkillDb.NomeDoGrito(701)));   // pelo prefixo sem os digitos
     }
 
+    /// <summary>O serviço de tradução de teste: atende um pedido HTTP com <paramref name="corpo"/> e devolve a linha do pedido.</summary>
+    internal static async Task<string> ResponderUmPedido(TcpListener l, byte[] corpo)
+    {
+        using var c = await l.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        var s = c.GetStream();
+        var r = new StreamReader(s);
+        string pedido = r.ReadLine()!;
+        while (r.ReadLine() is { Length: > 0 }) { }
+        s.Write(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: {corpo.Length}\r\nConnection: close\r\n\r\n"));
+        s.Write(corpo);
+        return pedido;
+    }
+
     [Fact]
     public async Task Translator_UsaOCacheEPedeAoServicoOQueFalta()
     {
@@ -121,17 +134,7 @@ public class TabelasTests
         Translator.Servico = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}/t?sl={{0}}&tl={{1}}&q={{2}}";
         var pronto = new TaskCompletionSource<string>();
         Translator.Translate("Good day", Translator.Source.Chat, pronto.SetResult);
-        string pedido;
-        using (var c = await l.AcceptTcpClientAsync())
-        {
-            var s = c.GetStream();
-            var r = new StreamReader(s);
-            pedido = r.ReadLine();
-            while (r.ReadLine() is { Length: > 0 }) { }
-            byte[] corpo = """[[["Bom ","Good "],["dia","day"]]]"""u8.ToArray();
-            s.Write(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: {corpo.Length}\r\nConnection: close\r\n\r\n"));
-            s.Write(corpo);
-        }
+        string pedido = await ResponderUmPedido(l, """[[["Bom ","Good "],["dia","day"]]]"""u8.ToArray());
         l.Stop();
         Translator.Servico = "";
         Assert.Equal("Bom dia", await pronto.Task.WaitAsync(TimeSpan.FromSeconds(5)));
