@@ -55,11 +55,14 @@ public partial class WorldScene
         }
         if (e is not InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left } esquerdo) return;
         Entity alvo = EntidadeEm(esquerdo.Position);
-        if (alvo != null && alvo.Kind is EntityKind.Npc or EntityKind.NpcEvent)
+        GameCursor.Kind acao = CursorPara(esquerdo.Position, alvo);
+        if (acao == GameCursor.Kind.Talk)
             GameClient.Instance.Map?.Send(new PacketWriter(0x0090, 7).U32(alvo.Id).U8(1), false);
-        else if (alvo != null && (alvo.Kind == EntityKind.Monster && !alvo.IsDead || C(alvo)))
+        else if (acao == GameCursor.Kind.Attack)
             AttackCell(new Vector2I(Mathf.RoundToInt(alvo.CellX), Mathf.RoundToInt(alvo.CellY)));
-        else if (!TryPickGroundItem(esquerdo.Position))
+        else if (acao == GameCursor.Kind.Pick)
+            TryPickGroundItem(esquerdo.Position);
+        else
         {
             Camera3D cam = _camera.Camera;
             if (_mapa == null || !_mapa.PickCell(cam.ProjectRayOrigin(esquerdo.Position), cam.ProjectRayNormal(esquerdo.Position), out Vector2I celula)) return;
