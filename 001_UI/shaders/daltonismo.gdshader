@@ -2,7 +2,7 @@
 // tritanopia; 0 deixa a cor como está.
 shader_type canvas_item;
 
-uniform sampler2D screen_tex : hint_screen_texture, filter_linear_mipmap;
+uniform sampler2D screen_tex : hint_screen_texture, filter_linear;
 uniform int tipo = 0;
 
 void fragment() {

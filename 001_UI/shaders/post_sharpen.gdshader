@@ -2,7 +2,7 @@
 // vizinhos) e vinheta (vignette, escurece os cantos).
 shader_type canvas_item;
 
-uniform sampler2D screen_tex : hint_screen_texture, filter_linear_mipmap;
+uniform sampler2D screen_tex : hint_screen_texture, filter_linear;
 uniform float amount = 0.0;
 uniform float vignette = 0.0;
 
