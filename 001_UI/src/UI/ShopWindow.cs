@@ -108,17 +108,15 @@ public partial class ShopWindow : ThemedWindow
 
     /// <summary>Loja de troca: cada item custa unidades de outro item; a compra leva a posição de cada um na loja.</summary>
     public void OpenBarter(List<BuyEntry> itens)
-    {
-        OpenBuyCom(itens, "", 0, null, () => SendBarterClose?.Invoke());
-        _confirmar = l => SendBarter?.Invoke(l.ConvertAll(c => (itens[c.Item1].ItemId, itens[c.Item1].Indice, c.Item2)));
-    }
+        => OpenBuyCom(itens, "", 0, null, () => SendBarterClose?.Invoke(), porPosicao: l => SendBarter?.Invoke(l.ConvertAll(c => (itens[c.Item1].ItemId, itens[c.Item1].Indice, c.Item2))));
 
-    /// <summary>Abre a compra com as ações dadas; <paramref name="dias"/> é o prazo de aluguel de cada item (-1 = permanente).</summary>
-    public void OpenBuyCom(List<BuyEntry> itens, string moeda, long saldo, Action<List<(int ItemId, int Qtd)>> comprar, Action fechou, int[] dias = null)
+    /// <summary>Abre a compra com as ações dadas; <paramref name="dias"/> é o prazo de aluguel de cada item (-1 = permanente);
+    /// <paramref name="porPosicao"/>, no lugar de <paramref name="comprar"/>, recebe a posição de cada item na lista.</summary>
+    public void OpenBuyCom(List<BuyEntry> itens, string moeda, long saldo, Action<List<(int ItemId, int Qtd)>> comprar, Action fechou, int[] dias = null, Action<List<(int, int)>> porPosicao = null)
     {
         Limpar("Comprar", fechou);
         _compra = itens; _venda = null; _moeda = moeda; _saldo = saldo; _dias = dias;
-        _confirmar = l => comprar(l.ConvertAll(c => (itens[c.Item1].ItemId, c.Item2)));
+        _confirmar = porPosicao ?? (l => comprar(l.ConvertAll(c => (itens[c.Item1].ItemId, c.Item2))));
         for (int i = 0; i < itens.Count; i++) _itens.AddChild(Linha(i, itens[i].ItemId, null, Preco(i)));
         Botoes("Comprar");
         Open();
