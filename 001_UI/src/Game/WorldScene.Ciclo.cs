@@ -56,6 +56,8 @@ public partial class WorldScene
         if (e is not InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left } esquerdo) return;
         Entity alvo = EntidadeEm(esquerdo.Position);
         GameCursor.Kind acao = CursorPara(esquerdo.Position, alvo);
+        PararCaminharSozinho();
+        _actorId = 0;
         if (acao == GameCursor.Kind.Talk)
             GameClient.Instance.Map?.Send(new PacketWriter(0x0090, 7).U32(alvo.Id).U8(1), false);
         else if (acao == GameCursor.Kind.Attack)
@@ -68,7 +70,6 @@ public partial class WorldScene
             if (_mapa == null || !_mapa.PickCell(cam.ProjectRayOrigin(esquerdo.Position), cam.ProjectRayNormal(esquerdo.Position), out Vector2I celula)) return;
             Vector2I? portal = PortalPerto(celula);
             if (portal == null && !PodeAndar(celula.X, celula.Y)) return;
-            PararCaminharSozinho();
             AndarAteCelula(portal ?? celula);
         }
         GetViewport().SetInputAsHandled();
