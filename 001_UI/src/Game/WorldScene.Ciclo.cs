@@ -61,7 +61,7 @@ public partial class WorldScene
         if (acao == GameCursor.Kind.Talk)
             GameClient.Instance.Map?.Send(new PacketWriter(0x0090, 7).U32(alvo.Id).U8(1), false);
         else if (acao == GameCursor.Kind.Attack)
-            AttackCell(new Vector2I(Mathf.RoundToInt(alvo.CellX), Mathf.RoundToInt(alvo.CellY)));
+            Atacar(alvo);
         else if (acao == GameCursor.Kind.Pick)
             TryPickGroundItem(esquerdo.Position);
         else

@@ -108,12 +108,18 @@ public partial class WorldScene
         foreach (Entity e in _entidades.Values)
             if ((e.Kind == EntityKind.Monster && !e.IsDead || C(e)) && Mathf.RoundToInt(e.CellX) == celula.X && Mathf.RoundToInt(e.CellY) == celula.Y)
             {
-                if (AtaqueEmCurso() || w()) return;
-                _actionAt = Time.GetTicksMsec();
-                GameClient.Instance.Map.Send(new PacketWriter(0x0437, 7).U32(e.Id).U8(7), false);
+                Atacar(e);
                 return;
             }
         AndarAteCelula(celula);
+    }
+
+    /// <summary>Ataca a unidade (0x0437, ação 7), se o jogador pode atacar e nenhum ataque está em curso.</summary>
+    private void Atacar(Entity alvo)
+    {
+        if (_jogador == null || _jogador.IsDead || GameClient.Instance.Map == null || AtaqueEmCurso() || w()) return;
+        _actionAt = Time.GetTicksMsec();
+        GameClient.Instance.Map.Send(new PacketWriter(0x0437, 7).U32(alvo.Id).U8(7), false);
     }
 
     /// <summary>Redesenha a cena com o estado que já tem: visual, nome e estados das entidades, o status e os minimapas.</summary>
