@@ -48,7 +48,7 @@ public partial class WorldScene
     public override void _UnhandledInput(InputEvent e)
     {
         if (e is InputEventMouseButton clique && (CliqueComSkillAtiva(clique) || TratarCliqueCaptura(clique) || TratarComandoAliado(clique))
-            || HandleRightClick(e) || HandleTouch(e) || e is InputEventKey tecla && A(tecla))
+            || HandleRightClick(e) || HandleTouch(e) || e is InputEventKey tecla && (A(tecla) || AlternarPelaTecla(tecla)))
         {
             GetViewport().SetInputAsHandled();
             return;
@@ -73,6 +73,17 @@ public partial class WorldScene
             AndarAteCelula(portal ?? celula);
         }
         GetViewport().SetInputAsHandled();
+    }
+
+    /// <summary>Teclas barras_vida e cursor_chao: mostram ou escondem as barras de HP/SP e o cursor no chão, gravadas como as do /noctrl.</summary>
+    private bool AlternarPelaTecla(InputEventKey tecla)
+    {
+        if (!tecla.Pressed || tecla.Echo) return false;
+        if (Teclas.Bate("barras_vida", tecla)) Entity.EsconderBarras = !Entity.EsconderBarras;
+        else if (Teclas.Bate("cursor_chao", tecla)) SemCursorNoChao = !SemCursorNoChao;
+        else return false;
+        O();
+        return true;
     }
 
     /// <summary>O servidor aceitou o passo (0x0087).</summary>

@@ -669,6 +669,10 @@ public partial class Hud : CanvasLayer
 			{ Settings!.ToggleMute(); AddChat(AudioSettings.Muted ? "Som desligado (Ctrl+M para ligar)." : "Som ligado.", new Color(0.65f, 0.85f, 1f), ChatKind.System); GetViewport().SetInputAsHandled(); }
 			else if (Teclas.Bate("inventario", key) || Teclas.Bate("inventario2", key))
 			{ InventoryWin!.Toggle(); GetViewport().SetInputAsHandled(); }
+			else if (Teclas.Bate("sentar", key))
+			{ PediuSentar?.Invoke(); GetViewport().SetInputAsHandled(); }
+			else if (Teclas.Bate("conquistas", key))
+			{ AchievementWin!.Toggle(); GetViewport().SetInputAsHandled(); }
 			else if (key.Keycode == Key.Escape && Menu!.Visible && !Menu.IsDeath)
 			{ Menu.Close(); GetViewport().SetInputAsHandled(); }
 			else if (key.Keycode == Key.Escape && JanelaDaFrente() is { } w) // fecha só a janela mais à frente
