@@ -106,6 +106,7 @@ public partial class WorldScene
         byte[] corpo = Enc.FromDisplay(texto);
         var w = new PacketWriter(0x0096, 29 + corpo.Length).U16(0).Bytes(NameBytes(nome, 24));
         GameClient.Instance.Map.Send(w.Bytes(corpo).U8(0), true);
+        PmWindow.Enviou(nome, texto);   // o servidor não devolve o cochicho: a minha linha entra na janela de PM
     }
 
     /// <summary>Texto em bytes do servidor num campo de tamanho fixo, terminado em zero.</summary>
