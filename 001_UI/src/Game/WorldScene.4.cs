@@ -408,8 +408,8 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 				B("#trade", msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break;
 			case "/mundial" or "/global" or "/world" or "/m":
 				B("#global", msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break;
-			case "/sentar" or "/sit": SalvarTestChat(true); break;
-			case "/levantar" or "/stand": SalvarTestChat(false); break;
+			case "/sentar" or "/sit": AlternarSentar(true); break;
+			case "/levantar" or "/stand": AlternarSentar(false); break;
 			case "/online" or "/quem" or "/who": GameClient.Instance.Map?.Send(new PacketWriter(0xc1, 2), false); break;
 			case "/w":
 				if (msg.Trim().Length != cmd.Length) { i(msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break; }
