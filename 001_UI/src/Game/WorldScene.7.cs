@@ -329,7 +329,7 @@ public partial class WorldScene
 		}
 		EvneVik.UI.CashShopWindow.Abrir(_hud, new List<ShopWindow.BuyEntry>(ijx), ijz.ToArray(),
 			ika, cashSaldo, aw(),
-			BuyCashItems, SendOpcode084A);
+			ComprarCash, SendOpcode084A);
 	}
 	void i(double delta)
 	{
