@@ -1,6 +1,7 @@
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using EvneVik.Data;
 using EvneVik.Game;
 using EvneVik.Net;
 using EvneVik.UI;
@@ -92,13 +93,18 @@ public sealed class PacotesEnviadosTests : IDisposable
     }
 
     [Fact]
-    public void Mercenario_SoOSeuSumirLimpaAFicha()
+    public void Mercenario_SoAMorteOuOFimDoContratoLimpamAFicha()
     {
-        void Sumir(uint id) => Chamar("AoSumirUnidade", new Packet(0x0080, Dados.Of(w => { w.H(0x0080); w.I((int)id); w.B(0); })));
+        void Sumir(uint id, int tipo) => Chamar("AoSumirUnidade", new Packet(0x0080, Dados.Of(w => { w.H(0x0080); w.I((int)id); w.B(tipo); })));
         Mercenario.Gid = 77;
-        Sumir(78);
+        Sumir(78, 1);
+        Sumir(77, 0);   // so saiu de vista
         Assert.True(Mercenario.Ativo);
-        Sumir(77);
+        Sumir(77, 1);
+        Assert.False(Mercenario.Ativo);
+        Mercenario.Gid = 77;
+        MsgStrings.Carregar("");
+        Chamar("CpStatus", new Packet(0x0291, Dados.Of(w => w.H(0x0291, 1267))));
         Assert.False(Mercenario.Ativo);
     }
 }

@@ -12,7 +12,11 @@ namespace EvneVik.Game;
 /// <summary>Map view: parses the server's map/world packets and drives an Entity per visible unit.</summary>
 public partial class WorldScene : Node
 {
-    private void CpStatus(Packet p) => ApplyStatus((int)BitConverter.ToUInt16(p.Data, 2), (string?)null, null);
+    private void CpStatus(Packet p)
+    {
+        if (BitConverter.ToUInt16(p.Data, 2) is >= 1266 and <= 1269) E(Mercenario.Gid);   // fim do contrato do mercenario: sai e leva a ficha
+        ApplyStatus((int)BitConverter.ToUInt16(p.Data, 2), (string?)null, null);
+    }
     private void CpStatusTxt(Packet p) => ApplyStatus((int)BitConverter.ToUInt16(p.Data, 2), BitConverter.ToInt32(p.Data, 4).ToString(), null);
     private void CpChar(Packet p) => ApplyStatus((int)BitConverter.ToUInt16(p.Data, 2), (string?)null, ColorOf(BitConverter.ToUInt32(p.Data, 4)));
     private void CpTxt(Packet p) => ApplyStatus((int)BitConverter.ToUInt16(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 6).FixedString(p.Data.Length - 6)), null);
