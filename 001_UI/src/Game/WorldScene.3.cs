@@ -231,7 +231,7 @@ public partial class WorldScene : Node
                 Sex = me.Sex, Robe = me.Robe, BodyStyle = me.Body,
                 Weapon = me.Weapon, Shield = me.Shield, Name = me.Name,
                 Speed = me.Speed > 0 ? me.Speed : 150,
-                CellX = x, CellY = y, ServerDir = dir, Hp = me.Hp, MaxHp = me.MaxHp,
+                CellX = x, CellY = y, ServerDir = dir, Hp = me.Hp, MaxHp = me.MaxHp, Sp = me.Sp, MaxSp = me.MaxSp,
                 EffectState = me.Option,
                 Transformado = _transformado
             };
