@@ -86,7 +86,7 @@ public class ArquivosGrandesTests
     [Fact]
     public void NetClient_SeparaOsPacotesDeTamanhoFixoQueOCatalogoNaoTinha()
     {
-        var tamanhos = new (int Id, int Tamanho)[] { (0x0B45, 58), (0x0B44, 58), (0x0A22, 7), (0x0BA1, 3), (0x0BA2, 10), (0x0BA3, 10), (0x0BB5, 10) };
+        var tamanhos = new (int Id, int Tamanho)[] { (0x0B45, 58), (0x0B44, 58), (0x0A22, 7), (0x0BA1, 3), (0x0BA2, 10), (0x0BA3, 10), (0x0BB5, 10), (0x0B3F, 64) };
         var cli = new NetClient("mapa");
         foreach (var (id, n) in tamanhos)   // o u16 do offset 2 (o índice do item em 0B44/0B45) não é tamanho
             cli.Receber(Dados.Of(w => { w.H(id); w.B(7); w.Write(new byte[n - 3]); }));

@@ -77,6 +77,21 @@ public sealed class PacotesEnviadosTests : IDisposable
     }
 
     [Fact]
+    public void Mail_0B63LeACartaE0B3FAnexaOItem()
+    {
+        Chamar("RegistrarPacotes");
+        var handlers = (Dictionary<ushort, Action<Packet>>)typeof(WorldScene).GetField("_handlers", Privado)!.GetValue(_mundo)!;
+        Mail.ClearWrite();
+        Mail.ParseList(Dados.Of(w => { w.Write(new byte[5]); w.B(0); w.Write(7L); w.B(0, 4); w.Nome("Kafra", 24); w.I(3600); w.H(0); }));
+        handlers[0x0B63](new Packet(0x0B63, Dados.Of(w => { w.H(0x0B63, 29); w.B(0); w.Write(7L); w.H(5); w.Write(0L); w.B(0); w.Nome("Corpo", 5); })));
+        handlers[0x0B3F](new Packet(0x0B3F, Dados.Of(w => { w.H(0x0B3F); w.B(0); w.H(5, 3); w.I(501); w.Write(new byte[53]); })));
+        var carta = Assert.Single(Mail.Inbox);   // a leitura nao apaga a caixa
+        var anexo = Assert.Single(Mail.Attached).Item;
+        Assert.Equal((7ul, true, "Corpo"), (carta.Id, carta.Loaded, carta.Body));
+        Assert.Equal((5, 3, 501), (anexo.Index, anexo.Amount, anexo.ItemId));
+    }
+
+    [Fact]
     public void Status_MaxHpSpEMaxSpChegamAoPersonagemDoJogador()
     {
         var hud = SemMotor<Hud>();
