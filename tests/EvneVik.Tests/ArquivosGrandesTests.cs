@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -20,7 +18,7 @@ static class SemServicoDeTraducao
     internal static void Apagar() => (Padrao, Translator.Servico) = (Translator.Servico, "");
 }
 
-/// <summary>GRF de mais de 2 GiB, nomes coreanos, o pacote cifrado, tamanhos de pacotes e o serviço de tradução padrão.</summary>
+/// <summary>GRF de mais de 2 GiB, nomes coreanos, o pacote cifrado e tamanhos de pacotes.</summary>
 [Collection("Estado do jogo")]
 public class ArquivosGrandesTests
 {
@@ -93,20 +91,5 @@ public class ArquivosGrandesTests
         var lidos = new List<(int, int)>();
         while (cli.TryDequeue(out var p)) lidos.Add((p.Id, p.Data.Length));
         Assert.Equal(tamanhos, lidos);
-    }
-
-    [Fact]
-    public async Task Translator_OServicoPadraoPedeEResponde()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        Translator.Servico = SemServicoDeTraducao.Padrao.Replace("https://translate.googleapis.com", $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}");
-        var pronto = new TaskCompletionSource<string>();
-        Translator.Translate("Good night", Translator.Source.Chat, pronto.SetResult);
-        string pedido = await TabelasTests.ResponderUmPedido(l, """[[["Boa noite","Good night",null,null,10]],null,"en",null,null,null,1]"""u8.ToArray());   // a resposta de dt=t
-        l.Stop();
-        Translator.Servico = "";
-        Assert.Equal("Boa noite", await pronto.Task.WaitAsync(TimeSpan.FromSeconds(5)));
-        Assert.StartsWith("GET /translate_a/single?client=gtx&dt=t&sl=auto&tl=pt&q=Good%20night ", pedido);
     }
 }

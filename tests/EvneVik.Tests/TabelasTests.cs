@@ -131,14 +131,14 @@ public class TabelasTests
 
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
-        Translator.Servico = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}/t?sl={{0}}&tl={{1}}&q={{2}}";
+        Translator.Servico = SemServicoDeTraducao.Padrao.Replace("https://translate.googleapis.com", $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}");   // o serviço padrão
         var pronto = new TaskCompletionSource<string>();
         Translator.Translate("Good day", Translator.Source.Chat, pronto.SetResult);
         string pedido = await ResponderUmPedido(l, """[[["Bom ","Good "],["dia","day"]]]"""u8.ToArray());
         l.Stop();
         Translator.Servico = "";
         Assert.Equal("Bom dia", await pronto.Task.WaitAsync(TimeSpan.FromSeconds(5)));
-        Assert.Contains("/t?sl=auto&tl=pt&q=Good%20day ", pedido);
+        Assert.StartsWith("GET /translate_a/single?client=gtx&dt=t&sl=auto&tl=pt&q=Good%20day ", pedido);
         Translator.SaveCache();
         Assert.Contains("\"Good day\":\"Bom dia\"", File.ReadAllText(Path.Combine(Pasta, "traducoes_pt.json")));
     }
