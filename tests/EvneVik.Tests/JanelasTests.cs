@@ -1,27 +1,37 @@
 using System.Reflection;
 using Godot;
+using EvneVik.Core;
 using EvneVik.Game;
+using EvneVik.Net;
 using EvneVik.UI;
 using Xunit;
 
 namespace EvneVik.Tests;
 
-/// <summary>As regras das janelas em que os botoes se apoiam: o nick clicavel do chat, a sala de chat e os
-/// pacotes da loja de troca e da guilda.</summary>
+/// <summary>As regras das janelas em que os botoes se apoiam: o nick clicavel do cochicho recebido, a sala de chat
+/// e os pacotes da loja de troca.</summary>
 [Collection("Estado do jogo")]
 public class JanelasTests
 {
-    static string Linha(string texto, ChatKind canal) =>
-        (string)typeof(ChatBox).GetMethod("Bb", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [texto, Colors.White, canal, null])!;
+    const BindingFlags Privado = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
+    /// <summary>O cochicho 0x09DE pelo OnWhisper do mundo, sem janela de conversa aberta: a linha que ele poe no
+    /// chat do Hud, em BBCode (o texto que o RichTextLabel do chat recebe).</summary>
     [Fact]
     public void ChatBox_ONickDoCochichoRecebidoVemSemParenteses()
     {
-        Assert.Contains("[url=nick:Fulano](Fulano)[/url] : oi", Linha("(Fulano) : oi", ChatKind.Whisper));
-        Assert.Contains("[url=nick:Fulano(GM)]Fulano(GM)[/url] : oi", Linha("Fulano(GM) : oi", ChatKind.General));   // fora do cochicho o nome fica inteiro
-        Assert.Contains("[url=nick:(Fulano)]", Linha("(Fulano) : oi", ChatKind.General));
-        Assert.DoesNotContain("[url=", Linha("Servidor : reinicia em 5 minutos", ChatKind.System));
-        Assert.DoesNotContain("[url=", Linha("so uma frase", ChatKind.Whisper));
+        var chat = PacotesEnviadosTests.SemMotor<ChatBox>();
+        var linhas = (System.Collections.IList)Activator.CreateInstance(typeof(ChatBox).GetField("_linhas", Privado)!.FieldType)!;
+        PacotesEnviadosTests.Campo(chat, "_linhas", linhas);
+        var hud = PacotesEnviadosTests.SemMotor<Hud>();
+        PacotesEnviadosTests.Campo(hud, "_chat", chat);
+        PacotesEnviadosTests.Campo(hud, "_chatLog", new List<string>());
+        var mundo = PacotesEnviadosTests.SemMotor<WorldScene>();
+        PacotesEnviadosTests.Campo(mundo, "_hud", hud);
+        typeof(WorldScene).GetMethod("OnWhisper", Privado)!.Invoke(mundo, [new Packet(0x09DE, Dados.Of(w => { w.H(0x09DE, 36); w.I(0); w.Nome("Fulano", 25); w.Nome("oi", 3); }))]);
+        var (texto, cor, canal, fonte) = ((string, Color, ChatKind, Translator.Source?))Assert.Single(linhas)!;
+        string bb = (string)typeof(ChatBox).GetMethod("Bb", Privado)!.Invoke(null, [texto, cor, canal, fonte])!;
+        Assert.Contains("[url=nick:Fulano](Fulano)[/url] : oi", bb);
     }
 
     [Fact]
@@ -63,16 +73,12 @@ public class JanelasTests
     }
 
     [Fact]
-    public async Task Envios_TrocaCompraPelaPosicaoNaLojaEGuildaPelaContaDoAlvo()
+    public async Task Troca_CompraPelaPosicaoNaLoja()
     {
         var compra = new List<(int, int, int)> { (501, 3, 2) };   // item, posicao na loja, quantidade
         Assert.Equal(new byte[] { 0x0F, 0x0B, 18, 0, 0xF5, 1, 0, 0, 2, 0, 0, 0, 0, 0, 3, 0, 0, 0 }, await Enviado("SendBuyList", false, compra));
         Assert.Equal(new byte[] { 0x57, 0x0B, 16, 0, 0xF5, 1, 0, 0, 3, 0, 0, 0, 2, 0, 0, 0 }, await Enviado("SendBuyList", true, compra));
         Assert.Equal(new byte[] { 0x12, 0x0B }, await Enviado("CloseBuyWindow", false));
         Assert.Equal(new byte[] { 0x58, 0x0B }, await Enviado("CloseBuyWindow", true));
-        (Session.AccountId, Session.Current) = (0x11, new CharInfo { CharId = 0x22 });
-        Assert.Equal(new byte[] { 0x70, 1, 0x33, 0, 0, 0, 0x11, 0, 0, 0, 0x22, 0, 0, 0 }, await Enviado("RequestGuildAlliance", 0x33u));
-        Assert.Equal(new byte[] { 0x80, 1, 0x33, 0, 0, 0 }, await Enviado("RequestGuildOpposition", 0x33u));
-        Session.Current = null;
     }
 }

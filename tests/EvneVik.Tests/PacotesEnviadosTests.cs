@@ -47,7 +47,7 @@ public sealed class PacotesEnviadosTests : IDisposable
         return o;
     }
 
-    static void Campo(object dono, string nome, object valor) => dono.GetType().GetField(nome, Privado)!.SetValue(dono, valor);
+    internal static void Campo(object dono, string nome, object valor) => dono.GetType().GetField(nome, Privado)!.SetValue(dono, valor);
 
     void Chamar(string metodo, params object[] argumentos) =>
         typeof(WorldScene).GetMethod(metodo, Privado, argumentos.Select(a => a.GetType()).ToArray())!.Invoke(_mundo, argumentos);
@@ -89,6 +89,17 @@ public sealed class PacotesEnviadosTests : IDisposable
         var anexo = Assert.Single(Mail.Attached).Item;
         Assert.Equal((7ul, true, "Corpo"), (carta.Id, carta.Loaded, carta.Body));
         Assert.Equal((5, 3, 501), (anexo.Index, anexo.Amount, anexo.ItemId));
+    }
+
+    [Fact]
+    public void Guild_AliancaEOposicaoMandamAContaDoAlvo()
+    {
+        Chamar("RegisterGuildHandlers");
+        (Session.AccountId, Session.Current) = (0x11, new CharInfo { CharId = 0x22 });
+        Guild.Alliance(0x33);
+        Guild.Opposition(0x33);
+        Session.Current = null;
+        Assert.Equal(new byte[] { 0x70, 1, 0x33, 0, 0, 0, 0x11, 0, 0, 0, 0x22, 0, 0, 0, 0x80, 1, 0x33, 0, 0, 0 }, Recebido(20));
     }
 
     [Fact]
