@@ -6,6 +6,8 @@ namespace EvneVik.Game;
 /// <summary>Os campos que nenhuma outra parte declara e os passos que elas chamam: sombra e luz do chão, rótulos, fim das poses de skill.</summary>
 public partial class Entity : Node3D
 {
+    /// <summary>A coordenada que o servidor manda para quem não tem mais posição no mapa (0xFFFF).</summary>
+    public const int Unset = 0xFFFF;
     /// <summary>SP do personagem, para a barra sobre ele (o HP está em <see cref="Hp"/>).</summary>
     public int Sp, MaxSp;
     bool _walking, _deslizeRapido, _poseAtiva, _luzIniciada;

@@ -111,6 +111,22 @@ public static class Party
         Touch();
     }
 
+    /// <summary>O membro saiu do jogo.</summary>
+    public static void SetOffline(uint aid)
+    {
+        if (!Members.TryGetValue(aid, out var m)) return;
+        m.Online = false;
+        Touch();
+    }
+
+    /// <summary>Mapa e posição de um membro no jogo; estado 0 = vivo.</summary>
+    public static void SetPosition(uint aid, string map, int estado, int x, int y)
+    {
+        if (!Members.TryGetValue(aid, out var m)) return;
+        m.Online = true; m.Map = map; m.Dead = estado != 0; m.X = x; m.Y = y;
+        Touch();
+    }
+
     /// <summary>Estado: AID(2) state(6, 0 = vivo).</summary>
     public static void ParseAlive(byte[] d)
     {

@@ -312,6 +312,19 @@ public partial class WorldScene : Node
     private void SetupPartyHandlers()
     {
         Party.Clear();
+        _handlers[0x0AE5] = v =>
+            {
+                uint _lid = BitConverter.ToUInt32(v.Data, 12);
+                int _lx = BitConverter.ToUInt16(v.Data, 16);
+                if (_lx == Entity.Unset)
+                {
+                    Party.SetOffline(_lid);
+                }
+                else
+                {
+                    Party.SetPosition(_lid, (string)v.ReadStr(16, 80), 0, _lx, BitConverter.ToUInt16(v.Data, 18));
+                }
+            };
         _handlers[0x0AE4] = OnPartyMemberInfo;
         _handlers[0x080E] = OnPartyMemberHp;
         _handlers[0x0107] = OnPartyMemberPosition;

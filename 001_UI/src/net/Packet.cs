@@ -12,4 +12,7 @@ public readonly struct Packet
 
     /// <summary>Leitor sobre os bytes do pacote, a partir de <paramref name="pos"/>.</summary>
     public BinReader Reader(int pos = 0) => new(Data, pos);
+
+    /// <summary>Texto fixo de <paramref name="tamanho"/> bytes no offset <paramref name="pos"/> (cortado no fim do pacote).</summary>
+    public string ReadStr(int tamanho, int pos) => new BinReader(Data, pos).FixedString(Math.Clamp(Data.Length - pos, 0, tamanho));
 }
