@@ -35,7 +35,7 @@ public static class UiTheme
         TemaEscolhido = Escuro ? "escuro" : "claro";
         Color P(string claro, string escuro) => new(Escuro ? escuro : claro);
         Text = P("3b4660", "d6dceb"); TextDim = P("7a88a3", "8f9bb5"); TextOnDark = P("f5f8fc", "eef2fb");
-        Orange = P("d9761c", "f08c2e"); OrangeLight = P("b07d10", "f0c766");
+        Orange = P("d9761c", "f08c2e"); OrangeLight = P("b07d10", "e6b84a");
         Red = P("e0473f", "ff6b63"); RedDark = P("f6dbe5", "3a2230");
         PanelBg = new(P("f5f8fc", "1a1f2a"), 0.96f); PanelInner = new(P("ffffff", "161b25"), 0.9f);
         PanelBorder = P("b8c7df", "3a465c"); SlotBg = P("edf1f8", "232a37"); SlotBorder = P("a9bbd8", "4a5873");

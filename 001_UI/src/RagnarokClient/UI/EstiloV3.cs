@@ -29,7 +29,7 @@ public static partial class EstiloV3
         ["dfe7f3"] = "262e3d", ["e9f0fa"] = "2e3849", ["96a9c9"] = "4a5873", ["4a5a7c"] = "c5d0e6",
         ["5e7fbd"] = "8fb0ef", ["e6edf7"] = "222a38", ["f6dbe5"] = "3a2230", ["e9b6c8"] = "8a4a62",
         ["fff3f7"] = "2e1f27", ["c2557a"] = "ff8fb5", ["eef3fb"] = "222a38", ["c6d6ee"] = "3a465c",
-        ["ff9fbd"] = "ff9fbd", ["f3f6fb"] = "1c222c", ["c96a14"] = "f0a64a", ["b07d10"] = "f0c766",
+        ["ff9fbd"] = "ff9fbd", ["f3f6fb"] = "1c222c", ["c96a14"] = "f0a64a", ["b07d10"] = "e6b84a",
         ["e9f0fb"] = "232b39", ["8fa3c4"] = "4a5873", ["eef4fd"] = "232b3a", ["fff9fb"] = "24202a",
         ["f3e3ea"] = "3a2a33", ["fff3e2"] = "3a2a1a", ["a3510c"] = "ffb067", ["fff8e0"] = "3a3120",
         ["ffefc2"] = "2e2618", ["f0c766"] = "a8862e", ["9a6cf0"] = "b49bff", ["e8ad2a"] = "e8b33a",
