@@ -64,7 +64,7 @@ public sealed class PacotesEnviadosTests : IDisposable
     [Fact]
     public void Captcha_ARespostaSaiComo0A5C()
     {
-        Chamar("RespostaDoCaptcha", "x7Kq");
+        Chamar("SendNameRequest", "x7Kq");
         Assert.Equal(Dados.Of(w => { w.H(0x0A5C); w.Nome("x7Kq", 16); }), Recebido(18));
     }
 

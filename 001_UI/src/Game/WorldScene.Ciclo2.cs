@@ -300,9 +300,6 @@ public partial class WorldScene
         return ImageTexture.CreateFromImage(img);
     }
 
-    /// <summary>Resposta digitada (0x0A5C): até 15 letras.</summary>
-    private static void RespostaDoCaptcha(string resposta) => GameClient.Instance.Map?.Send(new PacketWriter(0x0A5C, 18).Fixed(resposta ?? "", 16, false), false);
-
     /// <summary>Shader das muralhas (a cor do uniforme "cor") e do piso do desafio (a cor de cada instância), sem luz.</summary>
     private static Shader BuildMuralhaShader(bool piso) => new()
     {

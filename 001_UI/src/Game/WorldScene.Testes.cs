@@ -301,7 +301,7 @@ public partial class WorldScene
     private void CaptchaDeTeste(int tentativas)
     {
         Log.Info($"[captcha] teste responde '{TestCaptcha}' ({tentativas} tentativas)");
-        RespostaDoCaptcha(TestCaptcha);
+        SendNameRequest(TestCaptcha);
     }
 
     /// <summary>A entidade viva do tipo mais perto do jogador (em células), ou null.</summary>

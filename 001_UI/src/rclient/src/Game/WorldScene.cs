@@ -431,7 +431,7 @@ public partial class WorldScene : Node
             captcha = new CaptchaWindow();
             _hud.GetNode<Control>("HudRoot").AddChild(captcha);
         }
-        captcha.Mostrar(captchaTextura, tentativas, segundos, RespostaDoCaptcha);
+        captcha.Mostrar(captchaTextura, tentativas, segundos, SendNameRequest);
         if (TestCaptcha != null) GetTree().CreateTimer(1.5).Timeout += () => CaptchaDeTeste(tentativas);
     }
 
