@@ -268,7 +268,7 @@ public partial class WorldScene : Node
         {
             var (dx, dy) = PathFinder.DirStep(_direcaoAoTrocar);
             _direcaoAoTrocar = -1;
-            Callable.From(() => ContinueWalk(x + dx * 4, y + dy * 4)).CallDeferred();
+            CallDeferred(MethodName.ContinueWalk, x + dx * 4, y + dy * 4);
         }
 
         MostrarEfeitoDeChegada();
