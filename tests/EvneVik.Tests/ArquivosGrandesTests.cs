@@ -84,9 +84,11 @@ public class ArquivosGrandesTests
     [Fact]
     public void NetClient_SeparaOsPacotesDeTamanhoFixoQueOCatalogoNaoTinha()
     {
-        var tamanhos = new (int Id, int Tamanho)[] { (0x0B45, 58), (0x0B44, 58), (0x0A22, 7), (0x0BA1, 3), (0x0BA2, 10), (0x0BA3, 10), (0x0BB5, 10), (0x0B3F, 64) };
+        var tamanhos = new (int Id, int Tamanho)[] { (0x0B45, 58), (0x0B44, 58), (0x0A22, 7), (0x0BA1, 3), (0x0BA2, 10), (0x0BA3, 10), (0x0BB5, 10), (0x0B3F, 64),
+            (0x0BED, 9), (0x0BEE, 5), (0x0BF6, 7), (0x0191, 27), (0x09E6, 24), (0x0B0C, 155), (0x0B68, 12), (0x0B69, 18), (0x0BEB, 7),
+            (0x0A58, 8), (0x0A59, 7), (0x0BD9, 51), (0x0BF2, 13), (0x0B47, 14) };
         var cli = new NetClient("mapa");
-        foreach (var (id, n) in tamanhos)   // o u16 do offset 2 (o índice do item em 0B44/0B45) não é tamanho
+        foreach (var (id, n) in tamanhos)   // o u16 do offset 2 (o índice do item em 0B44/0B45) não é tamanho; 0BF6 e 0A59, variáveis, têm 7 nele
             cli.Receber(Dados.Of(w => { w.H(id); w.B(7); w.Write(new byte[n - 3]); }));
         var lidos = new List<(int, int)>();
         while (cli.TryDequeue(out var p)) lidos.Add((p.Id, p.Data.Length));
