@@ -21,6 +21,7 @@ public sealed class PacotesEnviadosTests : IDisposable
     readonly NetClient _mapa;
     readonly TcpClient _servidor;
     readonly WorldScene _mundo = SemMotor<WorldScene>();
+    readonly Dictionary<ushort, Action<Packet>> _handlers = new();
 
     public PacotesEnviadosTests()
     {
@@ -28,7 +29,7 @@ public sealed class PacotesEnviadosTests : IDisposable
         var jogo = SemMotor<GameClient>();
         typeof(GameClient).GetProperty("Map")!.SetValue(jogo, _mapa);
         typeof(GameClient).GetProperty("Instance")!.SetValue(null, jogo);
-        Campo(_mundo, "_handlers", new Dictionary<ushort, Action<Packet>>());
+        Campo(_mundo, "_handlers", _handlers);
         Campo(_mundo, "_entidades", new Dictionary<uint, Entity>());
     }
 
@@ -49,6 +50,8 @@ public sealed class PacotesEnviadosTests : IDisposable
 
     internal static void Campo(object dono, string nome, object valor) => dono.GetType().GetField(nome, Privado)!.SetValue(dono, valor);
 
+    void Receber(int id, Action<BinaryWriter> corpo) => _handlers[(ushort)id](new Packet((ushort)id, Dados.Of(w => { w.H(id); corpo(w); })));
+
     void Chamar(string metodo, params object[] argumentos) =>
         typeof(WorldScene).GetMethod(metodo, Privado, argumentos.Select(a => a.GetType()).ToArray())!.Invoke(_mundo, argumentos);
 
@@ -62,8 +65,12 @@ public sealed class PacotesEnviadosTests : IDisposable
     }
 
     [Fact]
-    public void Captcha_ARespostaSaiComo0A5C()
+    public void Captcha_AImagemVemEm0A58E0A59EARespostaSaiComo0A5C()
     {
+        Chamar("ai");
+        Receber(0x0A58, w => { w.H(4); w.I(0); });   // a imagem terá 4 bytes
+        Receber(0x0A59, w => { w.H(10); w.I(0); w.B(0x42, 0x4D); });   // o primeiro pedaço, do 8 ao fim
+        Assert.Equal(new byte[] { 0x42, 0x4D, 0, 0 }, _mundo.GetType().GetField("captchaDados", Privado)!.GetValue(_mundo));
         Chamar("SendNameRequest", "x7Kq");
         Assert.Equal(Dados.Of(w => { w.H(0x0A5C); w.Nome("x7Kq", 16); }), Recebido(18));
     }
@@ -80,11 +87,10 @@ public sealed class PacotesEnviadosTests : IDisposable
     public void Mail_0B63LeACartaE0B3FAnexaOItem()
     {
         Chamar("RegistrarPacotes");
-        var handlers = (Dictionary<ushort, Action<Packet>>)typeof(WorldScene).GetField("_handlers", Privado)!.GetValue(_mundo)!;
         Mail.ClearWrite();
         Mail.ParseList(Dados.Of(w => { w.Write(new byte[5]); w.B(0); w.Write(7L); w.B(0, 4); w.Nome("Kafra", 24); w.I(3600); w.H(0); }));
-        handlers[0x0B63](new Packet(0x0B63, Dados.Of(w => { w.H(0x0B63, 29); w.B(0); w.Write(7L); w.H(5); w.Write(0L); w.B(0); w.Nome("Corpo", 5); })));
-        handlers[0x0B3F](new Packet(0x0B3F, Dados.Of(w => { w.H(0x0B3F); w.B(0); w.H(5, 3); w.I(501); w.Write(new byte[53]); })));
+        Receber(0x0B63, w => { w.H(29); w.B(0); w.Write(7L); w.H(5); w.Write(0L); w.B(0); w.Nome("Corpo", 5); });
+        Receber(0x0B3F, w => { w.B(0); w.H(5, 3); w.I(501); w.Write(new byte[53]); });
         var carta = Assert.Single(Mail.Inbox);   // a leitura nao apaga a caixa
         var anexo = Assert.Single(Mail.Attached).Item;
         Assert.Equal((7ul, true, "Corpo"), (carta.Id, carta.Loaded, carta.Body));
@@ -100,6 +106,22 @@ public sealed class PacotesEnviadosTests : IDisposable
         Guild.Opposition(0x33);
         Session.Current = null;
         Assert.Equal(new byte[] { 0x70, 1, 0x33, 0, 0, 0, 0x11, 0, 0, 0, 0x22, 0, 0, 0, 0x80, 1, 0x33, 0, 0, 0 }, Recebido(20));
+    }
+
+    [Fact]
+    public void Runas_ATabuaEmUsoVemEm0BF2()
+    {
+        Chamar("RegistrarPacotesExtras");
+        Receber(0x0BF2, w => { w.B(0); w.H(3); w.I(25, 0); });   // runa 3 na tábua 25
+        Assert.Equal((3, 25), ((int, int))_mundo.GetType().GetField("inr", Privado)!.GetValue(_mundo)!);
+    }
+
+    [Fact]
+    public void Guild_OEmblemaNovoEm0B47PedeOEmblema()
+    {
+        Chamar("RegisterGuildHandlers");
+        Receber(0x0B47, w => w.I(0x33, 2, 0x11));   // guilda, emblema, conta
+        Assert.Equal(new byte[] { 0x51, 1, 0x33, 0, 0, 0 }, Recebido(6));
     }
 
     [Fact]

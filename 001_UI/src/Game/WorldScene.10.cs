@@ -339,8 +339,8 @@ public partial class WorldScene : Node
         Action<Packet> lista = OnRuneInUse;
         _handlers[3029] = lista;
         _handlers[3031] = lista;
-        _handlers[3058] = OnRuneReturn;
-        _handlers[3033] = OnBoardInUse;
+        _handlers[3033] = OnRuneReturn;
+        _handlers[3058] = OnBoardInUse;
     }
 
     private void SeguirPersonagem(Entity alvo)

@@ -33,7 +33,7 @@ public partial class WorldScene : Node
         Guild.IrAoCastelo = RequestCastleTeleport;
         _handlers[372] = HandleGuildPositionChanged;
         _handlers[342] = HandleGuildRefresh;
-        _handlers[2813] = HandleGuildEmblemChanged;
+        _handlers[2813] = IgnorePacket;
         _handlers[491] = Bg;
         ushort[] opcodes = new ushort[6] { 2782, 2715, 2459, 713, 2957, 316 };
         foreach (ushort key in opcodes)
@@ -41,7 +41,7 @@ public partial class WorldScene : Node
             _handlers.TryAdd(key, IgnorePacket);
         }
         _handlers[2764] = OnNotifyExp;
-        _handlers[2887] = HandleMercenaryEquipList;
+        _handlers[2887] = HandleGuildEmblemChanged;
         _handlers[367] = Aa;
         _handlers[338] = HandleGuildEmblem;
         _handlers[498] = Ab;

@@ -148,8 +148,8 @@ public partial class WorldScene
 	void ai()
 	{
 		_handlers[0x00C2] = HandleOnlineCount;
-		_handlers[0x0A57] = HandleCaptchaStart;
-		_handlers[0x0A58] = HandleCaptchaChunk;
+		_handlers[0x0A58] = HandleCaptchaStart;
+		_handlers[0x0A59] = HandleCaptchaChunk;
 		_handlers[0x0A5B] = HandleCaptchaRequest;
 		_handlers[0x0A5D] = HandleCaptchaEnd;
 	}
