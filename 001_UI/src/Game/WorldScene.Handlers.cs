@@ -422,7 +422,7 @@ public partial class WorldScene
 		/// <summary>Esferas, moedas e afins: conta e quantidade.</summary>
 		public void C(Packet p) => jnf.AplicarEsferas(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToInt16(p.Data, 6));
 		public void c(Packet p) => C(p);
-		public void D(Packet p) => C(p);
+		public void D(Packet p) => jnf.AplicarEsferas(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToInt16(p.Data, 10));
 		public void d(Packet p) => C(p);
 
 		/// <summary>Amuletos: conta, tipo e quantidade.</summary>
