@@ -287,17 +287,17 @@ public partial class WorldScene
 		{
 			Expandida = true;
 			var itens = new List<ShopWindow.BuyEntry>();
-			for (int o = 4; o + 31 <= p.Data.Length;)
+			for (int o = 8; o + 32 <= p.Data.Length;)
 			{
-				int moedas = BitConverter.ToInt32(p.Data, o + 27);
-				var item = new ShopWindow.BuyEntry { ItemId = (int)BitConverter.ToUInt32(p.Data, o), Type = p.Data[o + 4], Price = BitConverter.ToInt32(p.Data, o + 17), Indice = BitConverter.ToInt32(p.Data, o + 13) };
-				if (moedas > 0 && o + 43 <= p.Data.Length)
+				int moedas = BitConverter.ToInt32(p.Data, o + 28);
+				var item = new ShopWindow.BuyEntry { ItemId = (int)BitConverter.ToUInt32(p.Data, o), Type = p.Data[o + 4], Price = BitConverter.ToInt32(p.Data, o + 18), Indice = BitConverter.ToInt32(p.Data, o + 14) };
+				if (moedas > 0 && o + 44 <= p.Data.Length)
 				{
-					item.Moeda = (int)BitConverter.ToUInt32(p.Data, o + 31);
-					item.Price = BitConverter.ToInt32(p.Data, o + 37);
+					item.Moeda = (int)BitConverter.ToUInt32(p.Data, o + 32);
+					item.Price = BitConverter.ToInt32(p.Data, o + 38);
 				}
 				itens.Add(item);
-				o += 31 + Math.Max(0, moedas) * 12;
+				o += 32 + Math.Max(0, moedas) * 12;
 			}
 			loja.OpenBarter(itens);
 		}

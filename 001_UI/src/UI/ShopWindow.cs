@@ -108,7 +108,7 @@ public partial class ShopWindow : ThemedWindow
 
     /// <summary>Loja de troca: cada item custa unidades de outro item; a compra leva a posição de cada um na loja.</summary>
     public void OpenBarter(List<BuyEntry> itens)
-        => OpenBuyCom(itens, "", 0, null, () => SendBarterClose?.Invoke(), porPosicao: l => SendBarter?.Invoke(l.ConvertAll(c => (itens[c.Item1].ItemId, itens[c.Item1].Indice, c.Item2))));
+        => OpenBuyCom(itens, "", ZenyProvider?.Invoke() ?? 0, null, () => SendBarterClose?.Invoke(), porPosicao: l => SendBarter?.Invoke(l.ConvertAll(c => (itens[c.Item1].ItemId, itens[c.Item1].Indice, c.Item2))));
 
     /// <summary>Abre a compra com as ações dadas; <paramref name="dias"/> é o prazo de aluguel de cada item (-1 = permanente);
     /// <paramref name="porPosicao"/>, no lugar de <paramref name="comprar"/>, recebe a posição de cada item na lista.</summary>
