@@ -110,8 +110,8 @@ public partial class EspelhoCristal : Node3D
 		else
 		{
 			quadro = (int)(_tempo / Intervalo);
-			if (quadro > Quebra0)
-				quadro = Repete0 + (quadro - Repete0) % (Quebra0 - Repete0 + 1);   // mantém dançando
+			if (quadro >= Quebra0)
+				quadro = Repete0 + (quadro - Repete0) % (Quebra0 - Repete0);   // mantém dançando
 		}
 		if (quadro == _mostrado)
 			return;
