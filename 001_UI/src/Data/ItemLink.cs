@@ -37,7 +37,10 @@ public static class ItemLink
         var sb = new StringBuilder("<ITEML>").Append(B62(it.ItemId, 6));
         if (it.Refine > 0) sb.Append('%').Append(B62(it.Refine, 2));
         if (it.Grade > 0) sb.Append('\'').Append(B62(it.Grade, 2));
-        foreach (int c in it.Cards) if (c > 0) sb.Append('(').Append(B62(c, 6));
+        int fim = 0, k = 0;
+        foreach (int c in it.Cards) { k++; if (c > 0) fim = k; }
+        k = 0;
+        foreach (int c in it.Cards) if (k++ < fim) sb.Append('(').Append(B62(c > 0 ? c : 0, 6));
         return sb.Append("</ITEML>").ToString();
     }
 
