@@ -22,7 +22,7 @@ void fragment() {
     vec2 uv = vec2(c.x * k - c.y * s, c.x * s + c.y * k) + vec2(0.5);
     if (uv.x < 0.0 || uv.x > 1.0 || uv.y < 0.0 || uv.y > 1.0) discard;
     vec4 t = texture(tex, uv);
-    if (t.a < 0.01 || min(t.r, min(t.g, t.b)) < 0.03) discard;
+    if (t.a < 0.01 || max(t.r, max(t.g, t.b)) < 0.03) discard;
     ALBEDO = t.rgb;
     ALPHA = t.a;
 }";
