@@ -153,6 +153,7 @@ public static class SoundManager
             {
                 string chunk = Encoding.ASCII.GetString(data, offset, 4);
                 int size = BitConverter.ToInt32(data, offset + 4);
+                if (size < 0) break;
                 int body = offset + 8;
                 if (chunk == "fmt ")
                 {
