@@ -144,7 +144,7 @@ public sealed class LuaState {
 		});
 		Register(stringLib, "lower", static (state, args) => Pack(LuaUtil.ToStr(Arg(args, 0)).ToLowerInvariant()));
 		Register(stringLib, "upper", static (state, args) => Pack(LuaUtil.ToStr(Arg(args, 0)).ToUpperInvariant()));
-		Register(stringLib, "rep", static (state, args) => Pack(string.Concat(Enumerable.Repeat(LuaUtil.ToStr(Arg(args, 0)), (int)ArgNumber(args, 1)))));
+		Register(stringLib, "rep", static (state, args) => Pack(string.Concat(Enumerable.Repeat(LuaUtil.ToStr(Arg(args, 0)), Math.Max(0, (int)ArgNumber(args, 1))))));
 		Register(stringLib, "byte", static (state, args) => {
 			string t = LuaUtil.ToStr(Arg(args, 0));
 			int i = (int)ArgNumber(args, 1, 1);
@@ -183,7 +183,12 @@ public sealed class LuaState {
 		Register(mathLib, "abs", static (state, args) => Pack(Math.Abs(ArgNumber(args, 0))));
 		Register(mathLib, "max", static (state, args) => Pack(args.Select(static v => LuaUtil.ToNumber(v).GetValueOrDefault()).Max()));
 		Register(mathLib, "min", static (state, args) => Pack(args.Select(static v => LuaUtil.ToNumber(v).GetValueOrDefault()).Min()));
-		Register(mathLib, "random", static (state, args) => Pack(Random.Shared.NextDouble()));
+		Register(mathLib, "random", static (state, args) => {
+			double r = Random.Shared.NextDouble();
+			if (args.Length == 0) return Pack(r);
+			double lo = args.Length > 1 ? Math.Floor(ArgNumber(args, 0)) : 1, hi = Math.Floor(ArgNumber(args, args.Length > 1 ? 1 : 0));
+			return Pack(Math.Floor(r * (hi - lo + 1)) + lo);
+		});
 		mathLib["huge"] = double.PositiveInfinity;
 		mathLib["pi"] = Math.PI;
 	}
@@ -201,18 +206,40 @@ public sealed class LuaState {
 			while (end < format.Length && "-+ #0123456789.".IndexOf(format[end]) >= 0) end++;
 			if (end >= format.Length) break;
 			char spec = format[end];
+			string specText = format.Substring(pos + 1, end - pos - 1);
+			int dot = specText.IndexOf('.');
+			string head = dot >= 0 ? specText[..dot] : specText;
+			string widthText = head.TrimStart('-', '+', ' ', '#', '0');
+			string flags = head[..(head.Length - widthText.Length)];
+			int width = int.TryParse(widthText, out int w) ? w : 0;
+			int precision = dot < 0 ? -1 : int.TryParse(specText[(dot + 1)..], out int p) ? p : 0;
+			int start = sb.Length;
 			object? value = Arg(args, argIndex);
 			switch (spec) {
 			case '%': sb.Append('%'); argIndex--; break;
-			case 'd': case 'i': sb.Append(((long)LuaUtil.ToNumber(value).GetValueOrDefault()).ToString(System.Globalization.CultureInfo.InvariantCulture)); break;
-			case 'f': sb.Append(LuaUtil.ToNumber(value).GetValueOrDefault().ToString("F6", System.Globalization.CultureInfo.InvariantCulture)); break;
-			case 'x': sb.Append(((long)LuaUtil.ToNumber(value).GetValueOrDefault()).ToString("x")); break;
-			case 'X': sb.Append(((long)LuaUtil.ToNumber(value).GetValueOrDefault()).ToString("X")); break;
-			default: sb.Append(LuaUtil.ToStr(value)); break;
+			case 'd': case 'i': sb.Append(((long)LuaUtil.ToNumber(value).GetValueOrDefault()).ToString(precision >= 0 ? "D" + precision : "D", System.Globalization.CultureInfo.InvariantCulture)); break;
+			case 'f': sb.Append(LuaUtil.ToNumber(value).GetValueOrDefault().ToString("F" + (precision >= 0 ? precision : 6), System.Globalization.CultureInfo.InvariantCulture)); break;
+			case 'x': sb.Append(((long)LuaUtil.ToNumber(value).GetValueOrDefault()).ToString(precision >= 0 ? "x" + precision : "x")); break;
+			case 'X': sb.Append(((long)LuaUtil.ToNumber(value).GetValueOrDefault()).ToString(precision >= 0 ? "X" + precision : "X")); break;
+			default: { string sv = LuaUtil.ToStr(value); sb.Append(spec == 's' && precision >= 0 && precision < sv.Length ? sv[..precision] : sv); break; }
 			}
+			if (spec != '%') ApplyWidth(sb, start, flags, width, spec);
 			argIndex++; pos = end;
 		}
 		return sb.ToString();
+	}
+
+	private static void ApplyWidth(System.Text.StringBuilder sb, int start, string flags, int width, char spec) {
+		bool numeric = "dixXf".IndexOf(spec) >= 0;
+		if ((spec == 'd' || spec == 'i' || spec == 'f') && (sb.Length == start || sb[start] != '-')) {
+			if (flags.Contains('+')) sb.Insert(start, '+');
+			else if (flags.Contains(' ')) sb.Insert(start, ' ');
+		}
+		int missing = width - (sb.Length - start);
+		if (missing <= 0) return;
+		if (flags.Contains('-')) sb.Append(' ', missing);
+		else if (flags.Contains('0') && numeric) sb.Insert(start + (sb.Length > start && "+- ".IndexOf(sb[start]) >= 0 ? 1 : 0), "0", missing);
+		else sb.Insert(start, " ", missing);
 	}
 
 	private int callDepth;
