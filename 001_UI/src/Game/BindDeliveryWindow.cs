@@ -8,5 +8,5 @@ public static class BindDeliveryWindow
 
     /// <summary>O equipamento no índice <paramref name="id"/> do inventário, com <paramref name="refino"/> já feito, sobe mais um sem risco de quebrar.</summary>
     public static bool Secura(int id, int refino) =>
-        refino > 0 && refino < RefinoSeguro && Inventory.Items.TryGetValue(id, out InvItem it) && it.IsEquipable;
+        refino >= 0 && refino < RefinoSeguro && Inventory.Items.TryGetValue(id, out InvItem it) && it.IsEquipable;
 }
