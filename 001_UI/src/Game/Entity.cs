@@ -227,6 +227,7 @@ public partial class Entity : Node3D
     Sprite.IsPlayerType = IsPlayerLike;
     _shadowR = -1f;
     foreach (SpritePartKind k in System.Enum.GetValues(typeof(SpritePartKind))) Sprite.RemovePart(k);
+    if (Corpo3D != null) { if (GodotObject.IsInstanceValid(Corpo3D)) Corpo3D.QueueFree(); Corpo3D = null; }
     if (Job is 45 or 111 or 139 or 2337) return;
     if (IsPlayerLike)
     {
