@@ -183,6 +183,7 @@ public static class PathFinder
             else if (no.open == 2)
             {
                 no.open = 1; s.nos[n] = no;
+                Push(n, ref s);
             }
             return true;
         }
