@@ -128,7 +128,7 @@ namespace EvneVik.Data
         // Sprite da indumentária: pasta do body + "\costume_N", nome + "_N"; null se o .spr não existe.
         public static string RoupaPath(int job, int sex, int roupa)
         {
-            if (roupa < 1 || roupa > 4 || roupa == job) return null;
+            if (roupa < 1 || roupa > 4) return null;
             string body = BodyPath(job, sex); int slash = body.LastIndexOf('\\');
             string p = body[..slash] + "\\costume_" + roupa + body[slash..] + "_" + roupa;
             return ResourceCache.GetSpr(p + ".spr") != null ? p : null;
