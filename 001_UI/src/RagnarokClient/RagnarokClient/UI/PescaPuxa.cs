@@ -169,7 +169,7 @@ public partial class PescaPuxa : Control
         if (_puxando)
         {
             float t = (float)(Time.GetTicksMsec() - _t0);
-            float pos = Mathf.PosMod(_inicio + t * 1000f / _periodo, 1000f) / 1000f;
+            float pos = Mathf.PosMod((_inicio + t) * 1000f / _periodo, 1000f) / 1000f;
             // 0 no fundo, 1 no auge; 0.5 = o ponto do meio
             _tensao = (1f - Mathf.Cos(Mathf.Tau * pos)) / 2f;
             if (TesteAutoPuxar && !_autoPuxou && t > 400 && _tensao > 0.97f)
