@@ -61,7 +61,7 @@ public static class LuaText
             if (char.IsLetter(ch) || ch == '_' || ch > 127)
             {
                 int s = _p;
-                while (_p < _src.Length && (char.IsLetterOrDigit(_src[_p]) || _src[_p] == '_')) _p++;
+                while (_p < _src.Length && (char.IsLetterOrDigit(_src[_p]) || _src[_p] == '_' || _src[_p] > 127)) _p++;
                 return new Toke(T.Name, _src[s.._p], 0);
             }
             if (char.IsDigit(ch) || (ch == '.' && char.IsDigit(Pk(1))))
@@ -414,11 +414,14 @@ public static class LuaText
                 }
                 else if (Is("(") || Is("{") || _tk.K == T.Str || Is(":"))
                 {
-                    if (Is(":")) { Next(); Nm(); }
+                    object? self = null;
+                    bool method = Is(":");
+                    if (method) { Next(); self = cur; string m = Nm(); cur = cur is LuaTable mt ? mt[m] : null; }
                     var args = new List<object?>();
                     if (Is("(")) { Next(); if (!Is(")")) args = ExpList(); Expect(")"); }
                     else if (Is("{")) { args.Add(Table()); }
                     else { args.Add(_tk.S); Next(); }
+                    if (method) args.Insert(0, self);
                     var r = cur is LuaFunction f ? (object?)Exec1(f, args) : null;
                     lastObj = null; lastKey = null; cur = r;
                     sawCall = true;
