@@ -57,7 +57,7 @@ namespace EvneVik.Render
             var mat = (ShaderMaterial)mesh.MaterialOverride;
             mat.SetShaderParameter(SN.De("tex"), textura);
             mat.SetShaderParameter(SN.De("tint"), new Color(1, 1, 1, cor.A));
-            var tamanho = FaceEar.SizePx * new Vector2(layer.ScaleX * (direita ? 1 : -1), layer.ScaleY);
+            var tamanho = FaceEar.SizePx * new Vector2(layer.ScaleX * (direita != layer.Mirror ? 1 : -1), layer.ScaleY);
             mat.SetShaderParameter(SN.De("size_px"), tamanho * _escalaDaCabeca);
             mat.SetShaderParameter(SN.De("offset_px"), NaCabecaPx(new Vector2(layer.X + deslocamento.X + larg, layer.Y + deslocamento.Y + alt), encaixeFora));
             mat.SetShaderParameter(SN.De("angle_deg"), 0f);
