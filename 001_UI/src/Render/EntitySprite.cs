@@ -308,6 +308,8 @@ namespace EvneVik.Render
                     SpritePartKind.AccBottom => 350,
                     SpritePartKind.AccMid => 450,
                     SpritePartKind.AccTop => 550,
+                    SpritePartKind.Weapon => 600,
+                    SpritePartKind.Shield => 650,
                     _ => antiga.ZOrdem
                 };
             }
@@ -486,6 +488,7 @@ namespace EvneVik.Render
             Action = action;
             Loop = loop;
             _animStart = Time.GetTicksMsec();
+            _lastBodyFrame = 0;
         }
 
         // Quantos quadros e qual atraso tem a acao atual do corpo e da arma.
