@@ -143,17 +143,17 @@ public partial class Visual3D : Node3D
     public void Parado()
     {
         if (EmAcao) return;
-        if (!Nossa("parado")) Tocar(Achar("idle", "parado", "stand"), repete: true);
+        if (!Nossa("parado")) { _clipeAtual = null; Tocar(Achar("idle", "parado", "stand"), repete: true); }
     }
     public void Andando()
     {
         if (EmAcao) return;
-        if (!Nossa("andando")) Tocar(Achar("walk", "run", "andar"), repete: true);
+        if (!Nossa("andando")) { _clipeAtual = null; Tocar(Achar("walk", "run", "andar"), repete: true); }
     }
     public void Morreu()
     {
         _acaoAte = 0; // morreu manda: acao em curso nao atrapalha
-        if (!Nossa("morrendo")) Tocar(Achar("death", "die", "morr"), repete: false);
+        if (!Nossa("morrendo")) { _clipeAtual = null; Tocar(Achar("death", "die", "morr"), repete: false); }
     }
 
     /// <summary>Poe o emblema na placa da bandeira (malha0 ou Plane01). Sem emblema, a placa some.</summary>
@@ -192,6 +192,7 @@ public partial class Visual3D : Node3D
         // A animacao de uma acao toca UMA vez
         anim.LoopMode = Godot.Animation.LoopModeEnum.None;
         // A velocidade encaixa o clipe inteiro na duracao da acao
+        _clipeAtual = null;
         _tocador.Stop();
         _tocador.Play(nome, 0.05, Mathf.Max(0.5f, (float)anim.Length / Mathf.Max(0.15f, duracaoMs / 1000f)));
         _acaoAte = Godot.Time.GetTicksMsec() + (ulong)(Mathf.Max(0.15f, duracaoMs / 1000f) * 1000f);
