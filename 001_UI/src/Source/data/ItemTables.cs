@@ -144,6 +144,7 @@ public static class ItemTables
         if (a == 0 || b == 0) return null;                        // não é dupla
         if (a > b) { int t = a; a = b; b = t; }                   // menor tipo primeiro
         string dir = PastaDaClasse(job);
+        if (!tiposDupla.ContainsKey(a) || !tiposDupla.ContainsKey(b)) return null;
         string dir2 = SpritePaths.IsDoram(job) ? SpritePaths.DoramDir : SpritePaths.Human;
         string caminho = $"data\\sprite\\{dir2}\\{dir}\\{dir}_{SpritePaths.Sex(sex)}_{tiposDupla[a]}_{tiposDupla[b]}";
         bool existe = Vfs.Exists(caminho + ".spr");
