@@ -84,7 +84,7 @@ public partial class CharSelectScreen : Control
     }
 
     /// <summary>true com um overlay aberto por cima da tela.</summary>
-    private bool OverlayAberto { get { return GetChildren().Any(c => c is Control co && co.Visible && co.MouseFilter != Control.MouseFilterEnum.Ignore); } }
+    private bool OverlayAberto { get { return GetChildren().Any(c => c is Control co && co.Visible && co.MouseFilter != Control.MouseFilterEnum.Ignore && !(co is LanguageToggle) && co != bxs && co != _telaSelecao); } }
 
     public override void _Input(InputEvent e)
     {
