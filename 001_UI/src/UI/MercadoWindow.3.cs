@@ -135,7 +135,7 @@ namespace EvneVik.UI
 					{
 						var dar = new Entregar { Este = this };
 						IEnumerable<InvItem> itens = Mochila?.Invoke() ?? Enumerable.Empty<InvItem>();
-						dar.item = ccard ? itens.Where(it => it.ItemId == o.itemId && it.Refine >= o.refino && it.Cards.Where(c => c > 0).SequenceEqual(new[] { o.Carta }) && !it.IsEquipped).OrderBy(it => it.Refine).ThenBy(it => it.Grade).FirstOrDefault()
+						dar.item = ccard ? itens.Where(it => it.ItemId == o.itemId && it.Refine >= o.refino && (o.Carta <= 0 || it.Cards.Where(c => c > 0).SequenceEqual(new[] { o.Carta })) && !it.IsEquipped).OrderBy(it => it.Refine).ThenBy(it => it.Grade).FirstOrDefault()
 							: itens.Where(it => it.ItemId == o.itemId && !it.Cards.Any(c => c > 0) && it.Refine == 0 && it.Grade == 0 && !it.TemOpcoes && !it.IsEquipped).OrderByDescending(it => it.Amount).FirstOrDefault();
 						if (dar.item == null)
 							Texto(ccard ? Lang.T("Voce nao tem na mochila um desses que cumpra o pedido (refino e carta), desequipado.") : Lang.T("Voce nao tem esse item na mochila (sem refino, cartas ou encantamentos e desequipado)."), 11, false, new Color(0.8f, 0.2f, 0.2f), 50);
