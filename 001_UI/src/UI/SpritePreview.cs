@@ -97,6 +97,7 @@ public partial class SpritePreview : SubViewportContainer
         if (c == null) return;
         if (_sprite == null) { Show(c); return; }
         ApplyLook(_sprite, c.JobVisual != 0 ? c.JobVisual : c.Job, c.Sex, c.Hair, c.HairColor, c.ClothesColor, c.HeadTop, c.HeadMid, c.HeadBottom, c.Weapon, c.Shield, c.Robe, 0, c.Body);
+        if (Congelar) { _vp.RenderTargetUpdateMode = SubViewport.UpdateMode.Always; _quadrosAteCongelar = 6; }
     }
 
     /// <summary>Troca o tamanho e a altura da câmera.</summary>
