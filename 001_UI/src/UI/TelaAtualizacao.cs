@@ -39,7 +39,7 @@ public partial class TelaAtualizacao : Godot.Control
         AddChild(faixa);
 
         var caixa = new Godot.VBoxContainer();
-        caixa.SetAnchorsPreset(Godot.Control.LayoutPreset.Center);
+        caixa.SetAnchorsPreset(Godot.Control.LayoutPreset.CenterBottom);
         caixa.OffsetLeft = -360; caixa.OffsetRight = 360;
         caixa.OffsetTop = -132; caixa.OffsetBottom = -16;
         caixa.AddThemeConstantOverride("separation", 8);
