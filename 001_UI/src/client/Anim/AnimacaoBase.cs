@@ -86,7 +86,7 @@ public static class AnimacaoBase
         Vector3 baseF = ossos.GetBoneGlobalPose(f).Origin;
 
         int eixoMelhor = 0;
-        float melhor = float.NegativeInfinity;
+        float melhor = 0f;
         float sinal = 1f;
         Quaternion descansoRot = ossos.GetBoneRest(o).Basis.GetRotationQuaternion();
         for (int k = 0; k < 3; k++)
@@ -208,7 +208,8 @@ public static class AnimacaoBase
         (int Eixo, float Sinal) Eixo(string chave, Vector3 alvo, Dictionary<string, string> mapa, Dictionary<string, (int eixo, float sinal)> cache)
         {
             if (!mapa.TryGetValue(chave, out string? osso)) return (0, 0f);
-            if (!cache.TryGetValue(chave, out var em)) cache[chave] = em = EixoQueLeva(ossos!, osso, alvo);
+            string chaveCache = $"{chave}|{alvo}";
+            if (!cache.TryGetValue(chaveCache, out var em)) cache[chaveCache] = em = EixoQueLeva(ossos!, osso, alvo);
             return em;
         }
 
