@@ -203,7 +203,7 @@ public partial class WorldScene
 		foreach (var (id, item, qtd) in itens) { if (porItem.TryAdd(item, (id, qtd))) ids.Add(item); }
 		ItemChoiceWindow.Ask(_hud, titulo, texto, ids,
 			c => porItem.TryGetValue(c, out var escolhido) ? (MapItemInfo.Display(escolhido.Item), BindDeliveryWindow.Secura(escolhido.Item, escolhido.Amount) ? "prometendo-segura" : "") : ("", ""),
-			escolheu, null);
+			c => escolheu(porItem.TryGetValue(c, out var escolhido) ? escolhido.Item : c), null);
 	}
 	void aQ()
 	{
