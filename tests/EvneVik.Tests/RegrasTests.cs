@@ -226,6 +226,8 @@ public class RegrasTests
         var volta = ItemLink.DoLink("item:" + codigo[7..^8]);
         Assert.Equal((1101, 7, 2, 4001), (volta.ItemId, volta.Refine, volta.Grade, volta.Cards[0]));
         Assert.Null(ItemLink.DoLink("navi:prontera,1,1"));
+        var encantado = ItemLink.Decodificar(ItemLink.Codigo(new InvItem { ItemId = 1101, Cards = [0, 0, 0, 4700] })[7..^8]);
+        Assert.Equal([0, 0, 0, 4700], encantado.Cards);   // cada carta no seu encaixe
         Assert.Null(ItemLink.Decodificar("0000hL" + string.Concat(Enumerable.Repeat("(000001", 5))));   // cinco cartas
         Assert.Equal("Veja [+7 Item 1101 (carregando...)] em [Prontera]",
             ItemLink.ParaTexto("Veja <ITEML>0000hL%07</ITEML> em <NAVI>[Prontera]<INFO>prontera,150,160,0</INFO></NAVI>"));

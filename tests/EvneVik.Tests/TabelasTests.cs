@@ -85,6 +85,11 @@ public class TabelasTests
         Rodar("armas.lub", "WeaponNameTable = { [1] = \"_dagger\" }\nExpansion_Weapon_IDs = { [300] = 1 }");
         Assert.Equal("_dagger", ItemTables.WeaponName(300));   // pelo par da expansao
         Assert.Null(ItemTables.WeaponName(301));
+        // a chamada com ':' passa a tabela; um caractere Latin-1 fora de string nao trava a leitura
+        Assert.True(Task.Run(() => Rodar("metodo.lub", "T = { 7, 8, getn = table.getn }\nN = T:getn()\n\u00b7 = 1")).Wait(5000));
+        Assert.Equal(2.0, ClientData.Lua.Globals["N"]);
+        Rodar("formatos.lub", "F = string.format(\"%03d|%.2f|%-3s|\", 7, 1.5, \"a\") .. string.rep(\"a\", -1)");
+        Assert.Equal("007|1.50|a  |", ClientData.Lua.Globals["F"]);
     }
 
     [Fact]
