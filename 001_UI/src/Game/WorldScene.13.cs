@@ -92,20 +92,20 @@ public partial class WorldScene : Node
         e.RefreshLook();
     }
 
-    private void CpUseSkillCast(Packet p)
+    private void OnProgressBar(Packet p)
     {
-        uint cast = BitConverter.ToUInt32(p.Data, 6);
-        int seq = ++ijm;
-        _jogador?.StartCast(cast);
-        GetTree().CreateTimer(Math.Max(0.05, cast)).Timeout += () => { if (seq == ijm) _jogador?.StopCast(); };
+        uint segundos = BitConverter.ToUInt32(p.Data, 6);
+        int seq = ++seqDoProgresso;
+        _jogador?.StartCast(segundos);
+        GetTree().CreateTimer(Math.Max(0.05, segundos)).Timeout += () => { if (seq == seqDoProgresso) _jogador?.StopCast(); };
     }
 
-    private void CpUseSkillCancel(Packet p)
+    private void OnProgressBarCancel(Packet p)
     {
-        ijm++;
+        seqDoProgresso++;
         _jogador?.StopCast();
     }
-    private void CpCastingSkill(Packet p)
+    private void OnUnitProgressBar(Packet p)
     {
         if (_entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e))
             e.StartCast(BitConverter.ToUInt32(p.Data, 10));

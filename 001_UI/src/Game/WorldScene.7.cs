@@ -34,9 +34,9 @@ public partial class WorldScene
 		A(0xBA1, 0xBA2, 0xBA3, 0xBB5);
 		_handlers[0x2C1] = CpGlobalMsg;
 		_handlers[0x1B0] = CpJob;
-		_handlers[0x2F0] = CpUseSkillCast;
-		_handlers[0x2F2] = CpUseSkillCancel;
-		_handlers[0x9D1] = CpCastingSkill;
+		_handlers[0x2F0] = OnProgressBar;
+		_handlers[0x2F2] = OnProgressBarCancel;
+		_handlers[0x9D1] = OnUnitProgressBar;
 		_handlers[0x291] = CpStatus;
 		_handlers[0x7E2] = CpStatusTxt;
 		_handlers[0x9CD] = CpChar;

@@ -42,7 +42,7 @@ public partial class WorldScene
 
     // Nomes gerados sem par descritivo
     private bool iea, iee, ind, iof, iqw, ies, ijq, igb, igl, idk, ibs, iay, iql;
-    private int inw, inx, ihl, iks, iie, ijd, inp, ini, inj, ijm, iho, ikz, iau, imy, idq, idr, ikb, iog, iht, iaz, iou, iav, ikd;
+    private int inw, inx, ihl, iks, iie, ijd, inp, ini, inj, seqDoProgresso, iho, ikz, iau, imy, idq, idr, ikb, iog, iht, iaz, iou, iav, ikd;
     private uint igq, ins, iii, ify;
     private double ikg, ihk, iif, ikj, iko, iar, iat, ink, inu, ieq, ihn, ihy, iij, ilq, ibp, iba, ibb, idv, igg, ihp, ihs, ihz, iqf, iqi, ikc;
     private float ibq, iqb, iqx;
