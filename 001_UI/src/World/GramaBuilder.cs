@@ -14,8 +14,8 @@ public static class GramaBuilder
 {
     public const int TufosPorNivel = 3;
 
-    /// Quanto a base dos tufos desce abaixo do chão.
-    private const float Enterrar = 0.85f;
+    /// Altura do topo dos tufos acima do chão (no espaço do RO, -Y é cima).
+    private const float AlturaDoTufo = 0.85f;
 
     /// Limite de tufos por mapa; o que passar dele fica sem grama.
     private const int TetoDeTufos = 120_000;
@@ -102,13 +102,13 @@ public static class GramaBuilder
         Vector3 metade = u * 0.5f;
         Vector3 esq = -metade;
         Vector3 dir = metade;
-        Vector3 baixo = esq + Vector3.Up * -Enterrar;
-        Vector3 baixoDir = dir + Vector3.Up * -Enterrar;
+        Vector3 topo = esq + Vector3.Up * -AlturaDoTufo;
+        Vector3 topoDir = dir + Vector3.Up * -AlturaDoTufo;
         verts.Add(esq); uv.Add(new Vector2(0, 1));
         verts.Add(dir); uv.Add(new Vector2(1, 1));
-        verts.Add(baixoDir); uv.Add(new Vector2(1, 0));
-        verts.Add(baixoDir); uv.Add(new Vector2(1, 0));
-        verts.Add(baixo); uv.Add(new Vector2(0, 0));
+        verts.Add(topoDir); uv.Add(new Vector2(1, 0));
+        verts.Add(topoDir); uv.Add(new Vector2(1, 0));
+        verts.Add(topo); uv.Add(new Vector2(0, 0));
         verts.Add(esq); uv.Add(new Vector2(0, 1));
     }
 }
