@@ -121,7 +121,7 @@ public partial class CharSelectScreen : Control
     }
 
     /// <summary>Véu em gradiente radial sobre o fundo, conforme o tema claro ou escuro.</summary>
-    private sealed partial class hk : TextureRect
+    private sealed partial class VeuDoFundo : TextureRect
     {
         public override void _Ready()
         {
@@ -142,7 +142,7 @@ public partial class CharSelectScreen : Control
     }
 
     /// <summary>Título dourado com reflexo e subtítulo espaçado; na versão vertical, com linhas e losangos ao lado do subtítulo.</summary>
-    private sealed partial class hm : Control
+    private sealed partial class TituloDourado : Control
     {
         public bool Vertical;
 

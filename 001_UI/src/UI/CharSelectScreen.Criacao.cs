@@ -14,9 +14,9 @@ public partial class CharSelectScreen : Control
 {
     private const int PontosDaCriacao = 48, AtributoMaximo = 20;
 
-    private BotaoPerigo bxs;   // botão do PIN (criar/trocar)
-    private ulong byq, byr;    // último quadro e último refresco de um segundo (ms)
-    private int bxv;           // direção dos bonecos, 0 a 7
+    private BotaoPerigo _botaoPin;   // botão do PIN (criar/trocar)
+    private ulong _ultimoQuadroMs, _ultimoRefrescoMs;    // último quadro e último refresco de um segundo (ms)
+    private int _direcaoDosBonecos;           // direção dos bonecos, 0 a 7
 
     /// <summary>"Voltar": fecha as conexões e volta à tela de login.</summary>
     private void ClosingMainWindow() => GameClient.Instance.ShowLogin();
@@ -61,7 +61,7 @@ public partial class CharSelectScreen : Control
         }
     }
 
-    private sealed partial class hm : Control
+    private sealed partial class TituloDourado : Control
     {
         public string cbe = "";
     }

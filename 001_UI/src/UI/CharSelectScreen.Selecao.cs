@@ -51,13 +51,13 @@ public partial class CharSelectScreen : Control
     public override void _Ready()
     {
         SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect); AddChild(new ThemedBackground(ClientConfig.Fora("assets/login_bg.jpg"), fromDisk: true, blur: true));
-        AddChild(new hk { MouseFilter = Control.MouseFilterEnum.Ignore }); MontarSelecaoHeranca();
+        AddChild(new VeuDoFundo { MouseFilter = Control.MouseFilterEnum.Ignore }); MontarSelecaoHeranca();
         LanguageToggle toggle = new LanguageToggle { Changed = () => { AtualizarContagem(); } };
         toggle.SetAnchorsPreset(Control.LayoutPreset.TopRight, false); toggle.OffsetLeft = -90f; toggle.OffsetRight = -16f; toggle.OffsetTop = 16f; toggle.OffsetBottom = 46f;
         AddChild(toggle);
-        bxs = new BotaoPerigo { Texto = Lang.T("Trocar PIN"), Visible = false, Apertou = () => GameClient.Instance.TrocarPin() };
-        bxs.SetAnchorsPreset(Control.LayoutPreset.TopRight, false); bxs.OffsetLeft = -214f; bxs.OffsetRight = -100f; bxs.OffsetTop = 12f; bxs.OffsetBottom = 50f;
-        AddChild(bxs);
+        _botaoPin = new BotaoPerigo { Texto = Lang.T("Trocar PIN"), Visible = false, Apertou = () => GameClient.Instance.TrocarPin() };
+        _botaoPin.SetAnchorsPreset(Control.LayoutPreset.TopRight, false); _botaoPin.OffsetLeft = -214f; _botaoPin.OffsetRight = -100f; _botaoPin.OffsetTop = 12f; _botaoPin.OffsetBottom = 50f;
+        AddChild(_botaoPin);
         GameClient.Instance.CharListChanged += AtualizarLista; GameClient.Instance.CharError += MostrarErro; GameClient.Instance.CharAviso += MostrarAviso;
         GameClient.Instance.ExclusaoSemResposta += AoExclusaoSemResposta; GameClient.Instance.ExclusaoMarcada += AoExclusaoMarcada;
         AtualizarLista(); Reposicionar(); GetViewport().SizeChanged += Reposicionar;
@@ -65,7 +65,7 @@ public partial class CharSelectScreen : Control
         if (TestTrocar) { adiantarDesenho(); }
     }
 
-    public override void _Process(double d) { ulong agora = Time.GetTicksMsec(); if (byq > 0UL && agora - _abriuEm < 6000UL && agora - byq > 80UL) { Log.Info($"[charsel] quadro lento: {agora - byq} ms (aos {agora - _abriuEm} ms)"); } byq = agora; if (bxs != null) { bxs.Visible = GameClient.Instance.PinAtivo && _sobreposicao == null; string textoPin = Lang.T(GameClient.Instance.SemPin ? "Criar PIN" : "Trocar PIN"); if (bxs.Texto != textoPin) { bxs.Texto = textoPin; bxs.QueueRedraw(); } }        ulong desdeUltimo = agora - byr; if (desdeUltimo >= 1000UL) { byr = agora; if (Session.Characters.Values.Any(c => c.MarcadoParaApagar)) { CartaoChar[] cards = _quadros; foreach (CartaoChar card in cards) { card?.QueueRedraw(); } _caixaDeNome?.QueueRedraw(); AtualizarContagem(); } } }
+    public override void _Process(double d) { ulong agora = Time.GetTicksMsec(); if (_ultimoQuadroMs > 0UL && agora - _abriuEm < 6000UL && agora - _ultimoQuadroMs > 80UL) { Log.Info($"[charsel] quadro lento: {agora - _ultimoQuadroMs} ms (aos {agora - _abriuEm} ms)"); } _ultimoQuadroMs = agora; if (_botaoPin != null) { _botaoPin.Visible = GameClient.Instance.PinAtivo && _sobreposicao == null; string textoPin = Lang.T(GameClient.Instance.SemPin ? "Criar PIN" : "Trocar PIN"); if (_botaoPin.Texto != textoPin) { _botaoPin.Texto = textoPin; _botaoPin.QueueRedraw(); } }        ulong desdeUltimo = agora - _ultimoRefrescoMs; if (desdeUltimo >= 1000UL) { _ultimoRefrescoMs = agora; if (Session.Characters.Values.Any(c => c.MarcadoParaApagar)) { CartaoChar[] cards = _quadros; foreach (CartaoChar card in cards) { card?.QueueRedraw(); } _caixaDeNome?.QueueRedraw(); AtualizarContagem(); } } }
     private void Reposicionar() { if (_telaSelecao == null || !GodotObject.IsInstanceValid(_telaSelecao)) { return; } Centralizar(); }
     public override void _ExitTree() { GameClient.Instance.CharListChanged -= AtualizarLista; GameClient.Instance.CharError -= MostrarErro; GameClient.Instance.CharAviso -= MostrarAviso; GameClient.Instance.ExclusaoSemResposta -= AoExclusaoSemResposta; GameClient.Instance.ExclusaoMarcada -= AoExclusaoMarcada; Viewport viewport = GetViewport(); if (viewport != null) { viewport.SizeChanged -= Reposicionar; } }
 
@@ -84,7 +84,7 @@ public partial class CharSelectScreen : Control
     }
 
     /// <summary>true com um overlay aberto por cima da tela.</summary>
-    private bool OverlayAberto { get { return GetChildren().Any(c => c is Control co && co.Visible && co.MouseFilter != Control.MouseFilterEnum.Ignore && !(co is LanguageToggle) && co != bxs && co != _telaSelecao); } }
+    private bool OverlayAberto { get { return GetChildren().Any(c => c is Control co && co.Visible && co.MouseFilter != Control.MouseFilterEnum.Ignore && !(co is LanguageToggle) && co != _botaoPin && co != _telaSelecao); } }
 
     public override void _Input(InputEvent e)
     {
@@ -109,8 +109,8 @@ public partial class CharSelectScreen : Control
     }
     private void GirarDirecao(int passo)
     {
-        bxv = (bxv + passo + 8) % 8;
-        Session.Characters.TryGetValue(_selected, out CharInfo info); _preview?.Show(info, bxv);
+        _direcaoDosBonecos = (_direcaoDosBonecos + passo + 8) % 8;
+        Session.Characters.TryGetValue(_selected, out CharInfo info); _preview?.Show(info, _direcaoDosBonecos);
     }
 
     // === Controle de slots / criação ========================================
@@ -153,7 +153,7 @@ public partial class CharSelectScreen : Control
             }
             Session.Characters.TryGetValue(idParaExibir, out CharInfo inf);
             previa.Visible = rotuloSprite.Visible = inf != null;
-            if (inf != null) { previa.Show(inf, bxv); }
+            if (inf != null) { previa.Show(inf, _direcaoDosBonecos); }
             rotuloSprite.cbj = idParaExibir >= 0 ? new Action(() => Selecionar(idParaExibir)) : null;
         }
     }

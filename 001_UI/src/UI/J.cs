@@ -47,13 +47,13 @@ public partial class CharSelectScreen : Control
     }
 
     // Card de criar personagem: tracejado nos 4 lados e botao com "+"
-    sealed partial class jc : Control
+    sealed partial class CartaoDeCriar : Control
     {
         public bool Compacto;
         public event Action OnClick;
         bool _hover;
 
-        public jc()
+        public CartaoDeCriar()
         {
             MouseFilter = MouseFilterEnum.Pass;
             MouseDefaultCursorShape = CursorShape.PointingHand;
