@@ -18,9 +18,9 @@ public partial class MercadoWindow : ThemedWindow
         public void MudouQuantidade(double v)
         {
             quantidade = (int)v;
-            total?.Invoke(Este.ekc.Preco * quantidade);
+            total?.Invoke(Este.linhaEscolhida.Preco * quantidade);
         }
-        public void Comprar() => Enviar?.Invoke($"comprar {Este.ekc.id} {quantidade}");
+        public void Comprar() => Enviar?.Invoke($"comprar {Este.linhaEscolhida.id} {quantidade}");
     }
 
     /// <summary>Proposta de preço para a oferta escolhida.</summary>
@@ -37,9 +37,9 @@ public partial class MercadoWindow : ThemedWindow
         public void MudouProposta(double v) { proposta = (long)v; Atualizar(); }
         public void Atualizar()
         {
-            if (total0 != null) total0.Text = Lang.F("Total da proposta: {0}", Preco(Valor * quantidade, Este.ekc.Moeda));
+            if (total0 != null) total0.Text = Lang.F("Total da proposta: {0}", Preco(Valor * quantidade, Este.linhaEscolhida.Moeda));
         }
-        public void Enviar() => MercadoWindow.Enviar?.Invoke($"proposta {Este.ekc.id} {quantidade} {Valor}");
+        public void Enviar() => MercadoWindow.Enviar?.Invoke($"proposta {Este.linhaEscolhida.id} {quantidade} {Valor}");
     }
 
     /// <summary>Aceite da proposta escolhida; <see cref="qTotal"/> é o valor dela.</summary>
@@ -47,7 +47,7 @@ public partial class MercadoWindow : ThemedWindow
     {
         public MercadoWindow Este;
         public long qTotal;
-        public void Aceitar() => Enviar?.Invoke($"aceitar {Este.ekc.id}");
+        public void Aceitar() => Enviar?.Invoke($"aceitar {Este.linhaEscolhida.id}");
     }
 
     /// <summary>Venda de um item da mochila para o pedido escolhido.</summary>
@@ -60,9 +60,9 @@ public partial class MercadoWindow : ThemedWindow
         public void MudouQuantidade(double v) { q = (int)v; Atualizar(); }
         public void Atualizar()
         {
-            if (qa != null) qa.Text = Recebe(Este.ekc.Preco * q, Este.ekc.Moeda);
+            if (qa != null) qa.Text = Recebe(Este.linhaEscolhida.Preco * q, Este.linhaEscolhida.Moeda);
         }
-        public void Vender() => Enviar?.Invoke($"vender {Este.ekc.id} {item.Index} {q}");
+        public void Vender() => Enviar?.Invoke($"vender {Este.linhaEscolhida.id} {item.Index} {q}");
     }
 
     /// <summary>Anúncio do item da mochila escolhido.</summary>
@@ -79,7 +79,7 @@ public partial class MercadoWindow : ThemedWindow
         {
             if (aviso != null) aviso.Text = Recebe(preco * quantidade, moeda);
         }
-        public void Anunciar() => Enviar?.Invoke($"anunciar {Este.ekc.id} {quantidade} {moeda} {preco}");
+        public void Anunciar() => Enviar?.Invoke($"anunciar {Este.linhaEscolhida.id} {quantidade} {moeda} {preco}");
     }
 
     /// <summary>Formulário de um pedido novo: max é o item achado (0 nenhum), qtd a moeda, proposta o preço por unidade.</summary>
@@ -116,7 +116,7 @@ public partial class MercadoWindow : ThemedWindow
         }
         public void Voltar()
         {
-            este.ekd = false;
+            este.pedidoNovo = false;
             este.BuildDetails();
         }
     }

@@ -81,8 +81,8 @@ namespace EvneVik.UI
         }
         private void OnModo1() { c(1); }
 
-        private bool Mesma(Oferta v) => v.tipo == ekc.tipo && v.id == ekc.id;
-        private bool MesmoItem(Oferta v) => v.id == ekc.id && v.itemId == ekc.itemId;
+        private bool Mesma(Oferta v) => v.tipo == linhaEscolhida.tipo && v.id == linhaEscolhida.id;
+        private bool MesmoItem(Oferta v) => v.id == linhaEscolhida.id && v.itemId == linhaEscolhida.itemId;
 
         private partial class CardItem : Control
         {
@@ -92,7 +92,7 @@ namespace EvneVik.UI
             private bool sobre;
         }
 
-        private void IniciarPedido() { ekd = true; BuildDetails(); }
+        private void IniciarPedido() { pedidoNovo = true; BuildDetails(); }
 
         private readonly List<Button> botoesAba = new();
         private readonly List<Button> botoesCat = new();

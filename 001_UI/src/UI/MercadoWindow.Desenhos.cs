@@ -20,7 +20,7 @@ public partial class MercadoWindow : ThemedWindow
             DrawStyleBox(EstiloV3.Caixa(EstiloV3.Papel, EstiloV3.C("d3deef"), 1, 17), area);
             Texture2D icone = MercadoWindow.B(Moeda);
             if (icone != null) DrawTextureRect(icone, new Rect2(9, 7, 20, 20), false);
-            Color cor = Moeda == 2 ? EstiloV3.C("3bb46a") : Moeda == 1 ? ejn : EstiloV3.Marinho;
+            Color cor = Moeda == 2 ? EstiloV3.C("3bb46a") : Moeda == 1 ? corCash : EstiloV3.Marinho;
             DrawString(EstiloV3.F(900), new Vector2(36, 23), Valor, HorizontalAlignment.Left, Size.X - 40, 16, cor);
             float largura = EstiloV3.F(900).GetStringSize(Valor, HorizontalAlignment.Left, -1, 16).X;
             DrawString(EstiloV3.F(800), new Vector2(40 + largura, 23), MercadoWindow.b(Moeda), HorizontalAlignment.Left, Size.X - 44 - largura, 12, EstiloV3.Apagado);
@@ -117,7 +117,7 @@ public partial class MercadoWindow : ThemedWindow
                     if (item.cartas.Any(q => q > 0)) st += "  -  " + Lang.T("com cartas");
                     pc = "x" + item.Amount;
                     MercadoWindow.Preco(item.Preco, item.Moeda);
-                    if (janela.ejv == 3) nm = Lang.T("[Oferta] ") + nm;
+                    if (janela.abaAberta == 3) nm = Lang.T("[Oferta] ") + nm;
                     break;
                 case 'P':
                     st = (item.MinhaOferta ? Lang.T("Seu pedido") : item.Vendedor) + "  -  " + Lang.F("vence em {0}", MercadoWindow.Dias(item.Validade));
@@ -125,7 +125,7 @@ public partial class MercadoWindow : ThemedWindow
                     if (item.Carta > 0) st += "  -  " + Lang.F("com {0}", ItemDb.DisplayName(item.Carta, true));
                     pc = "x" + item.Amount;
                     MercadoWindow.Preco(item.Preco, item.Moeda);
-                    if (janela.ejv == 3) nm = Lang.T("[Pedido] ") + nm;
+                    if (janela.abaAberta == 3) nm = Lang.T("[Pedido] ") + nm;
                     break;
                 case 'F':
                     st = (item.MinhaOferta ? Lang.F("Sua proposta para {0}", item.Vendedor) : Lang.F("Proposta de {0}", item.Vendedor)) +

@@ -33,11 +33,11 @@ public partial class MercadoWindow : ThemedWindow
             linhasMinhas.Add(entry);
         }
 
-        ejz = linhasMinhas.Count;
+        totalLinhas = linhasMinhas.Count;
         ejy = 0;
         _porPag = Math.Max(1, linhasMinhas.Count);
 
-        if (ekc != null) ekc = linhasMinhas.FirstOrDefault(MesmoItem);
+        if (linhaEscolhida != null) linhaEscolhida = linhasMinhas.FirstOrDefault(MesmoItem);
 
         RefreshList();
     }
@@ -60,18 +60,18 @@ public partial class MercadoWindow : ThemedWindow
         }
 
         // A coluna de preço não existe na Mochila; labels refletem a modalidade em foco.
-        ekw.Text = ejv switch { 0 => Lang.T("Ofertas a venda (preco por unidade)"), 1 => Lang.T("Itens da sua mochila que podem ser anunciados"), 2 => Lang.T("Pedidos de compra (quanto pagam por unidade)"), 3 => Lang.T("Suas ofertas e seus pedidos"), 5 => Lang.F("Propostas (valem {0} dias)", ejf), _ => HistorySummary() };
+        ekw.Text = abaAberta switch { 0 => Lang.T("Ofertas a venda (preco por unidade)"), 1 => Lang.T("Itens da sua mochila que podem ser anunciados"), 2 => Lang.T("Pedidos de compra (quanto pagam por unidade)"), 3 => Lang.T("Suas ofertas e seus pedidos"), 5 => Lang.F("Propostas (valem {0} dias)", diasProposta), _ => HistorySummary() };
         ekw.TooltipText = Lang.T("Botao direito numa linha: descricao do item.");
-        ekz.Visible = ejv != 1;
-        ekz.Text = Lang.T(ejv == 4 ? "Valor" : ejv == 2 ? "Paga por unidade" : "Preco unitario");
-        ekx.Text = ejv switch { 0 => Lang.F("{0} ofertas encontradas", ejz), 1 => Lang.F("{0} itens para anunciar", ejz), 2 => Lang.F("{0} pedidos encontrados", ejz), 4 => Lang.F("{0} vendas e compras", ejz), 5 => Lang.F("{0} propostas", ejz), _ => Lang.F("{0} itens", ejz) };
+        ekz.Visible = abaAberta != 1;
+        ekz.Text = Lang.T(abaAberta == 4 ? "Valor" : abaAberta == 2 ? "Paga por unidade" : "Preco unitario");
+        ekx.Text = abaAberta switch { 0 => Lang.F("{0} ofertas encontradas", totalLinhas), 1 => Lang.F("{0} itens para anunciar", totalLinhas), 2 => Lang.F("{0} pedidos encontrados", totalLinhas), 4 => Lang.F("{0} vendas e compras", totalLinhas), 5 => Lang.F("{0} propostas", totalLinhas), _ => Lang.F("{0} itens", totalLinhas) };
 
         foreach (Node node in ekh.GetChildren()) node.QueueFree();
         float width = ekj.Size.X - 12f;
         for (int i = 0; i < linhasMinhas.Count; i++)
         {
             Oferta it = linhasMinhas[i];
-            CardItem lineNode = new() { dados = it, selecionado = it == ekc, Position = new Vector2(0, i * 56), Size = new Vector2(width, 52) };
+            CardItem lineNode = new() { dados = it, selecionado = it == linhaEscolhida, Position = new Vector2(0, i * 56), Size = new Vector2(width, 52) };
             lineNode.aoClicar = () => A(it);
             ekh.AddChild(lineNode);
             lineNode.Montar(this);
@@ -81,7 +81,7 @@ public partial class MercadoWindow : ThemedWindow
             // Estado vazio
             float width2 = width / 2f;
             ekh.AddChild(new Emblema() { Position = new Vector2(width2 - 46, 34), Size = new Vector2(92, 92), MouseFilter = MouseFilterEnum.Ignore });
-            string leafEmptyText = ejv switch
+            string leafEmptyText = abaAberta switch
             {
                 0 => Lang.T("Nenhuma oferta por aqui ainda."),
                 1 => Lang.T("Nenhum item na mochila para anunciar."),
@@ -95,7 +95,7 @@ public partial class MercadoWindow : ThemedWindow
             empty.Size = new Vector2(width - 20, 22);
             empty.HorizontalAlignment = HorizontalAlignment.Center;
             ekh.AddChild(empty);
-            (string text, Action action)? emptyAction = ejv switch
+            (string text, Action action)? emptyAction = abaAberta switch
             {
                 0 => (Lang.T("Seja o primeiro: anunciar um item"), OnModo1),
                 2 => (Lang.T("Criar um pedido de compra"), IniciarPedido),
@@ -117,9 +117,9 @@ public partial class MercadoWindow : ThemedWindow
         }
         ekh.CustomMinimumSize = new Vector2(width, Math.Max(linhasMinhas.Count == 0 ? 220 : 1, linhasMinhas.Count * 56));
 
-        int pages = Math.Max(1, (ejz + _porPag - 1) / _porPag);
-        bool paged = ejv == 0 || ejv == 2;
-        eku.Text = paged ? Lang.F("Pagina {0} de {1}", ejy + 1, pages) : Lang.F("{0} itens", ejz);
+        int pages = Math.Max(1, (totalLinhas + _porPag - 1) / _porPag);
+        bool paged = abaAberta == 0 || abaAberta == 2;
+        eku.Text = paged ? Lang.F("Pagina {0} de {1}", ejy + 1, pages) : Lang.F("{0} itens", totalLinhas);
         ela.Disabled = !paged || ejy <= 0;
         elb.Disabled = !paged || ejy + 1 >= pages;
         BuildDetails();
@@ -152,11 +152,11 @@ public partial class MercadoWindow : ThemedWindow
     {
         Label l = MakeLabel(label, size, bold, color);
         l.AutowrapMode = TextServer.AutowrapMode.WordSmart;
-        l.Position = new Vector2(10, elh);
+        l.Position = new Vector2(10, alturaDetalhes);
         l.Size = new Vector2(250, height);
         l.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
         eli.AddChild(l);
-        elh += height + 2;
+        alturaDetalhes += height + 2;
         return l;
     }
 
@@ -165,7 +165,7 @@ public partial class MercadoWindow : ThemedWindow
         Texto(label, 11, true, UiTheme.TextDim, 16);
         SpinBox spin = MakeSpin(Math.Max(1, val), max, 214);
         spin.MinValue = 1;
-        spin.Position = new Vector2(10, elh);
+        spin.Position = new Vector2(10, alturaDetalhes);
         spin.Size = new Vector2(250, 28);
         spin.ValueChanged += v =>
         {
@@ -179,7 +179,7 @@ public partial class MercadoWindow : ThemedWindow
             if (double.TryParse(spin.GetLineEdit().Text.Replace(".", "").Replace(",", ""), out double result)) onChange(result);
         };
         eli.AddChild(spin);
-        elh += 34;
+        alturaDetalhes += 34;
         return spin;
     }
 
@@ -187,10 +187,10 @@ public partial class MercadoWindow : ThemedWindow
     {
         Button b = A(label, onClick, primary);
         if (primary) A(b);
-        b.Position = new Vector2(10, elh);
+        b.Position = new Vector2(10, alturaDetalhes);
         b.Size = new Vector2(250, 34);
         eli.AddChild(b);
-        elh += 40;
+        alturaDetalhes += 40;
         return b;
     }
 
@@ -198,19 +198,19 @@ public partial class MercadoWindow : ThemedWindow
     {
         bool hasArt = ItemDb.Arte(itemId) != null;
         // Retrato
-        eli.AddChild(new MolduraItem { Position = new Vector2(10, elh), Size = new Vector2(70, 70), Arte = hasArt, MouseFilter = MouseFilterEnum.Ignore });
+        eli.AddChild(new MolduraItem { Position = new Vector2(10, alturaDetalhes), Size = new Vector2(70, 70), Arte = hasArt, MouseFilter = MouseFilterEnum.Ignore });
         eli.AddChild(new TextureRect
         {
             ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
             Texture = ItemDb.Arte(itemId) ?? ItemDb.Icon(itemId),
             StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
             TextureFilter = hasArt ? CanvasItem.TextureFilterEnum.LinearWithMipmaps : CanvasItem.TextureFilterEnum.Nearest,
-            Position = new Vector2(22, elh + 12), Size = new Vector2(46, 46),
+            Position = new Vector2(22, alturaDetalhes + 12), Size = new Vector2(46, 46),
             MouseFilter = MouseFilterEnum.Ignore,
         });
         // Nome
         Label nLbl = MakeLabel(msg, 16, true);
-        nLbl.Position = new Vector2(90, elh);
+        nLbl.Position = new Vector2(90, alturaDetalhes);
         nLbl.Size = new Vector2(168, 42);
         nLbl.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         nLbl.VerticalAlignment = VerticalAlignment.Center;
@@ -219,43 +219,43 @@ public partial class MercadoWindow : ThemedWindow
         eli.AddChild(nLbl);
         // Descrição
         Button descButton = A(Lang.T("Ver descricao"), () => InventoryWindow.ShowInfo?.Invoke(itemId, it), false);
-        descButton.Position = new Vector2(90, elh + 44);
+        descButton.Position = new Vector2(90, alturaDetalhes + 44);
         descButton.Size = new Vector2(110, 24);
         descButton.AddThemeFontSizeOverride("font_size", 11);
         descButton.TooltipText = Lang.T("Ver a descricao do item");
         eli.AddChild(descButton);
 
-        elh += 80;
+        alturaDetalhes += 80;
         AddSeparator();
     }
 
     private void AddSeparator()
     {
-        eli.AddChild(new ColorRect { Color = new Color(d(), 0.6f), Position = new Vector2(10, elh), Size = new Vector2(246, 1), MouseFilter = MouseFilterEnum.Ignore });
-        elh += 8;
+        eli.AddChild(new ColorRect { Color = new Color(d(), 0.6f), Position = new Vector2(10, alturaDetalhes), Size = new Vector2(246, 1), MouseFilter = MouseFilterEnum.Ignore });
+        alturaDetalhes += 8;
     }
 
     private void Texto(string key, string value, Color? color = null)
     {
         Label k = MakeLabel(key, 12, color: UiTheme.TextDim);
-        k.Position = new Vector2(12, elh);
+        k.Position = new Vector2(12, alturaDetalhes);
         k.Size = new Vector2(96, 20);
         k.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
         eli.AddChild(k);
         Label v = MakeLabel(value, 12, true, color);
         v.ClipText = true;
-        v.Position = new Vector2(110, elh);
+        v.Position = new Vector2(110, alturaDetalhes);
         v.Size = new Vector2(146, 20);
         v.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
         v.TooltipText = value;
         eli.AddChild(v);
-        elh += 22;
+        alturaDetalhes += 22;
     }
 
     private void AddQuantityStepper(string label, int max, int val, Action<int> onChange)
     {
         Label l = MakeLabel(label, 12, color: UiTheme.TextDim);
-        l.Position = new Vector2(12, elh + 5);
+        l.Position = new Vector2(12, alturaDetalhes + 5);
         l.Size = new Vector2(96, 20);
         eli.AddChild(l);
         int curVal = Math.Clamp(val, 1, Math.Max(1, max));
@@ -263,7 +263,7 @@ public partial class MercadoWindow : ThemedWindow
         {
             Text = curVal.ToString(),
             Alignment = HorizontalAlignment.Center,
-            Position = new Vector2(142, elh),
+            Position = new Vector2(142, alturaDetalhes),
             Size = new Vector2(64, 30),
         };
         EstiloV3.Campo(field, 12);
@@ -279,29 +279,29 @@ public partial class MercadoWindow : ThemedWindow
         field.FocusExited += () => { if (IsInstanceValid(field)) sync(curVal); };
 
         Button minus = A("-", () => sync(Math.Clamp(curVal - 1, 1, Math.Max(1, max))), false);
-        minus.Position = new Vector2(108, elh);
+        minus.Position = new Vector2(108, alturaDetalhes);
         minus.Size = new Vector2(30, 30);
         Button plus = A("+", () => sync(Math.Clamp(curVal + 1, 1, Math.Max(1, max))), true);
         A(plus);
-        plus.Position = new Vector2(210, elh);
+        plus.Position = new Vector2(210, alturaDetalhes);
         plus.Size = new Vector2(30, 30);
         eli.AddChild(minus);
         eli.AddChild(field);
         eli.AddChild(plus);
-        elh += 38;
+        alturaDetalhes += 38;
     }
 
     // Bloco de preço unitário dentro do painel.
     private Action<long> AddPriceBlock(string label, int maxHint)
     {
-        Panel block = new() { Position = new Vector2(10, elh), Size = new Vector2(246, 40), MouseFilter = MouseFilterEnum.Ignore };
+        Panel block = new() { Position = new Vector2(10, alturaDetalhes), Size = new Vector2(246, 40), MouseFilter = MouseFilterEnum.Ignore };
         block.AddThemeStyleboxOverride("panel", EstiloV3.Caixa(EstiloV3.C("123047"), EstiloV3.C("384d69"), 1, 6));
         eli.AddChild(block);
         Label priceLabel = MakeLabel(label, 13, true);
         priceLabel.Position = new Vector2(10, 10);
         priceLabel.Size = new Vector2(100, 20);
         block.AddChild(priceLabel);
-        elh += 48;
+        alturaDetalhes += 48;
         return val => set(val, maxHint);
     }
 
@@ -324,7 +324,7 @@ public partial class MercadoWindow : ThemedWindow
         scroll.AddChild(eli);
         eir = null;
 
-        A(eli, Lang.T(ejv switch
+        A(eli, Lang.T(abaAberta switch
         {
             1 => "Anunciar item",
             2 => "Pedido de compra",
@@ -332,9 +332,9 @@ public partial class MercadoWindow : ThemedWindow
             4 => "Detalhes",
             _ => "Detalhes do item",
         }), 266f);
-        elh = 44;
+        alturaDetalhes = 44;
         Montar();
-        eli.CustomMinimumSize = new Vector2(266, elh + 8);
+        eli.CustomMinimumSize = new Vector2(266, alturaDetalhes + 8);
     }
 
 }

@@ -27,19 +27,19 @@ public partial class MercadoWindow : ThemedWindow
     static MercadoWindow janela;
 
     // Condições do servidor: taxa %, dias da oferta, ofertas (máx./suas), proposta mínima % e dias, propostas (máx./suas); saldos de cash e RMT.
-    static int eiz, ejb, ejc, ejd, eje, ejf, ejg, ejh;
-    static long ejj, ejk;
+    static int taxaPct, diasOferta, maxOfertas, suasOfertas, propostaMinimaPct, diasProposta, maxPropostas, suasPropostas;
+    static long saldoCash, saldoRmt;
     /// <summary>Cor do cash.</summary>
-    static readonly Color ejn = new(0.79f, 0.42f, 0.08f);
+    static readonly Color corCash = new(0.79f, 0.42f, 0.08f);
 
     // Aba aberta, início da página, ordem, categoria, total de linhas, lista que chega (-1 nenhuma), filtros de moeda, refino e carta.
-    int ejv, ejw, ejx, ejy, ejz, ekb = -1, ekn, ekq, ekr;
+    int abaAberta, ejw, ordemLista, ejy, totalLinhas, listaRecebida = -1, filtroMoeda, filtroRefino, filtroCarta;
     /// <summary>Linha escolhida.</summary>
-    Oferta ekc;
+    Oferta linhaEscolhida;
     /// <summary>O painel mostra o formulário de um pedido novo.</summary>
-    bool ekd;
+    bool pedidoNovo;
     /// <summary>Altura já ocupada no painel de detalhes.</summary>
-    float elh;
+    float alturaDetalhes;
     Control ekg, ekh, eki, eky, eli;
     ScrollContainer ekj;
     LineEdit ekk, ekp;
@@ -99,12 +99,12 @@ public partial class MercadoWindow : ThemedWindow
         switch (p[0])
         {
             case "C" when p.Length >= 11:
-                (eiz, ejb, ejc, ejd, ejg, ejh, eje, ejf) = (Inteiro(p[1]), Inteiro(p[2]), Inteiro(p[3]), Inteiro(p[4]), Inteiro(p[5]), Inteiro(p[6]), Inteiro(p[7]), Inteiro(p[8]));
-                (ejj, ejk) = (Longo(p[9]), Longo(p[10]));
+                (taxaPct, diasOferta, maxOfertas, suasOfertas, maxPropostas, suasPropostas, propostaMinimaPct, diasProposta) = (Inteiro(p[1]), Inteiro(p[2]), Inteiro(p[3]), Inteiro(p[4]), Inteiro(p[5]), Inteiro(p[6]), Inteiro(p[7]), Inteiro(p[8]));
+                (saldoCash, saldoRmt) = (Longo(p[9]), Longo(p[10]));
                 w?.J();
                 break;
             case "L" when p.Length >= 4 && w != null:
-                (w.ekb, w.ejz, w._porPag) = (Inteiro(p[1]), Inteiro(p[2]), Math.Max(1, Inteiro(p[3])));
+                (w.listaRecebida, w.totalLinhas, w._porPag) = (Inteiro(p[1]), Inteiro(p[2]), Math.Max(1, Inteiro(p[3])));
                 w.linhas.Clear();
                 break;
             case "R" when p.Length >= 16 && w != null:
@@ -130,7 +130,7 @@ public partial class MercadoWindow : ThemedWindow
                 if (w == null) break;
                 w.A(msg, p[0] == "OK");
                 if (p[0] != "OK") break;
-                (w.ekc, w.ekd) = (null, false);
+                (w.linhaEscolhida, w.pedidoNovo) = (null, false);
                 w.j();
                 break;
             case "ABRIR":
@@ -159,7 +159,7 @@ public partial class MercadoWindow : ThemedWindow
     static long Longo(string s) => long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out long n) ? n : 0;
 
     /// <summary>Taxa (%) que o mercado tira de uma venda por oferta ou por pedido: RMT não paga.</summary>
-    internal static int AliqOfertaOuPedido(int moeda) => moeda == 2 ? 0 : eiz;
+    internal static int AliqOfertaOuPedido(int moeda) => moeda == 2 ? 0 : taxaPct;
 
     /// <summary>O que sobra de <paramref name="bruto"/> depois da taxa.</summary>
     internal static long Liquido(long bruto, int moeda) => bruto - bruto * AliqOfertaOuPedido(moeda) / 100;
@@ -175,7 +175,7 @@ public partial class MercadoWindow : ThemedWindow
     /// <summary>Valor com milhar e o nome da moeda.</summary>
     internal static string Preco(long valor, int moeda) => valor.ToString("N0") + " " + b(moeda);
 
-    static Color CorMoeda(int moeda) => moeda == 2 ? EstiloV3.Verde : moeda == 1 ? ejn : EstiloV3.Marinho;
+    static Color CorMoeda(int moeda) => moeda == 2 ? EstiloV3.Verde : moeda == 1 ? corCash : EstiloV3.Marinho;
 
     /// <summary>Ícone da moeda.</summary>
     static Texture2D B(int moeda) => moeda == 2 ? ItemDb.Icon(39123, true) : Imagens.Interface(moeda == 1 ? "moeda_cash" : "zeny");
@@ -204,14 +204,14 @@ public partial class MercadoWindow : ThemedWindow
     Action<long> LinhaPreco(string rotulo, int moeda)
     {
         Label r = MakeLabel(rotulo, 12, false, UiTheme.TextDim);
-        r.Position = new(12f, elh + 4f);
+        r.Position = new(12f, alturaDetalhes + 4f);
         r.Size = new(120f, 20f);
         r.ClipText = true;
         r.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
         eli.AddChild(r);
-        Label v = LayoutPreco(eli, 0, moeda, 256f, elh);
+        Label v = LayoutPreco(eli, 0, moeda, 256f, alturaDetalhes);
         v.Text = "";
-        elh += 32f;
+        alturaDetalhes += 32f;
         return valor => v.Text = valor.ToString("N0");
     }
 
@@ -222,20 +222,20 @@ public partial class MercadoWindow : ThemedWindow
     }
 
     /// <summary>Destaque com o total de <paramref name="quantidade"/> a <paramref name="preco"/> na moeda da linha escolhida.</summary>
-    void A(int quantidade, int preco) => set((long)quantidade * preco, ekc?.Moeda ?? 0);
+    void A(int quantidade, int preco) => set((long)quantidade * preco, linhaEscolhida?.Moeda ?? 0);
 
     /// <summary>Escolhe a linha (a já escolhida, solta) e remonta a lista e o detalhe.</summary>
     void A(Oferta it)
     {
-        ekc = it == ekc ? null : it;
-        ekd = false;
+        linhaEscolhida = it == linhaEscolhida ? null : it;
+        pedidoNovo = false;
         RefreshList();
     }
 
-    void CancelarNoServidor() => Enviar?.Invoke($"cancelar {ekc.id}");
-    void CancelarPedido() => Enviar?.Invoke($"cancelarpedido {ekc.id}");
-    void RecusarProposta() => Enviar?.Invoke($"desistir {ekc.id}");
-    void Recusar() => Enviar?.Invoke($"recusar {ekc.id}");
+    void CancelarNoServidor() => Enviar?.Invoke($"cancelar {linhaEscolhida.id}");
+    void CancelarPedido() => Enviar?.Invoke($"cancelarpedido {linhaEscolhida.id}");
+    void RecusarProposta() => Enviar?.Invoke($"desistir {linhaEscolhida.id}");
+    void Recusar() => Enviar?.Invoke($"recusar {linhaEscolhida.id}");
 
     /// <summary>Título de um painel, no alto de <paramref name="pai"/>.</summary>
     static Label A(Control pai, string texto, float largura)

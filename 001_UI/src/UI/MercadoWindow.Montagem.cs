@@ -16,36 +16,36 @@ namespace EvneVik.UI
 		{
 			if (Zeny != null)
 				Zeny();
-			if (ejv == 2)
+			if (abaAberta == 2)
 			{
-				if (ekd || ekc == null)
+				if (pedidoNovo || linhaEscolhida == null)
 				{
-					if (ekd)
+					if (pedidoNovo)
 						MontarPedidoNovo();
 					else
 					{
 						Texto(Lang.T("Pedido de Compra"), 14, true, null, 18);
-						Texto(Lang.F("Peca um item pelo preco que voce quer pagar, em zeny ou cash. O valor fica reservado ate alguem vender (ou o pedido vencer em {0} dias).", ejb), 11, false, UiTheme.TextDim, 76);
-						Button(Lang.T("Criar pedido"), () => { ekd = true; Montar(); }, true);
+						Texto(Lang.F("Peca um item pelo preco que voce quer pagar, em zeny ou cash. O valor fica reservado ate alguem vender (ou o pedido vencer em {0} dias).", diasOferta), 11, false, UiTheme.TextDim, 76);
+						Button(Lang.T("Criar pedido"), () => { pedidoNovo = true; Montar(); }, true);
 						Texto(Lang.T("Ou clique num pedido da lista para vender o seu item para ele."), 11, false, UiTheme.TextDim, 40);
 					}
 					return;
 				}
 			}
-			if (ekc == null)
+			if (linhaEscolhida == null)
 			{
 				// Espaco do boneco, para o texto abaixo nao subir por cima dele.
-				eli.AddChild(new AvatarView { Position = new Vector2(85, elh + 10), Size = new Vector2(100, 92), VistaDefinida = true, MouseFilter = MouseFilterEnum.Ignore });
-				elh += 116;
-				string dica = ejv == 0 ? Lang.T("Clique numa oferta para ver o item e comprar.")
-					: ejv == 1 ? Lang.T("Clique num item da mochila para anunciar.")
-					: ejv == 3 ? Lang.T("Clique numa oferta ou pedido seu para cancelar.")
-					: ejv == 5 ? Lang.T("Clique numa proposta para aceitar, recusar ou desistir.")
-					: Lang.F("Quando voce vende, recebe o zeny pelo correio (RODEX) ou o cash direto na conta, ja descontada a taxa de {0}%.", eiz);
+				eli.AddChild(new AvatarView { Position = new Vector2(85, alturaDetalhes + 10), Size = new Vector2(100, 92), VistaDefinida = true, MouseFilter = MouseFilterEnum.Ignore });
+				alturaDetalhes += 116;
+				string dica = abaAberta == 0 ? Lang.T("Clique numa oferta para ver o item e comprar.")
+					: abaAberta == 1 ? Lang.T("Clique num item da mochila para anunciar.")
+					: abaAberta == 3 ? Lang.T("Clique numa oferta ou pedido seu para cancelar.")
+					: abaAberta == 5 ? Lang.T("Clique numa proposta para aceitar, recusar ou desistir.")
+					: Lang.F("Quando voce vende, recebe o zeny pelo correio (RODEX) ou o cash direto na conta, ja descontada a taxa de {0}%.", taxaPct);
 				Texto(dica, 12, false, UiTheme.TextDim, 80);
 				return;
 			}
-			Oferta o = ekc;
+			Oferta o = linhaEscolhida;
 			AddItemHeader(o.itemId, ItemTitle(o), o.Item());
 			switch (o.tipo)
 			{
@@ -58,36 +58,36 @@ namespace EvneVik.UI
 					AddSeparator();
 					// Preco unitario, nao o total da oferta.
 					var rotUnit = ThemedWindow.MakeLabel(Lang.T("Preco unitario"), 12, false, UiTheme.TextDim);
-					rotUnit.Position = new Vector2(12, elh + 4); rotUnit.Size = new Vector2(110, 20);
+					rotUnit.Position = new Vector2(12, alturaDetalhes + 4); rotUnit.Size = new Vector2(110, 20);
 					eli.AddChild(rotUnit);
-					LayoutPreco(eli, o.Preco, o.Moeda, 256, elh);
-					elh += 32;
+					LayoutPreco(eli, o.Preco, o.Moeda, 256, alturaDetalhes);
+					alturaDetalhes += 32;
 					LinhaPreco(ItemTitle(o), o.Moeda);
 					if (o.MinhaOferta)
 						Button(Lang.T("Cancelar oferta"), CancelarNoServidor, false);
 					else
 					{
 						var comp = new Comprador { Este = this, quantidade = 1, total = null };
-						if (comp.Este.ekc.Amount > 1)
-							Spin(Lang.T("Quantidade"), comp.Este.ekc.Amount, 1, comp.MudouQuantidade);
-						comp.total = LinhaPreco(Lang.T("Preco total"), comp.Este.ekc.Moeda);
-						comp.total(comp.Este.ekc.Preco * comp.quantidade);
+						if (comp.Este.linhaEscolhida.Amount > 1)
+							Spin(Lang.T("Quantidade"), comp.Este.linhaEscolhida.Amount, 1, comp.MudouQuantidade);
+						comp.total = LinhaPreco(Lang.T("Preco total"), comp.Este.linhaEscolhida.Moeda);
+						comp.total(comp.Este.linhaEscolhida.Preco * comp.quantidade);
 						var bc = Button(Lang.T("Comprar item"), comp.Comprar, true);
 						bc.Size = new Vector2(246, 42);
 						bc.AddThemeFontSizeOverride("font_size", 16);
-						elh += 6;
+						alturaDetalhes += 6;
 						Texto(Lang.T("O item vai direto para a sua mochila."), 11, false, UiTheme.TextDim, 30);
 						// Proposta de preco, so para itens de 2 ou mais.
 						if (o.Preco >= 2)
 						{
-							var np = new Negociar { Este = this, total = (o.Preco * eje + 99) / 100,
-								piso = Math.Max((o.Preco * eje + 99) / 100, o.Preco * 9 / 10), proposta = 1, total0 = null };
-							elh += 6;
+							var np = new Negociar { Este = this, total = (o.Preco * propostaMinimaPct + 99) / 100,
+								piso = Math.Max((o.Preco * propostaMinimaPct + 99) / 100, o.Preco * 9 / 10), proposta = 1, total0 = null };
+							alturaDetalhes += 6;
 							Texto(Lang.T("Fazer uma proposta"), 13, true, null, 18);
-							Texto(Lang.F("Ofereca menos (a partir de {0}% do preco). O valor fica reservado; se o vendedor recusar ou nao responder em {1} dias, volta para voce.", eje, ejf), 10, false, UiTheme.TextDim, 52);
-							if (np.Este.ekc.Amount > 1)
-								Spin(Lang.T("Quantidade"), np.Este.ekc.Amount, 1, np.MudouQuantidade);
-							Spin(Lang.T("Sua proposta por unidade"), np.Este.ekc.Preco - 1, np.piso, np.MudouProposta);
+							Texto(Lang.F("Ofereca menos (a partir de {0}% do preco). O valor fica reservado; se o vendedor recusar ou nao responder em {1} dias, volta para voce.", propostaMinimaPct, diasProposta), 10, false, UiTheme.TextDim, 52);
+							if (np.Este.linhaEscolhida.Amount > 1)
+								Spin(Lang.T("Quantidade"), np.Este.linhaEscolhida.Amount, 1, np.MudouQuantidade);
+							Spin(Lang.T("Sua proposta por unidade"), np.Este.linhaEscolhida.Preco - 1, np.piso, np.MudouProposta);
 							np.total0 = Texto("", 11, true, EstiloV3.C("c96a14"), 18);
 							np.Atualizar();
 							Button(Lang.T("Enviar proposta"), np.Enviar, false);
@@ -98,7 +98,7 @@ namespace EvneVik.UI
 					Texto(o.MinhaOferta ? Lang.F("Sua proposta para {0}", o.Vendedor) : Lang.F("Proposta de {0}", o.Vendedor), 12, true);
 					Texto(Lang.F("Quantidade: {0}  -  vence em {1}", o.Amount, Dias(o.Validade)));
 					Texto(Lang.T("Proposta por unidade"), 11, true, UiTheme.TextDim, 16);
-					IconeMoeda(eli, o.Moeda, 260, elh + 3);
+					IconeMoeda(eli, o.Moeda, 260, alturaDetalhes + 3);
 					Texto(Preco(o.Preco, o.Moeda), 16, true, CorMoeda(o.Moeda), 22).Size = new Vector2(184, 22);
 					Texto(Lang.F("Preco da oferta: {0} cada", Preco(o.PrecoOferta, o.Moeda)), 11, false, UiTheme.TextDim, 18);
 					Texto(Lang.F("Total: {0}", Preco(o.Preco * o.Amount, o.Moeda)), 13, true);
@@ -126,7 +126,7 @@ namespace EvneVik.UI
 					if (o.Carta > 0) Texto(Lang.F("Com a carta: {0}", ItemDb.DisplayName(o.Carta, true)), 12, true, EstiloV3.Marinho, 34);
 					// O preco de cada unidade vai em destaque.
 					Texto(Lang.T("Paga por unidade"), 11, true, UiTheme.TextDim, 16);
-					IconeMoeda(eli, o.Moeda, 260, elh + 3);
+					IconeMoeda(eli, o.Moeda, 260, alturaDetalhes + 3);
 					Texto(Preco(o.Preco, o.Moeda), 16, true, CorMoeda(o.Moeda), 22).Size = new Vector2(184, 22);
 					LinhaPreco(ItemTitle(o), o.Moeda);
 					if (o.MinhaOferta)
@@ -149,7 +149,7 @@ namespace EvneVik.UI
 								if (outros.Count > 0 || dar.item.TemOpcoes)
 									Texto(Lang.T("Atencao: o item vai inteiro, com todas as cartas e encantamentos dele."), 10, false, new Color(0.8f, 0.45f, 0.1f), 30);
 							}
-							int max = Math.Min(dar.Este.ekc.Amount, dar.item.Amount);
+							int max = Math.Min(dar.Este.linhaEscolhida.Amount, dar.item.Amount);
 							dar.q = max;
 							dar.qa = null;
 							if (max > 1)
@@ -163,7 +163,7 @@ namespace EvneVik.UI
 				case 'H':
 					Texto(o.MeuComprar ? Lang.F("Voce vendeu para {0}", o.Vendedor) : Lang.F("Voce comprou de {0}", o.Vendedor), 12, true);
 					Texto(Lang.F("Quantidade: {0}", o.Amount));
-					IconeMoeda(eli, o.Moeda, 260, elh + 1);
+					IconeMoeda(eli, o.Moeda, 260, alturaDetalhes + 1);
 					Texto(Lang.F("Valor: {0}", Preco(o.Preco, o.Moeda)), 11, false, null, 18).Size = new Vector2(184, 18);
 					if (o.MeuComprar)
 						Texto(Lang.F("Taxa: {0}  -  recebido: {1}", Preco(o.Imposto, o.Moeda), Preco(o.Preco - o.Imposto, o.Moeda)), 11, false, null, 34);
@@ -171,8 +171,8 @@ namespace EvneVik.UI
 					break;
 				case 'I':
 					var anuncio = new Vender { Este = this, quantidade = o.Amount, moeda = 1, preco = 0, aviso = null };
-					if (anuncio.Este.ekc.Amount > 1)
-						Spin(Lang.F("Quantidade (voce tem {0})", anuncio.Este.ekc.Amount), anuncio.Este.ekc.Amount, anuncio.Este.ekc.Amount, anuncio.MudouQuantidade);
+					if (anuncio.Este.linhaEscolhida.Amount > 1)
+						Spin(Lang.F("Quantidade (voce tem {0})", anuncio.Este.linhaEscolhida.Amount), anuncio.Este.linhaEscolhida.Amount, anuncio.Este.linhaEscolhida.Amount, anuncio.MudouQuantidade);
 					Seletor(new Action<int>(anuncio.MudouMoeda));
 					Spin(Lang.T("Preco por unidade"), 2000000000, 1, anuncio.MudouPreco);
 					LinhaPreco(ItemTitle(o), anuncio.moeda);
@@ -180,7 +180,7 @@ namespace EvneVik.UI
 					anuncio.aviso = Texto("", 12, true, new Color(0.15f, 0.55f, 0.2f), 36);
 					anuncio.Atualizar();
 					Button(Lang.T("Anunciar"), anuncio.Anunciar, true);
-					Texto(Lang.F("A oferta fica {0} dias no mercado. Se ninguem comprar, o item volta pelo correio.", ejb), 11, false, UiTheme.TextDim, 50);
+					Texto(Lang.F("A oferta fica {0} dias no mercado. Se ninguem comprar, o item volta pelo correio.", diasOferta), 11, false, UiTheme.TextDim, 50);
 					break;
 			}
 		}
@@ -198,13 +198,13 @@ namespace EvneVik.UI
 				var b = M.grupo.botoes[QSeletor];
 				// Corta o rotulo para caber no botao.
 				b.ClipText = true;
-				b.Position = new Vector2(10 + QSeletor * (MBMoeda + 4), elh);
+				b.Position = new Vector2(10 + QSeletor * (MBMoeda + 4), alturaDetalhes);
 				b.Size = new Vector2(MBMoeda, 28);
 				b.SetPressedNoSignal(QSeletor == marcado);
 				b.Pressed += M.Marcar;
 				eli.AddChild(b);
 			}
-			elh += 34;
+			alturaDetalhes += 34;
 		}
 
 		// Formulario de um pedido de compra novo.
@@ -213,10 +213,10 @@ namespace EvneVik.UI
 			var voltar = new NovoPedido { este = this };
 			Texto(Lang.T("Novo pedido de compra"), 14, true, null, 18);
 			Texto(Lang.T("Item (nome ou ID)"), 11, true, UiTheme.TextDim, 16);
-			var campo = new LineEdit { PlaceholderText = Lang.T("ex.: 607 ou Ygg"), Position = new Vector2(10, elh), Size = new Vector2(250, 28) };
+			var campo = new LineEdit { PlaceholderText = Lang.T("ex.: 607 ou Ygg"), Position = new Vector2(10, alturaDetalhes), Size = new Vector2(250, 28) };
 			EstiloV3.Campo(campo, 12);
 			eli.AddChild(campo);
-			elh += 34;
+			alturaDetalhes += 34;
 			voltar.onde = Texto("", 12, true, corLaranja, 34);
 			voltar.max = 0;
 			voltar.quantidade = 1;
@@ -231,10 +231,10 @@ namespace EvneVik.UI
 			refino.MinValue = 0;
 			refino.Value = 0;
 			Texto(Lang.T("Carta exigida (nome ou ID; vazio = qualquer)"), 11, true, UiTheme.TextDim, 16);
-			voltar.cartaCampo = new LineEdit { PlaceholderText = Lang.T("ex.: Carta Thara Frog"), Position = new Vector2(10, elh), Size = new Vector2(250, 28) };
+			voltar.cartaCampo = new LineEdit { PlaceholderText = Lang.T("ex.: Carta Thara Frog"), Position = new Vector2(10, alturaDetalhes), Size = new Vector2(250, 28) };
 			EstiloV3.Campo(voltar.cartaCampo, 12);
 			eli.AddChild(voltar.cartaCampo);
-			elh += 32;
+			alturaDetalhes += 32;
 			voltar.carta0 = Texto("", 11, true, corLaranja, 18);
 			voltar.cartaCampo.TextChanged += voltar.MudouCarta;
 			Seletor(new Action<int>(voltar.MudouMoeda));

@@ -150,7 +150,7 @@ public partial class MercadoWindow : ThemedWindow
         ekl.AddThemeFontSizeOverride("font_size", 12);
         ekl.ItemSelected += index =>
         {
-            ejx = ekl.GetItemId((int)index);
+            ordemLista = ekl.GetItemId((int)index);
             j();
         };
         AddChild(ekl);
@@ -169,7 +169,7 @@ public partial class MercadoWindow : ThemedWindow
         ekm.AddItem(Lang.T("So RMT"), -1);
         ekm.ItemSelected += delegate
         {
-            ekn = ekm.Selected;
+            filtroMoeda = ekm.Selected;
             j();
         };
         AddChild(ekm);
@@ -190,7 +190,7 @@ public partial class MercadoWindow : ThemedWindow
         }
         eko.ItemSelected += delegate
         {
-            ekq = eko.Selected;
+            filtroRefino = eko.Selected;
             j();
         };
         AddChild(eko);
@@ -348,7 +348,7 @@ public partial class MercadoWindow : ThemedWindow
         AddChild(eku);
         elb = A(">", delegate
         {
-            if (ejw + 35 < ejz)
+            if (ejw + 35 < totalLinhas)
             {
                 ejw += 35;
                 j();
@@ -426,14 +426,14 @@ public partial class MercadoWindow : ThemedWindow
         }
         eks.Text = Lang.F("Zeny: {0}  -  Cash: {1}  -  RMT: {2}",
             (Zeny?.Invoke() ?? 0L).ToString("N0"),
-            ejj.ToString("N0"),
-            ejk.ToString("N0"));
+            saldoCash.ToString("N0"),
+            saldoRmt.ToString("N0"));
         float right = 972f;
         long[] amounts = new long[3]
         {
             Zeny?.Invoke() ?? 0L,
-            ejj,
-            ejk
+            saldoCash,
+            saldoRmt
         };
         for (int i = 2; i >= 0; i--)
         {
@@ -449,7 +449,7 @@ public partial class MercadoWindow : ThemedWindow
             right -= width + 8f;
             vm.QueueRedraw();
         }
-        ekt.Text = Lang.F("Ofertas {0}/{1}  ·  Propostas {2}/{3}  ·  Taxa {4}% (RMT sem taxa)  ·  Validade {5} dias", ejd, ejc, ejh, ejg, eiz, ejb);
+        ekt.Text = Lang.F("Ofertas {0}/{1}  ·  Propostas {2}/{3}  ·  Taxa {4}% (RMT sem taxa)  ·  Validade {5} dias", suasOfertas, maxOfertas, suasPropostas, maxPropostas, taxaPct, diasOferta);
     }
     private void A(string message, bool success)
     {
@@ -466,11 +466,11 @@ public partial class MercadoWindow : ThemedWindow
     }
     private void c(int tab)
     {
-        ejv = tab;
+        abaAberta = tab;
         ejw = 0;
         ejy = 0;
-        ekc = null;
-        ekd = false;
+        linhaEscolhida = null;
+        pedidoNovo = false;
         for (int i = 0; i < botoesAba.Count; i++)
         {
             botoesAba[i].SetPressedNoSignal(i == tab);
@@ -490,11 +490,11 @@ public partial class MercadoWindow : ThemedWindow
             ekl.AddItem(Lang.T("Mais recentes"), 2);
             ekl.AddItem(Lang.T("Maior quantidade"), 3);
         }
-        ejx = 0;
+        ordemLista = 0;
         if (ekl.ItemCount > 0)
         {
             ekl.Select(0);
-            ejx = ekl.GetItemId(0);
+            ordemLista = ekl.GetItemId(0);
         }
         bool flag = tab == 0 || tab == 2;
         ekg.Visible = flag;
@@ -544,19 +544,19 @@ public partial class MercadoWindow : ThemedWindow
     {
         J();
         string text = ekp?.Text.Trim() ?? "";
-        ekr = ((text == "") ? 0 : BuscarCarta(text));
-        if (text != "" && ekr == 0 && ejv is 0 or 2)
+        filtroCarta = ((text == "") ? 0 : BuscarCarta(text));
+        if (text != "" && filtroCarta == 0 && abaAberta is 0 or 2)
         {
             A(Lang.T("Carta nao encontrada: o filtro de carta ficou desligado."), false);
         }
-        string filters = $" {ekq} {ekr}";
-        switch (ejv)
+        string filters = $" {filtroRefino} {filtroCarta}";
+        switch (abaAberta)
         {
             case 0:
-                MercadoWindow.Enviar?.Invoke($"lista 0 {ejw} {ejx} {ejy} {A(vistos)} {ekn}{filters}");
+                MercadoWindow.Enviar?.Invoke($"lista 0 {ejw} {ordemLista} {ejy} {A(vistos)} {filtroMoeda}{filters}");
                 break;
             case 2:
-                MercadoWindow.Enviar?.Invoke($"lista 1 {ejw} {ejx} {ejy} {A(pendentes)} {ekn}{filters}");
+                MercadoWindow.Enviar?.Invoke($"lista 1 {ejw} {ordemLista} {ejy} {A(pendentes)} {filtroMoeda}{filters}");
                 break;
             case 3:
                 MercadoWindow.Enviar?.Invoke("minhas");
@@ -575,7 +575,7 @@ public partial class MercadoWindow : ThemedWindow
     private void K()
     {
         int listKind;
-        switch (ejv)
+        switch (abaAberta)
         {
             case 0:
                 listKind = 0;
@@ -597,20 +597,20 @@ public partial class MercadoWindow : ThemedWindow
                 break;
         }
         int expected = listKind;
-        if (ekb != expected)
+        if (listaRecebida != expected)
         {
             return;
         }
         linhasMinhas.Clear();
         linhasMinhas.AddRange(linhas);
         linhas.Clear();
-        if (ekb >= 2)
+        if (listaRecebida >= 2)
         {
-            ejz = linhasMinhas.Count;
+            totalLinhas = linhasMinhas.Count;
         }
-        if (ekc != null)
+        if (linhaEscolhida != null)
         {
-            ekc = linhasMinhas.FirstOrDefault((MercadoWindow.Oferta offer) => offer.id == ekc.id);
+            linhaEscolhida = linhasMinhas.FirstOrDefault((MercadoWindow.Oferta offer) => offer.id == linhaEscolhida.id);
         }
         RefreshList();
     }
