@@ -14,7 +14,7 @@ public partial class MercadoWindow : ThemedWindow
     private void LoadBackpackItems()
     {
         linhasMinhas.Clear();
-        string needle = Buscar(ekk.Text.Trim());
+        string needle = Buscar(campoBusca.Text.Trim());
         foreach (InvItem it in (Mochila?.Invoke() ?? Array.Empty<InvItem>())
                  .OrderBy(t => t.Tab).ThenBy(t => t.ItemId))
         {
@@ -60,27 +60,27 @@ public partial class MercadoWindow : ThemedWindow
         }
 
         // A coluna de preço não existe na Mochila; labels refletem a modalidade em foco.
-        ekw.Text = abaAberta switch { 0 => Lang.T("Ofertas a venda (preco por unidade)"), 1 => Lang.T("Itens da sua mochila que podem ser anunciados"), 2 => Lang.T("Pedidos de compra (quanto pagam por unidade)"), 3 => Lang.T("Suas ofertas e seus pedidos"), 5 => Lang.F("Propostas (valem {0} dias)", diasProposta), _ => HistorySummary() };
-        ekw.TooltipText = Lang.T("Botao direito numa linha: descricao do item.");
-        ekz.Visible = abaAberta != 1;
-        ekz.Text = Lang.T(abaAberta == 4 ? "Valor" : abaAberta == 2 ? "Paga por unidade" : "Preco unitario");
-        ekx.Text = abaAberta switch { 0 => Lang.F("{0} ofertas encontradas", totalLinhas), 1 => Lang.F("{0} itens para anunciar", totalLinhas), 2 => Lang.F("{0} pedidos encontrados", totalLinhas), 4 => Lang.F("{0} vendas e compras", totalLinhas), 5 => Lang.F("{0} propostas", totalLinhas), _ => Lang.F("{0} itens", totalLinhas) };
+        tituloLista.Text = abaAberta switch { 0 => Lang.T("Ofertas a venda (preco por unidade)"), 1 => Lang.T("Itens da sua mochila que podem ser anunciados"), 2 => Lang.T("Pedidos de compra (quanto pagam por unidade)"), 3 => Lang.T("Suas ofertas e seus pedidos"), 5 => Lang.F("Propostas (valem {0} dias)", diasProposta), _ => HistorySummary() };
+        tituloLista.TooltipText = Lang.T("Botao direito numa linha: descricao do item.");
+        cabecalhoPreco.Visible = abaAberta != 1;
+        cabecalhoPreco.Text = Lang.T(abaAberta == 4 ? "Valor" : abaAberta == 2 ? "Paga por unidade" : "Preco unitario");
+        rotuloContagem.Text = abaAberta switch { 0 => Lang.F("{0} ofertas encontradas", totalLinhas), 1 => Lang.F("{0} itens para anunciar", totalLinhas), 2 => Lang.F("{0} pedidos encontrados", totalLinhas), 4 => Lang.F("{0} vendas e compras", totalLinhas), 5 => Lang.F("{0} propostas", totalLinhas), _ => Lang.F("{0} itens", totalLinhas) };
 
-        foreach (Node node in ekh.GetChildren()) node.QueueFree();
-        float width = ekj.Size.X - 12f;
+        foreach (Node node in conteudoLista.GetChildren()) node.QueueFree();
+        float width = rolagemLista.Size.X - 12f;
         for (int i = 0; i < linhasMinhas.Count; i++)
         {
             Oferta it = linhasMinhas[i];
             CardItem lineNode = new() { dados = it, selecionado = it == linhaEscolhida, Position = new Vector2(0, i * 56), Size = new Vector2(width, 52) };
             lineNode.aoClicar = () => A(it);
-            ekh.AddChild(lineNode);
+            conteudoLista.AddChild(lineNode);
             lineNode.Montar(this);
         }
         if (linhasMinhas.Count == 0)
         {
             // Estado vazio
             float width2 = width / 2f;
-            ekh.AddChild(new Emblema() { Position = new Vector2(width2 - 46, 34), Size = new Vector2(92, 92), MouseFilter = MouseFilterEnum.Ignore });
+            conteudoLista.AddChild(new Emblema() { Position = new Vector2(width2 - 46, 34), Size = new Vector2(92, 92), MouseFilter = MouseFilterEnum.Ignore });
             string leafEmptyText = abaAberta switch
             {
                 0 => Lang.T("Nenhuma oferta por aqui ainda."),
@@ -94,7 +94,7 @@ public partial class MercadoWindow : ThemedWindow
             empty.Position = new Vector2(10, 138);
             empty.Size = new Vector2(width - 20, 22);
             empty.HorizontalAlignment = HorizontalAlignment.Center;
-            ekh.AddChild(empty);
+            conteudoLista.AddChild(empty);
             (string text, Action action)? emptyAction = abaAberta switch
             {
                 0 => (Lang.T("Seja o primeiro: anunciar um item"), OnModo1),
@@ -112,16 +112,16 @@ public partial class MercadoWindow : ThemedWindow
                 float actionW = HudStyle.Bold.GetStringSize(text, HorizontalAlignment.Left, -1f, 13).X + 44;
                 actionButton.Position = new Vector2(width2 - actionW / 2f, 170);
                 actionButton.Size = new Vector2(actionW, 34);
-                ekh.AddChild(actionButton);
+                conteudoLista.AddChild(actionButton);
             }
         }
-        ekh.CustomMinimumSize = new Vector2(width, Math.Max(linhasMinhas.Count == 0 ? 220 : 1, linhasMinhas.Count * 56));
+        conteudoLista.CustomMinimumSize = new Vector2(width, Math.Max(linhasMinhas.Count == 0 ? 220 : 1, linhasMinhas.Count * 56));
 
         int pages = Math.Max(1, (totalLinhas + _porPag - 1) / _porPag);
         bool paged = abaAberta == 0 || abaAberta == 2;
-        eku.Text = paged ? Lang.F("Pagina {0} de {1}", ejy + 1, pages) : Lang.F("{0} itens", totalLinhas);
+        rotuloPagina.Text = paged ? Lang.F("Pagina {0} de {1}", ejy + 1, pages) : Lang.F("{0} itens", totalLinhas);
         ela.Disabled = !paged || ejy <= 0;
-        elb.Disabled = !paged || ejy + 1 >= pages;
+        botaoProxima.Disabled = !paged || ejy + 1 >= pages;
         BuildDetails();
     }
 
@@ -155,7 +155,7 @@ public partial class MercadoWindow : ThemedWindow
         l.Position = new Vector2(10, alturaDetalhes);
         l.Size = new Vector2(250, height);
         l.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
-        eli.AddChild(l);
+        conteudoDetalhes.AddChild(l);
         alturaDetalhes += height + 2;
         return l;
     }
@@ -178,7 +178,7 @@ public partial class MercadoWindow : ThemedWindow
             if (!IsInstanceValid(spin)) return;
             if (double.TryParse(spin.GetLineEdit().Text.Replace(".", "").Replace(",", ""), out double result)) onChange(result);
         };
-        eli.AddChild(spin);
+        conteudoDetalhes.AddChild(spin);
         alturaDetalhes += 34;
         return spin;
     }
@@ -189,7 +189,7 @@ public partial class MercadoWindow : ThemedWindow
         if (primary) A(b);
         b.Position = new Vector2(10, alturaDetalhes);
         b.Size = new Vector2(250, 34);
-        eli.AddChild(b);
+        conteudoDetalhes.AddChild(b);
         alturaDetalhes += 40;
         return b;
     }
@@ -198,8 +198,8 @@ public partial class MercadoWindow : ThemedWindow
     {
         bool hasArt = ItemDb.Arte(itemId) != null;
         // Retrato
-        eli.AddChild(new MolduraItem { Position = new Vector2(10, alturaDetalhes), Size = new Vector2(70, 70), Arte = hasArt, MouseFilter = MouseFilterEnum.Ignore });
-        eli.AddChild(new TextureRect
+        conteudoDetalhes.AddChild(new MolduraItem { Position = new Vector2(10, alturaDetalhes), Size = new Vector2(70, 70), Arte = hasArt, MouseFilter = MouseFilterEnum.Ignore });
+        conteudoDetalhes.AddChild(new TextureRect
         {
             ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
             Texture = ItemDb.Arte(itemId) ?? ItemDb.Icon(itemId),
@@ -216,14 +216,14 @@ public partial class MercadoWindow : ThemedWindow
         nLbl.VerticalAlignment = VerticalAlignment.Center;
         nLbl.MaxLinesVisible = 2;
         nLbl.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
-        eli.AddChild(nLbl);
+        conteudoDetalhes.AddChild(nLbl);
         // Descrição
         Button descButton = A(Lang.T("Ver descricao"), () => InventoryWindow.ShowInfo?.Invoke(itemId, it), false);
         descButton.Position = new Vector2(90, alturaDetalhes + 44);
         descButton.Size = new Vector2(110, 24);
         descButton.AddThemeFontSizeOverride("font_size", 11);
         descButton.TooltipText = Lang.T("Ver a descricao do item");
-        eli.AddChild(descButton);
+        conteudoDetalhes.AddChild(descButton);
 
         alturaDetalhes += 80;
         AddSeparator();
@@ -231,7 +231,7 @@ public partial class MercadoWindow : ThemedWindow
 
     private void AddSeparator()
     {
-        eli.AddChild(new ColorRect { Color = new Color(d(), 0.6f), Position = new Vector2(10, alturaDetalhes), Size = new Vector2(246, 1), MouseFilter = MouseFilterEnum.Ignore });
+        conteudoDetalhes.AddChild(new ColorRect { Color = new Color(d(), 0.6f), Position = new Vector2(10, alturaDetalhes), Size = new Vector2(246, 1), MouseFilter = MouseFilterEnum.Ignore });
         alturaDetalhes += 8;
     }
 
@@ -241,14 +241,14 @@ public partial class MercadoWindow : ThemedWindow
         k.Position = new Vector2(12, alturaDetalhes);
         k.Size = new Vector2(96, 20);
         k.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
-        eli.AddChild(k);
+        conteudoDetalhes.AddChild(k);
         Label v = MakeLabel(value, 12, true, color);
         v.ClipText = true;
         v.Position = new Vector2(110, alturaDetalhes);
         v.Size = new Vector2(146, 20);
         v.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
         v.TooltipText = value;
-        eli.AddChild(v);
+        conteudoDetalhes.AddChild(v);
         alturaDetalhes += 22;
     }
 
@@ -257,7 +257,7 @@ public partial class MercadoWindow : ThemedWindow
         Label l = MakeLabel(label, 12, color: UiTheme.TextDim);
         l.Position = new Vector2(12, alturaDetalhes + 5);
         l.Size = new Vector2(96, 20);
-        eli.AddChild(l);
+        conteudoDetalhes.AddChild(l);
         int curVal = Math.Clamp(val, 1, Math.Max(1, max));
         var field = new Godot.LineEdit
         {
@@ -285,9 +285,9 @@ public partial class MercadoWindow : ThemedWindow
         A(plus);
         plus.Position = new Vector2(210, alturaDetalhes);
         plus.Size = new Vector2(30, 30);
-        eli.AddChild(minus);
-        eli.AddChild(field);
-        eli.AddChild(plus);
+        conteudoDetalhes.AddChild(minus);
+        conteudoDetalhes.AddChild(field);
+        conteudoDetalhes.AddChild(plus);
         alturaDetalhes += 38;
     }
 
@@ -296,7 +296,7 @@ public partial class MercadoWindow : ThemedWindow
     {
         Panel block = new() { Position = new Vector2(10, alturaDetalhes), Size = new Vector2(246, 40), MouseFilter = MouseFilterEnum.Ignore };
         block.AddThemeStyleboxOverride("panel", EstiloV3.Caixa(EstiloV3.C("123047"), EstiloV3.C("384d69"), 1, 6));
-        eli.AddChild(block);
+        conteudoDetalhes.AddChild(block);
         Label priceLabel = MakeLabel(label, 13, true);
         priceLabel.Position = new Vector2(10, 10);
         priceLabel.Size = new Vector2(100, 20);
@@ -307,24 +307,24 @@ public partial class MercadoWindow : ThemedWindow
 
     private void AddHighlightLabel(int first, int second)
     {
-        eir = Texto("", 11, true, EstiloV3.C("c96a14"), 30);
+        rotuloDestaque = Texto("", 11, true, EstiloV3.C("c96a14"), 30);
         A(first, second);
     }
 
     private void BuildDetails()
     {
-        foreach (Node node in eki.GetChildren()) node.QueueFree();
-        Panel bg = new() { Size = eki.Size, MouseFilter = MouseFilterEnum.Ignore };
+        foreach (Node node in painelDetalhes.GetChildren()) node.QueueFree();
+        Panel bg = new() { Size = painelDetalhes.Size, MouseFilter = MouseFilterEnum.Ignore };
         bg.AddThemeStyleboxOverride("panel", UiTheme.Flat(D(), d(), 1, 8, false));
-        eki.AddChild(bg);
+        painelDetalhes.AddChild(bg);
 
-        ScrollContainer scroll = new ScrollContainer { Position = new Vector2(0, 0), Size = eki.Size - new Vector2(0f, 2f), HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
-        eki.AddChild(scroll);
-        eli = new Control { MouseFilter = MouseFilterEnum.Pass };
-        scroll.AddChild(eli);
-        eir = null;
+        ScrollContainer scroll = new ScrollContainer { Position = new Vector2(0, 0), Size = painelDetalhes.Size - new Vector2(0f, 2f), HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
+        painelDetalhes.AddChild(scroll);
+        conteudoDetalhes = new Control { MouseFilter = MouseFilterEnum.Pass };
+        scroll.AddChild(conteudoDetalhes);
+        rotuloDestaque = null;
 
-        A(eli, Lang.T(abaAberta switch
+        A(conteudoDetalhes, Lang.T(abaAberta switch
         {
             1 => "Anunciar item",
             2 => "Pedido de compra",
@@ -334,7 +334,7 @@ public partial class MercadoWindow : ThemedWindow
         }), 266f);
         alturaDetalhes = 44;
         Montar();
-        eli.CustomMinimumSize = new Vector2(266, alturaDetalhes + 8);
+        conteudoDetalhes.CustomMinimumSize = new Vector2(266, alturaDetalhes + 8);
     }
 
 }

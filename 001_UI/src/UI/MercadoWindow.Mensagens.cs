@@ -40,12 +40,12 @@ public partial class MercadoWindow : ThemedWindow
     bool pedidoNovo;
     /// <summary>Altura já ocupada no painel de detalhes.</summary>
     float alturaDetalhes;
-    Control ekg, ekh, eki, eky, eli;
-    ScrollContainer ekj;
-    LineEdit ekk, ekp;
-    OptionButton ekl, ekm, eko;
-    Label eir, eks, ekt, eku, ekv, ekw, ekx, ekz;
-    Button ela, elb;
+    Control painelCategorias, conteudoLista, painelDetalhes, cabecalhoColunas, conteudoDetalhes;
+    ScrollContainer rolagemLista;
+    LineEdit campoBusca, campoCarta;
+    OptionButton opcoesOrdem, opcoesMoeda, opcoesRefino;
+    Label rotuloDestaque, rotuloSaldos, rotuloCondicoes, rotuloPagina, rotuloMensagem, tituloLista, rotuloContagem, cabecalhoPreco;
+    Button ela, botaoProxima;
 
     static bool Aberta => janela != null && GodotObject.IsInstanceValid(janela) && janela.Visible;
 
@@ -208,8 +208,8 @@ public partial class MercadoWindow : ThemedWindow
         r.Size = new(120f, 20f);
         r.ClipText = true;
         r.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
-        eli.AddChild(r);
-        Label v = LayoutPreco(eli, 0, moeda, 256f, alturaDetalhes);
+        conteudoDetalhes.AddChild(r);
+        Label v = LayoutPreco(conteudoDetalhes, 0, moeda, 256f, alturaDetalhes);
         v.Text = "";
         alturaDetalhes += 32f;
         return valor => v.Text = valor.ToString("N0");
@@ -218,7 +218,7 @@ public partial class MercadoWindow : ThemedWindow
     /// <summary>Mostra <paramref name="valor"/> na linha de destaque.</summary>
     void set(long valor, int moeda)
     {
-        if (eir != null) eir.Text = Preco(valor, moeda);
+        if (rotuloDestaque != null) rotuloDestaque.Text = Preco(valor, moeda);
     }
 
     /// <summary>Destaque com o total de <paramref name="quantidade"/> a <paramref name="preco"/> na moeda da linha escolhida.</summary>

@@ -35,7 +35,7 @@ namespace EvneVik.UI
 			if (linhaEscolhida == null)
 			{
 				// Espaco do boneco, para o texto abaixo nao subir por cima dele.
-				eli.AddChild(new AvatarView { Position = new Vector2(85, alturaDetalhes + 10), Size = new Vector2(100, 92), VistaDefinida = true, MouseFilter = MouseFilterEnum.Ignore });
+				conteudoDetalhes.AddChild(new AvatarView { Position = new Vector2(85, alturaDetalhes + 10), Size = new Vector2(100, 92), VistaDefinida = true, MouseFilter = MouseFilterEnum.Ignore });
 				alturaDetalhes += 116;
 				string dica = abaAberta == 0 ? Lang.T("Clique numa oferta para ver o item e comprar.")
 					: abaAberta == 1 ? Lang.T("Clique num item da mochila para anunciar.")
@@ -59,8 +59,8 @@ namespace EvneVik.UI
 					// Preco unitario, nao o total da oferta.
 					var rotUnit = ThemedWindow.MakeLabel(Lang.T("Preco unitario"), 12, false, UiTheme.TextDim);
 					rotUnit.Position = new Vector2(12, alturaDetalhes + 4); rotUnit.Size = new Vector2(110, 20);
-					eli.AddChild(rotUnit);
-					LayoutPreco(eli, o.Preco, o.Moeda, 256, alturaDetalhes);
+					conteudoDetalhes.AddChild(rotUnit);
+					LayoutPreco(conteudoDetalhes, o.Preco, o.Moeda, 256, alturaDetalhes);
 					alturaDetalhes += 32;
 					LinhaPreco(ItemTitle(o), o.Moeda);
 					if (o.MinhaOferta)
@@ -98,7 +98,7 @@ namespace EvneVik.UI
 					Texto(o.MinhaOferta ? Lang.F("Sua proposta para {0}", o.Vendedor) : Lang.F("Proposta de {0}", o.Vendedor), 12, true);
 					Texto(Lang.F("Quantidade: {0}  -  vence em {1}", o.Amount, Dias(o.Validade)));
 					Texto(Lang.T("Proposta por unidade"), 11, true, UiTheme.TextDim, 16);
-					IconeMoeda(eli, o.Moeda, 260, alturaDetalhes + 3);
+					IconeMoeda(conteudoDetalhes, o.Moeda, 260, alturaDetalhes + 3);
 					Texto(Preco(o.Preco, o.Moeda), 16, true, CorMoeda(o.Moeda), 22).Size = new Vector2(184, 22);
 					Texto(Lang.F("Preco da oferta: {0} cada", Preco(o.PrecoOferta, o.Moeda)), 11, false, UiTheme.TextDim, 18);
 					Texto(Lang.F("Total: {0}", Preco(o.Preco * o.Amount, o.Moeda)), 13, true);
@@ -126,7 +126,7 @@ namespace EvneVik.UI
 					if (o.Carta > 0) Texto(Lang.F("Com a carta: {0}", ItemDb.DisplayName(o.Carta, true)), 12, true, EstiloV3.Marinho, 34);
 					// O preco de cada unidade vai em destaque.
 					Texto(Lang.T("Paga por unidade"), 11, true, UiTheme.TextDim, 16);
-					IconeMoeda(eli, o.Moeda, 260, alturaDetalhes + 3);
+					IconeMoeda(conteudoDetalhes, o.Moeda, 260, alturaDetalhes + 3);
 					Texto(Preco(o.Preco, o.Moeda), 16, true, CorMoeda(o.Moeda), 22).Size = new Vector2(184, 22);
 					LinhaPreco(ItemTitle(o), o.Moeda);
 					if (o.MinhaOferta)
@@ -163,7 +163,7 @@ namespace EvneVik.UI
 				case 'H':
 					Texto(o.MeuComprar ? Lang.F("Voce vendeu para {0}", o.Vendedor) : Lang.F("Voce comprou de {0}", o.Vendedor), 12, true);
 					Texto(Lang.F("Quantidade: {0}", o.Amount));
-					IconeMoeda(eli, o.Moeda, 260, alturaDetalhes + 1);
+					IconeMoeda(conteudoDetalhes, o.Moeda, 260, alturaDetalhes + 1);
 					Texto(Lang.F("Valor: {0}", Preco(o.Preco, o.Moeda)), 11, false, null, 18).Size = new Vector2(184, 18);
 					if (o.MeuComprar)
 						Texto(Lang.F("Taxa: {0}  -  recebido: {1}", Preco(o.Imposto, o.Moeda), Preco(o.Preco - o.Imposto, o.Moeda)), 11, false, null, 34);
@@ -202,7 +202,7 @@ namespace EvneVik.UI
 				b.Size = new Vector2(MBMoeda, 28);
 				b.SetPressedNoSignal(QSeletor == marcado);
 				b.Pressed += M.Marcar;
-				eli.AddChild(b);
+				conteudoDetalhes.AddChild(b);
 			}
 			alturaDetalhes += 34;
 		}
@@ -215,7 +215,7 @@ namespace EvneVik.UI
 			Texto(Lang.T("Item (nome ou ID)"), 11, true, UiTheme.TextDim, 16);
 			var campo = new LineEdit { PlaceholderText = Lang.T("ex.: 607 ou Ygg"), Position = new Vector2(10, alturaDetalhes), Size = new Vector2(250, 28) };
 			EstiloV3.Campo(campo, 12);
-			eli.AddChild(campo);
+			conteudoDetalhes.AddChild(campo);
 			alturaDetalhes += 34;
 			voltar.onde = Texto("", 12, true, corLaranja, 34);
 			voltar.max = 0;
@@ -233,7 +233,7 @@ namespace EvneVik.UI
 			Texto(Lang.T("Carta exigida (nome ou ID; vazio = qualquer)"), 11, true, UiTheme.TextDim, 16);
 			voltar.cartaCampo = new LineEdit { PlaceholderText = Lang.T("ex.: Carta Thara Frog"), Position = new Vector2(10, alturaDetalhes), Size = new Vector2(250, 28) };
 			EstiloV3.Campo(voltar.cartaCampo, 12);
-			eli.AddChild(voltar.cartaCampo);
+			conteudoDetalhes.AddChild(voltar.cartaCampo);
 			alturaDetalhes += 32;
 			voltar.carta0 = Texto("", 11, true, corLaranja, 18);
 			voltar.cartaCampo.TextChanged += voltar.MudouCarta;

@@ -83,14 +83,14 @@ public partial class MercadoWindow : ThemedWindow
             AddChild(button);
             botoesAba.Add(button);
         }
-        eks = ThemedWindow.MakeLabel("", 15, true, C());
-        eks.Position = new(314f, 40f);
-        eks.Size = new(654f, 20f);
-        eks.ClipText = true;
-        eks.HorizontalAlignment = HorizontalAlignment.Right;
-        eks.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
-        eks.Visible = false;
-        AddChild(eks);
+        rotuloSaldos = ThemedWindow.MakeLabel("", 15, true, C());
+        rotuloSaldos.Position = new(314f, 40f);
+        rotuloSaldos.Size = new(654f, 20f);
+        rotuloSaldos.ClipText = true;
+        rotuloSaldos.HorizontalAlignment = HorizontalAlignment.Right;
+        rotuloSaldos.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
+        rotuloSaldos.Visible = false;
+        AddChild(rotuloSaldos);
         for (int j = 0; j < 3; j++)
         {
             paineisMoeda[j] = new CaixaMoeda
@@ -101,13 +101,13 @@ public partial class MercadoWindow : ThemedWindow
             };
             AddChild(paineisMoeda[j]);
         }
-        ekt = ThemedWindow.MakeLabel("", 11, false, UiTheme.TextDim);
-        ekt.Position = new(596f, 654f);
-        ekt.Size = new(390f, 18f);
-        ekt.ClipText = true;
-        ekt.HorizontalAlignment = HorizontalAlignment.Right;
-        ekt.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
-        AddChild(ekt);
+        rotuloCondicoes = ThemedWindow.MakeLabel("", 11, false, UiTheme.TextDim);
+        rotuloCondicoes.Position = new(596f, 654f);
+        rotuloCondicoes.Size = new(390f, 18f);
+        rotuloCondicoes.ClipText = true;
+        rotuloCondicoes.HorizontalAlignment = HorizontalAlignment.Right;
+        rotuloCondicoes.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
+        AddChild(rotuloCondicoes);
         float filterY = top + 52f;
         float searchWidth = 244f;
         float cursorX = 14f;
@@ -117,7 +117,7 @@ public partial class MercadoWindow : ThemedWindow
             cursorX += width + 6f;
             return start;
         }
-        ekk = new LineEdit
+        campoBusca = new LineEdit
         {
             PlaceholderText = Lang.T("Buscar item..."),
             TooltipText = Lang.T("Nome ou ID do item"),
@@ -125,12 +125,12 @@ public partial class MercadoWindow : ThemedWindow
             Size = new(searchWidth, 32f),
             ClearButtonEnabled = true
         };
-        EstiloV3.Campo(ekk, 12);
-        ekk.TextSubmitted += delegate
+        EstiloV3.Campo(campoBusca, 12);
+        campoBusca.TextSubmitted += delegate
         {
             j();
         };
-        AddChild(ekk);
+        AddChild(campoBusca);
         Button searchButton = A(Lang.T("Buscar"), delegate
         {
             j();
@@ -139,41 +139,41 @@ public partial class MercadoWindow : ThemedWindow
         ((BaseButton)searchButton).Position = (new Vector2(NextX(76f), filterY));
         ((BaseButton)searchButton).Size = (new Vector2(76f, 32f));
         AddChild(searchButton);
-        ekl = new OptionButton
+        opcoesOrdem = new OptionButton
         {
             Position = new(NextX(142f), filterY),
             Size = new(142f, 32f),
             FocusMode = Control.FocusModeEnum.None,
             ClipText = true
         };
-        ekl.AddThemeFontOverride("font", HudStyle.Bold);
-        ekl.AddThemeFontSizeOverride("font_size", 12);
-        ekl.ItemSelected += index =>
+        opcoesOrdem.AddThemeFontOverride("font", HudStyle.Bold);
+        opcoesOrdem.AddThemeFontSizeOverride("font_size", 12);
+        opcoesOrdem.ItemSelected += index =>
         {
-            ordemLista = ekl.GetItemId((int)index);
+            ordemLista = opcoesOrdem.GetItemId((int)index);
             j();
         };
-        AddChild(ekl);
-        ekm = new OptionButton
+        AddChild(opcoesOrdem);
+        opcoesMoeda = new OptionButton
         {
             Position = new(NextX(150f), filterY),
             Size = new(150f, 32f),
             FocusMode = Control.FocusModeEnum.None,
             ClipText = true
         };
-        ekm.AddThemeFontOverride("font", HudStyle.Bold);
-        ekm.AddThemeFontSizeOverride("font_size", 12);
-        ekm.AddItem(Lang.T("Todas as moedas"), -1);
-        ekm.AddItem(Lang.T("So zeny"), -1);
-        ekm.AddItem(Lang.T("So cash"), -1);
-        ekm.AddItem(Lang.T("So RMT"), -1);
-        ekm.ItemSelected += delegate
+        opcoesMoeda.AddThemeFontOverride("font", HudStyle.Bold);
+        opcoesMoeda.AddThemeFontSizeOverride("font_size", 12);
+        opcoesMoeda.AddItem(Lang.T("Todas as moedas"), -1);
+        opcoesMoeda.AddItem(Lang.T("So zeny"), -1);
+        opcoesMoeda.AddItem(Lang.T("So cash"), -1);
+        opcoesMoeda.AddItem(Lang.T("So RMT"), -1);
+        opcoesMoeda.ItemSelected += delegate
         {
-            filtroMoeda = ekm.Selected;
+            filtroMoeda = opcoesMoeda.Selected;
             j();
         };
-        AddChild(ekm);
-        eko = new OptionButton
+        AddChild(opcoesMoeda);
+        opcoesRefino = new OptionButton
         {
             Position = new(NextX(96f), filterY),
             Size = new(96f, 32f),
@@ -181,20 +181,20 @@ public partial class MercadoWindow : ThemedWindow
             ClipText = true,
             TooltipText = Lang.T("Refino minimo")
         };
-        eko.AddThemeFontOverride("font", HudStyle.Bold);
-        eko.AddThemeFontSizeOverride("font_size", 12);
-        eko.AddItem(Lang.T("Refino"), 0);
+        opcoesRefino.AddThemeFontOverride("font", HudStyle.Bold);
+        opcoesRefino.AddThemeFontSizeOverride("font_size", 12);
+        opcoesRefino.AddItem(Lang.T("Refino"), 0);
         for (int k = 1; k <= 20; k++)
         {
-            eko.AddItem("+" + k + "+", k);
+            opcoesRefino.AddItem("+" + k + "+", k);
         }
-        eko.ItemSelected += delegate
+        opcoesRefino.ItemSelected += delegate
         {
-            filtroRefino = eko.Selected;
+            filtroRefino = opcoesRefino.Selected;
             j();
         };
-        AddChild(eko);
-        ekp = new()
+        AddChild(opcoesRefino);
+        campoCarta = new()
         {
             PlaceholderText = Lang.T("Com carta..."),
             Position = (new Vector2(NextX(128f), filterY)),
@@ -202,17 +202,17 @@ public partial class MercadoWindow : ThemedWindow
             ClearButtonEnabled = true,
             TooltipText = Lang.T("So itens com esta carta (nome ou ID)")
         };
-        EstiloV3.Campo(ekp, 12);
-        ekp.TextSubmitted += delegate
+        EstiloV3.Campo(campoCarta, 12);
+        campoCarta.TextSubmitted += delegate
         {
             j();
         };
-        ekp.TextChanged += delegate
+        campoCarta.TextChanged += delegate
         {
             j();
         };
-        AddChild(ekp);
-        OptionButton[] array = new OptionButton[3] { ekl, ekm, eko };
+        AddChild(campoCarta);
+        OptionButton[] array = new OptionButton[3] { opcoesOrdem, opcoesMoeda, opcoesRefino };
         foreach (OptionButton optionButton in array)
         {
             optionButton.FitToLongestItem = false;
@@ -226,20 +226,20 @@ public partial class MercadoWindow : ThemedWindow
         AddChild(refreshButton);
         float contentY = filterY + 44f;
         float contentHeight = 684f - contentY - 40f - 4f;
-        ekg = new()
+        painelCategorias = new()
         {
             Position = (new Vector2(14f, contentY)),
             Size = (new Vector2(184f, contentHeight))
         };
-        AddChild(ekg);
+        AddChild(painelCategorias);
         Panel item = new()
         {
-            Size = ekg.Size,
+            Size = painelCategorias.Size,
             MouseFilter = Control.MouseFilterEnum.Ignore
         };
         item.AddThemeStyleboxOverride("panel", UiTheme.Flat(D(), d(), 1, 8, false));
-        ekg.AddChild(item);
-        A(ekg, Lang.T("Categorias"), 184f);
+        painelCategorias.AddChild(item);
+        A(painelCategorias, Lang.T("Categorias"), 184f);
         float categoryTop = 40f;
         float categoryHeight = (contentHeight - 46f) / Categorias.Length;
         for (int l = 0; l < Categorias.Length; l++)
@@ -256,7 +256,7 @@ public partial class MercadoWindow : ThemedWindow
             {
                 c(idx2);
             };
-            ekg.AddChild(button4);
+            painelCategorias.AddChild(button4);
             botoesCat.Add(button4);
         }
         float listX = 208f;
@@ -276,26 +276,26 @@ public partial class MercadoWindow : ThemedWindow
             MouseFilter = Control.MouseFilterEnum.Ignore
         };
         AddChild(titleArea);
-        ekw = A(titleArea, "", listWidth);
-        eky = new Control
+        tituloLista = A(titleArea, "", listWidth);
+        cabecalhoColunas = new Control
         {
             Position = (new Vector2(listX + 8f, contentY + 40f)),
             Size = (new Vector2(listWidth - 16f - 12f, 24f)),
             MouseFilter = Control.MouseFilterEnum.Ignore
         };
-        AddChild(eky);
+        AddChild(cabecalhoColunas);
         Panel panel2 = new()
         {
-            Size = eky.Size,
+            Size = cabecalhoColunas.Size,
             MouseFilter = Control.MouseFilterEnum.Ignore
         };
         panel2.AddThemeStyleboxOverride("panel", UiTheme.Flat(f(), new Color(d(), 0.6f), 1, 5, false));
-        eky.AddChild(panel2);
+        cabecalhoColunas.AddChild(panel2);
         (string text, float x, float width, HorizontalAlignment alignment)[] columns =
         {
             (Lang.T("Item"), 12f, 200f, HorizontalAlignment.Left),
-            (Lang.T("Quantidade"), eky.Size.X - 250f, 84f, HorizontalAlignment.Center),
-            (Lang.T("Preco unitario"), eky.Size.X - 160f, 150f, HorizontalAlignment.Right)
+            (Lang.T("Quantidade"), cabecalhoColunas.Size.X - 250f, 84f, HorizontalAlignment.Center),
+            (Lang.T("Preco unitario"), cabecalhoColunas.Size.X - 160f, 150f, HorizontalAlignment.Right)
         };
         foreach (var (text, columnX, columnWidth, alignment) in columns)
         {
@@ -303,27 +303,27 @@ public partial class MercadoWindow : ThemedWindow
             item4.Position = new(columnX, 3f);
             item4.Size = new(columnWidth, 18f);
             item4.HorizontalAlignment = alignment;
-            eky.AddChild(item4);
-            ekz = item4;
+            cabecalhoColunas.AddChild(item4);
+            cabecalhoPreco = item4;
         }
-        ekj = new ScrollContainer
+        rolagemLista = new ScrollContainer
         {
             Position = (new Vector2(listX + 8f, contentY + 70f)),
             Size = (new Vector2(listWidth - 16f, contentHeight - 76f)),
             HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled
         };
-        AddChild(ekj);
-        ekh = new Control
+        AddChild(rolagemLista);
+        conteudoLista = new Control
         {
             MouseFilter = Control.MouseFilterEnum.Pass
         };
-        ekj.AddChild(ekh);
+        rolagemLista.AddChild(conteudoLista);
         float bottomY = 648f;
-        ekx = ThemedWindow.MakeLabel("", 13, true);
-        ekx.Position = new(18f, bottomY + 5f);
-        ekx.Size = new(224f, 20f);
-        ekx.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
-        AddChild(ekx);
+        rotuloContagem = ThemedWindow.MakeLabel("", 13, true);
+        rotuloContagem.Position = new(18f, bottomY + 5f);
+        rotuloContagem.Size = new(224f, 20f);
+        rotuloContagem.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
+        AddChild(rotuloContagem);
         float pagerX = listX + listWidth / 2f - 115f;
         ela = A("<", delegate
         {
@@ -340,13 +340,13 @@ public partial class MercadoWindow : ThemedWindow
         ela.Position = new(pagerX, bottomY);
         ela.Size = new(36f, 28f);
         AddChild(ela);
-        eku = ThemedWindow.MakeLabel("", 12, true);
-        eku.Position = new(pagerX + 40f, bottomY + 4f);
-        eku.Size = new(150f, 20f);
-        eku.HorizontalAlignment = HorizontalAlignment.Center;
-        eku.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
-        AddChild(eku);
-        elb = A(">", delegate
+        rotuloPagina = ThemedWindow.MakeLabel("", 12, true);
+        rotuloPagina.Position = new(pagerX + 40f, bottomY + 4f);
+        rotuloPagina.Size = new(150f, 20f);
+        rotuloPagina.HorizontalAlignment = HorizontalAlignment.Center;
+        rotuloPagina.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
+        AddChild(rotuloPagina);
+        botaoProxima = A(">", delegate
         {
             if (ejw + 35 < totalLinhas)
             {
@@ -354,21 +354,21 @@ public partial class MercadoWindow : ThemedWindow
                 j();
             }
         }, false);
-        elb.Position = new(pagerX + 148f + 46f, bottomY);
-        elb.Size = new(36f, 28f);
-        AddChild(elb);
-        ekv = ThemedWindow.MakeLabel("", 12, true);
-        ekv.Position = new(18f, bottomY + 5f);
-        ekv.Size = new(pagerX - 14f - 10f, 20f);
-        ekv.ClipText = true;
-        ekv.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
-        AddChild(ekv);
-        eki = new Control
+        botaoProxima.Position = new(pagerX + 148f + 46f, bottomY);
+        botaoProxima.Size = new(36f, 28f);
+        AddChild(botaoProxima);
+        rotuloMensagem = ThemedWindow.MakeLabel("", 12, true);
+        rotuloMensagem.Position = new(18f, bottomY + 5f);
+        rotuloMensagem.Size = new(pagerX - 14f - 10f, 20f);
+        rotuloMensagem.ClipText = true;
+        rotuloMensagem.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
+        AddChild(rotuloMensagem);
+        painelDetalhes = new Control
         {
             Position = new(716f, contentY),
             Size = new(270f, contentHeight)
         };
-        AddChild(eki);
+        AddChild(painelDetalhes);
         J();
     }
 
@@ -420,11 +420,11 @@ public partial class MercadoWindow : ThemedWindow
     }
     private void J()
     {
-        if (eks == null)
+        if (rotuloSaldos == null)
         {
             return;
         }
-        eks.Text = Lang.F("Zeny: {0}  -  Cash: {1}  -  RMT: {2}",
+        rotuloSaldos.Text = Lang.F("Zeny: {0}  -  Cash: {1}  -  RMT: {2}",
             (Zeny?.Invoke() ?? 0L).ToString("N0"),
             saldoCash.ToString("N0"),
             saldoRmt.ToString("N0"));
@@ -449,20 +449,20 @@ public partial class MercadoWindow : ThemedWindow
             right -= width + 8f;
             vm.QueueRedraw();
         }
-        ekt.Text = Lang.F("Ofertas {0}/{1}  ·  Propostas {2}/{3}  ·  Taxa {4}% (RMT sem taxa)  ·  Validade {5} dias", suasOfertas, maxOfertas, suasPropostas, maxPropostas, taxaPct, diasOferta);
+        rotuloCondicoes.Text = Lang.F("Ofertas {0}/{1}  ·  Propostas {2}/{3}  ·  Taxa {4}% (RMT sem taxa)  ·  Validade {5} dias", suasOfertas, maxOfertas, suasPropostas, maxPropostas, taxaPct, diasOferta);
     }
     private void A(string message, bool success)
     {
-        if (ekv == null)
+        if (rotuloMensagem == null)
         {
             return;
         }
-        ekv.Text = message;
-        if (ekx != null)
+        rotuloMensagem.Text = message;
+        if (rotuloContagem != null)
         {
-            ekx.Visible = string.IsNullOrEmpty(message);
+            rotuloContagem.Visible = string.IsNullOrEmpty(message);
         }
-        ekv.AddThemeColorOverride("font_color", success ? new(0.15f, 0.55f, 0.2f, 1f) : new(0.8f, 0.2f, 0.2f, 1f));
+        rotuloMensagem.AddThemeColorOverride("font_color", success ? new(0.15f, 0.55f, 0.2f, 1f) : new(0.8f, 0.2f, 0.2f, 1f));
     }
     private void c(int tab)
     {
@@ -475,41 +475,41 @@ public partial class MercadoWindow : ThemedWindow
         {
             botoesAba[i].SetPressedNoSignal(i == tab);
         }
-        ekl.Clear();
+        opcoesOrdem.Clear();
         if (tab == 0)
         {
-            ekl.AddItem(Lang.T("Menor preco"), 0);
-            ekl.AddItem(Lang.T("Maior preco"), 1);
-            ekl.AddItem(Lang.T("Mais recentes"), 2);
-            ekl.AddItem(Lang.T("Maior refino"), 3);
+            opcoesOrdem.AddItem(Lang.T("Menor preco"), 0);
+            opcoesOrdem.AddItem(Lang.T("Maior preco"), 1);
+            opcoesOrdem.AddItem(Lang.T("Mais recentes"), 2);
+            opcoesOrdem.AddItem(Lang.T("Maior refino"), 3);
         }
         else if (tab == 2)
         {
-            ekl.AddItem(Lang.T("Maior preco"), 1);
-            ekl.AddItem(Lang.T("Menor preco"), 0);
-            ekl.AddItem(Lang.T("Mais recentes"), 2);
-            ekl.AddItem(Lang.T("Maior quantidade"), 3);
+            opcoesOrdem.AddItem(Lang.T("Maior preco"), 1);
+            opcoesOrdem.AddItem(Lang.T("Menor preco"), 0);
+            opcoesOrdem.AddItem(Lang.T("Mais recentes"), 2);
+            opcoesOrdem.AddItem(Lang.T("Maior quantidade"), 3);
         }
         ordemLista = 0;
-        if (ekl.ItemCount > 0)
+        if (opcoesOrdem.ItemCount > 0)
         {
-            ekl.Select(0);
-            ordemLista = ekl.GetItemId(0);
+            opcoesOrdem.Select(0);
+            ordemLista = opcoesOrdem.GetItemId(0);
         }
         bool flag = tab == 0 || tab == 2;
-        ekg.Visible = flag;
-        ekl.Visible = flag;
-        ekm.Visible = flag;
-        eko.Visible = flag;
-        ekp.Visible = flag;
-        ekk.Editable = tab is >= 0 and <= 2;
-        ekk.Text = "";
+        painelCategorias.Visible = flag;
+        opcoesOrdem.Visible = flag;
+        opcoesMoeda.Visible = flag;
+        opcoesRefino.Visible = flag;
+        campoCarta.Visible = flag;
+        campoBusca.Editable = tab is >= 0 and <= 2;
+        campoBusca.Text = "";
         A("", true);
         j();
     }
     private string A(HashSet<int> ids)
     {
-        string text = Buscar(ekk.Text.Trim());
+        string text = Buscar(campoBusca.Text.Trim());
         if (text == "")
         {
             return "-";
@@ -543,7 +543,7 @@ public partial class MercadoWindow : ThemedWindow
     private void j()
     {
         J();
-        string text = ekp?.Text.Trim() ?? "";
+        string text = campoCarta?.Text.Trim() ?? "";
         filtroCarta = ((text == "") ? 0 : BuscarCarta(text));
         if (text != "" && filtroCarta == 0 && abaAberta is 0 or 2)
         {
