@@ -24,7 +24,7 @@ public partial class MiniMap : Godot.Control
     private static Godot.Vector2 TamanhoMapa => new Godot.Vector2(128f * _sx, 128f * _sy);
 
     /// Centro do mapa (base): (170,124) no painel; no clássico, o meio da área do mapa.
-    private static Godot.Vector2 mC => Classico.Ligado
+    private static Godot.Vector2 CentroMapa => Classico.Ligado
         ? new Godot.Vector2(Tamanho.X - TamanhoMapa.X / 2f, TamanhoMapa.Y / 2f)
         : new Godot.Vector2(170f, 124f);
 
@@ -44,18 +44,18 @@ public partial class MiniMap : Godot.Control
 
     private static bool Dentro(Godot.Vector2 q, float folga = 0f)
     {
-        if (MapaRedondo) { return (q - mC).Length() <= RingR - folga; }
-        return Mathf.Abs(q.X - mC.X) <= RingR - folga && Mathf.Abs(q.Y - mC.Y) <= RingR - folga;
+        if (MapaRedondo) { return (q - CentroMapa).Length() <= RingR - folga; }
+        return Mathf.Abs(q.X - CentroMapa.X) <= RingR - folga && Mathf.Abs(q.Y - CentroMapa.Y) <= RingR - folga;
     }
 
     /// Cola um ponto de fora na borda do mapa.
     private static Godot.Vector2 NaBorda(Godot.Vector2 q, float folga)
     {
-        if (MapaRedondo) { return mC + (q - mC).Normalized() * (RingR - folga); }
-        return new Godot.Vector2(Mathf.Clamp(q.X, mC.X - RingR + folga, mC.X + RingR - folga), Mathf.Clamp(q.Y, mC.Y - RingR + folga, mC.Y + RingR - folga));
+        if (MapaRedondo) { return CentroMapa + (q - CentroMapa).Normalized() * (RingR - folga); }
+        return new Godot.Vector2(Mathf.Clamp(q.X, CentroMapa.X - RingR + folga, CentroMapa.X + RingR - folga), Mathf.Clamp(q.Y, CentroMapa.Y - RingR + folga, CentroMapa.Y + RingR - folga));
     }
 
-    private static Godot.Rect2 Quadro(float meio) => new Godot.Rect2(mC.X - meio, mC.Y - meio, meio * 2f, meio * 2f);
+    private static Godot.Rect2 Quadro(float meio) => new Godot.Rect2(CentroMapa.X - meio, CentroMapa.Y - meio, meio * 2f, meio * 2f);
 
     public event Action<Godot.Vector2I>? CellClicked;
 
@@ -150,7 +150,7 @@ public partial class MiniMap : Godot.Control
         float dl = 91f;
         foreach (Godot.Vector2 dir in new[] { Godot.Vector2.Up, Godot.Vector2.Down, Godot.Vector2.Left, Godot.Vector2.Right })
         {
-            d.DrawLine(mC + dir * dl, mC + dir * (dl - 5f), gL, 1.5f);
+            d.DrawLine(CentroMapa + dir * dl, CentroMapa + dir * (dl - 5f), gL, 1.5f);
         }
     }
 
@@ -159,18 +159,18 @@ public partial class MiniMap : Godot.Control
     {
         for (int i = 0; i < 6; i++)
         {
-            c.DrawCircle(mC + new Godot.Vector2(0, 3), 100 - i, new Godot.Color(0, 0, 0, 0.05f));
+            c.DrawCircle(CentroMapa + new Godot.Vector2(0, 3), 100 - i, new Godot.Color(0, 0, 0, 0.05f));
         }
-        c.DrawCircle(mC, 94, new Godot.Color(0.09f, 0.09f, 0.1f));
-        c.DrawArc(mC, 93, 0, Mathf.Pi * 2f, 96, new Godot.Color(0.3f, 0.29f, 0.31f), 2f, true);
-        c.DrawArc(mC, 89, Mathf.DegToRad(200f), Mathf.DegToRad(340f), 48, new Godot.Color(1f, 1f, 1f, 0.08f), 4f, true);
-        c.DrawArc(mC, RingR + 3f, 0, Mathf.Pi * 2f, 96, UiTheme.Orange, 2f, true);   // anel exterior do mapa
+        c.DrawCircle(CentroMapa, 94, new Godot.Color(0.09f, 0.09f, 0.1f));
+        c.DrawArc(CentroMapa, 93, 0, Mathf.Pi * 2f, 96, new Godot.Color(0.3f, 0.29f, 0.31f), 2f, true);
+        c.DrawArc(CentroMapa, 89, Mathf.DegToRad(200f), Mathf.DegToRad(340f), 48, new Godot.Color(1f, 1f, 1f, 0.08f), 4f, true);
+        c.DrawArc(CentroMapa, RingR + 3f, 0, Mathf.Pi * 2f, 96, UiTheme.Orange, 2f, true);   // anel exterior do mapa
         for (int i = 0; i < 8; i++)   // marcas a cada 45°
         {
             float a = i * Mathf.Pi / 4f;
             float d = i % 2 == 0 ? 5 : 3;
             Godot.Vector2 v = Godot.Vector2.FromAngle(a);
-            c.DrawLine(mC + v * 91f, mC + v * (91f - d), new Godot.Color(0.55f, 0.53f, 0.55f), 1.5f, true);
+            c.DrawLine(CentroMapa + v * 91f, CentroMapa + v * (91f - d), new Godot.Color(0.55f, 0.53f, 0.55f), 1.5f, true);
         }
     }
 
@@ -183,14 +183,14 @@ public partial class MiniMap : Godot.Control
             Godot.Color c2 = new Godot.Color(0, 0, 0, 0.16f - i * 0.02f);
             if (MapaRedondo)
             {
-                c.DrawArc(mC, RingR - i * 1.4f, 0, Mathf.Pi * 2f, 72, c2, 1.6f, true);
+                c.DrawArc(CentroMapa, RingR - i * 1.4f, 0, Mathf.Pi * 2f, 72, c2, 1.6f, true);
             }
             else
             {
                 c.DrawRect(Quadro(RingR - i * 1.4f), c2, false, 1.6f);
             }
         }
-        Godot.Vector2 p = mC + new Godot.Vector2(0f, -88f);
+        Godot.Vector2 p = CentroMapa + new Godot.Vector2(0f, -88f);
         c.DrawCircle(p, 8.0f, UiTheme.RedDark);
         c.DrawArc(p, 8.0f, 0f, Mathf.Pi * 2f, 20, UiTheme.Orange, 1.5f, true);
         HudStyle.Text(c, HudStyle.Bold, new Godot.Vector2(p.X - 8f, p.Y + 4f), "N", 10, UiTheme.OrangeLight, 0, Godot.HorizontalAlignment.Center, 16f);
@@ -281,8 +281,8 @@ public partial class MiniMap : Godot.Control
     }
 
     // Botões nas laterais (base): esquerda −1, direita +1, deslocamento vertical dy
-    private static Godot.Vector2 NaMoldura(int lado, float altura) => mC + new Godot.Vector2(lado * 95f, altura);
-    private static Godot.Vector2 OnRing(float deg, float dist = 95f) => mC + Godot.Vector2.FromAngle(Mathf.DegToRad(deg)) * dist;
+    private static Godot.Vector2 NaMoldura(int lado, float altura) => CentroMapa + new Godot.Vector2(lado * 95f, altura);
+    private static Godot.Vector2 OnRing(float deg, float dist = 95f) => CentroMapa + Godot.Vector2.FromAngle(Mathf.DegToRad(deg)) * dist;
 
     /// Posições dos botões: quadrado = três de cada lado; redondo = sobre o anel.
     private static Godot.Vector2 BtnPos(Botao b)
@@ -326,7 +326,7 @@ public partial class MiniMap : Godot.Control
         get
         {
             float largura = HudStyle.Bold.GetStringSize(HoraTexto, Godot.HorizontalAlignment.Left, -1f, 12).X;
-            return new Godot.Rect2(mC.X - 22f - (largura + 46f) / 2f, mC.Y + 94f - 12f, largura + 46f, 22f);
+            return new Godot.Rect2(CentroMapa.X - 22f - (largura + 46f) / 2f, CentroMapa.Y + 94f - 12f, largura + 46f, 22f);
         }
     }
 
@@ -338,7 +338,7 @@ public partial class MiniMap : Godot.Control
         get
         {
             float largura = Mathf.Clamp(HudStyle.Bold.GetStringSize(_title, Godot.HorizontalAlignment.Left, -1f, 13).X + 34f, 90f, 252f);
-            return new Godot.Rect2(mC.X - largura / 2f, 2f, largura, 24f);
+            return new Godot.Rect2(CentroMapa.X - largura / 2f, 2f, largura, 24f);
         }
     }
 
@@ -442,7 +442,7 @@ public partial class MiniMap : Godot.Control
                 case Botao.Aproximar: Zoom(0.8f); break;
                 case Botao.Afastar: Zoom(1.25f); break;
                 case Botao.Nenhum:
-                    Godot.Vector2 m = b.Position - mC;
+                    Godot.Vector2 m = b.Position - CentroMapa;
                     if (Dentro(b.Position) && _scale > 0f)
                     {
                         int celX = Mathf.FloorToInt(m.X / _scale + _focus.X);
@@ -513,16 +513,16 @@ public partial class MiniMap : Godot.Control
         Godot.Color tinta = new Godot.Color(0.92f, 0.92f, 0.95f);
         if (MapaRedondo)
         {
-            DrawCircle(mC, RingR, fundo);
+            DrawCircle(CentroMapa, RingR, fundo);
             if (_tex != null)
             {
                 Godot.Vector2[] pts = new Godot.Vector2[72];
                 Godot.Vector2[] uvs = new Godot.Vector2[72];
                 for (int i = 0; i < 72; i++)
                 {
-                    Godot.Vector2 s = mC + Godot.Vector2.FromAngle(i * Mathf.Pi * 2f / 72f) * RingR;
+                    Godot.Vector2 s = CentroMapa + Godot.Vector2.FromAngle(i * Mathf.Pi * 2f / 72f) * RingR;
                     pts[i] = s;
-                    uvs[i] = new Godot.Vector2(((s.X - mC.X) / esc + centro.X) / _gatW, 1f - (-(s.Y - mC.Y) / esc + centro.Y) / _gatH);
+                    uvs[i] = new Godot.Vector2(((s.X - CentroMapa.X) / esc + centro.X) / _gatW, 1f - (-(s.Y - CentroMapa.Y) / esc + centro.Y) / _gatH);
                 }
                 DrawPolygon(pts, new[] { tinta }, uvs, _tex);
             }
@@ -534,10 +534,10 @@ public partial class MiniMap : Godot.Control
         // Quadrado: só a parte do mapa que cai dentro da área visível.
         if (_tex != null && !MapaRedondo)
         {
-            float x0 = Mathf.Max(mC.X - RingR, mC.X + (0f - centro.X) * escX);
-            float x1 = Mathf.Min(mC.X + RingR, mC.X + (_gatW - centro.X) * escX);
-            float y0 = Mathf.Max(mC.Y - RingR, mC.Y - (_gatH - centro.Y) * escY);
-            float y1 = Mathf.Min(mC.Y + RingR, mC.Y - (0f - centro.Y) * escY);
+            float x0 = Mathf.Max(CentroMapa.X - RingR, CentroMapa.X + (0f - centro.X) * escX);
+            float x1 = Mathf.Min(CentroMapa.X + RingR, CentroMapa.X + (_gatW - centro.X) * escX);
+            float y0 = Mathf.Max(CentroMapa.Y - RingR, CentroMapa.Y - (_gatH - centro.Y) * escY);
+            float y1 = Mathf.Min(CentroMapa.Y + RingR, CentroMapa.Y - (0f - centro.Y) * escY);
             if (x1 > x0 && y1 > y0)
             {
                 Godot.Vector2[] pts = { new Godot.Vector2(x0, y0), new Godot.Vector2(x1, y0), new Godot.Vector2(x1, y1), new Godot.Vector2(x0, y1) };
@@ -665,10 +665,10 @@ public partial class MiniMap : Godot.Control
         DrawPolyline(new[] { arrow[0], arrow[1], arrow[2], arrow[3], arrow[0] }, new Godot.Color(0, 0, 0, 0.9f), 1.3f, true);
 
         Godot.Vector2 ParaTela(Godot.Vector2 cel) =>
-            mC + new Godot.Vector2((cel.X + 0.5f - centro.X) * escX, -(cel.Y + 0.5f - centro.Y) * escY);
+            CentroMapa + new Godot.Vector2((cel.X + 0.5f - centro.X) * escX, -(cel.Y + 0.5f - centro.Y) * escY);
 
         Godot.Vector2 Uv(float x, float y) =>
-            new Godot.Vector2(((x - mC.X) / escX + centro.X) / _gatW, 1f - (-(y - mC.Y) / escY + centro.Y) / _gatH);
+            new Godot.Vector2(((x - CentroMapa.X) / escX + centro.X) / _gatW, 1f - (-(y - CentroMapa.Y) / escY + centro.Y) / _gatH);
 
         Godot.Vector2 Girar(Godot.Vector2 v) => pos + v.Rotated(ang);
     }
