@@ -69,10 +69,10 @@ namespace EvneVik.Game
         // Tira a barrinha de HP.
         private void RemoverBarraDeVida()
         {
-            if (GodotObject.IsInstanceValid(jtv))
+            if (GodotObject.IsInstanceValid(_barraDeVida))
             {
-                jtv.QueueFree();
-                jtv = null;
+                _barraDeVida.QueueFree();
+                _barraDeVida = null;
             }
         }
 

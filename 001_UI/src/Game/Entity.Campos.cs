@@ -14,14 +14,14 @@ public partial class Entity : Node3D
     double _actionTimer, _readyTimer;
     int _poseSeq;
     float _alturaEmPe, _baixoEmPe;
-    static PlaneMesh jtn;
-    static ShaderMaterial jto;
+    static PlaneMesh _malhaDaSombra;
+    static ShaderMaterial _materialDaSombraRedonda;
     MeshInstance3D _shadow, _shadowCabeca;
     ShaderMaterial _shadowSpriteMat, _shadowCabecaMat;
     BarraDeConjuracao _castBar;
-    BarraDeVida jtv;
-    string jtw;
-    Vector2 jty;
+    BarraDeVida _barraDeVida;
+    string _textoDoNomeMedido;
+    Vector2 _tamanhoDoNome;
 
     /// <summary>A sombra no chão e a luz do chão sobre o sprite, que seguem o mapa sob o personagem.</summary>
     private void AtualizarEfeitosAtreladosAoMundo(float delta)

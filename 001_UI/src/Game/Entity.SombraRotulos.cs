@@ -23,9 +23,9 @@ public partial class Entity : Node3D
         float tamanho = 0.5f;
         if (_shadow == null)
         {
-            jtn ??= new PlaneMesh { Size = new Vector2(2f, 2f) };
-            jto ??= new ShaderMaterial { Shader = GD.Load<Shader>("res://shaders/shadow_blob.gdshader") };
-            _shadow = new MeshInstance3D { Mesh = jtn, MaterialOverride = jto, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off, Layers = 1u << 1, Name = "GroundShadow" };
+            _malhaDaSombra ??= new PlaneMesh { Size = new Vector2(2f, 2f) };
+            _materialDaSombraRedonda ??= new ShaderMaterial { Shader = GD.Load<Shader>("res://shaders/shadow_blob.gdshader") };
+            _shadow = new MeshInstance3D { Mesh = _malhaDaSombra, MaterialOverride = _materialDaSombraRedonda, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off, Layers = 1u << 1, Name = "GroundShadow" };
             AddChild(_shadow, false, 0);
         }
         if (!semSprite && GraphicsSettings.SombraDesenhada && Sprite.SombraTex != null)
@@ -52,7 +52,7 @@ public partial class Entity : Node3D
                 if (_shadowCabeca == null)
                 {
                     _shadowCabecaMat = new ShaderMaterial { Shader = GD.Load<Shader>("res://shaders/shadow_sprite.gdshader") };
-                    _shadowCabeca = new MeshInstance3D { Mesh = jtn, MaterialOverride = _shadowCabecaMat, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off, Layers = 1u << 1, Name = "GroundShadowHead" };
+                    _shadowCabeca = new MeshInstance3D { Mesh = _malhaDaSombra, MaterialOverride = _shadowCabecaMat, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off, Layers = 1u << 1, Name = "GroundShadowHead" };
                     AddChild(_shadowCabeca, false, 0);
                 }
                 _shadowCabeca.Visible = true;
@@ -68,9 +68,9 @@ public partial class Entity : Node3D
         {
             _shadowCabeca.Visible = false;
         }
-        if (_shadow.MaterialOverride != jto)
+        if (_shadow.MaterialOverride != _materialDaSombraRedonda)
         {
-            _shadow.MaterialOverride = jto;
+            _shadow.MaterialOverride = _materialDaSombraRedonda;
         }
         if (_shadowR < 0f)
         {
@@ -202,50 +202,50 @@ public partial class Entity : Node3D
         }
         if (barras != null && !EsconderBarras && Visible && !cam.IsPositionBehind(GlobalPosition) && NameLayer != null)
         {
-            if (jtv == null || !GodotObject.IsInstanceValid(jtv))
+            if (_barraDeVida == null || !GodotObject.IsInstanceValid(_barraDeVida))
             {
-                jtv = new();
-                NameLayer.AddChild(jtv);
+                _barraDeVida = new();
+                NameLayer.AddChild(_barraDeVida);
                 TreeExiting += RemoverBarraDeVida;
             }
             (float Hp, float Sp, bool MostraSp) b = barras.Value;
             float ap = (Id == Session.AccountId || Id == 0) && b.MostraSp && CharStats.TemAp ? Mathf.Clamp((float)CharStats.Ap / Math.Max(1, CharStats.MaxAp), 0f, 1f) : -1f;
-            if (!Mathf.IsEqualApprox(jtv.Hp, b.Hp) || !Mathf.IsEqualApprox(jtv.Sp, b.Sp) || jtv.HasSp != b.MostraSp || !Mathf.IsEqualApprox(jtv.Ap, ap))
+            if (!Mathf.IsEqualApprox(_barraDeVida.Hp, b.Hp) || !Mathf.IsEqualApprox(_barraDeVida.Sp, b.Sp) || _barraDeVida.HasSp != b.MostraSp || !Mathf.IsEqualApprox(_barraDeVida.Ap, ap))
             {
-                jtv.Hp = b.Hp;
-                jtv.Sp = b.Sp;
-                jtv.HasSp = b.MostraSp;
-                jtv.Ap = ap;
-                jtv.QueueRedraw();
+                _barraDeVida.Hp = b.Hp;
+                _barraDeVida.Sp = b.Sp;
+                _barraDeVida.HasSp = b.MostraSp;
+                _barraDeVida.Ap = ap;
+                _barraDeVida.QueueRedraw();
             }
             float escala = Mathf.Clamp(60f / Mathf.Max(10f, cam.GlobalPosition.DistanceTo(GlobalPosition)) * 1f, 0.8f, 5f);
             float scaleMult = Mathf.Max(1.15f, escala * 1.15f) * Alturas.TamanhoDaBarra;
-            if (!Mathf.IsEqualApprox(jtv.Escala, scaleMult))
+            if (!Mathf.IsEqualApprox(_barraDeVida.Escala, scaleMult))
             {
-                jtv.Escala = scaleMult;
-                jtv.QueueRedraw();
+                _barraDeVida.Escala = scaleMult;
+                _barraDeVida.QueueRedraw();
             }
             int linhas = b.MostraSp ? (ap >= 0f ? 3 : 2) : 1;
             const float AlturaSpPorLinha = 11f;
             Vector2 size = new Vector2(Mathf.Round(96f * scaleMult), Mathf.Round(AlturaSpPorLinha * scaleMult) * linhas);
             Vector2 posEcran = new Vector2(Mathf.Round(pos.X - size.X / 2f), Mathf.Round(pos.Y + (barraDeMonstro ? 7f : 5f) * scaleMult));
-            if (jtv.Size != size)
+            if (_barraDeVida.Size != size)
             {
-                jtv.Size = size;
+                _barraDeVida.Size = size;
             }
-            if (jtv.Position != posEcran)
+            if (_barraDeVida.Position != posEcran)
             {
-                jtv.Position = posEcran;
+                _barraDeVida.Position = posEcran;
             }
-            if (!jtv.Visible)
+            if (!_barraDeVida.Visible)
             {
-                jtv.Visible = true;
+                _barraDeVida.Visible = true;
             }
-            barsTop = jtv.Size.Y + 5f;
+            barsTop = _barraDeVida.Size.Y + 5f;
         }
-        else if (jtv != null && jtv.Visible)
+        else if (_barraDeVida != null && _barraDeVida.Visible)
         {
-            jtv.Visible = false;
+            _barraDeVida.Visible = false;
         }
         if (_balao != null && GodotObject.IsInstanceValid(_balao) && _balao.Visible)
         {
@@ -283,13 +283,13 @@ public partial class Entity : Node3D
             UpdateName();
             _nomeLabel.Visible = true;
         }
-        if (_nomeLabel.Text != jtw)
+        if (_nomeLabel.Text != _textoDoNomeMedido)
         {
-            jtw = _nomeLabel.Text;
-            jty = _nomeLabel.GetMinimumSize();
-            _nomeLabel.Size = jty;
+            _textoDoNomeMedido = _nomeLabel.Text;
+            _tamanhoDoNome = _nomeLabel.GetMinimumSize();
+            _nomeLabel.Size = _tamanhoDoNome;
         }
-        Vector2 titleSize = jty;
+        Vector2 titleSize = _tamanhoDoNome;
         float nameY = Mathf.Round(namePos.Y + 6f + barsTop);
         if (_linhaDaGuilda.Visible)
         {
