@@ -10,7 +10,7 @@ namespace EvneVik.Data;
 /// </summary>
 public static class WeaponActionTable
 {
-    private static readonly Dictionary<int, (Dictionary<int, int> Sex0, Dictionary<int, int> Sex1)> klt = Build();
+    private static readonly Dictionary<int, (Dictionary<int, int> Sex0, Dictionary<int, int> Sex1)> ActionsByJob = Build();
     public const int Bow = 11;
     // views below this index the table directly; others go through the item database
     private const int DirectViewLimit = 103;
@@ -38,7 +38,7 @@ public static class WeaponActionTable
     public static int AttackAction(int job, int sex, int weaponView)
     {
         int wt = 0;
-        if (klt.TryGetValue(job, out var m))
+        if (ActionsByJob.TryGetValue(job, out var m))
         {
             var map = sex == 1 ? m.Sex1 : m.Sex0;
             map.TryGetValue(WeaponType(weaponView), out wt);
