@@ -202,8 +202,8 @@ public static partial class Lang
         if (i == pt.Length)
             return false;
 
-        StringBuilder clt = new(pt.Length);
-        clt.Append(pt, 0, i);
+        StringBuilder mascarada = new(pt.Length);
+        mascarada.Append(pt, 0, i);
 
         while (i < pt.Length)
         {
@@ -212,7 +212,7 @@ public static partial class Lang
             if (!char.IsAsciiDigit(c) ||
                 (i > 0 && (char.IsLetterOrDigit(pt[i - 1]) || pt[i - 1] == '_' || pt[i - 1] == '#')))
             {
-                clt.Append(c);
+                mascarada.Append(c);
                 i++;
                 continue;
             }
@@ -230,7 +230,7 @@ public static partial class Lang
             }
 
             (guardados ??= new()).Add(pt.Substring(i, fim - i));
-            clt.Append('#');
+            mascarada.Append('#');
 
             i = fim;
         }
@@ -238,7 +238,7 @@ public static partial class Lang
         if (guardados == null)
             return false;
 
-        mascara = clt.ToString();
+        mascara = mascarada.ToString();
         return true;
     }
 
@@ -246,18 +246,18 @@ public static partial class Lang
     /// guardado, na ordem.</summary>
     static string Desmascarar(string modelo, List<string> guardados)
     {
-        StringBuilder clm = new(modelo.Length + 16);
+        StringBuilder restaurada = new(modelo.Length + 16);
         int proximo = 0;
 
         foreach (char c in modelo)
         {
             if (c == '#' && proximo < guardados.Count)
-                clm.Append(guardados[proximo++]);
+                restaurada.Append(guardados[proximo++]);
             else
-                clm.Append(c);
+                restaurada.Append(c);
         }
 
-        return clm.ToString();
+        return restaurada.ToString();
     }
 
     static void AnotarFalta(string pt)
