@@ -297,7 +297,7 @@ public partial class WorldScene
         return (object)entry.Item1 == _jogador && EffectManager.Now - entry.Item2 < 2000.0;
     }
 
-    private void Cm()
+    private void DesenharTrianguloAmarelo()
     {
         var points = new[] { new Vector2(0f, 0f), new Vector2(18f, 0f), new Vector2(9f, 13f) };
         igr.DrawColoredPolygon(points, new Color(1f, 0.8f, 0.2f));
