@@ -16,7 +16,7 @@ namespace EvneVik.Render;
 public static class AnimacaoBase
 {
     // aliases do humanoide -> partes canônicas
-    private static readonly (string Parte, string[] Sinonimos)[] gxd = new (string Parte, string[] Sinonimos)[]
+    private static readonly (string Parte, string[] Sinonimos)[] SinonimosDasPartes = new (string Parte, string[] Sinonimos)[]
     {
         ("coxa", new[]{"hip","upleg","upperleg","thigh"}),
         ("joelho", new[]{"knee","lowleg","lowerleg","shin","calf"}),
@@ -47,7 +47,7 @@ public static class AnimacaoBase
                 || inf.Contains("eye") || inf.Contains("jaw") || inf.Contains("_inv_")
                 || inf.Contains("_con")) continue;
             string lado = Lado(inf);
-            foreach (var (parte, sinon) in gxd)
+            foreach (var (parte, sinon) in SinonimosDasPartes)
             {
                 if (!sinon.Any(s => inf.Contains(s))) continue;
                 if (parte == "ombro" && (inf.Contains("fore") || inf.Contains("lower"))) continue;
