@@ -248,7 +248,7 @@ public partial class ModelosAnimados : Node3D
             mesh.SurfaceSetMaterial(mesh.GetSurfaceCount() - 1, mat);
             Rsm.TexAnim? ta = null;
             foreach (Rsm.TexAnim t in n.TexAnims) if (t.Texture == texId) ta = t;
-            no.Materiais.Add(new Dg { M = mat, Anim = ta });
+            no.Materiais.Add(new MaterialDoNo { M = mat, Anim = ta });
             _materiais.Add(mat);
         }
         return mesh;
@@ -293,7 +293,7 @@ public partial class ModelosAnimados : Node3D
                 }
                 Basis ctN = System.Math.Abs(t.Basis.Determinant()) > 1e-12f ? t.Basis.Inverse().Transposed() : Basis.Identity;
                 Projection m4 = new Projection(t);
-                foreach (Dg d in no.Materiais)
+                foreach (MaterialDoNo d in no.Materiais)
                 {
                     d.M.SetShaderParameter(SNo, m4);
                     d.M.SetShaderParameter(SNormal, ctN);   // transpose da inversa
@@ -302,7 +302,7 @@ public partial class ModelosAnimados : Node3D
             // animação de UV (texanim).
             foreach (Nó no in g.Nos)
             {
-                foreach (Dg d in no.Materiais)
+                foreach (MaterialDoNo d in no.Materiais)
                 {
                     if (d.Anim == null) continue;
                     float[] u = UvDe(d.Anim, frame);
@@ -492,9 +492,9 @@ public partial class ModelosAnimados : Node3D
         public Basis RsBase;                   // só RSM1: rotação de repouso (eixo + ângulo)
         public int Pai = -1;
         public Transform3D PoseLocal;           // pose acumulada com a dos pais
-        public readonly List<Dg> Materiais = new List<Dg>();
+        public readonly List<MaterialDoNo> Materiais = new List<MaterialDoNo>();
     }
-    private sealed class Dg { public ShaderMaterial M = null!; public Rsm.TexAnim? Anim; }
+    private sealed class MaterialDoNo { public ShaderMaterial M = null!; public Rsm.TexAnim? Anim; }
     private sealed class Bucket
     {
         public readonly List<Vector3> Verts = new List<Vector3>();
