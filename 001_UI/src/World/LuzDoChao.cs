@@ -47,7 +47,7 @@ public static class LuzDoChao
         {
             for (int x = 0; x < w; x++)
             {
-                Vector3 releas = Vector3.One; // sem luz: neutro
+                Vector3 corDoQuadradinho = Vector3.One; // sem luz: neutro
                 int cx = x >> 1;           // a celula do GND cobre 2x2 quadradinhos do GAT
                 int cz = y >> 1;
                 if (cx < gnd.Width && cz < gnd.Height)
@@ -73,23 +73,23 @@ public static class LuzDoChao
                             (tb / 5f / 128f) + bs,
                             (ta / 5f / 128f) + bs);
                         float brilho = Math.Max(remasterizado.X, Math.Max(remasterizado.Y, remasterizado.Z));
-                        releas = remasterizado;
+                        corDoQuadradinho = remasterizado;
                         if (brilho > 1f)
                         {
                             // Estourou: divide pro brilho nao passar de 1.
-                            releas = remasterizado / brilho;
+                            corDoQuadradinho = remasterizado / brilho;
                         }
                         else if (brilho < PisoDeBrilho)
                         {
                             // Ficou mais escuro que o piso: escala as tres cores ate o piso.
-                            releas = brilho < 0.001f
+                            corDoQuadradinho = brilho < 0.001f
                                 ? new Vector3(PisoDeBrilho, PisoDeBrilho, PisoDeBrilho)
                                 : remasterizado * (PisoDeBrilho / brilho);
                         }
                     }
                 }
 
-                luz[x + (y * w)] = releas;
+                luz[x + (y * w)] = corDoQuadradinho;
             }
         }
 
