@@ -70,15 +70,15 @@ public static class Passos
         // So jogador-like: monstro e NPC nao tocam passo.
         if (!quem.IsPlayerLike)
             return;
-        Entity resolverUson = Jogador;
+        Entity jogadorLocal = Jogador;
         // Distancia em celulas ate o jogador local.
-        float d = resolverUson is null ? 0 : Mathf.Abs(resolverUson.CellX - quem.CellX) + Mathf.Abs(resolverUson.CellY - quem.CellY);
-        if (resolverUson is not null && d > Alcance)
+        float d = jogadorLocal is null ? 0 : Mathf.Abs(jogadorLocal.CellX - quem.CellX) + Mathf.Abs(jogadorLocal.CellY - quem.CellY);
+        if (jogadorLocal is not null && d > Alcance)
             return;
 
         Vector3 e = mapa.RoPosition(quem.CellX, quem.CellY);
         bool f = mapa.WaterY is float g && e.Y > -g + MargemAgua;
-        if (Log.Diag && quem == resolverUson)
+        if (Log.Diag && quem == jogadorLocal)
             Log.Info($"[passo] {(f ? "agua" : "chao")} celula={quem.CellX},{quem.CellY} chao={e.Y:0.00} agua={(mapa.WaterY is float w ? (-w).ToString("0.00") : "-")}");
 
         AudioStream de = f ? Agua[Sorte.Next(QtdAgua)] : Chao[Sorte.Next(QtdChao)];
@@ -92,7 +92,7 @@ public static class Passos
             UnitSize = 12f,
             MaxDistance = 40f,
             PitchScale = (float) (0.92 + Sorte.NextDouble() * 0.16),
-            VolumeDb = Mathf.LinearToDb((quem == resolverUson ? 0.32f : 0.22f) * (f ? 0.85f : 1f)),
+            VolumeDb = Mathf.LinearToDb((quem == jogadorLocal ? 0.32f : 0.22f) * (f ? 0.85f : 1f)),
             Bus = "Efeitos",
             Position = e,
         };
