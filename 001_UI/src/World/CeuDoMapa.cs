@@ -28,9 +28,9 @@ public static class CeuDoMapa
                 byte[] lub = Vfs.Read($"data\\luafiles514\\lua files\\{"mapskydata"}\\{"mapskydata"}.lub");
                 if (lub != null)
                 {
-                    LuaState lsz = new();
-                    lsz.DoBuffer(lub, $"{"mapskydata"}.lub");
-                    if (lsz.Globals[$"{"MapSkyData"}"] is LuaTable tabela)
+                    LuaState estadoLua = new();
+                    estadoLua.DoBuffer(lub, $"{"mapskydata"}.lub");
+                    if (estadoLua.Globals[$"{"MapSkyData"}"] is LuaTable tabela)
                         foreach ((object chave, object valor) in tabela.Hash)
                             if (chave is string s && valor is LuaTable linha)
                                 cache[s.ToLowerInvariant()] = Ler(linha);
