@@ -105,31 +105,31 @@ namespace EvneVik.Effects
                 return true;
             }
             float num4 = Mathf.DegToRad((float)this._inclinacao);
-            float num5 = Mathf.Sin(Mathf.DegToRad((float)(this._quadro % 360)));
+            float balanco = Mathf.Sin(Mathf.DegToRad((float)(this._quadro % 360)));
             Color color = new Color((float)this._def.N("red", 1.0), (float)this._def.N("green", 1.0), (float)this._def.N("blue", 1.0), Mathf.Min(1f, num3));
             this._malha.SurfaceBegin(Mesh.PrimitiveType.Triangles);
             Vector3 vector = default(Vector3);
-            Vector3 vector2 = default(Vector3);
+            Vector3 pontoForaAnterior = default(Vector3);
             for (int i = 0; i <= 10; i++)
             {
-                float num6 = this._giro + Mathf.DegToRad((float)i * 36f);
-                Vector3 vector3 = new Vector3(Mathf.Cos(num6), 0f, Mathf.Sin(num6));
-                float num7 = 15f + 4.5f * Mathf.Sin(Mathf.DegToRad((float)i * 9f)) * num5;
-                Vector3 vector4 = vector3 * (this._raio / 5f * this._escala);
-                Vector3 vector5 = vector4 + (vector3 * (num7 * Mathf.Cos(num4) / 5f) + new Vector3(0f, -num7 * Mathf.Sin(num4) / 5f, 0f)) * this._escala;
+                float angulo = this._giro + Mathf.DegToRad((float)i * 36f);
+                Vector3 direcao = new Vector3(Mathf.Cos(angulo), 0f, Mathf.Sin(angulo));
+                float largura = 15f + 4.5f * Mathf.Sin(Mathf.DegToRad((float)i * 9f)) * balanco;
+                Vector3 pontoDentro = direcao * (this._raio / 5f * this._escala);
+                Vector3 pontoFora = pontoDentro + (direcao * (largura * Mathf.Cos(num4) / 5f) + new Vector3(0f, -largura * Mathf.Sin(num4) / 5f, 0f)) * this._escala;
                 if (i > 0)
                 {
                     float u = (float)(i - 1) / 10f;
                     float u2 = (float)i / 10f;
                     this.Ponto(vector, u, 1f, color);
-                    this.Ponto(vector2, u, 0f, color);
-                    this.Ponto(vector4, u2, 1f, color);
-                    this.Ponto(vector4, u2, 1f, color);
-                    this.Ponto(vector2, u, 0f, color);
-                    this.Ponto(vector5, u2, 0f, color);
+                    this.Ponto(pontoForaAnterior, u, 0f, color);
+                    this.Ponto(pontoDentro, u2, 1f, color);
+                    this.Ponto(pontoDentro, u2, 1f, color);
+                    this.Ponto(pontoForaAnterior, u, 0f, color);
+                    this.Ponto(pontoFora, u2, 0f, color);
                 }
-                vector = vector4;
-                vector2 = vector5;
+                vector = pontoDentro;
+                pontoForaAnterior = pontoFora;
             }
             this._malha.SurfaceEnd();
             return true;
