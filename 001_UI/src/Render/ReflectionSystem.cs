@@ -85,10 +85,10 @@ public partial class ReflectionSystem : Node
 
         int c = GraphicsSettings.Reflections;
         if (c == 0 || MainCamera == null || !GodotObject.IsInstanceValid(MainCamera)) { SetOn(false); return; }
-        float? g = GroundY?.Invoke(), isNil = Wet?.Invoke() ?? 0f;
+        float? g = GroundY?.Invoke(), molhadoDoChao = Wet?.Invoke() ?? 0f;
         float? k = null;
-        if (WaterY is float h && (g == null || g.Value - h < (isNil > 0.02f ? 1.5f : 2f))) k = WaterY;
-        else if (isNil > 0.02f && g != null) k = g;
+        if (WaterY is float h && (g == null || g.Value - h < (molhadoDoChao > 0.02f ? 1.5f : 2f))) k = WaterY;
+        else if (molhadoDoChao > 0.02f && g != null) k = g;
         if (k == null) { SetOn(false); _hasPlane = false; return; }
         _plane = _hasPlane && Mathf.Abs(_plane - k.Value) < 6f
             ? Mathf.Lerp(_plane, k.Value, 1f - Mathf.Exp(-(float)delta * 6f))
