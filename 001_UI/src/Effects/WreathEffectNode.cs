@@ -87,28 +87,28 @@ namespace EvneVik.Effects
             {
                 return false;
             }
-            double num = (now - this.StartMs) / 1000.0 * 60.0;
-            int num2 = 0;
-            while (this._feitos < num && num2++ < 240)
+            double quadrosDevidos = (now - this.StartMs) / 1000.0 * 60.0;
+            int passosDados = 0;
+            while (this._feitos < quadrosDevidos && passosDados++ < 240)
             {
                 this.Passo();
                 this._feitos += 1.0;
             }
-            if (this._feitos < num)
+            if (this._feitos < quadrosDevidos)
             {
-                this._feitos = num;
+                this._feitos = quadrosDevidos;
             }
             this._malha.ClearSurfaces();
-            float num3 = Mathf.Clamp(this._alfa / 255f, 0f, 1f) * (float)this._def.N("alphaBoost", 1.0);
-            if (num3 <= 0.004f)
+            float alfa = Mathf.Clamp(this._alfa / 255f, 0f, 1f) * (float)this._def.N("alphaBoost", 1.0);
+            if (alfa <= 0.004f)
             {
                 return true;
             }
-            float num4 = Mathf.DegToRad((float)this._inclinacao);
+            float inclinacao = Mathf.DegToRad((float)this._inclinacao);
             float balanco = Mathf.Sin(Mathf.DegToRad((float)(this._quadro % 360)));
-            Color color = new Color((float)this._def.N("red", 1.0), (float)this._def.N("green", 1.0), (float)this._def.N("blue", 1.0), Mathf.Min(1f, num3));
+            Color color = new Color((float)this._def.N("red", 1.0), (float)this._def.N("green", 1.0), (float)this._def.N("blue", 1.0), Mathf.Min(1f, alfa));
             this._malha.SurfaceBegin(Mesh.PrimitiveType.Triangles);
-            Vector3 vector = default(Vector3);
+            Vector3 pontoDentroAnterior = default(Vector3);
             Vector3 pontoForaAnterior = default(Vector3);
             for (int i = 0; i <= 10; i++)
             {
@@ -116,19 +116,19 @@ namespace EvneVik.Effects
                 Vector3 direcao = new Vector3(Mathf.Cos(angulo), 0f, Mathf.Sin(angulo));
                 float largura = 15f + 4.5f * Mathf.Sin(Mathf.DegToRad((float)i * 9f)) * balanco;
                 Vector3 pontoDentro = direcao * (this._raio / 5f * this._escala);
-                Vector3 pontoFora = pontoDentro + (direcao * (largura * Mathf.Cos(num4) / 5f) + new Vector3(0f, -largura * Mathf.Sin(num4) / 5f, 0f)) * this._escala;
+                Vector3 pontoFora = pontoDentro + (direcao * (largura * Mathf.Cos(inclinacao) / 5f) + new Vector3(0f, -largura * Mathf.Sin(inclinacao) / 5f, 0f)) * this._escala;
                 if (i > 0)
                 {
                     float u = (float)(i - 1) / 10f;
                     float u2 = (float)i / 10f;
-                    this.Ponto(vector, u, 1f, color);
+                    this.Ponto(pontoDentroAnterior, u, 1f, color);
                     this.Ponto(pontoForaAnterior, u, 0f, color);
                     this.Ponto(pontoDentro, u2, 1f, color);
                     this.Ponto(pontoDentro, u2, 1f, color);
                     this.Ponto(pontoForaAnterior, u, 0f, color);
                     this.Ponto(pontoFora, u2, 0f, color);
                 }
-                vector = pontoDentro;
+                pontoDentroAnterior = pontoDentro;
                 pontoForaAnterior = pontoFora;
             }
             this._malha.SurfaceEnd();
