@@ -19,7 +19,7 @@ public partial class TileEffectNode : EffectNode
     public TileEffectNode() { }
     public TileEffectNode(EffectDef def) { d = def; }
 
-    bool d_NoChao => d.Truthy("attachedEntity");
+    bool PresoNaEntidade => d.Truthy("attachedEntity");
 
     public override void Setup()
     {
@@ -40,7 +40,7 @@ public partial class TileEffectNode : EffectNode
         string? file = d.S("file");
         if (file != null) _mat.AlbedoTexture = EffectTexture("data\\texture\\" + file.Replace('/', '\\'));
 
-        if (d_NoChao) // preso a entidade: shader com deslocamento de profundidade
+        if (PresoNaEntidade) // preso a entidade: shader com deslocamento de profundidade
         {
             _matChao = new ShaderMaterial { Shader = ShaderChao(d.N("blendMode", 0) == 2) };
             _matChao.SetShaderParameter("cor", _cor);
