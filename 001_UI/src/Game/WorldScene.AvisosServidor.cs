@@ -135,9 +135,9 @@ public partial class WorldScene : Node
             UsarSkillNoAlvo(skill, level, _jogador.Id);
         else
         {
-            inw = skill;
-            inx = level;
-            iny = targetType;
+            skillEmMira = skill;
+            nivelEmMira = level;
+            tipoDeAlvoEmMira = targetType;
             skillLabel.Text = Lang.F("{0} Nv.{1} - escolha {2} (botao direito cancela)", SkillDb.Name(skill), level, Lang.T(needsGround ? "o local" : "o alvo"));
             skillLabel.Visible = true;
         }
@@ -242,7 +242,7 @@ public partial class WorldScene : Node
         Mercenario.Chamados = BitConverter.ToInt32(p.Data, 70);
         Mercenario.Abates = BitConverter.ToInt32(p.Data, 74);
         Mercenario.Avisar();
-        if (iof) Log.Info($"[testskill] mercenario {Mercenario.Nome} nv {Mercenario.Nivel}, HP {Mercenario.Hp}/{Mercenario.MaxHp}, atk {Mercenario.Atk}, contrato {(int)(Mercenario.FimDoContrato - Godot.Time.GetTicksMsec() / 1000.0)} s");
+        if (testeDeHabilidadeAtivo) Log.Info($"[testskill] mercenario {Mercenario.Nome} nv {Mercenario.Nivel}, HP {Mercenario.Hp}/{Mercenario.MaxHp}, atk {Mercenario.Atk}, contrato {(int)(Mercenario.FimDoContrato - Godot.Time.GetTicksMsec() / 1000.0)} s");
         if (first) _hud.AddChat(Lang.F("Mercenario contratado: {0} (nivel {1}). Ctrl+R abre a ficha; Alt + botao direito manda atacar ou andar.", Mercenario.Nome, Mercenario.Nivel), ija, ChatKind.System);
     }
 

@@ -21,7 +21,7 @@ public partial class WorldScene : Node
 		var type  = p.Data[29];
 		var extra = BitConverter.ToInt32(p.Data, 30);
 		_entidades.TryGetValue(aid, out var src); _entidades.TryGetValue(tgt, out var dst);
-		if (iof) EvneVik.Core.Log.Info($"[testskill] golpe comum de {aid} em {tgt}: {hp} x{hits}, tipo {type}, t={EffectManager.Now:0}");
+		if (testeDeHabilidadeAtivo) EvneVik.Core.Log.Info($"[testskill] golpe comum de {aid} em {tgt}: {hp} x{hits}, tipo {type}, t={EffectManager.Now:0}");
 		A(src, dst);
 		switch (type)
 		{

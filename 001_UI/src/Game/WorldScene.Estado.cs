@@ -41,8 +41,8 @@ public partial class WorldScene
     private AudioStreamPlayer _ocarinaTocando;
 
     // Nomes gerados sem par descritivo
-    private bool iea, iee, ind, iof, iqw, ies, ijq, igb, igl, idk, ibs, iay, iql;
-    private int inw, inx, ihl, iks, iie, ijd, inp, ini, inj, seqDoProgresso, iho, ikz, iau, imy, idq, idr, ikb, iog, iht, iaz, iou, iav, ikd;
+    private bool iea, iee, ind, testeDeHabilidadeAtivo, iqw, ies, ijq, igb, igl, idk, ibs, iay, iql;
+    private int skillEmMira, nivelEmMira, ihl, iks, iie, ijd, quantasMarcasNoMinimapa, ini, inj, seqDoProgresso, iho, ikz, iau, imy, idq, idr, ikb, iog, iht, iaz, iou, iav, ikd;
     private uint igq, ins, iii, ify;
     private double ikg, ihk, iif, ikj, iko, iar, iat, ink, inu, ieq, ihn, ihy, iij, ilq, ibp, iba, ibb, idv, igg, ihp, ihs, ihz, iqf, iqi, ikc;
     private float ibq, iqb, iqx;
@@ -52,11 +52,11 @@ public partial class WorldScene
     private Vector2I iqk, ihj, ihm, inv;
     private (int, int) inr;
     private (string, int, int) idj;
-    private SkillTarget iny;
+    private SkillTarget tipoDeAlvoEmMira;
     private Packet? igy;
     private Entity iet, ipn;
     private InvItem ieh;
-    private GroundItemView iih;
+    private GroundItemView itemNoChaoSobOMouse;
     private Func<(float, float, bool)?> ipp;
     private Action iju;
     private List<Vector2I> ihi;
@@ -64,11 +64,11 @@ public partial class WorldScene
     private Dictionary<int, List<ait>> idu;
     private Dictionary<int, string[]> ile;
     private Dictionary<int, string> ilf, ili, ilj;
-    private Label ikk, iig;
+    private Label ikk, rotuloDoItemNoChao;
     private Button ijs;
     private Control igr;
-    private MeshInstance3D inl;
-    private ImmediateMesh inm;
+    private MeshInstance3D setasDoCaminho;
+    private ImmediateMesh malhaDasSetas;
     private Godot.Timer ird;
     private Shader iib;
     private static ImageTexture ikh;

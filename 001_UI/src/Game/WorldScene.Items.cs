@@ -533,7 +533,7 @@ public partial class WorldScene : Node
         {
             return;
         }
-        if (item == iih)
+        if (item == itemNoChaoSobOMouse)
         {
             HoverGroundItem(null);
         }
@@ -560,38 +560,38 @@ public partial class WorldScene : Node
     {
         if (item == null)
         {
-            if (iih != null)
+            if (itemNoChaoSobOMouse != null)
             {
-                iih = null;
-                if (GodotObject.IsInstanceValid(iig))
+                itemNoChaoSobOMouse = null;
+                if (GodotObject.IsInstanceValid(rotuloDoItemNoChao))
                 {
-                    iig.Visible = false;
+                    rotuloDoItemNoChao.Visible = false;
                 }
             }
             return;
         }
-        if (!GodotObject.IsInstanceValid(iig))
+        if (!GodotObject.IsInstanceValid(rotuloDoItemNoChao))
         {
-            iig = new Label
+            rotuloDoItemNoChao = new Label
             {
                 MouseFilter = Control.MouseFilterEnum.Ignore,
                 ZIndex = 50
             };
-            iig.AddThemeFontOverride("font", HudStyle.Bold);
-            iig.AddThemeFontSizeOverride("font_size", 12);
-            iig.AddThemeColorOverride("font_color", Colors.White);
-            iig.AddThemeStyleboxOverride("normal", UiTheme.Flat(new Color(0f, 0f, 0f, 0.72f), new Color(0f, 0f, 0f, 0f), 0, 3));
-            Entity.NameLayer?.AddChild(iig);
+            rotuloDoItemNoChao.AddThemeFontOverride("font", HudStyle.Bold);
+            rotuloDoItemNoChao.AddThemeFontSizeOverride("font_size", 12);
+            rotuloDoItemNoChao.AddThemeColorOverride("font_color", Colors.White);
+            rotuloDoItemNoChao.AddThemeStyleboxOverride("normal", UiTheme.Flat(new Color(0f, 0f, 0f, 0.72f), new Color(0f, 0f, 0f, 0f), 0, 3));
+            Entity.NameLayer?.AddChild(rotuloDoItemNoChao);
         }
-        if (item != iih)
+        if (item != itemNoChaoSobOMouse)
         {
-            iih = item;
-            iig.Text = " " + Lang.F("{0}: {1} un.", ItemDb.DisplayName(item.ItemId, item.Identified), item.Amount) + " ";
-            iig.ResetSize();
+            itemNoChaoSobOMouse = item;
+            rotuloDoItemNoChao.Text = " " + Lang.F("{0}: {1} un.", ItemDb.DisplayName(item.ItemId, item.Identified), item.Amount) + " ";
+            rotuloDoItemNoChao.ResetSize();
         }
         Vector2 vector = _camera.Camera.UnprojectPosition(item.Node.GlobalPosition);
-        iig.Position = new Vector2(vector.X - iig.Size.X / 2f, vector.Y - 44f - iig.Size.Y);
-        iig.Visible = true;
+        rotuloDoItemNoChao.Position = new Vector2(vector.X - rotuloDoItemNoChao.Size.X / 2f, vector.Y - 44f - rotuloDoItemNoChao.Size.Y);
+        rotuloDoItemNoChao.Visible = true;
     }
 
     private GroundItemView GroundItemAt(Vector2 screenPos)

@@ -104,7 +104,7 @@ public partial class WorldScene : Node
             if (e.Kind == EntityKind.Pet) AjustarPet(e);
         }
         else e.SetPosition(cx, cy, -1);
-        if (iof) EvneVik.Core.Log.Info($"[testskill] deslizou para ({e.CellX},{e.CellY})");
+        if (testeDeHabilidadeAtivo) EvneVik.Core.Log.Info($"[testskill] deslizou para ({e.CellX},{e.CellY})");
     }
 
     void HandleChangeCell(Packet p)

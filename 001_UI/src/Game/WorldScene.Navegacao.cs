@@ -137,8 +137,8 @@ public partial class WorldScene : Node
 
     private void LimparMarcasDoMinimapa()
     {
-        for (int i = 0; i < inp; i++) _hud.SetMinimapMark(990100 + i, 0, 0, 2, Colors.White);
-        inp = 0;
+        for (int i = 0; i < quantasMarcasNoMinimapa; i++) _hud.SetMinimapMark(990100 + i, 0, 0, 2, Colors.White);
+        quantasMarcasNoMinimapa = 0;
     }
 
     private void PararNavegacao(string mensagem = null)
@@ -146,7 +146,7 @@ public partial class WorldScene : Node
         if (!ind) return;
         ind = false;
         LimparMarcasDoMinimapa();
-        if (inl != null && GodotObject.IsInstanceValid(inl)) inl.Visible = false;
+        if (setasDoCaminho != null && GodotObject.IsInstanceValid(setasDoCaminho)) setasDoCaminho.Visible = false;
         if (mensagem != null) MostrarMensagem(mensagem);
     }
 
@@ -217,30 +217,30 @@ public partial class WorldScene : Node
     // Setas no chao ao longo do caminho (uma a cada 3 celulas, ate 60), marcas no minimapa e um aro no destino.
     private void DesenharSetas(List<Vector2I> caminho)
     {
-        if (inl == null || !GodotObject.IsInstanceValid(inl))
+        if (setasDoCaminho == null || !GodotObject.IsInstanceValid(setasDoCaminho))
         {
-            inm = new ImmediateMesh();
-            inl = new MeshInstance3D
+            malhaDasSetas = new ImmediateMesh();
+            setasDoCaminho = new MeshInstance3D
             {
-                Mesh = inm,
+                Mesh = malhaDasSetas,
                 CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
                 MaterialOverride = new ShaderMaterial { Shader = GD.Load<Shader>("res://shaders/seta_navegacao.gdshader") },
             };
-            _mapa.Root.AddChild(inl);
+            _mapa.Root.AddChild(setasDoCaminho);
         }
-        inm.ClearSurfaces();
+        malhaDasSetas.ClearSurfaces();
         LimparMarcasDoMinimapa();
-        inl.Visible = caminho.Count >= 3;
+        setasDoCaminho.Visible = caminho.Count >= 3;
         if (caminho.Count < 3) return;
 
-        inm.SurfaceBegin(Mesh.PrimitiveType.Triangles);
+        malhaDasSetas.SurfaceBegin(Mesh.PrimitiveType.Triangles);
         int setas = 0;
         Color cor = default;
         void Vertice(Vector3 pos, float u, float v)
         {
-            inm.SurfaceSetColor(cor);
-            inm.SurfaceSetUV(new Vector2(u, v));
-            inm.SurfaceAddVertex(pos);
+            malhaDasSetas.SurfaceSetColor(cor);
+            malhaDasSetas.SurfaceSetUV(new Vector2(u, v));
+            malhaDasSetas.SurfaceAddVertex(pos);
         }
         for (int i = 1; i < caminho.Count - 1 && setas < 60; i += 3)
         {
@@ -263,7 +263,7 @@ public partial class WorldScene : Node
             Vertice(frente - lado * 1.15f, 1f, 0f);
             Vertice(frente + lado * 1.15f, 1f, 1f);
             setas++;
-            if (inp < 60) _hud.SetMinimapMark(990100 + inp++, de.X, de.Y, 1, new Color(0.78f, 0.9f, 0.1f));
+            if (quantasMarcasNoMinimapa < 60) _hud.SetMinimapMark(990100 + quantasMarcasNoMinimapa++, de.X, de.Y, 1, new Color(0.78f, 0.9f, 0.1f));
         }
 
         var fim = caminho[caminho.Count - 1];
@@ -281,12 +281,12 @@ public partial class WorldScene : Node
             var out1 = centroFim + d1 * 1.1f;
             foreach (var v in new[] { in0, out0, in1, in1, out0, out1 })
             {
-                inm.SurfaceSetColor(corAro);
-                inm.SurfaceSetUV(new Vector2(-1f, -1f));
-                inm.SurfaceAddVertex(v);
+                malhaDasSetas.SurfaceSetColor(corAro);
+                malhaDasSetas.SurfaceSetUV(new Vector2(-1f, -1f));
+                malhaDasSetas.SurfaceAddVertex(v);
             }
         }
-        inm.SurfaceEnd();
+        malhaDasSetas.SurfaceEnd();
     }
 
     private RuneWindow BuscaRunas()
@@ -468,9 +468,9 @@ public partial class WorldScene : Node
             UsarSkillNoAlvo(skillId, nivel, _jogador.Id);
             return;
         }
-        inw = skillId;
-        inx = nivel;
-        iny = skill.Inf;
+        skillEmMira = skillId;
+        nivelEmMira = nivel;
+        tipoDeAlvoEmMira = skill.Inf;
         string alvo = Lang.T(skill.Inf.HasFlag(SkillTarget.Ground) || skill.Inf.HasFlag(SkillTarget.Trap) ? "o local" : "o alvo");
         skillLabel.Text = Lang.F("{0} Nv.{1} - escolha {2} (botao direito cancela)", SkillDb.Name(skillId, skill.Aegis), nivel, alvo);
         skillLabel.Visible = true;
@@ -489,7 +489,7 @@ public partial class WorldScene : Node
     {
         int skillId = TestSkill;
         TestSkill = 0;
-        iof = true;
+        testeDeHabilidadeAtivo = true;
         EffectManager.Depurar = true;
         foreach (var item in Inventory.Items.Values)
         {
@@ -553,7 +553,7 @@ public partial class WorldScene : Node
 
     private void CancelarMira()
     {
-        inw = 0;
+        skillEmMira = 0;
         skillLabel.Visible = false;
     }
 }

@@ -250,7 +250,7 @@ public partial class WorldScene
     {
         if (_mapaPronto && _jogador != null) SetAgua(null);
     }
-    bool FreeCameraHeld() => inw != 0 || (Rapida2 && Input.IsKeyPressed(Key.Ctrl));
+    bool FreeCameraHeld() => skillEmMira != 0 || (Rapida2 && Input.IsKeyPressed(Key.Ctrl));
     void SetWeather(WeatherKind k) => _hud.SetWeather(k);
 
     void BeginExitProbe()

@@ -223,7 +223,7 @@ public partial class WorldScene : Node
                     iet = hover;
                     iet?.SetHover(true);
                 }
-                d(inw != 0 ? hover : null);
+                d(skillEmMira != 0 ? hover : null);
                 bool sobreJogador = hover == null && ProprioSobOMouse(mouse) != null;
                 if (sobreJogador != igl)
                 {
@@ -466,7 +466,7 @@ public partial class WorldScene : Node
     {
         if (GetViewport().GuiGetHoveredControl() != null) return GameCursor.Kind.Default;
         if (Input.IsMouseButtonPressed(MouseButton.Right)) return GameCursor.Kind.Rotate;
-        if (inw != 0) return GameCursor.Kind.Target;
+        if (skillEmMira != 0) return GameCursor.Kind.Target;
         if (hover != null)
         {
             if (hover.Kind is EntityKind.Npc or EntityKind.NpcEvent) return GameCursor.Kind.Talk;

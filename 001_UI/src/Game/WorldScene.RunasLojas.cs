@@ -66,9 +66,9 @@ public partial class WorldScene : Node
 	}
 	private void EmitirSegmento(Vector3 a, float u0, float u1, ref MatLaser mat)
 	{
-		inm.SurfaceSetColor(mat.A);
-		inm.SurfaceSetUV(new Vector2(u0, u1));
-		inm.SurfaceAddVertex(a);
+		malhaDasSetas.SurfaceSetColor(mat.A);
+		malhaDasSetas.SurfaceSetUV(new Vector2(u0, u1));
+		malhaDasSetas.SurfaceAddVertex(a);
 	}
 	// ===== janela de runas =====
 	private void OnRuneTablet(Packet p)

@@ -26,7 +26,7 @@ public partial class WorldScene : Node
         r.Type = p[16];
         r.Title = Enc.ToDisplay(new BinReader(p, 17).FixedString(Math.Max(0, len - 17)));
         ChatRooms.ByOwner[owner] = r;
-        if (iof || EffectManager.Depurar)
+        if (testeDeHabilidadeAtivo || EffectManager.Depurar)
             Log.Info($"[sala] {r.Title} de {owner} limite {r.Limit} tipo {r.Type} entidade {(_entidades.TryGetValue(owner, out var es) ? es.Kind.ToString() : "nao")} camada {Entity.NameLayer != null}");
         if (r.Type != 3 || (r.Limit == 0 && _entidades.TryGetValue(owner, out var oe) &&
             (oe.Kind == EntityKind.Npc || oe.Kind == EntityKind.NpcEvent))) AtualizarPlaca(owner, r);

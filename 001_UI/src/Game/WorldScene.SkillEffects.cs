@@ -114,7 +114,7 @@ public partial class WorldScene : Node
 		uint targetId = BitConverter.ToUInt32(p.Data, 8);
 		uint sourceId = BitConverter.ToUInt32(p.Data, 12);
 
-		if (iof)
+		if (testeDeHabilidadeAtivo)
 			Log.Info($"[testskill] resposta de suporte: skill {skillId} valor {value} alvo {targetId} resultado {p.Data[16]}");
 
 		if (_efeitos != null)
@@ -391,7 +391,7 @@ public partial class WorldScene : Node
 
 		SpawnAfterImage(target, Colors.White);
 
-		if (iof)
+		if (testeDeHabilidadeAtivo)
 		{
 			var captures = new List<(string, Image)>();
 			string folder = Path.Combine(Path.GetTempPath(), "valviria-teste");
@@ -582,7 +582,7 @@ public partial class WorldScene : Node
 				SpreadMirageClones(caster);
 			}
 
-			if (iof)
+			if (testeDeHabilidadeAtivo)
 				Log.Info($"[testskill] clone da Miragem em ({x},{y})");
 
 			return;
@@ -596,7 +596,7 @@ public partial class WorldScene : Node
 
 		string? effect = EffectDb.Unit(unitType);
 
-		if (iof)
+		if (testeDeHabilidadeAtivo)
 			Log.Info($"[testskill] unidade no chao: tipo {unitType} em ({x},{y}), efeito {effect ?? "(nenhum)"}");
 
 		if (effect != null && EffectDb.Get(effect) != null && _efeitos != null)
@@ -680,7 +680,7 @@ public partial class WorldScene : Node
 
 		string text = Enc.ToDisplay(new BinReader(p.Data, 17).FixedString(Math.Min(80, p.Data.Length - 17)));
 
-		if (iof)
+		if (testeDeHabilidadeAtivo)
 			Log.Info($"[testskill] grafite no chao em ({x},{y}): \"{text}\"");
 
 		if (string.IsNullOrWhiteSpace(text))

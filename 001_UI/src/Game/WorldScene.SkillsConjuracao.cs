@@ -19,20 +19,20 @@ public partial class WorldScene : Node
 	// esquerdo escolhe o alvo ou a celula.
 	private bool CliqueComSkillAtiva(InputEventMouseButton ev)
 	{
-		if (inw == 0) return false;
+		if (skillEmMira == 0) return false;
 
 		if (ev.ButtonIndex is MouseButton.WheelUp or MouseButton.WheelDown)
 		{
 			if (!ev.Pressed) return true;
-			int maximo = SkillBook.Skills.TryGetValue(inw, out var sk) ? Math.Max(1, sk.Level) : inx;
-			int novo = Math.Clamp(inx + (ev.ButtonIndex == MouseButton.WheelUp ? 1 : -1), 1, maximo);
-			if (novo != inx)
+			int maximo = SkillBook.Skills.TryGetValue(skillEmMira, out var sk) ? Math.Max(1, sk.Level) : nivelEmMira;
+			int novo = Math.Clamp(nivelEmMira + (ev.ButtonIndex == MouseButton.WheelUp ? 1 : -1), 1, maximo);
+			if (novo != nivelEmMira)
 			{
-				inx = novo;
-				string target = Core.Lang.T(iny.HasFlag(SkillTarget.Ground) || iny.HasFlag(SkillTarget.Trap)
+				nivelEmMira = novo;
+				string target = Core.Lang.T(tipoDeAlvoEmMira.HasFlag(SkillTarget.Ground) || tipoDeAlvoEmMira.HasFlag(SkillTarget.Trap)
 					? "o local" : "o alvo");
 				skillLabel!.Text = Core.Lang.F("{0} Nv.{1} - escolha {2} (botao direito cancela)",
-					new object?[] { EvneVik.Data.SkillDb.Name(inw, sk?.Aegis), novo, target });
+					new object?[] { EvneVik.Data.SkillDb.Name(skillEmMira, sk?.Aegis), novo, target });
 			}
 			return true;
 		}
@@ -44,32 +44,32 @@ public partial class WorldScene : Node
 		}
 		if (ev.ButtonIndex != MouseButton.Left) return false;
 
-		if (!(iny.HasFlag(SkillTarget.Ground) || iny.HasFlag(SkillTarget.Trap)))
+		if (!(tipoDeAlvoEmMira.HasFlag(SkillTarget.Ground) || tipoDeAlvoEmMira.HasFlag(SkillTarget.Trap)))
 		{
 			Entity? alvo = EntidadeEm(ev.Position);
-			if (iny.HasFlag(SkillTarget.Support) && (alvo == null || alvo.Kind != EntityKind.Player))
+			if (tipoDeAlvoEmMira.HasFlag(SkillTarget.Support) && (alvo == null || alvo.Kind != EntityKind.Player))
 				alvo = JogadorSobOMouse(ev.Position) ?? alvo;
-			if (alvo == null && iny.HasFlag(SkillTarget.Support))
+			if (alvo == null && tipoDeAlvoEmMira.HasFlag(SkillTarget.Support))
 				alvo = ProprioSobOMouse(ev.Position);
 			if (alvo == null)
 			{
-				_hud!.AddChat(Core.Lang.F("{0}: esta habilidade precisa de um alvo.", new object?[] { EvneVik.Data.SkillDb.Name(inw, null) }),
+				_hud!.AddChat(Core.Lang.F("{0}: esta habilidade precisa de um alvo.", new object?[] { EvneVik.Data.SkillDb.Name(skillEmMira, null) }),
 					new Color(1f, 0.75f, 0.45f), ChatKind.System);
 				CancelarMira();
 				return true;
 			}
-			UsarSkillNoAlvo(inw, inx, alvo.Id);
+			UsarSkillNoAlvo(skillEmMira, nivelEmMira, alvo.Id);
 		}
 		else
 		{
 			Camera3D cam = _camera!.Camera;
 			if (!_mapa!.PickCell(cam.ProjectRayOrigin(ev.Position), cam.ProjectRayNormal(ev.Position), out var celula))
 				return true;
-			if (inw == 125 || inw == 220)
+			if (skillEmMira == 125 || skillEmMira == 220)
 			{
 				// Grafite e caixa falante pedem o texto antes de ir para o servidor.
-				int skill = inw;
-				int nivel = inx;
+				int skill = skillEmMira;
+				int nivel = nivelEmMira;
 				TextPrompt.Ask(Core.Lang.T(skill == 220 ? "Grafite" : "Caixa Falante"), Core.Lang.T("O que escrever?"), "",
 					texto => EscreverTextoNoChao(skill, nivel, celula, texto), 20);
 			}
@@ -79,9 +79,9 @@ public partial class WorldScene : Node
 				int difY = celula.Y - Mathf.RoundToInt(_jogador.CellY);
 				if (difX != 0 || difY != 0)
 					_jogador.ServerDir = PathFinder.ServerDir(difX, difY);
-				ioh[inw] = inx;
+				ioh[skillEmMira] = nivelEmMira;
 				icb = Time.GetTicksMsec();
-				GameClient.Instance.Map.Send(new PacketWriter(870, 10).U16(inx).U16(inw).U16(celula.X).U16(celula.Y), false);
+				GameClient.Instance.Map.Send(new PacketWriter(870, 10).U16(nivelEmMira).U16(skillEmMira).U16(celula.X).U16(celula.Y), false);
 			}
 			A(celula);
 		}
@@ -326,7 +326,7 @@ public partial class WorldScene : Node
 			bool virar = !noChao;
 			double agora = EffectManager.Now;
 			A(origem, alvo);
-			if (iof)
+			if (testeDeHabilidadeAtivo)
 				Log.Info($"[testskill] dano da skill {skill} de {origemId} em {alvoId}: {dano} x{golpes}, acao {acao}, t={agora:0}");
 			bool repetido = ips.TryGetValue((origemId, skill), out double ultimo) && agora - ultimo < 150d;
 			ips[(origemId, skill)] = agora;

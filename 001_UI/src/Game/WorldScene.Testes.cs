@@ -236,7 +236,7 @@ public partial class WorldScene
         TestLgpMira = null;
         GraphicsSettings.Lgp = true;
         UsarHabilidade(skill, 10);
-        Log.Info($"[lgp] mirando {skill}: {inw == skill}");
+        Log.Info($"[lgp] mirando {skill}: {skillEmMira == skill}");
     }
 
     private void AbrirMercadoTeste() => MercadoWindow.Abrir();
