@@ -186,8 +186,8 @@ public partial class WorldScene
     // Troca de mapa: o que pertence ao mapa que sai
     private void LimparSelecao()
     {
-        _actorId = igq = ins = 0;
-        iet = null;
+        _actorId = idDoAlvoEscolhido = idDoPersonagemSeguido = 0;
+        entidadeSobOMouse = null;
         MostrarAnelDoAlvo(null);
         _hud.SetWalkTarget(null);
         _destinoDaCaminhada = _celulaClicada = null;
@@ -236,9 +236,9 @@ public partial class WorldScene
     private void EsquecerEntidade(uint id)
     {
         if (_actorId == id) _actorId = 0;
-        if (igq == id) igq = 0;
-        if (ins == id) ins = 0;
-        if (iet?.Id == id) iet = null;
+        if (idDoAlvoEscolhido == id) idDoAlvoEscolhido = 0;
+        if (idDoPersonagemSeguido == id) idDoPersonagemSeguido = 0;
+        if (entidadeSobOMouse?.Id == id) entidadeSobOMouse = null;
     }
 
     /// <summary>Mapa vizinho montado em segundo plano: guarda se o jogador ainda está no mapa de origem.</summary>

@@ -120,12 +120,12 @@ public partial class WorldScene
     private IEnumerable<Vector2> aI() => ihg.Values;
 
     /// <summary>Anel embaixo do alvo escolhido com TAB.</summary>
-    private void Bj() => MostrarAnelDoAlvo(igq != 0 && _entidades.TryGetValue(igq, out Entity alvo) ? alvo : null);
+    private void Bj() => MostrarAnelDoAlvo(idDoAlvoEscolhido != 0 && _entidades.TryGetValue(idDoAlvoEscolhido, out Entity alvo) ? alvo : null);
 
     /// <summary>O alvo escolhido morreu ou saiu da vista: deixa de ser alvo.</summary>
     private void aH()
     {
-        if (igq != 0 && (!_entidades.TryGetValue(igq, out Entity alvo) || alvo.IsDead || !GodotObject.IsInstanceValid(alvo))) igq = 0;
+        if (idDoAlvoEscolhido != 0 && (!_entidades.TryGetValue(idDoAlvoEscolhido, out Entity alvo) || alvo.IsDead || !GodotObject.IsInstanceValid(alvo))) idDoAlvoEscolhido = 0;
     }
 
     // Assistente: a configuração do personagem, que a janela edita

@@ -28,17 +28,17 @@ public partial class WorldScene : Node
         {
             this.atalhosDoMinimapa.Visible = this._mapaPronto && !this._carregando && !Classico.Ligado;
         }
-        if (this.ijs != null)
+        if (this.botaoColecoes != null)
         {
-            this.ijs.Visible = false;
+            this.botaoColecoes.Visible = false;
         }
-        if ((TestRoleta || TestColecao) && this._mapaPronto && this.ikc >= 0.0)
+        if ((TestRoleta || TestColecao) && this._mapaPronto && this.tempoDoTeste >= 0.0)
         {
-            double tempo = this.ikc + delta;
-            this.ikc = tempo;
+            double tempo = this.tempoDoTeste + delta;
+            this.tempoDoTeste = tempo;
             if (tempo > 9.0)
             {
-                this.ikc = -1.0;
+                this.tempoDoTeste = -1.0;
                 if (TestColecao)
                 {
                     this.aK();

@@ -42,30 +42,30 @@ public partial class WorldScene
 
     // Nomes gerados sem par descritivo
     private bool iea, iee, ind, testeDeHabilidadeAtivo, iqw, ies, ijq, igb, igl, idk, ibs, iay, iql;
-    private int skillEmMira, nivelEmMira, ihl, iks, iie, ijd, quantasMarcasNoMinimapa, ini, inj, seqDoProgresso, iho, ikz, iau, imy, idq, idr, ikb, iog, iht, iaz, iou, iav, ikd;
-    private uint igq, ins, iii, ify;
-    private double ikg, ihk, iif, ikj, iko, iar, iat, ink, inu, ieq, ihn, ihy, iij, ilq, ibp, iba, ibb, idv, igg, ihp, ihs, ihz, iqf, iqi, ikc;
+    private int skillEmMira, nivelEmMira, vezesParado, iks, iie, ijd, quantasMarcasNoMinimapa, ini, inj, seqDoProgresso, seqDoPedidoDeTrilha, ikz, iau, imy, idq, idr, ikb, iog, iht, iaz, iou, iav, etapaDoTesteCash;
+    private uint idDoAlvoEscolhido, idDoPersonagemSeguido, itemParaPegar, ify;
+    private double ikg, tempoAteOProximoPasso, iif, ikj, iko, iar, iat, ink, tempoAteSeguirDeNovo, ieq, semAndarAteMs, ihy, prazoParaPegar, ilq, ibp, iba, ibb, idv, igg, tempoAteLogDoFolego, ihs, ihz, iqf, iqi, tempoDoTeste;
     private float ibq, iqb, iqx;
     private ulong ijt, ihr, iic;
     private string igk, ikn;
     private Vector2 ibr;
-    private Vector2I iqk, ihj, ihm, inv;
+    private Vector2I iqk, destinoDaTrilha, celulaDaUltimaChecagem, inv;
     private (int, int) inr;
     private (string, int, int) idj;
     private SkillTarget tipoDeAlvoEmMira;
     private Packet? igy;
-    private Entity iet, ipn;
+    private Entity entidadeSobOMouse, ipn;
     private InvItem ieh;
     private GroundItemView itemNoChaoSobOMouse;
     private Func<(float, float, bool)?> ipp;
     private Action iju;
-    private List<Vector2I> ihi;
+    private List<Vector2I> trilhaDaCaminhada;
     private Dictionary<int, int> ira;
     private Dictionary<int, List<ait>> idu;
     private Dictionary<int, string[]> ile;
     private Dictionary<int, string> ilf, ili, ilj;
     private Label ikk, rotuloDoItemNoChao;
-    private Button ijs;
+    private Button botaoColecoes;
     private Control igr;
     private MeshInstance3D setasDoCaminho;
     private ImmediateMesh malhaDasSetas;

@@ -440,7 +440,7 @@ public partial class WorldScene : Node
 			GameClient.Instance.Map.Send(new PacketWriter(0x0090, 7).U32(npc.Id).U8(1), false);
 			return;
 		}
-		if (igq != 0 && _entidades.TryGetValue(igq, out Entity? alvo) && !alvo.IsDead)
+		if (idDoAlvoEscolhido != 0 && _entidades.TryGetValue(idDoAlvoEscolhido, out Entity? alvo) && !alvo.IsDead)
 		{
 			if (!AtaqueEmCurso())
 			{
@@ -466,13 +466,13 @@ public partial class WorldScene : Node
 		}
 		if (perto.Count == 0)
 		{
-			igq = 0;
+			idDoAlvoEscolhido = 0;
 			return;
 		}
 		perto.Sort(CloserTarget);
 		int atual = perto.FindIndex(EhAlvoAtual);
 		Entity proximo = perto[(atual + 1) % perto.Count];
-		igq = proximo.Id;
+		idDoAlvoEscolhido = proximo.Id;
 		_hud.AddChat(Lang.F("Alvo: {0}", proximo.Name), new Color(1f, 0.85f, 0.5f, 1f), ChatKind.System);
 	}
 

@@ -620,7 +620,7 @@ public partial class WorldScene : Node
         GroundItemView groundItemView = GroundItemAt(screenPos);
         if (groundItemView == null)
         {
-            iii = 0u;
+            itemParaPegar = 0u;
             return false;
         }
         if (_jogador == null)
@@ -629,13 +629,13 @@ public partial class WorldScene : Node
         }
         if (InPickupRange(groundItemView))
         {
-            iii = 0u;
+            itemParaPegar = 0u;
             GameClient.Instance.Map?.Send(new PacketWriter(866, 6).U32(groundItemView.Id));
         }
         else
         {
-            iii = groundItemView.Id;
-            iij = Time.GetTicksMsec() / 1000.0 + 12.0;
+            itemParaPegar = groundItemView.Id;
+            prazoParaPegar = Time.GetTicksMsec() / 1000.0 + 12.0;
             AndarAteCelula(new Vector2I(groundItemView.X, groundItemView.Y));
         }
         return true;
@@ -652,17 +652,17 @@ public partial class WorldScene : Node
 
     private void UpdatePendingPickup()
     {
-        if (iii == 0 || _jogador == null)
+        if (itemParaPegar == 0 || _jogador == null)
         {
             return;
         }
-        if (!iia.TryGetValue(iii, out var item) || _jogador.IsDead || (double)Time.GetTicksMsec() / 1000.0 > iij)
+        if (!iia.TryGetValue(itemParaPegar, out var item) || _jogador.IsDead || (double)Time.GetTicksMsec() / 1000.0 > prazoParaPegar)
         {
-            iii = 0u;
+            itemParaPegar = 0u;
         }
         else if (InPickupRange(item))
         {
-            iii = 0u;
+            itemParaPegar = 0u;
             GameClient.Instance.Map?.Send(new PacketWriter(866, 6).U32(item.Id));
         }
     }

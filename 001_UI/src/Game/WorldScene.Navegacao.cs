@@ -347,8 +347,8 @@ public partial class WorldScene : Node
     {
         PararCaminharSozinho();
         _actorId = 0u;
-        ins = alvo.Id;
-        inu = 0d;
+        idDoPersonagemSeguido = alvo.Id;
+        tempoAteSeguirDeNovo = 0d;
         inv = new Vector2I(-1, -1);
         _hud.AddChat(Lang.F("Seguindo {0}.", alvo.Name), new Color(0.7f, 0.85f, 1f), ChatKind.System);
     }
@@ -356,17 +356,17 @@ public partial class WorldScene : Node
     // Mantem o jogador a ate 2 celulas do personagem seguido.
     private void AtualizarSeguir(double delta)
     {
-        if (ins == 0u || _jogador == null) return;
-        if (_jogador.IsDead || !_entidades.TryGetValue(ins, out var alvo) || alvo.IsDead)
+        if (idDoPersonagemSeguido == 0u || _jogador == null) return;
+        if (_jogador.IsDead || !_entidades.TryGetValue(idDoPersonagemSeguido, out var alvo) || alvo.IsDead)
         {
-            string nome = _entidades.TryGetValue(ins, out var ent) ? ent.Name : null;
-            ins = 0u;
+            string nome = _entidades.TryGetValue(idDoPersonagemSeguido, out var ent) ? ent.Name : null;
+            idDoPersonagemSeguido = 0u;
             if (!_jogador.IsDead)
                 _hud.AddChat(nome != null ? Lang.F("Parou de seguir {0}.", nome) : Lang.T("Parou de seguir: o personagem saiu de vista."), new Color(0.7f, 0.85f, 1f), ChatKind.System);
             return;
         }
-        if ((inu -= delta) > 0d) return;
-        inu = 0.25;
+        if ((tempoAteSeguirDeNovo -= delta) > 0d) return;
+        tempoAteSeguirDeNovo = 0.25;
         int alvoX = Mathf.RoundToInt(alvo.CellX), alvoY = Mathf.RoundToInt(alvo.CellY);
         int meuX = Mathf.RoundToInt(_jogador.CellX), meuY = Mathf.RoundToInt(_jogador.CellY);
         if (Math.Max(Math.Abs(alvoX - meuX), Math.Abs(alvoY - meuY)) <= 2)

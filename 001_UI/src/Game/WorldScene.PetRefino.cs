@@ -157,7 +157,7 @@ public partial class WorldScene
         float db = Mathf.Abs(b.CellX - _jogador.CellX) + Mathf.Abs(b.CellY - _jogador.CellY);
         return da.CompareTo(db);
     }
-    bool EhAlvoAtual(Entity e) => e.Id == igq;
+    bool EhAlvoAtual(Entity e) => e.Id == idDoAlvoEscolhido;
     void OnRefineOpen(Packet p)
     {
         _hud.RefineWin.ServerOpen();

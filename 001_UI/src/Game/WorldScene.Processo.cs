@@ -217,11 +217,11 @@ public partial class WorldScene : Node
                 Vector2 mouse = GetViewport().GetMousePosition();
                 Entity hover = EntidadeEm(mouse);
                 Prof.End("w.mouse", tMouse);
-                if (hover != iet)
+                if (hover != entidadeSobOMouse)
                 {
-                    iet?.SetHover(false);
-                    iet = hover;
-                    iet?.SetHover(true);
+                    entidadeSobOMouse?.SetHover(false);
+                    entidadeSobOMouse = hover;
+                    entidadeSobOMouse?.SetHover(true);
                 }
                 d(skillEmMira != 0 ? hover : null);
                 bool sobreJogador = hover == null && ProprioSobOMouse(mouse) != null;
@@ -253,7 +253,7 @@ public partial class WorldScene : Node
     // Voando (e liberado para andar) vale qualquer celula dentro do mapa
     private bool PodeAndar(int cellX, int cellY)
     {
-        if (Time.GetTicksMsec() >= ihn && _jogador != null && _jogador.Voa)
+        if (Time.GetTicksMsec() >= semAndarAteMs && _jogador != null && _jogador.Voa)
             return _mapa.Gat.InBounds(cellX, cellY);
         return _mapa.Gat.IsWalkable(cellX, cellY);
     }
@@ -287,7 +287,7 @@ public partial class WorldScene : Node
         pedido.jkr = Mathf.RoundToInt(_jogador.CellX);
         pedido.a = Mathf.RoundToInt(_jogador.CellY);
         _hud.SetWalkTarget(new Vector2(destino.X, destino.Y));
-        pedido.B = ++iho;
+        pedido.B = ++seqDoPedidoDeTrilha;
         pedido.jks = destino;
         pedido.jkt = _jogador.Voa;
         Task.Run<List<Vector2I>>(pedido.A).ContinueWith(pedido.A);
@@ -296,7 +296,7 @@ public partial class WorldScene : Node
     private void TrilhaCalculada(Task<List<Vector2I>> tarefa, int pedido, Vector2I destino)
     {
         // Resposta de um pedido antigo ou cena ja fechada: descarta
-        if (pedido != iho || !GodotObject.IsInstanceValid(this) || _jogador == null) return;
+        if (pedido != seqDoPedidoDeTrilha || !GodotObject.IsInstanceValid(this) || _jogador == null) return;
         List<Vector2I> trilha = tarefa.IsCompletedSuccessfully ? tarefa.Result : null;
         if (trilha == null || trilha.Count == 0)
         {
@@ -304,17 +304,17 @@ public partial class WorldScene : Node
             _hud.AddChat("Nao ha caminho ate esse ponto.", new Color(1f, 0.7f, 0.4f), ChatKind.System);
             return;
         }
-        ihi = trilha;
-        ihj = destino;
-        ihk = 0;
-        ihl = 0;
+        trilhaDaCaminhada = trilha;
+        destinoDaTrilha = destino;
+        tempoAteOProximoPasso = 0;
+        vezesParado = 0;
     }
 
     private void PararCaminharSozinho()
     {
-        iho++;
-        ihi = null;
-        ins = 0;
+        seqDoPedidoDeTrilha++;
+        trilhaDaCaminhada = null;
+        idDoPersonagemSeguido = 0;
         _hud.SetWalkTarget(null);
     }
 
@@ -330,9 +330,9 @@ public partial class WorldScene : Node
         bool andando = _jogador != null && _jogador.IsWalking;
         Folego.PedirCorrida(!digitando && !_jogador.IsDead && andando && !GestoDeCamera()
             && (Input.IsKeyPressed(Key.Shift) || ControlesToque.PedindoCorrida || TestCorrer));
-        if (Log.Diag && Folego.Ativo && (ihp -= delta) <= 0)
+        if (Log.Diag && Folego.Ativo && (tempoAteLogDoFolego -= delta) <= 0)
         {
-            ihp = 0.5;
+            tempoAteLogDoFolego = 0.5;
             Log.Info($"[folego] {Folego.Atual:0} / {Folego.Maximo} (bloq {Folego.Bloqueado:0}) "
                 + $"exaustao {Folego.Exaustao:0} nivel {Folego.Nivel} {(Folego.Correndo ? "CORRENDO" : "andando")}{(Folego.Forcada ? " FORCADA" : "")}{(Folego.Cansado ? " CANSADO" : "")}{(Folego.Travado ? " TRAVADO" : "")} "
                 + $"vel={_jogador?.Speed:0} aspd={CharStats.Aspd}");
@@ -343,7 +343,7 @@ public partial class WorldScene : Node
 
     private void AndarSozinho(double delta)
     {
-        if (ihi == null || _jogador == null) return;
+        if (trilhaDaCaminhada == null || _jogador == null) return;
         if (_jogador.IsDead || _dialogoNpc.IsBlocking)
         {
             if (Log.Diag)
@@ -351,11 +351,11 @@ public partial class WorldScene : Node
             PararCaminharSozinho();
             return;
         }
-        ihk -= delta;
-        if (ihk > 0) return;
-        ihk = _jogador.IsWalking ? 0.9 : 0.15;
+        tempoAteOProximoPasso -= delta;
+        if (tempoAteOProximoPasso > 0) return;
+        tempoAteOProximoPasso = _jogador.IsWalking ? 0.9 : 0.15;
         var aqui = new Vector2I(Mathf.RoundToInt(_jogador.CellX), Mathf.RoundToInt(_jogador.CellY));
-        if (Mathf.Abs(aqui.X - ihj.X) <= 1 && Mathf.Abs(aqui.Y - ihj.Y) <= 1)
+        if (Mathf.Abs(aqui.X - destinoDaTrilha.X) <= 1 && Mathf.Abs(aqui.Y - destinoDaTrilha.Y) <= 1)
         {
             PararCaminharSozinho();
             return;
@@ -363,37 +363,37 @@ public partial class WorldScene : Node
         // Ponto da trilha mais perto de onde o jogador esta
         int indice = 0;
         int menor = int.MaxValue;
-        for (int i = 0; i < ihi.Count; i++)
+        for (int i = 0; i < trilhaDaCaminhada.Count; i++)
         {
-            int dist = Math.Abs(ihi[i].X - aqui.X) + Math.Abs(ihi[i].Y - aqui.Y);
+            int dist = Math.Abs(trilhaDaCaminhada[i].X - aqui.X) + Math.Abs(trilhaDaCaminhada[i].Y - aqui.Y);
             if (dist < menor)
             {
                 menor = dist;
                 indice = i;
             }
         }
-        if (aqui == ihm) ihl++;
-        else ihl = 0;
-        ihm = aqui;
-        if (_jogador.IsWalking) ihl = 0;
-        if (ihl > 6 || menor > 6)
+        if (aqui == celulaDaUltimaChecagem) vezesParado++;
+        else vezesParado = 0;
+        celulaDaUltimaChecagem = aqui;
+        if (_jogador.IsWalking) vezesParado = 0;
+        if (vezesParado > 6 || menor > 6)
         {
             // Parado ou fora da trilha: pede o caminho de novo
-            Vector2I destino = ihj;
+            Vector2I destino = destinoDaTrilha;
             PararCaminharSozinho();
-            if (ihl <= 12)
+            if (vezesParado <= 12)
                 CaminharAte(destino);
             return;
         }
-        Vector2I proximo = ihi[Math.Min(indice + 12, ihi.Count - 1)];
-        if (Time.GetTicksMsec() < ihn)
+        Vector2I proximo = trilhaDaCaminhada[Math.Min(indice + 12, trilhaDaCaminhada.Count - 1)];
+        if (Time.GetTicksMsec() < semAndarAteMs)
         {
             if (Log.Diag)
                 Log.Info("[diag] andar sozinho: esperando (_semAndarAte)");
             return;
         }
         if (Log.Diag)
-            Log.Info($"[diag] andar sozinho: pede ({proximo.X},{proximo.Y}) de ({aqui.X},{aqui.Y}) andando={_jogador.IsWalking} parado_ha={ihl}");
+            Log.Info($"[diag] andar sozinho: pede ({proximo.X},{proximo.Y}) de ({aqui.X},{aqui.Y}) andando={_jogador.IsWalking} parado_ha={vezesParado}");
         AndarAteCelula(proximo);
     }
 

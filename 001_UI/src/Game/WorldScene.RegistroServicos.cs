@@ -269,14 +269,14 @@ public partial class WorldScene
 	}
 	void @as()
 	{
-		ijs = EvneVik.UI.UiTheme.Button(EvneVik.Core.Lang.T("Colecoes"), aK);
-		ijs.SetAnchorsPreset(Control.LayoutPreset.TopRight);
-		ijs.OffsetLeft = -176; ijs.OffsetRight = -24;
-		ijs.OffsetTop = 322; ijs.OffsetBottom = 346;
-		ijs.AddThemeFontSizeOverride("font_size", 11);
-		ijs.Visible = false;
-		_hud.GetChild(0).AddChild(ijs);
-		_hud.GetChild(0).MoveChild(ijs, 0);         // por baixo dos atalhos e dos avisos da party
+		botaoColecoes = EvneVik.UI.UiTheme.Button(EvneVik.Core.Lang.T("Colecoes"), aK);
+		botaoColecoes.SetAnchorsPreset(Control.LayoutPreset.TopRight);
+		botaoColecoes.OffsetLeft = -176; botaoColecoes.OffsetRight = -24;
+		botaoColecoes.OffsetTop = 322; botaoColecoes.OffsetBottom = 346;
+		botaoColecoes.AddThemeFontSizeOverride("font_size", 11);
+		botaoColecoes.Visible = false;
+		_hud.GetChild(0).AddChild(botaoColecoes);
+		_hud.GetChild(0).MoveChild(botaoColecoes, 0);         // por baixo dos atalhos e dos avisos da party
 
 		_handlers[0xA1A] = CpRouletteOpen;
 		_handlers[0xA1C] = CpRouletteInfo;
@@ -334,13 +334,13 @@ public partial class WorldScene
 	void i(double delta)
 	{
 		if (!TestCash || !_mapaPronto || _jogador == null) return;
-		ikc += delta;
-		if (ikd == 0 && ikc > 8) { ikd = 1; Log.Info($"[testcash] abrindo; estou em ({_jogador.CellX},{_jogador.CellY})"); AbrirLojaDoacao(); }
-		else if (ikd == 1 && ikc > 11 && EvneVik.UI.CashShopWindow.TesteAba < 0) { ikd = 2; Log.Info($"[testcash] janela aberta: {EvneVik.UI.CashShopWindow.Aberta}; fechando"); EvneVik.UI.CashShopWindow.Fechar(); }
-		else if (ikd == 2 && ikc > 12) { ikd = 5; Log.Info("[testcash] abrindo pela segunda vez"); AbrirLojaDoacao(); }
-		else if (ikd == 5 && ikc > 15) { ikd = 6; Log.Info($"[testcash] segunda vez, janela aberta: {EvneVik.UI.CashShopWindow.Aberta}; fechando"); EvneVik.UI.CashShopWindow.Fechar(); }
-		else if (ikd == 6 && ikc > 16) { ikd = 3; GameClient.Instance.Map?.Send(new PacketWriter(0x35F, 5).Pos((int)_jogador.CellX + 3, (int)_jogador.CellY), false); Log.Info("[testcash] pedi para andar 3 celulas"); }
-		else if (ikd == 3 && ikc > 20) { ikd = 4; TestCash = false; Log.Info($"[testcash] agora estou em ({_jogador.CellX},{_jogador.CellY})"); }
+		tempoDoTeste += delta;
+		if (etapaDoTesteCash == 0 && tempoDoTeste > 8) { etapaDoTesteCash = 1; Log.Info($"[testcash] abrindo; estou em ({_jogador.CellX},{_jogador.CellY})"); AbrirLojaDoacao(); }
+		else if (etapaDoTesteCash == 1 && tempoDoTeste > 11 && EvneVik.UI.CashShopWindow.TesteAba < 0) { etapaDoTesteCash = 2; Log.Info($"[testcash] janela aberta: {EvneVik.UI.CashShopWindow.Aberta}; fechando"); EvneVik.UI.CashShopWindow.Fechar(); }
+		else if (etapaDoTesteCash == 2 && tempoDoTeste > 12) { etapaDoTesteCash = 5; Log.Info("[testcash] abrindo pela segunda vez"); AbrirLojaDoacao(); }
+		else if (etapaDoTesteCash == 5 && tempoDoTeste > 15) { etapaDoTesteCash = 6; Log.Info($"[testcash] segunda vez, janela aberta: {EvneVik.UI.CashShopWindow.Aberta}; fechando"); EvneVik.UI.CashShopWindow.Fechar(); }
+		else if (etapaDoTesteCash == 6 && tempoDoTeste > 16) { etapaDoTesteCash = 3; GameClient.Instance.Map?.Send(new PacketWriter(0x35F, 5).Pos((int)_jogador.CellX + 3, (int)_jogador.CellY), false); Log.Info("[testcash] pedi para andar 3 celulas"); }
+		else if (etapaDoTesteCash == 3 && tempoDoTeste > 20) { etapaDoTesteCash = 4; TestCash = false; Log.Info($"[testcash] agora estou em ({_jogador.CellX},{_jogador.CellY})"); }
 	}
 	void N(string texto)
 	{

@@ -134,7 +134,7 @@ public partial class WorldScene : Node
 			{
 				PararCaminharSozinho();
 				_actorId = alvoId;
-				igq = alvo.Kind == EntityKind.Monster ? alvoId : 0;
+				idDoAlvoEscolhido = alvo.Kind == EntityKind.Monster ? alvoId : 0;
 				_castTotal = alcance;
 				_castStep = skill;
 				imy = nivel;
@@ -365,7 +365,7 @@ public partial class WorldScene : Node
 						{
 							int repeticoes = Math.Min(golpes, 12);
 							if (origem == _jogador)
-								ihn = Time.GetTicksMsec() + duracaoGolpe * 0.5 + 200d * (repeticoes - 1) + 300d;
+								semAndarAteMs = Time.GetTicksMsec() + duracaoGolpe * 0.5 + 200d * (repeticoes - 1) + 300d;
 							for (int golpe = 1; golpe < repeticoes; golpe++)
 							{
 								var posicao = origem.Position;

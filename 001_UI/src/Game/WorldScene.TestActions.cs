@@ -355,8 +355,8 @@ public partial class WorldScene : Node
             if (item.ItemId == 501)
             {
                 Log.Info($"[pegar] estou em ({_jogador.CellX},{_jogador.CellY}), item em ({item.X},{item.Y}), perto={InPickupRange(item)}; mandando buscar");
-                iii = item.Id;
-                iij = Time.GetTicksMsec() / 1000d + 12d;
+                itemParaPegar = item.Id;
+                prazoParaPegar = Time.GetTicksMsec() / 1000d + 12d;
                 AndarAteCelula(new Vector2I(item.X, item.Y));
                 return;
             }
