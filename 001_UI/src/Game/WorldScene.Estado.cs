@@ -41,23 +41,23 @@ public partial class WorldScene
     private AudioStreamPlayer _ocarinaTocando;
 
     // Nomes gerados sem par descritivo
-    private bool iea, iee, ind, testeDeHabilidadeAtivo, iqw, ies, ijq, igb, igl, idk, ibs, iay, iql;
+    private bool iea, iee, ind, testeDeHabilidadeAtivo, iqw, ies, ijq, igb, igl, idk, ibs, iay, andandoPeloTeclado;
     private int skillEmMira, nivelEmMira, vezesParado, iks, iie, ijd, quantasMarcasNoMinimapa, ini, inj, seqDoProgresso, seqDoPedidoDeTrilha, ikz, iau, imy, idq, idr, ikb, iog, iht, iaz, iou, iav, etapaDoTesteCash;
     private uint idDoAlvoEscolhido, idDoPersonagemSeguido, itemParaPegar, ify;
-    private double ikg, tempoAteOProximoPasso, iif, ikj, iko, iar, iat, ink, tempoAteSeguirDeNovo, ieq, semAndarAteMs, ihy, prazoParaPegar, ilq, ibp, iba, ibb, idv, igg, tempoAteLogDoFolego, ihs, ihz, iqf, iqi, tempoDoTeste;
-    private float ibq, iqb, iqx;
+    private double ikg, tempoAteOProximoPasso, iif, ikj, iko, iar, iat, ink, tempoAteSeguirDeNovo, ieq, semAndarAteMs, ihy, prazoParaPegar, ilq, ibp, iba, ibb, idv, igg, tempoAteLogDoFolego, ihs, ihz, proximoSosiaEmMs, tempoAteRepetirTeclado, tempoDoTeste;
+    private float ibq, forcaDaAlucinacao, iqx;
     private ulong ijt, ihr, iic;
     private string igk, ikn;
     private Vector2 ibr;
-    private Vector2I iqk, destinoDaTrilha, celulaDaUltimaChecagem, inv;
+    private Vector2I ultimaDirecaoDoTeclado, destinoDaTrilha, celulaDaUltimaChecagem, inv;
     private (int, int) inr;
     private (string, int, int) idj;
     private SkillTarget tipoDeAlvoEmMira;
     private Packet? igy;
-    private Entity entidadeSobOMouse, ipn;
+    private Entity entidadeSobOMouse, copiaDoCorpo;
     private InvItem ieh;
     private GroundItemView itemNoChaoSobOMouse;
-    private Func<(float, float, bool)?> ipp;
+    private Func<(float, float, bool)?> barrasGuardadas;
     private Action iju;
     private List<Vector2I> trilhaDaCaminhada;
     private Dictionary<int, int> ira;
@@ -72,8 +72,8 @@ public partial class WorldScene
     private Godot.Timer ird;
     private Shader iib;
     private static ImageTexture ikh;
-    private static int iqa;
-    private CanvasLayer iqc;
-    private ColorRect iqd;
-    private ShaderMaterial iqe;
+    private static int idDoEfstIlusao;
+    private CanvasLayer camadaDaAlucinacao;
+    private ColorRect telaDaAlucinacao;
+    private ShaderMaterial materialDaAlucinacao;
 }

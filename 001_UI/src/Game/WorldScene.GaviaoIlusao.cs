@@ -17,7 +17,7 @@ public partial class WorldScene
 	void Revistar(bool on)
 	{
 		GraphicsManager.SemCorAlvo = on ? 1f : 0f;
-		if (on && _jogador is not null && _mapa is not null && ipn is null)
+		if (on && _jogador is not null && _mapa is not null && copiaDoCorpo is null)
 		{
 			var sim = new Entity { Id = 0, Kind = EntityKind.Player,
 				Job = _jogador.Job, Sex = _jogador.Sex, Hair = _jogador.Hair,
@@ -29,8 +29,8 @@ public partial class WorldScene
 			sim.Init(_mapa);
 			sim.SetPosition((int)Mathf.Round(_jogador.CellX), (int)Mathf.Round(_jogador.CellY));
 			sim.BarsProvider = _jogador.BarsProvider;
-			ipn = sim;
-			ipp = _jogador.BarsProvider;
+			copiaDoCorpo = sim;
+			barrasGuardadas = _jogador.BarsProvider;
 			_jogador.BarsProvider = null;
 			_jogador.SemDesenho = true;
 			_jogador.Voa = true;
@@ -45,15 +45,15 @@ public partial class WorldScene
 	void Desfazer()
 	{
 		if (gaviao is not null) { if (GodotObject.IsInstanceValid(gaviao)) gaviao.QueueFree(); gaviao = null; }
-		if (ipn is not null) { if (GodotObject.IsInstanceValid(ipn)) ipn.QueueFree(); ipn = null; }
+		if (copiaDoCorpo is not null) { if (GodotObject.IsInstanceValid(copiaDoCorpo)) copiaDoCorpo.QueueFree(); copiaDoCorpo = null; }
 		if (_jogador is not null && GodotObject.IsInstanceValid(_jogador))
 		{
-			if (ipp is not null) _jogador.BarsProvider = ipp;
+			if (barrasGuardadas is not null) _jogador.BarsProvider = barrasGuardadas;
 			_jogador.SemDesenho = false;
 			_jogador.Voa = false;
 			_jogador.ApplyStates(true);
 		}
-		ipp = null;
+		barrasGuardadas = null;
 	}
 	void LimparFacadas()
 	{
@@ -139,8 +139,8 @@ public partial class WorldScene
 	static int IdIlusao
 	{ get
 		{
-			if (iqa <= 0) iqa = BuffBar.IdDoEfst("EFST_ILLUSION");
-			return iqa > 0 ? iqa : 34;
+			if (idDoEfstIlusao <= 0) idDoEfstIlusao = BuffBar.IdDoEfst("EFST_ILLUSION");
+			return idDoEfstIlusao > 0 ? idDoEfstIlusao : 34;
 		} }
 	void AtualizarEfeitos(double dt)
 	{
@@ -167,32 +167,32 @@ public partial class WorldScene
 		const float FADE = 0.8f;
 		bool eu = EuSouUmaIlusao;
 		float alvo = eu ? 1f : 0f;
-		if (iqb == alvo && !eu) { RetirarIlusoes(); return; }
-		iqb = Mathf.MoveToward(iqb, alvo, (float)dt * FADE);
-		if (iqc is null)
+		if (forcaDaAlucinacao == alvo && !eu) { RetirarIlusoes(); return; }
+		forcaDaAlucinacao = Mathf.MoveToward(forcaDaAlucinacao, alvo, (float)dt * FADE);
+		if (camadaDaAlucinacao is null)
 		{
-			iqc = new CanvasLayer { Layer = -9 };
-			AddChild(iqc);
+			camadaDaAlucinacao = new CanvasLayer { Layer = -9 };
+			AddChild(camadaDaAlucinacao);
 			var copia = new BackBufferCopy { CopyMode = BackBufferCopy.CopyModeEnum.Viewport };
-			iqc.AddChild(copia);                       // antes do ColorRect: le o que ja foi desenhado
-			iqe = new ShaderMaterial { Shader = GD.Load<Shader>("res://shaders/alucinacao.gdshader") };
-			iqd = new ColorRect { Material = iqe, MouseFilter = Control.MouseFilterEnum.Ignore };
-			iqd.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
-			iqc.AddChild(iqd);
+			camadaDaAlucinacao.AddChild(copia);                       // antes do ColorRect: le o que ja foi desenhado
+			materialDaAlucinacao = new ShaderMaterial { Shader = GD.Load<Shader>("res://shaders/alucinacao.gdshader") };
+			telaDaAlucinacao = new ColorRect { Material = materialDaAlucinacao, MouseFilter = Control.MouseFilterEnum.Ignore };
+			telaDaAlucinacao.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
+			camadaDaAlucinacao.AddChild(telaDaAlucinacao);
 		}
-		iqc.Visible = iqb > 0.001f;
-		iqe.SetShaderParameter(SN.De("forca"), iqb);
+		camadaDaAlucinacao.Visible = forcaDaAlucinacao > 0.001f;
+		materialDaAlucinacao.SetShaderParameter(SN.De("forca"), forcaDaAlucinacao);
 		if (!eu || _mapa is null || _jogador is null) return;
 		// SO quem e ilusao gera as fantasias -- para (e apaga) se o jogador perde o status.
 		double agora = Time.GetTicksMsec();
-		if (agora < iqf) return;
-		iqf = agora + 1200 + iqh.NextDouble() * 1800;
+		if (agora < proximoSosiaEmMs) return;
+		proximoSosiaEmMs = agora + 1200 + sorteioDaIlusao.NextDouble() * 1800;
 		InventarSosia();
 	}
 	void InventarSosia()
 	{
-		iqg.RemoveAll(e => !GodotObject.IsInstanceValid(e));
-		if (iqg.Count >= 4) return;
+		sosiasDaIlusao.RemoveAll(e => !GodotObject.IsInstanceValid(e));
+		if (sosiasDaIlusao.Count >= 4) return;
 		var escolha = new List<Entity>();
 		foreach (var e in _entidades.Values)
 			if (GodotObject.IsInstanceValid(e) && !e.IsDead && e.Sprite is not null && e.Visible
@@ -202,24 +202,24 @@ public partial class WorldScene
 				escolha.Add(e);
 		escolha.Add(_jogador);                          // voce tambem pode estar por perto
 		Entity falso;
-		if (iqh.Next(5) == 0)
+		if (sorteioDaIlusao.Next(5) == 0)
 			falso = new Entity { Id = 0, Kind = EntityKind.Monster, Job = 1079 };
 		else
 		{
-			var model = escolha[iqh.Next(escolha.Count)];
+			var model = escolha[sorteioDaIlusao.Next(escolha.Count)];
 			falso = new Entity { Id = 0, Kind = model.Kind == EntityKind.Player ? EntityKind.Player : model.Kind,
 				Job = model.Job, Sex = model.Sex, Hair = model.Hair, HairColor = model.HairColor,
 				ClothesColor = model.ClothesColor, HeadTop = model.HeadTop, HeadMid = model.HeadMid,
 				HeadBottom = model.HeadBottom, Weapon = model.Weapon, Shield = model.Shield,
 				Robe = model.Robe, BodyStyle = model.BodyStyle,
-				ServerDir = iqh.Next(8) };           // vira pro lado, nao te olha
+				ServerDir = sorteioDaIlusao.Next(8) };           // vira pro lado, nao te olha
 		}
 		// Aparece perto, SEMPRE fora da celula do jogador (nao "pisa" em cima dele do nada).
 		int x = 0, y = 0; bool ok = false;
 		for (int t = 0; t < 12 && !ok; t++)
 		{
-			x = (int)Mathf.Round(_jogador.CellX) + iqh.Next(-6, 7);
-			y = (int)Mathf.Round(_jogador.CellY) + iqh.Next(-6, 7);
+			x = (int)Mathf.Round(_jogador.CellX) + sorteioDaIlusao.Next(-6, 7);
+			y = (int)Mathf.Round(_jogador.CellY) + sorteioDaIlusao.Next(-6, 7);
 			ok = (x != (int)_jogador.CellX || y != (int)_jogador.CellY) && _mapa.Gat.IsWalkable(x, y);
 		}
 		if (!ok) return;
@@ -227,7 +227,7 @@ public partial class WorldScene
 		falso.Init(_mapa);
 		falso.SetPosition(x, y);
 		if (_camera is not null) falso.SetCameraDirection(_camera.SpriteDirection);  // mesma direcao dos outros
-		iqg.Add(falso);
+		sosiasDaIlusao.Add(falso);
 		// Some SOZINHO.
 		var tw = falso.CreateTween();
 		tw.TweenInterval(2.5);                               // vagueia 2,5 s e some
@@ -242,18 +242,18 @@ public partial class WorldScene
 	}
 	void RetirarIlusoes()
 	{
-		if (iqg.Count == 0) return;
-		foreach (var s in iqg)
+		if (sosiasDaIlusao.Count == 0) return;
+		foreach (var s in sosiasDaIlusao)
 			if (GodotObject.IsInstanceValid(s)) s.QueueFree();
-		iqg.Clear();
+		sosiasDaIlusao.Clear();
 	}
 	void TocarAtaqueSosia(Entity sosia, float delay)
 	{
 		if (!EuSouUmaIlusao || _camera?.Camera is null) return;
-		int n = 1 + iqh.Next(2);                      // 1 ou 2 golpes "no nada"
+		int n = 1 + sorteioDaIlusao.Next(2);                      // 1 ou 2 golpes "no nada"
 		for (int q = 0; q < n; q++)
 		{
-			double d = 0.08 + iqh.NextDouble() * 0.35;
+			double d = 0.08 + sorteioDaIlusao.NextDouble() * 0.35;
 			GetTree().CreateTimer(d).Timeout += () =>
 			{
 				if (GodotObject.IsInstanceValid(sosia)) sosia.AttackPerformed();
@@ -284,22 +284,22 @@ public partial class WorldScene
 		Vector2I dir = DirecaoDoTeclado();
 		if (dir == Vector2I.Zero)
 		{
-			if (iql)
+			if (andandoPeloTeclado)
 			{
-				iql = false;
+				andandoPeloTeclado = false;
 				int px = (int)Mathf.Round(_jogador.CellX), py = (int)Mathf.Round(_jogador.CellY);
-				if (_jogador.IsWalking && PodeAndar(px + iqk.X, py + iqk.Y))
-					AndarAteCelula(new Vector2I(px + iqk.X, py + iqk.Y));
+				if (_jogador.IsWalking && PodeAndar(px + ultimaDirecaoDoTeclado.X, py + ultimaDirecaoDoTeclado.Y))
+					AndarAteCelula(new Vector2I(px + ultimaDirecaoDoTeclado.X, py + ultimaDirecaoDoTeclado.Y));
 			}
-			iqj = new Vector2I(-1, -1);
+			destinoDoTeclado = new Vector2I(-1, -1);
 			return;
 		}
 		int cx = (int)Mathf.Round(_jogador.CellX), cy = (int)Mathf.Round(_jogador.CellY);
-		bool mesma = dir == iqk;
-		if (mesma && _jogador.IsWalking && iqj.X >= 0 &&
-			Math.Max(Math.Abs(iqj.X - cx), Math.Abs(iqj.Y - cy)) > 3) return;
-		if ((iqi -= dt) > 0 && mesma) return;
-		iqi = 0.15;
+		bool mesma = dir == ultimaDirecaoDoTeclado;
+		if (mesma && _jogador.IsWalking && destinoDoTeclado.X >= 0 &&
+			Math.Max(Math.Abs(destinoDoTeclado.X - cx), Math.Abs(destinoDoTeclado.Y - cy)) > 3) return;
+		if ((tempoAteRepetirTeclado -= dt) > 0 && mesma) return;
+		tempoAteRepetirTeclado = 0.15;
 		var alvo = new Vector2I(cx, cy);
 		for (int s = 1; s <= 8; s++)
 		{
@@ -312,8 +312,8 @@ public partial class WorldScene
 			_jogador.ServerDir = PathFinder.ServerDir(dir.X, dir.Y);
 			return;
 		}
-		if (alvo == iqj && _jogador.IsWalking && mesma) return;
-		iqj = alvo; iqk = dir; iql = true;
+		if (alvo == destinoDoTeclado && _jogador.IsWalking && mesma) return;
+		destinoDoTeclado = alvo; ultimaDirecaoDoTeclado = dir; andandoPeloTeclado = true;
 		PararCaminharSozinho();
 		_actorId = 0;
 		AndarAteCelula(alvo);
@@ -375,9 +375,9 @@ public partial class WorldScene
 		var resultado = new Vector2I(
 			world.X >  0.383f ? 1 : world.X < -0.383f ? -1 : 0,
 			world.Y >  0.383f ? 1 : world.Y < -0.383f ? -1 : 0);
-		if (iql && resultado != iqk && iqk != Vector2I.Zero
-			&& world.Dot(new Vector2(iqk.X, iqk.Y).Normalized()) > 0.87f)
-			return iqk;
+		if (andandoPeloTeclado && resultado != ultimaDirecaoDoTeclado && ultimaDirecaoDoTeclado != Vector2I.Zero
+			&& world.Dot(new Vector2(ultimaDirecaoDoTeclado.X, ultimaDirecaoDoTeclado.Y).Normalized()) > 0.87f)
+			return ultimaDirecaoDoTeclado;
 		return resultado;
 	}
 	void RegistrarPacotesCartStorage()

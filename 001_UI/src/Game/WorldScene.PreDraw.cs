@@ -105,8 +105,8 @@ namespace EvneVik.Game
         private readonly System.Collections.Generic.Dictionary<(uint heroId, int slot), double> ipr = new();
         private readonly System.Collections.Generic.Dictionary<(uint heroId, int slot), double> ips = new();
         private readonly System.Collections.Generic.Dictionary<(uint heroId, int slot), double> ipt = new();
-        private readonly System.Collections.Generic.List<Entity> iqg = new();
-        private Vector2I iqj = new(-1, -1);
+        private readonly System.Collections.Generic.List<Entity> sosiasDaIlusao = new();
+        private Vector2I destinoDoTeclado = new(-1, -1);
         private readonly System.Collections.Generic.Dictionary<uint, ShopSign> _vendingShops = new();
         private string iqn = "";
         private readonly System.Collections.Generic.List<ajb> iqt = new();

@@ -180,7 +180,7 @@ public partial class WorldScene : Node
     private static readonly Godot.Color ipv = new Godot.Color(0.7f, 1f, 0.7f);
     private static readonly Godot.Color ipw = new Godot.Color(1f, 0.85f, 0.5f);
     private static readonly int[] ipx = new[] { 149, 160, 1056, 1057, 1058, 1059 };
-    private static readonly System.Random iqh = new System.Random();
+    private static readonly System.Random sorteioDaIlusao = new System.Random();
     private static readonly System.Random iqy = new System.Random();
     private static readonly (string, int)[] iqz = new[] { ("EFST_TWOHANDQUICKEN", 1), ("EFST_ONEHANDQUICKEN", 1), ("EFST_SPEARQUICKEN", 1), ("EFST_LKCONCENTRATION", 1), ("EFST_OVERTHRUST", 2), ("EFST_OVERTHRUSTMAX", 2), ("EFST_SWOO", 2), ("EFST_ENERGYCOAT", 4), ("EFST_EXPLOSIONSPIRITS", 8), ("EFST_STEELBODY", 16), ("EFST_AURABLADE", 64), ("EFST_BERSERK", 128), ("EFST_MAGICPOWER", 256), ("EFST_MOON", 512), ("EFST_MARIONETTE_MASTER", 1024), ("EFST_MARIONETTE", 1024), ("EFST_ASSUMPTIO", 2048), ("EFST_ASSUMPTIO2", 2048), ("EFST_ASSUMPTIO_BUFF", 2048), ("EFST_SG_SUN_WARM", 4096), ("EFST_SG_MOON_WARM", 4096), ("EFST_SG_STAR_WARM", 4096), ("EFST_KAITE", 8192), ("EFST_NJ_BUNSINJYUTSU", 16384), ("EFST_SOULLINK", 32768), ("EFST_SOULFAIRY", 32768), ("EFST_SOULFALCON", 32768), ("EFST_SOULGOLEM", 32768), ("EFST_SOULDIVISION", 32768), ("EFST_PROPERTYUNDEAD", 65536), ("EFST_DA_CONTRACT", 131072), ("EFST_CAMOUFLAGE", 262144), ("EFST_STEALTHFIELD", 262144) };
     private static readonly HashSet<string> irb = new HashSet<string> { "203", "254", "1132", "418", "586" };
