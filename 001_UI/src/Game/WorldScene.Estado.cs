@@ -41,11 +41,11 @@ public partial class WorldScene
     private AudioStreamPlayer _ocarinaTocando;
 
     // Nomes gerados sem par descritivo
-    private bool iea, iee, ind, testeDeHabilidadeAtivo, iqw, ies, ijq, igb, igl, idk, ibs, iay, andandoPeloTeclado;
+    private bool iea, iee, ind, testeDeHabilidadeAtivo, vidaNaAguaPronta, ies, ijq, igb, igl, idk, ibs, iay, andandoPeloTeclado;
     private int skillEmMira, nivelEmMira, vezesParado, iks, iie, ijd, quantasMarcasNoMinimapa, ini, inj, seqDoProgresso, seqDoPedidoDeTrilha, ikz, iau, imy, idq, idr, ikb, iog, iht, iaz, iou, iav, etapaDoTesteCash;
     private uint idDoAlvoEscolhido, idDoPersonagemSeguido, itemParaPegar, ify;
     private double ikg, tempoAteOProximoPasso, iif, ikj, iko, iar, iat, ink, tempoAteSeguirDeNovo, ieq, semAndarAteMs, ihy, prazoParaPegar, ilq, ibp, iba, ibb, idv, igg, tempoAteLogDoFolego, ihs, ihz, proximoSosiaEmMs, tempoAteRepetirTeclado, tempoDoTeste;
-    private float ibq, forcaDaAlucinacao, iqx;
+    private float ibq, forcaDaAlucinacao, tempoDaVidaNaAgua;
     private ulong ijt, ihr, iic;
     private string igk, ikn;
     private Vector2 ibr;
@@ -60,7 +60,7 @@ public partial class WorldScene
     private Func<(float, float, bool)?> barrasGuardadas;
     private Action iju;
     private List<Vector2I> trilhaDaCaminhada;
-    private Dictionary<int, int> ira;
+    private Dictionary<int, int> virtudePorEfst;
     private Dictionary<int, List<ait>> idu;
     private Dictionary<int, string[]> ile;
     private Dictionary<int, string> ilf, ili, ilj;

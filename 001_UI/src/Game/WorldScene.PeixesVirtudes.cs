@@ -54,17 +54,17 @@ public partial class WorldScene : Node
 
     private void LimparVidaNaAgua()
     {
-        foreach (ajb peixe in iqt)
+        foreach (PeixeDeEnfeite peixe in peixesDeEnfeite)
         {
             if (GodotObject.IsInstanceValid(peixe.A))
             {
                 peixe.A.QueueFree();
             }
         }
-        iqt.Clear();
-        iqu.Clear();
+        peixesDeEnfeite.Clear();
+        celulasDeAgua.Clear();
         _cellMarks.Clear();
-        iqw = false;
+        vidaNaAguaPronta = false;
     }
 
     private void AtualizarVidaNaAgua(double delta)
@@ -75,27 +75,27 @@ public partial class WorldScene : Node
         }
         if (!NaPraiaPesca)
         {
-            if (iqw)
+            if (vidaNaAguaPronta)
             {
                 LimparVidaNaAgua();
             }
             return;
         }
-        if (!iqw)
+        if (!vidaNaAguaPronta)
         {
             PrepararVidaNaAgua();
         }
         float dt = (float)delta;
-        iqx += dt;
+        tempoDaVidaNaAgua += dt;
         int dir = _camera?.SpriteDirection ?? 0;
         AnimarCardumes();
-        foreach (ajb peixe in iqt)
+        foreach (PeixeDeEnfeite peixe in peixesDeEnfeite)
         {
             AtualizarPeixe(peixe, dt, dir);
         }
-        if (Log.Diag && (int)(iqx / 3f) != (int)((iqx - dt) / 3f))
+        if (Log.Diag && (int)(tempoDaVidaNaAgua / 3f) != (int)((tempoDaVidaNaAgua - dt) / 3f))
         {
-            Entity? enfeite = iqt.Count > 0 && GodotObject.IsInstanceValid(iqt[0].A) ? iqt[0].A : null;
+            Entity? enfeite = peixesDeEnfeite.Count > 0 && GodotObject.IsInstanceValid(peixesDeEnfeite[0].A) ? peixesDeEnfeite[0].A : null;
             Entity? cardume = null;
             foreach (Entity entity in _entidades.Values)
             {
@@ -121,7 +121,7 @@ public partial class WorldScene : Node
 
     private void PrepararVidaNaAgua()
     {
-        iqw = true;
+        vidaNaAguaPronta = true;
         Gat gat = _mapa.Gat;
         Func<int, int, bool> terra = (x, y) => gat.InBounds(x, y) && gat.IsWalkable(x, y);
         for (int y = 0; y < gat.Height; y++)
@@ -136,14 +136,14 @@ public partial class WorldScene : Node
                 {
                     if (TemVizinho(x, y, dist, terra))
                     {
-                        iqu.Add(new Vector2I(x, y));
+                        celulasDeAgua.Add(new Vector2I(x, y));
                         _cellMarks[new Vector2I(x, y)] = dist;
                         break;
                     }
                 }
             }
         }
-        Log.Info($"[vida na agua] praia_pesca: {iqu.Count} celulas de agua");
+        Log.Info($"[vida na agua] praia_pesca: {celulasDeAgua.Count} celulas de agua");
     }
 
     private static bool TemVizinho(int x, int y, int dist, Func<int, int, bool> teste)
@@ -170,7 +170,7 @@ public partial class WorldScene : Node
     {
         for (int tentativa = 0; tentativa < 12; tentativa++)
         {
-            Vector2 destino = origem + new Vector2((float)(iqy.NextDouble() * 12.0 - 6.0), (float)(iqy.NextDouble() * 12.0 - 6.0));
+            Vector2 destino = origem + new Vector2((float)(sorteioDosPeixes.NextDouble() * 12.0 - 6.0), (float)(sorteioDosPeixes.NextDouble() * 12.0 - 6.0));
             if (!EhFundo(destino))
             {
                 continue;
@@ -189,7 +189,7 @@ public partial class WorldScene : Node
         return origem;
     }
 
-    private void AtualizarPeixe(ajb peixe, float dt, int dir)
+    private void AtualizarPeixe(PeixeDeEnfeite peixe, float dt, int dir)
     {
         Entity entity = peixe.A;
         if (!GodotObject.IsInstanceValid(entity) || entity.Sprite == null)
@@ -210,7 +210,7 @@ public partial class WorldScene : Node
         float dist = falta.Length();
         if (dist < 0.05f)
         {
-            peixe.a = 0.3f + (float)iqy.NextDouble() * 1.5f;
+            peixe.a = 0.3f + (float)sorteioDosPeixes.NextDouble() * 1.5f;
             return;
         }
         peixe.isd += falta / dist * Mathf.Min(dist, peixe.isc * dt);
@@ -237,7 +237,7 @@ public partial class WorldScene : Node
             }
             bool grande = entity.Job == 19922;
             float fase = (float)(entity.Id % 997u) * 0.37f;
-            float t = iqx * (grande ? 0.35f : 0.55f) + fase;
+            float t = tempoDaVidaNaAgua * (grande ? 0.35f : 0.55f) + fase;
             float raio = grande ? 0.8f : 1.8f;
             Vector2 nado = new Vector2(Mathf.Sin(t) * raio, Mathf.Sin(t * 2f + fase) * raio * 0.6f);
             for (int i = 0; i < 4 && !EhAgua((int)(entity.CellX + nado.X), (int)(entity.CellY + nado.Y)); i++)
@@ -274,19 +274,19 @@ public partial class WorldScene : Node
 
     private bool AplicarEfstDeVirtude(uint gid, int id, bool ativo)
     {
-        if (ira == null)
+        if (virtudePorEfst == null)
         {
-            ira = new Dictionary<int, int>();
-            foreach (var (text, key) in iqz)
+            virtudePorEfst = new Dictionary<int, int>();
+            foreach (var (text, key) in virtudePorNomeDeEfst)
             {
                 int num = BuffBar.IdDoEfst(text);
                 if (num > 0)
                 {
-                    ira[num] = key;
+                    virtudePorEfst[num] = key;
                 }
             }
         }
-        if (!ira.TryGetValue(id, out var value) || !_entidades.TryGetValue(gid, out var value2))
+        if (!virtudePorEfst.TryGetValue(id, out var value) || !_entidades.TryGetValue(gid, out var value2))
         {
             return false;
         }
@@ -306,11 +306,11 @@ public partial class WorldScene : Node
     private int MascaraDeVirtude(Entity entity)
     {
         int num = entity.VirtudePacote;
-        if (ira != null)
+        if (virtudePorEfst != null)
         {
             foreach (int item in entity.VirtudeEfst)
             {
-                if (ira.TryGetValue(item, out var value))
+                if (virtudePorEfst.TryGetValue(item, out var value))
                 {
                     num |= value;
                 }
@@ -398,11 +398,11 @@ public partial class WorldScene : Node
         }
         int num = MascaraDeVirtude(entity);
         bool flag = entity.Kind == EntityKind.Player;
-        irc.Clear();
-        ListarEfeitosDeVirtude(num, flag, irc);
+        efeitosDeVirtude.Clear();
+        ListarEfeitosDeVirtude(num, flag, efeitosDeVirtude);
         bool flag2 = entity.BodyState == 1 || entity.BodyState == 2 || entity.BodyState == 6;
         HashSet<string> hashSet = new HashSet<string>();
-        foreach (var item in irc)
+        foreach (var item in efeitosDeVirtude)
         {
             string item3 = item.Item2;
             if (!flag2 || !irb.Contains(item3))
@@ -433,7 +433,7 @@ public partial class WorldScene : Node
                 }
             }
         }
-        foreach (var item7 in irc)
+        foreach (var item7 in efeitosDeVirtude)
         {
             int item8 = item7.Item1;
             string item9 = item7.Item2;

@@ -108,11 +108,11 @@ namespace EvneVik.Game
         private readonly System.Collections.Generic.List<Entity> sosiasDaIlusao = new();
         private Vector2I destinoDoTeclado = new(-1, -1);
         private readonly System.Collections.Generic.Dictionary<uint, ShopSign> _vendingShops = new();
-        private string iqn = "";
-        private readonly System.Collections.Generic.List<ajb> iqt = new();
-        private readonly System.Collections.Generic.List<Vector2I> iqu = new();
+        private string tituloDaMinhaLoja = "";
+        private readonly System.Collections.Generic.List<PeixeDeEnfeite> peixesDeEnfeite = new();
+        private readonly System.Collections.Generic.List<Vector2I> celulasDeAgua = new();
         private readonly System.Collections.Generic.Dictionary<Vector2I, int> _cellMarks = new();
-        private readonly System.Collections.Generic.List<(int ax, string a)> irc = new();
+        private readonly System.Collections.Generic.List<(int ax, string a)> efeitosDeVirtude = new();
         private readonly System.Random ire = new();
     }
 }

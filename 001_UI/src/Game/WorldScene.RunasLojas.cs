@@ -377,7 +377,7 @@ public partial class WorldScene : Node
 
 	private void OpenVendingShop(string data, List<(int Id, int Qtd, int Preco)> items)
 	{
-		iqn = data;
+		tituloDaMinhaLoja = data;
 		var w = new PacketWriter(0x1B2, 85 + items.Count * 8)
 			.U16(85 + items.Count * 8)
 			.Bytes(NameBytes(data, 80)).U8(1);
@@ -407,7 +407,7 @@ public partial class WorldScene : Node
 			InvItem it = LerItem(d, off, off + 9, off + 8, off + 13, off + 15, off + 56, qtd);
 			itens.Add((idx, it.ItemId, qtd, price, it));
 		}
-		_hud.VendMine.Title = string.IsNullOrEmpty(iqn) ? Lang.T("Minha loja") : VendCurrency.Split(iqn, out _);
+		_hud.VendMine.Title = string.IsNullOrEmpty(tituloDaMinhaLoja) ? Lang.T("Minha loja") : VendCurrency.Split(tituloDaMinhaLoja, out _);
 		_hud.VendMine.SetItems(itens, _hud.VendSetup.Currency);
 		if (_hud.VendMine.SendClose == null) _hud.VendMine.SendClose = FecharLojaPrópria;
 	}

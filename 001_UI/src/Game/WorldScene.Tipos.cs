@@ -60,7 +60,7 @@ public partial class WorldScene
     }
 
     /// <summary>Peixe de enfeite da praia: entidade, pausa, velocidade, posição e destino.</summary>
-    private sealed class ajb
+    private sealed class PeixeDeEnfeite
     {
         public Entity A;
         public float a, isc = 1.5f;
