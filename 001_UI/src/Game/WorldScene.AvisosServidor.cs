@@ -270,7 +270,7 @@ public partial class WorldScene : Node
     }
     private void CpCompraRes(Packet p) // nosso pedido de compra foi montado
     {
-        ijq = true;
+        lojaDeCompraAberta = true;
         int itens = (p.Data.Length - 12) / 11;
         Log.Info($"[compra] loja aberta: {itens} itens, limite {BitConverter.ToUInt32(p.Data, 8)} z");
         _hud.AddChat(Lang.F("Sua loja de compra abriu: {0} itens, limite de {1} z. Digite /fecharcompra para fechar.", itens, BitConverter.ToUInt32(p.Data, 8).ToString("N0")), ija, ChatKind.System);
@@ -283,13 +283,13 @@ public partial class WorldScene : Node
     }
     private void CpCompraClose(Packet p) // limite de zeny gasto ou tudo comprado
     {
-        ijq = false;
+        lojaDeCompraAberta = false;
         _hud.AddChat(BitConverter.ToInt16(p.Data, 2) == 3 ? "Sua loja de compra fechou: o limite de zeny foi gasto." : "Sua loja de compra fechou: tudo o que voce queria foi comprado.", ija, ChatKind.System);
     }
     private void RunPendingAction()
     {
-        var action = iju;
-        iju = null;
+        var action = acaoAposGiro;
+        acaoAposGiro = null;
         action?.Invoke();
     }
     private void CpRouletteOpen(Packet p) // roulette window
@@ -319,7 +319,7 @@ public partial class WorldScene : Node
     {
         var roleta = GetRoleta();
         int pos = p.Data[2], curStage = BitConverter.ToUInt16(p.Data, 3), curPos = BitConverter.ToUInt16(p.Data, 5);
-        if (pos is 0 or 3) ijt = Godot.Time.GetTicksMsec() + (ulong)(Math.Max(1, 6 - curStage) * 1000 + 200);
+        if (pos is 0 or 3) roletaGirandoAteMs = Godot.Time.GetTicksMsec() + (ulong)(Math.Max(1, 6 - curStage) * 1000 + 200);
         roleta.Moedas(BitConverter.ToInt32(p.Data, 11), BitConverter.ToInt32(p.Data, 15), BitConverter.ToInt32(p.Data, 19));
         string premio = roleta.Premios.TryGetValue((curStage, curPos), out var info) ? $"{ItemDb.DisplayName(info.Item1, true)} x{info.Item2}" : Lang.T("um premio");
         Log.Info($"[roleta] giro: resultado {pos}, estagio {curStage}, casa {curPos} ({premio})");

@@ -296,7 +296,7 @@ public partial class WorldScene : Node
         }
 
         GameClient.Instance.Map?.Send(new PacketWriter(2249, 2), false);
-        int pedido = ++ikb;
+        int pedido = ++seqDoPedidoCash;
         base.GetTree().CreateTimer(2.5, true, false, false).Timeout += () => CashPedidoExpirou(pedido);
     }
 
@@ -319,7 +319,7 @@ public partial class WorldScene : Node
             ijz.Add(Math.Clamp(aba, 0, ika.Length - 1));
         }
 
-        int pedido = ++ikb;
+        int pedido = ++seqDoPedidoCash;
         base.GetTree().CreateTimer(0.35, true, false, false).Timeout += () => CashItensChegaram(pedido);
     }
 
@@ -420,7 +420,7 @@ public partial class WorldScene : Node
 
     private void HandleGuildSkills(Packet p)
     {
-        iks = BitConverter.ToInt16(p.Data, 4);
+        pontosDeSkillDaGuilda = BitConverter.ToInt16(p.Data, 4);
         ikr.Clear();
 
         for (int o = 6; o + 37 <= p.Data.Length; o += 37)
@@ -430,7 +430,7 @@ public partial class WorldScene : Node
 
         Guild.Skills.Clear();
         Guild.Skills.AddRange(ikr);
-        Guild.SkillPoints = iks;
+        Guild.SkillPoints = pontosDeSkillDaGuilda;
         Guild.SkillsMudaram();
     }
 
@@ -456,7 +456,7 @@ public partial class WorldScene : Node
     {
         (int skillId, _, _, bool podeSubir) = ikr[indice];
 
-        if (!Guild.IsMaster || !podeSubir || iks <= 0)
+        if (!Guild.IsMaster || !podeSubir || pontosDeSkillDaGuilda <= 0)
         {
             return;
         }

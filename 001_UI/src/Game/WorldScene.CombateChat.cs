@@ -177,7 +177,7 @@ public partial class WorldScene : Node
 	{
 		var de = Core.Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(24));
 		var txt = Core.Enc.ToDisplay(new BinReader(p.Data, 33).FixedString(p.Data.Length - 33));
-		igk = de;
+		ultimoQueSussurrou = de;
 		F(de);
 		var aberta = PmWindow.Recebeu(de, txt);
 		// sem janela de conversa aberta: vai para o chat, em amarelo
@@ -417,8 +417,8 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 			case "/sussurro" or "/pm":
 				i(msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break;
 			case "/r":
-				if (igk is null) { _hud.AddChat("Ninguem sussurrou para voce ainda.", new Color(1f, .7f, .4f), ChatKind.Whisper); break; }
-				EnviarPm(igk, msg.Length > 3 ? msg[3..] : "");
+				if (ultimoQueSussurrou is null) { _hud.AddChat("Ninguem sussurrou para voce ainda.", new Color(1f, .7f, .4f), ChatKind.Whisper); break; }
+				EnviarPm(ultimoQueSussurrou, msg.Length > 3 ? msg[3..] : "");
 				break;
 			case "/organize" or "/criargrupo":
 				string gname = msg.Length > cmd.Length ? msg[(cmd.Length + 1)..].Trim() : "";

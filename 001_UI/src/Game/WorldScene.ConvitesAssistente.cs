@@ -56,12 +56,12 @@ public partial class WorldScene
     // Loja de cash: a lista chega em vários pacotes; abre quando param de chegar
     private void CashItensChegaram(int pedido)
     {
-        if (pedido == ikb) aV();
+        if (pedido == seqDoPedidoCash) aV();
     }
 
     private void CashPedidoExpirou(int pedido)
     {
-        if (pedido == ikb && ijx.Count == 0) aV();
+        if (pedido == seqDoPedidoCash && ijx.Count == 0) aV();
     }
 
     /// <summary>Vende para a loja de compra (0x0819): índice, item e quantidade de cada um.</summary>
@@ -219,7 +219,7 @@ public partial class WorldScene
         string[] partes = msg[1..].Split(' ', 2);
         if (partes.Length < 2 || partes[1].Trim().Length == 0) return false;
         string nome = partes[0];
-        bool conhecido = nome.Equals(igk, StringComparison.OrdinalIgnoreCase);
+        bool conhecido = nome.Equals(ultimoQueSussurrou, StringComparison.OrdinalIgnoreCase);
         foreach (FriendInfo amigo in Friends.List.Values) conhecido |= nome.Equals(amigo.Name, StringComparison.OrdinalIgnoreCase);
         foreach (Entity e in _entidades.Values) conhecido |= e.Kind == EntityKind.Player && nome.Equals(e.Name, StringComparison.OrdinalIgnoreCase);
         if (conhecido) EnviarPm(nome, partes[1].Trim());

@@ -184,9 +184,9 @@ public partial class WorldScene : Node
 			int nivel = habilidade.Item2;
 			string nome = habilidade.Item3;
 			bool podeSubir = habilidade.Item4;
-			list.Add((SkillDb.Name(skillId, nome) ?? nome) + "  Nv." + nivel.ToString() + ((podeSubir && Guild.IsMaster && this.iks > 0) ? "  (+)" : ""));
+			list.Add((SkillDb.Name(skillId, nome) ?? nome) + "  Nv." + nivel.ToString() + ((podeSubir && Guild.IsMaster && this.pontosDeSkillDaGuilda > 0) ? "  (+)" : ""));
 		}
-		this._dialogoNpc.Choose(Lang.F("Habilidades da guilda\nPontos: {0}", [this.iks]) + (Guild.IsMaster ? ("\n" + Lang.T("Clique para subir um nivel.")) : ""), list, new Action<int>(this.SubirGuildSkill), WorldScene.ajd.jay ?? (WorldScene.ajd.jay = new Action(WorldScene.ajd.isk.Y)));
+		this._dialogoNpc.Choose(Lang.F("Habilidades da guilda\nPontos: {0}", [this.pontosDeSkillDaGuilda]) + (Guild.IsMaster ? ("\n" + Lang.T("Clique para subir um nivel.")) : ""), list, new Action<int>(this.SubirGuildSkill), WorldScene.ajd.jay ?? (WorldScene.ajd.jay = new Action(WorldScene.ajd.isk.Y)));
 	}
 	private void MostrarAliancasDaGuilda()
 	{

@@ -41,24 +41,24 @@ public partial class WorldScene
     private AudioStreamPlayer _ocarinaTocando;
 
     // Nomes gerados sem par descritivo
-    private bool iea, iee, ind, testeDeHabilidadeAtivo, vidaNaAguaPronta, ies, ijq, igb, igl, idk, ibs, iay, andandoPeloTeclado;
-    private int skillEmMira, nivelEmMira, vezesParado, iks, iie, ijd, quantasMarcasNoMinimapa, ini, inj, seqDoProgresso, seqDoPedidoDeTrilha, ikz, iau, imy, idq, idr, ikb, iog, iht, iaz, iou, iav, etapaDoTesteCash;
+    private bool modoCaptura, iee, ind, testeDeHabilidadeAtivo, vidaNaAguaPronta, esperandoRespostaDaSaida, lojaDeCompraAberta, igb, igl, idk, ibs, iay, andandoPeloTeclado;
+    private int skillEmMira, nivelEmMira, vezesParado, pontosDeSkillDaGuilda, curaAcumulada, bytesDoCaptchaRecebidos, quantasMarcasNoMinimapa, ini, inj, seqDoProgresso, seqDoPedidoDeTrilha, ikz, iau, imy, idq, idr, seqDoPedidoCash, iog, iht, iaz, iou, iav, etapaDoTesteCash;
     private uint idDoAlvoEscolhido, idDoPersonagemSeguido, itemParaPegar, ify;
-    private double ikg, tempoAteOProximoPasso, iif, ikj, iko, iar, iat, ink, tempoAteSeguirDeNovo, ieq, semAndarAteMs, ihy, prazoParaPegar, ilq, ibp, iba, ibb, idv, igg, tempoAteLogDoFolego, ihs, ihz, proximoSosiaEmMs, tempoAteRepetirTeclado, tempoDoTeste;
+    private double ikg, tempoAteOProximoPasso, tempoAteMostrarCura, ikj, iko, iar, iat, ink, tempoAteSeguirDeNovo, ieq, semAndarAteMs, ihy, prazoParaPegar, ilq, ibp, iba, ibb, idv, igg, tempoAteLogDoFolego, ihs, ihz, proximoSosiaEmMs, tempoAteRepetirTeclado, tempoDoTeste;
     private float ibq, forcaDaAlucinacao, tempoDaVidaNaAgua;
-    private ulong ijt, ihr, iic;
-    private string igk, ikn;
+    private ulong roletaGirandoAteMs, ihr, iic;
+    private string ultimoQueSussurrou, ikn;
     private Vector2 ibr;
     private Vector2I ultimaDirecaoDoTeclado, destinoDaTrilha, celulaDaUltimaChecagem, inv;
     private (int, int) inr;
     private (string, int, int) idj;
     private SkillTarget tipoDeAlvoEmMira;
-    private Packet? igy;
+    private Packet? pacoteAdiado;
     private Entity entidadeSobOMouse, copiaDoCorpo;
     private InvItem ieh;
     private GroundItemView itemNoChaoSobOMouse;
     private Func<(float, float, bool)?> barrasGuardadas;
-    private Action iju;
+    private Action acaoAposGiro;
     private List<Vector2I> trilhaDaCaminhada;
     private Dictionary<int, int> virtudePorEfst;
     private Dictionary<int, List<ait>> idu;

@@ -475,7 +475,7 @@ public partial class WorldScene
 
 	void AbrirMinhaLoja(uint accountId)
 	{
-		if (accountId == Session.AccountId && ijq)
+		if (accountId == Session.AccountId && lojaDeCompraAberta)
 		{
 			ConfirmDialog.Ask(Lang.T("Loja de compra"), Lang.T("Fechar a sua loja de compra?"),
 				Lang.T("Fechar"), Lang.T("Cancelar"), ConfirmarFecharLoja,

@@ -209,11 +209,11 @@ public partial class WorldScene : Node
 	// Modo captura: clique esquerdo num monstro tenta capturar, direito cancela.
 	bool TratarCliqueCaptura(InputEventMouseButton ev)
 	{
-		if (!iea || !ev.Pressed)
+		if (!modoCaptura || !ev.Pressed)
 			return false;
 		if (ev.ButtonIndex == MouseButton.Right)
 		{
-			iea = false;
+			modoCaptura = false;
 			skillLabel.Visible = false;
 			return true;
 		}
@@ -224,7 +224,7 @@ public partial class WorldScene : Node
 			return true;
 		CapturaWindow.Comecar(_hud, ClientData.JobSpriteName(alvo.Job), alvo.Name);
 		Pet.Capture?.Invoke(alvo.Id);
-		iea = false;
+		modoCaptura = false;
 		skillLabel.Visible = false;
 		return true;
 	}

@@ -225,21 +225,21 @@ public partial class WorldScene : Node
 
     private void FlushHealFloat()
     {
-        if (iie <= 0)
+        if (curaAcumulada <= 0)
         {
             return;
         }
         if (_jogador != null && _camera?.Camera != null)
         {
-            FloatingText.Number(Entity.NameLayer, _camera.Camera, _jogador, "+" + iie.ToString("N0"), FloatingText.Style.Heal, Mathf.Clamp(60f / Mathf.Max(10f, _camera.Distance), 0.6f, 1.6f));
+            FloatingText.Number(Entity.NameLayer, _camera.Camera, _jogador, "+" + curaAcumulada.ToString("N0"), FloatingText.Style.Heal, Mathf.Clamp(60f / Mathf.Max(10f, _camera.Distance), 0.6f, 1.6f));
         }
-        iie = 0;
-        iif = 0.0;
+        curaAcumulada = 0;
+        tempoAteMostrarCura = 0.0;
     }
 
     private void UpdateHealFloat(double delta)
     {
-        if (iif > 0.0 && (iif -= delta) <= 0.0)
+        if (tempoAteMostrarCura > 0.0 && (tempoAteMostrarCura -= delta) <= 0.0)
         {
             FlushHealFloat();
         }
@@ -249,14 +249,14 @@ public partial class WorldScene : Node
     {
         if (iid >= 0 && hp > iid)
         {
-            iie += hp - iid;
-            if (iie >= Math.Max(8, _hud.MaxHp / 50))
+            curaAcumulada += hp - iid;
+            if (curaAcumulada >= Math.Max(8, _hud.MaxHp / 50))
             {
                 FlushHealFloat();
             }
             else
             {
-                iif = 0.9;
+                tempoAteMostrarCura = 0.9;
             }
         }
         iid = hp;

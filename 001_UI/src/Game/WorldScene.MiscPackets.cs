@@ -402,20 +402,20 @@ public partial class WorldScene : Node
     void HandleCaptchaStart(Packet p)
     {
         captchaDados = new byte[BitConverter.ToUInt16(p.Data, 2)];
-        ijd = 0;
+        bytesDoCaptchaRecebidos = 0;
         captchaTextura = null;
     }
 
     void HandleCaptchaChunk(Packet p)
     {
         if (captchaDados == null) return;
-        int n = Math.Min(p.Data.Length - 8, captchaDados.Length - ijd);
+        int n = Math.Min(p.Data.Length - 8, captchaDados.Length - bytesDoCaptchaRecebidos);
         if (n > 0)
         {
-            Array.Copy(p.Data, 8, captchaDados, ijd, n);
-            ijd += n;
+            Array.Copy(p.Data, 8, captchaDados, bytesDoCaptchaRecebidos, n);
+            bytesDoCaptchaRecebidos += n;
         }
-        if (ijd < captchaDados.Length) return;
+        if (bytesDoCaptchaRecebidos < captchaDados.Length) return;
         captchaTextura = ImagemDoCaptcha(captchaDados);
         captchaDados = null;
         GameClient.Instance.Map?.Send(new PacketWriter(0xA5A, 2), false);

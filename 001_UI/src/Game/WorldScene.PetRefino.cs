@@ -115,7 +115,7 @@ public partial class WorldScene
     }
     void OnStartCapture(Packet p)
     {
-        iea = true;
+        modoCaptura = true;
         skillLabel.Text = Lang.T("Clique no monstro para tentar capturar (botao direito cancela)");
         skillLabel.Visible = true;
     }
@@ -256,16 +256,16 @@ public partial class WorldScene
     void BeginExitProbe()
     {
         if (GameClient.Instance.Map == null) { GetTree().Quit(0); return; }
-        ies = true;
+        esperandoRespostaDaSaida = true;
         GameClient.Instance.Map.Send(new PacketWriter(394, 4).U16(0));
         GetTree().CreateTimer(3.0).Timeout += ExitProbeTimeout; // se o servidor nao responder, sai na mesma -- nunca trava
     }
-    void ExitProbeTimeout() { if (ies) GetTree().Quit(0); }
+    void ExitProbeTimeout() { if (esperandoRespostaDaSaida) GetTree().Quit(0); }
     void OnDisconnectAck(Packet p)
     {
         bool refused = BitConverter.ToInt16(p.Data, 2) == 0;
-        bool wasExit = ies;
-        ies = false;
+        bool wasExit = esperandoRespostaDaSaida;
+        esperandoRespostaDaSaida = false;
         if (refused)
         {
             if (wasExit) GetTree().CreateTimer(0.2).Timeout += QuitNow;

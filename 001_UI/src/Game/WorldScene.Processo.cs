@@ -35,10 +35,10 @@ public partial class WorldScene : Node
                 while (restantes-- > 0)
                 {
                     Packet pkt;
-                    if (igy.HasValue)
+                    if (pacoteAdiado.HasValue)
                     {
-                        pkt = igy.Value;
-                        igy = null;
+                        pkt = pacoteAdiado.Value;
+                        pacoteAdiado = null;
                     }
                     else if (!map.TryDequeue(out pkt))
                     {
@@ -47,7 +47,7 @@ public partial class WorldScene : Node
                     // Passou de 6 ms neste quadro: o pacote fica para o proximo
                     if (++lidos > 12 && Stopwatch.GetElapsedTime(inicio).TotalMilliseconds > 6)
                     {
-                        igy = pkt;
+                        pacoteAdiado = pkt;
                         break;
                     }
                     H(pkt);

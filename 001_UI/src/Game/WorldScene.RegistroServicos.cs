@@ -239,17 +239,17 @@ public partial class WorldScene
 	}
 	void aR()
 	{
-		if (!ijq) { _hud.AddChat("Voce nao esta com loja de compra aberta.", ColBad, ChatKind.System); return; }
+		if (!lojaDeCompraAberta) { _hud.AddChat("Voce nao esta com loja de compra aberta.", ColBad, ChatKind.System); return; }
 		GameClient.Instance.Map?.Send(new PacketWriter(0x815, 2), false);
-		ijq = false;
+		lojaDeCompraAberta = false;
 		_hud.AddChat("Loja de compra fechada.", ija, ChatKind.System);
 	}
 	void A(Action acao)
 	{
-		long wait = (long)ijt - (long)Time.GetTicksMsec();
+		long wait = (long)roletaGirandoAteMs - (long)Time.GetTicksMsec();
 		if (wait <= 0) { acao(); return; }
-		bool armed = iju != null;
-		iju = acao;
+		bool armed = acaoAposGiro != null;
+		acaoAposGiro = acao;
 		if (armed) return;
 		GetTree().CreateTimer(wait / 1000.0).Timeout += RunPendingAction;
 	}
