@@ -21,8 +21,8 @@ public partial class WorldScene : Node
     /// Tabela de evolução por pet, lida de data/pet_evolucao.json.
     private Dictionary<int, List<ait>> m()
     {
-        if (idu != null) return idu;
-        idu = new Dictionary<int, List<ait>>();
+        if (evolucoesDePet != null) return evolucoesDePet;
+        evolucoesDePet = new Dictionary<int, List<ait>>();
         try
         {
             var json = Json.ParseString(Godot.FileAccess.GetFileAsString("res://data/pet_evolucao.json"));
@@ -41,14 +41,14 @@ public partial class WorldScene : Node
                         }
                         evolucoes.Add(evol);
                     }
-                    idu[int.Parse(par.Key.AsString())] = evolucoes;
+                    evolucoesDePet[int.Parse(par.Key.AsString())] = evolucoes;
                 }
         }
         catch (Exception ex)
         {
             Log.Warn("pet_evolucao.json: " + ex.Message);
         }
-        return idu;
+        return evolucoesDePet;
     }
 
     /// Nome do monstro a partir do job id.

@@ -361,39 +361,39 @@ public partial class WorldScene : Node
         {
             return;
         }
-        if (this.ilg == -2)
+        if (this.idDoEfstConfusao == -2)
         {
-            this.ilg = BuffBar.IdDoEfst("EFST_CONFUSION");
+            this.idDoEfstConfusao = BuffBar.IdDoEfst("EFST_CONFUSION");
         }
         Entity alvo;
-        if (ligado && status == this.ilg && this.ilg > 0 && this._entidades.TryGetValue(id, out alvo) && this._mapa != null)
+        if (ligado && status == this.idDoEfstConfusao && this.idDoEfstConfusao > 0 && this._entidades.TryGetValue(id, out alvo) && this._mapa != null)
         {
             SoundManager.PlayAt("_confusion", alvo.Position, this._mapa.Root);
         }
         this.AplicarEstadoDeAparencia(id, status, ligado);
-        if (this.ile == null)
+        if (this.efeitosPorStatus == null)
         {
-            this.ile = new Dictionary<int, string[]>();
-            foreach (KeyValuePair<string, string[]> par in WorldScene.ilc)
+            this.efeitosPorStatus = new Dictionary<int, string[]>();
+            foreach (KeyValuePair<string, string[]> par in WorldScene.efeitosPorNomeDeStatus)
             {
                 int efst = BuffBar.IdDoEfst(par.Key);
                 if (efst > 0)
                 {
-                    this.ile[efst] = par.Value;
+                    this.efeitosPorStatus[efst] = par.Value;
                 }
             }
-            this.ilf = new Dictionary<int, string>();
-            foreach (KeyValuePair<string, string> par in WorldScene.ild)
+            this.efeitoFinalPorStatus = new Dictionary<int, string>();
+            foreach (KeyValuePair<string, string> par in WorldScene.efeitoFinalPorNomeDeStatus)
             {
                 int efst = BuffBar.IdDoEfst(par.Key);
                 if (efst > 0)
                 {
-                    this.ilf[efst] = par.Value;
+                    this.efeitoFinalPorStatus[efst] = par.Value;
                 }
             }
         }
         string[] efeitos;
-        if (!this.ile.TryGetValue(status, out efeitos))
+        if (!this.efeitosPorStatus.TryGetValue(status, out efeitos))
         {
             return;
         }
@@ -402,11 +402,11 @@ public partial class WorldScene : Node
             Log.Info($"[fx] status {status} em {id}: {(ligado ? "ligou" : "desligou")}");
         }
         string marca = $"status:{status}:{id}";
-        bool terminou = !ligado && this.ilf.ContainsKey(status) && this._efeitos.TemMarca(marca);
+        bool terminou = !ligado && this.efeitoFinalPorStatus.ContainsKey(status) && this._efeitos.TemMarca(marca);
         this._efeitos.RemoveTag(marca);
         string efeitoFinal;
         Entity entidade;
-        if (terminou && this.ilf.TryGetValue(status, out efeitoFinal) && this._entidades.TryGetValue(id, out entidade))
+        if (terminou && this.efeitoFinalPorStatus.TryGetValue(status, out efeitoFinal) && this._entidades.TryGetValue(id, out entidade))
         {
             this._efeitos.Spawn(efeitoFinal, new EffectContext
             {
@@ -435,11 +435,11 @@ public partial class WorldScene : Node
 		{
 			return;
 		}
-		if (this.ili == null)
+		if (this.somDeStatusProprio == null)
 		{
-			this.ili = new Dictionary<int, string>();
-			this.ilj = new Dictionary<int, string>();
-			foreach (ValueTuple<string, string, bool> entrada in WorldScene.ilh)
+			this.somDeStatusProprio = new Dictionary<int, string>();
+			this.somDeStatusDoGrupo = new Dictionary<int, string>();
+			foreach (ValueTuple<string, string, bool> entrada in WorldScene.sonsDeStatus)
 			{
 				string nomeEfst = entrada.Item1;
 				string som = entrada.Item2;
@@ -447,15 +447,15 @@ public partial class WorldScene : Node
 				int efst = BuffBar.IdDoEfst(nomeEfst);
 				if (efst > 0)
 				{
-					(doGrupo ? this.ilj : this.ili)[efst] = Enc.Ko(som);
+					(doGrupo ? this.somDeStatusDoGrupo : this.somDeStatusProprio)[efst] = Enc.Ko(som);
 				}
 			}
 		}
 		bool proprio = id == Session.AccountId;
 		string arquivo;
-		if (!(this.ili.TryGetValue(status, out arquivo) && proprio))
+		if (!(this.somDeStatusProprio.TryGetValue(status, out arquivo) && proprio))
 		{
-			if (!this.ilj.TryGetValue(status, out arquivo) || (!proprio && !Party.Members.ContainsKey(id)))
+			if (!this.somDeStatusDoGrupo.TryGetValue(status, out arquivo) || (!proprio && !Party.Members.ContainsKey(id)))
 			{
 				return;
 			}

@@ -41,10 +41,10 @@ public partial class WorldScene
     private AudioStreamPlayer _ocarinaTocando;
 
     // Nomes gerados sem par descritivo
-    private bool modoCaptura, iee, ind, testeDeHabilidadeAtivo, vidaNaAguaPronta, esperandoRespostaDaSaida, lojaDeCompraAberta, igb, igl, idk, ibs, iay, andandoPeloTeclado;
-    private int skillEmMira, nivelEmMira, vezesParado, pontosDeSkillDaGuilda, curaAcumulada, bytesDoCaptchaRecebidos, quantasMarcasNoMinimapa, ini, inj, seqDoProgresso, seqDoPedidoDeTrilha, ikz, iau, imy, idq, idr, seqDoPedidoCash, iog, iht, iaz, iou, iav, etapaDoTesteCash;
+    private bool modoCaptura, iee, ind, testeDeHabilidadeAtivo, vidaNaAguaPronta, esperandoRespostaDaSaida, lojaDeCompraAberta, igb, igl, idk, ibs, medicaoDoSoakLigada, andandoPeloTeclado;
+    private int skillEmMira, nivelEmMira, vezesParado, pontosDeSkillDaGuilda, curaAcumulada, bytesDoCaptchaRecebidos, quantasMarcasNoMinimapa, ini, inj, seqDoProgresso, seqDoPedidoDeTrilha, ikz, passoDoSoak, imy, idq, idr, seqDoPedidoCash, iog, iht, texturasCriadasAntes, iou, indiceDoMapaDoSoak, etapaDoTesteCash;
     private uint idDoAlvoEscolhido, idDoPersonagemSeguido, itemParaPegar, ify;
-    private double ikg, tempoAteOProximoPasso, tempoAteMostrarCura, ikj, iko, iar, iat, ink, tempoAteSeguirDeNovo, ieq, semAndarAteMs, ihy, prazoParaPegar, ilq, ibp, iba, ibb, idv, igg, tempoAteLogDoFolego, ihs, ihz, proximoSosiaEmMs, tempoAteRepetirTeclado, tempoDoTeste;
+    private double ikg, tempoAteOProximoPasso, tempoAteMostrarCura, ikj, iko, tempoDoSoak, piorFrameDoSoak, ink, tempoAteSeguirDeNovo, ieq, semAndarAteMs, ihy, prazoParaPegar, ilq, ibp, iba, ibb, idv, igg, tempoAteLogDoFolego, ihs, ihz, proximoSosiaEmMs, tempoAteRepetirTeclado, tempoDoTeste;
     private float ibq, forcaDaAlucinacao, tempoDaVidaNaAgua;
     private ulong roletaGirandoAteMs, ihr, iic;
     private string ultimoQueSussurrou, ikn;
@@ -61,15 +61,15 @@ public partial class WorldScene
     private Action acaoAposGiro;
     private List<Vector2I> trilhaDaCaminhada;
     private Dictionary<int, int> virtudePorEfst;
-    private Dictionary<int, List<ait>> idu;
-    private Dictionary<int, string[]> ile;
-    private Dictionary<int, string> ilf, ili, ilj;
+    private Dictionary<int, List<ait>> evolucoesDePet;
+    private Dictionary<int, string[]> efeitosPorStatus;
+    private Dictionary<int, string> efeitoFinalPorStatus, somDeStatusProprio, somDeStatusDoGrupo;
     private Label ikk, rotuloDoItemNoChao;
     private Button botaoColecoes;
     private Control igr;
     private MeshInstance3D setasDoCaminho;
     private ImmediateMesh malhaDasSetas;
-    private Godot.Timer ird;
+    private Godot.Timer timerDeRastro;
     private Shader iib;
     private static ImageTexture ikh;
     private static int idDoEfstIlusao;

@@ -499,17 +499,17 @@ public partial class WorldScene : Node
 
     private void IniciarTimerDeRastro()
     {
-        if (ird != null)
+        if (timerDeRastro != null)
         {
             return;
         }
-        ird = new Godot.Timer
+        timerDeRastro = new Godot.Timer
         {
             WaitTime = 0.08333333333333333,
             Autostart = true
         };
-        AddChild(ird);
-        ird.Timeout += TickDeRastro;
+        AddChild(timerDeRastro);
+        timerDeRastro.Timeout += TickDeRastro;
     }
 
     private void TickDeRastro()

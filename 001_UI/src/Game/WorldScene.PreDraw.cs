@@ -9,7 +9,7 @@ namespace EvneVik.Game
 {
     public partial class WorldScene
     {
-        private double ias = 8;
+        private double proximoPassoDoSoakEm = 8;
         private readonly System.Diagnostics.Stopwatch iaw = System.Diagnostics.Stopwatch.StartNew();
         private double ibc = -1, ibd = 3;
         private readonly System.Collections.Generic.List<double> ibe = new List<double>();
@@ -73,7 +73,7 @@ namespace EvneVik.Game
         private readonly System.Collections.Generic.List<(bool fav, string label)> ikt = new();
         private readonly System.Collections.Generic.Dictionary<int, (int aid, int count)> iku = new();
         private readonly System.Collections.Generic.HashSet<uint> ikv = new();
-        private int ilg = -2;
+        private int idDoEfstConfusao = -2;
         private int ilk = -1;
         private readonly System.Collections.Generic.Dictionary<uint, System.Collections.Generic.HashSet<int>> ill = new();
         private readonly System.Collections.Generic.HashSet<string> ilm =

@@ -10,7 +10,7 @@ namespace EvneVik.Game;
 
 public partial class WorldScene : Node
 {
-    private static readonly string[] iaq = new[] { "prontera", "prt_fild08", "izlude", "geffen", "gef_fild10", "payon", "pay_fild01", "morocc", "moc_fild12", "alberta", "aldebaran", "mjolnir_02", "comodo", "juno", "hugel", "lighthalzen", "einbroch", "amatsu" };
+    private static readonly string[] mapasDoSoak = new[] { "prontera", "prt_fild08", "izlude", "geffen", "gef_fild10", "payon", "pay_fild01", "morocc", "moc_fild12", "alberta", "aldebaran", "mjolnir_02", "comodo", "juno", "hugel", "lighthalzen", "einbroch", "amatsu" };
     public static int TestCompanion = -1;
     public static int TestOpenTeclas = -1;
     public static int TestOpenEmotes = -1;
@@ -58,7 +58,7 @@ public partial class WorldScene : Node
     private static readonly Color ija = new Color(0.75f, 0.9f, 1f);
     private static readonly Color ijn = new Color(1f, 0.85f, 0.45f);
     private static readonly string[] ika = new[] { "Visual Top", "Visual Mid", "Utilidades", "Aluguel", "Visual Bot", "Visual Capa", "Consumiveis", "Caixas", "Promocao" };
-    private static readonly Dictionary<string, string[]> ilc = new Dictionary<string, string[]>
+    private static readonly Dictionary<string, string[]> efeitosPorNomeDeStatus = new Dictionary<string, string[]>
     {
         { "EFST_DRAGONIC_AURA", new[] { "1726", "1727" } },
         { "EFST_SERVANT_SIGN", new[] { "ef_dk_sinal_fica" } },
@@ -131,14 +131,14 @@ public partial class WorldScene : Node
         { "EFST_BURNT", new[] { "1054" } },
         { "EFST_DUPLELIGHT", new[] { "833" } },
     };
-    private static readonly Dictionary<string, string> ild = new Dictionary<string, string>
+    private static readonly Dictionary<string, string> efeitoFinalPorNomeDeStatus = new Dictionary<string, string>
     {
         { "EFST_T_FIRST_GOD", "st_t_first_god_fim" },
         { "EFST_T_SECOND_GOD", "st_t_second_god_fim" },
         { "EFST_T_THIRD_GOD", "st_t_third_god_fim" },
         { "EFST_T_FOURTH_GOD", "st_t_fourth_god_fim" },
     };
-    private static readonly (string, string, bool)[] ilh = new[]
+    private static readonly (string, string, bool)[] sonsDeStatus = new[]
     {
         ("EFST_SOULCURSE", "effect/s포이즌버스터", true),
         ("EFST_CHASEWALK2", "lava_golem_move", false),

@@ -132,41 +132,41 @@ public partial class WorldScene : Node
 
         // simular jogo por alguns minutos e medir travadas, trocas de mapa e vazamentos
         if (SoakMinutes <= 0 || _jogador == null) return;
-        if (!iay)
+        if (!medicaoDoSoakLigada)
         {
-            iay = true;
+            medicaoDoSoakLigada = true;
             Prof.On = true;
             RenderingServer.ViewportSetMeasureRenderTime(GetViewport().GetViewportRid(), true);
         }
-        iar += dt;
+        tempoDoSoak += dt;
         int created = SpriteTextures.Created;
-        int newTextures = created - iaz;
-        iaz = created;
-        if (_mapaPronto) iat = Math.Max(iat, dt);
+        int newTextures = created - texturasCriadasAntes;
+        texturasCriadasAntes = created;
+        if (_mapaPronto) piorFrameDoSoak = Math.Max(piorFrameDoSoak, dt);
         if (dt > 0.05)
         {
             double since = (Time.GetTicksMsec() - _entrouNoMapaMs) / 1000d;
             string when = _carregando || _telaDeCarregamento ? "atras da tela de carregamento" : since < 3 ? $"{since:0.0}s apos entrar" : "jogando";
             var rid = GetViewport().GetViewportRid();
-            Log.Info($"[travada] {dt * 1000:0} ms ({when}) entidades={_entidades.Count} passo={iau % 8} pipelines={ContadoresDePipeline()} gc={GC.CollectionCount(0)}/{GC.CollectionCount(2)} texturas={newTextures} " +
+            Log.Info($"[travada] {dt * 1000:0} ms ({when}) entidades={_entidades.Count} passo={passoDoSoak % 8} pipelines={ContadoresDePipeline()} gc={GC.CollectionCount(0)}/{GC.CollectionCount(2)} texturas={newTextures} " +
                      $"fora={Main.OutsideMs:0.0}ms dentro={Main.InsideMs:0.0}ms script={Performance.GetMonitor(Performance.Monitor.TimeProcess) * 1000:0.0}ms desenho_cpu={RenderingServer.ViewportGetMeasuredRenderTimeCpu(rid) + RenderingServer.GetFrameSetupTimeCpu():0.0}ms gpu={RenderingServer.ViewportGetMeasuredRenderTimeGpu(rid):0.0}ms | {Prof.LastFrame()}");
         }
-        if (iar < ias) return;
-        if (iar > SoakMinutes * 60)
+        if (tempoDoSoak < proximoPassoDoSoakEm) return;
+        if (tempoDoSoak > SoakMinutes * 60)
         {
             Log.Info("[soak] fim");
             SoakMinutes = 0;
             GetTree().Quit();
             return;
         }
-        ias = iar + 4;
-        Log.Info($"[soak] passo {iau % 8} pipelines={ContadoresDePipeline()}");
-        switch (iau++ % 8)
+        proximoPassoDoSoakEm = tempoDoSoak + 4;
+        Log.Info($"[soak] passo {passoDoSoak % 8} pipelines={ContadoresDePipeline()}");
+        switch (passoDoSoak++ % 8)
         {
             case 0:
-                string dest = iaq[iav++ % iaq.Length];
+                string dest = mapasDoSoak[indiceDoMapaDoSoak++ % mapasDoSoak.Length];
                 LogSoak();
-                iat = 0;
+                piorFrameDoSoak = 0;
                 EnviarChat("@warp " + dest + " 0 0");
                 return;
             case 1:
@@ -226,7 +226,7 @@ public partial class WorldScene : Node
         double objects = Performance.GetMonitor(Performance.Monitor.ObjectCount);
         double resources = Performance.GetMonitor(Performance.Monitor.ObjectResourceCount);
         long ramMb = (long)(staticMb + gcMb);
-        Log.Info($"[soak] t={iaw.Elapsed.TotalMinutes:0.0}min mapa={Session.MapName} carga={LastMapLoadMs}ms pior={iat * 1000:0}ms fps={Engine.GetFramesPerSecond():0} " +
+        Log.Info($"[soak] t={iaw.Elapsed.TotalMinutes:0.0}min mapa={Session.MapName} carga={LastMapLoadMs}ms pior={piorFrameDoSoak * 1000:0}ms fps={Engine.GetFramesPerSecond():0} " +
                  $"ram={ramMb}MB static={staticMb:0}MB gc={gcMb}MB tex={texMb:0}MB vram={vramMb:0}MB nos={nodes:0} orfaos={orphans:0} obj={objects:0} res={resources:0} entidades={_entidades.Count} avisos={Log.Warnings} erros={Log.Errors}");
     }
 
