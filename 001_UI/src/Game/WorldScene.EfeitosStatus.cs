@@ -744,12 +744,12 @@ public partial class WorldScene : Node
 	}
 	private void AtualizarEfeitosPersistentes(double delta)
 	{
-		this.ilq -= delta;
-		if (this.ilq > 0.0 || this._efeitos == null)
+		this.tempoAteRevisarEfeitos -= delta;
+		if (this.tempoAteRevisarEfeitos > 0.0 || this._efeitos == null)
 		{
 			return;
 		}
-		this.ilq = 1.0;
+		this.tempoAteRevisarEfeitos = 1.0;
 		this.ikv.RemoveWhere(new Predicate<uint>(this.ForaDaVista));
 		foreach (uint idSemEntidade in System.Linq.Enumerable.ToList<uint>(System.Linq.Enumerable.Where<uint>(this.ilp.Keys, new Func<uint, bool>(this.NaoMarcado))))
 		{

@@ -42,9 +42,9 @@ public partial class WorldScene
 
     // Nomes gerados sem par descritivo
     private bool modoCaptura, iee, ind, testeDeHabilidadeAtivo, vidaNaAguaPronta, esperandoRespostaDaSaida, lojaDeCompraAberta, igb, igl, idk, ibs, medicaoDoSoakLigada, andandoPeloTeclado;
-    private int skillEmMira, nivelEmMira, vezesParado, pontosDeSkillDaGuilda, curaAcumulada, bytesDoCaptchaRecebidos, quantasMarcasNoMinimapa, ini, inj, seqDoProgresso, seqDoPedidoDeTrilha, ikz, passoDoSoak, imy, idq, idr, seqDoPedidoCash, iog, iht, texturasCriadasAntes, iou, indiceDoMapaDoSoak, etapaDoTesteCash;
+    private int skillEmMira, nivelEmMira, vezesParado, pontosDeSkillDaGuilda, curaAcumulada, bytesDoCaptchaRecebidos, quantasMarcasNoMinimapa, ini, yDoDestinoDaNavegacao, seqDoProgresso, seqDoPedidoDeTrilha, ikz, passoDoSoak, nivelDaSkillAoChegar, idq, idr, seqDoPedidoCash, ultimaSkillUsada, iht, texturasCriadasAntes, iou, indiceDoMapaDoSoak, etapaDoTesteCash;
     private uint idDoAlvoEscolhido, idDoPersonagemSeguido, itemParaPegar, ify;
-    private double ikg, tempoAteOProximoPasso, tempoAteMostrarCura, ikj, iko, tempoDoSoak, piorFrameDoSoak, ink, tempoAteSeguirDeNovo, ieq, semAndarAteMs, ihy, prazoParaPegar, ilq, ibp, iba, ibb, idv, igg, tempoAteLogDoFolego, ihs, ihz, proximoSosiaEmMs, tempoAteRepetirTeclado, tempoDoTeste;
+    private double ikg, tempoAteOProximoPasso, tempoAteMostrarCura, ikj, iko, tempoDoSoak, piorFrameDoSoak, tempoAteAtualizarNavegacao, tempoAteSeguirDeNovo, tempoDesdeSincronia, semAndarAteMs, tempoDesdeIaDoCompanheiro, prazoParaPegar, tempoAteRevisarEfeitos, ibp, iba, ibb, idv, igg, tempoAteLogDoFolego, ihs, iaDoCompanheiroPausadaAte, proximoSosiaEmMs, tempoAteRepetirTeclado, tempoDoTeste;
     private float ibq, forcaDaAlucinacao, tempoDaVidaNaAgua;
     private ulong roletaGirandoAteMs, ihr, iic;
     private string ultimoQueSussurrou, ikn;

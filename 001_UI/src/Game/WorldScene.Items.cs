@@ -67,8 +67,8 @@ public partial class WorldScene : Node
 
     private void SetCompanionTarget(uint targetId)
     {
-        ihz = EffectManager.Now + 4000.0;
-        foreach (HomunAiState state in ihx.Values)
+        iaDoCompanheiroPausadaAte = EffectManager.Now + 4000.0;
+        foreach (HomunAiState state in estadoDaIaPorCompanheiro.Values)
         {
             state.OwnerTarget = targetId;
         }
@@ -80,12 +80,12 @@ public partial class WorldScene : Node
         {
             return;
         }
-        ihy += delta;
-        if (ihy < 0.4)
+        tempoDesdeIaDoCompanheiro += delta;
+        if (tempoDesdeIaDoCompanheiro < 0.4)
         {
             return;
         }
-        ihy = 0.0;
+        tempoDesdeIaDoCompanheiro = 0.0;
         if (Homun.Gid != 0 && Homun.Active && Homun.Alive && !SemIaHomunculo)
         {
             UpdateCompanion(Homun.Gid);
@@ -102,12 +102,12 @@ public partial class WorldScene : Node
         {
             return;
         }
-        if (!ihx.TryGetValue(companionId, out var state))
+        if (!estadoDaIaPorCompanheiro.TryGetValue(companionId, out var state))
         {
-            ihx[companionId] = state = new HomunAiState();
+            estadoDaIaPorCompanheiro[companionId] = state = new HomunAiState();
         }
         double now = EffectManager.Now;
-        if (now < ihz)
+        if (now < iaDoCompanheiroPausadaAte)
         {
             return;
         }

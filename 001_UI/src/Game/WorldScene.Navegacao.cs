@@ -43,7 +43,7 @@ public partial class WorldScene : Node
         {
             if (_castStep != 0)
             {
-                GameClient.Instance.Map?.Send(new PacketWriter(1080, 10).U16(imy).U16(_castStep).U32(_actorId), false);
+                GameClient.Instance.Map?.Send(new PacketWriter(1080, 10).U16(nivelDaSkillAoChegar).U16(_castStep).U32(_actorId), false);
                 _castStep = 0;
             }
             else if (!w())
@@ -126,12 +126,12 @@ public partial class WorldScene : Node
     private void IniciarNavegacao(string nome, string mapa, int x, int y)
     {
         ind = true;
-        ine = nome;
-        ing = mapa.Replace(".gat", "");
+        nomeDoDestinoDaNavegacao = nome;
+        mapaDoDestinoDaNavegacao = mapa.Replace(".gat", "");
         ini = x;
-        inj = y;
-        inh = "";
-        ink = 0d;
+        yDoDestinoDaNavegacao = y;
+        ultimoAvisoDaNavegacao = "";
+        tempoAteAtualizarNavegacao = 0d;
         AtualizarNavegacao(1d);
     }
 
@@ -152,37 +152,37 @@ public partial class WorldScene : Node
 
     private void AvisarNavegacao(string mensagem)
     {
-        if (mensagem == inh) return;
-        inh = mensagem;
+        if (mensagem == ultimoAvisoDaNavegacao) return;
+        ultimoAvisoDaNavegacao = mensagem;
         MostrarMensagem(mensagem);
     }
 
     private void AtualizarNavegacao(double delta)
     {
         if (!ind || _mapa == null || _jogador == null) return;
-        if ((ink -= delta) > 0d) return;
-        ink = 0.4;
+        if ((tempoAteAtualizarNavegacao -= delta) > 0d) return;
+        tempoAteAtualizarNavegacao = 0.4;
         string mapaAtual = _mapa.MapName.Replace(".gat", "");
         int meuX = Mathf.RoundToInt(_jogador.CellX);
         int meuY = Mathf.RoundToInt(_jogador.CellY);
         int x, y;
-        if (mapaAtual.Equals(ing, StringComparison.OrdinalIgnoreCase))
+        if (mapaAtual.Equals(mapaDoDestinoDaNavegacao, StringComparison.OrdinalIgnoreCase))
         {
             if (ini < 0)
             {
-                PararNavegacao(Lang.F("Voce chegou: {0} fica neste mapa.", ine));
+                PararNavegacao(Lang.F("Voce chegou: {0} fica neste mapa.", nomeDoDestinoDaNavegacao));
                 return;
             }
             x = ini;
-            y = inj;
+            y = yDoDestinoDaNavegacao;
             if (Math.Abs(x - meuX) <= 3 && Math.Abs(y - meuY) <= 3)
             {
-                PararNavegacao(Lang.F("Voce chegou em {0}.", ine));
+                PararNavegacao(Lang.F("Voce chegou em {0}.", nomeDoDestinoDaNavegacao));
                 return;
             }
-            AvisarNavegacao(Lang.F("Siga as setas ate {0}.", ine));
+            AvisarNavegacao(Lang.F("Siga as setas ate {0}.", nomeDoDestinoDaNavegacao));
         }
-        else if (NavegacaoDb.ProximoPortal(mapaAtual, ing, out x, out y, out string proximoMapa, out int distancia, out string npc))
+        else if (NavegacaoDb.ProximoPortal(mapaAtual, mapaDoDestinoDaNavegacao, out x, out y, out string proximoMapa, out int distancia, out string npc))
         {
             AvisarNavegacao(npc.Length > 0
                 ? Lang.F("Siga as setas e fale com {0} para ir a {1} ({2} mapa(s) ate o destino).", npc, MapNames.Display(proximoMapa), distancia)
@@ -190,7 +190,7 @@ public partial class WorldScene : Node
         }
         else
         {
-            PararNavegacao(Lang.F("Nao achei caminho daqui ate {0} (nem por portal, nem por NPC).", MapNames.Display(ing)));
+            PararNavegacao(Lang.F("Nao achei caminho daqui ate {0} (nem por portal, nem por NPC).", MapNames.Display(mapaDoDestinoDaNavegacao)));
             return;
         }
 

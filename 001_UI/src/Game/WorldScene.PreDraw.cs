@@ -55,7 +55,7 @@ namespace EvneVik.Game
         private readonly (ulong hash, int tex, byte[] g)[] ihb = new (ulong, int, byte[])[10];
         private readonly System.Collections.Generic.Dictionary<uint, Vector2> ihg = new();
         private readonly System.Collections.Generic.HashSet<int> ihu = new();
-        private readonly System.Collections.Generic.Dictionary<uint, HomunAiState> ihx = new();
+        private readonly System.Collections.Generic.Dictionary<uint, HomunAiState> estadoDaIaPorCompanheiro = new();
         private readonly System.Collections.Generic.Dictionary<uint, GroundItemView> iia = new();
         private int iid = -1;
         private string iim = ""; private int iin = 1;
@@ -90,7 +90,7 @@ namespace EvneVik.Game
         private bool _mg = true; private double ims = -1;
         private bool imv = true;
         private readonly System.Collections.Generic.Dictionary<uint, (int pqx, int pqy, int x, int y)> _missoesNoMinimapa = new();
-        private string ine = "", ing = "", inh = "";
+        private string nomeDoDestinoDaNavegacao = "", mapaDoDestinoDaNavegacao = "", ultimoAvisoDaNavegacao = "";
         private readonly System.Collections.Generic.Dictionary<uint, Node3D> ioa = new();
         private readonly System.Collections.Generic.Dictionary<int, int> ioh = new();
         private readonly System.Collections.Generic.Dictionary<uint, double> iom = new();

@@ -81,10 +81,10 @@ public partial class WorldScene : Node
                     Voltar(map.CloseReason ?? "Conexao com o servidor de mapa perdida.");
                     return;
                 }
-                ieq += delta;
-                if (ieq > (RelogioServidor.Amostras < 6 ? 1 : 10))
+                tempoDesdeSincronia += delta;
+                if (tempoDesdeSincronia > (RelogioServidor.Amostras < 6 ? 1 : 10))
                 {
-                    ieq = 0;
+                    tempoDesdeSincronia = 0;
                     RelogioServidor.Enviou();
                     map.Send(new PacketWriter(0x0360, 6).U32((uint)Time.GetTicksMsec()), false);
                 }

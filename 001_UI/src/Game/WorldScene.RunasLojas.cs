@@ -347,7 +347,7 @@ public partial class WorldScene : Node
 		for (int off = 4; off + 4 <= miña.Length; off += 4) ids.Add((int)BitConverter.ToUInt32(miña, off));
 		if (ids.Count == 0) return;
 		bool aLoja = ids.Contains(41005) || ids.Contains(41006)
-			|| iog == 41;
+			|| ultimaSkillUsada == 41;
 		if (aLoja)
 		{
 			if (TestVendCurrency != 0)

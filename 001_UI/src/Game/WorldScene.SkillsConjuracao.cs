@@ -123,7 +123,7 @@ public partial class WorldScene : Node
 	// Fora do alcance: anda ate o alvo antes de usar; senao manda o uso direto.
 	private void UsarSkillNoAlvo(int skill, int nivel, uint alvoId)
 	{
-		iog = skill;
+		ultimaSkillUsada = skill;
 		icb = Time.GetTicksMsec();
 		int alcance = EvneVik.Data.SkillDb.Range(skill, nivel);
 		if (alcance > 0 && _jogador != null && alvoId != _jogador.Id && _entidades.TryGetValue(alvoId, out var alvo))
@@ -137,7 +137,7 @@ public partial class WorldScene : Node
 				idDoAlvoEscolhido = alvo.Kind == EntityKind.Monster ? alvoId : 0;
 				_castTotal = alcance;
 				_castStep = skill;
-				imy = nivel;
+				nivelDaSkillAoChegar = nivel;
 				_castStart = 0d;
 				_castTick = 12d;
 				_lastCastCell = new Vector2I(-1, -1);
