@@ -534,8 +534,8 @@ public partial class WorldScene : Node
         if (RespostaAutomatica.Length == 0 || string.IsNullOrEmpty(remetente)) return;
         if (Teclas.SegundosParado() < 120) return; // só responde cochicho estando AFK há 2 min
         double agora = EffectManager.Now;
-        if (agora - idv < 10_000) return;
-        idv = agora;
+        if (agora - ultimaRespostaAutomaticaEm < 10_000) return;
+        ultimaRespostaAutomaticaEm = agora;
         EnviarPm(remetente, "[Resposta automatica] " + RespostaAutomatica);
     }
 

@@ -27,11 +27,11 @@ public partial class WorldScene : Node
 		{
 			case 2: // bloquear/suportar: pose de bloqueio sem prazo
 				src?.PlayAction(2, float.PositiveInfinity);
-				if (src is not null && src == _jogador) igb = true;
+				if (src is not null && src == _jogador) jogadorBloqueando = true;
 				return;
 			case 3: // fim da pose
 				src?.Sprite.SetAction(0, true, true);
-				if (src is not null && src == _jogador) igb = false;
+				if (src is not null && src == _jogador) jogadorBloqueando = false;
 				return;
 			case 1:
 				src?.PlayAction(3, 400f);
@@ -118,7 +118,7 @@ public partial class WorldScene : Node
 	{
 		if (_hud.MaxWeight <= 0 || _hud.Weight * 10L < _hud.MaxWeight * 9L) return false;
 		double t = Godot.Time.GetTicksMsec();
-		if (t - igg > 3000) { igg = t; _hud.AddChat("Voce esta com 90% do peso ou mais: nao pode atacar nem usar habilidades.", new Color(1f, 0.55f, 0.45f), ChatKind.System); }
+		if (t - ultimoAvisoDePesoEm > 3000) { ultimoAvisoDePesoEm = t; _hud.AddChat("Voce esta com 90% do peso ou mais: nao pode atacar nem usar habilidades.", new Color(1f, 0.55f, 0.45f), ChatKind.System); }
 		return true;
 	}
 	private void A(Entity alvo, int hpOrHeal, bool mine, bool eNoJogador)

@@ -41,14 +41,14 @@ public partial class WorldScene
     private AudioStreamPlayer _ocarinaTocando;
 
     // Nomes gerados sem par descritivo
-    private bool modoCaptura, iee, ind, testeDeHabilidadeAtivo, vidaNaAguaPronta, esperandoRespostaDaSaida, lojaDeCompraAberta, igb, igl, idk, ibs, medicaoDoSoakLigada, andandoPeloTeclado;
+    private bool modoCaptura, iee, ind, testeDeHabilidadeAtivo, vidaNaAguaPronta, esperandoRespostaDaSaida, lojaDeCompraAberta, jogadorBloqueando, igl, idk, temPosicaoAnterior, medicaoDoSoakLigada, andandoPeloTeclado;
     private int skillEmMira, nivelEmMira, vezesParado, pontosDeSkillDaGuilda, curaAcumulada, bytesDoCaptchaRecebidos, quantasMarcasNoMinimapa, ini, yDoDestinoDaNavegacao, seqDoProgresso, seqDoPedidoDeTrilha, ikz, passoDoSoak, nivelDaSkillAoChegar, idq, idr, seqDoPedidoCash, ultimaSkillUsada, iht, texturasCriadasAntes, iou, indiceDoMapaDoSoak, etapaDoTesteCash;
     private uint idDoAlvoEscolhido, idDoPersonagemSeguido, itemParaPegar, ify;
-    private double ikg, tempoAteOProximoPasso, tempoAteMostrarCura, ikj, iko, tempoDoSoak, piorFrameDoSoak, tempoAteAtualizarNavegacao, tempoAteSeguirDeNovo, tempoDesdeSincronia, semAndarAteMs, tempoDesdeIaDoCompanheiro, prazoParaPegar, tempoAteRevisarEfeitos, ibp, iba, ibb, idv, igg, tempoAteLogDoFolego, ihs, iaDoCompanheiroPausadaAte, proximoSosiaEmMs, tempoAteRepetirTeclado, tempoDoTeste;
-    private float ibq, forcaDaAlucinacao, tempoDaVidaNaAgua;
+    private double ikg, tempoAteOProximoPasso, tempoAteMostrarCura, ikj, iko, tempoDoSoak, piorFrameDoSoak, tempoAteAtualizarNavegacao, tempoAteSeguirDeNovo, tempoDesdeSincronia, semAndarAteMs, tempoDesdeIaDoCompanheiro, prazoParaPegar, tempoAteRevisarEfeitos, tempoDaMedicaoDeVelocidade, tempoAteApanhar, tempoAteSegurarDeNovo, ultimaRespostaAutomaticaEm, ultimoAvisoDePesoEm, tempoAteLogDoFolego, ihs, iaDoCompanheiroPausadaAte, proximoSosiaEmMs, tempoAteRepetirTeclado, tempoDoTeste;
+    private float velocidadeMaxima, forcaDaAlucinacao, tempoDaVidaNaAgua;
     private ulong roletaGirandoAteMs, ihr, iic;
     private string ultimoQueSussurrou, ikn;
-    private Vector2 ibr;
+    private Vector2 posicaoAnterior;
     private Vector2I ultimaDirecaoDoTeclado, destinoDaTrilha, celulaDaUltimaChecagem, inv;
     private (int, int) inr;
     private (string, int, int) idj;

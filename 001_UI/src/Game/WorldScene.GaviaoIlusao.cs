@@ -346,7 +346,7 @@ public partial class WorldScene
 	}
 	Vector2I DirecaoDoTeclado()
 	{
-		if (_hud.IsTyping || _dialogoNpc.IsBlocking || _jogador.IsDead || igb || skillEmMira != 0) return Vector2I.Zero;
+		if (_hud.IsTyping || _dialogoNpc.IsBlocking || _jogador.IsDead || jogadorBloqueando || skillEmMira != 0) return Vector2I.Zero;
 		if (GetViewport().GuiGetFocusOwner() is LineEdit or TextEdit) return Vector2I.Zero;
 		if (Input.IsKeyPressed(Key.Alt) || Input.IsKeyPressed(Key.Ctrl)) return Vector2I.Zero;
 		float mx = 0, my = 0;

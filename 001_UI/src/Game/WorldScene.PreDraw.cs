@@ -11,12 +11,12 @@ namespace EvneVik.Game
     {
         private double proximoPassoDoSoakEm = 8;
         private readonly System.Diagnostics.Stopwatch iaw = System.Diagnostics.Stopwatch.StartNew();
-        private double ibc = -1, ibd = 3;
-        private readonly System.Collections.Generic.List<double> ibe = new List<double>();
-        private readonly System.Collections.Generic.List<Vector2> ibf = new List<Vector2>();
-        private readonly System.Collections.Generic.List<double> ibg = new List<double>();
-        private double ibl = 6.0, ibo = 3.0;
-        private readonly System.Collections.Generic.List<float> ibt = new List<float>();
+        private double tempoDoTesteSegurar = -1, tempoAteAndarParaTeste = 3;
+        private readonly System.Collections.Generic.List<double> fluidezQuadros = new List<double>();
+        private readonly System.Collections.Generic.List<Vector2> fluidezPosNaTela = new List<Vector2>();
+        private readonly System.Collections.Generic.List<double> fluidezVelocidades = new List<double>();
+        private double tempoAteTrocarDeMapa = 6.0, tempoAteProximoClique = 3.0;
+        private readonly System.Collections.Generic.List<float> velocidadesMedidas = new List<float>();
         private int ibu = -1;
         private double ibv = 6.0, ibw = 4.0, iby = -350;
         private double icb = -1, ice = -1, icf = -1, ici = -1, _actionAt = -1;

@@ -18,32 +18,32 @@ public partial class WorldScene : Node
     {
         if (TestCliques == null || _jogador == null || !_mapaPronto) return;
         var pos = new Vector2(_jogador.Position.X, _jogador.Position.Z);
-        if (ibs)
+        if (temPosicaoAnterior)
         {
-            float speed = (pos - ibr).Length() / (float)Math.Max(0.0001, dt);
-            ibq = Math.Max(ibq, speed);
-            if (speed > 0.5f) ibt.Add(speed);
+            float speed = (pos - posicaoAnterior).Length() / (float)Math.Max(0.0001, dt);
+            velocidadeMaxima = Math.Max(velocidadeMaxima, speed);
+            if (speed > 0.5f) velocidadesMedidas.Add(speed);
         }
-        ibr = pos;
-        ibs = true;
+        posicaoAnterior = pos;
+        temPosicaoAnterior = true;
 
-        ibp += dt;
-        if (ibp >= 1)
+        tempoDaMedicaoDeVelocidade += dt;
+        if (tempoDaMedicaoDeVelocidade >= 1)
         {
-            ibt.Sort();
-            string med = ibt.Count > 0 ? $"{ibt[ibt.Count / 2]:0.0}" : "-";
+            velocidadesMedidas.Sort();
+            string med = velocidadesMedidas.Count > 0 ? $"{velocidadesMedidas[velocidadesMedidas.Count / 2]:0.0}" : "-";
             int fast = 0;
-            foreach (float v in ibt)
+            foreach (float v in velocidadesMedidas)
                 if (v > 9f) fast++;
-            Log.Info($"[teste] ultimo segundo: mediana {med}, maxima {ibq:0.0} celulas/s, quadros acima de 9 c/s: {fast}/{ibt.Count} (normal ~6,7) pos=({_jogador.CellX:0.0},{_jogador.CellY:0.0})");
-            ibp = 0;
-            ibq = 0;
-            ibt.Clear();
+            Log.Info($"[teste] ultimo segundo: mediana {med}, maxima {velocidadeMaxima:0.0} celulas/s, quadros acima de 9 c/s: {fast}/{velocidadesMedidas.Count} (normal ~6,7) pos=({_jogador.CellX:0.0},{_jogador.CellY:0.0})");
+            tempoDaMedicaoDeVelocidade = 0;
+            velocidadeMaxima = 0;
+            velocidadesMedidas.Clear();
         }
 
-        ibo -= dt;
-        if (ibo > 0) return;
-        ibo = 4;
+        tempoAteProximoClique -= dt;
+        if (tempoAteProximoClique > 0) return;
+        tempoAteProximoClique = 4;
         var parts = TestCliques.Split('|');
         var xy = parts[0].Split(',');
         var cell = new Vector2I(int.Parse(xy[0]), int.Parse(xy[1]));
@@ -65,8 +65,8 @@ public partial class WorldScene : Node
         if (TestWalkTo != null && TestWalkTo.Contains(':') && _jogador != null && _mapaPronto
             && (Session.MapName ?? "").Contains(TestWalkTo.Split(':')[0]))
         {
-            ibd -= dt;
-            if (ibd <= 0)
+            tempoAteAndarParaTeste -= dt;
+            if (tempoAteAndarParaTeste <= 0)
             {
                 var parts = TestWalkTo.Split(':');
                 var cells = parts[1].Split('|');
@@ -74,7 +74,7 @@ public partial class WorldScene : Node
                 Log.Info($"[teste] andando para {xy[0]},{xy[1]} em {Session.MapName} (cliente em {_jogador.CellX:0},{_jogador.CellY:0})");
                 AndarAteCelula(new Vector2I(int.Parse(xy[0]), int.Parse(xy[1])));
                 TestWalkTo = cells.Length > 1 ? parts[0] + ":" + string.Join("|", cells, 1, cells.Length - 1) : null;
-                ibd = 6;
+                tempoAteAndarParaTeste = 6;
             }
         }
 
@@ -82,14 +82,14 @@ public partial class WorldScene : Node
         // e quanto o frame de pico é
         if (TestSegurar > 0 && _jogador != null && _mapaPronto)
         {
-            if (ibc < 0) ibc = 12;
-            if (ibc < 11) ibe.Add(dt);
+            if (tempoDoTesteSegurar < 0) tempoDoTesteSegurar = 12;
+            if (tempoDoTesteSegurar < 11) fluidezQuadros.Add(dt);
             if (TestApanhar)
             {
-                iba -= dt;
-                if (iba <= 0)
+                tempoAteApanhar -= dt;
+                if (tempoAteApanhar <= 0)
                 {
-                    iba = 0.35;
+                    tempoAteApanhar = 0.35;
                     _jogador.MonsterAction("hurt");
                 }
             }
@@ -98,24 +98,24 @@ public partial class WorldScene : Node
                 Prof.On = true;
                 RenderingServer.ViewportSetMeasureRenderTime(GetViewport().GetViewportRid(), true);
             }
-            if (ibc < 11 && dt > 0.033)
+            if (tempoDoTesteSegurar < 11 && dt > 0.033)
             {
                 var rid = GetViewport().GetViewportRid();
                 Log.Info($"[travada] {dt * 1000:0} ms andando entidades={_entidades.Count} gc={GC.CollectionCount(0)}/{GC.CollectionCount(2)} texturas={SpriteTextures.Created} " +
                          $"fora={Main.OutsideMs:0.0}ms dentro={Main.InsideMs:0.0}ms desenho_cpu={RenderingServer.ViewportGetMeasuredRenderTimeCpu(rid) + RenderingServer.GetFrameSetupTimeCpu():0.0}ms gpu={RenderingServer.ViewportGetMeasuredRenderTimeGpu(rid):0.0}ms | {Prof.LastFrame()}");
             }
-            ibc -= dt;
-            if (ibc <= 0)
+            tempoDoTesteSegurar -= dt;
+            if (tempoDoTesteSegurar <= 0)
             {
                 TestSegurar = 0;
                 RelatarFluidez();
             }
             else
             {
-                ibb -= dt;
-                if (ibb <= 0)
+                tempoAteSegurarDeNovo -= dt;
+                if (tempoAteSegurarDeNovo <= 0)
                 {
-                    ibb = 0.3;
+                    tempoAteSegurarDeNovo = 0.3;
                     AndarAteCelula(new Vector2I(Mathf.RoundToInt(_jogador.CellX) + TestSegurar, Mathf.RoundToInt(_jogador.CellY)));
                 }
             }

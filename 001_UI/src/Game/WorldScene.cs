@@ -517,12 +517,12 @@ public partial class WorldScene : Node
     private void AmostrarFluidez()
     {
         if (TestSegurar <= 0 || _jogador == null || _camera?.Camera == null) return;
-        ibf.Add(_camera.Camera.UnprojectPosition(_jogador.GlobalPosition));
+        fluidezPosNaTela.Add(_camera.Camera.UnprojectPosition(_jogador.GlobalPosition));
         var pos = new Vector2(_jogador.Position.X, _jogador.Position.Z);
-        if (fluidezTemPos && ibc < 11.0)
+        if (fluidezTemPos && tempoDoTesteSegurar < 11.0)
         {
             Vector2 passo = pos - fluidezUltimaPos;
-            ibg.Add(passo.Length() / Math.Max(0.0001, GetProcessDeltaTime()));
+            fluidezVelocidades.Add(passo.Length() / Math.Max(0.0001, GetProcessDeltaTime()));
             if (passo.Length() > 0.02f && fluidezUltimoPasso.Length() > 0.02f && passo.Dot(fluidezUltimoPasso) < -0.3f * passo.Length() * fluidezUltimoPasso.Length())
                 fluidezVoltas++;
             fluidezUltimoPasso = passo;
@@ -533,8 +533,8 @@ public partial class WorldScene : Node
 
     private void RelatarFluidez()
     {
-        if (ibe.Count < 10) return;
-        var quadros = new List<double>(ibe);
+        if (fluidezQuadros.Count < 10) return;
+        var quadros = new List<double>(fluidezQuadros);
         quadros.Sort();
         double media = 0;
         foreach (double quadro in quadros) media += quadro;
@@ -546,13 +546,13 @@ public partial class WorldScene : Node
             if (quadro > 0.033) acima33++;
         }
         double maiorPulo = 0;
-        for (int i = 1; i < ibf.Count; i++)
-            maiorPulo = Math.Max(maiorPulo, (ibf[i] - ibf[i - 1]).Length());
+        for (int i = 1; i < fluidezPosNaTela.Count; i++)
+            maiorPulo = Math.Max(maiorPulo, (fluidezPosNaTela[i] - fluidezPosNaTela[i - 1]).Length());
         Log.Info($"[fluidez] quadros={quadros.Count} media={media * 1000:0.0}ms p99={quadros[(int)(quadros.Count * 0.99)] * 1000:0.0}ms pior={quadros[quadros.Count - 1] * 1000:0.0}ms "
             + $">2x_media={acimaDoDobro} >33ms={acima33} | pe_na_tela: maior_pulo_entre_quadros={maiorPulo:0.0}px");
-        if (ibg.Count > 10)
+        if (fluidezVelocidades.Count > 10)
         {
-            var velocidades = new List<double>(ibg);
+            var velocidades = new List<double>(fluidezVelocidades);
             velocidades.Sort();
             int parados = 0;
             foreach (double velocidade in velocidades)
@@ -564,9 +564,9 @@ public partial class WorldScene : Node
             Log.Info($"[fluidez] velocidade (celulas/s): p5={velocidades[(int)(velocidades.Count * 0.05)]:0.0} mediana={mediana:0.0} p95={velocidades[(int)(velocidades.Count * 0.95)]:0.0} max={velocidades[velocidades.Count - 1]:0.0} quadros_parado={parados}/{velocidades.Count} saltos(>2,5x)={saltos} voltas={fluidezVoltas}");
             fluidezVoltas = 0;
         }
-        ibe.Clear();
-        ibf.Clear();
-        ibg.Clear();
+        fluidezQuadros.Clear();
+        fluidezPosNaTela.Clear();
+        fluidezVelocidades.Clear();
     }
 
     private void AvancarTrocaDeMapa(double delta)
@@ -584,14 +584,14 @@ public partial class WorldScene : Node
             Log.Info($"[entrada] {delta * 1000:0} ms aos {segundos:0.00}s {(_telaDeCarregamento ? "(atras do carregamento)" : "(VISIVEL)")} entidades={_entidades.Count} texturas={SpriteTextures.Created} "
                 + $"fora={Main.OutsideMs:0.0}ms desenho_cpu={RenderingServer.ViewportGetMeasuredRenderTimeCpu(viewport) + RenderingServer.GetFrameSetupTimeCpu():0.0}ms gc={GC.CollectionCount(0)}/{GC.CollectionCount(2)} | {Prof.LastFrame()}");
         }
-        if ((ibl -= delta) > 0) return;
+        if ((tempoAteTrocarDeMapa -= delta) > 0) return;
         if (trocaIndice >= TestTrocar.Length * 2)
         {
             Log.Info("[entrada] fim");
             GetTree().Quit(0);
             return;
         }
-        ibl = 10.0;
+        tempoAteTrocarDeMapa = 10.0;
         string mapa = TestTrocar[trocaIndice++ % TestTrocar.Length];
         Log.Info("[entrada] indo para " + mapa);
         this.EnviarChat("@warp " + mapa + " 0 0");
