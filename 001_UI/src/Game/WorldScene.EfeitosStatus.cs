@@ -58,11 +58,11 @@ public partial class WorldScene : Node
         if (pendente != null && this._mapaPronto && !this._carregando && !this._telaDeCarregamento && this._jogador != null && !this._hud.Carregando)
         {
             (int valor, bool marcado) = pendente.GetValueOrDefault();
-            this.ikj += delta;
-            if (this.ikj >= 1.5)
+            this.tempoComPremiacaoPendente += delta;
+            if (this.tempoComPremiacaoPendente >= 1.5)
             {
                 this._premiacao = null;
-                this.ikj = 0.0;
+                this.tempoComPremiacaoPendente = 0.0;
                 if (!WorldScene.TestSemLogueGanhe)
                 {
                     LogueGanheWindow.Mostrar((Control)this._hud.GetChild(0, false), valor, marcado);
@@ -71,7 +71,7 @@ public partial class WorldScene : Node
         }
         else
         {
-            this.ikj = 0.0;
+            this.tempoComPremiacaoPendente = 0.0;
         }
         this.i(delta);
         double restante = this.iko - delta;
@@ -264,11 +264,11 @@ public partial class WorldScene : Node
 			{
 				if (ligado)
 				{
-					this.ikz = job;
+					this.minhaTransformacao = job;
 				}
-				else if (this.ikz == job)
+				else if (this.minhaTransformacao == job)
 				{
-					this.ikz = 0;
+					this.minhaTransformacao = 0;
 				}
 			}
 			Entity entity;

@@ -41,12 +41,12 @@ public partial class WorldScene
     private AudioStreamPlayer _ocarinaTocando;
 
     // Nomes gerados sem par descritivo
-    private bool modoCaptura, iee, ind, testeDeHabilidadeAtivo, vidaNaAguaPronta, esperandoRespostaDaSaida, lojaDeCompraAberta, jogadorBloqueando, igl, idk, temPosicaoAnterior, medicaoDoSoakLigada, andandoPeloTeclado;
-    private int skillEmMira, nivelEmMira, vezesParado, pontosDeSkillDaGuilda, curaAcumulada, bytesDoCaptchaRecebidos, quantasMarcasNoMinimapa, ini, yDoDestinoDaNavegacao, seqDoProgresso, seqDoPedidoDeTrilha, ikz, passoDoSoak, nivelDaSkillAoChegar, idq, idr, seqDoPedidoCash, ultimaSkillUsada, iht, texturasCriadasAntes, iou, indiceDoMapaDoSoak, etapaDoTesteCash;
+    private bool modoCaptura, controlePreparado, ind, testeDeHabilidadeAtivo, vidaNaAguaPronta, esperandoRespostaDaSaida, lojaDeCompraAberta, jogadorBloqueando, mouseSobreOProprioJogador, aguardandoItemDbParaPlacas, temPosicaoAnterior, medicaoDoSoakLigada, andandoPeloTeclado;
+    private int skillEmMira, nivelEmMira, vezesParado, pontosDeSkillDaGuilda, curaAcumulada, bytesDoCaptchaRecebidos, quantasMarcasNoMinimapa, ini, yDoDestinoDaNavegacao, seqDoProgresso, seqDoPedidoDeTrilha, minhaTransformacao, passoDoSoak, nivelDaSkillAoChegar, idq, idr, seqDoPedidoCash, ultimaSkillUsada, contagemAteLogDaPosicao, texturasCriadasAntes, seqDasCancoes, indiceDoMapaDoSoak, etapaDoTesteCash;
     private uint idDoAlvoEscolhido, idDoPersonagemSeguido, itemParaPegar, ify;
-    private double ikg, tempoAteOProximoPasso, tempoAteMostrarCura, ikj, iko, tempoDoSoak, piorFrameDoSoak, tempoAteAtualizarNavegacao, tempoAteSeguirDeNovo, tempoDesdeSincronia, semAndarAteMs, tempoDesdeIaDoCompanheiro, prazoParaPegar, tempoAteRevisarEfeitos, tempoDaMedicaoDeVelocidade, tempoAteApanhar, tempoAteSegurarDeNovo, ultimaRespostaAutomaticaEm, ultimoAvisoDePesoEm, tempoAteLogDoFolego, ihs, iaDoCompanheiroPausadaAte, proximoSosiaEmMs, tempoAteRepetirTeclado, tempoDoTeste;
+    private double ikg, tempoAteOProximoPasso, tempoAteMostrarCura, tempoComPremiacaoPendente, iko, tempoDoSoak, piorFrameDoSoak, tempoAteAtualizarNavegacao, tempoAteSeguirDeNovo, tempoDesdeSincronia, semAndarAteMs, tempoDesdeIaDoCompanheiro, prazoParaPegar, tempoAteRevisarEfeitos, tempoDaMedicaoDeVelocidade, tempoAteApanhar, tempoAteSegurarDeNovo, ultimaRespostaAutomaticaEm, ultimoAvisoDePesoEm, tempoAteLogDoFolego, tempoAteAtualizarLuzes, iaDoCompanheiroPausadaAte, proximoSosiaEmMs, tempoAteRepetirTeclado, tempoDoTeste;
     private float velocidadeMaxima, forcaDaAlucinacao, tempoDaVidaNaAgua;
-    private ulong roletaGirandoAteMs, ihr, iic;
+    private ulong roletaGirandoAteMs, ihr, ultimoUsoDeItemMs;
     private string ultimoQueSussurrou, ikn;
     private Vector2 posicaoAnterior;
     private Vector2I ultimaDirecaoDoTeclado, destinoDaTrilha, celulaDaUltimaChecagem, inv;

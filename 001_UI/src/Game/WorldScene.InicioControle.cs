@@ -258,9 +258,9 @@ public partial class WorldScene : Node
 	// ---------------------------------------------------------------
 	void PrepararControle()
 	{
-		if (iee)
+		if (controlePreparado)
 			return;
-		iee = true;
+		controlePreparado = true;
 		// Tira os binds de gamepad do InputMap
 		foreach (StringName acao in InputMap.GetActions())
 		{

@@ -305,7 +305,7 @@ public partial class WorldScene : Node
         int itemId = (int)BitConverter.ToUInt32(packet.Data, 4);
         if (success && userId == Session.AccountId)
         {
-            iic = Time.GetTicksMsec();
+            ultimoUsoDeItemMs = Time.GetTicksMsec();
         }
         if (success)
         {

@@ -225,9 +225,9 @@ public partial class WorldScene : Node
                 }
                 d(skillEmMira != 0 ? hover : null);
                 bool sobreJogador = hover == null && ProprioSobOMouse(mouse) != null;
-                if (sobreJogador != igl)
+                if (sobreJogador != mouseSobreOProprioJogador)
                 {
-                    igl = sobreJogador;
+                    mouseSobreOProprioJogador = sobreJogador;
                     _jogador.SetHover(sobreJogador);
                 }
                 GameCursor.Current = CursorPara(mouse, hover);
@@ -411,7 +411,7 @@ public partial class WorldScene : Node
         }
         Vector2I? celula = null;
         Camera3D cam = _camera.Camera;
-        if (hover == null && !igl && GetViewport().GuiGetHoveredControl() == null
+        if (hover == null && !mouseSobreOProprioJogador && GetViewport().GuiGetHoveredControl() == null
             && !Input.IsMouseButtonPressed(MouseButton.Right)
             && _mapa.PickCell(cam.ProjectRayOrigin(mouse), cam.ProjectRayNormal(mouse), out Vector2I cel)
             && PodeAndar(cel.X, cel.Y))
@@ -514,8 +514,8 @@ public partial class WorldScene : Node
 
     private void AtualizarLuzes(double delta)
     {
-        if ((ihs -= delta) > 0) return;
-        ihs = 0.25;
+        if ((tempoAteAtualizarLuzes -= delta) > 0) return;
+        tempoAteAtualizarLuzes = 0.25;
         if (_mapa == null) return;
         _mapa.ApplyLight();
         float noite = !GraphicsSettings.LuzesDoMapa ? 0f
@@ -523,9 +523,9 @@ public partial class WorldScene : Node
             : GraphicsSettings.CicloDiaNoite ? (1f - CicloDia.Dia) * 0.9f : 0f;
         Vector3 pos = _jogador != null ? new Vector3(_jogador.CellX, 0f, _jogador.CellY) : Vector3.Zero;
         Luzes.Atualizar(_mapa.Root, pos, noite);
-        if (Log.Diag && iht-- <= 0)
+        if (Log.Diag && contagemAteLogDaPosicao-- <= 0)
         {
-            iht = 40;
+            contagemAteLogDaPosicao = 40;
             Log.Info($"[diag] jogador em {pos}");
         }
     }

@@ -48,9 +48,9 @@ public partial class WorldScene : Node
             (ent.Kind == EntityKind.Npc || ent.Kind == EntityKind.NpcEvent);
         sign.Icone = sign.DeNpc ? LojaIco(room.Title) : null;
         sign.Refresh();
-        if (sign.DeNpc && !ItemDb.Ready && !idk)
+        if (sign.DeNpc && !ItemDb.Ready && !aguardandoItemDbParaPlacas)
         {
-            idk = true;
+            aguardandoItemDbParaPlacas = true;
             Action quandoPronto = null;
             quandoPronto = () =>
             {

@@ -52,8 +52,8 @@ public partial class WorldScene : Node
 		song.A = caster;
 		song.B = skillId;
 		song.irt = effect;
-		iou++;
-		song.a = "cancao:" + iou.ToString();
+		seqDasCancoes++;
+		song.a = "cancao:" + seqDasCancoes.ToString();
 		song.irw = EffectManager.Now + 1000d;
 		iot.Add(song);
 		SpawnSongTiles(song);
