@@ -42,7 +42,7 @@ public partial class WorldScene
 
     // Nomes gerados sem par descritivo
     private bool modoCaptura, controlePreparado, ind, testeDeHabilidadeAtivo, vidaNaAguaPronta, esperandoRespostaDaSaida, lojaDeCompraAberta, jogadorBloqueando, mouseSobreOProprioJogador, aguardandoItemDbParaPlacas, temPosicaoAnterior, medicaoDoSoakLigada, andandoPeloTeclado;
-    private int skillEmMira, nivelEmMira, vezesParado, pontosDeSkillDaGuilda, curaAcumulada, bytesDoCaptchaRecebidos, quantasMarcasNoMinimapa, ini, yDoDestinoDaNavegacao, seqDoProgresso, seqDoPedidoDeTrilha, minhaTransformacao, passoDoSoak, nivelDaSkillAoChegar, idq, idr, seqDoPedidoCash, ultimaSkillUsada, contagemAteLogDaPosicao, texturasCriadasAntes, seqDasCancoes, indiceDoMapaDoSoak, etapaDoTesteCash;
+    private int skillEmMira, nivelEmMira, vezesParado, pontosDeSkillDaGuilda, curaAcumulada, bytesDoCaptchaRecebidos, quantasMarcasNoMinimapa, ini, yDoDestinoDaNavegacao, seqDoProgresso, seqDoPedidoDeTrilha, minhaTransformacao, passoDoSoak, nivelDaSkillAoChegar, membrosOnlineDoCla, membrosDoCla, seqDoPedidoCash, ultimaSkillUsada, contagemAteLogDaPosicao, texturasCriadasAntes, seqDasCancoes, indiceDoMapaDoSoak, etapaDoTesteCash;
     private uint idDoAlvoEscolhido, idDoPersonagemSeguido, itemParaPegar, ify;
     private double ikg, tempoAteOProximoPasso, tempoAteMostrarCura, tempoComPremiacaoPendente, iko, tempoDoSoak, piorFrameDoSoak, tempoAteAtualizarNavegacao, tempoAteSeguirDeNovo, tempoDesdeSincronia, semAndarAteMs, tempoDesdeIaDoCompanheiro, prazoParaPegar, tempoAteRevisarEfeitos, tempoDaMedicaoDeVelocidade, tempoAteApanhar, tempoAteSegurarDeNovo, ultimaRespostaAutomaticaEm, ultimoAvisoDePesoEm, tempoAteLogDoFolego, tempoAteAtualizarLuzes, iaDoCompanheiroPausadaAte, proximoSosiaEmMs, tempoAteRepetirTeclado, tempoDoTeste;
     private float velocidadeMaxima, forcaDaAlucinacao, tempoDaVidaNaAgua;
@@ -51,11 +51,11 @@ public partial class WorldScene
     private Vector2 posicaoAnterior;
     private Vector2I ultimaDirecaoDoTeclado, destinoDaTrilha, celulaDaUltimaChecagem, inv;
     private (int, int) inr;
-    private (string, int, int) idj;
+    private (string, int, int) salaPedida;
     private SkillTarget tipoDeAlvoEmMira;
     private Packet? pacoteAdiado;
     private Entity entidadeSobOMouse, copiaDoCorpo;
-    private InvItem ieh;
+    private InvItem cartaParaEncaixar;
     private GroundItemView itemNoChaoSobOMouse;
     private Func<(float, float, bool)?> barrasGuardadas;
     private Action acaoAposGiro;
@@ -70,8 +70,8 @@ public partial class WorldScene
     private MeshInstance3D setasDoCaminho;
     private ImmediateMesh malhaDasSetas;
     private Godot.Timer timerDeRastro;
-    private Shader iib;
-    private static ImageTexture ikh;
+    private Shader shaderDeSprite;
+    private static ImageTexture texturaDaMoedaCash;
     private static int idDoEfstIlusao;
     private CanvasLayer camadaDaAlucinacao;
     private ColorRect telaDaAlucinacao;

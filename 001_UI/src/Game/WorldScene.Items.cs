@@ -477,9 +477,9 @@ public partial class WorldScene : Node
             return;
         }
         RemoveGroundItem(id);
-        if (iib == null)
+        if (shaderDeSprite == null)
         {
-            iib = GD.Load<Shader>("res://shaders/sprite.gdshader");
+            shaderDeSprite = GD.Load<Shader>("res://shaders/sprite.gdshader");
         }
         Texture2D texture2D = ItemDb.Icon(itemId, identified);
         Node3D node3D = new Node3D();
@@ -491,7 +491,7 @@ public partial class WorldScene : Node
             },
             MaterialOverride = new ShaderMaterial
             {
-                Shader = iib
+                Shader = shaderDeSprite
             },
             CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
             CustomAabb = new Aabb(new Vector3(-2f, -2f, -2f), new Vector3(4f, 4f, 4f))

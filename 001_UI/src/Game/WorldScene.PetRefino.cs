@@ -15,23 +15,23 @@ public partial class WorldScene
     void OnGuildInfo(Packet p)
     {
         if (p.Data.Length < 72) return;
-        idn = Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(24));
-        ido = Enc.ToDisplay(new BinReader(p.Data, 32).FixedString(24));
-        idp = new BinReader(p.Data, 56).FixedString(16).Replace(".gat", "");
+        nomeDoCla = Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(24));
+        mestreDoCla = Enc.ToDisplay(new BinReader(p.Data, 32).FixedString(24));
+        baseDoCla = new BinReader(p.Data, 56).FixedString(16).Replace(".gat", "");
         RefreshHud();
     }
-    void OnMapLoad(Packet p) { idq = BitConverter.ToUInt16(p.Data, 2); idr = BitConverter.ToUInt16(p.Data, 4); }
+    void OnMapLoad(Packet p) { membrosOnlineDoCla = BitConverter.ToUInt16(p.Data, 2); membrosDoCla = BitConverter.ToUInt16(p.Data, 4); }
     void OnGuildLeft(Packet p)
     {
-        if (idn.Length > 0) _hud.AddChat(Lang.F("Voce saiu do cla {0}.", idn), idt, ChatKind.Guild);
-        idn = "";
+        if (nomeDoCla.Length > 0) _hud.AddChat(Lang.F("Voce saiu do cla {0}.", nomeDoCla), corDoCla, ChatKind.Guild);
+        nomeDoCla = "";
     }
     void OnGuildMsg(Packet p)
     {
         if (p.Data.Length < 28) return;
         string who = Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(24));
         string msg = Enc.ToDisplay(new BinReader(p.Data, 28).FixedString(p.Data.Length - 28));
-        _hud.AddChat($"[{Lang.T("Cla")}] {who}: {msg}", idt, ChatKind.Guild);
+        _hud.AddChat($"[{Lang.T("Cla")}] {who}: {msg}", corDoCla, ChatKind.Guild);
     }
     void OnEvolveResult(Packet p)
     {
@@ -199,7 +199,7 @@ public partial class WorldScene
     }
     void OnCardList(Packet p)
     {
-        var it = ieh;
+        var it = cartaParaEncaixar;
         if (it == null) return;
         var opts = new List<int>();
         for (int o = 4; o + 2 <= p.Data.Length; o += 2)
@@ -224,7 +224,7 @@ public partial class WorldScene
             Inventory.Notify();
         }
     }
-    void RequestCardSlots(InvItem it) { ieh = it; GameClient.Instance.Map?.Send(new PacketWriter(378, 4).U16(it.Index)); }
+    void RequestCardSlots(InvItem it) { cartaParaEncaixar = it; GameClient.Instance.Map?.Send(new PacketWriter(378, 4).U16(it.Index)); }
 
     Vector3? PlayerGlobalPosition()
     {

@@ -30,7 +30,7 @@ namespace EvneVik.Game
         private readonly System.Collections.Generic.Dictionary<AssistenteCfg.Macro, double> idf = new Dictionary<AssistenteCfg.Macro, double>();
         private readonly System.Collections.Generic.Dictionary<uint, ChatRoomSign> idh = new Dictionary<uint, ChatRoomSign>();
         private readonly System.Collections.Generic.Dictionary<uint, float> idi = new Dictionary<uint, float>();
-        private string idm = "", idn = "", ido = "", idp = "";
+        private string nomeDoBloqueioPedido = "", nomeDoCla = "", mestreDoCla = "", baseDoCla = "";
         private int ieb = -1;
         private readonly System.Collections.Generic.Dictionary<int, bool> ied = new Dictionary<int, bool>();
         private readonly System.Collections.Generic.Dictionary<int, (Key k, bool sh, bool ct)> ief = new Dictionary<int, (Key, bool, bool)>();

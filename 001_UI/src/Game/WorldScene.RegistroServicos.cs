@@ -373,7 +373,7 @@ public partial class WorldScene
 	/// se não existir, desenha uma moeda por código.
 	static ImageTexture aw()
 	{
-		if (ikh != null) return ikh;
+		if (texturaDaMoedaCash != null) return texturaDaMoedaCash;
 		string png = EvneVik.Core.ClientConfig.Fora("assets/interface/moeda_cash.png");
 		if (File.Exists(png))
 		{
@@ -381,7 +381,7 @@ public partial class WorldScene
 			if (img.Load(png) == Error.Ok)
 			{
 				img.Resize(28, 28, Image.Interpolation.Lanczos);
-				return ikh = ImageTexture.CreateFromImage(img);
+				return texturaDaMoedaCash = ImageTexture.CreateFromImage(img);
 			}
 		}
 		var fb = Image.CreateEmpty(18, 18, false, Image.Format.Rgba8);

@@ -257,11 +257,11 @@ public partial class WorldScene : Node
             case "/ex":
                 if (valor.Length == 0) { mapa?.Send(new PacketWriter((ushort)0xd3, 2)); return true; }
                 mapa?.Send(new PacketWriter((ushort)0xcf, 27).Bytes(PackMsg(valor)).U8(0));
-                idm = valor; return true;
+                nomeDoBloqueioPedido = valor; return true;
             case "/in":
                 if (valor.Length == 0) { Aviso(Lang.T("Uso: /in Nome do personagem")); return true; }
                 mapa?.Send(new PacketWriter((ushort)0xcf, 27).Bytes(PackMsg(valor)).U8(1));
-                idm = valor; return true;
+                nomeDoBloqueioPedido = valor; return true;
             case "/expulsos": mapa?.Send(new PacketWriter((ushort)0x14f, 6).U32(4)); return true;
             case "/exall": mapa?.Send(new PacketWriter((ushort)0xd0, 3).U8(0)); return true;
             case "/inall": mapa?.Send(new PacketWriter((ushort)0xd0, 3).U8(1)); return true;
@@ -352,8 +352,8 @@ public partial class WorldScene : Node
 
     void Clan()
     {
-        if (idn.Length == 0) { Aviso(Lang.T("Voce nao esta em um cla.")); return; }
-        _hud.AddChat(Lang.F("Cla {0} - mestre {1}, base em {2}. Online: {3} de {4}. Para falar: /clan mensagem", idn, ido, idp, idq, idr), idt, ChatKind.Guild);
+        if (nomeDoCla.Length == 0) { Aviso(Lang.T("Voce nao esta em um cla.")); return; }
+        _hud.AddChat(Lang.F("Cla {0} - mestre {1}, base em {2}. Online: {3} de {4}. Para falar: /clan mensagem", nomeDoCla, mestreDoCla, baseDoCla, membrosOnlineDoCla, membrosDoCla), corDoCla, ChatKind.Guild);
     }
 
     void RegistrarClan()

@@ -24,7 +24,7 @@ public partial class WorldScene : Node
     private static readonly Color idg = new Color(0.6f, 0.85f, 1f);
     private static readonly Color idl = new Color(0.7f, 0.85f, 1f);
     public static bool MostrarErros = true;
-    private static readonly Color idt = new Color(0.75f, 1f, 0.8f);
+    private static readonly Color corDoCla = new Color(0.75f, 1f, 0.8f);
     public static bool SemJanelasGrudando = false;
     public static bool AvisoDeLogin = true;
     public static string RespostaAutomatica = "";

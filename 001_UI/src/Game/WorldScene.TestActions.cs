@@ -410,7 +410,7 @@ public partial class WorldScene : Node
             _hud.AddChat(resultado == 1 ? "Limite de salas atingido." : "Voce ja tem uma sala com esse nome.", ColBad, ChatKind.System);
             return;
         }
-        ChatRoomInfo sala = new ChatRoomInfo { Owner = Session.AccountId, Limit = idj.Item2, Users = 1, Type = idj.Item3, Title = idj.Item1 };
+        ChatRoomInfo sala = new ChatRoomInfo { Owner = Session.AccountId, Limit = salaPedida.Item2, Users = 1, Type = salaPedida.Item3, Title = salaPedida.Item1 };
         ChatRooms.ByOwner[Session.AccountId] = sala;
         AtualizarPlaca(Session.AccountId, sala);
         ChatRooms.InRoom = true;
@@ -494,7 +494,7 @@ public partial class WorldScene : Node
 
     private void CreateChatRoom(string titulo, int limite, bool publica, string senha)
     {
-        idj = (titulo, limite, publica ? 1 : 0);
+        salaPedida = (titulo, limite, publica ? 1 : 0);
         byte[] nome = Enc.FromDisplay(titulo);
         PacketWriter w = new PacketWriter(0x00D5, 15 + nome.Length).U16(15 + nome.Length).U16(limite).U8(publica ? 1 : 0);
         w.Bytes(NameBytes(publica ? "" : senha, 8)).Bytes(nome);
@@ -503,7 +503,7 @@ public partial class WorldScene : Node
 
     private void ChangeChatRoom(string titulo, int limite, bool publica, string senha)
     {
-        idj = (titulo, limite, publica ? 1 : 0);
+        salaPedida = (titulo, limite, publica ? 1 : 0);
         byte[] nome = Enc.FromDisplay(titulo);
         PacketWriter w = new PacketWriter(0x00DE, 15 + nome.Length).U16(15 + nome.Length).U16(limite).U8(publica ? 1 : 0);
         w.Bytes(NameBytes(publica ? "" : senha, 8)).Bytes(nome);
@@ -542,9 +542,9 @@ public partial class WorldScene : Node
         int resultado = p.Data[3];
         string msg = resultado switch
         {
-            0 => tipo == 0 ? Lang.F("Sussurros de {0} bloqueados.", idm) : Lang.F("Sussurros de {0} liberados.", idm),
+            0 => tipo == 0 ? Lang.F("Sussurros de {0} bloqueados.", nomeDoBloqueioPedido) : Lang.F("Sussurros de {0} liberados.", nomeDoBloqueioPedido),
             2 => Lang.T("A lista de bloqueados esta cheia."),
-            _ => tipo == 0 ? Lang.F("{0} ja estava bloqueado.", idm) : Lang.F("{0} nao estava bloqueado.", idm),
+            _ => tipo == 0 ? Lang.F("{0} ja estava bloqueado.", nomeDoBloqueioPedido) : Lang.F("{0} nao estava bloqueado.", nomeDoBloqueioPedido),
         };
         MostrarMensagem(msg);
     }
