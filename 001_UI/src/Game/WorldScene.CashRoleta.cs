@@ -291,7 +291,7 @@ public partial class WorldScene : Node
 
         if (ijx.Count > 0)
         {
-            aV();
+            MostrarLojaCash();
             return;
         }
 

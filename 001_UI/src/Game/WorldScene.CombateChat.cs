@@ -368,9 +368,9 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 		string cmd = msg.Split(' ', 2)[0].ToLowerInvariant();
 		switch (cmd)
 		{
-			case "/colecao" or "/colecoes": aK(); break;
+			case "/colecao" or "/colecoes": AlternarColecoes(); break;
 			case "/roleta": ar(); break;
-			case "/fecharcompra": aR(); break;
+			case "/fecharcompra": FecharLojaDeCompra(); break;
 			case "/mercenario" or "/merc": b(false); break;
 			case "/cash" or "/loja": AbrirLojaDoacao(); break;
 			case "/blacksmith" or "/ferreiros": g(0); break;
@@ -382,9 +382,9 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 			case "/guildskill" or "/habilidadesguilda": MostrarHabilidadesDaGuilda(); break;
 			case "/aliancas" or "/alliance": MostrarAliancasDaGuilda(); break;
 			case "/cargo": MudarCargoDaGuilda(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1] : ""); break;
-			case "/bank" or "/banco": aN(); break;
+			case "/bank" or "/banco": PedirAbrirBanco(); break;
 			case "/pontos" or "/goldpc": av(); break;
-			case "/presenca" or "/attendance": aO(); break;
+			case "/presenca" or "/attendance": PedirPresenca(); break;
 			case "/fps": GraphicsSettings.MostrarFps = !GraphicsSettings.MostrarFps; ClientConfig.Save(); _hud.AddChat(Lang.T(GraphicsSettings.MostrarFps ? "Contador de FPS ligado. [/fps ON]" : "Contador de FPS desligado. [/fps OFF]"), new Color(.7f, .85f, 1f), ChatKind.System); break;
 			case "/assist" or "/assistente" or "/auto":
 				_hud.AssistenteWin.Toggle(); break;

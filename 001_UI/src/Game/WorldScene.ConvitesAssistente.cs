@@ -56,12 +56,12 @@ public partial class WorldScene
     // Loja de cash: a lista chega em vários pacotes; abre quando param de chegar
     private void CashItensChegaram(int pedido)
     {
-        if (pedido == seqDoPedidoCash) aV();
+        if (pedido == seqDoPedidoCash) MostrarLojaCash();
     }
 
     private void CashPedidoExpirou(int pedido)
     {
-        if (pedido == seqDoPedidoCash && ijx.Count == 0) aV();
+        if (pedido == seqDoPedidoCash && ijx.Count == 0) MostrarLojaCash();
     }
 
     /// <summary>Vende para a loja de compra (0x0819): índice, item e quantidade de cada um.</summary>
@@ -257,7 +257,7 @@ public partial class WorldScene
     private void OpenStorage() => _hud.StorageWin?.Open();
 
     /// <summary>Abre (ou fecha) as coleções de mapas.</summary>
-    private void aK()
+    private void AlternarColecoes()
     {
         if (colecao == null || !GodotObject.IsInstanceValid(colecao))
         {
@@ -274,7 +274,7 @@ public partial class WorldScene
     /// <summary>Confirmou fechar a loja de compra.</summary>
     private void ConfirmarFecharLoja(bool ok)
     {
-        if (ok) aR();
+        if (ok) FecharLojaDeCompra();
     }
 
     /// <summary>Carrinho escolhido na janela do servidor (0x0980): a identidade do pedido e o modelo.</summary>

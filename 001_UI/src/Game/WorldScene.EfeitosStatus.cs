@@ -41,7 +41,7 @@ public partial class WorldScene : Node
                 this.tempoDoTeste = -1.0;
                 if (TestColecao)
                 {
-                    this.aK();
+                    this.AlternarColecoes();
                     base.GetTree().CreateTimer(3.0, true, false, false).Timeout += new Action(this.ColecaoPedirDetalhe);
                     base.GetTree().CreateTimer(5.0, true, false, false).Timeout += new Action(this.FecharColecao);
                 }
@@ -53,7 +53,7 @@ public partial class WorldScene : Node
                 }
             }
         }
-        this.aW();
+        this.AtualizarPresencaNosAtalhos();
         ValueTuple<int, bool>? pendente = this._premiacao;
         if (pendente != null && this._mapaPronto && !this._carregando && !this._telaDeCarregamento && this._jogador != null && !this._hud.Carregando)
         {

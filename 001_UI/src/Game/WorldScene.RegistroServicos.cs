@@ -56,9 +56,9 @@ public partial class WorldScene
 		aM();
 		aT();
 		aj();
-		aQ();
+		RegistrarHandlersDoMercenario();
 		aJ();
-		aq();
+		RegistrarHandlersDaLojaDeCompra();
 		@as();
 		ai();
 		_handlers[0xB1D] = IgnorePacket;
@@ -112,14 +112,14 @@ public partial class WorldScene
 			if (membro.Name == nome) { Guild.RemoveMember(membro.Cid); break; }
 		}
 	}
-	void aN()
+	void PedirAbrirBanco()
 	{
 		GameClient.Instance.Map?.Send(new PacketWriter(0x9B6, 6).U32(Session.AccountId), false);       // "abrir o banco"
 		GameClient.Instance.Map?.Send(new PacketWriter(0x9AB, 6).U32(Session.AccountId), false);
 	}
 	void an()
 	{
-		EvneVik.UI.BancoWindow.PedirAbrir = aN;
+		EvneVik.UI.BancoWindow.PedirAbrir = PedirAbrirBanco;
 		EvneVik.UI.BancoWindow.PedirFechar = CloseBank;
 		EvneVik.UI.BancoWindow.Depositar = BankDeposit;
 		EvneVik.UI.BancoWindow.Sacar = BankWithdraw;
@@ -130,7 +130,7 @@ public partial class WorldScene
 		_handlers[0x9AA] = OnBancoSaque;
 		A((ushort)0x9B7, (ushort)0x9B9);
 	}
-	void aO() => GameClient.Instance.Map?.Send(new PacketWriter(0xA68, 3).U8(5), false);
+	void PedirPresenca() => GameClient.Instance.Map?.Send(new PacketWriter(0xA68, 3).U8(5), false);
 	void ao()
 	{
 		_handlers[0xA4E] = OnLaphineSintese;
@@ -171,7 +171,7 @@ public partial class WorldScene
 		_handlers[0xAF0] = OnPresencaDiaria;
 		_handlers[0xA47] = OnEstilistaResultado;
 	}
-	void aP()
+	void MostrarOpcoesDoEstilista()
 	{
 		var opcoes = new string[]
 		{
@@ -205,7 +205,7 @@ public partial class WorldScene
 			c => porItem.TryGetValue(c, out var escolhido) ? (MapItemInfo.Display(escolhido.Item), BindDeliveryWindow.Secura(escolhido.Item, escolhido.Amount) ? "prometendo-segura" : "") : ("", ""),
 			c => escolheu(porItem.TryGetValue(c, out var escolhido) ? escolhido.Item : c), null);
 	}
-	void aQ()
+	void RegistrarHandlersDoMercenario()
 	{
 		_handlers[0x29B] = CpMercInfo;
 		_handlers[0x2A2] = HandleMercenaryStat;
@@ -229,7 +229,7 @@ public partial class WorldScene
 		Mercenario.Limpar();
 		if (mercenario != null && GodotObject.IsInstanceValid(mercenario)) mercenario.Close();
 	}
-	void aq()
+	void RegistrarHandlersDaLojaDeCompra()
 	{
 		_handlers[0x810] = CpCompraItemlist;
 		_handlers[0x812] = CpCompraFail;
@@ -237,7 +237,7 @@ public partial class WorldScene
 		_handlers[0x9E6] = CpCompraNotifica;
 		_handlers[0x81A] = CpCompraClose;
 	}
-	void aR()
+	void FecharLojaDeCompra()
 	{
 		if (!lojaDeCompraAberta) { _hud.AddChat("Voce nao esta com loja de compra aberta.", ColBad, ChatKind.System); return; }
 		GameClient.Instance.Map?.Send(new PacketWriter(0x815, 2), false);
@@ -269,7 +269,7 @@ public partial class WorldScene
 	}
 	void @as()
 	{
-		botaoColecoes = EvneVik.UI.UiTheme.Button(EvneVik.Core.Lang.T("Colecoes"), aK);
+		botaoColecoes = EvneVik.UI.UiTheme.Button(EvneVik.Core.Lang.T("Colecoes"), AlternarColecoes);
 		botaoColecoes.SetAnchorsPreset(Control.LayoutPreset.TopRight);
 		botaoColecoes.OffsetLeft = -176; botaoColecoes.OffsetRight = -24;
 		botaoColecoes.OffsetTop = 322; botaoColecoes.OffsetBottom = 346;
@@ -287,7 +287,7 @@ public partial class WorldScene
 	void aT()
 	{
 		at();
-		aU();
+		RegistrarHandlersDeNomesERanking();
 		aX();
 		ax();
 		ay();
@@ -307,7 +307,7 @@ public partial class WorldScene
 	{
 		GameClient.Instance.Map?.Send(new PacketWriter(0x97C, 4).U16(valor), false);
 	}
-	void aU()
+	void RegistrarHandlersDeNomesERanking()
 	{
 		_handlers[0xAF7] = HandleNomePorCid;
 		_handlers[0x194] = HandleNomePorCidCurto;
@@ -319,7 +319,7 @@ public partial class WorldScene
 	{
 		GameClient.Instance.Map?.Send(new PacketWriter(0x844, 2), false);   // list_cash_item_all_req: abrir a loja de cash
 	}
-	void aV()
+	void MostrarLojaCash()
 	{
 		if (ijx.Count == 0)
 		{
@@ -362,7 +362,7 @@ public partial class WorldScene
 	{
 		GameClient.Instance.Map?.Send(new PacketWriter(0xA16, 26).Fixed("GOLDPCCAFE", 24), false);
 	}
-	void aW()
+	void AtualizarPresencaNosAtalhos()
 	{
 		if (atalhosDoMinimapa == null) return;
 		bool cim = ikf >= 0 && _mapaPronto && !_carregando;
