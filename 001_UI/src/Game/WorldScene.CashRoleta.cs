@@ -184,7 +184,7 @@ public partial class WorldScene : Node
 
         foreach ((int itemId, int quantidade) in itens)
         {
-            w.U32((uint)itemId).U32((uint)quantidade).U16(ijy.TryGetValue(itemId, out int aba) ? aba : 0);
+            w.U32((uint)itemId).U32((uint)quantidade).U16(abaPorItemCash.TryGetValue(itemId, out int aba) ? aba : 0);
         }
 
         GameClient.Instance.Map?.Send(w, true);
@@ -289,7 +289,7 @@ public partial class WorldScene : Node
     {
         cashSaldo = BitConverter.ToUInt32(p.Data, 2);
 
-        if (ijx.Count > 0)
+        if (itensDaLojaCash.Count > 0)
         {
             MostrarLojaCash();
             return;
@@ -314,9 +314,9 @@ public partial class WorldScene : Node
         for (int o = 8; o + passo <= p.Data.Length; o += passo)
         {
             int itemId = (int)BitConverter.ToUInt32(p.Data, o);
-            ijy.TryAdd(itemId, aba);
-            ijx.Add(new ShopWindow.BuyEntry { ItemId = itemId, Price = (int)BitConverter.ToUInt32(p.Data, o + 4) });
-            ijz.Add(Math.Clamp(aba, 0, ika.Length - 1));
+            abaPorItemCash.TryAdd(itemId, aba);
+            itensDaLojaCash.Add(new ShopWindow.BuyEntry { ItemId = itemId, Price = (int)BitConverter.ToUInt32(p.Data, o + 4) });
+            abasDosItensCash.Add(Math.Clamp(aba, 0, nomesDasAbasCash.Length - 1));
         }
 
         int pedido = ++seqDoPedidoCash;

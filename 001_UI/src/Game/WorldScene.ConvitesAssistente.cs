@@ -61,7 +61,7 @@ public partial class WorldScene
 
     private void CashPedidoExpirou(int pedido)
     {
-        if (pedido == seqDoPedidoCash && ijx.Count == 0) MostrarLojaCash();
+        if (pedido == seqDoPedidoCash && itensDaLojaCash.Count == 0) MostrarLojaCash();
     }
 
     /// <summary>Vende para a loja de compra (0x0819): índice, item e quantidade de cada um.</summary>

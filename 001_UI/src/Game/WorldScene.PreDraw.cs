@@ -64,9 +64,9 @@ namespace EvneVik.Game
         private readonly System.Collections.Generic.Dictionary<uint, (Vector2 p, double t)> iix = new();
         private readonly System.Collections.Generic.Dictionary<uint, int> ijj = new();
         private readonly System.Collections.Generic.Dictionary<uint, string> _charNames = new();
-        private readonly System.Collections.Generic.List<ShopWindow.BuyEntry> ijx = new();
-        private readonly System.Collections.Generic.Dictionary<int, int> ijy = new();
-        private readonly System.Collections.Generic.List<int> ijz = new();
+        private readonly System.Collections.Generic.List<ShopWindow.BuyEntry> itensDaLojaCash = new();
+        private readonly System.Collections.Generic.Dictionary<int, int> abaPorItemCash = new();
+        private readonly System.Collections.Generic.List<int> abasDosItensCash = new();
         private int ikf = -1;
         private readonly System.Collections.Generic.HashSet<uint> iki = new();
         private readonly System.Collections.Generic.List<(int gid, int stock, string name, bool ench)> ikr = new();

@@ -321,14 +321,14 @@ public partial class WorldScene
 	}
 	void MostrarLojaCash()
 	{
-		if (ijx.Count == 0)
+		if (itensDaLojaCash.Count == 0)
 		{
 			_hud.AddChat("A loja de cash esta vazia.", ijn, ChatKind.System);
 			GameClient.Instance.Map?.Send(new PacketWriter(0x84A, 2), false);
 			return;
 		}
-		EvneVik.UI.CashShopWindow.Abrir(_hud, new List<ShopWindow.BuyEntry>(ijx), ijz.ToArray(),
-			ika, cashSaldo, aw(),
+		EvneVik.UI.CashShopWindow.Abrir(_hud, new List<ShopWindow.BuyEntry>(itensDaLojaCash), abasDosItensCash.ToArray(),
+			nomesDasAbasCash, cashSaldo, aw(),
 			ComprarCash, SendOpcode084A);
 	}
 	void i(double delta)

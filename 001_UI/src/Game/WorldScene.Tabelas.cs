@@ -57,7 +57,7 @@ public partial class WorldScene : Node
     private static readonly Godot.Color iit = new Godot.Color(1f, 0.6f, 0.15f, 0.35f);
     private static readonly Color ija = new Color(0.75f, 0.9f, 1f);
     private static readonly Color ijn = new Color(1f, 0.85f, 0.45f);
-    private static readonly string[] ika = new[] { "Visual Top", "Visual Mid", "Utilidades", "Aluguel", "Visual Bot", "Visual Capa", "Consumiveis", "Caixas", "Promocao" };
+    private static readonly string[] nomesDasAbasCash = new[] { "Visual Top", "Visual Mid", "Utilidades", "Aluguel", "Visual Bot", "Visual Capa", "Consumiveis", "Caixas", "Promocao" };
     private static readonly Dictionary<string, string[]> efeitosPorNomeDeStatus = new Dictionary<string, string[]>
     {
         { "EFST_DRAGONIC_AURA", new[] { "1726", "1727" } },
