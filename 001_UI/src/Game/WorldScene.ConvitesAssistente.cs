@@ -117,13 +117,13 @@ public partial class WorldScene
 
     // Alvo e minimapa, a cada quadro
     /// <summary>Membros da guilda no mapa (posições avisadas pelo servidor).</summary>
-    private IEnumerable<Vector2> aI() => ihg.Values;
+    private IEnumerable<Vector2> aI() => posicoesDaGuildaNoMinimapa.Values;
 
     /// <summary>Anel embaixo do alvo escolhido com TAB.</summary>
-    private void Bj() => MostrarAnelDoAlvo(idDoAlvoEscolhido != 0 && _entidades.TryGetValue(idDoAlvoEscolhido, out Entity alvo) ? alvo : null);
+    private void AtualizarAnelDoAlvoEscolhido() => MostrarAnelDoAlvo(idDoAlvoEscolhido != 0 && _entidades.TryGetValue(idDoAlvoEscolhido, out Entity alvo) ? alvo : null);
 
     /// <summary>O alvo escolhido morreu ou saiu da vista: deixa de ser alvo.</summary>
-    private void aH()
+    private void ConferirAlvoEscolhido()
     {
         if (idDoAlvoEscolhido != 0 && (!_entidades.TryGetValue(idDoAlvoEscolhido, out Entity alvo) || alvo.IsDead || !GodotObject.IsInstanceValid(alvo))) idDoAlvoEscolhido = 0;
     }
@@ -179,7 +179,7 @@ public partial class WorldScene
     }
 
     /// <summary>Saindo da cena: solta as referências estáticas ao jogador.</summary>
-    private void Bl()
+    private void SoltarReferenciasDoJogador()
     {
         Effects.Passos.Jogador = null;
         Entity.IdDoJogador = 0;

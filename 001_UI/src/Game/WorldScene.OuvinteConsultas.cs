@@ -36,11 +36,11 @@ public partial class WorldScene
     }
 
     /// <summary>A cada quadro: membros da guilda no minimapa, os à vista pela entidade, os outros pela última posição avisada.</summary>
-    private void Bc()
+    private void AtualizarGuildaNoMinimapa()
     {
-        ihg.Clear();
+        posicoesDaGuildaNoMinimapa.Clear();
         foreach (var (id, (pos, _)) in iix)
-            ihg[id] = _entidades.TryGetValue(id, out Entity e) ? new Vector2(e.CellX, e.CellY) : pos;
+            posicoesDaGuildaNoMinimapa[id] = _entidades.TryGetValue(id, out Entity e) ? new Vector2(e.CellX, e.CellY) : pos;
     }
 
     /// <summary>Ambiente sonoro da área do mapa (cidade, campo ou caverna), de novo pelo mapa atual.</summary>

@@ -53,7 +53,7 @@ namespace EvneVik.Game
         private double igi = -10.0;
         private int igj = -1;
         private readonly (ulong hash, int tex, byte[] g)[] ihb = new (ulong, int, byte[])[10];
-        private readonly System.Collections.Generic.Dictionary<uint, Vector2> ihg = new();
+        private readonly System.Collections.Generic.Dictionary<uint, Vector2> posicoesDaGuildaNoMinimapa = new();
         private readonly System.Collections.Generic.HashSet<int> ihu = new();
         private readonly System.Collections.Generic.Dictionary<uint, HomunAiState> estadoDaIaPorCompanheiro = new();
         private readonly System.Collections.Generic.Dictionary<uint, GroundItemView> iia = new();

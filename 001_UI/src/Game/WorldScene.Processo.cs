@@ -122,7 +122,7 @@ public partial class WorldScene : Node
                 H();
                 if (iov.Count > 0) ExpireAreaCasts();
                 UpdateSongTiles();
-                Bc();
+                AtualizarGuildaNoMinimapa();
 
                 if (AutoTalk && TestTalkMapa != null && !(Session.MapName ?? "").StartsWith(TestTalkMapa))
                     iez = 6;
@@ -191,8 +191,8 @@ public partial class WorldScene : Node
                     eu.Dead = _jogador.IsDead;
                 }
                 long tAlvo = Prof.Begin();
-                Bj();
-                aH();
+                AtualizarAnelDoAlvoEscolhido();
+                ConferirAlvoEscolhido();
                 Prof.End("w.alvo", tAlvo);
                 AtualizarEfeitos(delta);
                 AtualizarVidaNaAgua(delta);
@@ -543,7 +543,7 @@ public partial class WorldScene : Node
         MapView.TintoDeStatus = Vector3.One;
         Render.GraphicsManager.SemCorAlvo = 0f;
         World.Ceu.Mostrar = false;
-        Bl();
+        SoltarReferenciasDoJogador();
         GameCursor.Current = GameCursor.Kind.Default;
         MusicPlayer.Stop();
         Guild.Changed -= AtualizarGuildaNoJogador;

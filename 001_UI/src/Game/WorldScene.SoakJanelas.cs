@@ -14,8 +14,8 @@ public partial class WorldScene : Node
     }
 
     /// <summary>Passeio: as conquistas, última janela do soak.</summary>
-    private void bB() => _hud.AchievementWin.Toggle();
+    private void AlternarConquistas() => _hud.AchievementWin.Toggle();
 
     /// <summary>Agendado por ScheduleAfterSecond: o passeio pelas janelas, sem destino seguinte.</summary>
-    private void bJ() => RunWindowTour(null);
+    private void IniciarPasseioDeJanelas() => RunWindowTour(null);
 }

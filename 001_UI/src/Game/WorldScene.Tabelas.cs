@@ -364,6 +364,6 @@ public partial class WorldScene : Node
 
     private void ba()
     {
-        this.A("conquistas", () => bB());
+        this.A("conquistas", () => AlternarConquistas());
     }
 }

@@ -299,7 +299,7 @@ public partial class WorldScene : Node
 
     private void ScheduleAfterSecond()
     {
-        GetTree().CreateTimer(1).Timeout += bJ;
+        GetTree().CreateTimer(1).Timeout += IniciarPasseioDeJanelas;
     }
 
     private void StartWindowTour(string next)
