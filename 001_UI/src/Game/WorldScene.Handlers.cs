@@ -70,7 +70,7 @@ public partial class WorldScene
 	}
 
 	/// <summary>Troca rápida de equipamento.</summary>
-	void Bq()
+	void RegistrarPacotesTrocaRapida()
 	{
 		_handlers[0x0A98] = HandleQuickSet;
 		_handlers[0x0A9A] = HandleQuickSwitchRemoved;
@@ -80,7 +80,7 @@ public partial class WorldScene
 	}
 
 	/// <summary>Juntar pilhas de itens.</summary>
-	void BP()
+	void RegistrarPacotesJuntarPilhas()
 	{
 		_handlers[0x096D] = HandleMergeList;
 		_handlers[0x096F] = HandleMergeAck;
@@ -101,7 +101,7 @@ public partial class WorldScene
 	}
 
 	/// <summary>Busca de lojas.</summary>
-	void Bm()
+	void RegistrarPacotesBuscaDeLojas()
 	{
 		_handlers[0x0836] = HandleShopSearchResults;
 		_handlers[0x0837] = HandleShopSearchFail;
@@ -110,7 +110,7 @@ public partial class WorldScene
 	}
 
 	/// <summary>Adoção e divórcio.</summary>
-	void RA()
+	void RegistrarPacotesAdocaoEDivorcio()
 	{
 		_handlers[0x01F6] = HandleAdoptionRequest;
 		_handlers[0x0216] = HandleAdoptionReply;
@@ -118,7 +118,7 @@ public partial class WorldScene
 	}
 
 	/// <summary>Lugares do Sol, da Lua e das Estrelas.</summary>
-	void Rq()
+	void RegistrarPacotesLugaresEstelares()
 	{
 		_handlers[0x0253] = HandleFeelSaveRequest;
 		_handlers[0x020E] = HandleStarPlace;
@@ -129,7 +129,7 @@ public partial class WorldScene
 	void Bh() => _handlers[0x0B0D] = Bh;
 
 	/// <summary>Navegação, células do mapa, teleporte e memória de portal.</summary>
-	void aj()
+	void RegistrarPacotesNavegacao()
 	{
 		_handlers[0x08E2] = HandleNavigation;
 		_handlers[0x0192] = HandleChangeCell;
@@ -138,7 +138,7 @@ public partial class WorldScene
 	}
 
 	/// <summary>Saltos e deslizes: reposicionam a unidade.</summary>
-	void aJ()
+	void RegistrarPacotesSaltos()
 	{
 		_handlers[0x01FF] = HandleMove;
 		_handlers[0x08D2] = HandleMove;

@@ -55,9 +55,9 @@ public partial class WorldScene
 		_handlers[0x2CE] = CpInstanceStateChange;
 		aM();
 		aT();
-		aj();
+		RegistrarPacotesNavegacao();
 		RegistrarHandlersDoMercenario();
-		aJ();
+		RegistrarPacotesSaltos();
 		RegistrarHandlersDaLojaDeCompra();
 		@as();
 		ai();
