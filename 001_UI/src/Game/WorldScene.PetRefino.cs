@@ -12,7 +12,7 @@ namespace EvneVik.Game;
 
 public partial class WorldScene
 {
-    void OnGuildInfo(Packet p)
+    void OnClanInfo(Packet p)
     {
         if (p.Data.Length < 72) return;
         nomeDoCla = Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(24));
@@ -20,13 +20,13 @@ public partial class WorldScene
         baseDoCla = new BinReader(p.Data, 56).FixedString(16).Replace(".gat", "");
         RefreshHud();
     }
-    void OnMapLoad(Packet p) { membrosOnlineDoCla = BitConverter.ToUInt16(p.Data, 2); membrosDoCla = BitConverter.ToUInt16(p.Data, 4); }
-    void OnGuildLeft(Packet p)
+    void OnClanOnline(Packet p) { membrosOnlineDoCla = BitConverter.ToUInt16(p.Data, 2); membrosDoCla = BitConverter.ToUInt16(p.Data, 4); }
+    void OnClanLeft(Packet p)
     {
         if (nomeDoCla.Length > 0) _hud.AddChat(Lang.F("Voce saiu do cla {0}.", nomeDoCla), corDoCla, ChatKind.Guild);
         nomeDoCla = "";
     }
-    void OnGuildMsg(Packet p)
+    void OnClanMsg(Packet p)
     {
         if (p.Data.Length < 28) return;
         string who = Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(24));

@@ -359,10 +359,10 @@ public partial class WorldScene : Node
     void RegistrarClan()
     {
         n();
-        _handlers[0x98a] = OnGuildInfo;
-        _handlers[0x988] = OnMapLoad;
-        _handlers[0x989] = OnGuildLeft;
-        _handlers[0x98e] = OnGuildMsg;
+        _handlers[0x98a] = OnClanInfo;
+        _handlers[0x988] = OnClanOnline;
+        _handlers[0x989] = OnClanLeft;
+        _handlers[0x98e] = OnClanMsg;
         _handlers[0x9fc] = OnEvolveResult;
         _handlers[0x294] = OnOpenBook;
     }
