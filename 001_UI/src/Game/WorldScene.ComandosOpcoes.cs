@@ -19,25 +19,25 @@ namespace EvneVik.Game;
 public partial class WorldScene : Node
 {
     /// Tabela de evolução por pet, lida de data/pet_evolucao.json.
-    private Dictionary<int, List<ait>> m()
+    private Dictionary<int, List<EvolucaoDePet>> m()
     {
         if (evolucoesDePet != null) return evolucoesDePet;
-        evolucoesDePet = new Dictionary<int, List<ait>>();
+        evolucoesDePet = new Dictionary<int, List<EvolucaoDePet>>();
         try
         {
             var json = Json.ParseString(Godot.FileAccess.GetFileAsString("res://data/pet_evolucao.json"));
             if (json.VariantType == Variant.Type.Dictionary)
                 foreach (var par in json.AsGodotDictionary())
                 {
-                    var evolucoes = new List<ait>();
+                    var evolucoes = new List<EvolucaoDePet>();
                     foreach (var entrada in par.Value.AsGodotArray())
                     {
                         var d = entrada.AsGodotDictionary();
-                        var evol = new ait { A = d["alvo"].AsInt32(), a = d["ovo"].AsInt32() };
+                        var evol = new EvolucaoDePet { A = d["alvo"].AsInt32(), a = d["ovo"].AsInt32() };
                         foreach (var itemJ in d["itens"].AsGodotArray())
                         {
                             var par2 = itemJ.AsGodotArray();
-                            evol.iro.Add((par2[0].AsInt32(), par2[1].AsInt32()));
+                            evol.Itens.Add((par2[0].AsInt32(), par2[1].AsInt32()));
                         }
                         evolucoes.Add(evol);
                     }
@@ -72,9 +72,9 @@ public partial class WorldScene : Node
         ItemChoiceWindow.Ask(_hud, Lang.T("Evoluir mascote"),
             Lang.T("Escolha a evolucao (o mascote precisa estar Leal):"),
             evolucoes.Select(evol => evol.A).ToList(),
-            alvo => (d(alvo), string.Join(", ", porJob[alvo].iro.Select(item => $"{item.Item1} ({item.Item2})"))),
+            alvo => (d(alvo), string.Join(", ", porJob[alvo].Itens.Select(item => $"{item.Item1} ({item.Item2})"))),
             alvo => GameClient.Instance.Map?.Send(new PacketWriter(0x09A1, 32)
-                .U8((byte)porJob[alvo].iro.Count)
+                .U8((byte)porJob[alvo].Itens.Count)
                 .Bytes(new byte[21])
                 .U32((uint)alvo)
                 .Bytes(new byte[7]), false));

@@ -127,11 +127,11 @@ public partial class WorldScene : Node
 	}
 	private void RegistrarPacotesDeCampo()
 	{
-		WorldScene.anu handlers = new WorldScene.anu();
-		handlers.jnb = this;
+		WorldScene.PacotesDeCampo handlers = new WorldScene.PacotesDeCampo();
+		handlers.Cena = this;
 		this._handlers[(ushort)717] = new Action<Packet>(handlers.A);
 		Action<Packet> anterior;
-		handlers.jnc = this._handlers.TryGetValue((ushort)718, out anterior) ? anterior : null;
+		handlers.AvisoAnterior = this._handlers.TryGetValue((ushort)718, out anterior) ? anterior : null;
 		this._handlers[(ushort)718] = new Action<Packet>(handlers.a);
 		this._handlers[(ushort)734] = new Action<Packet>(handlers.B);
 		this._handlers[(ushort)732] = new Action<Packet>(handlers.b);
@@ -315,16 +315,16 @@ public partial class WorldScene : Node
 	}
 	private void RegistrarPacotesDeStatus()
 	{
-		WorldScene.anw handlers = new WorldScene.anw();
-		handlers.jnf = this;
+		WorldScene.PacotesDeStatus handlers = new WorldScene.PacotesDeStatus();
+		handlers.Cena = this;
 		Action<Packet> action;
-		handlers.jne = this._handlers.TryGetValue((ushort)2435, out action) ? action : null;
+		handlers.AnteriorComTempo = this._handlers.TryGetValue((ushort)2435, out action) ? action : null;
 		this._handlers[(ushort)2435] = new Action<Packet>(handlers.A);
 		Action<Packet> action2;
-		handlers.jng = this._handlers.TryGetValue((ushort)2436, out action2) ? action2 : null;
+		handlers.AnteriorNaVisao = this._handlers.TryGetValue((ushort)2436, out action2) ? action2 : null;
 		this._handlers[(ushort)2436] = new Action<Packet>(handlers.a);
 		Action<Packet> action3;
-		handlers.jnh = this._handlers.TryGetValue((ushort)406, out action3) ? action3 : null;
+		handlers.AnteriorSemTempo = this._handlers.TryGetValue((ushort)406, out action3) ? action3 : null;
 		this._handlers[(ushort)406] = new Action<Packet>(handlers.B);
 		this._handlers[(ushort)2619] = new Action<Packet>(handlers.b);
 		this._handlers[(ushort)464] = new Action<Packet>(handlers.C);

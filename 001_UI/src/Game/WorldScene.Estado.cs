@@ -61,7 +61,7 @@ public partial class WorldScene
     private Action acaoAposGiro;
     private List<Vector2I> trilhaDaCaminhada;
     private Dictionary<int, int> virtudePorEfst;
-    private Dictionary<int, List<ait>> evolucoesDePet;
+    private Dictionary<int, List<EvolucaoDePet>> evolucoesDePet;
     private Dictionary<int, string[]> efeitosPorStatus;
     private Dictionary<int, string> efeitoFinalPorStatus, somDeStatusProprio, somDeStatusDoGrupo;
     private Label ikk, rotuloDoItemNoChao;

@@ -335,33 +335,33 @@ public partial class WorldScene
 	}
 
 	/// <summary>Pacotes de campo: masmorra memorial e campos de batalha (fila, chat, placar).</summary>
-	private sealed class anu
+	private sealed class PacotesDeCampo
 	{
-		public WorldScene jnb;
+		public WorldScene Cena;
 		/// <summary>Quem já tratava o aviso da masmorra (o chat).</summary>
-		public Action<Packet> jnc;
+		public Action<Packet> AvisoAnterior;
 
 		/// <summary>Masmorra memorial: nome (61), fim e fim sem jogadores (segundos).</summary>
-		public void A(Packet p) => jnb.ObterMemorial().Mostrar(Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(61)), BitConverter.ToUInt32(p.Data, 63), BitConverter.ToUInt32(p.Data, 67));
+		public void A(Packet p) => Cena.ObterMemorial().Mostrar(Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(61)), BitConverter.ToUInt32(p.Data, 63), BitConverter.ToUInt32(p.Data, 67));
 
 		/// <summary>Aviso da masmorra: 0 = novo prazo, outro = acabou.</summary>
 		public void a(Packet p)
 		{
-			jnc?.Invoke(p);
-			var janela = jnb.ObterMemorial();
+			AvisoAnterior?.Invoke(p);
+			var janela = Cena.ObterMemorial();
 			if (BitConverter.ToUInt32(p.Data, 2) == 0) janela.NovoLimite(BitConverter.ToUInt32(p.Data, 6));
 			else janela.Acabou();
 		}
 
 		/// <summary>Placar do campo de batalha: pontos dos dois lados.</summary>
-		public void B(Packet p) => jnb._hud.AddChat(Lang.F("Placar: {0} x {1}", BitConverter.ToUInt16(p.Data, 2), BitConverter.ToUInt16(p.Data, 4)), ColInfo, ChatKind.System);
+		public void B(Packet p) => Cena._hud.AddChat(Lang.F("Placar: {0} x {1}", BitConverter.ToUInt16(p.Data, 2), BitConverter.ToUInt16(p.Data, 4)), ColInfo, ChatKind.System);
 
 		/// <summary>Chat do campo de batalha: conta, nome (24), fala.</summary>
 		public void b(Packet p)
 		{
 			string nome = Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(24));
 			string fala = Enc.ToDisplay(new BinReader(p.Data, 32).FixedString(p.Data.Length - 32));
-			jnb._hud.AddGameChat(nome + " : " + fala, new Color(1f, 0.7f, 0.35f), ChatKind.Party, Translator.Source.PlayerChat);
+			Cena._hud.AddGameChat(nome + " : " + fala, new Color(1f, 0.7f, 0.35f), ChatKind.Party, Translator.Source.PlayerChat);
 		}
 
 		/// <summary>Inscrição na fila: resultado (1 = aceita) e o campo.</summary>
@@ -369,45 +369,45 @@ public partial class WorldScene
 		{
 			string campo = Enc.ToDisplay(new BinReader(p.Data, 3).FixedString(24));
 			bool ok = p.Data[2] == 1;
-			jnb._hud.AddChat(ok ? Lang.F("Voce entrou na fila de {0}.", campo) : Lang.F("Nao foi possivel entrar na fila de {0} (codigo {1}).", campo, p.Data[2]), ok ? ColInfo : ColBad, ChatKind.System);
+			Cena._hud.AddChat(ok ? Lang.F("Voce entrou na fila de {0}.", campo) : Lang.F("Nao foi possivel entrar na fila de {0} (codigo {1}).", campo, p.Data[2]), ok ? ColInfo : ColBad, ChatKind.System);
 		}
 
 		/// <summary>Posição na fila.</summary>
-		public void c(Packet p) => jnb._hud.AddChat(Lang.F("Fila de {0}: posicao {1}.", Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(24)), BitConverter.ToUInt32(p.Data, 26)), ColInfo, ChatKind.System);
+		public void c(Packet p) => Cena._hud.AddChat(Lang.F("Fila de {0}: posicao {1}.", Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(24)), BitConverter.ToUInt32(p.Data, 26)), ColInfo, ChatKind.System);
 
 		/// <summary>Saída da fila: resultado (1 = saiu) e o campo.</summary>
 		public void D(Packet p)
 		{
 			string campo = Enc.ToDisplay(new BinReader(p.Data, 3).FixedString(24));
-			jnb._hud.AddChat(p.Data[2] == 1 ? Lang.F("Voce saiu da fila de {0}.", campo) : Lang.F("Nao foi possivel sair da fila de {0}.", campo), ColInfo, ChatKind.System);
+			Cena._hud.AddChat(p.Data[2] == 1 ? Lang.F("Voce saiu da fila de {0}.", campo) : Lang.F("Nao foi possivel sair da fila de {0}.", campo), ColInfo, ChatKind.System);
 		}
 	}
 
 	/// <summary>Visual dos estados: buffs (passam antes a quem já os tratava), chapéus, esferas e amuletos.</summary>
-	private sealed class anw
+	private sealed class PacotesDeStatus
 	{
-		public WorldScene jnf;
-		public Action<Packet> jne, jng, jnh;
+		public WorldScene Cena;
+		public Action<Packet> AnteriorComTempo, AnteriorNaVisao, AnteriorSemTempo;
 
 		/// <summary>Estado com tempo: índice, conta, ligado, total, resta, valor 1.</summary>
 		public void A(Packet p)
 		{
-			jne?.Invoke(p);
-			jnf.AplicarStatus(BitConverter.ToUInt32(p.Data, 4), BitConverter.ToUInt16(p.Data, 2), p.Data[8] != 0, BitConverter.ToInt32(p.Data, 17));
+			AnteriorComTempo?.Invoke(p);
+			Cena.AplicarStatus(BitConverter.ToUInt32(p.Data, 4), BitConverter.ToUInt16(p.Data, 2), p.Data[8] != 0, BitConverter.ToInt32(p.Data, 17));
 		}
 
 		/// <summary>Estado de quem entra na visão: conta, índice, total, resta, valor 1.</summary>
 		public void a(Packet p)
 		{
-			jng?.Invoke(p);
-			jnf.AplicarStatus(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToUInt16(p.Data, 6), true, BitConverter.ToInt32(p.Data, 16));
+			AnteriorNaVisao?.Invoke(p);
+			Cena.AplicarStatus(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToUInt16(p.Data, 6), true, BitConverter.ToInt32(p.Data, 16));
 		}
 
 		/// <summary>Estado sem tempo: índice, conta, ligado.</summary>
 		public void B(Packet p)
 		{
-			jnh?.Invoke(p);
-			jnf.AplicarStatus(BitConverter.ToUInt32(p.Data, 4), BitConverter.ToUInt16(p.Data, 2), p.Data[8] != 0, 0);
+			AnteriorSemTempo?.Invoke(p);
+			Cena.AplicarStatus(BitConverter.ToUInt32(p.Data, 4), BitConverter.ToUInt16(p.Data, 2), p.Data[8] != 0, 0);
 		}
 
 		/// <summary>Chapéus com efeito: conta, ligado e os ids (u16).</summary>
@@ -415,23 +415,23 @@ public partial class WorldScene
 		{
 			uint id = BitConverter.ToUInt32(p.Data, 4);
 			for (int o = 9; o + 2 <= p.Data.Length; o += 2)
-				jnf.AplicarEstadoDeAparencia(id, BitConverter.ToUInt16(p.Data, o), p.Data[8] != 0);
-			jnf.ReaplicarChapeus();
+				Cena.AplicarEstadoDeAparencia(id, BitConverter.ToUInt16(p.Data, o), p.Data[8] != 0);
+			Cena.ReaplicarChapeus();
 		}
 
 		/// <summary>Esferas, moedas e afins: conta e quantidade.</summary>
-		public void C(Packet p) => jnf.AplicarEsferas(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToInt16(p.Data, 6));
+		public void C(Packet p) => Cena.AplicarEsferas(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToInt16(p.Data, 6));
 		public void c(Packet p) => C(p);
-		public void D(Packet p) => jnf.AplicarEsferas(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToInt16(p.Data, 10));
+		public void D(Packet p) => Cena.AplicarEsferas(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToInt16(p.Data, 10));
 		public void d(Packet p) => C(p);
 
 		/// <summary>Amuletos: conta, tipo e quantidade.</summary>
-		public void E(Packet p) => jnf.AplicarAmuletos(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToUInt16(p.Data, 6), BitConverter.ToUInt16(p.Data, 8));
+		public void E(Packet p) => Cena.AplicarAmuletos(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToUInt16(p.Data, 6), BitConverter.ToUInt16(p.Data, 8));
 
 		/// <summary>Janela de escolha de itens da habilidade (trocar material, análise): o tipo, e a resposta com as escolhas.</summary>
-		public void e(Packet p) => ListaDeMateriaisWindow.Abrir(jnf, (int)BitConverter.ToUInt32(p.Data, 2), jnf.SendItemListWindow);
+		public void e(Packet p) => ListaDeMateriaisWindow.Abrir(Cena, (int)BitConverter.ToUInt32(p.Data, 2), Cena.SendItemListWindow);
 
 		/// <summary>Escudos do Milênio: conta, quantidade e estado (0 = acabaram).</summary>
-		public void F(Packet p) => jnf.AplicarEsferas(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToUInt16(p.Data, 8) == 0 ? 0 : BitConverter.ToUInt16(p.Data, 6));
+		public void F(Packet p) => Cena.AplicarEsferas(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToUInt16(p.Data, 8) == 0 ? 0 : BitConverter.ToUInt16(p.Data, 6));
 	}
 }

@@ -21,21 +21,21 @@ public partial class WorldScene : Node
     {
         public static System.Func<char, bool> isl;
         public static System.Func<string, string> ism;
-        public static System.Func<ais, long> isn;
-        public static System.Func<ais, string> iso;
-        public static System.Func<ais, long> isp;
-        public static System.Func<System.Linq.IGrouping<string, ais>, long> isq;
-        public static System.Func<ais, long> isr;
-        public static System.Func<ais, string> iss;
-        public static System.Func<ais, long> ist;
-        public static System.Func<System.Linq.IGrouping<string, ais>, long> isu;
-        public static System.Func<ais, long> isv;
-        public static System.Func<ais, long> isw;
-        public static System.Func<ais, bool> isx;
-        public static System.Func<ais, (string, int, int)> isy;
-        public static System.Func<System.Linq.IGrouping<(string, int, int), ais>, bool> isz;
-        public static System.Func<ais, long> ita;
-        public static System.Func<System.Linq.IGrouping<(string, int, int), ais>, long> itb;
+        public static System.Func<TexturaAchada, long> isn;
+        public static System.Func<TexturaAchada, string> iso;
+        public static System.Func<TexturaAchada, long> isp;
+        public static System.Func<System.Linq.IGrouping<string, TexturaAchada>, long> isq;
+        public static System.Func<TexturaAchada, long> isr;
+        public static System.Func<TexturaAchada, string> iss;
+        public static System.Func<TexturaAchada, long> ist;
+        public static System.Func<System.Linq.IGrouping<string, TexturaAchada>, long> isu;
+        public static System.Func<TexturaAchada, long> isv;
+        public static System.Func<TexturaAchada, long> isw;
+        public static System.Func<TexturaAchada, bool> isx;
+        public static System.Func<TexturaAchada, (string, int, int)> isy;
+        public static System.Func<System.Linq.IGrouping<(string, int, int), TexturaAchada>, bool> isz;
+        public static System.Func<TexturaAchada, long> ita;
+        public static System.Func<System.Linq.IGrouping<(string, int, int), TexturaAchada>, long> itb;
         public static System.Action itc;
         public static System.Action itd;
         public static System.Func<QuestObjective, string> ite;
@@ -75,8 +75,8 @@ public partial class WorldScene : Node
         public static System.Action<string> ium;
         public static System.Action<string> iun;
         public static System.Func<FriendInfo, bool> iuo;
-        public static System.Func<ait, int> iup;
-        public static System.Func<ait, int> iuq;
+        public static System.Func<EvolucaoDePet, int> iup;
+        public static System.Func<EvolucaoDePet, int> iuq;
         public static System.Func<(int, int), string> iur;
         public static System.Action<System.Boolean> ius;
         public static System.Action<Packet> iut;
@@ -347,79 +347,79 @@ public partial class WorldScene : Node
             return !char.IsDigit(ch) && ch != '@';
         }
 
-        internal long A(ais entry)
+        internal long A(TexturaAchada entry)
         {
-            return entry.irj;
+            return entry.TamanhoEmBytes;
         }
 
-        internal string a(ais entry)
+        internal string a(TexturaAchada entry)
         {
             return entry.B;
         }
 
-        internal long A(System.Linq.IGrouping<string, ais> group)
+        internal long A(System.Linq.IGrouping<string, TexturaAchada> group)
         {
             return group.Sum(entry => B(entry));
         }
 
-        internal long B(ais entry)
+        internal long B(TexturaAchada entry)
         {
-            return entry.irj;
+            return entry.TamanhoEmBytes;
         }
 
-        internal long b(ais entry)
+        internal long b(TexturaAchada entry)
         {
-            return entry.irj;
+            return entry.TamanhoEmBytes;
         }
 
-        internal string C(ais entry)
+        internal string C(TexturaAchada entry)
         {
-            return entry.irk;
+            return entry.Formato;
         }
 
-        internal long a(System.Linq.IGrouping<string, ais> group)
+        internal long a(System.Linq.IGrouping<string, TexturaAchada> group)
         {
             return group.Sum(entry => c(entry));
         }
 
-        internal long c(ais entry)
+        internal long c(TexturaAchada entry)
         {
-            return entry.irj;
+            return entry.TamanhoEmBytes;
         }
 
-        internal long D(ais entry)
+        internal long D(TexturaAchada entry)
         {
-            return entry.irj;
+            return entry.TamanhoEmBytes;
         }
 
-        internal long d(ais entry)
+        internal long d(TexturaAchada entry)
         {
-            return entry.irj;
+            return entry.TamanhoEmBytes;
         }
 
-        internal bool E(ais entry)
+        internal bool E(TexturaAchada entry)
         {
             return !string.IsNullOrEmpty(entry.A.ResourcePath + entry.A.ResourceName);
         }
 
-        internal (string path, int w, int h) e(ais entry)
+        internal (string path, int w, int h) e(TexturaAchada entry)
         {
-            return (entry.A.ResourcePath + entry.A.ResourceName, entry.irl, entry.irm);
+            return (entry.A.ResourcePath + entry.A.ResourceName, entry.Largura, entry.Altura);
         }
 
-        internal bool A(System.Linq.IGrouping<(string path, int w, int h), ais> g)
+        internal bool A(System.Linq.IGrouping<(string path, int w, int h), TexturaAchada> g)
         {
             return g.Count() > 1;
         }
 
-        internal long a(System.Linq.IGrouping<(string path, int w, int h), ais> g)
+        internal long a(System.Linq.IGrouping<(string path, int w, int h), TexturaAchada> g)
         {
             return g.Skip(1).Sum(entry => F(entry));
         }
 
-        internal long F(ais entry)
+        internal long F(TexturaAchada entry)
         {
-            return entry.irj;
+            return entry.TamanhoEmBytes;
         }
 
         internal void A()
@@ -614,8 +614,8 @@ public partial class WorldScene : Node
 
         internal bool C(int itemId)
         {
-            WorldScene.aku match = new WorldScene.aku();
-            match.jhg = itemId;
+            WorldScene.ProcuraDeItem match = new WorldScene.ProcuraDeItem();
+            match.IdDoItem = itemId;
             return Inventory.Items.Values.Any(match.A);
         }
 
@@ -673,12 +673,12 @@ public partial class WorldScene : Node
             return friend.Online;
         }
 
-        internal int A(ait entry)
+        internal int A(EvolucaoDePet entry)
         {
             return entry.a;
         }
 
-        internal int a(ait entry)
+        internal int a(EvolucaoDePet entry)
         {
             return entry.a;
         }

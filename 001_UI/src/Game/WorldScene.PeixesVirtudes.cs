@@ -202,20 +202,20 @@ public partial class WorldScene : Node
             peixe.a -= dt;
             if (peixe.a <= 0f)
             {
-                peixe.ise = SortearDestino(peixe.isd);
+                peixe.Destino = SortearDestino(peixe.Posicao);
             }
             return;
         }
-        Vector2 falta = peixe.ise - peixe.isd;
+        Vector2 falta = peixe.Destino - peixe.Posicao;
         float dist = falta.Length();
         if (dist < 0.05f)
         {
             peixe.a = 0.3f + (float)sorteioDosPeixes.NextDouble() * 1.5f;
             return;
         }
-        peixe.isd += falta / dist * Mathf.Min(dist, peixe.isc * dt);
-        entity.CellX = peixe.isd.X;
-        entity.CellY = peixe.isd.Y;
+        peixe.Posicao += falta / dist * Mathf.Min(dist, peixe.Velocidade * dt);
+        entity.CellX = peixe.Posicao.X;
+        entity.CellY = peixe.Posicao.Y;
         entity.ServerDir = DirecaoDe(falta);
     }
 

@@ -95,8 +95,8 @@ namespace EvneVik.Game
         private readonly System.Collections.Generic.Dictionary<int, int> ioh = new();
         private readonly System.Collections.Generic.Dictionary<uint, double> iom = new();
         private readonly System.Collections.Generic.Dictionary<uint, double> ioo = new();
-        private readonly System.Collections.Generic.List<aiz> iot = new();
-        private readonly System.Collections.Generic.List<aja> iov = new();
+        private readonly System.Collections.Generic.List<CancaoEmCurso> iot = new();
+        private readonly System.Collections.Generic.List<HabilidadeDeArea> iov = new();
         private readonly System.Collections.Generic.Dictionary<uint, double> iox = new();
         private readonly System.Collections.Generic.Dictionary<uint, (int stance, int frame)> ipd = new();
         private readonly System.Collections.Generic.Dictionary<uint, int> ipe = new();

@@ -131,7 +131,7 @@ public partial class WorldScene : Node
                     AutoTalk = false;
                     if (TestNpcNome2 != null)
                     {
-                        var segundo = new amh { jko = this, jkn = TestNpcNome2, a = TestTalkMapa2 };
+                        var segundo = new ConversaComSegundoNpc { Cena = this, NpcNome = TestNpcNome2, a = TestTalkMapa2 };
                         TestNpcNome2 = null;
                         GetTree().CreateTimer(4).Timeout += segundo.A;
                     }
@@ -157,7 +157,7 @@ public partial class WorldScene : Node
                     }
                     if (alvo != null && TestFechaLoja)
                     {
-                        var loja = new ami { jkp = alvo.Id };
+                        var loja = new TesteDaLojaDoNpc { NpcId = alvo.Id };
                         if (TestSemAvisoDeLoja)
                             _hud.Shop.SendNpcShopClose = null;
                         GetTree().CreateTimer(1.5).Timeout += loja.A;
@@ -261,9 +261,9 @@ public partial class WorldScene : Node
     // Caminhar sozinho (/andarat): calcula a trilha ate o destino fora da thread principal.
     private void CaminharAte(Vector2I destino)
     {
-        var pedido = new amj { jku = this };
+        var pedido = new PedidoDeTrilha { Cena = this };
         if (_mapa == null || _jogador == null || _jogador.IsDead) return;
-        pedido.jkq = _mapa.Gat;
+        pedido.GradeDoMapa = _mapa.Gat;
         if (!PodeAndar(destino.X, destino.Y))
         {
             // Celula bloqueada: procura uma livre em volta (ate 6 celulas)
@@ -284,12 +284,12 @@ public partial class WorldScene : Node
             }
             if (!achou) return;
         }
-        pedido.jkr = Mathf.RoundToInt(_jogador.CellX);
+        pedido.OrigemX = Mathf.RoundToInt(_jogador.CellX);
         pedido.a = Mathf.RoundToInt(_jogador.CellY);
         _hud.SetWalkTarget(new Vector2(destino.X, destino.Y));
         pedido.B = ++seqDoPedidoDeTrilha;
-        pedido.jks = destino;
-        pedido.jkt = _jogador.Voa;
+        pedido.Destino = destino;
+        pedido.Voando = _jogador.Voa;
         Task.Run<List<Vector2I>>(pedido.A).ContinueWith(pedido.A);
     }
 

@@ -48,30 +48,30 @@ public partial class WorldScene : Node
 			}
 		}
 
-		var song = new aiz();
+		var song = new CancaoEmCurso();
 		song.A = caster;
 		song.B = skillId;
-		song.irt = effect;
+		song.EfeitoDoChao = effect;
 		seqDasCancoes++;
 		song.a = "cancao:" + seqDasCancoes.ToString();
-		song.irw = EffectManager.Now + 1000d;
+		song.Validade = EffectManager.Now + 1000d;
 		iot.Add(song);
 		SpawnSongTiles(song);
 	}
 
 	/// <summary>Spawns the 7x7 tile area around the caster's current cell.</summary>
-	private void SpawnSongTiles(aiz song)
+	private void SpawnSongTiles(CancaoEmCurso song)
 	{
-		song.iru = Mathf.RoundToInt(song.A.CellX);
-		song.irv = Mathf.RoundToInt(song.A.CellY);
+		song.CelulaX = Mathf.RoundToInt(song.A.CellX);
+		song.CelulaY = Mathf.RoundToInt(song.A.CellY);
 
 		for (int dx = -3; dx <= 3; dx++)
 		{
 			for (int dy = -3; dy <= 3; dy++)
 			{
-				int x = song.iru + dx;
-				int y = song.irv + dy;
-				string effect = song.irt == "288_tapete" ? "288_tapete_" + (1 + (int)(GD.Randi() % 8u)).ToString() : song.irt;
+				int x = song.CelulaX + dx;
+				int y = song.CelulaY + dy;
+				string effect = song.EfeitoDoChao == "288_tapete" ? "288_tapete_" + (1 + (int)(GD.Randi() % 8u)).ToString() : song.EfeitoDoChao;
 
 				_efeitos.Spawn(effect, new EffectContext
 				{
@@ -91,14 +91,14 @@ public partial class WorldScene : Node
 
 		for (int i = iot.Count - 1; i >= 0; i--)
 		{
-			aiz song = iot[i];
+			CancaoEmCurso song = iot[i];
 
-			if (!GodotObject.IsInstanceValid(song.A) || !song.A.IsInsideTree() || song.A.IsDead || !song.A.Visible || EffectManager.Now > song.irw)
+			if (!GodotObject.IsInstanceValid(song.A) || !song.A.IsInsideTree() || song.A.IsDead || !song.A.Visible || EffectManager.Now > song.Validade)
 			{
 				_efeitos.RemoveTag(song.a);
 				iot.RemoveAt(i);
 			}
-			else if (Mathf.RoundToInt(song.A.CellX) != song.iru || Mathf.RoundToInt(song.A.CellY) != song.irv)
+			else if (Mathf.RoundToInt(song.A.CellX) != song.CelulaX || Mathf.RoundToInt(song.A.CellY) != song.CelulaY)
 			{
 				_efeitos.RemoveTag(song.a);
 				SpawnSongTiles(song);
@@ -232,14 +232,14 @@ public partial class WorldScene : Node
 
 		for (int i = iov.Count - 1; i >= 0; i--)
 		{
-			aja area = iov[i];
+			HabilidadeDeArea area = iov[i];
 
-			if (now > area.a || area.isb.Count == 0 && now > area.iry + 1500d)
+			if (now > area.a || area.UnidadesNoChao.Count == 0 && now > area.Inicio + 1500d)
 			{
-				_efeitos?.RemoveTag(area.irx);
+				_efeitos?.RemoveTag(area.Marca);
 
-				if (area.irz > 0)
-					_efeitos?.SkillEffects("endEffectId", area.irz, null, null, area.isa, 0d, -1d, null, false);
+				if (area.Habilidade > 0)
+					_efeitos?.SkillEffects("endEffectId", area.Habilidade, null, null, area.Posicao, 0d, -1d, null, false);
 
 				iov.RemoveAt(i);
 			}
@@ -530,9 +530,9 @@ public partial class WorldScene : Node
 
 		for (int i = iov.Count - 1; i >= 0; i--)
 		{
-			if (iov[i].A == ownerId && EffectManager.Now - iov[i].iry < 1500d)
+			if (iov[i].A == ownerId && EffectManager.Now - iov[i].Inicio < 1500d)
 			{
-				iov[i].isb.Add(unitId);
+				iov[i].UnidadesNoChao.Add(unitId);
 				break;
 			}
 		}
@@ -709,8 +709,8 @@ public partial class WorldScene : Node
 	/// <summary>Forgets a ground unit and frees its node and effect.</summary>
 	private void RemoveGroundUnit(uint unitId)
 	{
-		foreach (aja area in iov)
-			area.isb.Remove(unitId);
+		foreach (HabilidadeDeArea area in iov)
+			area.UnidadesNoChao.Remove(unitId);
 
 		ipd.Remove(unitId);
 		ipe.Remove(unitId);

@@ -482,19 +482,19 @@ public partial class WorldScene : Node
 		{
 			string chave = $"uso:{origemId}:{skill}:{EffectManager.Now:0}";
 			_efeitos.SkillEffects("effectId", skill, origem, origem, pos, 0d, -1d, chave, false);
-			var efeito = new aja
+			var efeito = new HabilidadeDeArea
 			{
 				A = origemId,
-				irx = chave,
-				iry = EffectManager.Now,
+				Marca = chave,
+				Inicio = EffectManager.Now,
 				a = EffectManager.Now + duracao + 500d,
-				irz = skill,
-				isa = pos,
+				Habilidade = skill,
+				Posicao = pos,
 			};
 			foreach (var (chaveCast, (quem, quando)) in ipf)
 			{
-				if (quem == origemId && efeito.iry - quando < 1500d)
-					efeito.isb.Add(chaveCast);
+				if (quem == origemId && efeito.Inicio - quando < 1500d)
+					efeito.UnidadesNoChao.Add(chaveCast);
 			}
 			iov.Add(efeito);
 			_efeitos.SkillEffects("effectIdOnCaster", skill, origem, origem, null, 0d, -1d, null, false);

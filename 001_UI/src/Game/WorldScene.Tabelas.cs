@@ -186,26 +186,26 @@ public partial class WorldScene : Node
     private static readonly HashSet<string> irb = new HashSet<string> { "203", "254", "1132", "418", "586" };
     private static readonly Color irf = new Color(0.98039216f, 0.78431374f, 0.78431374f);
     private static readonly Color irg = new Color(0.98039216f, 0.98039216f, 0.98039216f);
-    private static void A(Godot.Texture cx, Godot.Node cy, ref anq db)
+    private static void A(Godot.Texture cx, Godot.Node cy, ref DespejoDeTexturas db)
     {
         if (cx == null || !Godot.GodotObject.IsInstanceValid(cx))
             return;
         Godot.Rid rid = cx.GetRid();
-        ais registro;
+        TexturaAchada registro;
         if (db.A.TryGetValue(rid, out registro))
         {
             registro.b++;
             return;
         }
-        registro = new ais { A = cx, a = cy.GetPath().ToString(), B = GrupoDoNo(cy), b = 1 };
+        registro = new TexturaAchada { A = cx, a = cy.GetPath().ToString(), B = GrupoDoNo(cy), b = 1 };
         Godot.Image.Format formato = Godot.Image.Format.Rgba8;
         bool flag = false;
         int num;
         long smallestFrameBytes;
         if (cx is Godot.ImageTexture imageTexture)
         {
-            registro.irl = imageTexture.GetWidth();
-            registro.irm = imageTexture.GetHeight();
+            registro.Largura = imageTexture.GetWidth();
+            registro.Altura = imageTexture.GetHeight();
             formato = imageTexture.GetFormat();
             flag = true;
         }
@@ -214,33 +214,33 @@ public partial class WorldScene : Node
             Godot.Texture2DArray texture2DArray = cx as Godot.Texture2DArray;
             if (texture2DArray != null)
             {
-                registro.irl = (int)texture2DArray.GetWidth();
-                registro.irm = (int)texture2DArray.GetHeight();
-                registro.irn = (int)texture2DArray.GetLayers();
+                registro.Largura = (int)texture2DArray.GetWidth();
+                registro.Altura = (int)texture2DArray.GetHeight();
+                registro.Camadas = (int)texture2DArray.GetLayers();
                 formato = texture2DArray.GetFormat();
                 flag = texture2DArray.HasMipmaps();
             }
             else if (cx is Godot.ViewportTexture viewportTexture)
             {
-                registro.irl = viewportTexture.GetWidth();
-                registro.irm = viewportTexture.GetHeight();
+                registro.Largura = viewportTexture.GetWidth();
+                registro.Altura = viewportTexture.GetHeight();
             }
             else if (cx is Godot.Texture2D texture2D)
             {
-                registro.irl = texture2D.GetWidth();
-                registro.irm = texture2D.GetHeight();
+                registro.Largura = texture2D.GetWidth();
+                registro.Altura = texture2D.GetHeight();
             }
         }
         num = BytesPorPixel(formato, out _);
-        smallestFrameBytes = registro.irl * (long)registro.irm * registro.irn;
-        registro.irj = ((num < 0) ? (smallestFrameBytes / 2) : (smallestFrameBytes * num));
+        smallestFrameBytes = registro.Largura * (long)registro.Altura * registro.Camadas;
+        registro.TamanhoEmBytes = ((num < 0) ? (smallestFrameBytes / 2) : (smallestFrameBytes * num));
         if (flag)
-            registro.irj = registro.irj * 4 / 3;
-        registro.irk = formato.ToString() + (flag ? "+mip" : "") + ((cx is Godot.ViewportTexture) ? " (viewport)" : "");
+            registro.TamanhoEmBytes = registro.TamanhoEmBytes * 4 / 3;
+        registro.Formato = formato.ToString() + (flag ? "+mip" : "") + ((cx is Godot.ViewportTexture) ? " (viewport)" : "");
         db.A[rid] = registro;
     }
 
-    private static void A(Godot.Material cx, Godot.Node cy, ref anq db)
+    private static void A(Godot.Material cx, Godot.Node cy, ref DespejoDeTexturas db)
     {
         if (cx is Godot.ShaderMaterial shaderMaterial)
         {
@@ -269,9 +269,9 @@ public partial class WorldScene : Node
             A(baseMaterial3D.NextPass, cy, ref db);
     }
 
-    private static void A(Godot.Node cx, ref anq cy)
+    private static void A(Godot.Node cx, ref DespejoDeTexturas cy)
     {
-        List<(string, Godot.Vector2I)> List = cy.jmv;
+        List<(string, Godot.Vector2I)> List = cy.SubViewports;
         if (cx is Godot.GeometryInstance3D geometryInstance3D)
         {
             A(geometryInstance3D.MaterialOverride, cx, ref cy);

@@ -304,7 +304,7 @@ public partial class WorldScene : Node
 
     private void StartWindowTour(string next)
     {
-        var state = new aji { jet = next, jeu = this };
+        var state = new VoltaDoPasseio { Destino = next, Cena = this };
         RunWindowTour(null);
         GetTree().CreateTimer(18).Timeout += state.A;
     }
@@ -312,7 +312,7 @@ public partial class WorldScene : Node
     // abre cada janela do jogo em sequência, uma a cada pouco mais de meio segundo
     private void RunWindowTour(string next)
     {
-        var state = new ajj { jev = this, jew = next };
+        var state = new JanelasDoPasseio { Cena = this, Destino = next };
         (string Name, Action Open)[] windows =
         {
             ("inventario", state.A),
@@ -334,11 +334,11 @@ public partial class WorldScene : Node
         double at = 0.6;
         foreach (var (name, open) in windows)
         {
-            var step = new ajk { jex = open, jey = name };
+            var step = new PassoDoPasseio { AbrirJanela = open, NomeDaJanela = name };
             GetTree().CreateTimer(at).Timeout += step.A;
             at += 0.55;
         }
-        if (state.jew == null) return;
+        if (state.Destino == null) return;
         GetTree().CreateTimer(at + 2).Timeout += state.h;
     }
 }

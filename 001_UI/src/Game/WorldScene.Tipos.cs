@@ -17,54 +17,54 @@ public partial class WorldScene
     private enum TipoDeUnidade { Parado, Surgindo, Andando }
 
     /// <summary>Uma textura achada no despejo: recurso, nó, grupo, usos, bytes, formato e tamanho.</summary>
-    private sealed class ais
+    private sealed class TexturaAchada
     {
         public Texture A;
-        public string a, B, irk;
-        public int b, irl, irm, irn = 1;
-        public long irj;
+        public string a, B, Formato;
+        public int b, Largura, Altura, Camadas = 1;
+        public long TamanhoEmBytes;
     }
 
     /// <summary>Evolução de mascote: monstro alvo, ovo e itens pedidos.</summary>
-    private sealed class ait
+    private sealed class EvolucaoDePet
     {
         public int A, a;
-        public List<(int, int)> iro = new();
+        public List<(int, int)> Itens = new();
     }
 
     /// <summary>O que o despejo de texturas acumula: texturas por RID e SubViewports.</summary>
-    private struct anq
+    private struct DespejoDeTexturas
     {
-        public Dictionary<Rid, ais> A;
-        public List<(string, Vector2I)> jmv;
+        public Dictionary<Rid, TexturaAchada> A;
+        public List<(string, Vector2I)> SubViewports;
     }
 
     /// <summary>Canção de bardo/dançarina: quem toca, habilidade, efeito, marca, célula e validade.</summary>
-    private sealed class aiz
+    private sealed class CancaoEmCurso
     {
         public Entity A;
-        public int B, iru, irv;
-        public string a, irt;
-        public double irw;
+        public int B, CelulaX, CelulaY;
+        public string a, EfeitoDoChao;
+        public double Validade;
     }
 
     /// <summary>Habilidade de área em curso: quem usou, marca, início, fim, habilidade, posição e unidades no chão.</summary>
-    private sealed class aja
+    private sealed class HabilidadeDeArea
     {
         public uint A;
-        public string irx;
-        public double iry, a;
-        public int irz;
-        public EffPos isa;
-        public HashSet<uint> isb = new();
+        public string Marca;
+        public double Inicio, a;
+        public int Habilidade;
+        public EffPos Posicao;
+        public HashSet<uint> UnidadesNoChao = new();
     }
 
     /// <summary>Peixe de enfeite da praia: entidade, pausa, velocidade, posição e destino.</summary>
     private sealed class PeixeDeEnfeite
     {
         public Entity A;
-        public float a, isc = 1.5f;
-        public Vector2 isd, ise;
+        public float a, Velocidade = 1.5f;
+        public Vector2 Posicao, Destino;
     }
 
     /// <summary>IA do companheiro: alvo do dono e últimos ataque e seguida.</summary>
@@ -83,96 +83,96 @@ public partial class WorldScene
     }
 
     /// <summary>Volta do passeio pelas janelas: depois da primeira volta, repete indo para o próximo destino.</summary>
-    private sealed class aji
+    private sealed class VoltaDoPasseio
     {
-        public string jet;
-        public WorldScene jeu;
-        public void A() => jeu.RunWindowTour(jet);
+        public string Destino;
+        public WorldScene Cena;
+        public void A() => Cena.RunWindowTour(Destino);
     }
 
     /// <summary>Janelas do passeio, na ordem de RunWindowTour; ao fim vai para o destino seguinte.</summary>
-    private sealed class ajj
+    private sealed class JanelasDoPasseio
     {
-        public WorldScene jev;
-        public string jew;
-        public void A() => jev.ToggleInventory();
-        public void a() => jev.ToggleSkills();
-        public void B() => jev.ToggleCharacter();
-        public void b() => jev.ToggleParty();
-        public void C() => jev.ToggleGuild();
-        public void c() => jev.ToggleFriends();
-        public void D() => jev.ToggleMail();
-        public void d() => jev.ToggleQuests();
-        public void E() => jev.ToggleAchievements();
-        public void e() => jev.ToggleCart();
-        public void F() => jev.ToggleWorldMap();
-        public void f() => jev.ToggleCompanion();
-        public void G() => jev.ToggleHelp();
-        public void g() => jev.ToggleSettings();
-        public void H() => jev.OpenGameMenu();
-        public void h() => jev.EnviarChat("@warp " + jew + " 0 0");
+        public WorldScene Cena;
+        public string Destino;
+        public void A() => Cena.ToggleInventory();
+        public void a() => Cena.ToggleSkills();
+        public void B() => Cena.ToggleCharacter();
+        public void b() => Cena.ToggleParty();
+        public void C() => Cena.ToggleGuild();
+        public void c() => Cena.ToggleFriends();
+        public void D() => Cena.ToggleMail();
+        public void d() => Cena.ToggleQuests();
+        public void E() => Cena.ToggleAchievements();
+        public void e() => Cena.ToggleCart();
+        public void F() => Cena.ToggleWorldMap();
+        public void f() => Cena.ToggleCompanion();
+        public void G() => Cena.ToggleHelp();
+        public void g() => Cena.ToggleSettings();
+        public void H() => Cena.OpenGameMenu();
+        public void h() => Cena.EnviarChat("@warp " + Destino + " 0 0");
     }
 
     /// <summary>Um passo do passeio: anota a janela e abre.</summary>
-    private sealed class ajk
+    private sealed class PassoDoPasseio
     {
-        public Action jex;
-        public string jey;
+        public Action AbrirJanela;
+        public string NomeDaJanela;
         public void A()
         {
-            Log.Info("[janelas] " + jey);
-            jex?.Invoke();
+            Log.Info("[janelas] " + NomeDaJanela);
+            AbrirJanela?.Invoke();
         }
     }
 
     /// <summary>Despejo de texturas agendado para alguns segundos depois de entrar.</summary>
-    private sealed class alo
+    private sealed class DespejoAgendado
     {
-        public WorldScene jiy;
-        public double jix;
-        public void A() => jiy.DespejarTexturas($"{jix:0}s");
+        public WorldScene Cena;
+        public double Segundos;
+        public void A() => Cena.DespejarTexturas($"{Segundos:0}s");
     }
 
     /// <summary>Troca de mapa agendada ("mapa@segundos").</summary>
-    private sealed class alp
+    private sealed class TrocaDeMapaAgendada
     {
-        public WorldScene jja;
-        public string[] jiz;
-        public void A() => jja.EnviarChat("@warp " + jiz[0] + " 0 0");
+        public WorldScene Cena;
+        public string[] MapaESegundos;
+        public void A() => Cena.EnviarChat("@warp " + MapaESegundos[0] + " 0 0");
     }
 
     /// <summary>Conversa automática com o segundo NPC, depois do primeiro.</summary>
-    private sealed class amh
+    private sealed class ConversaComSegundoNpc
     {
-        public WorldScene jko;
-        public string jkn, a;
+        public WorldScene Cena;
+        public string NpcNome, a;
         public void A()
         {
-            TestNpcNome = jkn;
+            TestNpcNome = NpcNome;
             TestTalkMapa = a;
             AutoTalk = true;
-            jko.iez = 1;
+            Cena.iez = 1;
         }
     }
 
     /// <summary>Teste da loja do NPC: escolhe comprar e, depois de fechar, fala com ele de novo.</summary>
-    private sealed class ami
+    private sealed class TesteDaLojaDoNpc
     {
-        public uint jkp;
-        public void A() => SelectDealType(jkp, 0);
-        public void a() => GameClient.Instance.Map?.Send(new PacketWriter(0x0090, 7).U32(jkp).U8(1), false);
+        public uint NpcId;
+        public void A() => SelectDealType(NpcId, 0);
+        public void a() => GameClient.Instance.Map?.Send(new PacketWriter(0x0090, 7).U32(NpcId).U8(1), false);
     }
 
     /// <summary>Pedido de trilha do /andarat: calcula fora da thread principal e devolve na cena.</summary>
-    private sealed class amj
+    private sealed class PedidoDeTrilha
     {
-        public WorldScene jku;
-        public Gat jkq;
-        public int jkr, a, B;
-        public Vector2I jks;
-        public bool jkt;
-        public List<Vector2I> A() => PathFinder.Find(jkq, jkr, a, jks.X, jks.Y, 1000, 400000, jkt);
-        public void A(Task<List<Vector2I>> tarefa) => Callable.From(() => jku.TrilhaCalculada(tarefa, B, jks)).CallDeferred();
+        public WorldScene Cena;
+        public Gat GradeDoMapa;
+        public int OrigemX, a, B;
+        public Vector2I Destino;
+        public bool Voando;
+        public List<Vector2I> A() => PathFinder.Find(GradeDoMapa, OrigemX, a, Destino.X, Destino.Y, 1000, 400000, Voando);
+        public void A(Task<List<Vector2I>> tarefa) => Callable.From(() => Cena.TrilhaCalculada(tarefa, B, Destino)).CallDeferred();
     }
 
     private sealed partial class ajd
@@ -205,9 +205,9 @@ public partial class WorldScene
     }
 
     /// <summary>Procura no inventário um item de certo id.</summary>
-    private sealed class aku
+    private sealed class ProcuraDeItem
     {
-        public int jhg;
-        public bool A(InvItem item) => item.ItemId == jhg;
+        public int IdDoItem;
+        public bool A(InvItem item) => item.ItemId == IdDoItem;
     }
 }

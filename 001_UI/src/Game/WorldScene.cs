@@ -157,7 +157,7 @@ public partial class WorldScene : Node
     public static bool SemAura;
     private int auraAlvo;
     private int auraEfeito;
-    private Dictionary<int, List<ait>>? danoPorMonstro;
+    private Dictionary<int, List<EvolucaoDePet>>? danoPorMonstro;
 
     public static bool RecusarTrocas;
     public static bool SemFalhaDeSkill;
@@ -432,16 +432,16 @@ public partial class WorldScene : Node
         foreach (var segundos in TestTexDump.Split(',', StringSplitOptions.RemoveEmptyEntries))
         {
             {
-                var dump = new alo { jiy = this };
-                if (!double.TryParse(segundos, NumberStyles.Float, CultureInfo.InvariantCulture, out dump.jix)) continue;
-                GetTree().CreateTimer(dump.jix).Timeout += dump.A;
+                var dump = new DespejoAgendado { Cena = this };
+                if (!double.TryParse(segundos, NumberStyles.Float, CultureInfo.InvariantCulture, out dump.Segundos)) continue;
+                GetTree().CreateTimer(dump.Segundos).Timeout += dump.A;
             }
         }
         TestTexDump = null;
         foreach (var item in (TestTexWarps ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))
         {
-            var warp = new alp { jja = this, jiz = item.Split('@') };
-            if (warp.jiz.Length != 2 || !double.TryParse(warp.jiz[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var espera)) continue;
+            var warp = new TrocaDeMapaAgendada { Cena = this, MapaESegundos = item.Split('@') };
+            if (warp.MapaESegundos.Length != 2 || !double.TryParse(warp.MapaESegundos[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var espera)) continue;
             GetTree().CreateTimer(espera).Timeout += warp.A;
         }
         TestTexWarps = null;
@@ -473,30 +473,30 @@ public partial class WorldScene : Node
 
     private void DespejarTexturas(string quando)
     {
-        var achadas = new anq { A = new Dictionary<Rid, ais>(), jmv = new() };
+        var achadas = new DespejoDeTexturas { A = new Dictionary<Rid, TexturaAchada>(), SubViewports = new() };
         A(GetTree().Root, ref achadas);
-        long total = achadas.A.Values.Sum(tex => tex.irj);
+        long total = achadas.A.Values.Sum(tex => tex.TamanhoEmBytes);
         double naPlaca = Performance.GetMonitor(Performance.Monitor.RenderTextureMemUsed) / 1048576.0;
         var relatorio = new System.Text.StringBuilder();
         relatorio.AppendLine($"[texdump {quando}] mapa {Session.MapName}: placa diz {naPlaca:0} MB de texturas; achei {achadas.A.Count} texturas na cena = {total / 1048576} MB " +
             $"(sprites contadas a parte: {SpriteTextures.Resumo()})");
         relatorio.AppendLine("[texdump] por grupo:");
-        foreach (var grupo in achadas.A.Values.GroupBy(tex => tex.a ?? "?").OrderByDescending(g => g.Sum(tex => tex.irj)).Take(25))
-            relatorio.AppendLine($"   {grupo.Sum(tex => tex.irj) / 1048576.0,8:0.0} MB  {grupo.Count(),5} tex  {grupo.Key}");
+        foreach (var grupo in achadas.A.Values.GroupBy(tex => tex.a ?? "?").OrderByDescending(g => g.Sum(tex => tex.TamanhoEmBytes)).Take(25))
+            relatorio.AppendLine($"   {grupo.Sum(tex => tex.TamanhoEmBytes) / 1048576.0,8:0.0} MB  {grupo.Count(),5} tex  {grupo.Key}");
         relatorio.AppendLine("[texdump] por formato:");
-        foreach (var porFormato in achadas.A.Values.GroupBy(tex => tex.irk.ToString()).OrderByDescending(g => g.Sum(tex => tex.irj)))
-            relatorio.AppendLine($"   {porFormato.Sum(tex => tex.irj) / 1048576.0,8:0.0} MB  {porFormato.Count(),5} tex  {porFormato.Key}");
+        foreach (var porFormato in achadas.A.Values.GroupBy(tex => tex.Formato.ToString()).OrderByDescending(g => g.Sum(tex => tex.TamanhoEmBytes)))
+            relatorio.AppendLine($"   {porFormato.Sum(tex => tex.TamanhoEmBytes) / 1048576.0,8:0.0} MB  {porFormato.Count(),5} tex  {porFormato.Key}");
         relatorio.AppendLine("[texdump] as 30 maiores:");
-        foreach (var tex in achadas.A.Values.OrderByDescending(t => t.irj).Take(30))
-            relatorio.AppendLine($"   {tex.irj / 1048576.0,7:0.0} MB  {tex.irl}x{tex.irm}{(tex.irn > 1 ? "x" + tex.irn : "")} {tex.irk} usos={tex.b} nome='{tex.A.ResourceName}{tex.A.ResourcePath}'  {tex.a}");
+        foreach (var tex in achadas.A.Values.OrderByDescending(t => t.TamanhoEmBytes).Take(30))
+            relatorio.AppendLine($"   {tex.TamanhoEmBytes / 1048576.0,7:0.0} MB  {tex.Largura}x{tex.Altura}{(tex.Camadas > 1 ? "x" + tex.Camadas : "")} {tex.Formato} usos={tex.b} nome='{tex.A.ResourceName}{tex.A.ResourcePath}'  {tex.a}");
         // Texturas repetidas: mesmo nome+tamanho em RIDs diferentes é o
         // indicativo clássico de uma textura recarregada por instância (uma
         // por monstro na tela). Compartilhadas corretamente têm UM RID só.
         var repetidas = achadas.A.Values.Where(t => !string.IsNullOrEmpty(t.A.ResourcePath))
-            .GroupBy(t => (t.A.ResourcePath, t.irl, t.irm)).Where(g => g.Count() > 1).ToList();
+            .GroupBy(t => (t.A.ResourcePath, t.Largura, t.Altura)).Where(g => g.Count() > 1).ToList();
         relatorio.AppendLine($"[texdump] repetidas (mesmo nome e tamanho em RIDs diferentes): {repetidas.Count} grupos, " +
-            $"{repetidas.Sum(g => g.Sum(t => t.irj)) / (1024 * 1024)} MB a mais");
-        foreach (var viewport in achadas.jmv) relatorio.AppendLine($"[texdump] SubViewport {viewport.Item2.X}x{viewport.Item2.Y}  {viewport.Item1}");
+            $"{repetidas.Sum(g => g.Sum(t => t.TamanhoEmBytes)) / (1024 * 1024)} MB a mais");
+        foreach (var viewport in achadas.SubViewports) relatorio.AppendLine($"[texdump] SubViewport {viewport.Item2.X}x{viewport.Item2.Y}  {viewport.Item1}");
         foreach (var linha in relatorio.ToString().Split('\n')) if (linha.Length > 0) Log.Info(linha.TrimEnd());
     }
 
