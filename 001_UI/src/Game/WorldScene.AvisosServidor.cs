@@ -182,13 +182,13 @@ public partial class WorldScene : Node
         string message = Enc.ToDisplay(new BinReader(p.Data, 26).FixedString(40));
         if (MyName(who))
         {
-            _hud.AddChat("Voce saiu da guilda.", ihw, ChatKind.Guild);
+            _hud.AddChat("Voce saiu da guilda.", corDosAvisosDaGuilda, ChatKind.Guild);
             Guild.Clear();
         }
         else
         {
             ForgetMember(who);
-            _hud.AddChat(Lang.F("[Guilda] {0} saiu da guilda. {1}", who, message).Trim(), ihw, ChatKind.Guild);
+            _hud.AddChat(Lang.F("[Guilda] {0} saiu da guilda. {1}", who, message).Trim(), corDosAvisosDaGuilda, ChatKind.Guild);
             Guild.RequestInfo?.Invoke();
         }
     }
@@ -204,20 +204,20 @@ public partial class WorldScene : Node
         else
         {
             ForgetMember(who);
-            _hud.AddChat(Lang.F("[Guilda] {0} foi expulso. Motivo: {1}", who, reason), ihw, ChatKind.Guild);
+            _hud.AddChat(Lang.F("[Guilda] {0} foi expulso. Motivo: {1}", who, reason), corDosAvisosDaGuilda, ChatKind.Guild);
             Guild.RequestInfo?.Invoke();
         }
     }
     private void CpGuildBreakResult(Packet p) // the guild was disbanded (ok) or the attempt failed
     {
         bool ok = BitConverter.ToInt32(p.Data, 2) == 0;
-        _hud.AddChat(ok ? "A guilda foi desfeita." : "Nao foi possivel desfazer a guilda (ainda ha membros?).", ok ? ihw : ColBad, ChatKind.Guild);
+        _hud.AddChat(ok ? "A guilda foi desfeita." : "Nao foi possivel desfazer a guilda (ainda ha membros?).", ok ? corDosAvisosDaGuilda : ColBad, ChatKind.Guild);
         if (ok) Guild.Clear();
     }
-    private void CpGuildAllyResult(Packet p) => _hud.AddChat(p.Data[2] switch { 0 => "Essa guilda ja e sua aliada.", 1 => "A proposta de alianca foi recusada.", 2 => "Alianca firmada!", 3 => "A outra guilda ja tem aliancas demais.", 4 => "Sua guilda ja tem aliancas demais.", _ => "Nao foi possivel firmar a alianca." }, p.Data[2] == 2 ? ihw : ColBad, ChatKind.Guild);
-    private void CpGuildHostileResult(Packet p) => _hud.AddChat(p.Data[2] switch { 0 => "Guilda declarada inimiga.", 1 => "A lista de guildas inimigas esta cheia.", 2 => "Essa guilda ja e sua inimiga.", _ => "Nao foi possivel declarar inimizade." }, p.Data[2] == 0 ? ihw : ColBad, ChatKind.Guild);
-    private void CpGuildRelationBreak(Packet p) => _hud.AddChat(BitConverter.ToInt32(p.Data, 6) == 0 ? "Uma alianca da guilda foi desfeita." : "Uma inimizade da guilda foi desfeita.", ihw, ChatKind.Guild);
-    private void CpGuildRelationAdd(Packet p) => _hud.AddChat(Lang.F(BitConverter.ToInt32(p.Data, 2) == 0 ? "Nova guilda aliada: {0}" : "Nova guilda inimiga: {0}", Enc.ToDisplay(new BinReader(p.Data, 10).FixedString(24))), ihw, ChatKind.Guild);
+    private void CpGuildAllyResult(Packet p) => _hud.AddChat(p.Data[2] switch { 0 => "Essa guilda ja e sua aliada.", 1 => "A proposta de alianca foi recusada.", 2 => "Alianca firmada!", 3 => "A outra guilda ja tem aliancas demais.", 4 => "Sua guilda ja tem aliancas demais.", _ => "Nao foi possivel firmar a alianca." }, p.Data[2] == 2 ? corDosAvisosDaGuilda : ColBad, ChatKind.Guild);
+    private void CpGuildHostileResult(Packet p) => _hud.AddChat(p.Data[2] switch { 0 => "Guilda declarada inimiga.", 1 => "A lista de guildas inimigas esta cheia.", 2 => "Essa guilda ja e sua inimiga.", _ => "Nao foi possivel declarar inimizade." }, p.Data[2] == 0 ? corDosAvisosDaGuilda : ColBad, ChatKind.Guild);
+    private void CpGuildRelationBreak(Packet p) => _hud.AddChat(BitConverter.ToInt32(p.Data, 6) == 0 ? "Uma alianca da guilda foi desfeita." : "Uma inimizade da guilda foi desfeita.", corDosAvisosDaGuilda, ChatKind.Guild);
+    private void CpGuildRelationAdd(Packet p) => _hud.AddChat(Lang.F(BitConverter.ToInt32(p.Data, 2) == 0 ? "Nova guilda aliada: {0}" : "Nova guilda inimiga: {0}", Enc.ToDisplay(new BinReader(p.Data, 10).FixedString(24))), corDosAvisosDaGuilda, ChatKind.Guild);
     private void CpMercInfo(Packet p) // mercenary stats
     {
         bool first = Mercenario.Gid != BitConverter.ToUInt32(p.Data, 2);
@@ -243,7 +243,7 @@ public partial class WorldScene : Node
         Mercenario.Abates = BitConverter.ToInt32(p.Data, 74);
         Mercenario.Avisar();
         if (testeDeHabilidadeAtivo) Log.Info($"[testskill] mercenario {Mercenario.Nome} nv {Mercenario.Nivel}, HP {Mercenario.Hp}/{Mercenario.MaxHp}, atk {Mercenario.Atk}, contrato {(int)(Mercenario.FimDoContrato - Godot.Time.GetTicksMsec() / 1000.0)} s");
-        if (first) _hud.AddChat(Lang.F("Mercenario contratado: {0} (nivel {1}). Ctrl+R abre a ficha; Alt + botao direito manda atacar ou andar.", Mercenario.Nome, Mercenario.Nivel), ija, ChatKind.System);
+        if (first) _hud.AddChat(Lang.F("Mercenario contratado: {0} (nivel {1}). Ctrl+R abre a ficha; Alt + botao direito manda atacar ou andar.", Mercenario.Nome, Mercenario.Nivel), corDosAvisosDoSistema, ChatKind.System);
     }
 
     private void CpCompraItemlist(Packet p) // montar a tela da loja de compra
@@ -273,9 +273,9 @@ public partial class WorldScene : Node
         lojaDeCompraAberta = true;
         int itens = (p.Data.Length - 12) / 11;
         Log.Info($"[compra] loja aberta: {itens} itens, limite {BitConverter.ToUInt32(p.Data, 8)} z");
-        _hud.AddChat(Lang.F("Sua loja de compra abriu: {0} itens, limite de {1} z. Digite /fecharcompra para fechar.", itens, BitConverter.ToUInt32(p.Data, 8).ToString("N0")), ija, ChatKind.System);
+        _hud.AddChat(Lang.F("Sua loja de compra abriu: {0} itens, limite de {1} z. Digite /fecharcompra para fechar.", itens, BitConverter.ToUInt32(p.Data, 8).ToString("N0")), corDosAvisosDoSistema, ChatKind.System);
         for (int pos = 12; pos + 11 <= p.Data.Length; pos += 11)
-            _hud.AddChat(Lang.F("  compro {0} x{1} por {2} z cada", ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, pos + 7), true), BitConverter.ToUInt16(p.Data, pos + 4), BitConverter.ToUInt32(p.Data, pos).ToString("N0")), ija, ChatKind.System);
+            _hud.AddChat(Lang.F("  compro {0} x{1} por {2} z cada", ItemDb.DisplayName((int)BitConverter.ToUInt32(p.Data, pos + 7), true), BitConverter.ToUInt16(p.Data, pos + 4), BitConverter.ToUInt32(p.Data, pos).ToString("N0")), corDosAvisosDoSistema, ChatKind.System);
     }
     private void CpCompraNotifica(Packet p) // compramos um item; zeny e limite restantes chegam no proprio aviso
     {
@@ -284,7 +284,7 @@ public partial class WorldScene : Node
     private void CpCompraClose(Packet p) // limite de zeny gasto ou tudo comprado
     {
         lojaDeCompraAberta = false;
-        _hud.AddChat(BitConverter.ToInt16(p.Data, 2) == 3 ? "Sua loja de compra fechou: o limite de zeny foi gasto." : "Sua loja de compra fechou: tudo o que voce queria foi comprado.", ija, ChatKind.System);
+        _hud.AddChat(BitConverter.ToInt16(p.Data, 2) == 3 ? "Sua loja de compra fechou: o limite de zeny foi gasto." : "Sua loja de compra fechou: tudo o que voce queria foi comprado.", corDosAvisosDoSistema, ChatKind.System);
     }
     private void RunPendingAction()
     {

@@ -521,7 +521,7 @@ public partial class WorldScene : Node
 
         if (novo && !membro.IsMe && Party.Members.Count > 1)
         {
-            _hud.AddChat(Lang.F("{0} entrou no grupo.", membro.Name), imh, ChatKind.Party);
+            _hud.AddChat(Lang.F("{0} entrou no grupo.", membro.Name), corDosAvisosDoGrupo, ChatKind.Party);
             _hud.Toast(Lang.F("{0} entrou no grupo", membro.Name), new Color(0.4f, 0.75f, 1f), "+");
         }
     }
@@ -532,7 +532,7 @@ public partial class WorldScene : Node
 
         if (Party.Members.TryGetValue(BitConverter.ToUInt32(p.Data, 6), out var lider))
         {
-            _hud.AddChat(Lang.F("{0} agora e o lider do grupo.", lider.Name), imh, ChatKind.Party);
+            _hud.AddChat(Lang.F("{0} agora e o lider do grupo.", lider.Name), corDosAvisosDoGrupo, ChatKind.Party);
         }
     }
 
@@ -544,7 +544,7 @@ public partial class WorldScene : Node
         string msg = id == Session.AccountId
             ? (tipo == 1 ? Lang.T("Voce foi expulso do grupo.") : Lang.T("Voce saiu do grupo."))
             : (tipo == 1 ? Lang.F("{0} foi expulso do grupo.", nome) : Lang.F("{0} saiu do grupo.", nome));
-        _hud.AddChat(msg, imh, ChatKind.Party);
+        _hud.AddChat(msg, corDosAvisosDoGrupo, ChatKind.Party);
     }
 
     private void OnPartyCreated(Packet p)
@@ -560,7 +560,7 @@ public partial class WorldScene : Node
 
         if (erro == null)
         {
-            _hud.AddChat("Grupo criado! Convide jogadores pela janela do grupo (Alt+Z).", imh, ChatKind.Party);
+            _hud.AddChat("Grupo criado! Convide jogadores pela janela do grupo (Alt+Z).", corDosAvisosDoGrupo, ChatKind.Party);
             return;
         }
 
@@ -585,7 +585,7 @@ public partial class WorldScene : Node
             _ => Lang.T("Nao foi possivel convidar."),
         };
 
-        _hud.AddChat(msg, resposta == 2 ? imh : ColBad, ChatKind.Party);
+        _hud.AddChat(msg, resposta == 2 ? corDosAvisosDoGrupo : ColBad, ChatKind.Party);
     }
 
     private void OnPartyChat(Packet p)

@@ -51,7 +51,7 @@ public partial class WorldScene : Node
 					// projétil: flecha para arco de jogador; efeito próprio de alguns monstros a partir de 2 células
 					string? proj = src is null || dst == src ? null
 						: src.Kind == EntityKind.Player && EvneVik.Data.WeaponActionTable.IsBow(src.Weapon) ? "ef_arrow_projectile"
-						: src.Kind == EntityKind.Monster && iga.TryGetValue(src.Job, out var efeito)
+						: src.Kind == EntityKind.Monster && projetilPorJobDeMonstro.TryGetValue(src.Job, out var efeito)
 						  && Mathf.Abs(src.CellX - dst.CellX) + Mathf.Abs(src.CellY - dst.CellY) >= 2f ? efeito : null;
 					if (proj is not null)
 					{
@@ -352,8 +352,8 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 		if (!m.Success) return false;
 		int lvl = m.Groups[2].Success && int.TryParse(m.Groups[2].Value, out int n) ? n : 1;
 		if (lvl <= 0) return true;
-		int i = Array.IndexOf(igm, m.Groups[1].Value);
-		int p = Array.IndexOf(ign, m.Groups[1].Value);
+		int i = Array.IndexOf(nomesDosAtributosBasicos, m.Groups[1].Value);
+		int p = Array.IndexOf(nomesDosAtributosTrait, m.Groups[1].Value);
 		if (i >= 0) GameClient.Instance.Map?.Send(new PacketWriter(187, 5).U16(13 + i).U8(Math.Min(lvl, 255)), false);
 		else if (p >= 0) GameClient.Instance.Map?.Send(new PacketWriter(0xb24, 6).U16(219 + p).U16(Math.Min(lvl, 999)), false);
 		else return false;

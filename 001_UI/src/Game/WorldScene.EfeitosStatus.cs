@@ -198,14 +198,14 @@ public partial class WorldScene : Node
 		if (this.ikt.Count == 0)
 		{
 			GameClient.Instance.Map?.Send(new PacketWriter(335, 6).U32(0U), false);
-			this._hud.AddChat("Sua guilda nao tem aliadas nem inimigas.", WorldScene.ihw, ChatKind.Guild);
+			this._hud.AddChat("Sua guilda nao tem aliadas nem inimigas.", WorldScene.corDosAvisosDaGuilda, ChatKind.Guild);
 			return;
 		}
 		foreach (ValueTuple<bool, string> relacao in this.ikt)
 		{
 			bool inimiga = relacao.Item1;
 			string nome = relacao.Item2;
-			this._hud.AddChat(Lang.F(inimiga ? "Inimiga: {0}" : "Aliada: {0}", [nome]), inimiga ? WorldScene.ColBad : WorldScene.ihw, ChatKind.Guild);
+			this._hud.AddChat(Lang.F(inimiga ? "Inimiga: {0}" : "Aliada: {0}", [nome]), inimiga ? WorldScene.ColBad : WorldScene.corDosAvisosDaGuilda, ChatKind.Guild);
 		}
 	}
 	private void MudarCargoDaGuilda(string argumentos)

@@ -68,7 +68,7 @@ public partial class WorldScene
 	{
 		if (quem is null || id == 0) return;
 		if (quem.Kind != EntityKind.Player && quem.Kind != EntityKind.Homunculus && quem.Kind != EntityKind.Merc) return;
-		if (ipq.Contains(id)) return;
+		if (skillsSemPoseNemGrito.Contains(id)) return;
 		var agora = EffectManager.Now;
 		if (ipr.TryGetValue((quem.Id, id), out var ultimo) && agora - ultimo < 250) return;
 		ipr[(quem.Id, id)] = agora;
@@ -152,7 +152,7 @@ public partial class WorldScene
 		const float MORTA = 0.5f, VEL_TINTA = 0.005f;
 		bool morto = false;
 		if (_jogador is not null)
-			foreach (var s in ipx)
+			foreach (var s in statusQueContamComoMorte)
 				if (BuffBar.Ativo(s)) { morto = true; break; }
 		float alvo = morto ? MORTA : 1f;
 		var tint = MapView.TintoDeStatus;

@@ -163,7 +163,7 @@ public partial class WorldScene : Node
 
     void HandleOnlineCount(Packet p)
     {
-        _hud.AddChat(Lang.F("Jogadores online: {0}", BitConverter.ToInt32(p.Data, 2)), ija, ChatKind.System);
+        _hud.AddChat(Lang.F("Jogadores online: {0}", BitConverter.ToInt32(p.Data, 2)), corDosAvisosDoSistema, ChatKind.System);
     }
 
     void HandleMemoResult(Packet p)
@@ -174,7 +174,7 @@ public partial class WorldScene : Node
             1 => "Nivel de Portal insuficiente para memorizar outro ponto.",
             _ => "Voce nao pode memorizar um ponto aqui.",
         };
-        _hud.AddChat(Lang.T(msg), p.Data[2] == 0 ? ija : ColBad, ChatKind.System);
+        _hud.AddChat(Lang.T(msg), p.Data[2] == 0 ? corDosAvisosDoSistema : ColBad, ChatKind.System);
     }
 
     void HandleTeleportFail(Packet p)
@@ -197,7 +197,7 @@ public partial class WorldScene : Node
     void HandleItemBound(Packet p)
     {
         if (Inventory.Items.TryGetValue(BitConverter.ToInt16(p.Data, 2), out var inv))
-            _hud.AddChat(Lang.F("{0} agora esta preso ao seu personagem.", ItemDb.DisplayName(inv.ItemId, true)), ija, ChatKind.System);
+            _hud.AddChat(Lang.F("{0} agora esta preso ao seu personagem.", ItemDb.DisplayName(inv.ItemId, true)), corDosAvisosDoSistema, ChatKind.System);
     }
 
     void HandleItemMoveFail(Packet p)
@@ -220,7 +220,7 @@ public partial class WorldScene : Node
             2 => "Taekwon",
             _ => "fama",
         };
-        _hud.AddChat(Lang.F("Ranking de {0}: +{1} (total {2})", Lang.T(ranking), BitConverter.ToInt32(p.Data, 4), BitConverter.ToInt32(p.Data, 8)), ija, ChatKind.System);
+        _hud.AddChat(Lang.F("Ranking de {0}: +{1} (total {2})", Lang.T(ranking), BitConverter.ToInt32(p.Data, 4), BitConverter.ToInt32(p.Data, 8)), corDosAvisosDoSistema, ChatKind.System);
     }
 
     void HandleNavigation(Packet p)
@@ -233,7 +233,7 @@ public partial class WorldScene : Node
         string nome = MapNames.Display(mapa);
         if (tipo == 0 && x > 0 && y > 0) IniciarNavegacao($"{nome} {x}, {y}", mapa, x, y);
         else IniciarNavegacao(nome, mapa, -1, -1);
-        _hud.AddChat(Lang.F("Navegacao: siga as setas ate {0}.", nome), ija, ChatKind.System);
+        _hud.AddChat(Lang.F("Navegacao: siga as setas ate {0}.", nome), corDosAvisosDoSistema, ChatKind.System);
     }
 
     void HandleStarPlace(Packet p)
@@ -245,7 +245,7 @@ public partial class WorldScene : Node
             1 => "Lua",
             _ => "Estrelas",
         };
-        if (mapa.Length > 0) _hud.AddChat(Lang.F("{0}: {1}", Lang.T(tipo), mapa), ija, ChatKind.System);
+        if (mapa.Length > 0) _hud.AddChat(Lang.F("{0}: {1}", Lang.T(tipo), mapa), corDosAvisosDoSistema, ChatKind.System);
     }
 
     void HandlePartyPickup(Packet p)
@@ -268,7 +268,7 @@ public partial class WorldScene : Node
     {
         if (p.Data.Length < 16) return;
         _hud.AddChat(Lang.F("Taxas: experiencia {0}%, drop {1}%, perda ao morrer {2}%",
-            BitConverter.ToInt32(p.Data, 4) / 1000, BitConverter.ToInt32(p.Data, 12) / 1000, BitConverter.ToInt32(p.Data, 8) / 1000), ija, ChatKind.System);
+            BitConverter.ToInt32(p.Data, 4) / 1000, BitConverter.ToInt32(p.Data, 12) / 1000, BitConverter.ToInt32(p.Data, 8) / 1000), corDosAvisosDoSistema, ChatKind.System);
     }
 
     void HandleGuildMembersInField(Packet p)
@@ -316,7 +316,7 @@ public partial class WorldScene : Node
             2 => "Nao da para juntar: passaria do limite de uma pilha.",
             _ => "Esses itens nao podem ser juntados.",
         };
-        _hud.AddChat(msg, p.Data[6] == 0 ? ija : ColBad, ChatKind.System);
+        _hud.AddChat(msg, p.Data[6] == 0 ? corDosAvisosDoSistema : ColBad, ChatKind.System);
     }
 
     void HandleShopSearchOpen(Packet p)
@@ -396,7 +396,7 @@ public partial class WorldScene : Node
         int x = BitConverter.ToInt16(p.Data, 2);
         int y = BitConverter.ToInt16(p.Data, 4);
         _hud.SetMinimapMark(266, x, y, 0, new Color(1f, 0.85f, 0.2f, 1));
-        _hud.AddChat(Lang.F("A loja fica em ({0}, {1}) neste mapa. Marquei no minimapa.", x, y), ija, ChatKind.System);
+        _hud.AddChat(Lang.F("A loja fica em ({0}, {1}) neste mapa. Marquei no minimapa.", x, y), corDosAvisosDoSistema, ChatKind.System);
     }
 
     void HandleCaptchaStart(Packet p)

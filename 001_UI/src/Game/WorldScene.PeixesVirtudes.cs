@@ -405,7 +405,7 @@ public partial class WorldScene : Node
         foreach (var item in efeitosDeVirtude)
         {
             string item3 = item.Item2;
-            if (!flag2 || !irb.Contains(item3))
+            if (!flag2 || !efeitosDeVirtudeOcultosNaPedraOuGelo.Contains(item3))
             {
                 hashSet.Add(item3);
             }
@@ -526,7 +526,7 @@ public partial class WorldScene : Node
             }
             if (entity2.FuriaNoCorpo && entity2.BodyState == 0)
             {
-                entity2.Sprite.Tint = ire.Next(14) > 0 ? irf : irg;
+                entity2.Sprite.Tint = ire.Next(14) > 0 ? corDaFuriaNoCorpo : corDoLampejoDaFuria;
             }
             Color? corDoRastro = entity2.CorDoRastro;
             if (corDoRastro.HasValue)

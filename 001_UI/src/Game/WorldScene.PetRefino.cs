@@ -98,7 +98,7 @@ public partial class WorldScene
         _hud.AddChat(r == 1
             ? Lang.F("Voce alimentou o pet com {0}.", ItemDb.DisplayName(food, true))
             : Lang.F("Voce nao tem {0} para alimentar o pet.", ItemDb.DisplayName(food, true)),
-            r == 1 ? idz : ColBad, ChatKind.System);
+            r == 1 ? corDosAvisosDePetEHomunculo : ColBad, ChatKind.System);
     }
     void OnPetEggList(Packet p)
     {
@@ -123,7 +123,7 @@ public partial class WorldScene
     {
         CapturaWindow.Resultado(p.Data[2] == 1);
         _hud.AddChat(p.Data[2] == 1 ? "Captura bem-sucedida! Um ovo foi para o seu inventario." : "A captura falhou.",
-            p.Data[2] == 1 ? idz : ColBad, ChatKind.System);
+            p.Data[2] == 1 ? corDosAvisosDePetEHomunculo : ColBad, ChatKind.System);
     }
     void OnPetEmotion(Packet p)
     {
@@ -136,14 +136,14 @@ public partial class WorldScene
     {
         bool wasActive = Homun.Active;
         Homun.ParseInfo(p.Data);
-        if (Homun.Vaporized && wasActive) _hud.AddChat(Lang.F("{0} esta descansando.", Homun.Name), idz, ChatKind.System);
+        if (Homun.Vaporized && wasActive) _hud.AddChat(Lang.F("{0} esta descansando.", Homun.Name), corDosAvisosDePetEHomunculo, ChatKind.System);
     }
     void OnHomunFeed(Packet p)
     {
         int r = p.Data[2], food = (int)BitConverter.ToUInt32(p.Data, 3);
         _hud.AddChat(r == 1 ? Lang.F("Voce alimentou {0} com {1}.", Homun.Name, ItemDb.DisplayName(food, true))
             : Lang.F("Voce nao tem {0} para alimentar o homunculo.", ItemDb.DisplayName(food, true)),
-            r == 1 ? idz : ColBad, ChatKind.System);
+            r == 1 ? corDosAvisosDePetEHomunculo : ColBad, ChatKind.System);
     }
     void JoyCtrl(long device, bool on)
     {

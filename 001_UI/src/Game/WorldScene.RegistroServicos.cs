@@ -242,7 +242,7 @@ public partial class WorldScene
 		if (!lojaDeCompraAberta) { _hud.AddChat("Voce nao esta com loja de compra aberta.", ColBad, ChatKind.System); return; }
 		GameClient.Instance.Map?.Send(new PacketWriter(0x815, 2), false);
 		lojaDeCompraAberta = false;
-		_hud.AddChat("Loja de compra fechada.", ija, ChatKind.System);
+		_hud.AddChat("Loja de compra fechada.", corDosAvisosDoSistema, ChatKind.System);
 	}
 	void A(Action acao)
 	{

@@ -243,7 +243,7 @@ public partial class WorldScene : Node
 		if (_mapaPronto && AvisoDeLogin && f.Online != antes && ant != null)
 		{
 			_hud.AddChat(Lang.F(f.Online ? "{0} entrou no jogo." : "{0} saiu do jogo.", f.Name),
-				ipv, ChatKind.System);
+				corDosAvisosDeAmigos, ChatKind.System);
 			if (f.Online) _hud.Toast(Lang.F("{0} esta online", f.Name), new Color(0.45f, 0.9f, 0.45f), "♥");
 		}
 	}
@@ -260,14 +260,14 @@ public partial class WorldScene : Node
 			2 => Lang.T("Sua lista de amigos esta cheia."),
 			_ => Lang.F("A lista de amigos de {0} esta cheia.", nome),
 		};
-		_hud.AddChat(msg, res == 0 ? ipv : ColBad, ChatKind.System);
+		_hud.AddChat(msg, res == 0 ? corDosAvisosDeAmigos : ColBad, ChatKind.System);
 	}
 
 	private void SendRequest(string name)
 	{
 		var w = new PacketWriter(0x202, 26); w.Bytes(NameBytes(name, 24));
 		GameClient.Instance.Map?.Send(w, false);
-		_hud.AddChat(Lang.F("Pedido de amizade enviado para {0}.", name), ipv, ChatKind.System);
+		_hud.AddChat(Lang.F("Pedido de amizade enviado para {0}.", name), corDosAvisosDeAmigos, ChatKind.System);
 	}
 
 	// ===== correio =====

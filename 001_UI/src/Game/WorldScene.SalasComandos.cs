@@ -210,7 +210,7 @@ public partial class WorldScene : Node
     }
 
     // Fala de um comando (/clan, /in, /bangbang): cor de canal de aviso no chat.
-    void Aviso(string t) => _hud.AddChat(t, idl, ChatKind.System);
+    void Aviso(string t) => _hud.AddChat(t, corDosAvisosDeComando, ChatKind.System);
 
     // ---- chat do jogador -> comandos do servidor ----
     private static byte[] PackMsg(string s)

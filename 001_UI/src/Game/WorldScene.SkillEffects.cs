@@ -17,7 +17,7 @@ public partial class WorldScene : Node
 	/// <summary>Cart icon for a cart type, taken from the cart sprite's first frame (falls back to the push cart bitmap). Cached per type.</summary>
 	internal static Texture2D CartIcon(int cartType)
 	{
-		if (iop.TryGetValue(cartType, out var cached))
+		if (iconesDeCarrinhoPorTipo.TryGetValue(cartType, out var cached))
 			return cached;
 
 		string path = Entity.CaminhoDoCarrinho(cartType, false);
@@ -28,7 +28,7 @@ public partial class WorldScene : Node
 			: act != null && act.Actions.Count > 0 ? act.Actions[0].Frames : null;
 		Image? image = spr != null && frames != null && frames.Length != 0 ? EmojiWindow.Compor(spr, frames[0]) : null;
 
-		return iop[cartType] = image != null
+		return iconesDeCarrinhoPorTipo[cartType] = image != null
 			? ImageTexture.CreateFromImage(image)
 			: ResourceCache.GetTexture(LoginScreen.UiDir + "item\\mc_pushcart.bmp", false);
 	}
@@ -36,7 +36,7 @@ public partial class WorldScene : Node
 	/// <summary>Starts the song tiles around a caster, replacing any it already had.</summary>
 	private void StartSongTiles(Entity caster, int skillId)
 	{
-		if (_efeitos == null || _mapa == null || !ioq.TryGetValue(skillId, out string? effect) || EffectDb.Get(effect) == null)
+		if (_efeitos == null || _mapa == null || !tapeteDeCancaoPorSkill.TryGetValue(skillId, out string? effect) || EffectDb.Get(effect) == null)
 			return;
 
 		for (int i = iot.Count - 1; i >= 0; i--)
@@ -143,7 +143,7 @@ public partial class WorldScene : Node
 			string? action = source.IsPlayerLike ? EffectDb.SkillAction(skillId) : null;
 			int[]? officialPose = source.Kind == EntityKind.Player ? ReadOfficialPose(EffectDb.Skill(skillId)) : null;
 
-			if ((ioz.TryGetValue(skillId, out var pose) || ioy.TryGetValue(skillId, out pose)) && source.Kind == EntityKind.Player)
+			if ((posesDeUsoPorSkill.TryGetValue(skillId, out var pose) || posesDeGolpePorSkill.TryGetValue(skillId, out pose)) && source.Kind == EntityKind.Player)
 			{
 				PlaySkillPose(source, pose, 500);
 			}
@@ -180,7 +180,7 @@ public partial class WorldScene : Node
 		if (source != null && source == _jogador && skillId == 154)
 			EscolherCarrinho();
 
-		if (source != null && targetId == sourceId && !ioq.ContainsKey(skillId))
+		if (source != null && targetId == sourceId && !tapeteDeCancaoPorSkill.ContainsKey(skillId))
 		{
 			SkillEffectDef? def = EffectDb.Skill(skillId);
 

@@ -279,7 +279,7 @@ public partial class WorldScene : Node
 	// Efeito de rosto em quatro direcoes (DamageEffectpos.lua), virado para a celula do alvo.
 	private void EfeitoDeRostoDirecional(Entity? quem, float x, float y, int skill)
 	{
-		if (_efeitos == null || quem == null || !iol.TryGetValue(skill, out int efeitoBase)) return;
+		if (_efeitos == null || quem == null || !efeitoDeRostoPorSkill.TryGetValue(skill, out int efeitoBase)) return;
 		double agora = EffectManager.Now;
 		if (iom.TryGetValue(quem.Id, out double ultimo) && agora - ultimo < 700d) return;
 		float difX = x - quem.CellX;
@@ -322,7 +322,7 @@ public partial class WorldScene : Node
 		if (origem != null)
 		{
 			origem.StopCast();
-			bool noChao = skill is 254 or 339 || ipq.Contains(skill) || (EffectDb.Skill(skill)?.Flag("groundDamage") ?? false);
+			bool noChao = skill is 254 or 339 || skillsSemPoseNemGrito.Contains(skill) || (EffectDb.Skill(skill)?.Flag("groundDamage") ?? false);
 			bool virar = !noChao;
 			double agora = EffectManager.Now;
 			A(origem, alvo);
@@ -347,7 +347,7 @@ public partial class WorldScene : Node
 			{
 				if (origem.Kind != EntityKind.Player)
 					origem.MonsterAction("attack");
-				else if (ioy.TryGetValue(skill, out var combo))
+				else if (posesDeGolpePorSkill.TryGetValue(skill, out var combo))
 					PlaySkillPose(origem, combo, Math.Max(300, atrasoAtaque));
 				else if (poseCustom != null)
 					PlaySkillPose(origem, (poseCustom[0], poseCustom[1], poseCustom[2], poseCustom[3], poseCustom[4]), Math.Max(300, atrasoAtaque));
@@ -389,9 +389,9 @@ public partial class WorldScene : Node
 		}
 
 		if (alvo == null) return;
-		if (origem != null && ioi.Contains(skill))
+		if (origem != null && skillsComMergulhoDoFalcao.Contains(skill))
 			origem.FalcaoMergulhar(alvo.Position);
-		if (origem != null && ioj.Contains(skill))
+		if (origem != null && skillsComAvancoDoWarg.Contains(skill))
 			origem.WargAvancar(alvo.Position);
 		if (origem != null && alvo != origem)
 			EfeitoDeRostoDirecional(origem, alvo.CellX, alvo.CellY, skill);
@@ -441,18 +441,18 @@ public partial class WorldScene : Node
 		int difX = x - Mathf.RoundToInt(origem.CellX);
 		int difY = y - Mathf.RoundToInt(origem.CellY);
 		bool repetido = false;
-		if (ipu.Contains(skill))
+		if (skillsNoChaoDeUsoRepetido.Contains(skill))
 		{
 			double agora = EffectManager.Now;
 			repetido = ipt.TryGetValue((origemId, skill), out double ultimo) && agora - ultimo < 2500d;
 			ipt[(origemId, skill)] = agora;
 		}
-		if ((difX != 0 || difY != 0) && !ipq.Contains(skill) && !repetido)
+		if ((difX != 0 || difY != 0) && !skillsSemPoseNemGrito.Contains(skill) && !repetido)
 			origem.ServerDir = PathFinder.ServerDir(difX, difY);
 
-		if (!(ipq.Contains(skill) || repetido))
+		if (!(skillsSemPoseNemGrito.Contains(skill) || repetido))
 		{
-			if (origem.Kind == EntityKind.Player && ioz.TryGetValue(skill, out var combo))
+			if (origem.Kind == EntityKind.Player && posesDeUsoPorSkill.TryGetValue(skill, out var combo))
 				PlaySkillPose(origem, combo, 500);
 			else
 			{
@@ -473,7 +473,7 @@ public partial class WorldScene : Node
 
 		var pos = new EffPos(x, y, -_mapa!.HeightAt(x + 0.5f, y + 0.5f));
 		EfeitoDeRostoDirecional(origem, x, y, skill);
-		if (iok.Contains(skill) && _efeitos != null)
+		if (skillsNoChaoComMergulhoDoFalcao.Contains(skill) && _efeitos != null)
 			origem.FalcaoMergulhar(_efeitos.ToRo(pos));
 
 		double duracao = EffectDb.Skill(skill)?.Num("unitDuration") ?? 0d;

@@ -325,7 +325,7 @@ public partial class WorldScene
     {
         int result = BitConverter.ToInt16(packet.Data, 2);
         if (result != 0)
-            _hud.AddChat(Lang.T(result == 1 ? "Voce nao tem zeny para ir ao castelo." : "Nao e possivel ir ao castelo agora."), ihw, ChatKind.Guild);
+            _hud.AddChat(Lang.T(result == 1 ? "Voce nao tem zeny para ir ao castelo." : "Nao e possivel ir ao castelo agora."), corDosAvisosDaGuilda, ChatKind.Guild);
     }
 
     /// <summary>Aviso da guilda; mostra no chat quando chega o primeiro.</summary>
@@ -334,7 +334,7 @@ public partial class WorldScene
         bool wasEmpty = Guild.NoticeTitle.Length == 0 && Guild.NoticeText.Length == 0;
         Guild.ParseNotice(packet.Data);
         if (wasEmpty && (Guild.NoticeTitle.Length > 0 || Guild.NoticeText.Length > 0))
-            _hud.AddGameChat($"[{Guild.Name}] {Guild.NoticeTitle} {Guild.NoticeText}".Trim(), ihw, ChatKind.Guild, Translator.Source.PlayerChat);
+            _hud.AddGameChat($"[{Guild.Name}] {Guild.NoticeTitle} {Guild.NoticeText}".Trim(), corDosAvisosDaGuilda, ChatKind.Guild, Translator.Source.PlayerChat);
     }
 
     /// <summary>Estado de um membro da guilda (entrou/saiu do jogo).</summary>
@@ -342,7 +342,7 @@ public partial class WorldScene
     {
         var member = Guild.ParseStatus(packet.Data);
         if (member != null && !member.IsMe)
-            _hud.AddChat(Lang.F(member.Online ? "[Guilda] {0} entrou no jogo." : "[Guilda] {0} saiu do jogo.", member.Name), ihw, ChatKind.Guild);
+            _hud.AddChat(Lang.F(member.Online ? "[Guilda] {0} entrou no jogo." : "[Guilda] {0} saiu do jogo.", member.Name), corDosAvisosDaGuilda, ChatKind.Guild);
     }
 
     /// <summary>Membro saiu da guilda.</summary>
@@ -351,13 +351,13 @@ public partial class WorldScene
         uint charId = BitConverter.ToUInt32(packet.Data, 2);
         if (Session.Current != null && charId == Session.Current.CharId)
         {
-            _hud.AddChat("Voce saiu da guilda.", ihw, ChatKind.Guild);
+            _hud.AddChat("Voce saiu da guilda.", corDosAvisosDaGuilda, ChatKind.Guild);
             Guild.Clear();
             return;
         }
         string name = Guild.RemoveMember(charId);
         if (name != null)
-            _hud.AddChat(Lang.F("[Guilda] {0} saiu da guilda.", name), ihw, ChatKind.Guild);
+            _hud.AddChat(Lang.F("[Guilda] {0} saiu da guilda.", name), corDosAvisosDaGuilda, ChatKind.Guild);
         Guild.RequestInfo?.Invoke();
     }
 
@@ -374,7 +374,7 @@ public partial class WorldScene
         }
         string name = Guild.RemoveMember(charId);
         if (name != null)
-            _hud.AddChat(Lang.F("[Guilda] {0} foi expulso. Motivo: {1}", name, reason), ihw, ChatKind.Guild);
+            _hud.AddChat(Lang.F("[Guilda] {0} foi expulso. Motivo: {1}", name, reason), corDosAvisosDaGuilda, ChatKind.Guild);
         Guild.RequestInfo?.Invoke();
     }
 
@@ -388,7 +388,7 @@ public partial class WorldScene
             2 => "O jogador entrou na guilda!",
             _ => "A guilda esta cheia.",
         };
-        _hud.AddChat(message, packet.Data[2] == 2 ? ihw : ColBad, ChatKind.Guild);
+        _hud.AddChat(message, packet.Data[2] == 2 ? corDosAvisosDaGuilda : ColBad, ChatKind.Guild);
         if (packet.Data[2] == 2) Guild.RequestInfo?.Invoke();
     }
 
@@ -402,14 +402,14 @@ public partial class WorldScene
             2 => "Ja existe uma guilda com esse nome.",
             _ => "Voce precisa de um Emperium para criar uma guilda.",
         };
-        _hud.AddChat(message, packet.Data[2] == 0 ? ihw : ColBad, ChatKind.Guild);
+        _hud.AddChat(message, packet.Data[2] == 0 ? corDosAvisosDaGuilda : ColBad, ChatKind.Guild);
     }
 
     /// <summary>Mensagem do chat da guilda.</summary>
     private void Ag(Packet packet)
     {
         string text = Enc.ToDisplay(new BinReader(packet.Data, 4).FixedString(packet.Data.Length - 4));
-        _hud.AddGameChat(text, ihv, ChatKind.Guild, Translator.Source.PlayerChat);
+        _hud.AddGameChat(text, corDoChatDaGuilda, ChatKind.Guild, Translator.Source.PlayerChat);
     }
 
     /// <summary>Envia o emblema da guilda.</summary>
@@ -418,7 +418,7 @@ public partial class WorldScene
         var writer = new PacketWriter(339, 4 + emblem.Length).U16(4 + emblem.Length);
         writer.Bytes(emblem);
         GameClient.Instance.Map?.Send(writer, true);
-        _hud.AddChat("Emblema enviado.", ihw, ChatKind.Guild);
+        _hud.AddChat("Emblema enviado.", corDosAvisosDaGuilda, ChatKind.Guild);
     }
 
     /// <summary>Envia uma mensagem no chat da guilda.</summary>

@@ -21,18 +21,18 @@ public partial class WorldScene : Node
     public static bool TesteSemPreMover = true;
     public static AssistenteCfg Assistente = new AssistenteCfg();
     private static readonly HashSet<int> idd = new HashSet<int>();
-    private static readonly Color idg = new Color(0.6f, 0.85f, 1f);
-    private static readonly Color idl = new Color(0.7f, 0.85f, 1f);
+    private static readonly Color corDosAvisosDaSala = new Color(0.6f, 0.85f, 1f);
+    private static readonly Color corDosAvisosDeComando = new Color(0.7f, 0.85f, 1f);
     public static bool MostrarErros = true;
     private static readonly Color corDoCla = new Color(0.75f, 1f, 0.8f);
     public static bool SemJanelasGrudando = false;
     public static bool AvisoDeLogin = true;
     public static string RespostaAutomatica = "";
-    private static readonly Color idz = new Color(1f, 0.8f, 0.6f);
+    private static readonly Color corDosAvisosDePetEHomunculo = new Color(1f, 0.8f, 0.6f);
     public static int TestSkillDist = 2;
-    private static readonly Dictionary<int, string> iga = new Dictionary<int, string> { { 1016, "ef_arrow_projectile" }, { 1189, "ef_arrow_projectile" }, { 1253, "ef_arrow_projectile" }, { 1258, "ef_arrow_projectile" }, { 1276, "ef_arrow_projectile" }, { 1282, "ef_arrow_projectile" }, { 1285, "ef_arrow_projectile" }, { 1638, "ef_arrow_projectile" }, { 1644, "ef_arrow_projectile" }, { 1650, "ef_arrow_projectile" }, { 1656, "ef_arrow_projectile" }, { 1829, "ef_arrow_projectile" }, { 1495, "ef_stone_shooter_projectile" }, { 1498, "ef_wootan_shooter_projectile" }, { 1410, "ef_peach_tree_projectile" }, { 1413, "ef_hermit_projectile" }, { 1500, "ef_parasite_projectile" }, { 1688, "ef_tanee_projectile" }, { 1865, "ef_ragged_projectile" } };
-    private static readonly string[] igm = new[] { "str", "agi", "vit", "int", "dex", "luk" };
-    private static readonly string[] ign = new[] { "pow", "sta", "wis", "spl", "con", "crt" };
+    private static readonly Dictionary<int, string> projetilPorJobDeMonstro = new Dictionary<int, string> { { 1016, "ef_arrow_projectile" }, { 1189, "ef_arrow_projectile" }, { 1253, "ef_arrow_projectile" }, { 1258, "ef_arrow_projectile" }, { 1276, "ef_arrow_projectile" }, { 1282, "ef_arrow_projectile" }, { 1285, "ef_arrow_projectile" }, { 1638, "ef_arrow_projectile" }, { 1644, "ef_arrow_projectile" }, { 1650, "ef_arrow_projectile" }, { 1656, "ef_arrow_projectile" }, { 1829, "ef_arrow_projectile" }, { 1495, "ef_stone_shooter_projectile" }, { 1498, "ef_wootan_shooter_projectile" }, { 1410, "ef_peach_tree_projectile" }, { 1413, "ef_hermit_projectile" }, { 1500, "ef_parasite_projectile" }, { 1688, "ef_tanee_projectile" }, { 1865, "ef_ragged_projectile" } };
+    private static readonly string[] nomesDosAtributosBasicos = new[] { "str", "agi", "vit", "int", "dex", "luk" };
+    private static readonly string[] nomesDosAtributosTrait = new[] { "pow", "sta", "wis", "spl", "con", "crt" };
     private static readonly Color igo = new Color(0.65f, 0.85f, 1f);
     private static readonly (string, string)[] igx = new[]
     {
@@ -48,14 +48,14 @@ public partial class WorldScene : Node
         ("Punicao", "Puni\u00e7\u00e3o"),
         ("punicao", "puni\u00e7\u00e3o"),
     };
-    private static readonly Godot.Color ihv = new Godot.Color(0.7f, 1f, 0.55f);
-    private static readonly Godot.Color ihw = new Godot.Color(0.75f, 0.95f, 0.6f);
+    private static readonly Godot.Color corDoChatDaGuilda = new Godot.Color(0.7f, 1f, 0.55f);
+    private static readonly Godot.Color corDosAvisosDaGuilda = new Godot.Color(0.75f, 0.95f, 0.6f);
     private static readonly Godot.Color iip = new Godot.Color(0.3f, 0.8f, 1f, 0.55f);
     private static readonly Godot.Color iiq = new Godot.Color(0.15f, 0.95f, 0.3f, 0.6f);
     private static readonly Godot.Color iir = new Godot.Color(0.4f, 0.8f, 1f, 0.38f);
     private static readonly Godot.Color iis = new Godot.Color(1f, 0.3f, 0.3f, 0.38f);
     private static readonly Godot.Color iit = new Godot.Color(1f, 0.6f, 0.15f, 0.35f);
-    private static readonly Color ija = new Color(0.75f, 0.9f, 1f);
+    private static readonly Color corDosAvisosDoSistema = new Color(0.75f, 0.9f, 1f);
     private static readonly Color ijn = new Color(1f, 0.85f, 0.45f);
     private static readonly string[] nomesDasAbasCash = new[] { "Visual Top", "Visual Mid", "Utilidades", "Aluguel", "Visual Bot", "Visual Capa", "Consumiveis", "Caixas", "Promocao" };
     private static readonly Dictionary<string, string[]> efeitosPorNomeDeStatus = new Dictionary<string, string[]>
@@ -145,16 +145,16 @@ public partial class WorldScene : Node
         ("EFST_GRAVITYCONTROL", "effect/t_캐스팅", false),
     };
     private static readonly Godot.Color PartyChatColor = new Godot.Color(0.55f, 0.85f, 1f);
-    private static readonly Godot.Color imh = new Godot.Color(0.6f, 0.9f, 1f);
+    private static readonly Godot.Color corDosAvisosDoGrupo = new Godot.Color(0.6f, 0.9f, 1f);
     private static readonly Godot.Color ColInfo = new Godot.Color(1f, 0.85f, 0.45f);
     private static readonly Godot.Color ColBad = new Godot.Color(1f, 0.5f, 0.45f);
-    private static readonly HashSet<int> ioi = new HashSet<int> { 129, 381, 5326, 5329, 6520 };
-    private static readonly HashSet<int> ioj = new HashSet<int> { 2243, 2244 };
-    private static readonly HashSet<int> iok = new HashSet<int> { 130, 131 };
-    private static readonly Dictionary<int, int> iol = new Dictionary<int, int> { { 2008, 1380 }, { 5004, 1388 }, { 2261, 5600 } };
-    private static readonly Dictionary<int, Texture2D> iop = new Dictionary<int, Texture2D>();
-    private static readonly Dictionary<int, string> ioq = new Dictionary<int, string> { { 319, "286_tapete" }, { 320, "287_tapete" }, { 321, "288_tapete" }, { 322, "289_tapete" }, { 327, "291_tapete" }, { 328, "292_tapete" }, { 329, "293_tapete" }, { 330, "294_tapete" }, { 306, "278_tapete" }, { 307, "279_tapete" }, { 308, "280_tapete" }, { 309, "281_tapete" }, { 310, "282_tapete" }, { 311, "283_tapete" }, { 312, "284_tapete" }, { 313, "285_tapete" }, { 488, "517_tapete" } };
-    private static readonly Dictionary<int, (int, int, int, int, int)> ioy = new Dictionary<int, (int, int, int, int, int)>
+    private static readonly HashSet<int> skillsComMergulhoDoFalcao = new HashSet<int> { 129, 381, 5326, 5329, 6520 };
+    private static readonly HashSet<int> skillsComAvancoDoWarg = new HashSet<int> { 2243, 2244 };
+    private static readonly HashSet<int> skillsNoChaoComMergulhoDoFalcao = new HashSet<int> { 130, 131 };
+    private static readonly Dictionary<int, int> efeitoDeRostoPorSkill = new Dictionary<int, int> { { 2008, 1380 }, { 5004, 1388 }, { 2261, 5600 } };
+    private static readonly Dictionary<int, Texture2D> iconesDeCarrinhoPorTipo = new Dictionary<int, Texture2D>();
+    private static readonly Dictionary<int, string> tapeteDeCancaoPorSkill = new Dictionary<int, string> { { 319, "286_tapete" }, { 320, "287_tapete" }, { 321, "288_tapete" }, { 322, "289_tapete" }, { 327, "291_tapete" }, { 328, "292_tapete" }, { 329, "293_tapete" }, { 330, "294_tapete" }, { 306, "278_tapete" }, { 307, "279_tapete" }, { 308, "280_tapete" }, { 309, "281_tapete" }, { 310, "282_tapete" }, { 311, "283_tapete" }, { 312, "284_tapete" }, { 313, "285_tapete" }, { 488, "517_tapete" } };
+    private static readonly Dictionary<int, (int, int, int, int, int)> posesDeGolpePorSkill = new Dictionary<int, (int, int, int, int, int)>
     {
         { 270, (1, 2, 1000, 12, 0) }, { 266, (3, 4, 1100, 12, 0) }, { 267, (3, 4, 1100, 12, 0) }, { 261, (0, 0, 500, 12, 0) },
         { 262, (0, 0, 500, 12, 0) }, { 269, (3, 3, 3000, 12, 0) }, { 268, (0, 0, 1000, 12, 0) }, { 263, (0, 7, -1, 11, -1) },
@@ -166,7 +166,7 @@ public partial class WorldScene : Node
         { 5214, (1, 3, 500, 12, 300) }, { 5220, (1, 3, 500, 12, 300) }, { 5230, (1, 3, 500, 12, 300) }, { 5350, (1, 3, 500, 12, 300) },
         { 5357, (1, 3, 500, 12, 300) }, { 2564, (0, 7, 3500, 11, 770) }, { 421, (5, 5, 500, 12, 0) }
     };
-    private static readonly Dictionary<int, (int, int, int, int, int)> ioz = new Dictionary<int, (int, int, int, int, int)>
+    private static readonly Dictionary<int, (int, int, int, int, int)> posesDeUsoPorSkill = new Dictionary<int, (int, int, int, int, int)>
     {
         { 5214, (1, 1, 500, 12, 0) }, { 5220, (1, 1, 500, 12, 0) }, { 5216, (1, 3, 500, 12, 300) }, { 5230, (1, 3, 500, 12, 300) },
         { 5237, (1, 3, 500, 12, 300) }, { 5221, (1, 3, 500, 12, 300) }, { 5227, (1, 3, 500, 12, 300) }, { 5229, (1, 3, 500, 12, 300) },
@@ -175,17 +175,17 @@ public partial class WorldScene : Node
         { 5363, (1, 3, 500, 12, 300) }, { 5350, (1, 3, 500, 12, 300) }, { 5317, (0, 0, 700, 12, 0) }, { 5321, (0, 0, 500, 12, 0) },
         { 5331, (0, 2, 500, 3, 300) }, { 5332, (0, 2, 500, 3, 300) }, { 5333, (0, 2, 500, 3, 300) }, { 5335, (0, 2, 500, 3, 300) }
     };
-    private static readonly HashSet<int> ipq = new HashSet<int> { 714, 717, 726, 2215, 2484, 2491, 2594, 3028, 5030, 5034, 5202, 5209, 5219, 5223, 5226, 5231, 5236, 5274, 5307, 5308, 5309, 5310, 5354, 5382, 5383, 5385, 6522, 8427, 8429, 8432, 8436, 8438, 8441, 774, 2573, 2595, 5224, 5394 };
-    private static readonly HashSet<int> ipu = new HashSet<int> { 83, 769, 5028, 5042, 5412, 5455 };
-    private static readonly Godot.Color ipv = new Godot.Color(0.7f, 1f, 0.7f);
+    private static readonly HashSet<int> skillsSemPoseNemGrito = new HashSet<int> { 714, 717, 726, 2215, 2484, 2491, 2594, 3028, 5030, 5034, 5202, 5209, 5219, 5223, 5226, 5231, 5236, 5274, 5307, 5308, 5309, 5310, 5354, 5382, 5383, 5385, 6522, 8427, 8429, 8432, 8436, 8438, 8441, 774, 2573, 2595, 5224, 5394 };
+    private static readonly HashSet<int> skillsNoChaoDeUsoRepetido = new HashSet<int> { 83, 769, 5028, 5042, 5412, 5455 };
+    private static readonly Godot.Color corDosAvisosDeAmigos = new Godot.Color(0.7f, 1f, 0.7f);
     private static readonly Godot.Color ipw = new Godot.Color(1f, 0.85f, 0.5f);
-    private static readonly int[] ipx = new[] { 149, 160, 1056, 1057, 1058, 1059 };
+    private static readonly int[] statusQueContamComoMorte = new[] { 149, 160, 1056, 1057, 1058, 1059 };
     private static readonly System.Random sorteioDaIlusao = new System.Random();
     private static readonly System.Random sorteioDosPeixes = new System.Random();
     private static readonly (string, int)[] virtudePorNomeDeEfst = new[] { ("EFST_TWOHANDQUICKEN", 1), ("EFST_ONEHANDQUICKEN", 1), ("EFST_SPEARQUICKEN", 1), ("EFST_LKCONCENTRATION", 1), ("EFST_OVERTHRUST", 2), ("EFST_OVERTHRUSTMAX", 2), ("EFST_SWOO", 2), ("EFST_ENERGYCOAT", 4), ("EFST_EXPLOSIONSPIRITS", 8), ("EFST_STEELBODY", 16), ("EFST_AURABLADE", 64), ("EFST_BERSERK", 128), ("EFST_MAGICPOWER", 256), ("EFST_MOON", 512), ("EFST_MARIONETTE_MASTER", 1024), ("EFST_MARIONETTE", 1024), ("EFST_ASSUMPTIO", 2048), ("EFST_ASSUMPTIO2", 2048), ("EFST_ASSUMPTIO_BUFF", 2048), ("EFST_SG_SUN_WARM", 4096), ("EFST_SG_MOON_WARM", 4096), ("EFST_SG_STAR_WARM", 4096), ("EFST_KAITE", 8192), ("EFST_NJ_BUNSINJYUTSU", 16384), ("EFST_SOULLINK", 32768), ("EFST_SOULFAIRY", 32768), ("EFST_SOULFALCON", 32768), ("EFST_SOULGOLEM", 32768), ("EFST_SOULDIVISION", 32768), ("EFST_PROPERTYUNDEAD", 65536), ("EFST_DA_CONTRACT", 131072), ("EFST_CAMOUFLAGE", 262144), ("EFST_STEALTHFIELD", 262144) };
-    private static readonly HashSet<string> irb = new HashSet<string> { "203", "254", "1132", "418", "586" };
-    private static readonly Color irf = new Color(0.98039216f, 0.78431374f, 0.78431374f);
-    private static readonly Color irg = new Color(0.98039216f, 0.98039216f, 0.98039216f);
+    private static readonly HashSet<string> efeitosDeVirtudeOcultosNaPedraOuGelo = new HashSet<string> { "203", "254", "1132", "418", "586" };
+    private static readonly Color corDaFuriaNoCorpo = new Color(0.98039216f, 0.78431374f, 0.78431374f);
+    private static readonly Color corDoLampejoDaFuria = new Color(0.98039216f, 0.98039216f, 0.98039216f);
     private static void A(Godot.Texture cx, Godot.Node cy, ref DespejoDeTexturas db)
     {
         if (cx == null || !Godot.GodotObject.IsInstanceValid(cx))

@@ -469,7 +469,7 @@ public partial class WorldScene : Node
             ChatRooms.Members.Add((nome, false));
         }
         C((int)BitConverter.ToUInt16(p.Data, 2));
-        _hud.AddChat(Lang.F("{0} entrou na sala.", nome), idg, ChatKind.System);
+        _hud.AddChat(Lang.F("{0} entrou na sala.", nome), corDosAvisosDaSala, ChatKind.System);
         ChatRooms.Notify();
     }
 
@@ -488,7 +488,7 @@ public partial class WorldScene : Node
         }
         ChatRooms.Members.RemoveAll(m => m.Item1 == nome);
         C((int)BitConverter.ToUInt16(p.Data, 2));
-        _hud.AddChat(Lang.F(expulso ? "{0} foi expulso da sala." : "{0} saiu da sala.", nome), idg, ChatKind.System);
+        _hud.AddChat(Lang.F(expulso ? "{0} foi expulso da sala." : "{0} saiu da sala.", nome), corDosAvisosDaSala, ChatKind.System);
         ChatRooms.Notify();
     }
 
@@ -570,7 +570,7 @@ public partial class WorldScene : Node
         }
         _hud.AddChat(nomes.Count == 0
             ? Lang.T("Ninguem foi expulso da guilda.")
-            : Lang.F("Expulsos da guilda ({0}): {1}", nomes.Count, string.Join(", ", nomes)), idl, ChatKind.Guild);
+            : Lang.F("Expulsos da guilda ({0}): {1}", nomes.Count, string.Join(", ", nomes)), corDosAvisosDeComando, ChatKind.Guild);
     }
 
     private void OnIgnoreList(Packet p)
