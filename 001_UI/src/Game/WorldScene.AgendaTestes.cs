@@ -16,10 +16,10 @@ namespace EvneVik.Game
     {
         private void ProcessarTestes(double delta)
         {
-            if (ibw <= 0d)
+            if (tempoAteProcessarTestes <= 0d)
                 return;
-            ibw -= delta;
-            if (ibw > 0d)
+            tempoAteProcessarTestes -= delta;
+            if (tempoAteProcessarTestes > 0d)
                 return;
 
             if (TestAbrirTudo != null)

@@ -206,7 +206,7 @@ public partial class WorldScene
         foreach (ShopSign placa in _vendingShops.Values) if (GodotObject.IsInstanceValid(placa)) placa.QueueFree();
         foreach (Node3D no in ioa.Values) if (GodotObject.IsInstanceValid(no)) no.QueueFree();
         _vendingShops.Clear(); ioa.Clear(); ipd.Clear(); ipe.Clear(); ipf.Clear();
-        iot.Clear(); iov.Clear(); igd.Clear(); ige.Clear(); ill.Clear(); ilo.Clear(); ilp.Clear();
+        iot.Clear(); iov.Clear(); ultimoAtacantePorAlvo.Clear(); ultimoSomDeGolpePorAlvo.Clear(); ill.Clear(); ilo.Clear(); ilp.Clear();
         PararCaminharSozinho();
     }
 
@@ -218,7 +218,7 @@ public partial class WorldScene
     }
 
     /// <summary>Para os sons em laço que o mapa pediu.</summary>
-    private void SilenciarSons() => igf.Clear();
+    private void SilenciarSons() => sonsEmLoopDoServidor.Clear();
 
     private void PararOcarina()
     {
@@ -229,7 +229,7 @@ public partial class WorldScene
     /// <summary>Esquece o que se guardava de uma unidade que saiu da vista.</summary>
     private void LimparEstadoDe(uint id)
     {
-        igd.Remove(id); ige.Remove(id); ill.Remove(id); ilo.Remove(id); _barrasConhecidas.Remove(id);
+        ultimoAtacantePorAlvo.Remove(id); ultimoSomDeGolpePorAlvo.Remove(id); ill.Remove(id); ilo.Remove(id); _barrasConhecidas.Remove(id);
     }
 
     /// <summary>A unidade sumiu: deixa de ser alvo, seguida ou mira.</summary>

@@ -70,18 +70,18 @@ public partial class WorldScene : Node
 	private void A(Entity? src, Entity? dst)
 	{
 		if (src is null || dst is null || src == dst) return;
-		igd[dst.Id] = (src, EffectManager.Now);
-		if (igd.Count > 600) igd.Clear();
+		ultimoAtacantePorAlvo[dst.Id] = (src, EffectManager.Now);
+		if (ultimoAtacantePorAlvo.Count > 600) ultimoAtacantePorAlvo.Clear();
 	}
 	/// <summary>Som de pancada no alvo, escolhido pelo atacante memorizado (vale por até 4 s; no máximo um a cada 70 ms por alvo).</summary>
 	private void a(Entity dst)
 	{
-		if (_mapa?.Root is null || !igd.TryGetValue(dst.Id, out var h)) return;
+		if (_mapa?.Root is null || !ultimoAtacantePorAlvo.TryGetValue(dst.Id, out var h)) return;
 		var agora = EffectManager.Now;
 		if (agora - h.Item2 > 4000 || !GodotObject.IsInstanceValid(h.Item1)) return;
-		if (ige.TryGetValue(dst.Id, out var o) && agora - o < 70) return;
-		ige[dst.Id] = agora;
-		if (ige.Count > 600) ige.Clear();
+		if (ultimoSomDeGolpePorAlvo.TryGetValue(dst.Id, out var o) && agora - o < 70) return;
+		ultimoSomDeGolpePorAlvo[dst.Id] = agora;
+		if (ultimoSomDeGolpePorAlvo.Count > 600) ultimoSomDeGolpePorAlvo.Clear();
 		if (dst.IsPlayerLike && dst.Sprite is not null && dst.Sprite.CorpoTemSons)
 			return; // o próprio corpo já toca o som
 		string? p = dst.IsPlayerLike
@@ -102,15 +102,15 @@ public partial class WorldScene : Node
 	/// <summary>Repete os sons registrados, cada um no seu intervalo.</summary>
 	private void W()
 	{
-		if (igf.Count == 0) return;
+		if (sonsEmLoopDoServidor.Count == 0) return;
 		var agora = Godot.Time.GetTicksMsec();
 		// copia as chaves: o dicionário é alterado dentro do loop
-		foreach (var k in new List<string>(igf.Keys))
+		foreach (var k in new List<string>(sonsEmLoopDoServidor.Keys))
 		{
-			var (wav, target, count, next) = igf[k];
+			var (wav, target, count, next) = sonsEmLoopDoServidor[k];
 			if (agora < next) continue;
 			A(wav, target);
-			igf[k] = (wav, target, count, agora + (ulong)count);
+			sonsEmLoopDoServidor[k] = (wav, target, count, agora + (ulong)count);
 		}
 	}
 	/// <summary>Com 90% do peso ou mais não se ataca nem usa habilidade; avisa no chat no máximo a cada 3 s.</summary>
@@ -205,10 +205,10 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 	{
 		if (GameClient.Instance.Map is null) return;
 		double now = Godot.Time.GetTicksMsec() / 1000.0;
-		double restante = 2.05 - (now - igi);
+		double restante = 2.05 - (now - ultimaEmocaoEnviadaEm);
 		if (restante > 0)
-		{ if (igj < 0) GetTree().CreateTimer(restante, processAlways: true).Timeout += CM; igj = tipo; return; }
-		igi = now;
+		{ if (emocaoPendente < 0) GetTree().CreateTimer(restante, processAlways: true).Timeout += CM; emocaoPendente = tipo; return; }
+		ultimaEmocaoEnviadaEm = now;
 		GameClient.Instance.Map.Send(new PacketWriter(0xbf, 3).U8(tipo), false);
 	}
 	private void OnMonsterHp(Packet p)  // aid(4) + hp(4) + max(4)

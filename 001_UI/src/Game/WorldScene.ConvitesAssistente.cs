@@ -349,7 +349,7 @@ public partial class WorldScene
         if (!GodotObject.IsInstanceValid(alvo) || alvo.IsDead) return;
         if (dano > 0 && acao != 9) alvo.MonsterAction("hurt");
         bool noJogador = alvo == _jogador;
-        A(alvo, dano, !noJogador && igd.TryGetValue(alvo.Id, out var quem) && quem.ent == _jogador, noJogador);
+        A(alvo, dano, !noJogador && ultimoAtacantePorAlvo.TryGetValue(alvo.Id, out var quem) && quem.ent == _jogador, noJogador);
         if (Log.Diag) Log.Info($"[dano] habilidade {skill}: {dano} em {alvo.Name} ({golpes} golpe(s))");
     }
 }

@@ -323,18 +323,18 @@ public partial class WorldScene : Node
 
 	void AtualizarBotao(int botao, bool apertado, bool dialogo, bool modificador)
 	{
-		ied.TryGetValue(botao, out bool antes);
+		botoesDoControleApertados.TryGetValue(botao, out bool antes);
 		if (apertado == antes)
 			return;
-		ied[botao] = apertado;
+		botoesDoControleApertados[botao] = apertado;
 		if (apertado)
 		{
 			BotaoApertado(botao, dialogo, modificador);
 			return;
 		}
-		if (ief.Remove(botao, out var tecla))
+		if (teclaSeguradaPorBotao.Remove(botao, out var tecla))
 			EnviarTecla(tecla.Item1, false, tecla.Item2, tecla.Item3);
-		if (ieg.Remove(botao, out MouseButton mouse))
+		if (cliqueSeguradoPorBotao.Remove(botao, out MouseButton mouse))
 			EnviarClique(mouse, false);
 	}
 
@@ -372,11 +372,11 @@ public partial class WorldScene : Node
 				ProximoAlvo();
 				return;
 			case "clique":
-				ieg[botao] = MouseButton.Left;
+				cliqueSeguradoPorBotao[botao] = MouseButton.Left;
 				EnviarClique(MouseButton.Left, true);
 				return;
 			case "clique_dir":
-				ieg[botao] = MouseButton.Right;
+				cliqueSeguradoPorBotao[botao] = MouseButton.Right;
 				EnviarClique(MouseButton.Right, true);
 				return;
 			case "cancelar":
@@ -394,7 +394,7 @@ public partial class WorldScene : Node
 
 	void SegurarTecla(int botao, Key tecla, bool alt = false, bool ctrl = false)
 	{
-		ief[botao] = (tecla, alt, ctrl);
+		teclaSeguradaPorBotao[botao] = (tecla, alt, ctrl);
 		EnviarTecla(tecla, true, alt, ctrl);
 	}
 

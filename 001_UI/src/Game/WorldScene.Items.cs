@@ -126,7 +126,7 @@ public partial class WorldScene : Node
         }
         if (target != null)
         {
-            bool engaged = igd.TryGetValue(target.Id, out (Entity, double) lastHit) && lastHit.Item1 == companion && now - lastHit.Item2 < 3000.0;
+            bool engaged = ultimoAtacantePorAlvo.TryGetValue(target.Id, out (Entity, double) lastHit) && lastHit.Item1 == companion && now - lastHit.Item2 < 3000.0;
             if (target.Id != state.OwnerTarget || (!engaged && now - state.LastAttackMs > 2500.0))
             {
                 state.OwnerTarget = target.Id;
@@ -162,7 +162,7 @@ public partial class WorldScene : Node
     {
         Entity result = null;
         double latest = 0.0;
-        foreach (var (attackerId, hit) in igd)
+        foreach (var (attackerId, hit) in ultimoAtacantePorAlvo)
         {
             if ((object)hit.Item1 == _jogador && !(now - hit.Item2 > 3000.0) && !(hit.Item2 <= latest) && _entidades.TryGetValue(attackerId, out var attacker) && HomunIsEnemy(attacker))
             {
@@ -175,7 +175,7 @@ public partial class WorldScene : Node
 
     private Entity RecentEnemyFromOwner(uint ownerId, double now)
     {
-        if (!igd.TryGetValue(ownerId, out (Entity, double) hit) || !(now - hit.Item2 < 3000.0) || !GodotObject.IsInstanceValid(hit.Item1) || !HomunIsEnemy(hit.Item1))
+        if (!ultimoAtacantePorAlvo.TryGetValue(ownerId, out (Entity, double) hit) || !(now - hit.Item2 < 3000.0) || !GodotObject.IsInstanceValid(hit.Item1) || !HomunIsEnemy(hit.Item1))
         {
             return null;
         }
@@ -247,9 +247,9 @@ public partial class WorldScene : Node
 
     private void TrackHpGain(int hp)
     {
-        if (iid >= 0 && hp > iid)
+        if (ultimoHpVisto >= 0 && hp > ultimoHpVisto)
         {
-            curaAcumulada += hp - iid;
+            curaAcumulada += hp - ultimoHpVisto;
             if (curaAcumulada >= Math.Max(8, _hud.MaxHp / 50))
             {
                 FlushHealFloat();
@@ -259,7 +259,7 @@ public partial class WorldScene : Node
                 tempoAteMostrarCura = 0.9;
             }
         }
-        iid = hp;
+        ultimoHpVisto = hp;
     }
 
     private void UseItemById(int itemId)
@@ -515,7 +515,7 @@ public partial class WorldScene : Node
             node3D.Position = vector + new Vector3(0f, -2.5f, 0f);
             node3D.CreateTween().TweenProperty(node3D, "position", vector, 0.45).SetTrans(Tween.TransitionType.Bounce).SetEase(Tween.EaseType.Out);
         }
-        iia[id] = new GroundItemView
+        itensNoChao[id] = new GroundItemView
         {
             Id = id,
             ItemId = itemId,
@@ -529,7 +529,7 @@ public partial class WorldScene : Node
 
     private void RemoveGroundItem(uint id)
     {
-        if (!iia.Remove(id, out var item))
+        if (!itensNoChao.Remove(id, out var item))
         {
             return;
         }
@@ -545,14 +545,14 @@ public partial class WorldScene : Node
 
     private void ClearGroundItems()
     {
-        foreach (GroundItemView item in iia.Values)
+        foreach (GroundItemView item in itensNoChao.Values)
         {
             if (GodotObject.IsInstanceValid(item.Node))
             {
                 item.Node.QueueFree();
             }
         }
-        iia.Clear();
+        itensNoChao.Clear();
         HoverGroundItem(null);
     }
 
@@ -599,7 +599,7 @@ public partial class WorldScene : Node
         Camera3D camera = _camera.Camera;
         GroundItemView result = null;
         float bestDistance = (SemImaItem ? 10 : 22);
-        foreach (GroundItemView item in iia.Values)
+        foreach (GroundItemView item in itensNoChao.Values)
         {
             if (GodotObject.IsInstanceValid(item.Node) && !camera.IsPositionBehind(item.Node.GlobalPosition))
             {
@@ -656,7 +656,7 @@ public partial class WorldScene : Node
         {
             return;
         }
-        if (!iia.TryGetValue(itemParaPegar, out var item) || _jogador.IsDead || (double)Time.GetTicksMsec() / 1000.0 > prazoParaPegar)
+        if (!itensNoChao.TryGetValue(itemParaPegar, out var item) || _jogador.IsDead || (double)Time.GetTicksMsec() / 1000.0 > prazoParaPegar)
         {
             itemParaPegar = 0u;
         }

@@ -39,7 +39,7 @@ public partial class WorldScene
     private void AtualizarGuildaNoMinimapa()
     {
         posicoesDaGuildaNoMinimapa.Clear();
-        foreach (var (id, (pos, _)) in iix)
+        foreach (var (id, (pos, _)) in posicoesAvisadasDaGuilda)
             posicoesDaGuildaNoMinimapa[id] = _entidades.TryGetValue(id, out Entity e) ? new Vector2(e.CellX, e.CellY) : pos;
     }
 

@@ -85,10 +85,10 @@ public partial class WorldScene
             pet.RefreshLook();
         }
         // ovo chocou -> o mascote saiu da bolsa: apaga o ovo do meu inventario tambem
-        if (p.Data[2] == 6 && ieb >= 0)
+        if (p.Data[2] == 6 && indiceDoOvoEscolhido >= 0)
         {
-            if (Inventory.Items.TryGetValue(ieb, out InvItem? egg) && egg.IsPetEgg) Inventory.Remove(ieb, egg.Amount);
-            ieb = -1;
+            if (Inventory.Items.TryGetValue(indiceDoOvoEscolhido, out InvItem? egg) && egg.IsPetEgg) Inventory.Remove(indiceDoOvoEscolhido, egg.Amount);
+            indiceDoOvoEscolhido = -1;
         }
     }
     void OnPetFeed(Packet p)
@@ -131,7 +131,7 @@ public partial class WorldScene
         int x = BitConverter.ToInt32(p.Data, 6);
         if (x >= 0 && x < 100 && _entidades.TryGetValue(targetId, out Entity? e)) ShowEmotion(e, x);
     }
-    void SendPickEgg(int index) { ieb = index; GameClient.Instance.Map?.Send(new PacketWriter(423, 4).U16(index)); }
+    void SendPickEgg(int index) { indiceDoOvoEscolhido = index; GameClient.Instance.Map?.Send(new PacketWriter(423, 4).U16(index)); }
     void OnHomunInfo(Packet p)
     {
         bool wasActive = Homun.Active;

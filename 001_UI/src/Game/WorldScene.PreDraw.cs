@@ -10,16 +10,16 @@ namespace EvneVik.Game
     public partial class WorldScene
     {
         private double proximoPassoDoSoakEm = 8;
-        private readonly System.Diagnostics.Stopwatch iaw = System.Diagnostics.Stopwatch.StartNew();
+        private readonly System.Diagnostics.Stopwatch cronometroDoSoak = System.Diagnostics.Stopwatch.StartNew();
         private double tempoDoTesteSegurar = -1, tempoAteAndarParaTeste = 3;
         private readonly System.Collections.Generic.List<double> fluidezQuadros = new List<double>();
         private readonly System.Collections.Generic.List<Vector2> fluidezPosNaTela = new List<Vector2>();
         private readonly System.Collections.Generic.List<double> fluidezVelocidades = new List<double>();
         private double tempoAteTrocarDeMapa = 6.0, tempoAteProximoClique = 3.0;
         private readonly System.Collections.Generic.List<float> velocidadesMedidas = new List<float>();
-        private int ibu = -1;
-        private double ibv = 6.0, ibw = 4.0, iby = -350;
-        private double icb = -1, ice = -1, icf = -1, ici = -1, _actionAt = -1;
+        private int passoDasCapturasDeUi = -1;
+        private double tempoAteProximaCapturaDeUi = 6.0, tempoAteProcessarTestes = 4.0, iby = -350;
+        private double msDoUltimoUsoDeSkill = -1, ice = -1, icf = -1, ici = -1, _actionAt = -1;
         private readonly System.Collections.Generic.Dictionary<object, double> icu =
             new Dictionary<object, double>();
         private readonly System.Collections.Generic.Dictionary<object, int> icv =
@@ -28,40 +28,40 @@ namespace EvneVik.Game
         private readonly System.Collections.Generic.Dictionary<int, bool> icx = new Dictionary<int, bool>();
         private readonly double[] icy = new double[36];
         private readonly System.Collections.Generic.Dictionary<AssistenteCfg.Macro, double> idf = new Dictionary<AssistenteCfg.Macro, double>();
-        private readonly System.Collections.Generic.Dictionary<uint, ChatRoomSign> idh = new Dictionary<uint, ChatRoomSign>();
-        private readonly System.Collections.Generic.Dictionary<uint, float> idi = new Dictionary<uint, float>();
+        private readonly System.Collections.Generic.Dictionary<uint, ChatRoomSign> placasDeSalaPorDono = new Dictionary<uint, ChatRoomSign>();
+        private readonly System.Collections.Generic.Dictionary<uint, float> maiorAlturaDoDonoDaPlaca = new Dictionary<uint, float>();
         private string nomeDoBloqueioPedido = "", nomeDoCla = "", mestreDoCla = "", baseDoCla = "";
-        private int ieb = -1;
-        private readonly System.Collections.Generic.Dictionary<int, bool> ied = new Dictionary<int, bool>();
-        private readonly System.Collections.Generic.Dictionary<int, (Key k, bool sh, bool ct)> ief = new Dictionary<int, (Key, bool, bool)>();
-        private readonly System.Collections.Generic.Dictionary<int, MouseButton> ieg =
+        private int indiceDoOvoEscolhido = -1;
+        private readonly System.Collections.Generic.Dictionary<int, bool> botoesDoControleApertados = new Dictionary<int, bool>();
+        private readonly System.Collections.Generic.Dictionary<int, (Key k, bool sh, bool ct)> teclaSeguradaPorBotao = new Dictionary<int, (Key, bool, bool)>();
+        private readonly System.Collections.Generic.Dictionary<int, MouseButton> cliqueSeguradoPorBotao =
             new Dictionary<int, MouseButton>();
         private readonly System.Collections.Generic.Dictionary<ushort, System.Action<Packet>> _handlers = new Dictionary<ushort, System.Action<Packet>>();
         private readonly System.Collections.Generic.Dictionary<uint, Entity> _entidades = new Dictionary<uint, Entity>();
-        private double iew = 10, iez = 3;
-        private readonly System.Collections.Generic.List<Vector2> ifa = new();
-        private readonly System.Collections.Generic.List<(Vector2 pos, string nome, string chat)> ifb = new();
+        private double tempoAteTesteDeHabilidade = 10, tempoAteFalarComNpc = 3;
+        private readonly System.Collections.Generic.List<Vector2> pontosDeNpcNoMinimapa = new();
+        private readonly System.Collections.Generic.List<(Vector2 pos, string nome, string chat)> servicosNoMinimapa = new();
         private readonly System.Collections.Generic.Dictionary<string, MapView> _mapasVizinhos = new();
         private readonly System.Collections.Generic.HashSet<string> _mapasVizinhosCarregando = new();
         private int ifm = -1;
         private double ifq = 1.0;
         private readonly System.Collections.Generic.Dictionary<uint, (long phys, long hp, long vit, long sp)> _barrasConhecidas = new();
         private readonly System.Collections.Generic.HashSet<uint> ifz = new();
-        private readonly System.Collections.Generic.Dictionary<uint, (Entity ent, double t)> igd = new();
-        private readonly System.Collections.Generic.Dictionary<uint, double> ige = new();
-        private readonly System.Collections.Generic.Dictionary<string, (string fn, uint lower, int p, ulong st)> igf = new();
-        private double igi = -10.0;
-        private int igj = -1;
+        private readonly System.Collections.Generic.Dictionary<uint, (Entity ent, double t)> ultimoAtacantePorAlvo = new();
+        private readonly System.Collections.Generic.Dictionary<uint, double> ultimoSomDeGolpePorAlvo = new();
+        private readonly System.Collections.Generic.Dictionary<string, (string fn, uint lower, int p, ulong st)> sonsEmLoopDoServidor = new();
+        private double ultimaEmocaoEnviadaEm = -10.0;
+        private int emocaoPendente = -1;
         private readonly (ulong hash, int tex, byte[] g)[] ihb = new (ulong, int, byte[])[10];
         private readonly System.Collections.Generic.Dictionary<uint, Vector2> posicoesDaGuildaNoMinimapa = new();
-        private readonly System.Collections.Generic.HashSet<int> ihu = new();
+        private readonly System.Collections.Generic.HashSet<int> pacotesSemTratamentoVistos = new();
         private readonly System.Collections.Generic.Dictionary<uint, HomunAiState> estadoDaIaPorCompanheiro = new();
-        private readonly System.Collections.Generic.Dictionary<uint, GroundItemView> iia = new();
-        private int iid = -1;
+        private readonly System.Collections.Generic.Dictionary<uint, GroundItemView> itensNoChao = new();
+        private int ultimoHpVisto = -1;
         private string iim = ""; private int iin = 1;
         private Vector2I iiu = new(-1, -1);
         private Vector2 iiv = new(-1, -1);
-        private readonly System.Collections.Generic.Dictionary<uint, (Vector2 p, double t)> iix = new();
+        private readonly System.Collections.Generic.Dictionary<uint, (Vector2 p, double t)> posicoesAvisadasDaGuilda = new();
         private readonly System.Collections.Generic.Dictionary<uint, int> ijj = new();
         private readonly System.Collections.Generic.Dictionary<uint, string> _charNames = new();
         private readonly System.Collections.Generic.List<ShopWindow.BuyEntry> itensDaLojaCash = new();

@@ -69,7 +69,7 @@ public partial class WorldScene : Node
                                 Log.Info($"[lento] pacote 0x{pkt.Id:X4}: {ms:0.0} ms {ContadoresDePipeline()}");
                         }
                     }
-                    else if (ihu.Add(pkt.Id))
+                    else if (pacotesSemTratamentoVistos.Add(pkt.Id))
                     {
                         Log.Info($"[map] pacote sem tratamento 0x{pkt.Id:X4} ({pkt.Data.Length} bytes)");
                     }
@@ -118,15 +118,15 @@ public partial class WorldScene : Node
                 AtualizarNavegacao(delta);
                 VerificarPortaisProximos(delta);
                 UpdateCompanionAi(delta);
-                if (TestSkill > 0 && (iew -= delta) <= 0) ExecutarTesteHabilidade();
+                if (TestSkill > 0 && (tempoAteTesteDeHabilidade -= delta) <= 0) ExecutarTesteHabilidade();
                 H();
                 if (iov.Count > 0) ExpireAreaCasts();
                 UpdateSongTiles();
                 AtualizarGuildaNoMinimapa();
 
                 if (AutoTalk && TestTalkMapa != null && !(Session.MapName ?? "").StartsWith(TestTalkMapa))
-                    iez = 6;
-                if (AutoTalk && (iez -= delta) <= 0)
+                    tempoAteFalarComNpc = 6;
+                if (AutoTalk && (tempoAteFalarComNpc -= delta) <= 0)
                 {
                     AutoTalk = false;
                     if (TestNpcNome2 != null)
@@ -152,7 +152,7 @@ public partial class WorldScene : Node
                     }
                     else if (TestNpcNome != null && TestTalkMapa != null)
                     {
-                        iez = 3;
+                        tempoAteFalarComNpc = 3;
                         AutoTalk = true;
                     }
                     if (alvo != null && TestFechaLoja)
@@ -168,20 +168,20 @@ public partial class WorldScene : Node
                 }
 
                 // Marcadores do minimapa: servicos da cidade com icone, demais NPCs como ponto
-                ifa.Clear();
-                ifb.Clear();
+                pontosDeNpcNoMinimapa.Clear();
+                servicosNoMinimapa.Clear();
                 foreach (Entity npc in _entidades.Values)
                 {
                     if (npc.Kind is not (EntityKind.Npc or EntityKind.NpcEvent) || npc.Sprite == null || !npc.Sprite.HasBody) continue;
                     string icone = ServicosDaCidade.Icone(npc.Name);
                     if (icone != null)
-                        ifb.Add((new Vector2(npc.CellX, npc.CellY), icone, Enc.ToDisplay(npc.Name ?? "").Split('#')[0]));
+                        servicosNoMinimapa.Add((new Vector2(npc.CellX, npc.CellY), icone, Enc.ToDisplay(npc.Name ?? "").Split('#')[0]));
                     else
-                        ifa.Add(new Vector2(npc.CellX, npc.CellY));
+                        pontosDeNpcNoMinimapa.Add(new Vector2(npc.CellX, npc.CellY));
                 }
                 long tMinimapa = Prof.Begin();
-                _hud.UpdateMinimap(new Vector2(_jogador.CellX, _jogador.CellY), _jogador.ServerDir, ifa, GetPartyMarkers());
-                _hud.SetMinimapServicos(ifb);
+                _hud.UpdateMinimap(new Vector2(_jogador.CellX, _jogador.CellY), _jogador.ServerDir, pontosDeNpcNoMinimapa, GetPartyMarkers());
+                _hud.SetMinimapServicos(servicosNoMinimapa);
                 _hud.SetMinimapGuilda(aI());
                 Prof.End("w.minimapa", tMinimapa);
                 if (Party.Members.TryGetValue(Session.AccountId, out PartyMember eu))

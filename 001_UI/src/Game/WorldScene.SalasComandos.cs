@@ -36,11 +36,11 @@ public partial class WorldScene : Node
 
     void AtualizarPlaca(uint owner, ChatRoomInfo room)
     {
-        if (!idh.TryGetValue(owner, out var sign) || !GodotObject.IsInstanceValid(sign))
+        if (!placasDeSalaPorDono.TryGetValue(owner, out var sign) || !GodotObject.IsInstanceValid(sign))
         {
             sign = new ChatRoomSign();
             Entity.NameLayer?.AddChild(sign);
-            idh[owner] = sign;
+            placasDeSalaPorDono[owner] = sign;
             sign.Clicked = () => AbrirSala(owner);   // clique na placa abre a janela da sala
         }
         sign.Room = room;
@@ -56,7 +56,7 @@ public partial class WorldScene : Node
             {
                 ItemDb.Loaded -= quandoPronto;
                 foreach (var (dono, sala) in ChatRooms.ByOwner.ToList())
-                    if (idh.TryGetValue(dono, out var placa) && GodotObject.IsInstanceValid(placa) && placa.DeNpc) AtualizarPlaca(dono, sala);
+                    if (placasDeSalaPorDono.TryGetValue(dono, out var placa) && GodotObject.IsInstanceValid(placa) && placa.DeNpc) AtualizarPlaca(dono, sala);
             };
             ItemDb.Loaded += quandoPronto;
         }
@@ -157,7 +157,7 @@ public partial class WorldScene : Node
     {
         if (!ChatRooms.ByOwner.TryGetValue(owner, out var room)) return;
         // placa de loja de NPC: o clique fala com o NPC
-        if (idh.TryGetValue(owner, out var sign) && GodotObject.IsInstanceValid(sign) && sign.DeNpc)
+        if (placasDeSalaPorDono.TryGetValue(owner, out var sign) && GodotObject.IsInstanceValid(sign) && sign.DeNpc)
         {
             GameClient.Instance.Map?.Send(new PacketWriter(0x090, 7).U32(owner).U8(1));
             return;
@@ -169,22 +169,22 @@ public partial class WorldScene : Node
 
     void RemoverPlaca(uint owner)
     {
-        if (idh.Remove(owner, out var sign) && GodotObject.IsInstanceValid(sign)) sign.QueueFree();
+        if (placasDeSalaPorDono.Remove(owner, out var sign) && GodotObject.IsInstanceValid(sign)) sign.QueueFree();
     }
 
     void LimparPlacas()
     {
-        foreach (var s in idh.Values) if (GodotObject.IsInstanceValid(s)) s.QueueFree();
-        idh.Clear();
+        foreach (var s in placasDeSalaPorDono.Values) if (GodotObject.IsInstanceValid(s)) s.QueueFree();
+        placasDeSalaPorDono.Clear();
         ChatRooms.Clear();
     }
 
     // Placas de sala no ecra, acima do dono, com escala pela distancia da camera.
     void PosicionarPlacas()
     {
-        if (idh.Count == 0 || _camera?.Camera == null) return;
+        if (placasDeSalaPorDono.Count == 0 || _camera?.Camera == null) return;
         var cam = _camera.Camera;
-        foreach (var (owner, sign) in idh)
+        foreach (var (owner, sign) in placasDeSalaPorDono)
         {
             if (!GodotObject.IsInstanceValid(sign)) continue;
             if (!_entidades.TryGetValue(owner, out var e) || cam.IsPositionBehind(e.GlobalPosition) || e.HiddenForOthers) { sign.Visible = false; continue; }
@@ -196,7 +196,7 @@ public partial class WorldScene : Node
             {
                 // guarda a maior altura vista do sprite, para a placa nao descer com a animacao
                 float ah = e.Sprite?.AlturaCelulas ?? 1.6f;
-                if (!idi.TryGetValue(owner, out var amax) || ah > amax) idi[owner] = amax = ah;
+                if (!maiorAlturaDoDonoDaPlaca.TryGetValue(owner, out var amax) || ah > amax) maiorAlturaDoDonoDaPlaca[owner] = amax = ah;
                 var escNpc = ClientData.AlturaDaPlaca(e.Job);
                 sign.Position = new Vector2(Mathf.Round(s.X - sign.Size.X / 2), Mathf.Round(cam.UnprojectPosition(e.GlobalPosition + cam.GlobalTransform.Basis.Y * (amax * escNpc + .25f)).Y - sign.Size.Y));
             }

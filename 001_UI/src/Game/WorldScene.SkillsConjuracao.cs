@@ -80,7 +80,7 @@ public partial class WorldScene : Node
 				if (difX != 0 || difY != 0)
 					_jogador.ServerDir = PathFinder.ServerDir(difX, difY);
 				ioh[skillEmMira] = nivelEmMira;
-				icb = Time.GetTicksMsec();
+				msDoUltimoUsoDeSkill = Time.GetTicksMsec();
 				GameClient.Instance.Map.Send(new PacketWriter(870, 10).U16(nivelEmMira).U16(skillEmMira).U16(celula.X).U16(celula.Y), false);
 			}
 			A(celula);
@@ -124,7 +124,7 @@ public partial class WorldScene : Node
 	private void UsarSkillNoAlvo(int skill, int nivel, uint alvoId)
 	{
 		ultimaSkillUsada = skill;
-		icb = Time.GetTicksMsec();
+		msDoUltimoUsoDeSkill = Time.GetTicksMsec();
 		int alcance = EvneVik.Data.SkillDb.Range(skill, nivel);
 		if (alcance > 0 && _jogador != null && alvoId != _jogador.Id && _entidades.TryGetValue(alvoId, out var alvo))
 		{

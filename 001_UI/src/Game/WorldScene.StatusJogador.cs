@@ -72,10 +72,10 @@ public partial class WorldScene
         uint serverTick = BitConverter.ToUInt32(packet.Data, 31);
         if (sound.EndsWith(".wav", StringComparison.OrdinalIgnoreCase)) sound = sound[..^4];
         string soundKey = serverTick + ":" + sound;
-        if (type == 2) { igf.Remove(soundKey); return; }
+        if (type == 2) { sonsEmLoopDoServidor.Remove(soundKey); return; }
         if (_jogador == null || _mapa == null) return;
         A(sound, serverTick);
-        if (type == 1) igf[soundKey] = (sound, serverTick, Math.Max(500, loopMs), Time.GetTicksMsec() + (ulong)Math.Max(500, loopMs));
+        if (type == 1) sonsEmLoopDoServidor[soundKey] = (sound, serverTick, Math.Max(500, loopMs), Time.GetTicksMsec() + (ulong)Math.Max(500, loopMs));
     }
 
     /// <summary>Cutin do NPC.</summary>
@@ -287,8 +287,8 @@ public partial class WorldScene
 
     private void CM()
     {
-        int pending = igj;
-        igj = -1;
+        int pending = emocaoPendente;
+        emocaoPendente = -1;
         if (pending >= 0 && GodotObject.IsInstanceValid(this)) E(pending);
     }
 
@@ -561,8 +561,8 @@ public partial class WorldScene
         var x = BitConverter.ToInt16(packet.Data, 6);
         var y = BitConverter.ToInt16(packet.Data, 8);
         // sem coordenada: remove a posição
-        if (x <= 0 && y <= 0) { this.iix.Remove(charId); return; }
-        this.iix[charId] = (new Vector2(x, y), EffectManager.Now);
+        if (x <= 0 && y <= 0) { this.posicoesAvisadasDaGuilda.Remove(charId); return; }
+        this.posicoesAvisadasDaGuilda[charId] = (new Vector2(x, y), EffectManager.Now);
     }
 
     /// <summary>Remove o efeito mandado pelo servidor pelo tag srv:id:efeito.</summary>

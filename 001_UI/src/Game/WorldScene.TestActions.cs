@@ -350,7 +350,7 @@ public partial class WorldScene : Node
 
     private void TestPickUpItem()
     {
-        foreach (GroundItemView item in iia.Values)
+        foreach (GroundItemView item in itensNoChao.Values)
         {
             if (item.ItemId == 501)
             {

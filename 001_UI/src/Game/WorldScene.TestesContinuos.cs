@@ -226,7 +226,7 @@ public partial class WorldScene : Node
         double objects = Performance.GetMonitor(Performance.Monitor.ObjectCount);
         double resources = Performance.GetMonitor(Performance.Monitor.ObjectResourceCount);
         long ramMb = (long)(staticMb + gcMb);
-        Log.Info($"[soak] t={iaw.Elapsed.TotalMinutes:0.0}min mapa={Session.MapName} carga={LastMapLoadMs}ms pior={piorFrameDoSoak * 1000:0}ms fps={Engine.GetFramesPerSecond():0} " +
+        Log.Info($"[soak] t={cronometroDoSoak.Elapsed.TotalMinutes:0.0}min mapa={Session.MapName} carga={LastMapLoadMs}ms pior={piorFrameDoSoak * 1000:0}ms fps={Engine.GetFramesPerSecond():0} " +
                  $"ram={ramMb}MB static={staticMb:0}MB gc={gcMb}MB tex={texMb:0}MB vram={vramMb:0}MB nos={nodes:0} orfaos={orphans:0} obj={objects:0} res={resources:0} entidades={_entidades.Count} avisos={Log.Warnings} erros={Log.Errors}");
     }
 
@@ -234,9 +234,9 @@ public partial class WorldScene : Node
     private void TickUiShots(double dt)
     {
         if (UiShotsDir == null || !_mapaPronto) return;
-        ibv -= dt;
-        if (ibv > 0) return;
-        ibv = 0.8;
+        tempoAteProximaCapturaDeUi -= dt;
+        if (tempoAteProximaCapturaDeUi > 0) return;
+        tempoAteProximaCapturaDeUi = 0.8;
         (string Name, Action Open)[] shots =
         {
             ("hud", ajd.itc ??= ajd.isk.A),
@@ -256,10 +256,10 @@ public partial class WorldScene : Node
             ("carrinho", ToggleCart),
             ("menu", OpenGameMenu),
         };
-        int idx = ibu / 2;
-        if (ibu < 0)
+        int idx = passoDasCapturasDeUi / 2;
+        if (passoDasCapturasDeUi < 0)
         {
-            ibu = 0;
+            passoDasCapturasDeUi = 0;
             return;
         }
         if (idx >= shots.Length)
@@ -268,7 +268,7 @@ public partial class WorldScene : Node
             GetTree().Quit();
             return;
         }
-        if (ibu % 2 == 0)
+        if (passoDasCapturasDeUi % 2 == 0)
         {
             try
             {
@@ -294,7 +294,7 @@ public partial class WorldScene : Node
             {
             }
         }
-        ibu++;
+        passoDasCapturasDeUi++;
     }
 
     private void ScheduleAfterSecond()

@@ -151,7 +151,7 @@ public partial class WorldScene
             TestNpcNome = NpcNome;
             TestTalkMapa = a;
             AutoTalk = true;
-            Cena.iez = 1;
+            Cena.tempoAteFalarComNpc = 1;
         }
     }
 
