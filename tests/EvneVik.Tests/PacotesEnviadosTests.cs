@@ -113,7 +113,7 @@ public sealed class PacotesEnviadosTests : IDisposable
     {
         Chamar("RegistrarPacotesExtras");
         Receber(0x0BF2, w => { w.B(0); w.H(3); w.I(25, 0); });   // runa 3 na tábua 25
-        Assert.Equal((3, 25), ((int, int))_mundo.GetType().GetField("inr", Privado)!.GetValue(_mundo)!);
+        Assert.Equal((3, 25), ((int, int))_mundo.GetType().GetField("runaEmUso", Privado)!.GetValue(_mundo)!);
     }
 
     [Fact]

@@ -279,10 +279,10 @@ public partial class WorldScene : Node
 
     private void HandlePresenca(Packet p)
     {
-        ikf = BitConverter.ToInt32(p.Data, 4);
-        PresencaWindow.MudarPontos(ikf);
+        pontosDePresenca = BitConverter.ToInt32(p.Data, 4);
+        PresencaWindow.MudarPontos(pontosDePresenca);
         int segundos = BitConverter.ToInt32(p.Data, 8);
-        ikg = p.Data[2] != 0 && segundos < 3600 ? Time.GetTicksMsec() / 1000.0 + (3600 - segundos) : 0.0;
+        fimDoTimerDePresenca = p.Data[2] != 0 && segundos < 3600 ? Time.GetTicksMsec() / 1000.0 + (3600 - segundos) : 0.0;
     }
 
     private void HandleCashPontos(Packet p)
@@ -344,14 +344,14 @@ public partial class WorldScene : Node
     private void HandleCompradorAbriu(Packet p)
     {
         uint id = BitConverter.ToUInt32(p.Data, 2);
-        iki.Add(id);
+        idsComLojaDeCompra.Add(id);
         SetPetto(id, Lang.T("Compro: ") + Enc.ToDisplay(new BinReader(p.Data, 6).FixedString(80)));
     }
 
     private void HandleCompradorFechou(Packet p)
     {
         uint id = BitConverter.ToUInt32(p.Data, 2);
-        iki.Remove(id);
+        idsComLojaDeCompra.Remove(id);
         RemovePetto(id);
     }
 
@@ -421,26 +421,26 @@ public partial class WorldScene : Node
     private void HandleGuildSkills(Packet p)
     {
         pontosDeSkillDaGuilda = BitConverter.ToInt16(p.Data, 4);
-        ikr.Clear();
+        skillsDaGuilda.Clear();
 
         for (int o = 6; o + 37 <= p.Data.Length; o += 37)
         {
-            ikr.Add((BitConverter.ToUInt16(p.Data, o), BitConverter.ToUInt16(p.Data, o + 6), new BinReader(p.Data, o + 12).FixedString(24), p.Data[o + 36] != 0));
+            skillsDaGuilda.Add((BitConverter.ToUInt16(p.Data, o), BitConverter.ToUInt16(p.Data, o + 6), new BinReader(p.Data, o + 12).FixedString(24), p.Data[o + 36] != 0));
         }
 
         Guild.Skills.Clear();
-        Guild.Skills.AddRange(ikr);
+        Guild.Skills.AddRange(skillsDaGuilda);
         Guild.SkillPoints = pontosDeSkillDaGuilda;
         Guild.SkillsMudaram();
     }
 
     private void HandleGuildRelacoes(Packet p)
     {
-        ikt.Clear();
+        relacoesDaGuilda.Clear();
 
         for (int o = 4; o + 32 <= p.Data.Length; o += 32)
         {
-            ikt.Add((BitConverter.ToInt32(p.Data, o) != 0, Enc.ToDisplay(new BinReader(p.Data, o + 8).FixedString(24))));
+            relacoesDaGuilda.Add((BitConverter.ToInt32(p.Data, o) != 0, Enc.ToDisplay(new BinReader(p.Data, o + 8).FixedString(24))));
         }
     }
 
@@ -448,13 +448,13 @@ public partial class WorldScene : Node
     {
         for (int o = 4; o + 16 <= p.Data.Length; o += 16)
         {
-            iku[BitConverter.ToInt32(p.Data, o)] = (BitConverter.ToInt32(p.Data, o + 4), BitConverter.ToInt32(p.Data, o + 12));
+            cargosDaGuilda[BitConverter.ToInt32(p.Data, o)] = (BitConverter.ToInt32(p.Data, o + 4), BitConverter.ToInt32(p.Data, o + 12));
         }
     }
 
     private void SubirGuildSkill(int indice)
     {
-        (int skillId, _, _, bool podeSubir) = ikr[indice];
+        (int skillId, _, _, bool podeSubir) = skillsDaGuilda[indice];
 
         if (!Guild.IsMaster || !podeSubir || pontosDeSkillDaGuilda <= 0)
         {
@@ -462,7 +462,7 @@ public partial class WorldScene : Node
         }
 
         GameClient.Instance.Map?.Send(new PacketWriter(274, 4).U16(skillId), false);
-        ikr.Clear();
+        skillsDaGuilda.Clear();
     }
 
     private bool OutroForaDaVista(uint id)
@@ -482,7 +482,7 @@ public partial class WorldScene : Node
 
     private bool NaoMarcado(uint id)
     {
-        return !ikv.Contains(id);
+        return !comAuraDesenhada.Contains(id);
     }
 
     internal static string ResumoFps(List<double> quadros, double montarMs)

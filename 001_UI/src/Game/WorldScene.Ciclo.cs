@@ -204,16 +204,16 @@ public partial class WorldScene
         ClearGroundItems();
         LimparPlacas();
         foreach (ShopSign placa in _vendingShops.Values) if (GodotObject.IsInstanceValid(placa)) placa.QueueFree();
-        foreach (Node3D no in ioa.Values) if (GodotObject.IsInstanceValid(no)) no.QueueFree();
-        _vendingShops.Clear(); ioa.Clear(); ipd.Clear(); ipe.Clear(); ipf.Clear();
-        iot.Clear(); iov.Clear(); ultimoAtacantePorAlvo.Clear(); ultimoSomDeGolpePorAlvo.Clear(); ill.Clear(); ilo.Clear(); ilp.Clear();
+        foreach (Node3D no in unidadesNoChao.Values) if (GodotObject.IsInstanceValid(no)) no.QueueFree();
+        _vendingShops.Clear(); unidadesNoChao.Clear(); celulaDaUnidade.Clear(); tipoDaUnidade.Clear(); donoDaUnidade.Clear();
+        cancoesNoChao.Clear(); efeitosDeArea.Clear(); ultimoAtacantePorAlvo.Clear(); ultimoSomDeGolpePorAlvo.Clear(); estadosDeAparenciaPorId.Clear(); comPosturaFixa.Clear(); efeitoDaAuraPorId.Clear();
         PararCaminharSozinho();
     }
 
     private void LimparEfeitosDoMapa()
     {
-        ikv.Clear();
-        ipm.Clear();
+        comAuraDesenhada.Clear();
+        espelhosDeCristal.Clear();
         _efeitos = null;
     }
 
@@ -229,7 +229,7 @@ public partial class WorldScene
     /// <summary>Esquece o que se guardava de uma unidade que saiu da vista.</summary>
     private void LimparEstadoDe(uint id)
     {
-        ultimoAtacantePorAlvo.Remove(id); ultimoSomDeGolpePorAlvo.Remove(id); ill.Remove(id); ilo.Remove(id); _barrasConhecidas.Remove(id);
+        ultimoAtacantePorAlvo.Remove(id); ultimoSomDeGolpePorAlvo.Remove(id); estadosDeAparenciaPorId.Remove(id); comPosturaFixa.Remove(id); _barrasConhecidas.Remove(id);
     }
 
     /// <summary>A unidade sumiu: deixa de ser alvo, seguida ou mira.</summary>

@@ -482,8 +482,8 @@ public partial class WorldScene : Node
     /// Tira as auras desenhadas e esvazia a lista delas.
     private void P()
     {
-        foreach (uint id in ikv) this._efeitos?.RemoveTag("aura:" + id);
-        ikv.Clear();
+        foreach (uint id in comAuraDesenhada) this._efeitos?.RemoveTag("aura:" + id);
+        comAuraDesenhada.Clear();
     }
 
     /// Salva as linhas do chat num arquivo em user://chat. Em modo silencioso

@@ -237,7 +237,7 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 					if (me is not null)
 					{
 						Core.Log.Info($"[visual] servidor mudou minha classe visivel: {a} (de verdade {me.Job}, armadura de forma: {EquipouItemEspecial()})");
-						bool rec = Godot.Time.GetTicksMsec() - ihr < 6000;
+						bool rec = Godot.Time.GetTicksMsec() - classeVisualLiberadaEmMs < 6000;
 						if (a == me.Job) me.JobVisual = 0;
 						else if (EquipouItemEspecial() || rec || a is 4048 or 4241 or 4316)
 						{ me.JobVisual = a; e.ApplyStates(true); break; }   // só o visual muda; a classe real fica

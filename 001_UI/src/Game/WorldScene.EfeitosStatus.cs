@@ -74,48 +74,48 @@ public partial class WorldScene : Node
             this.tempoComPremiacaoPendente = 0.0;
         }
         this.i(delta);
-        double restante = this.iko - delta;
-        this.iko = restante;
+        double restante = this.tempoAteAtualizarRotulo - delta;
+        this.tempoAteAtualizarRotulo = restante;
         if (restante > 0.0)
         {
             return;
         }
-        this.iko = 0.5;
+        this.tempoAteAtualizarRotulo = 0.5;
         string texto = "";
-        if (this.ikn != null)
+        if (this.textoDoRotuloNoCanto != null)
         {
-            texto = this.ikn;
+            texto = this.textoDoRotuloNoCanto;
         }
         if (texto.Length == 0)
         {
-            if (this.ikk != null)
+            if (this.rotuloNoCanto != null)
             {
-                this.ikk.Visible = false;
+                this.rotuloNoCanto.Visible = false;
             }
             return;
         }
-        if (this.ikk == null || !Godot.GodotObject.IsInstanceValid(this.ikk))
+        if (this.rotuloNoCanto == null || !Godot.GodotObject.IsInstanceValid(this.rotuloNoCanto))
         {
-            this.ikk = new Label
+            this.rotuloNoCanto = new Label
             {
                 HorizontalAlignment = HorizontalAlignment.Right,
                 MouseFilter = Control.MouseFilterEnum.Ignore,
                 AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled
             };
-            this.ikk.AddThemeFontOverride("font", HudStyle.Bold);
-            this.ikk.AddThemeFontSizeOverride("font_size", 13);
-            this.ikk.AddThemeConstantOverride("outline_size", 5);
-            this.ikk.AddThemeColorOverride("font_outline_color", new Color(0f, 0f, 0f, 0.9f));
-            this.ikk.AddThemeColorOverride("font_color", new Color(1f, 0.92f, 0.55f, 1f));
-            this.ikk.SetAnchorsPreset(Control.LayoutPreset.TopRight, false);
-            this.ikk.OffsetLeft = -330f;
-            this.ikk.OffsetRight = -14f;
-            this.ikk.OffsetTop = 352f;
-            this.ikk.OffsetBottom = 432f;
-            this._hud.GetChild(0, false).AddChild(this.ikk, false, Node.InternalMode.Disabled);
+            this.rotuloNoCanto.AddThemeFontOverride("font", HudStyle.Bold);
+            this.rotuloNoCanto.AddThemeFontSizeOverride("font_size", 13);
+            this.rotuloNoCanto.AddThemeConstantOverride("outline_size", 5);
+            this.rotuloNoCanto.AddThemeColorOverride("font_outline_color", new Color(0f, 0f, 0f, 0.9f));
+            this.rotuloNoCanto.AddThemeColorOverride("font_color", new Color(1f, 0.92f, 0.55f, 1f));
+            this.rotuloNoCanto.SetAnchorsPreset(Control.LayoutPreset.TopRight, false);
+            this.rotuloNoCanto.OffsetLeft = -330f;
+            this.rotuloNoCanto.OffsetRight = -14f;
+            this.rotuloNoCanto.OffsetTop = 352f;
+            this.rotuloNoCanto.OffsetBottom = 432f;
+            this._hud.GetChild(0, false).AddChild(this.rotuloNoCanto, false, Node.InternalMode.Disabled);
         }
-        this.ikk.Visible = true;
-        this.ikk.Text = texto;
+        this.rotuloNoCanto.Visible = true;
+        this.rotuloNoCanto.Text = texto;
     }
 	private MemorialWindow ObterMemorial()
 	{
@@ -170,7 +170,7 @@ public partial class WorldScene : Node
 			this._hud.AddChat("Voce nao esta em uma guilda.", WorldScene.ColBad, ChatKind.Guild);
 			return;
 		}
-		if (this.ikr.Count == 0)
+		if (this.skillsDaGuilda.Count == 0)
 		{
 			Guild.RequestInfo?.Invoke();
 			GameClient.Instance.Map?.Send(new PacketWriter(335, 6).U32(3U), false);
@@ -178,7 +178,7 @@ public partial class WorldScene : Node
 			return;
 		}
 		List<string> list = [];
-		foreach (ValueTuple<int, int, string, bool> habilidade in this.ikr)
+		foreach (ValueTuple<int, int, string, bool> habilidade in this.skillsDaGuilda)
 		{
 			int skillId = habilidade.Item1;
 			int nivel = habilidade.Item2;
@@ -195,13 +195,13 @@ public partial class WorldScene : Node
 			this._hud.AddChat("Voce nao esta em uma guilda.", WorldScene.ColBad, ChatKind.Guild);
 			return;
 		}
-		if (this.ikt.Count == 0)
+		if (this.relacoesDaGuilda.Count == 0)
 		{
 			GameClient.Instance.Map?.Send(new PacketWriter(335, 6).U32(0U), false);
 			this._hud.AddChat("Sua guilda nao tem aliadas nem inimigas.", WorldScene.corDosAvisosDaGuilda, ChatKind.Guild);
 			return;
 		}
-		foreach (ValueTuple<bool, string> relacao in this.ikt)
+		foreach (ValueTuple<bool, string> relacao in this.relacoesDaGuilda)
 		{
 			bool inimiga = relacao.Item1;
 			string nome = relacao.Item2;
@@ -226,7 +226,7 @@ public partial class WorldScene : Node
 		ValueTuple<int, int> valueTuple;
 		int modo;
 		int imposto;
-		if (this.iku.TryGetValue(posicao, out valueTuple))
+		if (this.cargosDaGuilda.TryGetValue(posicao, out valueTuple))
 		{
 			modo = valueTuple.Item1;
 			imposto = valueTuple.Item2;
@@ -472,12 +472,12 @@ public partial class WorldScene : Node
 		{
 			return;
 		}
-		if (this.ilk < 0)
+		if (this.idDoEfstPrimeiraEsfera < 0)
 		{
-			this.ilk = BuffBar.IdDoEfst("EFST_SUMMON1");
+			this.idDoEfstPrimeiraEsfera = BuffBar.IdDoEfst("EFST_SUMMON1");
 		}
-		int indice = status - this.ilk;
-		if (this.ilk <= 0 || indice < 0 || indice > 4)
+		int indice = status - this.idDoEfstPrimeiraEsfera;
+		if (this.idDoEfstPrimeiraEsfera <= 0 || indice < 0 || indice > 4)
 		{
 			return;
 		}
@@ -580,7 +580,7 @@ public partial class WorldScene : Node
 	private bool TemEstadoQueSuprimeAura(uint id)
 	{
 		HashSet<int> hashSet;
-		return this.ill.TryGetValue(id, out hashSet) && System.Linq.Enumerable.Any<int>(hashSet, WorldScene.SuprimeAura);
+		return this.estadosDeAparenciaPorId.TryGetValue(id, out hashSet) && System.Linq.Enumerable.Any<int>(hashSet, WorldScene.SuprimeAura);
 	}
 	private void AplicarEstadoDeAparencia(uint id, int estado, bool ligado)
 	{
@@ -588,11 +588,11 @@ public partial class WorldScene : Node
 		{
 			if (ligado)
 			{
-				this.ilo.Add(id);
+				this.comPosturaFixa.Add(id);
 			}
 			else
 			{
-				this.ilo.Remove(id);
+				this.comPosturaFixa.Remove(id);
 			}
 			Entity entity;
 			if (this._entidades.TryGetValue(id, out entity))
@@ -604,18 +604,18 @@ public partial class WorldScene : Node
 		if (ligado)
 		{
 			HashSet<int> hashSet;
-			if (!this.ill.TryGetValue(id, out hashSet))
+			if (!this.estadosDeAparenciaPorId.TryGetValue(id, out hashSet))
 			{
-				this.ill[id] = hashSet = new HashSet<int>();
+				this.estadosDeAparenciaPorId[id] = hashSet = new HashSet<int>();
 			}
 			hashSet.Add(estado);
 		}
 		else
 		{
 			HashSet<int> hashSet2;
-			if (this.ill.TryGetValue(id, out hashSet2) && hashSet2.Remove(estado) && hashSet2.Count == 0)
+			if (this.estadosDeAparenciaPorId.TryGetValue(id, out hashSet2) && hashSet2.Remove(estado) && hashSet2.Count == 0)
 			{
-				this.ill.Remove(id);
+				this.estadosDeAparenciaPorId.Remove(id);
 			}
 		}
 		if (WorldScene.SuprimeAura(estado))
@@ -629,38 +629,38 @@ public partial class WorldScene : Node
 	}
 	private void ReaplicarChapeus()
 	{
-		this.ilo.RemoveWhere(new Predicate<uint>(this.OutroForaDaVista));
+		this.comPosturaFixa.RemoveWhere(new Predicate<uint>(this.OutroForaDaVista));
 		foreach (KeyValuePair<uint, Entity> keyValuePair in this._entidades)
 		{
 			uint key = keyValuePair.Key;
 			Entity value = keyValuePair.Value;
 			if (Godot.GodotObject.IsInstanceValid(value))
 			{
-				value.PosturaFixa = this.ilo.Contains(key);
+				value.PosturaFixa = this.comPosturaFixa.Contains(key);
 			}
 		}
 		if (this._efeitos == null)
 		{
 			return;
 		}
-		foreach (string marca in System.Linq.Enumerable.ToList<string>(this.ilm))
+		foreach (string marca in System.Linq.Enumerable.ToList<string>(this.chapeusDesenhados))
 		{
 			string[] partes = marca.Split(':', StringSplitOptions.None);
 			uint id = uint.Parse(partes[1]);
 			int estado = int.Parse(partes[2]);
 			Entity entity;
 			HashSet<int> hashSet;
-			if (!this._entidades.TryGetValue(id, out entity) || WorldScene.EstaEscondida(entity) || !this.ill.TryGetValue(id, out hashSet) || !hashSet.Contains(estado))
+			if (!this._entidades.TryGetValue(id, out entity) || WorldScene.EstaEscondida(entity) || !this.estadosDeAparenciaPorId.TryGetValue(id, out hashSet) || !hashSet.Contains(estado))
 			{
 				this._efeitos.RemoveTag(marca);
-				this.ilm.Remove(marca);
+				this.chapeusDesenhados.Remove(marca);
 			}
 		}
-		foreach (uint idSemEntidade in System.Linq.Enumerable.ToList<uint>(System.Linq.Enumerable.Where<uint>(this.ill.Keys, new Func<uint, bool>(this.OutroForaDaVista2))))
+		foreach (uint idSemEntidade in System.Linq.Enumerable.ToList<uint>(System.Linq.Enumerable.Where<uint>(this.estadosDeAparenciaPorId.Keys, new Func<uint, bool>(this.OutroForaDaVista2))))
 		{
-			this.ill.Remove(idSemEntidade);
+			this.estadosDeAparenciaPorId.Remove(idSemEntidade);
 		}
-		foreach (KeyValuePair<uint, HashSet<int>> keyValuePair2 in this.ill)
+		foreach (KeyValuePair<uint, HashSet<int>> keyValuePair2 in this.estadosDeAparenciaPorId)
 		{
 			uint key2 = keyValuePair2.Key;
 			HashSet<int> value2 = keyValuePair2.Value;
@@ -677,7 +677,7 @@ public partial class WorldScene : Node
 				foreach (int chapeu in value2)
 				{
 					string marca2 = string.Format("hat:{0}:{1}", key2, chapeu);
-					if (!this.ilm.Contains(marca2) && EffectDb.Get("hat_" + chapeu.ToString()) != null)
+					if (!this.chapeusDesenhados.Contains(marca2) && EffectDb.Get("hat_" + chapeu.ToString()) != null)
 					{
 						if ((Log.Diag))
 						{
@@ -689,7 +689,7 @@ public partial class WorldScene : Node
 							Persistent = true,
 							Tag = marca2
 						});
-						this.ilm.Add(marca2);
+						this.chapeusDesenhados.Add(marca2);
 					}
 				}
 			}
@@ -706,12 +706,12 @@ public partial class WorldScene : Node
 			return;
 		}
 		string marca = "aura:" + entidade.Id.ToString();
-		bool ativa = this.ikv.Contains(entidade.Id);
+		bool ativa = this.comAuraDesenhada.Contains(entidade.Id);
 		if (WorldScene.EstaEscondida(entidade))
 		{
 			if (ativa)
 			{
-				this.ikv.Remove(entidade.Id);
+				this.comAuraDesenhada.Remove(entidade.Id);
 				this._efeitos.RemoveTag(marca);
 			}
 			return;
@@ -720,20 +720,20 @@ public partial class WorldScene : Node
 		bool deOutro = WorldScene.SoMinhaAura && entidade != this._jogador;
 		string efeito = ((WorldScene.SemAura || suprimida || deOutro) ? null : AuraDeNivel.Efeito(entidade.Job, nivel));
 		string atual;
-		atual = ativa && this.ilp.TryGetValue(entidade.Id, out string registrado)
+		atual = ativa && this.efeitoDaAuraPorId.TryGetValue(entidade.Id, out string registrado)
 			? registrado
 			: null;
 		if (ativa && atual != efeito)
 		{
-			this.ikv.Remove(entidade.Id);
-			this.ilp.Remove(entidade.Id);
+			this.comAuraDesenhada.Remove(entidade.Id);
+			this.efeitoDaAuraPorId.Remove(entidade.Id);
 			this._efeitos.RemoveTag(marca);
 			ativa = false;
 		}
 		if (efeito != null && !ativa)
 		{
-			this.ikv.Add(entidade.Id);
-			this.ilp[entidade.Id] = efeito;
+			this.comAuraDesenhada.Add(entidade.Id);
+			this.efeitoDaAuraPorId[entidade.Id] = efeito;
 			this._efeitos.Spawn(efeito, new EffectContext
 			{
 				Owner = entidade,
@@ -750,10 +750,10 @@ public partial class WorldScene : Node
 			return;
 		}
 		this.tempoAteRevisarEfeitos = 1.0;
-		this.ikv.RemoveWhere(new Predicate<uint>(this.ForaDaVista));
-		foreach (uint idSemEntidade in System.Linq.Enumerable.ToList<uint>(System.Linq.Enumerable.Where<uint>(this.ilp.Keys, new Func<uint, bool>(this.NaoMarcado))))
+		this.comAuraDesenhada.RemoveWhere(new Predicate<uint>(this.ForaDaVista));
+		foreach (uint idSemEntidade in System.Linq.Enumerable.ToList<uint>(System.Linq.Enumerable.Where<uint>(this.efeitoDaAuraPorId.Keys, new Func<uint, bool>(this.NaoMarcado))))
 		{
-			this.ilp.Remove(idSemEntidade);
+			this.efeitoDaAuraPorId.Remove(idSemEntidade);
 		}
 		foreach (Entity entity in this._entidades.Values)
 		{
@@ -783,7 +783,7 @@ public partial class WorldScene : Node
 			}
 			Log.Info(string.Format("[aura] lista={0} pecas={1} visiveis={2} estado=0x{3:X} nivel={4}", new object[]
 			{
-				this.ikv.Contains(this._jogador.Id),
+				this.comAuraDesenhada.Contains(this._jogador.Id),
 				pecas,
 				visiveis,
 				this._jogador.EffectState,

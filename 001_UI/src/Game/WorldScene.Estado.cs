@@ -41,16 +41,16 @@ public partial class WorldScene
     private AudioStreamPlayer _ocarinaTocando;
 
     // Nomes gerados sem par descritivo
-    private bool modoCaptura, controlePreparado, ind, testeDeHabilidadeAtivo, vidaNaAguaPronta, esperandoRespostaDaSaida, lojaDeCompraAberta, jogadorBloqueando, mouseSobreOProprioJogador, aguardandoItemDbParaPlacas, temPosicaoAnterior, medicaoDoSoakLigada, andandoPeloTeclado;
-    private int skillEmMira, nivelEmMira, vezesParado, pontosDeSkillDaGuilda, curaAcumulada, bytesDoCaptchaRecebidos, quantasMarcasNoMinimapa, ini, yDoDestinoDaNavegacao, seqDoProgresso, seqDoPedidoDeTrilha, minhaTransformacao, passoDoSoak, nivelDaSkillAoChegar, membrosOnlineDoCla, membrosDoCla, seqDoPedidoCash, ultimaSkillUsada, contagemAteLogDaPosicao, texturasCriadasAntes, seqDasCancoes, indiceDoMapaDoSoak, etapaDoTesteCash;
-    private uint idDoAlvoEscolhido, idDoPersonagemSeguido, itemParaPegar, ify;
-    private double ikg, tempoAteOProximoPasso, tempoAteMostrarCura, tempoComPremiacaoPendente, iko, tempoDoSoak, piorFrameDoSoak, tempoAteAtualizarNavegacao, tempoAteSeguirDeNovo, tempoDesdeSincronia, semAndarAteMs, tempoDesdeIaDoCompanheiro, prazoParaPegar, tempoAteRevisarEfeitos, tempoDaMedicaoDeVelocidade, tempoAteApanhar, tempoAteSegurarDeNovo, ultimaRespostaAutomaticaEm, ultimoAvisoDePesoEm, tempoAteLogDoFolego, tempoAteAtualizarLuzes, iaDoCompanheiroPausadaAte, proximoSosiaEmMs, tempoAteRepetirTeclado, tempoDoTeste;
+    private bool modoCaptura, controlePreparado, navegacaoAtiva, testeDeHabilidadeAtivo, vidaNaAguaPronta, esperandoRespostaDaSaida, lojaDeCompraAberta, jogadorBloqueando, mouseSobreOProprioJogador, aguardandoItemDbParaPlacas, temPosicaoAnterior, medicaoDoSoakLigada, andandoPeloTeclado;
+    private int skillEmMira, nivelEmMira, vezesParado, pontosDeSkillDaGuilda, curaAcumulada, bytesDoCaptchaRecebidos, quantasMarcasNoMinimapa, xDoDestinoDaNavegacao, yDoDestinoDaNavegacao, seqDoProgresso, seqDoPedidoDeTrilha, minhaTransformacao, passoDoSoak, nivelDaSkillAoChegar, membrosOnlineDoCla, membrosDoCla, seqDoPedidoCash, ultimaSkillUsada, contagemAteLogDaPosicao, texturasCriadasAntes, seqDasCancoes, indiceDoMapaDoSoak, etapaDoTesteCash;
+    private uint idDoAlvoEscolhido, idDoPersonagemSeguido, itemParaPegar, idDasBarrasAtuais;
+    private double fimDoTimerDePresenca, tempoAteOProximoPasso, tempoAteMostrarCura, tempoComPremiacaoPendente, tempoAteAtualizarRotulo, tempoDoSoak, piorFrameDoSoak, tempoAteAtualizarNavegacao, tempoAteSeguirDeNovo, tempoDesdeSincronia, semAndarAteMs, tempoDesdeIaDoCompanheiro, prazoParaPegar, tempoAteRevisarEfeitos, tempoDaMedicaoDeVelocidade, tempoAteApanhar, tempoAteSegurarDeNovo, ultimaRespostaAutomaticaEm, ultimoAvisoDePesoEm, tempoAteLogDoFolego, tempoAteAtualizarLuzes, iaDoCompanheiroPausadaAte, proximoSosiaEmMs, tempoAteRepetirTeclado, tempoDoTeste;
     private float velocidadeMaxima, forcaDaAlucinacao, tempoDaVidaNaAgua;
-    private ulong roletaGirandoAteMs, ihr, ultimoUsoDeItemMs;
-    private string ultimoQueSussurrou, ikn;
+    private ulong roletaGirandoAteMs, classeVisualLiberadaEmMs, ultimoUsoDeItemMs;
+    private string ultimoQueSussurrou, textoDoRotuloNoCanto;
     private Vector2 posicaoAnterior;
-    private Vector2I ultimaDirecaoDoTeclado, destinoDaTrilha, celulaDaUltimaChecagem, inv;
-    private (int, int) inr;
+    private Vector2I ultimaDirecaoDoTeclado, destinoDaTrilha, celulaDaUltimaChecagem, destinoAoSeguir;
+    private (int, int) runaEmUso;
     private (string, int, int) salaPedida;
     private SkillTarget tipoDeAlvoEmMira;
     private Packet? pacoteAdiado;
@@ -64,9 +64,9 @@ public partial class WorldScene
     private Dictionary<int, List<EvolucaoDePet>> evolucoesDePet;
     private Dictionary<int, string[]> efeitosPorStatus;
     private Dictionary<int, string> efeitoFinalPorStatus, somDeStatusProprio, somDeStatusDoGrupo;
-    private Label ikk, rotuloDoItemNoChao;
+    private Label rotuloNoCanto, rotuloDoItemNoChao;
     private Button botaoColecoes;
-    private Control igr;
+    private Control controleDoTriangulo;
     private MeshInstance3D setasDoCaminho;
     private ImmediateMesh malhaDasSetas;
     private Godot.Timer timerDeRastro;

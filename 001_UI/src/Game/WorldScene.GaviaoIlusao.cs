@@ -57,11 +57,11 @@ public partial class WorldScene
 	}
 	void LimparFacadas()
 	{
-		foreach (var f in iot) _efeitos?.RemoveTag(f.a);
-		iot.Clear();
-		foreach (var n in ioa.Values)
+		foreach (var f in cancoesNoChao) _efeitos?.RemoveTag(f.a);
+		cancoesNoChao.Clear();
+		foreach (var n in unidadesNoChao.Values)
 			if (n is not null && GodotObject.IsInstanceValid(n)) n.QueueFree();
-		ioa.Clear();
+		unidadesNoChao.Clear();
 	}
 	// Exclamacao estilo RO -- "!!" -- como texto que sobe e some, no movimento do GRITO.
 	void GritouSkill(Entity quem, int id)
@@ -70,8 +70,8 @@ public partial class WorldScene
 		if (quem.Kind != EntityKind.Player && quem.Kind != EntityKind.Homunculus && quem.Kind != EntityKind.Merc) return;
 		if (skillsSemPoseNemGrito.Contains(id)) return;
 		var agora = EffectManager.Now;
-		if (ipr.TryGetValue((quem.Id, id), out var ultimo) && agora - ultimo < 250) return;
-		ipr[(quem.Id, id)] = agora;
+		if (ultimoGritoDeSkill.TryGetValue((quem.Id, id), out var ultimo) && agora - ultimo < 250) return;
+		ultimoGritoDeSkill[(quem.Id, id)] = agora;
 		var nome = SkillDb.NomeDoGrito(id);
 		if (string.IsNullOrEmpty(nome)) return;
 		var cam = _camera?.Camera;
@@ -483,7 +483,7 @@ public partial class WorldScene
 			return;
 		}
 		if (accountId == Session.AccountId) { _hud.VendMine.Open(); return; }
-		if (iki.Contains(accountId))
+		if (idsComLojaDeCompra.Contains(accountId))
 		{
 			GameClient.Instance.Map?.Send(new PacketWriter(0x817, 6)
 				.U32(accountId), false);

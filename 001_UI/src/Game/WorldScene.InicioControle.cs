@@ -444,7 +444,7 @@ public partial class WorldScene : Node
 		{
 			if (!AtaqueEmCurso())
 			{
-				imv = true;
+				ataqueContinuo = true;
 				_actionAt = Time.GetTicksMsec();
 				GameClient.Instance.Map.Send(new PacketWriter(0x0437, 7).U32(alvo.Id).U8(7), false);
 			}

@@ -49,7 +49,7 @@ public partial class WorldScene : Node
             else if (!w())
             {
                 _actionAt = Time.GetTicksMsec();
-                GameClient.Instance.Map?.Send(new PacketWriter(1079, 7).U32(_actorId).U8(imv ? 7 : 0), false);
+                GameClient.Instance.Map?.Send(new PacketWriter(1079, 7).U32(_actorId).U8(ataqueContinuo ? 7 : 0), false);
             }
             _actorId = 0u;
             return;
@@ -125,10 +125,10 @@ public partial class WorldScene : Node
 
     private void IniciarNavegacao(string nome, string mapa, int x, int y)
     {
-        ind = true;
+        navegacaoAtiva = true;
         nomeDoDestinoDaNavegacao = nome;
         mapaDoDestinoDaNavegacao = mapa.Replace(".gat", "");
-        ini = x;
+        xDoDestinoDaNavegacao = x;
         yDoDestinoDaNavegacao = y;
         ultimoAvisoDaNavegacao = "";
         tempoAteAtualizarNavegacao = 0d;
@@ -143,8 +143,8 @@ public partial class WorldScene : Node
 
     private void PararNavegacao(string mensagem = null)
     {
-        if (!ind) return;
-        ind = false;
+        if (!navegacaoAtiva) return;
+        navegacaoAtiva = false;
         LimparMarcasDoMinimapa();
         if (setasDoCaminho != null && GodotObject.IsInstanceValid(setasDoCaminho)) setasDoCaminho.Visible = false;
         if (mensagem != null) MostrarMensagem(mensagem);
@@ -159,7 +159,7 @@ public partial class WorldScene : Node
 
     private void AtualizarNavegacao(double delta)
     {
-        if (!ind || _mapa == null || _jogador == null) return;
+        if (!navegacaoAtiva || _mapa == null || _jogador == null) return;
         if ((tempoAteAtualizarNavegacao -= delta) > 0d) return;
         tempoAteAtualizarNavegacao = 0.4;
         string mapaAtual = _mapa.MapName.Replace(".gat", "");
@@ -168,12 +168,12 @@ public partial class WorldScene : Node
         int x, y;
         if (mapaAtual.Equals(mapaDoDestinoDaNavegacao, StringComparison.OrdinalIgnoreCase))
         {
-            if (ini < 0)
+            if (xDoDestinoDaNavegacao < 0)
             {
                 PararNavegacao(Lang.F("Voce chegou: {0} fica neste mapa.", nomeDoDestinoDaNavegacao));
                 return;
             }
-            x = ini;
+            x = xDoDestinoDaNavegacao;
             y = yDoDestinoDaNavegacao;
             if (Math.Abs(x - meuX) <= 3 && Math.Abs(y - meuY) <= 3)
             {
@@ -302,7 +302,7 @@ public partial class WorldScene : Node
         runas.Usar = (invIdx, slot) => gc?.Map?.Send(new PacketWriter(2841, 26).U16(invIdx).U32((uint)slot).Zero(20), false);
         runas.Desmontar = (it, qtd) => gc?.Map?.Send(new PacketWriter(2789, 24).U32((uint)it.Index).U32((uint)qtd).Zero(16), false);
         runas.Closed += () => gc?.FecharRunas();
-        if (inr.Item1 != 0) runas.EmUso(inr.Item1, inr.Item2);
+        if (runaEmUso.Item1 != 0) runas.EmUso(runaEmUso.Item1, runaEmUso.Item2);
         return runas;
     }
 
@@ -349,7 +349,7 @@ public partial class WorldScene : Node
         _actorId = 0u;
         idDoPersonagemSeguido = alvo.Id;
         tempoAteSeguirDeNovo = 0d;
-        inv = new Vector2I(-1, -1);
+        destinoAoSeguir = new Vector2I(-1, -1);
         _hud.AddChat(Lang.F("Seguindo {0}.", alvo.Name), new Color(0.7f, 0.85f, 1f), ChatKind.System);
     }
 
@@ -371,7 +371,7 @@ public partial class WorldScene : Node
         int meuX = Mathf.RoundToInt(_jogador.CellX), meuY = Mathf.RoundToInt(_jogador.CellY);
         if (Math.Max(Math.Abs(alvoX - meuX), Math.Abs(alvoY - meuY)) <= 2)
         {
-            inv = new Vector2I(-1, -1);
+            destinoAoSeguir = new Vector2I(-1, -1);
             return;
         }
         var destino = new Vector2I(alvoX, alvoY);
@@ -384,9 +384,9 @@ public partial class WorldScene : Node
                 break;
             }
         }
-        if (destino != inv)
+        if (destino != destinoAoSeguir)
         {
-            inv = destino;
+            destinoAoSeguir = destino;
             AndarAteCelula(destino);
         }
     }
@@ -526,7 +526,7 @@ public partial class WorldScene : Node
         }
         if (skill.Inf.HasFlag(SkillTarget.Ground) || skill.Inf.HasFlag(SkillTarget.Trap))
         {
-            ioh[skillId] = skill.Level;
+            nivelUsadoNoChao[skillId] = skill.Level;
             GameClient.Instance.Map.Send(new PacketWriter(870, 10).U16(skill.Level).U16(skillId).U16((int)_jogador.CellX + TestSkillDist).U16((int)_jogador.CellY), false);
             Log.Info($"[testskill] {skillId} nv {skill.Level}: no chao em ({_jogador.CellX + TestSkillDist},{_jogador.CellY})");
             return;

@@ -526,7 +526,7 @@ public partial class WorldScene : Node
             }
             if (entity2.FuriaNoCorpo && entity2.BodyState == 0)
             {
-                entity2.Sprite.Tint = ire.Next(14) > 0 ? corDaFuriaNoCorpo : corDoLampejoDaFuria;
+                entity2.Sprite.Tint = sorteioDaFuria.Next(14) > 0 ? corDaFuriaNoCorpo : corDoLampejoDaFuria;
             }
             Color? corDoRastro = entity2.CorDoRastro;
             if (corDoRastro.HasValue)

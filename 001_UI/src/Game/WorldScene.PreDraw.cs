@@ -67,19 +67,19 @@ namespace EvneVik.Game
         private readonly System.Collections.Generic.List<ShopWindow.BuyEntry> itensDaLojaCash = new();
         private readonly System.Collections.Generic.Dictionary<int, int> abaPorItemCash = new();
         private readonly System.Collections.Generic.List<int> abasDosItensCash = new();
-        private int ikf = -1;
-        private readonly System.Collections.Generic.HashSet<uint> iki = new();
-        private readonly System.Collections.Generic.List<(int gid, int stock, string name, bool ench)> ikr = new();
-        private readonly System.Collections.Generic.List<(bool fav, string label)> ikt = new();
-        private readonly System.Collections.Generic.Dictionary<int, (int aid, int count)> iku = new();
-        private readonly System.Collections.Generic.HashSet<uint> ikv = new();
+        private int pontosDePresenca = -1;
+        private readonly System.Collections.Generic.HashSet<uint> idsComLojaDeCompra = new();
+        private readonly System.Collections.Generic.List<(int gid, int stock, string name, bool ench)> skillsDaGuilda = new();
+        private readonly System.Collections.Generic.List<(bool fav, string label)> relacoesDaGuilda = new();
+        private readonly System.Collections.Generic.Dictionary<int, (int aid, int count)> cargosDaGuilda = new();
+        private readonly System.Collections.Generic.HashSet<uint> comAuraDesenhada = new();
         private int idDoEfstConfusao = -2;
-        private int ilk = -1;
-        private readonly System.Collections.Generic.Dictionary<uint, System.Collections.Generic.HashSet<int>> ill = new();
-        private readonly System.Collections.Generic.HashSet<string> ilm =
+        private int idDoEfstPrimeiraEsfera = -1;
+        private readonly System.Collections.Generic.Dictionary<uint, System.Collections.Generic.HashSet<int>> estadosDeAparenciaPorId = new();
+        private readonly System.Collections.Generic.HashSet<string> chapeusDesenhados =
             new HashSet<string>();
-        private readonly System.Collections.Generic.HashSet<uint> ilo = new();
-        private readonly System.Collections.Generic.Dictionary<uint, string> ilp = new();
+        private readonly System.Collections.Generic.HashSet<uint> comPosturaFixa = new();
+        private readonly System.Collections.Generic.Dictionary<uint, string> efeitoDaAuraPorId = new();
         private readonly System.Collections.Generic.HashSet<string> _tagsDoMapa = new();
         private readonly System.Collections.Generic.List<MuralhaCeleste.Parede> _muralhas = new();
         private readonly System.Collections.Generic.Dictionary<int, ShaderMaterial> _muralhaMats = new();
@@ -88,23 +88,23 @@ namespace EvneVik.Game
         private readonly ulong[] _et = new ulong[20 * 20];
         private readonly ulong[] _eu = new ulong[20 * 20];
         private bool _mg = true; private double ims = -1;
-        private bool imv = true;
+        private bool ataqueContinuo = true;
         private readonly System.Collections.Generic.Dictionary<uint, (int pqx, int pqy, int x, int y)> _missoesNoMinimapa = new();
         private string nomeDoDestinoDaNavegacao = "", mapaDoDestinoDaNavegacao = "", ultimoAvisoDaNavegacao = "";
-        private readonly System.Collections.Generic.Dictionary<uint, Node3D> ioa = new();
-        private readonly System.Collections.Generic.Dictionary<int, int> ioh = new();
-        private readonly System.Collections.Generic.Dictionary<uint, double> iom = new();
-        private readonly System.Collections.Generic.Dictionary<uint, double> ioo = new();
-        private readonly System.Collections.Generic.List<CancaoEmCurso> iot = new();
-        private readonly System.Collections.Generic.List<HabilidadeDeArea> iov = new();
-        private readonly System.Collections.Generic.Dictionary<uint, double> iox = new();
-        private readonly System.Collections.Generic.Dictionary<uint, (int stance, int frame)> ipd = new();
-        private readonly System.Collections.Generic.Dictionary<uint, int> ipe = new();
-        private readonly System.Collections.Generic.Dictionary<uint, (uint target, double time)> ipf = new();
-        private readonly System.Collections.Generic.Dictionary<uint, EspelhoCristal> ipm = new();
-        private readonly System.Collections.Generic.Dictionary<(uint heroId, int slot), double> ipr = new();
-        private readonly System.Collections.Generic.Dictionary<(uint heroId, int slot), double> ips = new();
-        private readonly System.Collections.Generic.Dictionary<(uint heroId, int slot), double> ipt = new();
+        private readonly System.Collections.Generic.Dictionary<uint, Node3D> unidadesNoChao = new();
+        private readonly System.Collections.Generic.Dictionary<int, int> nivelUsadoNoChao = new();
+        private readonly System.Collections.Generic.Dictionary<uint, double> ultimoEfeitoDeRosto = new();
+        private readonly System.Collections.Generic.Dictionary<uint, double> ultimoAtordoamento = new();
+        private readonly System.Collections.Generic.List<CancaoEmCurso> cancoesNoChao = new();
+        private readonly System.Collections.Generic.List<HabilidadeDeArea> efeitosDeArea = new();
+        private readonly System.Collections.Generic.Dictionary<uint, double> ultimaMiragemPorId = new();
+        private readonly System.Collections.Generic.Dictionary<uint, (int stance, int frame)> celulaDaUnidade = new();
+        private readonly System.Collections.Generic.Dictionary<uint, int> tipoDaUnidade = new();
+        private readonly System.Collections.Generic.Dictionary<uint, (uint target, double time)> donoDaUnidade = new();
+        private readonly System.Collections.Generic.Dictionary<uint, EspelhoCristal> espelhosDeCristal = new();
+        private readonly System.Collections.Generic.Dictionary<(uint heroId, int slot), double> ultimoGritoDeSkill = new();
+        private readonly System.Collections.Generic.Dictionary<(uint heroId, int slot), double> ultimoDanoDeSkill = new();
+        private readonly System.Collections.Generic.Dictionary<(uint heroId, int slot), double> ultimoUsoNoChao = new();
         private readonly System.Collections.Generic.List<Entity> sosiasDaIlusao = new();
         private Vector2I destinoDoTeclado = new(-1, -1);
         private readonly System.Collections.Generic.Dictionary<uint, ShopSign> _vendingShops = new();
@@ -113,6 +113,6 @@ namespace EvneVik.Game
         private readonly System.Collections.Generic.List<Vector2I> celulasDeAgua = new();
         private readonly System.Collections.Generic.Dictionary<Vector2I, int> _cellMarks = new();
         private readonly System.Collections.Generic.List<(int ax, string a)> efeitosDeVirtude = new();
-        private readonly System.Random ire = new();
+        private readonly System.Random sorteioDaFuria = new();
     }
 }

@@ -120,7 +120,7 @@ public partial class WorldScene : Node
                 UpdateCompanionAi(delta);
                 if (TestSkill > 0 && (tempoAteTesteDeHabilidade -= delta) <= 0) ExecutarTesteHabilidade();
                 H();
-                if (iov.Count > 0) ExpireAreaCasts();
+                if (efeitosDeArea.Count > 0) ExpireAreaCasts();
                 UpdateSongTiles();
                 AtualizarGuildaNoMinimapa();
 

@@ -365,9 +365,9 @@ public partial class WorldScene
 	void AtualizarPresencaNosAtalhos()
 	{
 		if (atalhosDoMinimapa == null) return;
-		bool cim = ikf >= 0 && _mapaPronto && !_carregando;
-		double seg = ikg > 0 ? ikg - Time.GetTicksMsec() / 1000.0 : 0;
-		atalhosDoMinimapa.Presenca(Math.Max(0, ikf), seg, cim);
+		bool cim = pontosDePresenca >= 0 && _mapaPronto && !_carregando;
+		double seg = fimDoTimerDePresenca > 0 ? fimDoTimerDePresenca - Time.GetTicksMsec() / 1000.0 : 0;
+		atalhosDoMinimapa.Presenca(Math.Max(0, pontosDePresenca), seg, cim);
 	}
 	/// Moeda do Zeny de cash: primeiro tenta o asset (assets/interface/moeda_cash.png, 28×28);
 	/// se não existir, desenha uma moeda por código.

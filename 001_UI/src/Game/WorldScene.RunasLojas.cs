@@ -128,14 +128,14 @@ public partial class WorldScene : Node
 	{
 		int tag = BitConverter.ToUInt16(p.Data, 3), board = (int)BitConverter.ToUInt32(p.Data, 5);
 		if (TestRunas) Log.Info($"[runas] em uso: tag {tag} tabua {board}");
-		if (tag != 0) inr = board != 0 ? (tag, board) : default;
+		if (tag != 0) runaEmUso = board != 0 ? (tag, board) : default;
 		if (runas != null && GodotObject.IsInstanceValid(runas)) runas.EmUso(tag, board);
 	}
 
 	private void OnBoardInUse(Packet p)
 	{
 		int tag = BitConverter.ToUInt16(p.Data, 3), board = (int)BitConverter.ToUInt32(p.Data, 5);
-		inr = (tag, board);
+		runaEmUso = (tag, board);
 		if (runas != null && GodotObject.IsInstanceValid(runas)) runas.EmUso(tag, board);
 	}
 	/// <summary>(id u32) x8 @2, (qtd u16) x8 @34 — resultado @50.</summary>

@@ -278,7 +278,7 @@ public partial class WorldScene : Node
             case "/sound": AudioSettings.Effects = AudioSettings.Effects > 0f ? 0f : .6f; AudioSettings.Apply(); ClientConfig.Save(); Alternado("Sound", AudioSettings.Effects > 0f); return true;
             case "/bgm":   AudioSettings.Music = AudioSettings.Music > 0f ? 0f : .5f;   AudioSettings.Apply(); ClientConfig.Save(); Alternado("BGM", AudioSettings.Music > 0f); return true;
             case "/miss":     MostrarErros = !MostrarErros; Alternado("Miss", MostrarErros); return true;
-            case "/aura":     SemAura = !SemAura; if (SemAura) { foreach (var id in ikv) _efeitos?.RemoveTag("aura:" + id); ikv.Clear(); } Alternado("Aura", !SemAura); return true;
+            case "/aura":     SemAura = !SemAura; if (SemAura) { foreach (var id in comAuraDesenhada) _efeitos?.RemoveTag("aura:" + id); comAuraDesenhada.Clear(); } Alternado("Aura", !SemAura); return true;
             case "/showname": GraphicsSettings.PlayerNamesOnHover = !GraphicsSettings.PlayerNamesOnHover; ClientConfig.Save(); foreach (var pe in _entidades.Values) pe.UpdateName(); Alternado("Showname", !GraphicsSettings.PlayerNamesOnHover); return true;   // showname: nomes so com mouseover
             case "/camera":  // troca o estilo de camera
                 GraphicsSettings.CameraStyle = GraphicsSettings.CameraStyle == 0 ? 1 : 0;

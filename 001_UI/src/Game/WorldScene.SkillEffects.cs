@@ -39,12 +39,12 @@ public partial class WorldScene : Node
 		if (_efeitos == null || _mapa == null || !tapeteDeCancaoPorSkill.TryGetValue(skillId, out string? effect) || EffectDb.Get(effect) == null)
 			return;
 
-		for (int i = iot.Count - 1; i >= 0; i--)
+		for (int i = cancoesNoChao.Count - 1; i >= 0; i--)
 		{
-			if (iot[i].A == caster)
+			if (cancoesNoChao[i].A == caster)
 			{
-				_efeitos.RemoveTag(iot[i].a);
-				iot.RemoveAt(i);
+				_efeitos.RemoveTag(cancoesNoChao[i].a);
+				cancoesNoChao.RemoveAt(i);
 			}
 		}
 
@@ -55,7 +55,7 @@ public partial class WorldScene : Node
 		seqDasCancoes++;
 		song.a = "cancao:" + seqDasCancoes.ToString();
 		song.Validade = EffectManager.Now + 1000d;
-		iot.Add(song);
+		cancoesNoChao.Add(song);
 		SpawnSongTiles(song);
 	}
 
@@ -86,17 +86,17 @@ public partial class WorldScene : Node
 	/// <summary>Drops song tiles whose caster is gone or expired, and moves them along when the caster changes cell.</summary>
 	private void UpdateSongTiles()
 	{
-		if (iot.Count == 0 || _efeitos == null || _mapa == null)
+		if (cancoesNoChao.Count == 0 || _efeitos == null || _mapa == null)
 			return;
 
-		for (int i = iot.Count - 1; i >= 0; i--)
+		for (int i = cancoesNoChao.Count - 1; i >= 0; i--)
 		{
-			CancaoEmCurso song = iot[i];
+			CancaoEmCurso song = cancoesNoChao[i];
 
 			if (!GodotObject.IsInstanceValid(song.A) || !song.A.IsInsideTree() || song.A.IsDead || !song.A.Visible || EffectManager.Now > song.Validade)
 			{
 				_efeitos.RemoveTag(song.a);
-				iot.RemoveAt(i);
+				cancoesNoChao.RemoveAt(i);
 			}
 			else if (Mathf.RoundToInt(song.A.CellX) != song.CelulaX || Mathf.RoundToInt(song.A.CellY) != song.CelulaY)
 			{
@@ -230,9 +230,9 @@ public partial class WorldScene : Node
 	{
 		double now = EffectManager.Now;
 
-		for (int i = iov.Count - 1; i >= 0; i--)
+		for (int i = efeitosDeArea.Count - 1; i >= 0; i--)
 		{
-			HabilidadeDeArea area = iov[i];
+			HabilidadeDeArea area = efeitosDeArea[i];
 
 			if (now > area.a || area.UnidadesNoChao.Count == 0 && now > area.Inicio + 1500d)
 			{
@@ -241,7 +241,7 @@ public partial class WorldScene : Node
 				if (area.Habilidade > 0)
 					_efeitos?.SkillEffects("endEffectId", area.Habilidade, null, null, area.Posicao, 0d, -1d, null, false);
 
-				iov.RemoveAt(i);
+				efeitosDeArea.RemoveAt(i);
 			}
 		}
 	}
@@ -485,13 +485,13 @@ public partial class WorldScene : Node
 	/// <summary>Switches a ground unit's effect to another unit type; false when the unit isn't known.</summary>
 	private bool SwapUnitEffect(uint unitId, int unitType)
 	{
-		if (!ioa.ContainsKey(unitId) || !ipd.TryGetValue(unitId, out var cell) || _efeitos == null || _mapa == null)
+		if (!unidadesNoChao.ContainsKey(unitId) || !celulaDaUnidade.TryGetValue(unitId, out var cell) || _efeitos == null || _mapa == null)
 			return false;
 
-		if (ipe.TryGetValue(unitId, out int current) && current == unitType)
+		if (tipoDaUnidade.TryGetValue(unitId, out int current) && current == unitType)
 			return true;
 
-		ipe[unitId] = unitType;
+		tipoDaUnidade[unitId] = unitType;
 		string? effect = EffectDb.Unit(unitType);
 		_efeitos.RemoveTag("unit:" + unitId.ToString());
 
@@ -502,7 +502,7 @@ public partial class WorldScene : Node
 				Position = new EffPos(cell.Item1, cell.Item2, -_mapa.HeightAt(cell.Item1 + 0.5f, cell.Item2 + 0.5f)),
 				Persistent = true,
 				Tag = "unit:" + unitId.ToString(),
-				DonoId = ipf.TryGetValue(unitId, out var owner) ? owner.Item1 : 0u
+				DonoId = donoDaUnidade.TryGetValue(unitId, out var owner) ? owner.Item1 : 0u
 			});
 		}
 
@@ -528,16 +528,16 @@ public partial class WorldScene : Node
 
 		uint ownerId = BitConverter.ToUInt32(p.Data, 8);
 
-		for (int i = iov.Count - 1; i >= 0; i--)
+		for (int i = efeitosDeArea.Count - 1; i >= 0; i--)
 		{
-			if (iov[i].A == ownerId && EffectManager.Now - iov[i].Inicio < 1500d)
+			if (efeitosDeArea[i].A == ownerId && EffectManager.Now - efeitosDeArea[i].Inicio < 1500d)
 			{
-				iov[i].UnidadesNoChao.Add(unitId);
+				efeitosDeArea[i].UnidadesNoChao.Add(unitId);
 				break;
 			}
 		}
 
-		ipf[unitId] = (ownerId, EffectManager.Now);
+		donoDaUnidade[unitId] = (ownerId, EffectManager.Now);
 
 		if (unitType == 294 && _entidades.TryGetValue(ownerId, out Entity? caster))
 		{
@@ -566,7 +566,7 @@ public partial class WorldScene : Node
 			if (clone.Sprite != null)
 				clone.Sprite.Tint = clone.TintBase = new Color(0.68f, 0.68f, 0.68f, 1f);
 
-			ioa[unitId] = clone;
+			unidadesNoChao[unitId] = clone;
 			clone.Visible = false;
 			GetTree().CreateTimer(1d).Timeout += () =>
 			{
@@ -576,9 +576,9 @@ public partial class WorldScene : Node
 
 			double now = EffectManager.Now;
 
-			if (!iox.TryGetValue(caster.Id, out double last) || now - last > 900d)
+			if (!ultimaMiragemPorId.TryGetValue(caster.Id, out double last) || now - last > 900d)
 			{
-				iox[caster.Id] = now;
+				ultimaMiragemPorId[caster.Id] = now;
 				SpreadMirageClones(caster);
 			}
 
@@ -588,8 +588,8 @@ public partial class WorldScene : Node
 			return;
 		}
 
-		ipd[unitId] = (x, y);
-		ipe[unitId] = unitType;
+		celulaDaUnidade[unitId] = (x, y);
+		tipoDaUnidade[unitId] = unitType;
 
 		if (unitType == 129)
 			GetTree().CreateTimer(1d).Timeout += () => SwapUnitEffect(unitId, 128);
@@ -608,14 +608,14 @@ public partial class WorldScene : Node
 				Tag = "unit:" + unitId.ToString(),
 				DonoId = ownerId
 			});
-			ioa[unitId] = null;
+			unidadesNoChao[unitId] = null;
 
 			return;
 		}
 
 		if (!MostrarUnidadesSemEfeito)
 		{
-			ioa[unitId] = null;
+			unidadesNoChao[unitId] = null;
 
 			return;
 		}
@@ -636,7 +636,7 @@ public partial class WorldScene : Node
 		Tween pulse = marker.CreateTween().SetLoops(0);
 		pulse.TweenProperty(marker, "scale", new Vector3(1.1f, 1f, 1.1f), 0.5);
 		pulse.TweenProperty(marker, "scale", Vector3.One, 0.5);
-		ioa[unitId] = marker;
+		unidadesNoChao[unitId] = marker;
 	}
 
 	/// <summary>Marker color for a ground unit without an effect.</summary>
@@ -673,7 +673,7 @@ public partial class WorldScene : Node
 
 		if (p.Data[15] == 0 || p.Data[16] == 0)
 		{
-			ioa[unitId] = null;
+			unidadesNoChao[unitId] = null;
 
 			return;
 		}
@@ -685,7 +685,7 @@ public partial class WorldScene : Node
 
 		if (string.IsNullOrWhiteSpace(text))
 		{
-			ioa[unitId] = null;
+			unidadesNoChao[unitId] = null;
 
 			return;
 		}
@@ -703,20 +703,20 @@ public partial class WorldScene : Node
 			Position = _mapa.RoPosition(x, y) + new Vector3(0f, -0.6f, 0f)
 		};
 		_mapa.Root.AddChild(label);
-		ioa[unitId] = label;
+		unidadesNoChao[unitId] = label;
 	}
 
 	/// <summary>Forgets a ground unit and frees its node and effect.</summary>
 	private void RemoveGroundUnit(uint unitId)
 	{
-		foreach (HabilidadeDeArea area in iov)
+		foreach (HabilidadeDeArea area in efeitosDeArea)
 			area.UnidadesNoChao.Remove(unitId);
 
-		ipd.Remove(unitId);
-		ipe.Remove(unitId);
-		ipf.Remove(unitId);
+		celulaDaUnidade.Remove(unitId);
+		tipoDaUnidade.Remove(unitId);
+		donoDaUnidade.Remove(unitId);
 
-		if (!ioa.Remove(unitId, out var node))
+		if (!unidadesNoChao.Remove(unitId, out var node))
 			return;
 
 		if (node != null && GodotObject.IsInstanceValid(node))
@@ -771,13 +771,13 @@ public partial class WorldScene : Node
 		if (_mapa == null)
 			return;
 
-		if (ipm.TryGetValue(actorId, out var mirror) && GodotObject.IsInstanceValid(mirror))
+		if (espelhosDeCristal.TryGetValue(actorId, out var mirror) && GodotObject.IsInstanceValid(mirror))
 		{
 			mirror.ReiniciarTempo();
 			mirror.Fechar();
 		}
 
-		ipm.Remove(actorId);
+		espelhosDeCristal.Remove(actorId);
 
 		if (!open)
 		{
@@ -794,7 +794,7 @@ public partial class WorldScene : Node
 		EspelhoCristal? opened = EspelhoCristal.Abrir(_mapa, owner.CellX, owner.CellY, 17f);
 
 		if (opened != null)
-			ipm[actorId] = opened;
+			espelhosDeCristal[actorId] = opened;
 
 		if (IsNearPlayer(owner))
 			_hud.MundoEspelho(true);

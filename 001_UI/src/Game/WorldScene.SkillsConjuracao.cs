@@ -79,7 +79,7 @@ public partial class WorldScene : Node
 				int difY = celula.Y - Mathf.RoundToInt(_jogador.CellY);
 				if (difX != 0 || difY != 0)
 					_jogador.ServerDir = PathFinder.ServerDir(difX, difY);
-				ioh[skillEmMira] = nivelEmMira;
+				nivelUsadoNoChao[skillEmMira] = nivelEmMira;
 				msDoUltimoUsoDeSkill = Time.GetTicksMsec();
 				GameClient.Instance.Map.Send(new PacketWriter(870, 10).U16(nivelEmMira).U16(skillEmMira).U16(celula.X).U16(celula.Y), false);
 			}
@@ -238,7 +238,7 @@ public partial class WorldScene : Node
 
 		if (chao.HasValue && tempo > 0)
 		{
-			int nivel = origem == _jogador && ioh.TryGetValue(skill, out int nv) ? nv : 0;
+			int nivel = origem == _jogador && nivelUsadoNoChao.TryGetValue(skill, out int nv) ? nv : 0;
 			int tamanho = EvneVik.Data.SkillDb.Scale(skill, nivel);
 			if (tamanho <= 0)
 				tamanho = EffectDb.CastSize(skill, nivel);
@@ -281,11 +281,11 @@ public partial class WorldScene : Node
 	{
 		if (_efeitos == null || quem == null || !efeitoDeRostoPorSkill.TryGetValue(skill, out int efeitoBase)) return;
 		double agora = EffectManager.Now;
-		if (iom.TryGetValue(quem.Id, out double ultimo) && agora - ultimo < 700d) return;
+		if (ultimoEfeitoDeRosto.TryGetValue(quem.Id, out double ultimo) && agora - ultimo < 700d) return;
 		float difX = x - quem.CellX;
 		float difY = y - quem.CellY;
 		if (Mathf.Abs(difX) < 0.01f && Mathf.Abs(difY) < 0.01f) return;
-		iom[quem.Id] = agora;
+		ultimoEfeitoDeRosto[quem.Id] = agora;
 		float angulo = Mathf.PosMod(Mathf.RadToDeg(Mathf.Atan2(difX, -difY)), 360f);
 		int lado = angulo < 90f ? 1 : angulo < 180f ? 0 : angulo < 270f ? 3 : 2;
 		_efeitos.Spawn((efeitoBase + lado).ToString(), new EffectContext { Owner = quem });
@@ -296,8 +296,8 @@ public partial class WorldScene : Node
 	{
 		if (_efeitos == null || quem == null || skill != 2005) return;
 		double agora = EffectManager.Now;
-		if (ioo.TryGetValue(quem.Id, out double ultimo) && agora - ultimo < 700d) return;
-		ioo[quem.Id] = agora;
+		if (ultimoAtordoamento.TryGetValue(quem.Id, out double ultimo) && agora - ultimo < 700d) return;
+		ultimoAtordoamento[quem.Id] = agora;
 		bool diagonal = true;
 		Camera3D? cam = GetViewport()?.GetCamera3D();
 		if (cam != null && outro != null && outro != quem)
@@ -328,10 +328,10 @@ public partial class WorldScene : Node
 			A(origem, alvo);
 			if (testeDeHabilidadeAtivo)
 				Log.Info($"[testskill] dano da skill {skill} de {origemId} em {alvoId}: {dano} x{golpes}, acao {acao}, t={agora:0}");
-			bool repetido = ips.TryGetValue((origemId, skill), out double ultimo) && agora - ultimo < 150d;
-			ips[(origemId, skill)] = agora;
-			if (ips.Count > 400)
-				ips.Clear();
+			bool repetido = ultimoDanoDeSkill.TryGetValue((origemId, skill), out double ultimo) && agora - ultimo < 150d;
+			ultimoDanoDeSkill[(origemId, skill)] = agora;
+			if (ultimoDanoDeSkill.Count > 400)
+				ultimoDanoDeSkill.Clear();
 			if (repetido) virar = false;
 			if (virar && alvo != null && alvo != origem)
 				origem.ServerDir = PathFinder.ServerDir(Mathf.RoundToInt(alvo.CellX - origem.CellX), Mathf.RoundToInt(alvo.CellY - origem.CellY));
@@ -444,8 +444,8 @@ public partial class WorldScene : Node
 		if (skillsNoChaoDeUsoRepetido.Contains(skill))
 		{
 			double agora = EffectManager.Now;
-			repetido = ipt.TryGetValue((origemId, skill), out double ultimo) && agora - ultimo < 2500d;
-			ipt[(origemId, skill)] = agora;
+			repetido = ultimoUsoNoChao.TryGetValue((origemId, skill), out double ultimo) && agora - ultimo < 2500d;
+			ultimoUsoNoChao[(origemId, skill)] = agora;
 		}
 		if ((difX != 0 || difY != 0) && !skillsSemPoseNemGrito.Contains(skill) && !repetido)
 			origem.ServerDir = PathFinder.ServerDir(difX, difY);
@@ -491,12 +491,12 @@ public partial class WorldScene : Node
 				Habilidade = skill,
 				Posicao = pos,
 			};
-			foreach (var (chaveCast, (quem, quando)) in ipf)
+			foreach (var (chaveCast, (quem, quando)) in donoDaUnidade)
 			{
 				if (quem == origemId && efeito.Inicio - quando < 1500d)
 					efeito.UnidadesNoChao.Add(chaveCast);
 			}
-			iov.Add(efeito);
+			efeitosDeArea.Add(efeito);
 			_efeitos.SkillEffects("effectIdOnCaster", skill, origem, origem, null, 0d, -1d, null, false);
 			return;
 		}

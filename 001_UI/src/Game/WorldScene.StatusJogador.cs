@@ -127,11 +127,11 @@ public partial class WorldScene
     /// 0 = nenhum timer ativo.</summary>
     private double PresencaRestante()
     {
-        if (!(ikg > 0.0)) return 0.0;
-        return ikg - Time.GetTicksMsec() / 1000.0;
+        if (!(fimDoTimerDePresenca > 0.0)) return 0.0;
+        return fimDoTimerDePresenca - Time.GetTicksMsec() / 1000.0;
     }
 
-    private void AoMudarPontosPresenca(int value) { ikf = value; }
+    private void AoMudarPontosPresenca(int value) { pontosDePresenca = value; }
     /// <summary>Estilo de corpo do player (0 fora do mapa).</summary>
     private int CorDaRoupa() => _jogador?.BodyStyle ?? 0;
 
@@ -247,14 +247,14 @@ public partial class WorldScene
     /// <summary>Guarda os quatro valores do id atual.</summary>
     private void AoReceber081D(Packet packet)
     {
-        this.ify = BitConverter.ToUInt32(packet.Data, 2);
-        this._barrasConhecidas[this.ify] = (BitConverter.ToUInt32(packet.Data, 6), BitConverter.ToUInt32(packet.Data, 10), BitConverter.ToUInt32(packet.Data, 14), BitConverter.ToUInt32(packet.Data, 18));
+        this.idDasBarrasAtuais = BitConverter.ToUInt32(packet.Data, 2);
+        this._barrasConhecidas[this.idDasBarrasAtuais] = (BitConverter.ToUInt32(packet.Data, 6), BitConverter.ToUInt32(packet.Data, 10), BitConverter.ToUInt32(packet.Data, 14), BitConverter.ToUInt32(packet.Data, 18));
     }
 
     /// <summary>Atualiza um dos quatro valores do id atual (tipos 5 a 8).</summary>
     private void AoReceber081E(Packet packet)
     {
-        if (ify == 0 || !_barrasConhecidas.TryGetValue(ify, out var values)) return;
+        if (idDasBarrasAtuais == 0 || !_barrasConhecidas.TryGetValue(idDasBarrasAtuais, out var values)) return;
         long value = BitConverter.ToUInt32(packet.Data, 4);
         switch (BitConverter.ToUInt16(packet.Data, 2))
         {
@@ -263,7 +263,7 @@ public partial class WorldScene
             case 7: values.Item3 = value; break;
             case 8: values.Item4 = value; break;
         }
-        _barrasConhecidas[ify] = values;
+        _barrasConhecidas[idDasBarrasAtuais] = values;
     }
 
     private void AoReceber0B6B(Packet packet)
@@ -300,8 +300,8 @@ public partial class WorldScene
     private void DesenharTrianguloAmarelo()
     {
         var points = new[] { new Vector2(0f, 0f), new Vector2(18f, 0f), new Vector2(9f, 13f) };
-        igr.DrawColoredPolygon(points, new Color(1f, 0.8f, 0.2f));
-        igr.DrawPolyline(new[] { points[0], points[1], points[2], points[0] }, new Color(0.25f, 0.12f, 0f), 1.5f, true);
+        controleDoTriangulo.DrawColoredPolygon(points, new Color(1f, 0.8f, 0.2f));
+        controleDoTriangulo.DrawPolyline(new[] { points[0], points[1], points[2], points[0] }, new Color(0.25f, 0.12f, 0f), 1.5f, true);
     }
 
     private void A(Entity entity, string text)
