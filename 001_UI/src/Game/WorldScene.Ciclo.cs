@@ -118,17 +118,17 @@ public partial class WorldScene
         return campo;
     }
 
-    private void Renascer() => ajd.isk.K();
+    private void Renascer() => Lambdas.Instancia.K();
 
-    private void VoltarSelecao() => ajd.isk.L();
+    private void VoltarSelecao() => Lambdas.Instancia.L();
 
-    private void PedirReviverComToken() => ajd.isk.k();
+    private void PedirReviverComToken() => Lambdas.Instancia.k();
 
     private void EnviarNpc(PacketWriter w) => GameClient.Instance.Map?.Send(w, false);
 
     private void EnviarNpcVariavel(PacketWriter w) => GameClient.Instance.Map?.Send(w, true);
 
-    private void AoEntrarFilhoClima(Node no) => ajd.isk.A(no);
+    private void AoEntrarFilhoClima(Node no) => Lambdas.Instancia.A(no);
 
     private void MostrarMensagem(string texto) => _hud.AddChat(texto, ColInfo, ChatKind.System);
 
@@ -140,19 +140,19 @@ public partial class WorldScene
     }
 
     // Mascote, homúnculo e refino: os pedidos ao servidor
-    private void PetMenu(int acao) => ajd.isk.D(acao);
-    private void PetRename(string nome) => ajd.isk.C(nome);
-    private void PetCapture(uint id) => ajd.isk.A(id);
-    private void PetAutoFeed(bool ligado) => ajd.isk.B(ligado);
-    private void HomunAutoFeed(bool ligado) => ajd.isk.b(ligado);
-    private void HomunMenu(int acao) => ajd.isk.d(acao);
-    private void HomunRename(string nome) => ajd.isk.c(nome);
-    private void HomunFollow(bool seguir) => ajd.isk.C(seguir);
-    private void HomunSkillUp(int skill) => ajd.isk.E(skill);
-    private void HomunUseSkill(uint alvo, int skill, int nivel) => ajd.isk.A(alvo, skill, nivel);
-    private void RefineSelectItem(InvItem item) => ajd.isk.b(item);
-    private void RefineItem(InvItem item, int material, bool bencao) => ajd.isk.A(item, material, bencao);
-    private void RefineClose() => ajd.isk.j();
+    private void PetMenu(int acao) => Lambdas.Instancia.D(acao);
+    private void PetRename(string nome) => Lambdas.Instancia.C(nome);
+    private void PetCapture(uint id) => Lambdas.Instancia.A(id);
+    private void PetAutoFeed(bool ligado) => Lambdas.Instancia.B(ligado);
+    private void HomunAutoFeed(bool ligado) => Lambdas.Instancia.b(ligado);
+    private void HomunMenu(int acao) => Lambdas.Instancia.d(acao);
+    private void HomunRename(string nome) => Lambdas.Instancia.c(nome);
+    private void HomunFollow(bool seguir) => Lambdas.Instancia.C(seguir);
+    private void HomunSkillUp(int skill) => Lambdas.Instancia.E(skill);
+    private void HomunUseSkill(uint alvo, int skill, int nivel) => Lambdas.Instancia.A(alvo, skill, nivel);
+    private void RefineSelectItem(InvItem item) => Lambdas.Instancia.b(item);
+    private void RefineItem(InvItem item, int material, bool bencao) => Lambdas.Instancia.A(item, material, bencao);
+    private void RefineClose() => Lambdas.Instancia.j();
 
     /// <summary>Entidade sob o mouse (não o jogador); a mais perto da câmera ganha.</summary>
     private Entity EntidadeEm(Vector2 mouse)

@@ -38,9 +38,9 @@ public partial class WorldScene
     }
 
     // Troca automática de teste (TradeWatch): oferece poção e zeny, trava e confirma
-    private void TradeScriptFirst() => ajd.isk.g();
-    private void TradeScriptSecond() => ajd.isk.H();
-    private void TradeScriptFinal() => ajd.isk.h();
+    private void TradeScriptFirst() => Lambdas.Instancia.g();
+    private void TradeScriptSecond() => Lambdas.Instancia.H();
+    private void TradeScriptFinal() => Lambdas.Instancia.h();
 
     /// <summary>Escolha no menu de teleporte (0x011B): a habilidade e o mapa da lista; fora da lista, "cancel".</summary>
     private readonly struct WarpMenuPacket

@@ -158,8 +158,8 @@ public partial class WorldScene : Node
 	private void RegistrarPacotesDeGuilda()
 	{
 		this._handlers[(ushort)354] = new Action<Packet>(HandleGuildSkills);
-		Guild.PedirSkills = (WorldScene.ajd.jaw ?? (WorldScene.ajd.jaw = new Action(WorldScene.ajd.isk.x)));
-		Guild.SubirSkill = (WorldScene.ajd.jax ?? (WorldScene.ajd.jax = new Action<int>(WorldScene.ajd.isk.m)));
+		Guild.PedirSkills = (WorldScene.Lambdas.jaw ?? (WorldScene.Lambdas.jaw = new Action(WorldScene.Lambdas.Instancia.x)));
+		Guild.SubirSkill = (WorldScene.Lambdas.jax ?? (WorldScene.Lambdas.jax = new Action<int>(WorldScene.Lambdas.Instancia.m)));
 		this._handlers[(ushort)332] = new Action<Packet>(HandleGuildRelacoes);
 		this._handlers[(ushort)352] = new Action<Packet>(HandleGuildTabela);
 	}
@@ -186,7 +186,7 @@ public partial class WorldScene : Node
 			bool podeSubir = habilidade.Item4;
 			list.Add((SkillDb.Name(skillId, nome) ?? nome) + "  Nv." + nivel.ToString() + ((podeSubir && Guild.IsMaster && this.pontosDeSkillDaGuilda > 0) ? "  (+)" : ""));
 		}
-		this._dialogoNpc.Choose(Lang.F("Habilidades da guilda\nPontos: {0}", [this.pontosDeSkillDaGuilda]) + (Guild.IsMaster ? ("\n" + Lang.T("Clique para subir um nivel.")) : ""), list, new Action<int>(this.SubirGuildSkill), WorldScene.ajd.jay ?? (WorldScene.ajd.jay = new Action(WorldScene.ajd.isk.Y)));
+		this._dialogoNpc.Choose(Lang.F("Habilidades da guilda\nPontos: {0}", [this.pontosDeSkillDaGuilda]) + (Guild.IsMaster ? ("\n" + Lang.T("Clique para subir um nivel.")) : ""), list, new Action<int>(this.SubirGuildSkill), WorldScene.Lambdas.jay ?? (WorldScene.Lambdas.jay = new Action(WorldScene.Lambdas.Instancia.Y)));
 	}
 	private void MostrarAliancasDaGuilda()
 	{

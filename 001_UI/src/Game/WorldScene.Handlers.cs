@@ -54,9 +54,9 @@ public partial class WorldScene
 		_handlers[0x00DC] = OnChatRoomMemberJoined;
 		_handlers[0x00DD] = OnChatRoomMemberLeft;
 		_handlers[0x00DF] = OnChatRoomChanged;
-		_handlers[0x00E1] = ajd.isk.A;
+		_handlers[0x00E1] = Lambdas.Instancia.A;
 		ChatRooms.Create = CreateChatRoom; ChatRooms.Change = ChangeChatRoom; ChatRooms.Leave = LeaveChatRoom; ChatRooms.Enviar = SayInChatRoom;
-		ChatRooms.Join = ajd.isk.A; ChatRooms.Kick = ajd.isk.B; ChatRooms.GiveOwner = ajd.isk.b;
+		ChatRooms.Join = Lambdas.Instancia.A; ChatRooms.Kick = Lambdas.Instancia.B; ChatRooms.GiveOwner = Lambdas.Instancia.b;
 	}
 
 	/// <summary>Lojas, mensagens, NPCs e o resto; o campo de batalha por último (encadeia o aviso da masmorra).</summary>
@@ -228,7 +228,7 @@ public partial class WorldScene
 	}
 
 	/// <summary>Menus da janela da guilda: o bit 0x80 só vem para o mestre.</summary>
-	private sealed partial class ajd
+	private sealed partial class Lambdas
 	{
 		internal void J(Packet packet) => Guild.IsMaster = (BitConverter.ToInt32(packet.Data, 2) & 0x80) != 0;
 	}

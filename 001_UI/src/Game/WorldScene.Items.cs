@@ -23,7 +23,7 @@ public partial class WorldScene : Node
         _handlers[352] = HandleGuildPositionInfo;
         Guild.RenamePosition = ChangeGuildPosition;
         Guild.SetMemberPosition = SetMemberPosition;
-        _handlers[334] = ajd.isk.J;
+        _handlers[334] = Lambdas.Instancia.J;
         _handlers[332] = HandleGuildRelacoes;
         _handlers[354] = HandleGuildSkills;
         _handlers[2855] = HandleGuildCastles;
@@ -51,7 +51,7 @@ public partial class WorldScene : Node
         _handlers[361] = Ae;
         _handlers[359] = Af;
         _handlers[383] = Ag;
-        Guild.RequestInfo = ajd.isk.m;
+        Guild.RequestInfo = Lambdas.Instancia.m;
         Guild.Create = CreateGuild;
         Guild.InviteByName = InviteToGuildByName;
         Guild.InviteByAid = InviteToGuild;
@@ -190,7 +190,7 @@ public partial class WorldScene : Node
         _handlers[2827] = HandleItemListEnd;
         _handlers[2312] = HandleFavoriteChanged;
         Inventory.Favoritar = SetItemFavorite;
-        Inventory.DesequiparTudo = ajd.isk.N;
+        Inventory.DesequiparTudo = Lambdas.Instancia.N;
         _handlers[2990] = Bd;
         Inventory.IdentificarComLupa = B;
         _handlers[2881] = OnItemPickup;
@@ -680,7 +680,7 @@ public partial class WorldScene : Node
         _handlers[199] = npc.C;
         _handlers[202] = npc.c;
         _handlers[203] = npc.D;
-        _hud.Shop.SendNpcShopClose = ajd.isk.n;
+        _hud.Shop.SendNpcShopClose = Lambdas.Instancia.n;
         _hud.Shop.SendDealType = SelectDealType;
         _hud.Shop.SendBuy = SendNpcBuyList;
         _hud.Shop.SendSell = SendNpcSellList;

@@ -17,7 +17,7 @@ namespace EvneVik.Game;
 public partial class WorldScene : Node
 {
     [System.Serializable]
-    private sealed partial class ajd
+    private sealed partial class Lambdas
     {
         public static System.Func<char, bool> isl;
         public static System.Func<string, string> ism;
@@ -331,9 +331,9 @@ public partial class WorldScene : Node
         public static System.Func<System.Int32, (string, string)> jei;
         public static System.Action jej;
         public static System.Action<System.UInt32, System.UInt32, System.Collections.Generic.List<(System.Int32 id, System.Int32 amount)>> jek;
-        public static readonly WorldScene.ajd isk = new WorldScene.ajd();
+        public static readonly WorldScene.Lambdas Instancia = new WorldScene.Lambdas();
 
-        public ajd()
+        public Lambdas()
         {
         }
 

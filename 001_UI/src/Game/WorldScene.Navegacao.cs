@@ -418,7 +418,7 @@ public partial class WorldScene : Node
         _handlers[2921] = OnMapEffectChange;
         _handlers[2625] = OnSkillEffect;
         SkillBook.UseSkill = UsarHabilidade;
-        SkillBook.UpgradeSkill = ajd.isk.N;
+        SkillBook.UpgradeSkill = Lambdas.Instancia.N;
         _hud.HotkeyActivated += AoAtivarAtalho;
         _hud.AtacarMaisProximo += AttackNearestMonster;
         _hud.HotkeyChanged += SaveHotkey;

@@ -239,7 +239,7 @@ public partial class WorldScene : Node
         tempoAteProximaCapturaDeUi = 0.8;
         (string Name, Action Open)[] shots =
         {
-            ("hud", ajd.itc ??= ajd.isk.A),
+            ("hud", Lambdas.itc ??= Lambdas.Instancia.A),
             ("inventario", ToggleInventory),
             ("habilidades", ToggleSkills),
             ("personagem", ToggleCharacter),

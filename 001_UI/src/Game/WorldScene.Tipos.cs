@@ -175,7 +175,7 @@ public partial class WorldScene
         public void A(Task<List<Vector2I>> tarefa) => Callable.From(() => Cena.TrilhaCalculada(tarefa, B, Destino)).CallDeferred();
     }
 
-    private sealed partial class ajd
+    private sealed partial class Lambdas
     {
         /// <summary>Guild.RequestInfo: pede as páginas da guilda.</summary>
         internal void m() => RequestGuildPages();
