@@ -111,7 +111,7 @@ public partial class MercadoWindow : ThemedWindow
         }
         public void Criar()
         {
-            if (max == 0) { este.A(Lang.T("Escolha o item do pedido."), false); return; }
+            if (max == 0) { este.MostrarMensagem(Lang.T("Escolha o item do pedido."), false); return; }
             Enviar?.Invoke($"pedido {max} {quantidade} {refino} {carta} {qtd} {proposta}");
         }
         public void Voltar()

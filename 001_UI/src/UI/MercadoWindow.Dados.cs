@@ -58,7 +58,7 @@ namespace EvneVik.UI
                     float an = -Mathf.Pi / 2f + i * Mathf.Pi / 4f;
                     pts[i] = center + new Vector2(Mathf.Cos(an), Mathf.Sin(an)) * (i % 2 == 0 ? outerR : innerR);
                 }
-                DrawColoredPolygon(pts, new Color(b(), 0.85f));
+                DrawColoredPolygon(pts, new Color(CorDestaque(), 0.85f));
             }
         }
 
@@ -79,7 +79,7 @@ namespace EvneVik.UI
                 return it;
             }
         }
-        private void OnModo1() { c(1); }
+        private void OnModo1() { AbrirAba(1); }
 
         private bool Mesma(Oferta v) => v.tipo == linhaEscolhida.tipo && v.id == linhaEscolhida.id;
         private bool MesmoItem(Oferta v) => v.id == linhaEscolhida.id && v.itemId == linhaEscolhida.itemId;
@@ -97,7 +97,7 @@ namespace EvneVik.UI
         private readonly List<Button> botoesAba = new();
         private readonly List<Button> botoesCat = new();
         private readonly CaixaMoeda[] paineisMoeda = new CaixaMoeda[3];
-        private void OnModo0() { c(0); }
+        private void OnModo0() { AbrirAba(0); }
 
         internal static string FormatarValores(long[] s)
         {

@@ -18,12 +18,12 @@ public partial class MercadoWindow : ThemedWindow
             Rect2 area = new(Vector2.Zero, Size);
             DrawStyleBox(EstiloV3.Caixa(EstiloV3.C("e3ebf7"), new Color(0, 0, 0, 0), 0, 17), new Rect2(0, 2, Size.X, Size.Y));
             DrawStyleBox(EstiloV3.Caixa(EstiloV3.Papel, EstiloV3.C("d3deef"), 1, 17), area);
-            Texture2D icone = MercadoWindow.B(Moeda);
+            Texture2D icone = MercadoWindow.TexturaMoeda(Moeda);
             if (icone != null) DrawTextureRect(icone, new Rect2(9, 7, 20, 20), false);
             Color cor = Moeda == 2 ? EstiloV3.C("3bb46a") : Moeda == 1 ? corCash : EstiloV3.Marinho;
             DrawString(EstiloV3.F(900), new Vector2(36, 23), Valor, HorizontalAlignment.Left, Size.X - 40, 16, cor);
             float largura = EstiloV3.F(900).GetStringSize(Valor, HorizontalAlignment.Left, -1, 16).X;
-            DrawString(EstiloV3.F(800), new Vector2(40 + largura, 23), MercadoWindow.b(Moeda), HorizontalAlignment.Left, Size.X - 44 - largura, 12, EstiloV3.Apagado);
+            DrawString(EstiloV3.F(800), new Vector2(40 + largura, 23), MercadoWindow.NomeMoeda(Moeda), HorizontalAlignment.Left, Size.X - 44 - largura, 12, EstiloV3.Apagado);
         }
     }
 
@@ -36,7 +36,7 @@ public partial class MercadoWindow : ThemedWindow
             float largura = Size.X / colunas;
             for (int i = 0; i < colunas; i++)
             {
-                Color cor = i % 2 == 0 ? c() : new Color(b(), 0.95f);
+                Color cor = i % 2 == 0 ? CorSegundoDestaque() : new Color(CorDestaque(), 0.95f);
                 Vector2 centro = new(i * largura + largura / 2, 0);
                 var pontos = new List<Vector2>();
                 for (int k = 0; k <= 12; k++)
@@ -57,14 +57,14 @@ public partial class MercadoWindow : ThemedWindow
         public override void _Draw()
         {
             Rect2 area = new(Vector2.Zero, Size);
-            for (int k = 4; k >= 1; k--) DrawStyleBox(UiTheme.Flat(new Color(b(), 0.07f), radius: 14 + k * 2), area.Grow(k * 2));
+            for (int k = 4; k >= 1; k--) DrawStyleBox(UiTheme.Flat(new Color(CorDestaque(), 0.07f), radius: 14 + k * 2), area.Grow(k * 2));
             StyleBoxFlat caixa = EstiloV3.Caixa(Arte ? ItemDb.FundoDaArte : EstiloV3.C("f7faff"), EstiloV3.C("b8c7df"), 1, 6);
             DrawStyleBox(caixa, area);
             DrawStyleBox(EstiloV3.Caixa(new Color(0, 0, 0, 0), EstiloV3.C("d3deef"), 1, 4), area.Grow(-5));
             if (!Vazia) return;
             Vector2 centro = area.GetCenter();
-            DrawCircle(centro, 22, new Color(b(), 0.25f));
-            DrawCircle(centro, 17, new Color(b(), 0.55f));
+            DrawCircle(centro, 22, new Color(CorDestaque(), 0.25f));
+            DrawCircle(centro, 17, new Color(CorDestaque(), 0.55f));
             HudStyle.Text(this, HudStyle.Bold, new Vector2(centro.X - 20, centro.Y + 8), "?", 22, Colors.White, 2, HorizontalAlignment.Center, 40);
         }
     }
@@ -75,8 +75,8 @@ public partial class MercadoWindow : ThemedWindow
         public override void _Draw()
         {
             Vector2 centro = Size / 2;
-            DrawCircle(centro, Size.X / 2, new Color(b(), 0.12f));
-            DrawCircle(centro, Size.X / 2 - 8, new Color(b(), 0.18f));
+            DrawCircle(centro, Size.X / 2, new Color(CorDestaque(), 0.12f));
+            DrawCircle(centro, Size.X / 2 - 8, new Color(CorDestaque(), 0.18f));
             Texture2D icone = ItemDb.Icon(671, true);
             if (icone != null) DrawTextureRect(icone, new Rect2(centro - new Vector2(24, 24), new Vector2(48, 48)), false);
         }
@@ -192,8 +192,8 @@ public partial class MercadoWindow : ThemedWindow
         public override void _Draw()
         {
             Rect2 fundo = new(Vector2.Zero, Size);
-            DrawStyleBox(UiTheme.Flat(new Color(0, 0, 0, MercadoWindow.B() ? 0.25f : 0.07f), radius: 8), new Rect2(1, 2, Size.X - 1, Size.Y));
-            DrawStyleBox(EstiloV3.Caixa(selecionado ? MercadoWindow.F() : sobre ? MercadoWindow.e() : MercadoWindow.E(), selecionado ? MercadoWindow.c() : sobre ? EstiloV3.C("8fb0e0") : MercadoWindow.d(), selecionado ? 2 : 1, 4), fundo);
+            DrawStyleBox(UiTheme.Flat(new Color(0, 0, 0, MercadoWindow.TemaEscuro() ? 0.25f : 0.07f), radius: 8), new Rect2(1, 2, Size.X - 1, Size.Y));
+            DrawStyleBox(EstiloV3.Caixa(selecionado ? MercadoWindow.CorEscolhido() : sobre ? MercadoWindow.CorSobMouse() : MercadoWindow.CorCartao(), selecionado ? MercadoWindow.CorSegundoDestaque() : sobre ? EstiloV3.C("8fb0e0") : MercadoWindow.CorBordaPainel(), selecionado ? 2 : 1, 4), fundo);
             Rect2 moldura = new(7, 5, 42, 42);
             Vector2[] cantos = EstiloV3.Cantos(moldura, 3);
             DrawPolygon(cantos, EstiloV3.Degrade(cantos, moldura, EstiloV3.C("f7faff"), EstiloV3.C("e3ebf7")));

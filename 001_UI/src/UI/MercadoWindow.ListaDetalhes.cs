@@ -47,7 +47,7 @@ public partial class MercadoWindow : ThemedWindow
     {
         if (!IsInstanceValid(this)) return;
 
-        J();
+        AtualizarSaldos();
         int mochilaTotal = qtdPorItem.Values.Sum();
 
         for (int ti = 0; ti < botoesCat.Count; ti++)
@@ -107,8 +107,8 @@ public partial class MercadoWindow : ThemedWindow
             if (emptyAction.HasValue)
             {
                 var (text, action) = emptyAction.Value;
-                Button actionButton = A(text, action, true);
-                A(actionButton);
+                Button actionButton = CriarBotao(text, action, true);
+                DestacarBotao(actionButton);
                 float actionW = HudStyle.Bold.GetStringSize(text, HorizontalAlignment.Left, -1f, 13).X + 44;
                 actionButton.Position = new Vector2(width2 - actionW / 2f, 170);
                 actionButton.Size = new Vector2(actionW, 34);
@@ -185,8 +185,8 @@ public partial class MercadoWindow : ThemedWindow
 
     private Button Button(string label, Action onClick, bool primary = true)
     {
-        Button b = A(label, onClick, primary);
-        if (primary) A(b);
+        Button b = CriarBotao(label, onClick, primary);
+        if (primary) DestacarBotao(b);
         b.Position = new Vector2(10, alturaDetalhes);
         b.Size = new Vector2(250, 34);
         conteudoDetalhes.AddChild(b);
@@ -218,7 +218,7 @@ public partial class MercadoWindow : ThemedWindow
         nLbl.AutoTranslateMode = AutoTranslateModeEnum.Disabled;
         conteudoDetalhes.AddChild(nLbl);
         // Descrição
-        Button descButton = A(Lang.T("Ver descricao"), () => InventoryWindow.ShowInfo?.Invoke(itemId, it), false);
+        Button descButton = CriarBotao(Lang.T("Ver descricao"), () => InventoryWindow.ShowInfo?.Invoke(itemId, it), false);
         descButton.Position = new Vector2(90, alturaDetalhes + 44);
         descButton.Size = new Vector2(110, 24);
         descButton.AddThemeFontSizeOverride("font_size", 11);
@@ -231,7 +231,7 @@ public partial class MercadoWindow : ThemedWindow
 
     private void AddSeparator()
     {
-        conteudoDetalhes.AddChild(new ColorRect { Color = new Color(d(), 0.6f), Position = new Vector2(10, alturaDetalhes), Size = new Vector2(246, 1), MouseFilter = MouseFilterEnum.Ignore });
+        conteudoDetalhes.AddChild(new ColorRect { Color = new Color(CorBordaPainel(), 0.6f), Position = new Vector2(10, alturaDetalhes), Size = new Vector2(246, 1), MouseFilter = MouseFilterEnum.Ignore });
         alturaDetalhes += 8;
     }
 
@@ -278,11 +278,11 @@ public partial class MercadoWindow : ThemedWindow
         };
         field.FocusExited += () => { if (IsInstanceValid(field)) sync(curVal); };
 
-        Button minus = A("-", () => sync(Math.Clamp(curVal - 1, 1, Math.Max(1, max))), false);
+        Button minus = CriarBotao("-", () => sync(Math.Clamp(curVal - 1, 1, Math.Max(1, max))), false);
         minus.Position = new Vector2(108, alturaDetalhes);
         minus.Size = new Vector2(30, 30);
-        Button plus = A("+", () => sync(Math.Clamp(curVal + 1, 1, Math.Max(1, max))), true);
-        A(plus);
+        Button plus = CriarBotao("+", () => sync(Math.Clamp(curVal + 1, 1, Math.Max(1, max))), true);
+        DestacarBotao(plus);
         plus.Position = new Vector2(210, alturaDetalhes);
         plus.Size = new Vector2(30, 30);
         conteudoDetalhes.AddChild(minus);
@@ -315,7 +315,7 @@ public partial class MercadoWindow : ThemedWindow
     {
         foreach (Node node in painelDetalhes.GetChildren()) node.QueueFree();
         Panel bg = new() { Size = painelDetalhes.Size, MouseFilter = MouseFilterEnum.Ignore };
-        bg.AddThemeStyleboxOverride("panel", UiTheme.Flat(D(), d(), 1, 8, false));
+        bg.AddThemeStyleboxOverride("panel", UiTheme.Flat(CorFundoPainel(), CorBordaPainel(), 1, 8, false));
         painelDetalhes.AddChild(bg);
 
         ScrollContainer scroll = new ScrollContainer { Position = new Vector2(0, 0), Size = painelDetalhes.Size - new Vector2(0f, 2f), HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
@@ -324,7 +324,7 @@ public partial class MercadoWindow : ThemedWindow
         scroll.AddChild(conteudoDetalhes);
         rotuloDestaque = null;
 
-        A(conteudoDetalhes, Lang.T(abaAberta switch
+        TituloDoPainel(conteudoDetalhes, Lang.T(abaAberta switch
         {
             1 => "Anunciar item",
             2 => "Pedido de compra",

@@ -59,20 +59,20 @@ public partial class MercadoWindow : ThemedWindow
         {
             janela.Open();
             janela.MoveToFront();
-            janela.j();
+            janela.RecarregarLista();
             return;
         }
         if (perto == null || !GodotObject.IsInstanceValid(perto) || !perto.IsInsideTree()
             || perto.GetTree().Root.FindChild("HudRoot", true, false) is not Control hud) return;
         janela = new MercadoWindow { Title = Lang.T("Mercado"), V3 = true };
         hud.AddChild(janela);
-        janela.I();
+        janela.MontarJanela();
         janela.Open();
-        janela.c(Math.Max(0, TesteAba));
+        janela.AbrirAba(Math.Max(0, TesteAba));
         if (TesteVender == null) return;
         string t = Buscar(TesteVender);
         TesteVender = null;
-        janela.c(1);
+        janela.AbrirAba(1);
         janela.A(janela.linhasMinhas.FirstOrDefault(o => o.itemId.ToString() == t || Buscar(ItemTitle(o)).Contains(t)));
     }
 
@@ -81,7 +81,7 @@ public partial class MercadoWindow : ThemedWindow
     {
         Abrir();
         if (!Aberta) return;
-        janela.c(1);
+        janela.AbrirAba(1);
         janela.A(janela.linhasMinhas.FirstOrDefault(o => o.item == it));
     }
 
@@ -101,7 +101,7 @@ public partial class MercadoWindow : ThemedWindow
             case "C" when p.Length >= 11:
                 (taxaPct, diasOferta, maxOfertas, suasOfertas, maxPropostas, suasPropostas, propostaMinimaPct, diasProposta) = (Inteiro(p[1]), Inteiro(p[2]), Inteiro(p[3]), Inteiro(p[4]), Inteiro(p[5]), Inteiro(p[6]), Inteiro(p[7]), Inteiro(p[8]));
                 (saldoCash, saldoRmt) = (Longo(p[9]), Longo(p[10]));
-                w?.J();
+                w?.AtualizarSaldos();
                 break;
             case "L" when p.Length >= 4 && w != null:
                 (w.listaRecebida, w.totalLinhas, w._porPag) = (Inteiro(p[1]), Inteiro(p[2]), Math.Max(1, Inteiro(p[3])));
@@ -111,7 +111,7 @@ public partial class MercadoWindow : ThemedWindow
                 w.linhas.Add(Linha(p));
                 break;
             case "F" when w != null:
-                w.K();
+                w.ConcluirListaRecebida();
                 break;
             case "T" when p.Length >= 2 && w != null:
                 w.qtdPorItem.Clear();
@@ -128,10 +128,10 @@ public partial class MercadoWindow : ThemedWindow
                 string msg = p.Length > 1 ? p[1] : "";
                 Avisar?.Invoke(msg);
                 if (w == null) break;
-                w.A(msg, p[0] == "OK");
+                w.MostrarMensagem(msg, p[0] == "OK");
                 if (p[0] != "OK") break;
                 (w.linhaEscolhida, w.pedidoNovo) = (null, false);
-                w.j();
+                w.RecarregarLista();
                 break;
             case "ABRIR":
                 Abrir();
@@ -170,20 +170,20 @@ public partial class MercadoWindow : ThemedWindow
         : Lang.F("Voce recebe: {0} (taxa de {1}%)", Preco(Liquido(bruto, moeda), moeda), AliqOfertaOuPedido(moeda));
 
     /// <summary>Nome da moeda: 0 zeny, 1 cash, 2 RMT.</summary>
-    static string b(int moeda) => Lang.T(moeda == 2 ? "RMT" : moeda == 1 ? "Cash" : "Zeny");
+    static string NomeMoeda(int moeda) => Lang.T(moeda == 2 ? "RMT" : moeda == 1 ? "Cash" : "Zeny");
 
     /// <summary>Valor com milhar e o nome da moeda.</summary>
-    internal static string Preco(long valor, int moeda) => valor.ToString("N0") + " " + b(moeda);
+    internal static string Preco(long valor, int moeda) => valor.ToString("N0") + " " + NomeMoeda(moeda);
 
     static Color CorMoeda(int moeda) => moeda == 2 ? EstiloV3.Verde : moeda == 1 ? corCash : EstiloV3.Marinho;
 
     /// <summary>Ícone da moeda.</summary>
-    static Texture2D B(int moeda) => moeda == 2 ? ItemDb.Icon(39123, true) : Imagens.Interface(moeda == 1 ? "moeda_cash" : "zeny");
+    static Texture2D TexturaMoeda(int moeda) => moeda == 2 ? ItemDb.Icon(39123, true) : Imagens.Interface(moeda == 1 ? "moeda_cash" : "zeny");
 
     /// <summary>Ícone da moeda em <paramref name="pai"/>, com a borda direita em <paramref name="direita"/>.</summary>
     static void IconeMoeda(Control pai, int moeda, float direita, float y) => pai.AddChild(new TextureRect
     {
-        Texture = B(moeda), ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize, StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
+        Texture = TexturaMoeda(moeda), ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize, StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
         Position = new(direita - 18f, y), Size = new(18f, 18f), MouseFilter = MouseFilterEnum.Ignore,
     });
 
@@ -238,9 +238,9 @@ public partial class MercadoWindow : ThemedWindow
     void Recusar() => Enviar?.Invoke($"recusar {linhaEscolhida.id}");
 
     /// <summary>Título de um painel, no alto de <paramref name="pai"/>.</summary>
-    static Label A(Control pai, string texto, float largura)
+    static Label TituloDoPainel(Control pai, string texto, float largura)
     {
-        Label l = MakeLabel(texto, 14, true, C());
+        Label l = MakeLabel(texto, 14, true, CorTitulo());
         l.Position = new(12f, 9f);
         l.Size = new(largura - 24f, 22f);
         l.ClipText = true;
@@ -249,8 +249,8 @@ public partial class MercadoWindow : ThemedWindow
         return l;
     }
 
-    /// <summary>Botão da janela; a ação principal ganha o destaque com <see cref="A(Button)"/>.</summary>
-    static Button A(string texto, Action clique, bool principal)
+    /// <summary>Botão da janela; a ação principal ganha o destaque com <see cref="DestacarBotao(Button)"/>.</summary>
+    static Button CriarBotao(string texto, Action clique, bool principal)
     {
         Button b = UiTheme.Button(texto, clique, principal);
         EstiloV3.Botao(b, false);
@@ -258,26 +258,26 @@ public partial class MercadoWindow : ThemedWindow
     }
 
     /// <summary>Destaque da ação principal: o rosa do v3.</summary>
-    static void A(Button b) => EstiloV3.Botao(b, true, 13);
+    static void DestacarBotao(Button b) => EstiloV3.Botao(b, true, 13);
 
     /// <summary>Ícone da categoria: o primeiro dos seus itens que tiver ícone.</summary>
-    static Texture2D A(int categoria) => IconesCategoria[categoria].Select(id => ItemDb.Icon(id, true)).FirstOrDefault(t => t != null);
+    static Texture2D IconeDaCategoria(int categoria) => IconesCategoria[categoria].Select(id => ItemDb.Icon(id, true)).FirstOrDefault(t => t != null);
 
     /// <summary>Marca do mercado, quando falta o banner.</summary>
-    static Texture2D a() => ItemDb.Icon(671, true);
+    static Texture2D LogoDoMercado() => ItemDb.Icon(671, true);
 
     /// <summary>Nome para a busca de um item sem nome exato na tabela.</summary>
     static string s1(int id) => ItemDb.DisplayName(id);
 
     // Cores do tema: escuro?, destaque, segundo destaque, título, fundo e borda dos painéis, linha sob o mouse, cartão, escolhido, cabeçalho.
-    static bool B() => UiTheme.Escuro;
-    static Color b() => UiTheme.Orange;
-    static Color c() => UiTheme.BordaForte;
-    static Color C() => UiTheme.TituloLetra;
-    static Color D() => UiTheme.PanelInner;
-    static Color d() => UiTheme.PanelBorder;
-    static Color e() => UiTheme.SobreLinha;
-    static Color E() => UiTheme.CampoBg;
-    static Color F() => UiTheme.Selecionado;
-    static Color f() => UiTheme.SlotBg;
+    static bool TemaEscuro() => UiTheme.Escuro;
+    static Color CorDestaque() => UiTheme.Orange;
+    static Color CorSegundoDestaque() => UiTheme.BordaForte;
+    static Color CorTitulo() => UiTheme.TituloLetra;
+    static Color CorFundoPainel() => UiTheme.PanelInner;
+    static Color CorBordaPainel() => UiTheme.PanelBorder;
+    static Color CorSobMouse() => UiTheme.SobreLinha;
+    static Color CorCartao() => UiTheme.CampoBg;
+    static Color CorEscolhido() => UiTheme.Selecionado;
+    static Color CorCabecalho() => UiTheme.SlotBg;
 }

@@ -8,7 +8,7 @@ namespace EvneVik.UI;
 
 public partial class MercadoWindow : ThemedWindow
 {
-    private void I()
+    private void MontarJanela()
     {
         Size = new(1000f, 684f);
         float top = 98f;
@@ -41,7 +41,7 @@ public partial class MercadoWindow : ThemedWindow
             styleBoxFlat.ShadowOffset = new(0f, 2f);
             header.AddThemeStyleboxOverride("panel", styleBoxFlat);
             AddChild(header);
-            Texture2D logo = a();
+            Texture2D logo = LogoDoMercado();
             if (logo != null)
             {
                 AddChild(new TextureRect
@@ -55,11 +55,11 @@ public partial class MercadoWindow : ThemedWindow
                     MouseFilter = Control.MouseFilterEnum.Ignore
                 });
             }
-            Label label = ThemedWindow.MakeLabel(Lang.T("Mercado Global"), 26, true, C());
+            Label label = ThemedWindow.MakeLabel(Lang.T("Mercado Global"), 26, true, CorTitulo());
             label.Position = new(82f, 37f);
             label.Size = new(360f, 32f);
             label.AddThemeFontOverride("font", EstiloV3.F(900, true));
-            label.AddThemeColorOverride("font_shadow_color", B() ? new(0f, 0f, 0f, 0.5f) : Colors.White);
+            label.AddThemeColorOverride("font_shadow_color", TemaEscuro() ? new(0f, 0f, 0f, 0.5f) : Colors.White);
             label.AddThemeConstantOverride("shadow_offset_y", 1);
             label.AddThemeConstantOverride("shadow_offset_x", 1);
             AddChild(label);
@@ -78,12 +78,12 @@ public partial class MercadoWindow : ThemedWindow
             button.ClipText = true;
             button.Pressed += delegate
             {
-                c(idx);
+                AbrirAba(idx);
             };
             AddChild(button);
             botoesAba.Add(button);
         }
-        rotuloSaldos = ThemedWindow.MakeLabel("", 15, true, C());
+        rotuloSaldos = ThemedWindow.MakeLabel("", 15, true, CorTitulo());
         rotuloSaldos.Position = new(314f, 40f);
         rotuloSaldos.Size = new(654f, 20f);
         rotuloSaldos.ClipText = true;
@@ -128,14 +128,14 @@ public partial class MercadoWindow : ThemedWindow
         EstiloV3.Campo(campoBusca, 12);
         campoBusca.TextSubmitted += delegate
         {
-            j();
+            RecarregarLista();
         };
         AddChild(campoBusca);
-        Button searchButton = A(Lang.T("Buscar"), delegate
+        Button searchButton = CriarBotao(Lang.T("Buscar"), delegate
         {
-            j();
+            RecarregarLista();
         }, true);
-        A(searchButton);
+        DestacarBotao(searchButton);
         ((BaseButton)searchButton).Position = (new Vector2(NextX(76f), filterY));
         ((BaseButton)searchButton).Size = (new Vector2(76f, 32f));
         AddChild(searchButton);
@@ -151,7 +151,7 @@ public partial class MercadoWindow : ThemedWindow
         opcoesOrdem.ItemSelected += index =>
         {
             ordemLista = opcoesOrdem.GetItemId((int)index);
-            j();
+            RecarregarLista();
         };
         AddChild(opcoesOrdem);
         opcoesMoeda = new OptionButton
@@ -170,7 +170,7 @@ public partial class MercadoWindow : ThemedWindow
         opcoesMoeda.ItemSelected += delegate
         {
             filtroMoeda = opcoesMoeda.Selected;
-            j();
+            RecarregarLista();
         };
         AddChild(opcoesMoeda);
         opcoesRefino = new OptionButton
@@ -191,7 +191,7 @@ public partial class MercadoWindow : ThemedWindow
         opcoesRefino.ItemSelected += delegate
         {
             filtroRefino = opcoesRefino.Selected;
-            j();
+            RecarregarLista();
         };
         AddChild(opcoesRefino);
         campoCarta = new()
@@ -205,11 +205,11 @@ public partial class MercadoWindow : ThemedWindow
         EstiloV3.Campo(campoCarta, 12);
         campoCarta.TextSubmitted += delegate
         {
-            j();
+            RecarregarLista();
         };
         campoCarta.TextChanged += delegate
         {
-            j();
+            RecarregarLista();
         };
         AddChild(campoCarta);
         OptionButton[] array = new OptionButton[3] { opcoesOrdem, opcoesMoeda, opcoesRefino };
@@ -218,7 +218,7 @@ public partial class MercadoWindow : ThemedWindow
             optionButton.FitToLongestItem = false;
             EstiloV3.Opcoes(optionButton, 12);
         }
-        Button refreshButton = A(Lang.T("Atualizar"), delegate
+        Button refreshButton = CriarBotao(Lang.T("Atualizar"), delegate
         {
         }, false);
         ((BaseButton)refreshButton).Position = (new Vector2(886f, filterY));
@@ -237,16 +237,16 @@ public partial class MercadoWindow : ThemedWindow
             Size = painelCategorias.Size,
             MouseFilter = Control.MouseFilterEnum.Ignore
         };
-        item.AddThemeStyleboxOverride("panel", UiTheme.Flat(D(), d(), 1, 8, false));
+        item.AddThemeStyleboxOverride("panel", UiTheme.Flat(CorFundoPainel(), CorBordaPainel(), 1, 8, false));
         painelCategorias.AddChild(item);
-        A(painelCategorias, Lang.T("Categorias"), 184f);
+        TituloDoPainel(painelCategorias, Lang.T("Categorias"), 184f);
         float categoryTop = 40f;
         float categoryHeight = (contentHeight - 46f) / Categorias.Length;
         for (int l = 0; l < Categorias.Length; l++)
         {
             int idx2 = l;
-            Button button4 = i();
-            button4.Icon = A(l);
+            Button button4 = CriarBotaoDeCategoria();
+            button4.Icon = IconeDaCategoria(l);
             button4.ExpandIcon = false;
             button4.AddThemeConstantOverride("icon_max_width", 18);
             button4.AddThemeConstantOverride("h_separation", 6);
@@ -254,7 +254,7 @@ public partial class MercadoWindow : ThemedWindow
             button4.Size = (new Vector2(174f, categoryHeight - 2f));
             button4.Pressed += delegate
             {
-                c(idx2);
+                AbrirAba(idx2);
             };
             painelCategorias.AddChild(button4);
             botoesCat.Add(button4);
@@ -267,7 +267,7 @@ public partial class MercadoWindow : ThemedWindow
             Size = (new Vector2(listWidth, contentHeight)),
             MouseFilter = Control.MouseFilterEnum.Ignore
         };
-        item2.AddThemeStyleboxOverride("panel", UiTheme.Flat(D(), d(), 1, 8, false));
+        item2.AddThemeStyleboxOverride("panel", UiTheme.Flat(CorFundoPainel(), CorBordaPainel(), 1, 8, false));
         AddChild(item2);
         Control titleArea = new()
         {
@@ -276,7 +276,7 @@ public partial class MercadoWindow : ThemedWindow
             MouseFilter = Control.MouseFilterEnum.Ignore
         };
         AddChild(titleArea);
-        tituloLista = A(titleArea, "", listWidth);
+        tituloLista = TituloDoPainel(titleArea, "", listWidth);
         cabecalhoColunas = new Control
         {
             Position = (new Vector2(listX + 8f, contentY + 40f)),
@@ -289,7 +289,7 @@ public partial class MercadoWindow : ThemedWindow
             Size = cabecalhoColunas.Size,
             MouseFilter = Control.MouseFilterEnum.Ignore
         };
-        panel2.AddThemeStyleboxOverride("panel", UiTheme.Flat(f(), new Color(d(), 0.6f), 1, 5, false));
+        panel2.AddThemeStyleboxOverride("panel", UiTheme.Flat(CorCabecalho(), new Color(CorBordaPainel(), 0.6f), 1, 5, false));
         cabecalhoColunas.AddChild(panel2);
         (string text, float x, float width, HorizontalAlignment alignment)[] columns =
         {
@@ -325,7 +325,7 @@ public partial class MercadoWindow : ThemedWindow
         rotuloContagem.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
         AddChild(rotuloContagem);
         float pagerX = listX + listWidth / 2f - 115f;
-        ela = A("<", delegate
+        ela = CriarBotao("<", delegate
         {
             if (ejw > 0)
             {
@@ -334,7 +334,7 @@ public partial class MercadoWindow : ThemedWindow
                 {
                     ejw = 0;
                 }
-                j();
+                RecarregarLista();
             }
         }, false);
         ela.Position = new(pagerX, bottomY);
@@ -346,12 +346,12 @@ public partial class MercadoWindow : ThemedWindow
         rotuloPagina.HorizontalAlignment = HorizontalAlignment.Center;
         rotuloPagina.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
         AddChild(rotuloPagina);
-        botaoProxima = A(">", delegate
+        botaoProxima = CriarBotao(">", delegate
         {
             if (ejw + 35 < totalLinhas)
             {
                 ejw += 35;
-                j();
+                RecarregarLista();
             }
         }, false);
         botaoProxima.Position = new(pagerX + 148f + 46f, bottomY);
@@ -369,7 +369,7 @@ public partial class MercadoWindow : ThemedWindow
             Size = new(270f, contentHeight)
         };
         AddChild(painelDetalhes);
-        J();
+        AtualizarSaldos();
     }
 
     private Button Button(string text, int fontSize)
@@ -385,7 +385,7 @@ public partial class MercadoWindow : ThemedWindow
         return button;
     }
 
-    private Button i()
+    private Button CriarBotaoDeCategoria()
     {
         Button button = new()
         {
@@ -400,9 +400,9 @@ public partial class MercadoWindow : ThemedWindow
         ((Control)button).AddThemeFontSizeOverride("font_size", 12);
         StyleBoxFlat styleboxFlat = UiTheme.Flat(new Color(0f, 0f, 0f, 0f), default(Color), 0, 6, false);
         styleboxFlat.ContentMarginLeft = 8f;
-        StyleBoxFlat styleboxFlat2 = UiTheme.Flat(e(), default(Color), 0, 6, false);
+        StyleBoxFlat styleboxFlat2 = UiTheme.Flat(CorSobMouse(), default(Color), 0, 6, false);
         styleboxFlat2.ContentMarginLeft = 8f;
-        StyleBoxFlat styleboxFlat3 = UiTheme.Flat(F(), b(), 1, 6, false);
+        StyleBoxFlat styleboxFlat3 = UiTheme.Flat(CorEscolhido(), CorDestaque(), 1, 6, false);
         styleboxFlat3.ContentMarginLeft = 8f;
         styleboxFlat3.BorderWidthLeft = 4;
         ((Button)button).AddThemeStyleboxOverride("normal", styleboxFlat);
@@ -418,7 +418,7 @@ public partial class MercadoWindow : ThemedWindow
         ((Button)button).AddThemeFontOverride("font", EstiloV3.F(800, false));
         return button;
     }
-    private void J()
+    private void AtualizarSaldos()
     {
         if (rotuloSaldos == null)
         {
@@ -443,7 +443,7 @@ public partial class MercadoWindow : ThemedWindow
                 continue;
             }
             vm.Valor = amounts[i].ToString("N0");
-            float width = EstiloV3.F(900, false).GetStringSize(vm.Valor, HorizontalAlignment.Left, -1f, 16).X + EstiloV3.F(800, false).GetStringSize(b(i), HorizontalAlignment.Left, -1f, 12).X + 52f;
+            float width = EstiloV3.F(900, false).GetStringSize(vm.Valor, HorizontalAlignment.Left, -1f, 16).X + EstiloV3.F(800, false).GetStringSize(NomeMoeda(i), HorizontalAlignment.Left, -1f, 12).X + 52f;
             vm.Size = new(width, 34f);
             vm.Position = new(right - width, 47f);
             right -= width + 8f;
@@ -451,7 +451,7 @@ public partial class MercadoWindow : ThemedWindow
         }
         rotuloCondicoes.Text = Lang.F("Ofertas {0}/{1}  ·  Propostas {2}/{3}  ·  Taxa {4}% (RMT sem taxa)  ·  Validade {5} dias", suasOfertas, maxOfertas, suasPropostas, maxPropostas, taxaPct, diasOferta);
     }
-    private void A(string message, bool success)
+    private void MostrarMensagem(string message, bool success)
     {
         if (rotuloMensagem == null)
         {
@@ -464,7 +464,7 @@ public partial class MercadoWindow : ThemedWindow
         }
         rotuloMensagem.AddThemeColorOverride("font_color", success ? new(0.15f, 0.55f, 0.2f, 1f) : new(0.8f, 0.2f, 0.2f, 1f));
     }
-    private void c(int tab)
+    private void AbrirAba(int tab)
     {
         abaAberta = tab;
         ejw = 0;
@@ -504,10 +504,10 @@ public partial class MercadoWindow : ThemedWindow
         campoCarta.Visible = flag;
         campoBusca.Editable = tab is >= 0 and <= 2;
         campoBusca.Text = "";
-        A("", true);
-        j();
+        MostrarMensagem("", true);
+        RecarregarLista();
     }
-    private string A(HashSet<int> ids)
+    private string FiltroDaBusca(HashSet<int> ids)
     {
         string text = Buscar(campoBusca.Text.Trim());
         if (text == "")
@@ -540,23 +540,23 @@ public partial class MercadoWindow : ThemedWindow
         }
         return stringBuilder.ToString();
     }
-    private void j()
+    private void RecarregarLista()
     {
-        J();
+        AtualizarSaldos();
         string text = campoCarta?.Text.Trim() ?? "";
         filtroCarta = ((text == "") ? 0 : BuscarCarta(text));
         if (text != "" && filtroCarta == 0 && abaAberta is 0 or 2)
         {
-            A(Lang.T("Carta nao encontrada: o filtro de carta ficou desligado."), false);
+            MostrarMensagem(Lang.T("Carta nao encontrada: o filtro de carta ficou desligado."), false);
         }
         string filters = $" {filtroRefino} {filtroCarta}";
         switch (abaAberta)
         {
             case 0:
-                MercadoWindow.Enviar?.Invoke($"lista 0 {ejw} {ordemLista} {ejy} {A(vistos)} {filtroMoeda}{filters}");
+                MercadoWindow.Enviar?.Invoke($"lista 0 {ejw} {ordemLista} {ejy} {FiltroDaBusca(vistos)} {filtroMoeda}{filters}");
                 break;
             case 2:
-                MercadoWindow.Enviar?.Invoke($"lista 1 {ejw} {ordemLista} {ejy} {A(pendentes)} {filtroMoeda}{filters}");
+                MercadoWindow.Enviar?.Invoke($"lista 1 {ejw} {ordemLista} {ejy} {FiltroDaBusca(pendentes)} {filtroMoeda}{filters}");
                 break;
             case 3:
                 MercadoWindow.Enviar?.Invoke("minhas");
@@ -572,7 +572,7 @@ public partial class MercadoWindow : ThemedWindow
                 break;
         }
     }
-    private void K()
+    private void ConcluirListaRecebida()
     {
         int listKind;
         switch (abaAberta)
