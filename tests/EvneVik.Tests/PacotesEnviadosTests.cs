@@ -133,9 +133,9 @@ public sealed class PacotesEnviadosTests : IDisposable
         jogador.MaxHp = 500;   // o da seleção de personagem
         Campo(_mundo, "_hud", hud);
         Campo(_mundo, "_jogador", jogador);
-        Chamar("A", 6, 900L);
-        Chamar("A", 7, 40L);
-        Chamar("A", 8, 80L);
+        Chamar("AplicarParametro", 6, 900L);
+        Chamar("AplicarParametro", 7, 40L);
+        Chamar("AplicarParametro", 8, 80L);
         Assert.Equal((900, 40, 80), (jogador.MaxHp, jogador.Sp, jogador.MaxSp));
         Assert.Equal((900, 40, 80), (hud.MaxHp, hud.Sp, hud.MaxSp));
     }

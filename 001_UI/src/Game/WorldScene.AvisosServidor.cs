@@ -82,7 +82,7 @@ public partial class WorldScene : Node
             return;
         }
         _hud.AddGameChat(text, color, ChatKind.General, Translator.Source.Npc);
-        if (_entidades.TryGetValue(id, out var e)) e.Falar(g(text));
+        if (_entidades.TryGetValue(id, out var e)) e.Falar(TirarNomeDaFala(text));
     }
 
     private void CpJob(Packet p) // units change job class

@@ -48,7 +48,7 @@ public partial class WorldScene
     public override void _UnhandledInput(InputEvent e)
     {
         if (e is InputEventMouseButton clique && (CliqueComSkillAtiva(clique) || TratarCliqueCaptura(clique) || TratarComandoAliado(clique))
-            || HandleRightClick(e) || HandleTouch(e) || e is InputEventKey tecla && (A(tecla) || AlternarPelaTecla(tecla)))
+            || HandleRightClick(e) || HandleTouch(e) || e is InputEventKey tecla && (AtalhoDoModoBatalha(tecla) || AlternarPelaTecla(tecla)))
         {
             GetViewport().SetInputAsHandled();
             return;
@@ -82,7 +82,7 @@ public partial class WorldScene
         if (Teclas.Bate("barras_vida", tecla)) Entity.EsconderBarras = !Entity.EsconderBarras;
         else if (Teclas.Bate("cursor_chao", tecla)) SemCursorNoChao = !SemCursorNoChao;
         else return false;
-        O();
+        SalvarComandos();
         return true;
     }
 
@@ -97,7 +97,7 @@ public partial class WorldScene
 
     private void Sentar() => AlternarSentar();
 
-    private void EnviarEmote(int emote) => E(emote);
+    private void EnviarEmote(int emote) => EnviarEmocaoComIntervalo(emote);
 
     /// <summary>Cochicho (0x0096): nome em 24 bytes e o texto terminado em zero.</summary>
     private void EnviarPm(string nome, string texto)
@@ -118,17 +118,17 @@ public partial class WorldScene
         return campo;
     }
 
-    private void Renascer() => Lambdas.Instancia.K();
+    private void Renascer() => Lambdas.Instancia.Renascer();
 
-    private void VoltarSelecao() => Lambdas.Instancia.L();
+    private void VoltarSelecao() => Lambdas.Instancia.VoltarSelecao();
 
-    private void PedirReviverComToken() => Lambdas.Instancia.k();
+    private void PedirReviverComToken() => Lambdas.Instancia.PedirReviverComToken();
 
     private void EnviarNpc(PacketWriter w) => GameClient.Instance.Map?.Send(w, false);
 
     private void EnviarNpcVariavel(PacketWriter w) => GameClient.Instance.Map?.Send(w, true);
 
-    private void AoEntrarFilhoClima(Node no) => Lambdas.Instancia.A(no);
+    private void AoEntrarFilhoClima(Node no) => Lambdas.Instancia.AoEntrarFilhoClima(no);
 
     private void MostrarMensagem(string texto) => _hud.AddChat(texto, ColInfo, ChatKind.System);
 
@@ -140,19 +140,19 @@ public partial class WorldScene
     }
 
     // Mascote, homúnculo e refino: os pedidos ao servidor
-    private void PetMenu(int acao) => Lambdas.Instancia.D(acao);
-    private void PetRename(string nome) => Lambdas.Instancia.C(nome);
-    private void PetCapture(uint id) => Lambdas.Instancia.A(id);
-    private void PetAutoFeed(bool ligado) => Lambdas.Instancia.B(ligado);
-    private void HomunAutoFeed(bool ligado) => Lambdas.Instancia.b(ligado);
-    private void HomunMenu(int acao) => Lambdas.Instancia.d(acao);
-    private void HomunRename(string nome) => Lambdas.Instancia.c(nome);
-    private void HomunFollow(bool seguir) => Lambdas.Instancia.C(seguir);
-    private void HomunSkillUp(int skill) => Lambdas.Instancia.E(skill);
-    private void HomunUseSkill(uint alvo, int skill, int nivel) => Lambdas.Instancia.A(alvo, skill, nivel);
-    private void RefineSelectItem(InvItem item) => Lambdas.Instancia.b(item);
-    private void RefineItem(InvItem item, int material, bool bencao) => Lambdas.Instancia.A(item, material, bencao);
-    private void RefineClose() => Lambdas.Instancia.j();
+    private void PetMenu(int acao) => Lambdas.Instancia.PetMenu(acao);
+    private void PetRename(string nome) => Lambdas.Instancia.PetRename(nome);
+    private void PetCapture(uint id) => Lambdas.Instancia.PetCapture(id);
+    private void PetAutoFeed(bool ligado) => Lambdas.Instancia.PetAutoFeed(ligado);
+    private void HomunAutoFeed(bool ligado) => Lambdas.Instancia.HomunAutoFeed(ligado);
+    private void HomunMenu(int acao) => Lambdas.Instancia.HomunMenu(acao);
+    private void HomunRename(string nome) => Lambdas.Instancia.HomunRename(nome);
+    private void HomunFollow(bool seguir) => Lambdas.Instancia.HomunFollow(seguir);
+    private void HomunSkillUp(int skill) => Lambdas.Instancia.SubirSkill(skill);
+    private void HomunUseSkill(uint alvo, int skill, int nivel) => Lambdas.Instancia.HomunUseSkill(alvo, skill, nivel);
+    private void RefineSelectItem(InvItem item) => Lambdas.Instancia.RefineSelectItem(item);
+    private void RefineItem(InvItem item, int material, bool bencao) => Lambdas.Instancia.RefineItem(item, material, bencao);
+    private void RefineClose() => Lambdas.Instancia.RefineClose();
 
     /// <summary>Entidade sob o mouse (não o jogador); a mais perto da câmera ganha.</summary>
     private Entity EntidadeEm(Vector2 mouse)
@@ -163,7 +163,7 @@ public partial class WorldScene
         float menor = float.MaxValue;
         foreach (Entity e in _entidades.Values)
         {
-            if (e == _jogador || e.Sprite == null || !e.Visible || cam.IsPositionBehind(e.GlobalPosition) || !A(e, cam).HasPoint(mouse)) continue;
+            if (e == _jogador || e.Sprite == null || !e.Visible || cam.IsPositionBehind(e.GlobalPosition) || !CaixaDaEntidadeNaTela(e, cam).HasPoint(mouse)) continue;
             float dist = cam.GlobalPosition.DistanceTo(e.GlobalPosition);
             if (dist < menor) { menor = dist; melhor = e; }
         }
@@ -171,7 +171,7 @@ public partial class WorldScene
     }
 
     /// <summary>Caixa da entidade na tela, do pé até a cabeça, na escala do zoom.</summary>
-    private Rect2 A(Entity e, Camera3D cam)
+    private Rect2 CaixaDaEntidadeNaTela(Entity e, Camera3D cam)
     {
         float escala = 60f / Mathf.Max(10f, _camera.Distance);
         Vector2 pe = cam.UnprojectPosition(e.GlobalPosition);
@@ -282,7 +282,7 @@ public partial class WorldScene
     private bool PorConta(ushort opcode, string uso, string args)
     {
         if (args.Length == 0) { Uso(uso); return true; }
-        uint id = E(args);
+        uint id = ResolverIdDoAlvo(args);
         if (id != 0) GameClient.Instance.Map?.Send(new PacketWriter(opcode, 6).U32(id), false);
         return true;
     }

@@ -52,7 +52,7 @@ public partial class WorldScene : Node
     }
 
     /// Nome do monstro a partir do job id.
-    private static string d(int job)
+    private static string NomeDoMonstroPorJob(int job)
     {
         var sprite = ClientData.JobSpriteName(job);
         if (!string.IsNullOrEmpty(sprite))
@@ -61,7 +61,7 @@ public partial class WorldScene : Node
     }
 
     /// Pergunta a evolução do mascote chamado.
-    private void N()
+    private void PerguntarEvolucaoDoMascote()
     {
         if (!Pet.Active) { MostrarMensagem(Lang.T("Chame o mascote primeiro.")); return; }
         if (!m().TryGetValue(Pet.Job, out var evolucoes) || evolucoes.Count == 0)
@@ -72,7 +72,7 @@ public partial class WorldScene : Node
         ItemChoiceWindow.Ask(_hud, Lang.T("Evoluir mascote"),
             Lang.T("Escolha a evolucao (o mascote precisa estar Leal):"),
             evolucoes.Select(evol => evol.A).ToList(),
-            alvo => (d(alvo), string.Join(", ", porJob[alvo].Itens.Select(item => $"{item.Item1} ({item.Item2})"))),
+            alvo => (NomeDoMonstroPorJob(alvo), string.Join(", ", porJob[alvo].Itens.Select(item => $"{item.Item1} ({item.Item2})"))),
             alvo => GameClient.Instance.Map?.Send(new PacketWriter(0x09A1, 32)
                 .U8((byte)porJob[alvo].Itens.Count)
                 .Bytes(new byte[21])
@@ -80,7 +80,7 @@ public partial class WorldScene : Node
                 .Bytes(new byte[7]), false));
     }
 
-    private void n()
+    private void RegistrarPacotesDeGm()
     {
         _handlers[0x00CD] = OnDropResult;
         _handlers[0x01E0] = OnGm;
@@ -89,7 +89,7 @@ public partial class WorldScene : Node
 
     /// Resolve o alvo de um comando: número vira id da conta; texto procura o
     /// personagem na tela pelo nome.
-    private uint E(string alvo)
+    private uint ResolverIdDoAlvo(string alvo)
     {
         if (uint.TryParse(alvo, out uint id)) return id;
         var entity = _entidades.Values.FirstOrDefault(ent => string.Equals(ent.NomeExibicao, alvo.Trim(),
@@ -99,24 +99,24 @@ public partial class WorldScene : Node
     }
 
     /// Pacote de tamanho variável com o texto terminado em zero.
-    private static PacketWriter A(ushort opcode, string texto)
+    private static PacketWriter MontarPacoteDeTexto(ushort opcode, string texto)
     {
         byte[] bytes = Enc.FromDisplay(texto);
         return new PacketWriter(opcode, bytes.Length + 5).U16(bytes.Length + 5).Bytes(bytes).U8(0);
     }
 
-    private bool A(string comando, string args)
+    private bool ComandoDeGm(string comando, string args)
     {
         var mapa = GameClient.Instance.Map;
         switch (comando)
         {
             case "/b" or "/nb":
                 if (args.Length == 0) Uso("/b mensagem");
-                else mapa?.Send(A(0x0099, args), false);
+                else mapa?.Send(MontarPacoteDeTexto(0x0099, args), false);
                 return true;
             case "/lb" or "/nlb":
                 if (args.Length == 0) Uso("/lb mensagem");
-                else mapa?.Send(A(0x019C, args), false);
+                else mapa?.Send(MontarPacoteDeTexto(0x019C, args), false);
                 return true;
 
             // O /kickall é irreversível, então pergunta.
@@ -145,7 +145,7 @@ public partial class WorldScene : Node
                     Uso("/manner nome minutos (negativo tira)");
                     return true;
                 }
-                uint alvo = E(partes[0]);
+                uint alvo = ResolverIdDoAlvo(partes[0]);
                 if (alvo != 0)
                     mapa?.Send(new PacketWriter(0x0149, 9)
                         .U32(alvo)
@@ -191,11 +191,11 @@ public partial class WorldScene : Node
     }
 
     /// Grava as opções de comando em user://comandos.cfg.
-    private static void O()
+    private static void SalvarComandos()
     {
         var config = new ConfigFile();
         config.Load("user://comandos.cfg");
-        foreach (var (chave, valor) in o())
+        foreach (var (chave, valor) in OpcoesDosComandos())
             config.SetValue("comandos", chave, valor);
         config.SetValue("comandos", "automsg", RespostaAutomatica);
         config.Save("user://comandos.cfg");
@@ -234,7 +234,7 @@ public partial class WorldScene : Node
     }
 
     /// Conjunto de flags e opções de tela controláveis por comando.
-    private static IEnumerable<(string chave, bool valor)> o()
+    private static IEnumerable<(string chave, bool valor)> OpcoesDosComandos()
     {
         return new[]
         {
@@ -265,90 +265,90 @@ public partial class WorldScene : Node
         };
     }
 
-    private bool a(string comando, string args)
+    private bool ComandoDeOpcao(string comando, string args)
     {
         switch (comando)
         {
             case "/notrade" or "/nt":
-                RecusarTrocas = !RecusarTrocas; O();
+                RecusarTrocas = !RecusarTrocas; SalvarComandos();
                 MostrarMensagem(Lang.T(RecusarTrocas ? "Pedidos de troca: recusando todos. [/notrade ON]"
                     : "Pedidos de troca: aceitando. [/notrade OFF]"));
                 return true;
             case "/medirfps": MedirFps(); return true;
             case "/savechat": SalvarTestChat(false); return true;
             case "/autosavechat":
-                SalvarChatSozinho = !SalvarChatSozinho; O();
+                SalvarChatSozinho = !SalvarChatSozinho; SalvarComandos();
                 Alternado("AutoSaveChat", SalvarChatSozinho);
                 return true;
             case "/q1" or "/quickspell":
-                Rapida1 = !Rapida1; O();
+                Rapida1 = !Rapida1; SalvarComandos();
                 MostrarMensagem(Lang.T(Rapida1
                     ? "Skill rapida: clique direito usa a skill do F9. [/q1 ON]"
                     : "Skill rapida do clique direito desligada. [/q1 OFF]"));
                 return true;
             case "/q2" or "/quickspell2":
-                Rapida2 = !Rapida2; O();
+                Rapida2 = !Rapida2; SalvarComandos();
                 MostrarMensagem(Lang.T(Rapida2
                     ? "Skill rapida: Ctrl + roda do mouse usa F7 (para cima) e F8 (para baixo). [/q2 ON]"
                     : "Skill rapida da roda desligada. [/q2 OFF]"));
                 return true;
             case "/q3":
-                Rapida2 = Rapida1 = !Rapida1 || !Rapida2; O();
+                Rapida2 = Rapida1 = !Rapida1 || !Rapida2; SalvarComandos();
                 Alternado("Q3", Rapida1);
                 return true;
             case "/noshift" or "/ns":
                 MostrarMensagem(Lang.T("Aqui as skills de suporte ja miram em quem voce clicar, sem precisar de Shift."));
                 return true;
             case "/sf" or "/skillfail":
-                SemFalhaDeSkill = !SemFalhaDeSkill; O();
+                SemFalhaDeSkill = !SemFalhaDeSkill; SalvarComandos();
                 Alternado("SkillFail", !SemFalhaDeSkill);
                 return true;
             case "/nm" or "/notalkmsg":
-                SemConversaNoChat = !SemConversaNoChat; O();
+                SemConversaNoChat = !SemConversaNoChat; SalvarComandos();
                 MostrarMensagem(Lang.T(SemConversaNoChat
                     ? "Conversas dos outros escondidas no chat. [/notalkmsg ON]"
                     : "Conversas dos outros aparecem no chat. [/notalkmsg OFF]"));
                 return true;
             case "/nm2" or "/notalkmsg2":
-                SemConversaNoBalao = !SemConversaNoBalao; O();
+                SemConversaNoBalao = !SemConversaNoBalao; SalvarComandos();
                 MostrarMensagem(Lang.T(SemConversaNoBalao
                     ? "Baloes de fala dos outros escondidos. [/notalkmsg2 ON]"
                     : "Baloes de fala dos outros aparecem. [/notalkmsg2 OFF]"));
                 return true;
             case "/am" or "/automsg":
-                RespostaAutomatica = args.Trim(); O();
+                RespostaAutomatica = args.Trim(); SalvarComandos();
                 MostrarMensagem(RespostaAutomatica.Length > 0
                     ? Lang.F("Resposta automatica ligada: \"{0}\" (quem cochichar com voce parado ha 2 minutos recebe isso). [/am OFF: /am sem texto]", RespostaAutomatica)
                     : Lang.T("Resposta automatica desligada."));
                 return true;
             case "/bm" or "/battlemode":
-                ModoBatalha = !ModoBatalha; O();
+                ModoBatalha = !ModoBatalha; SalvarComandos();
                 MostrarMensagem(Lang.T(ModoBatalha
                     ? "Modo batalha: Q a O = linha 2 da barra, A a L = linha 3, Z a . = linha 1. Enter ou Espaco abre o chat. [/bm ON]"
                     : "Modo batalha desligado. [/bm OFF]"));
                 return true;
             case "/bc" or "/battlechat":
                 if (args.Length == 0) MostrarMensagem(Lang.T("Uso: /bc mensagem (chat do time no Campo de Batalha)"));
-                else e(args);
+                else EnviarChatDeBatalha(args);
                 return true;
 
             case "/set1":
                 GraphicsSettings.PlayerNamesOnHover = false;
                 SemFalhaDeSkill = true;
                 ClientConfig.Save();
-                O();
+                SalvarComandos();
                 foreach (var entity in _entidades.Values) entity.UpdateName();
                 MostrarMensagem(Lang.T("Set 1: ataque continuo sem Ctrl, nomes sempre e sem aviso de falha de skill."));
                 return true;
             case "/set2":
                 Rapida1 = Rapida2 = true;
-                O();
+                SalvarComandos();
                 MostrarMensagem(Lang.T("Set 2: skills rapidas ligadas (/q1 e /q2)."));
                 return true;
             case "/set3":
                 Rapida1 = Rapida2 = false;
                 SemFalhaDeSkill = false;
-                O();
+                SalvarComandos();
                 MostrarMensagem(Lang.T("Set 3: opcoes dos sets voltaram ao padrao."));
                 return true;
 
@@ -374,30 +374,30 @@ public partial class WorldScene : Node
                 Alternado("ObjLight", GraphicsSettings.LuzesDoMapa);
                 return true;
             case "/aura2":
-                SoMinhaAura = !SoMinhaAura; O();
-                P();
+                SoMinhaAura = !SoMinhaAura; SalvarComandos();
+                TirarAuras();
                 MostrarMensagem(Lang.T(SoMinhaAura ? "Aura: so a sua aparece (a dos outros some). [/aura2 ON]"
                     : "Aura de todos aparece. [/aura2 OFF]"));
                 return true;
             case "/mable":
-                SemEsferas = !SemEsferas; O();
+                SemEsferas = !SemEsferas; SalvarComandos();
                 if (SemEsferas)
                     foreach (var idCarga in _entidades.Keys) _efeitos?.RemoveTag("esferas:" + idCarga);
                 Alternado("Mable", !SemEsferas);
                 return true;
             case "/emblem":
-                SemEmblema = !SemEmblema; O();
+                SemEmblema = !SemEmblema; SalvarComandos();
                 foreach (var entity in _entidades.Values) entity.UpdateName();
                 Alternado("Emblem", !SemEmblema);
                 return true;
             case "/showshop":
-                SemPlacasDeLoja = !SemPlacasDeLoja; O();
+                SemPlacasDeLoja = !SemPlacasDeLoja; SalvarComandos();
                 foreach (var sinal in _vendingShops.Values)
                     if (GodotObject.IsInstanceValid(sinal)) sinal.Visible = !SemPlacasDeLoja;
                 Alternado("ShowShop", !SemPlacasDeLoja);
                 return true;
             case "/sh" or "/shopping":
-                LojaSemClique = !LojaSemClique; O();
+                LojaSemClique = !LojaSemClique; SalvarComandos();
                 MostrarMensagem(Lang.T(LojaSemClique
                     ? "Clique na placa nao abre mais a loja (use o botao direito no vendedor). [/shopping OFF]"
                     : "Clique na placa abre a loja. [/shopping ON]"));
@@ -417,11 +417,11 @@ public partial class WorldScene : Node
                 return true;
 
             case "/hoai":
-                SemIaHomunculo = !SemIaHomunculo; O();
+                SemIaHomunculo = !SemIaHomunculo; SalvarComandos();
                 Alternado("HoAI", !SemIaHomunculo);
                 return true;
             case "/merai":
-                SemIaMercenario = !SemIaMercenario; O();
+                SemIaMercenario = !SemIaMercenario; SalvarComandos();
                 Alternado("MerAI", !SemIaMercenario);
                 return true;
             case "/traceai":
@@ -437,29 +437,29 @@ public partial class WorldScene : Node
                     .U32(Session.AccountId), false);
                 return true;
             case "/hunting":
-                p();
+                ListarCacadasDasMissoes();
                 return true;
             case "/tingonly":
-                SoOTing = !SoOTing; O(); SoundManager.SoOTing = SoOTing;
+                SoOTing = !SoOTing; SalvarComandos(); SoundManager.SoOTing = SoOTing;
                 MostrarMensagem(Lang.T(SoOTing ? "Sons do jogo desligados; so o aviso de entrada na sala de chat toca. [/tingonly ON]"
                     : "Sons do jogo de volta. [/tingonly OFF]"));
                 return true;
             case "/wi" or "/window":
-                SemJanelasGrudando = !SemJanelasGrudando; O(); ArrastarJanelas.Grudar = !SemJanelasGrudando;
+                SemJanelasGrudando = !SemJanelasGrudando; SalvarComandos(); ArrastarJanelas.Grudar = !SemJanelasGrudando;
                 MostrarMensagem(Lang.T(SemJanelasGrudando ? "Janelas soltas (nao grudam). [/window OFF]"
                     : "Janelas grudam na borda e umas nas outras. [/window ON]"));
                 return true;
             case "/li" or "/loginout":
-                AvisoDeLogin = !AvisoDeLogin; O();
+                AvisoDeLogin = !AvisoDeLogin; SalvarComandos();
                 MostrarMensagem(Lang.T(AvisoDeLogin ? "Avisos de amigos e guilda entrando e saindo: ligados. [/loginout ON]"
                     : "Avisos de amigos e guilda entrando e saindo: desligados. [/loginout OFF]"));
                 return true;
             case "/snap":
-                SemImaMonstro = !SemImaMonstro; O(); this.Alternado("Snap", !SemImaMonstro); return true;
+                SemImaMonstro = !SemImaMonstro; SalvarComandos(); this.Alternado("Snap", !SemImaMonstro); return true;
             case "/skillsnap":
-                ImaNaSkill = !ImaNaSkill; O(); this.Alternado("SkillSnap", ImaNaSkill); return true;
+                ImaNaSkill = !ImaNaSkill; SalvarComandos(); this.Alternado("SkillSnap", ImaNaSkill); return true;
             case "/itemsnap":
-                SemImaItem = !SemImaItem; O(); this.Alternado("ItemSnap", !SemImaItem); return true;
+                SemImaItem = !SemImaItem; SalvarComandos(); this.Alternado("ItemSnap", !SemImaItem); return true;
             case "/monsterhp":
                 GraphicsSettings.MonstroInfo = !GraphicsSettings.MonstroInfo;
                 ClientConfig.Save();
@@ -480,7 +480,7 @@ public partial class WorldScene : Node
     }
 
     /// Tira as auras desenhadas e esvazia a lista delas.
-    private void P()
+    private void TirarAuras()
     {
         foreach (uint id in comAuraDesenhada) this._efeitos?.RemoveTag("aura:" + id);
         comAuraDesenhada.Clear();
@@ -506,7 +506,7 @@ public partial class WorldScene : Node
     }
 
     /// Manda uma mensagem no chat do time do Campo de Batalha.
-    private void e(string mensagem)
+    private void EnviarChatDeBatalha(string mensagem)
     {
         byte[] bytes = Enc.FromDisplay(Enc.ToDisplay(Session.Current?.Name ?? "") + " : " + mensagem);
         var pacote = new PacketWriter(0x02DB, bytes.Length + 5).U16(bytes.Length + 5);
@@ -515,7 +515,7 @@ public partial class WorldScene : Node
     }
 
     /// Lista os monstros das missões ativas de caça com o contador ao vivo.
-    private void p()
+    private void ListarCacadasDasMissoes()
     {
         int total = 0;
         foreach (var entry in Quests.List.Values)
@@ -529,7 +529,7 @@ public partial class WorldScene : Node
     }
 
     /// Responde o cochicho com a resposta automática, no máximo a cada 10s.
-    private void F(string remetente)
+    private void ResponderCochichoAutomaticamente(string remetente)
     {
         if (RespostaAutomatica.Length == 0 || string.IsNullOrEmpty(remetente)) return;
         if (Teclas.SegundosParado() < 120) return; // só responde cochicho estando AFK há 2 min
@@ -544,7 +544,7 @@ public partial class WorldScene : Node
 
     /// /bm: Q a O viram a linha 2 da barra, A a L a linha 3, Z a . a linha 1, e Enter
     /// ou Espaço abre o chat.
-    private bool A(Godot.InputEventKey evento)
+    private bool AtalhoDoModoBatalha(Godot.InputEventKey evento)
     {
         if (!ModoBatalha || !evento.Pressed || evento.Echo || evento.AltPressed || evento.CtrlPressed || Q) return false;
         if (evento.Keycode is Godot.Key.Enter or Godot.Key.KpEnter or Godot.Key.Space)

@@ -22,7 +22,7 @@ public partial class WorldScene : Node
 		var extra = BitConverter.ToInt32(p.Data, 30);
 		_entidades.TryGetValue(aid, out var src); _entidades.TryGetValue(tgt, out var dst);
 		if (testeDeHabilidadeAtivo) EvneVik.Core.Log.Info($"[testskill] golpe comum de {aid} em {tgt}: {hp} x{hits}, tipo {type}, t={EffectManager.Now:0}");
-		A(src, dst);
+		MemorizarAtacante(src, dst);
 		switch (type)
 		{
 			case 2: // bloquear/suportar: pose de bloqueio sem prazo
@@ -60,21 +60,21 @@ public partial class WorldScene : Node
 						atraso = (voo + 160d) / 1000d;   // o golpe soa 160 ms depois do disparo
 					}
 					GetTree().CreateTimer(atraso, processAlways: true).Timeout += () =>
-					{ if (GodotObject.IsInstanceValid(src) && GodotObject.IsInstanceValid(dst)) { A(src, dst); if (soar > 0) a(dst); } };
+					{ if (GodotObject.IsInstanceValid(src) && GodotObject.IsInstanceValid(dst)) { MemorizarAtacante(src, dst); if (soar > 0) TocarSomDaPancada(dst); } };
 				}
 				return;
 		}
 	}
 
 	/// <summary>Memoriza a origem do dano dado a um alvo: o som de pancada depende de quem atacou.</summary>
-	private void A(Entity? src, Entity? dst)
+	private void MemorizarAtacante(Entity? src, Entity? dst)
 	{
 		if (src is null || dst is null || src == dst) return;
 		ultimoAtacantePorAlvo[dst.Id] = (src, EffectManager.Now);
 		if (ultimoAtacantePorAlvo.Count > 600) ultimoAtacantePorAlvo.Clear();
 	}
 	/// <summary>Som de pancada no alvo, escolhido pelo atacante memorizado (vale por até 4 s; no máximo um a cada 70 ms por alvo).</summary>
-	private void a(Entity dst)
+	private void TocarSomDaPancada(Entity dst)
 	{
 		if (_mapa?.Root is null || !ultimoAtacantePorAlvo.TryGetValue(dst.Id, out var h)) return;
 		var agora = EffectManager.Now;
@@ -93,14 +93,14 @@ public partial class WorldScene : Node
 	}
 
 	/// <summary>Toca um som na posição do alvo (ou do próprio jogador, se o alvo não estiver na tela).</summary>
-	private void A(string wav, uint target)
+	private void TocarSomNoAlvo(string wav, uint target)
 	{
 		Entity? e = _entidades.TryGetValue(target, out var m) ? m : _jogador;
 		if (e is not null && _mapa is not null) EvneVik.Effects.SoundManager.PlayAt(wav, e.Position, _mapa.Root);
 	}
 
 	/// <summary>Repete os sons registrados, cada um no seu intervalo.</summary>
-	private void W()
+	private void RepetirSonsEmLoop()
 	{
 		if (sonsEmLoopDoServidor.Count == 0) return;
 		var agora = Godot.Time.GetTicksMsec();
@@ -109,24 +109,24 @@ public partial class WorldScene : Node
 		{
 			var (wav, target, count, next) = sonsEmLoopDoServidor[k];
 			if (agora < next) continue;
-			A(wav, target);
+			TocarSomNoAlvo(wav, target);
 			sonsEmLoopDoServidor[k] = (wav, target, count, agora + (ulong)count);
 		}
 	}
 	/// <summary>Com 90% do peso ou mais não se ataca nem usa habilidade; avisa no chat no máximo a cada 3 s.</summary>
-	private bool w()
+	private bool PesoImpedeAtaque()
 	{
 		if (_hud.MaxWeight <= 0 || _hud.Weight * 10L < _hud.MaxWeight * 9L) return false;
 		double t = Godot.Time.GetTicksMsec();
 		if (t - ultimoAvisoDePesoEm > 3000) { ultimoAvisoDePesoEm = t; _hud.AddChat("Voce esta com 90% do peso ou mais: nao pode atacar nem usar habilidades.", new Color(1f, 0.55f, 0.45f), ChatKind.System); }
 		return true;
 	}
-	private void A(Entity alvo, int hpOrHeal, bool mine, bool eNoJogador)
+	private void MostrarDano(Entity alvo, int hpOrHeal, bool mine, bool eNoJogador)
 	{
 		if (_camera?.Camera is null || !GodotObject.IsInstanceValid(alvo)) return;
 		float s = Mathf.Clamp(60f / Mathf.Max(10f, _camera.Distance), 0.6f, 1.6f);
 		// som da pancada
-		if (hpOrHeal > 0) a(alvo);
+		if (hpOrHeal > 0) TocarSomDaPancada(alvo);
 		if (hpOrHeal <= 0 && !MostrarErros) return;   // "Errou" só aparece com /error
 		eNoJogador |= ReferenceEquals(alvo, _jogador) || alvo.Id == Session.AccountId;
 		var style = hpOrHeal <= 0 ? FloatingText.Style.Miss
@@ -136,7 +136,7 @@ public partial class WorldScene : Node
 		if (Core.Log.Diag) Core.Log.Info($"[dano] {hpOrHeal} em {alvo.Name} (id {alvo.Id}, tipo {alvo.Kind}) noJogador={eNoJogador} estilo={style}");
 		FloatingText.Number(Entity.NameLayer, _camera.Camera, alvo,
 							hpOrHeal > 0 ? hpOrHeal.ToString("N0") : Lang.T("Errou"), style, s);
-		if (hpOrHeal > 0 && !eNoJogador && alvo.Kind == EntityKind.Monster) A(alvo, s);
+		if (hpOrHeal > 0 && !eNoJogador && alvo.Kind == EntityKind.Monster) MostrarContagemDeGolpes(alvo, s);
 		if (style == FloatingText.Style.Critical)   // texto CRITICO! subindo
 		{
 			var crit = FloatingText.Spawn(Entity.NameLayer, _camera.Camera, alvo, Lang.T("CRITICO!"),
@@ -155,7 +155,7 @@ public partial class WorldScene : Node
 		}
 	}
 	/// <summary>Tira o "nome : " do começo da fala, para o balão mostrar só o texto.</summary>
-	private static string g(string fala)
+	private static string TirarNomeDaFala(string fala)
 	{
 		int i = fala.IndexOf(" : ", StringComparison.Ordinal);
 		return i < 0 ? fala : fala[(i + 3)..];
@@ -169,7 +169,7 @@ public partial class WorldScene : Node
 		if (eNPC || !SemConversaNoChat) _hud.AddGameChat(txt, Godot.Colors.White, ChatKind.General, eNPC ? Core.Translator.Source.NpcChat : Core.Translator.Source.PlayerChat);
 		if (!eNPC) ChatRooms.Fala(txt);
 		// balão acima de quem falou
-		if (!eNPC && no is not null && !SemConversaNoBalao) no.Falar(g(txt));
+		if (!eNPC && no is not null && !SemConversaNoBalao) no.Falar(TirarNomeDaFala(txt));
 	}
 	// ================================= Chat whisper ==================================
 
@@ -178,7 +178,7 @@ public partial class WorldScene : Node
 		var de = Core.Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(24));
 		var txt = Core.Enc.ToDisplay(new BinReader(p.Data, 33).FixedString(p.Data.Length - 33));
 		ultimoQueSussurrou = de;
-		F(de);
+		ResponderCochichoAutomaticamente(de);
 		var aberta = PmWindow.Recebeu(de, txt);
 		// sem janela de conversa aberta: vai para o chat, em amarelo
 		if (!aberta) _hud.AddGameChat("(" + de + ") : " + txt, new Color(1f, 0.85f, 0.3f),
@@ -201,13 +201,13 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 		_efeitos?.Emote(src, EmotesRo.Quadro(tipo));
 	}
 
-	private void E(int tipo)
+	private void EnviarEmocaoComIntervalo(int tipo)
 	{
 		if (GameClient.Instance.Map is null) return;
 		double now = Godot.Time.GetTicksMsec() / 1000.0;
 		double restante = 2.05 - (now - ultimaEmocaoEnviadaEm);
 		if (restante > 0)
-		{ if (emocaoPendente < 0) GetTree().CreateTimer(restante, processAlways: true).Timeout += CM; emocaoPendente = tipo; return; }
+		{ if (emocaoPendente < 0) GetTree().CreateTimer(restante, processAlways: true).Timeout += EnviarEmocaoPendente; emocaoPendente = tipo; return; }
 		ultimaEmocaoEnviadaEm = now;
 		GameClient.Instance.Map.Send(new PacketWriter(0xbf, 3).U8(tipo), false);
 	}
@@ -280,7 +280,7 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 												 HeadTop = e.HeadTop, HeadMid = e.HeadMid, HeadBottom = e.HeadBottom, Robe = e.Robe });
 	}
 
-	private void A(int tipo, long valor)
+	private void AplicarParametro(int tipo, long valor)
 	{
 		AoMudarStatus(tipo, valor);
 		CharStats.OnParam(tipo, valor);
@@ -335,18 +335,18 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 	private void EnviarChat(string msg)
 	{
 		if (string.IsNullOrWhiteSpace(msg) || GameClient.Instance.Map is null) return;
-		if (msg[0] == '/') { I(msg); return; }
+		if (msg[0] == '/') { ExecutarComando(msg); return; }
 		// @fulano → mensagem privada
-		if (msg[0] == '@' && l(msg)) return;
+		if (msg[0] == '@' && SussurrarSeConhecido(msg)) return;
 		if (msg[0] == '$') { Guild.Chat?.Invoke(msg.TrimStart('$').Trim()); return; } // $fala → chat de guilda
-		if (msg[0] == '%') { o(msg.TrimStart('%').Trim()); return; }                 // %fala → chat de grupo
+		if (msg[0] == '%') { EnviarChatDoGrupo(msg.TrimStart('%').Trim()); return; }                 // %fala → chat de grupo
 		// o pacote leva "nome : fala"
 		string line = Core.Enc.ToDisplay(Session.Current!.Name) + " : " + msg;
 		var w = new PacketWriter(0xf3, line.Length + 8).U16(0);
 		w.Bytes(Core.Enc.FromDisplay(line)).U8(0);
 		GameClient.Instance.Map.Send(w, true);
 	}
-	private bool h(string msg)
+	private bool ComandoSubirAtributo(string msg)
 	{
 		var m = System.Text.RegularExpressions.Regex.Match(msg.Trim().ToLowerInvariant(), @"^/([a-z]{3})\s*\+\s*(\d+)?$");
 		if (!m.Success) return false;
@@ -359,9 +359,9 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 		else return false;
 		return true;
 	}
-	private void I(string msg)
+	private void ExecutarComando(string msg)
 	{
-		if (h(msg)) return;
+		if (ComandoSubirAtributo(msg)) return;
 		if (ComandoChat(msg)) return;
 		string cmdRaw = msg.Trim().ToLowerInvariant();
 		if (cmdRaw is "/troca" or "/trocarapida" or "/equipswitch") { TrocaRapidaWindow.Alternar(); return; }
@@ -393,11 +393,11 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 			case "/onde" or "/where":
 				if (_jogador is not null) _hud.AddChat($"{Data.MapNames.Display(_mapa.MapName)} ({_mapa.MapName}) : {Mathf.RoundToInt(_jogador.CellX)}, {Mathf.RoundToInt(_jogador.CellY)}", new Color(.6f, .9f, 1), ChatKind.General);
 				break;
-			case "/weather" or "/clima": J(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1].Trim() : ""); break;
-			case "/chuva": J("chuva"); break;
-			case "/tempestade": J("tempestade"); break;
-			case "/neve": J("neve"); break;
-			case "/neblina": J("neblina"); break;
+			case "/weather" or "/clima": ComandoClima(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1].Trim() : ""); break;
+			case "/chuva": ComandoClima("chuva"); break;
+			case "/tempestade": ComandoClima("tempestade"); break;
+			case "/neve": ComandoClima("neve"); break;
+			case "/neblina": ComandoClima("neblina"); break;
 			case "/raio": _clima.Strike(true); break;
 			case "/hora": ComandoHora(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1].Trim() : ""); break;   // /hora ou /hora +3
 			case "/tremor" or "/quake": CameraRig.SemTremor = !CameraRig.SemTremor; ClientConfig.Save(); _hud.AddChat(Lang.T(CameraRig.SemTremor ? "Tremor de tela desligado. [/quake OFF]" : "Tremor de tela ligado. [/quake ON]"), new Color(.7f, .85f, 1f), ChatKind.System); break;
@@ -405,17 +405,17 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 				GameClient.Instance.Map?.Send(new PacketWriter(0x21D, 6).U32((uint)(EffectManager.Desligados ? 1 : 0)), false);
 				_hud.AddChat(Lang.T(EffectManager.Desligados ? "Efeitos desligados. [/effect OFF]" : "Efeitos ligados. [/effect ON]"), new Color(.7f, .85f, 1f), ChatKind.System); break;
 			case "/comercio" or "/troca" or "/trade" or "/t":
-				B("#trade", msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break;
+				FalarNoCanal("#trade", msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break;
 			case "/mundial" or "/global" or "/world" or "/m":
-				B("#global", msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break;
+				FalarNoCanal("#global", msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break;
 			case "/sentar" or "/sit": AlternarSentar(true); break;
 			case "/levantar" or "/stand": AlternarSentar(false); break;
 			case "/online" or "/quem" or "/who": GameClient.Instance.Map?.Send(new PacketWriter(0xc1, 2), false); break;
 			case "/w":
-				if (msg.Trim().Length != cmd.Length) { i(msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break; }
+				if (msg.Trim().Length != cmd.Length) { SussurrarPorComando(msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break; }
 				GameClient.Instance.Map?.Send(new PacketWriter(0xc1, 2), false); break; // "/w" sozinho pede a lista de online
 			case "/sussurro" or "/pm":
-				i(msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break;
+				SussurrarPorComando(msg.Length > cmd.Length ? msg[(cmd.Length + 1)..] : ""); break;
 			case "/r":
 				if (ultimoQueSussurrou is null) { _hud.AddChat("Ninguem sussurrou para voce ainda.", new Color(1f, .7f, .4f), ChatKind.Whisper); break; }
 				EnviarPm(ultimoQueSussurrou, msg.Length > 3 ? msg[3..] : "");
@@ -434,14 +434,14 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 				Guild.Create?.Invoke(gname2); break;
 			case "/sairgrupo" or "/leave": Party.Leave?.Invoke(); break;
 			default:
-				if (Emotes.DoComando(cmd.Substring(1)) is { } em3d) { E(em3d.Numero); break; }
+				if (Emotes.DoComando(cmd.Substring(1)) is { } em3d) { EnviarEmocaoComIntervalo(em3d.Numero); break; }
 				var em = EmotesRo.DoComando(cmd.Substring(1));
-				if (em is not null) { E(em.Tipo); break; }
+				if (em is not null) { EnviarEmocaoComIntervalo(em.Tipo); break; }
 				_hud.AddChat("Comando desconhecido.", new Color(1f, .5f, .5f), ChatKind.General); break;
 		}
 	}
 
-	private void i(string resto)
+	private void SussurrarPorComando(string resto)
 	{
 		resto = resto.Trim();
 		string to; string texto;

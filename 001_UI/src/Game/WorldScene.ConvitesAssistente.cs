@@ -38,9 +38,9 @@ public partial class WorldScene
     }
 
     // Troca automática de teste (TradeWatch): oferece poção e zeny, trava e confirma
-    private void TradeScriptFirst() => Lambdas.Instancia.g();
-    private void TradeScriptSecond() => Lambdas.Instancia.H();
-    private void TradeScriptFinal() => Lambdas.Instancia.h();
+    private void TradeScriptFirst() => Lambdas.Instancia.OferecerNaTrocaTeste();
+    private void TradeScriptSecond() => Lambdas.Instancia.TravarTrocaTeste();
+    private void TradeScriptFinal() => Lambdas.Instancia.ConfirmarTrocaTeste();
 
     /// <summary>Escolha no menu de teleporte (0x011B): a habilidade e o mapa da lista; fora da lista, "cancel".</summary>
     private readonly struct WarpMenuPacket
@@ -104,10 +104,10 @@ public partial class WorldScene
     }
 
     // Sala de bate-papo
-    private static string J() => Enc.ToDisplay(Session.Current?.Name ?? "");
+    private static string NomeDoJogador() => Enc.ToDisplay(Session.Current?.Name ?? "");
 
     /// <summary>Quantos estão na sala atual: atualiza a sala e a placa dela.</summary>
-    private void C(int usuarios)
+    private void AtualizarUsuariosDaSala(int usuarios)
     {
         ChatRoomInfo sala = ChatRooms.FindById(ChatRooms.CurrentId);
         if (sala == null) return;
@@ -117,7 +117,7 @@ public partial class WorldScene
 
     // Alvo e minimapa, a cada quadro
     /// <summary>Membros da guilda no mapa (posições avisadas pelo servidor).</summary>
-    private IEnumerable<Vector2> aI() => posicoesDaGuildaNoMinimapa.Values;
+    private IEnumerable<Vector2> MembrosDaGuildaNoMinimapa() => posicoesDaGuildaNoMinimapa.Values;
 
     /// <summary>Anel embaixo do alvo escolhido com TAB.</summary>
     private void AtualizarAnelDoAlvoEscolhido() => MostrarAnelDoAlvo(idDoAlvoEscolhido != 0 && _entidades.TryGetValue(idDoAlvoEscolhido, out Entity alvo) ? alvo : null);
@@ -143,13 +143,13 @@ public partial class WorldScene
     private static void GravarAssistente()
     {
         _assistenteSujo = false;
-        Assistente.Salvar(J());
+        Assistente.Salvar(NomeDoJogador());
     }
 
     /// <summary>Lê a configuração do Assistente do personagem que entrou.</summary>
     private static void CarregarAssistente()
     {
-        Assistente = AssistenteCfg.Carregar(J());
+        Assistente = AssistenteCfg.Carregar(NomeDoJogador());
         AssistenteAlterado?.Invoke();
     }
 
@@ -165,13 +165,13 @@ public partial class WorldScene
     private void Voltar(string motivo) => GameClient.Instance.ShowLogin(motivo);
 
     /// <summary>Pacote recebido: no diagnóstico, anota o id e o tamanho.</summary>
-    private static void H(Packet p)
+    private static void AnotarPacoteRecebido(Packet p)
     {
         if (Log.Diag) Log.Info($"[map] <- 0x{p.Id:X4} ({p.Data.Length} bytes)");
     }
 
     /// <summary>O jogador chegou ao destino do clique (o servidor já confirmou o passo): tira a marca do chão.</summary>
-    private void Z()
+    private void TirarMarcaAoChegar()
     {
         if (_destinoDaCaminhada == null || _celulaClicada != null || _jogador == null || _jogador.IsWalking) return;
         _destinoDaCaminhada = null;
@@ -187,13 +187,13 @@ public partial class WorldScene
     }
 
     /// <summary>Mirando uma habilidade: o anel vai para quem está sob o mouse.</summary>
-    private void d(Entity mira)
+    private void MostrarAnelNaMira(Entity mira)
     {
         if (mira != null) MostrarAnelDoAlvo(mira);
     }
 
     /// <summary>Outro jogador com Ctrl apertado: dá para atacar (PvP).</summary>
-    private bool C(Entity e) => e.Kind == EntityKind.Player && e != _jogador && !e.IsDead && Input.IsKeyPressed(Key.Ctrl);
+    private bool PodeAtacarJogador(Entity e) => e.Kind == EntityKind.Player && e != _jogador && !e.IsDead && Input.IsKeyPressed(Key.Ctrl);
 
     /// <summary>A unidade saiu da vista pelo motivo (1 = morreu): some da cena, o morto depois da queda.</summary>
     private void RemoverEntidade(Entity ent, int tipo)
@@ -214,7 +214,7 @@ public partial class WorldScene
 
     // Comandos do chat
     /// <summary>"@nome fala" é cochicho quando o nome é de alguém conhecido (amigo, na tela ou o último que cochichou); senão é comando.</summary>
-    private bool l(string msg)
+    private bool SussurrarSeConhecido(string msg)
     {
         string[] partes = msg[1..].Split(' ', 2);
         if (partes.Length < 2 || partes[1].Trim().Length == 0) return false;
@@ -227,17 +227,17 @@ public partial class WorldScene
     }
 
     /// <summary>Chat do grupo (0x0108): "nome : fala".</summary>
-    private void o(string fala) => Enviar(fala);
+    private void EnviarChatDoGrupo(string fala) => Enviar(fala);
 
     /// <summary>Fala num canal (#trade, #global): vai pelo chat comum com o nome do canal na frente.</summary>
-    private void B(string canal, string texto)
+    private void FalarNoCanal(string canal, string texto)
     {
         if (texto.Trim().Length == 0) Uso(canal + " mensagem");
         else EnviarChat(canal + " " + texto.Trim());
     }
 
     /// <summary>/clima: liga o clima pedido pelo nome, ou volta ao automático.</summary>
-    private void J(string nome)
+    private void ComandoClima(string nome)
     {
         if (nome is "" or "auto") { _clima.SetAuto(); MostrarMensagem(Lang.F("Clima: {0}", World.WeatherSystem.Label(_clima.Kind))); return; }
         if (!World.WeatherSystem.Names.TryGetValue(nome, out World.WeatherKind clima)) { Uso("/clima " + string.Join("|", World.WeatherSystem.Names.Keys) + "|auto"); return; }
@@ -309,13 +309,13 @@ public partial class WorldScene
     };
 
     /// <summary>Linha do Discord: o mapa onde o jogador está, ou de volta ao menu.</summary>
-    private static void G(string mapa) => DiscordPresenca.Definir(mapa == null ? Lang.T("No menu") : Lang.F("Jogando em {0}", MapNames.Display(mapa.Replace(".gat", ""))));
+    private static void AtualizarDiscord(string mapa) => DiscordPresenca.Definir(mapa == null ? Lang.T("No menu") : Lang.F("Jogando em {0}", MapNames.Display(mapa.Replace(".gat", ""))));
 
     /// <summary>Mapa novo montado: status e a linha do Discord.</summary>
     private void AtualizarHudDoMapa()
     {
         _hud.RefreshStatus();
-        G(Session.MapName);
+        AtualizarDiscord(Session.MapName);
     }
 
     /// <summary>Depois de entrar: missões, guilda e o mapa-múndi redesenhados para o mapa novo.</summary>
@@ -323,7 +323,7 @@ public partial class WorldScene
     {
         if (!IsInsideTree()) return;
         _hud.SetMinimapQuests(_missoesNoMinimapa.Values);
-        _hud.SetMinimapGuilda(aI());
+        _hud.SetMinimapGuilda(MembrosDaGuildaNoMinimapa());
         _hud.WorldMap?.QueueRedraw();
     }
 
@@ -349,7 +349,7 @@ public partial class WorldScene
         if (!GodotObject.IsInstanceValid(alvo) || alvo.IsDead) return;
         if (dano > 0 && acao != 9) alvo.MonsterAction("hurt");
         bool noJogador = alvo == _jogador;
-        A(alvo, dano, !noJogador && ultimoAtacantePorAlvo.TryGetValue(alvo.Id, out var quem) && quem.ent == _jogador, noJogador);
+        MostrarDano(alvo, dano, !noJogador && ultimoAtacantePorAlvo.TryGetValue(alvo.Id, out var quem) && quem.ent == _jogador, noJogador);
         if (Log.Diag) Log.Info($"[dano] habilidade {skill}: {dano} em {alvo.Name} ({golpes} golpe(s))");
     }
 }

@@ -129,21 +129,21 @@ public partial class WorldScene : Node
 	{
 		WorldScene.PacotesDeCampo handlers = new WorldScene.PacotesDeCampo();
 		handlers.Cena = this;
-		this._handlers[(ushort)717] = new Action<Packet>(handlers.A);
+		this._handlers[(ushort)717] = new Action<Packet>(handlers.OnMemorialInfo);
 		Action<Packet> anterior;
 		handlers.AvisoAnterior = this._handlers.TryGetValue((ushort)718, out anterior) ? anterior : null;
-		this._handlers[(ushort)718] = new Action<Packet>(handlers.a);
-		this._handlers[(ushort)734] = new Action<Packet>(handlers.B);
-		this._handlers[(ushort)732] = new Action<Packet>(handlers.b);
+		this._handlers[(ushort)718] = new Action<Packet>(handlers.OnMemorialNotice);
+		this._handlers[(ushort)734] = new Action<Packet>(handlers.OnBattlefieldScore);
+		this._handlers[(ushort)732] = new Action<Packet>(handlers.OnBattlefieldChat);
 		this.A(new ushort[]
 		{
 			733,
 			735,
 			2574
 		});
-		this._handlers[(ushort)2264] = new Action<Packet>(handlers.C);
-		this._handlers[(ushort)2265] = new Action<Packet>(handlers.c);
-		this._handlers[(ushort)2267] = new Action<Packet>(handlers.D);
+		this._handlers[(ushort)2264] = new Action<Packet>(handlers.OnQueueJoinResult);
+		this._handlers[(ushort)2265] = new Action<Packet>(handlers.OnQueuePosition);
+		this._handlers[(ushort)2267] = new Action<Packet>(handlers.OnQueueLeaveResult);
 		this._handlers[(ushort)2271] = new Action<Packet>(OnBattlefieldInvite);
 	}
 	private void PedirCampoDeBatalha(string campo, int tipo)
@@ -158,8 +158,8 @@ public partial class WorldScene : Node
 	private void RegistrarPacotesDeGuilda()
 	{
 		this._handlers[(ushort)354] = new Action<Packet>(HandleGuildSkills);
-		Guild.PedirSkills = (WorldScene.Lambdas.jaw ?? (WorldScene.Lambdas.jaw = new Action(WorldScene.Lambdas.Instancia.x)));
-		Guild.SubirSkill = (WorldScene.Lambdas.jax ?? (WorldScene.Lambdas.jax = new Action<int>(WorldScene.Lambdas.Instancia.m)));
+		Guild.PedirSkills = (WorldScene.Lambdas.jaw ?? (WorldScene.Lambdas.jaw = new Action(WorldScene.Lambdas.Instancia.PedirSkillsDaGuilda)));
+		Guild.SubirSkill = (WorldScene.Lambdas.jax ?? (WorldScene.Lambdas.jax = new Action<int>(WorldScene.Lambdas.Instancia.SubirSkillDaGuilda)));
 		this._handlers[(ushort)332] = new Action<Packet>(HandleGuildRelacoes);
 		this._handlers[(ushort)352] = new Action<Packet>(HandleGuildTabela);
 	}
@@ -186,7 +186,7 @@ public partial class WorldScene : Node
 			bool podeSubir = habilidade.Item4;
 			list.Add((SkillDb.Name(skillId, nome) ?? nome) + "  Nv." + nivel.ToString() + ((podeSubir && Guild.IsMaster && this.pontosDeSkillDaGuilda > 0) ? "  (+)" : ""));
 		}
-		this._dialogoNpc.Choose(Lang.F("Habilidades da guilda\nPontos: {0}", [this.pontosDeSkillDaGuilda]) + (Guild.IsMaster ? ("\n" + Lang.T("Clique para subir um nivel.")) : ""), list, new Action<int>(this.SubirGuildSkill), WorldScene.Lambdas.jay ?? (WorldScene.Lambdas.jay = new Action(WorldScene.Lambdas.Instancia.Y)));
+		this._dialogoNpc.Choose(Lang.F("Habilidades da guilda\nPontos: {0}", [this.pontosDeSkillDaGuilda]) + (Guild.IsMaster ? ("\n" + Lang.T("Clique para subir um nivel.")) : ""), list, new Action<int>(this.SubirGuildSkill), WorldScene.Lambdas.jay ?? (WorldScene.Lambdas.jay = new Action(WorldScene.Lambdas.Instancia.CancelarSkillsDaGuilda)));
 	}
 	private void MostrarAliancasDaGuilda()
 	{
@@ -319,21 +319,21 @@ public partial class WorldScene : Node
 		handlers.Cena = this;
 		Action<Packet> action;
 		handlers.AnteriorComTempo = this._handlers.TryGetValue((ushort)2435, out action) ? action : null;
-		this._handlers[(ushort)2435] = new Action<Packet>(handlers.A);
+		this._handlers[(ushort)2435] = new Action<Packet>(handlers.OnBuffStartVisual);
 		Action<Packet> action2;
 		handlers.AnteriorNaVisao = this._handlers.TryGetValue((ushort)2436, out action2) ? action2 : null;
-		this._handlers[(ushort)2436] = new Action<Packet>(handlers.a);
+		this._handlers[(ushort)2436] = new Action<Packet>(handlers.OnBuffEnterVisual);
 		Action<Packet> action3;
 		handlers.AnteriorSemTempo = this._handlers.TryGetValue((ushort)406, out action3) ? action3 : null;
-		this._handlers[(ushort)406] = new Action<Packet>(handlers.B);
-		this._handlers[(ushort)2619] = new Action<Packet>(handlers.b);
-		this._handlers[(ushort)464] = new Action<Packet>(handlers.C);
-		this._handlers[(ushort)481] = new Action<Packet>(handlers.c);
-		this._handlers[(ushort)2920] = new Action<Packet>(handlers.D);
-		this._handlers[(ushort)2931] = new Action<Packet>(handlers.d);
-		this._handlers[(ushort)2255] = new Action<Packet>(handlers.E);
-		this._handlers[(ushort)2019] = new Action<Packet>(handlers.e);
-		this._handlers[(ushort)1088] = new Action<Packet>(handlers.F);
+		this._handlers[(ushort)406] = new Action<Packet>(handlers.OnBuffChangeVisual);
+		this._handlers[(ushort)2619] = new Action<Packet>(handlers.OnHatEffect);
+		this._handlers[(ushort)464] = new Action<Packet>(handlers.OnSpirits);
+		this._handlers[(ushort)481] = new Action<Packet>(handlers.OnSpirits2);
+		this._handlers[(ushort)2920] = new Action<Packet>(handlers.OnSpiritsExtended);
+		this._handlers[(ushort)2931] = new Action<Packet>(handlers.OnSpirits3);
+		this._handlers[(ushort)2255] = new Action<Packet>(handlers.OnSpiritCharms);
+		this._handlers[(ushort)2019] = new Action<Packet>(handlers.OnItemListWindowOpen);
+		this._handlers[(ushort)1088] = new Action<Packet>(handlers.OnMillenniumShields);
 	}
     private void AplicarAmuletos(uint id, int tipo, int quantidade)
     {
@@ -764,7 +764,7 @@ public partial class WorldScene : Node
 		}
 		this.ReaplicarChapeus();
 		this.ReaplicarEfeitosDeMonstro();
-		this.V();
+		this.AtualizarEstadosVisuaisAVista();
 		if (Log.Diag && this._jogador != null)
 		{
 			int pecas = 0;

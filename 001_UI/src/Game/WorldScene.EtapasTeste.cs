@@ -10,7 +10,7 @@ public partial class WorldScene
     /// <summary>--testrefine, depois do @refineui: escolhe a faca (1201) na janela de refino.</summary>
     private void RefinoEtapa2()
     {
-        InvItem faca = Inventory.Items.Values.FirstOrDefault(i => Lambdas.Instancia.A(i));
+        InvItem faca = Inventory.Items.Values.FirstOrDefault(i => Lambdas.Instancia.EhFaca(i));
         Log.Info($"[teste] refino: janela {_hud.RefineWin.Visible}, faca {faca != null}");
         if (faca != null)
             _hud.RefineWin.TestPick(faca);
@@ -32,7 +32,7 @@ public partial class WorldScene
             Homun.Menu?.Invoke(1);
     }
 
-    private void CompanheiroEtapa3() => Lambdas.Instancia.b();
+    private void CompanheiroEtapa3() => Lambdas.Instancia.ConferirCompanheiros();
 
     private void MenuEtapa1() => _hud.OpenGameMenu();
 
@@ -43,13 +43,13 @@ public partial class WorldScene
     }
 
     /// <summary>--testroom=create: cria uma sala de chat.</summary>
-    private void CriarSalaTeste() => Lambdas.Instancia.C();
+    private void CriarSalaTeste() => Lambdas.Instancia.CriarSalaTeste();
 
     /// <summary>--testroom: entra na primeira sala à vista.</summary>
-    private void EntrarSalaTeste() => Lambdas.Instancia.c();
+    private void EntrarSalaTeste() => Lambdas.Instancia.EntrarSalaTeste();
 
     // --testguild=nome: cria a guilda, convida o nome, põe o emblema, confere e fala no chat da guilda.
-    private void GuildaEtapa1() => Lambdas.Instancia.D();
+    private void GuildaEtapa1() => Lambdas.Instancia.CriarGuildaTeste();
 
     private void GuildaEtapa2(string nome)
     {
@@ -57,9 +57,9 @@ public partial class WorldScene
         Guild.InviteByName?.Invoke(nome);
     }
 
-    private void GuildaEtapa3() => Lambdas.Instancia.d();
+    private void GuildaEtapa3() => Lambdas.Instancia.EnviarEmblemaTeste();
 
-    private void GuildaEtapa4() => Lambdas.Instancia.E();
+    private void GuildaEtapa4() => Lambdas.Instancia.ConferirGuilda();
 
     // --openmail/--lercorreio: abre o correio, lê a primeira carta e confere o que veio nela.
     private void CorreioEtapa1()
@@ -68,7 +68,7 @@ public partial class WorldScene
             _hud.MailWin.Toggle();
     }
 
-    private void CorreioEtapa3() => Lambdas.Instancia.e();
+    private void CorreioEtapa3() => Lambdas.Instancia.ConferirCartaDoCorreio();
 
     // --testsocial=nome: pede amizade, escreve uma carta com 2 poções para o nome e confere os amigos.
     private void SocialEtapa1(string nome)
@@ -83,7 +83,7 @@ public partial class WorldScene
         Mail.CheckName?.Invoke(nome);
     }
 
-    private void SocialEtapa3() => Lambdas.Instancia.F();
+    private void SocialEtapa3() => Lambdas.Instancia.AnexarPocoesTeste();
 
     private void SocialEtapa4(string nome)
     {
@@ -91,10 +91,10 @@ public partial class WorldScene
         Mail.Send?.Invoke(nome, Mail.ReceiverCid, "Teste", "Ola, " + nome + "!", 0L);
     }
 
-    private void SocialEtapa5() => Lambdas.Instancia.f();
+    private void SocialEtapa5() => Lambdas.Instancia.ConferirAmigos();
 
     // --testparty=nome: cria o grupo, convida o nome e fala no chat do grupo.
-    private void GrupoEtapa1() => Lambdas.Instancia.G();
+    private void GrupoEtapa1() => Lambdas.Instancia.CriarGrupoTeste();
 
     private void GrupoEtapa2(string nome)
     {

@@ -54,9 +54,9 @@ public partial class WorldScene
 		_handlers[0x00DC] = OnChatRoomMemberJoined;
 		_handlers[0x00DD] = OnChatRoomMemberLeft;
 		_handlers[0x00DF] = OnChatRoomChanged;
-		_handlers[0x00E1] = Lambdas.Instancia.A;
+		_handlers[0x00E1] = Lambdas.Instancia.OnChatRoomRoleChange;
 		ChatRooms.Create = CreateChatRoom; ChatRooms.Change = ChangeChatRoom; ChatRooms.Leave = LeaveChatRoom; ChatRooms.Enviar = SayInChatRoom;
-		ChatRooms.Join = Lambdas.Instancia.A; ChatRooms.Kick = Lambdas.Instancia.B; ChatRooms.GiveOwner = Lambdas.Instancia.b;
+		ChatRooms.Join = Lambdas.Instancia.JoinChatRoom; ChatRooms.Kick = Lambdas.Instancia.KickFromChatRoom; ChatRooms.GiveOwner = Lambdas.Instancia.GiveChatRoomOwner;
 	}
 
 	/// <summary>Lojas, mensagens, NPCs e o resto; o campo de batalha por último (encadeia o aviso da masmorra).</summary>
@@ -124,9 +124,9 @@ public partial class WorldScene
 		_handlers[0x020E] = HandleStarPlace;
 	}
 
-	void BG() => _handlers[0x0293] = BG;
+	void BG() => _handlers[0x0293] = HandleBossInfo;
 	void Ac() => _handlers[0x016D] = HandleGuildMemberStatus;
-	void Bh() => _handlers[0x0B0D] = Bh;
+	void Bh() => _handlers[0x0B0D] = HandleRemoveEffect;
 
 	/// <summary>Navegação, células do mapa, teleporte e memória de portal.</summary>
 	void RegistrarPacotesNavegacao()
@@ -173,8 +173,8 @@ public partial class WorldScene
 	void OnMoveEntry(Packet p) => AoReceberUnidade(p, TipoDeUnidade.Andando);
 
 	/// <summary>Parâmetro do personagem: tipo (u16) e valor (i32 / u32).</summary>
-	void OnParChange(Packet p) => A((int)BitConverter.ToUInt16(p.Data, 2), (long)BitConverter.ToInt32(p.Data, 4));
-	void OnLongParChange(Packet p) => A((int)BitConverter.ToUInt16(p.Data, 2), (long)BitConverter.ToUInt32(p.Data, 4));
+	void OnParChange(Packet p) => AplicarParametro((int)BitConverter.ToUInt16(p.Data, 2), (long)BitConverter.ToInt32(p.Data, 4));
+	void OnLongParChange(Packet p) => AplicarParametro((int)BitConverter.ToUInt16(p.Data, 2), (long)BitConverter.ToUInt32(p.Data, 4));
 
 	/// <summary>Opção (efeitos do corpo), nível e virtude de uma entidade visível.</summary>
 	void ci(Packet p)
@@ -230,7 +230,7 @@ public partial class WorldScene
 	/// <summary>Menus da janela da guilda: o bit 0x80 só vem para o mestre.</summary>
 	private sealed partial class Lambdas
 	{
-		internal void J(Packet packet) => Guild.IsMaster = (BitConverter.ToInt32(packet.Data, 2) & 0x80) != 0;
+		internal void HandleGuildMenuInterface(Packet packet) => Guild.IsMaster = (BitConverter.ToInt32(packet.Data, 2) & 0x80) != 0;
 	}
 
 	/// <summary>Loja do NPC: guarda o NPC da conversa e abre na janela da loja as listas que ele manda.</summary>
@@ -249,17 +249,17 @@ public partial class WorldScene
 		}
 
 		/// <summary>Nome do NPC da loja aberta.</summary>
-		public string Mm() => cena._entidades.TryGetValue(npc, out var e) ? e.Name : "";
+		public string NomeDoNpcDaLoja() => cena._entidades.TryGetValue(npc, out var e) ? e.Name : "";
 
 		/// <summary>Comprar ou vender?</summary>
-		public void A(Packet p)
+		public void OnSelectDealType(Packet p)
 		{
 			npc = BitConverter.ToUInt32(p.Data, 2);
 			loja.OpenDealType(npc);
 		}
 
 		/// <summary>Lista de compra, 19 bytes por item: preço, preço com desconto, tipo, id, local, visual.</summary>
-		public void a(Packet p)
+		public void OnNpcBuyList(Packet p)
 		{
 			var itens = new List<ShopWindow.BuyEntry>();
 			for (int o = 4; o + 19 <= p.Data.Length; o += 19)
@@ -268,7 +268,7 @@ public partial class WorldScene
 		}
 
 		/// <summary>Troca por itens: id, tipo, estoque, moeda, quanto da moeda, peso, índice (25 bytes; 31 com visual e local).</summary>
-		public void B(Packet p)
+		public void OnBarterList(Packet p)
 		{
 			int tam = (p.Data.Length - 4) % 31 == 0 ? 31 : 25;
 			Expandida = false;
@@ -283,7 +283,7 @@ public partial class WorldScene
 		}
 
 		/// <summary>Troca expandida: id, tipo, estoque, peso, índice, zeny, visual, local, e N moedas de 12 bytes (id, refino, quanto, tipo); vale a primeira.</summary>
-		public void b(Packet p)
+		public void OnExpandedBarterList(Packet p)
 		{
 			Expandida = true;
 			var itens = new List<ShopWindow.BuyEntry>();
@@ -303,7 +303,7 @@ public partial class WorldScene
 		}
 
 		/// <summary>Lista de venda, 10 bytes por item: índice, preço, preço com Lábia.</summary>
-		public void C(Packet p)
+		public void OnNpcSellList(Packet p)
 		{
 			var itens = new List<ShopWindow.SellEntry>();
 			for (int o = 4; o + 10 <= p.Data.Length; o += 10)
@@ -312,7 +312,7 @@ public partial class WorldScene
 		}
 
 		/// <summary>Resultado da compra.</summary>
-		public void c(Packet p)
+		public void OnNpcBuyResult(Packet p)
 		{
 			int r = p.Data[2];
 			string texto = r switch
@@ -327,7 +327,7 @@ public partial class WorldScene
 		}
 
 		/// <summary>Resultado da venda.</summary>
-		public void D(Packet p)
+		public void OnNpcSellResult(Packet p)
 		{
 			bool ok = p.Data[2] == 0;
 			cena._hud.AddChat(Lang.T(ok ? "Venda realizada." : "Nao foi possivel vender."), ok ? new Color(0.6f, 1f, 0.6f) : ColBad, ChatKind.System);
@@ -342,10 +342,10 @@ public partial class WorldScene
 		public Action<Packet> AvisoAnterior;
 
 		/// <summary>Masmorra memorial: nome (61), fim e fim sem jogadores (segundos).</summary>
-		public void A(Packet p) => Cena.ObterMemorial().Mostrar(Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(61)), BitConverter.ToUInt32(p.Data, 63), BitConverter.ToUInt32(p.Data, 67));
+		public void OnMemorialInfo(Packet p) => Cena.ObterMemorial().Mostrar(Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(61)), BitConverter.ToUInt32(p.Data, 63), BitConverter.ToUInt32(p.Data, 67));
 
 		/// <summary>Aviso da masmorra: 0 = novo prazo, outro = acabou.</summary>
-		public void a(Packet p)
+		public void OnMemorialNotice(Packet p)
 		{
 			AvisoAnterior?.Invoke(p);
 			var janela = Cena.ObterMemorial();
@@ -354,10 +354,10 @@ public partial class WorldScene
 		}
 
 		/// <summary>Placar do campo de batalha: pontos dos dois lados.</summary>
-		public void B(Packet p) => Cena._hud.AddChat(Lang.F("Placar: {0} x {1}", BitConverter.ToUInt16(p.Data, 2), BitConverter.ToUInt16(p.Data, 4)), ColInfo, ChatKind.System);
+		public void OnBattlefieldScore(Packet p) => Cena._hud.AddChat(Lang.F("Placar: {0} x {1}", BitConverter.ToUInt16(p.Data, 2), BitConverter.ToUInt16(p.Data, 4)), ColInfo, ChatKind.System);
 
 		/// <summary>Chat do campo de batalha: conta, nome (24), fala.</summary>
-		public void b(Packet p)
+		public void OnBattlefieldChat(Packet p)
 		{
 			string nome = Enc.ToDisplay(new BinReader(p.Data, 8).FixedString(24));
 			string fala = Enc.ToDisplay(new BinReader(p.Data, 32).FixedString(p.Data.Length - 32));
@@ -365,7 +365,7 @@ public partial class WorldScene
 		}
 
 		/// <summary>Inscrição na fila: resultado (1 = aceita) e o campo.</summary>
-		public void C(Packet p)
+		public void OnQueueJoinResult(Packet p)
 		{
 			string campo = Enc.ToDisplay(new BinReader(p.Data, 3).FixedString(24));
 			bool ok = p.Data[2] == 1;
@@ -373,10 +373,10 @@ public partial class WorldScene
 		}
 
 		/// <summary>Posição na fila.</summary>
-		public void c(Packet p) => Cena._hud.AddChat(Lang.F("Fila de {0}: posicao {1}.", Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(24)), BitConverter.ToUInt32(p.Data, 26)), ColInfo, ChatKind.System);
+		public void OnQueuePosition(Packet p) => Cena._hud.AddChat(Lang.F("Fila de {0}: posicao {1}.", Enc.ToDisplay(new BinReader(p.Data, 2).FixedString(24)), BitConverter.ToUInt32(p.Data, 26)), ColInfo, ChatKind.System);
 
 		/// <summary>Saída da fila: resultado (1 = saiu) e o campo.</summary>
-		public void D(Packet p)
+		public void OnQueueLeaveResult(Packet p)
 		{
 			string campo = Enc.ToDisplay(new BinReader(p.Data, 3).FixedString(24));
 			Cena._hud.AddChat(p.Data[2] == 1 ? Lang.F("Voce saiu da fila de {0}.", campo) : Lang.F("Nao foi possivel sair da fila de {0}.", campo), ColInfo, ChatKind.System);
@@ -390,28 +390,28 @@ public partial class WorldScene
 		public Action<Packet> AnteriorComTempo, AnteriorNaVisao, AnteriorSemTempo;
 
 		/// <summary>Estado com tempo: índice, conta, ligado, total, resta, valor 1.</summary>
-		public void A(Packet p)
+		public void OnBuffStartVisual(Packet p)
 		{
 			AnteriorComTempo?.Invoke(p);
 			Cena.AplicarStatus(BitConverter.ToUInt32(p.Data, 4), BitConverter.ToUInt16(p.Data, 2), p.Data[8] != 0, BitConverter.ToInt32(p.Data, 17));
 		}
 
 		/// <summary>Estado de quem entra na visão: conta, índice, total, resta, valor 1.</summary>
-		public void a(Packet p)
+		public void OnBuffEnterVisual(Packet p)
 		{
 			AnteriorNaVisao?.Invoke(p);
 			Cena.AplicarStatus(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToUInt16(p.Data, 6), true, BitConverter.ToInt32(p.Data, 16));
 		}
 
 		/// <summary>Estado sem tempo: índice, conta, ligado.</summary>
-		public void B(Packet p)
+		public void OnBuffChangeVisual(Packet p)
 		{
 			AnteriorSemTempo?.Invoke(p);
 			Cena.AplicarStatus(BitConverter.ToUInt32(p.Data, 4), BitConverter.ToUInt16(p.Data, 2), p.Data[8] != 0, 0);
 		}
 
 		/// <summary>Chapéus com efeito: conta, ligado e os ids (u16).</summary>
-		public void b(Packet p)
+		public void OnHatEffect(Packet p)
 		{
 			uint id = BitConverter.ToUInt32(p.Data, 4);
 			for (int o = 9; o + 2 <= p.Data.Length; o += 2)
@@ -420,18 +420,18 @@ public partial class WorldScene
 		}
 
 		/// <summary>Esferas, moedas e afins: conta e quantidade.</summary>
-		public void C(Packet p) => Cena.AplicarEsferas(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToInt16(p.Data, 6));
-		public void c(Packet p) => C(p);
-		public void D(Packet p) => Cena.AplicarEsferas(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToInt16(p.Data, 10));
-		public void d(Packet p) => C(p);
+		public void OnSpirits(Packet p) => Cena.AplicarEsferas(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToInt16(p.Data, 6));
+		public void OnSpirits2(Packet p) => OnSpirits(p);
+		public void OnSpiritsExtended(Packet p) => Cena.AplicarEsferas(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToInt16(p.Data, 10));
+		public void OnSpirits3(Packet p) => OnSpirits(p);
 
 		/// <summary>Amuletos: conta, tipo e quantidade.</summary>
-		public void E(Packet p) => Cena.AplicarAmuletos(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToUInt16(p.Data, 6), BitConverter.ToUInt16(p.Data, 8));
+		public void OnSpiritCharms(Packet p) => Cena.AplicarAmuletos(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToUInt16(p.Data, 6), BitConverter.ToUInt16(p.Data, 8));
 
 		/// <summary>Janela de escolha de itens da habilidade (trocar material, análise): o tipo, e a resposta com as escolhas.</summary>
-		public void e(Packet p) => ListaDeMateriaisWindow.Abrir(Cena, (int)BitConverter.ToUInt32(p.Data, 2), Cena.SendItemListWindow);
+		public void OnItemListWindowOpen(Packet p) => ListaDeMateriaisWindow.Abrir(Cena, (int)BitConverter.ToUInt32(p.Data, 2), Cena.SendItemListWindow);
 
 		/// <summary>Escudos do Milênio: conta, quantidade e estado (0 = acabaram).</summary>
-		public void F(Packet p) => Cena.AplicarEsferas(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToUInt16(p.Data, 8) == 0 ? 0 : BitConverter.ToUInt16(p.Data, 6));
+		public void OnMillenniumShields(Packet p) => Cena.AplicarEsferas(BitConverter.ToUInt32(p.Data, 2), BitConverter.ToUInt16(p.Data, 8) == 0 ? 0 : BitConverter.ToUInt16(p.Data, 6));
 	}
 }

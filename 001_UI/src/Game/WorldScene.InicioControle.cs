@@ -103,7 +103,7 @@ public partial class WorldScene : Node
 		_handlers[0x00B1] = OnLongParChange;
 		_handlers[0x0ACB] = OnLongParChange2;
 		_handlers[0x00BD] = OnStatus;
-		_handlers[0x0141] = Lambdas.Instancia.d;
+		_handlers[0x0141] = Lambdas.Instancia.OnCoupleStatus;
 		_handlers[0x00BE] = OnStatusChange;
 		_handlers[0x00BC] = OnStatusChangeAck;
 		CharStats.Raise = RaiseStatus;
@@ -180,7 +180,7 @@ public partial class WorldScene : Node
 	{
 		Pet.Clear();
 		Homun.Clear();
-		_handlers[0x01A2] = Lambdas.Instancia.a;
+		_handlers[0x01A2] = Lambdas.Instancia.OnPetInfo;
 		_handlers[0x01A4] = OnPetChangeState;
 		_handlers[0x01A3] = OnPetFeed;
 		_handlers[0x01A6] = OnPetEggList;
@@ -194,10 +194,10 @@ public partial class WorldScene : Node
 		Pet.PedirAutoFeed = PetAutoFeed;
 		Homun.PedirAutoFeed = HomunAutoFeed;
 		_handlers[0x0BA4] = OnHomunInfo;
-		_handlers[0x0BA5] = Lambdas.Instancia.B;
-		_handlers[0x0230] = Lambdas.Instancia.b;
-		_handlers[0x0235] = Lambdas.Instancia.C;
-		_handlers[0x0239] = Lambdas.Instancia.c;
+		_handlers[0x0BA5] = Lambdas.Instancia.OnHomunParam;
+		_handlers[0x0230] = Lambdas.Instancia.OnHomunState;
+		_handlers[0x0235] = Lambdas.Instancia.OnHomunSkills;
+		_handlers[0x0239] = Lambdas.Instancia.OnHomunSkillUpdate;
 		_handlers[0x022F] = OnHomunFeed;
 		Homun.Menu = HomunMenu;
 		Homun.Rename = HomunRename;

@@ -23,18 +23,18 @@ public partial class WorldScene : Node
         _handlers[352] = HandleGuildPositionInfo;
         Guild.RenamePosition = ChangeGuildPosition;
         Guild.SetMemberPosition = SetMemberPosition;
-        _handlers[334] = Lambdas.Instancia.J;
+        _handlers[334] = Lambdas.Instancia.HandleGuildMenuInterface;
         _handlers[332] = HandleGuildRelacoes;
         _handlers[354] = HandleGuildSkills;
         _handlers[2855] = HandleGuildCastles;
         _handlers[2861] = HandleGuildCastleInfo;
-        _handlers[2862] = HZ;
+        _handlers[2862] = HandleGuildCastleTeleportResult;
         Guild.PedirCastelo = RequestCastleInfo;
         Guild.IrAoCastelo = RequestCastleTeleport;
         _handlers[372] = HandleGuildPositionChanged;
         _handlers[342] = HandleGuildRefresh;
         _handlers[2813] = IgnorePacket;
-        _handlers[491] = Bg;
+        _handlers[491] = HandleGuildMemberPosition;
         ushort[] opcodes = new ushort[6] { 2782, 2715, 2459, 713, 2957, 316 };
         foreach (ushort key in opcodes)
         {
@@ -42,16 +42,16 @@ public partial class WorldScene : Node
         }
         _handlers[2764] = OnNotifyExp;
         _handlers[2887] = HandleGuildEmblemChanged;
-        _handlers[367] = Aa;
+        _handlers[367] = HandleGuildNotice;
         _handlers[338] = HandleGuildEmblem;
-        _handlers[498] = Ab;
-        _handlers[2691] = Ac;
-        _handlers[2690] = Ad;
+        _handlers[498] = HandleGuildMemberOnline;
+        _handlers[2691] = HandleGuildMemberLeft;
+        _handlers[2690] = HandleGuildMemberExpelled;
         _handlers[362] = HandleGuildInvite;
-        _handlers[361] = Ae;
-        _handlers[359] = Af;
-        _handlers[383] = Ag;
-        Guild.RequestInfo = Lambdas.Instancia.m;
+        _handlers[361] = HandleGuildInviteResult;
+        _handlers[359] = HandleGuildCreateResult;
+        _handlers[383] = HandleGuildChat;
+        Guild.RequestInfo = Lambdas.Instancia.PedirPaginasDaGuilda;
         Guild.Create = CreateGuild;
         Guild.InviteByName = InviteToGuildByName;
         Guild.InviteByAid = InviteToGuild;
@@ -61,8 +61,8 @@ public partial class WorldScene : Node
         Guild.Expel = ExpelGuildMember;
         Guild.SetNotice = SetGuildNotice;
         Guild.RequestEmblem = RequestGuildEmblem;
-        Guild.UploadEmblem = B;
-        Guild.Chat = R;
+        Guild.UploadEmblem = EnviarEmblemaDaGuilda;
+        Guild.Chat = EnviarChatDaGuilda;
     }
 
     private void SetCompanionTarget(uint targetId)
@@ -190,14 +190,14 @@ public partial class WorldScene : Node
         _handlers[2827] = HandleItemListEnd;
         _handlers[2312] = HandleFavoriteChanged;
         Inventory.Favoritar = SetItemFavorite;
-        Inventory.DesequiparTudo = Lambdas.Instancia.N;
-        _handlers[2990] = Bd;
-        Inventory.IdentificarComLupa = B;
+        Inventory.DesequiparTudo = Lambdas.Instancia.DesequiparTudo;
+        _handlers[2990] = OnUnequipAllResult;
+        Inventory.IdentificarComLupa = IdentificarComLupa;
         _handlers[2881] = OnItemPickup;
         _handlers[2042] = HandleItemRemoved;
         _handlers[175] = HandleItemUsedUp;
         _handlers[456] = OnItemUsed;
-        _handlers[2599] = BE;
+        _handlers[2599] = OnRecovery;
         _handlers[2457] = OnEquipResult;
         RegisterNpcShopHandlers();
         RegistrarPacotesTrocaRapida();
@@ -214,9 +214,9 @@ public partial class WorldScene : Node
         Ac();
         _handlers[2458] = OnUnequipResult;
         _handlers[2781] = OnGroundItemDropped;
-        _handlers[2045] = Be;
+        _handlers[2045] = OnItemObtainedBroadcast;
         _handlers[157] = OnGroundItemVisible;
-        _handlers[161] = BF;
+        _handlers[161] = OnGroundItemDisappear;
         Inventory.Use = UseItem;
         Inventory.Equip = EquipItem;
         Inventory.Unequip = UnequipItem;
@@ -670,17 +670,17 @@ public partial class WorldScene : Node
     private void RegisterNpcShopHandlers()
     {
         OpcaoNpc npc = new OpcaoNpc(this, _hud.Shop);
-        _hud.Shop.NomeDoNpc = npc.Mm;
-        _handlers[196] = npc.A;
-        _handlers[2935] = npc.a;
-        _handlers[2936] = npc.B;
-        _handlers[2937] = npc.b;
+        _hud.Shop.NomeDoNpc = npc.NomeDoNpcDaLoja;
+        _handlers[196] = npc.OnSelectDealType;
+        _handlers[2935] = npc.OnNpcBuyList;
+        _handlers[2936] = npc.OnBarterList;
+        _handlers[2937] = npc.OnExpandedBarterList;
         _hud.Shop.SendBarter = l => SendBuyList(npc.Expandida, l);
         _hud.Shop.SendBarterClose = () => CloseBuyWindow(npc.Expandida);
-        _handlers[199] = npc.C;
-        _handlers[202] = npc.c;
-        _handlers[203] = npc.D;
-        _hud.Shop.SendNpcShopClose = Lambdas.Instancia.n;
+        _handlers[199] = npc.OnNpcSellList;
+        _handlers[202] = npc.OnNpcBuyResult;
+        _handlers[203] = npc.OnNpcSellResult;
+        _hud.Shop.SendNpcShopClose = Lambdas.Instancia.FecharLojaDoNpc;
         _hud.Shop.SendDealType = SelectDealType;
         _hud.Shop.SendBuy = SendNpcBuyList;
         _hud.Shop.SendSell = SendNpcSellList;
@@ -688,6 +688,6 @@ public partial class WorldScene : Node
 
     private void RegisterExtraHandlers()
     {
-        _handlers[314] = Bf;
+        _handlers[314] = OnAttackRangeUpdate;
     }
 }

@@ -337,67 +337,67 @@ public partial class WorldScene : Node
         {
         }
 
-        internal string A(string text)
+        internal string SemDigitosNemArroba(string text)
         {
-            return new string(text.Where(ch => A(ch)).ToArray());
+            return new string(text.Where(ch => NaoEhDigitoNemArroba(ch)).ToArray());
         }
 
-        internal bool A(char ch)
+        internal bool NaoEhDigitoNemArroba(char ch)
         {
             return !char.IsDigit(ch) && ch != '@';
         }
 
-        internal long A(TexturaAchada entry)
+        internal long BytesDaTextura(TexturaAchada entry)
         {
             return entry.TamanhoEmBytes;
         }
 
-        internal string a(TexturaAchada entry)
+        internal string GrupoDaTextura(TexturaAchada entry)
         {
             return entry.B;
         }
 
-        internal long A(System.Linq.IGrouping<string, TexturaAchada> group)
+        internal long BytesDoGrupo(System.Linq.IGrouping<string, TexturaAchada> group)
         {
-            return group.Sum(entry => B(entry));
+            return group.Sum(entry => BytesParaOrdenarGrupos(entry));
         }
 
-        internal long B(TexturaAchada entry)
-        {
-            return entry.TamanhoEmBytes;
-        }
-
-        internal long b(TexturaAchada entry)
+        internal long BytesParaOrdenarGrupos(TexturaAchada entry)
         {
             return entry.TamanhoEmBytes;
         }
 
-        internal string C(TexturaAchada entry)
+        internal long BytesParaSomarGrupo(TexturaAchada entry)
+        {
+            return entry.TamanhoEmBytes;
+        }
+
+        internal string FormatoDaTextura(TexturaAchada entry)
         {
             return entry.Formato;
         }
 
-        internal long a(System.Linq.IGrouping<string, TexturaAchada> group)
+        internal long BytesDoFormato(System.Linq.IGrouping<string, TexturaAchada> group)
         {
-            return group.Sum(entry => c(entry));
+            return group.Sum(entry => BytesParaOrdenarFormatos(entry));
         }
 
-        internal long c(TexturaAchada entry)
-        {
-            return entry.TamanhoEmBytes;
-        }
-
-        internal long D(TexturaAchada entry)
+        internal long BytesParaOrdenarFormatos(TexturaAchada entry)
         {
             return entry.TamanhoEmBytes;
         }
 
-        internal long d(TexturaAchada entry)
+        internal long BytesParaSomarFormato(TexturaAchada entry)
         {
             return entry.TamanhoEmBytes;
         }
 
-        internal bool E(TexturaAchada entry)
+        internal long BytesParaOrdenarMaiores(TexturaAchada entry)
+        {
+            return entry.TamanhoEmBytes;
+        }
+
+        internal bool TemNomeDeRecurso(TexturaAchada entry)
         {
             return !string.IsNullOrEmpty(entry.A.ResourcePath + entry.A.ResourceName);
         }
@@ -407,46 +407,46 @@ public partial class WorldScene : Node
             return (entry.A.ResourcePath + entry.A.ResourceName, entry.Largura, entry.Altura);
         }
 
-        internal bool A(System.Linq.IGrouping<(string path, int w, int h), TexturaAchada> g)
+        internal bool TemRepeticao(System.Linq.IGrouping<(string path, int w, int h), TexturaAchada> g)
         {
             return g.Count() > 1;
         }
 
-        internal long a(System.Linq.IGrouping<(string path, int w, int h), TexturaAchada> g)
+        internal long BytesAMaisDasRepetidas(System.Linq.IGrouping<(string path, int w, int h), TexturaAchada> g)
         {
-            return g.Skip(1).Sum(entry => F(entry));
+            return g.Skip(1).Sum(entry => BytesDaRepetida(entry));
         }
 
-        internal long F(TexturaAchada entry)
+        internal long BytesDaRepetida(TexturaAchada entry)
         {
             return entry.TamanhoEmBytes;
         }
 
-        internal void A()
+        internal void NaoAbrirJanela()
         {
         }
 
-        internal void a()
+        internal void FinalizarCapturaTeste()
         {
             EvneVik.UI.CapturaWindow.Resultado(true);
         }
 
-        internal string A(QuestEntry quest)
+        internal string ResumoDaMissao(QuestEntry quest)
         {
-            return Quests.Title(quest.Id) + " " + string.Join(",", quest.Objectives.Select(objective => A(objective)));
+            return Quests.Title(quest.Id) + " " + string.Join(",", quest.Objectives.Select(objective => ResumoDoObjetivo(objective)));
         }
 
-        internal string A(QuestObjective objective)
+        internal string ResumoDoObjetivo(QuestObjective objective)
         {
             return objective.MobName + " " + objective.Killed.ToString() + "/" + objective.Total.ToString();
         }
 
-        internal bool A(InvItem item)
+        internal bool EhFaca(InvItem item)
         {
             return item.ItemId == 1201;
         }
 
-        internal void B()
+        internal void TestarCarta()
         {
             InvItem card = Inventory.FindByItemId(4001);
             if (card != null)
@@ -455,17 +455,17 @@ public partial class WorldScene : Node
             }
         }
 
-        internal void b()
+        internal void ConferirCompanheiros()
         {
             EvneVik.Core.Log.Info($"[teste] pet {Pet.Active} '{Pet.Name}' gid {Pet.Gid} fome {Pet.Hunger} | homun {Homun.Active} '{Homun.Name}' gid {Homun.Gid} hp {Homun.Hp}/{Homun.MaxHp} skills {Homun.Skills.Count}");
         }
 
-        internal void C()
+        internal void CriarSalaTeste()
         {
             ChatRooms.Create?.Invoke("Vendo pocoes baratas!", 10, true, "");
         }
 
-        internal void c()
+        internal void EntrarSalaTeste()
         {
             foreach (ChatRoomInfo room in ChatRooms.ByOwner.Values)
             {
@@ -474,12 +474,12 @@ public partial class WorldScene : Node
             }
         }
 
-        internal string A(AchievementState achievement)
+        internal string ResumoDaConquista(AchievementState achievement)
         {
             return Achievements.Title(achievement.Id) + (achievement.Completed ? "*" : "");
         }
 
-        internal void D()
+        internal void CriarGuildaTeste()
         {
             if (!Guild.InGuild)
             {
@@ -487,7 +487,7 @@ public partial class WorldScene : Node
             }
         }
 
-        internal void d()
+        internal void EnviarEmblemaTeste()
         {
             if (Guild.IsMaster)
             {
@@ -499,18 +499,18 @@ public partial class WorldScene : Node
             }
         }
 
-        internal void E()
+        internal void ConferirGuilda()
         {
             EvneVik.Core.Log.Info($"[teste] guilda '{Guild.Name}' id {Guild.Id} membros {Guild.Members.Count} emblema {Guild.Emblem != null}");
         }
 
-        internal void e()
+        internal void ConferirCartaDoCorreio()
         {
             MailEntry mail = Mail.Inbox.FirstOrDefault();
             EvneVik.Core.Log.Info($"[teste] corpo '{mail?.Body}' zeny {mail?.Zeny} itens {mail?.Items.Count}");
         }
 
-        internal void F()
+        internal void AnexarPocoesTeste()
         {
             InvItem item = Inventory.FindByItemId(501);
             if (item != null)
@@ -519,22 +519,22 @@ public partial class WorldScene : Node
             }
         }
 
-        internal void f()
+        internal void ConferirAmigos()
         {
-            EvneVik.Core.Log.Info($"[teste] amigos {Friends.List.Count}: {string.Join(",", Friends.List.Values.Select(friend => A(friend)))}");
+            EvneVik.Core.Log.Info($"[teste] amigos {Friends.List.Count}: {string.Join(",", Friends.List.Values.Select(friend => ResumoDoAmigo(friend)))}");
         }
 
-        internal string A(FriendInfo friend)
+        internal string ResumoDoAmigo(FriendInfo friend)
         {
             return friend.Name + (friend.Online ? "+" : "-");
         }
 
-        internal void G()
+        internal void CriarGrupoTeste()
         {
             Party.Create?.Invoke("GrupoTeste");
         }
 
-        internal void g()
+        internal void OferecerNaTrocaTeste()
         {
             InvItem item = Inventory.FindByItemId(501);
             if (item != null)
@@ -544,18 +544,18 @@ public partial class WorldScene : Node
             Trade.AddZeny?.Invoke(7L);
         }
 
-        internal void H()
+        internal void TravarTrocaTeste()
         {
             Trade.Lock?.Invoke();
         }
 
-        internal void h()
+        internal void ConfirmarTrocaTeste()
         {
             Trade.Committed = true;
             Trade.Commit?.Invoke();
         }
 
-        internal void I()
+        internal void GuardarPocoesTeste()
         {
             InvItem item = Inventory.FindByItemId(501);
             if (item != null)
@@ -564,12 +564,12 @@ public partial class WorldScene : Node
             }
         }
 
-        internal void i()
+        internal void AbrirMercadoTeste()
         {
             EvneVik.UI.MercadoWindow.Abrir();
         }
 
-        internal void J()
+        internal void ConferirAtributo()
         {
             EvneVik.Core.Log.Info($"[teste] depois {CharStats.Base[int.Parse(WorldScene.TestRaiseStat)]} pontos {CharStats.Points} need {CharStats.Need[int.Parse(WorldScene.TestRaiseStat)]}");
         }
@@ -612,29 +612,29 @@ public partial class WorldScene : Node
         {
         }
 
-        internal bool C(int itemId)
+        internal bool TemNoInventario(int itemId)
         {
             WorldScene.ProcuraDeItem match = new WorldScene.ProcuraDeItem();
             match.IdDoItem = itemId;
-            return Inventory.Items.Values.Any(match.A);
+            return Inventory.Items.Values.Any(match.EhOItemProcurado);
         }
 
-        internal bool a(InvItem item)
+        internal bool EhUsavel(InvItem item)
         {
             return item.IsUsable;
         }
 
-        internal int B(InvItem item)
+        internal int IdDoItem(InvItem item)
         {
             return item.ItemId;
         }
 
-        internal int A((double frac, string path) left, (double frac, string path) right)
+        internal int MaiorFracaoPrimeiro((double frac, string path) left, (double frac, string path) right)
         {
             return right.frac.CompareTo(left.frac);
         }
 
-        internal void A(Packet packet)
+        internal void OnChatRoomRoleChange(Packet packet)
         {
             bool isOwner = System.BitConverter.ToUInt32(packet.Data, 2) == 0u;
             string name = EvneVik.Core.Enc.ToDisplay(new EvneVik.Core.BinReader(packet.Data, 6).FixedString(24));
@@ -653,27 +653,27 @@ public partial class WorldScene : Node
             ChatRooms.Notify();
         }
 
-        internal void A(uint roomId, string password)
+        internal void JoinChatRoom(uint roomId, string password)
         {
             GameClient.Instance.Map?.Send(new PacketWriter(217, 14).U32(roomId).Bytes(WorldScene.NameBytes(password ?? "", 8)), false);
         }
 
-        internal void B(string name)
+        internal void KickFromChatRoom(string name)
         {
             GameClient.Instance.Map?.Send(new PacketWriter(226, 26).Bytes(WorldScene.NameBytes(name, 24)), false);
         }
 
-        internal void b(string name)
+        internal void GiveChatRoomOwner(string name)
         {
             GameClient.Instance.Map?.Send(new PacketWriter(224, 30).U32(0u).Bytes(WorldScene.NameBytes(name, 24)), false);
         }
 
-        internal bool a(FriendInfo friend)
+        internal bool EstaOnline(FriendInfo friend)
         {
             return friend.Online;
         }
 
-        internal int A(EvolucaoDePet entry)
+        internal int OvoDaEvolucao(EvolucaoDePet entry)
         {
             return entry.a;
         }
@@ -683,12 +683,12 @@ public partial class WorldScene : Node
             return entry.a;
         }
 
-        internal string A((int, int) i)
+        internal string ResumoDoItemPedido((int, int) i)
         {
             return $"{EvneVik.Data.ItemDb.DisplayName(i.Item1, true)} {Inventory.FindByItemId(i.Item1)?.Amount ?? 0}/{i.Item2}";
         }
 
-        internal void a(bool confirmed)
+        internal void DerrubarTodosSeConfirmado(bool confirmed)
         {
             if (confirmed)
             {
@@ -696,7 +696,7 @@ public partial class WorldScene : Node
             }
         }
 
-        internal void a(Packet packet)
+        internal void OnPetInfo(Packet packet)
         {
             Pet.ParseInfo(packet.Data);
         }
@@ -706,62 +706,62 @@ public partial class WorldScene : Node
             return (EvneVik.Data.ItemDb.DisplayName(itemId, true), "");
         }
 
-        internal void D(int value)
+        internal void PetMenu(int value)
         {
             GameClient.Instance.Map?.Send(new PacketWriter(417, 3).U8(value), false);
         }
 
-        internal void C(string name)
+        internal void PetRename(string name)
         {
             GameClient.Instance.Map?.Send(new PacketWriter(421, 26).Bytes(WorldScene.NameBytes(name, 24)), false);
         }
 
-        internal void A(uint id)
+        internal void PetCapture(uint id)
         {
             GameClient.Instance.Map?.Send(new PacketWriter(415, 6).U32(id), false);
         }
 
-        internal void B(bool enabled)
+        internal void PetAutoFeed(bool enabled)
         {
             GameClient.Instance.Map?.Send(new PacketWriter(728, 10).U32(2u).U32(enabled ? 1u : 0u), false);
         }
 
-        internal void b(bool enabled)
+        internal void HomunAutoFeed(bool enabled)
         {
             GameClient.Instance.Map?.Send(new PacketWriter(728, 10).U32(3u).U32(enabled ? 1u : 0u), false);
         }
 
-        internal void B(Packet packet)
+        internal void OnHomunParam(Packet packet)
         {
             Homun.ParseParam(packet.Data);
         }
 
-        internal void b(Packet packet)
+        internal void OnHomunState(Packet packet)
         {
             Homun.ParseState(packet.Data);
         }
 
-        internal void C(Packet packet)
+        internal void OnHomunSkills(Packet packet)
         {
             Homun.ParseSkills(packet.Data);
         }
 
-        internal void c(Packet packet)
+        internal void OnHomunSkillUpdate(Packet packet)
         {
             Homun.ParseSkillUpdate(packet.Data);
         }
 
-        internal void d(int value)
+        internal void HomunMenu(int value)
         {
             GameClient.Instance.Map?.Send(new PacketWriter(557, 5).U16(0).U8(value), false);
         }
 
-        internal void c(string name)
+        internal void HomunRename(string name)
         {
             GameClient.Instance.Map?.Send(new PacketWriter(561, 26).Bytes(WorldScene.NameBytes(name, 24)), false);
         }
 
-        internal void C(bool value)
+        internal void HomunFollow(bool value)
         {
             if (Homun.Gid != 0u)
             {
@@ -769,27 +769,27 @@ public partial class WorldScene : Node
             }
         }
 
-        internal void E(int value)
+        internal void SubirSkill(int value)
         {
             GameClient.Instance.Map?.Send(new PacketWriter(274, 4).U16(value), false);
         }
 
-        internal void A(uint targetId, int skillId, int level)
+        internal void HomunUseSkill(uint targetId, int skillId, int level)
         {
             GameClient.Instance.Map?.Send(new PacketWriter(1080, 10).U16(level).U16(skillId).U32(targetId), false);
         }
 
-        internal void b(InvItem item)
+        internal void RefineSelectItem(InvItem item)
         {
             GameClient.Instance.Map?.Send(new PacketWriter(2721, 4).U16(item.Index), false);
         }
 
-        internal void A(InvItem item, int value, bool flag)
+        internal void RefineItem(InvItem item, int value, bool flag)
         {
             GameClient.Instance.Map?.Send(new PacketWriter(2723, 9).U16(item.Index).U32((uint)value).U8(flag ? 1 : 0), false);
         }
 
-        internal void j()
+        internal void RefineClose()
         {
             GameClient.Instance.Map?.Send(new PacketWriter(2724, 2), false);
         }
@@ -810,7 +810,7 @@ public partial class WorldScene : Node
             return (WorldScene.SlotName(item), EvneVik.Core.Lang.F("{0} slot(s) livre(s)", new object[] { free }));
         }
 
-        internal int F(int index)
+        internal int IdNoIndice(int index)
         {
             if (!Inventory.Items.TryGetValue(index, out InvItem item))
             {
@@ -819,7 +819,7 @@ public partial class WorldScene : Node
             return item.ItemId;
         }
 
-        internal void A(Godot.Node node)
+        internal void AoEntrarFilhoClima(Godot.Node node)
         {
             if (node is GeometryInstance3D geometry)
             {
@@ -827,17 +827,17 @@ public partial class WorldScene : Node
             }
         }
 
-        internal void K()
+        internal void Renascer()
         {
             GameClient.Instance.Map?.Send(new PacketWriter(178, 3).U8(0), false);
         }
 
-        internal void k()
+        internal void PedirReviverComToken()
         {
             GameClient.Instance.Map?.Send(new PacketWriter(658, 2), false);
         }
 
-        internal void L()
+        internal void VoltarSelecao()
         {
             GameClient.Instance.Map?.Send(new PacketWriter(178, 3).U8(1), false);
         }
@@ -846,7 +846,7 @@ public partial class WorldScene : Node
         {
         }
 
-        internal void d(Packet packet)
+        internal void OnCoupleStatus(Packet packet)
         {
             CharStats.ParseCouple(packet.Data);
         }

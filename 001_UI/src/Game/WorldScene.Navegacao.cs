@@ -46,7 +46,7 @@ public partial class WorldScene : Node
                 GameClient.Instance.Map?.Send(new PacketWriter(1080, 10).U16(nivelDaSkillAoChegar).U16(_castStep).U32(_actorId), false);
                 _castStep = 0;
             }
-            else if (!w())
+            else if (!PesoImpedeAtaque())
             {
                 _actionAt = Time.GetTicksMsec();
                 GameClient.Instance.Map?.Send(new PacketWriter(1079, 7).U32(_actorId).U8(ataqueContinuo ? 7 : 0), false);
@@ -84,7 +84,7 @@ public partial class WorldScene : Node
         _handlers[2554] = OnQuestHuntUpdate;
         _handlers[692] = OnQuestRemoved;
         _handlers[695] = OnQuestActive;
-        _handlers[1094] = CO;
+        _handlers[1094] = OnQuestMinimapMark;
         _handlers[2595] = OnAchievementList;
         _handlers[2596] = OnAchievementUpdate;
         _handlers[2598] = OnAchievementReward;
@@ -412,13 +412,13 @@ public partial class WorldScene : Node
         _handlers[288] = Cv;
         _handlers[411] = OnNotifyEffect;
         _handlers[457] = OnGraffiti;
-        _handlers[401] = Cw;
+        _handlers[401] = OnTalkBox;
         _handlers[499] = OnNotifyEffect0;
         _handlers[3216] = HandleFolego;
         _handlers[2921] = OnMapEffectChange;
         _handlers[2625] = OnSkillEffect;
         SkillBook.UseSkill = UsarHabilidade;
-        SkillBook.UpgradeSkill = Lambdas.Instancia.N;
+        SkillBook.UpgradeSkill = Lambdas.Instancia.SubirNivelDaSkill;
         _hud.HotkeyActivated += AoAtivarAtalho;
         _hud.AtacarMaisProximo += AttackNearestMonster;
         _hud.HotkeyChanged += SaveHotkey;

@@ -25,11 +25,11 @@ public partial class WorldScene
             _camera.AddChild(ouvinte);
         }
         ouvinte.MakeCurrent();
-        H();
+        PosicionarOuvinte();
     }
 
     /// <summary>A cada quadro: o ouvinte no jogador, virado como a câmera (esquerda e direita da tela).</summary>
-    private void H()
+    private void PosicionarOuvinte()
     {
         if (GodotObject.IsInstanceValid(ouvinte) && _jogador != null && _camera?.Camera != null)
             ouvinte.GlobalTransform = new Transform3D(_camera.Camera.GlobalBasis, _jogador.GlobalPosition);
@@ -50,7 +50,7 @@ public partial class WorldScene
     private static readonly (int Bit, string Efeito)[] EstadosVisuais = { (1, "EF_SIGHT"), (8192, "EF_RUWACH") };
 
     /// <summary>Efeitos das opções visuais da entidade conforme o EffectState: liga os que faltam, tira os que acabaram.</summary>
-    private void b(Entity e)
+    private void AtualizarEstadosVisuais(Entity e)
     {
         if (_efeitos == null || e == null) return;
         bool visivel = !e.IsDead && !EstaEscondida(e), tinha = _comEstadoVisual.Remove(e.Id);
@@ -69,13 +69,13 @@ public partial class WorldScene
     }
 
     /// <summary>A cada segundo: as opções visuais de quem está à vista (quem chegou ou reapareceu ganha as suas).</summary>
-    private void V()
+    private void AtualizarEstadosVisuaisAVista()
     {
-        foreach (Entity e in _entidades.Values) b(e);
+        foreach (Entity e in _entidades.Values) AtualizarEstadosVisuais(e);
     }
 
     /// <summary>Golpes seguidos no mesmo monstro (até 1,5 s entre eles): do segundo em diante, a contagem acima dele.</summary>
-    private void A(Entity alvo, float escala)
+    private void MostrarContagemDeGolpes(Entity alvo, float escala)
     {
         ulong agora = Time.GetTicksMsec();
         danoContagem = alvo.Id == danoAlvo && agora - danoUltimoMs < 1500 ? danoContagem + 1 : 1;
@@ -90,7 +90,7 @@ public partial class WorldScene
     private MarcaDeDestino _marcaDoClique;
 
     /// <summary>A célula escolhida para a habilidade responde no chão com o anel do clique.</summary>
-    private void A(Vector2I celula)
+    private void MarcarCelulaDaHabilidade(Vector2I celula)
     {
         if (_mapa == null) return;
         if (!GodotObject.IsInstanceValid(_marcaDoClique) || _marcaDoClique.GetParent() != _mapa.Root)
@@ -106,7 +106,7 @@ public partial class WorldScene
     {
         if (_jogador == null || _jogador.IsDead || GameClient.Instance.Map == null) return;
         foreach (Entity e in _entidades.Values)
-            if ((e.Kind == EntityKind.Monster && !e.IsDead || C(e)) && Mathf.RoundToInt(e.CellX) == celula.X && Mathf.RoundToInt(e.CellY) == celula.Y)
+            if ((e.Kind == EntityKind.Monster && !e.IsDead || PodeAtacarJogador(e)) && Mathf.RoundToInt(e.CellX) == celula.X && Mathf.RoundToInt(e.CellY) == celula.Y)
             {
                 Atacar(e);
                 return;
@@ -117,7 +117,7 @@ public partial class WorldScene
     /// <summary>Ataca a unidade (0x0437, ação 7), se o jogador pode atacar e nenhum ataque está em curso.</summary>
     private void Atacar(Entity alvo)
     {
-        if (_jogador == null || _jogador.IsDead || GameClient.Instance.Map == null || AtaqueEmCurso() || w()) return;
+        if (_jogador == null || _jogador.IsDead || GameClient.Instance.Map == null || AtaqueEmCurso() || PesoImpedeAtaque()) return;
         _actionAt = Time.GetTicksMsec();
         GameClient.Instance.Map.Send(new PacketWriter(0x0437, 7).U32(alvo.Id).U8(7), false);
     }
@@ -143,7 +143,7 @@ public partial class WorldScene
     }
 
     /// <summary>Foto do salto (--fotosalto): grava o quadro atual em PNG no caminho pedido.</summary>
-    private void k(string caminho)
+    private void SalvarFotoDoSalto(string caminho)
     {
         string pasta = Path.GetDirectoryName(caminho);
         if (!string.IsNullOrEmpty(pasta)) Directory.CreateDirectory(pasta);

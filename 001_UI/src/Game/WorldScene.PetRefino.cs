@@ -288,7 +288,7 @@ public partial class WorldScene
         if (MercadoWindow.Mensagem(s) || Friends.MensagemClasse(s) || PasseWindow.Mensagem(s) || CashTopWindow.Mensagem(s) || AlbumPeixesWindow.Mensagem(s) || CharSelectScreen.MensagemPontos(s) || CoresLivres.Mensagem(s) || RespostaDaConsulta(s)) return;
         _hud.AddGameChat(s, new Color(0.6f, 1f, 0.6f), ChatKind.Self, s.Contains(" : ") ? Translator.Source.Talk : Translator.Source.Chat);
         ChatRooms.Fala(s);
-        if (s.Contains(" : ")) _jogador?.Falar(g(s));
+        if (s.Contains(" : ")) _jogador?.Falar(TirarNomeDaFala(s));
     }
     void OnBroadcast(Packet p) => _hud.AddGameChat(Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(p.Data.Length - 4)), new Color(1f, 1f, 0.4f), ChatKind.Broadcast, Translator.Source.Server);
     void OnBroadcast2(Packet p) => _hud.AddGameChat(Enc.ToDisplay(new BinReader(p.Data, 16).FixedString(p.Data.Length - 16)), new Color(1f, 1f, 0.4f), ChatKind.Broadcast, Translator.Source.Server);

@@ -24,7 +24,7 @@ public partial class WorldScene : Node
         {
             CheckTouchHold();
             UpdateMuralhas();
-            Z();
+            TirarMarcaAoChegar();
             NetClient map = GameClient.Instance.Map;
             if (map != null)
             {
@@ -50,7 +50,7 @@ public partial class WorldScene : Node
                         pacoteAdiado = pkt;
                         break;
                     }
-                    H(pkt);
+                    AnotarPacoteRecebido(pkt);
                     if (_handlers.TryGetValue(pkt.Id, out var handler))
                     {
                         long t0 = SoakMinutes > 0 ? Stopwatch.GetTimestamp() : 0;
@@ -119,7 +119,7 @@ public partial class WorldScene : Node
                 VerificarPortaisProximos(delta);
                 UpdateCompanionAi(delta);
                 if (TestSkill > 0 && (tempoAteTesteDeHabilidade -= delta) <= 0) ExecutarTesteHabilidade();
-                H();
+                PosicionarOuvinte();
                 if (efeitosDeArea.Count > 0) ExpireAreaCasts();
                 UpdateSongTiles();
                 AtualizarGuildaNoMinimapa();
@@ -133,7 +133,7 @@ public partial class WorldScene : Node
                     {
                         var segundo = new ConversaComSegundoNpc { Cena = this, NpcNome = TestNpcNome2, a = TestTalkMapa2 };
                         TestNpcNome2 = null;
-                        GetTree().CreateTimer(4).Timeout += segundo.A;
+                        GetTree().CreateTimer(4).Timeout += segundo.FalarComSegundoNpc;
                     }
                     // NPC mais perto (com o nome pedido, se houver)
                     Entity alvo = null;
@@ -160,10 +160,10 @@ public partial class WorldScene : Node
                         var loja = new TesteDaLojaDoNpc { NpcId = alvo.Id };
                         if (TestSemAvisoDeLoja)
                             _hud.Shop.SendNpcShopClose = null;
-                        GetTree().CreateTimer(1.5).Timeout += loja.A;
-                        GetTree().CreateTimer(3).Timeout += CN;
-                        GetTree().CreateTimer(5).Timeout += loja.a;
-                        GetTree().CreateTimer(7).Timeout += Cn;
+                        GetTree().CreateTimer(1.5).Timeout += loja.EscolherCompra;
+                        GetTree().CreateTimer(3).Timeout += FecharLojaDoTeste;
+                        GetTree().CreateTimer(5).Timeout += loja.FalarComNpcDeNovo;
+                        GetTree().CreateTimer(7).Timeout += ConferirLojaReaberta;
                     }
                 }
 
@@ -182,7 +182,7 @@ public partial class WorldScene : Node
                 long tMinimapa = Prof.Begin();
                 _hud.UpdateMinimap(new Vector2(_jogador.CellX, _jogador.CellY), _jogador.ServerDir, pontosDeNpcNoMinimapa, GetPartyMarkers());
                 _hud.SetMinimapServicos(servicosNoMinimapa);
-                _hud.SetMinimapGuilda(aI());
+                _hud.SetMinimapGuilda(MembrosDaGuildaNoMinimapa());
                 Prof.End("w.minimapa", tMinimapa);
                 if (Party.Members.TryGetValue(Session.AccountId, out PartyMember eu))
                 {
@@ -205,7 +205,7 @@ public partial class WorldScene : Node
                 AtualizarLuzes(delta);
                 ProcessarHudExtra(delta);
                 AvancarTrocaDeMapa(delta);
-                W();
+                RepetirSonsEmLoop();
                 if (_jogador != null && _mapa != null)
                     mapaVivo.Atualizar(delta, new Vector2(_jogador.CellX, _jogador.CellY), _mapa.Root);
                 long tSoak = Prof.Begin();
@@ -223,7 +223,7 @@ public partial class WorldScene : Node
                     entidadeSobOMouse = hover;
                     entidadeSobOMouse?.SetHover(true);
                 }
-                d(skillEmMira != 0 ? hover : null);
+                MostrarAnelNaMira(skillEmMira != 0 ? hover : null);
                 bool sobreJogador = hover == null && ProprioSobOMouse(mouse) != null;
                 if (sobreJogador != mouseSobreOProprioJogador)
                 {
@@ -290,7 +290,7 @@ public partial class WorldScene : Node
         pedido.B = ++seqDoPedidoDeTrilha;
         pedido.Destino = destino;
         pedido.Voando = _jogador.Voa;
-        Task.Run<List<Vector2I>>(pedido.A).ContinueWith(pedido.A);
+        Task.Run<List<Vector2I>>(pedido.CalcularTrilha).ContinueWith(pedido.DevolverTrilhaNaCena);
     }
 
     private void TrilhaCalculada(Task<List<Vector2I>> tarefa, int pedido, Vector2I destino)
@@ -471,7 +471,7 @@ public partial class WorldScene : Node
         {
             if (hover.Kind is EntityKind.Npc or EntityKind.NpcEvent) return GameCursor.Kind.Talk;
             if (hover.Kind == EntityKind.Monster && !hover.IsDead) return GameCursor.Kind.Attack;
-            if (C(hover)) return GameCursor.Kind.Attack;
+            if (PodeAtacarJogador(hover)) return GameCursor.Kind.Attack;
         }
         if (GroundItemAt(mouse) != null) return GameCursor.Kind.Pick;
         Camera3D cam = _camera.Camera;
@@ -536,7 +536,7 @@ public partial class WorldScene : Node
         UI.PosicaoDasJanelas.GuardarAbertas((_hud as Node)?.GetNodeOrNull("HudRoot"));
         if (SalvarChatSozinho && _hud != null) SalvarTestChat(true);
 
-        G((string)null);
+        AtualizarDiscord((string)null);
         // Sai do mapa: para os efeitos por tela e solta o cursor do sistema operacional
         RenderingServer.GlobalShaderParameterSet(Core.SN.De("cam_fade"), (Variant)0.0f);
         RenderingServer.GlobalShaderParameterSet(Core.SN.De("ciclo_luz"), (Variant)Vector3.One);

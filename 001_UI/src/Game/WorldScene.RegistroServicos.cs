@@ -328,7 +328,7 @@ public partial class WorldScene
 			return;
 		}
 		EvneVik.UI.CashShopWindow.Abrir(_hud, new List<ShopWindow.BuyEntry>(itensDaLojaCash), abasDosItensCash.ToArray(),
-			nomesDasAbasCash, cashSaldo, aw(),
+			nomesDasAbasCash, cashSaldo, IconeDaMoedaCash(),
 			ComprarCash, SendOpcode084A);
 	}
 	void i(double delta)
@@ -371,7 +371,7 @@ public partial class WorldScene
 	}
 	/// Moeda do Zeny de cash: primeiro tenta o asset (assets/interface/moeda_cash.png, 28×28);
 	/// se não existir, desenha uma moeda por código.
-	static ImageTexture aw()
+	static ImageTexture IconeDaMoedaCash()
 	{
 		if (texturaDaMoedaCash != null) return texturaDaMoedaCash;
 		string png = EvneVik.Core.ClientConfig.Fora("assets/interface/moeda_cash.png");
@@ -429,7 +429,7 @@ public partial class WorldScene
 		EvneVik.UI.AlbumPeixesWindow.Perto = this;
 		NavegacaoWindow.Ir = IniciarNavegacao; NavegacaoWindow.MapaAtual = CurrentMapName; NavegacaoWindow.Parar = OnRouteDisabled;
 		AssistenteEquipado = () => Inventory.Items.Values.Where(i => i.IsEquipped).Select(i => new AssistenteCfg.Peca { ItemId = i.ItemId, Refino = i.Refine }).ToList();
-		Entity.AnotarAtraso = A;
+		Entity.AnotarAtraso = FotografarSalto;
 		EvneVik.UI.CashTopWindow.Enviar = N;
 		EvneVik.UI.CashTopWindow.Perto = this;
 		Friends.PedirClassePorNome = ClassePm;

@@ -37,7 +37,7 @@ public partial class WorldScene : Node
 			new Color(1f, 0.75f, 0.3f), "!");
 	}
 	// Marcador da missao no minimapa: id, XY, abates atuais, abates necessarios.
-	private void CO(Packet p)
+	private void OnQuestMinimapMark(Packet p)
 	{
 		var md = p.Data;
 		uint mobGid = BitConverter.ToUInt32(md, 2);
@@ -190,7 +190,7 @@ public partial class WorldScene : Node
 		};
 		if (doping >= 0) OnServerEffect(BitConverter.ToUInt32(p.Data, 2), doping);
 	}
-	private void Cw(Packet p)
+	private void OnTalkBox(Packet p)
 	{
 		var txt = Enc.ToDisplay(new BinReader(p.Data, 6).FixedString(p.Data.Length - 6));
 		if (!string.IsNullOrWhiteSpace(txt))

@@ -238,8 +238,8 @@ public partial class WorldScene : Node
         var cmd = partes[0].ToLowerInvariant();
         var valor = partes.Length > 1 ? partes[1].Trim() : "";
         var mapa = GameClient.Instance.Map;
-        if (A(cmd, valor)) return true;
-        if (a(cmd, valor)) return true;
+        if (ComandoDeGm(cmd, valor)) return true;
+        if (ComandoDeOpcao(cmd, valor)) return true;
         switch (cmd)
         {
             case "/accept": case "/aceitar": mapa?.Send(new PacketWriter((ushort)0x2c8, 3).U8(0)); Aviso(Lang.T("Convites de grupo: aceitando.")); return true;
@@ -287,9 +287,9 @@ public partial class WorldScene : Node
             case "/navi": if (string.IsNullOrWhiteSpace(valor)) Navegacao(); else Navegar(valor); return true;
             case "/navegacao": case "/navigation": Navegacao(); return true;
             case "/clan": case "/cla": if (valor.Length == 0) Clan(); else { var msg = Enc.FromDisplay(Enc.ToDisplay(Session.Current.Name) + " : " + valor); var w = new PacketWriter((ushort)0x98d, msg.Length + 5).U16(0); w.Bytes(msg).U8(0); mapa?.Send(w, true); } return true;
-            case "/evoluir": case "/evolucao": N(); return true;
+            case "/evoluir": case "/evolucao": PerguntarEvolucaoDoMascote(); return true;
             // /noctrl troca o modo de ataque do clique
-            case "/noctrl": case "/nc": AtaqueSoComCtrl = !AtaqueSoComCtrl; O(); Aviso(Lang.T(AtaqueSoComCtrl ? "Clique da um golpe so; Ctrl+clique ataca sem parar." : "Clique ataca sem parar; Shift+clique da um golpe so.")); return true;
+            case "/noctrl": case "/nc": AtaqueSoComCtrl = !AtaqueSoComCtrl; SalvarComandos(); Aviso(Lang.T(AtaqueSoComCtrl ? "Clique da um golpe so; Ctrl+clique ataca sem parar." : "Clique ataca sem parar; Shift+clique da um golpe so.")); return true;
         }
         return false;
     }
@@ -358,7 +358,7 @@ public partial class WorldScene : Node
 
     void RegistrarClan()
     {
-        n();
+        RegistrarPacotesDeGm();
         _handlers[0x98a] = OnClanInfo;
         _handlers[0x988] = OnClanOnline;
         _handlers[0x989] = OnClanLeft;

@@ -83,7 +83,7 @@ public partial class WorldScene : Node
 				msDoUltimoUsoDeSkill = Time.GetTicksMsec();
 				GameClient.Instance.Map.Send(new PacketWriter(870, 10).U16(nivelEmMira).U16(skillEmMira).U16(celula.X).U16(celula.Y), false);
 			}
-			A(celula);
+			MarcarCelulaDaHabilidade(celula);
 		}
 		CancelarMira();
 		return true;
@@ -99,7 +99,7 @@ public partial class WorldScene : Node
 		{
 			if (e == _jogador || e.Kind != EntityKind.Player || e.Sprite == null || !e.Visible || cam.IsPositionBehind(e.GlobalPosition))
 				continue;
-			if (!A(e, cam).HasPoint(mouse))
+			if (!CaixaDaEntidadeNaTela(e, cam).HasPoint(mouse))
 				continue;
 			float dist = cam.GlobalPosition.DistanceTo(e.GlobalPosition);
 			if (dist < menor)
@@ -116,7 +116,7 @@ public partial class WorldScene : Node
 	{
 		Camera3D cam = _camera!.Camera;
 		float escala = 60f / Mathf.Max(10f, _camera.Distance);
-		Rect2 caixa = A(_jogador, cam).Grow(14f * escala);
+		Rect2 caixa = CaixaDaEntidadeNaTela(_jogador, cam).Grow(14f * escala);
 		return caixa.HasPoint(mouse) ? _jogador : null;
 	}
 
@@ -325,7 +325,7 @@ public partial class WorldScene : Node
 			bool noChao = skill is 254 or 339 || skillsSemPoseNemGrito.Contains(skill) || (EffectDb.Skill(skill)?.Flag("groundDamage") ?? false);
 			bool virar = !noChao;
 			double agora = EffectManager.Now;
-			A(origem, alvo);
+			MemorizarAtacante(origem, alvo);
 			if (testeDeHabilidadeAtivo)
 				Log.Info($"[testskill] dano da skill {skill} de {origemId} em {alvoId}: {dano} x{golpes}, acao {acao}, t={agora:0}");
 			bool repetido = ultimoDanoDeSkill.TryGetValue((origemId, skill), out double ultimo) && agora - ultimo < 150d;

@@ -6,7 +6,7 @@ namespace EvneVik.Game;
 public partial class WorldScene : Node
 {
     /// <summary>Soak e passeio das janelas: abre uma janela pelo nome, anotando no log; um erro dela não para o teste.</summary>
-    private void A(string janela, Action abrir)
+    private void AbrirJanelaNoSoak(string janela, Action abrir)
     {
         Log.Info("[soak] janela " + janela);
         try { abrir(); }

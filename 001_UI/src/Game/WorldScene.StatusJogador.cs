@@ -11,7 +11,7 @@ namespace EvneVik.Game;
 
 public partial class WorldScene
 {
-    private void OnLongParChange2(Packet packet) => A((int)BitConverter.ToUInt16(packet.Data, 2), BitConverter.ToInt64(packet.Data, 4));
+    private void OnLongParChange2(Packet packet) => AplicarParametro((int)BitConverter.ToUInt16(packet.Data, 2), BitConverter.ToInt64(packet.Data, 4));
 
     /// <summary>Atualiza a Status do HUD com os atributos recebidos.</summary>
     private void OnStatus(Packet packet) => _hud.SetStats(packet.Data);
@@ -47,7 +47,7 @@ public partial class WorldScene
         if ((object)entity == _jogador && Session.Current != null) Session.Current.Option = entity.EffectState;
         if ((object)entity == _jogador) _hud.TelaDeEstado?.Definir((entity.HealthState & 16) != 0, (entity.HealthState & 1) != 0);
         entity.ApplyStates((object)entity == _jogador);
-        b(entity);
+        AtualizarEstadosVisuais(entity);
         SincronizarVirtudes(entity, 0);
     }
 
@@ -74,7 +74,7 @@ public partial class WorldScene
         string soundKey = serverTick + ":" + sound;
         if (type == 2) { sonsEmLoopDoServidor.Remove(soundKey); return; }
         if (_jogador == null || _mapa == null) return;
-        A(sound, serverTick);
+        TocarSomNoAlvo(sound, serverTick);
         if (type == 1) sonsEmLoopDoServidor[soundKey] = (sound, serverTick, Math.Max(500, loopMs), Time.GetTicksMsec() + (ulong)Math.Max(500, loopMs));
     }
 
@@ -285,14 +285,14 @@ public partial class WorldScene
         _barrasConhecidas[id] = values;
     }
 
-    private void CM()
+    private void EnviarEmocaoPendente()
     {
         int pending = emocaoPendente;
         emocaoPendente = -1;
-        if (pending >= 0 && GodotObject.IsInstanceValid(this)) E(pending);
+        if (pending >= 0 && GodotObject.IsInstanceValid(this)) EnviarEmocaoComIntervalo(pending);
     }
 
-    private bool A((Entity, double) entry)
+    private bool AtacouOJogadorHaPouco((Entity, double) entry)
     {
         return (object)entry.Item1 == _jogador && EffectManager.Now - entry.Item2 < 2000.0;
     }
@@ -304,24 +304,24 @@ public partial class WorldScene
         controleDoTriangulo.DrawPolyline(new[] { points[0], points[1], points[2], points[0] }, new Color(0.25f, 0.12f, 0f), 1.5f, true);
     }
 
-    private void A(Entity entity, string text)
+    private void FotografarSalto(Entity entity, string text)
     {
-        if ((object)entity == _jogador || entity.Id == Pet.Gid || entity.Id == Homun.Gid) k(text);
+        if ((object)entity == _jogador || entity.Id == Pet.Gid || entity.Id == Homun.Gid) SalvarFotoDoSalto(text);
     }
 
-    private void CN()
+    private void FecharLojaDoTeste()
     {
         Log.Info($"[loja] aberta={_hud.Shop.Visible}: fechando sem comprar");
         _hud.Shop.Close();
     }
 
-    private void Cn()
+    private void ConferirLojaReaberta()
     {
         Log.Info($"[loja] abriu de novo={_hud.Shop.Visible}");
     }
 
     /// <summary>Resposta ao pedido de ir ao castelo (0 = ok).</summary>
-    private void HZ(Packet packet)
+    private void HandleGuildCastleTeleportResult(Packet packet)
     {
         int result = BitConverter.ToInt16(packet.Data, 2);
         if (result != 0)
@@ -329,7 +329,7 @@ public partial class WorldScene
     }
 
     /// <summary>Aviso da guilda; mostra no chat quando chega o primeiro.</summary>
-    private void Aa(Packet packet)
+    private void HandleGuildNotice(Packet packet)
     {
         bool wasEmpty = Guild.NoticeTitle.Length == 0 && Guild.NoticeText.Length == 0;
         Guild.ParseNotice(packet.Data);
@@ -338,7 +338,7 @@ public partial class WorldScene
     }
 
     /// <summary>Estado de um membro da guilda (entrou/saiu do jogo).</summary>
-    private void Ab(Packet packet)
+    private void HandleGuildMemberOnline(Packet packet)
     {
         var member = Guild.ParseStatus(packet.Data);
         if (member != null && !member.IsMe)
@@ -346,7 +346,7 @@ public partial class WorldScene
     }
 
     /// <summary>Membro saiu da guilda.</summary>
-    private void Ac(Packet packet)
+    private void HandleGuildMemberLeft(Packet packet)
     {
         uint charId = BitConverter.ToUInt32(packet.Data, 2);
         if (Session.Current != null && charId == Session.Current.CharId)
@@ -362,7 +362,7 @@ public partial class WorldScene
     }
 
     /// <summary>Membro expulso da guilda, com o motivo.</summary>
-    private void Ad(Packet packet)
+    private void HandleGuildMemberExpelled(Packet packet)
     {
         uint charId = BitConverter.ToUInt32(packet.Data, 42);
         string reason = Enc.ToDisplay(new BinReader(packet.Data, 2).FixedString(40));
@@ -379,7 +379,7 @@ public partial class WorldScene
     }
 
     /// <summary>Resultado do convite pra guilda.</summary>
-    private void Ae(Packet packet)
+    private void HandleGuildInviteResult(Packet packet)
     {
         string message = packet.Data[2] switch
         {
@@ -393,7 +393,7 @@ public partial class WorldScene
     }
 
     /// <summary>Resultado da criação de guilda.</summary>
-    private void Af(Packet packet)
+    private void HandleGuildCreateResult(Packet packet)
     {
         string message = packet.Data[2] switch
         {
@@ -406,14 +406,14 @@ public partial class WorldScene
     }
 
     /// <summary>Mensagem do chat da guilda.</summary>
-    private void Ag(Packet packet)
+    private void HandleGuildChat(Packet packet)
     {
         string text = Enc.ToDisplay(new BinReader(packet.Data, 4).FixedString(packet.Data.Length - 4));
         _hud.AddGameChat(text, corDoChatDaGuilda, ChatKind.Guild, Translator.Source.PlayerChat);
     }
 
     /// <summary>Envia o emblema da guilda.</summary>
-    private void B(byte[] emblem)
+    private void EnviarEmblemaDaGuilda(byte[] emblem)
     {
         var writer = new PacketWriter(339, 4 + emblem.Length).U16(4 + emblem.Length);
         writer.Bytes(emblem);
@@ -422,7 +422,7 @@ public partial class WorldScene
     }
 
     /// <summary>Envia uma mensagem no chat da guilda.</summary>
-    private void R(string message)
+    private void EnviarChatDaGuilda(string message)
     {
         if (!Guild.InGuild)
         {
@@ -436,14 +436,14 @@ public partial class WorldScene
     }
 
     /// <summary>Falha ao tirar o equipamento: avisa no chat.</summary>
-    private void Bd(Packet packet)
+    private void OnUnequipAllResult(Packet packet)
     {
         if (packet.Data.Length > 2 && packet.Data[2] != 0)
             _hud.AddChat(Lang.T("Nao foi possivel tirar o equipamento agora."), new Color(1f, 0.5f, 0.5f), ChatKind.System);
     }
 
     /// <summary>Pede ao servidor pra identificar o item com uma Lupa.</summary>
-    private void B(InvItem item)
+    private void IdentificarComLupa(InvItem item)
     {
         if (item == null || item.Identified) return;
         if (!Inventory.TemLupa()) { _hud.AddChat(Lang.T("Voce precisa de uma Lupa para identificar."), new Color(1f, 0.5f, 0.5f), ChatKind.System); return; }
@@ -451,7 +451,7 @@ public partial class WorldScene
     }
 
     /// <summary>Número flutuante sobre o player (5 = HP, 7 = SP).</summary>
-    private void BE(Packet packet)
+    private void OnRecovery(Packet packet)
     {
         var type = BitConverter.ToUInt16(packet.Data, 2);
         var amount = BitConverter.ToInt32(packet.Data, 4);
@@ -470,7 +470,7 @@ public partial class WorldScene
     }
 
     /// <summary>Anúncio de item obtido por um jogador: vai pro chat e pro aviso.</summary>
-    private void Be(Packet packet)
+    private void OnItemObtainedBroadcast(Packet packet)
     {
         var data = packet.Data;
         if (data.Length < 35) return;
@@ -495,13 +495,13 @@ public partial class WorldScene
         _hud.Toast(text, new Color(1f, 0.78f, 0.25f), "★");
     }
 
-    private void BF(Packet packet) => RemoveGroundItem(BitConverter.ToUInt32(packet.Data, 2));
+    private void OnGroundItemDisappear(Packet packet) => RemoveGroundItem(BitConverter.ToUInt32(packet.Data, 2));
 
-    private void Bf(Packet packet) => iin = Math.Max(1, (int)BitConverter.ToUInt16(packet.Data, 2));
+    private void OnAttackRangeUpdate(Packet packet) => iin = Math.Max(1, (int)BitConverter.ToUInt16(packet.Data, 2));
 
     /// <summary>Lê uma chave como inteiro único ou como array de inteiros;
     /// null se a chave não existe.</summary>
-    internal static int[] A(System.Text.Json.JsonElement element, string key)
+    internal static int[] LerListaDeInteiros(System.Text.Json.JsonElement element, string key)
     {
         if (!element.TryGetProperty(key, out var value)) return null;
         if (value.ValueKind == System.Text.Json.JsonValueKind.Number) return new[] { value.GetInt32() };
@@ -512,7 +512,7 @@ public partial class WorldScene
 
     /// <summary>Chefe do mapa: 1/2 = vivo (marca no minimapa; 2 avisa no chat),
     /// 3 = derrotado com a janela de volta, outro = nenhum chefe.</summary>
-    private void BG(Packet packet)
+    private void HandleBossInfo(Packet packet)
     {
         var data = packet.Data;
         var state = data[2];
@@ -538,7 +538,7 @@ public partial class WorldScene
     }
 
     /// <summary>Posição de um char no minimapa; coordenada negativa apaga a marca.</summary>
-    private void Bg(Packet packet)
+    private void HandleGuildMemberPosition(Packet packet)
     {
         var charId = BitConverter.ToUInt32(packet.Data, 2);
         var x = BitConverter.ToInt16(packet.Data, 6);
@@ -554,7 +554,7 @@ public partial class WorldScene
     }
 
     /// <summary>Posição de outro char, guardada com o instante em que chegou.</summary>
-    private void BH(Packet packet)
+    private void GuardarPosicaoAvisadaDaGuilda(Packet packet)
     {
         var charId = BitConverter.ToUInt32(packet.Data, 2);
         if (charId == Session.AccountId) return;
@@ -566,7 +566,7 @@ public partial class WorldScene
     }
 
     /// <summary>Remove o efeito mandado pelo servidor pelo tag srv:id:efeito.</summary>
-    private void Bh(Packet packet)
+    private void HandleRemoveEffect(Packet packet)
     {
         _efeitos?.RemoveTag($"srv:{BitConverter.ToUInt32(packet.Data, 2)}:{BitConverter.ToUInt32(packet.Data, 6)}");
     }

@@ -186,7 +186,7 @@ public partial class WorldScene : Node
     private static readonly HashSet<string> efeitosDeVirtudeOcultosNaPedraOuGelo = new HashSet<string> { "203", "254", "1132", "418", "586" };
     private static readonly Color corDaFuriaNoCorpo = new Color(0.98039216f, 0.78431374f, 0.78431374f);
     private static readonly Color corDoLampejoDaFuria = new Color(0.98039216f, 0.98039216f, 0.98039216f);
-    private static void A(Godot.Texture cx, Godot.Node cy, ref DespejoDeTexturas db)
+    private static void AnotarTextura(Godot.Texture cx, Godot.Node cy, ref DespejoDeTexturas db)
     {
         if (cx == null || !Godot.GodotObject.IsInstanceValid(cx))
             return;
@@ -240,7 +240,7 @@ public partial class WorldScene : Node
         db.A[rid] = registro;
     }
 
-    private static void A(Godot.Material cx, Godot.Node cy, ref DespejoDeTexturas db)
+    private static void AnotarTexturasDoMaterial(Godot.Material cx, Godot.Node cy, ref DespejoDeTexturas db)
     {
         if (cx is Godot.ShaderMaterial shaderMaterial)
         {
@@ -251,10 +251,10 @@ public partial class WorldScene : Node
                     Godot.StringName stringName = uniform.AsGodotDictionary()["name"].AsStringName();
                     Godot.Texture texture = shaderMaterial.GetShaderParameter(stringName).Obj as Godot.Texture;
                     if (texture != null)
-                        A(texture, cy, ref db);
+                        AnotarTextura(texture, cy, ref db);
                 }
                 if (shaderMaterial.NextPass != null)
-                    A(shaderMaterial.NextPass, cy, ref db);
+                    AnotarTexturasDoMaterial(shaderMaterial.NextPass, cy, ref db);
             }
             return;
         }
@@ -263,25 +263,25 @@ public partial class WorldScene : Node
         foreach (Godot.BaseMaterial3D.TextureParam textureParam in (Godot.BaseMaterial3D.TextureParam[])Enum.GetValues(typeof(Godot.BaseMaterial3D.TextureParam)))
         {
             if (textureParam != Godot.BaseMaterial3D.TextureParam.Max)
-                A(baseMaterial3D.GetTexture(textureParam), cy, ref db);
+                AnotarTextura(baseMaterial3D.GetTexture(textureParam), cy, ref db);
         }
         if (baseMaterial3D.NextPass != null)
-            A(baseMaterial3D.NextPass, cy, ref db);
+            AnotarTexturasDoMaterial(baseMaterial3D.NextPass, cy, ref db);
     }
 
-    private static void A(Godot.Node cx, ref DespejoDeTexturas cy)
+    private static void AnotarTexturasDaArvore(Godot.Node cx, ref DespejoDeTexturas cy)
     {
         List<(string, Godot.Vector2I)> List = cy.SubViewports;
         if (cx is Godot.GeometryInstance3D geometryInstance3D)
         {
-            A(geometryInstance3D.MaterialOverride, cx, ref cy);
-            A(geometryInstance3D.MaterialOverlay, cx, ref cy);
+            AnotarTexturasDoMaterial(geometryInstance3D.MaterialOverride, cx, ref cy);
+            AnotarTexturasDoMaterial(geometryInstance3D.MaterialOverlay, cx, ref cy);
             if (cx is Godot.MeshInstance3D meshInstance3D && meshInstance3D.Mesh != null)
             {
                 for (int i = 0; i < meshInstance3D.Mesh.GetSurfaceCount(); i++)
                 {
-                    A(meshInstance3D.GetSurfaceOverrideMaterial(i), cx, ref cy);
-                    A(meshInstance3D.Mesh.SurfaceGetMaterial(i), cx, ref cy);
+                    AnotarTexturasDoMaterial(meshInstance3D.GetSurfaceOverrideMaterial(i), cx, ref cy);
+                    AnotarTexturasDoMaterial(meshInstance3D.Mesh.SurfaceGetMaterial(i), cx, ref cy);
                 }
             }
             if (cx is Godot.MultiMeshInstance3D multiMeshInstance3D)
@@ -291,79 +291,79 @@ public partial class WorldScene : Node
                 {
                     for (int j = 0; j < mesh.GetSurfaceCount(); j++)
                     {
-                        A(mesh.SurfaceGetMaterial(j), cx, ref cy);
+                        AnotarTexturasDoMaterial(mesh.SurfaceGetMaterial(j), cx, ref cy);
                     }
                 }
             }
             if (cx is Godot.Sprite3D sprite3D)
-                A(sprite3D.Texture, cx, ref cy);
+                AnotarTextura(sprite3D.Texture, cx, ref cy);
         }
         else if (cx is Godot.CanvasItem canvasItem)
         {
-            A(canvasItem.Material, cx, ref cy);
+            AnotarTexturasDoMaterial(canvasItem.Material, cx, ref cy);
             if (cx is Godot.TextureRect textureRect)
-                A(textureRect.Texture, cx, ref cy);
+                AnotarTextura(textureRect.Texture, cx, ref cy);
             else if (cx is Godot.Sprite2D sprite2D)
-                A(sprite2D.Texture, cx, ref cy);
+                AnotarTextura(sprite2D.Texture, cx, ref cy);
             else if (cx is Godot.NinePatchRect ninePatchRect)
-                A(ninePatchRect.Texture, cx, ref cy);
+                AnotarTextura(ninePatchRect.Texture, cx, ref cy);
             else if (cx is Godot.TextureButton textureButton)
             {
-                A(textureButton.TextureNormal, cx, ref cy);
-                A(textureButton.TextureHover, cx, ref cy);
-                A(textureButton.TexturePressed, cx, ref cy);
+                AnotarTextura(textureButton.TextureNormal, cx, ref cy);
+                AnotarTextura(textureButton.TextureHover, cx, ref cy);
+                AnotarTextura(textureButton.TexturePressed, cx, ref cy);
             }
         }
         if (cx is Godot.SubViewport subViewport)
             List.Add((((Godot.Node)subViewport).GetPath().ToString(), subViewport.Size));
         foreach (Godot.Node child in cx.GetChildren())
         {
-            A(child, ref cy);
+            AnotarTexturasDaArvore(child, ref cy);
         }
     }
 
-    private void Bw()
+    private void AlternarInventario()
     {
         this._hud.InventoryWin.Toggle();
     }
 
-    private void BX()
+    private void AlternarSkills()
     {
         this._hud.Skills.Toggle();
     }
 
-    private void Bx()
+    private void AlternarPersonagem()
     {
         this._hud.Character.Toggle();
     }
 
-    private void BY()
+    private void AlternarMissoes()
     {
         this._hud.QuestWin.Toggle();
     }
 
-    private void By()
+    private void AlternarMapaNoSoak()
     {
-        this.A("mapa", () => _hud.WorldMap.Toggle());
+        this.AbrirJanelaNoSoak("mapa", () => _hud.WorldMap.Toggle());
     }
 
-    private void BZ()
+    private void AlternarMapaDoMundo()
     {
         this._hud.WorldMap.Toggle();
     }
 
-    private void Bz()
+    private void AlternarGuildaNoSoak()
     {
-        this.A("guilda", () => bA());
+        this.AbrirJanelaNoSoak("guilda", () => AlternarGuilda());
     }
 
-    private void bA()
+    private void AlternarGuilda()
     {
         this._hud.GuildWin.Toggle();
     }
 
-    private void ba()
+    private void AlternarConquistasNoSoak()
     {
-        this.A("conquistas", () => AlternarConquistas());
+        this.AbrirJanelaNoSoak("conquistas", () => AlternarConquistas());
     }
 }

@@ -266,7 +266,7 @@ public partial class WorldScene : Node
         {
             _hud.PartyWin.Toggle();
         }
-        o("ola grupo");
+        EnviarChatDoGrupo("ola grupo");
     }
 
     private void TestRespawn()
@@ -283,22 +283,22 @@ public partial class WorldScene : Node
 
     private void TestEntityEffect1234()
     {
-        A(_jogador, 1234, false, false);
+        MostrarDano(_jogador, 1234, false, false);
     }
 
     private void TestEntityEffect5678()
     {
-        A(_jogador, 5678, true, false);
+        MostrarDano(_jogador, 5678, true, false);
     }
 
     private void TestEntityEffect321()
     {
-        A(_jogador, 321, false, true);
+        MostrarDano(_jogador, 321, false, true);
     }
 
     private void TestEntityEffectZero()
     {
-        A(_jogador, 0, false, false);
+        MostrarDano(_jogador, 0, false, false);
     }
 
     private void LogAssistantWindow()
@@ -418,7 +418,7 @@ public partial class WorldScene : Node
         ChatRooms.CurrentLimit = sala.Limit;
         ChatRooms.CurrentType = sala.Type;
         ChatRooms.Members.Clear();
-        ChatRooms.Members.Add((J(), true));
+        ChatRooms.Members.Add((NomeDoJogador(), true));
         ChatRooms.Notify();
     }
 
@@ -457,7 +457,7 @@ public partial class WorldScene : Node
         ChatRooms.CurrentTitle = sala?.Title ?? Lang.T("Sala de chat");
         ChatRooms.CurrentLimit = sala != null ? sala.Limit : ChatRooms.Members.Count;
         ChatRooms.CurrentType = sala != null ? sala.Type : 1;
-        C(ChatRooms.Members.Count);
+        AtualizarUsuariosDaSala(ChatRooms.Members.Count);
         ChatRooms.Notify();
     }
 
@@ -468,7 +468,7 @@ public partial class WorldScene : Node
         {
             ChatRooms.Members.Add((nome, false));
         }
-        C((int)BitConverter.ToUInt16(p.Data, 2));
+        AtualizarUsuariosDaSala((int)BitConverter.ToUInt16(p.Data, 2));
         _hud.AddChat(Lang.F("{0} entrou na sala.", nome), corDosAvisosDaSala, ChatKind.System);
         ChatRooms.Notify();
     }
@@ -477,7 +477,7 @@ public partial class WorldScene : Node
     {
         string nome = Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(24));
         bool expulso = p.Data[28] != 0;
-        if (nome == J())
+        if (nome == NomeDoJogador())
         {
             if (expulso)
             {
@@ -487,7 +487,7 @@ public partial class WorldScene : Node
             return;
         }
         ChatRooms.Members.RemoveAll(m => m.Item1 == nome);
-        C((int)BitConverter.ToUInt16(p.Data, 2));
+        AtualizarUsuariosDaSala((int)BitConverter.ToUInt16(p.Data, 2));
         _hud.AddChat(Lang.F(expulso ? "{0} foi expulso da sala." : "{0} saiu da sala.", nome), corDosAvisosDaSala, ChatKind.System);
         ChatRooms.Notify();
     }

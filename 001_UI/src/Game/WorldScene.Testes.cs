@@ -64,13 +64,13 @@ public partial class WorldScene
 
     private void TestarQuest()
     {
-        Log.Info($"[teste] missoes {Quests.List.Count}: {string.Join(" | ", Quests.List.Values.Select(q => Lambdas.Instancia.A(q)))}");
+        Log.Info($"[teste] missoes {Quests.List.Count}: {string.Join(" | ", Quests.List.Values.Select(q => Lambdas.Instancia.ResumoDaMissao(q)))}");
         if (!_hud.QuestWin.Visible)
             _hud.QuestWin.Toggle();
     }
 
     /// <summary>--testcard: usa a carta 4001 (abre a escolha do equipamento).</summary>
-    private void TestarCarta() => Lambdas.Instancia.B();
+    private void TestarCarta() => Lambdas.Instancia.TestarCarta();
 
     private void TestarAjuda()
     {
@@ -96,7 +96,7 @@ public partial class WorldScene
     /// <summary>--testach: lista as conquistas, pede a recompensa da primeira completa e abre a janela.</summary>
     private void TestarConquistas()
     {
-        Log.Info($"[teste] conquistas nivel {Achievements.Level}, {Achievements.List.Count}: {string.Join(", ", Achievements.List.Values.Select(c => Lambdas.Instancia.A(c)))}");
+        Log.Info($"[teste] conquistas nivel {Achievements.Level}, {Achievements.List.Count}: {string.Join(", ", Achievements.List.Values.Select(c => Lambdas.Instancia.ResumoDaConquista(c)))}");
         AchievementState pronta = Achievements.List.Values.FirstOrDefault(c => c.Completed && !c.Rewarded);
         if (pronta != null)
             Achievements.ClaimReward?.Invoke(pronta.Id);
@@ -113,7 +113,7 @@ public partial class WorldScene
     private void ConferirArmazem()
     {
         Log.Info($"[teste] armazem aberto {Storage.IsOpen}, {Storage.Count}/{Storage.MaxCount} itens");
-        Lambdas.Instancia.I();
+        Lambdas.Instancia.GuardarPocoesTeste();
     }
 
     private void AbrirRoupaTeste(string roupa)
@@ -261,7 +261,7 @@ public partial class WorldScene
         }
     }
 
-    private void ConferirAtributo() => Lambdas.Instancia.J();
+    private void ConferirAtributo() => Lambdas.Instancia.ConferirAtributo();
 
     /// <summary>--useskill=idxN: usa a habilidade N vezes (no monstro mais perto, no chão ou em si), uma a cada 1,5 s.</summary>
     private void UsarSkillTeste(int skillId, int vezes, ref int usadas)

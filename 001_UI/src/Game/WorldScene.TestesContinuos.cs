@@ -187,19 +187,19 @@ public partial class WorldScene : Node
                 }
                 break;
             case 3:
-                A("inventario", Bw);
-                A("skills", BX);
-                A("personagem", Bx);
-                A("quest", BY);
+                AbrirJanelaNoSoak("inventario", AlternarInventario);
+                AbrirJanelaNoSoak("skills", AlternarSkills);
+                AbrirJanelaNoSoak("personagem", AlternarPersonagem);
+                AbrirJanelaNoSoak("quest", AlternarMissoes);
                 return;
             case 5:
                 _hud.InventoryWin.Toggle();
                 _hud.Skills.Toggle();
                 _hud.Character.Toggle();
                 _hud.QuestWin.Toggle();
-                GetTree().CreateTimer(0.1).Timeout += By;
-                GetTree().CreateTimer(1.2).Timeout += Bz;
-                GetTree().CreateTimer(2.4).Timeout += ba;
+                GetTree().CreateTimer(0.1).Timeout += AlternarMapaNoSoak;
+                GetTree().CreateTimer(1.2).Timeout += AlternarGuildaNoSoak;
+                GetTree().CreateTimer(2.4).Timeout += AlternarConquistasNoSoak;
                 return;
             case 6:
                 _hud.WorldMap.Toggle();
@@ -239,7 +239,7 @@ public partial class WorldScene : Node
         tempoAteProximaCapturaDeUi = 0.8;
         (string Name, Action Open)[] shots =
         {
-            ("hud", Lambdas.itc ??= Lambdas.Instancia.A),
+            ("hud", Lambdas.itc ??= Lambdas.Instancia.NaoAbrirJanela),
             ("inventario", ToggleInventory),
             ("habilidades", ToggleSkills),
             ("personagem", ToggleCharacter),
@@ -306,7 +306,7 @@ public partial class WorldScene : Node
     {
         var state = new VoltaDoPasseio { Destino = next, Cena = this };
         RunWindowTour(null);
-        GetTree().CreateTimer(18).Timeout += state.A;
+        GetTree().CreateTimer(18).Timeout += state.RepetirPasseio;
     }
 
     // abre cada janela do jogo em sequência, uma a cada pouco mais de meio segundo
@@ -315,30 +315,30 @@ public partial class WorldScene : Node
         var state = new JanelasDoPasseio { Cena = this, Destino = next };
         (string Name, Action Open)[] windows =
         {
-            ("inventario", state.A),
-            ("habilidades", state.a),
-            ("personagem", state.B),
-            ("grupo", state.b),
-            ("guilda", state.C),
-            ("amigos", state.c),
-            ("correio", state.D),
-            ("missoes", state.d),
-            ("conquistas", state.E),
-            ("carrinho", state.e),
-            ("mapa-mundi", state.F),
-            ("companheiro", state.f),
-            ("ajuda", state.G),
-            ("configuracoes", state.g),
-            ("menu do jogo", state.H),
+            ("inventario", state.AlternarInventario),
+            ("habilidades", state.AlternarHabilidades),
+            ("personagem", state.AlternarPersonagem),
+            ("grupo", state.AlternarGrupo),
+            ("guilda", state.AlternarGuilda),
+            ("amigos", state.AlternarAmigos),
+            ("correio", state.AlternarCorreio),
+            ("missoes", state.AlternarMissoes),
+            ("conquistas", state.AlternarConquistas),
+            ("carrinho", state.AlternarCarrinho),
+            ("mapa-mundi", state.AlternarMapaMundi),
+            ("companheiro", state.AlternarCompanheiro),
+            ("ajuda", state.AlternarAjuda),
+            ("configuracoes", state.AlternarConfiguracoes),
+            ("menu do jogo", state.AbrirMenuDoJogo),
         };
         double at = 0.6;
         foreach (var (name, open) in windows)
         {
             var step = new PassoDoPasseio { AbrirJanela = open, NomeDaJanela = name };
-            GetTree().CreateTimer(at).Timeout += step.A;
+            GetTree().CreateTimer(at).Timeout += step.AnotarEAbrirJanela;
             at += 0.55;
         }
         if (state.Destino == null) return;
-        GetTree().CreateTimer(at + 2).Timeout += state.h;
+        GetTree().CreateTimer(at + 2).Timeout += state.TeleportarAoDestino;
     }
 }

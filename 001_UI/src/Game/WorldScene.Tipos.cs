@@ -87,7 +87,7 @@ public partial class WorldScene
     {
         public string Destino;
         public WorldScene Cena;
-        public void A() => Cena.RunWindowTour(Destino);
+        public void RepetirPasseio() => Cena.RunWindowTour(Destino);
     }
 
     /// <summary>Janelas do passeio, na ordem de RunWindowTour; ao fim vai para o destino seguinte.</summary>
@@ -95,22 +95,22 @@ public partial class WorldScene
     {
         public WorldScene Cena;
         public string Destino;
-        public void A() => Cena.ToggleInventory();
-        public void a() => Cena.ToggleSkills();
-        public void B() => Cena.ToggleCharacter();
-        public void b() => Cena.ToggleParty();
-        public void C() => Cena.ToggleGuild();
-        public void c() => Cena.ToggleFriends();
-        public void D() => Cena.ToggleMail();
-        public void d() => Cena.ToggleQuests();
-        public void E() => Cena.ToggleAchievements();
-        public void e() => Cena.ToggleCart();
-        public void F() => Cena.ToggleWorldMap();
-        public void f() => Cena.ToggleCompanion();
-        public void G() => Cena.ToggleHelp();
-        public void g() => Cena.ToggleSettings();
-        public void H() => Cena.OpenGameMenu();
-        public void h() => Cena.EnviarChat("@warp " + Destino + " 0 0");
+        public void AlternarInventario() => Cena.ToggleInventory();
+        public void AlternarHabilidades() => Cena.ToggleSkills();
+        public void AlternarPersonagem() => Cena.ToggleCharacter();
+        public void AlternarGrupo() => Cena.ToggleParty();
+        public void AlternarGuilda() => Cena.ToggleGuild();
+        public void AlternarAmigos() => Cena.ToggleFriends();
+        public void AlternarCorreio() => Cena.ToggleMail();
+        public void AlternarMissoes() => Cena.ToggleQuests();
+        public void AlternarConquistas() => Cena.ToggleAchievements();
+        public void AlternarCarrinho() => Cena.ToggleCart();
+        public void AlternarMapaMundi() => Cena.ToggleWorldMap();
+        public void AlternarCompanheiro() => Cena.ToggleCompanion();
+        public void AlternarAjuda() => Cena.ToggleHelp();
+        public void AlternarConfiguracoes() => Cena.ToggleSettings();
+        public void AbrirMenuDoJogo() => Cena.OpenGameMenu();
+        public void TeleportarAoDestino() => Cena.EnviarChat("@warp " + Destino + " 0 0");
     }
 
     /// <summary>Um passo do passeio: anota a janela e abre.</summary>
@@ -118,7 +118,7 @@ public partial class WorldScene
     {
         public Action AbrirJanela;
         public string NomeDaJanela;
-        public void A()
+        public void AnotarEAbrirJanela()
         {
             Log.Info("[janelas] " + NomeDaJanela);
             AbrirJanela?.Invoke();
@@ -130,7 +130,7 @@ public partial class WorldScene
     {
         public WorldScene Cena;
         public double Segundos;
-        public void A() => Cena.DespejarTexturas($"{Segundos:0}s");
+        public void Despejar() => Cena.DespejarTexturas($"{Segundos:0}s");
     }
 
     /// <summary>Troca de mapa agendada ("mapa@segundos").</summary>
@@ -138,7 +138,7 @@ public partial class WorldScene
     {
         public WorldScene Cena;
         public string[] MapaESegundos;
-        public void A() => Cena.EnviarChat("@warp " + MapaESegundos[0] + " 0 0");
+        public void TeleportarAoMapa() => Cena.EnviarChat("@warp " + MapaESegundos[0] + " 0 0");
     }
 
     /// <summary>Conversa automática com o segundo NPC, depois do primeiro.</summary>
@@ -146,7 +146,7 @@ public partial class WorldScene
     {
         public WorldScene Cena;
         public string NpcNome, a;
-        public void A()
+        public void FalarComSegundoNpc()
         {
             TestNpcNome = NpcNome;
             TestTalkMapa = a;
@@ -159,8 +159,8 @@ public partial class WorldScene
     private sealed class TesteDaLojaDoNpc
     {
         public uint NpcId;
-        public void A() => SelectDealType(NpcId, 0);
-        public void a() => GameClient.Instance.Map?.Send(new PacketWriter(0x0090, 7).U32(NpcId).U8(1), false);
+        public void EscolherCompra() => SelectDealType(NpcId, 0);
+        public void FalarComNpcDeNovo() => GameClient.Instance.Map?.Send(new PacketWriter(0x0090, 7).U32(NpcId).U8(1), false);
     }
 
     /// <summary>Pedido de trilha do /andarat: calcula fora da thread principal e devolve na cena.</summary>
@@ -171,35 +171,35 @@ public partial class WorldScene
         public int OrigemX, a, B;
         public Vector2I Destino;
         public bool Voando;
-        public List<Vector2I> A() => PathFinder.Find(GradeDoMapa, OrigemX, a, Destino.X, Destino.Y, 1000, 400000, Voando);
-        public void A(Task<List<Vector2I>> tarefa) => Callable.From(() => Cena.TrilhaCalculada(tarefa, B, Destino)).CallDeferred();
+        public List<Vector2I> CalcularTrilha() => PathFinder.Find(GradeDoMapa, OrigemX, a, Destino.X, Destino.Y, 1000, 400000, Voando);
+        public void DevolverTrilhaNaCena(Task<List<Vector2I>> tarefa) => Callable.From(() => Cena.TrilhaCalculada(tarefa, B, Destino)).CallDeferred();
     }
 
     private sealed partial class Lambdas
     {
         /// <summary>Guild.RequestInfo: pede as páginas da guilda.</summary>
-        internal void m() => RequestGuildPages();
+        internal void PedirPaginasDaGuilda() => RequestGuildPages();
 
         /// <summary>Guild.SubirSkill e SkillBook.UpgradeSkill: sobe um nível da habilidade.</summary>
-        internal void m(int skillId) => E(skillId);
+        internal void SubirSkillDaGuilda(int skillId) => SubirSkill(skillId);
 
-        internal void N(int skillId) => E(skillId);
+        internal void SubirNivelDaSkill(int skillId) => SubirSkill(skillId);
 
         /// <summary>Inventory.DesequiparTudo: tira cada item equipado.</summary>
-        internal void N()
+        internal void DesequiparTudo()
         {
             foreach (InvItem item in Inventory.Items.Values.Where(i => i.IsEquipped).ToList())
                 UnequipItem(item);
         }
 
         /// <summary>Fecha a loja do NPC.</summary>
-        internal void n() => Send2516Request();
+        internal void FecharLojaDoNpc() => Send2516Request();
 
         /// <summary>Guild.PedirSkills: pede a página de habilidades da guilda.</summary>
-        internal void x() => GameClient.Instance.Map?.Send(new PacketWriter(335, 6).U32(3u), false);
+        internal void PedirSkillsDaGuilda() => GameClient.Instance.Map?.Send(new PacketWriter(335, 6).U32(3u), false);
 
         /// <summary>Cancelar a escolha de habilidade da guilda: nada a enviar.</summary>
-        internal void Y()
+        internal void CancelarSkillsDaGuilda()
         {
         }
     }
@@ -208,6 +208,6 @@ public partial class WorldScene
     private sealed class ProcuraDeItem
     {
         public int IdDoItem;
-        public bool A(InvItem item) => item.ItemId == IdDoItem;
+        public bool EhOItemProcurado(InvItem item) => item.ItemId == IdDoItem;
     }
 }

@@ -434,7 +434,7 @@ public partial class WorldScene : Node
             {
                 var dump = new DespejoAgendado { Cena = this };
                 if (!double.TryParse(segundos, NumberStyles.Float, CultureInfo.InvariantCulture, out dump.Segundos)) continue;
-                GetTree().CreateTimer(dump.Segundos).Timeout += dump.A;
+                GetTree().CreateTimer(dump.Segundos).Timeout += dump.Despejar;
             }
         }
         TestTexDump = null;
@@ -442,7 +442,7 @@ public partial class WorldScene : Node
         {
             var warp = new TrocaDeMapaAgendada { Cena = this, MapaESegundos = item.Split('@') };
             if (warp.MapaESegundos.Length != 2 || !double.TryParse(warp.MapaESegundos[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var espera)) continue;
-            GetTree().CreateTimer(espera).Timeout += warp.A;
+            GetTree().CreateTimer(espera).Timeout += warp.TeleportarAoMapa;
         }
         TestTexWarps = null;
     }
@@ -474,7 +474,7 @@ public partial class WorldScene : Node
     private void DespejarTexturas(string quando)
     {
         var achadas = new DespejoDeTexturas { A = new Dictionary<Rid, TexturaAchada>(), SubViewports = new() };
-        A(GetTree().Root, ref achadas);
+        AnotarTexturasDaArvore(GetTree().Root, ref achadas);
         long total = achadas.A.Values.Sum(tex => tex.TamanhoEmBytes);
         double naPlaca = Performance.GetMonitor(Performance.Monitor.RenderTextureMemUsed) / 1048576.0;
         var relatorio = new System.Text.StringBuilder();
