@@ -158,8 +158,8 @@ public partial class WorldScene : Node
 	private void RegistrarPacotesDeGuilda()
 	{
 		this._handlers[(ushort)354] = new Action<Packet>(HandleGuildSkills);
-		Guild.PedirSkills = (WorldScene.Lambdas.jaw ?? (WorldScene.Lambdas.jaw = new Action(WorldScene.Lambdas.Instancia.PedirSkillsDaGuilda)));
-		Guild.SubirSkill = (WorldScene.Lambdas.jax ?? (WorldScene.Lambdas.jax = new Action<int>(WorldScene.Lambdas.Instancia.SubirSkillDaGuilda)));
+		Guild.PedirSkills = (WorldScene.Lambdas.pedirSkillsDaGuilda ?? (WorldScene.Lambdas.pedirSkillsDaGuilda = new Action(WorldScene.Lambdas.Instancia.PedirSkillsDaGuilda)));
+		Guild.SubirSkill = (WorldScene.Lambdas.subirSkillDaGuilda ?? (WorldScene.Lambdas.subirSkillDaGuilda = new Action<int>(WorldScene.Lambdas.Instancia.SubirSkillDaGuilda)));
 		this._handlers[(ushort)332] = new Action<Packet>(HandleGuildRelacoes);
 		this._handlers[(ushort)352] = new Action<Packet>(HandleGuildTabela);
 	}
@@ -186,7 +186,7 @@ public partial class WorldScene : Node
 			bool podeSubir = habilidade.Item4;
 			list.Add((SkillDb.Name(skillId, nome) ?? nome) + "  Nv." + nivel.ToString() + ((podeSubir && Guild.IsMaster && this.pontosDeSkillDaGuilda > 0) ? "  (+)" : ""));
 		}
-		this._dialogoNpc.Choose(Lang.F("Habilidades da guilda\nPontos: {0}", [this.pontosDeSkillDaGuilda]) + (Guild.IsMaster ? ("\n" + Lang.T("Clique para subir um nivel.")) : ""), list, new Action<int>(this.SubirGuildSkill), WorldScene.Lambdas.jay ?? (WorldScene.Lambdas.jay = new Action(WorldScene.Lambdas.Instancia.CancelarSkillsDaGuilda)));
+		this._dialogoNpc.Choose(Lang.F("Habilidades da guilda\nPontos: {0}", [this.pontosDeSkillDaGuilda]) + (Guild.IsMaster ? ("\n" + Lang.T("Clique para subir um nivel.")) : ""), list, new Action<int>(this.SubirGuildSkill), WorldScene.Lambdas.cancelarSkillsDaGuilda ?? (WorldScene.Lambdas.cancelarSkillsDaGuilda = new Action(WorldScene.Lambdas.Instancia.CancelarSkillsDaGuilda)));
 	}
 	private void MostrarAliancasDaGuilda()
 	{

@@ -36,7 +36,7 @@ public partial class WorldScene : Node
         public static System.Func<System.Linq.IGrouping<(string, int, int), TexturaAchada>, bool> isz;
         public static System.Func<TexturaAchada, long> ita;
         public static System.Func<System.Linq.IGrouping<(string, int, int), TexturaAchada>, long> itb;
-        public static System.Action itc;
+        public static System.Action naoAbrirJanela;
         public static System.Action itd;
         public static System.Func<QuestObjective, string> ite;
         public static System.Func<QuestEntry, string> itf;
@@ -238,9 +238,9 @@ public partial class WorldScene : Node
         public static System.Action<Packet> jat;
         public static System.Action<System.String> jau;
         public static System.Action<Packet> jav;
-        public static System.Action jaw;
-        public static System.Action<System.Int32> jax;
-        public static System.Action jay;
+        public static System.Action pedirSkillsDaGuilda;
+        public static System.Action<System.Int32> subirSkillDaGuilda;
+        public static System.Action cancelarSkillsDaGuilda;
         public static System.Action<System.Int32, System.Collections.Generic.List<(System.Int32 id, System.Int32 amount)>> jaz;
         public static System.Action<Packet> jba;
         public static System.Action<Packet> jbb;

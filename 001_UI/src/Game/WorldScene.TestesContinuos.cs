@@ -239,7 +239,7 @@ public partial class WorldScene : Node
         tempoAteProximaCapturaDeUi = 0.8;
         (string Name, Action Open)[] shots =
         {
-            ("hud", Lambdas.itc ??= Lambdas.Instancia.NaoAbrirJanela),
+            ("hud", Lambdas.naoAbrirJanela ??= Lambdas.Instancia.NaoAbrirJanela),
             ("inventario", ToggleInventory),
             ("habilidades", ToggleSkills),
             ("personagem", ToggleCharacter),
