@@ -124,7 +124,7 @@ public partial class WorldScene : Node
             case "/kickall":
                 ConfirmDialog.Ask(Lang.T("Derrubar todos"), Lang.T("Derrubar todos os jogadores do servidor?"),
                     Lang.T("Derrubar"), Lang.T("Cancelar"),
-                    confirmado => { if (confirmado) GameClient.Instance.Map?.Send(new PacketWriter(0x00CD, 2), false); });
+                    Lambdas.Instancia.DerrubarTodosSeConfirmado);
                 return true;
 
             case "/item" or "/monster":
