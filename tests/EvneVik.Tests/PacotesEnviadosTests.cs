@@ -67,7 +67,7 @@ public sealed class PacotesEnviadosTests : IDisposable
     [Fact]
     public void Captcha_AImagemVemEm0A58E0A59EARespostaSaiComo0A5C()
     {
-        Chamar("ai");
+        Chamar("RegistrarPacotesOnlineECaptcha");
         Receber(0x0A58, w => { w.H(4); w.I(0); });   // a imagem terá 4 bytes
         Receber(0x0A59, w => { w.H(10); w.I(0); w.B(0x42, 0x4D); });   // o primeiro pedaço, do 8 ao fim
         Assert.Equal(new byte[] { 0x42, 0x4D, 0, 0 }, _mundo.GetType().GetField("captchaDados", Privado)!.GetValue(_mundo));

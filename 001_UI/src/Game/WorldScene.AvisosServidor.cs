@@ -14,7 +14,7 @@ public partial class WorldScene : Node
 {
     private void CpStatus(Packet p)
     {
-        if (BitConverter.ToUInt16(p.Data, 2) is >= 1266 and <= 1269) E(Mercenario.Gid);   // fim do contrato do mercenario: sai e leva a ficha
+        if (BitConverter.ToUInt16(p.Data, 2) is >= 1266 and <= 1269) EncerrarMercenario(Mercenario.Gid);   // fim do contrato do mercenario: sai e leva a ficha
         ApplyStatus((int)BitConverter.ToUInt16(p.Data, 2), (string?)null, null);
     }
     private void CpStatusTxt(Packet p) => ApplyStatus((int)BitConverter.ToUInt16(p.Data, 2), BitConverter.ToInt32(p.Data, 4).ToString(), null);

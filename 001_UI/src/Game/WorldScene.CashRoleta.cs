@@ -58,7 +58,7 @@ public partial class WorldScene : Node
     private void RoletaTesteAntes()
     {
         Log.Info($"[roleta] teste: antes, agora em ({_jogador.CellX},{_jogador.CellY})");
-        ar();
+        PedirAbrirRoleta();
     }
 
     private void HandleVerEquipamento(Packet p)
@@ -210,7 +210,7 @@ public partial class WorldScene : Node
         }
 
         PresencaWindow.AbrirJa(_hud);
-        av();
+        ChamarNpcGoldPc();
     }
 
     private void AlternarRoleta()
@@ -221,12 +221,12 @@ public partial class WorldScene : Node
             return;
         }
 
-        ar();
+        PedirAbrirRoleta();
     }
 
     private void AbrirAmigosClasse()
     {
-        N("@amigosclasse");
+        EnviarComandoAoServidor("@amigosclasse");
     }
 
     private void RefreshLookDe(uint id)
@@ -254,17 +254,17 @@ public partial class WorldScene : Node
 
     private void AbrirPasse()
     {
-        N("@passe");
+        EnviarComandoAoServidor("@passe");
     }
 
     private void AbrirAlbumPeixes()
     {
-        N("@albumpeixes");
+        EnviarComandoAoServidor("@albumpeixes");
     }
 
     private void ClassePm(string arg)
     {
-        N("@classepm " + arg);
+        EnviarComandoAoServidor("@classepm " + arg);
     }
 
     private long ZenyAtual()

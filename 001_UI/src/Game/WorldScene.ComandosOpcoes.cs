@@ -19,7 +19,7 @@ namespace EvneVik.Game;
 public partial class WorldScene : Node
 {
     /// Tabela de evolução por pet, lida de data/pet_evolucao.json.
-    private Dictionary<int, List<EvolucaoDePet>> m()
+    private Dictionary<int, List<EvolucaoDePet>> ObterEvolucoesDePet()
     {
         if (evolucoesDePet != null) return evolucoesDePet;
         evolucoesDePet = new Dictionary<int, List<EvolucaoDePet>>();
@@ -33,7 +33,7 @@ public partial class WorldScene : Node
                     foreach (var entrada in par.Value.AsGodotArray())
                     {
                         var d = entrada.AsGodotDictionary();
-                        var evol = new EvolucaoDePet { A = d["alvo"].AsInt32(), a = d["ovo"].AsInt32() };
+                        var evol = new EvolucaoDePet { MonstroAlvo = d["alvo"].AsInt32(), Ovo = d["ovo"].AsInt32() };
                         foreach (var itemJ in d["itens"].AsGodotArray())
                         {
                             var par2 = itemJ.AsGodotArray();
@@ -64,14 +64,14 @@ public partial class WorldScene : Node
     private void PerguntarEvolucaoDoMascote()
     {
         if (!Pet.Active) { MostrarMensagem(Lang.T("Chame o mascote primeiro.")); return; }
-        if (!m().TryGetValue(Pet.Job, out var evolucoes) || evolucoes.Count == 0)
+        if (!ObterEvolucoesDePet().TryGetValue(Pet.Job, out var evolucoes) || evolucoes.Count == 0)
         {
             MostrarMensagem(Lang.T("Este mascote nao tem evolucao.")); return;
         }
-        var porJob = evolucoes.ToDictionary(evol => evol.A);
+        var porJob = evolucoes.ToDictionary(evol => evol.MonstroAlvo);
         ItemChoiceWindow.Ask(_hud, Lang.T("Evoluir mascote"),
             Lang.T("Escolha a evolucao (o mascote precisa estar Leal):"),
-            evolucoes.Select(evol => evol.A).ToList(),
+            evolucoes.Select(evol => evol.MonstroAlvo).ToList(),
             alvo => (NomeDoMonstroPorJob(alvo), string.Join(", ", porJob[alvo].Itens.Select(item => $"{item.Item1} ({item.Item2})"))),
             alvo => GameClient.Instance.Map?.Send(new PacketWriter(0x09A1, 32)
                 .U8((byte)porJob[alvo].Itens.Count)
@@ -540,13 +540,13 @@ public partial class WorldScene : Node
     }
 
     /// O jogador está digitando no chat ou em qualquer outra caixa de texto.
-    private bool Q => this._hud.IsTyping || this.GetViewport().GuiGetFocusOwner() is LineEdit or TextEdit or SpinBox;
+    private bool EstaDigitando => this._hud.IsTyping || this.GetViewport().GuiGetFocusOwner() is LineEdit or TextEdit or SpinBox;
 
     /// /bm: Q a O viram a linha 2 da barra, A a L a linha 3, Z a . a linha 1, e Enter
     /// ou Espaço abre o chat.
     private bool AtalhoDoModoBatalha(Godot.InputEventKey evento)
     {
-        if (!ModoBatalha || !evento.Pressed || evento.Echo || evento.AltPressed || evento.CtrlPressed || Q) return false;
+        if (!ModoBatalha || !evento.Pressed || evento.Echo || evento.AltPressed || evento.CtrlPressed || EstaDigitando) return false;
         if (evento.Keycode is Godot.Key.Enter or Godot.Key.KpEnter or Godot.Key.Space)
         {
             this._hud.FocarChat();

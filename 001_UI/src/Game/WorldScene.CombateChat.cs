@@ -369,21 +369,21 @@ ChatKind.Whisper, Core.Translator.Source.PlayerChat);
 		switch (cmd)
 		{
 			case "/colecao" or "/colecoes": AlternarColecoes(); break;
-			case "/roleta": ar(); break;
+			case "/roleta": PedirAbrirRoleta(); break;
 			case "/fecharcompra": FecharLojaDeCompra(); break;
-			case "/mercenario" or "/merc": b(false); break;
+			case "/mercenario" or "/merc": AlternarMercenario(false); break;
 			case "/cash" or "/loja": AbrirLojaDoacao(); break;
-			case "/blacksmith" or "/ferreiros": g(0); break;
-			case "/alchemist" or "/alquimistas": g(1); break;
-			case "/taekwon" or "/taekwons": g(2); break;
-			case "/pk": g(3); break;
+			case "/blacksmith" or "/ferreiros": PedirRanking(0); break;
+			case "/alchemist" or "/alquimistas": PedirRanking(1); break;
+			case "/taekwon" or "/taekwons": PedirRanking(2); break;
+			case "/pk": PedirRanking(3); break;
 			case "/bg": PedirCampoDeBatalha(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1] : "", 1); break;
 			case "/bgsair": if (msg.Split(' ', 2).Length > 1) GameClient.Instance.Map?.Send(new PacketWriter(0x8da, 26).Fixed(msg.Split(' ', 2)[1].Trim(), 24, true), false); break;
 			case "/guildskill" or "/habilidadesguilda": MostrarHabilidadesDaGuilda(); break;
 			case "/aliancas" or "/alliance": MostrarAliancasDaGuilda(); break;
 			case "/cargo": MudarCargoDaGuilda(msg.Split(' ', 2).Length > 1 ? msg.Split(' ', 2)[1] : ""); break;
 			case "/bank" or "/banco": PedirAbrirBanco(); break;
-			case "/pontos" or "/goldpc": av(); break;
+			case "/pontos" or "/goldpc": ChamarNpcGoldPc(); break;
 			case "/presenca" or "/attendance": PedirPresenca(); break;
 			case "/fps": GraphicsSettings.MostrarFps = !GraphicsSettings.MostrarFps; ClientConfig.Save(); _hud.AddChat(Lang.T(GraphicsSettings.MostrarFps ? "Contador de FPS ligado. [/fps ON]" : "Contador de FPS desligado. [/fps OFF]"), new Color(.7f, .85f, 1f), ChatKind.System); break;
 			case "/assist" or "/assistente" or "/auto":

@@ -47,10 +47,10 @@ public partial class WorldScene
     {
         /// <summary>Destinos da última lista que o servidor mandou, na ordem do menu.</summary>
         public static List<string> Destinos = new();
-        private readonly PacketWriter _w;
+        private readonly PacketWriter _pacote;
         public WarpMenuPacket(ushort skill, ushort indice) =>
-            _w = new PacketWriter(0x011B, 20).U16(skill).Fixed(indice < Destinos.Count ? Destinos[indice] : "cancel", 16, false);
-        public static implicit operator PacketWriter(WarpMenuPacket p) => p._w;
+            _pacote = new PacketWriter(0x011B, 20).U16(skill).Fixed(indice < Destinos.Count ? Destinos[indice] : "cancel", 16, false);
+        public static implicit operator PacketWriter(WarpMenuPacket p) => p._pacote;
     }
 
     // Loja de cash: a lista chega em vários pacotes; abre quando param de chegar

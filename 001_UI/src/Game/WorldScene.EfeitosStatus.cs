@@ -73,7 +73,7 @@ public partial class WorldScene : Node
         {
             this.tempoComPremiacaoPendente = 0.0;
         }
-        this.i(delta);
+        this.AvancarTesteCash(delta);
         double restante = this.tempoAteAtualizarRotulo - delta;
         this.tempoAteAtualizarRotulo = restante;
         if (restante > 0.0)
@@ -135,7 +135,7 @@ public partial class WorldScene : Node
 		this._handlers[(ushort)718] = new Action<Packet>(handlers.OnMemorialNotice);
 		this._handlers[(ushort)734] = new Action<Packet>(handlers.OnBattlefieldScore);
 		this._handlers[(ushort)732] = new Action<Packet>(handlers.OnBattlefieldChat);
-		this.A(new ushort[]
+		this.IgnorarPacotes(new ushort[]
 		{
 			733,
 			735,

@@ -116,7 +116,7 @@ public partial class WorldScene
         Entity outro = MaisPerto(EntityKind.Player);
         Log.Info("[teste] ver equipamento de " + (outro?.Name ?? "ninguem por perto"));
         if (outro != null)
-            e(outro.Id);
+            PedirVerEquipamento(outro.Id);
     }
 
     /// <summary>--testcargo=nome: renomeia o primeiro cargo da guilda.</summary>

@@ -57,7 +57,7 @@ public partial class WorldScene
 	}
 	void LimparFacadas()
 	{
-		foreach (var f in cancoesNoChao) _efeitos?.RemoveTag(f.a);
+		foreach (var f in cancoesNoChao) _efeitos?.RemoveTag(f.Marca);
 		cancoesNoChao.Clear();
 		foreach (var n in unidadesNoChao.Values)
 			if (n is not null && GodotObject.IsInstanceValid(n)) n.QueueFree();

@@ -65,7 +65,7 @@ public partial class WorldScene
 		RegistrarPacotesDiversos();
 		RegistrarHandlersExtras();
 		RegisterExtraHandlers();
-		aL();
+		RegistrarPacotesDeServicos();
 		RegistrarPacotesDeCampo();
 	}
 
@@ -87,14 +87,14 @@ public partial class WorldScene
 	}
 
 	/// <summary>Itens alugados: prazo e fim.</summary>
-	void Bd()
+	void RegistrarPacotesItensAlugados()
 	{
 		_handlers[0x0298] = HandleItemRented;
 		_handlers[0x0299] = HandleItemRentalExpired;
 	}
 
 	/// <summary>Equipamento danificado e item preso ao personagem.</summary>
-	void Be()
+	void RegistrarPacotesItemDanificadoEPreso()
 	{
 		_handlers[0x02BB] = HandleEquipDamaged;
 		_handlers[0x02D3] = HandleItemBound;
@@ -124,9 +124,9 @@ public partial class WorldScene
 		_handlers[0x020E] = HandleStarPlace;
 	}
 
-	void BG() => _handlers[0x0293] = HandleBossInfo;
-	void Ac() => _handlers[0x016D] = HandleGuildMemberStatus;
-	void Bh() => _handlers[0x0B0D] = HandleRemoveEffect;
+	void RegistrarPacoteInfoDoChefe() => _handlers[0x0293] = HandleBossInfo;
+	void RegistrarPacoteMembroDaGuildaOnline() => _handlers[0x016D] = HandleGuildMemberStatus;
+	void RegistrarPacoteRemoverEfeito() => _handlers[0x0B0D] = HandleRemoveEffect;
 
 	/// <summary>Navegação, células do mapa, teleporte e memória de portal.</summary>
 	void RegistrarPacotesNavegacao()
@@ -145,7 +145,7 @@ public partial class WorldScene
 	}
 
 	/// <summary>Número de jogadores online e a verificação anti-macro (imagem em pedaços, pergunta, fim).</summary>
-	void ai()
+	void RegistrarPacotesOnlineECaptcha()
 	{
 		_handlers[0x00C2] = HandleOnlineCount;
 		_handlers[0x0A58] = HandleCaptchaStart;
@@ -153,13 +153,13 @@ public partial class WorldScene
 		_handlers[0x0A5B] = HandleCaptchaRequest;
 		_handlers[0x0A5D] = HandleCaptchaEnd;
 	}
-	void ak() => _handlers[0x0210] = HandlePvpRank;
-	void ax() => _handlers[0x018C] = HandleSentir;
-	void ay() => _handlers[0x097F] = HandlePeco;
-	void aZ() => _handlers[0x097B] = HandleRates;
-	void Ba() => _handlers[0x0AA5] = HandleGuildMembers;
-	void BU() => _handlers[0x097E] = HandleRankPoints;
-	void af() => _handlers[0x07E6] = HandleMsgString;
+	void RegistrarPacoteRankingPvp() => _handlers[0x0210] = HandlePvpRank;
+	void RegistrarPacoteSentir() => _handlers[0x018C] = HandleSentir;
+	void RegistrarPacoteEscolhaDeCarrinho() => _handlers[0x097F] = HandlePeco;
+	void RegistrarPacoteTaxas() => _handlers[0x097B] = HandleRates;
+	void RegistrarPacoteMembrosDaGuilda() => _handlers[0x0AA5] = HandleGuildMembers;
+	void RegistrarPacotePontosDeRanking() => _handlers[0x097E] = HandleRankPoints;
+	void RegistrarPacoteMsgString() => _handlers[0x07E6] = HandleMsgString;
 
 	// ---------------------------------------------------------------
 	// Tratadores
@@ -177,7 +177,7 @@ public partial class WorldScene
 	void OnLongParChange(Packet p) => AplicarParametro((int)BitConverter.ToUInt16(p.Data, 2), (long)BitConverter.ToUInt32(p.Data, 4));
 
 	/// <summary>Opção (efeitos do corpo), nível e virtude de uma entidade visível.</summary>
-	void ci(Packet p)
+	void OnStateChange2(Packet p)
 	{
 		if (!_entidades.TryGetValue(BitConverter.ToUInt32(p.Data, 2), out var e)) return;
 		e.EffectState = BitConverter.ToInt32(p.Data, 6);
@@ -187,10 +187,10 @@ public partial class WorldScene
 	}
 
 	/// <summary>Fim de uma unidade de habilidade no chão.</summary>
-	void Cv(Packet p) => RemoveGroundUnit(BitConverter.ToUInt32(p.Data, 2));
+	void OnGroundUnitRemoved(Packet p) => RemoveGroundUnit(BitConverter.ToUInt32(p.Data, 2));
 
 	/// <summary>Resposta ao pedido de NPC chamado por comando (0 = criado).</summary>
-	void ae(Packet p)
+	void OnDynamicNpcResult(Packet p)
 	{
 		if (BitConverter.ToInt32(p.Data, 2) != 0)
 			_hud.AddChat(Lang.T("Nao foi possivel chamar o NPC agora."), ColBad, ChatKind.System);

@@ -354,7 +354,7 @@ public partial class WorldScene : Node
 
         internal string GrupoDaTextura(TexturaAchada entry)
         {
-            return entry.B;
+            return entry.Grupo;
         }
 
         internal long BytesDoGrupo(System.Linq.IGrouping<string, TexturaAchada> group)
@@ -399,12 +399,12 @@ public partial class WorldScene : Node
 
         internal bool TemNomeDeRecurso(TexturaAchada entry)
         {
-            return !string.IsNullOrEmpty(entry.A.ResourcePath + entry.A.ResourceName);
+            return !string.IsNullOrEmpty(entry.Textura.ResourcePath + entry.Textura.ResourceName);
         }
 
         internal (string path, int w, int h) e(TexturaAchada entry)
         {
-            return (entry.A.ResourcePath + entry.A.ResourceName, entry.Largura, entry.Altura);
+            return (entry.Textura.ResourcePath + entry.Textura.ResourceName, entry.Largura, entry.Altura);
         }
 
         internal bool TemRepeticao(System.Linq.IGrouping<(string path, int w, int h), TexturaAchada> g)
@@ -675,12 +675,12 @@ public partial class WorldScene : Node
 
         internal int OvoDaEvolucao(EvolucaoDePet entry)
         {
-            return entry.a;
+            return entry.Ovo;
         }
 
         internal int a(EvolucaoDePet entry)
         {
-            return entry.a;
+            return entry.Ovo;
         }
 
         internal string ResumoDoItemPedido((int, int) i)

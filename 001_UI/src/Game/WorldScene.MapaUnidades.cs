@@ -517,7 +517,7 @@ public partial class WorldScene : Node
     {
         uint id = BitConverter.ToUInt32(pacote.Data, 2);
         int tipo = pacote.Data[6];
-        if (tipo == 1) E(id);   // o mercenario morto leva a ficha (o fim do contrato chega no 0x0291); o que so sai de vista a guarda
+        if (tipo == 1) EncerrarMercenario(id);   // o mercenario morto leva a ficha (o fim do contrato chega no 0x0291); o que so sai de vista a guarda
         if (!_entidades.TryGetValue(id, out Entity ent)) return;
         if (ent == _jogador)
         {

@@ -667,7 +667,7 @@ public partial class WorldScene : Node
                 _hud!.StartWhisper(ent.Name);
                 break;
             case 7:
-                e(ent.Id);
+                PedirVerEquipamento(ent.Id);
                 break;
             case 8:
                 ConfirmDialog.Ask(Lang.T("Alianca"), Lang.F("Propor alianca para a guilda {0}?", ent.GuildName), Lang.T("Propor"), Lang.T("Cancelar"), ok =>

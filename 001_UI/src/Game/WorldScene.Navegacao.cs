@@ -404,12 +404,12 @@ public partial class WorldScene : Node
         _handlers[478] = OnSkillDamage;
         _handlers[277] = OnSkillDamageGround;
         _handlers[279] = UsoDeSkillNoChao;
-        af();
+        RegistrarPacoteMsgString();
         _handlers[2507] = OnSupportSkill;
         _handlers[1085] = OnSkillCooldown;
         _handlers[2848] = OnHotkeys;
         _handlers[2506] = OnGroundUnit;
-        _handlers[288] = Cv;
+        _handlers[288] = OnGroundUnitRemoved;
         _handlers[411] = OnNotifyEffect;
         _handlers[457] = OnGraffiti;
         _handlers[401] = OnTalkBox;

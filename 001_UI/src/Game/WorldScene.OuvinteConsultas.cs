@@ -177,7 +177,7 @@ public partial class WorldScene
     {
         if (GameClient.Instance.Map == null || Session.Current == null) { retorno?.Invoke(null); return; }
         if (retorno != null) _consultas.Add((pedido.Split('|')[0], retorno));
-        N("@consulta " + pedido);
+        EnviarComandoAoServidor("@consulta " + pedido);
     }
 
     /// <summary>Linha do servidor: se for resposta de consulta, entrega ao primeiro pedido da mesma ação e devolve true.</summary>

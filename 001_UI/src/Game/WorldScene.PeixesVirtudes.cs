@@ -56,9 +56,9 @@ public partial class WorldScene : Node
     {
         foreach (PeixeDeEnfeite peixe in peixesDeEnfeite)
         {
-            if (GodotObject.IsInstanceValid(peixe.A))
+            if (GodotObject.IsInstanceValid(peixe.Entidade))
             {
-                peixe.A.QueueFree();
+                peixe.Entidade.QueueFree();
             }
         }
         peixesDeEnfeite.Clear();
@@ -95,7 +95,7 @@ public partial class WorldScene : Node
         }
         if (Log.Diag && (int)(tempoDaVidaNaAgua / 3f) != (int)((tempoDaVidaNaAgua - dt) / 3f))
         {
-            Entity? enfeite = peixesDeEnfeite.Count > 0 && GodotObject.IsInstanceValid(peixesDeEnfeite[0].A) ? peixesDeEnfeite[0].A : null;
+            Entity? enfeite = peixesDeEnfeite.Count > 0 && GodotObject.IsInstanceValid(peixesDeEnfeite[0].Entidade) ? peixesDeEnfeite[0].Entidade : null;
             Entity? cardume = null;
             foreach (Entity entity in _entidades.Values)
             {
@@ -191,16 +191,16 @@ public partial class WorldScene : Node
 
     private void AtualizarPeixe(PeixeDeEnfeite peixe, float dt, int dir)
     {
-        Entity entity = peixe.A;
+        Entity entity = peixe.Entidade;
         if (!GodotObject.IsInstanceValid(entity) || entity.Sprite == null)
         {
             return;
         }
         entity.SetCameraDirection(dir);
-        if (peixe.a > 0f)
+        if (peixe.Pausa > 0f)
         {
-            peixe.a -= dt;
-            if (peixe.a <= 0f)
+            peixe.Pausa -= dt;
+            if (peixe.Pausa <= 0f)
             {
                 peixe.Destino = SortearDestino(peixe.Posicao);
             }
@@ -210,7 +210,7 @@ public partial class WorldScene : Node
         float dist = falta.Length();
         if (dist < 0.05f)
         {
-            peixe.a = 0.3f + (float)sorteioDosPeixes.NextDouble() * 1.5f;
+            peixe.Pausa = 0.3f + (float)sorteioDosPeixes.NextDouble() * 1.5f;
             return;
         }
         peixe.Posicao += falta / dist * Mathf.Min(dist, peixe.Velocidade * dt);
@@ -259,7 +259,7 @@ public partial class WorldScene : Node
 
     private void RegistrarHandlersDeEstado()
     {
-        _handlers[(ushort)650] = ci;
+        _handlers[(ushort)650] = OnStateChange2;
     }
 
     private void DefinirVirtudePacote(Entity entity, int opcoes)

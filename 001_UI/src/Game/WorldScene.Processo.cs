@@ -131,7 +131,7 @@ public partial class WorldScene : Node
                     AutoTalk = false;
                     if (TestNpcNome2 != null)
                     {
-                        var segundo = new ConversaComSegundoNpc { Cena = this, NpcNome = TestNpcNome2, a = TestTalkMapa2 };
+                        var segundo = new ConversaComSegundoNpc { Cena = this, NpcNome = TestNpcNome2, Mapa = TestTalkMapa2 };
                         TestNpcNome2 = null;
                         GetTree().CreateTimer(4).Timeout += segundo.FalarComSegundoNpc;
                     }
@@ -285,9 +285,9 @@ public partial class WorldScene : Node
             if (!achou) return;
         }
         pedido.OrigemX = Mathf.RoundToInt(_jogador.CellX);
-        pedido.a = Mathf.RoundToInt(_jogador.CellY);
+        pedido.OrigemY = Mathf.RoundToInt(_jogador.CellY);
         _hud.SetWalkTarget(new Vector2(destino.X, destino.Y));
-        pedido.B = ++seqDoPedidoDeTrilha;
+        pedido.Sequencia = ++seqDoPedidoDeTrilha;
         pedido.Destino = destino;
         pedido.Voando = _jogador.Voa;
         Task.Run<List<Vector2I>>(pedido.CalcularTrilha).ContinueWith(pedido.DevolverTrilhaNaCena);

@@ -13,10 +13,10 @@ namespace EvneVik.Game;
 
 public partial class WorldScene
 {
-	void A(params ushort[] ids) { foreach (var id in ids) _handlers.TryAdd(id, IgnorePacket); }
+	void IgnorarPacotes(params ushort[] ids) { foreach (var id in ids) _handlers.TryAdd(id, IgnorePacket); }
 
 	static Color ColorOf(uint c) => new((c & 0xFF) / 255f, ((c >> 8) & 0xFF) / 255f, ((c >> 16) & 0xFF) / 255f, 1f);
-	void aL()
+	void RegistrarPacotesDeServicos()
 	{
 		_handlers[0x7FB] = InicioDeConjuracao;
 		_handlers[0x09A] = CpAnn;
@@ -31,7 +31,7 @@ public partial class WorldScene
 		_handlers[0x972] = CpNextSay;
 		_handlers[0x973] = CpNextShow;
 		_handlers[0x8D6] = CpNextClear;
-		A(0xBA1, 0xBA2, 0xBA3, 0xBB5);
+		IgnorarPacotes(0xBA1, 0xBA2, 0xBA3, 0xBB5);
 		_handlers[0x2C1] = CpGlobalMsg;
 		_handlers[0x1B0] = CpJob;
 		_handlers[0x2F0] = OnProgressBar;
@@ -44,8 +44,8 @@ public partial class WorldScene
 		_handlers[0xA6F] = CpSts;
 		_handlers[0xABE] = CpWarpList;
 		_handlers[0x147] = CpUseSkillGnd;
-		al();
-		Bh();
+		RegistrarPacotesCashEMercadoDoNpc();
+		RegistrarPacoteRemoverEfeito();
 		_handlers[0x10A] = CpMvp;
 		_handlers[0x10B] = CpMvpExp;
 		_handlers[0x10C] = CpMvpEffect;
@@ -53,18 +53,18 @@ public partial class WorldScene
 		_handlers[0x2CC] = CpInstanceQueue;
 		_handlers[0x2CD] = CpInstanceReady;
 		_handlers[0x2CE] = CpInstanceStateChange;
-		aM();
-		aT();
+		RegistrarPacotesGuildaBancoEOficinas();
+		RegistrarConsultasEAtalhos();
 		RegistrarPacotesNavegacao();
 		RegistrarHandlersDoMercenario();
 		RegistrarPacotesSaltos();
 		RegistrarHandlersDaLojaDeCompra();
-		@as();
-		ai();
+		RegistrarRoletaEColecoes();
+		RegistrarPacotesOnlineECaptcha();
 		_handlers[0xB1D] = IgnorePacket;
-		A(0xA15, 0xBF6, 0xBEA, 0xBEB, 0xBED, 0xBEE, 0x1B1, 0x99B, 0x1D6, 0x199,
+		IgnorarPacotes(0xA15, 0xBF6, 0xBEA, 0xBEB, 0xBED, 0xBEE, 0x1B1, 0x99B, 0x1D6, 0x199,
 			0xB0D, 0xB8D, 0xB1B, 0xB68, 0xB73, 0x1D0, 0x298, 0x299);
-		ak();
+		RegistrarPacoteRankingPvp();
 	}
 	/// Linha do MsgStringTable no chat da janela. `cor` sobrescreve a cor padrão.
 	void ApplyStatus(int id, string? extra, Color? cor)
@@ -73,7 +73,7 @@ public partial class WorldScene
 		if (string.IsNullOrEmpty(texto)) return;
 		_hud.AddGameChat(texto, cor ?? new Color(0.85f, 0.9f, 1f), kind: ChatKind.System, source: Core.Translator.Source.Server);
 	}
-	void al()
+	void RegistrarPacotesCashEMercadoDoNpc()
 	{
 		var n647 = new Action<Packet>(OnRentalCashList);
 		var n649 = new Action<Packet>(AddServerMsg);
@@ -84,14 +84,14 @@ public partial class WorldScene
 		_handlers[0xB7A] = n2938;
 		_handlers[0xB4E] = n2894;
 	}
-	void aM()
+	void RegistrarPacotesGuildaBancoEOficinas()
 	{
-		am();
-		an();
-		ao();
-		ap();
+		RegistrarPacotesSaidaEAliancasDaGuilda();
+		RegistrarPacotesBanco();
+		RegistrarPacotesMelhoriaDeItens();
+		RegistrarPacotesListasDeHabilidade();
 	}
-	void am()
+	void RegistrarPacotesSaidaEAliancasDaGuilda()
 	{
 		_handlers[0x15A] = CpGuildLeave;
 		_handlers[0x839] = CpGuildBanned;
@@ -101,7 +101,7 @@ public partial class WorldScene
 		_handlers[0x181] = CpGuildHostileResult;
 		_handlers[0x184] = CpGuildRelationBreak;
 		_handlers[0x185] = CpGuildRelationAdd;
-		A(0x163, 0x16D, 0x16C);
+		IgnorarPacotes(0x163, 0x16D, 0x16C);
 	}
 	static bool MyName(string nome)
 		=> Session.Current != null && string.Equals(Enc.ToDisplay(Session.Current.Name), nome, StringComparison.Ordinal);
@@ -117,7 +117,7 @@ public partial class WorldScene
 		GameClient.Instance.Map?.Send(new PacketWriter(0x9B6, 6).U32(Session.AccountId), false);       // "abrir o banco"
 		GameClient.Instance.Map?.Send(new PacketWriter(0x9AB, 6).U32(Session.AccountId), false);
 	}
-	void an()
+	void RegistrarPacotesBanco()
 	{
 		EvneVik.UI.BancoWindow.PedirAbrir = PedirAbrirBanco;
 		EvneVik.UI.BancoWindow.PedirFechar = CloseBank;
@@ -128,10 +128,10 @@ public partial class WorldScene
 		_handlers[0x9A6] = OnBancoSaldo;
 		_handlers[0x9A8] = OnBancoDeposito;
 		_handlers[0x9AA] = OnBancoSaque;
-		A((ushort)0x9B7, (ushort)0x9B9);
+		IgnorarPacotes((ushort)0x9B7, (ushort)0x9B9);
 	}
 	void PedirPresenca() => GameClient.Instance.Map?.Send(new PacketWriter(0xA68, 3).U8(5), false);
-	void ao()
+	void RegistrarPacotesMelhoriaDeItens()
 	{
 		_handlers[0xA4E] = OnLaphineSintese;
 		_handlers[0xAB4] = OnLaphineMelhoria;
@@ -181,7 +181,7 @@ public partial class WorldScene
 		};
 		_dialogoNpc.Choose(Core.Lang.T("Estilista\nO que voce quer trocar?"), opcoes, c => PerguntarEstilo(opcoes, c), DoNothing);
 	}
-	void ap()
+	void RegistrarPacotesListasDeHabilidade()
 	{
 		_handlers[0x1CD] = OnDesejoArcano; _handlers[0xAFB] = OnDesejoArcanoLista;
 		_handlers[0x442] = OnChooseSkill; _handlers[0x177] = OnUseSkillSeekStore;
@@ -209,9 +209,9 @@ public partial class WorldScene
 	{
 		_handlers[0x29B] = CpMercInfo;
 		_handlers[0x2A2] = HandleMercenaryStat;
-		A(0x29D);
+		IgnorarPacotes(0x29D);
 	}
-	void b(bool soAbrir = false)
+	void AlternarMercenario(bool soAbrir = false)
 	{
 		if (!Mercenario.Ativo) { _hud.AddChat("Voce nao tem um mercenario contratado.", ColBad, ChatKind.System); return; }
 		if (mercenario == null || !GodotObject.IsInstanceValid(mercenario))
@@ -223,7 +223,7 @@ public partial class WorldScene
 		if (mercenario.Visible && !soAbrir) mercenario.Close();
 		else mercenario.Open(new Vector2(40, 260));
 	}
-	void E(uint gid)
+	void EncerrarMercenario(uint gid)
 	{
 		if (gid != Mercenario.Gid || gid == 0) return;
 		Mercenario.Limpar();
@@ -244,7 +244,7 @@ public partial class WorldScene
 		lojaDeCompraAberta = false;
 		_hud.AddChat("Loja de compra fechada.", corDosAvisosDoSistema, ChatKind.System);
 	}
-	void A(Action acao)
+	void ExecutarAposGiroDaRoleta(Action acao)
 	{
 		long wait = (long)roletaGirandoAteMs - (long)Time.GetTicksMsec();
 		if (wait <= 0) { acao(); return; }
@@ -253,7 +253,7 @@ public partial class WorldScene
 		if (armed) return;
 		GetTree().CreateTimer(wait / 1000.0).Timeout += RunPendingAction;
 	}
-	void ar()
+	void PedirAbrirRoleta()
 	{
 		GameClient.Instance.Map?.Send(new PacketWriter(0xA19, 2), false);
 	}
@@ -267,7 +267,7 @@ public partial class WorldScene
 		roleta.Closed += RouletteClose;
 		return roleta;
 	}
-	void @as()
+	void RegistrarRoletaEColecoes()
 	{
 		botaoColecoes = EvneVik.UI.UiTheme.Button(EvneVik.Core.Lang.T("Colecoes"), AlternarColecoes);
 		botaoColecoes.SetAnchorsPreset(Control.LayoutPreset.TopRight);
@@ -282,28 +282,28 @@ public partial class WorldScene
 		_handlers[0xA1C] = CpRouletteInfo;
 		_handlers[0xA20] = CpRouletteResult;
 		_handlers[0xA22] = HandleRoletaPremio;
-		A(0xA1E);
+		IgnorarPacotes(0xA1E);
 	}
-	void aT()
+	void RegistrarConsultasEAtalhos()
 	{
-		at();
+		RegistrarPacoteVerEquipamento();
 		RegistrarHandlersDeNomesERanking();
-		aX();
-		ax();
-		ay();
-		aZ();
-		Ba();
-		BU();
+		CriarAtalhosDoMinimapa();
+		RegistrarPacoteSentir();
+		RegistrarPacoteEscolhaDeCarrinho();
+		RegistrarPacoteTaxas();
+		RegistrarPacoteMembrosDaGuilda();
+		RegistrarPacotePontosDeRanking();
 	}
-	void e(uint id)
+	void PedirVerEquipamento(uint id)
 	{
 		GameClient.Instance.Map?.Send(new PacketWriter(0x2D6, 6).U32(id), false);
 	}
-	void at()
+	void RegistrarPacoteVerEquipamento()
 	{
 		_handlers[0xB37] = HandleVerEquipamento;
 	}
-	void g(int valor)
+	void PedirRanking(int valor)
 	{
 		GameClient.Instance.Map?.Send(new PacketWriter(0x97C, 4).U16(valor), false);
 	}
@@ -331,7 +331,7 @@ public partial class WorldScene
 			nomesDasAbasCash, cashSaldo, IconeDaMoedaCash(),
 			ComprarCash, SendOpcode084A);
 	}
-	void i(double delta)
+	void AvancarTesteCash(double delta)
 	{
 		if (!TestCash || !_mapaPronto || _jogador == null) return;
 		tempoDoTeste += delta;
@@ -342,7 +342,7 @@ public partial class WorldScene
 		else if (etapaDoTesteCash == 6 && tempoDoTeste > 16) { etapaDoTesteCash = 3; GameClient.Instance.Map?.Send(new PacketWriter(0x35F, 5).Pos((int)_jogador.CellX + 3, (int)_jogador.CellY), false); Log.Info("[testcash] pedi para andar 3 celulas"); }
 		else if (etapaDoTesteCash == 3 && tempoDoTeste > 20) { etapaDoTesteCash = 4; TestCash = false; Log.Info($"[testcash] agora estou em ({_jogador.CellX},{_jogador.CellY})"); }
 	}
-	void N(string texto)
+	void EnviarComandoAoServidor(string texto)
 	{
 		if (GameClient.Instance.Map == null || Session.Current == null)
 		{
@@ -352,13 +352,13 @@ public partial class WorldScene
 		PacketWriter p = new PacketWriter(243, text.Length + 8).U16(0);
 		p.Bytes(Enc.FromDisplay(text)).U8(0); GameClient.Instance.Map.Send(p, true);
 	}
-	void n(string texto)
+	void EnviarComandoDoMercado(string texto)
 	{
 		if (GameClient.Instance.Map == null || Session.Current == null) return;
 		string t = Enc.ToDisplay(Session.Current.Name) + " : @mercado " + texto;
 		PacketWriter p = new PacketWriter(243, t.Length + 8).U16(0); p.Bytes(Enc.FromDisplay(t)).U8(0); GameClient.Instance.Map.Send(p, true);
 	}
-	void av()
+	void ChamarNpcGoldPc()
 	{
 		GameClient.Instance.Map?.Send(new PacketWriter(0xA16, 26).Fixed("GOLDPCCAFE", 24), false);
 	}
@@ -399,7 +399,7 @@ public partial class WorldScene
 		}
 		return ImageTexture.CreateFromImage(fb);
 	}
-	void aX()
+	void CriarAtalhosDoMinimapa()
 	{
 		atalhosDoMinimapa = new EvneVik.UI.AtalhosDoMinimapa
 		{
@@ -417,9 +417,9 @@ public partial class WorldScene
 		_hud.GetChild(0).MoveChild(atalhosDoMinimapa, 0);             // por baixo dos avisos da party
 		PainelEmCache.Ligar(atalhosDoMinimapa, 12);
 		EvneVik.UI.MercadoWindow.Ligar(this);
-		EvneVik.UI.MercadoWindow.Enviar = n;
+		EvneVik.UI.MercadoWindow.Enviar = EnviarComandoDoMercado;
 		Friends.PedirClasses = AbrirAmigosClasse;
-		EvneVik.Data.CoresLivres.Enviar = N;
+		EvneVik.Data.CoresLivres.Enviar = EnviarComandoAoServidor;
 		EvneVik.Data.CoresLivres.Mudou = RefreshLookDe;
 		EvneVik.Data.CoresLivres.Abrir = AbrirCores;
 		EvneVik.Data.CoresLivres.AbrirVisual = AbrirRoupa;
@@ -430,14 +430,14 @@ public partial class WorldScene
 		NavegacaoWindow.Ir = IniciarNavegacao; NavegacaoWindow.MapaAtual = CurrentMapName; NavegacaoWindow.Parar = OnRouteDisabled;
 		AssistenteEquipado = () => Inventory.Items.Values.Where(i => i.IsEquipped).Select(i => new AssistenteCfg.Peca { ItemId = i.ItemId, Refino = i.Refine }).ToList();
 		Entity.AnotarAtraso = FotografarSalto;
-		EvneVik.UI.CashTopWindow.Enviar = N;
+		EvneVik.UI.CashTopWindow.Enviar = EnviarComandoAoServidor;
 		EvneVik.UI.CashTopWindow.Perto = this;
 		Friends.PedirClassePorNome = ClassePm;
 		EvneVik.UI.MercadoWindow.Zeny = ZenyAtual;
 		EvneVik.UI.MercadoWindow.Mochila = InventoryItems;
 		EvneVik.UI.MercadoWindow.Avisar = Aviso;
 		_handlers[0xA15] = HandlePresenca;
-		_handlers[0xA17] = ae;
+		_handlers[0xA17] = OnDynamicNpcResult;
 		_handlers[0xB6E] = HandleCashPontos;
 		_handlers[0x8CA] = HandleCashItens;
 		_handlers[0x849] = HandleCashCompra;

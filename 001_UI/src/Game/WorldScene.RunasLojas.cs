@@ -66,7 +66,7 @@ public partial class WorldScene : Node
 	}
 	private void EmitirSegmento(Vector3 a, float u0, float u1, ref MatLaser mat)
 	{
-		malhaDasSetas.SurfaceSetColor(mat.A);
+		malhaDasSetas.SurfaceSetColor(mat.Cor);
 		malhaDasSetas.SurfaceSetUV(new Vector2(u0, u1));
 		malhaDasSetas.SurfaceAddVertex(a);
 	}

@@ -41,19 +41,19 @@ public partial class WorldScene : Node
 
 		for (int i = cancoesNoChao.Count - 1; i >= 0; i--)
 		{
-			if (cancoesNoChao[i].A == caster)
+			if (cancoesNoChao[i].Artista == caster)
 			{
-				_efeitos.RemoveTag(cancoesNoChao[i].a);
+				_efeitos.RemoveTag(cancoesNoChao[i].Marca);
 				cancoesNoChao.RemoveAt(i);
 			}
 		}
 
 		var song = new CancaoEmCurso();
-		song.A = caster;
-		song.B = skillId;
+		song.Artista = caster;
+		song.Habilidade = skillId;
 		song.EfeitoDoChao = effect;
 		seqDasCancoes++;
-		song.a = "cancao:" + seqDasCancoes.ToString();
+		song.Marca = "cancao:" + seqDasCancoes.ToString();
 		song.Validade = EffectManager.Now + 1000d;
 		cancoesNoChao.Add(song);
 		SpawnSongTiles(song);
@@ -62,8 +62,8 @@ public partial class WorldScene : Node
 	/// <summary>Spawns the 7x7 tile area around the caster's current cell.</summary>
 	private void SpawnSongTiles(CancaoEmCurso song)
 	{
-		song.CelulaX = Mathf.RoundToInt(song.A.CellX);
-		song.CelulaY = Mathf.RoundToInt(song.A.CellY);
+		song.CelulaX = Mathf.RoundToInt(song.Artista.CellX);
+		song.CelulaY = Mathf.RoundToInt(song.Artista.CellY);
 
 		for (int dx = -3; dx <= 3; dx++)
 		{
@@ -77,7 +77,7 @@ public partial class WorldScene : Node
 				{
 					Position = new EffPos(x, y, -_mapa.HeightAt(x + 0.5f, y + 0.5f)),
 					Persistent = true,
-					Tag = song.a
+					Tag = song.Marca
 				});
 			}
 		}
@@ -93,14 +93,14 @@ public partial class WorldScene : Node
 		{
 			CancaoEmCurso song = cancoesNoChao[i];
 
-			if (!GodotObject.IsInstanceValid(song.A) || !song.A.IsInsideTree() || song.A.IsDead || !song.A.Visible || EffectManager.Now > song.Validade)
+			if (!GodotObject.IsInstanceValid(song.Artista) || !song.Artista.IsInsideTree() || song.Artista.IsDead || !song.Artista.Visible || EffectManager.Now > song.Validade)
 			{
-				_efeitos.RemoveTag(song.a);
+				_efeitos.RemoveTag(song.Marca);
 				cancoesNoChao.RemoveAt(i);
 			}
-			else if (Mathf.RoundToInt(song.A.CellX) != song.CelulaX || Mathf.RoundToInt(song.A.CellY) != song.CelulaY)
+			else if (Mathf.RoundToInt(song.Artista.CellX) != song.CelulaX || Mathf.RoundToInt(song.Artista.CellY) != song.CelulaY)
 			{
-				_efeitos.RemoveTag(song.a);
+				_efeitos.RemoveTag(song.Marca);
 				SpawnSongTiles(song);
 			}
 		}
@@ -234,7 +234,7 @@ public partial class WorldScene : Node
 		{
 			HabilidadeDeArea area = efeitosDeArea[i];
 
-			if (now > area.a || area.UnidadesNoChao.Count == 0 && now > area.Inicio + 1500d)
+			if (now > area.Fim || area.UnidadesNoChao.Count == 0 && now > area.Inicio + 1500d)
 			{
 				_efeitos?.RemoveTag(area.Marca);
 
@@ -530,7 +530,7 @@ public partial class WorldScene : Node
 
 		for (int i = efeitosDeArea.Count - 1; i >= 0; i--)
 		{
-			if (efeitosDeArea[i].A == ownerId && EffectManager.Now - efeitosDeArea[i].Inicio < 1500d)
+			if (efeitosDeArea[i].IdDoDono == ownerId && EffectManager.Now - efeitosDeArea[i].Inicio < 1500d)
 			{
 				efeitosDeArea[i].UnidadesNoChao.Add(unitId);
 				break;

@@ -484,10 +484,10 @@ public partial class WorldScene : Node
 			_efeitos.SkillEffects("effectId", skill, origem, origem, pos, 0d, -1d, chave, false);
 			var efeito = new HabilidadeDeArea
 			{
-				A = origemId,
+				IdDoDono = origemId,
 				Marca = chave,
 				Inicio = EffectManager.Now,
-				a = EffectManager.Now + duracao + 500d,
+				Fim = EffectManager.Now + duracao + 500d,
 				Habilidade = skill,
 				Posicao = pos,
 			};

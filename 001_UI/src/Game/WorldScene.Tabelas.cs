@@ -192,12 +192,12 @@ public partial class WorldScene : Node
             return;
         Godot.Rid rid = cx.GetRid();
         TexturaAchada registro;
-        if (db.A.TryGetValue(rid, out registro))
+        if (db.Texturas.TryGetValue(rid, out registro))
         {
-            registro.b++;
+            registro.Usos++;
             return;
         }
-        registro = new TexturaAchada { A = cx, a = cy.GetPath().ToString(), B = GrupoDoNo(cy), b = 1 };
+        registro = new TexturaAchada { Textura = cx, CaminhoDoNo = cy.GetPath().ToString(), Grupo = GrupoDoNo(cy), Usos = 1 };
         Godot.Image.Format formato = Godot.Image.Format.Rgba8;
         bool flag = false;
         int num;
@@ -237,7 +237,7 @@ public partial class WorldScene : Node
         if (flag)
             registro.TamanhoEmBytes = registro.TamanhoEmBytes * 4 / 3;
         registro.Formato = formato.ToString() + (flag ? "+mip" : "") + ((cx is Godot.ViewportTexture) ? " (viewport)" : "");
-        db.A[rid] = registro;
+        db.Texturas[rid] = registro;
     }
 
     private static void AnotarTexturasDoMaterial(Godot.Material cx, Godot.Node cy, ref DespejoDeTexturas db)

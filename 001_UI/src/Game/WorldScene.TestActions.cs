@@ -329,7 +329,7 @@ public partial class WorldScene : Node
 
     private void TestOwnAccount()
     {
-        e(Session.AccountId);
+        PedirVerEquipamento(Session.AccountId);
     }
 
     private void TestSkillSelectResponse()

@@ -19,41 +19,41 @@ public partial class WorldScene
     /// <summary>Uma textura achada no despejo: recurso, nó, grupo, usos, bytes, formato e tamanho.</summary>
     private sealed class TexturaAchada
     {
-        public Texture A;
-        public string a, B, Formato;
-        public int b, Largura, Altura, Camadas = 1;
+        public Texture Textura;
+        public string CaminhoDoNo, Grupo, Formato;
+        public int Usos, Largura, Altura, Camadas = 1;
         public long TamanhoEmBytes;
     }
 
     /// <summary>Evolução de mascote: monstro alvo, ovo e itens pedidos.</summary>
     private sealed class EvolucaoDePet
     {
-        public int A, a;
+        public int MonstroAlvo, Ovo;
         public List<(int, int)> Itens = new();
     }
 
     /// <summary>O que o despejo de texturas acumula: texturas por RID e SubViewports.</summary>
     private struct DespejoDeTexturas
     {
-        public Dictionary<Rid, TexturaAchada> A;
+        public Dictionary<Rid, TexturaAchada> Texturas;
         public List<(string, Vector2I)> SubViewports;
     }
 
     /// <summary>Canção de bardo/dançarina: quem toca, habilidade, efeito, marca, célula e validade.</summary>
     private sealed class CancaoEmCurso
     {
-        public Entity A;
-        public int B, CelulaX, CelulaY;
-        public string a, EfeitoDoChao;
+        public Entity Artista;
+        public int Habilidade, CelulaX, CelulaY;
+        public string Marca, EfeitoDoChao;
         public double Validade;
     }
 
     /// <summary>Habilidade de área em curso: quem usou, marca, início, fim, habilidade, posição e unidades no chão.</summary>
     private sealed class HabilidadeDeArea
     {
-        public uint A;
+        public uint IdDoDono;
         public string Marca;
-        public double Inicio, a;
+        public double Inicio, Fim;
         public int Habilidade;
         public EffPos Posicao;
         public HashSet<uint> UnidadesNoChao = new();
@@ -62,8 +62,8 @@ public partial class WorldScene
     /// <summary>Peixe de enfeite da praia: entidade, pausa, velocidade, posição e destino.</summary>
     private sealed class PeixeDeEnfeite
     {
-        public Entity A;
-        public float a, Velocidade = 1.5f;
+        public Entity Entidade;
+        public float Pausa, Velocidade = 1.5f;
         public Vector2 Posicao, Destino;
     }
 
@@ -74,7 +74,7 @@ public partial class WorldScene
         public double LastAttackMs, LastFollowMs;
     }
 
-    private struct MatLaser { public Color A; }
+    private struct MatLaser { public Color Cor; }
 
     private struct ScanCamposAc
     {
@@ -145,11 +145,11 @@ public partial class WorldScene
     private sealed class ConversaComSegundoNpc
     {
         public WorldScene Cena;
-        public string NpcNome, a;
+        public string NpcNome, Mapa;
         public void FalarComSegundoNpc()
         {
             TestNpcNome = NpcNome;
-            TestTalkMapa = a;
+            TestTalkMapa = Mapa;
             AutoTalk = true;
             Cena.tempoAteFalarComNpc = 1;
         }
@@ -168,11 +168,11 @@ public partial class WorldScene
     {
         public WorldScene Cena;
         public Gat GradeDoMapa;
-        public int OrigemX, a, B;
+        public int OrigemX, OrigemY, Sequencia;
         public Vector2I Destino;
         public bool Voando;
-        public List<Vector2I> CalcularTrilha() => PathFinder.Find(GradeDoMapa, OrigemX, a, Destino.X, Destino.Y, 1000, 400000, Voando);
-        public void DevolverTrilhaNaCena(Task<List<Vector2I>> tarefa) => Callable.From(() => Cena.TrilhaCalculada(tarefa, B, Destino)).CallDeferred();
+        public List<Vector2I> CalcularTrilha() => PathFinder.Find(GradeDoMapa, OrigemX, OrigemY, Destino.X, Destino.Y, 1000, 400000, Voando);
+        public void DevolverTrilhaNaCena(Task<List<Vector2I>> tarefa) => Callable.From(() => Cena.TrilhaCalculada(tarefa, Sequencia, Destino)).CallDeferred();
     }
 
     private sealed partial class Lambdas

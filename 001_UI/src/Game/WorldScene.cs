@@ -473,27 +473,27 @@ public partial class WorldScene : Node
 
     private void DespejarTexturas(string quando)
     {
-        var achadas = new DespejoDeTexturas { A = new Dictionary<Rid, TexturaAchada>(), SubViewports = new() };
+        var achadas = new DespejoDeTexturas { Texturas = new Dictionary<Rid, TexturaAchada>(), SubViewports = new() };
         AnotarTexturasDaArvore(GetTree().Root, ref achadas);
-        long total = achadas.A.Values.Sum(tex => tex.TamanhoEmBytes);
+        long total = achadas.Texturas.Values.Sum(tex => tex.TamanhoEmBytes);
         double naPlaca = Performance.GetMonitor(Performance.Monitor.RenderTextureMemUsed) / 1048576.0;
         var relatorio = new System.Text.StringBuilder();
-        relatorio.AppendLine($"[texdump {quando}] mapa {Session.MapName}: placa diz {naPlaca:0} MB de texturas; achei {achadas.A.Count} texturas na cena = {total / 1048576} MB " +
+        relatorio.AppendLine($"[texdump {quando}] mapa {Session.MapName}: placa diz {naPlaca:0} MB de texturas; achei {achadas.Texturas.Count} texturas na cena = {total / 1048576} MB " +
             $"(sprites contadas a parte: {SpriteTextures.Resumo()})");
         relatorio.AppendLine("[texdump] por grupo:");
-        foreach (var grupo in achadas.A.Values.GroupBy(tex => tex.a ?? "?").OrderByDescending(g => g.Sum(tex => tex.TamanhoEmBytes)).Take(25))
+        foreach (var grupo in achadas.Texturas.Values.GroupBy(tex => tex.CaminhoDoNo ?? "?").OrderByDescending(g => g.Sum(tex => tex.TamanhoEmBytes)).Take(25))
             relatorio.AppendLine($"   {grupo.Sum(tex => tex.TamanhoEmBytes) / 1048576.0,8:0.0} MB  {grupo.Count(),5} tex  {grupo.Key}");
         relatorio.AppendLine("[texdump] por formato:");
-        foreach (var porFormato in achadas.A.Values.GroupBy(tex => tex.Formato.ToString()).OrderByDescending(g => g.Sum(tex => tex.TamanhoEmBytes)))
+        foreach (var porFormato in achadas.Texturas.Values.GroupBy(tex => tex.Formato.ToString()).OrderByDescending(g => g.Sum(tex => tex.TamanhoEmBytes)))
             relatorio.AppendLine($"   {porFormato.Sum(tex => tex.TamanhoEmBytes) / 1048576.0,8:0.0} MB  {porFormato.Count(),5} tex  {porFormato.Key}");
         relatorio.AppendLine("[texdump] as 30 maiores:");
-        foreach (var tex in achadas.A.Values.OrderByDescending(t => t.TamanhoEmBytes).Take(30))
-            relatorio.AppendLine($"   {tex.TamanhoEmBytes / 1048576.0,7:0.0} MB  {tex.Largura}x{tex.Altura}{(tex.Camadas > 1 ? "x" + tex.Camadas : "")} {tex.Formato} usos={tex.b} nome='{tex.A.ResourceName}{tex.A.ResourcePath}'  {tex.a}");
+        foreach (var tex in achadas.Texturas.Values.OrderByDescending(t => t.TamanhoEmBytes).Take(30))
+            relatorio.AppendLine($"   {tex.TamanhoEmBytes / 1048576.0,7:0.0} MB  {tex.Largura}x{tex.Altura}{(tex.Camadas > 1 ? "x" + tex.Camadas : "")} {tex.Formato} usos={tex.Usos} nome='{tex.Textura.ResourceName}{tex.Textura.ResourcePath}'  {tex.CaminhoDoNo}");
         // Texturas repetidas: mesmo nome+tamanho em RIDs diferentes é o
         // indicativo clássico de uma textura recarregada por instância (uma
         // por monstro na tela). Compartilhadas corretamente têm UM RID só.
-        var repetidas = achadas.A.Values.Where(t => !string.IsNullOrEmpty(t.A.ResourcePath))
-            .GroupBy(t => (t.A.ResourcePath, t.Largura, t.Altura)).Where(g => g.Count() > 1).ToList();
+        var repetidas = achadas.Texturas.Values.Where(t => !string.IsNullOrEmpty(t.Textura.ResourcePath))
+            .GroupBy(t => (t.Textura.ResourcePath, t.Largura, t.Altura)).Where(g => g.Count() > 1).ToList();
         relatorio.AppendLine($"[texdump] repetidas (mesmo nome e tamanho em RIDs diferentes): {repetidas.Count} grupos, " +
             $"{repetidas.Sum(g => g.Sum(t => t.TamanhoEmBytes)) / (1024 * 1024)} MB a mais");
         foreach (var viewport in achadas.SubViewports) relatorio.AppendLine($"[texdump] SubViewport {viewport.Item2.X}x{viewport.Item2.Y}  {viewport.Item1}");

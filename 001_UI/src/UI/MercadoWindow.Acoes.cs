@@ -55,14 +55,14 @@ public partial class MercadoWindow : ThemedWindow
     {
         public MercadoWindow Este;
         public InvItem item;
-        public int q;
-        public Label qa;
-        public void MudouQuantidade(double v) { q = (int)v; Atualizar(); }
+        public int quantidade;
+        public Label aviso;
+        public void MudouQuantidade(double v) { quantidade = (int)v; Atualizar(); }
         public void Atualizar()
         {
-            if (qa != null) qa.Text = Recebe(Este.linhaEscolhida.Preco * q, Este.linhaEscolhida.Moeda);
+            if (aviso != null) aviso.Text = Recebe(Este.linhaEscolhida.Preco * quantidade, Este.linhaEscolhida.Moeda);
         }
-        public void Vender() => Enviar?.Invoke($"vender {Este.linhaEscolhida.id} {item.Index} {q}");
+        public void Vender() => Enviar?.Invoke($"vender {Este.linhaEscolhida.id} {item.Index} {quantidade}");
     }
 
     /// <summary>Anúncio do item da mochila escolhido.</summary>
@@ -128,16 +128,16 @@ public partial class MercadoWindow : ThemedWindow
         public Button[] botoes;
     }
 
-    /// <summary>Botão <see cref="i"/> de um <see cref="GrupoMoeda"/>.</summary>
+    /// <summary>Botão <see cref="moeda"/> de um <see cref="GrupoMoeda"/>.</summary>
     private sealed class CMoeda
     {
         public GrupoMoeda grupo;
-        public int i;
+        public int moeda;
         /// <summary>Marca este botão, solta os outros e avisa a moeda escolhida.</summary>
         public void Marcar()
         {
-            for (int k = 0; k < grupo.botoes.Length; k++) grupo.botoes[k].SetPressedNoSignal(k == i);
-            grupo.aoTrocar?.Invoke(i);
+            for (int k = 0; k < grupo.botoes.Length; k++) grupo.botoes[k].SetPressedNoSignal(k == moeda);
+            grupo.aoTrocar?.Invoke(moeda);
         }
     }
 }

@@ -72,7 +72,7 @@ public partial class MercadoWindow : ThemedWindow
         {
             Oferta it = linhasMinhas[i];
             CardItem lineNode = new() { dados = it, selecionado = it == linhaEscolhida, Position = new Vector2(0, i * 56), Size = new Vector2(width, 52) };
-            lineNode.aoClicar = () => A(it);
+            lineNode.aoClicar = () => EscolherLinha(it);
             conteudoLista.AddChild(lineNode);
             lineNode.Montar(this);
         }
@@ -308,7 +308,7 @@ public partial class MercadoWindow : ThemedWindow
     private void AddHighlightLabel(int first, int second)
     {
         rotuloDestaque = Texto("", 11, true, EstiloV3.C("c96a14"), 30);
-        A(first, second);
+        MostrarTotalNoDestaque(first, second);
     }
 
     private void BuildDetails()

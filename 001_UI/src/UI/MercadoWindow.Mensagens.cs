@@ -73,7 +73,7 @@ public partial class MercadoWindow : ThemedWindow
         string t = Buscar(TesteVender);
         TesteVender = null;
         janela.AbrirAba(1);
-        janela.A(janela.linhasMinhas.FirstOrDefault(o => o.itemId.ToString() == t || Buscar(ItemTitle(o)).Contains(t)));
+        janela.EscolherLinha(janela.linhasMinhas.FirstOrDefault(o => o.itemId.ToString() == t || Buscar(ItemTitle(o)).Contains(t)));
     }
 
     /// <summary>Abre na aba Vender com <paramref name="it"/> escolhido.</summary>
@@ -82,7 +82,7 @@ public partial class MercadoWindow : ThemedWindow
         Abrir();
         if (!Aberta) return;
         janela.AbrirAba(1);
-        janela.A(janela.linhasMinhas.FirstOrDefault(o => o.item == it));
+        janela.EscolherLinha(janela.linhasMinhas.FirstOrDefault(o => o.item == it));
     }
 
     /// <summary>
@@ -222,10 +222,10 @@ public partial class MercadoWindow : ThemedWindow
     }
 
     /// <summary>Destaque com o total de <paramref name="quantidade"/> a <paramref name="preco"/> na moeda da linha escolhida.</summary>
-    void A(int quantidade, int preco) => set((long)quantidade * preco, linhaEscolhida?.Moeda ?? 0);
+    void MostrarTotalNoDestaque(int quantidade, int preco) => set((long)quantidade * preco, linhaEscolhida?.Moeda ?? 0);
 
     /// <summary>Escolhe a linha (a já escolhida, solta) e remonta a lista e o detalhe.</summary>
-    void A(Oferta it)
+    void EscolherLinha(Oferta it)
     {
         linhaEscolhida = it == linhaEscolhida ? null : it;
         pedidoNovo = false;
@@ -267,7 +267,7 @@ public partial class MercadoWindow : ThemedWindow
     static Texture2D LogoDoMercado() => ItemDb.Icon(671, true);
 
     /// <summary>Nome para a busca de um item sem nome exato na tabela.</summary>
-    static string s1(int id) => ItemDb.DisplayName(id);
+    static string NomeParaBusca(int id) => ItemDb.DisplayName(id);
 
     // Cores do tema: escuro?, destaque, segundo destaque, título, fundo e borda dos painéis, linha sob o mouse, cartão, escolhido, cabeçalho.
     static bool TemaEscuro() => UiTheme.Escuro;

@@ -150,11 +150,11 @@ namespace EvneVik.UI
 									Texto(Lang.T("Atencao: o item vai inteiro, com todas as cartas e encantamentos dele."), 10, false, new Color(0.8f, 0.45f, 0.1f), 30);
 							}
 							int max = Math.Min(dar.Este.linhaEscolhida.Amount, dar.item.Amount);
-							dar.q = max;
-							dar.qa = null;
+							dar.quantidade = max;
+							dar.aviso = null;
 							if (max > 1)
 								Spin(Lang.F("Quantidade (voce tem {0})", dar.item.Amount), max, max, dar.MudouQuantidade);
-							dar.qa = Texto("", 12, true, new Color(0.15f, 0.55f, 0.2f), 36);
+							dar.aviso = Texto("", 12, true, new Color(0.15f, 0.55f, 0.2f), 36);
 							dar.Atualizar();
 							Button(Lang.T("Vender para o pedido"), dar.Vender, true);
 						}
@@ -194,7 +194,7 @@ namespace EvneVik.UI
 			float MBMoeda = (250 - 8) / 3f;
 			for (int QSeletor = 0; QSeletor < grupo.botoes.Length; QSeletor++)
 			{
-				var M = new CMoeda { grupo = grupo, i = QSeletor };
+				var M = new CMoeda { grupo = grupo, moeda = QSeletor };
 				var b = M.grupo.botoes[QSeletor];
 				// Corta o rotulo para caber no botao.
 				b.ClipText = true;

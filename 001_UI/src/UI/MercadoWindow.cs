@@ -518,7 +518,7 @@ public partial class MercadoWindow : ThemedWindow
         {
             return result.ToString();
         }
-        List<int> list = ids.Where((int t2) => t2.ToString().Contains(text) || EvneVik.Core.Database.Itens.NomeExato(t2, s1(t2)).ToLowerInvariant().Contains(text)).Take(30).ToList();
+        List<int> list = ids.Where((int t2) => t2.ToString().Contains(text) || EvneVik.Core.Database.Itens.NomeExato(t2, NomeParaBusca(t2)).ToLowerInvariant().Contains(text)).Take(30).ToList();
         if (list.Count != 0)
         {
             return string.Join(",", list);
