@@ -481,7 +481,7 @@ public partial class WorldScene : Node
         relatorio.AppendLine($"[texdump {quando}] mapa {Session.MapName}: placa diz {naPlaca:0} MB de texturas; achei {achadas.Texturas.Count} texturas na cena = {total / 1048576} MB " +
             $"(sprites contadas a parte: {SpriteTextures.Resumo()})");
         relatorio.AppendLine("[texdump] por grupo:");
-        foreach (var grupo in achadas.Texturas.Values.GroupBy(tex => tex.CaminhoDoNo ?? "?").OrderByDescending(g => g.Sum(tex => tex.TamanhoEmBytes)).Take(25))
+        foreach (var grupo in achadas.Texturas.Values.GroupBy(tex => tex.Grupo ?? "?").OrderByDescending(g => g.Sum(tex => tex.TamanhoEmBytes)).Take(25))
             relatorio.AppendLine($"   {grupo.Sum(tex => tex.TamanhoEmBytes) / 1048576.0,8:0.0} MB  {grupo.Count(),5} tex  {grupo.Key}");
         relatorio.AppendLine("[texdump] por formato:");
         foreach (var porFormato in achadas.Texturas.Values.GroupBy(tex => tex.Formato.ToString()).OrderByDescending(g => g.Sum(tex => tex.TamanhoEmBytes)))
