@@ -25,7 +25,7 @@ public static class Teclas
     public static readonly List<Acao> Todas = new();
     static readonly Dictionary<string, Acao> _por_id = new();
 
-    static void A(int aba, string id, string nome, Key tecla, bool alt = false, bool ctrl = false, bool shift = false)
+    static void Registrar(int aba, string id, string nome, Key tecla, bool alt = false, bool ctrl = false, bool shift = false)
     {
         var a = new Acao { Id = id, Nome = nome, Aba = aba, PadraoTecla = tecla, PadraoAlt = alt, PadraoCtrl = ctrl, PadraoShift = shift,
             Tecla = tecla, Alt = alt, Ctrl = ctrl, Shift = shift };
@@ -37,62 +37,62 @@ public static class Teclas
     static Teclas()
     {
         _ultimo_input = Time.GetTicksMsec();
-        A(0, "clique_mouse", "Andar ate o mouse (como o botao esquerdo)", 0);
+        Registrar(0, "clique_mouse", "Andar ate o mouse (como o botao esquerdo)", 0);
         // barra de skills, 4 fileiras x 9. Fileira 1 = F1..F9;
         // fileira 2 = 1..9; 3 e 4 nao tem tecla padrao.
-        for (int i = 0; i < 9; i++) A(0, "barra1_" + (i + 1), "Fileira 1 - posicao " + (i + 1), Key.F1 + i);
-        for (int i = 0; i < 9; i++) A(0, "barra2_" + (i + 1), "Fileira 2 - posicao " + (i + 1), Key.Key1 + i);
-        for (int i = 0; i < 9; i++) A(0, "barra3_" + (i + 1), "Fileira 3 - posicao " + (i + 1), Key.None);
-        for (int i = 0; i < 9; i++) A(0, "barra4_" + (i + 1), "Fileira 4 - posicao " + (i + 1), Key.None);
+        for (int i = 0; i < 9; i++) Registrar(0, "barra1_" + (i + 1), "Fileira 1 - posicao " + (i + 1), Key.F1 + i);
+        for (int i = 0; i < 9; i++) Registrar(0, "barra2_" + (i + 1), "Fileira 2 - posicao " + (i + 1), Key.Key1 + i);
+        for (int i = 0; i < 9; i++) Registrar(0, "barra3_" + (i + 1), "Fileira 3 - posicao " + (i + 1), Key.None);
+        for (int i = 0; i < 9; i++) Registrar(0, "barra4_" + (i + 1), "Fileira 4 - posicao " + (i + 1), Key.None);
 
-        A(1, "inventario", "Inventario", Key.E, alt: true);
-        A(1, "personagem", "Personagem e equipamentos", Key.Q, alt: true);
-        A(1, "skills", "Habilidades", Key.S, alt: true);
-        A(1, "missoes", "Missoes", Key.U, alt: true);
-        A(1, "grupo", "Grupo", Key.Z, alt: true);
-        A(1, "guilda", "Guilda", Key.G, alt: true);
-        A(1, "amigos", "Amigos", Key.H, alt: true);
-        A(1, "carrinho", "Carrinho", Key.W, alt: true);
-        A(1, "mascote", "Mascote", Key.J, alt: true);
-        A(1, "homunculo", "Homunculo", Key.R, alt: true);
-        A(1, "mercenario", "Mercenario", Key.R, ctrl: true);
-        A(1, "conquistas", "Conquistas", Key.Y, alt: true);
-        A(1, "mapa", "Mapa do mundo", Key.W, ctrl: true);
-        A(1, "navegacao", "Navegacao", Key.N, alt: true);
-        A(1, "minimapa", "Mostrar / esconder o minimapa", Key.Tab);
-        A(1, "sala", "Sala de chat", Key.C, alt: true);
-        A(1, "atributos", "Atributos do personagem", Key.A, alt: true);
-        A(1, "bonus_equip", "Bonus de Equip (soma dos bonus dos equipamentos)", Key.Q, ctrl: true);
-        A(1, "assistente", "Assistente", Key.T, alt: true);
-        A(1, "andar_cima", "Andar para cima", Key.W);
-        A(1, "andar_baixo", "Andar para baixo", Key.S);
-        A(1, "andar_esquerda", "Andar para a esquerda", Key.A);
-        A(1, "andar_direita", "Andar para a direita", Key.D);
-        A(1, "andar_cima_esq", "Andar na diagonal (cima e esquerda)", Key.Q);
-        A(1, "andar_cima_dir", "Andar na diagonal (cima e direita)", Key.E);
-        A(1, "andar_baixo_esq", "Andar na diagonal (baixo e esquerda)", Key.Z);
-        A(1, "andar_baixo_dir", "Andar na diagonal (baixo e direita)", Key.C);
-        A(1, "frases", "Janela de frases de atalho", Key.M, alt: true);
-        A(1, "emotes", "Janela de emotes", Key.L, alt: true);
-        A(1, "sentar", "Sentar / levantar", Key.Insert);
-        A(1, "config", "Configuracoes", Key.O, alt: true);
-        A(1, "ajuda", "Atalhos e comandos (ajuda)", Key.F1, alt: true);
-        A(1, "chat_tamanho", "Tamanho do chat", Key.F10);
-        A(1, "chat_mostrar", "Mostrar / esconder o chat", Key.F10, alt: true);
-        A(1, "barra_atalhos", "Mostrar / esconder a barra de atalhos", Key.F12);
-        A(1, "barras_vida", "Mostrar / esconder as barras de HP e SP", Key.End, alt: true);
-        A(1, "cursor_chao", "Mostrar / esconder o cursor no chao", Key.Home, alt: true);
-        A(1, "status_mini", "Mostrar / esconder o painel do personagem", Key.V, alt: true);
-        A(1, "memorial", "Masmorra Memorial", Key.B, alt: true);
-        A(1, "inventario2", "Inventario (segunda tecla)", Key.I, alt: true);
-        A(1, "grupo2", "Grupo (segunda tecla)", Key.P, alt: true);
-        A(1, "mudo", "Ligar / desligar o som", Key.M, ctrl: true);
-        A(1, "foto", "Tirar foto da tela", Key.Print);
-        A(1, "telacheia", "Tela cheia / janela", Key.Enter, alt: true);
+        Registrar(1, "inventario", "Inventario", Key.E, alt: true);
+        Registrar(1, "personagem", "Personagem e equipamentos", Key.Q, alt: true);
+        Registrar(1, "skills", "Habilidades", Key.S, alt: true);
+        Registrar(1, "missoes", "Missoes", Key.U, alt: true);
+        Registrar(1, "grupo", "Grupo", Key.Z, alt: true);
+        Registrar(1, "guilda", "Guilda", Key.G, alt: true);
+        Registrar(1, "amigos", "Amigos", Key.H, alt: true);
+        Registrar(1, "carrinho", "Carrinho", Key.W, alt: true);
+        Registrar(1, "mascote", "Mascote", Key.J, alt: true);
+        Registrar(1, "homunculo", "Homunculo", Key.R, alt: true);
+        Registrar(1, "mercenario", "Mercenario", Key.R, ctrl: true);
+        Registrar(1, "conquistas", "Conquistas", Key.Y, alt: true);
+        Registrar(1, "mapa", "Mapa do mundo", Key.W, ctrl: true);
+        Registrar(1, "navegacao", "Navegacao", Key.N, alt: true);
+        Registrar(1, "minimapa", "Mostrar / esconder o minimapa", Key.Tab);
+        Registrar(1, "sala", "Sala de chat", Key.C, alt: true);
+        Registrar(1, "atributos", "Atributos do personagem", Key.A, alt: true);
+        Registrar(1, "bonus_equip", "Bonus de Equip (soma dos bonus dos equipamentos)", Key.Q, ctrl: true);
+        Registrar(1, "assistente", "Assistente", Key.T, alt: true);
+        Registrar(1, "andar_cima", "Andar para cima", Key.W);
+        Registrar(1, "andar_baixo", "Andar para baixo", Key.S);
+        Registrar(1, "andar_esquerda", "Andar para a esquerda", Key.A);
+        Registrar(1, "andar_direita", "Andar para a direita", Key.D);
+        Registrar(1, "andar_cima_esq", "Andar na diagonal (cima e esquerda)", Key.Q);
+        Registrar(1, "andar_cima_dir", "Andar na diagonal (cima e direita)", Key.E);
+        Registrar(1, "andar_baixo_esq", "Andar na diagonal (baixo e esquerda)", Key.Z);
+        Registrar(1, "andar_baixo_dir", "Andar na diagonal (baixo e direita)", Key.C);
+        Registrar(1, "frases", "Janela de frases de atalho", Key.M, alt: true);
+        Registrar(1, "emotes", "Janela de emotes", Key.L, alt: true);
+        Registrar(1, "sentar", "Sentar / levantar", Key.Insert);
+        Registrar(1, "config", "Configuracoes", Key.O, alt: true);
+        Registrar(1, "ajuda", "Atalhos e comandos (ajuda)", Key.F1, alt: true);
+        Registrar(1, "chat_tamanho", "Tamanho do chat", Key.F10);
+        Registrar(1, "chat_mostrar", "Mostrar / esconder o chat", Key.F10, alt: true);
+        Registrar(1, "barra_atalhos", "Mostrar / esconder a barra de atalhos", Key.F12);
+        Registrar(1, "barras_vida", "Mostrar / esconder as barras de HP e SP", Key.End, alt: true);
+        Registrar(1, "cursor_chao", "Mostrar / esconder o cursor no chao", Key.Home, alt: true);
+        Registrar(1, "status_mini", "Mostrar / esconder o painel do personagem", Key.V, alt: true);
+        Registrar(1, "memorial", "Masmorra Memorial", Key.B, alt: true);
+        Registrar(1, "inventario2", "Inventario (segunda tecla)", Key.I, alt: true);
+        Registrar(1, "grupo2", "Grupo (segunda tecla)", Key.P, alt: true);
+        Registrar(1, "mudo", "Ligar / desligar o som", Key.M, ctrl: true);
+        Registrar(1, "foto", "Tirar foto da tela", Key.Print);
+        Registrar(1, "telacheia", "Tela cheia / janela", Key.Enter, alt: true);
 
         // frases de atalho (a "Janela de frases" - ALT+M - e a que as edita)
         for (int i = 0; i < 10; i++)
-            A(2, "frase" + (i + 1), "Frase " + (i + 1), i == 9 ? Key.Key0 : Key.Key1 + i, alt: true);
+            Registrar(2, "frase" + (i + 1), "Frase " + (i + 1), i == 9 ? Key.Key0 : Key.Key1 + i, alt: true);
 
         _ler();
     }

@@ -146,11 +146,11 @@ namespace EvneVik.Data
         public static string FormaPalette(int forma, int job, int color)
         {
             if (color <= 0 || !JobTables.SpriteName.TryGetValue(forma, out string forg)) return null;
-            return $"data\\palette\\{BodyPal}\\{forg}{A(job)}_{color}.pal";
+            return $"data\\palette\\{BodyPal}\\{forg}{SufixoDaForma(job)}_{color}.pal";
         }
 
         // Sufixo da forma por job: "_2"/"_3" ou nenhum.
-        private static string A(int c)
+        private static string SufixoDaForma(int c)
         {
             string s = c is 4353 or 4354 or 4359 ? "2"
                      : c is 4355 or 4360 ? "3" : "";
@@ -161,7 +161,7 @@ namespace EvneVik.Data
         public static string FormaBodyPath(int forma, int job, int sex)
         {
             if (!JobTables.SpriteName.TryGetValue(forma, out string fn)) return BodyPath(forma, sex);
-            string gf = A(job);
+            string gf = SufixoDaForma(job);
             string p = $"data\\sprite\\{Human}\\{Body}\\{Sex(sex)}\\{fn}{gf}_{Sex(sex)}";
             return gf == "" || !Vfs.Exists(p + ".spr") ? BodyPath(forma, sex) : p;
         }

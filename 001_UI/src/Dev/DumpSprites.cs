@@ -83,7 +83,7 @@ namespace EvneVik.Dev
                     byte[] rgba = s.ToRgba(fr, null);
                     Image a = Image.CreateFromData(fr.Width, fr.Height, false, Image.Format.Rgba8, rgba);
                     a.SavePng($"{pasta}/{nome}_{idx}_0.png");
-                    IaAnime.A($"{pasta}/{nome}_{idx}_meu.png", rgba, fr.Width, fr.Height);
+                    IaAnime.AmpliarParaPng($"{pasta}/{nome}_{idx}_meu.png", rgba, fr.Width, fr.Height);
                     foreach (int z in new[] { 2, 3 })
                     {
                         byte[] up = PixelScaler.Upscale(rgba, fr.Width, fr.Height, z,

@@ -15,7 +15,7 @@ public partial class MapaVivo : Node
 {
 	private sealed class Efeito
 	{
-		public EffPos A;
+		public EffPos Pos;
 		public float[] Params;
 		public string Nome;
 		public string Tag;
@@ -27,7 +27,7 @@ public partial class MapaVivo : Node
 
 	private sealed class Som
 	{
-		public Vector2 A;
+		public Vector2 PosNoChao;
 		public Vector3 Pos;
 		public string Arquivo;
 		public float Volume;
@@ -68,7 +68,7 @@ public partial class MapaVivo : Node
 				iv *= 0.95 + System.Random.Shared.NextDouble() * 0.1;
 			_efeitos.Add(new Efeito
 			{
-				A = pos,
+				Pos = pos,
 				Params = fx.Params,
 				Nome = nome,
 				Fixo = fixo,
@@ -86,7 +86,7 @@ public partial class MapaVivo : Node
 			var a = new Vector2(s.Position.X + gnd.Width, s.Position.Z + gnd.Height);
 			_sons.Add(new Som
 			{
-				A = a,
+				PosNoChao = a,
 				Pos = new Vector3(a.X, s.Position.Y, a.Y),
 				Arquivo = arquivo,
 				Volume = Mathf.Clamp(s.Volume, 0, 1),
@@ -100,7 +100,7 @@ public partial class MapaVivo : Node
 		Log.Info($"  mapa vivo: {_efeitos.Count} efeitos e {_sons.Count} sons fixos");
 		if (Log.Diag)
 			foreach (var e in _efeitos.GetRange(0, System.Math.Min(5, _efeitos.Count)))
-				Log.Info($"[diag] efeito do mapa {e.Nome} em ({e.A.X:0.0},{e.A.Y:0.0},{e.A.Z:0.0}) a cada {e.Intervalo:0} ms fixo={e.Fixo}");
+				Log.Info($"[diag] efeito do mapa {e.Nome} em ({e.Pos.X:0.0},{e.Pos.Y:0.0},{e.Pos.Z:0.0}) a cada {e.Intervalo:0} ms fixo={e.Fixo}");
 	}
 
 	public void Limpar()
@@ -152,17 +152,17 @@ public partial class MapaVivo : Node
 			return;
 		foreach (var e in _efeitos)
 		{
-			bool perto = Mathf.Abs(e.A.X - jogador.X) < Raio && Mathf.Abs(e.A.Y - jogador.Y) < Raio;
+			bool perto = Mathf.Abs(e.Pos.X - jogador.X) < Raio && Mathf.Abs(e.Pos.Y - jogador.Y) < Raio;
 			if (e.Fixo)
 			{
 				if (perto && !e.Vivo && Log.Diag && _avisos++ < 3)
-					Log.Info($"[diag] ligando efeito do mapa {e.Nome} em ({e.A.X:0},{e.A.Y:0}); jogador em {jogador}");
+					Log.Info($"[diag] ligando efeito do mapa {e.Nome} em ({e.Pos.X:0},{e.Pos.Y:0}); jogador em {jogador}");
 				if (perto && !e.Vivo)
 				{
-					em.Spawn(e.Nome, new EffectContext { Position = e.A, Persistent = true, Tag = e.Tag, Silent = true, Params = e.Params });
+					em.Spawn(e.Nome, new EffectContext { Position = e.Pos, Persistent = true, Tag = e.Tag, Silent = true, Params = e.Params });
 					e.Vivo = true;
 				}
-				else if (!perto && e.Vivo && (Mathf.Abs(e.A.X - jogador.X) > Raio + 6 || Mathf.Abs(e.A.Y - jogador.Y) > Raio + 6))
+				else if (!perto && e.Vivo && (Mathf.Abs(e.Pos.X - jogador.X) > Raio + 6 || Mathf.Abs(e.Pos.Y - jogador.Y) > Raio + 6))
 				{
 					em.RemoveTag(e.Tag);   // longe demais
 					e.Vivo = false;
@@ -172,7 +172,7 @@ public partial class MapaVivo : Node
 			if (!perto || _relogio < e.Quando)
 				continue;
 			e.Quando = _relogio + e.Intervalo;
-			em.Spawn(e.Nome, new EffectContext { Position = e.A, Tag = e.Tag, Silent = true, Params = e.Params });
+			em.Spawn(e.Nome, new EffectContext { Position = e.Pos, Tag = e.Tag, Silent = true, Params = e.Params });
 			e.Vivo = true;
 		}
 
@@ -184,7 +184,7 @@ public partial class MapaVivo : Node
 		{
 			if (_relogio - s.Proximo < s.Intervalo)
 				continue;
-			double distancia = s.A.DistanceTo(jogador) - s.RaioMax * 0.5f - s.Alcance;   // distância até a área do som
+			double distancia = s.PosNoChao.DistanceTo(jogador) - s.RaioMax * 0.5f - s.Alcance;   // distância até a área do som
 			if (distancia > Alvo)
 				continue;
 			s.Proximo = _relogio;

@@ -37,7 +37,7 @@ public static class SoundManager
     {
         if (string.IsNullOrEmpty(file) || parent is null || Volume <= 0f || SoOTing) return;
         if (Ativos >= Maximo) return;
-        var wav = A($"data\\wav\\{file.Replace('/', '\\')}.wav");
+        var wav = CarregarWav($"data\\wav\\{file.Replace('/', '\\')}.wav");
         if (EffectManager.Depurar)
         {
             var cam = parent.GetViewport()?.GetCamera3D();
@@ -67,7 +67,7 @@ public static class SoundManager
     public static AudioStreamPlayer? TocarSom(string file, float volume = 0.8f)
     {
         if (Volume <= 0f || Engine.GetMainLoop() is not SceneTree tree) return null;
-        var wav = A($"data\\wav\\{file.Replace('/', '\\')}.wav");
+        var wav = CarregarWav($"data\\wav\\{file.Replace('/', '\\')}.wav");
         if (wav is null) return null;
         var player = new AudioStreamPlayer { Stream = wav, VolumeDb = Mathf.LinearToDb(volume * Volume), Bus = "Efeitos" };
         tree.Root.AddChild(player);
@@ -85,7 +85,7 @@ public static class SoundManager
         if (agora - NaoAte < 60) return;
         NaoAte = agora;
 
-        var wav = A($"data\\wav\\{file.Replace('/', '\\')}.wav");
+        var wav = CarregarWav($"data\\wav\\{file.Replace('/', '\\')}.wav");
         if (wav is null) return;
         var player = new AudioStreamPlayer { Stream = wav, VolumeDb = Mathf.LinearToDb(volume), Bus = "Efeitos" };
         tree.Root.AddChild(player);
@@ -133,15 +133,15 @@ public static class SoundManager
         Preview = player;
     }
 
-    private static AudioStreamWav? A(string normalized)
+    private static AudioStreamWav? CarregarWav(string normalized)
     {
         string key = GrfArchive.NormalizePath(normalized);
         if (Cache.TryGetValue(key, out var w)) return w;
         byte[]? data = Vfs.Read(key);
-        return Cache[key] = data is not null ? A(data) : null;
+        return Cache[key] = data is not null ? DecodificarWav(data) : null;
     }
 
-    private static AudioStreamWav? A(byte[] data)
+    private static AudioStreamWav? DecodificarWav(byte[] data)
     {
         try
         {

@@ -26,8 +26,8 @@ public partial class Entity : Node3D
     /// <summary>A sombra no chão e a luz do chão sobre o sprite, que seguem o mapa sob o personagem.</summary>
     private void AtualizarEfeitosAtreladosAoMundo(float delta)
     {
-        H();
-        A(delta);
+        AtualizarSombra();
+        AtualizarLuzDoChao(delta);
     }
 
     /// <summary>Nome, guilda, barras, balão e marca de missão pela câmera em uso.</summary>

@@ -9,7 +9,7 @@ namespace EvneVik.Game;
 
 public partial class Entity : Node3D
 {
-    private void H()
+    private void AtualizarSombra()
     {
         bool semSprite = Corpo3D != null && GodotObject.IsInstanceValid(Corpo3D);
         if (Sprite == null || (!Sprite.HasBody && !semSprite) || _mapa == null)
@@ -101,7 +101,7 @@ public partial class Entity : Node3D
         }
     }
 
-    private void A(float delta)
+    private void AtualizarLuzDoChao(float delta)
     {
         if (Sprite == null)
         {

@@ -32,15 +32,15 @@ public static class Homun
     public static bool AutoFeed;
     /// <summary>Conmutar el AUTO_FEED del homunculo (pregunta el servidor).</summary>
     public static Action<bool>? PedirAutoFeed;
-    public static void AutoFeedConfirmado(bool on) { AutoFeed = on; A(); }
-    private static void A() => SafeEvents.Invoke(Changed);
+    public static void AutoFeedConfirmado(bool on) { AutoFeed = on; Notify(); }
+    private static void Notify() => SafeEvents.Invoke(Changed);
 
     public static void Clear()
     {
         Gid = 0;
         Active = false;
         Skills.Clear();
-        A();
+        Notify();
     }
 
     /// <summary>0239 ZC_HOMUN_STATUS_INFO.</summary>
@@ -72,7 +72,7 @@ public static class Homun
         SkillPoints = BitConverter.ToUInt16(d, 81);
         Range = BitConverter.ToUInt16(d, 83);
         Active = !Vaporized;
-        A();
+        Notify();
     }
 
     /// <summary>0230 ZC_HOMUN_PARAM_CHANGE.</summary>
@@ -87,7 +87,7 @@ public static class Homun
             case 7: Sp = value; break;
             default: return;
         }
-        A();
+        Notify();
     }
 
     /// <summary>0234 ZC_HOMUN_STATE_CHANGE.</summary>
@@ -102,7 +102,7 @@ public static class Homun
             case 1: Intimacy = value * 100 <= 1000 ? value * 100 : value; break;
             case 2: Hunger = value; break;
         }
-        A();
+        Notify();
     }
 
     /// <summary>022E ZC_HOMUN_SKILLINFO_LIST: cada habilidad ocupa 37 bytes.</summary>
@@ -120,7 +120,7 @@ public static class Homun
                 Name = new BinReader(d, off + 12).FixedString(24),
                 Upgradable = d[off + 36] != 0,
             });
-        A();
+        Notify();
     }
 
     public static void ParseSkillUpdate(byte[] d)
@@ -132,6 +132,6 @@ public static class Homun
         sk.Sp = BitConverter.ToInt16(d, 6);
         sk.Range = BitConverter.ToInt16(d, 8);
         sk.Upgradable = d[10] != 0;
-        A();
+        Notify();
     }
 }

@@ -94,12 +94,12 @@ public partial class WorldScene : Node
         {
             for (int x = 0; x < 20; x++)
             {
-                _es[x + y * 20] = ((x / 2) + ((y / 2) * 3)) % MuralhaCeleste.Cores.Length;
+                _corDoPiso[x + y * 20] = ((x / 2) + ((y / 2) * 3)) % MuralhaCeleste.Cores.Length;
             }
         }
 
-        Array.Clear(_eq);
-        _mg = true;
+        Array.Clear(_estadoDoPiso);
+        _redesenharPiso = true;
     }
 
     private void UpdateChallengeFloor(float dw)
@@ -122,11 +122,11 @@ public partial class WorldScene : Node
 
         if (MuralhaCeleste.Comandos.Count > 0)
         {
-            _mg = true;
+            _redesenharPiso = true;
         }
 
         MuralhaCeleste.Comandos.Clear();
-        if (!_mg)
+        if (!_redesenharPiso)
         {
             return;
         }
@@ -138,18 +138,18 @@ public partial class WorldScene : Node
         {
             int dx = i % 20;
             int dy = i / 20;
-            var bk = MuralhaCeleste.Cores[_es[i] % MuralhaCeleste.Cores.Length];
+            var bk = MuralhaCeleste.Cores[_corDoPiso[i] % MuralhaCeleste.Cores.Length];
             var mz = new Vector3(14 + dx + 0.5f, dw + 0.175f, 10 + dy + 0.5f);
             var hp = Vector3.One;
-            int  yo = _eq[i];
+            int  yo = _estadoDoPiso[i];
             switch (yo)
             {
                 case 1:
                     // ativo — pulsa um branco a cada 90 ms.
-                    if (y >= _et[i])
+                    if (y >= _apagaPisoEm[i])
                     {
-                        _eq[i] = 2;
-                        _eu[i] = y;
+                        _estadoDoPiso[i] = 2;
+                        _pisoApagandoDesde[i] = y;
                     }
 
                     bk = bk.Lerp(Colors.White, 0.65f * aq);
@@ -158,10 +158,10 @@ public partial class WorldScene : Node
                     break;
                 case 2:
                     // apagando — sobe e encolhe por 1.2 s.
-                    float? fdy = (y - _eu[i]) / 1000f;
+                    float? fdy = (y - _pisoApagandoDesde[i]) / 1000f;
                     if (fdy > 1.2f)
                     {
-                        _eq[i] = 3;
+                        _estadoDoPiso[i] = 3;
                     }
                     else
                     {
@@ -173,7 +173,7 @@ public partial class WorldScene : Node
                     break;
             }
 
-            if (_eq[i] == 3)
+            if (_estadoDoPiso[i] == 3)
             {
                 hp = Vector3.Zero;
             }
@@ -187,7 +187,7 @@ public partial class WorldScene : Node
             mv.SetInstanceColor(i, bk);
         }
 
-        _mg = ai;
+        _redesenharPiso = ai;
     }
 
     private void ApplyFloorCommand(string[] ec, ulong ml)
@@ -207,28 +207,28 @@ public partial class WorldScene : Node
                     int bm = i + (ta * 20);
                     if (ts[i] >= '0' && ts[i] <= '9')
                     {
-                        _es[bm] = ts[i] - '0';
-                        _eq[bm] = 0;
+                        _corDoPiso[bm] = ts[i] - '0';
+                        _estadoDoPiso[bm] = 0;
                     }
                     else
                     {
-                        _eq[bm] = 3;
+                        _estadoDoPiso[bm] = 3;
                     }
                 }
 
                 break;
             case "R":
-                Array.Clear(_eq);
+                Array.Clear(_estadoDoPiso);
                 break;
             case "K":
                 int q = Arg(1);
                 int r = Arg(2);
                 for (int i = 0; i < 400; i++)
                 {
-                    if (_eq[i] == 0 && _es[i] != q)
+                    if (_estadoDoPiso[i] == 0 && _corDoPiso[i] != q)
                     {
-                        _eq[i] = 1;
-                        _et[i] = ml + (ulong)Math.Max(0, r);
+                        _estadoDoPiso[i] = 1;
+                        _apagaPisoEm[i] = ml + (ulong)Math.Max(0, r);
                     }
                 }
 
@@ -237,10 +237,10 @@ public partial class WorldScene : Node
                 int q2 = Arg(1);
                 for (int i = 0; i < 400; i++)
                 {
-                    if (_eq[i] <= 1 && _es[i] != q2)
+                    if (_estadoDoPiso[i] <= 1 && _corDoPiso[i] != q2)
                     {
-                        _eq[i] = 2;
-                        _eu[i] = ml;
+                        _estadoDoPiso[i] = 2;
+                        _pisoApagandoDesde[i] = ml;
                     }
                 }
 
@@ -255,10 +255,10 @@ public partial class WorldScene : Node
                 }
 
                 int mm = mn + (mo * 20);
-                if (_eq[mm] == 0)
+                if (_estadoDoPiso[mm] == 0)
                 {
-                    _eq[mm] = 1;
-                    _et[mm] = ml + (ulong)Math.Max(0, mp);
+                    _estadoDoPiso[mm] = 1;
+                    _apagaPisoEm[mm] = ml + (ulong)Math.Max(0, mp);
                 }
 
                 break;

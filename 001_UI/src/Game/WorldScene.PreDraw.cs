@@ -83,11 +83,11 @@ namespace EvneVik.Game
         private readonly System.Collections.Generic.HashSet<string> _tagsDoMapa = new();
         private readonly System.Collections.Generic.List<MuralhaCeleste.Parede> _muralhas = new();
         private readonly System.Collections.Generic.Dictionary<int, ShaderMaterial> _muralhaMats = new();
-        private readonly int[] _eq = new int[20 * 20];
-        private readonly int[] _es = new int[20 * 20];
-        private readonly ulong[] _et = new ulong[20 * 20];
-        private readonly ulong[] _eu = new ulong[20 * 20];
-        private bool _mg = true; private double ims = -1;
+        private readonly int[] _estadoDoPiso = new int[20 * 20];
+        private readonly int[] _corDoPiso = new int[20 * 20];
+        private readonly ulong[] _apagaPisoEm = new ulong[20 * 20];
+        private readonly ulong[] _pisoApagandoDesde = new ulong[20 * 20];
+        private bool _redesenharPiso = true; private double ims = -1;
         private bool ataqueContinuo = true;
         private readonly System.Collections.Generic.Dictionary<uint, (int pqx, int pqy, int x, int y)> _missoesNoMinimapa = new();
         private string nomeDoDestinoDaNavegacao = "", mapaDoDestinoDaNavegacao = "", ultimoAvisoDaNavegacao = "";

@@ -116,7 +116,7 @@ public static class IaAnime
     }
 
     /// <summary>Ferramenta de desenvolvimento: amplia um quadro na hora e grava o PNG em <paramref name="caminho"/>.</summary>
-    public static void A(string caminho, byte[] pixels, int largura, int altura)
+    public static void AmpliarParaPng(string caminho, byte[] pixels, int largura, int altura)
     {
         Iniciar();
         if (!Ligada) return;

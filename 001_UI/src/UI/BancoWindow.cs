@@ -122,7 +122,7 @@ public partial class BancoWindow : ThemedWindow
     // Os dois interruptores do depósito/sacar, um de cada lado.
     private Rect2 ChaveRect(int i) => new(Margem + i * (Largura - Margem * 2) / 2, TopoChaves, (Largura - Margem * 2) / 2, 30);
 
-    private static string Z(long v) => v.ToString("N0", CultureInfo.GetCultureInfo("pt-BR")) + " z";
+    private static string FormatarZeny(long v) => v.ToString("N0", CultureInfo.GetCultureInfo("pt-BR")) + " z";
 
     // Os números do campo, sem os pontinhos — e nunca maiores que o teto.
     private long Valor()
@@ -212,7 +212,7 @@ public partial class BancoWindow : ThemedWindow
 
         float escala = _pulo < 1f ? 1f + 0.15f * Mathf.Sin(Mathf.Min(1f, _pulo / 0.4f) * Mathf.Pi) : 1f;
         DrawSetTransform(new Vector2(moeda.End.X + 10, faixa.Position.Y + 48), 0, new Vector2(escala, escala));
-        DrawString(EstiloV3.F(900), Vector2.Zero, Z(_guardado), HorizontalAlignment.Left, -1, 22, Colors.White);
+        DrawString(EstiloV3.F(900), Vector2.Zero, FormatarZeny(_guardado), HorizontalAlignment.Left, -1, 22, Colors.White);
         DrawSetTransform(Vector2.Zero, 0, Vector2.One);
 
         // Quanto de zeny você tem com você, logo acima dos dois botões — é ele que vai pro campo.
@@ -221,7 +221,7 @@ public partial class BancoWindow : ThemedWindow
         DrawString(EstiloV3.F(800), new Vector2(comigo.Position.X + 10, comigo.Position.Y + 20),
             Lang.T("Com voce"), HorizontalAlignment.Left, -1, 12, EstiloV3.Apagado);
         DrawString(EstiloV3.F(900), new Vector2(comigo.Position.X, comigo.Position.Y + 21),
-            Z(ZenyComVoce?.Invoke() ?? 0), HorizontalAlignment.Right, comigo.Size.X - 10, 14, EstiloV3.Marinho);
+            FormatarZeny(ZenyComVoce?.Invoke() ?? 0), HorizontalAlignment.Right, comigo.Size.X - 10, 14, EstiloV3.Marinho);
 
         // Os dois interruptores do depósito/sacar.
         for (int i = 0; i < 2; i++)
@@ -258,7 +258,7 @@ public partial class BancoWindow : ThemedWindow
         {
             var (dep, v) = _movimentos[i];
             DrawString(EstiloV3.F(800), new Vector2(sub.Position.X + 10, y), Lang.T(dep ? "Deposito" : "Saque"), HorizontalAlignment.Left, -1, 11, EstiloV3.Apagado);
-            DrawString(EstiloV3.F(900), new Vector2(sub.Position.X, y), (dep ? "+" : "-") + Z(v), HorizontalAlignment.Right, sub.Size.X - 10, 11, dep ? EstiloV3.Verde : EstiloV3.Vermelho);
+            DrawString(EstiloV3.F(900), new Vector2(sub.Position.X, y), (dep ? "+" : "-") + FormatarZeny(v), HorizontalAlignment.Right, sub.Size.X - 10, 11, dep ? EstiloV3.Verde : EstiloV3.Vermelho);
         }
     }
 

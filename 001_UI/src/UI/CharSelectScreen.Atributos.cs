@@ -8,7 +8,7 @@ namespace EvneVik.UI;
 public partial class CharSelectScreen : Control
 {
     /// <summary>Botão de atributo: nome em cima e valor embaixo. O clique esquerdo soma e o direito subtrai.</summary>
-    private sealed partial class hb : Control
+    private sealed partial class BotaoAtributo : Control
     {
         public string Nome; public int Indice; public int Valor = 1; public bool Cheio;
         public Action<int, int> Apertou;
@@ -151,9 +151,9 @@ public partial class CharSelectScreen : Control
             if (Vertical) { DesenharVertical(); return; }
             Font f = ThemeArt.TitleFont;
             float y = 46f;
-            DrawString(f, new Vector2(0, y + 3), cbe, HorizontalAlignment.Center, Size.X, 38, new Color("6b4a12"));
-            for (int i = 3; i >= 1; i--) DrawString(f, new Vector2(0, y), cbe, HorizontalAlignment.Center, Size.X, 38, new Color(0.96f, 0.84f, 0.48f, 0.08f * i));
-            DrawString(f, new Vector2(0, y), cbe, HorizontalAlignment.Center, Size.X, 38, new Color("f6d77a"));
+            DrawString(f, new Vector2(0, y + 3), Texto, HorizontalAlignment.Center, Size.X, 38, new Color("6b4a12"));
+            for (int i = 3; i >= 1; i--) DrawString(f, new Vector2(0, y), Texto, HorizontalAlignment.Center, Size.X, 38, new Color(0.96f, 0.84f, 0.48f, 0.08f * i));
+            DrawString(f, new Vector2(0, y), Texto, HorizontalAlignment.Center, Size.X, 38, new Color("f6d77a"));
             string sub = string.Join(" ", "VALVIRIA FABLE".ToCharArray());
             DrawString(EstiloV3.F(900, false), new Vector2(0, y + 23), sub, HorizontalAlignment.Center, Size.X, 12, new Color(0, 0, 0, 0.6f));
             DrawString(EstiloV3.F(900, false), new Vector2(0, y + 22), sub, HorizontalAlignment.Center, Size.X, 12, new Color(1, 1, 1, 0.92f));
@@ -163,9 +163,9 @@ public partial class CharSelectScreen : Control
         {
             Font f = ThemeArt.TitleFont;
             float y = 56f;
-            DrawString(f, new Vector2(0, y + 4), cbe, HorizontalAlignment.Center, Size.X, 46, new Color("5a3a0c"));
-            for (int i = 3; i >= 1; i--) DrawString(f, new Vector2(0, y), cbe, HorizontalAlignment.Center, Size.X, 46, new Color(0.96f, 0.84f, 0.48f, 0.08f * i));
-            DrawString(f, new Vector2(0, y), cbe, HorizontalAlignment.Center, Size.X, 46, new Color("f3d27a"));
+            DrawString(f, new Vector2(0, y + 4), Texto, HorizontalAlignment.Center, Size.X, 46, new Color("5a3a0c"));
+            for (int i = 3; i >= 1; i--) DrawString(f, new Vector2(0, y), Texto, HorizontalAlignment.Center, Size.X, 46, new Color(0.96f, 0.84f, 0.48f, 0.08f * i));
+            DrawString(f, new Vector2(0, y), Texto, HorizontalAlignment.Center, Size.X, 46, new Color("f3d27a"));
             string sub = string.Join(" ", "VALVIRIA FABLE".ToCharArray());
             float textoW = EstiloV3.F(900, false).GetStringSize(sub, HorizontalAlignment.Left, -1, 13).X;
             float cx = Size.X / 2f;

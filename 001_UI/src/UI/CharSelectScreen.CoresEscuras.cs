@@ -112,7 +112,7 @@ public partial class CharSelectScreen : Control
 
     private int _selected = -1;
 
-    private readonly List<(SpritePreview P, ib Data, int PaginaDaJogada)> _previewsAnimados = new List<(SpritePreview, ib, int)>();
+    private readonly List<(SpritePreview P, RotuloClicavel Data, int PaginaDaJogada)> _previewsAnimados = new List<(SpritePreview, RotuloClicavel, int)>();
 
     private ulong _abriuEm = Time.GetTicksMsec();
 

@@ -49,21 +49,21 @@ public partial class CharSelectScreen : Control
     private static int CustoDoPonto(int valor) => 2 + (valor - 1) / 10;
 
     /// <summary>Rótulo clicável sob um boneco.</summary>
-    private sealed partial class ib : Label
+    private sealed partial class RotuloClicavel : Label
     {
-        public Action cbj;
+        public Action AoClicar;
 
         public override void _Ready() => MouseFilter = MouseFilterEnum.Stop;
 
         public override void _GuiInput(InputEvent e)
         {
-            if (e is InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left } && cbj != null) { cbj(); AcceptEvent(); }
+            if (e is InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left } && AoClicar != null) { AoClicar(); AcceptEvent(); }
         }
     }
 
     private sealed partial class TituloDourado : Control
     {
-        public string cbe = "";
+        public string Texto = "";
     }
 
     private sealed partial class PaginacaoControl : Control

@@ -145,7 +145,7 @@ public partial class CharSelectScreen : Control
         int posicaoCursor = IDsEmOrdemEstática.IndexOf(_selected);
         int totalOpções = IDsEmOrdemEstática.Count;
         HashSet<int> engodosDetectados = new HashSet<int> { _selected };
-        foreach ((SpritePreview previa, ib rotuloSprite, int posicaoRelativa) in _previewsAnimados.OrderBy(j => j.Item3).ThenBy(pair => pair.Item1.Info?.Slot ?? 0)) {
+        foreach ((SpritePreview previa, RotuloClicavel rotuloSprite, int posicaoRelativa) in _previewsAnimados.OrderBy(j => j.Item3).ThenBy(pair => pair.Item1.Info?.Slot ?? 0)) {
             int idParaExibir = -1;
             if (posicaoCursor >= 0 && totalOpções > 1) {
                 int posiçãoPrévia = IDsEmOrdemEstática[((posicaoCursor + posicaoRelativa) % totalOpções + totalOpções) % totalOpções];
@@ -154,7 +154,7 @@ public partial class CharSelectScreen : Control
             Session.Characters.TryGetValue(idParaExibir, out CharInfo inf);
             previa.Visible = rotuloSprite.Visible = inf != null;
             if (inf != null) { previa.Show(inf, _direcaoDosBonecos); }
-            rotuloSprite.cbj = idParaExibir >= 0 ? new Action(() => Selecionar(idParaExibir)) : null;
+            rotuloSprite.AoClicar = idParaExibir >= 0 ? new Action(() => Selecionar(idParaExibir)) : null;
         }
     }
 

@@ -142,7 +142,7 @@ public partial class CharSelectScreen : Control
 
         private Vector2 Centro => new(Size.X / 2, Size.Y / 2);
 
-        private readonly hb[] _chips = new hb[6];
+        private readonly BotaoAtributo[] _chips = new BotaoAtributo[6];
         private const float Raio = 92;
 
         // Chips em volta do radar, um por vertice; AtualizarChips so atualiza valores e tooltips.
@@ -155,7 +155,7 @@ public partial class CharSelectScreen : Control
                 var pos = Centro + d * Raio;
                 if (Mathf.Abs(d.X) < 0.1f) pos.Y += Mathf.Sign(d.Y) * 22;
                 else { pos.X += Mathf.Sign(d.X) * 30; pos.Y += Mathf.Sign(d.Y) * 6; }
-                var h = new hb { Nome = Lang.T(_abrev[stat]), Indice = stat, Apertou = (s, delta) => OnChip?.Invoke(s, delta), Position = pos - new Vector2(23, 19), Size = new Vector2(46, 38), CustomMinimumSize = new Vector2(46, 38) };
+                var h = new BotaoAtributo { Nome = Lang.T(_abrev[stat]), Indice = stat, Apertou = (s, delta) => OnChip?.Invoke(s, delta), Position = pos - new Vector2(23, 19), Size = new Vector2(46, 38), CustomMinimumSize = new Vector2(46, 38) };
                 AddChild(h);
                 _chips[stat] = h;
             }

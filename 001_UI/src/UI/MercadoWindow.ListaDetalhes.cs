@@ -120,7 +120,7 @@ public partial class MercadoWindow : ThemedWindow
         int pages = Math.Max(1, (totalLinhas + _porPag - 1) / _porPag);
         bool paged = abaAberta == 0 || abaAberta == 2;
         rotuloPagina.Text = paged ? Lang.F("Pagina {0} de {1}", ejy + 1, pages) : Lang.F("{0} itens", totalLinhas);
-        ela.Disabled = !paged || ejy <= 0;
+        botaoAnterior.Disabled = !paged || ejy <= 0;
         botaoProxima.Disabled = !paged || ejy + 1 >= pages;
         BuildDetails();
     }
@@ -302,7 +302,7 @@ public partial class MercadoWindow : ThemedWindow
         priceLabel.Size = new Vector2(100, 20);
         block.AddChild(priceLabel);
         alturaDetalhes += 48;
-        return val => set(val, maxHint);
+        return val => MostrarNoDestaque(val, maxHint);
     }
 
     private void AddHighlightLabel(int first, int second)

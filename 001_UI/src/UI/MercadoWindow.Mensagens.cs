@@ -45,7 +45,7 @@ public partial class MercadoWindow : ThemedWindow
     LineEdit campoBusca, campoCarta;
     OptionButton opcoesOrdem, opcoesMoeda, opcoesRefino;
     Label rotuloDestaque, rotuloSaldos, rotuloCondicoes, rotuloPagina, rotuloMensagem, tituloLista, rotuloContagem, cabecalhoPreco;
-    Button ela, botaoProxima;
+    Button botaoAnterior, botaoProxima;
 
     static bool Aberta => janela != null && GodotObject.IsInstanceValid(janela) && janela.Visible;
 
@@ -216,13 +216,13 @@ public partial class MercadoWindow : ThemedWindow
     }
 
     /// <summary>Mostra <paramref name="valor"/> na linha de destaque.</summary>
-    void set(long valor, int moeda)
+    void MostrarNoDestaque(long valor, int moeda)
     {
         if (rotuloDestaque != null) rotuloDestaque.Text = Preco(valor, moeda);
     }
 
     /// <summary>Destaque com o total de <paramref name="quantidade"/> a <paramref name="preco"/> na moeda da linha escolhida.</summary>
-    void MostrarTotalNoDestaque(int quantidade, int preco) => set((long)quantidade * preco, linhaEscolhida?.Moeda ?? 0);
+    void MostrarTotalNoDestaque(int quantidade, int preco) => MostrarNoDestaque((long)quantidade * preco, linhaEscolhida?.Moeda ?? 0);
 
     /// <summary>Escolhe a linha (a já escolhida, solta) e remonta a lista e o detalhe.</summary>
     void EscolherLinha(Oferta it)

@@ -325,7 +325,7 @@ public partial class MercadoWindow : ThemedWindow
         rotuloContagem.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
         AddChild(rotuloContagem);
         float pagerX = listX + listWidth / 2f - 115f;
-        ela = CriarBotao("<", delegate
+        botaoAnterior = CriarBotao("<", delegate
         {
             if (ejw > 0)
             {
@@ -337,9 +337,9 @@ public partial class MercadoWindow : ThemedWindow
                 RecarregarLista();
             }
         }, false);
-        ela.Position = new(pagerX, bottomY);
-        ela.Size = new(36f, 28f);
-        AddChild(ela);
+        botaoAnterior.Position = new(pagerX, bottomY);
+        botaoAnterior.Size = new(36f, 28f);
+        AddChild(botaoAnterior);
         rotuloPagina = ThemedWindow.MakeLabel("", 12, true);
         rotuloPagina.Position = new(pagerX + 40f, bottomY + 4f);
         rotuloPagina.Size = new(150f, 20f);
