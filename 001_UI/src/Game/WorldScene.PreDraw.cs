@@ -58,7 +58,7 @@ namespace EvneVik.Game
         private readonly System.Collections.Generic.Dictionary<uint, HomunAiState> estadoDaIaPorCompanheiro = new();
         private readonly System.Collections.Generic.Dictionary<uint, GroundItemView> itensNoChao = new();
         private int ultimoHpVisto = -1;
-        private string iim = ""; private int iin = 1;
+        private string iim = ""; private int alcanceDeAtaque = 1;
         private Vector2I iiu = new(-1, -1);
         private Vector2 iiv = new(-1, -1);
         private readonly System.Collections.Generic.Dictionary<uint, (Vector2 p, double t)> posicoesAvisadasDaGuilda = new();

@@ -497,7 +497,7 @@ public partial class WorldScene
 
     private void OnGroundItemDisappear(Packet packet) => RemoveGroundItem(BitConverter.ToUInt32(packet.Data, 2));
 
-    private void OnAttackRangeUpdate(Packet packet) => iin = Math.Max(1, (int)BitConverter.ToUInt16(packet.Data, 2));
+    private void OnAttackRangeUpdate(Packet packet) => alcanceDeAtaque = Math.Max(1, (int)BitConverter.ToUInt16(packet.Data, 2));
 
     /// <summary>Lê uma chave como inteiro único ou como array de inteiros;
     /// null se a chave não existe.</summary>
