@@ -188,7 +188,7 @@ public static class DiscordPresenca
             atividade = new
             {
                 details = l1,
-                state = l2.Length >= 2 ? l2 : (string?)null,
+                state = l2.Length >= 2 ? l2 : null,
                 timestamps = new { start = iniciouEm },
                 assets = new
                 {

@@ -137,7 +137,7 @@ public static class BonusEquip
         {
             var valores = new object[args.Count];
             for (int k = 0; k < args.Count; k++)
-                valores[k] = args[k].Type == MoonSharp.Interpreter.DataType.Number ? (object)args[k].Number
+                valores[k] = args[k].Type == MoonSharp.Interpreter.DataType.Number ? args[k].Number
                     : args[k].Type == MoonSharp.Interpreter.DataType.String ? args[k].String : null;
             var r = nativa(valores);
             return r is { Length: > 0 } && r[0] is double d ? MoonSharp.Interpreter.DynValue.NewNumber(d) : MoonSharp.Interpreter.DynValue.Nil;

@@ -24,7 +24,7 @@ public static class WeaponActionTable
         if (view <= 0) return 0;
         if (ClientData.Lua.Globals["Expansion_Weapon_IDs"] is LuaTable expw)
         {
-            var id = expw[(object)(double)view];
+            var id = expw[(double)view];
             if (id is double d) return (int)d;
         }
         if (view < DirectViewLimit) return view;

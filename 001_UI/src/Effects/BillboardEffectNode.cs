@@ -377,7 +377,7 @@ if (_d.Truthy("fromSrc") || _d.Truthy("toSrc"))
 					size = new Vector2(
 						info.Width * layer.ScaleX * w / 100f * (layer.Mirror ? -1 : 1),
 						info.Height * layer.ScaleY * h / 100f);
-					offset += new Vector2((float)layer.X, (float)layer.Y);
+					offset += new Vector2(layer.X, layer.Y);
 					col *= layer.Color;
 					
 					if (!_d.Truthy("rotateToTarget")) angle += layer.Angle;

@@ -29,7 +29,7 @@ namespace EvneVik.Effects
         {
             this._escala = (float)this._def.N("scale", 1.0);
             this._alfa = (int)EffectManager.Rand(0.0, 99.99);
-            this._giro = Mathf.DegToRad((float)(int)EffectManager.Rand(0.0, 359.99));
+            this._giro = Mathf.DegToRad((int)EffectManager.Rand(0.0, 359.99));
             this._malha = new ImmediateMesh();
             StandardMaterial3D material3D = new StandardMaterial3D
             {
@@ -104,23 +104,23 @@ namespace EvneVik.Effects
             {
                 return true;
             }
-            float inclinacao = Mathf.DegToRad((float)this._inclinacao);
-            float balanco = Mathf.Sin(Mathf.DegToRad((float)(this._quadro % 360)));
+            float inclinacao = Mathf.DegToRad(_inclinacao);
+            float balanco = Mathf.Sin(Mathf.DegToRad(this._quadro % 360));
             Color color = new Color((float)this._def.N("red", 1.0), (float)this._def.N("green", 1.0), (float)this._def.N("blue", 1.0), Mathf.Min(1f, alfa));
             this._malha.SurfaceBegin(Mesh.PrimitiveType.Triangles);
             Vector3 pontoDentroAnterior = default(Vector3);
             Vector3 pontoForaAnterior = default(Vector3);
             for (int i = 0; i <= 10; i++)
             {
-                float angulo = this._giro + Mathf.DegToRad((float)i * 36f);
+                float angulo = this._giro + Mathf.DegToRad(i * 36f);
                 Vector3 direcao = new Vector3(Mathf.Cos(angulo), 0f, Mathf.Sin(angulo));
-                float largura = 15f + 4.5f * Mathf.Sin(Mathf.DegToRad((float)i * 9f)) * balanco;
+                float largura = 15f + 4.5f * Mathf.Sin(Mathf.DegToRad(i * 9f)) * balanco;
                 Vector3 pontoDentro = direcao * (this._raio / 5f * this._escala);
                 Vector3 pontoFora = pontoDentro + (direcao * (largura * Mathf.Cos(inclinacao) / 5f) + new Vector3(0f, -largura * Mathf.Sin(inclinacao) / 5f, 0f)) * this._escala;
                 if (i > 0)
                 {
-                    float u = (float)(i - 1) / 10f;
-                    float u2 = (float)i / 10f;
+                    float u = (i - 1) / 10f;
+                    float u2 = i / 10f;
                     this.Ponto(pontoDentroAnterior, u, 1f, color);
                     this.Ponto(pontoForaAnterior, u, 0f, color);
                     this.Ponto(pontoDentro, u2, 1f, color);

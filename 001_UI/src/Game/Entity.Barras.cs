@@ -174,7 +174,7 @@ namespace EvneVik.Game
             {
                 if (_fitasHp == null) _fitasHp = BarTextures.Hp;
                 if (_fitasSp == null) _fitasSp = BarTextures.Sp;
-                float altura = (HasSp ? (float)Size.Y / (Ap >= 0 ? 3 : 2) : (float)Size.Y);
+                float altura = (HasSp ? Size.Y / (Ap >= 0 ? 3 : 2) : Size.Y);
                 DesenharFita(0, altura, Hp, _fitasHp);
                 if (HasSp) DesenharFita(altura, altura, Sp, _fitasSp);
                 if (HasSp && Ap >= 0)

@@ -817,7 +817,7 @@ public partial class GameClient : Godot.Node
         {
             uint charId = BitConverter.ToUInt32(pkt.Data, p);
             uint accId = BitConverter.ToUInt32(pkt.Data, p + 4);
-            int vip = (int)pkt.Data[p + 8];
+            int vip = pkt.Data[p + 8];
             int x = BitConverter.ToInt16(pkt.Data, p + 9);
             int y = BitConverter.ToInt16(pkt.Data, p + 11);
             string mapa = Core.Enc.ToDisplay(new BinReader(pkt.Data, p + 13).FixedString(24));

@@ -91,7 +91,7 @@ public static class Inventory
                 WearState = (int)BitConverter.ToUInt32(d, o + 9),
                 Identified = (d[o + 33] & 0x01) != 0,
                 Favorito = (d[o + 33] & 0x02) != 0,
-                Expira = (long)BitConverter.ToUInt32(d, o + 29),
+                Expira = BitConverter.ToUInt32(d, o + 29),
             };
             // Tipo 10 fica com a posicao 0x8000; os outros usam o valor lido como posicao.
             if (it.Type == 10)
@@ -129,7 +129,7 @@ public static class Inventory
                 Identified = (d[o + 67] & 0x01) != 0,
                 Damaged = (d[o + 67] & 0x02) != 0,
                 Favorito = (d[o + 67] & 0x04) != 0,
-                Expira = (long)BitConverter.ToUInt32(d, o + 31),
+                Expira = BitConverter.ToUInt32(d, o + 31),
             };
             for (int i = 0; i < 4; i++) it.Cards[i] = (int)BitConverter.ToUInt32(d, o + 15 + i * 4);
             it.LerOpcoes(d, o + 40);
@@ -165,7 +165,7 @@ public static class Inventory
                 Amount = amount,
                 Refine = d[EquipSize],
                 Grade = d[EquipSize + 1],
-                Expira = (long)BitConverter.ToUInt32(d, NormalSize),
+                Expira = BitConverter.ToUInt32(d, NormalSize),
                 Favorito = d[65] != 0,
             };
             for (int i = 0; i < 4; i++) item.Cards[i] = (int)BitConverter.ToUInt32(d, 12 + i * 4);

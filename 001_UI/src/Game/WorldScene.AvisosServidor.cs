@@ -15,12 +15,12 @@ public partial class WorldScene : Node
     private void CpStatus(Packet p)
     {
         if (BitConverter.ToUInt16(p.Data, 2) is >= 1266 and <= 1269) EncerrarMercenario(Mercenario.Gid);   // fim do contrato do mercenario: sai e leva a ficha
-        ApplyStatus((int)BitConverter.ToUInt16(p.Data, 2), (string?)null, null);
+        ApplyStatus(BitConverter.ToUInt16(p.Data, 2), null, null);
     }
-    private void CpStatusTxt(Packet p) => ApplyStatus((int)BitConverter.ToUInt16(p.Data, 2), BitConverter.ToInt32(p.Data, 4).ToString(), null);
-    private void CpChar(Packet p) => ApplyStatus((int)BitConverter.ToUInt16(p.Data, 2), (string?)null, ColorOf(BitConverter.ToUInt32(p.Data, 4)));
-    private void CpTxt(Packet p) => ApplyStatus((int)BitConverter.ToUInt16(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 6).FixedString(p.Data.Length - 6)), null);
-    private void CpSts(Packet p) => ApplyStatus((int)BitConverter.ToUInt16(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 10).FixedString(p.Data.Length - 10)), ColorOf(BitConverter.ToUInt32(p.Data, 6)));
+    private void CpStatusTxt(Packet p) => ApplyStatus(BitConverter.ToUInt16(p.Data, 2), BitConverter.ToInt32(p.Data, 4).ToString(), null);
+    private void CpChar(Packet p) => ApplyStatus(BitConverter.ToUInt16(p.Data, 2), null, ColorOf(BitConverter.ToUInt32(p.Data, 4)));
+    private void CpTxt(Packet p) => ApplyStatus(BitConverter.ToUInt16(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 6).FixedString(p.Data.Length - 6)), null);
+    private void CpSts(Packet p) => ApplyStatus(BitConverter.ToUInt16(p.Data, 4), Enc.ToDisplay(new BinReader(p.Data, 10).FixedString(p.Data.Length - 10)), ColorOf(BitConverter.ToUInt32(p.Data, 6)));
     private void CpAnn(Packet p)
     {
         string text = Enc.ToDisplay(new BinReader(p.Data, 4).FixedString(p.Data.Length - 4));
@@ -310,7 +310,7 @@ public partial class WorldScene : Node
         for (int pos = 8; pos + 12 <= p.Data.Length; pos += 12)
         {
             int item = (int)BitConverter.ToUInt32(p.Data, pos + 4);
-            if (item > 0) roleta.Premios[((int)BitConverter.ToUInt16(p.Data, pos), (int)BitConverter.ToUInt16(p.Data, pos + 2))] = (item, (int)BitConverter.ToUInt16(p.Data, pos + 8));
+            if (item > 0) roleta.Premios[(BitConverter.ToUInt16(p.Data, pos), BitConverter.ToUInt16(p.Data, pos + 2))] = (item, BitConverter.ToUInt16(p.Data, pos + 8));
         }
         Log.Info($"[roleta] {roleta.Premios.Count} premios na tabela");
         roleta.QueueRedraw();

@@ -433,7 +433,7 @@ public partial class WorldScene : Node
                 return true;
             case "/pvpinfo":
                 GameClient.Instance.Map?.Send(new PacketWriter(0x020F, 10)
-                    .U32((uint)(Session.Current?.CharId ?? 0))
+                    .U32(Session.Current?.CharId ?? 0)
                     .U32(Session.AccountId), false);
                 return true;
             case "/hunting":

@@ -15,12 +15,12 @@ public partial class WorldScene : Node
 {
     private void RegistrarPacotesDiversos()
     {
-        this._handlers[(ushort)2068] = new Action<Packet>(HandleCompradorAbriu);
-        this._handlers[(ushort)2070] = new Action<Packet>(HandleCompradorFechou);
-        this._handlers[(ushort)2072] = new Action<Packet>(HandleCompradorLista);
-        this._handlers[(ushort)2084] = new Action<Packet>(HandleCompradorFalhou);
-        this._handlers.TryAdd((ushort)2076, new Action<Packet>(HandleShoplistBuyAck));
-        this._handlers.TryAdd((ushort)2532, new Action<Packet>(HandleCompradorVenda));
+        this._handlers[2068] = new Action<Packet>(HandleCompradorAbriu);
+        this._handlers[2070] = new Action<Packet>(HandleCompradorFechou);
+        this._handlers[2072] = new Action<Packet>(HandleCompradorLista);
+        this._handlers[2084] = new Action<Packet>(HandleCompradorFalhou);
+        this._handlers.TryAdd(2076, new Action<Packet>(HandleShoplistBuyAck));
+        this._handlers.TryAdd(2532, new Action<Packet>(HandleCompradorVenda));
     }
     private void ProcessarHudExtra(double delta)
     {
@@ -129,22 +129,22 @@ public partial class WorldScene : Node
 	{
 		WorldScene.PacotesDeCampo handlers = new WorldScene.PacotesDeCampo();
 		handlers.Cena = this;
-		this._handlers[(ushort)717] = new Action<Packet>(handlers.OnMemorialInfo);
+		this._handlers[717] = new Action<Packet>(handlers.OnMemorialInfo);
 		Action<Packet> anterior;
-		handlers.AvisoAnterior = this._handlers.TryGetValue((ushort)718, out anterior) ? anterior : null;
-		this._handlers[(ushort)718] = new Action<Packet>(handlers.OnMemorialNotice);
-		this._handlers[(ushort)734] = new Action<Packet>(handlers.OnBattlefieldScore);
-		this._handlers[(ushort)732] = new Action<Packet>(handlers.OnBattlefieldChat);
+		handlers.AvisoAnterior = this._handlers.TryGetValue(718, out anterior) ? anterior : null;
+		this._handlers[718] = new Action<Packet>(handlers.OnMemorialNotice);
+		this._handlers[734] = new Action<Packet>(handlers.OnBattlefieldScore);
+		this._handlers[732] = new Action<Packet>(handlers.OnBattlefieldChat);
 		this.IgnorarPacotes(new ushort[]
 		{
 			733,
 			735,
 			2574
 		});
-		this._handlers[(ushort)2264] = new Action<Packet>(handlers.OnQueueJoinResult);
-		this._handlers[(ushort)2265] = new Action<Packet>(handlers.OnQueuePosition);
-		this._handlers[(ushort)2267] = new Action<Packet>(handlers.OnQueueLeaveResult);
-		this._handlers[(ushort)2271] = new Action<Packet>(OnBattlefieldInvite);
+		this._handlers[2264] = new Action<Packet>(handlers.OnQueueJoinResult);
+		this._handlers[2265] = new Action<Packet>(handlers.OnQueuePosition);
+		this._handlers[2267] = new Action<Packet>(handlers.OnQueueLeaveResult);
+		this._handlers[2271] = new Action<Packet>(OnBattlefieldInvite);
 	}
 	private void PedirCampoDeBatalha(string campo, int tipo)
 	{
@@ -157,11 +157,11 @@ public partial class WorldScene : Node
 	}
 	private void RegistrarPacotesDeGuilda()
 	{
-		this._handlers[(ushort)354] = new Action<Packet>(HandleGuildSkills);
+		this._handlers[354] = new Action<Packet>(HandleGuildSkills);
 		Guild.PedirSkills = (WorldScene.Lambdas.pedirSkillsDaGuilda ?? (WorldScene.Lambdas.pedirSkillsDaGuilda = new Action(WorldScene.Lambdas.Instancia.PedirSkillsDaGuilda)));
 		Guild.SubirSkill = (WorldScene.Lambdas.subirSkillDaGuilda ?? (WorldScene.Lambdas.subirSkillDaGuilda = new Action<int>(WorldScene.Lambdas.Instancia.SubirSkillDaGuilda)));
-		this._handlers[(ushort)332] = new Action<Packet>(HandleGuildRelacoes);
-		this._handlers[(ushort)352] = new Action<Packet>(HandleGuildTabela);
+		this._handlers[332] = new Action<Packet>(HandleGuildRelacoes);
+		this._handlers[352] = new Action<Packet>(HandleGuildTabela);
 	}
 	private void MostrarHabilidadesDaGuilda()
 	{
@@ -318,22 +318,22 @@ public partial class WorldScene : Node
 		WorldScene.PacotesDeStatus handlers = new WorldScene.PacotesDeStatus();
 		handlers.Cena = this;
 		Action<Packet> action;
-		handlers.AnteriorComTempo = this._handlers.TryGetValue((ushort)2435, out action) ? action : null;
-		this._handlers[(ushort)2435] = new Action<Packet>(handlers.OnBuffStartVisual);
+		handlers.AnteriorComTempo = this._handlers.TryGetValue(2435, out action) ? action : null;
+		this._handlers[2435] = new Action<Packet>(handlers.OnBuffStartVisual);
 		Action<Packet> action2;
-		handlers.AnteriorNaVisao = this._handlers.TryGetValue((ushort)2436, out action2) ? action2 : null;
-		this._handlers[(ushort)2436] = new Action<Packet>(handlers.OnBuffEnterVisual);
+		handlers.AnteriorNaVisao = this._handlers.TryGetValue(2436, out action2) ? action2 : null;
+		this._handlers[2436] = new Action<Packet>(handlers.OnBuffEnterVisual);
 		Action<Packet> action3;
-		handlers.AnteriorSemTempo = this._handlers.TryGetValue((ushort)406, out action3) ? action3 : null;
-		this._handlers[(ushort)406] = new Action<Packet>(handlers.OnBuffChangeVisual);
-		this._handlers[(ushort)2619] = new Action<Packet>(handlers.OnHatEffect);
-		this._handlers[(ushort)464] = new Action<Packet>(handlers.OnSpirits);
-		this._handlers[(ushort)481] = new Action<Packet>(handlers.OnSpirits2);
-		this._handlers[(ushort)2920] = new Action<Packet>(handlers.OnSpiritsExtended);
-		this._handlers[(ushort)2931] = new Action<Packet>(handlers.OnSpirits3);
-		this._handlers[(ushort)2255] = new Action<Packet>(handlers.OnSpiritCharms);
-		this._handlers[(ushort)2019] = new Action<Packet>(handlers.OnItemListWindowOpen);
-		this._handlers[(ushort)1088] = new Action<Packet>(handlers.OnMillenniumShields);
+		handlers.AnteriorSemTempo = this._handlers.TryGetValue(406, out action3) ? action3 : null;
+		this._handlers[406] = new Action<Packet>(handlers.OnBuffChangeVisual);
+		this._handlers[2619] = new Action<Packet>(handlers.OnHatEffect);
+		this._handlers[464] = new Action<Packet>(handlers.OnSpirits);
+		this._handlers[481] = new Action<Packet>(handlers.OnSpirits2);
+		this._handlers[2920] = new Action<Packet>(handlers.OnSpiritsExtended);
+		this._handlers[2931] = new Action<Packet>(handlers.OnSpirits3);
+		this._handlers[2255] = new Action<Packet>(handlers.OnSpiritCharms);
+		this._handlers[2019] = new Action<Packet>(handlers.OnItemListWindowOpen);
+		this._handlers[1088] = new Action<Packet>(handlers.OnMillenniumShields);
 	}
     private void AplicarAmuletos(uint id, int tipo, int quantidade)
     {

@@ -173,8 +173,8 @@ public partial class WorldScene
 	void OnMoveEntry(Packet p) => AoReceberUnidade(p, TipoDeUnidade.Andando);
 
 	/// <summary>Parâmetro do personagem: tipo (u16) e valor (i32 / u32).</summary>
-	void OnParChange(Packet p) => AplicarParametro((int)BitConverter.ToUInt16(p.Data, 2), (long)BitConverter.ToInt32(p.Data, 4));
-	void OnLongParChange(Packet p) => AplicarParametro((int)BitConverter.ToUInt16(p.Data, 2), (long)BitConverter.ToUInt32(p.Data, 4));
+	void OnParChange(Packet p) => AplicarParametro(BitConverter.ToUInt16(p.Data, 2), BitConverter.ToInt32(p.Data, 4));
+	void OnLongParChange(Packet p) => AplicarParametro(BitConverter.ToUInt16(p.Data, 2), BitConverter.ToUInt32(p.Data, 4));
 
 	/// <summary>Opção (efeitos do corpo), nível e virtude de uma entidade visível.</summary>
 	void OnStateChange2(Packet p)

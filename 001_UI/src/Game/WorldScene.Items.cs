@@ -164,7 +164,7 @@ public partial class WorldScene : Node
         double latest = 0.0;
         foreach (var (attackerId, hit) in ultimoAtacantePorAlvo)
         {
-            if ((object)hit.Item1 == _jogador && !(now - hit.Item2 > 3000.0) && !(hit.Item2 <= latest) && _entidades.TryGetValue(attackerId, out var attacker) && HomunIsEnemy(attacker))
+            if (hit.Item1 == _jogador && !(now - hit.Item2 > 3000.0) && !(hit.Item2 <= latest) && _entidades.TryGetValue(attackerId, out var attacker) && HomunIsEnemy(attacker))
             {
                 result = attacker;
                 latest = hit.Item2;
@@ -506,8 +506,8 @@ public partial class WorldScene : Node
         material.SetShaderParameter(SN.De("depth_bias"), 0.3f);
         node3D.AddChild(meshInstance3D);
         _mapa.Root.AddChild(node3D);
-        float x = (float)cellX + (float)(subX - 6) / 12f;
-        float y = (float)cellY + (float)(subY - 6) / 12f;
+        float x = cellX + (subX - 6) / 12f;
+        float y = cellY + (subY - 6) / 12f;
         Vector3 vector = _mapa.RoPosition(x, y);
         node3D.Position = vector;
         if (animate)
@@ -656,7 +656,7 @@ public partial class WorldScene : Node
         {
             return;
         }
-        if (!itensNoChao.TryGetValue(itemParaPegar, out var item) || _jogador.IsDead || (double)Time.GetTicksMsec() / 1000.0 > prazoParaPegar)
+        if (!itensNoChao.TryGetValue(itemParaPegar, out var item) || _jogador.IsDead || Time.GetTicksMsec() / 1000.0 > prazoParaPegar)
         {
             itemParaPegar = 0u;
         }

@@ -247,7 +247,7 @@ public partial class WorldScene : Node
         }
         _pontosEnviados = true;
         _jogador.BarsProvider = () => _jogador.IsDead ? null
-            : ((float, float, bool)?)(_jogador.Hp / (float)Math.Max(1, _jogador.MaxHp), _jogador.Sp / (float)Math.Max(1, _jogador.MaxSp), true);
+            : (_jogador.Hp / (float)Math.Max(1, _jogador.MaxHp), _jogador.Sp / (float)Math.Max(1, _jogador.MaxSp), true);
 
         _entidades[_jogador.Id] = _jogador;
         Entity.IdDoJogador = _jogador.Id;

@@ -322,7 +322,7 @@ public partial class WorldScene : Node
                 }
                 else
                 {
-                    Party.SetPosition(_lid, (string)v.ReadStr(16, 80), 0, _lx, BitConverter.ToUInt16(v.Data, 18));
+                    Party.SetPosition(_lid, v.ReadStr(16, 80), 0, _lx, BitConverter.ToUInt16(v.Data, 18));
                 }
             };
         _handlers[0x0AE4] = OnPartyMemberInfo;

@@ -236,7 +236,7 @@ public partial class WorldScene : Node
                 continue;
             }
             bool grande = entity.Job == 19922;
-            float fase = (float)(entity.Id % 997u) * 0.37f;
+            float fase = entity.Id % 997u * 0.37f;
             float t = tempoDaVidaNaAgua * (grande ? 0.35f : 0.55f) + fase;
             float raio = grande ? 0.8f : 1.8f;
             Vector2 nado = new Vector2(Mathf.Sin(t) * raio, Mathf.Sin(t * 2f + fase) * raio * 0.6f);
@@ -259,7 +259,7 @@ public partial class WorldScene : Node
 
     private void RegistrarHandlersDeEstado()
     {
-        _handlers[(ushort)650] = OnStateChange2;
+        _handlers[650] = OnStateChange2;
     }
 
     private void DefinirVirtudePacote(Entity entity, int opcoes)
@@ -480,7 +480,7 @@ public partial class WorldScene : Node
     {
         if (fx.StartsWith("rastro:"))
         {
-            e.CorDoRastro = (enabled ? Color.FromHtml(fx.Substring(7).AsSpan()) : ((Color?)null));
+            e.CorDoRastro = (enabled ? Color.FromHtml(fx.Substring(7).AsSpan()) : null);
             IniciarTimerDeRastro();
             return true;
         }

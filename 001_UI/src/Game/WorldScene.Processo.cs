@@ -536,7 +536,7 @@ public partial class WorldScene : Node
         UI.PosicaoDasJanelas.GuardarAbertas((_hud as Node)?.GetNodeOrNull("HudRoot"));
         if (SalvarChatSozinho && _hud != null) SalvarTestChat(true);
 
-        AtualizarDiscord((string)null);
+        AtualizarDiscord(null);
         // Sai do mapa: para os efeitos por tela e solta o cursor do sistema operacional
         RenderingServer.GlobalShaderParameterSet(Core.SN.De("cam_fade"), (Variant)0.0f);
         RenderingServer.GlobalShaderParameterSet(Core.SN.De("ciclo_luz"), (Variant)Vector3.One);

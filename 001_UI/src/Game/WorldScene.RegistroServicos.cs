@@ -123,12 +123,12 @@ public partial class WorldScene
 		EvneVik.UI.BancoWindow.PedirFechar = CloseBank;
 		EvneVik.UI.BancoWindow.Depositar = BankDeposit;
 		EvneVik.UI.BancoWindow.Sacar = BankWithdraw;
-		EvneVik.UI.BancoWindow.ZenyComVoce = () => _cartZeny >= 0 ? (long)_cartZeny : ZenyAtual();
+		EvneVik.UI.BancoWindow.ZenyComVoce = () => _cartZeny >= 0 ? _cartZeny : ZenyAtual();
 
 		_handlers[0x9A6] = OnBancoSaldo;
 		_handlers[0x9A8] = OnBancoDeposito;
 		_handlers[0x9AA] = OnBancoSaque;
-		IgnorarPacotes((ushort)0x9B7, (ushort)0x9B9);
+		IgnorarPacotes(0x9B7, 0x9B9);
 	}
 	void PedirPresenca() => GameClient.Instance.Map?.Send(new PacketWriter(0xA68, 3).U8(5), false);
 	void RegistrarPacotesMelhoriaDeItens()

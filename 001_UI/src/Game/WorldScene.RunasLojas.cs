@@ -101,8 +101,8 @@ public partial class WorldScene : Node
 		{
 			int o = 9 + i * 8;
 			lista.Add(((int)BitConverter.ToUInt32(p.Data, o),
-				(int)BitConverter.ToUInt16(p.Data, o + 4),
-				(int)BitConverter.ToUInt16(p.Data, o + 6)));
+                BitConverter.ToUInt16(p.Data, o + 4),
+                BitConverter.ToUInt16(p.Data, o + 6)));
 		}
 		if (TestRunas) Log.Info($"[runas] tag {tag}: {lista.Count} tabuas ativadas");
 		BuscaRunas().TabuasDaTag(tag, lista);
@@ -167,7 +167,7 @@ public partial class WorldScene : Node
 	private void OnSkillDamage(Packet p)
 	{
 		var d = p.Data;
-		GolpeDeSkill(d, (int)BitConverter.ToUInt16(d, 2),
+		GolpeDeSkill(d, BitConverter.ToUInt16(d, 2),
 			BitConverter.ToUInt32(d, 4), BitConverter.ToUInt32(d, 8),
 			BitConverter.ToInt32(d, 16), BitConverter.ToInt32(d, 20), BitConverter.ToInt32(d, 24),
 			BitConverter.ToInt16(d, 30), (sbyte)d[32]);
@@ -175,7 +175,7 @@ public partial class WorldScene : Node
 	private void OnSkillDamageGround(Packet p)
 	{
 		var d = p.Data;
-		GolpeDeSkill(d, (int)BitConverter.ToUInt16(d, 2),
+		GolpeDeSkill(d, BitConverter.ToUInt16(d, 2),
 			BitConverter.ToUInt32(d, 4), BitConverter.ToUInt32(d, 8),
 			BitConverter.ToInt32(d, 16), BitConverter.ToInt32(d, 20),
 			BitConverter.ToInt16(d, 28), BitConverter.ToInt16(d, 32), (sbyte)d[34]);

@@ -242,10 +242,10 @@ public partial class WorldScene : Node
         if (ComandoDeOpcao(cmd, valor)) return true;
         switch (cmd)
         {
-            case "/accept": case "/aceitar": mapa?.Send(new PacketWriter((ushort)0x2c8, 3).U8(0)); Aviso(Lang.T("Convites de grupo: aceitando.")); return true;
-            case "/refuse": case "/recusar": mapa?.Send(new PacketWriter((ushort)0x2c8, 3).U8(1)); Aviso(Lang.T("Convites de grupo: recusando todos.")); return true;
-            case "/changedress": case "/nocosplay": mapa?.Send(new PacketWriter((ushort)0xae8, 2)); return true;
-            case "/memo": mapa?.Send(new PacketWriter((ushort)0x11d, 2)); return true;
+            case "/accept": case "/aceitar": mapa?.Send(new PacketWriter(0x2c8, 3).U8(0)); Aviso(Lang.T("Convites de grupo: aceitando.")); return true;
+            case "/refuse": case "/recusar": mapa?.Send(new PacketWriter(0x2c8, 3).U8(1)); Aviso(Lang.T("Convites de grupo: recusando todos.")); return true;
+            case "/changedress": case "/nocosplay": mapa?.Send(new PacketWriter(0xae8, 2)); return true;
+            case "/memo": mapa?.Send(new PacketWriter(0x11d, 2)); return true;
             case "/hi":
                 // cumprimenta cada amigo online por fala privada; /hi mensagem troca o "Hi"
                 var amigosOn = Friends.List.Values.Where(f => f.Online).ToList();
@@ -255,25 +255,25 @@ public partial class WorldScene : Node
                 return true;
             case "/q": ChatRooms.Leave?.Invoke(); return true;
             case "/ex":
-                if (valor.Length == 0) { mapa?.Send(new PacketWriter((ushort)0xd3, 2)); return true; }
-                mapa?.Send(new PacketWriter((ushort)0xcf, 27).Bytes(PackMsg(valor)).U8(0));
+                if (valor.Length == 0) { mapa?.Send(new PacketWriter(0xd3, 2)); return true; }
+                mapa?.Send(new PacketWriter(0xcf, 27).Bytes(PackMsg(valor)).U8(0));
                 nomeDoBloqueioPedido = valor; return true;
             case "/in":
                 if (valor.Length == 0) { Aviso(Lang.T("Uso: /in Nome do personagem")); return true; }
-                mapa?.Send(new PacketWriter((ushort)0xcf, 27).Bytes(PackMsg(valor)).U8(1));
+                mapa?.Send(new PacketWriter(0xcf, 27).Bytes(PackMsg(valor)).U8(1));
                 nomeDoBloqueioPedido = valor; return true;
-            case "/expulsos": mapa?.Send(new PacketWriter((ushort)0x14f, 6).U32(4)); return true;
-            case "/exall": mapa?.Send(new PacketWriter((ushort)0xd0, 3).U8(0)); return true;
-            case "/inall": mapa?.Send(new PacketWriter((ushort)0xd0, 3).U8(1)); return true;
+            case "/expulsos": mapa?.Send(new PacketWriter(0x14f, 6).U32(4)); return true;
+            case "/exall": mapa?.Send(new PacketWriter(0xd0, 3).U8(0)); return true;
+            case "/inall": mapa?.Send(new PacketWriter(0xd0, 3).U8(1)); return true;
             case "/chat": if (valor.Length == 0) Aviso(Lang.T("Uso: /chat Titulo da sala")); else ChatRooms.Create?.Invoke(valor, 20, true, ""); return true;
-            case "/doridori": mapa?.Send(new PacketWriter((ushort)0x1ed, 2)); Gesto(4); return true;
+            case "/doridori": mapa?.Send(new PacketWriter(0x1ed, 2)); Gesto(4); return true;
             case "/bangbang": Gira(-1); return true;
             case "/bingbing": Gira(1); return true;
             case "/guildinvite":   // convite por nome, sem clicar no personagem
                 if (valor.Length == 0) Aviso(Lang.T("Uso: /guildinvite NomeDoPersonagem")); else Guild.InviteByName?.Invoke(valor.Trim('"'));
                 return true;
             case "/breakguild":   // o lider desfaz a guilda quando ninguem mais e membro
-                if (valor.Length == 0) Aviso(Lang.T("Uso: /breakguild NomeDaGuilda (so o lider, com a guilda vazia)")); else mapa?.Send(new PacketWriter((ushort)0x15d, 42).Fixed(valor, 40, true));
+                if (valor.Length == 0) Aviso(Lang.T("Uso: /breakguild NomeDaGuilda (so o lider, com a guilda vazia)")); else mapa?.Send(new PacketWriter(0x15d, 42).Fixed(valor, 40, true));
                 return true;
             case "/sound": AudioSettings.Effects = AudioSettings.Effects > 0f ? 0f : .6f; AudioSettings.Apply(); ClientConfig.Save(); Alternado("Sound", AudioSettings.Effects > 0f); return true;
             case "/bgm":   AudioSettings.Music = AudioSettings.Music > 0f ? 0f : .5f;   AudioSettings.Apply(); ClientConfig.Save(); Alternado("BGM", AudioSettings.Music > 0f); return true;
@@ -286,7 +286,7 @@ public partial class WorldScene : Node
                 Aviso(Lang.F("Camera: {0}", Lang.T(GraphicsSettings.CameraLabels[GraphicsSettings.CameraStyle]))); return true;
             case "/navi": if (string.IsNullOrWhiteSpace(valor)) Navegacao(); else Navegar(valor); return true;
             case "/navegacao": case "/navigation": Navegacao(); return true;
-            case "/clan": case "/cla": if (valor.Length == 0) Clan(); else { var msg = Enc.FromDisplay(Enc.ToDisplay(Session.Current.Name) + " : " + valor); var w = new PacketWriter((ushort)0x98d, msg.Length + 5).U16(0); w.Bytes(msg).U8(0); mapa?.Send(w, true); } return true;
+            case "/clan": case "/cla": if (valor.Length == 0) Clan(); else { var msg = Enc.FromDisplay(Enc.ToDisplay(Session.Current.Name) + " : " + valor); var w = new PacketWriter(0x98d, msg.Length + 5).U16(0); w.Bytes(msg).U8(0); mapa?.Send(w, true); } return true;
             case "/evoluir": case "/evolucao": PerguntarEvolucaoDoMascote(); return true;
             // /noctrl troca o modo de ataque do clique
             case "/noctrl": case "/nc": AtaqueSoComCtrl = !AtaqueSoComCtrl; SalvarComandos(); Aviso(Lang.T(AtaqueSoComCtrl ? "Clique da um golpe so; Ctrl+clique ataca sem parar." : "Clique ataca sem parar; Shift+clique da um golpe so.")); return true;
@@ -299,7 +299,7 @@ public partial class WorldScene : Node
     {
         if (_jogador == null) return;
         _jogador.HeadDir = 0; _jogador.ServerDir = (_jogador.ServerDir + d % 8 + 8) % 8;
-        GameClient.Instance.Map?.Send(new PacketWriter((ushort)0x361, 5).U16(0).U8(_jogador.ServerDir));
+        GameClient.Instance.Map?.Send(new PacketWriter(0x361, 5).U16(0).U8(_jogador.ServerDir));
     }
 
     // /doridori: abana a cabeca, um passo a cada 0,25 s, e volta a olhar em frente no fim.
@@ -316,7 +316,7 @@ public partial class WorldScene : Node
             {
                 if (_jogador == null) return;
                 var cabeca = indice == total - 1 ? 0 : passo;
-                GameClient.Instance.Map?.Send(new PacketWriter((ushort)0x361, 5).U16((ushort)cabeca).U8(_jogador.ServerDir));
+                GameClient.Instance.Map?.Send(new PacketWriter(0x361, 5).U16((ushort)cabeca).U8(_jogador.ServerDir));
             };
         }
     }

@@ -331,7 +331,7 @@ public partial class WorldScene
         {
             int id = BitConverter.ToInt16(p.Data, off);
             gastos[id] = p.Data.AsSpan(off, reg).ToArray();
-            disponiveis.Add((id, (int)BitConverter.ToUInt32(p.Data, off + 2), (int)p.Data[off + 22]));
+            disponiveis.Add((id, (int)BitConverter.ToUInt32(p.Data, off + 2), p.Data[off + 22]));
         }
         EscolherItemAlvo(Lang.T("Consertar"), Lang.T("Qual item voce quer consertar?"), disponiveis, id => GameClient.Instance.Map?.Send(new PacketWriter(0xb66, 26).Bytes(gastos[id])));
     }

@@ -248,7 +248,7 @@ public partial class WorldScene : Node
 
 		if (tempo > 0)
 		{
-			origem.PlayAction(origem.IsPlayerLike ? 12 : 0, (float)tempo);
+			origem.PlayAction(origem.IsPlayerLike ? 12 : 0, tempo);
 			origem.StartCast(tempo / 1000f);
 			if (origem == _jogador)
 				HotBar.Atual?.Conjurar(skill, tempo / 1000f);

@@ -11,7 +11,7 @@ namespace EvneVik.Game;
 
 public partial class WorldScene
 {
-    private void OnLongParChange2(Packet packet) => AplicarParametro((int)BitConverter.ToUInt16(packet.Data, 2), BitConverter.ToInt64(packet.Data, 4));
+    private void OnLongParChange2(Packet packet) => AplicarParametro(BitConverter.ToUInt16(packet.Data, 2), BitConverter.ToInt64(packet.Data, 4));
 
     /// <summary>Atualiza a Status do HUD com os atributos recebidos.</summary>
     private void OnStatus(Packet packet) => _hud.SetStats(packet.Data);
@@ -27,7 +27,7 @@ public partial class WorldScene
     {
         if (!_entidades.TryGetValue(BitConverter.ToUInt32(packet.Data, 2), out var entity)) return;
         entity.Revive();
-        if ((object)entity == _jogador)
+        if (entity == _jogador)
         {
             _hud.ShowDeath(false);
             // fecha o menu de morte
@@ -44,9 +44,9 @@ public partial class WorldScene
         entity.BodyState = BitConverter.ToInt16(packet.Data, 6);
         entity.HealthState = BitConverter.ToInt16(packet.Data, 8);
         entity.EffectState = BitConverter.ToInt32(packet.Data, 10);
-        if ((object)entity == _jogador && Session.Current != null) Session.Current.Option = entity.EffectState;
-        if ((object)entity == _jogador) _hud.TelaDeEstado?.Definir((entity.HealthState & 16) != 0, (entity.HealthState & 1) != 0);
-        entity.ApplyStates((object)entity == _jogador);
+        if (entity == _jogador && Session.Current != null) Session.Current.Option = entity.EffectState;
+        if (entity == _jogador) _hud.TelaDeEstado?.Definir((entity.HealthState & 16) != 0, (entity.HealthState & 1) != 0);
+        entity.ApplyStates(entity == _jogador);
         AtualizarEstadosVisuais(entity);
         SincronizarVirtudes(entity, 0);
     }
@@ -55,10 +55,10 @@ public partial class WorldScene
     private void OnCompass(Packet packet)
     {
         uint rgb = BitConverter.ToUInt32(packet.Data, 19);
-        Color marca = new Color((float)((rgb >> 16) & 255L) / 255f, (float)((rgb >> 8) & 255L) / 255f, (float)(rgb & 255L) / 255f);
+        Color marca = new Color(((rgb >> 16) & 255L) / 255f, ((rgb >> 8) & 255L) / 255f, (rgb & 255L) / 255f);
         // 0 = vermelho padrão
         if (rgb == 0L) marca = new Color(1f, 0.3f, 0.3f);
-        this._hud.SetMinimapMark((int)packet.Data[18], (int)BitConverter.ToUInt32(packet.Data, 10), (int)BitConverter.ToUInt32(packet.Data, 14), (int)BitConverter.ToUInt32(packet.Data, 6), marca);
+        this._hud.SetMinimapMark(packet.Data[18], (int)BitConverter.ToUInt32(packet.Data, 10), (int)BitConverter.ToUInt32(packet.Data, 14), (int)BitConverter.ToUInt32(packet.Data, 6), marca);
     }
 
     /// <summary>Som mandado pelo servidor: type 1 = em loop, 2 = para o loop,
@@ -202,7 +202,7 @@ public partial class WorldScene
     /// "Carrinho". Null se nenhum.</summary>
     private string OpcaoAtual()
     {
-        if ((object)_jogador != null)
+        if (_jogador != null)
         {
             // falcão tem prioridade
             if ((_jogador.EffectState & 16) != 0) return "Falcao";
@@ -294,7 +294,7 @@ public partial class WorldScene
 
     private bool AtacouOJogadorHaPouco((Entity, double) entry)
     {
-        return (object)entry.Item1 == _jogador && EffectManager.Now - entry.Item2 < 2000.0;
+        return entry.Item1 == _jogador && EffectManager.Now - entry.Item2 < 2000.0;
     }
 
     private void DesenharTrianguloAmarelo()
@@ -306,7 +306,7 @@ public partial class WorldScene
 
     private void FotografarSalto(Entity entity, string text)
     {
-        if ((object)entity == _jogador || entity.Id == Pet.Gid || entity.Id == Homun.Gid) SalvarFotoDoSalto(text);
+        if (entity == _jogador || entity.Id == Pet.Gid || entity.Id == Homun.Gid) SalvarFotoDoSalto(text);
     }
 
     private void FecharLojaDoTeste()
@@ -487,7 +487,7 @@ public partial class WorldScene
         }
         else if (kind == 1 && data.Length > 35)
         {
-            string source = Enc.ToDisplay(new BinReader(data, 35).FixedString(Math.Min((int)data[34], data.Length - 35)));
+            string source = Enc.ToDisplay(new BinReader(data, 35).FixedString(Math.Min(data[34], data.Length - 35)));
             text = Lang.F("{0} conseguiu {1} de {2}!", name, itemName, source);
         }
         else text = Lang.F("{0} conseguiu {1}!", name, itemName);
@@ -523,7 +523,7 @@ public partial class WorldScene
             var y = (int)BitConverter.ToUInt32(data, 7);
             // uma marca fixa só pro chefe
             _hud.SetMinimapMark(990900, x, y, 1, new Color(1f, 0.25f, 0.25f));
-            if (state == 2) _hud.AddChat(Lang.F("{0} esta neste mapa! Veja no minimapa.", (object)bossName), new Color(1f, 0.6f, 0.4f), ChatKind.System);
+            if (state == 2) _hud.AddChat(Lang.F("{0} esta neste mapa! Veja no minimapa.", bossName), new Color(1f, 0.6f, 0.4f), ChatKind.System);
         }
         else if (state == 3)
         {
@@ -532,7 +532,7 @@ public partial class WorldScene
             var fromMinute = BitConverter.ToUInt16(data, 13);
             var toHour = BitConverter.ToUInt16(data, 15);
             var toMinute = BitConverter.ToUInt16(data, 17);
-            _hud.AddChat(Lang.F("{0} foi derrotado. Volta entre {1}h{2:00} e {3}h{4:00}.", (object)bossName, (object)fromHour, (object)fromMinute, (object)toHour, (object)toMinute), new Color(1f, 0.85f, 0.5f), ChatKind.System);
+            _hud.AddChat(Lang.F("{0} foi derrotado. Volta entre {1}h{2:00} e {3}h{4:00}.", bossName, fromHour, fromMinute, toHour, toMinute), new Color(1f, 0.85f, 0.5f), ChatKind.System);
         }
         else { _hud.SetMinimapMark(990900, 0, 0, 2); _hud.AddChat(Lang.T("Nao ha nenhum chefe neste mapa."), new Color(0.8f, 0.8f, 0.8f), ChatKind.System); }
     }

@@ -214,9 +214,9 @@ public partial class WorldScene : Node
             Godot.Texture2DArray texture2DArray = cx as Godot.Texture2DArray;
             if (texture2DArray != null)
             {
-                registro.Largura = (int)texture2DArray.GetWidth();
-                registro.Altura = (int)texture2DArray.GetHeight();
-                registro.Camadas = (int)texture2DArray.GetLayers();
+                registro.Largura = texture2DArray.GetWidth();
+                registro.Altura = texture2DArray.GetHeight();
+                registro.Camadas = texture2DArray.GetLayers();
                 formato = texture2DArray.GetFormat();
                 flag = texture2DArray.HasMipmaps();
             }
@@ -315,7 +315,7 @@ public partial class WorldScene : Node
             }
         }
         if (cx is Godot.SubViewport subViewport)
-            List.Add((((Godot.Node)subViewport).GetPath().ToString(), subViewport.Size));
+            List.Add((subViewport.GetPath().ToString(), subViewport.Size));
         foreach (Godot.Node child in cx.GetChildren())
         {
             AnotarTexturasDaArvore(child, ref cy);

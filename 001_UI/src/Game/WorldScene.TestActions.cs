@@ -219,7 +219,7 @@ public partial class WorldScene : Node
         BitConverter.GetBytes(bodyState).CopyTo(data, 6);
         BitConverter.GetBytes(healthState).CopyTo(data, 8);
         BitConverter.GetBytes(effectState).CopyTo(data, 10);
-        _handlers[(ushort)0x0229].Invoke(new Packet(0x0229, data));
+        _handlers[0x0229].Invoke(new Packet(0x0229, data));
     }
 
     /// <summary>Simula duas marcas de bússola (0x144) perto do personagem.</summary>
@@ -232,11 +232,11 @@ public partial class WorldScene : Node
         BitConverter.GetBytes((uint)(_jogador.CellY - 8f)).CopyTo(data, 14);
         data[18] = 1;
         BitConverter.GetBytes(0xFFCC00u).CopyTo(data, 19);
-        _handlers[(ushort)0x0144].Invoke(new Packet(0x0144, data));
+        _handlers[0x0144].Invoke(new Packet(0x0144, data));
         data[18] = 2;
         BitConverter.GetBytes((uint)(_jogador.CellX - 60f)).CopyTo(data, 10);
         BitConverter.GetBytes(0x33AAFFu).CopyTo(data, 19);
-        _handlers[(ushort)0x0144].Invoke(new Packet(0x0144, data));
+        _handlers[0x0144].Invoke(new Packet(0x0144, data));
     }
 
     private void TestGuildChat()
@@ -262,7 +262,7 @@ public partial class WorldScene : Node
 
     private void TestPartyChat()
     {
-        if (!((CanvasItem)_hud.PartyWin).Visible)
+        if (!_hud.PartyWin.Visible)
         {
             _hud.PartyWin.Toggle();
         }
@@ -271,14 +271,14 @@ public partial class WorldScene : Node
 
     private void TestRespawn()
     {
-        Log.Info($"[teste] morto {_jogador?.IsDead} menu {((CanvasItem)_hud.Menu).Visible}");
+        Log.Info($"[teste] morto {_jogador?.IsDead} menu {_hud.Menu.Visible}");
         _hud.Respawn?.Invoke();
         _hud.Menu.Close();
     }
 
     private void TestLogAfterRespawn()
     {
-        Log.Info($"[teste] depois do retorno: morto {_jogador?.IsDead} menu {((CanvasItem)_hud.Menu).Visible} hp {_hud.Hp}");
+        Log.Info($"[teste] depois do retorno: morto {_jogador?.IsDead} menu {_hud.Menu.Visible} hp {_hud.Hp}");
     }
 
     private void TestEntityEffect1234()
@@ -303,12 +303,12 @@ public partial class WorldScene : Node
 
     private void LogAssistantWindow()
     {
-        Log.Info($"[assistente] janela {_hud.AssistenteWin.GetGlobalRect()} escala {((CanvasItem)_hud.AssistenteWin).GetGlobalTransformWithCanvas().Scale}");
+        Log.Info($"[assistente] janela {_hud.AssistenteWin.GetGlobalRect()} escala {_hud.AssistenteWin.GetGlobalTransformWithCanvas().Scale}");
     }
 
     private void ShowCharacterWindow()
     {
-        if (!((CanvasItem)_hud.Character).Visible)
+        if (!_hud.Character.Visible)
         {
             _hud.Character.Toggle();
         }
@@ -444,7 +444,7 @@ public partial class WorldScene : Node
     private void OnChatRoomEntered(Packet p)
     {
         byte[] data = p.Data;
-        int fim = Math.Min((int)BitConverter.ToUInt16(data, 2), data.Length);
+        int fim = Math.Min(BitConverter.ToUInt16(data, 2), data.Length);
         uint id = BitConverter.ToUInt32(data, 4);
         ChatRooms.Members.Clear();
         for (int i = 8; i + 28 <= fim; i += 28)
@@ -468,7 +468,7 @@ public partial class WorldScene : Node
         {
             ChatRooms.Members.Add((nome, false));
         }
-        AtualizarUsuariosDaSala((int)BitConverter.ToUInt16(p.Data, 2));
+        AtualizarUsuariosDaSala(BitConverter.ToUInt16(p.Data, 2));
         _hud.AddChat(Lang.F("{0} entrou na sala.", nome), corDosAvisosDaSala, ChatKind.System);
         ChatRooms.Notify();
     }
@@ -487,7 +487,7 @@ public partial class WorldScene : Node
             return;
         }
         ChatRooms.Members.RemoveAll(m => m.Item1 == nome);
-        AtualizarUsuariosDaSala((int)BitConverter.ToUInt16(p.Data, 2));
+        AtualizarUsuariosDaSala(BitConverter.ToUInt16(p.Data, 2));
         _hud.AddChat(Lang.F(expulso ? "{0} foi expulso da sala." : "{0} saiu da sala.", nome), corDosAvisosDaSala, ChatKind.System);
         ChatRooms.Notify();
     }

@@ -122,8 +122,8 @@ public partial class WorldScene : Node
         }
 
         // teste de regressão: esconder a segunda camada do mapa e as entidades para ver se a travada volta
-        if (TestSemModelos && _mapa?.Root != null && ((Node)_mapa.Root).GetChildCount() > 1
-            && ((Node)_mapa.Root).GetChild(1) is Node3D layer && layer.Visible)
+        if (TestSemModelos && _mapa?.Root != null && _mapa.Root.GetChildCount() > 1
+            && _mapa.Root.GetChild(1) is Node3D layer && layer.Visible)
             layer.Visible = false;
 
         if (TestSemEntidades)

@@ -467,7 +467,7 @@ public partial class WorldScene : Node
 
     private static string GrupoDoNo(Godot.Node no)
     {
-        IEnumerable<string> partes = ((global::Godot.NodePath)no.GetPath()).ToString().Split('/', StringSplitOptions.RemoveEmptyEntries).Skip(2).Take(3).Select(parte => parte.Replace("|", ""));
+        IEnumerable<string> partes = no.GetPath().ToString().Split('/', StringSplitOptions.RemoveEmptyEntries).Skip(2).Take(3).Select(parte => parte.Replace("|", ""));
         return string.Join("/", partes) + " [" + no.GetClass() + "]";
     }
 

@@ -256,7 +256,7 @@ public sealed class LuaState {
 		}
 
 		private string? ReadString() {
-			long size = sizeTSize == 8 ? (long)reader.U64() : (long)reader.U32();
+			long size = sizeTSize == 8 ? (long)reader.U64() : reader.U32();
 			if (size == 0) return null;
 			string s = EvneVik.Core.Enc.Latin1.GetString(reader.Data, reader.Pos, (int)size - 1);
 			reader.Pos += (int)size;

@@ -422,7 +422,7 @@ public static class LuaText
                     else if (Is("{")) { args.Add(Table()); }
                     else { args.Add(_tk.S); Next(); }
                     if (method) args.Insert(0, self);
-                    var r = cur is LuaFunction f ? (object?)Exec1(f, args) : null;
+                    var r = cur is LuaFunction f ? Exec1(f, args) : null;
                     lastObj = null; lastKey = null; cur = r;
                     sawCall = true;
                 }

@@ -996,7 +996,7 @@ namespace EvneVik.Render
                     return Math.Min((int)(Time.GetTicksMsec() / 24d / ritmo) % porGrupo + porGrupo * grupo, total - 1);
                 }
             }
-            var decorridos = (int)((float)ms / Math.Max(1f, atraso));
+            var decorridos = (int)(ms / Math.Max(1f, atraso));
             int quadro;
             if (Loop)
                 quadro = decorridos % porGrupo;

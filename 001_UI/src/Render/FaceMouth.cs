@@ -212,7 +212,7 @@ public static class FaceMouth
                 if (IsEyePixel(x, y, ref view))
                 {
                     rowHasEye = true;
-                    sumX += (float)x;
+                    sumX += x;
                     count++;
                     eyeLeft = Godot.Mathf.Min(eyeLeft, x);
                     eyeRight = Godot.Mathf.Max(eyeRight, x);
@@ -235,7 +235,7 @@ public static class FaceMouth
         {
             return null;
         }
-        float mouthX = sumX / (float)count;
+        float mouthX = sumX / count;
         float darkSumX = 0f;
         int darkCount = 0;
         for (int y = eyeTop; y <= eyeBottom; y++)
@@ -244,14 +244,14 @@ public static class FaceMouth
             {
                 if (PixelAt(x, y, ref view) == 2 && IsEyePixel(x, y, ref view))
                 {
-                    darkSumX += (float)x;
+                    darkSumX += x;
                     darkCount++;
                 }
             }
         }
         if (eyeRight - eyeLeft >= 5 && darkCount >= 2)
         {
-            mouthX = darkSumX / (float)darkCount;
+            mouthX = darkSumX / darkCount;
         }
         int centerX = Godot.Mathf.Clamp(Godot.Mathf.RoundToInt(mouthX), 0, view.Width - 1);
         int skinBottom = -1;

@@ -32,7 +32,7 @@ public partial class FalcaoVisual : Node3D
 	{
 		if (dono?.GetParent() == null) return null;
 		var f = new FalcaoVisual { _dono = dono, _noChao = noChao, Name = noChao ? "Warg" : "Falcao" };
-		((Node)dono).GetParent().AddChild(f);
+        dono.GetParent().AddChild(f);
 		return f;
 	}
 

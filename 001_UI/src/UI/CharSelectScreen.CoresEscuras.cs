@@ -26,7 +26,7 @@ public partial class CharSelectScreen : Control
             InputEventMouseMotion inputEventMouseMotion = e as InputEventMouseMotion;
             if (inputEventMouseMotion != null)
             {
-                bool flag = RetanguloFechar().HasPoint(((InputEventMouse)inputEventMouseMotion).Position);
+                bool flag = RetanguloFechar().HasPoint(inputEventMouseMotion.Position);
                 if (flag != _fecharEmFoco)
                 {
                     _fecharEmFoco = flag;
@@ -34,7 +34,7 @@ public partial class CharSelectScreen : Control
                 }
             }
             InputEventMouseButton inputEventMouseButton = e as InputEventMouseButton;
-            if (inputEventMouseButton != null && inputEventMouseButton.Pressed && inputEventMouseButton.ButtonIndex == MouseButton.Left && RetanguloFechar().HasPoint(((InputEventMouse)inputEventMouseButton).Position))
+            if (inputEventMouseButton != null && inputEventMouseButton.Pressed && inputEventMouseButton.ButtonIndex == MouseButton.Left && RetanguloFechar().HasPoint(inputEventMouseButton.Position))
             {
                 AcceptEvent();
                 AoFechar?.Invoke();

@@ -230,7 +230,7 @@ public partial class CharSelectScreen : Control
         ac.AddChild(button);
         ac.AddChild(button2);
         z.AddChild(ac);
-        campo.Edit.TextSubmitted += texto => apagar(); ((GodotObject)campo.Edit).CallDeferred(Control.MethodName.GrabFocus);
+        campo.Edit.TextSubmitted += texto => apagar(); campo.Edit.CallDeferred(Control.MethodName.GrabFocus);
     }
     /// <summary>Apaga na hora com o e-mail da conta.</summary>
     private void ApagarComEmail(CharInfo c)
@@ -244,7 +244,7 @@ public partial class CharSelectScreen : Control
         ac.AddChild(button);
         ac.AddChild(button2);
         z.AddChild(ac);
-        ((GodotObject)campo.Edit).CallDeferred(Control.MethodName.GrabFocus);
+        campo.Edit.CallDeferred(Control.MethodName.GrabFocus);
     }
     /// <summary>O servidor nao respondeu a marcacao: oferece apagar pelo e-mail da conta.</summary>
     private void AoExclusaoSemResposta(uint charId)

@@ -151,7 +151,7 @@ public partial class EmojiWindow : ThemedWindow
     {
         if (_grade == null) return;
         foreach (var filho in _grade.GetChildren())
-            ((Node)filho).QueueFree();
+            filho.QueueFree();
 
         var texto = (_busca?.Text ?? "").Trim().TrimStart('/').ToLowerInvariant();
         var visiveis = EmotesRo.DoQuadro()

@@ -519,8 +519,8 @@ public static partial class EstiloV3
             for (var i = 0; i < 24; i++)
             {
                 float a = emVolta ? (float)Godot.GD.RandRange(0, Godot.Mathf.Tau) : (float)Godot.GD.RandRange(-Godot.Mathf.Pi + Godot.Mathf.Pi / 20, -Godot.Mathf.Pi / 20);
-                _p.Add(new Faisca { Pos = onde, Vel = new Godot.Vector2(Mathf.Cos(a), Mathf.Sin(a)) * (float)Godot.GD.RandRange(70, 170),
-                    Cor = new(cores[i % cores.Length]), Vida = 1, Giro = (float)Godot.GD.RandRange(0, 6) });
+                _p.Add(new Faisca { Pos = onde, Vel = new Godot.Vector2(Mathf.Cos(a), Mathf.Sin(a)) * Godot.GD.RandRange(70, 170),
+                    Cor = new(cores[i % cores.Length]), Vida = 1, Giro = Godot.GD.RandRange(0, 6) });
             }
         }
         public void Recado(string texto, bool ruim) { _recado = texto; _ruim = ruim; _ate = 2.6; }

@@ -60,7 +60,7 @@ public partial class FichaDoPersonagem : Control
         for (int i = 0; i < 6; i++)
         {
             float cx = (i % 3) * col + 16f;
-            float cy = (float)(146 + (i / 3) * 42 + 30);
+            float cy = 146 + (i / 3) * 42 + 30;
 
             ThemeArt.DrawText(this, HudStyle.Bold, new Vector2(cx, cy), statNomes[i], 15, ThemeArt.GoldStripe);
             ThemeArt.DrawText(this, ThemeArt.TitleFont, new Vector2(cx, cy + 1),

@@ -358,9 +358,9 @@ public partial class MailWindow : ThemedWindow
         int n = Filtrados().Count(m => m.HasItems || m.HasZeny);
         _pegarTudo.Texto = n > 0 ? Lang.F("Pegar tudo ({0})", n) : Lang.T("Pegar tudo");
         _pegarTudo.Desligado = n == 0;
-        ((CanvasItem)_pegarTudo).QueueRedraw();
+        _pegarTudo.QueueRedraw();
         _limpar.Desligado = !Filtrados().Any(m => m.Read && !m.HasItems && !m.HasZeny);
-        ((CanvasItem)_limpar).QueueRedraw();
+        _limpar.QueueRedraw();
         if (_folha != null && _folha.Visible && _leitura.Visible) UpdateRead();
         QueueRedraw();
     }
@@ -436,7 +436,7 @@ public partial class MailWindow : ThemedWindow
         }
         _rPegar.Desligado = !tem;
         _rPegar.Texto = Lang.T(tem ? "Pegar itens" : "Recebido");
-        ((CanvasItem)_rPegar).QueueRedraw();
+        _rPegar.QueueRedraw();
     }
 
     void ApagarLer()

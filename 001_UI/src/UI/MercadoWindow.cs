@@ -68,7 +68,7 @@ public partial class MercadoWindow : ThemedWindow
             label2.Size = new(340f, 18f);
             AddChild(label2);
         }
-        float tabWidth = (972f - 6 * (NomesAbas.Length - 1)) / (float)NomesAbas.Length;
+        float tabWidth = (972f - 6 * (NomesAbas.Length - 1)) / NomesAbas.Length;
         for (int i = 0; i < NomesAbas.Length; i++)
         {
             int idx = i;
@@ -136,8 +136,8 @@ public partial class MercadoWindow : ThemedWindow
             RecarregarLista();
         }, true);
         DestacarBotao(searchButton);
-        ((BaseButton)searchButton).Position = (new Vector2(NextX(76f), filterY));
-        ((BaseButton)searchButton).Size = (new Vector2(76f, 32f));
+        searchButton.Position = (new Vector2(NextX(76f), filterY));
+        searchButton.Size = (new Vector2(76f, 32f));
         AddChild(searchButton);
         opcoesOrdem = new OptionButton
         {
@@ -221,8 +221,8 @@ public partial class MercadoWindow : ThemedWindow
         Button refreshButton = CriarBotao(Lang.T("Atualizar"), delegate
         {
         }, false);
-        ((BaseButton)refreshButton).Position = (new Vector2(886f, filterY));
-        ((BaseButton)refreshButton).Size = (new Vector2(100f, 32f));
+        refreshButton.Position = (new Vector2(886f, filterY));
+        refreshButton.Size = (new Vector2(100f, 32f));
         AddChild(refreshButton);
         float contentY = filterY + 44f;
         float contentHeight = 684f - contentY - 40f - 4f;
@@ -380,7 +380,7 @@ public partial class MercadoWindow : ThemedWindow
             ToggleMode = true,
             FocusMode = Control.FocusModeEnum.None
         };
-        ((Node)button).AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
+        button.AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled;
         EstiloV3.Aba(button, fontSize);
         return button;
     }
@@ -395,9 +395,9 @@ public partial class MercadoWindow : ThemedWindow
             Alignment = HorizontalAlignment.Left,
             AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled
         };
-        ((Button)button).ClipText = true;
-        ((Control)button).AddThemeFontOverride("font", HudStyle.Bold);
-        ((Control)button).AddThemeFontSizeOverride("font_size", 12);
+        button.ClipText = true;
+        button.AddThemeFontOverride("font", HudStyle.Bold);
+        button.AddThemeFontSizeOverride("font_size", 12);
         StyleBoxFlat styleboxFlat = UiTheme.Flat(new Color(0f, 0f, 0f, 0f), default(Color), 0, 6, false);
         styleboxFlat.ContentMarginLeft = 8f;
         StyleBoxFlat styleboxFlat2 = UiTheme.Flat(CorSobMouse(), default(Color), 0, 6, false);
@@ -405,17 +405,17 @@ public partial class MercadoWindow : ThemedWindow
         StyleBoxFlat styleboxFlat3 = UiTheme.Flat(CorEscolhido(), CorDestaque(), 1, 6, false);
         styleboxFlat3.ContentMarginLeft = 8f;
         styleboxFlat3.BorderWidthLeft = 4;
-        ((Button)button).AddThemeStyleboxOverride("normal", styleboxFlat);
-        ((Button)button).AddThemeStyleboxOverride("hover", styleboxFlat2);
-        ((Button)button).AddThemeStyleboxOverride("pressed", styleboxFlat3);
-        ((Button)button).AddThemeStyleboxOverride("hover_pressed", styleboxFlat3);
-        ((Button)button).AddThemeStyleboxOverride("focus", new StyleBoxEmpty());
+        button.AddThemeStyleboxOverride("normal", styleboxFlat);
+        button.AddThemeStyleboxOverride("hover", styleboxFlat2);
+        button.AddThemeStyleboxOverride("pressed", styleboxFlat3);
+        button.AddThemeStyleboxOverride("hover_pressed", styleboxFlat3);
+        button.AddThemeStyleboxOverride("focus", new StyleBoxEmpty());
         string[] array = new string[4] { "font_color", "font_hover_color", "font_pressed_color", "font_hover_pressed_color" };
         foreach (string text in array)
         {
-            ((Control)button).AddThemeColorOverride(text, EstiloV3.Tinta);
+            button.AddThemeColorOverride(text, EstiloV3.Tinta);
         }
-        ((Button)button).AddThemeFontOverride("font", EstiloV3.F(800, false));
+        button.AddThemeFontOverride("font", EstiloV3.F(800, false));
         return button;
     }
     private void AtualizarSaldos()

@@ -230,7 +230,7 @@ public partial class PartyWindow : ThemedWindow
         {
             // sem grupo: pictograma de pessoas + texto, no mesmo painel arredondado da lista (sai assim que entrar num grupo)
             var cx = lista.GetCenter() + new Vector2(0, -26);
-            foreach (var (ox, rr, al) in new[] { ((float)-22, 11f, 0.5f), (22f, 11f, 0.5f), (0f, 14f, 0.9f) })
+            foreach (var (ox, rr, al) in new[] { (-22, 11f, 0.5f), (22f, 11f, 0.5f), (0f, 14f, 0.9f) })
             {
                 DrawCircle(cx + new Vector2(ox, -8 + (rr < 14 ? 4 : 0)), rr * 0.62f, new Color(EstiloV3.Azul, al));
                 DrawArc(cx + new Vector2(ox, 16 + (rr < 14 ? 4 : 0)), rr, Mathf.Pi, Mathf.Tau, 16, new Color(EstiloV3.Azul, al), 5, true);

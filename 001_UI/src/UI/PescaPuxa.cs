@@ -168,7 +168,7 @@ public partial class PescaPuxa : Control
         if (!Visible) return;
         if (_puxando)
         {
-            float t = (float)(Time.GetTicksMsec() - _t0);
+            float t = Time.GetTicksMsec() - _t0;
             float pos = Mathf.PosMod((_inicio + t) * 1000f / _periodo, 1000f) / 1000f;
             // 0 no fundo, 1 no auge; 0.5 = o ponto do meio
             _tensao = (1f - Mathf.Cos(Mathf.Tau * pos)) / 2f;

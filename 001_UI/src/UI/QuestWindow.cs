@@ -411,7 +411,7 @@ public partial class QuestWindow : ThemedWindow
     {
         var caixa = new Panel { CustomMinimumSize = new Vector2(lado, lado), MouseFilter = MouseFilterEnum.Ignore };
         caixa.AddThemeStyleboxOverride("panel", comQuadro
-            ? (StyleBox)UiTheme.Flat(EstiloV3.C("f7faff"), EstiloV3.Linha, 1, 6) : new StyleBoxEmpty());
+            ? UiTheme.Flat(EstiloV3.C("f7faff"), EstiloV3.Linha, 1, 6) : new StyleBoxEmpty());
         if (string.IsNullOrEmpty(arquivo)) return caixa;
 
         var prev = new SpritePreview { ViewSize = new Vector2I(lado - 4, lado - 4), Position = new Vector2(2f, 2f),

@@ -98,13 +98,13 @@ public partial class RatesWindow : ThemedWindow
             float pos = 0f;
             while (pos < lado)
             {
-                float passo = Mathf.Min((float)(traco ? 5 : 3) - andado, lado - pos);
+                float passo = Mathf.Min((traco ? 5 : 3) - andado, lado - pos);
                 if (traco)
                 {
                     DrawLine(de + (ate - de) * (pos / lado), de + (ate - de) * ((pos + passo) / lado), EstiloV3.C("e0b25a"), 1f);
                 }
                 pos += passo;
-                if ((andado += passo) >= (float)(traco ? 5 : 3) - 0.01f)
+                if ((andado += passo) >= (traco ? 5 : 3) - 0.01f)
                 {
                     andado = 0f;
                     traco = !traco;
@@ -115,7 +115,7 @@ public partial class RatesWindow : ThemedWindow
         Vector2[] pontas = new Vector2[10];
         for (int i = 0; i < 10; i++)
         {
-            float angulo = (float)Math.PI / 5f * (float)i - (float)Math.PI / 2f;
+            float angulo = (float)Math.PI / 5f * i - (float)Math.PI / 2f;
             pontas[i] = estrela + new Vector2(Mathf.Cos(angulo), Mathf.Sin(angulo)) * (float)((i % 2 == 0) ? 6.5f : 2.8f);
         }
         DrawColoredPolygon(pontas, EstiloV3.Tinta);
@@ -367,8 +367,8 @@ public partial class RatesWindow : ThemedWindow
                         rate.Bonus > 0 ? Lang.T("Drop extra a partir do nivel 200") : Lang.T("Sobe de nivel mais rapido")
                     },
                 Especial = especial,
-                BarraExp = (float)Math.Sqrt((double)rate.Exp / (double)maiorExp),
-                BarraDrop = (float)rate.Bonus / (float)maiorBonus,
+                BarraExp = (float)Math.Sqrt(rate.Exp / (double)maiorExp),
+                BarraDrop = rate.Bonus / (float)maiorBonus,
                 Kafra = especial ? KafraEspecial : Kafras[proximaKafra++ % Kafras.Length],
                 AoClicar = () => Marcar(indice)
             };

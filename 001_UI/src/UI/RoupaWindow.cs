@@ -158,7 +158,7 @@ public partial class RoupaWindow : ThemedWindow
         if (spr == null || act == null) return 0;
         var (f, local, espelhado, _) = QuadroBoneco(act, spr, 0, 0, false);
         if (f == null) return 0;
-        long h = unchecked((long)1469598103934665603L ^ (f.Width * 31 + f.Height));
+        long h = unchecked(1469598103934665603L ^ (f.Width * 31 + f.Height));
         foreach (var b in f.Indices) h = unchecked((h ^ b) * 1099511628211L);
         return h == 0 ? 1 : h;
     }

@@ -108,7 +108,7 @@ public partial class SentirWindow : ThemedWindow
     public override void _UnhandledKeyInput(InputEvent e)
     {
         if (!Visible) return;
-        if (e is InputEventKey k && k.Pressed && (Key)k.Keycode == Key.Escape)
+        if (e is InputEventKey k && k.Pressed && k.Keycode == Key.Escape)
         {
             Close();
             GetViewport().SetInputAsHandled();

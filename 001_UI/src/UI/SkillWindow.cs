@@ -739,7 +739,7 @@ public partial class SkillWindow : Control
                 + "[/color]")));
         }
         rotulo.Text = UiTheme.Bb(texto.ToString().TrimEnd());
-        rotulo.CustomMinimumSize = new Vector2(Mathf.Min(420f * escala, (float)(rotulo.GetContentWidth() + 10)), 0f);
+        rotulo.CustomMinimumSize = new Vector2(Mathf.Min(420f * escala, rotulo.GetContentWidth() + 10), 0f);
         painel.AddChild(rotulo);
         return painel;
     }

@@ -85,7 +85,7 @@ internal static class ThemeArt
 			}
 			for (int i = 0; i <= count; i++)
 			{
-				float angle = startAngle + Mathf.Pi / 2f * (float)i / (float)count;
+				float angle = startAngle + Mathf.Pi / 2f * i / count;
 				points.Add(center + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * size);
 			}
 		}
@@ -155,8 +155,8 @@ internal static class ThemeArt
 	{
 		for (int i = 0; i < 24; i++)
 		{
-			float from = (float)i / 24f;
-			float to = (float)(i + 1) / 24f;
+			float from = i / 24f;
+			float to = (i + 1) / 24f;
 			Color faded = new Color(color, color.A * (1f - from));
 			item.DrawLine(center + new Vector2(length * from, 0f), center + new Vector2(length * to, 0f), faded, 1.2f, antialiased: true);
 			item.DrawLine(center - new Vector2(length * from, 0f), center - new Vector2(length * to, 0f), faded, 1.2f, antialiased: true);
@@ -214,11 +214,11 @@ internal static class ThemeArt
 	{
 		foreach (int side in new int[2] { -1, 1 })
 		{
-			Vector2 start = center + new Vector2((0f - size) * (float)side, 0f - size);
-			Vector2 end = center + new Vector2(size * (float)side, size);
+			Vector2 start = center + new Vector2((0f - size) * side, 0f - size);
+			Vector2 end = center + new Vector2(size * side, size);
 			item.DrawLine(start, end, color, 2.2f, antialiased: true);
-			Vector2 guard = center + new Vector2(size * 0.45f * (float)side, size * 0.45f);
-			Vector2 guardHalf = new Vector2(size * 0.3f, (0f - size) * 0.3f * (float)side);
+			Vector2 guard = center + new Vector2(size * 0.45f * side, size * 0.45f);
+			Vector2 guardHalf = new Vector2(size * 0.3f, (0f - size) * 0.3f * side);
 			item.DrawLine(guard - guardHalf, guard + guardHalf, color, 2f, antialiased: true);
 		}
 	}

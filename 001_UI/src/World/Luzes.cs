@@ -206,7 +206,7 @@ public static class Luzes
 
         _planilhaTex.Update(_planilha);
         AtualizarBrilhos(pai, luzes, forca);
-        PublicarGlobais((float)_perto.Count, forca);
+        PublicarGlobais(_perto.Count, forca);
         if (Log.Diag && _perto.Count != _ultimoDiag)
         {
             _ultimoDiag = _perto.Count;

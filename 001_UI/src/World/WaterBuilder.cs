@@ -31,7 +31,7 @@ public static class WaterBuilder
             MeshInstance3D m = MontarMalha(gnd, z, (c, d) =>
             {
                 RoWater z2 = zonas[Zona(c, d)];
-                return (z2.Type, z2.WaveHeight, z2.WaveSpeed, z2.WavePitch, z2.AnimSpeed) == chave ? (float?)z2.Level : null;
+                return (z2.Type, z2.WaveHeight, z2.WaveSpeed, z2.WavePitch, z2.AnimSpeed) == chave ? z2.Level : null;
             });
             if (m != null) raiz.AddChild(m);
         }
