@@ -96,6 +96,7 @@ public partial class Visual3D : Node3D
     /// <summary>Toca uma animacao do AnimationPlayer. Se ja for a mesma, deixa ela correr.</summary>
     void Tocar(string nome, bool repete)
     {
+        _clipeAtual = null;
         if (nome == null || _tocador == null || _tocador.CurrentAnimation == nome) return;
         _tocador.GetAnimation(nome).LoopMode = repete ? Godot.Animation.LoopModeEnum.Linear : Godot.Animation.LoopModeEnum.None;
         _tocador.Play(nome);
@@ -143,17 +144,17 @@ public partial class Visual3D : Node3D
     public void Parado()
     {
         if (EmAcao) return;
-        if (!Nossa("parado")) { _clipeAtual = null; Tocar(Achar("idle", "parado", "stand"), repete: true); }
+        if (!Nossa("parado")) Tocar(Achar("idle", "parado", "stand"), repete: true);
     }
     public void Andando()
     {
         if (EmAcao) return;
-        if (!Nossa("andando")) { _clipeAtual = null; Tocar(Achar("walk", "run", "andar"), repete: true); }
+        if (!Nossa("andando")) Tocar(Achar("walk", "run", "andar"), repete: true);
     }
     public void Morreu()
     {
         _acaoAte = 0; // morreu manda: acao em curso nao atrapalha
-        if (!Nossa("morrendo")) { _clipeAtual = null; Tocar(Achar("death", "die", "morr"), repete: false); }
+        if (!Nossa("morrendo")) Tocar(Achar("death", "die", "morr"), repete: false);
     }
 
     /// <summary>Poe o emblema na placa da bandeira (malha0 ou Plane01). Sem emblema, a placa some.</summary>
