@@ -167,9 +167,10 @@ namespace EvneVik.World
             if (Seguir?.Invoke() is Vector3 p) Target = p;
             // no estilo clássico o foco gruda no alvo; no estilo ombro o foco vem amortecido
             _current = EstiloAtual == Estilo.Classica ? Target : _current.Lerp(Target, t);
-            Yaw = Mathf.Lerp(Yaw, _yawTarget, Mathf.Min(1f, t * 2f));
-            Distance = Mathf.Lerp(Distance, _distTarget, Mathf.Min(1f, t * 2f));
-            Pitch = Mathf.Lerp(Pitch, _pitchTarget, Mathf.Min(1f, t * 2f));
+            float peso = Mathf.Min(1f, t * 2f);
+            Yaw = Mathf.Lerp(Yaw, _yawTarget, peso);
+            Distance = Mathf.Lerp(Distance, _distTarget, peso);
+            Pitch = Mathf.Lerp(Pitch, _pitchTarget, peso);
             Posicionar();
         }
 
