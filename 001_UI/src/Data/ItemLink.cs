@@ -37,10 +37,8 @@ public static class ItemLink
         var sb = new StringBuilder("<ITEML>").Append(B62(it.ItemId, 6));
         if (it.Refine > 0) sb.Append('%').Append(B62(it.Refine, 2));
         if (it.Grade > 0) sb.Append('\'').Append(B62(it.Grade, 2));
-        int fim = 0, k = 0;
-        foreach (int c in it.Cards) { k++; if (c > 0) fim = k; }
-        k = 0;
-        foreach (int c in it.Cards) if (k++ < fim) sb.Append('(').Append(B62(c > 0 ? c : 0, 6));
+        int fim = Array.FindLastIndex(it.Cards, c => c > 0) + 1;
+        for (int k = 0; k < fim; k++) sb.Append('(').Append(B62(Math.Max(0, it.Cards[k]), 6));
         return sb.Append("</ITEML>").ToString();
     }
 
