@@ -223,8 +223,7 @@ public static class MapaNovo
     {
         if (!File.Exists(arq)) throw new FileNotFoundException("nao achei " + arq);
         string txt = File.ReadAllText(arq);
-        foreach (string l in txt.Split('\n'))
-            if (Array.IndexOf(l.Split(new[] { ' ', '\t', '\r' }, StringSplitOptions.RemoveEmptyEntries), marca) >= 0) return false;
+        if (Array.IndexOf(txt.Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries), marca) >= 0) return false;
         // o arquivo nao termina sempre com quebra de linha
         File.AppendAllText(arq, (txt.EndsWith("\n") ? "" : "\n") + linha + "\n");
         return true;
