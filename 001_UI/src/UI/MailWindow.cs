@@ -498,6 +498,7 @@ public partial class MailWindow : ThemedWindow
             }
             Mail.WriteReady -= AoVerificar;
             Mail.WriteReady += AoVerificar;
+            _zeny.Apply();
             Mail.CheckName?.Invoke(to);
             return;
         }
