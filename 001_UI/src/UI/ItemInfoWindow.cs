@@ -376,7 +376,7 @@ public partial class ItemInfoWindow : Control
     /// <summary>Remonta o conteudo da janela aberta com o mesmo item.</summary>
     public void RefreshTexts()
     {
-        if (Visible) ShowItem(ItemId, _dropped);
+        if (Visible) ShowItem(ItemId, _dropped, _alheio);
     }
 
     public void ShowItem(int itemId, InvItem it, bool alheio = false)
@@ -477,7 +477,7 @@ public partial class ItemInfoWindow : Control
         // os botoes somem.
         var deDono = !_alheio && _dropped != null
             && Inventory.Items.ContainsKey(_dropped.Index);
-        if (!deDono && _dropped != null) { _dropped = null; BuildActions(); }  // item acabou
+        if (!deDono && !_alheio && _dropped != null) { _dropped = null; BuildActions(); }  // item acabou
         var podeUsar = deDono || PreviaWindow.TemPrevia(ItemId);
 
         var y = 36f;
