@@ -254,7 +254,9 @@ public partial class MercadoWindow : ThemedWindow
             button4.Size = (new Vector2(174f, categoryHeight - 2f));
             button4.Pressed += delegate
             {
-                AbrirAba(idx2);
+                ejw = idx2;
+                ejy = 0;
+                RecarregarLista();
             };
             painelCategorias.AddChild(button4);
             botoesCat.Add(button4);
@@ -327,12 +329,12 @@ public partial class MercadoWindow : ThemedWindow
         float pagerX = listX + listWidth / 2f - 115f;
         botaoAnterior = CriarBotao("<", delegate
         {
-            if (ejw > 0)
+            if (ejy > 0)
             {
-                ejw -= 35;
-                if (ejw < 0)
+                ejy -= 1;
+                if (ejy < 0)
                 {
-                    ejw = 0;
+                    ejy = 0;
                 }
                 RecarregarLista();
             }
@@ -348,9 +350,9 @@ public partial class MercadoWindow : ThemedWindow
         AddChild(rotuloPagina);
         botaoProxima = CriarBotao(">", delegate
         {
-            if (ejw + 35 < totalLinhas)
+            if ((ejy + 1) * _porPag < totalLinhas)
             {
-                ejw += 35;
+                ejy += 1;
                 RecarregarLista();
             }
         }, false);
