@@ -175,7 +175,7 @@ public partial class BuffBar : Control
         {
             if (_arrastando)
             {
-                Position = PosSalva = (Position + m.Position - _agarre).Clamp(Vector2.Zero, UiTheme.ViewSize(this) - Size);
+                Position = PosSalva = (Position + m.Position - _agarre).Clamp(Vector2.Zero, (UiTheme.ViewSize(this) - Size).Max(Vector2.Zero));
                 AcceptEvent();
             }
             int s = Indice(m.Position);

@@ -498,7 +498,7 @@ public partial class CharacterWindow : Control
             if (_dragging)
             {
                 var pos = Position + (mm.Position - _dragOffset) * Scale;
-                Position = pos.Clamp(Vector2.Zero, UiTheme.ViewSize(this) - Size * Scale);
+                Position = pos.Clamp(Vector2.Zero, (UiTheme.ViewSize(this) - Size * Scale).Max(Vector2.Zero));
             }
             AcceptEvent();
             return;

@@ -551,7 +551,7 @@ public partial class ItemInfoWindow : Control
         if (e is InputEventMouseMotion drag && _dragging)
         {
             if (!(_dragging = ((int)drag.ButtonMask & (int)MouseButtonMask.Left) != 0)) return;
-            Position = (Position + drag.Position - _dragOffset).Clamp(Vector2.Zero, UiTheme.ViewSize(this) - Size);
+            Position = (Position + drag.Position - _dragOffset).Clamp(Vector2.Zero, (UiTheme.ViewSize(this) - Size).Max(Vector2.Zero));
             AcceptEvent();
         }
     }

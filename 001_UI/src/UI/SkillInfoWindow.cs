@@ -240,7 +240,7 @@ public partial class SkillInfoWindow : Control
             if (_arrastando)
             {
                 if (_arrastando = (mm.ButtonMask & MouseButtonMask.Left) != 0)
-                    Position = (Position + mm.Position - _pegada).Clamp(Vector2.Zero, UiTheme.ViewSize(this) - Size);
+                    Position = (Position + mm.Position - _pegada).Clamp(Vector2.Zero, (UiTheme.ViewSize(this) - Size).Max(Vector2.Zero));
                 AcceptEvent();
             }
         }

@@ -539,7 +539,7 @@ public partial class SkillWindow : Control
             if (_dragging)
             {
                 Vector2 tela = UiTheme.ViewSize(this);
-                Position = (Position + movimento.Position - _dragOffset).Clamp(Vector2.Zero, tela - Size);
+                Position = (Position + movimento.Position - _dragOffset).Clamp(Vector2.Zero, (tela - Size).Max(Vector2.Zero));
                 AcceptEvent();
             }
         }

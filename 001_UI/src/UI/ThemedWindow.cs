@@ -87,7 +87,7 @@ public partial class ThemedWindow : Control
             _dragging = (m.ButtonMask & MouseButtonMask.Left) != 0;
             if (_dragging)
             {
-                Position = (Position + m.Position - _dragOffset).Clamp(Vector2.Zero, UiTheme.ViewSize(this) - Size);
+                Position = (Position + m.Position - _dragOffset).Clamp(Vector2.Zero, (UiTheme.ViewSize(this) - Size).Max(Vector2.Zero));
                 AcceptEvent();
             }
         }
