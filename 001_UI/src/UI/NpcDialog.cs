@@ -296,6 +296,7 @@ public partial class NpcDialog : CanvasLayer
         if (_npc != npc || !_bubble.Visible)
         {
             _text.Clear();
+            _falas.Clear();
             _textPending = false;
         }
         _npc = npc;
