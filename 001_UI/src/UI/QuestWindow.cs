@@ -260,7 +260,7 @@ public partial class QuestWindow : ThemedWindow
         if (_montado != _sel) Montar();
         if (Quests.List.TryGetValue(_sel, out var s))
             _acompanhar.Text = Lang.T(Quests.Acompanhando(s.Id) ? "Nao acompanhar" : "Acompanhar");
-        else Atualizar();
+        Atualizar();
         QueueRedraw();
     }
 
