@@ -32,4 +32,19 @@ public class CoresTests
         Assert.True(lidas > 1000, $"so {lidas} cores lidas");
         Assert.Empty(erradas);
     }
+
+    /// <summary>O acento rosa do estilo v3 só vira o azul clássico com o modo clássico ligado.</summary>
+    [Fact]
+    public void EstiloV3_ORosaSoViraAzulNoModoClassico()
+    {
+        bool antes = EvneVik.Core.GraphicsSettings.ModoClassico;
+        try
+        {
+            EvneVik.Core.GraphicsSettings.ModoClassico = false;
+            Assert.Equal(new Godot.Color("f07aa0"), EvneVik.UI.EstiloV3.C("f07aa0"));
+            EvneVik.Core.GraphicsSettings.ModoClassico = true;
+            Assert.Equal(new Godot.Color("4a78c9"), EvneVik.UI.EstiloV3.C("f07aa0"));
+        }
+        finally { EvneVik.Core.GraphicsSettings.ModoClassico = antes; }
+    }
 }

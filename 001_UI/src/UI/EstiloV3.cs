@@ -53,7 +53,7 @@ public static partial class EstiloV3
 
     public static Godot.Color C(string hex)
     {
-        if (ClassicoRegra.TryGetValue(hex, out var c2)) hex = c2;
+        if (Classico.Ligado && ClassicoRegra.TryGetValue(hex, out var c2)) hex = c2;
         return new Godot.Color(UiTheme.Escuro && EscuroRegra.TryGetValue(hex, out var e) ? e : hex);
     }
 
