@@ -76,6 +76,17 @@ public class FormatosTests
         Assert.All(rgba[4..], b => Assert.Equal(0, b));   // indice 0 e magenta ficam transparentes
     }
 
+    /// <summary>O HD (xBR) de um traço diagonal preto no branco deixa cada pixel do traço com os dois
+    /// subpixels da diagonal pretos, da ponta ao fim: o traço não se parte.</summary>
+    [Fact]
+    public void PixelScaler_HdMantemOTracoDiagonalInteiro()
+    {
+        var px = new byte[8 * 8 * 4];
+        for (int i = 0; i < 64; i++) BitConverter.TryWriteBytes(px.AsSpan(i * 4, 4), i % 9 == 0 ? 0xFF000000u : 0xFFFFFFFFu);
+        byte[] o = EvneVik.Render.PixelScaler.Upscale(px, 8, 8, 2, out int nw, out _);
+        for (int k = 0; k < 16; k++) Assert.Equal(0, o[(k * nw + k) * 4]);
+    }
+
     [Fact]
     public void Act_LeCamadasAncorasSonsEIntervalo()
     {
