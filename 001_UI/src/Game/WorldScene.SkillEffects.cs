@@ -383,7 +383,7 @@ public partial class WorldScene : Node
 		}
 	}
 
-	/// <summary>Leaves a trail of white afterimages behind an actor.</summary>
+	/// <summary>Leaves a trail of white afterimages behind an actor while it walks or strikes.</summary>
 	private void StartAfterImageTrail(Entity target)
 	{
 		if (_mapa == null || target == null || !GodotObject.IsInstanceValid(target))
@@ -416,7 +416,7 @@ public partial class WorldScene : Node
 		AddChild(timer);
 		timer.Timeout += () =>
 		{
-			if (!GodotObject.IsInstanceValid(target) || !target.IsInsideTree() || target.IsDead)
+			if (!GodotObject.IsInstanceValid(target) || !target.IsInsideTree() || target.IsDead || (!target.Andando && !target.EmGolpeOuDano))
 			{
 				timer.QueueFree();
 
