@@ -332,10 +332,6 @@ public partial class MercadoWindow : ThemedWindow
             if (ejy > 0)
             {
                 ejy -= 1;
-                if (ejy < 0)
-                {
-                    ejy = 0;
-                }
                 RecarregarLista();
             }
         }, false);
